@@ -1,0 +1,317 @@
+using Brabefen;
+using Brabefen.DataStructures.Generic;
+using Brabefen.DataStructures.NonGeneric;
+using Brabefen.Entities;
+using Brabefen.EntityOperations;
+using Brabefen.Replicator;
+using Brabefen.Replicator.Entities;
+using Brabefen.Replicator.Utilities;
+using Brabefen.Utilities;
+using Brabefen.EntityOperations.SOM;
+using Brabefen.EntityOperations.SOM.Utilities;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Workflow;
+using System;
+using System.Globalization;
+using System.Security.Principal;
+
+namespace Brabefen.EntityOperations.SOM
+{
+	public class ContentTypeWorkflowAssociationOperations : WorkflowAssociationOperations
+	{
+		public ContentTypeWorkflowAssociationOperations()
+		{
+		}
+
+		public override IEntity UpdateEntity(IEntity OldEntity, IEntity NewEntity, IEntity TargetEntity, bool IsNew)
+		{
+			ContentTypeWorkflowAssociationEntity platformEntity = (ContentTypeWorkflowAssociationEntity)NewEntity;
+			ContentTypeWorkflowAssociationEntity contentTypeWorkflowAssociationEntity = (ContentTypeWorkflowAssociationEntity)TargetEntity;
+			SPWorkflowAssociation platformEntity1 = null;
+			ReplicatorWebEntity parentEntity = (ReplicatorWebEntity)TargetEntity.ParentEntity;
+			platformEntity1 = (SPWorkflowAssociation)contentTypeWorkflowAssociationEntity.PlatformEntity;
+			// The task list is switched only when its title changed. A list with the new title is
+			// reused if the web has one, and created as a Tasks list if not.
+			if (!platformEntity1.TaskListTitle.Equals(platformEntity.TaskListTitle))
+			{
+				SPList sPList = null;
+				try
+				{
+					sPList = platformEntity1.ParentWeb.Lists[platformEntity.TaskListTitle];
+				}
+				catch
+				{
+				}
+				if (sPList == null)
+				{
+					sPList = this.AddList(platformEntity1.ParentWeb, platformEntity.TaskListTitle, "Task list for workflow.", SPListTemplateType.Tasks);
+				}
+				platformEntity1.SetTaskList(sPList);
+			}
+			if (!platformEntity1.HistoryListTitle.Equals(platformEntity.HistoryListTitle))
+			{
+				SPList sPList1 = null;
+				// Unlike the task list, the history list is only looked up when the parent web is
+				// set; without one, SetHistoryList receives null.
+				if (platformEntity1.ParentWeb != null)
+				{
+					try
+					{
+						sPList1 = platformEntity1.ParentWeb.Lists[platformEntity.HistoryListTitle];
+					}
+					catch
+					{
+					}
+					if (sPList1 == null)
+					{
+						sPList1 = this.AddList(platformEntity1.ParentWeb, platformEntity.HistoryListTitle, "History list for workflow.", SPListTemplateType.WorkflowHistory);
+					}
+				}
+				platformEntity1.SetHistoryList(sPList1);
+			}
+			platformEntity1.Name = platformEntity.EntityName;
+			platformEntity1.AllowManual = platformEntity.AllowManual;
+			// Auto start on create and on change are only ever cleared here, never set, whatever
+			// the incoming values.
+			if (platformEntity.AutoStartCreate)
+			{
+				platformEntity1.AutoStartCreate = false;
+			}
+			if (platformEntity.AutoStartChange)
+			{
+				platformEntity1.AutoStartChange = false;
+			}
+			// Non-empty association data gets its user references remapped for the target web;
+			// null or empty data is copied as it is.
+			if (!string.IsNullOrEmpty(platformEntity.AssociationData))
+			{
+				platformEntity1.AssociationData = this.GetAssociationDataWithRemapedUser(platformEntity, parentEntity);
+			}
+			else
+			{
+				platformEntity1.AssociationData = platformEntity.AssociationData;
+			}
+			// A failure to set Enabled is ignored, so the rest of the update still goes through.
+			try
+			{
+				platformEntity1.Enabled = platformEntity.Enabled;
+			}
+			catch
+			{
+			}
+			// On versions other than WSS 3.0 the update goes through WorkFlowHelper; on WSS 3.0
+			// the content type is called directly. Create and delete branch the same way.
+			if (WSSVersionHelper.GetMajorVersion != WSSVersionHelper.SharePointVersion.WSS30)
+			{
+				WorkFlowHelper.GetHelper().UpdateWorkflowAssociation(platformEntity1.ParentContentType, platformEntity1);
+			}
+			else
+			{
+				platformEntity1.ParentContentType.UpdateWorkflowAssociation(platformEntity1);
+			}
+			// The target entity is refilled at full level so it reflects the saved association.
+			this.FillEntity(contentTypeWorkflowAssociationEntity, EntityFillLevel.FillLevel_Full, EntityFillLevel.FillLevel_Full, string.Empty);
+			return contentTypeWorkflowAssociationEntity;
+		}
+
+		public override IEntity CreateEntity(IEntity OldEntity, IEntity NewEntity, IEntity ParentEntity)
+		{
+			SPWorkflowAssociation sPWorkflowAssociation;
+			ContentTypeWorkflowAssociationEntity platformEntity = (ContentTypeWorkflowAssociationEntity)NewEntity;
+			// A base template name is required; the lookup by name happens only after this check.
+			if (platformEntity.BaseTemplateName == null)
+			{
+				throw new ReplicatorException(ResourceText.GetString("WORKFLOW_ASSOCIATION_BASE_TEMPLATE_NOT_FOUND"));
+			}
+			ContentTypeWorkflowAssociationEntity contentTypeWorkflowAssociationEntity = new ContentTypeWorkflowAssociationEntity();
+			ReplicatorWebEntity contentType = (ReplicatorWebEntity)ParentEntity;
+			SPContentType sPContentType;
+			// With no parent list the association is created for a site content type, and the task
+			// and history lists are passed by title. With a parent list it is created for a list
+			// content type, and the lists are fetched or created first.
+			if (string.IsNullOrEmpty(platformEntity.ContentTypeParentList))
+			{
+				sPWorkflowAssociation = SPWorkflowAssociation.CreateSiteContentTypeAssociation(contentType.GetSPWeb().WorkflowTemplates.GetTemplateByName(platformEntity.BaseTemplateName, CultureInfo.CurrentCulture), platformEntity.EntityName, platformEntity.TaskListTitle, platformEntity.HistoryListTitle);
+				sPContentType = contentType.GetSPWeb().ContentTypes[platformEntity.ContentTypeName];
+			}
+			else
+			{
+				SPWorkflowTemplate templateByName = contentType.GetSPWeb().WorkflowTemplates.GetTemplateByName(platformEntity.BaseTemplateName, CultureInfo.CurrentCulture);
+				// The template is null-checked only in the list branch.
+				if (templateByName == null)
+				{
+					throw new ReplicatorException(ResourceText.GetString("WORKFLOW_ASSOCIATION_BASE_TEMPLATE_NOT_FOUND"));
+				}
+				sPWorkflowAssociation = SPWorkflowAssociation.CreateListContentTypeAssociation(templateByName, platformEntity.EntityName, this.GetList(contentType, platformEntity.TaskListTitle, SPListTemplateType.Tasks, "Task list for workflow."), this.GetList(contentType, platformEntity.HistoryListTitle, SPListTemplateType.WorkflowHistory, "History list for workflow."));
+				ReplicatorListEntity replicatorListEntity = new ReplicatorListEntity();
+				replicatorListEntity.SetSPList(contentType, contentType.GetSPWeb().Lists[platformEntity.ContentTypeParentList]);
+				sPContentType = replicatorListEntity.GetSPList().ContentTypes[platformEntity.ContentTypeName];
+			}
+			// A content type that cannot be found ends the create with an error naming the content
+			// type.
+			if (sPContentType == null)
+			{
+				throw new ReplicatorException(string.Format(ResourceText.GetString("CANT_FIND_TARGET_CONTENT_TYPE"), platformEntity.ContentTypeName));
+			}
+			if (WSSVersionHelper.GetMajorVersion != WSSVersionHelper.SharePointVersion.WSS30)
+			{
+				WorkFlowHelper.GetHelper().AddWorkflowAssociation(sPContentType, sPWorkflowAssociation);
+			}
+			else
+			{
+				sPContentType.AddWorkflowAssociation(sPWorkflowAssociation);
+			}
+			contentTypeWorkflowAssociationEntity.PlatformEntity = sPWorkflowAssociation;
+			contentTypeWorkflowAssociationEntity.ParentEntity = ParentEntity;
+			// The new entity is filled only to a barebones level with its id.
+			this.FillEntity(contentTypeWorkflowAssociationEntity, EntityFillLevel.FillLevel_BarebonesWithID, ContentEntityFillLevel.IdOnly, string.Empty);
+			return contentTypeWorkflowAssociationEntity;
+		}
+
+		public override void DeleteEntity(IEntity OldEntity, IEntity TargetEntity)
+		{
+			ContentTypeWorkflowAssociationEntity targetEntity = (ContentTypeWorkflowAssociationEntity)TargetEntity;
+			SPWorkflowAssociation platformEntity = (SPWorkflowAssociation)targetEntity.PlatformEntity;
+			// Delete does nothing when the target has no live association.
+			if (platformEntity != null)
+			{
+				if (WSSVersionHelper.GetMajorVersion != WSSVersionHelper.SharePointVersion.WSS30)
+				{
+					WorkFlowHelper.GetHelper().RemoveWorkflowAssociation(targetEntity.GetContentType(), platformEntity);
+					return;
+				}
+				targetEntity.GetContentType().RemoveWorkflowAssociation(platformEntity);
+			}
+		}
+
+		public override void FillEntity(IEntity Entity, EntityFillLevel FillLevel, System.Enum EntityCustomFillLevelFlag, string AdditionalData)
+		{
+			// The fill levels are set before the base fill runs; the content type id, name and
+			// parent list title are then filled only when a live association is present.
+			Entity.FillLevel = FillLevel;
+			Entity.ContentFillLevel = EntityCustomFillLevelFlag;
+			ContentTypeWorkflowAssociationEntity entity2 = (ContentTypeWorkflowAssociationEntity)Entity;
+			base.FillEntity(entity2, FillLevel, EntityCustomFillLevelFlag, string.Empty);
+			SPWorkflowAssociation platformEntity = (SPWorkflowAssociation)entity2.PlatformEntity;
+			if (platformEntity != null)
+			{
+				entity2.RepositoryId = platformEntity.ParentContentType.Id.ToString();
+				entity2.ContentTypeName = platformEntity.ParentContentType.Name;
+				// ContentTypeParentList is set only for list content types and is left unchanged
+				// for site content types.
+				if (platformEntity.ParentContentType.ParentList != null)
+				{
+					entity2.ContentTypeParentList = platformEntity.ParentContentType.ParentList.Title;
+				}
+			}
+		}
+
+		public override IEntity FindEntity(IEntity ParentEntity, IEntity OldEntity, IEntity NewEntity)
+		{
+			ContentTypeWorkflowAssociationEntity oldEntity = (ContentTypeWorkflowAssociationEntity)OldEntity;
+			ContentTypeWorkflowAssociationEntity newEntity = (ContentTypeWorkflowAssociationEntity)NewEntity;
+			ContentTypeWorkflowAssociationEntity contentTypeWorkflowAssociationEntity = null;
+			ReplicatorWebEntity parentEntity = (ReplicatorWebEntity)ParentEntity;
+			if (oldEntity.PlatformEntity != null)
+			{
+				contentTypeWorkflowAssociationEntity = new ContentTypeWorkflowAssociationEntity()
+				{
+					PlatformEntity = oldEntity.PlatformEntity
+				};
+			}
+			// When the old entity carries no live association, it is looked up by name: first with
+			// the old content type and association names, then with the new ones, so a rename is
+			// still found.
+			if (contentTypeWorkflowAssociationEntity == null)
+			{
+				SPWorkflowAssociation associationByName = null;
+				try
+				{
+					// A parent list title means a list content type; without one the association
+					// belongs to a site content type, found among the web's available content
+					// types.
+					if (!string.IsNullOrEmpty(oldEntity.ContentTypeParentList))
+					{
+						ReplicatorListEntity replicatorListEntity = new ReplicatorListEntity();
+						replicatorListEntity.SetSPList(parentEntity, parentEntity.GetSPWeb().Lists[oldEntity.ContentTypeParentList]);
+						associationByName = replicatorListEntity.GetSPList().ContentTypes[oldEntity.ContentTypeName].WorkflowAssociations.GetAssociationByName(oldEntity.EntityName, CultureInfo.CurrentCulture);
+					}
+					else
+					{
+						associationByName = parentEntity.GetSPWeb().AvailableContentTypes[oldEntity.ContentTypeName].WorkflowAssociations.GetAssociationByName(oldEntity.EntityName, CultureInfo.CurrentCulture);
+					}
+				}
+				catch
+				{
+				}
+				if (associationByName == null)
+				{
+					try
+					{
+						// The list title still comes from the old entity; only the content type
+						// and association names switch to the new ones.
+						if (!string.IsNullOrEmpty(oldEntity.ContentTypeParentList))
+						{
+							ReplicatorListEntity replicatorListEntity1 = new ReplicatorListEntity();
+							replicatorListEntity1.SetSPList(parentEntity, parentEntity.GetSPWeb().Lists[oldEntity.ContentTypeParentList]);
+							associationByName = replicatorListEntity1.GetSPList().ContentTypes[newEntity.ContentTypeName].WorkflowAssociations.GetAssociationByName(newEntity.EntityName, CultureInfo.CurrentCulture);
+						}
+						else
+						{
+							associationByName = parentEntity.GetSPWeb().AvailableContentTypes[newEntity.ContentTypeName].WorkflowAssociations.GetAssociationByName(newEntity.EntityName, CultureInfo.CurrentCulture);
+						}
+					}
+					catch
+					{
+					}
+				}
+				if (associationByName != null)
+				{
+					contentTypeWorkflowAssociationEntity = new ContentTypeWorkflowAssociationEntity()
+					{
+						PlatformEntity = associationByName,
+						ParentEntity = ParentEntity
+					};
+				}
+			}
+			return contentTypeWorkflowAssociationEntity;
+		}
+
+		public override void LockEntity(int EventId, IEntity ParentEntity, IEntity OldEntity, IEntity NewEntity, IEntity TargetEntity, bool IgnoreEvent, bool ForceAdded)
+		{
+			base.LockEntity(EventId, ParentEntity, OldEntity, NewEntity, TargetEntity, IgnoreEvent, ForceAdded);
+			ContentTypeWorkflowAssociationEntity oldEntity = (ContentTypeWorkflowAssociationEntity)OldEntity;
+			ContentTypeWorkflowAssociationEntity newEntity = (ContentTypeWorkflowAssociationEntity)NewEntity;
+			ReplicatorWebEntity parentEntity = (ReplicatorWebEntity)ParentEntity;
+			// Locks under event ids 4000, 4001 and 4002 are keyed by the parent web id and the old
+			// association name, so all three are taken for every change to this association.
+			this.OperationHost.LockEntity(4000, parentEntity.EntityId, oldEntity.EntityName, true, ForceAdded);
+			this.OperationHost.LockEntity(4001, parentEntity.EntityId, oldEntity.EntityName, true, ForceAdded);
+			this.OperationHost.LockEntity(4002, parentEntity.EntityId, oldEntity.EntityName, true, ForceAdded);
+			// A rename needs the same three locks under the new name as well; with no new entity,
+			// as on a delete, only the old name is locked.
+			if (newEntity != null && oldEntity.EntityName != newEntity.EntityName)
+			{
+				this.OperationHost.LockEntity(4000, parentEntity.EntityId, newEntity.EntityName, true, ForceAdded);
+				this.OperationHost.LockEntity(4001, parentEntity.EntityId, newEntity.EntityName, true, ForceAdded);
+				this.OperationHost.LockEntity(4002, parentEntity.EntityId, newEntity.EntityName, true, ForceAdded);
+			}
+		}
+
+		public override void CascadeEntity(int EventId, IEntity OldEntity, IEntity NewEntity, IEntity TargetEntity, bool ForceAdd, string QueueSetName, Guid ClassificationId)
+		{
+			ContentTypeWorkflowAssociationEntity targetEntity = (ContentTypeWorkflowAssociationEntity)TargetEntity;
+			ContentTypeWorkflowAssociationEntity oldEntity = (ContentTypeWorkflowAssociationEntity)OldEntity;
+			ReplicatorWebEntity contentType = (ReplicatorWebEntity)targetEntity.ParentEntity;
+			SPWorkflowAssociation platformEntity = (SPWorkflowAssociation)targetEntity.PlatformEntity;
+			// The event data is the association's base template id and its parent content type id
+			// joined by a comma, for example "<baseId>,<contentTypeId>".
+			string str = string.Concat(platformEntity.BaseId.ToString(), ",", platformEntity.ParentContentType.Id.ToString());
+			// Existing locks are released before the single lock for this event is taken and the
+			// event is queued, so the queued change is not held back by the locks from LockEntity.
+			this.OperationHost.Unlock();
+			this.OperationHost.LockEntity(EventId, contentType.EntityId, targetEntity.EntityName, false, ForceAdd);
+			this.OperationHost.AddEvent(OldEntity, TargetEntity, Lorvevex.Replicator.EventGroupIds.WorkFlowEvents, EventId, str, ForceAdd, QueueSetName, ClassificationId);
+		}
+	}
+}

@@ -1,0 +1,278 @@
+using System;
+using System.Globalization;
+using System.Web.Services.Protocols;
+using Brabefen.Connections;
+using Brabefen.Entities;
+using Brabefen.EntityOperations.Interfaces;
+using Brabefen.EntityOperations.SOM.Utilities;
+using Brabefen.Replicator;
+using Brabefen.Replicator.Entities;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Workflow;
+using Lorvevex.Replicator;
+
+namespace Brabefen.EntityOperations.SOM;
+
+/// <summary>
+/// Applies replicated workflow associations to the SharePoint lists of the target web, creating
+/// missing task and history lists by title when needed.
+/// </summary>
+public class ListWorkflowAssociationOperations : WorkflowAssociationOperations
+{
+    /// <summary>
+    /// Brings the target association in line with the new entity and refills it at Contents level
+    /// before returning it, so the caller sees the saved state.
+    /// </summary>
+    public override IEntity UpdateEntity(IEntity OldEntity, IEntity NewEntity, IEntity TargetEntity, bool IsNew)
+    {
+        ListWorkflowAssociationEntity listWorkflowAssociationEntity = (ListWorkflowAssociationEntity)NewEntity;
+        ListWorkflowAssociationEntity listWorkflowAssociationEntity2 = (ListWorkflowAssociationEntity)TargetEntity;
+        SPWorkflowAssociation sPWorkflowAssociation = null;
+        ReplicatorWebEntity replicatorWebEntity = (ReplicatorWebEntity)TargetEntity.ParentEntity;
+        sPWorkflowAssociation = (SPWorkflowAssociation)listWorkflowAssociationEntity2.PlatformEntity;
+        // The task list is switched only when its title differs, which avoids a needless
+        // SetTaskList call. A list that cannot be found by title is created as a Tasks list.
+        if (!sPWorkflowAssociation.TaskListTitle.Equals(listWorkflowAssociationEntity.TaskListTitle))
+        {
+            SPList sPList = null;
+            try
+            {
+                // The title indexer throws when no such list exists. The empty catch turns that
+                // into null so that the list gets created below.
+                sPList = sPWorkflowAssociation.ParentWeb.Lists[listWorkflowAssociationEntity.TaskListTitle];
+            }
+            catch
+            {
+            }
+            if (sPList == null)
+            {
+                sPList = AddList(sPWorkflowAssociation.ParentWeb, listWorkflowAssociationEntity.TaskListTitle, "Task list for workflow.", SPListTemplateType.Tasks);
+            }
+            sPWorkflowAssociation.SetTaskList(sPList);
+        }
+        // Unlike the task list branch, this checks ParentWeb for null. If ParentWeb is null,
+        // SetHistoryList receives null.
+        if (!sPWorkflowAssociation.HistoryListTitle.Equals(listWorkflowAssociationEntity.HistoryListTitle))
+        {
+            SPList sPList2 = null;
+            if (sPWorkflowAssociation.ParentWeb != null)
+            {
+                try
+                {
+                    sPList2 = sPWorkflowAssociation.ParentWeb.Lists[listWorkflowAssociationEntity.HistoryListTitle];
+                }
+                catch
+                {
+                }
+                if (sPList2 == null)
+                {
+                    sPList2 = AddList(sPWorkflowAssociation.ParentWeb, listWorkflowAssociationEntity.HistoryListTitle, "History list for workflow.", SPListTemplateType.WorkflowHistory);
+                }
+            }
+            sPWorkflowAssociation.SetHistoryList(sPList2);
+        }
+        sPWorkflowAssociation.Name = listWorkflowAssociationEntity.EntityName;
+        sPWorkflowAssociation.AllowManual = listWorkflowAssociationEntity.AllowManual;
+        // A true flag on the source clears auto-start on the target, and a false flag leaves the
+        // target's setting unchanged, so the source value is never copied across.
+        if (listWorkflowAssociationEntity.AutoStartCreate)
+        {
+            sPWorkflowAssociation.AutoStartCreate = false;
+        }
+        if (listWorkflowAssociationEntity.AutoStartChange)
+        {
+            sPWorkflowAssociation.AutoStartChange = false;
+        }
+        // User references are remapped only when there is association data. Null or empty data is
+        // copied as is.
+        if (!string.IsNullOrEmpty(listWorkflowAssociationEntity.AssociationData))
+        {
+            sPWorkflowAssociation.AssociationData = GetAssociationDataWithRemapedUser(listWorkflowAssociationEntity, replicatorWebEntity);
+        }
+        else
+        {
+            sPWorkflowAssociation.AssociationData = listWorkflowAssociationEntity.AssociationData;
+        }
+        // When AlertFlag is set, this overwrites the remapped data from just above with data built
+        // from the source entity.
+        if (listWorkflowAssociationEntity.AlertFlag)
+        {
+            sPWorkflowAssociation.AssociationData = ClearReplicatorAlertFlag(listWorkflowAssociationEntity);
+        }
+        // Any failure while setting Enabled is ignored, so the remaining changes are still saved.
+        try
+        {
+            sPWorkflowAssociation.Enabled = listWorkflowAssociationEntity.Enabled;
+        }
+        catch
+        {
+        }
+        // Nothing changed above takes effect until the parent list saves the association.
+        sPWorkflowAssociation.ParentList.UpdateWorkflowAssociation(sPWorkflowAssociation);
+        FillEntity(listWorkflowAssociationEntity2, EntityFillLevel.Contents, EntityFillLevel.Contents, string.Empty);
+        return listWorkflowAssociationEntity2;
+    }
+
+    /// <summary>
+    /// Creates the association on the list titled by OldEntity.ListTitle, using the base template
+    /// and the task and history titles from NewEntity. It throws when the template name is null or
+    /// the template cannot be resolved.
+    /// </summary>
+    public override IEntity CreateEntity(IEntity OldEntity, IEntity NewEntity, IEntity ParentEntity)
+    {
+        ListWorkflowAssociationEntity listWorkflowAssociationEntity = (ListWorkflowAssociationEntity)OldEntity;
+        ListWorkflowAssociationEntity listWorkflowAssociationEntity2 = (ListWorkflowAssociationEntity)NewEntity;
+        if (listWorkflowAssociationEntity2.BaseTemplateName == null)
+        {
+            throw new ReplicatorException(ResourceText.GetString("WORKFLOW_ASSOCIATION_BASE_TEMPLATE_NOT_FOUND"));
+        }
+        ListWorkflowAssociationEntity listWorkflowAssociationEntity3 = new ListWorkflowAssociationEntity();
+        ReplicatorWebEntity replicatorWebEntity = ParentEntity as ReplicatorWebEntity;
+        ReplicatorListEntity replicatorListEntity = new ReplicatorListEntity();
+        // Throws if the web has no list with OldEntity's ListTitle.
+        replicatorListEntity.SetSPList(replicatorWebEntity, replicatorWebEntity.GetSPWeb().Lists[listWorkflowAssociationEntity.ListTitle]);
+        SPWorkflowTemplate baseTemplate = GetBaseTemplate(replicatorListEntity, listWorkflowAssociationEntity2.BaseTemplateName);
+        if (baseTemplate == null)
+        {
+            throw new ReplicatorException(ResourceText.GetString("WORKFLOW_ASSOCIATION_BASE_TEMPLATE_NOT_FOUND"));
+        }
+        // GetList resolves each task and history list by title, passing a template type and
+        // description along with it.
+        SPWorkflowAssociation sPWorkflowAssociation = SPWorkflowAssociation.CreateListAssociation(baseTemplate, listWorkflowAssociationEntity2.EntityName, GetList(replicatorListEntity.ParentWeb, listWorkflowAssociationEntity2.TaskListTitle, SPListTemplateType.Tasks, "Task list for workflow."), GetList(replicatorListEntity.ParentWeb, listWorkflowAssociationEntity2.HistoryListTitle, SPListTemplateType.WorkflowHistory, "History list for workflow."));
+        replicatorListEntity.GetSPList().AddWorkflowAssociation(sPWorkflowAssociation);
+        listWorkflowAssociationEntity3.PlatformEntity = sPWorkflowAssociation;
+        listWorkflowAssociationEntity3.ParentEntity = ParentEntity;
+        // Filled only to Exists level, which is lighter than the Contents fill used after an
+        // update.
+        FillEntity(listWorkflowAssociationEntity3, EntityFillLevel.Exists, EntityFillLevel.Exists, string.Empty);
+        return listWorkflowAssociationEntity3;
+    }
+
+    public override void FillEntity(IEntity Entity, EntityFillLevel FillLevel, Enum EntityCustomFillLevelFlag, string AdditionalData)
+    {
+        Entity.FillLevel = FillLevel;
+        Entity.ContentFillLevel = EntityCustomFillLevelFlag;
+        ListWorkflowAssociationEntity listWorkflowAssociationEntity = (ListWorkflowAssociationEntity)Entity;
+        base.FillEntity(listWorkflowAssociationEntity, FillLevel, EntityCustomFillLevelFlag, string.Empty);
+        SPWorkflowAssociation sPWorkflowAssociation = (SPWorkflowAssociation)listWorkflowAssociationEntity.PlatformEntity;
+        // The list title is copied from the platform association only when the entity does not
+        // already have one, so a title that is already set is kept.
+        if (sPWorkflowAssociation != null && string.IsNullOrEmpty(listWorkflowAssociationEntity.ListTitle))
+        {
+            listWorkflowAssociationEntity.ListTitle = sPWorkflowAssociation.ParentList.Title;
+        }
+    }
+
+    /// <summary>
+    /// Finds the target association. An existing platform object is reused first, then a lookup by
+    /// id, and then lookups by the old name and by the new name.
+    /// </summary>
+    public override IEntity FindEntity(IEntity ParentEntity, IEntity OldEntity, IEntity NewEntity)
+    {
+        ListWorkflowAssociationEntity listWorkflowAssociationEntity = (ListWorkflowAssociationEntity)OldEntity;
+        _ = (ListWorkflowAssociationEntity)NewEntity;
+        ListWorkflowAssociationEntity listWorkflowAssociationEntity2 = null;
+        ReplicatorWebEntity replicatorWebEntity = (ReplicatorWebEntity)ParentEntity;
+        if (listWorkflowAssociationEntity.PlatformEntity != null)
+        {
+            listWorkflowAssociationEntity2 = new ListWorkflowAssociationEntity();
+            listWorkflowAssociationEntity2.PlatformEntity = listWorkflowAssociationEntity.PlatformEntity;
+        }
+        if (listWorkflowAssociationEntity2 == null)
+        {
+            SPWorkflowAssociation sPWorkflowAssociation = null;
+            ReplicatorListEntity replicatorListEntity = new ReplicatorListEntity();
+            // Throws if the list named by OldEntity's ListTitle is missing on this web.
+            replicatorListEntity.SetSPList(replicatorWebEntity, replicatorWebEntity.GetSPWeb().Lists[listWorkflowAssociationEntity.ListTitle]);
+            SPList sPList = replicatorListEntity.GetSPList();
+            Guid id = Guid.Empty;
+            // Any failure reading EntityId is ignored and treated as Guid.Empty, which skips the
+            // lookup by id.
+            try
+            {
+                id = listWorkflowAssociationEntity.EntityId;
+            }
+            catch
+            {
+            }
+            if (id != Guid.Empty)
+            {
+                sPWorkflowAssociation = sPList.WorkflowAssociations[id];
+            }
+            if (sPWorkflowAssociation == null)
+            {
+                sPWorkflowAssociation = sPList.WorkflowAssociations.GetAssociationByName(listWorkflowAssociationEntity.EntityName, CultureInfo.CurrentCulture);
+                // An empty ListTitle would already have failed in the list lookup above, so this
+                // check only runs after that lookup has succeeded.
+                if (string.IsNullOrEmpty(listWorkflowAssociationEntity.ListTitle))
+                {
+                    ReplicatorException.ThrowException(ResourceText.GetString("CANT_FIND_TARGET_LIST", listWorkflowAssociationEntity.ListTitle));
+                }
+                if (sPWorkflowAssociation == null)
+                {
+                    sPWorkflowAssociation = replicatorListEntity.GetSPList().WorkflowAssociations.GetAssociationByName(listWorkflowAssociationEntity.EntityName, CultureInfo.CurrentCulture);
+                }
+                // Falls back to the new name so that an association renamed at the source can
+                // still be matched.
+                if (sPWorkflowAssociation == null && NewEntity != null)
+                {
+                    sPWorkflowAssociation = replicatorListEntity.GetSPList().WorkflowAssociations.GetAssociationByName(NewEntity.EntityName, CultureInfo.CurrentCulture);
+                }
+                if (sPWorkflowAssociation != null)
+                {
+                    listWorkflowAssociationEntity2 = new ListWorkflowAssociationEntity();
+                    listWorkflowAssociationEntity2.EntityId = sPWorkflowAssociation.Id;
+                    listWorkflowAssociationEntity2.EntityName = sPWorkflowAssociation.Name;
+                    listWorkflowAssociationEntity2.PlatformEntity = sPWorkflowAssociation;
+                    listWorkflowAssociationEntity2.ParentEntity = ParentEntity;
+                    listWorkflowAssociationEntity2.ListTitle = replicatorListEntity.Title;
+                }
+            }
+        }
+        return listWorkflowAssociationEntity2;
+    }
+
+    /// <summary>
+    /// Locks event ids 4000, 4001 and 4002 for the association under the old name, and also under
+    /// the new name when it differs.
+    /// </summary>
+    public override void LockEntity(int EventId, IEntity ParentEntity, IEntity OldEntity, IEntity NewEntity, IEntity TargetEntity, bool IgnoreEvent, bool ForceAdded)
+    {
+        base.LockEntity(EventId, ParentEntity, OldEntity, NewEntity, TargetEntity, IgnoreEvent, ForceAdded);
+        ListWorkflowAssociationEntity listWorkflowAssociationEntity = (ListWorkflowAssociationEntity)OldEntity;
+        ListWorkflowAssociationEntity listWorkflowAssociationEntity2 = (ListWorkflowAssociationEntity)NewEntity;
+        ReplicatorWebEntity replicatorWebEntity = (ReplicatorWebEntity)ParentEntity;
+        ReplicatorListEntity replicatorListEntity = new ReplicatorListEntity();
+        // This dereferences OldEntity before the null check below, so a null OldEntity fails here.
+        replicatorListEntity.SetSPList(replicatorWebEntity, replicatorWebEntity.GetSPWeb().Lists[listWorkflowAssociationEntity.ListTitle]);
+        if (listWorkflowAssociationEntity != null && !string.IsNullOrEmpty(listWorkflowAssociationEntity.ListTitle))
+        {
+            base.OperationHost.LockEntity(4000, replicatorListEntity.EntityId, listWorkflowAssociationEntity.EntityName, true, false);
+            base.OperationHost.LockEntity(4001, replicatorListEntity.EntityId, listWorkflowAssociationEntity.EntityName, true, false);
+            base.OperationHost.LockEntity(4002, replicatorListEntity.EntityId, listWorkflowAssociationEntity.EntityName, true, false);
+        }
+        if (listWorkflowAssociationEntity2 != null && listWorkflowAssociationEntity.EntityName != listWorkflowAssociationEntity2.EntityName)
+        {
+            base.OperationHost.LockEntity(4000, replicatorListEntity.EntityId, listWorkflowAssociationEntity2.EntityName, true, false);
+            base.OperationHost.LockEntity(4001, replicatorListEntity.EntityId, listWorkflowAssociationEntity2.EntityName, true, false);
+            base.OperationHost.LockEntity(4002, replicatorListEntity.EntityId, listWorkflowAssociationEntity2.EntityName, true, false);
+        }
+    }
+
+    /// <summary>
+    /// Releases the host's current locks, then takes a non-ignoring lock for this event and queues
+    /// it in the workflow event group.
+    /// </summary>
+    public override void CascadeEntity(int EventId, IEntity OldEntity, IEntity NewEntity, IEntity TargetEntity, bool ForceAdd, string QueueSetName, Guid ClassificationId)
+    {
+        ListWorkflowAssociationEntity listWorkflowAssociationEntity = (ListWorkflowAssociationEntity)TargetEntity;
+        ListWorkflowAssociationEntity listWorkflowAssociationEntity2 = (ListWorkflowAssociationEntity)OldEntity;
+        ReplicatorWebEntity replicatorWebEntity = (ReplicatorWebEntity)listWorkflowAssociationEntity.ParentEntity;
+        ReplicatorListEntity replicatorListEntity = new ReplicatorListEntity();
+        // The list is resolved by OldEntity's title but combined with TargetEntity's web.
+        replicatorListEntity.SetSPList(replicatorWebEntity, replicatorWebEntity.GetSPWeb().Lists[listWorkflowAssociationEntity2.ListTitle]);
+        base.OperationHost.Unlock();
+        base.OperationHost.LockEntity(EventId, replicatorListEntity.EntityId, listWorkflowAssociationEntity.EntityName, false, ForceAdd);
+        base.OperationHost.AddEvent(OldEntity, TargetEntity, EventGroupIds.WorkFlowEvents, EventId, string.Empty, ForceAdd, QueueSetName, ClassificationId);
+    }
+}

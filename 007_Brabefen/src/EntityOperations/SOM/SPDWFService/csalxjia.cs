@@ -1,0 +1,9 @@
+using System.CodeDom.Compiler;
+using System.ComponentModel;
+using System.Web.Services;
+
+namespace Brabefen.EntityOperations.SOM.SPDWFService
+{
+	[GeneratedCode("System.Web.Services", "4.6.1087.0")]
+	public delegate void SaveWebPart2CompletedEventHandler(object sender, AsyncCompletedEventArgs e);
+}

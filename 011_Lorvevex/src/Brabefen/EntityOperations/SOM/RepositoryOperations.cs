@@ -1,0 +1,79 @@
+using System;
+using System.Collections.Generic;
+using Microsoft.SharePoint;
+using Brabefen.Replicator.Entities;
+using Lorvevex.Replicator;
+using Brabefen.EntityOperations.SOM;
+using Brabefen.Connections.SOM;
+using Brabefen.Entities;
+
+using Brabefen.Replicator.Events;
+using Brabefen.Events.Interfaces;
+using Brabefen.Events;
+using Lorvevex.Replicator.BusinessEntities;
+using Brabefen.Replicator.Utilities;
+using Lorvevex.Replicator.Utilities;
+using Brabefen.Entities.SOM;
+using Brabefen.Replicator.Entities.SOM;
+using Brabefen.Entities.SOM.FieldTypes;
+using Brabefen.EntityOperations;
+using Lorvevex.Replicator.Utilities.Databases;
+using Lorvevex.Replicator.Data;
+using Brabefen.Replicator.SFTPServer.Interfaces;
+using Brabefen.Replicator.SFTPServer;
+
+using Brabefen.Replicator;
+using System.Web;
+using Lorvevex.Replicator.ReplicationPackages;
+using Brabefen.Licensing;
+using Lorvevex.Replicator.HelperClasses;
+using Brabefen.Replicator.Data;
+using Brabefen.Replicator.SFTPServer.Operations;
+using Lorvevex.Replicator.PackageEvents.Utilities;
+using Lorvevex.Replicator.RuntimeLogs;
+
+using Brabefen.Replicator.ReplicationPackages;
+using Lorvevex.Replicator.Rules.Conditions;
+
+using Brabefen.Replicator.Schemas.Mashups;
+using Lorvevex.Replicator.PackageEvents;
+using Lorvevex.Replicator.SystemInventory;
+using Microsoft.Office.Excel.WebUI;
+using System.DirectoryServices;
+using Lang = System.Globalization;
+using Database = Lorvevex.Common.Databases.Database;
+
+namespace Brabefen.EntityOperations.SOM
+{
+    public class RepositoryOperations : OperationBase
+    {
+        public override void FillEntity(IEntity Entity, EntityFillLevel FillLevel, Enum EntityCustomFillLevelFlag, string AdditionalData)
+        {
+
+            // Each site of the publish server becomes a child container of the repository entity.
+            Lorvevex.Replicator.SPPublishServer publishServer = ((Brabefen.Connections.SOM.Connection)this.OperationHost.Connection).PublishServer;
+
+
+            List<IEntity> children = new List<IEntity>();
+            foreach (Lorvevex.Replicator.Site site in publishServer.Sites)
+            {
+                // A site whose entity cannot be loaded is logged and skipped, so one bad site does
+                // not block the listing.
+                try
+                {
+                    children.Add(site.Entity);
+                }
+                catch (Exception ex)
+                {
+                    ReplicatorException.LogErrorException(ex);
+                }
+            }
+
+            // With no sites, ChildContainers is left as it was and not set to an empty array.
+            if (children.Count > 0)
+            {
+                Entity.ChildContainers = children.ToArray();
+            }
+        }
+    }
+}

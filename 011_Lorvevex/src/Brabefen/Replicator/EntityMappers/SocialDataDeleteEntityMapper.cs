@@ -1,0 +1,16 @@
+using Brabefen.Replicator.Entities;
+using Lorvevex.Replicator.EventHandlers;
+
+namespace Brabefen.Replicator.EntityMappers
+{
+    /// <summary>
+    /// Reuses the shared single-entity mapping and changes only the event type name.
+    /// </summary>
+    class SocialDataDeleteEntityMapper : SocialDataEntityMapper
+    {
+        public override string EventTypeName
+        {
+            get { return "Lorvevex.Replicator.EventHandlers.SocialDataDeleteEvent"; }
+        }
+    }
+}

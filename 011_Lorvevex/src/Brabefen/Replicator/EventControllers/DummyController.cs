@@ -1,0 +1,26 @@
+using Lorvevex.Replicator.EventHandlers;
+using Brabefen.SharePoint.Workspace.Controllers;
+using Brabefen.Entities;
+using Lorvevex.Replicator.SharePointEvents;
+using Brabefen.SharePoint;
+using Lorvevex.Replicator;
+
+namespace Brabefen.Replicator.EventControllers
+{
+	/// <summary>
+	/// Controller whose lookup and apply steps do nothing, so events routed to it are accepted
+	/// without changing the target.
+	/// </summary>
+	class DummyController: ReplicatorEventController
+	{
+		public override void FindTargetEntity(bool ThrowExceptionIfMissing)
+		{
+			// do nothing
+		}
+
+		public override void Apply(ReplicationQueueItem QueueItem)
+		{
+			//do nothing
+		}
+	}
+}

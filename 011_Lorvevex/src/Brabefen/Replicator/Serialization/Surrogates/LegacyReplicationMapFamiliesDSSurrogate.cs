@@ -1,0 +1,27 @@
+using System.Runtime.Serialization;
+
+namespace Brabefen.Replicator.Serialization.Surrogates
+{
+    /// <summary>
+    /// Writes a LegacyReplicationMapFamiliesDS under the older type name and lets the object add
+    /// its own values.
+    /// </summary>
+    internal class LegacyReplicationMapFamiliesDSSurrogate : ISerializationSurrogate
+    {
+        #region ISerializationSurrogate Members
+
+        public void GetObjectData(object obj, SerializationInfo info, StreamingContext context)
+        {
+            info.FullTypeName = "Lorvevex.Replicator.BusinessEntities.ReplicationMapFamiliesDS";
+            ((LegacyReplicationMapFamiliesDS)obj).GetObjectData(info, context);
+        }
+
+        public object SetObjectData(object obj, SerializationInfo info, StreamingContext context, ISurrogateSelector selector)
+        {
+            // Reading returns the formatter's object as it stands, without filling any fields.
+            return obj;
+        }
+
+        #endregion
+    }
+}

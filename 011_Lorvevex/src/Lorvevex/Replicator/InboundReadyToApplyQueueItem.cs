@@ -1,0 +1,22 @@
+using System.Data;
+using Brabefen.Data;
+
+namespace Lorvevex.Replicator
+{
+    #region "InboundReadyToApplyQueueItem"
+
+    internal class InboundReadyToApplyQueueItem : InboundReplicationQueueItem
+    {
+        public InboundReadyToApplyQueueItem(bool ForceProcessAllowed, BaseCollection ParentCollection, DataRow Row, bool bNewDSRow)
+            : base(ForceProcessAllowed, ParentCollection, Row, bNewDSRow)
+        { }
+
+        internal override bool ProcessingAllowed
+        {
+            // Processing is allowed once the item's state has reached WaitingInbound or any later
+            // state in the enum's order.
+            get { return State >= Brabefen.Replicator.Interfaces.ReplicationQueueItemState.WaitingInbound; }
+        }
+    }
+    #endregion
+}

@@ -1,0 +1,145 @@
+namespace Lorvevex.PresentationPublisher.CorasWorksWebPartHandler
+{
+    using CorasWSC.Two.Level.Navigation;
+    using Brabefen.Connections;
+    using Brabefen.EntityOperations.SOM;
+    using Brabefen.Replicator.Entities;
+    using Microsoft.SharePoint;
+    using System.Collections;
+    using System.Web.UI.WebControls.WebParts;
+    using Lorvevex.Replicator;
+    using Lorvevex.Replicator.EventHandlers;
+
+    internal class TwoLevelNavigationWebPartHandler : IWebPartHandler
+    {
+        /// <summary>
+        /// Records each non-empty XML source link as an SPUrlEntity bound to the source web. Each
+        /// entry goes under a "ppUrl" key named after its property, so ApplyWebPartProperties can
+        /// rebuild it on the receiving site.
+        /// </summary>
+        public void PersistPartProperties(Replicator.SharePointEvents.Event SharePointEvent, ReplicatorWebEntity Web, IEntityOperationHost OperationHost, SPFile spContainerFile, Hashtable WebPartPropertyBag, ref Hashtable CustomWebPartPropertyBag, WebPart WebPart)
+        {
+            try
+            {
+                // The cast throws if the part is not a CWWebPart. The catch then ends the method
+                // with nothing added to the bag.
+                CWWebPart navigationPart = (CWWebPart)WebPart;
+                string navigationXml = navigationPart.NavigationXml;
+                string urlToTabsXml = navigationPart.UrlToTabsXml;
+                string tabsXml = navigationPart.TabsXml;
+                string urlToNavigationItemsXml = navigationPart.UrlToNavigationItemsXml;
+                string navXml = navigationPart.NavXml;                    
+                string passThroughXML = navigationPart.PassThroughXML;
+                
+                // Null or empty properties get no entry, so the receiving side leaves those
+                // properties as they already are on the part.
+                if (!string.IsNullOrEmpty(navigationXml))
+                {
+                    SPUrlEntity data = new SPUrlEntity();
+                    data.SetContext(Web, navigationXml);
+                    // Hashtable.Add throws if the key is already in the bag. That exception ends
+                    // the try, so the properties after it are not recorded.
+                    CustomWebPartPropertyBag.Add("ppUrlNavigationXml", data);
+                }
+                if (!string.IsNullOrEmpty(urlToTabsXml))
+                {
+                    SPUrlEntity entity2 = new SPUrlEntity();
+                    entity2.SetContext(Web, urlToTabsXml);
+                    CustomWebPartPropertyBag.Add("ppUrlUrlToTabsXml", entity2);
+                }
+                if (!string.IsNullOrEmpty(tabsXml))
+                {
+                    SPUrlEntity entity3 = new SPUrlEntity();
+                    entity3.SetContext(Web, tabsXml);
+                    CustomWebPartPropertyBag.Add("ppUrlTabsXml", entity3);
+                }
+                if (!string.IsNullOrEmpty(urlToNavigationItemsXml))
+                {
+                    SPUrlEntity entity4 = new SPUrlEntity();
+                    entity4.SetContext(Web, urlToNavigationItemsXml);
+                    CustomWebPartPropertyBag.Add("ppUrlUrlToNavigationItemsXml", entity4);
+                }
+                if (!string.IsNullOrEmpty(navXml))
+                {
+                    SPUrlEntity entity5 = new SPUrlEntity();
+                    entity5.SetContext(Web, navXml);
+                    CustomWebPartPropertyBag.Add("ppUrlNavXml", entity5);
+                }                
+                if (!string.IsNullOrEmpty(passThroughXML))
+                {
+                    SPUrlEntity entity6 = new SPUrlEntity();
+                    entity6.SetContext(Web, passThroughXML);
+                    CustomWebPartPropertyBag.Add("ppUrlPassThroughXML", entity6);
+                }
+            }
+            catch
+            {
+            }
+        }
+
+        /// <summary>
+        /// Writes each recorded link back onto the part after resolving it for the receiving web.
+        /// The part is changed in place through the cast reference.
+        /// </summary>
+        public void ApplyWebPartProperties(ReplicationPackageEvent RepEvent, ReplicatorWebEntity Web, IEntityOperationHost OperationHost, SPFile spContainerFile, Hashtable WebPartPropertyBag, Hashtable CustomWebPartPropertyBag, ref WebPart WebPart)
+        {
+            try
+            {
+                CWWebPart item = (CWWebPart)WebPart;
+                // The keys must match those written in PersistPartProperties exactly. A key with
+                // no match is never read, and its property keeps its current value.
+                if (CustomWebPartPropertyBag.ContainsKey("ppUrlNavigationXml"))
+                {
+                    // An entry stored under this key that is not an SPUrlEntity makes this cast
+                    // throw. Properties later in this sequence are then left unchanged.
+                    SPUrlEntity entity = (SPUrlEntity)CustomWebPartPropertyBag["ppUrlNavigationXml"];
+                    // Rebinding to the receiving web re-resolves the stored link against that
+                    // site. Url is read only after this call.
+                    entity.SetContext(Web);
+                    item.NavigationXml = entity.Url;
+                }
+                if (CustomWebPartPropertyBag.ContainsKey("ppUrlUrlToTabsXml"))
+                {
+                    SPUrlEntity entity2 = (SPUrlEntity)CustomWebPartPropertyBag["ppUrlUrlToTabsXml"];
+                    entity2.SetContext(Web);
+                    item.UrlToTabsXml = entity2.Url;
+                }
+                if (CustomWebPartPropertyBag.ContainsKey("ppUrlTabsXml"))
+                {
+                    SPUrlEntity entity3 = (SPUrlEntity)CustomWebPartPropertyBag["ppUrlTabsXml"];
+                    entity3.SetContext(Web);
+                    item.TabsXml = entity3.Url;
+                }
+                if (CustomWebPartPropertyBag.ContainsKey("ppUrlUrlToNavigationItemsXml"))
+                {
+                    SPUrlEntity entity4 = (SPUrlEntity)CustomWebPartPropertyBag["ppUrlUrlToNavigationItemsXml"];
+                    entity4.SetContext(Web);
+                    item.UrlToNavigationItemsXml = entity4.Url;
+                }
+                if (CustomWebPartPropertyBag.ContainsKey("ppUrlNavXml"))
+                {
+                    SPUrlEntity entity5 = (SPUrlEntity)CustomWebPartPropertyBag["ppUrlNavXml"];
+                    entity5.SetContext(Web);
+                    item.NavXml = entity5.Url;
+                }                
+                if (CustomWebPartPropertyBag.ContainsKey("ppUrlPassThroughXML"))
+                {
+                    SPUrlEntity entity6 = (SPUrlEntity)CustomWebPartPropertyBag["ppUrlPassThroughXML"];
+                    entity6.SetContext(Web);
+                    item.PassThroughXML = entity6.Url;
+                }
+            }
+            catch
+            {
+            }
+        }
+
+        /// <summary>
+        /// Returning false means this handler does nothing after the part is saved.
+        /// </summary>
+        public bool PostSaveWebPart(ReplicationPackageEvent RepEvent, ReplicatorWebEntity Web, IEntityOperationHost OperationHost, SPFile spContainerFile, Hashtable WebPartPropertyBag, Hashtable CustomWebPartPropertyBag, ref WebPart WebPart)
+        {
+            return false;
+        }
+    }
+}
