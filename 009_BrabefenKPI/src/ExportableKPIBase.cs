@@ -107,7 +107,7 @@ namespace Brabefen.KPI
 
                         o = prop.GetValue(this, null);
 
-                        if (attribute.ObjectType == ObjectType.Other)
+                        if (attribute.ObjectType == ExportSettingsAttribute.ExportableObjectType.Object)
                         {
                             if (o as ExportableKPIBase != null)
                             {
