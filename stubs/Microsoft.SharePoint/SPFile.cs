@@ -251,8 +251,13 @@ namespace Microsoft.SharePoint
         public int MinorVersion { get { return UIVersion % 512; } }
         public SPCustomizedPageStatus CustomizedPageStatus { get; internal set; } = SPCustomizedPageStatus.None;
         public SPFileVersionCollection Versions { get { return new SPFileVersionCollection(this, VersionList); } }
-        public DateTime ScheduleStart { get; private set; }
-        public DateTime ScheduleEnd { get; private set; }
+        internal DateTime ScheduledStart { get; private set; }
+        internal DateTime ScheduledEnd { get; private set; }
+
+        /// <summary>Sets when the published file starts (or stops) to be shown.</summary>
+        public void ScheduleStart(DateTime startDate) { ScheduledStart = startDate; if (Item != null && startDate > DateTime.Now) Item.ModerationInformation.Status = SPModerationStatusType.Scheduled; }
+        public void ScheduleStart(DateTime startDate, bool approve, string approvalComment) { ScheduleStart(startDate); if (approve) Approve(approvalComment); }
+        public void ScheduleEnd(DateTime endDate) { ScheduledEnd = endDate; }
         public long LengthByUser { get { return Length; } }
 
         private SPList List { get { return InFolder.List; } }
@@ -431,6 +436,16 @@ namespace Microsoft.SharePoint
         }
 
         public SPFile Add(string urlOfFile, byte[] file) { return Add(urlOfFile, file, false); }
+        public SPFile Add(string urlOfFile, byte[] file, bool overwrite, string checkInComment, bool checkRequiredFields) { SPFile f = Add(urlOfFile, file, overwrite); return f; }
+
+        /// <summary>Adds an empty page of the template type.</summary>
+        public SPFile Add(string urlOfFile, SPTemplateFileType templateFileType)
+        {
+            string content = templateFileType == SPTemplateFileType.WikiPage ? "<%@ Page Inherits=\"Microsoft.SharePoint.WebPartPages.WikiEditPage\" %>" : "<%@ Page %>";
+            SPFile f = Add(urlOfFile, System.Text.Encoding.UTF8.GetBytes(content), false);
+            f.CustomizedPageStatus = SPCustomizedPageStatus.Uncustomized;
+            return f;
+        }
         public SPFile Add(string urlOfFile, Stream file) { return Add(urlOfFile, SPFile.ReadAll(file), false); }
         public SPFile Add(string urlOfFile, Stream file, bool overwrite) { return Add(urlOfFile, SPFile.ReadAll(file), overwrite); }
         public SPFile Add(string urlOfFile, byte[] file, Hashtable properties, bool overwrite) { SPFile f = Add(urlOfFile, file, overwrite); CopyProperties(f, properties); return f; }

@@ -116,6 +116,17 @@ namespace Microsoft.SharePoint
         public string EmailAlias { get; set; }
         public string AlertTemplate { get; set; }
         public string DocumentTemplateUrl { get; set; }
+
+        /// <summary>The list's definition as CAML.</summary>
+        public string SchemaXml
+        {
+            get
+            {
+                return "<List ID=\"" + ID.ToString("B") + "\" Title=\"" + System.Security.SecurityElement.Escape(Title) + "\" ServerTemplate=\"" + (int)BaseTemplate + "\" BaseType=\"" + (int)BaseType
+                    + "\" RootFolder=\"" + RootFolder.ServerRelativeUrl + "\" EnableVersioning=\"" + EnableVersioning + "\" EnableMinorVersions=\"" + EnableMinorVersions + "\" ModeratedList=\"" + EnableModeration
+                    + "\">" + Fields.SchemaXml + "</List>";
+            }
+        }
         public SPBaseCollection CheckedOutFiles { get { return new SPCheckedOutFilesList(AllItems.Where(i => i.File != null && i.File.CheckOutStatus != SPFile.SPCheckOutStatus.None).Select(i => new SPCheckedOutFile(i.File))); } }
 
         /// <summary>The list's items (not its folders), in all folders.</summary>

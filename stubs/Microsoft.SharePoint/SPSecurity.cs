@@ -356,6 +356,16 @@ namespace Microsoft.SharePoint
         public string Name { get { return Definition.Name; } }
         public string Description { get { return Definition.Description; } }
         public SPRights PermissionMask { get { return (SPRights)(long)Definition.BasePermissions; } }
+
+        /// <summary>The users assigned this role in the web.</summary>
+        public SPUserCollection Users
+        {
+            get
+            {
+                SPWeb web = Definition.ParentWeb;
+                return new SPUserCollection(web, web.RoleAssignments.Cast<SPRoleAssignment>().Where(a => a.RoleDefinitionBindings.Contains(Definition)).Select(a => a.Member).OfType<SPUser>());
+            }
+        }
     }
 
     [Flags]
@@ -366,5 +376,12 @@ namespace Microsoft.SharePoint
         internal SPRoleCollection(SPRoleDefinitionCollection definitions) : this(definitions.Items) { }
         internal SPRoleCollection(IEnumerable<SPRoleDefinition> definitions) { Items.AddRange(definitions.Select(d => new SPRole(d))); }
         public SPRole this[string name] { get { return Items.FirstOrDefault(r => string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase)); } }
+
+        public SPRole GetSpecialRole(SPRoleType roleType)
+        {
+            SPRole role = Items.FirstOrDefault(r => r.Definition.Type == roleType);
+            if (role == null) throw new SPException("Permission level cannot be found.");
+            return role;
+        }
     }
 }

@@ -34,7 +34,7 @@ namespace Microsoft.SharePoint
         public SPViewFieldCollection ViewFields { get; private set; }
         public string Query { get; set; }
         public uint RowLimit { get; set; }
-        public bool RowLimitExceeded { get { return false; } }
+        public bool RowLimitExceeded { get; set; }
         public bool Paged { get; set; }
         public bool DefaultView
         {

@@ -217,10 +217,32 @@ namespace Microsoft.SharePoint.Workflow
 
         public static void CancelWorkflow(SPWorkflow workflow) { workflow.InternalState = SPWorkflowState.Cancelled; }
 
+        public SPWorkflowCollection GetItemWorkflows(SPListItem item) { return new SPWorkflowCollection(item.Workflows.Items); }
+        public SPWorkflowCollection GetItemWorkflows(SPListItem item, SPWorkflowFilter filter) { return new SPWorkflowCollection(item.Workflows.Items.Where(w => filter == null || (w.InternalState & filter.InclusiveFilterStates) != 0)); }
+
+        public SPWorkflowTaskCollection GetWorkflowTasks(SPListItem item, SPWorkflow workflow) { SPWorkflowTaskCollection c = new SPWorkflowTaskCollection(); c.Items.AddRange(workflow.Tasks.Items); return c; }
+        public SPWorkflowTaskCollection GetWorkflowTasks(SPListItem item, Guid workflowInstanceId, SPWorkflowFilter filter) { SPWorkflow w = item.Workflows[workflowInstanceId]; return w == null ? new SPWorkflowTaskCollection() : GetWorkflowTasks(item, w); }
+        public SPWorkflowTaskCollection GetWorkflowTasks(SPListItem item, SPWorkflowFilter filter) { return GetItemTasks(item); }
+
+        /// <summary>Records a modification on the instance.</summary>
+        public void ModifyWorkflow(SPWorkflow workflow, SPWorkflowModification modification, string contextData)
+        {
+            modification.ContextData = contextData;
+            if (!workflow.Modifications.Items.Contains(modification)) workflow.Modifications.Items.Add(modification);
+        }
+
         public SPWorkflowCollection GetItemActiveWorkflows(SPListItem item) { return new SPWorkflowCollection(item.Workflows.Items.Where(w => !w.IsCompleted)); }
         public SPWorkflowTaskCollection GetItemTasks(SPListItem item) { SPWorkflowTaskCollection c = new SPWorkflowTaskCollection(); foreach (SPWorkflow w in item.Workflows.Items) c.Items.AddRange(w.Tasks.Items); return c; }
         public void RemoveWorkflowFromListItem(SPWorkflow workflow) { workflow.ParentItem.Workflows.Items.Remove(workflow); }
         public void Dispose() { }
+    }
+
+    public class SPWorkflowFilter
+    {
+        public SPWorkflowFilter() { InclusiveFilterStates = SPWorkflowState.All; }
+        public SPWorkflowFilter(SPWorkflowState inclusiveFilterStates) { InclusiveFilterStates = inclusiveFilterStates; }
+        public SPWorkflowFilter(SPWorkflowState inclusiveFilterStates, SPWorkflowState exclusiveFilterStates) { InclusiveFilterStates = inclusiveFilterStates & ~exclusiveFilterStates; }
+        public SPWorkflowState InclusiveFilterStates { get; set; }
     }
 
     public enum SPWorkflowRunOptions { Synchronous = 0, Asynchronous = 1, SynchronousAllowPostpone = 2 }
