@@ -55,6 +55,7 @@ namespace Microsoft.SharePoint.Administration
 
     public class SPPersistedObjectCollection<T> : SPStubCollection<T> where T : SPPersistedObject
     {
+        public new IEnumerator<T> GetEnumerator() { return Items.ToList().GetEnumerator(); }
         public T this[string name] { get { return Items.FirstOrDefault(o => string.Equals(o.Name, name, StringComparison.OrdinalIgnoreCase)); } }
         public T this[Guid id] { get { return Items.FirstOrDefault(o => o.Id == id); } }
         public T GetValue<U>(string name) where U : T { return this[name]; }
@@ -198,6 +199,11 @@ namespace Microsoft.SharePoint.Administration
         }
         public SPWebApplication WebApplication { get; private set; }
         public SPSiteCollection Sites { get { return WebApplication.Sites; } }
+        public bool NeedsUpgrade { get { return false; } }
+
+        /// <summary>The changes of this content database in the change log.</summary>
+        public SPChangeCollection GetChanges(SPChangeQuery query) { Guid id = Id; return SPChangeLog.Read(query, c => c.ContentDbId == id); }
+        public SPChangeCollection GetChanges(SPChangeToken changeToken) { return GetChanges(new SPChangeQuery(true, true) { ChangeTokenStart = changeToken }); }
         public int CurrentSiteCount { get { return WebApplication.Sites.Count; } }
     }
 
@@ -293,6 +299,13 @@ namespace Microsoft.SharePoint.Administration
         public bool RecycleBinEnabled { get; set; }
         public bool IsAdministrationWebApplication { get { return WebService.IsAdministration; } }
         public SPOutboundMailServiceInstance OutboundMailServiceInstance { get; private set; }
+        public SPApplicationPool ApplicationPool { get; set; } = new SPApplicationPool(SPStubSettings.Get("AppPoolName", "SharePoint - 80"), SPStubSettings.Get("AppPoolAccount", Environment.UserName));
+
+        /// <summary>The IIS settings of each zone (the stand-in serves the default zone only).</summary>
+        public Dictionary<SPUrlZone, SPIisSettings> IisSettings
+        {
+            get { Uri u = GetResponseUri(SPUrlZone.Default); return new Dictionary<SPUrlZone, SPIisSettings> { { SPUrlZone.Default, new SPIisSettings(u) } }; }
+        }
         public string OutboundMailSenderAddress { get; set; }
 
         internal string RootUrl { get { return AlternateUrls.GetResponseUrl(SPUrlZone.Default).IncomingUrl; } }
@@ -434,16 +447,81 @@ namespace Microsoft.SharePoint.Administration
         public int Interval { get; set; }
     }
 
+    /// <summary>An application pool and its account.</summary>
+    public class SPApplicationPool : SPPersistedObject
+    {
+        internal SPApplicationPool(string name, string username) : base(name, null) { Username = username; }
+        public string Username { get; set; }
+        public string CurrentIdentityType { get { return "SpecificUser"; } }
+    }
+
+    /// <summary>The IIS site of a zone.</summary>
+    public class SPIisSettings
+    {
+        internal SPIisSettings(Uri url)
+        {
+            ServerComment = "SharePoint - " + url.Port;
+            Path = new System.IO.DirectoryInfo(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "spstub", "wss", url.Port.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+            ServerBindings = new List<SPServerBinding> { new SPServerBinding { Port = url.Port, HostHeader = url.Host } };
+            SecureBindings = new List<SPSecureBinding>();
+        }
+        public string ServerComment { get; set; }
+        public System.IO.DirectoryInfo Path { get; set; }
+        public List<SPServerBinding> ServerBindings { get; private set; }
+        public List<SPSecureBinding> SecureBindings { get; private set; }
+        public bool AllowAnonymous { get; set; }
+        public bool UseBasicAuthentication { get; set; }
+        public bool UseWindowsIntegratedAuthentication { get; set; } = true;
+        public bool DisableKerberos { get; set; } = true;
+    }
+
+    public class SPServerBinding
+    {
+        public int Port { get; set; }
+        public string HostHeader { get; set; }
+        public string IPAddress { get; set; }
+    }
+
+    public class SPSecureBinding
+    {
+        public int Port { get; set; }
+        public string IPAddress { get; set; }
+    }
+
+    public enum SPRunningJobStatus { Initialized = 0, Failed = 1, Succeeded = 2, Aborted = 3, Scheduled = 4 }
+
     /// <summary>A solution package added to the farm.</summary>
     public class SPSolution : SPPersistedObject
     {
         internal SPSolution(string name) : base(name, SPFarm.Local) { }
+        private readonly System.Collections.ObjectModel.Collection<SPWebApplication> _deployedTo = new System.Collections.ObjectModel.Collection<SPWebApplication>();
         public bool Deployed { get; private set; }
         public bool ContainsWebApplicationResource { get; set; }
+        public bool JobExists { get { return false; } }
+        public SPRunningJobStatus JobStatus { get { return SPRunningJobStatus.Succeeded; } }
+        public System.Collections.ObjectModel.Collection<SPWebApplication> DeployedWebApplications { get { return new System.Collections.ObjectModel.Collection<SPWebApplication>(_deployedTo.ToList()); } }
+        public SPSolutionLanguagePack GetLanguagePack(int lcid) { return new SPSolutionLanguagePack(this, lcid); }
+
+        /// <summary>Deploys at once (the stand-in has no timer job to wait for).</summary>
         public void Deploy(DateTime time, bool globalInstallWPPackDlls, bool force) { Deployed = true; }
-        public void Deploy(DateTime time, bool globalInstallWPPackDlls, System.Collections.ObjectModel.Collection<SPWebApplication> webApplications, bool force) { Deployed = true; }
-        public void Retract(DateTime time) { Deployed = false; }
+        public void Deploy(DateTime time, bool globalInstallWPPackDlls, System.Collections.ObjectModel.Collection<SPWebApplication> webApplications, bool force)
+        {
+            foreach (SPWebApplication app in webApplications) if (!_deployedTo.Contains(app)) _deployedTo.Add(app);
+            Deployed = true;
+        }
+        public void Retract(DateTime time) { _deployedTo.Clear(); Deployed = false; }
+        public void Retract(DateTime time, System.Collections.ObjectModel.Collection<SPWebApplication> webApplications)
+        {
+            foreach (SPWebApplication app in webApplications) _deployedTo.Remove(app);
+            Deployed = _deployedTo.Count > 0;
+        }
         public override void Delete() { SPFarm.Local.Solutions.Remove(this); }
+    }
+
+    public class SPSolutionLanguagePack : SPPersistedObject
+    {
+        internal SPSolutionLanguagePack(SPSolution solution, int lcid) : base(solution.Name, solution) { LanguageId = lcid; }
+        public int LanguageId { get; private set; }
     }
 
     public class SPSolutionCollection : SPPersistedObjectCollection<SPSolution>
@@ -472,6 +550,21 @@ namespace Microsoft.SharePoint.Administration
         public SPVirtualServerCollection VirtualServers { get { SPVirtualServerCollection c = new SPVirtualServerCollection(); foreach (SPWebApplication a in SPWebService.ContentService.WebApplications) c.Items.Add(new SPVirtualServer(a)); return c; } }
         public SPVirtualServer OpenVirtualServer(Uri url) { SPWebApplication a = SPWebApplication.Lookup(url); return a == null ? null : new SPVirtualServer(a); }
         public Guid ConfigDatabaseId { get { return SPFarm.Local.ConfigDatabase.Id; } }
+        public SPConfigDatabase ConfigDatabase { get { return SPFarm.Local.ConfigDatabase; } }
+
+        /// <summary>The farm's application pools by id (name) and account.</summary>
+        public IDictionary ApplicationPools
+        {
+            get
+            {
+                Hashtable pools = new Hashtable();
+                foreach (SPWebService s in SPFarm.Local.Services.OfType<SPWebService>())
+                    foreach (SPWebApplication a in s.WebApplications) pools[a.ApplicationPool.Name] = a.ApplicationPool.Username;
+                return pools;
+            }
+        }
+
+        public string AdminPortApplicationPoolId { get { return SPAdministrationWebApplication.Local.ApplicationPool.Name; } }
         public void Dispose() { }
         public void Close() { }
     }

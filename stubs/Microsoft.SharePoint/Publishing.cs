@@ -267,6 +267,8 @@ namespace Microsoft.SharePoint.Publishing.Fields
         public bool IsGroupHeader { get; set; }
         public bool OpenInNewWindow { get; set; }
         public string Style { get; set; }
+        public bool IsPeopleLink { get { return !string.IsNullOrEmpty(LoginName); } }
+        public string LoginName { get; set; }
     }
 
     public class SummaryLinkCollection : List<SummaryLink> { }
@@ -280,20 +282,15 @@ namespace Microsoft.SharePoint.Publishing.Fields
             if (string.IsNullOrEmpty(fieldValue)) return;
             System.Xml.Linq.XElement root = System.Xml.Linq.XElement.Parse(fieldValue);
             foreach (System.Xml.Linq.XElement e in root.Descendants().Where(x => x.Name.LocalName == "SummaryLink"))
-                SummaryLinks.Add(new SummaryLink((string)e.Attribute("Title")) { LinkUrl = (string)e.Attribute("LinkUrl"), Description = (string)e.Attribute("Description"), ImageUrl = (string)e.Attribute("ImageUrl") });
+                SummaryLinks.Add(new SummaryLink((string)e.Attribute("Title")) { LinkUrl = (string)e.Attribute("LinkUrl"), Description = (string)e.Attribute("Description"), ImageUrl = (string)e.Attribute("ImageUrl"), LoginName = (string)e.Attribute("LoginName") });
         }
         public SummaryLinkCollection SummaryLinks { get; private set; }
         public override string ToString()
         {
             return new System.Xml.Linq.XElement("SummaryLinks", SummaryLinks.Select(l => new System.Xml.Linq.XElement("SummaryLink",
                 new System.Xml.Linq.XAttribute("Title", l.Title ?? ""), new System.Xml.Linq.XAttribute("LinkUrl", l.LinkUrl ?? ""),
-                new System.Xml.Linq.XAttribute("Description", l.Description ?? ""), new System.Xml.Linq.XAttribute("ImageUrl", l.ImageUrl ?? "")))).ToString(System.Xml.Linq.SaveOptions.DisableFormatting);
+                new System.Xml.Linq.XAttribute("Description", l.Description ?? ""), new System.Xml.Linq.XAttribute("ImageUrl", l.ImageUrl ?? ""),
+                new System.Xml.Linq.XAttribute("LoginName", l.LoginName ?? "")))).ToString(System.Xml.Linq.SaveOptions.DisableFormatting);
         }
     }
-}
-
-namespace Microsoft.SharePoint.Publishing.Internal.WebControls
-{
-    // The code imports this namespace and calls nothing in it; this internal type lets the import resolve.
-    internal static class NamespaceMarker { }
 }

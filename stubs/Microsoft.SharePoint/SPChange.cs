@@ -97,6 +97,7 @@ namespace Microsoft.SharePoint
         public Guid WebId { get; internal set; }
         public SPFileSystemObjectType ObjectType { get; internal set; }
         public string BeforeUrl { get { return InternalUrl; } }
+        public int BeforeId { get { return Id; } }
     }
 
     public class SPChangeFile : SPChange

@@ -125,6 +125,7 @@ namespace Microsoft.SharePoint
         public string EditFormUrl { get; set; }
         public string DisplayFormUrl { get; set; }
         public string JSLink { get; set; }
+        public int Version { get; private set; } = 1;
         public string SchemaXml { get { return "<ContentType ID=\"" + Id + "\" Name=\"" + System.Security.SecurityElement.Escape(Name) + "\" Group=\"" + System.Security.SecurityElement.Escape(Group) + "\"><FieldRefs>" + string.Concat(FieldLinks.Items.Select(l => l.SchemaXml)) + "</FieldRefs></ContentType>"; } }
         public SPContentType Parent { get; private set; }
         public SPFieldLinkCollection FieldLinks { get; private set; }
@@ -162,7 +163,7 @@ namespace Microsoft.SharePoint
         public void UpdateWorkflowAssociation(SPWorkflowAssociation association) { WorkflowAssociations.Update(association); }
         public void RemoveWorkflowAssociation(SPWorkflowAssociation association) { WorkflowAssociations.Remove(association); }
 
-        public void Update() { }
+        public void Update() { Version++; }
         public void Update(bool updateChildren) { Update(); }
         public void Update(bool updateChildren, bool throwOnSealedOrReadOnly) { Update(); }
 

@@ -57,3 +57,8 @@ namespace Microsoft.SharePoint.WebControls
         public static SPWeb GetContextWeb(HttpContext context) { SPContext c = SPContext.Current; return c == null ? null : c.Web; }
     }
 }
+
+namespace Microsoft.SharePoint.WebControls
+{
+    public enum SPControlMode { Invalid = 0, Display = 1, Edit = 2, New = 3 }
+}

@@ -72,6 +72,7 @@ namespace Microsoft.SharePoint
         public string ValidationFormula { get; set; }
         public SPList ParentList { get { return _fields == null ? null : _fields.List; } }
         public Guid SourceId { get; internal set; }
+        public int Version { get; internal set; } = 1;
 
         /// <summary>The .NET type of the field's values.</summary>
         public virtual Type FieldValueType
@@ -122,8 +123,8 @@ namespace Microsoft.SharePoint
         public virtual string GetFieldValueAsHtml(object value) { return System.Web.HttpUtility.HtmlEncode(GetFieldValueAsText(value)); }
         public virtual string GetValidatedString(object value) { return GetFieldValueAsText(value); }
 
-        public virtual void Update() { }
-        public virtual void Update(bool pushChangesToLists) { }
+        public virtual void Update() { Version++; }
+        public virtual void Update(bool pushChangesToLists) { Update(); }
 
         public void Delete()
         {
@@ -395,6 +396,7 @@ namespace Microsoft.SharePoint
         public static readonly Guid Attachments = new Guid("67df98f4-9dec-48ff-a553-29bece9c5bf4");
         public static readonly Guid AssignedTo = new Guid("53101f38-dd2e-458c-b245-0c236cc13d1a");
         public static readonly Guid EMail = new Guid("fce16b4c-fe53-4793-aaab-b4892e736d15");
+        public static readonly Guid ProgId = new Guid("c5c4b81c-f1d9-4b43-a6a2-090df32ebb68");
     }
 
     /// <summary>The columns of a web or list.</summary>

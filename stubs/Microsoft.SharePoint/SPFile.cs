@@ -183,7 +183,7 @@ namespace Microsoft.SharePoint
     /// <summary>A file: binary content, check-out state, versions, its item in a library.</summary>
     public class SPFile
     {
-        public enum SPCheckOutStatus { None = 0, ShortTerm = 1, LongTerm = 2, LongTermOffline = 3 }
+        public enum SPCheckOutStatus { None = 0, Offline = 1, Online = 2, ShortTerm = 3, LongTerm = 4, LongTermOffline = 5 }
 
         internal byte[] Content = new byte[0];
         internal readonly List<SPFileVersion> VersionList = new List<SPFileVersion>();

@@ -149,6 +149,8 @@ namespace Microsoft.SharePoint
             return item;
         }
 
+        public SPView GetView(Guid viewGuid) { return Views[viewGuid]; }
+
         public SPListItem GetItemByIdAllFields(int id) { return GetItemById(id); }
 
         /// <summary>The items a query selects: its folder and scope, its CAML filter and order, its row limit.</summary>
@@ -362,5 +364,6 @@ namespace Microsoft.SharePoint
             Items.Add(new SPForm(list, PAGETYPE.PAGE_NEWFORM, "NewForm.aspx"));
         }
         public SPForm this[PAGETYPE type] { get { return Items.FirstOrDefault(f => f.Type == type); } }
+        public string SchemaXml { get { return "<Forms>" + string.Concat(Items.Select(f => "<Form Type=\"" + f.Type.ToString().Replace("PAGE_", "") + "\" Url=\"" + f.Url + "\" />")) + "</Forms>"; } }
     }
 }

@@ -15,7 +15,7 @@ namespace Microsoft.SharePoint
         public abstract object this[string fieldName] { get; set; }
         public abstract object this[Guid fieldId] { get; set; }
         public abstract object this[int index] { get; set; }
-        public abstract int ID { get; }
+        public abstract int ID { get; set; }
         public abstract SPFieldCollection Fields { get; }
         public abstract void Update();
         public abstract void Delete();
@@ -50,7 +50,8 @@ namespace Microsoft.SharePoint
 
         public SPList ParentList { get; private set; }
         public SPWeb Web { get { return ParentList.ParentWeb; } }
-        public override int ID { get { return _id; } }
+        /// <summary>The item's id; setting it on an unsaved item gives the id it is saved under.</summary>
+        public override int ID { get { return _id != 0 ? _id : PendingId; } set { if (_id == 0) PendingId = value; else _id = value; } }
         public Guid UniqueId { get; private set; }
         public SPFileSystemObjectType FileSystemObjectType { get; private set; }
         public Hashtable Properties { get; private set; }
@@ -76,6 +77,7 @@ namespace Microsoft.SharePoint
 
         public string DisplayName { get { object t; return Values.TryGetValue("Title", out t) && t != null ? t.ToString() : Name; } }
         public string Title { get { object t; return Values.TryGetValue("Title", out t) ? Convert.ToString(t) : null; } }
+        public string RecurrenceID { get { object r; return Values.TryGetValue("RecurrenceID", out r) && r != null ? Convert.ToString(r, CultureInfo.InvariantCulture) : ID.ToString(CultureInfo.InvariantCulture); } }
 
         /// <summary>The item's URL relative to its web.</summary>
         public string Url

@@ -161,6 +161,13 @@ namespace Microsoft.SharePoint
             Store.WebApplication.Sites.Items.Remove(Store.Canonical);
         }
 
+        /// <summary>The changes of this site collection in the change log.</summary>
+        public SPChangeCollection GetChanges(SPChangeQuery query) { Guid id = ID; return SPChangeLog.Read(query, c => c.SiteId == id); }
+        public SPChangeCollection GetChanges(SPChangeToken changeToken) { return GetChanges(new SPChangeQuery(true, true) { ChangeTokenStart = changeToken }); }
+
+        /// <summary>Drops a cached site lookup; the stand-in keeps no cache, so nothing is dropped.</summary>
+        public static bool InvalidateCacheEntry(Uri uri, Guid siteId) { return false; }
+
         public void Close() { }
         public void Dispose() { }
     }

@@ -156,6 +156,13 @@ namespace Microsoft.SharePoint
         public SPWebTemplateCollection GetAvailableWebTemplates(uint lcid) { return new SPWebTemplateCollection(SPWebTemplate.BuiltIn); }
         public SPViewStyleCollection ViewStyles { get { return SPViewStyleCollection.Instance; } }
         public SPUser Author { get { return S.Author; } set { S.Author = value; } }
+        public SPFileCollection Files { get { return RootFolder.Files; } }
+        public bool PortalMember { get { return !string.IsNullOrEmpty(S.Site.PortalUrl); } }
+
+        /// <summary>The changes of this web in the change log.</summary>
+        public SPChangeCollection GetChanges(SPChangeQuery query) { Guid id = ID; return SPChangeLog.Read(query, c => SPChangeLog.WebOf(c) == id); }
+        public SPChangeCollection GetChanges(SPChangeToken changeToken) { SPChangeQuery q = new SPChangeQuery(true, true) { ChangeTokenStart = changeToken }; return GetChanges(q); }
+        public SPChangeCollection GetChanges() { return GetChanges(new SPChangeQuery(true, true)); }
 
         /// <summary>The webs from this one up to the root.</summary>
         internal IEnumerable<SPWeb> WebChain()

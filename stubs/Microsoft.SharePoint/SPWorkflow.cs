@@ -7,7 +7,7 @@ using System.Linq;
 namespace Microsoft.SharePoint.Workflow
 {
     [Flags]
-    public enum SPWorkflowState { None = 0, Locked = 1, Running = 2, Completed = 4, Cancelled = 8, Expiring = 16, Expired = 32, Faulting = 64, Faulted = 128, Suspended = 256, Orphaned = 512, HasNewEvents = 1024, NotStarted = 2048, All = 4095 }
+    public enum SPWorkflowState { None = 0, Locked = 1, Running = 2, Completed = 4, Cancelled = 8, Expiring = 16, Expired = 32, Faulting = 64, Terminated = 128, Suspended = 256, Orphaned = 512, HasNewEvents = 1024, NotStarted = 2048, All = 4095 }
 
     public enum SPWorkflowStatus { NotStarted = 0, FailedOnStart = 1, InProgress = 2, ErrorOccurred = 3, StoppedByUser = 4, Completed = 5, FailedOnStartRetrying = 6, ErrorOccurredRetrying = 7, ViewQueryOverflow = 8, Canceled = 15, Approved = 16, Rejected = 17, Max = 15 }
 

@@ -27,6 +27,8 @@ namespace Microsoft.SharePoint.WebPartPages
         public string ListViewXml { get; set; }
         public ViewType ViewType { get; set; }
         public Guid ListId { get { Guid g; return Guid.TryParse(ListName, out g) ? g : Guid.Empty; } set { ListName = value.ToString("B").ToUpperInvariant(); } }
+        public Guid WebId { get; set; }
+        public string DetailLink { get; set; }
     }
 
     public enum ViewType { None = 0, Html = 1, Grid = 2, Calendar = 3, Recurrence = 4, Chart = 5, Gantt = 6 }
@@ -46,6 +48,8 @@ namespace Microsoft.SharePoint.WebPartPages
         public string Xsl { get; set; }
         public string XslLink { get; set; }
         public string DataSourcesString { get; set; }
+        public string ListName { get; set; }
+        public string DataFields { get; set; }
         public string ParameterBindings { get; set; }
     }
 
@@ -56,6 +60,8 @@ namespace Microsoft.SharePoint.WebPartPages
         public PAGETYPE ControlMode { get; set; }
         public string TemplateName { get; set; }
         public string FormType { get; set; }
+        public string ListTitle { get; set; }
+        public string ViewFlag { get; set; }
     }
 
     public class ContentEditorWebPart : WebPart
@@ -90,8 +96,6 @@ namespace Microsoft.SharePoint.WebPartPages
     {
         public string Directive { get; set; }
     }
-
-    public class SPSlicerChoicesWebPart : WebPart { }
 
     /// <summary>A web part page call that was refused.</summary>
     public class WebPartPageUserException : Exception

@@ -1,0 +1,8 @@
+// Stands in for namespaces of the SharePoint family that the code imports but calls nothing in: each holds one internal type so that the import resolves.
+namespace Microsoft.Office.Excel.WebUI { internal static class NamespaceMarker { } }
+namespace Microsoft.SharePoint.Security.Apis { internal static class NamespaceMarker { } }
+namespace Microsoft.SharePoint.Administration.Health { internal static class NamespaceMarker { } }
+namespace Microsoft.SharePoint.Portal.UserProfiles { internal static class NamespaceMarker { } }
+namespace Microsoft.SharePoint.Portal.Alerts { internal static class NamespaceMarker { } }
+namespace Microsoft.SharePoint.Deployment { internal static class NamespaceMarker { } }
+namespace Microsoft.SharePoint.Publishing.Internal.WebControls { internal static class NamespaceMarker { } }
