@@ -162,6 +162,7 @@ namespace Microsoft.SharePoint.Administration
         protected SPServiceInstance(string name, SPPersistedObject parent) : base(name, parent) { }
         public SPServer Server { get { return SPServer.Local; } }
         public SPService Service { get; internal set; }
+        public bool Hidden { get; set; }
     }
 
     public class SPServiceInstanceCollection : SPPersistedObjectCollection<SPServiceInstance> { }
@@ -222,7 +223,7 @@ namespace Microsoft.SharePoint.Administration
         internal SPWebService(string name, SPFarm farm) : base(name, farm)
         {
             WebApplications = new SPWebApplicationCollection();
-            Features = new Hashtable();
+            Features = new SPFeatureCollection(SPFeatureScope.Farm);
         }
 
         internal bool IsAdministration { get; set; }
@@ -230,10 +231,17 @@ namespace Microsoft.SharePoint.Administration
         public static SPWebService ContentService { get { return SPFarm.Local.Services.OfType<SPWebService>().First(s => !s.IsAdministration); } }
         public static SPWebService AdministrationService { get { return SPFarm.Local.Services.OfType<SPWebService>().First(s => s.IsAdministration); } }
         public SPWebApplicationCollection WebApplications { get; private set; }
-        public Hashtable Features { get; private set; }
+        public SPFeatureCollection Features { get; private set; }
     }
 
-    public class SPWebServiceInstance : SPServiceInstance { }
+    public class SPWebServiceInstance : SPServiceInstance
+    {
+        private static SPWebServiceInstance _local;
+        private SPWebServiceInstance() : base("SPWebServiceInstance", SPServer.Local) { Service = SPWebService.ContentService; }
+
+        /// <summary>The content web service's instance on this server.</summary>
+        public static SPWebServiceInstance LocalContent { get { return _local ?? (_local = new SPWebServiceInstance()); } }
+    }
 
     public class SPWebApplicationCollection : SPPersistedObjectCollection<SPWebApplication> { }
 
@@ -256,6 +264,15 @@ namespace Microsoft.SharePoint.Administration
     public sealed class SPAlternateUrl
     {
         public SPAlternateUrl(Uri uri, SPUrlZone zone) { Uri = uri; UrlZone = zone; }
+
+        /// <summary>The alternate URL of a web application that the URL starts with, or null.</summary>
+        public static SPAlternateUrl Lookup(Uri uri)
+        {
+            SPWebApplication app = SPWebApplication.Lookup(uri);
+            if (app == null) return null;
+            string authority = uri.GetLeftPart(UriPartial.Authority);
+            return app.AlternateUrls.FirstOrDefault(a => string.Equals(a.Uri.GetLeftPart(UriPartial.Authority), authority, StringComparison.OrdinalIgnoreCase));
+        }
         public Uri Uri { get; private set; }
         public string IncomingUrl { get { return Uri.ToString().TrimEnd('/'); } }
         public SPUrlZone UrlZone { get; private set; }
@@ -284,7 +301,7 @@ namespace Microsoft.SharePoint.Administration
             Prefixes = new SPPrefixCollection();
             Prefixes.Add("", SPPrefixType.ExplicitInclusion);
             Prefixes.Add("sites", SPPrefixType.WildcardInclusion);
-            Features = new Hashtable();
+            Features = new SPFeatureCollection(SPFeatureScope.WebApplication);
             RecycleBinEnabled = true;
             OutboundMailServiceInstance = new SPOutboundMailServiceInstance(SPStubSettings.Get("MailServer", "127.0.0.1"));
         }
@@ -295,7 +312,7 @@ namespace Microsoft.SharePoint.Administration
         public SPContentDatabaseCollection ContentDatabases { get; private set; }
         public SPJobDefinitionCollection JobDefinitions { get; private set; }
         public SPPrefixCollection Prefixes { get; private set; }
-        public Hashtable Features { get; private set; }
+        public SPFeatureCollection Features { get; private set; }
         public bool RecycleBinEnabled { get; set; }
         public bool IsAdministrationWebApplication { get { return WebService.IsAdministration; } }
         public SPOutboundMailServiceInstance OutboundMailServiceInstance { get; private set; }
@@ -488,6 +505,8 @@ namespace Microsoft.SharePoint.Administration
         public string IPAddress { get; set; }
     }
 
+    public enum SPSolutionDeploymentState { NotDeployed = 0, GlobalDeployed = 1, WebApplicationDeployed = 2, GlobalAndWebApplicationDeployed = 3 }
+
     public enum SPRunningJobStatus { Initialized = 0, Failed = 1, Succeeded = 2, Aborted = 3, Scheduled = 4 }
 
     /// <summary>A solution package added to the farm.</summary>
@@ -498,6 +517,8 @@ namespace Microsoft.SharePoint.Administration
         public bool Deployed { get; private set; }
         public bool ContainsWebApplicationResource { get; set; }
         public bool JobExists { get { return false; } }
+        public SPSolutionDeploymentState DeploymentState { get { return !Deployed ? SPSolutionDeploymentState.NotDeployed : ContainsWebApplicationResource ? SPSolutionDeploymentState.WebApplicationDeployed : SPSolutionDeploymentState.GlobalDeployed; } }
+        public System.Collections.ObjectModel.Collection<SPServer> DeployedServers { get { return new System.Collections.ObjectModel.Collection<SPServer>(Deployed ? SPFarm.Local.Servers.Items.ToList() : new List<SPServer>()); } }
         public SPRunningJobStatus JobStatus { get { return SPRunningJobStatus.Succeeded; } }
         public System.Collections.ObjectModel.Collection<SPWebApplication> DeployedWebApplications { get { return new System.Collections.ObjectModel.Collection<SPWebApplication>(_deployedTo.ToList()); } }
         public SPSolutionLanguagePack GetLanguagePack(int lcid) { return new SPSolutionLanguagePack(this, lcid); }
@@ -551,6 +572,8 @@ namespace Microsoft.SharePoint.Administration
         public SPVirtualServer OpenVirtualServer(Uri url) { SPWebApplication a = SPWebApplication.Lookup(url); return a == null ? null : new SPVirtualServer(a); }
         public Guid ConfigDatabaseId { get { return SPFarm.Local.ConfigDatabase.Id; } }
         public SPConfigDatabase ConfigDatabase { get { return SPFarm.Local.ConfigDatabase; } }
+        public string ConfigDatabaseName { get { return SPFarm.Local.ConfigDatabase.Name; } }
+        public string ConfigDatabaseServer { get { return SPFarm.Local.ConfigDatabase.Server; } }
 
         /// <summary>The farm's application pools by id (name) and account.</summary>
         public IDictionary ApplicationPools
@@ -577,6 +600,11 @@ namespace Microsoft.SharePoint.Administration
         public SPSiteCollection Sites { get { return WebApplication.Sites; } }
         public Guid ID { get { return WebApplication.Id; } }
         public string Description { get { return WebApplication.Name; } }
+        public SPObjectStatus State { get { return WebApplication.Status; } }
+        public string ApplicationPoolId { get { return WebApplication.ApplicationPool.Name; } }
+        public int Port { get { return Url.Port; } }
+        public string HostName { get { return Url.Host; } }
+        public SPIisSettings IisWebSiteSettings { get { return WebApplication.IisSettings[SPUrlZone.Default]; } }
     }
 
     public class SPVirtualServerCollection : SPStubCollection<SPVirtualServer> { }

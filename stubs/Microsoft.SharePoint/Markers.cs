@@ -6,3 +6,8 @@ namespace Microsoft.SharePoint.Portal.UserProfiles { internal static class Names
 namespace Microsoft.SharePoint.Portal.Alerts { internal static class NamespaceMarker { } }
 namespace Microsoft.SharePoint.Deployment { internal static class NamespaceMarker { } }
 namespace Microsoft.SharePoint.Publishing.Internal.WebControls { internal static class NamespaceMarker { } }
+namespace Microsoft.SharePoint.Client { internal static class NamespaceMarker { } }
+namespace Microsoft.SharePoint.WebParts { internal static class NamespaceMarker { } }
+namespace Microsoft.SharePoint.Services { internal static class NamespaceMarker { } }
+namespace Microsoft.SharePoint.Diagnostics { internal static class NamespaceMarker { } }
+namespace Microsoft.SharePoint.WebPartPages.Communication { internal static class NamespaceMarker { } }

@@ -7,33 +7,6 @@ using Microsoft.SharePoint.Administration;
 
 namespace Microsoft.SharePoint
 {
-    /// <summary>A feature installed in the farm.</summary>
-    public class SPFeatureDefinition
-    {
-        public SPFeatureDefinition(Guid id, string displayName, SPFeatureScope scope) { Id = id; DisplayName = displayName; Scope = scope; ActivationDependencies = new SPFeatureDependencyCollection(); Properties = new Hashtable(); }
-        public Guid Id { get; private set; }
-        public string DisplayName { get; private set; }
-        public string Name { get { return DisplayName; } }
-        public SPFeatureScope Scope { get; private set; }
-        public bool Hidden { get; set; }
-        public Version Version { get; set; } = new Version(1, 0, 0, 0);
-        public string RootDirectory { get; set; }
-        public Hashtable Properties { get; private set; }
-        public SPFeatureDependencyCollection ActivationDependencies { get; private set; }
-        public string GetTitle(System.Globalization.CultureInfo culture) { return DisplayName; }
-    }
-
-    public class SPFeatureDependency
-    {
-        public SPFeatureDependency(Guid featureId) { FeatureId = featureId; }
-        public Guid FeatureId { get; private set; }
-    }
-
-    public class SPFeatureDependencyCollection : SPStubCollection<SPFeatureDependency>
-    {
-        public void Add(SPFeatureDependency dependency) { Items.Add(dependency); }
-    }
-
     /// <summary>A feature activated on a web, site or web application.</summary>
     public class SPFeature
     {
@@ -237,5 +210,36 @@ namespace Microsoft.SharePoint.Meetings
         public bool IsRecurring { get { return false; } }
         public int InstanceId { get { return 0; } }
         public string MeetingWorkspaceUrl { get { return _web.Url; } }
+    }
+}
+
+namespace Microsoft.SharePoint.Administration
+{
+    /// <summary>A feature installed in the farm.</summary>
+    public class SPFeatureDefinition
+    {
+        public SPFeatureDefinition(Guid id, string displayName, SPFeatureScope scope) { Id = id; DisplayName = displayName; Scope = scope; ActivationDependencies = new SPFeatureDependencyCollection(); Properties = new Hashtable(); }
+        public Guid Id { get; private set; }
+        public string DisplayName { get; private set; }
+        public string Name { get { return DisplayName; } }
+        public SPFeatureScope Scope { get; private set; }
+        public bool Hidden { get; set; }
+        public Version Version { get; set; } = new Version(1, 0, 0, 0);
+        public string RootDirectory { get; set; }
+        public Hashtable Properties { get; private set; }
+        public SPFeatureDependencyCollection ActivationDependencies { get; private set; }
+        public string GetTitle(System.Globalization.CultureInfo culture) { return DisplayName; }
+        public SPObjectStatus Status { get; set; }
+    }
+
+    public class SPFeatureDependency
+    {
+        public SPFeatureDependency(Guid featureId) { FeatureId = featureId; }
+        public Guid FeatureId { get; private set; }
+    }
+
+    public class SPFeatureDependencyCollection : SPStubCollection<SPFeatureDependency>
+    {
+        public void Add(SPFeatureDependency dependency) { Items.Add(dependency); }
     }
 }

@@ -105,6 +105,11 @@ namespace Microsoft.SharePoint
             return u;
         }
 
+        public SPUserCollection GetCollection(string[] loginNames)
+        {
+            return new SPUserCollection(_web, Items.Where(u => loginNames.Contains(u.LoginName, StringComparer.OrdinalIgnoreCase)), _group);
+        }
+
         public SPUser GetByEmail(string emailAddress) { return Items.FirstOrDefault(x => string.Equals(x.Email, emailAddress, StringComparison.OrdinalIgnoreCase)); }
 
         /// <summary>Adds the user to the site (and to the group or web the collection belongs to).</summary>

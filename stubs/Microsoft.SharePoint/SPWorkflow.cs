@@ -221,6 +221,7 @@ namespace Microsoft.SharePoint.Workflow
         public SPWorkflowCollection GetItemWorkflows(SPListItem item, SPWorkflowFilter filter) { return new SPWorkflowCollection(item.Workflows.Items.Where(w => filter == null || (w.InternalState & filter.InclusiveFilterStates) != 0)); }
 
         public SPWorkflowTaskCollection GetWorkflowTasks(SPListItem item, SPWorkflow workflow) { SPWorkflowTaskCollection c = new SPWorkflowTaskCollection(); c.Items.AddRange(workflow.Tasks.Items); return c; }
+        public SPWorkflowTaskCollection GetWorkflowTasks(SPListItem item, Guid workflowInstanceId) { return GetWorkflowTasks(item, workflowInstanceId, null); }
         public SPWorkflowTaskCollection GetWorkflowTasks(SPListItem item, Guid workflowInstanceId, SPWorkflowFilter filter) { SPWorkflow w = item.Workflows[workflowInstanceId]; return w == null ? new SPWorkflowTaskCollection() : GetWorkflowTasks(item, w); }
         public SPWorkflowTaskCollection GetWorkflowTasks(SPListItem item, SPWorkflowFilter filter) { return GetItemTasks(item); }
 

@@ -57,7 +57,7 @@ namespace Microsoft.SharePoint.WebPartPages
     {
         public Guid ListId { get; set; }
         public string ListName { get; set; }
-        public PAGETYPE ControlMode { get; set; }
+        public Microsoft.SharePoint.WebControls.SPControlMode ControlMode { get; set; }
         public string TemplateName { get; set; }
         public string FormType { get; set; }
         public string ListTitle { get; set; }
