@@ -393,6 +393,15 @@ namespace Microsoft.SharePoint.Administration
         }
     }
 
+    /// <summary>The diagnostics (ULS log) service: where its logs go (the "SPStub.LogLocation" setting).</summary>
+    public class SPDiagnosticsService : SPService
+    {
+        private static SPDiagnosticsService _local;
+        private SPDiagnosticsService(SPFarm farm) : base("SPDiagnosticsService", farm) { }
+        public static SPDiagnosticsService Local { get { return _local ?? (_local = new SPDiagnosticsService(SPFarm.Local)); } }
+        public string LogLocation { get; set; } = SPStubSettings.Get("LogLocation", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "spstub", "LOGS"));
+    }
+
     /// <summary>The timer service: holds the farm's timer jobs. The stand-in runs no timer of its own.</summary>
     public class SPTimerService : SPService
     {
@@ -562,6 +571,28 @@ namespace Microsoft.SharePoint.Administration
         public SPFeatureDefinition this[string name] { get { return Items.FirstOrDefault(f => string.Equals(f.DisplayName, name, StringComparison.OrdinalIgnoreCase)); } }
         public void Add(SPFeatureDefinition definition) { if (this[definition.Id] == null) Items.Add(definition); }
         public void Remove(Guid featureId) { Items.RemoveAll(f => f.Id == featureId); }
+        public void Remove(Guid featureId, bool force) { Remove(featureId); }
+
+        /// <summary>Installs the feature whose Feature.xml lies at the path under the setup folder's TEMPLATE\FEATURES.</summary>
+        public SPFeatureDefinition Add(string relativePathToFeatureManifest, Guid solutionId) { return Add(relativePathToFeatureManifest, solutionId, false); }
+
+        public SPFeatureDefinition Add(string relativePathToFeatureManifest, Guid solutionId, bool force)
+        {
+            string path = System.IO.Path.Combine(Microsoft.SharePoint.Utilities.SPUtility.GetGenericSetupPath(System.IO.Path.Combine("TEMPLATE", "FEATURES")), relativePathToFeatureManifest.Replace('\\', System.IO.Path.DirectorySeparatorChar));
+            System.Xml.Linq.XElement feature = System.Xml.Linq.XElement.Load(path);
+            SPFeatureScope scope;
+            Enum.TryParse((string)feature.Attribute("Scope") ?? "Web", out scope);
+            SPFeatureDefinition definition = new SPFeatureDefinition(new Guid((string)feature.Attribute("Id")), (string)feature.Attribute("Title") ?? System.IO.Path.GetFileName(System.IO.Path.GetDirectoryName(path)), scope)
+            {
+                Hidden = string.Equals((string)feature.Attribute("Hidden"), "TRUE", StringComparison.OrdinalIgnoreCase),
+                RootDirectory = System.IO.Path.GetDirectoryName(path)
+            };
+            SPFeatureDefinition existing = this[definition.Id];
+            if (existing != null && !force) throw new SPException("A feature with ID " + definition.Id + " has already been installed in this farm.");
+            if (existing != null) Items.Remove(existing);
+            Items.Add(definition);
+            return definition;
+        }
     }
 
     /// <summary>Older (WSS 2) entry to the farm: the virtual servers are the web applications.</summary>

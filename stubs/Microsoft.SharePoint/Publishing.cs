@@ -170,6 +170,26 @@ namespace Microsoft.SharePoint.Publishing
     }
 }
 
+namespace Microsoft.SharePoint.Publishing
+{
+    /// <summary>A link of a summary links field.</summary>
+    public class SummaryLink
+    {
+        public SummaryLink(string title) { Title = title; }
+        public string Title { get; set; }
+        public string LinkUrl { get; set; }
+        public string Description { get; set; }
+        public string ImageUrl { get; set; }
+        public bool IsGroupHeader { get; set; }
+        public bool OpenInNewWindow { get; set; }
+        public string Style { get; set; }
+        public bool IsPeopleLink { get { return !string.IsNullOrEmpty(LoginName); } }
+        public string LoginName { get; set; }
+    }
+
+    public class SummaryLinkCollection : List<SummaryLink> { }
+}
+
 namespace Microsoft.SharePoint.Publishing.Navigation
 {
     public enum PortalNavigationType { Global = 0, Current = 1, Combined = 2 }
@@ -255,23 +275,6 @@ namespace Microsoft.SharePoint.Publishing.Fields
         public string AlternateText { get; set; }
         public override string ToString() { return "<img alt=\"" + AlternateText + "\" src=\"" + ImageUrl + "\" style=\"BORDER: 0px solid; \">"; }
     }
-
-    /// <summary>A link of a summary links field.</summary>
-    public class SummaryLink
-    {
-        public SummaryLink(string title) { Title = title; }
-        public string Title { get; set; }
-        public string LinkUrl { get; set; }
-        public string Description { get; set; }
-        public string ImageUrl { get; set; }
-        public bool IsGroupHeader { get; set; }
-        public bool OpenInNewWindow { get; set; }
-        public string Style { get; set; }
-        public bool IsPeopleLink { get { return !string.IsNullOrEmpty(LoginName); } }
-        public string LoginName { get; set; }
-    }
-
-    public class SummaryLinkCollection : List<SummaryLink> { }
 
     /// <summary>The value of a summary links field: its links, kept as XML.</summary>
     public class SummaryLinkFieldValue

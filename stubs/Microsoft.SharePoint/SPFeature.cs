@@ -211,6 +211,13 @@ namespace Microsoft.SharePoint.Meetings
         public int InstanceId { get { return 0; } }
         public string MeetingWorkspaceUrl { get { return _web.Url; } }
     }
+
+    /// <summary>Meeting workspace helpers.</summary>
+    public static class MtgUtility
+    {
+        /// <summary>Whether the web is a meeting workspace for a recurring meeting or several meetings (the stand-in's meetings are single).</summary>
+        public static bool IsRecurringOrMultipleMWS(SPWeb web) { return false; }
+    }
 }
 
 namespace Microsoft.SharePoint.Administration

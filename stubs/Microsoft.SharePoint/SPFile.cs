@@ -267,6 +267,7 @@ namespace Microsoft.SharePoint
         public Stream OpenBinaryStream() { return new MemoryStream(OpenBinary(), false); }
         public Stream OpenBinaryStream(SPOpenBinaryOptions options) { return OpenBinaryStream(); }
         public string GetFileContentsAsString() { return Encoding.UTF8.GetString(Content); }
+        public string GetFileContentsAsString(string fileExtension) { return GetFileContentsAsString(); }
 
         /// <summary>Replaces the content; with versioning on, the old content becomes a version.</summary>
         public void SaveBinary(byte[] file) { SaveBinary(file, true); }

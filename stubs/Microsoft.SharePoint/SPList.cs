@@ -203,6 +203,7 @@ namespace Microsoft.SharePoint
         public void ResetRoleInheritance() { _roleAssignments = null; }
 
         public bool DoesUserHavePermissions(SPBasePermissions permissionMask) { return true; }
+        public bool DoesUserHavePermissions(SPUser user, SPBasePermissions permissionMask) { return true; }
 
         public SPWorkflowAssociation AddWorkflowAssociation(SPWorkflowAssociation association) { return WorkflowAssociations.Add(association); }
         public void UpdateWorkflowAssociation(SPWorkflowAssociation association) { WorkflowAssociations.Update(association); }

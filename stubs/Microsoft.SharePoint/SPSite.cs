@@ -212,6 +212,12 @@ namespace Microsoft.SharePoint.Administration
         }
 
         public SPSite Add(string siteUrl, string title, string description, uint nLCID, string webTemplate, string ownerLogin, string ownerName, string ownerEmail,
+            string secondaryContactLogin, string secondaryContactName, string secondaryContactEmail, bool useHostHeaderAsSiteName)
+        {
+            return Add(siteUrl, title, description, nLCID, webTemplate, ownerLogin, ownerName, ownerEmail, secondaryContactLogin, secondaryContactName, secondaryContactEmail);
+        }
+
+        public SPSite Add(string siteUrl, string title, string description, uint nLCID, string webTemplate, string ownerLogin, string ownerName, string ownerEmail,
             string secondaryContactLogin, string secondaryContactName, string secondaryContactEmail)
         {
             string path = SPUrl.ServerRelative(siteUrl);

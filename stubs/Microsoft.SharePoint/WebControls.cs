@@ -18,6 +18,22 @@ namespace Microsoft.SharePoint.WebControls
         public bool SmallIndent { get; set; }
     }
 
+    public class InputFormTextBox : TextBox
+    {
+        public bool RichText { get; set; }
+        public string RichTextMode { get; set; }
+    }
+
+    public class InputFormRadioButton : RadioButton
+    {
+        public string LabelText { get; set; }
+    }
+
+    public class InputFormCheckBox : CheckBox
+    {
+        public string LabelText { get; set; }
+    }
+
     /// <summary>A titled section of an input form.</summary>
     public class InputFormSection : UserControl
     {
