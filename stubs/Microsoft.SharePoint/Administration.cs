@@ -45,7 +45,7 @@ namespace Microsoft.SharePoint.Administration
         public SPFarm Farm { get { return SPFarm.Local; } }
         public Hashtable Properties { get { return _properties; } }
         public SPObjectStatus Status { get; set; }
-        public virtual void Update() { }
+        public virtual void Update() { SPFarmStore.Changed(); }
         public virtual void Update(bool ensure) { Update(); }
         public virtual void Delete() { }
         public virtual void Provision() { Status = SPObjectStatus.Online; }
@@ -91,6 +91,7 @@ namespace Microsoft.SharePoint.Administration
                     {
                         _local = new SPFarm();
                         _local.Init();
+                        SPFarmStore.Load(_local);
                     }
                     return _local;
                 }
@@ -341,7 +342,12 @@ namespace Microsoft.SharePoint.Administration
             return null;
         }
 
-        public override void Delete() { WebService.WebApplications.Remove(this); }
+        public override void Delete() { WebService.WebApplications.Remove(this); SPFarmStore.Changed(); }
+
+        internal static SPWebApplication LookupById(Guid id)
+        {
+            return SPFarm.Local.Services.OfType<SPWebService>().SelectMany(s => s.WebApplications.Items).FirstOrDefault(a => a.Id == id);
+        }
     }
 
     public class SPAdministrationWebApplication : SPWebApplication
@@ -389,6 +395,7 @@ namespace Microsoft.SharePoint.Administration
                 throw new SPException("A web application already uses " + url + ".");
             SPWebApplication app = new SPWebApplication(ServerComment ?? ("SharePoint - " + Port), service, url);
             service.WebApplications.Add(app);
+            SPFarmStore.Changed();
             return app;
         }
     }
@@ -442,8 +449,16 @@ namespace Microsoft.SharePoint.Administration
 
         private SPJobDefinitionCollection Owner { get { return WebApplication != null ? WebApplication.JobDefinitions : Service != null ? Service.JobDefinitions : SPFarm.Local.TimerService.JobDefinitions; } }
 
-        public override void Update() { Owner.Add(this); }
-        public override void Delete() { Owner.Remove(this); }
+        public override void Update() { Owner.Add(this); SPFarmStore.Changed(); }
+        public override void Delete() { Owner.Remove(this); SPFarmStore.Changed(); }
+
+        /// <summary>Gives a loaded job its saved id, name and owner.</summary>
+        internal void Restore(Guid id, string name, SPPersistedObject owner, SPJobLockType lockType)
+        {
+            Id = id; Name = name; Parent = owner; LockType = lockType;
+            WebApplication = owner as SPWebApplication;
+            Service = owner as SPService;
+        }
 
         /// <summary>Runs the job's work; the stand-in calls it only when code does.</summary>
         public virtual void Execute(Guid targetInstanceId) { }

@@ -146,8 +146,14 @@ namespace Microsoft.SharePoint
             return now;
         }
 
+        internal static List<SPChange> All { get { lock (_log) return _log.ToList(); } }
+
+        /// <summary>Puts back a change read from the farm's folder.</summary>
+        internal static void Restore(SPChange change) { lock (_log) _log.Add(change); }
+
         private static void Add(SPChange change, SPWeb web)
         {
+            if (SPFarmStore.Loading) return;
             change.Time = Now();
             change.SiteId = web.S.Site.Id;
             change.ContentDbId = web.S.Site.WebApplication.ContentDatabases.Cast<SPContentDatabase>().First().Id;

@@ -163,7 +163,7 @@ namespace Microsoft.SharePoint
         public void UpdateWorkflowAssociation(SPWorkflowAssociation association) { WorkflowAssociations.Update(association); }
         public void RemoveWorkflowAssociation(SPWorkflowAssociation association) { WorkflowAssociations.Remove(association); }
 
-        public void Update() { Version++; }
+        public void Update() { Version++; SPFarmStore.Changed(); }
         public void Update(bool updateChildren) { Update(); }
         public void Update(bool updateChildren, bool throwOnSealedOrReadOnly) { Update(); }
 
@@ -204,6 +204,7 @@ namespace Microsoft.SharePoint
             contentType.Owner = this;
             Items.Add(contentType);
             if (_list != null) EnsureListFields(contentType);
+            SPFarmStore.Changed();
             return contentType;
         }
 

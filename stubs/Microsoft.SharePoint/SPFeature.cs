@@ -55,6 +55,7 @@ namespace Microsoft.SharePoint
                 throw new InvalidOperationException("Feature '" + featureId + "' is not installed in this farm, and cannot be added to this scope.");
             SPFeature f = new SPFeature(featureId);
             Items.Add(f);
+            SPFarmStore.Changed();
             return f;
         }
 
@@ -96,7 +97,7 @@ namespace Microsoft.SharePoint
 
         /// <summary>Saves the alert in its web.</summary>
         public void Update() { Update(true); }
-        public void Update(bool sendMail) { if (!Owner.Web.S.Alerts.Items.Contains(this)) Owner.Web.S.Alerts.Items.Add(this); }
+        public void Update(bool sendMail) { if (!Owner.Web.S.Alerts.Items.Contains(this)) Owner.Web.S.Alerts.Items.Add(this); SPFarmStore.Changed(); }
     }
 
     public class SPAlertTemplate

@@ -123,13 +123,14 @@ namespace Microsoft.SharePoint
         public virtual string GetFieldValueAsHtml(object value) { return System.Web.HttpUtility.HtmlEncode(GetFieldValueAsText(value)); }
         public virtual string GetValidatedString(object value) { return GetFieldValueAsText(value); }
 
-        public virtual void Update() { Version++; }
+        public virtual void Update() { Version++; SPFarmStore.Changed(); }
         public virtual void Update(bool pushChangesToLists) { Update(); }
 
         public void Delete()
         {
             if (!CanBeDeleted) throw new SPException("The field " + InternalName + " can't be deleted.");
             _fields.Items.Remove(this);
+            SPFarmStore.Changed();
         }
 
         public override string ToString() { return Title; }
@@ -487,6 +488,7 @@ namespace Microsoft.SharePoint
             SPField copy = Adopt(field);
             Items.Add(copy);
             if (_list != null) { foreach (SPContentType ct in _list.ContentTypes.Items) if (!ct.FieldLinks.Contains(copy.Id)) ct.FieldLinks.Add(new SPFieldLink(copy)); }
+            SPFarmStore.Changed();
             return copy.InternalName;
         }
 

@@ -196,8 +196,6 @@ namespace Microsoft.SharePoint
             UniqueId = Guid.NewGuid();
             Properties = new Hashtable();
             TimeCreated = DateTime.UtcNow; TimeLastModified = TimeCreated;
-            WebParts = new List<System.Web.UI.WebControls.WebParts.WebPart>();
-            Connections = new List<SPWebPartConnection>();
         }
 
         private SPFile(SPWeb web, string serverRelativeUrl)
@@ -205,8 +203,6 @@ namespace Microsoft.SharePoint
             InFolder = new SPFolderStub(web, SPUrl.Parent(serverRelativeUrl)).Folder;
             _name = SPUrl.Leaf(serverRelativeUrl);
             Properties = new Hashtable();
-            WebParts = new List<System.Web.UI.WebControls.WebParts.WebPart>();
-            Connections = new List<SPWebPartConnection>();
         }
 
         private sealed class SPFolderStub
@@ -215,11 +211,19 @@ namespace Microsoft.SharePoint
             internal SPFolder Folder;
         }
 
+        /// <summary>Gives a loaded file its saved state.</summary>
+        internal void Restore(Guid uniqueId, byte[] content, int uiVersion, SPFileLevel level, string comment, DateTime created, DateTime modified, SPCustomizedPageStatus customized)
+        {
+            UniqueId = uniqueId; Content = content; UIVersion = uiVersion; Level = level; CheckInComment = comment;
+            TimeCreated = created; TimeLastModified = modified; CustomizedPageStatus = customized;
+            VersionList.Clear();
+        }
+
         internal static SPFile Missing(SPWeb web, string serverRelativeUrl) { return new SPFile(web, serverRelativeUrl); }
 
         internal SPFolder InFolder { get; private set; }
-        internal List<System.Web.UI.WebControls.WebParts.WebPart> WebParts { get; private set; }
-        internal List<SPWebPartConnection> Connections { get; private set; }
+        /// <summary>The page's web parts and connections (typed as object so that a file loads where the runtime lacks the web part connection types).</summary>
+        internal object WebPartStore { get; set; }
         internal SPWeb Web { get { return InFolder.ParentWeb; } }
 
         public bool Exists { get { return _exists; } }
@@ -294,6 +298,7 @@ namespace Microsoft.SharePoint
             ModifiedBy = Web.CurrentUser;
             if (CustomizedPageStatus == SPCustomizedPageStatus.Uncustomized) CustomizedPageStatus = SPCustomizedPageStatus.Customized;
             if (Item != null && Item.ID != 0) Item.Save(true, false);
+            else SPFarmStore.Changed();
         }
 
         private void NextVersion(bool minor)
@@ -385,13 +390,14 @@ namespace Microsoft.SharePoint
             _name = newName;
         }
 
-        public void Update() { if (Item != null && Item.ID != 0) Item.Save(true, false); }
+        public void Update() { if (Item != null && Item.ID != 0) Item.Save(true, false); else SPFarmStore.Changed(); }
 
         public void Delete()
         {
             InFolder.Files.Items.Remove(this);
             if (Item != null && List != null) List.AllItems.Remove(Item);
             if (List != null && Item != null) SPChangeLog.Record(List, Item, SPChangeType.Delete);
+            SPFarmStore.Changed();
         }
 
         public Guid Recycle()
@@ -502,8 +508,8 @@ namespace Microsoft.SharePoint
                 item.File = created;
                 created.Item = item;
                 item.Save(true, false);
-                SPChangeLog.Record(list, item, SPChangeType.Add);
             }
+            else SPFarmStore.Changed();
             return created;
         }
 

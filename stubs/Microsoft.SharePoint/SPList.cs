@@ -35,13 +35,13 @@ namespace Microsoft.SharePoint
             Views = new SPViewCollection(this);
             WorkflowAssociations = new SPWorkflowAssociationCollection(this, null);
             EventReceivers = new SPEventReceiverDefinitionCollection();
-            Forms = new SPFormCollection(this);
             SPFolder parent = web.RootFolder;
             string[] parts = url.Trim('/').Split('/');
             for (int i = 0; i < parts.Length - 1; i++) parent = parent.SubFolders.Ensure(parts[i]);
             RootFolder = parent.SubFolders.Ensure(parts[parts.Length - 1]);
             RootFolder.ParentListId = ID;
             RootFolder.List = this;
+            Forms = new SPFormCollection(this);
             SPFieldCollection.AddListColumns(this);
             SPContentType baseCt = web.AvailableContentTypes[BaseType == SPBaseType.DocumentLibrary ? SPBuiltInContentTypeId.Document : SPBuiltInContentTypeId.Item];
             if (baseCt != null) ContentTypes.AddCopy(baseCt);
@@ -209,13 +209,15 @@ namespace Microsoft.SharePoint
         public void UpdateWorkflowAssociation(SPWorkflowAssociation association) { WorkflowAssociations.Update(association); }
         public void RemoveWorkflowAssociation(SPWorkflowAssociation association) { WorkflowAssociations.Remove(association); }
 
-        public void Update() { LastItemModifiedDate = DateTime.UtcNow; }
+        public void Update() { LastItemModifiedDate = DateTime.UtcNow; SPChangeLog.RecordList(this, SPChangeType.Update); SPFarmStore.Changed(); }
         public void Update(bool bFromMigration) { Update(); }
 
         public void Delete()
         {
             ParentWeb.Lists.Items.Remove(this);
             RootFolder.ParentFolder.SubFolders.Items.Remove(RootFolder);
+            SPChangeLog.RecordList(this, SPChangeType.Delete);
+            SPFarmStore.Changed();
         }
 
         /// <summary>Moves the list to the site's recycle bin.</summary>
@@ -327,6 +329,8 @@ namespace Microsoft.SharePoint
             Guid featureId;
             if (!string.IsNullOrEmpty(strFeatureId) && Guid.TryParse(strFeatureId, out featureId)) list.TemplateFeatureId = featureId;
             Items.Add(list);
+            SPChangeLog.RecordList(list, SPChangeType.Add);
+            SPFarmStore.Changed();
             return list.ID;
         }
 

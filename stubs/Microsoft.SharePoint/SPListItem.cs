@@ -207,6 +207,9 @@ namespace Microsoft.SharePoint
             set { this[ParentList.Fields.Items[index].InternalName] = value; }
         }
 
+        /// <summary>Gives a loaded item its saved id and unique id.</summary>
+        internal void Restore(int id, Guid uniqueId) { _id = id; UniqueId = uniqueId; }
+
         public object GetFormattedValue(string fieldName) { return this[fieldName]; }
 
         /// <summary>Saves the item; with versioning on, a new version is kept.</summary>
@@ -239,6 +242,7 @@ namespace Microsoft.SharePoint
                 VersionList[VersionList.Count - 1].Snapshot(this);
             ParentList.Saved(this);
             SPChangeLog.Record(ParentList, this, isNew ? SPChangeType.Add : SPChangeType.Update);
+            SPFarmStore.Changed();
             SPEventReceiverRegistry.Raise(ParentList, this, isNew ? SPEventReceiverType.ItemAdded : SPEventReceiverType.ItemUpdated);
         }
 
@@ -269,6 +273,7 @@ namespace Microsoft.SharePoint
             if (File != null) File.InFolder.Files.Items.Remove(File);
             if (Folder != null && Folder.ParentFolder != null) Folder.ParentFolder.SubFolders.Items.Remove(Folder);
             SPChangeLog.Record(ParentList, this, SPChangeType.Delete);
+            SPFarmStore.Changed();
             SPEventReceiverRegistry.Raise(ParentList, this, SPEventReceiverType.ItemDeleted);
         }
 

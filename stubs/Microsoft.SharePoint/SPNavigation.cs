@@ -74,7 +74,7 @@ namespace Microsoft.SharePoint.Navigation
         public SPNavigationNodeCollection Children { get; private set; }
         public string TargetUrl { get { return Url; } }
 
-        public void Update() { LastModified = DateTime.UtcNow; }
+        public void Update() { LastModified = DateTime.UtcNow; SPFarmStore.Changed(); }
 
         public void Delete()
         {

@@ -33,7 +33,7 @@ namespace Microsoft.SharePoint
         public string LoginName { get; protected set; }
         public SPWeb ParentWeb { get { return Site.RootWeb; } }
         public SPRoleCollection Roles { get { return new SPRoleCollection(ParentWeb.RoleAssignments.Cast<SPRoleAssignment>().Where(a => a.Member.ID == ID).SelectMany(a => a.RoleDefinitionBindings.Items)); } }
-        public virtual void Update() { }
+        public virtual void Update() { SPFarmStore.Changed(); }
         public override string ToString() { return Name; }
     }
 
@@ -170,6 +170,7 @@ namespace Microsoft.SharePoint
             if (defaultUser != null) g.AddUser(defaultUser);
             site.Principals.Add(g);
             Items.Add(g);
+            SPFarmStore.Changed();
         }
 
         public void Remove(string name)
@@ -203,7 +204,7 @@ namespace Microsoft.SharePoint
         public bool Hidden { get; internal set; }
         internal SPRoleDefinitionCollection Owner { get; set; }
         public SPWeb ParentWeb { get { return Owner == null ? null : Owner.Web; } }
-        public void Update() { }
+        public void Update() { SPFarmStore.Changed(); }
         public override string ToString() { return Name; }
     }
 
@@ -308,7 +309,7 @@ namespace Microsoft.SharePoint
         public SPPrincipal Member { get; internal set; }
         public SPRoleDefinitionBindingCollection RoleDefinitionBindings { get; private set; }
         public ISecurableObject Parent { get; internal set; }
-        public void Update() { }
+        public void Update() { SPFarmStore.Changed(); }
         public void Import(SPRoleAssignment roleAssignment) { foreach (SPRoleDefinition d in roleAssignment.RoleDefinitionBindings.Items) RoleDefinitionBindings.Add(d); }
     }
 
@@ -341,8 +342,9 @@ namespace Microsoft.SharePoint
             if (roleAssignment.Member == null)
                 roleAssignment.Member = _web.S.Site.EnsureUser(roleAssignment.LoginName, roleAssignment.DisplayName, roleAssignment.Email);
             SPRoleAssignment existing = Items.FirstOrDefault(x => x.Member.ID == roleAssignment.Member.ID);
-            if (existing != null) { existing.Import(roleAssignment); return; }
+            if (existing != null) { existing.Import(roleAssignment); SPFarmStore.Changed(); return; }
             Items.Add(roleAssignment);
+            SPFarmStore.Changed();
         }
 
         public void Add(SPPrincipal principal) { Add(new SPRoleAssignment(principal)); }

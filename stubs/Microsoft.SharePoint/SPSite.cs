@@ -36,6 +36,7 @@ namespace Microsoft.SharePoint
             {
                 user = new SPUser(this, NextPrincipalId++, loginName, string.IsNullOrEmpty(name) ? loginName : name, email ?? "");
                 Principals.Add(user);
+                SPFarmStore.Changed();
             }
             return user;
         }
@@ -159,6 +160,7 @@ namespace Microsoft.SharePoint
         public void Delete()
         {
             Store.WebApplication.Sites.Items.Remove(Store.Canonical);
+            SPFarmStore.Changed();
         }
 
         /// <summary>The changes of this site collection in the change log.</summary>
@@ -235,6 +237,7 @@ namespace Microsoft.SharePoint.Administration
             store.RootWeb = root;
             store.AllWebs.Add(root);
             Items.Add(store.Canonical);
+            SPFarmStore.Changed();
             return new SPSite(store, store.Url, null);
         }
 
@@ -242,6 +245,7 @@ namespace Microsoft.SharePoint.Administration
         {
             string path = SPUrl.ServerRelative(strSiteUrl);
             Items.RemoveAll(s => SPUrl.Same(s.ServerRelativeUrl, path));
+            SPFarmStore.Changed();
         }
 
         /// <summary>The site collection of the farm that holds the URL (longest match), or null.</summary>

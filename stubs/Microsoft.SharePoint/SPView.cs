@@ -27,7 +27,7 @@ namespace Microsoft.SharePoint
         }
 
         public SPList ParentList { get; private set; }
-        public Guid ID { get; private set; }
+        public Guid ID { get; internal set; }
         public string Title { get; set; }
         public string Url { get; private set; }
         public string ServerRelativeUrl { get { return SPUrl.Combine(ParentList.ParentWeb.ServerRelativeUrl, Url); } }
@@ -83,8 +83,8 @@ namespace Microsoft.SharePoint
         }
 
         public void ApplyStyle(SPViewStyle viewStyle) { StyleID = viewStyle == null ? null : viewStyle.ID.ToString(CultureInfo.InvariantCulture); }
-        public void Update() { }
-        public void Delete() { ParentList.Views.Items.Remove(this); }
+        public void Update() { SPChangeLog.RecordView(this, SPChangeType.Update); SPFarmStore.Changed(); }
+        public void Delete() { ParentList.Views.Items.Remove(this); SPChangeLog.RecordView(this, SPChangeType.Delete); SPFarmStore.Changed(); }
 
         public override string ToString() { return Title; }
     }
@@ -122,6 +122,8 @@ namespace Microsoft.SharePoint
             SPView v = new SPView(_list, strViewName, strCollViewFields, strQuery, iRowLimit, bPaged, bMakeViewDefault);
             Items.Add(v);
             if (bMakeViewDefault) v.DefaultView = true;
+            SPChangeLog.RecordView(v, SPChangeType.Add);
+            SPFarmStore.Changed();
             return v;
         }
 

@@ -331,7 +331,7 @@ namespace Microsoft.SharePoint
             RootFolder.Rebase(old, nu);
         }
 
-        public void Update() { LastItemModifiedDate = DateTime.UtcNow; }
+        public void Update() { LastItemModifiedDate = DateTime.UtcNow; SPFarmStore.Changed(); }
 
         /// <summary>Removes the web from its site; a web that still holds webs can't be removed.</summary>
         public void Delete()
@@ -340,6 +340,7 @@ namespace Microsoft.SharePoint
             if (IsRootWeb) throw new SPException("The root web of a site collection can't be deleted.");
             S.Site.AllWebs.Remove(S.Canonical);
             S.ParentWeb.S.Webs.Items.Remove(S.Canonical);
+            SPFarmStore.Changed();
         }
 
         public void Recycle() { Delete(); }
@@ -400,6 +401,7 @@ namespace Microsoft.SharePoint
             Items.Add(web);
             _parent.RootFolder.SubFolders.Items.Add(web.RootFolder);
             if (useUniquePermissions) web.BreakRoleInheritance(false);
+            SPFarmStore.Changed();
             return web;
         }
 

@@ -156,6 +156,13 @@ namespace Microsoft.SharePoint.WebPartPages
         public AspWebPart this[string storageKeyOrId] { get { Guid g; return Guid.TryParse(storageKeyOrId, out g) ? this[g] : Items.FirstOrDefault(w => w.ID == storageKeyOrId); } }
     }
 
+    /// <summary>The web parts and connections kept with a page's file.</summary>
+    internal sealed class SPFileWebParts
+    {
+        internal readonly List<AspWebPart> WebParts = new List<AspWebPart>();
+        internal readonly List<SPWebPartConnection> Connections = new List<SPWebPartConnection>();
+    }
+
     /// <summary>Manages the web parts of one page (its file): add, move, delete, connect, save.</summary>
     public class SPLimitedWebPartManager : IDisposable
     {
@@ -175,6 +182,8 @@ namespace Microsoft.SharePoint.WebPartPages
             if (!file.Exists) throw new System.IO.FileNotFoundException("The file " + file.ServerRelativeUrl + " does not exist.");
         }
 
+        private SPFileWebParts Store { get { return (SPFileWebParts)(_file.WebPartStore ?? (_file.WebPartStore = new SPFileWebParts())); } }
+
         public PersonalizationScope Scope { get; private set; }
         public SPWeb Web { get { return _file.ParentWeb; } }
 
@@ -184,10 +193,10 @@ namespace Microsoft.SharePoint.WebPartPages
 
         public SPLimitedWebPartCollection WebParts
         {
-            get { return new SPLimitedWebPartCollection(_file.WebParts.OrderBy(w => GetZoneID(w)).ThenBy(w => PlaceOf(w).ZoneIndex)); }
+            get { return new SPLimitedWebPartCollection(Store.WebParts.OrderBy(w => GetZoneID(w)).ThenBy(w => PlaceOf(w).ZoneIndex)); }
         }
 
-        public SPWebPartConnectionCollection SPWebPartConnections { get { return new SPWebPartConnectionCollection(_file.Connections); } }
+        public SPWebPartConnectionCollection SPWebPartConnections { get { return new SPWebPartConnectionCollection(Store.Connections); } }
 
         public Guid GetStorageKey(AspWebPart webPart) { return KeyOf(webPart); }
 
@@ -202,7 +211,7 @@ namespace Microsoft.SharePoint.WebPartPages
             p.ZoneId = zoneId; p.ZoneIndex = zoneIndex;
             WebPart sp = webPart as WebPart;
             if (sp != null) { sp.ZoneID = zoneId; sp.PartOrder = zoneIndex; }
-            if (!_file.WebParts.Contains(webPart)) _file.WebParts.Add(webPart);
+            if (!Store.WebParts.Contains(webPart)) Store.WebParts.Add(webPart);
         }
 
         public void MoveWebPart(AspWebPart webPart, string zoneId, int zoneIndex)
@@ -216,13 +225,13 @@ namespace Microsoft.SharePoint.WebPartPages
         /// <summary>Keeps the web part's properties as they are now.</summary>
         public void SaveChanges(AspWebPart webPart)
         {
-            if (!_file.WebParts.Contains(webPart)) throw new WebPartPageUserException("The web part is not on this page.");
+            if (!Store.WebParts.Contains(webPart)) throw new WebPartPageUserException("The web part is not on this page.");
         }
 
         public void DeleteWebPart(AspWebPart webPart)
         {
-            _file.WebParts.Remove(webPart);
-            _file.Connections.RemoveAll(c => c.Provider == webPart || c.Consumer == webPart);
+            Store.WebParts.Remove(webPart);
+            Store.Connections.RemoveAll(c => c.Provider == webPart || c.Consumer == webPart);
         }
 
         public void CloseWebPart(AspWebPart webPart) { WebPart sp = webPart as WebPart; if (sp != null) sp.IsVisible = false; }
@@ -259,7 +268,7 @@ namespace Microsoft.SharePoint.WebPartPages
         /// <summary>Connects two web parts of the page.</summary>
         public SPWebPartConnection SPConnectWebParts(AspWebPart provider, ProviderConnectionPoint providerConnectionPoint, AspWebPart consumer, ConsumerConnectionPoint consumerConnectionPoint, WebPartTransformer transformer)
         {
-            if (!_file.WebParts.Contains(provider) || !_file.WebParts.Contains(consumer)) throw new WebPartPageUserException("Both web parts must be on this page.");
+            if (!Store.WebParts.Contains(provider) || !Store.WebParts.Contains(consumer)) throw new WebPartPageUserException("Both web parts must be on this page.");
             SPWebPartConnection c = new SPWebPartConnection
             {
                 Provider = provider, Consumer = consumer, ProviderID = provider.ID, ConsumerID = consumer.ID,
@@ -268,11 +277,11 @@ namespace Microsoft.SharePoint.WebPartPages
                 ConsumerConnectionPointID = consumerConnectionPoint == null ? null : consumerConnectionPoint.ID,
                 Transformer = transformer
             };
-            _file.Connections.Add(c);
+            Store.Connections.Add(c);
             return c;
         }
 
-        public void SPDisconnectWebParts(SPWebPartConnection connection) { _file.Connections.Remove(connection); }
+        public void SPDisconnectWebParts(SPWebPartConnection connection) { Store.Connections.Remove(connection); }
 
         public void Dispose() { }
     }
