@@ -148,6 +148,8 @@ namespace Microsoft.SharePoint
 
         internal static List<SPChange> All { get { lock (_log) return _log.ToList(); } }
 
+        internal static void Clear() { lock (_log) _log.Clear(); }
+
         /// <summary>Puts back a change read from the farm's folder.</summary>
         internal static void Restore(SPChange change) { lock (_log) _log.Add(change); }
 

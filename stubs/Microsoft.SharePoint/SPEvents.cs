@@ -127,9 +127,30 @@ namespace Microsoft.SharePoint
         [ThreadStatic] private static bool _disabled;
         internal static bool Enabled { get { return !_disabled; } set { _disabled = !value; } }
 
+        /// <summary>Raises a before-event: what the receivers put in AfterProperties goes into the item; a cancel stops the change.</summary>
+        internal static void RaiseBefore(SPList list, SPListItem item, SPEventReceiverType type)
+        {
+            if (!Enabled) return;
+            foreach (SPItemEventProperties properties in Run(list, item, type))
+            {
+                if (properties.Cancel || properties.Status != SPEventReceiverStatus.Continue)
+                    throw new SPException(string.IsNullOrEmpty(properties.ErrorMessage) ? "An event receiver has cancelled the request." : properties.ErrorMessage);
+                foreach (DictionaryEntry e in properties.AfterProperties)
+                {
+                    object current;
+                    if (!item.Values.TryGetValue((string)e.Key, out current) || !Equals(current, e.Value)) item.Values[(string)e.Key] = e.Value;
+                }
+            }
+        }
+
         internal static void Raise(SPList list, SPListItem item, SPEventReceiverType type)
         {
             if (!Enabled) return;
+            foreach (SPItemEventProperties properties in Run(list, item, type)) { }
+        }
+
+        private static IEnumerable<SPItemEventProperties> Run(SPList list, SPListItem item, SPEventReceiverType type)
+        {
             IEnumerable<SPEventReceiverDefinition> defs = list.EventReceivers.Items.ToList();
             SPContentType ct = item.ContentType;
             if (ct != null) defs = defs.Concat(ct.EventReceivers.Items.ToList());
@@ -142,7 +163,11 @@ namespace Microsoft.SharePoint
                 SPItemEventReceiver receiver = Activator.CreateInstance(receiverType) as SPItemEventReceiver;
                 if (receiver == null) continue;
                 MethodInfo method = typeof(SPItemEventReceiver).GetMethod(type.ToString());
-                if (method != null) method.Invoke(receiver, new object[] { new SPItemEventProperties(list, item, type, def.Data) });
+                if (method == null) continue;
+                SPItemEventProperties properties = new SPItemEventProperties(list, item, type, def.Data);
+                try { method.Invoke(receiver, new object[] { properties }); }
+                catch (TargetInvocationException e) { throw e.InnerException; }
+                yield return properties;
             }
         }
     }

@@ -16,6 +16,7 @@ namespace Microsoft.SharePoint
     {
         private const string FileName = "farm.xml";
         private static bool _loading;
+        private static DateTime _stamp;
         internal static bool Loading { get { return _loading; } }
         private static readonly object _sync = new object();
 
@@ -33,6 +34,27 @@ namespace Microsoft.SharePoint
                 Save(SPFarm.Local).Save(temp);
                 if (File.Exists(path)) File.Delete(path);
                 File.Move(temp, path);
+                _stamp = File.GetLastWriteTimeUtc(path);
+            }
+        }
+
+        /// <summary>Loads the farm again when another program of the farm has saved it since.</summary>
+        internal static void Refresh()
+        {
+            string folder = Folder;
+            if (folder == null || _loading) return;
+            string path = Path.Combine(folder, FileName);
+            SPFarm farm = SPFarm.Local;
+            lock (_sync)
+            {
+                if (!File.Exists(path) || File.GetLastWriteTimeUtc(path) <= _stamp) return;
+                foreach (SPWebService service in farm.Services.OfType<SPWebService>()) service.WebApplications.Items.Clear();
+                foreach (SPService service in farm.Services.Items) service.JobDefinitions.Items.Clear();
+                farm.FeatureDefinitions.Items.Clear();
+                farm.Solutions.Items.Clear();
+                farm.Properties.Clear();
+                SPChangeLog.Clear();
+                Load(farm);
             }
         }
 
@@ -44,7 +66,7 @@ namespace Microsoft.SharePoint
             string path = Path.Combine(folder, FileName);
             if (!File.Exists(path)) return;
             _loading = true;
-            try { Load(farm, XElement.Load(path)); }
+            try { _stamp = File.GetLastWriteTimeUtc(path); Load(farm, XElement.Load(path)); }
             finally { _loading = false; }
         }
 

@@ -223,6 +223,7 @@ namespace Microsoft.SharePoint
         internal void Save(bool touch, bool newVersion)
         {
             bool isNew = _id == 0;
+            SPEventReceiverRegistry.RaiseBefore(ParentList, this, isNew ? SPEventReceiverType.ItemAdding : SPEventReceiverType.ItemUpdating);
             if (isNew)
             {
                 _id = PendingId != 0 ? PendingId : ParentList.NextItemId;
@@ -269,6 +270,7 @@ namespace Microsoft.SharePoint
 
         public override void Delete()
         {
+            SPEventReceiverRegistry.RaiseBefore(ParentList, this, SPEventReceiverType.ItemDeleting);
             ParentList.AllItems.Remove(this);
             if (File != null) File.InFolder.Files.Items.Remove(File);
             if (Folder != null && Folder.ParentFolder != null) Folder.ParentFolder.SubFolders.Items.Remove(Folder);

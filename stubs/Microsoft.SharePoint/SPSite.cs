@@ -251,6 +251,7 @@ namespace Microsoft.SharePoint.Administration
         /// <summary>The site collection of the farm that holds the URL (longest match), or null.</summary>
         internal static SPSiteStore Find(string url)
         {
+            SPFarmStore.Refresh();
             Uri uri;
             if (!Uri.TryCreate(url, UriKind.Absolute, out uri)) return null;
             SPWebApplication app = SPWebApplication.Lookup(uri);
@@ -262,6 +263,7 @@ namespace Microsoft.SharePoint.Administration
 
         internal static SPSiteStore Find(Guid id)
         {
+            SPFarmStore.Refresh();
             foreach (SPWebService service in SPFarm.Local.Services.OfType<SPWebService>())
                 foreach (SPWebApplication app in service.WebApplications)
                     foreach (SPSite site in app.Sites.Items)
