@@ -40,5 +40,13 @@ namespace Brabefen.Entities
         /// Represents a leaf
         /// </summary>
         Leaf = 32,
+        /// <summary>
+        /// Represents a replication map or map family
+        /// </summary>
+        ReplicationMapEntity = 64,
+        /// <summary>
+        /// Represents a document library
+        /// </summary>
+        DocumentLibrary = 128,
     }
 }

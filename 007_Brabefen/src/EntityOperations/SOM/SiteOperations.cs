@@ -691,7 +691,7 @@ namespace Brabefen.EntityOperations.SOM
                     // settings are copied from it.
                     ReplicatorSiteEntity portalSite = OperationHost.Connection.FetchEntityByURL(null,
                                                                                                 newSite.PortalUrl,
-                                                                                                LogicalContainerType.Site,
+                                                                                                LogicalContainerType.SiteCollection,
                                                                                                 false) as ReplicatorSiteEntity;
                     if (portalSite != null)
                     {

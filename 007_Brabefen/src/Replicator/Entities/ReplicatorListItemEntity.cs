@@ -362,11 +362,11 @@ namespace Brabefen.Replicator.Entities
         {
             if (Type == ListItemEntityType.Item || Type == ListItemEntityType.Discussion)
             {
-                return LogicalContainerType.ItemContainer;
+                return LogicalContainerType.Leaf;
             }
             else
             {
-                return LogicalContainerType.FolderContainer;
+                return LogicalContainerType.Folder;
             }
         }
         }
@@ -496,7 +496,7 @@ namespace Brabefen.Replicator.Entities
             string strElementName = "ListItemEntity";
             // The order of precedence is: the default name, then FolderEntity for folder
             // containers, then any explicit ElementName, which always wins.
-            if (this.LogicalContainerType == LogicalContainerType.FolderContainer)
+            if (this.LogicalContainerType == LogicalContainerType.Folder)
                 strElementName = "FolderEntity";
             if (!string.IsNullOrEmpty(ElementName))
                 strElementName = ElementName;

@@ -62,7 +62,7 @@ namespace Brabefen.Replicator.Entities
 		{
 			get
 			{
-				return LogicalContainerType.Site;
+				return LogicalContainerType.SiteCollection;
 			}
 		}
 

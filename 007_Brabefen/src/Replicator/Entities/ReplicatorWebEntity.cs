@@ -81,7 +81,7 @@ namespace Brabefen.Replicator.Entities
 		{
 			get
 			{
-				return Brabefen.Entities.LogicalContainerType.Web;
+				return Brabefen.Entities.LogicalContainerType.WebSite;
 			}
 		}
 

@@ -51,7 +51,7 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes
 						// original URL saved at capture time.
 						if (noOfParentsToListForLookup == -1)
 						{
-							_fieldWeb = (ReplicatorWebEntity)this.Connection.FetchEntityByURL(fieldSite, _originalWebUrl, LogicalContainerType.web, false);
+							_fieldWeb = (ReplicatorWebEntity)this.Connection.FetchEntityByURL(fieldSite, _originalWebUrl, LogicalContainerType.WebSite, false);
 						}
 						else if(noOfParentsToListForLookup == 0)
 						{
@@ -69,7 +69,7 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes
 								lookupFieldWebUrl = lookupFieldWebUrl.Substring(0,lookupFieldWebUrl.LastIndexOf('/'));
 							}
 
-							_fieldWeb = (ReplicatorWebEntity)this.Connection.FetchEntityByURL(fieldSite, lookupFieldWebUrl, LogicalContainerType.web, false);
+							_fieldWeb = (ReplicatorWebEntity)this.Connection.FetchEntityByURL(fieldSite, lookupFieldWebUrl, LogicalContainerType.WebSite, false);
 						}
 					}
 					else

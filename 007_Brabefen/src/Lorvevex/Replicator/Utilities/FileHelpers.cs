@@ -251,7 +251,7 @@ namespace Lorvevex.Replicator.Utilities
                 // found. Every failure leaves the passed-in Web as the result.
                 if (SourceSiteEntity != null)
                 {
-                    TargetWeb = (ReplicatorWebEntity)ReferencedConnection.FetchEntityByURL(SourceSiteEntity, ServerRelativeLink, LogicalContainerType.Web, false);
+                    TargetWeb = (ReplicatorWebEntity)ReferencedConnection.FetchEntityByURL(SourceSiteEntity, ServerRelativeLink, LogicalContainerType.WebSite, false);
                 }
             }
             catch (Exception ex)

@@ -8,7 +8,6 @@ using System.Linq;
 
 using Lorvevex.Common.Databases;
 using Lorvevex.Common;
-using Lorvevex.Common.Logging;
 using Lorvevex.Replicator;
 
 using System.Runtime.Serialization.Formatters.Binary;

@@ -163,5 +163,13 @@ namespace Brabefen.Replicator.Entities
 
         #endregion
 
+        /// <summary>
+        /// This copy of a classification is held by no database, so there is nothing to delete it
+        /// from; the classifications of a replicator database are deleted through their own class.
+        /// </summary>
+        public void Delete()
+        {
+            throw new NotSupportedException("A detached classification cannot be deleted.");
+        }
     }
 }

@@ -213,6 +213,8 @@ namespace Brabefen.Replicator.Entities
             set { SequenceKey = value; }
         }
 
+        public bool IsAnchorPoint { get; set; }
+
         public int UILocale { get; set; }
 
         public string Url { get; set; }

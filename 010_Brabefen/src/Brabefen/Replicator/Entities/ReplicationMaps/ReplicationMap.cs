@@ -5,7 +5,6 @@ using System.Xml;
 using Newtonsoft.Json;
 using Brabefen.Events.Interfaces.ReplicationMaps;
 using Brabefen.Entities;
-using Brabefen.Replicator.Exceptions;
 using Brabefen.Replicator.Interfaces.ReplicationMaps;
 using Brabefen.Replicator.Utilities.JsonSerialization;
 

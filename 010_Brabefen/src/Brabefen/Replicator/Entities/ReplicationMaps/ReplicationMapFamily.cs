@@ -2,12 +2,9 @@ using System;
 using System.Linq;
 using Brabefen.Entities;
 using Brabefen.Events.Interfaces.ReplicationMaps;
-using Brabefen.Replicator.Exceptions;
 using Brabefen.Replicator.Interfaces;
 using Brabefen.Replicator.Interfaces.ReplicationMaps;
 using System.Xml;
-using Brabefen.Replicator.Interfaces.Metadata;
-using Brabefen.Replicator.Entities.Metadata;
 using Newtonsoft.Json;
 using Brabefen.Replicator.Utilities.JsonSerialization;
 using Newtonsoft.Json.Linq;
@@ -18,7 +15,7 @@ namespace Brabefen.Replicator.Entities.ReplicationMaps
     /// Creation goes through CustomConverter so JSON can populate interface-typed members.
     /// </summary>
     [JsonConverter(typeof(CustomConverter))]
-    public class ReplicationMapFamily : IReplicationMapFamily, IEntity
+    public class ReplicationMapFamily : Interfaces.ReplicationMaps.IReplicationMapFamily, IEntity
     {
         internal const string BRABEFEN_REPLICATOR_NAMESPACE = "urn:Brabefen-Replicator/1";
         internal const string BRABEFEN_REPLICATOR_NAMESPACE_PREFIX = "rep";

@@ -227,7 +227,7 @@ namespace Brabefen.Replicator.Entities.ReplicationMaps
 
         public LogicalContainerType LogicalContainerType
         {
-            get { return LogicalContainerType.None; }
+            get { return LogicalContainerType.Unknown; }
         }
 
         /// <summary>

@@ -3,10 +3,8 @@ namespace Lorvevex.Replicator.Utilities.Databases
     using Microsoft.ApplicationBlocks.Data;
     using Lorvevex.Common.Databases;
     using Brabefen.Connections;
-    using Brabefen.Connections.Replicator;
-    using Brabefen.Replicator;
-    using Brabefen.Replicator.Constants;
-    using Brabefen.Replicator.Data;
+        using Brabefen.Replicator;
+        using Brabefen.Replicator.Data;
     using System;
     using System.Collections;
     using System.Collections.Generic;
@@ -227,7 +225,7 @@ namespace Lorvevex.Replicator.Utilities.Databases
         /// Creates or upgrades the database and returns the version found before any change. If
         /// reading the old version fails, it returns an empty Version.
         /// </summary>
-        public override Version CreateDatabase(Database CopyDatabase, bool Overwrite)
+        public Version CreateDatabase(Database CopyDatabase, bool Overwrite)
         {
             if (GeneralSettings.TraceInfo)
             {

@@ -4,10 +4,8 @@ namespace Lorvevex.Replicator.Utilities.Databases
     using System.Reflection;
     using Lorvevex.Common.Databases;
     using Brabefen.Connections;
-    using Brabefen.Connections.Replicator;
-    using Brabefen.Replicator;
-    using Brabefen.Replicator.Constants;
-    using Brabefen.Replicator.Data;
+        using Brabefen.Replicator;
+        using Brabefen.Replicator.Data;
 
     /// <summary>
     /// Variant of the database with no context connection. UpdateReplicationMapFamily tests for
