@@ -1,0 +1,9 @@
+namespace BootStrapper.ViewModels
+{
+    /// <summary>
+    /// Offline activation screen view model.
+    /// </summary>
+    public class OfflineActivationViewModel : ViewModelBase
+    {
+    }
+}
