@@ -458,7 +458,8 @@ namespace Lorvevex.Replicator.Utilities
                     sb.AppendFormat(",");
                     
 
-                ExecutionTraceSource.TraceInformation(sb.ToString());
+                // TraceEvent rather than TraceInformation, which Mono's System.dll turns into a no-op.
+                ExecutionTraceSource.TraceEvent(TraceEventType.Information, 0, sb.ToString());
 
             }
             catch { }
