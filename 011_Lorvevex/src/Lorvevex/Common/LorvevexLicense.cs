@@ -30,6 +30,7 @@ namespace Lorvevex.Common
 {
     using Lorvevex.Replicator;
     using Replicator = Lorvevex.Replicator.Replicator;
+    using Server = Brabefen.Licensing.LicenseServer.Server;
 
     [Serializable]
     public abstract class LorvevexLicense : IDisposable
