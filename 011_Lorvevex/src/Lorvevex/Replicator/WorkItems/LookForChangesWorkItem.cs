@@ -16,7 +16,7 @@ namespace Lorvevex.Replicator.WorkItems
 
         }
 
-        public LookForChangesWorkItem(Brabefen.Replicator.WorkItems.WorkList ParentWorkList)
+        public LookForChangesWorkItem(WorkList ParentWorkList)
             : base(ParentWorkList)
         {
 
