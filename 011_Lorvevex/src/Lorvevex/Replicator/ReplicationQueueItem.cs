@@ -22,7 +22,7 @@ using Brabefen.Replicator.XmlSerialization.XmlMinimal;
 using Microsoft.SharePoint;
 using Microsoft.RDC;
 using Microsoft.Win32;
-using ICSharpCode.SharpZipLib.Checksums;
+using ICSharpCode.SharpZipLib.Checksum;
 using ICSharpCode.SharpZipLib.Zip;
 using ICSharpCode.SharpZipLib.Core;
 using Lorvevex.Replicator.Data;

@@ -15,7 +15,7 @@ namespace Lorvevex.Replicator
     using System.Web.Services.Protocols;
     using System.Xml;
 
-    using ICSharpCode.SharpZipLib.Checksums;
+    using ICSharpCode.SharpZipLib.Checksum;
 
     using Brabefen.Connections;
     using Brabefen.Diagnostics;

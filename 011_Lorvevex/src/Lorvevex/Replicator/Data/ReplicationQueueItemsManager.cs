@@ -14,7 +14,7 @@ using Brabefen.Replicator;
 using Brabefen.Utilities;
 using System.Reflection;
 using System.Runtime.Serialization;
-using Microsoft.Practices.Unity;
+using Unity;
 using Lorvevex.HOB.Common.DataStore.Helpers;
 using Lorvevex.HOB.Common.DataStore.Interfaces;
 using Lorvevex.Replicator.Data;

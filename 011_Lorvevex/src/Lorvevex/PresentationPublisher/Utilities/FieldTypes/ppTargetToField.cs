@@ -1,7 +1,7 @@
 using System;
 using System.Collections;
 using Microsoft.SharePoint;
-using Microsoft.Practices.Unity;
+using Unity;
 using Brabefen.Connections;
 using Brabefen.EntityOperations.SOM.FieldTypes;
 using Brabefen.Replicator;
