@@ -35,6 +35,8 @@ namespace Lorvevex.Common
         Legacy,
         AllowGenerationLegacyPackages,
         AllowDatabaseHooksMode,
-        AllowO365Connection
+        AllowO365Connection,
+        SoftlockFeature,
+        EncryptionOption
     }
 }

@@ -153,11 +153,11 @@ namespace Lorvevex.Replicator
                     // An inbound item that still has a conflict is kept so the conflict can be
                     // dealt with; outbound items and items with direction All are removed either
                     // way.
-                    if (ri.ReplicationDirection == ReplicationDirection.Outbound || ri.ReplicationDirection == ReplicationDirection.All || !ri.ContainsConflict)
+                    if (ri.ReplicationDirection == ReplicationDirection.Outbound || ri.ReplicationDirection == ReplicationDirection.Both || !ri.ContainsConflict)
                     {
                         // Passing All removes matching items in every direction, not only those
                         // whose own direction is All.
-                        if (ri.ReplicationDirection == Direction || Direction == ReplicationDirection.All)
+                        if (ri.ReplicationDirection == Direction || Direction == ReplicationDirection.Both)
                         {
                             try
                             {
@@ -181,7 +181,7 @@ namespace Lorvevex.Replicator
         /// </summary>
         public override void ClearCompletedPackages()
         {
-            this.ClearCompletedPackages(ReplicationDirection.All);
+            this.ClearCompletedPackages(ReplicationDirection.Both);
         }
 
         /// <summary>
@@ -196,9 +196,9 @@ namespace Lorvevex.Replicator
                 // conflict and direction rules as ClearCompletedPackages.
                 if (ri.Status == ReplicationQueueItemStatus.Error || ri.Status == ReplicationQueueItemStatus.Completed || ri.Status == ReplicationQueueItemStatus.ErrorOnRemote)
                 {
-                    if (ri.ReplicationDirection == ReplicationDirection.Outbound || ri.ReplicationDirection == ReplicationDirection.All || !ri.ContainsConflict)
+                    if (ri.ReplicationDirection == ReplicationDirection.Outbound || ri.ReplicationDirection == ReplicationDirection.Both || !ri.ContainsConflict)
                     {
-                        if (ri.ReplicationDirection == Direction || Direction == ReplicationDirection.All)
+                        if (ri.ReplicationDirection == Direction || Direction == ReplicationDirection.Both)
                         {
                             try
                             {
@@ -217,7 +217,7 @@ namespace Lorvevex.Replicator
         public override void ClearErrorPackages()
         {
             // Also removes completed items, not only those in error.
-            this.ClearCompletedAndErrorPackages(ReplicationDirection.All);
+            this.ClearCompletedAndErrorPackages(ReplicationDirection.Both);
         }
 
         /// <summary>

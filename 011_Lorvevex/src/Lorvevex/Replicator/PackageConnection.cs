@@ -358,9 +358,9 @@ namespace Lorvevex.Replicator
                             case SharePointMajorVersion.WSS3:
                                 subDir = "WSS30";
                                 break;
-                            case SharePointMajorVersion.MOSS2010:
-                            case SharePointMajorVersion.MOSS2013:
-                            case SharePointMajorVersion.MOSS_SPO:
+                            case SharePointMajorVersion.WSS4:
+                            case SharePointMajorVersion.MSF15:
+                            case SharePointMajorVersion.WSS16:
                                 subDir = "WSS40";
                                 break;
                         }

@@ -211,7 +211,7 @@ namespace Lorvevex.Replicator
             try
             {
                 // Check that the License feature is enabled
-                if (web.Replicator.License.IsEnabledFeature(Lorvevex.Common.LicenseFeatureType.SitesContentTypesAndLists))
+                if (web.Replicator.License.IsEnabledFeature(Lorvevex.Common.LicenseFeatureType.SharepointLookAndFeelSupport))
                 {
                     try
                     {
@@ -321,7 +321,7 @@ namespace Lorvevex.Replicator
                     {
                         // Do nothing, we will allow the replicator to continue with the other Site collections.
                     }
-                }   //if (web.Replicator.License.IsEnabledFeature(Lorvevex.Common.LicenseFeatureType.SitesContentTypesAndLists))
+                }   //if (web.Replicator.License.IsEnabledFeature(Lorvevex.Common.LicenseFeatureType.SharepointLookAndFeelSupport))
             }
             catch
             {

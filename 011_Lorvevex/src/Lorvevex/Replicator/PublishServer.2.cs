@@ -591,7 +591,7 @@ namespace Lorvevex.Replicator
             get
             {
                 // Returns false whenever the licence lacks the feature, whatever value is stored.
-                if (!this.Replicator.License.IsEnabledFeature(LicenseFeatureType.ExplorerReplicationLayout))
+                if (!this.Replicator.License.IsEnabledFeature(LicenseFeatureType.AllowUserRemapping))
                 {
                     return false;
                 }
@@ -912,8 +912,8 @@ namespace Lorvevex.Replicator
                     GeneralSettings.TraceExecution("PublishServer::CleanUp", "CleanupThrseshold", now.ToString());
                 }
 
-                this.clearCompletedPackages(now, ReplicationDirection.Export, CleanupSize);
-                this.clearCompletedPackages(now, ReplicationDirection.Import, CleanupSize);
+                this.clearCompletedPackages(now, ReplicationDirection.Outbound, CleanupSize);
+                this.clearCompletedPackages(now, ReplicationDirection.Inbound, CleanupSize);
             }
 
             this.ClearCancelledAndDeletedPackages(false, CancelTheshold);

@@ -450,7 +450,7 @@ namespace Lorvevex.Replicator
             string ReportText = string.Empty;
             // Without the ReplicatedEventsLogging license this returns an empty string. An empty
             // result set also gives an empty string.
-            if (this.Replicator.License.IsEnabledFeature(Lorvevex.Common.LicenseFeatureType.ReplicatedEventsLogging))
+            if (this.Replicator.License.IsEnabledFeature(Lorvevex.Common.LicenseFeatureType.AllowEventAuditTracking))
             {
                 using (_DAL)
                 {
@@ -505,7 +505,7 @@ namespace Lorvevex.Replicator
         /// </summary>
         public void PurgeReplicatedEvents()
         {
-            bool ArchiveEventLogLicensed = this.Replicator.License.IsEnabledFeature(Lorvevex.Common.LicenseFeatureType.ArchiveEventLogging);
+            bool ArchiveEventLogLicensed = this.Replicator.License.IsEnabledFeature(Lorvevex.Common.LicenseFeatureType.ArchiveSettings);
             // Archiving runs only when the feature is licensed and an archive type is configured;
             // otherwise events are purged with no copy kept. Any interval type other than
             // HistoryDays or NumberOfLogs purges nothing.

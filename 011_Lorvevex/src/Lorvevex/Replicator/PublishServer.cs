@@ -127,7 +127,7 @@ namespace Lorvevex.Replicator
             string type = row.TypeName;
 			if( string.IsNullOrEmpty(type) )
 			{
-				if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.SharePoint2007)
+				if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.WSS30)
 				{
 					type = PUBLISHSERVER_WSS30_TYPE_NAME;
 				}
@@ -140,7 +140,7 @@ namespace Lorvevex.Replicator
 			string assembly = row.AssemblyName;
 			if(string.IsNullOrEmpty(assembly))
 			{
-				if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.SharePoint2007)
+				if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.WSS30)
 				{
 					assembly = PUBLISHSERVER_WSS30_ASSEMBLY_NAME;
 				}
@@ -1104,7 +1104,7 @@ namespace Lorvevex.Replicator
 				// the SharePoint version default, which marks the row changed.
 				if( string.IsNullOrEmpty(Row.TypeName))
 				{
-					if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.SharePoint2007)
+					if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.WSS30)
 					{
 						Row.TypeName = PUBLISHSERVER_WSS30_TYPE_NAME;
 					}
@@ -1127,7 +1127,7 @@ namespace Lorvevex.Replicator
 			{
 				if( string.IsNullOrEmpty(Row.AssemblyName))
 				{
-					if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.SharePoint2007)
+					if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.WSS30)
 					{
 						Row.AssemblyName = PUBLISHSERVER_WSS30_ASSEMBLY_NAME;
 					}

@@ -126,7 +126,7 @@ namespace Lorvevex.Replicator
 		{
 			// SharePoint 2007 gets the WSS 3.0 handler type and assembly; every other version gets
 			// the WSS 4.0 ones.
-			bool isSharePoint2007 = WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.V12;
+			bool isSharePoint2007 = WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.WSS30;
 
 			var typeName = isSharePoint2007 ? PublishServer.PUBLISHSERVER_WSS30_TYPE_NAME : PublishServer.PUBLISHSERVER_WSS40_TYPE_NAME;
 			var assemblyName = isSharePoint2007 ? PublishServer.PUBLISHSERVER_WSS30_ASSEMBLY_NAME : PublishServer.PUBLISHSERVER_WSS40_ASSEMBLY_NAME;

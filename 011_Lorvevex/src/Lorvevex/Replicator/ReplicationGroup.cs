@@ -97,7 +97,7 @@ namespace Lorvevex.Replicator
                 try
                 {
                     // If the licence check throws, the feature counts as enabled.
-                    enabled = this.Replicator.License.IsEnabledFeature(Common.LicenseFeatureType.CustomConnectionBinding);
+                    enabled = this.Replicator.License.IsEnabledFeature(Common.LicenseFeatureType.AllowCustomSiteBinding);
                 }
                 catch { }
 
@@ -109,7 +109,7 @@ namespace Lorvevex.Replicator
                 bool enabled = true;
                 try
                 {
-                    enabled = this.Replicator.License.IsEnabledFeature(Common.LicenseFeatureType.CustomConnectionBinding);
+                    enabled = this.Replicator.License.IsEnabledFeature(Common.LicenseFeatureType.AllowCustomSiteBinding);
                 }
                 catch { }
                 // Without the licence the setting is forced to false whatever value was given.

@@ -2653,7 +2653,7 @@ namespace Lorvevex.Replicator
                                                                                Event.EventID);
                                             if (prevEventStatus == EventStatus.UnappliedIgnoreConflict)
                                                 _conflictCount--;
-                                            if (Event.Status == EventStatus.Transferred || Event.Status == EventStatus.Packaged || Event.Status == EventStatus.Unknown)
+                                            if (Event.Status == EventStatus.Transferred || Event.Status == EventStatus.Packaged || Event.Status == EventStatus.Unapplied)
                                             {
 	                                            Event.MarkApplied();
                                             }

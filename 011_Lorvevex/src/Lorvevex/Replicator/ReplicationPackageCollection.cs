@@ -454,7 +454,7 @@ namespace Lorvevex.Replicator
             // Records a pulled package that failed as already COMPLETED with Error status, with no
             // classification, no event location id and an event count of -1; it is never
             // sequence-checked.
-            return Add(PublishServer, PackageID, ReplicationDirection.Pull, -1, Brabefen.Replicator.Interfaces.PackageState.COMPLETED, Brabefen.Replicator.Interfaces.PackageStatus.Error, null, false,
+            return Add(PublishServer, PackageID, ReplicationDirection.Inbound, -1, Brabefen.Replicator.Interfaces.PackageState.COMPLETED, Brabefen.Replicator.Interfaces.PackageStatus.Error, null, false,
                 null, false, null, Guid.Empty, Guid.Empty, Guid.Empty, OriginalVirtualServerId, SequenceKey, SequenceNumber, Guid.Empty, long.MinValue, Guid.Empty, Guid.Empty, Guid.Empty,
                 string.Empty, string.Empty, ReplicationMap.ReplicationMapType.WebApplication, (ReplicatorDatabase)this.Replicator.ReplicatorConnection.ReplicatorConfigDatabase, Guid.Empty, false, false, -1);
         }

@@ -33,7 +33,7 @@ namespace Lorvevex.Replicator
 
         private ReplicationQueueItemsDS _dsReplicationQueueItems = null;
         private Guid _webID = Guid.Empty;
-        private ReplicationDirection _replicationDirectionFilter = ReplicationDirection.BothDirections;
+        private ReplicationDirection _replicationDirectionFilter = ReplicationDirection.Both;
         private bool _includeConflicts = false;
         private bool _onlyConflicts = false;
         private ReplicationQueueItemStatus _status;
@@ -809,7 +809,7 @@ namespace Lorvevex.Replicator
             {
                 if (queueItem.Status == ReplicationQueueItemStatus.Error)
                 {
-                    if (queueItem.ReplicationDirection == Direction || Direction == ReplicationDirection.BothDirections)
+                    if (queueItem.ReplicationDirection == Direction || Direction == ReplicationDirection.Both)
                     {
                         queueItem.Restart(true, true);
                     }
@@ -828,9 +828,9 @@ namespace Lorvevex.Replicator
                 {
                     // An inbound item with a conflict is kept. Outbound and two-way items are
                     // removed whatever their conflict flag.
-                    if (queueItem.ReplicationDirection == ReplicationDirection.Outbound || queueItem.ReplicationDirection == ReplicationDirection.BothDirections || !queueItem.ContainsConflict)
+                    if (queueItem.ReplicationDirection == ReplicationDirection.Outbound || queueItem.ReplicationDirection == ReplicationDirection.Both || !queueItem.ContainsConflict)
                     {
-                        if (queueItem.ReplicationDirection == Direction || Direction == ReplicationDirection.BothDirections)
+                        if (queueItem.ReplicationDirection == Direction || Direction == ReplicationDirection.Both)
                         {
                             try
                             {
@@ -850,7 +850,7 @@ namespace Lorvevex.Replicator
         /// </summary>
         public virtual void ClearCompletedPackages()
         {
-            ClearCompletedPackages(ReplicationDirection.BothDirections);
+            ClearCompletedPackages(ReplicationDirection.Both);
         }
 
         /// <summary>
@@ -864,9 +864,9 @@ namespace Lorvevex.Replicator
                 if (queueItem.Status == ReplicationQueueItemStatus.Error || queueItem.Status == ReplicationQueueItemStatus.Completed || queueItem.Status == ReplicationQueueItemStatus.ErrorOnRemote)
                 {
                     //We should never delete a queue item if it has a conflict unless is inbound
-                    if (queueItem.ReplicationDirection == ReplicationDirection.Outbound || queueItem.ReplicationDirection == ReplicationDirection.BothDirections || !queueItem.ContainsConflict)
+                    if (queueItem.ReplicationDirection == ReplicationDirection.Outbound || queueItem.ReplicationDirection == ReplicationDirection.Both || !queueItem.ContainsConflict)
                     {
-                        if (queueItem.ReplicationDirection == Direction || Direction == ReplicationDirection.BothDirections)
+                        if (queueItem.ReplicationDirection == Direction || Direction == ReplicationDirection.Both)
                         {
                             try
                             {
@@ -885,7 +885,7 @@ namespace Lorvevex.Replicator
         public virtual void ClearErrorPackages()
         {
             // Despite its name, this also clears completed packages in both directions.
-            ClearCompletedAndErrorPackages(ReplicationDirection.BothDirections);
+            ClearCompletedAndErrorPackages(ReplicationDirection.Both);
         }
 
         /// <summary>
@@ -895,7 +895,7 @@ namespace Lorvevex.Replicator
         {
             foreach (ReplicationQueueItem queueItem in this)
             {
-                if (queueItem.ReplicationDirection == Direction || Direction == ReplicationDirection.BothDirections)
+                if (queueItem.ReplicationDirection == Direction || Direction == ReplicationDirection.Both)
                 {
                     try
                     {
@@ -914,7 +914,7 @@ namespace Lorvevex.Replicator
         /// </summary>
         public override void Clear()
         {
-            Clear(ReplicationDirection.BothDirections);
+            Clear(ReplicationDirection.Both);
         }
 
         #endregion

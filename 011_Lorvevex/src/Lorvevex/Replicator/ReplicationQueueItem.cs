@@ -378,7 +378,7 @@ namespace Lorvevex.Replicator
                     && (Server.ServerReplicationMode == ReplicationMode.FirewalledSender
                         || (Server.ServerReplicationMode != ReplicationMode.FirewalledSender
                             && Server.ServerReplicationMode != ReplicationMode.FirewalledReceiver
-                            && ReplicationDirection == ReplicationDirection.InBound));
+                            && ReplicationDirection == ReplicationDirection.Inbound));
             }
         }
 
@@ -427,7 +427,7 @@ namespace Lorvevex.Replicator
             get
             {
                 string location = string.Empty;
-                if (ReplicationDirection == ReplicationDirection.InBound)
+                if (ReplicationDirection == ReplicationDirection.Inbound)
                 {
                     location = PackageFolder;
                 }
@@ -737,11 +737,11 @@ namespace Lorvevex.Replicator
             ReplicationQueueItem item = null;
             ReplicationDirection direction = (ReplicationDirection)Row.ReplicationDirection;
 
-            if (direction == ReplicationDirection.OutBound)
+            if (direction == ReplicationDirection.Outbound)
             {
                 item = new OutboundReplicationQueueItem(ParentCollection, Row, bNewDSRow);
             }
-            else if (direction == ReplicationDirection.InBound)
+            else if (direction == ReplicationDirection.Inbound)
             {
                 if (ReadyToApplyOnly)
                     item = new InboundReadyToApplyQueueItem(ForceProcessAllowed, ParentCollection, Row, bNewDSRow);
@@ -1478,7 +1478,7 @@ namespace Lorvevex.Replicator
             }
             catch { }
 
-            if (LogicalDirection == ReplicationDirection.OutBound && !ReplicationPackage.Adaptive)
+            if (LogicalDirection == ReplicationDirection.Outbound && !ReplicationPackage.Adaptive)
             {
                 try
                 {
@@ -1511,7 +1511,7 @@ namespace Lorvevex.Replicator
             }
             catch { }
 
-            if (LogicalDirection == ReplicationDirection.OutBound && !ReplicationPackage.Adaptive)
+            if (LogicalDirection == ReplicationDirection.Outbound && !ReplicationPackage.Adaptive)
             {
                 try
                 {
@@ -1707,7 +1707,7 @@ namespace Lorvevex.Replicator
                 Row.RetryCount++;
                 Update();
 
-                if ((RetryCount % Server.MaxRetryCountBeforePause) == 0 && LogicalDirection == ReplicationDirection.InBound && PauseServerIfNeeded)
+                if ((RetryCount % Server.MaxRetryCountBeforePause) == 0 && LogicalDirection == ReplicationDirection.Inbound && PauseServerIfNeeded)
                 {
                     Server.PauseServer();
                     // Force recreation of this server
@@ -1767,7 +1767,7 @@ namespace Lorvevex.Replicator
                         Row.FileName = ID.ToString();
                 }
                 string statusMessage = string.Empty;
-                if (LogicalDirection == ReplicationDirection.InBound)
+                if (LogicalDirection == ReplicationDirection.Inbound)
                 {
                     try { statusMessage = ReplicationPackage.NeededDataState.ToString(); }
                     catch { statusMessage = PackageDataState.NoDataRequired.ToString(); }
@@ -1778,7 +1778,7 @@ namespace Lorvevex.Replicator
                     if (Server.ServerReplicationMode != ReplicationMode.FirewalledReceiver)
                         Row.State = (short)ReplicationQueueItemState.Archived;
                     setFileCRC(FileCRC);
-                    if (ReplicationDirection == ReplicationDirection.InBound)
+                    if (ReplicationDirection == ReplicationDirection.Inbound)
                     {
                         if (Server.ServerReplicationMode == ReplicationMode.FirewalledReceiver)
                             Row.Status = (short)ReplicationQueueItemStatus.Waiting;
@@ -1897,7 +1897,7 @@ namespace Lorvevex.Replicator
                 Row.State = (short)ReplicationQueueItemState.Waiting;
                 setStatusMessage(StatusMessage);
 
-                if (LogicalDirection == ReplicationDirection.InBound && ReplicationPackage.Adaptive)
+                if (LogicalDirection == ReplicationDirection.Inbound && ReplicationPackage.Adaptive)
                 {
                     Server = PublishServer.Servers.AdaptiveServer;
                 }
@@ -1915,7 +1915,7 @@ namespace Lorvevex.Replicator
 
             if (Row.Status == (short)ReplicationQueueItemStatus.Completed)
             {
-                Row.ReplicationDirection = (short)ReplicationDirection.InBound;
+                Row.ReplicationDirection = (short)ReplicationDirection.Inbound;
                 Row.State = (short)ReplicationQueueItemState.Archived;
                 Priority = QueueItemPriority.High;
                 Row.Status = (short)ReplicationQueueItemStatus.Normal;
@@ -2036,7 +2036,7 @@ namespace Lorvevex.Replicator
             if (!FailIfError && (RetryCount <= Server.MaxRetryCount || Server.MaxRetryCount == INFINITERETRYCOUNT))
             {
                 setStatusMessage(ResourceText.GetString("RETRY_COUNT_ERR_DLING_PACKAGE", RetryCount, Error));
-                if (Server.ServerReplicationMode == ReplicationMode.FirewalledSender && LogicalDirection == ReplicationDirection.OutBound)
+                if (Server.ServerReplicationMode == ReplicationMode.FirewalledSender && LogicalDirection == ReplicationDirection.Outbound)
                     Row.State = (short)ReplicationQueueItemState.ReadyForTransfer;
                 else
                     Row.State = (short)ReplicationQueueItemState.Archived;
@@ -2045,7 +2045,7 @@ namespace Lorvevex.Replicator
                 Row.RetryCount++;
                 Update();
 
-                if ((RetryCount % Server.MaxRetryCountBeforePause) == 0 && LogicalDirection == ReplicationDirection.InBound)
+                if ((RetryCount % Server.MaxRetryCountBeforePause) == 0 && LogicalDirection == ReplicationDirection.Inbound)
                 {
                     Server.PauseServer();
                     // Force recreation of this server
@@ -2138,7 +2138,7 @@ namespace Lorvevex.Replicator
                 }
                 else
                 {
-                    if (ReplicationDirection == ReplicationDirection.OutBound)
+                    if (ReplicationDirection == ReplicationDirection.Outbound)
                         Row.Status = (short)ReplicationQueueItemStatus.Completed;
                     else
                         Row.Status = (short)ReplicationQueueItemStatus.Normal;
@@ -2166,9 +2166,9 @@ namespace Lorvevex.Replicator
                         Brabefen.Replicator.ReplicatorException.LogErrorException(ex);
                     }
 
-                    if (LogicalDirection == ReplicationDirection.InBound && ReplicationDirection == ReplicationDirection.OutBound)
+                    if (LogicalDirection == ReplicationDirection.Inbound && ReplicationDirection == ReplicationDirection.Outbound)
                     {
-                        ReplicationDirection = ReplicationDirection.InBound;
+                        ReplicationDirection = ReplicationDirection.Inbound;
                         Priority = QueueItemPriority.Normal;
                         MarkWaitingForData(string.Empty, true);
                     }
@@ -2205,7 +2205,7 @@ namespace Lorvevex.Replicator
             Row.State = (short)ReplicationQueueItemState.ApplyingPackage;
             setStatusMessage(string.Empty);
 
-            if (ReplicationDirection == ReplicationDirection.InBound)
+            if (ReplicationDirection == ReplicationDirection.Inbound)
             {
                 ReplicationPackage.MarkPackageApplying();
             }
@@ -2294,7 +2294,7 @@ namespace Lorvevex.Replicator
 
                 Row.EventCount = ReplicationPackage.EventCount;
 
-                if (ReplicationDirection == ReplicationDirection.InBound)
+                if (ReplicationDirection == ReplicationDirection.Inbound)
                 {
                     Row.Status = (short)ReplicationQueueItemStatus.Error;
                 }
@@ -2492,7 +2492,7 @@ namespace Lorvevex.Replicator
                             ReplicationPackage.MarkPackageAttentionNeeded(false, true);
                         }
                     }
-                    if (LogicalDirection == ReplicationDirection.OutBound
+                    if (LogicalDirection == ReplicationDirection.Outbound
                         && PackageInfo.State == ReplicationQueueItemState.WaitingForDataBlocks)
                     {
                         MarkRetrieveDataBlocks(PackageInfo.StatusMessage, PackageInfo.FileCRC);
@@ -2529,7 +2529,7 @@ namespace Lorvevex.Replicator
                 catch (Exception ex)
                 {
                     MarkWaitingForServer(ex.Message);
-                    ReplicationPackage.logHistoryEvent(PackageHistoryEvent.EventType.WaitingForTransfer, PackageStatus.Error, ex.Message, ReplicationPackage.NeededDataStateForDirection(ReplicationDirection.OutBound), Server);
+                    ReplicationPackage.logHistoryEvent(PackageHistoryEvent.EventType.WaitingForTransfer, PackageStatus.Error, ex.Message, ReplicationPackage.NeededDataStateForDirection(ReplicationDirection.Outbound), Server);
                 }
             }
             else

@@ -93,7 +93,7 @@ namespace Lorvevex.Replicator
             // Any major version other than WSS v3 is treated as using the V4 service names. Only
             // WSS v3 falls through to the older SPAdmin and SPTimerV3 names, so a newer version
             // needs no branch of its own unless its service names change.
-            if (WSSVersionHelper.GetMajorVersion != WSSVersionHelper.SharePointVersion.WSSv30)
+            if (WSSVersionHelper.GetMajorVersion != WSSVersionHelper.SharePointVersion.WSS30)
             {
                 strAdmin = "SPAdminV4";
                 strTimer = "SPTimerV4";

@@ -102,7 +102,7 @@ namespace Lorvevex.Replicator
 
 			// SharePoint 2007 farms read a separate embedded manifest; every other version uses
 			// the default file.
-			if (WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.SharePoint2007)
+			if (WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.WSS30)
 				manifestFileName = REP_KPI_DEFAULT_SETTINGS_FILE_NAME_WSS30;
 
 			string path = REP_KPI_DEFAULT_SETTINGS_FILE_EMBED + manifestFileName;

@@ -85,11 +85,11 @@ namespace Lorvevex.Replicator
             {
                 // WSS3 maps to "WSS30" and WSS4 to "WSS40". Every other version, including newer
                 // ones, maps to "MSF15".
-                if (WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.WSS3)
+                if (WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.WSS30)
                 {
                     return "WSS30";
                 }
-                else if (WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.WSS4)
+                else if (WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.MSF40)
                 {
                     return "WSS40";
                 }
@@ -312,7 +312,7 @@ namespace Lorvevex.Replicator
 
                     // The UI solution is handled only on versions after WSS3, following the same
                     // retract, delete, add and deploy order as the main solution.
-                    if (WSSVersionHelper.GetMajorVersion != WSSVersionHelper.SharePointVersion.WSS3)
+                    if (WSSVersionHelper.GetMajorVersion != WSSVersionHelper.SharePointVersion.WSS30)
                     {
                         solution = farm.Solutions[SolutionIds.MainWebAppUI];
                         if (solution != null)

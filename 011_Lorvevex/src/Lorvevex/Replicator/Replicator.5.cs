@@ -47,14 +47,14 @@ namespace Lorvevex.Replicator
                 bool solutionsExist = (solution != null && admin != null);
 
                 // Versions other than WSS3 have a third solution
-                if (WSSVersionHelper.GetMajorVersion != WSSVersionHelper.SharePointVersion.WSS3)
+                if (WSSVersionHelper.GetMajorVersion != WSSVersionHelper.SharePointVersion.WSS30)
                 {
                     SPSolution solutionUI = farm.Solutions[SolutionIds.MainWebAppUI];
                     solutionsExist = solutionsExist && solutionUI != null;
                 }
                 // From WSS5 onward, one more solution must be present, on top of the UI solution
                 // required for every version other than WSS3.
-                if (WSSVersionHelper.GetMajorVersion >= WSSVersionHelper.SharePointVersion.WSS5)
+                if (WSSVersionHelper.GetMajorVersion >= WSSVersionHelper.SharePointVersion.MSF15)
                 {
                     SPSolution tornenorSolution = farm.Solutions[SolutionIds.TornenorSolution];
                     solutionsExist = solutionsExist && tornenorSolution != null;

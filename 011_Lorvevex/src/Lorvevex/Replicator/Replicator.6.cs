@@ -890,7 +890,7 @@ namespace Lorvevex.Replicator
 			{
                 string restoreFile = REP_KPI_DEFAULT_SETTINGS_FILE_NAME;
                 // On SharePointOne the WSS 3.0 defaults file is used instead of the standard one.
-                if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion == Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.SharePointOne)
+                if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion == Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.WSS30)
                     restoreFile = REP_KPI_DEFAULT_SETTINGS_FILE_NAME_WSS30;
                 string path = InstallPath + restoreFile;
 				FileInfo fileInfo = new FileInfo(path);

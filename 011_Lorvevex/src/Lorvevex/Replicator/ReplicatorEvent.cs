@@ -193,7 +193,7 @@ namespace Lorvevex.Replicator
 					if (this.EventGroupID == EventGroupIds.WorkFlowEvents)
 					{
 						// WI Event
-						if ((!this.Replicator.License.IsEnabledFeature(LicenseFeatureType.WorkflowEvents)) && 
+						if ((!this.Replicator.License.IsEnabledFeature(LicenseFeatureType.SharepointWorkflowSupport)) && 
 							((this.EventID >= WorkflowEventsFirstId && this.EventID <= WorkflowEventsLastId) || 
 						    (this.EventID >= WorkflowItemEventsFirstId && this.EventID <= WorkflowItemEventsLastId))) 
 						{
@@ -206,7 +206,7 @@ namespace Lorvevex.Replicator
 						if (this.EventID >= PublishingEventsFirstId && 
 							this.EventID <= PublishingEventsLastId) 
 						{
-							if (!this.Replicator.License.IsEnabledFeature(LicenseFeatureType.PublishingEvents))
+							if (!this.Replicator.License.IsEnabledFeature(LicenseFeatureType.SharepointLookAndFeelSupport))
 							{
 								_licensed = false;
 								_licenseErrorMessage = ResourceText.GetString(ResourceText.IDs.ERR_PP_NOT_LICENSED);

@@ -712,7 +712,7 @@ namespace Lorvevex.Replicator
 
                     // Hooks are extended only for enabled servers, only when the caller asks, and
                     // only with the AutomationSynchronization license feature.
-                    if (this.Enabled && UpgradeHooks && this.Replicator.License.IsEnabledFeature(LicenseFeatureType.AutomationSynchronization))
+                    if (this.Enabled && UpgradeHooks && this.Replicator.License.IsEnabledFeature(LicenseFeatureType.AllowDatabaseHooksMode))
                     {
                         extendContentDB(ForceUpgradeHooks, WSSContentDatabase, replicatorDB);
                     }
@@ -1099,7 +1099,7 @@ namespace Lorvevex.Replicator
 
             // Extending also needs the AutomationSynchronization license. Otherwise the database
             // is returned without hooks.
-            if (ExtendContentDatabase == true && this.Replicator.License.IsEnabledFeature(LicenseFeatureType.AutomationSynchronization))
+            if (ExtendContentDatabase == true && this.Replicator.License.IsEnabledFeature(LicenseFeatureType.AllowDatabaseHooksMode))
             {
                 // Update the current database (from InstallToAllWSSDBs).
                 extendContentDB(ForceExtend, ReplicatorDB.ContentDatabase, ReplicatorDB);

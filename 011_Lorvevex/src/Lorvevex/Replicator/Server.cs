@@ -209,7 +209,7 @@ namespace Lorvevex.Replicator
                     );
 
                     bool EnterpriseFeature = Replicator.License.EnterpriseLicense
-                        && Replicator.License.IsEnabledFeature(LicenseFeatureType.Workflow);
+                        && Replicator.License.IsEnabledFeature(LicenseFeatureType.EnterpriseMonitoring);
 
                     if (Replicator.IsAdminFarm && EnterpriseFeature && !IsSameFarm) {
                         Replicator.AdministrativeFarmSettings.QueueAdminFarmEvent(this.ServerID.ToString());
@@ -571,7 +571,7 @@ namespace Lorvevex.Replicator
                 {
                     if (_replicationQueue == null)
                     {
-                        _replicationQueue = new ReplicationQueue(parentCollection.Replicator, parentDatabaseCollection.ReplicatorDatabase, this, System.Guid.Empty, ReplicationDirection.None);
+                        _replicationQueue = new ReplicationQueue(parentCollection.Replicator, parentDatabaseCollection.ReplicatorDatabase, this, System.Guid.Empty, ReplicationDirection.Both);
                     }
                     return _replicationQueue;
                 }
@@ -675,7 +675,7 @@ namespace Lorvevex.Replicator
                 {
                     if (_outboundAwaitingStateReplicationQueue == null)
                     {
-                        _outboundAwaitingStateReplicationQueue = new OutboundAwaitingStateReplicationQueue(parentCollection.Replicator, parentDatabaseCollection.ReplicatorDatabase, this, System.Guid.Empty, ReplicationDirection.OutBound);
+                        _outboundAwaitingStateReplicationQueue = new OutboundAwaitingStateReplicationQueue(parentCollection.Replicator, parentDatabaseCollection.ReplicatorDatabase, this, System.Guid.Empty, ReplicationDirection.Outbound);
                         _outboundAwaitingStateReplicationQueue.Refresh();
                     }
                     return _outboundAwaitingStateReplicationQueue;
@@ -2050,12 +2050,12 @@ namespace Lorvevex.Replicator
                             EMail.Subject = ResourceText.GetString("REP_CONFLICT", webUrl);
                             string urlAccept = string.Empty;
                             string urlReject = string.Empty;
-                            if (WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.WSS3)
+                            if (WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.WSS30)
                             {
                                 urlAccept = ResourceText.GetString("CONFLICT_ACCEPT_URL_WSS30", webUrl, Event.ReplicationPackage.CurrentPackageConnection.QueueItem.ID, Event.EventID);
                                 urlReject = ResourceText.GetString("CONFLICT_REJECT_URL_WSS30", webUrl, Event.ReplicationPackage.CurrentPackageConnection.QueueItem.ID, Event.EventID);
                             }
-                            else if (WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.WSS4)
+                            else if (WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.MSF40)
                             {
 	                                urlAccept = ResourceText.GetString("CONFLICT_ACCEPT_URL_WSS40", webUrl, Event.ReplicationPackage.CurrentPackageConnection.QueueItem.ID, Event.EventID);
 	                                urlReject = ResourceText.GetString("CONFLICT_REJECT_URL_WSS40", webUrl, Event.ReplicationPackage.CurrentPackageConnection.QueueItem.ID, Event.EventID);
@@ -2315,7 +2315,7 @@ namespace Lorvevex.Replicator
                 ReplicationQueueItem QueueItem = null;
                 switch (pi.Direction)
                 {
-                    case ReplicationDirection.OutBound:
+                    case ReplicationDirection.Outbound:
                         IReplicationPackage package = null;
                         PackageConnection myPackageConnection = null;
 

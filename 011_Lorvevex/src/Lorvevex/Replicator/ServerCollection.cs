@@ -190,7 +190,7 @@ namespace Lorvevex.Replicator
             // If the license
             // is not for Enterprise and the maximum server has been reached,
             // we will not allow the users to add more servers.
-            if (!this.Replicator.License.IsEnabledFeature(LicenseFeatureType.EnterpriseServerTargets) && Count >= 2)
+            if (!this.Replicator.License.IsEnabledFeature(LicenseFeatureType.UnrestrictedConnectionsPerWebApplication) && Count >= 2)
             {
                 throw new ReplicatorException(ResourceText.GetString("MAX_SERVER_LIMIT_REACHED"), ReplicatorException.Level.Warning);
             }
@@ -233,13 +233,13 @@ namespace Lorvevex.Replicator
 
 			// The row records 2007 only on that version. Every other version, including later
 			// ones, is stored as the 2010 value.
-			if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion == Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.MOSS2007)
+			if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion == Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.WSS30)
 			{
-                p_Row.Version = ((int)Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.MOSS2007).ToString();
+                p_Row.Version = ((int)Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.WSS30).ToString();
 			}
 			else
 			{
-                p_Row.Version = ((int)Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.MOSS2010).ToString();
+                p_Row.Version = ((int)Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.MSF40).ToString();
 			}
 
             p_Row.TransportPriority = 0;

@@ -38,7 +38,7 @@ namespace Lorvevex.Replicator
         /// </summary>
         static SolutionIds()
         {
-            if (WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.SP2007)
+            if (WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.WSS30)
             {
                 SolutionIds.caSolution = "LorvevexReplicatorCASolution_WSS30.wsp";
                 SolutionIds.caFeatureSolution = "LorvevexReplicatorCAFeatureSolution_WSS30.wsp";

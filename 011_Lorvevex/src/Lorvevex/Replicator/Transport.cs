@@ -171,7 +171,7 @@ namespace Lorvevex.Replicator
                     {
                         try
                         {
-                            if (queueItem.ReplicationDirection == Brabefen.Replicator.Interfaces.ReplicationDirection.Pull)
+                            if (queueItem.ReplicationDirection == Brabefen.Replicator.Interfaces.ReplicationDirection.Inbound)
                             {
                                 string destinationFile = queueItem.PublishServer.PackageDataPath + queueItem.FileNameFull;
 

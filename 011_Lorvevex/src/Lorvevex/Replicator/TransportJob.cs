@@ -407,11 +407,11 @@ namespace Lorvevex.Replicator
                     {
                         if (_jobType == TransportTypes.Upload)
                         {
-                            _replicationQueueItem = Replicator.FindReplicationQueueItemByIdDirection(WebApplicattionId, QueueItemId, Brabefen.Replicator.Interfaces.ReplicationDirection.Push);
+                            _replicationQueueItem = Replicator.FindReplicationQueueItemByIdDirection(WebApplicattionId, QueueItemId, Brabefen.Replicator.Interfaces.ReplicationDirection.Outbound);
                         }
                         else
                         {
-                            _replicationQueueItem = Replicator.FindReplicationQueueItemByIdDirection(WebApplicattionId, QueueItemId, Brabefen.Replicator.Interfaces.ReplicationDirection.Pull);
+                            _replicationQueueItem = Replicator.FindReplicationQueueItemByIdDirection(WebApplicattionId, QueueItemId, Brabefen.Replicator.Interfaces.ReplicationDirection.Inbound);
                         }
                     }
                 }

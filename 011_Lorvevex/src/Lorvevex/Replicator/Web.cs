@@ -419,7 +419,7 @@ namespace Lorvevex.Replicator
         {
             // Outside SharePoint 2007, when the recycle bin is enabled, Recycle is looked up at
             // run time. If it is not found, the web is deleted outright.
-            if (WSSVersionHelper.GetMajorVersion != WSSVersionHelper.SharePointVersion.SharePoint2007)
+            if (WSSVersionHelper.GetMajorVersion != WSSVersionHelper.SharePointVersion.WSS30)
             {
                 if (SPWeb.Site.WebApplication.RecycleBinEnabled)
                 {

@@ -7,6 +7,7 @@ namespace Brabefen.Replicator.Interfaces
 {
     public enum ReplicationDirection
     {
+        Unknown = -1,
         Outbound,
         Inbound,
         Both

@@ -139,7 +139,7 @@ namespace Brabefen.Connections.SOM
 			// from Connection, because the result is cast to Connection below.
 			switch (WSSVersionHelper.GetMajorVersion)
 			{
-				case Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.MSF14:
+				case Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.MSF40:
 				{
 					assemblyMSF = WSSVersionHelper.GetAssembly();
 					instance = (IConnection)assemblyMSF.CreateInstance("Brabefen.Replicator.WSS40.Connections.SOMConnection", true, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new Object[] { Entity }, null, null);
@@ -1918,7 +1918,7 @@ namespace Brabefen.Connections.SOM
 				var addVersionString = string.Empty;
 				// The resubmit template depends on the SharePoint version, and String.Format
 				// passes the server url as argument {9}.
-				if (WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.WSS3)												// If WSS3
+				if (WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.WSS30)												// If WSS3
 				{
 					addVersionString = ResourceText.GetString("LISTITEM_CONFLICT_MESSAGE_GENERATE_WSS30");					// The include the "after resubmit" link
 				}

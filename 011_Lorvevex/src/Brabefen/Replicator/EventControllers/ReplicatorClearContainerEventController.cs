@@ -45,7 +45,7 @@ namespace Brabefen.Replicator.EventControllers
 				{
 					description = this.ControllerEvent.OldEntity.EntityName;
 				}
-				this.ControllerEvent.MarkError(markErrorMessage, true, ReplicationDirection.Source);
+				this.ControllerEvent.MarkError(markErrorMessage, true, ReplicationDirection.Outbound);
 			}
 			// A fill from the source is skipped when a storage file supplied the entity. Only the
 			// event description is regenerated in that case.

@@ -37,7 +37,7 @@ namespace Brabefen.Replicator.EventControllers
             {
                 // Marks the event in error rather than throwing, so the remaining steps just skip
                 // the missing entity.
-                ControllerEvent.MarkError(ResourceText.GetString("CONTROLLER_MISSING_NEEDED_ENTITIES", "Old"), true, ReplicationDirection.Push);
+                ControllerEvent.MarkError(ResourceText.GetString("CONTROLLER_MISSING_NEEDED_ENTITIES", "Old"), true, ReplicationDirection.Outbound);
             }
 
             //Get the full old entity details.

@@ -404,7 +404,7 @@ namespace Brabefen.Replicator.EventControllers
 			// For the event types listed here, on versions other than SharePoint 2007, the
 			// connection is replaced through reflection with the publish server's
 			// SocialConnection. This happens only when both types can be loaded.
-			if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion != Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.SharePoint2007)
+			if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion != Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.WSS30)
 			{
 				if (Event.EventType == 7000 || Event.EventType == 7001 || Event.EventType == 7002 || Event.EventType == 7010 || Event.EventType == 7012)
 				{
@@ -979,7 +979,7 @@ namespace Brabefen.Replicator.EventControllers
 			if (this.Replicator.ReplicatorConnection.ReplicatorConfigDatabase == null)
 				return;
 
-			Brabefen.Replicator.Interfaces.ReplicationDirection repDir = Brabefen.Replicator.Interfaces.ReplicationDirection.LocalToRemote;
+			Brabefen.Replicator.Interfaces.ReplicationDirection repDir = Brabefen.Replicator.Interfaces.ReplicationDirection.Outbound;
 
 			try
 			{

@@ -106,7 +106,7 @@ namespace Brabefen.Replicator.EventControllers
             // Both the enterprise licence and the Enterprise BI feature must be on. Otherwise the
             // else branch throws a licensing exception.
             if (this.Replicator.License.EnterpriseLicense &&
-                this.Replicator.License.IsEnabledFeature(Lorvevex.Common.LicenseFeatureType.EnterpriseBI))
+                this.Replicator.License.IsEnabledFeature(Lorvevex.Common.LicenseFeatureType.EnterpriseMonitoring))
             {
                 containsEEFeature = true;
             }

@@ -71,7 +71,7 @@ namespace Brabefen.Replicator.EventControllers
 
                 // The error is recorded on the send direction, but extraction carries on and the
                 // cast below then sees a null old entity.
-                this.ControllerEvent.MarkError(ErrorMessage, true, Brabefen.Replicator.Interfaces.ReplicationDirection.Send);
+                this.ControllerEvent.MarkError(ErrorMessage, true, Brabefen.Replicator.Interfaces.ReplicationDirection.Outbound);
             }
 
             // If the Entity byte[] was filled during the Extract, then do not execute the fill again.

@@ -77,7 +77,7 @@ namespace Brabefen.Replicator.KPI
                     string aboutPageUrl = null;
                     // Any version other than SharePoint12 uses the WSS40 About page; only
                     // SharePoint12 uses the WSS30 page.
-                    if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion != Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.SharePoint12)
+                    if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion != Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.WSS30)
                     {
                         // The response URI of the default zone ends in a slash, which is why the
                         // relative path is appended without one.

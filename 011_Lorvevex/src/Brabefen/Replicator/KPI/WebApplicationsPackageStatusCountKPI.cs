@@ -25,7 +25,7 @@ namespace Brabefen.Replicator.KPI
 		private System.Int32 _minimumThreshold = System.Int32.MinValue;
 		private System.Int32 _maximumThreshold = System.Int32.MaxValue;
 		private PackageStatus _packageStatus = PackageStatus.NoPackage;
-		private ReplicationDirection _replicationDirection = ReplicationDirection.Push;
+		private ReplicationDirection _replicationDirection = ReplicationDirection.Outbound;
 
 		public WebApplicationsPackageStatusCountKPI():base()
 		{

@@ -25,7 +25,7 @@ namespace Brabefen.Replicator.Utilities
         internal static SiteHelper getSiteHelper()
         {
             SiteHelper psh = null;
-            if (WSSVersionHelper.GetMajorVersion != WSSVersionHelper.SharePointVersion.Server2007)
+            if (WSSVersionHelper.GetMajorVersion != WSSVersionHelper.SharePointVersion.WSS30)
             {
                 Assembly wss40 = WSSVersionHelper.GetAssembly();
                 psh = (SiteHelper)wss40.CreateInstance("Brabefen.Replicator.WSS40.Utilities.SiteHelper");

@@ -67,7 +67,7 @@ namespace Lorvevex.PresentationPublisher.EventHandlers
 
             // Nothing is queued unless the presentation publishing feature is licensed; the fields
             // above are still set.
-            if (Web.Replicator.License.IsEnabledFeature(Lorvevex.Common.LicenseFeatureType.PublishPresentation))
+            if (Web.Replicator.License.IsEnabledFeature(Lorvevex.Common.LicenseFeatureType.SharepointLookAndFeelSupport))
             {
                 // _RepServers is only set inside the license check, so it stays as before when the
                 // feature is off.

@@ -118,7 +118,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                 // On versions other than 2007 the version-specific ViewOperations type is created
                 // by name from the assembly WSSVersionHelper returns, using its parameterless
                 // constructor, and the host is set afterwards.
-                if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion != Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.SharePoint2007)
+                if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion != Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.WSS30)
                 {
                     System.Reflection.Assembly assembly = Brabefen.Replicator.Utilities.WSSVersionHelper.GetAssembly();
                     viewOps = (Brabefen.EntityOperations.SOM.LookAndFeel.ViewOperations)assembly.CreateInstance("Brabefen.Replicator.WSS40.EntityOperations.SOM.LookAndFeel.ViewOperations", true, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, new Object[0], null, null);
@@ -227,7 +227,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 
             bool Requires2PhaseCheckIn = false;
 
-            if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion == Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.SharePoint2007)
+            if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion == Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.WSS30)
 			{
 			    Requires2PhaseCheckIn = true;
 			}
@@ -307,7 +307,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                             if (existingView != null)
                             {
                                 Brabefen.EntityOperations.SOM.LookAndFeel.ViewOperations viewOps = null;
-                                if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion != Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.SharePoint2007)
+                                if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion != Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.WSS30)
 			                    {
 			                         System.Reflection.Assembly assembly = Brabefen.Replicator.Utilities.WSSVersionHelper.GetAssembly();
                                      // Unlike PersistPartProperties, here the host is passed to

@@ -1480,7 +1480,7 @@ namespace Lorvevex.Replicator.EventHandlers
             switch (Direction)
             {
                 case ReplicationDirection.Outbound:
-                    _status = (int)EventStatus.ErrorOutbound;
+                    _status = (int)EventStatus.ErrorOnOutbound;
                     break;
                 case ReplicationDirection.Inbound:
                     _status = (int)EventStatus.Error;
@@ -1621,7 +1621,7 @@ namespace Lorvevex.Replicator.EventHandlers
                 switch (Direction)
                 {
                     case ReplicationDirection.Outbound:
-                        _status = (int)EventStatus.ErrorOutbound;
+                        _status = (int)EventStatus.ErrorOnOutbound;
                         break;
                     case ReplicationDirection.Inbound:
                         _status = (int)EventStatus.Error;

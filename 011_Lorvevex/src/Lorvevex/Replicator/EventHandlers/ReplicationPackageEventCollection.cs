@@ -181,7 +181,7 @@ namespace Lorvevex.Replicator.EventHandlers
                                 repPackageEvent = new ReplicationPackageEvent(null, this, repPackageEventRow, false);
                                 // A missing SharePoint event ends this row's attempts: it falls
                                 // through to break with an error status and no retry.
-                                repPackageEvent.MarkError(ResourceText.GetString("SHAREPOINT_EVENT_DOES_NOT_EXIST"), true, ReplicationDirection.Up);
+                                repPackageEvent.MarkError(ResourceText.GetString("SHAREPOINT_EVENT_DOES_NOT_EXIST"), true, ReplicationDirection.Outbound);
                             }
                         }
 
@@ -219,7 +219,7 @@ namespace Lorvevex.Replicator.EventHandlers
                                 if (Lorvevex.Replicator.Utilities.GeneralSettings.TraceInfo)
                                     Lorvevex.Replicator.Utilities.GeneralSettings.TraceExecution("Event Packaging", "ReplicationPackageEventCollection - Mark Error", string.Empty, null);
 
-                                repPackageEvent.MarkError(ex, ReplicationDirection.Up);
+                                repPackageEvent.MarkError(ex, ReplicationDirection.Outbound);
                             }
                             else
                             {
@@ -273,7 +273,7 @@ namespace Lorvevex.Replicator.EventHandlers
 
                             if (defaultMarkExceptionAsError)
                             {
-                                repPackageEvent.MarkError(genericException, ReplicationDirection.Up);
+                                repPackageEvent.MarkError(genericException, ReplicationDirection.Outbound);
                             }
 
                             break;
@@ -411,7 +411,7 @@ namespace Lorvevex.Replicator.EventHandlers
                                 if (Lorvevex.Replicator.Utilities.GeneralSettings.TraceInfo)
                                     Lorvevex.Replicator.Utilities.GeneralSettings.TraceExecution("Event Packaging", "ReplicationPackageEventCollection - Mark Error", string.Empty, null);
 
-                                repPackageEvent.MarkError(ex, ReplicationDirection.Up);
+                                repPackageEvent.MarkError(ex, ReplicationDirection.Outbound);
                             }
                             else
                             {
@@ -458,7 +458,7 @@ namespace Lorvevex.Replicator.EventHandlers
 
                             if (defaultMarkExceptionAsError)
                             {
-                                repPackageEvent.MarkError(genericException, ReplicationDirection.Up);
+                                repPackageEvent.MarkError(genericException, ReplicationDirection.Outbound);
                             }
 
 

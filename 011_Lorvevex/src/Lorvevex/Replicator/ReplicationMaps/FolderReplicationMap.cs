@@ -91,7 +91,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
                 oEventGroup[1] = Replicator.EventGroups[EventGroupIds.WorkFlowEvents];
                 // Without a workflow licence the group stays listed but is disabled. The flag is
                 // set on the object held in Replicator.EventGroups itself.
-                if (!Replicator.License.IsEnabledFeature(Lorvevex.Common.LicenseFeatureType.Workflows))
+                if (!Replicator.License.IsEnabledFeature(Lorvevex.Common.LicenseFeatureType.SharepointWorkflowSupport))
                 {
                     oEventGroup[1].Enabled = false;
                 }

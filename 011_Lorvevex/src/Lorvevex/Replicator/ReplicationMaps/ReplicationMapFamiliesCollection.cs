@@ -440,7 +440,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
 
 			// Without the scheduling feature, the row defaults of schedule type 1 and schedule 5
 			// are overridden with Lazy and 300.
-			if (!Replicator.License.IsEnabledFeature(LicenseFeatureType.MapScheduling))
+			if (!Replicator.License.IsEnabledFeature(LicenseFeatureType.UnrestrictedMapFamilyReplicationInternal))
 			{
 				ReplicationMapFamily.ScheduleType = ReplicationScheduleType.Lazy;
 				ReplicationMapFamily.ReplicationSchedule = 300;

@@ -288,7 +288,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
 
                 // Without the UserPackageFormat license feature, User is downgraded to Compressed.
                 // The downgrade is written back to the field, so the next save stores it.
-                bool userPackageFormat = Replicator.License.IsEnabledFeature(LicenseFeatureType.UserPackageFormat);
+                bool userPackageFormat = Replicator.License.IsEnabledFeature(LicenseFeatureType.AllowSelectionOfPackageFormat);
                 if ((_packageFileFormat == Brabefen.Replicator.Interfaces.PackageFormat.User) && (userPackageFormat == false))
                 {
                     _packageFileFormat = Brabefen.Replicator.Interfaces.PackageFormat.Compressed;
@@ -1193,7 +1193,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
             set
             {
 				// ThresholdBased needs the ReplicationSchedulesDetailed license feature.
-				if((value == ReplicationScheduleType.ThresholdBased) && (Replicator.License.IsEnabledFeature(LicenseFeatureType.ReplicationSchedulesDetailed) == false))
+				if((value == ReplicationScheduleType.ThresholdBased) && (Replicator.License.IsEnabledFeature(LicenseFeatureType.AllowFasterScheduling) == false))
 				{
 					throw new ReplicatorException(ResourceText.GetString("FEATURE_NOT_SUPPORTED_BY_CURRENT_LICENSE"));
 				}
@@ -1223,7 +1223,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
             {
 				// Values below 300 need the ReplicationSchedulesDetailed license feature. This
 				// check runs before the clamp below.
-				if((value < 300) && (Replicator.License.IsEnabledFeature(LicenseFeatureType.ReplicationSchedulesDetailed) == false))
+				if((value < 300) && (Replicator.License.IsEnabledFeature(LicenseFeatureType.AllowFasterScheduling) == false))
 				{
 					throw new ReplicatorException(ResourceText.GetString("FEATURE_NOT_SUPPORTED_BY_CURRENT_LICENSE"));
 				}

@@ -867,7 +867,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
                         {
                             // Views are queued only when the licence enables item-level
                             // permissions, and only to servers that capture events.
-                            if (this.ReplicationMap.OkToQueueEvent(EventsToQueue, EventsToExclude, (int)ReplicationEventTypes.spSetView) && this.Replicator.License.IsEnabledFeature(LicenseFeatureType.ItemLevelPermissions))
+                            if (this.ReplicationMap.OkToQueueEvent(EventsToQueue, EventsToExclude, (int)ReplicationEventTypes.spSetView) && this.Replicator.License.IsEnabledFeature(LicenseFeatureType.SharepointLookAndFeelSupport))
                             {
                                 ppViews views = new ppViews(this.List);
                                 views.SetContext(this.ReplicationMap.PublishServer as SPPublishServer, this.List, this.ReplicationMap);

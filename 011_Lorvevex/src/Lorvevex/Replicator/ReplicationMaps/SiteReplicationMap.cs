@@ -81,7 +81,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
                     , Replicator.EventGroups[EventGroupIds.WorkFlowEvents]};
                 // Index 4 is the workflow group in the array above. Without the license, that
                 // group is returned but disabled.
-                if (!Replicator.License.IsEnabledFeature(Common.LicenseFeatureType.Workflows))
+                if (!Replicator.License.IsEnabledFeature(Common.LicenseFeatureType.SharepointWorkflowSupport))
                     queableEventGroups[4].Enabled = false;
 
                 return queableEventGroups;

@@ -68,7 +68,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
                   Replicator.EventGroups[EventGroupIds.WorkFlowEvents]
                 };
                 // Index 5 is the workflow group in the array above.
-                if (!Replicator.License.IsEnabledFeature(Common.LicenseFeatureType.Workflows))
+                if (!Replicator.License.IsEnabledFeature(Common.LicenseFeatureType.SharepointWorkflowSupport))
                     queableEventGroups[5].Enabled = false;
                 return queableEventGroups;
             }

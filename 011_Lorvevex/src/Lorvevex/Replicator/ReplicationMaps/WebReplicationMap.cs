@@ -116,7 +116,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
                 groups[0] = this.Replicator.EventGroups[EventGroupIds.WebEvents];
                 groups[1] = this.Replicator.EventGroups[EventGroupIds.WorkFlowEvents];
 
-                if (!this.Replicator.License.IsEnabledFeature(Lorvevex.Common.LicenseFeatureType.SharePointWorkflow))
+                if (!this.Replicator.License.IsEnabledFeature(Lorvevex.Common.LicenseFeatureType.SharepointWorkflowSupport))
                 {
                     groups[1].Enabled = false;
                 }
@@ -160,7 +160,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
                 groups[2] = this.Replicator.EventGroups[EventGroupIds.ListItemEvents];
                 groups[3] = this.Replicator.EventGroups[EventGroupIds.WorkFlowEvents];
 
-                if (!this.Replicator.License.IsEnabledFeature(Lorvevex.Common.LicenseFeatureType.SharePointWorkflow))
+                if (!this.Replicator.License.IsEnabledFeature(Lorvevex.Common.LicenseFeatureType.SharepointWorkflowSupport))
                 {
                     groups[3].Enabled = false;
                 }

@@ -127,7 +127,7 @@ namespace Lorvevex.Replicator.Rules
                 row.Name = string.Empty;
                 row.AssemblyName = string.Empty;
                 row.ClassName = string.Empty;
-                row.ProcessLocation = (short)ReplicationDirection.Source;
+                row.ProcessLocation = (short)ReplicationDirection.Outbound;
                 row.Scope = (short) RuleProvider.RuleProviderScope.AllPublications;
                 row.Mode = (short)Rule.RuleMode.Pipeline;
             }

@@ -126,7 +126,7 @@ namespace Lorvevex.Replicator.Utilities
 
             try
             {
-                ReplicationDirection reverse = (this.Direction == ReplicationDirection.Export) ? ReplicationDirection.Import : ReplicationDirection.Export;
+                ReplicationDirection reverse = (this.Direction == ReplicationDirection.Outbound) ? ReplicationDirection.Inbound : ReplicationDirection.Outbound;
                 List<ReplicationQueueItem> replicationQueueItems = Queue.GetQueueItemByPackageID(this.ID);
                 if (replicationQueueItems.Count > 1)
                 {

@@ -18,7 +18,7 @@ namespace Lorvevex.Replicator.WorkItems
             MatchEventsWorkItem objWorkItem = null;
            
 
-            if (WSSVersionHelper.GetMajorVersion != WSSVersionHelper.SharePointVersion.SharePoint2007)
+            if (WSSVersionHelper.GetMajorVersion != WSSVersionHelper.SharePointVersion.WSS30)
             {
                 Assembly objAssembly = WSSVersionHelper.GetAssembly();
                 // CreateInstance returns null if the type is not found, so the caller may receive

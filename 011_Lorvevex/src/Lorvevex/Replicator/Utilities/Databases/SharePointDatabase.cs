@@ -440,7 +440,7 @@ namespace Lorvevex.Replicator.Utilities.Databases
 				this.Connection.ChangeDatabase(this.Name);
 
 				SqlCommand cmd = this.Connection.CreateCommand();
-				if (WSSVersionHelper.GetMajorVersion != WSSVersionHelper.SharePointVersion.WSS3p0)
+				if (WSSVersionHelper.GetMajorVersion != WSSVersionHelper.SharePointVersion.WSS30)
 				{
 					cmd.CommandText = "SELECT NextAvailableId FROM AllListsAux where ListID=@ListID";
 				}
