@@ -464,7 +464,17 @@ namespace Brabefen.Replicator
 			FolderNotEmpty = 9,
 			WSCallException = 10,
 			PackageNotProcessedYet = 11,
-			ParentContextMissing = 12
+			ParentContextMissing = 12,
+			AdaptiveHandlerSSLRequired = 13,
+			CouldNotFindReplicationMap = 14,
+			EntityNotFound = 15,
+			InvalidKey = 16,
+			ItemNotInProcession = 17,
+			KeyReplacement = 18,
+			PackageHasAlreadyBeenProcessed = 19,
+			ProvisioningSharedModeError = 20,
+			SPFileSaveConflict = 21,
+			TargetNotReachable = 22
 		}
 
 		public enum SharePointErrorCodes

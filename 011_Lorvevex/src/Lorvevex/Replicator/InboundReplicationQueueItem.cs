@@ -172,7 +172,7 @@ namespace Lorvevex.Replicator
                 this.ReplicationPackage.resetCalculatedDataStateNeeded(LogicalDirection, PackageConnectionCurrent);
 
             }
-            else if (this.ReplicationPackage.State != PackageState.Complete)
+            else if (this.ReplicationPackage.State != PackageState.Applied)
             {
                 if (GeneralSettings.TraceInfo)
                     GeneralSettings.TraceExecution("Create BITS Job", "No connection available yet.");
@@ -275,7 +275,7 @@ namespace Lorvevex.Replicator
             }
 
             // Check whether the package has completed, because it may well have.
-            if (!Reconnected && this.ReplicationPackage.State == PackageState.Complete)
+            if (!Reconnected && this.ReplicationPackage.State == PackageState.Applied)
             {
                 MarkReplicationNotNeeded(ResourceText.GetString("REPLICATION_NOT_NEEDED_PACKAGE"));
             }
@@ -538,7 +538,7 @@ namespace Lorvevex.Replicator
                 }
 
                 // Skip item as the corresponding package has encountered an error.
-                if (CurrentPackage.LocalStatus != PackageStatus.InProgress && this.LogicalDirection != ReplicationDirection.Outbound)
+                if (CurrentPackage.LocalStatus != PackageStatus.Active && this.LogicalDirection != ReplicationDirection.Outbound)
                 {
                     MarkCompleteStatus(true);
                     return;
@@ -552,7 +552,7 @@ namespace Lorvevex.Replicator
                         // cannot serve the package again, so the item is put into error.
                         if (this.Server.ServerReplicationMode == ReplicationMode.FirewalledSender &&
                             this.ReplicationPackage.CurrentPackageConnection != null &&
-                            this.ReplicationPackage.CurrentPackageConnection.RemoteState == PackageState.Complete)
+                            this.ReplicationPackage.CurrentPackageConnection.RemoteState == PackageState.Applied)
                         {
                             MarkError(ResourceText.GetString("PACKAGE_HAS_ALREADY_BEEN_PROCESSED"), false);
                         }
@@ -677,7 +677,7 @@ namespace Lorvevex.Replicator
                         // neither in error nor cancelled. Any other remote state fails the
                         // package.
                         if (this.PackageConnection == null ||
-                            this.PackageConnection.RemoteState != PackageState.Waiting ||
+                            this.PackageConnection.RemoteState != PackageState.Extract ||
                             (this.PackageConnection.RemoteStatus == PackageStatus.Error || this.PackageConnection.RemoteStatus == PackageStatus.Cancelled))
                         {
                             SourceServerContactable = false;
@@ -770,7 +770,7 @@ namespace Lorvevex.Replicator
 
             // Create new Package.
             ReplicationPackage CurrentPackage = ((ReplicationPackageCollection)PackageLocation.ReplicationPackages).Add(PublishServer, MissingPackageId, ReplicationDirection.Inbound,
-                    PackageState.Initialized, SpecificServersQueue, (SpecificServersQueue.Count > 0), SiteId,
+                    PackageState.New, SpecificServersQueue, (SpecificServersQueue.Count > 0), SiteId,
                     Guid.Empty /*no family id*/, null /*no friendly name*/, OrigWAId, SequenceKey, SequenceNumber, PrevPackageId, FamilyId, LocalFamilyId, System.Guid.Empty, ClassificationId, Adaptive, -1);
 
             try
@@ -797,8 +797,8 @@ namespace Lorvevex.Replicator
                     if (Connection.ServerId != 0)
                     {
                         PackageConnection NewConnection = CurrentPackage.PackageConnections.Add(Connection.ServerId, true);
-                        NewConnection.RemoteState = PackageState.Error;
-                        NewConnection.RemoteStatus = PackageStatus.MissingInQueue;
+                        NewConnection.RemoteState = PackageState.Invalid;
+                        NewConnection.RemoteStatus = PackageStatus.NotFound;
                         NewConnection.RemotePackageData = PackageDataState.None;
                         NewConnection.Update();
                         NewConnection.MarkConfirmationNeeded(true);
@@ -905,7 +905,7 @@ namespace Lorvevex.Replicator
 
                         // Start
                         ReplicationPackage.logHistoryEvent(PackageHistoryEvent.EventType.WaitingForTransfer,
-                            PackageStatus.Transferring,
+                            PackageStatus.Active,
                             ReplicationPackage.NeededDataState,
                             Server);
 
@@ -1033,7 +1033,7 @@ namespace Lorvevex.Replicator
                                     ResetToAccepted = true;
                                 else
                                 {
-                                    Row.Status = (int)ReplicationQueueItemStatus.InProgress;
+                                    Row.Status = (int)ReplicationQueueItemStatus.Active;
                                     Update();
                                 }
                             }
@@ -1042,20 +1042,20 @@ namespace Lorvevex.Replicator
                             ResetToAccepted = true;
                         break;
                     case ReplicationQueueItemState.ReadyToApply:
-                        Row.Status = (int)ReplicationQueueItemStatus.InProgress;
+                        Row.Status = (int)ReplicationQueueItemStatus.Active;
                         Update();
                         break;
                     case ReplicationQueueItemState.Waiting:
                     case ReplicationQueueItemState.ApplyingPackage:
                     case ReplicationQueueItemState.Applied:
                         Row.State = (int)ReplicationQueueItemState.ReadyToApply;
-                        Row.Status = (int)ReplicationQueueItemStatus.InProgress;
+                        Row.Status = (int)ReplicationQueueItemStatus.Active;
                         if (ResetErrors)
                             setIgnoreErrorEvents();
                         Update();
                         break;
                     case ReplicationQueueItemState.WaitingForDataBlocks:
-                        Row.Status = (int)ReplicationQueueItemStatus.InProgress;
+                        Row.Status = (int)ReplicationQueueItemStatus.Active;
                         if (ResetErrors)
                             setIgnoreErrorEvents();
                         Update();
@@ -1071,7 +1071,7 @@ namespace Lorvevex.Replicator
                     if (this.Server.IsAccessible)
                     {
                         Row.State = (int)ReplicationQueueItemState.Accepted;
-                        Row.Status = (int)ReplicationQueueItemStatus.InProgress;
+                        Row.Status = (int)ReplicationQueueItemStatus.Active;
                     }
                     Update();
                 }
@@ -1413,7 +1413,7 @@ namespace Lorvevex.Replicator
                         {
                             // A previous package that is complete, removed, rolled back or
                             // cancelled no longer blocks this one.
-                            if (LPackageLocation.State == PackageState.Complete ||
+                            if (LPackageLocation.State == PackageState.Applied ||
                                 LPackageLocation.State == PackageState.Removed ||
                                 LPackageLocation.State == PackageState.Rollback ||
                                 LPackageLocation.LocalStatus == PackageStatus.Cancelled)
@@ -1438,7 +1438,7 @@ namespace Lorvevex.Replicator
                                         {
                                             // Any queue item of the previous package that is still
                                             // in progress or waiting holds this package back.
-                                            if (LTargetReplicationItem.Status == ReplicationQueueItemStatus.InProgress || LTargetReplicationItem.Status == ReplicationQueueItemStatus.Waiting)
+                                            if (LTargetReplicationItem.Status == ReplicationQueueItemStatus.Active || LTargetReplicationItem.Status == ReplicationQueueItemStatus.Waiting)
                                             {
                                                 ShouldProceed = false;
                                                 break;
@@ -1548,7 +1548,7 @@ namespace Lorvevex.Replicator
                 else
                 {
                     // Warnings never overwrite an AppliedWithErrors status set earlier.
-                    if (ReplicationPackage.LocalStatus != PackageStatus.AppliedWithErrors)
+                    if (ReplicationPackage.LocalStatus != PackageStatus.Warning)
                         ReplicationPackage.MarkPackageAppliedWithWarnings(ResourceText.GetString("ONE_OR_MORE_EVENTS_HAVE_WARNING"));
                     MarkApplied(DateTime.UtcNow, SerializedReplicationPackage.ContainsConflicts, false, ex.Message);
                 }
@@ -1574,7 +1574,7 @@ namespace Lorvevex.Replicator
             bool Result = base.validateState(ErrorIsValid);
 
             // An applied item that is still in progress, or a cancelled item, is not valid.
-            if ((this.State == ReplicationQueueItemState.Applied && this.Status == ReplicationQueueItemStatus.InProgress) ||
+            if ((this.State == ReplicationQueueItemState.Applied && this.Status == ReplicationQueueItemStatus.Active) ||
                 this.Status == ReplicationQueueItemStatus.Cancelled)
                 Result = false;
             return Result;

@@ -401,11 +401,11 @@ namespace Lorvevex.Replicator
                             // non-adaptive one by the queue item's own ID.
                             if (bAdaptive)
                             {
-                                package = _repPub.ReplicationPackages.Add(_repPub, ei.PackageID, ReplicationDirection.Inbound, PackageState.Imported, destinationServers, true, LastDestinationSiteId, _repServer.RemoteVirtualServerID, packageSequenceKey, packageSequenceNumber, classification, bAdaptive, false, -1, false);
+                                package = _repPub.ReplicationPackages.Add(_repPub, ei.PackageID, ReplicationDirection.Inbound, PackageState.Received, destinationServers, true, LastDestinationSiteId, _repServer.RemoteVirtualServerID, packageSequenceKey, packageSequenceNumber, classification, bAdaptive, false, -1, false);
                             }
                             else
                             {
-                                package = _repPub.ReplicationPackages.Add(_repPub, ei.ID, ReplicationDirection.Inbound, PackageState.Imported, destinationServers, true, LastDestinationSiteId, _repServer.RemoteVirtualServerID, packageSequenceKey, packageSequenceNumber, classification, bAdaptive, false, -1, false);
+                                package = _repPub.ReplicationPackages.Add(_repPub, ei.ID, ReplicationDirection.Inbound, PackageState.Received, destinationServers, true, LastDestinationSiteId, _repServer.RemoteVirtualServerID, packageSequenceKey, packageSequenceNumber, classification, bAdaptive, false, -1, false);
                             }
 
                             try

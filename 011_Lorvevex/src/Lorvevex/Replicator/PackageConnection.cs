@@ -713,8 +713,8 @@ namespace Lorvevex.Replicator
                         // the error handler can give up on it once retries run out.
                         if ((this.AlertState == Brabefen.Replicator.Interfaces.PackageState.NotSent) &&
                             (!this.Package.Deleted) && (!this.OriginPoint) &&
-                            ((this.Package.LocalStatus == Brabefen.Replicator.Interfaces.PackageStatus.Completed) || (this.Package.LocalStatus == Brabefen.Replicator.Interfaces.PackageStatus.Terminated)) &&
-                            ((this.RemoteState == Brabefen.Replicator.Interfaces.PackageState.NotSent) || (this.RemoteState == Brabefen.Replicator.Interfaces.PackageState.NotExist)))
+                            ((this.Package.LocalStatus == Brabefen.Replicator.Interfaces.PackageStatus.Completed) || (this.Package.LocalStatus == Brabefen.Replicator.Interfaces.PackageStatus.Cancelled)) &&
+                            ((this.RemoteState == Brabefen.Replicator.Interfaces.PackageState.NotSent) || (this.RemoteState == Brabefen.Replicator.Interfaces.PackageState.Missing)))
                         {
                             cancelTermination = true;
                             result = this.cascadePackage(false);
@@ -752,7 +752,7 @@ namespace Lorvevex.Replicator
                         this.UpdateConnectionAttempt(true);
 
                         this.Package.logHistoryEvent(PackageHistoryEvent.EventType.Error,
-                            Brabefen.Replicator.Interfaces.PackageStatus.Failure,
+                            Brabefen.Replicator.Interfaces.PackageStatus.Error,
                             exMsg,
                             this.Server);
 
@@ -776,7 +776,7 @@ namespace Lorvevex.Replicator
                                     this._server = null;
 
                                     //Events that says: MAX_RETRY_COUNT_BEFORE_PAUSE_REACHED
-                                    this.Package.logHistoryEvent(PackageHistoryEvent.EventType.EventStatus, Brabefen.Replicator.Interfaces.PackageStatus.Failure,
+                                    this.Package.logHistoryEvent(PackageHistoryEvent.EventType.EventStatus, Brabefen.Replicator.Interfaces.PackageStatus.Error,
                                         ResourceText.GetString("MAX_RETRY_COUNT_BEFORE_PAUSE_REACHED", this.Server.Name, this.Server.PauseRetriesUntilInLocalTime.ToString("MM-dd-yyyy h:mm tt")),
                                         this.Server);
                                 }
@@ -910,12 +910,12 @@ namespace Lorvevex.Replicator
 
                 switch (this.RemoteState)
                 {
-                    case Brabefen.Replicator.Interfaces.PackageState.NotReplicated:
+                    case Brabefen.Replicator.Interfaces.PackageState.ReplicationNotNeeded:
                         if (GeneralSettings.TraceInfo) { GeneralSettings.TraceExecution("PackageConnection::ConfirmConnection", string.Format("Replication not needed from {0}.", this.ServerName)); }
                         this.Package.MarkReplicationNotNeeded(string.Empty, false);
                         break;
 
-                    case Brabefen.Replicator.Interfaces.PackageState.NotExist:
+                    case Brabefen.Replicator.Interfaces.PackageState.Missing:
                         if (GeneralSettings.TraceInfo) { GeneralSettings.TraceExecution("PackageConnection::ConfirmConnection", string.Format("Package does not exist on. '{0}'", this.ServerName)); }
                         this.ConnectionStatus = PackageConnectionStatus.Error;
                         break;
@@ -933,7 +933,7 @@ namespace Lorvevex.Replicator
                 }
                 //if the package did not receive any response,
                 // mark it as none existing
-                this.RemoteState = Brabefen.Replicator.Interfaces.PackageState.NotExist;
+                this.RemoteState = Brabefen.Replicator.Interfaces.PackageState.Missing;
                 this.RemoteStatus = Brabefen.Replicator.Interfaces.PackageStatus.NotFound;
             }
             this.Update();
@@ -1039,7 +1039,7 @@ namespace Lorvevex.Replicator
                 // A non-adaptive package that needs no replication, and that no alert has been
                 // sent for, never needs an alert.
                 if ((!this.Package.Adaptive) &&
-                    (this.Package.State == PackageState.NotReplicated) &&
+                    (this.Package.State == PackageState.ReplicationNotNeeded) &&
                     (this.AlertState == PackageState.NotSent))
                 {
                     if (GeneralSettings.TraceVerbose) { GeneralSettings.TraceExecution("PackageConnection::IsAlertNeeded", "Replication Not Needed"); }
@@ -1073,7 +1073,7 @@ namespace Lorvevex.Replicator
                 // Purging is allowed for a non-adaptive package that needs no replication, or when
                 // neither an alert nor a confirmation is still pending.
                 return ((!this.Package.Adaptive) &&
-                    (this.Package.State == PackageState.NotReplicated))
+                    (this.Package.State == PackageState.ReplicationNotNeeded))
                     ||
                     (((!this.IsAlertNeeded) && (
                         !this.IsConfirmationNeeded)));
@@ -1161,7 +1161,7 @@ namespace Lorvevex.Replicator
                 }
                
             }
-            if (((this.Package.State != PackageState.NotReplicated))
+            if (((this.Package.State != PackageState.ReplicationNotNeeded))
                 && (this.QueueItem == null))
             {
                 // The package is queued, so add the queue item if no
@@ -1175,7 +1175,7 @@ namespace Lorvevex.Replicator
                 // If the package is still in the Created local status, it 
                 // has not been put into the replication folder, so a 
                 // queue item cannot be created.
-                bool cascadePackage = ((this.Package.LocalStatus == PackageStatus.Completed) && (this.Package.State != PackageState.NotReplicated)) ||
+                bool cascadePackage = ((this.Package.LocalStatus == PackageStatus.Completed) && (this.Package.State != PackageState.ReplicationNotNeeded)) ||
                                      ((this.Package.Adaptive) && (this.Server.ServerReplicationMode == ReplicationMode.FirewalledSender));
                 if (cascadePackage)
                 {
@@ -1197,7 +1197,7 @@ namespace Lorvevex.Replicator
                     {
                         if (GeneralSettings.TraceInfo) { GeneralSettings.TraceExecution("Queue Packages", "Package Queued Error", ex.Message, this.Package.PackageID.ToString()); }
                         this.Package.logHistoryEvent(PackageHistoryEvent.EventType.Error,
-                            Brabefen.Replicator.Interfaces.PackageStatus.Failure, ex.Message, this.Server);
+                            Brabefen.Replicator.Interfaces.PackageStatus.Error, ex.Message, this.Server);
                         // The exception is rethrown after it is logged, so the caller sees that
                         // queuing failed.
                         throw;
@@ -1275,7 +1275,7 @@ namespace Lorvevex.Replicator
                 }
                 else if (!this.IsAlertNeeded)
                 {
-                    this.RemoteState = Brabefen.Replicator.Interfaces.PackageState.NotExist;
+                    this.RemoteState = Brabefen.Replicator.Interfaces.PackageState.Missing;
                     this.RemoteStatus = Brabefen.Replicator.Interfaces.PackageStatus.NotFound;
                 }
             }

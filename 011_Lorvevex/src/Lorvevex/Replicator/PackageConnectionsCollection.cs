@@ -657,12 +657,12 @@ namespace Lorvevex.Replicator
                 // least Completed or not reported NotFound by status. It is also viable when it
                 // still needs confirmation or its state is NotFound. Negative states other than
                 // those, such as -1 traced above as a missing remote package, are excluded.
-                if (((conn.RemoteState == PackageState.Null || 
+                if (((conn.RemoteState == PackageState.Unknown || 
                     conn.RemoteState >= 0)
-                        && ((int)conn.RemoteState >= (int)PackageState.Completed
+                        && ((int)conn.RemoteState >= (int)PackageState.Applied
                             || (int)conn.RemoteStatus != (int)PackageStatus.NotFound))
                     || conn.ConnectionConfirmationNeeded
-                    || conn.RemoteState == PackageState.NotFound)
+                    || conn.RemoteState == PackageState.Missing)
                 {
                     results.Add(conn);
                 }

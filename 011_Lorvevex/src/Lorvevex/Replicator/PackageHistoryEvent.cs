@@ -157,7 +157,7 @@ namespace Lorvevex.Replicator
                 // Details are appended only for error entries that carry a real package state, so
                 // StateChange details already used as the text are not doubled for None-state
                 // rows.
-                if ((PackageState != PackageState.None) &&
+                if ((PackageState != PackageState.Unknown) &&
                     PackageStatus == PackageStatus.Error &&
                     !string.IsNullOrEmpty(HistoryEventDetails))
                 {

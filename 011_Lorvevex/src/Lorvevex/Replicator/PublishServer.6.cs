@@ -297,7 +297,7 @@ namespace Lorvevex.Replicator
                             try
                             {
                                 replicationPackage.logHistoryEvent(PackageHistoryEvent.EventType.Error,
-                                    Brabefen.Replicator.Interfaces.PackageStatus.ServerError, ex2.Message);
+                                    Brabefen.Replicator.Interfaces.PackageStatus.Error, ex2.Message);
                             }
                             catch
                             {
@@ -330,7 +330,7 @@ namespace Lorvevex.Replicator
                             try
                             {
                                 replicationPackage.logHistoryEvent(PackageHistoryEvent.EventType.Error,
-                                    Brabefen.Replicator.Interfaces.PackageStatus.ServerError, ex3.Message);
+                                    Brabefen.Replicator.Interfaces.PackageStatus.Error, ex3.Message);
                             }
                             catch
                             {

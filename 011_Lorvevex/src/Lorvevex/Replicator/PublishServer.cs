@@ -476,13 +476,13 @@ namespace Lorvevex.Replicator
 			//the source passphrase was not supplied for a target which requires a passphrase.
 			if (string.IsNullOrEmpty(decSrcPassPhrase) && !string.IsNullOrEmpty(PassPhrase))
 			{
-				throw new ReplicatorException(ResourceText.GetString("CFGCONN_TARGET_REP_PASSPHRASE_REQUIRED"), ReplicatorException.ErrorNumber.AuthenticationError);
+				throw new ReplicatorException(ResourceText.GetString("CFGCONN_TARGET_REP_PASSPHRASE_REQUIRED"), ReplicatorException.ErrorNumber.PassPhraseError);
 			}
 
 			//The source and target passphrase do not match.
 			if (!decSrcPassPhrase.Equals(PassPhrase))
 			{
-				throw new ReplicatorException(ResourceText.GetString("CFGCONN_TARGET_REP_PASSPHRASE_MISMATCH"), ReplicatorException.ErrorNumber.AuthenticationError);
+				throw new ReplicatorException(ResourceText.GetString("CFGCONN_TARGET_REP_PASSPHRASE_MISMATCH"), ReplicatorException.ErrorNumber.PassPhraseError);
 			}
 		}
 		#endregion

@@ -550,7 +550,7 @@ namespace Lorvevex.Replicator
 								break;
 							}
 						case InterfacePackageState.Extract:
-							if (CurrentPackageConnection.QueueItem != null && CurrentPackageConnection.QueueItem.Status != ReplicationQueueItemStatus.Work)
+							if (CurrentPackageConnection.QueueItem != null && CurrentPackageConnection.QueueItem.Status != ReplicationQueueItemStatus.Active)
 							{
 								CurrentPackageConnection.resetConnection(true);
 							}
@@ -591,7 +591,7 @@ namespace Lorvevex.Replicator
 							}
 						}
 					}
-					else if (LocalStatus != PackageStatus.Confirmed)
+					else if (LocalStatus != PackageStatus.Completed)
 					{
 						MarkPackageComplete();
 					}
@@ -1348,8 +1348,8 @@ namespace Lorvevex.Replicator
         {
             switch (Format)
             {
-                case PackageFormat.Xml:
-                case PackageFormat.XmlMinimal:
+                case PackageFormat.XML_Full:
+                case PackageFormat.XML_Minimal:
                     BitBucket.setFileLocation(FilePrefix, BitBucketPath, FileAccessMode, CreateIfMissing, true);
                     break;
                 default:
@@ -1477,7 +1477,7 @@ namespace Lorvevex.Replicator
             XmlDocument XMLDoc = new XmlDocument();
             XmlAttribute attr = null;
             string xmlNamespace;
-            if (Format == PackageFormat.XmlMinimal)
+            if (Format == PackageFormat.XML_Minimal)
             {
                 xmlNamespace = MIN_NAMESPACE;
             }
@@ -1547,7 +1547,7 @@ namespace Lorvevex.Replicator
             rep_ReplicationDetails.AppendChild(rep_SourceInfo);
             attr = rep_SourceInfo.Attributes.Append(XMLDoc.CreateAttribute("ContainerPath"));
             attr.Value = Destination;
-            if (Format != PackageFormat.XmlMinimal)
+            if (Format != PackageFormat.XML_Minimal)
             {
                 attr = rep_SourceInfo.Attributes.Append(XMLDoc.CreateAttribute("Type"));
                 attr.Value = XmlConvert.ToString((Int16)mapType);
@@ -1729,7 +1729,7 @@ namespace Lorvevex.Replicator
 
             if (Direction == ReplicationDirection.Outbound)
             {
-                _status = PackageStatus.Confirmed;
+                _status = PackageStatus.Completed;
             }
             else
             {
@@ -1864,10 +1864,10 @@ namespace Lorvevex.Replicator
             if (GeneralSettings.TraceInfo)
                 GeneralSettings.TraceExecution("ReplicationPackage::MarkReplicationNotNeeded", "Start", PackageID);
             _processingQueueItemId = Guid.Empty;
-            if (_state != InterfacePackageState.ReplicationNotNeeded || (_status != PackageStatus.Confirmed && _status != PackageStatus.Error))
+            if (_state != InterfacePackageState.ReplicationNotNeeded || (_status != PackageStatus.Completed && _status != PackageStatus.Error))
             {
                 _state = InterfacePackageState.ReplicationNotNeeded;
-                _status = PackageStatus.Confirmed;
+                _status = PackageStatus.Completed;
                 if (DeletePackageInternal)
                 {
                     deleteInternal();
@@ -1939,7 +1939,7 @@ namespace Lorvevex.Replicator
             if (GeneralSettings.TraceInfo)
                 GeneralSettings.TraceExecution("ReplicationPackage::MarkPackageApplied", "Start");
             _state = InterfacePackageState.Applied;
-            _status = PackageStatus.Confirmed;
+            _status = PackageStatus.Completed;
             _statusMessage = string.Empty;
             updateEvents();
             
@@ -1957,7 +1957,7 @@ namespace Lorvevex.Replicator
         public void MarkPackageCompleteNotApplicable()
         {
             _state = InterfacePackageState.Applied;
-            _status = PackageStatus.Confirmed;
+            _status = PackageStatus.Completed;
             _statusMessage = string.Empty;
             updatePackageState(true, true, true);
             Server connectionServer = null;
@@ -1970,7 +1970,7 @@ namespace Lorvevex.Replicator
             }
             if (connectionServer != null)
             {
-                logHistoryEvent(PackageHistoryEvent.EventType.EventStatus, PackageStatus.Confirmed, ResourceText.GetString("TARGET_ID_MISMATCH_PACKAGE_NOT_FOR_DESTINATION"), connectionServer);
+                logHistoryEvent(PackageHistoryEvent.EventType.EventStatus, PackageStatus.Completed, ResourceText.GetString("TARGET_ID_MISMATCH_PACKAGE_NOT_FOR_DESTINATION"), connectionServer);
             }
 
         }
@@ -1982,7 +1982,7 @@ namespace Lorvevex.Replicator
         {
             if (_status == PackageStatus.Unknown)
             {
-                _status = PackageStatus.Confirmed;
+                _status = PackageStatus.Completed;
                 updatePackageState(true, true, true);
             }
         }
@@ -1997,7 +1997,7 @@ namespace Lorvevex.Replicator
         {
             if (!Deleted)
             {
-                _status = PackageStatus.Confirmed;
+                _status = PackageStatus.Completed;
                 Deleted = true;
                 _statusMessage = string.Empty;
                 updatePackageState(true, true, true);
@@ -2005,7 +2005,7 @@ namespace Lorvevex.Replicator
                 {
                     if (Connection.QueueItem != null)
                     {
-                        if (Connection.QueueItem.Status == ReplicationQueueItemStatus.Work ||
+                        if (Connection.QueueItem.Status == ReplicationQueueItemStatus.Active ||
                             Connection.QueueItem.Status == ReplicationQueueItemStatus.Waiting)
                         {
                             try
@@ -2175,7 +2175,7 @@ namespace Lorvevex.Replicator
         {
             if (_status != PackageStatus.Error)
             {
-                _status = PackageStatus.Confirmed;
+                _status = PackageStatus.Completed;
             }
             _statusMessage = ErrorMessage;
             updatePackageState(true, true);
@@ -2368,7 +2368,7 @@ namespace Lorvevex.Replicator
 					catch (ReplicatorException err)
 					{
 						exception = err;
-						if (err.Number == ReplicatorException.ErrorNumber.LicenseKeyInvalid)
+						if (err.Number == ReplicatorException.ErrorNumber.InvalidKey)
 						{
 							throw (exception);
 						}
@@ -3971,7 +3971,7 @@ namespace Lorvevex.Replicator
                     }
                     else if (File.Exists(PackageFolder + MetaDataXMLFileName))
                     {
-                        _format = PackageFormat.Xml;
+                        _format = PackageFormat.XML_Full;
                     }
                     if (!_format.HasValue)
                     {
@@ -4106,8 +4106,8 @@ namespace Lorvevex.Replicator
                         case PackageFormat.Binary:
                             _metadataAvailable = File.Exists(PackageFolder + MetaDataBinaryFileName);
                             break;
-                        case PackageFormat.Xml:
-                        case PackageFormat.XmlMinimal:
+                        case PackageFormat.XML_Full:
+                        case PackageFormat.XML_Minimal:
                             _metadataAvailable = File.Exists(PackageFolder + MetaDataXMLFileName);
                             break;
                     }
@@ -4484,10 +4484,10 @@ namespace Lorvevex.Replicator
             get
             {
                 PackageStatus status = PackageStatus.NotApplicable;
-                PackageStatus rollup = PackageStatus.Confirmed;
+                PackageStatus rollup = PackageStatus.Completed;
                 if (_status == PackageStatus.Cancelled)
                 {
-                    status = PackageStatus.Confirmed;
+                    status = PackageStatus.Completed;
                 }
                 else
                 {
@@ -4578,7 +4578,7 @@ namespace Lorvevex.Replicator
         {
             get
             {
-                return (LocalStatus == PackageStatus.Confirmed);
+                return (LocalStatus == PackageStatus.Completed);
             }
         }
         #endregion LocalStatus
@@ -4730,8 +4730,8 @@ namespace Lorvevex.Replicator
                     case PackageFormat.Binary:
                         fileName = MetaDataBinaryFileName;
                         break;
-                    case PackageFormat.Xml:
-                    case PackageFormat.XmlMinimal:
+                    case PackageFormat.XML_Full:
+                    case PackageFormat.XML_Minimal:
                         fileName = MetaDataXMLFileName;
                         break;
                 }
@@ -4777,8 +4777,8 @@ namespace Lorvevex.Replicator
                     case PackageFormat.Binary:
                         fileName = CurrentPackageConnection.QueueItem.ID + SERIALIZATION_BINARY_FILE_EXT;
                         break;
-                    case PackageFormat.Xml:
-                    case PackageFormat.XmlMinimal:
+                    case PackageFormat.XML_Full:
+                    case PackageFormat.XML_Minimal:
                         fileName = CurrentPackageConnection.QueueItem.ID +  SERIALIZATION_XML_FILE_EXT;
                         break;
                 }
@@ -5199,7 +5199,7 @@ namespace Lorvevex.Replicator
 
                 if (LogHistory)
                 {
-                    logHistoryEvent(PackageHistoryEvent.EventType.CompleteTransfer, PackageStatus.Confirmed,
+                    logHistoryEvent(PackageHistoryEvent.EventType.CompleteTransfer, PackageStatus.Completed,
                                     historyState, CurrentPackageConnection.Server, DataTransferredSize);
                 }
             }
@@ -5270,9 +5270,9 @@ namespace Lorvevex.Replicator
             if (GeneralSettings.TraceVerbose)
                 GeneralSettings.TraceExecution("ReplicationPackage::isDeleteOk", "Start");
             PackageStatus status = RollupStatus;
-            bool deleteOK = (status == PackageStatus.Confirmed ||
+            bool deleteOK = (status == PackageStatus.Completed ||
                              status == PackageStatus.Warning ||
-                             status == PackageStatus.NotNeeded ||
+                             status == PackageStatus.NotApplicable ||
                              status == PackageStatus.Cancelled ||
                              (status == PackageStatus.Error && ConsiderErrors));
             if (!deleteOK)
@@ -5294,7 +5294,7 @@ namespace Lorvevex.Replicator
 
 
             // This is what makes the packages that we imported and didn't replicate past completed.
-            if (LocalStatus == PackageStatus.Confirmed && _stateDate < CompletedThreshold)
+            if (LocalStatus == PackageStatus.Completed && _stateDate < CompletedThreshold)
 			{
                 deleteOK = true;
             }
@@ -5944,7 +5944,7 @@ namespace Lorvevex.Replicator
                 if (_xmlSchemaSet == null)
                 {
                     _xmlSchemaSet = new XmlSchemaSet();
-                    if (Format == PackageFormat.XmlMinimal)
+                    if (Format == PackageFormat.XML_Minimal)
                     {
                         addNamespace(MIN_NAMESPACE, ReplicationPackage.REPLICATOR_PACKAGE_MIN_XSD);
                     }

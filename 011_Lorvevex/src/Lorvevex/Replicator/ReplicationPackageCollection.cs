@@ -345,7 +345,7 @@ namespace Lorvevex.Replicator
             // Uses the server's default classification object while still storing the caller's
             // ClassificationId, and always verifies sequence numbers and throws on a repeat.
             return Add(PublishServer, PackageID, Direction, -1, State,
-                Brabefen.Replicator.Interfaces.PackageStatus.None, PublishServer.Classifications.DefaultClassification,
+                Brabefen.Replicator.Interfaces.PackageStatus.Unknown, PublishServer.Classifications.DefaultClassification,
                 Adaptive, SpecficServers, SpecificServerSet, null, SiteId, WebId, OriginalVirtualServerId, SequenceKey, SequenceNumber, PrevPackageId, long.MinValue, FamilyId, LocalFamilyId, ReplicationMapId, string.Empty, string.Empty, ReplicationMap.ReplicationMapType.WebApplication, (ReplicatorDatabase)this.Replicator.ReplicatorConnection.ReplicatorConfigDatabase, ClassificationId, true, true, EventCount);
         }
 
@@ -383,7 +383,7 @@ namespace Lorvevex.Replicator
         public ReplicationPackage Add(PublishServer PublishServer, Guid PackageID, ReplicationDirection Direction, Brabefen.Replicator.Interfaces.PackageState State, List<Server> SpecficServers, bool SpecificServersSet,
             Guid SiteId, Guid OriginalVirtualServerId, string SequenceKey, long SequenceNumber, IClassification Classification, bool Adaptive, bool ThrowExceptionOnError, int EventCount, bool VerifySequenceNumber)
         {
-            return Add(PublishServer, PackageID, Direction, -1, State, Brabefen.Replicator.Interfaces.PackageStatus.None, Classification, Adaptive, SpecficServers, SpecificServersSet, null, SiteId, Guid.Empty,
+            return Add(PublishServer, PackageID, Direction, -1, State, Brabefen.Replicator.Interfaces.PackageStatus.Unknown, Classification, Adaptive, SpecficServers, SpecificServersSet, null, SiteId, Guid.Empty,
                 OriginalVirtualServerId, SequenceKey, SequenceNumber, Guid.Empty, long.MinValue, Guid.Empty, Guid.Empty, Guid.Empty, string.Empty, string.Empty, ReplicationMap.ReplicationMapType.WebApplication,
                 (ReplicatorDatabase)this.Replicator.ReplicatorConnection.ReplicatorConfigDatabase, Classification.InternalId, VerifySequenceNumber, ThrowExceptionOnError, EventCount);
         }
@@ -402,7 +402,7 @@ namespace Lorvevex.Replicator
         public ReplicationPackage Add(PublishServer PublishServer, Guid PackageID, ReplicationDirection Direction, Brabefen.Replicator.Interfaces.PackageState State, List<Server> SpecficServers, bool SpecificServersSet,
             Guid SiteId, string RepositoryId, Guid OriginalVirtualServerId, string SequenceKey, long SequenceNumber, IClassification Classification, bool Adaptive, bool ThrowExceptionOnError, int EventCount, bool VerifySequenceNumber)
         {
-            return Add(PublishServer, PackageID, Direction, -1, State, Brabefen.Replicator.Interfaces.PackageStatus.None, Classification, Adaptive, SpecficServers, SpecificServersSet, null, SiteId, Guid.Empty,
+            return Add(PublishServer, PackageID, Direction, -1, State, Brabefen.Replicator.Interfaces.PackageStatus.Unknown, Classification, Adaptive, SpecficServers, SpecificServersSet, null, SiteId, Guid.Empty,
                 RepositoryId, OriginalVirtualServerId, SequenceKey, SequenceNumber, Guid.Empty, long.MinValue, Guid.Empty, Guid.Empty, Guid.Empty, string.Empty, string.Empty,
                 ReplicationMap.ReplicationMapType.WebApplication, (ReplicatorDatabase)this.Replicator.ReplicatorConnection.ReplicatorConfigDatabase, Classification.InternalId, VerifySequenceNumber, ThrowExceptionOnError, EventCount);
         }
@@ -423,7 +423,7 @@ namespace Lorvevex.Replicator
         {
             // These overloads pass a null events location and an Invalid map type, so the row's
             // EventsLocation ends up empty.
-            return Add(PublishServer, PackageID, Direction, -1, State, Brabefen.Replicator.Interfaces.PackageStatus.None, Classification, Adaptive, SpecficServers, SpecificServersSet, null,
+            return Add(PublishServer, PackageID, Direction, -1, State, Brabefen.Replicator.Interfaces.PackageStatus.Unknown, Classification, Adaptive, SpecficServers, SpecificServersSet, null,
                 Guid.Empty, Guid.Empty, OriginalVirtualServerId, SequenceKey, SequenceNumber, PrevPackageID, PrevSequenceNumber, ReplicationMapFamilyId, FamilyId, LocalFamilyId, string.Empty, QueueSetName 
                 , ReplicationMap.ReplicationMapType.Invalid, null, ClassificationId, true, true, EventCount);
         }
@@ -442,7 +442,7 @@ namespace Lorvevex.Replicator
             Guid TargetID, Guid OriginalVirtualServerId, string SequenceKey, long SequenceNumber, Guid PrevPackageID, long PrevSequenceNumber, Guid ReplicationMapFamilyId, Guid FamilyId, Guid LocalFamilyId,
             string QueueSetName, Guid ClassificationId, int EventCount)
         {
-            return Add(PublishServer, PackageID, Direction, -1, State, Brabefen.Replicator.Interfaces.PackageStatus.None, Classification, Adaptive, SpecficServers, SpecificServersSet,
+            return Add(PublishServer, PackageID, Direction, -1, State, Brabefen.Replicator.Interfaces.PackageStatus.Unknown, Classification, Adaptive, SpecficServers, SpecificServersSet,
                 null, TargetID, Guid.Empty, Guid.Empty, OriginalVirtualServerId, SequenceKey, SequenceNumber, PrevPackageID, PrevSequenceNumber, ReplicationMapFamilyId, FamilyId, LocalFamilyId, string.Empty, QueueSetName,
                 ReplicationMap.ReplicationMapType.Invalid, null, ClassificationId , true, true, EventCount);
         }
@@ -454,7 +454,7 @@ namespace Lorvevex.Replicator
             // Records a pulled package that failed as already COMPLETED with Error status, with no
             // classification, no event location id and an event count of -1; it is never
             // sequence-checked.
-            return Add(PublishServer, PackageID, ReplicationDirection.Inbound, -1, Brabefen.Replicator.Interfaces.PackageState.COMPLETED, Brabefen.Replicator.Interfaces.PackageStatus.Error, null, false,
+            return Add(PublishServer, PackageID, ReplicationDirection.Inbound, -1, Brabefen.Replicator.Interfaces.PackageState.Applied, Brabefen.Replicator.Interfaces.PackageStatus.Error, null, false,
                 null, false, null, Guid.Empty, Guid.Empty, Guid.Empty, OriginalVirtualServerId, SequenceKey, SequenceNumber, Guid.Empty, long.MinValue, Guid.Empty, Guid.Empty, Guid.Empty,
                 string.Empty, string.Empty, ReplicationMap.ReplicationMapType.WebApplication, (ReplicatorDatabase)this.Replicator.ReplicatorConnection.ReplicatorConfigDatabase, Guid.Empty, false, false, -1);
         }
@@ -952,7 +952,7 @@ namespace Lorvevex.Replicator
                         {
                             // A package with no local status has not started, so it is cancelled
                             // instead of having its data deleted.
-                            if (package.LocalStatus == Brabefen.Replicator.Interfaces.PackageStatus.None)
+                            if (package.LocalStatus == Brabefen.Replicator.Interfaces.PackageStatus.Unknown)
                             {
                                 package.MarkCancelled();
                             }
@@ -1014,7 +1014,7 @@ namespace Lorvevex.Replicator
                     try
                     {
                         // Unstarted packages are cancelled; others are marked for deletion.
-                        if (package.LocalStatus == Brabefen.Replicator.Interfaces.PackageStatus.None)
+                        if (package.LocalStatus == Brabefen.Replicator.Interfaces.PackageStatus.Unknown)
                         {
                             package.MarkCancelled();
                         }

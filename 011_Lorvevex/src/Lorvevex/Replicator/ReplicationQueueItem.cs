@@ -1015,17 +1015,17 @@ namespace Lorvevex.Replicator
                             break;
                         }
 
-                    case PackageFormat.XmlMinimal:
-                    case PackageFormat.XmlFull:
+                    case PackageFormat.XML_Minimal:
+                    case PackageFormat.XML_Full:
                         {
                             XmlDocument document = new XmlDocument();
 
-                            if (ReplicationPackage.Format == PackageFormat.XmlMinimal)
+                            if (ReplicationPackage.Format == PackageFormat.XML_Minimal)
                             {
                                 ReplicationPackageXmlMinimalSurrogate replication = new ReplicationPackageXmlMinimalSurrogate();
                                 document.AppendChild(replication.saveToXml(ReplicationPackage, document, "urn:Brabefen-ReplicatorPackage", "ReplicationPackage", true));
                             }
-                            else if (ReplicationPackage.Format == PackageFormat.XmlFull)
+                            else if (ReplicationPackage.Format == PackageFormat.XML_Full)
                             {
                                 ReplicationPackageXmlFullSurrogate replication = new ReplicationPackageXmlFullSurrogate();
                                 document.AppendChild(replication.saveToXml(ReplicationPackage, document, "urn:Brabefen-Replicator/1", "ReplicationPackage", true));
@@ -1055,8 +1055,8 @@ namespace Lorvevex.Replicator
                         package = ReplicationPackage.deserializeBinary(PackageFolder, ReplicationPackage);
                         break;
 
-                    case PackageFormat.XmlMinimal:
-                    case PackageFormat.XmlFull:
+                    case PackageFormat.XML_Minimal:
+                    case PackageFormat.XML_Full:
                         package = ReplicationPackage.deserializeXML(PublishServer, PackageFolder, ReplicationPackage);
                         break;
                 }
@@ -1484,7 +1484,7 @@ namespace Lorvevex.Replicator
                 {
                     if (PackageConnection != null && !(Server is ApplyAdaptiveServer))
                     {
-                        PackageConnection.RemoteStatus = PackageStatus.Normal;
+                        PackageConnection.RemoteStatus = PackageStatus.Active;
                         PackageConnection.ConnectionStatusMessage = ErrorMessage;
                         PackageConnection.Update();
                     }
@@ -1517,7 +1517,7 @@ namespace Lorvevex.Replicator
                 {
                     if (PackageConnection != null && !(Server is ApplyAdaptiveServer))
                     {
-                        PackageConnection.RemoteStatus = PackageStatus.Normal;
+                        PackageConnection.RemoteStatus = PackageStatus.Active;
                         PackageConnection.ConnectionStatusMessage = ErrorMessage;
                         PackageConnection.Update();
                     }
@@ -1558,7 +1558,7 @@ namespace Lorvevex.Replicator
             if (Retry)
             {
                 Row.State = (short)_previousState;
-                Row.Status = (short)ReplicationQueueItemStatus.Normal;
+                Row.Status = (short)ReplicationQueueItemStatus.Active;
                 Row.RetryCount++;
                 setStatusMessage(ErrorMessage);
                 Update();
@@ -1606,7 +1606,7 @@ namespace Lorvevex.Replicator
                 GeneralSettings.TraceExecution("ReplicationQueueItem::MarkReadyForTransfer", "Start");
 
             Row.State = (short)ReplicationQueueItemState.ReadyForTransfer;
-            Row.Status = (short)ReplicationQueueItemStatus.Normal;
+            Row.Status = (short)ReplicationQueueItemStatus.Active;
             setStatusMessage(string.Empty);
             Row.SerializationDate = System.DateTime.UtcNow;
 
@@ -1625,7 +1625,7 @@ namespace Lorvevex.Replicator
             {
                 setStatusMessage(ResourceText.GetString("RETRY_COUNT", RetryCount, Message));
                 Row.State = (short)ReplicationQueueItemState.ReadyForTransfer;
-                Row.Status = (short)ReplicationQueueItemStatus.Normal;
+                Row.Status = (short)ReplicationQueueItemStatus.Active;
                 Row.RetryCount++;
                 Update();
 
@@ -1671,7 +1671,7 @@ namespace Lorvevex.Replicator
             {
                 setStatusMessage(ResourceText.GetString("RETRY_COUNT", RetryCount, Message));
                 Row.State = (short)ReplicationQueueItemState.ReadyForTransfer;
-                Row.Status = (short)ReplicationQueueItemStatus.Normal;
+                Row.Status = (short)ReplicationQueueItemStatus.Active;
                 Row.RetryCount++;
                 Update();
 
@@ -1753,7 +1753,7 @@ namespace Lorvevex.Replicator
             if (GeneralSettings.TraceInfo)
                 GeneralSettings.TraceExecution("ReplicationQueueItem::AcceptQueueItem", "Start");
 
-            if (Row.State != (short)ReplicationQueueItemState.Archived)
+            if (Row.State != (short)ReplicationQueueItemState.Accepted)
             {
                 Row.AcceptedDate = System.DateTime.UtcNow;
                 if (string.IsNullOrEmpty(Row.FileName))
@@ -1776,14 +1776,14 @@ namespace Lorvevex.Replicator
                 {
                     setStatusMessage(statusMessage);
                     if (Server.ServerReplicationMode != ReplicationMode.FirewalledReceiver)
-                        Row.State = (short)ReplicationQueueItemState.Archived;
+                        Row.State = (short)ReplicationQueueItemState.Accepted;
                     setFileCRC(FileCRC);
                     if (ReplicationDirection == ReplicationDirection.Inbound)
                     {
                         if (Server.ServerReplicationMode == ReplicationMode.FirewalledReceiver)
                             Row.Status = (short)ReplicationQueueItemStatus.Waiting;
                         else
-                            Row.Status = (short)ReplicationQueueItemStatus.Normal;
+                            Row.Status = (short)ReplicationQueueItemStatus.Active;
                     }
                     else
                     {
@@ -1802,24 +1802,24 @@ namespace Lorvevex.Replicator
             if (GeneralSettings.TraceInfo)
                 GeneralSettings.TraceExecution("ReplicationQueueItem::ImportQueueItem", "Start");
 
-            if (Row.State != (short)ReplicationQueueItemState.Archived)
+            if (Row.State != (short)ReplicationQueueItemState.Accepted)
             {
                 Row.AcceptedDate = System.DateTime.UtcNow;
 
                 setStatusMessage(ResourceText.GetString("IMPORTED"));
                 Row.State = (short)ReplicationQueueItemState.TransferComplete;
-                Row.Status = (short)ReplicationQueueItemStatus.Normal;
+                Row.Status = (short)ReplicationQueueItemStatus.Active;
                 setFileCRC(FileCRC);
                 Update();
 
                 if (PackageConnection != null)
                 {
-                    PackageConnection.RemoteState = PackageState.Imported;
-                    PackageConnection.RemoteStatus = PackageStatus.Normal;
+                    PackageConnection.RemoteState = PackageState.Received;
+                    PackageConnection.RemoteStatus = PackageStatus.Active;
                     PackageConnection.ConnectionStatusMessage = string.Empty;
 
                     PackageConnection.Update();
-                    PackageConnection.LogReceiveNotification(PackageStatus.Normal, PackageDataState.None, ResourceText.GetString("IMPORTED"));
+                    PackageConnection.LogReceiveNotification(PackageStatus.Active, PackageDataState.None, ResourceText.GetString("IMPORTED"));
                 }
             }
 
@@ -1832,8 +1832,8 @@ namespace Lorvevex.Replicator
             if (GeneralSettings.TraceInfo)
                 GeneralSettings.TraceExecution("ReplicationQueueItem::MarkNewPackage", "Start");
 
-            Row.State = (short)ReplicationQueueItemState.New;
-            Row.Status = (short)ReplicationQueueItemStatus.Normal;
+            Row.State = (short)ReplicationQueueItemState.NewPackage;
+            Row.Status = (short)ReplicationQueueItemStatus.Active;
             Update();
 
             if (GeneralSettings.TraceInfo)
@@ -1877,7 +1877,7 @@ namespace Lorvevex.Replicator
                 GeneralSettings.TraceExecution("ReplicationQueueItem::MarkDownloading", "Start");
 
             Row.DownloadStartedDate = DownloadingStartDateTime;
-            Row.State = (short)ReplicationQueueItemState.Downloading;
+            Row.State = (short)ReplicationQueueItemState.Transferring;
             Row.Status = (short)ReplicationQueueItemStatus.Waiting;
             setStatusMessage(StatusMessage);
 
@@ -1916,9 +1916,9 @@ namespace Lorvevex.Replicator
             if (Row.Status == (short)ReplicationQueueItemStatus.Completed)
             {
                 Row.ReplicationDirection = (short)ReplicationDirection.Inbound;
-                Row.State = (short)ReplicationQueueItemState.Archived;
+                Row.State = (short)ReplicationQueueItemState.Accepted;
                 Priority = QueueItemPriority.High;
-                Row.Status = (short)ReplicationQueueItemStatus.Normal;
+                Row.Status = (short)ReplicationQueueItemStatus.Active;
 
                 setStatusMessage(StatusMessage);
 
@@ -1951,7 +1951,7 @@ namespace Lorvevex.Replicator
 
             if (UploadPackage)
             {
-                Row.State = (short)ReplicationQueueItemState.Downloading;
+                Row.State = (short)ReplicationQueueItemState.Transferring;
                 Row.Status = (short)ReplicationQueueItemStatus.Waiting;
                 FileName = ReplicationPackage.TransferFileName(this);
             }
@@ -1960,8 +1960,8 @@ namespace Lorvevex.Replicator
                 PackageConnection connection = ReplicationPackage.CurrentPackageConnection;
                 connection.RemotePackageData |= PackageDataState.RequiredPackageGenerated;
                 ReplicationPackage.CurrentPackageConnection.Update();
-                Row.State = (short)ReplicationQueueItemState.Archived;
-                Row.Status = (short)ReplicationQueueItemStatus.Normal;
+                Row.State = (short)ReplicationQueueItemState.Accepted;
+                Row.Status = (short)ReplicationQueueItemStatus.Active;
             }
             setStatusMessage("");
             setFileCRC(FileCRC);
@@ -1993,7 +1993,7 @@ namespace Lorvevex.Replicator
                 ReplicationPackage.updatePackageState(false, true);
 
                 Row.State = (short)ReplicationQueueItemState.WaitingForDataBlocks;
-                Row.Status = (short)ReplicationQueueItemStatus.Normal;
+                Row.Status = (short)ReplicationQueueItemStatus.Active;
                 setStatusMessage(StatusMessage);
 
                 ZipFileDetails[] fileDetails = new ZipFileDetails[1];
@@ -2039,9 +2039,9 @@ namespace Lorvevex.Replicator
                 if (Server.ServerReplicationMode == ReplicationMode.FirewalledSender && LogicalDirection == ReplicationDirection.Outbound)
                     Row.State = (short)ReplicationQueueItemState.ReadyForTransfer;
                 else
-                    Row.State = (short)ReplicationQueueItemState.Archived;
+                    Row.State = (short)ReplicationQueueItemState.Accepted;
 
-                Row.Status = (short)ReplicationQueueItemStatus.Normal;
+                Row.Status = (short)ReplicationQueueItemStatus.Active;
                 Row.RetryCount++;
                 Update();
 
@@ -2141,7 +2141,7 @@ namespace Lorvevex.Replicator
                     if (ReplicationDirection == ReplicationDirection.Outbound)
                         Row.Status = (short)ReplicationQueueItemStatus.Completed;
                     else
-                        Row.Status = (short)ReplicationQueueItemStatus.Normal;
+                        Row.Status = (short)ReplicationQueueItemStatus.Active;
                 }
 
                 long fileSize = 0;
@@ -2159,7 +2159,7 @@ namespace Lorvevex.Replicator
 
                     try
                     {
-                        ReplicationPackage.logHistoryEvent(PackageHistoryEvent.EventType.CompleteTransfer, PackageStatus.Normal, ReplicationPackage.NeededDataState, Server, fileSize);
+                        ReplicationPackage.logHistoryEvent(PackageHistoryEvent.EventType.CompleteTransfer, PackageStatus.Active, ReplicationPackage.NeededDataState, Server, fileSize);
                     }
                     catch (Exception ex)
                     {
@@ -2190,7 +2190,7 @@ namespace Lorvevex.Replicator
 
         private void clearConnectionAlert(PackageConnection PackageConnection)
         {
-            PackageConnection.AlertState = PackageState.None;
+            PackageConnection.AlertState = PackageState.Unknown;
             PackageConnection.AlertStatus = PackageStatus.Warning;
 
             PackageConnection.Update();
@@ -2231,7 +2231,7 @@ namespace Lorvevex.Replicator
 
                 if (connection != null && !(connection.Server is ApplyAdaptiveServer))
                 {
-                    connection.RemoteStatus = PackageStatus.Normal;
+                    connection.RemoteStatus = PackageStatus.Active;
                     connection.ConnectionStatusMessage = ResourceText.GetString("PACKAGE_HAS_BEEN_ORPHANED");
                     connection.Update();
                 }
@@ -2361,7 +2361,7 @@ namespace Lorvevex.Replicator
 
         private bool IsPackageCompleted()
         {
-            if (ReplicationPackage.LocalStatus == PackageStatus.None
+            if (ReplicationPackage.LocalStatus == PackageStatus.Unknown
                 || ReplicationPackage.LocalStatus == PackageStatus.Cancelled
                 || ReplicationPackage.LocalStatus == PackageStatus.Warning)
             {
@@ -2458,9 +2458,9 @@ namespace Lorvevex.Replicator
                             if (connection != null)
                             {
                                 connection.RemoteState = PackageState.Applied;
-                                connection.RemoteStatus = PackageStatus.Normal;
+                                connection.RemoteStatus = PackageStatus.Active;
                                 connection.ConnectionStatusMessage = PackageInfo.StatusMessage;
-                                connection.LogReceiveNotification(PackageStatus.Normal, PackageDataState.None, "Applied - Pulled");
+                                connection.LogReceiveNotification(PackageStatus.Active, PackageDataState.None, "Applied - Pulled");
                             }
                         }
                         else if (PackageInfo.State == ReplicationQueueItemState.Applied && PackageInfo.Status == ReplicationQueueItemStatus.Error)
@@ -2497,7 +2497,7 @@ namespace Lorvevex.Replicator
                     {
                         MarkRetrieveDataBlocks(PackageInfo.StatusMessage, PackageInfo.FileCRC);
                         if (connection != null)
-                            connection.LogReceiveNotification(PackageStatus.Normal, PackageDataState.None, "WaitingForDataBlocks - Pulled");
+                            connection.LogReceiveNotification(PackageStatus.Active, PackageDataState.None, "WaitingForDataBlocks - Pulled");
                     }
                 }
             }
@@ -2524,7 +2524,7 @@ namespace Lorvevex.Replicator
                     MarkDownloading(string.Empty, System.DateTime.UtcNow);
                     transport.StartTransfer(newBitsJobId);
                     ReplicationQueue.incrementDownloadCount();
-                    ReplicationPackage.logHistoryEvent(PackageHistoryEvent.EventType.WaitingForTransfer, PackageStatus.Normal, PackageDataState.NoDataRequired, Server);
+                    ReplicationPackage.logHistoryEvent(PackageHistoryEvent.EventType.WaitingForTransfer, PackageStatus.Active, PackageDataState.NoDataRequired, Server);
                 }
                 catch (Exception ex)
                 {

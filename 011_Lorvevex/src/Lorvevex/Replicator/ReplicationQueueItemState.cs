@@ -18,6 +18,7 @@ namespace Lorvevex.Replicator
         Applied = 8,
         RetrieveDataBlocks = 9,
         WaitingForDataBlocks = 10,
-        PackageBuilt = 11
+        PackageBuilt = 11,
+        Skipped = 12
     }
 }

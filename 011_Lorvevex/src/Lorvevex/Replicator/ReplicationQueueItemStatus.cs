@@ -13,6 +13,7 @@ namespace Lorvevex.Replicator
         Error = -1,
         Active = 0,
         Waiting = 1,
-        Completed = 2
+        Completed = 2,
+        NestedPublish = 3
     }
 }

@@ -166,7 +166,7 @@ namespace Lorvevex.Replicator
             // jobs need farm-level rights.
             SPSecurity.RunWithElevatedPrivileges(delegate ()
             {
-                ReplicatorException.LogException("DeployWSSSolutions", ResourceText.GetString("ERR_DEPLOYWSSSOLUTIONSSTARTED"), ReplicatorException.Level.Debug, true);
+                ReplicatorException.LogException("DeployWSSSolutions", ResourceText.GetString("ERR_DEPLOYWSSSOLUTIONSSTARTED"), ReplicatorException.Level.Information, true);
 
                 // Only used when manually deploying the solution
                 if (ExecutionPath == string.Empty)
@@ -201,7 +201,7 @@ namespace Lorvevex.Replicator
                         {
                             // Need to remove these features before the solution is retracted
                             // The event receiver might not be in the root site so need to loop over all sites
-                            ReplicatorException.LogException("DeployWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", "Upgrade " + SolutionIds.siteSolution, ExecutionPath + SolutionIds.siteSolution), ReplicatorException.Level.Debug, true);
+                            ReplicatorException.LogException("DeployWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", "Upgrade " + SolutionIds.siteSolution, ExecutionPath + SolutionIds.siteSolution), ReplicatorException.Level.Information, true);
                             Collection<SPWebApplication> spWebApplications = solution.DeployedWebApplications;
                             foreach (SPWebApplication app in spWebApplications)
                             {
@@ -232,7 +232,7 @@ namespace Lorvevex.Replicator
                         }
                         else
                         {
-                            ReplicatorException.LogException("DeployWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", "Delete " + SolutionIds.siteSolution, "0"), ReplicatorException.Level.Debug, true);
+                            ReplicatorException.LogException("DeployWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", "Delete " + SolutionIds.siteSolution, "0"), ReplicatorException.Level.Information, true);
                             solution.Delete();
                             solution = null;
                         }
@@ -281,7 +281,7 @@ namespace Lorvevex.Replicator
                         }
                         if (spWebApplications != null && spWebApplications.Count > 0)
                         {
-                            ReplicatorException.LogException("DeployWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", "Deploy " + SolutionIds.siteSolution, spWebApplications[0].Name), ReplicatorException.Level.Debug, true);
+                            ReplicatorException.LogException("DeployWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", "Deploy " + SolutionIds.siteSolution, spWebApplications[0].Name), ReplicatorException.Level.Information, true);
                             var deploySolutionJob = InvokeDeploySolutionJob(solution, spWebApplications, SharePointCompatibilityRange.AllVersions);
                             if (deploySolutionJob != null)
                             {
@@ -319,7 +319,7 @@ namespace Lorvevex.Replicator
                         {
                             if (solution.Deployed)
                             {
-                                ReplicatorException.LogException("DeployWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", "Upgrade " + SolutionIds.siteUISolution, ExecutionPath + SolutionIds.siteUISolution), ReplicatorException.Level.Debug, true);
+                                ReplicatorException.LogException("DeployWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", "Upgrade " + SolutionIds.siteUISolution, ExecutionPath + SolutionIds.siteUISolution), ReplicatorException.Level.Information, true);
                                 Collection<SPWebApplication> spWebApplications = solution.DeployedWebApplications;
                                 if (spWebApplications != null)
                                 {
@@ -331,7 +331,7 @@ namespace Lorvevex.Replicator
                             }
                             else
                             {
-                                ReplicatorException.LogException("DeployWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", "Delete " + SolutionIds.siteUISolution, "0"), ReplicatorException.Level.Debug, true);
+                                ReplicatorException.LogException("DeployWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", "Delete " + SolutionIds.siteUISolution, "0"), ReplicatorException.Level.Information, true);
                                 solution.Delete();
                                 solution = null;
                             }
@@ -371,7 +371,7 @@ namespace Lorvevex.Replicator
                             }
                             if (spWebApplications != null && spWebApplications.Count > 0)
                             {
-                                ReplicatorException.LogException("DeployWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", "Deploy " + SolutionIds.siteUISolution, spWebApplications[0].Name), ReplicatorException.Level.Debug, true);
+                                ReplicatorException.LogException("DeployWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", "Deploy " + SolutionIds.siteUISolution, spWebApplications[0].Name), ReplicatorException.Level.Information, true);
                                 var deploySolutionJob = InvokeDeploySolutionJob(solution, spWebApplications, SharePointCompatibilityRange.AllVersions);
                                 if (deploySolutionJob != null)
                                 {
@@ -393,7 +393,7 @@ namespace Lorvevex.Replicator
                         {
                             if (solution.Deployed)
                             {
-                                ReplicatorException.LogException("DeployWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", "Upgrade " + SolutionIds.tornenorSolution, ExecutionPath + SolutionIds.tornenorSolution), ReplicatorException.Level.Debug, true);
+                                ReplicatorException.LogException("DeployWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", "Upgrade " + SolutionIds.tornenorSolution, ExecutionPath + SolutionIds.tornenorSolution), ReplicatorException.Level.Information, true);
                                 Collection<SPWebApplication> spWebApplications = solution.DeployedWebApplications;
                                 if (spWebApplications != null)
                                 {
@@ -405,7 +405,7 @@ namespace Lorvevex.Replicator
                             }
                             else
                             {
-                                ReplicatorException.LogException("DeployWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", "Delete " + SolutionIds.tornenorSolution, "0"), ReplicatorException.Level.Debug, true);
+                                ReplicatorException.LogException("DeployWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", "Delete " + SolutionIds.tornenorSolution, "0"), ReplicatorException.Level.Information, true);
                                 solution.Delete();
                                 solution = null;
                             }
@@ -418,7 +418,7 @@ namespace Lorvevex.Replicator
                             Collection<SPWebApplication> webApps = new Collection<SPWebApplication>();
                             webApps.Add(SPAdministrationWebApplication.Local);
 
-                            ReplicatorException.LogException("DeployWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", "Deploy " + SolutionIds.tornenorSolution, webApps[0].Name), ReplicatorException.Level.Debug, true);
+                            ReplicatorException.LogException("DeployWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", "Deploy " + SolutionIds.tornenorSolution, webApps[0].Name), ReplicatorException.Level.Information, true);
 
                             // Deployed only to Central Administration, using the OldVersions range
                             // rather than AllVersions.
@@ -451,7 +451,7 @@ namespace Lorvevex.Replicator
                                     SPFarm.Local.FeatureDefinitions.Remove(FeatureIds.CentralAdminWebApp);
                                 }
 
-                                ReplicatorException.LogException("DeployWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", "Upgrade " + SolutionIds.caSolution, ExecutionPath + SolutionIds.caSolution), ReplicatorException.Level.Debug, true);
+                                ReplicatorException.LogException("DeployWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", "Upgrade " + SolutionIds.caSolution, ExecutionPath + SolutionIds.caSolution), ReplicatorException.Level.Information, true);
                                 Collection<SPWebApplication> spWebApplications = solution.DeployedWebApplications;
                                 if (spWebApplications != null)
                                 {
@@ -463,7 +463,7 @@ namespace Lorvevex.Replicator
                             }
                             else
                             {
-                                ReplicatorException.LogException("DeployWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", "Delete " + SolutionIds.caSolution, "0"), ReplicatorException.Level.Debug, true);
+                                ReplicatorException.LogException("DeployWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", "Delete " + SolutionIds.caSolution, "0"), ReplicatorException.Level.Information, true);
                                 solution.Delete();
                                 solution = null;
                             }
@@ -476,7 +476,7 @@ namespace Lorvevex.Replicator
                             Collection<SPWebApplication> webApps = new Collection<SPWebApplication>();
                             webApps.Add(SPAdministrationWebApplication.Local);
 
-                            ReplicatorException.LogException("DeployWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", "Deploy " + SolutionIds.caSolution, webApps[0].Name), ReplicatorException.Level.Debug, true);
+                            ReplicatorException.LogException("DeployWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", "Deploy " + SolutionIds.caSolution, webApps[0].Name), ReplicatorException.Level.Information, true);
 
                             var deploySolutionJob = InvokeDeploySolutionJob(solution, webApps, SharePointCompatibilityRange.OldVersions);
                             if (deploySolutionJob != null)
@@ -502,7 +502,7 @@ namespace Lorvevex.Replicator
                                     SPWebService.ContentService.Features.Remove(FeatureIds.CentralAdminWebApp);
                                 }
 
-                                ReplicatorException.LogException("DeployWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", "Upgrade " + SolutionIds.caFeatureSolution, ExecutionPath + SolutionIds.caFeatureSolution), ReplicatorException.Level.Debug, true);
+                                ReplicatorException.LogException("DeployWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", "Upgrade " + SolutionIds.caFeatureSolution, ExecutionPath + SolutionIds.caFeatureSolution), ReplicatorException.Level.Information, true);
                                 // This retract call passes no web-application list, unlike the
                                 // others, so it retracts from every place the solution is
                                 // deployed.
@@ -513,7 +513,7 @@ namespace Lorvevex.Replicator
                             }
                             else
                             {
-                                ReplicatorException.LogException("DeployWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", "Delete " + SolutionIds.caFeatureSolution, "0"), ReplicatorException.Level.Debug, true);
+                                ReplicatorException.LogException("DeployWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", "Delete " + SolutionIds.caFeatureSolution, "0"), ReplicatorException.Level.Information, true);
                                 solution.Delete();
                                 solution = null;
                             }
@@ -524,7 +524,7 @@ namespace Lorvevex.Replicator
                             // Need to add the solution for management
                             solution = farm.Solutions.Add(ExecutionPath + SolutionIds.caFeatureSolution);
 
-                            ReplicatorException.LogException("DeployWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", "Deploy " + SolutionIds.caFeatureSolution, ""), ReplicatorException.Level.Debug, true);
+                            ReplicatorException.LogException("DeployWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", "Deploy " + SolutionIds.caFeatureSolution, ""), ReplicatorException.Level.Information, true);
                             // Global deployment with no web-application list, and it doesn't go
                             // through the reflection helper.
                             solution.Deploy(DateTime.Now, true, true);
@@ -560,7 +560,7 @@ namespace Lorvevex.Replicator
                     }
                 }
 
-                ReplicatorException.LogException("DeployWSSSolutions", ResourceText.GetString("ERR_DEPLOYWSSSOLUTIONSFINISHED"), ReplicatorException.Level.Debug, true);
+                ReplicatorException.LogException("DeployWSSSolutions", ResourceText.GetString("ERR_DEPLOYWSSSOLUTIONSFINISHED"), ReplicatorException.Level.Information, true);
             });
         }
 

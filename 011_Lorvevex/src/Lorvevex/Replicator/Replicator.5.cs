@@ -189,7 +189,7 @@ namespace Lorvevex.Replicator
             // including the log calls.
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
-                Brabefen.Replicator.ReplicatorException.LogException("RemoveWSSSolutions", ResourceText.GetString("ERR_REMOVEWSSSOLUTIONSSTARTED"), ReplicatorException.Level.Info, true);
+                Brabefen.Replicator.ReplicatorException.LogException("RemoveWSSSolutions", ResourceText.GetString("ERR_REMOVEWSSSOLUTIONSSTARTED"), ReplicatorException.Level.Information, true);
                 SPFarm farm = null;
                 // SPFarm.Local can throw when this machine cannot reach a farm. In that case farm
                 // stays null, nothing is removed, and only the start and finish messages are
@@ -250,7 +250,7 @@ namespace Lorvevex.Replicator
                         {
                             // The delete is logged before it is queued, so the log shows which
                             // solution was being deleted if Delete throws.
-                            ReplicatorException.LogException("RemoveWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", new object[] { "Delete " + SolutionIds.siteSolution, "0" }), ReplicatorException.Level.Info, true);
+                            ReplicatorException.LogException("RemoveWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", new object[] { "Delete " + SolutionIds.siteSolution, "0" }), ReplicatorException.Level.Information, true);
                             solutionContent.Delete();
                         }
                     }
@@ -286,7 +286,7 @@ namespace Lorvevex.Replicator
                         }
                         if (DeleteSolutions)
                         {
-                            ReplicatorException.LogException("RemoveWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", new object[] { "Delete " + SolutionIds.siteUISolution, "0" }), ReplicatorException.Level.Info, true);
+                            ReplicatorException.LogException("RemoveWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", new object[] { "Delete " + SolutionIds.siteUISolution, "0" }), ReplicatorException.Level.Information, true);
                             solutionContentUI.Delete();
                         }
                     }
@@ -317,7 +317,7 @@ namespace Lorvevex.Replicator
                         }
                         // The deprecated solution is deleted whether or not DeleteSolutions is
                         // set.
-                        ReplicatorException.LogException("RemoveWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", new object[] { "Delete " + SolutionIds.ContentWebAppAdminDEPRECATED.ToString(), "0" }), ReplicatorException.Level.Info, true);
+                        ReplicatorException.LogException("RemoveWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", new object[] { "Delete " + SolutionIds.ContentWebAppAdminDEPRECATED.ToString(), "0" }), ReplicatorException.Level.Information, true);
                         solutionContentDEPCATED.Delete();
                     }
                     catch (NullReferenceException)
@@ -349,7 +349,7 @@ namespace Lorvevex.Replicator
                         }
                         if (DeleteSolutions)
                         {
-                            ReplicatorException.LogException("RemoveWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", new object[] { "Delete " + SolutionIds.tornenorSolution, "0" }), ReplicatorException.Level.Info, true);
+                            ReplicatorException.LogException("RemoveWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", new object[] { "Delete " + SolutionIds.tornenorSolution, "0" }), ReplicatorException.Level.Information, true);
                             solutionTornenor.Delete();
                         }
                     }
@@ -410,7 +410,7 @@ namespace Lorvevex.Replicator
                             }
                             if (DeleteSolutions)
                             {
-                                ReplicatorException.LogException("RemoveWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", new object[] { "Delete " + SolutionIds.caSolution, "0" }), ReplicatorException.Level.Info, true);
+                                ReplicatorException.LogException("RemoveWSSSolutions", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", new object[] { "Delete " + SolutionIds.caSolution, "0" }), ReplicatorException.Level.Information, true);
                                 solutionAdmin.Delete();
                                 solutionAdminFeature.Delete();
                             }
@@ -425,7 +425,7 @@ namespace Lorvevex.Replicator
                     }
                 }
                 // The finished message is logged even when no farm was found or a step failed.
-                ReplicatorException.LogException("RemoveWSSSolutions", ResourceText.GetString("ERR_REMOVEWSSSOLUTIONSFINISHED"), ReplicatorException.Level.Info, true);
+                ReplicatorException.LogException("RemoveWSSSolutions", ResourceText.GetString("ERR_REMOVEWSSSOLUTIONSFINISHED"), ReplicatorException.Level.Information, true);
             });
             
         }

@@ -203,7 +203,7 @@ namespace Lorvevex.Replicator
                 }
             }
             // If we get here there is no entry with the ID
-            throw new Brabefen.Replicator.ReplicatorException(ResourceText.GetString("REPLICATOR_EVENT_NOT_FOUND", EventID), Brabefen.Replicator.ReplicatorException.Level.High);
+            throw new Brabefen.Replicator.ReplicatorException(ResourceText.GetString("REPLICATOR_EVENT_NOT_FOUND", EventID), Brabefen.Replicator.ReplicatorException.Level.Error);
         }
 
         /// <summary>
@@ -224,7 +224,7 @@ namespace Lorvevex.Replicator
                 }
             }
             // If we get here there is no entry with the ID
-            throw new Brabefen.Replicator.ReplicatorException(ResourceText.GetString("REPLICATOR_EVENT_NOT_FOUND", EventID), Brabefen.Replicator.ReplicatorException.Level.High);
+            throw new Brabefen.Replicator.ReplicatorException(ResourceText.GetString("REPLICATOR_EVENT_NOT_FOUND", EventID), Brabefen.Replicator.ReplicatorException.Level.Error);
         }
 
         /// <summary>

@@ -598,7 +598,7 @@ namespace Lorvevex.Replicator
                         {
                             ReplicatorException.LogException("PublishServer"
                                 , ResourceText.GetString("ERR_QUEUEINGTIMERJOB", new string[] { "Deploy " + SolutionIds.siteSolution, webApps[0].Name })
-                                , ReplicatorException.Level.Debug
+                                , ReplicatorException.Level.Information
                                 , true);
 
                             // Deploys to webApps, which postUpdate fills with this web application
@@ -853,7 +853,7 @@ namespace Lorvevex.Replicator
 
                 ReplicatorException.LogException("AddVirtualDirectories",
                     ResourceText.GetString("ERR_QUEUEINGTIMERJOB", new string[] { jobName, this.SPWebApplication.Id.ToString() }),
-                    ReplicatorException.Level.Debug,
+                    ReplicatorException.Level.Information,
                     true);
 
 
@@ -933,7 +933,7 @@ namespace Lorvevex.Replicator
 
             ReplicatorException.LogException("RemoveVirtualDirectories",
                 ResourceText.GetString("ERR_QUEUEINGTIMERJOB", new string[] { jobName, this.SPWebApplication.Id.ToString() }),
-                 ReplicatorException.Level.Debug,
+                 ReplicatorException.Level.Information,
                 true);
 
             RemoveVirtualDirectoriesTimerJob t = new RemoveVirtualDirectoriesTimerJob(

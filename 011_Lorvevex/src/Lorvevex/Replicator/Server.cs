@@ -2352,7 +2352,7 @@ namespace Lorvevex.Replicator
                             try
                             {
                                 bool bDestinationIsSet = !pi.Adaptive;
-                                package = PublishServer.ReplicationPackages.Add(PublishServer, searchID, ReplicationDirection.Inbound, PackageState.MetaDataCreated, servers, bDestinationIsSet, pi.SiteID, RemoteVirtualServerID, thisSequenceKey, thisSequenceNumber, classification, pi.Adaptive, true, -1, false);
+                                package = PublishServer.ReplicationPackages.Add(PublishServer, searchID, ReplicationDirection.Inbound, PackageState.Built, servers, bDestinationIsSet, pi.SiteID, RemoteVirtualServerID, thisSequenceKey, thisSequenceNumber, classification, pi.Adaptive, true, -1, false);
                                 package.Destination = pi.DestinationURL;
                                 package.RepositoryId = pi.RepositoryId;
                                 package.FamilyId = pi.FamilyId;
@@ -2375,16 +2375,16 @@ namespace Lorvevex.Replicator
 
                         if (package != null)
                         {
-                            PackageState pState = PackageState.NotificationReceived;
-                            PackageStatus pStatus = PackageStatus.Sent;
+                            PackageState pState = PackageState.Received;
+                            PackageStatus pStatus = PackageStatus.Completed;
 
-                            if(package.LocalStatus == PackageStatus.InError)
+                            if(package.LocalStatus == PackageStatus.Error)
                             {
-                                pState = PackageState.InError;
-                                pStatus = PackageStatus.InError;
+                                pState = PackageState.Invalid;
+                                pStatus = PackageStatus.Error;
                             }
 
-                            PackageDataState dataState = pi.Adaptive ? PackageDataState.MetaDataOnly : PackageDataState.AllPackageDataReceived;
+                            PackageDataState dataState = pi.Adaptive ? PackageDataState.Metadata : PackageDataState.AllPackageDataReceived;
                             if (myPackageConnection == null)
                             {
                                 myPackageConnection = ((ReplicationPackage)package).PackageConnections.Add(ServerID, pState, pStatus, dataState, PackageConnection.PackageConnectionStatus.Available, string.Empty, true, pi.DestinationURL, pi.SiteID, pi.WebID, false);
@@ -2564,7 +2564,7 @@ namespace Lorvevex.Replicator
         {
             foreach (ReplicationQueueItem item in OutboundAwaitingStateReplicationQueue)
             {
-                bool downloadCompleted = item.State >= ReplicationQueueItemState.WaitingForZippingToComplete && item.State != ReplicationQueueItemState.RetrieveDataBlocks && item.State != ReplicationQueueItemState.WaitingForDataBlocks;
+                bool downloadCompleted = item.State >= ReplicationQueueItemState.TransferComplete && item.State != ReplicationQueueItemState.RetrieveDataBlocks && item.State != ReplicationQueueItemState.WaitingForDataBlocks;
                 if (downloadCompleted && !IsActiveTransportConnection)
                 {
                     if (item.DownloadCompletionDate.AddMinutes(this.Replicator.Settings.GeneralSettings.MinutesUntilOrphanedThreshold) <= DateTime.UtcNow)
@@ -3567,8 +3567,8 @@ namespace Lorvevex.Replicator
                 {
                     if (!(QueueItemPackageConnection.Server is Lorvevex.Replicator.ApplyAdaptiveServer))
                     {
-                        QueueItemPackageConnection.RemoteState = Brabefen.Replicator.Interfaces.PackageState.MetaDataCreated;
-                        QueueItemPackageConnection.RemoteStatus = Brabefen.Replicator.Interfaces.PackageStatus.New;
+                        QueueItemPackageConnection.RemoteState = Brabefen.Replicator.Interfaces.PackageState.Built;
+                        QueueItemPackageConnection.RemoteStatus = Brabefen.Replicator.Interfaces.PackageStatus.Active;
                         QueueItemPackageConnection.ConnectionStatusMessage = string.Empty;
                         if(this.ServerReplicationMode == ReplicationMode.Poll)
                         {

@@ -27,7 +27,13 @@ namespace Brabefen.Replicator.Interfaces
     {
         Binary = 1,
         XML_Minimal = 2,
-        XML_Full = 4
+        XML_Full = 4,
+        Compressed = 8,
+        User = 16,
+        ContentOnly = 32,
+        nap = 64,
+        pkg = 128,
+        OnFile = Binary | XML_Minimal | XML_Full
     };
 
     /// <summary>
@@ -55,7 +61,49 @@ namespace Brabefen.Replicator.Interfaces
         [StringValue("LDC Need List")]
         LDCNeedList = 0x40,
         [StringValue("Full")]
-        Full = 0x2000
+        Full = 0x2000,
+        [StringValue("Attributes")]
+        Attributes = 0x80,
+        [StringValue("RDC Attributes")]
+        Attributes_RDC = 0x100,
+        [StringValue("LDC Attributes")]
+        Attributes_LDC = 0x200,
+        [StringValue("LDC")]
+        LDC = 0x400,
+        [StringValue("LDC New")]
+        LDC_New = 0x800,
+        [StringValue("Blocks")]
+        Blocks = 0x1000,
+        [StringValue("Adaptive Local")]
+        Adaptive_10_Local = 0x4000,
+        [StringValue("Source")]
+        Source = 0x8000,
+        [StringValue("Source Data Blocks File")]
+        SourceDataBlocksFile = 0x10000,
+        [StringValue("Memory")]
+        Memory = 0x20000,
+        [StringValue("System")]
+        System = 0x40000,
+        [StringValue("Source Package Data Available")]
+        SourcePackageDataAvailable = 0x80000,
+        [StringValue("No Data Required")]
+        NoDataRequired = 0x100000,
+        [StringValue("Required Package Generated")]
+        RequiredPackageGenerated = 0x200000,
+        [StringValue("Required Data Part Generated")]
+        RequiredDataPartGenerated = 0x400000,
+        [StringValue("Ready")]
+        Ready = 0x800000,
+        [StringValue("All Package Data Received")]
+        AllPackageDataReceived = 0x1000000,
+        [StringValue("Compressed")]
+        Compressed = 0x2000000,
+        [StringValue("Encrypted")]
+        Encrypted = 0x4000000,
+        [StringValue("Encrypted Compressed")]
+        EncryptedCompressed = Encrypted | Compressed,
+        [StringValue("Unknown")]
+        Unknown = -1
     };
 
     /// <summary>
@@ -133,7 +181,14 @@ namespace Brabefen.Replicator.Interfaces
         /// Incoming Full Support Package applied supip.
         /// </summary>
         [StringValue("Package Applied")]
-        Applied
+        Applied,
+
+        NotSent,
+        Exported,
+        StagedForRemote,
+        Removed,
+        Rollback,
+        Cancelled
     };
 
     /// <summary>
@@ -149,7 +204,14 @@ namespace Brabefen.Replicator.Interfaces
         Conflict = -2,
         Warning = -1,
         Active = 0,
-        Completed = 1
+        Completed = 1,
+        Waiting = 2,
+        NotApplicable = 3,
+        NotFound = 4,
+        NotSent = 5,
+        SourcePackager = 6,
+        PackageHasAlreadyBeenProcessed = 7,
+        All = -6
     };
 
     /// <summary>

@@ -894,7 +894,7 @@ namespace Brabefen.Connections.SOM
 						if (refSite == null && ContainerType == LogicalContainerType.Unknown)
 						{
 							ReplicatorException findException = new ReplicatorException(ResourceText.GetString("CANT_FIND_DESTINATION_CONTAINER", new Object[] { DestinationUrl }) + " RepositoryId=" + ((!String.IsNullOrEmpty(RepositoryId)) ? RepositoryId.ToString() : String.Empty));
-							findException.Number = ReplicatorException.ErrorNumber.CantFindDestinationContainer;
+							findException.Number = ReplicatorException.ErrorNumber.ParentContextMissing;
 							throw findException;
 						}
 						

@@ -170,7 +170,7 @@ namespace Brabefen.Replicator.EventControllers
             {
                 // A missing target item is raised as a minor error whatever
                 // ThrowExceptionIfMissing says.
-                throw new ReplicatorException(ResourceText.GetString("CANT_FIND_TARGET_LIST_ITEM"), ReplicatorException.Level.MINOR);
+                throw new ReplicatorException(ResourceText.GetString("CANT_FIND_TARGET_LIST_ITEM"), ReplicatorException.Level.Warning);
             }
         }
 

@@ -307,7 +307,7 @@ namespace Brabefen.Replicator.EventControllers
             {
                 throw new ReplicatorException(
                     ResourceText.GetString("ERR_ENTERPRISE_MONITORING_NOT_LICENSED"),
-                    ReplicatorException.Level.Licensing);
+                    ReplicatorException.Level.Error);
             }
         }
 

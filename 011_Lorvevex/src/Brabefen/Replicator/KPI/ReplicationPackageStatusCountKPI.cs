@@ -52,7 +52,7 @@ namespace Brabefen.Replicator.KPI
 
         // Outbound conflicts are never queried. This combination always reports a warning with its
         // own message.
-        if (ReplicationDirection == ReplicationDirection.Outbound && ReplicationPackageStatus == PackageStatus.Conflicted)
+        if (ReplicationDirection == ReplicationDirection.Outbound && ReplicationPackageStatus == PackageStatus.Conflict)
         {
           _KPIStatus = Brabefen.KPI.KPIStatus.Warning;
           statusMessage = ResourceText.GetString("WEB_APP_PACKAGE_STATUS_COUNT_KPI_STATUS_WARNING_OB_CONFLICTS");
@@ -96,7 +96,7 @@ namespace Brabefen.Replicator.KPI
           if (packageCount >= MinimumThreshold && packageCount <= MaximumThreshold)
           {
             _KPIStatus = Brabefen.KPI.KPIStatus.Warning;
-            if (ReplicationPackageStatus == PackageStatus.Conflicted)
+            if (ReplicationPackageStatus == PackageStatus.Conflict)
             {
               statusMessage = ResourceText.GetString("WEB_APP_PACKAGE_STATUS_COUNT_KPI_STATUS_WARNING_CONFLICTS", new Object[] { URL });
             }
@@ -116,7 +116,7 @@ namespace Brabefen.Replicator.KPI
           else if (packageCount > MaximumThreshold)
           {
             _KPIStatus = Brabefen.KPI.KPIStatus.Error;
-            if (ReplicationPackageStatus != PackageStatus.Conflicted)
+            if (ReplicationPackageStatus != PackageStatus.Conflict)
             {
               statusMessage = !string.IsNullOrEmpty(errorMessage) ? ResourceText.GetString("WEB_APP_PACKAGE_STATUS_COUNT_KPI_STATUS_MORE_THAN", new Object[] { MaximumThreshold, StringEnum.GetStringValue(ReplicationPackageStatusType), errorMessage, ReplicationPackageStatus.ToString(), URL })
                 : ResourceText.GetString("WEB_APP_PACKAGE_STATUS_COUNT_KPI_STATUS_MORE_THAN_WO_DIRECTION", new Object[] { MaximumThreshold, StringEnum.GetStringValue(ReplicationPackageStatusType), ReplicationPackageStatus.ToString(), URL });
@@ -130,7 +130,7 @@ namespace Brabefen.Replicator.KPI
           else
           {
             _KPIStatus = Brabefen.KPI.KPIStatus.Pass;
-            if (ReplicationPackageStatus != PackageStatus.Conflicted)
+            if (ReplicationPackageStatus != PackageStatus.Conflict)
             {
               if (packageCount == 0)
               {
@@ -159,7 +159,7 @@ namespace Brabefen.Replicator.KPI
         // carry an empty URL.
         if (this._KPIStatus != KPIStatus.Pass)
         {
-          if (ReplicationPackageStatus == PackageStatus.Conflicted)
+          if (ReplicationPackageStatus == PackageStatus.Conflict)
           {
               // Conflicts link to the conflicts section, with no web application or status filter.
               monitorReplicatorAdminUrl = Lorvevex.Replicator.Replicator.MonitorReplicatorSPAdminUrl + "?Section=Conflicts";

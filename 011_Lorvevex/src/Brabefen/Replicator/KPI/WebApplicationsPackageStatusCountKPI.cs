@@ -24,7 +24,7 @@ namespace Brabefen.Replicator.KPI
 		/// </summary>
 		private System.Int32 _minimumThreshold = System.Int32.MinValue;
 		private System.Int32 _maximumThreshold = System.Int32.MaxValue;
-		private PackageStatus _packageStatus = PackageStatus.NoPackage;
+		private PackageStatus _packageStatus = PackageStatus.Unknown;
 		private ReplicationDirection _replicationDirection = ReplicationDirection.Outbound;
 
 		public WebApplicationsPackageStatusCountKPI():base()
@@ -132,7 +132,7 @@ namespace Brabefen.Replicator.KPI
 			{
 				// Publish errors link to the Conflicts section instead of Packages, and then no
 				// status or direction filters are added.
-				if (ReplicationPackageStatus == PackageStatus.PublishError)
+				if (ReplicationPackageStatus == PackageStatus.Error)
 					return Lorvevex.Replicator.Replicator.MonitorReplicatorSPAdminUrl + "?Section=Conflicts";
 				else
 				{

@@ -303,7 +303,7 @@ namespace Brabefen.Replicator.Transports
                     }
                     catch (IndexOutOfRangeException)
                     {
-                        ReplicatorException.ThrowException(ResourceText.GetString("UNABLE_TO_FIND_TRANSPORT"), ReplicatorException.Level.Critical);
+                        ReplicatorException.ThrowException(ResourceText.GetString("UNABLE_TO_FIND_TRANSPORT"), ReplicatorException.Level.Error);
                     }
                 }
                 return _currentTransportConfiguration;

@@ -75,7 +75,7 @@ namespace Brabefen.Replicator.XmlSerialization
 				}
 				catch (FileNotFoundException fnfEx)
 				{
-					ReplicatorException.ThrowException(Lorvevex.Replicator.Utilities.ResourceText.GetString("REPLICATOR_PACKAGE_SCHEMA_FILE_MISSING", fnfEx.Message), ReplicatorException.Level.ReplicatorLevel);
+					ReplicatorException.ThrowException(Lorvevex.Replicator.Utilities.ResourceText.GetString("REPLICATOR_PACKAGE_SCHEMA_FILE_MISSING", fnfEx.Message), ReplicatorException.Level.Information);
 				}
 			}
 

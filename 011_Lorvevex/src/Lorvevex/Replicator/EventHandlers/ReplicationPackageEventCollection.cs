@@ -365,7 +365,7 @@ namespace Lorvevex.Replicator.EventHandlers
                                             // for ControllerEvent instances, and only when the
                                             // controller has an entity mapper.
                                             if (repPackageEvent is ControllerEvent &&
-                                                this.ReplicationPackage.Format == PackageFormat.Xml &&
+                                                this.ReplicationPackage.Format == PackageFormat.XML_Full &&
                                                 repPackageEvent.Controller.EntityMapper != null)
                                             {
                                                 repPackageEvent.Controller.EntityMapper.PreSerialize((ControllerEvent)repPackageEvent);

@@ -1633,7 +1633,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
       get
       {
         if (_publishServer == null)
-          ReplicatorException.ThrowException(ResourceText.GetString("MISSING_WA_CONTEXT"), ReplicatorException.Level.Debugging);
+          ReplicatorException.ThrowException(ResourceText.GetString("MISSING_WA_CONTEXT"), ReplicatorException.Level.Information);
 
         return _publishServer;
       }

@@ -370,7 +370,7 @@ namespace Lorvevex.Replicator.SharePointEvents
             {
                 if (ThrowException)
                 {
-                    ReplicatorException rEx = new ReplicatorException(ResourceText.GetString("LIST_DNE"), ReplicatorException.Level.Nominal);
+                    ReplicatorException rEx = new ReplicatorException(ResourceText.GetString("LIST_DNE"), ReplicatorException.Level.Information);
                     throw rEx;
                 }
             }
@@ -413,14 +413,14 @@ namespace Lorvevex.Replicator.SharePointEvents
 
             if (this.SourceWeb == null)
             {
-                ReplicatorException.ThrowException(ResourceText.GetString("ERR_WEB_MISSING"), ReplicatorException.Level.Nominal);
+                ReplicatorException.ThrowException(ResourceText.GetString("ERR_WEB_MISSING"), ReplicatorException.Level.Information);
             }
 
             // fix for 22512 - list events fail when targeting hidden doc libraries
             if ((this.EventTypeId == (int)ListEvent.Events.ListAdd || this.EventTypeId == (int)ListEvent.Events.ListUpdate)
                 && this.SourceList?.PlatformEntity != null && !ListEvent.IsSupportedListType(this.Replicator, (SPList)this.SourceList.PlatformEntity))
             {
-                ReplicatorException.ThrowException(ResourceText.GetString("HIDDEN_LIST"), ReplicatorException.Level.Nominal);
+                ReplicatorException.ThrowException(ResourceText.GetString("HIDDEN_LIST"), ReplicatorException.Level.Information);
             }
         }
 

@@ -574,16 +574,16 @@ public class ListItemEvent : ListEvent
 			{
 				if (this.SourceListItem == null)
 				{
-					ReplicatorException.ThrowException(ResourceText.GetString("LIST_ITEM_DNE"), ReplicatorException.Level.Fatal);
+					ReplicatorException.ThrowException(ResourceText.GetString("LIST_ITEM_DNE"), ReplicatorException.Level.Error);
 				}
 			}
 			catch (ArgumentException)
 			{
-				ReplicatorException.ThrowException(ResourceText.GetString("LIST_ITEM_DNE"), ReplicatorException.Level.Fatal);
+				ReplicatorException.ThrowException(ResourceText.GetString("LIST_ITEM_DNE"), ReplicatorException.Level.Error);
 			}
 			catch (SPException spex)
 			{
-				ReplicatorException.ThrowException(spex.Message, ReplicatorException.Level.Exception);
+				ReplicatorException.ThrowException(spex.Message, ReplicatorException.Level.Error);
 			}
 		}
 
@@ -613,7 +613,7 @@ public class ListItemEvent : ListEvent
 			{
 				if (this.ThrowException)
 				{
-					ReplicatorException.ThrowException(ResourceText.GetString("LIST_ITEM_DNE"), ReplicatorException.Level.Fatal);
+					ReplicatorException.ThrowException(ResourceText.GetString("LIST_ITEM_DNE"), ReplicatorException.Level.Error);
 				}
 			}
 		}
@@ -636,7 +636,7 @@ public class ListItemEvent : ListEvent
 			}
 			catch (UnauthorizedAccessException)
 			{
-				ReplicatorException.ThrowException(ResourceText.GetString("LIST_ITEM_DNE"), ReplicatorException.Level.Fatal);
+				ReplicatorException.ThrowException(ResourceText.GetString("LIST_ITEM_DNE"), ReplicatorException.Level.Error);
 			}
 		}
 
@@ -861,7 +861,7 @@ public class ListItemEvent : ListEvent
 		{
 			if (this.ThrowException)
 			{
-				throw new ReplicatorException(ResourceText.GetString("LIST_ITEM_DNE"), ReplicatorException.Level.Fatal);
+				throw new ReplicatorException(ResourceText.GetString("LIST_ITEM_DNE"), ReplicatorException.Level.Error);
 			}
 		}
 
@@ -941,7 +941,7 @@ public class ListItemEvent : ListEvent
 						}
 						catch (SPException)
 						{
-							throw new ReplicatorException(ResourceText.GetString("LIST_ITEM_DNE"), ReplicatorException.Level.Fatal);
+							throw new ReplicatorException(ResourceText.GetString("LIST_ITEM_DNE"), ReplicatorException.Level.Error);
 						}
 					}
 				}
@@ -974,7 +974,7 @@ public class ListItemEvent : ListEvent
 		{
 			if (this.ThrowException)
 			{
-				throw new ReplicatorException(ResourceText.GetString("LIST_ITEM_DNE"), ReplicatorException.Level.Fatal);
+				throw new ReplicatorException(ResourceText.GetString("LIST_ITEM_DNE"), ReplicatorException.Level.Error);
 			}
 		}
 
@@ -1067,7 +1067,7 @@ public class ListItemEvent : ListEvent
 		// Take care of the prereqs
 		if (ParentListMissing)
 		{
-			ReplicatorException.ThrowException(ResourceText.GetString("WARNING_LIST_DELETED"), ReplicatorException.Level.Fatal);
+			ReplicatorException.ThrowException(ResourceText.GetString("WARNING_LIST_DELETED"), ReplicatorException.Level.Error);
 		}
 
 		SPListItem li = null;
@@ -1088,7 +1088,7 @@ public class ListItemEvent : ListEvent
 		// removed from the target.
 		if (this.EventTypeId == (int)Events.ListItemDelete && li != null && !this.ForceAdd)
 		{
-			ReplicatorException.ThrowException(ResourceText.GetString("WARNING_LIST_ITEM_STILL_EXISTS", reListItem.Title), ReplicatorException.Level.Fatal);
+			ReplicatorException.ThrowException(ResourceText.GetString("WARNING_LIST_ITEM_STILL_EXISTS", reListItem.Title), ReplicatorException.Level.Error);
 		}
 	}
 

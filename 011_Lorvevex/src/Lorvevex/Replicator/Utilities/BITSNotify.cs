@@ -212,7 +212,7 @@ namespace Lorvevex.Replicator.Utilities
                 ManageEventLogs m = new ManageEventLogs();
                 // Logging failures are ignored so that the transport service is still notified and
                 // the job can still be cancelled.
-                m.createEventLogText(ExError, Brabefen.Replicator.ReplicatorException.Level.NonFatal);
+                m.createEventLogText(ExError, Brabefen.Replicator.ReplicatorException.Level.Warning);
             }
             catch {}
             

@@ -73,7 +73,7 @@ namespace Lorvevex.Replicator.WorkItems
                                 // An inactive feed was turned off on the monitoring side; the job
                                 // logs a warning and stops without recreating it, so the trace end
                                 // marker is not written.
-                                ML.ReplicatorException.LogException(ResourceText.GetString("KPI_PUSH_TO_MONITOR_FEED_IS_INACTIVE", currentFeed.Name, currentFeed.NaturalKey), Brabefen.Replicator.ReplicatorException.Level.Warn, true);
+                                ML.ReplicatorException.LogException(ResourceText.GetString("KPI_PUSH_TO_MONITOR_FEED_IS_INACTIVE", currentFeed.Name, currentFeed.NaturalKey), Brabefen.Replicator.ReplicatorException.Level.Warning, true);
                                 return;
                             }
 
@@ -163,7 +163,7 @@ namespace Lorvevex.Replicator.WorkItems
                                     }
                                     else if (!currentFarm.IsActive)
                                     {
-                                        ML.ReplicatorException.LogException(ResourceText.GetString("KPI_PUSH_TO_MONITOR_FARM_IS_INACTIVE", currentFarm.FarmFriendlyName, currentFarm.FarmId), Brabefen.Replicator.ReplicatorException.Level.Warn, true);
+                                        ML.ReplicatorException.LogException(ResourceText.GetString("KPI_PUSH_TO_MONITOR_FARM_IS_INACTIVE", currentFarm.FarmFriendlyName, currentFarm.FarmId), Brabefen.Replicator.ReplicatorException.Level.Warning, true);
                                         return;
 
                                     }
@@ -184,7 +184,7 @@ namespace Lorvevex.Replicator.WorkItems
                                         }
                                         else if (!currentGroup.IsActive)
                                         {
-                                            ML.ReplicatorException.LogException(ResourceText.GetString("KPI_PUSH_TO_MONITOR_GROUP_IS_INACTIVE", currentGroup.GroupName, currentGroup.GroupId), Brabefen.Replicator.ReplicatorException.Level.Warn, true);
+                                            ML.ReplicatorException.LogException(ResourceText.GetString("KPI_PUSH_TO_MONITOR_GROUP_IS_INACTIVE", currentGroup.GroupName, currentGroup.GroupId), Brabefen.Replicator.ReplicatorException.Level.Warning, true);
                                             return;
                                         }
                                         
@@ -201,7 +201,7 @@ namespace Lorvevex.Replicator.WorkItems
                                             }
                                             else if (!currentService.IsActive)
                                             {
-                                                ML.ReplicatorException.LogException(ResourceText.GetString("KPI_PUSH_TO_MONITOR_SERVICE_IS_INACTIVE", currentService.ServiceName, currentService.ServiceId), Brabefen.Replicator.ReplicatorException.Level.Warn, true);
+                                                ML.ReplicatorException.LogException(ResourceText.GetString("KPI_PUSH_TO_MONITOR_SERVICE_IS_INACTIVE", currentService.ServiceName, currentService.ServiceId), Brabefen.Replicator.ReplicatorException.Level.Warning, true);
                                                 return;
                                             }                                           
 
@@ -225,7 +225,7 @@ namespace Lorvevex.Replicator.WorkItems
                                                 }                                               
                                                 catch (ML.ReplicatorException repExc)
                                                 {
-                                                    ML.ReplicatorException.LogException(repExc, "KPIPushToMonitorWorkItem", ML.ReplicatorException.Level.Warn);
+                                                    ML.ReplicatorException.LogException(repExc, "KPIPushToMonitorWorkItem", ML.ReplicatorException.Level.Warning);
                                                 }
                                             }
                                         }
@@ -237,7 +237,7 @@ namespace Lorvevex.Replicator.WorkItems
                         {
                             // Authentication failure is logged as a warning, and the job then
                             // falls through to the trace end marker.
-                            ML.ReplicatorException.LogException(ResourceText.GetString("KPI_PUSH_TO_MONITOR_USER_NOT_AUTHORIZED"), Brabefen.Replicator.ReplicatorException.Level.Warn, true);
+                            ML.ReplicatorException.LogException(ResourceText.GetString("KPI_PUSH_TO_MONITOR_USER_NOT_AUTHORIZED"), Brabefen.Replicator.ReplicatorException.Level.Warning, true);
                         }
                     }                    
                 }

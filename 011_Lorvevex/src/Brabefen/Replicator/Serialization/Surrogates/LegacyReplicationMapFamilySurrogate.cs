@@ -123,7 +123,7 @@ namespace Brabefen.Replicator.Serialization.Surrogates
             }
             catch
             {
-                mFamily.PackageFileFormat = PackageFormat.XML;
+                mFamily.PackageFileFormat = PackageFormat.XML_Full;
             }
 
             // If the max event count cannot be read, short.MinValue is stored in its place.

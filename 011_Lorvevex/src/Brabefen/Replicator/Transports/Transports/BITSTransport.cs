@@ -376,7 +376,7 @@ namespace Brabefen.Replicator.Transports.Transports
                 {
                     // Direct replication runs only when the package has changes, unless Force is
                     // set.
-                    if (rpPackage.State != PackageState.default_ || Force)
+                    if (rpPackage.State != PackageState.Unknown || Force)
                         CurrentItem.ReplicateDirect();
                 }
                 // A firewalled sender cannot be pushed to, so its file goes out through a queued
@@ -388,7 +388,7 @@ namespace Brabefen.Replicator.Transports.Transports
 
                 // Nothing to replicate. If any event failed on outbound, the item becomes an error
                 // rather than being skipped quietly.
-                if (rpPackage.State == PackageState.default_ && !Force)
+                if (rpPackage.State == PackageState.Unknown && !Force)
                 {
                     bool error = false;
                     for (int i = 0; i < rpPackage.Events.Count; i++)

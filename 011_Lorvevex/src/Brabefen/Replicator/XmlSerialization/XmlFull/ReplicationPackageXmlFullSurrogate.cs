@@ -230,7 +230,7 @@ namespace Brabefen.Replicator.XmlSerialization.XmlFull
 			attr.Value = replicationPackage.DestinationRootRelativeUrl;
 			// The minimal format leaves out Type, so loading it falls back to the web application
 			// map type.
-			if (replicationPackage.Format != Interfaces.PackageFormat.XmlMinimal)
+			if (replicationPackage.Format != Interfaces.PackageFormat.XML_Minimal)
 			{
 				attr = SourceInfoElement.Attributes.Append(XmlDoc.CreateAttribute("Type"));
 				attr.Value = XmlConvert.ToString((short)replicationPackage.mapType);

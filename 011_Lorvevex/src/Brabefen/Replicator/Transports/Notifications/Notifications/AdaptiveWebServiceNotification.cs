@@ -40,7 +40,7 @@ namespace Brabefen.Replicator.Transports.Notifications.Notifications
                 }
                 catch (System.Net.WebException wex)
                 {
-                    Package.logHistoryEvent(PackageHistoryEvent.EventType.SendNotification, PackageStatus.Failed, wex.Message, server);
+                    Package.logHistoryEvent(PackageHistoryEvent.EventType.SendNotification, PackageStatus.Error, wex.Message, server);
                     throw new ReplicatorException(wex.Message);
                 }
                 catch (System.InvalidOperationException)
@@ -48,7 +48,7 @@ namespace Brabefen.Replicator.Transports.Notifications.Notifications
                     // An InvalidOperationException usually means the URL did not answer as a
                     // replication web service, so the message names that URL.
                     string message = ResourceText.GetString("REMOTE_VS_DOESNT_APPEAR_TO_BE_REP_ENABLED", handler.Url);
-                    Package.logHistoryEvent(PackageHistoryEvent.EventType.SendNotification, PackageStatus.Failed, message, server);
+                    Package.logHistoryEvent(PackageHistoryEvent.EventType.SendNotification, PackageStatus.Error, message, server);
                     throw new ReplicatorException(message);
                 }
                 catch (System.Web.Services.Protocols.SoapException soapEx)
@@ -161,13 +161,13 @@ namespace Brabefen.Replicator.Transports.Notifications.Notifications
                     }
                     catch (System.Net.WebException wex)
                     {
-                        Package.logHistoryEvent(PackageHistoryEvent.EventType.SendNotification, PackageStatus.Failed, wex.Message, server);
+                        Package.logHistoryEvent(PackageHistoryEvent.EventType.SendNotification, PackageStatus.Error, wex.Message, server);
                         throw new ReplicatorException(wex.Message);
                     }
                     catch (System.InvalidOperationException)
                     {
                         string message = ResourceText.GetString("REMOTE_VS_DOESNT_APPEAR_TO_BE_REP_ENABLED", handler.Url);
-                        Package.logHistoryEvent(PackageHistoryEvent.EventType.SendNotification, PackageStatus.Failed, message, server);
+                        Package.logHistoryEvent(PackageHistoryEvent.EventType.SendNotification, PackageStatus.Error, message, server);
                         throw new ReplicatorException(message);
                     }
                     catch (System.Web.Services.Protocols.SoapException soapEx)
@@ -179,7 +179,7 @@ namespace Brabefen.Replicator.Transports.Notifications.Notifications
 
                         //ensure that we don't add in an unnecessary history record here
                         if (helper.ErrorNumber != ReplicatorException.ErrorNumber.ProvisioningSharedModeError)
-                            Package.logHistoryEvent(PackageHistoryEvent.EventType.SendNotification, PackageStatus.Failed, helper.Message, server);
+                            Package.logHistoryEvent(PackageHistoryEvent.EventType.SendNotification, PackageStatus.Error, helper.Message, server);
 
                         //set the error that has been returned in the exception
                         bool exceptionError = helper.ErrorNumber != ReplicatorException.ErrorNumber.AdaptiveHandlerSSLRequired
@@ -210,13 +210,13 @@ namespace Brabefen.Replicator.Transports.Notifications.Notifications
                     }
                     catch (System.Net.WebException wex)
                     {
-                        Package.logHistoryEvent(PackageHistoryEvent.EventType.SendNotification, PackageStatus.Failed, wex.Message, server);
+                        Package.logHistoryEvent(PackageHistoryEvent.EventType.SendNotification, PackageStatus.Error, wex.Message, server);
                         throw new ReplicatorException(wex.Message);
                     }
                     catch (System.InvalidOperationException)
                     {
                         string message = ResourceText.GetString("REMOTE_VS_DOESNT_APPEAR_TO_BE_REP_ENABLED", handler.Url);
-                        Package.logHistoryEvent(PackageHistoryEvent.EventType.SendNotification, PackageStatus.Failed, message, server);
+                        Package.logHistoryEvent(PackageHistoryEvent.EventType.SendNotification, PackageStatus.Error, message, server);
                         throw new ReplicatorException(message);
                     }
                     catch (System.Web.Services.Protocols.SoapException soapEx)
@@ -225,7 +225,7 @@ namespace Brabefen.Replicator.Transports.Notifications.Notifications
 
                         //ensure that we don't add in an unnecessary history record here
                         if (helper.ErrorNumber != ReplicatorException.ErrorNumber.ProvisioningSharedModeError)
-                            Package.logHistoryEvent(PackageHistoryEvent.EventType.SendNotification, PackageStatus.Failed, helper.Message, server);
+                            Package.logHistoryEvent(PackageHistoryEvent.EventType.SendNotification, PackageStatus.Error, helper.Message, server);
 
                         //set the error that has been returned in the exception
                         bool exceptionError = helper.ErrorNumber != ReplicatorException.ErrorNumber.AdaptiveHandlerSSLRequired
@@ -248,7 +248,7 @@ namespace Brabefen.Replicator.Transports.Notifications.Notifications
             if (connectionUpdated == true)
             {
                 // Firewalled senders get an Error alert state, as in the local handler.
-                PackageConnection.AlertState = PackageConnection.Server.ServerReplicationMode == ReplicationMode.FirewalledSender ? PackageState.Error : Package.State;
+                PackageConnection.AlertState = PackageConnection.Server.ServerReplicationMode == ReplicationMode.FirewalledSender ? PackageState.Invalid : Package.State;
                 PackageConnection.AlertStatus = Package.LocalStatus;
                 PackageConnection.AlertPackageData = Package.DataState;
 

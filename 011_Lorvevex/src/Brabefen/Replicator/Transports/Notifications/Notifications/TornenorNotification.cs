@@ -209,7 +209,7 @@ namespace Brabefen.Replicator.Transports.Notifications.Notifications
                 ReplicatorException exp = new ReplicatorException(exception.Message, false);
                 exp.Number = ReplicatorException.ErrorNumber.EntityNotFound;
 
-                if ((package != null) && (package.State == PackageState.Ready))
+                if ((package != null) && (package.State == PackageState.Built))
                 {
                     exp.Number = ReplicatorException.ErrorNumber.ItemNotInProcession;
                 }
@@ -347,7 +347,7 @@ namespace Brabefen.Replicator.Transports.Notifications.Notifications
                     Guid id = Package.Adaptive ? PackageConnection.PackageId : PackageConnection.QueueItemID;
 
                     //package doesn't exist, need to create a local package
-                    packageDestination = publishServer.ReplicationPackages.Add(publishServer, id, direction, PackageState.Ready, classification, Package.Adaptive,
+                    packageDestination = publishServer.ReplicationPackages.Add(publishServer, id, direction, PackageState.Built, classification, Package.Adaptive,
                                                                                 requiredServers, Package.SpecificServerSet, Package.TargetID, Package.OriginWebApplicationId,
                                                                                 Package.SequenceKey, Package.SequenceNumber, Package.PrevPackageID, Package.PrevSequenceNumber, Package.FamilyId, Guid.Empty, Package.ReplicationObjectID,
                                                                                 Package.QueueSetName, classification.InternalId, -1);
@@ -381,7 +381,7 @@ namespace Brabefen.Replicator.Transports.Notifications.Notifications
             }
 
             // Firewalled senders get an Error alert state, whatever the package state is.
-            PackageConnection.AlertState = PackageConnection.Server.ServerReplicationMode == ReplicationMode.FirewalledSender ? PackageState.Error : Package.State;
+            PackageConnection.AlertState = PackageConnection.Server.ServerReplicationMode == ReplicationMode.FirewalledSender ? PackageState.Invalid : Package.State;
             PackageConnection.AlertStatus = Package.LocalStatus;
             PackageConnection.AlertPackageData = Package.DataState;
             PackageConnection.resetConnectionAttempt();
@@ -436,7 +436,7 @@ namespace Brabefen.Replicator.Transports.Notifications.Notifications
             {
                 Package.MarkCancelled();
             }
-            else if (RemoteState == PackageState.Transferred)
+            else if (RemoteState == PackageState.Received)
             {
                 //check to see whether we are the last package to complete
                 bool transferredState = true;
@@ -445,7 +445,7 @@ namespace Brabefen.Replicator.Transports.Notifications.Notifications
                 // one lagging connection stops the loop. With no connections the flag stays true.
                 foreach (Lorvevex.Replicator.PackageConnection pc in Package.PackageConnections)
                 {
-                    transferredState = pc.RemoteState == PackageState.Transferred;
+                    transferredState = pc.RemoteState == PackageState.Received;
                     if (!transferredState) break;
                 }
 
