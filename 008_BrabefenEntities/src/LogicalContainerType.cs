@@ -40,5 +40,6 @@ namespace Brabefen.Entities
         /// Represents a leaf
         /// </summary>
         Leaf = 32,
+        ManagedPath = 64,
     }
 }

@@ -341,7 +341,7 @@ namespace Lorvevex.Replicator
                             if (site == null && _repPub is SPPublishServer && ei.DestinationURL != null && ei.DestinationURL.Length > 0)
                             {
                                 SPPublishServer spPub = (SPPublishServer)_repPub;
-                                IEntity entity = _repPub.Connection.FetchEntityByURL(null, ei.DestinationURL, LogicalContainerType.UNKNOWN, false);
+                                IEntity entity = _repPub.Connection.FetchEntityByURL(null, ei.DestinationURL, LogicalContainerType.Unknown, false);
                                 if (entity is ISiteEntity)
                                 {
                                     LastDestinationSiteId = entity.EntityId;

@@ -347,7 +347,7 @@ namespace Lorvevex.Replicator
 
                     if (_systemMapFamily == null)
                     {
-                        _systemMapFamily = tempMaps.Add(SYSTEMMAPFAMILYID, SYSTEMMAPFAMILYID, this.ID, Entity, MapFamilyType.SystemMaps);
+                        _systemMapFamily = tempMaps.Add(SYSTEMMAPFAMILYID, SYSTEMMAPFAMILYID, this.ID, Entity, MapFamilyType.System);
                         (_systemMapFamily as ReplicationMapFamily).Hidden = true;
                         _systemMapFamily.Name = SYSTEMMAPFAMILYNAME;
                         _systemMapFamily.Update();
@@ -382,7 +382,7 @@ namespace Lorvevex.Replicator
 
                     if (_adaptiveSystemMapFamily == null)
                     {
-                        _adaptiveSystemMapFamily = tempMaps.Add(ADAPTIVESYSTEMMAPFAMILYID, ADAPTIVESYSTEMMAPFAMILYID, this.ID, Entity, MapFamilyType.SystemMaps);
+                        _adaptiveSystemMapFamily = tempMaps.Add(ADAPTIVESYSTEMMAPFAMILYID, ADAPTIVESYSTEMMAPFAMILYID, this.ID, Entity, MapFamilyType.System);
                         (_adaptiveSystemMapFamily as ReplicationMapFamily).Hidden = true;
                         _adaptiveSystemMapFamily.Name = ADAPTIVESYSTEMMAPFAMILYNAME;
                         _adaptiveSystemMapFamily.Update();

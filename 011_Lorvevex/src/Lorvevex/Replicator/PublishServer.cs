@@ -1293,7 +1293,7 @@ namespace Lorvevex.Replicator
 					_entity.RepositoryId = string.Empty; 
 					_entity.EntityId = ID;
 					_entity.EntityName = Name;
-					_entity.FillLevel = Brabefen.Entities.EntityFillLevel.Details; 
+					_entity.FillLevel = Brabefen.Entities.EntityFillLevel.Ids; 
 					_entity.PlatformEntity = this;
 					_entity.Url = "/";
 				}	

@@ -621,7 +621,7 @@ namespace Lorvevex.Replicator
                                 logicalContainerType = LogicalContainerType.SiteCollection;
                                 break;
                             case "website":
-                                logicalContainerType = LogicalContainerType.Web;
+                                logicalContainerType = LogicalContainerType.WebSite;
                                 break;
                             default:
                                 logicalContainerType = (LogicalContainerType)System.Enum.Parse(typeof(LogicalContainerType), scope);

@@ -2323,7 +2323,7 @@ namespace Lorvevex.Replicator
                 {
                     Exception exception = null;
                     Brabefen.Entities.LogicalContainerType logicalContainerType =
-                          Brabefen.Entities.LogicalContainerType.SharePointRule;
+                          Brabefen.Entities.LogicalContainerType.Unknown;
                     try
                     {
                         //Get by repository id
@@ -2339,10 +2339,10 @@ namespace Lorvevex.Replicator
                                 logicalContainerType = Brabefen.Entities.LogicalContainerType.List;
                                 break;
                             case ReplicationMap.ReplicationMapType.WebSite:
-                                logicalContainerType = Brabefen.Entities.LogicalContainerType.Web;
+                                logicalContainerType = Brabefen.Entities.LogicalContainerType.WebSite;
                                 break;
                             default:
-                                logicalContainerType = Brabefen.Entities.LogicalContainerType.Site;
+                                logicalContainerType = Brabefen.Entities.LogicalContainerType.SiteCollection;
                                 break;
 
                         }
@@ -2390,7 +2390,7 @@ namespace Lorvevex.Replicator
 
                             // we have a new Web, we should maybe grab the parent
                             if (Events[0].EventType == 700 &&
-                                logicalContainerType == Brabefen.Entities.LogicalContainerType.Web)
+                                logicalContainerType == Brabefen.Entities.LogicalContainerType.WebSite)
                             {
                                 string[] destParts = destination.Split('/');
                                 string newDest = String.Join("/", destParts, 0, destParts.Length - 1);
@@ -2447,7 +2447,7 @@ namespace Lorvevex.Replicator
                                 }
                             }
                             else if (Events[0].EventType == 800 &&
-                                     logicalContainerType == Brabefen.Entities.LogicalContainerType.Site)
+                                     logicalContainerType == Brabefen.Entities.LogicalContainerType.SiteCollection)
                             {
                                 dstEntity = PublishServer.Entity;
                             }

@@ -1457,7 +1457,7 @@ namespace Lorvevex.Replicator
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
                 
-                ReplicatorWebEntity web = (ReplicatorWebEntity)Connection.FetchEntityByURL(null, WebURL, LogicalContainerType.Web, false);
+                ReplicatorWebEntity web = (ReplicatorWebEntity)Connection.FetchEntityByURL(null, WebURL, LogicalContainerType.WebSite, false);
 
                 if (web != null)
                 {

@@ -74,7 +74,7 @@ namespace Lorvevex.Replicator
 	    /// </summary>
 	    public LogicalContainerType Scope
 	    {
-		    get { return LogicalContainerType.Site; }
+		    get { return LogicalContainerType.SiteCollection; }
 	    }
 
 		#region disposal

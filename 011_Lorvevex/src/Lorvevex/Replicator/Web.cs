@@ -122,7 +122,7 @@ namespace Lorvevex.Replicator
 
         public LogicalContainerType Scope
         {
-            get { return LogicalContainerType.Web; }
+            get { return LogicalContainerType.WebSite; }
         }
 
 		private Web.UIVersions? _maxUIVersion = null;

@@ -17,6 +17,7 @@ namespace Brabefen.Replicator.Interfaces
     {
         System,
         SharePoint,
+        Subscriber,
     };
 
     /// <summary>

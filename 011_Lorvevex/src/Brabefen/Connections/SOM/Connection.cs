@@ -528,7 +528,7 @@ namespace Brabefen.Connections.SOM
 			// result.
 			if (URL == null)
 			{
-				if (ContainerType != LogicalContainerType.Server)
+				if (ContainerType != LogicalContainerType.WebApplication)
 					throw new ArgumentException(String.Empty, "URL");
 				
 				URL = RootContainerUrl;
@@ -538,7 +538,7 @@ namespace Brabefen.Connections.SOM
 			
 			try
 			{
-				if (ContainerType == LogicalContainerType.Server)
+				if (ContainerType == LogicalContainerType.WebApplication)
 				{
 					returnValue = PublishServer.Entity;
 				}
@@ -801,7 +801,7 @@ namespace Brabefen.Connections.SOM
 					IEntity returnValue = null;
 
 		      // initial
-					if (ContainerType == LogicalContainerType.Server || ContainerType == LogicalContainerType.Unknown)
+					if (ContainerType == LogicalContainerType.WebApplication || ContainerType == LogicalContainerType.Unknown)
 					{
 						// Server and Unknown lookups start at the publish server entity. Each
 						// deeper level found below replaces the result, so the deepest match is
@@ -810,7 +810,7 @@ namespace Brabefen.Connections.SOM
 					}
 					
 					// do the rest
-					if (ContainerType != LogicalContainerType.Server && RepositoryId != String.Empty)
+					if (ContainerType != LogicalContainerType.WebApplication && RepositoryId != String.Empty)
 					{
 						// parameterize
 						String url = DestinationUrl?.Replace("%20", " ");
@@ -884,7 +884,7 @@ namespace Brabefen.Connections.SOM
 						if (siteId != Guid.Empty)
 							refSite.RepositoryId = siteId.ToString();
 						refSite.Url = DestinationUrl;
-						if (ContainerType == LogicalContainerType.Site)
+						if (ContainerType == LogicalContainerType.SiteCollection)
 							refSite.UrlTargetsSite = true;
 
 						// get Site
@@ -903,7 +903,7 @@ namespace Brabefen.Connections.SOM
 							returnValue = refSite;
 							
 							// get Web
-							if (ContainerType > LogicalContainerType.Site || webId != Guid.Empty)
+							if (ContainerType > LogicalContainerType.SiteCollection || webId != Guid.Empty)
 							{
 								// A level is searched when the requested ContainerType lies below
 								// it or when the id carries a GUID for it. These > tests rely on
@@ -972,7 +972,7 @@ namespace Brabefen.Connections.SOM
 								}
 									
 								// get List
-								if (ContainerType > LogicalContainerType.Web || listId != Guid.Empty)
+								if (ContainerType > LogicalContainerType.WebSite || listId != Guid.Empty)
 								{
 									ReplicatorListEntity refList = null;
 									if (listId != Guid.Empty)
@@ -1104,7 +1104,7 @@ namespace Brabefen.Connections.SOM
             }
 			
 			// HACK : try backing out one level and try again if the containertype is list or below
-			if (webID == Guid.Empty && ContainerType > LogicalContainerType.Web)
+			if (webID == Guid.Empty && ContainerType > LogicalContainerType.WebSite)
 			{
 				WebURL = WebURL.TrimEnd('/').Substring(0, WebURL.LastIndexOf('/'));
 				return getWebByURL(ParentSite, WebURL, ContainerType);
@@ -1115,7 +1115,7 @@ namespace Brabefen.Connections.SOM
 			{
 				// For Web lookups the opened web must be the one addressed, ignoring case and a
 				// trailing slash. A different web opened from the address counts as not found.
-				if (web.Url.TrimEnd('/').ToLower() != WebURL.TrimEnd('/').ToLower() && ContainerType == LogicalContainerType.Web)
+				if (web.Url.TrimEnd('/').ToLower() != WebURL.TrimEnd('/').ToLower() && ContainerType == LogicalContainerType.WebSite)
 				{
 					webID = Guid.Empty;
 				}
@@ -1166,7 +1166,7 @@ namespace Brabefen.Connections.SOM
 			}
 
 			// HACK : try backing out one level and try again if the containertype is list or below
-			if (listID == Guid.Empty && ContainerType > LogicalContainerType.Web)
+			if (listID == Guid.Empty && ContainerType > LogicalContainerType.WebSite)
 			{
 				// When the full path is not a list, the last segment is dropped and the call
 				// retried, so Lists/Tasks/Sub tries Lists/Tasks. A single segment that fails, or a
@@ -2850,7 +2850,7 @@ namespace Brabefen.Connections.SOM
 									}
 									else
 									{
-										type = (int)ListItemEntityType.Item;
+										type = (int)ListItemEntityType.ListItem;
 										sourceData = String.Format("{0}:{1}", type, oldItemRelPath);
 									}
 									
@@ -3177,11 +3177,11 @@ namespace Brabefen.Connections.SOM
 		{
 			// An entity already filled with its child entities is not fetched again. The host is
 			// assigned to the operation even when it already had one.
-			if ((Entity.FillLevel & EntityFillLevel.ChildEntities) != EntityFillLevel.ChildEntities)
+			if ((Entity.FillLevel & EntityFillLevel.ChildContainers) != EntityFillLevel.ChildContainers)
 			{
 				var operation = fetchEntityOperation(OperationHost, Entity);
 				operation.OperationHost = OperationHost;
-				operation.FillEntity(Entity, EntityFillLevel.ChildEntities);
+				operation.FillEntity(Entity, EntityFillLevel.ChildContainers);
 			}
 		}
 

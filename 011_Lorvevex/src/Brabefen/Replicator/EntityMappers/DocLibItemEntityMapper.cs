@@ -135,7 +135,7 @@ namespace Brabefen.Replicator.EntityMappers
             ReplicatorListItemEntity newDocLibItem = (ReplicatorListItemEntity)Event.NewEntity;
 
             oldDocLibItem.EntityName = getField<string>(Fields, OLD_FILE_NAME);
-            oldDocLibItem.Type = ListItemEntityType.Document;
+            oldDocLibItem.Type = ListItemEntityType.File;
 
             newDocLibItem.EntityName = getField<string>(Fields, NEW_FILE_NAME);
             newDocLibItem.CheckInComment = getField<string>(Fields, CHECKIN_COMMENT);
@@ -143,7 +143,7 @@ namespace Brabefen.Replicator.EntityMappers
             newDocLibItem.LastVersionMajor = getField<bool>(Fields, LAST_VERSION_MAJOR);
             newDocLibItem.LastVersionModifiedDate = getField<DateTime>(Fields, PREVIOUS_VERSION_MODIFIED_DATE);
             newDocLibItem.FileIdenticalToPreviousVersion = getField<bool>(Fields, FILE_IDENTICAL_PREVIOUS_VERSION);
-            newDocLibItem.Type = ListItemEntityType.Document;
+            newDocLibItem.Type = ListItemEntityType.File;
 
             // A missing FILE_SIZE reads as 0, which still builds the attachment. Only a stored
             // negative size skips it.

@@ -234,7 +234,7 @@ namespace Brabefen.Replicator.EntityMappers
                 Hashtable attachments = new Hashtable();
                 // Attachment names and blob keys are sent only for Post items; other item types
                 // send an empty table.
-                if (NewEntity.Attachments != null && NewEntity.Type == ListItemEntityType.Post)
+                if (NewEntity.Attachments != null && NewEntity.Type == ListItemEntityType.ListItem)
                 {
                     int i = 0;
 
@@ -270,7 +270,7 @@ namespace Brabefen.Replicator.EntityMappers
             // Null becomes empty, matching how the sender normalizes folder paths.
             OldEntity.FolderPath = getField<String>(Fields, OLD_FOLDER_PATH) ?? String.Empty;
             OldEntity.OnlyContainsKeys = getField<Boolean>(Fields, ONLY_CONTAINS_KEYS);
-            OldEntity.Type = ListItemEntityType.Post;
+            OldEntity.Type = ListItemEntityType.ListItem;
 
             NewEntity.EntityId = getField<Guid>(Fields, UNIQUE_ID);
             NewEntity.Title = getField<String>(Fields, TITLE);
@@ -292,7 +292,7 @@ namespace Brabefen.Replicator.EntityMappers
             NewEntity.IsMajorVersion = getField<bool>(Fields, IS_MAJOR_VERSION);
             NewEntity.PreviousVersion = getField<String>(Fields, PREV_VERSION);
 
-            NewEntity.Type = ListItemEntityType.Post;
+            NewEntity.Type = ListItemEntityType.ListItem;
             
             ListItem meetingListItem = getField<ListItem>(Fields, MEETING_INSTANCE);
             if (meetingListItem != null)

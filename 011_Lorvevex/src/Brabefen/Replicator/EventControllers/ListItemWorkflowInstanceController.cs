@@ -57,7 +57,7 @@ namespace Brabefen.Replicator.EventControllers
 
             ListItemOperations lio = new ListItemOperations();
             lio.OperationHost = EntityOperations.OperationHost;
-            lio.FillEntity(listItem, EntityFillLevel.INFORMATIONAL, ContentEntityFillLevel.FILLSELF);
+            lio.FillEntity(listItem, EntityFillLevel.Ids, ContentEntityFillLevel.None);
 
             // Add events fill the instance down to its workflow definition, while every other
             // event type fills only its content type.

@@ -53,10 +53,10 @@ namespace Brabefen.Replicator.EventControllers
 			}
 
 			if (base.ControllerEvent.OldEntity != null && !iRetrieveOldEntityFilled)
-				EntityOperations.FillEntity(base.ControllerEvent.OldEntity, EntityFillLevel.Full, ContentEntityFillLevel.Extended, string.Empty);
+				EntityOperations.FillEntity(base.ControllerEvent.OldEntity, EntityFillLevel.Contents, ContentEntityFillLevel.Full, string.Empty);
 
 			if (base.ControllerEvent.NewEntity != null && !iRetrieveNewEntityFilled)
-				EntityOperations.FillEntity(base.ControllerEvent.NewEntity, EntityFillLevel.FullWithoutPreviousData, ContentEntityFillLevel.Basic, string.Empty);
+				EntityOperations.FillEntity(base.ControllerEvent.NewEntity, EntityFillLevel.Contents, ContentEntityFillLevel.None, string.Empty);
 
 			// The description prefers the new entity and falls back to the old one. If both are
 			// null, the description is left unchanged.

@@ -130,7 +130,7 @@ namespace Brabefen.Replicator.EventControllers
 			}
 
 			if (base.ControllerEvent.OldEntity != null && !iRetrieveOldEntityFilled)
-				EntityOperations.FillEntity(base.ControllerEvent.OldEntity, EntityFillLevel.Full, ContentEntityFillLevel.Extended, string.Empty);
+				EntityOperations.FillEntity(base.ControllerEvent.OldEntity, EntityFillLevel.Contents, ContentEntityFillLevel.Full, string.Empty);
 
 			if (base.ControllerEvent.OldEntity != null)
 				Event.overrideDescription(EntityOperations.GenerateEntityDescription(base.ControllerEvent.OldEntity));

@@ -132,9 +132,9 @@ namespace Brabefen.Replicator.EventControllers
             if (MapType == ReplicationMap.ReplicationMapType.WebApplication)
                 iContainerType = LogicalContainerType.WebApplication;
             else if (MapType == ReplicationMap.ReplicationMapType.SiteCollection)
-                iContainerType = LogicalContainerType.Site;
+                iContainerType = LogicalContainerType.SiteCollection;
             else if (MapType == ReplicationMap.ReplicationMapType.WebSite)
-                iContainerType = LogicalContainerType.Web;
+                iContainerType = LogicalContainerType.WebSite;
 
             if (Connection is SOMConnection)
             {
@@ -302,7 +302,7 @@ namespace Brabefen.Replicator.EventControllers
                 {
                     ReplicationMapFamily iFamily = null;
                     iFamily = ((ReplicationMapFamily)(iPublishServer.AllReplicationMapFamilies.Add(Guid.NewGuid(), iSourceMap.ID, iSourceMap.OriginalWebApplicationId,
-                                                                                ParentContainer, MapFamilyType.RootMapFamily)));
+                                                                                ParentContainer, MapFamilyType.SharePoint)));
 
                     // There might not be an ID Map if its an old map being applied, since we can't guarantee an ID map, we should just use a unique name,
                     // to avoid more problems of maps not being added.

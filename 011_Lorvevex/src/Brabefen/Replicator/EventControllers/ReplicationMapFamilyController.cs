@@ -75,22 +75,22 @@ namespace Brabefen.Replicator.EventControllers
 			switch (MapType)
 			{
 				case ReplicationMap.ReplicationMapType.WebApplication:
-					containerType = LogicalContainerType.RepositoryContainer;
+					containerType = LogicalContainerType.WebApplication;
 					break;
 				case ReplicationMap.ReplicationMapType.SiteCollection:
-					containerType = LogicalContainerType.SiteContainer;
+					containerType = LogicalContainerType.SiteCollection;
 					break;
 				case ReplicationMap.ReplicationMapType.WebSite:
-					containerType = LogicalContainerType.WebContainer;
+					containerType = LogicalContainerType.WebSite;
 					break;
 				case ReplicationMap.ReplicationMapType.List:
-					containerType = LogicalContainerType.ListContainer;
+					containerType = LogicalContainerType.List;
 					break;
 				case ReplicationMap.ReplicationMapType.Folder:
-					containerType = LogicalContainerType.FolderContainer;
+					containerType = LogicalContainerType.Folder;
 					break;
 				default:
-					containerType = LogicalContainerType.Undefined;
+					containerType = LogicalContainerType.Unknown;
 					break;
 			}
 			if (Connection is SPConnection)
@@ -362,7 +362,7 @@ namespace Brabefen.Replicator.EventControllers
 				// A new family gets a fresh local GUID while keeping the incoming family ID. It is
 				// then re-scoped to the parent site or web if the add chose another scope.
 				TargetMapFamily = (ReplicationMapFamily)pub.AllReplicationMapFamilies.Add(Guid.NewGuid(), NewMapFamily.Id, 
-																						  NewMapFamily.CreationWebApplicationId, ParentContainer, MapFamilyType.Custom);
+																						  NewMapFamily.CreationWebApplicationId, ParentContainer, MapFamilyType.SharePoint);
 				if (sourceSite != null && TargetMapFamily.SiteId != ParentContainer.EntityId)
 				{
 					TargetMapFamily.RepositoryId = ParentContainer.RepositoryId;

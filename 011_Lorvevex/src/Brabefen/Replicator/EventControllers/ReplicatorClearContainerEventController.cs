@@ -51,7 +51,7 @@ namespace Brabefen.Replicator.EventControllers
 			// event description is regenerated in that case.
 			if ((this.ControllerEvent.OldEntity != null) && !storageFileWasDetected)
 			{
-				this.EntityOperations.FillEntity(this.ControllerEvent.OldEntity, Brabefen.Entities.EntityFillLevel.FillBaseProperties, 
+				this.EntityOperations.FillEntity(this.ControllerEvent.OldEntity, Brabefen.Entities.EntityFillLevel.Ids, 
 												 Brabefen.Entities.ContentEntityFillLevel.None, string.Empty);
 			}
 			else if (this.ControllerEvent.OldEntity != null)

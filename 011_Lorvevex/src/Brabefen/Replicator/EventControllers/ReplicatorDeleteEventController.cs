@@ -43,7 +43,7 @@ namespace Brabefen.Replicator.EventControllers
             //Get the full old entity details.
             if (ControllerEvent.OldEntity != null && !partial)
             {
-                EntityOperations.FillEntity(ControllerEvent.OldEntity, EntityFillLevel.Standard, ContentEntityFillLevel.None, string.Empty);
+                EntityOperations.FillEntity(ControllerEvent.OldEntity, EntityFillLevel.Ids, ContentEntityFillLevel.None, string.Empty);
             }
 
             if (ControllerEvent.OldEntity != null)

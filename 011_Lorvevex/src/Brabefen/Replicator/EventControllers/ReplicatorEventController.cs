@@ -362,13 +362,13 @@ namespace Brabefen.Replicator.EventControllers
 			if (ControllerEvent.OldEntity != null && !SkipGetOldEntity)
 			{
 				this.EntityOperations.FillEntity(ControllerEvent.OldEntity,
-					EntityFillLevel.MetadataOnly, ContentEntityFillLevel.MetadataOnly,
+					EntityFillLevel.Ids, ContentEntityFillLevel.None,
 					string.Empty);
 			}
 			if (ControllerEvent.NewEntity != null && !SkipGetNewEntity)
 			{
 				this.EntityOperations.FillEntity(ControllerEvent.NewEntity,
-					EntityFillLevel.Full, ContentEntityFillLevel.Stream,
+					EntityFillLevel.Contents, ContentEntityFillLevel.Full,
 					string.Empty);
 			}
 

@@ -77,7 +77,7 @@ namespace Brabefen.Replicator.EventControllers
             // If the Entity byte[] was filled during the Extract, then do not execute the fill again.
             if (this.ControllerEvent.OldEntity != null && HasEntityBeenFilled == false)
             {
-                this.EntityOperations.FillEntity(this.ControllerEvent.OldEntity, EntityFillLevel.INFORMATIONAL, ContentEntityFillLevel.FILLSELF);
+                this.EntityOperations.FillEntity(this.ControllerEvent.OldEntity, EntityFillLevel.Ids, ContentEntityFillLevel.None);
             }
 
             if (this.ControllerEvent.OldEntity != null)

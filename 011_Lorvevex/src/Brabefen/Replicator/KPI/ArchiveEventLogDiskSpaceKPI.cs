@@ -39,7 +39,7 @@ namespace Brabefen.Replicator.KPI
 
             // On an error the set's own message is put in front of the details from the base
             // evaluation.
-            if (this.KPIResults.Status == Brabefen.KPI.KPIStatus.Error)
+            if (this.KPIResults.Status == Brabefen.KPI.KPIStatus.Fail)
             {
                 this.KPIResults.AdditionalInfo = Lorvevex.Replicator.Utilities.ResourceText.GetString("REPLICATOR_KPI_SET_WEB_APP_PACKAGE_DISK_PATH_STATUS_ERROR") + System.Environment.NewLine + this.KPIResults.AdditionalInfo;
             }

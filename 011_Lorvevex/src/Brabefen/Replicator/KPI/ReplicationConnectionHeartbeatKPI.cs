@@ -48,7 +48,7 @@ namespace Brabefen.Replicator.KPI
 				{
 					// Error rather than Warning, since an unreachable connection is treated as
 					// more serious than the other checks' warnings.
-					this._KPIStatus = KPIStatus.Error;
+					this._KPIStatus = KPIStatus.Fail;
 					strAdditionalInfo = ResourceText.GetString("REPLICATOR_CONNECTION_HEARTBEAT_KPI_STATUS_ERROR", this.ConnectionName, x.Message);
 				}
 

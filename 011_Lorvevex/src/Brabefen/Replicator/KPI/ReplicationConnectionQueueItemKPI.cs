@@ -101,7 +101,7 @@ namespace Brabefen.Replicator.KPI
                     }
                     if (queueHasItemWithMaxRetry)
                     {
-                        _KPIStatus = KPIStatus.Error;
+                        _KPIStatus = KPIStatus.Fail;
                         message = ResourceText.GetString("REP_CONNECTION_QUEUE_ITEM_KPI_STATUS_ERROR",
                             new object[] { ReplicationDirection.ToString().ToLower(), ConnectionName, this.URL, MaximumThreshold });
                     }

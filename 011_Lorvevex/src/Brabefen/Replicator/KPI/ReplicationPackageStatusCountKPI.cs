@@ -115,7 +115,7 @@ namespace Brabefen.Replicator.KPI
           }
           else if (packageCount > MaximumThreshold)
           {
-            _KPIStatus = Brabefen.KPI.KPIStatus.Error;
+            _KPIStatus = Brabefen.KPI.KPIStatus.Fail;
             if (ReplicationPackageStatus != PackageStatus.Conflict)
             {
               statusMessage = !string.IsNullOrEmpty(errorMessage) ? ResourceText.GetString("WEB_APP_PACKAGE_STATUS_COUNT_KPI_STATUS_MORE_THAN", new Object[] { MaximumThreshold, StringEnum.GetStringValue(ReplicationPackageStatusType), errorMessage, ReplicationPackageStatus.ToString(), URL })

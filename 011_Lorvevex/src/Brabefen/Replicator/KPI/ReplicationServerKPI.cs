@@ -53,7 +53,7 @@ namespace Brabefen.Replicator.KPI
                 }
                 else if (numRunning == 0)
                 {
-                    _KPIStatus = KPIStatus.Error;
+                    _KPIStatus = KPIStatus.Fail;
                     message = ResourceText.GetString("REPLICATION_SERVER_KPI_STATUS_ERROR");
                 }
 

@@ -88,7 +88,7 @@ namespace Brabefen.Replicator.KPI
               }
               else if (timeSinceWiCreation.TotalSeconds >= this.MaximumThreshold)
               {
-                _KPIStatus = KPIStatus.Error;
+                _KPIStatus = KPIStatus.Fail;
                   statusMessage = ResourceText.GetString(@"REP_WORK_ITEM_KPI_STATUS_WARNING_ERROR",
                         Direction.ToString().ToLower(),
                       wi.Scope, destination, formatThreshold(this.MaximumThreshold));

@@ -614,7 +614,7 @@ namespace Brabefen.Replicator.KPI
             }
 
             //Process fails as warnings - Ignore if unknown - indicating no KPIs in collection
-            if (_rollupStatus == KPIStatus.Failed && TreatFailsAsWarnings)
+            if (_rollupStatus == KPIStatus.Fail && TreatFailsAsWarnings)
             {
                 // Example: a Failed rollup with TreatFailsAsWarnings set is stored as Warning.
                 // Passed and Warning are left as they are.
@@ -625,7 +625,7 @@ namespace Brabefen.Replicator.KPI
             // reports Passed.
             if (_rollupStatus == KPIStatus.Unknown)
             {
-                _rollupStatus = KPIStatus.Passed;
+                _rollupStatus = KPIStatus.Pass;
             }
             
             //Validate our evaluated version

@@ -64,7 +64,7 @@ namespace Brabefen.Replicator.KPI
 
             // The link is only rewritten when the base check did not pass; a passing result keeps
             // whatever link the base set.
-            if (kpiresult.Status != Brabefen.KPI.KPIStatus.PASS)
+            if (kpiresult.Status != Brabefen.KPI.KPIStatus.Pass)
             {
                 // The result type exposes no setter for its information link, so the private field
                 // is written by reflection. If the field is renamed or absent, GetField returns

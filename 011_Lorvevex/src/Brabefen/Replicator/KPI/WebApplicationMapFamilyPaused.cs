@@ -50,7 +50,7 @@ namespace Brabefen.Replicator.KPI
                 }
                 catch (ReplicatorException ex)
                 {
-                    _KPIStatus = Brabefen.KPI.KPIStatus.Error;
+                    _KPIStatus = Brabefen.KPI.KPIStatus.Fail;
                     additionalInfo = Lorvevex.Replicator.Utilities.ResourceText.GetString("REP_MAP_FAMILIES_PAUSED_KPI_STATUS_ERROR", this.URL, ex.Message);
                 }
 

@@ -81,10 +81,10 @@ namespace Brabefen.Replicator.KPI
                     // A switched-off setting is only a WARNING, never a failure, because
                     // processing being paused is a configuration state, not an error.
                     if (settingValue)
-                        this._KPIStatus = KPIStatus.PASS;
+                        this._KPIStatus = KPIStatus.Pass;
                     else
                     {
-                        this._KPIStatus = KPIStatus.WARNING;
+                        this._KPIStatus = KPIStatus.Warning;
                         // The warning text uses the enum's string attribute value, while the
                         // exception text below uses the plain enum name.
                         message = ResourceText.GetString("WEB_APP_PACKAGE_PROCESSING_SETTINGS_KPI_STATUS_WARNING", StringEnum.GetStringValue(this.PackageProcessingSettings), this.URL);
@@ -95,7 +95,7 @@ namespace Brabefen.Replicator.KPI
                     // A ReplicatorException while reading the server is reported as a WARNING with
                     // the exception message. Other exceptions are not caught here and propagate to
                     // the caller.
-                    this._KPIStatus = KPIStatus.WARNING;
+                    this._KPIStatus = KPIStatus.Warning;
                     message = ResourceText.GetString("WEB_APP_PACKAGE_PROCESSING_SETTINGS_KPI_STATUS_WARNING_EXCEPTION", (this.PackageProcessingSettings).ToString(),
                         this.URL, ex.Message);
                 }

@@ -50,7 +50,7 @@ namespace Brabefen.Replicator.KPI
             base.Evaluate(shouldEvaluate, forceEvaluate);
             // An UNKNOWN status usually means a path could not be read, so a hint about the
             // package disk path is put in front of the existing details.
-            if (this.KPIResults.Status == KPIStatus.UNKNOWN)
+            if (this.KPIResults.Status == KPIStatus.Unknown)
             {
                 this.KPIResults.AdditionalInfo = ResourceText.GetString("REPLICATOR_KPI_SET_WEB_APP_PACKAGE_DISK_PATH_STATUS_ERROR") + Environment.NewLine + KPIResults.AdditionalInfo;
             }

@@ -625,7 +625,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
             }
 
             // get the web and root web
-            wpSite = (ReplicatorSiteEntity)OperationHost.Connection.FetchEntityByURL(null, webUrl, LogicalContainerType.Web, false);
+            wpSite = (ReplicatorSiteEntity)OperationHost.Connection.FetchEntityByURL(null, webUrl, LogicalContainerType.WebSite, false);
             // The site-relative part of the web URL is what OpenWeb expects.
             string webRelativeUrl = webUrl.Replace(wpSite.Url, "");
             if (wpSite != null)

@@ -140,7 +140,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                    {
                        fillLevel |= Brabefen.EntityOperations.SOM.LookAndFeel.ViewOperations.ViewEntityFillLevel.Rendering;
                    }
-                viewOps.FillEntity(view, Brabefen.Entities.EntityFillLevel.ContentAndChildMetadataHierarchical, fillLevel, string.Empty);
+                viewOps.FillEntity(view, Brabefen.Entities.EntityFillLevel.Contents, fillLevel, string.Empty);
                 CustomWebPartPropertyBag.Add("ppView", view);
                 
             }

@@ -61,14 +61,14 @@ namespace Lorvevex.Replicator.ReplicationMaps
 				// filters by the group id, and any other parent loads publish families with an
 				// empty server id.
 				if (this._ParentObject is PublishServer)
-					this._dsReplicationMapFamilies = tmpReplicationMapFamiliesDAL.GetAllReplicationMapFamilies(this.PublishServer.ID, MapFamilyType.Publish);
+					this._dsReplicationMapFamilies = tmpReplicationMapFamiliesDAL.GetAllReplicationMapFamilies(this.PublishServer.ID, MapFamilyType.SharePoint);
 				else if (this._ParentObject is ReplicationGroup)
 				{
 					ReplicationGroup parentObject = (ReplicationGroup)this._ParentObject;
 					this._dsReplicationMapFamilies = tmpReplicationMapFamiliesDAL.GetAllReplicationMapFamilies(this.PublishServer.ID, parentObject.Id); 
 				}
 				else
-					this._dsReplicationMapFamilies = tmpReplicationMapFamiliesDAL.GetAllReplicationMapFamilies(System.Guid.Empty, MapFamilyType.Publish);
+					this._dsReplicationMapFamilies = tmpReplicationMapFamiliesDAL.GetAllReplicationMapFamilies(System.Guid.Empty, MapFamilyType.SharePoint);
 			}
 
 			if (GeneralSettings.TraceInfo)
@@ -228,7 +228,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
 			//don't refresh the whole collection - just query for it's existence, if that fails throw an exception
 			using (ReplicationMapFamiliesDAL tmpReplicationMapFamiliesDAL = new ReplicationMapFamiliesDAL(Replicator, this.ReplicatorDatabase))
 			{
-				ReplicationMapFamiliesDS mapFamilyData = tmpReplicationMapFamiliesDAL.GetSingleReplicationMapFamily(LocalFamilyId, MapFamilyType.Publish);
+				ReplicationMapFamiliesDS mapFamilyData = tmpReplicationMapFamiliesDAL.GetSingleReplicationMapFamily(LocalFamilyId, MapFamilyType.SharePoint);
 				if ((mapFamilyData.ReplicationMapFamilies.Rows.Count > 0))
 				{
 					// Merging with preserveChanges set to true keeps unsaved edits in the local
@@ -388,12 +388,12 @@ namespace Lorvevex.Replicator.ReplicationMaps
 		#region Adding Methods
 		public IReplicationMapFamily Add(IEntity MapFamilyOwner)
 		{
-			return this.Add(System.Guid.NewGuid(), System.Guid.NewGuid(), this.PublishServer.ID, MapFamilyOwner, MapFamilyType.Publish);
+			return this.Add(System.Guid.NewGuid(), System.Guid.NewGuid(), this.PublishServer.ID, MapFamilyOwner, MapFamilyType.SharePoint);
 		}
 
 		public IReplicationMapFamily Add(Guid FamilyId, IEntity MapFamilyOwner)
 		{
-			return this.Add(System.Guid.NewGuid(), FamilyId, this.PublishServer.ID, MapFamilyOwner, MapFamilyType.Publish);
+			return this.Add(System.Guid.NewGuid(), FamilyId, this.PublishServer.ID, MapFamilyOwner, MapFamilyType.SharePoint);
 		}
 
 		public IReplicationMapFamily Add(System.Guid LocalFamilyId, System.Guid ReplicationMapFamilyId, System.Guid CreationVirtualServerId, IEntity MapFamilyOwner, MapFamilyType Type)

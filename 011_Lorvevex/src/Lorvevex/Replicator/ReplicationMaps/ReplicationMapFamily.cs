@@ -1480,11 +1480,11 @@ namespace Lorvevex.Replicator.ReplicationMaps
                 _scope = LogicalContainerType.Farm;
                 if (MapFamilyOwner is ISiteEntity)
                 {
-                    _scope = LogicalContainerType.Site;
+                    _scope = LogicalContainerType.SiteCollection;
                 }
                 else if (MapFamilyOwner is IWebEntity)
                 {
-                    _scope = LogicalContainerType.Web;
+                    _scope = LogicalContainerType.WebSite;
                 }
                 return _scope.ToString();
             }

@@ -825,7 +825,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
 
                     ReplicatorListItemEntity rItem = new ReplicatorListItemEntity();
                     rItem.SetSPListItem(List, item);
-                    listItemOperations.FillEntity(rItem, EntityFillLevel.Meta, ContentEntityFillLevel.Meta, string.Empty);
+                    listItemOperations.FillEntity(rItem, EntityFillLevel.Ids, ContentEntityFillLevel.None, string.Empty);
 
                     int id = Convert.ToInt32(item["ID"]);
                     string parentID = string.Empty;

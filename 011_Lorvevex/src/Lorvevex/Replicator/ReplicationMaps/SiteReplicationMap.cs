@@ -66,7 +66,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
         {
             get
             {
-                return new Brabefen.Entities.LogicalContainerType[] { Brabefen.Entities.LogicalContainerType.SiteCollection, Brabefen.Entities.LogicalContainerType.Web };
+                return new Brabefen.Entities.LogicalContainerType[] { Brabefen.Entities.LogicalContainerType.SiteCollection, Brabefen.Entities.LogicalContainerType.WebSite };
             }
         }
         public override EventGroup[] QueueableEventGroups

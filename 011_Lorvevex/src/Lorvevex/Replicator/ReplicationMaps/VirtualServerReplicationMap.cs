@@ -51,7 +51,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
             get
             {
                 return new Brabefen.Entities.LogicalContainerType[] { Brabefen.Entities.LogicalContainerType.WebApplication,
-                    Brabefen.Entities.LogicalContainerType.SiteCollection, Brabefen.Entities.LogicalContainerType.Web
+                    Brabefen.Entities.LogicalContainerType.SiteCollection, Brabefen.Entities.LogicalContainerType.WebSite
                 };
             }
         }

@@ -126,7 +126,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
 
         public override LogicalContainerType[] SupportedEventContainerTypes
         {
-            get { return new LogicalContainerType[] { LogicalContainerType.Web }; }
+            get { return new LogicalContainerType[] { LogicalContainerType.WebSite }; }
         }
 
         public List<IReplicationMap> ListReplicationMaps

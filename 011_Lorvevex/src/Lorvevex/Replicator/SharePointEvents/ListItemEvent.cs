@@ -744,13 +744,13 @@ public class ListItemEvent : ListEvent
 			// just its type.
 			if (bDoFillEntity)
 			{
-				EventController.EntityOperations.FillEntity(listItem, EntityFillLevel.AllProperties, fillLevel, this.SourceData);
+				EventController.EntityOperations.FillEntity(listItem, EntityFillLevel.Contents, fillLevel, this.SourceData);
 			}
 
 			// have to do this after the fill entity
 			// listitems dont need to be "inside" of a list
 
-			if (listItem.Type == Brabefen.Entities.ListItemEntityType.Item ||
+			if (listItem.Type == Brabefen.Entities.ListItemEntityType.ListItem ||
 				listItem.Type == Brabefen.Entities.ListItemEntityType.Folder)
 			{
 				// PreviousName allows us to have a better name for how this
@@ -808,7 +808,7 @@ public class ListItemEvent : ListEvent
 								String query = String.Empty;
 								if (path.Length > 1)
 								{
-									if (listItem.Type == Brabefen.Entities.ListItemEntityType.Item)
+									if (listItem.Type == Brabefen.Entities.ListItemEntityType.ListItem)
 									{
 										// An item keeps the whole path, so for
 										// "Lists/Docs/Sub/file" the query is the full string; a
@@ -829,7 +829,7 @@ public class ListItemEvent : ListEvent
 								listItem.FolderPath = this.getListRelativePath(folderurl);
 								if (String.IsNullOrEmpty(listItem.EntityName))
 								{
-									if (listItem.Type == Brabefen.Entities.ListItemEntityType.Item)
+									if (listItem.Type == Brabefen.Entities.ListItemEntityType.ListItem)
 									{
 										if (sa.Length > 2)
 										{
@@ -901,7 +901,7 @@ public class ListItemEvent : ListEvent
 		}
 
 		EntityFilled = true;
-		return this.RetrieveNewEntity(EventController, EntityFillLevel.Metadata, listItemFillLevel);
+		return this.RetrieveNewEntity(EventController, EntityFillLevel.Ids, listItemFillLevel);
 	}
 
 	/// <summary>

@@ -45,7 +45,7 @@ using Microsoft.SharePoint.Utilities;
                     case ListItemEntityType.Folder:
                         parentFolder = parentItem.Folder.ParentFolder;
                         break;
-                    case ListItemEntityType.Document:
+                    case ListItemEntityType.File:
                         parentFolder = parentItem.File.ParentFolder;
                         break;
                 }

@@ -271,7 +271,7 @@ namespace Brabefen.Replicator.EventControllers.Tornenor
                     ContainerType = LogicalContainerType.SiteCollection;
                     break;
                 case ReplicationMap.ReplicationMapType.WebSite:
-                    ContainerType = LogicalContainerType.Web;
+                    ContainerType = LogicalContainerType.WebSite;
                     break;
                 case ReplicationMap.ReplicationMapType.List:
                     ContainerType = LogicalContainerType.List;

@@ -48,7 +48,7 @@ namespace Brabefen.Replicator.Serialization.Surrogates
             // A null item writes only the type name and no values.
             if (item != null)
             {
-                if (item.Type == ListItemEntityType.DocLibItem)
+                if (item.Type == ListItemEntityType.File)
                 {
                     info.FullTypeName = LEGACY_DOC_LIB_ITEM_TYPE_NAME;
                     subtype = SUB_TYPE_PREFIX;
