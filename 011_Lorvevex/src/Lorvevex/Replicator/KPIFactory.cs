@@ -16,7 +16,7 @@ namespace Lorvevex.Replicator
         public static IKPI CreateKPI(string AssemblyName, string TypeName, bool Enabled, string Name, bool TreatFailsAsWarnings, string OwnerID, System.Guid ContainerID)
         {
             // Defaults the resultant type to Count when the caller gives none.
-            return CreateKPI(AssemblyName, TypeName, Enabled, Name, TreatFailsAsWarnings, OwnerID, ContainerID, KPIResultantType.Count);
+            return CreateKPI(AssemblyName, TypeName, Enabled, Name, TreatFailsAsWarnings, OwnerID, ContainerID, KPIResultantType.KPIResultantType1);
         }
 
         /// <summary>

@@ -511,7 +511,7 @@ namespace Lorvevex.Replicator
             // HistoryDays or NumberOfLogs purges nothing.
             if (ArchiveEventLogLicensed && ArchiveEventLogType != ArchiveEventLoggingType.None)
             {
-                if (ClearReplicatedEventsIntervalType == ClearEventLogIntervalType.HistoryDays)
+                if (ClearReplicatedEventsIntervalType == ClearEventLogIntervalType.NumberOfDays)
                 {
                     // Only the current time is passed; ArchiveAndPurgeReplicatedEvents subtracts
                     // the history days itself. The non-archive branch below subtracts them here
@@ -525,7 +525,7 @@ namespace Lorvevex.Replicator
             }
             else
             {
-                if (ClearReplicatedEventsIntervalType == ClearEventLogIntervalType.HistoryDays)
+                if (ClearReplicatedEventsIntervalType == ClearEventLogIntervalType.NumberOfDays)
                 {
                     PurgeReplicatedEvents(DateTime.UtcNow - new System.TimeSpan(ReplicatedEventsHistorySizeDays, 0, 0, 0));
                 }

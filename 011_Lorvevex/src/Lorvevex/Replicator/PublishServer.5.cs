@@ -58,7 +58,7 @@ namespace Lorvevex.Replicator
 
             // Stays Always when the scheduleType attribute is absent or names no known schedule
             // type.
-            ReplicationScheduleType scheduleType = ReplicationScheduleType.Always;
+            ReplicationScheduleType scheduleType = ReplicationScheduleType.Immediate;
             try { scheduleType = (ReplicationScheduleType)Enum.Parse(typeof(ReplicationScheduleType), retrieveSetting("scheduleType", RetrieveChildNodeFromNode(xmlNS, "Rep:Setting[@name='Interval']", mapFamilyNode, true), true)); } catch { }
 
             repMapFamily.Name = sName;
@@ -73,7 +73,7 @@ namespace Lorvevex.Replicator
             // interval and schedule type applied.
             if (bManuallyStart)
             {
-                repMapFamily.ScheduleType = ReplicationScheduleType.EventDriven;
+                repMapFamily.ScheduleType = ReplicationScheduleType.Immediate;
             }
             else if (bManualValue)
             {
@@ -458,7 +458,7 @@ namespace Lorvevex.Replicator
             hashtable.Add("manualValue", (repMapFamily.ScheduleType == ReplicationScheduleType.Manual).ToString());
             // "value" records only whether the family is event driven. The import reads that flag
             // first.
-            mapfamily.AppendChild(CreateSettingElement(XmlDocument, "Interval", (repMapFamily.ScheduleType == ReplicationScheduleType.EventDriven).ToString(), hashtable));
+            mapfamily.AppendChild(CreateSettingElement(XmlDocument, "Interval", (repMapFamily.ScheduleType == ReplicationScheduleType.Immediate).ToString(), hashtable));
 
             // map family root map
             XmlElement root = XmlDocument.CreateElement("RootReplicationMap", VERSIONNAMESPACE);

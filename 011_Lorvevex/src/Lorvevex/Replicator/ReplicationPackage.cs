@@ -2400,7 +2400,7 @@ namespace Lorvevex.Replicator
                                     dstEntity = PublishServer.Connection.FetchEntityByURL(null, newDest,
                                                                                           Brabefen.Entities.
                                                                                               LogicalContainerType.
-                                                                                              Web, true);
+                                                                                              WebSite, true);
                                     IWebEntity oldWeb = (IWebEntity) ((ControllerEvent) Events[0]).OldEntity;
                                     IWebEntity newWeb = (IWebEntity) ((ControllerEvent) Events[0]).NewEntity;
                                     oldWeb.ParentRelativeUrl = destParts[destParts.Length - 1];
@@ -2423,7 +2423,7 @@ namespace Lorvevex.Replicator
                                     dstEntity = PublishServer.Connection.FetchEntityByURL(null, newDest,
                                                                                           Brabefen.Entities.
                                                                                               LogicalContainerType.
-                                                                                              Web, true);
+                                                                                              WebSite, true);
                                 }
                                 catch (ReplicatorException)
                                 {

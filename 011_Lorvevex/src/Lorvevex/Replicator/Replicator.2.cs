@@ -81,7 +81,7 @@ namespace Lorvevex.Replicator
             /// System Disk Space
             IKPI sysDiskSpaceKPI = KPIFactory.CreateKPI("Brabefen.KPI.Common", "Brabefen.KPI.Common.DiskSpaceKPI", true, ResourceText.GetString("REPLICATOR_KPI_STATUS_SYS_HEALTH_SYS_DISK_SPACE_NAME"), false, childSet.OwnerId, childSet.ContainerId);
             ((IFileSystemConfigurationKPI)sysDiskSpaceKPI).FileSystemPath = "%TEMP%";
-            ((IFileSystemConfigurationKPI)sysDiskSpaceKPI).PathScope = FileSystemScope.File;
+            ((IFileSystemConfigurationKPI)sysDiskSpaceKPI).PathScope = FileSystemScope.Folder;
             ((INumericalRangeKPI)sysDiskSpaceKPI).MinimumThreshold = 1024;
             ((INumericalRangeKPI)sysDiskSpaceKPI).MaximumThreshold = 5120;
             // The path is passed as "%TEMP%" with the variable left unexpanded, and the scope is
@@ -316,7 +316,7 @@ namespace Lorvevex.Replicator
 
             /// Replicator License Expiry
             IKPI replicatorLicenceKPI = KPIFactory.CreateKPI("Lorvevex.Replicator", "Brabefen.Replicator.KPI.ReplicatorLicenseKPI", true, ResourceText.GetString("REPLICATOR_KPI_STATUS_REPLICATOR_HEALTH_LICENSE_EXPIRY_NAME"), false, childSet.OwnerId, childSet.ContainerId);
-            ((ILicenseConfigurationKPI)replicatorLicenceKPI).LicenseEvaluationMode = LicenseMode.Trial;
+            ((ILicenseConfigurationKPI)replicatorLicenceKPI).LicenseEvaluationMode = LicenseMode.LicenseExpiry;
             ((ILicenseConfigurationKPI)replicatorLicenceKPI).ExpirationWindow = 3;
             // In Trial mode the expiry window is 3. Maintenance mode below uses a different
             // window.
@@ -324,7 +324,7 @@ namespace Lorvevex.Replicator
 
             /// Replicator License Maintenance
             IKPI replicatorLicenceMaintenanceKPI = KPIFactory.CreateKPI("Lorvevex.Replicator", "Brabefen.Replicator.KPI.ReplicatorLicenseKPI", true, ResourceText.GetString("REPLICATOR_KPI_STATUS_REPLICATOR_HEALTH_LICENSE_MAINTENANCE_NAME"), false, childSet.OwnerId, childSet.ContainerId);
-            ((ILicenseConfigurationKPI)replicatorLicenceMaintenanceKPI).LicenseEvaluationMode = LicenseMode.Maintenance;
+            ((ILicenseConfigurationKPI)replicatorLicenceMaintenanceKPI).LicenseEvaluationMode = LicenseMode.LicenseMaintenance;
             ((ILicenseConfigurationKPI)replicatorLicenceMaintenanceKPI).ExpirationWindow = DEPLOYMENT_WAIT_TIME;
             // Both licence checks share one KPI type. They differ only in mode and window, and
             // this window comes from DEPLOYMENT_WAIT_TIME.

@@ -52,7 +52,7 @@ namespace Lorvevex.Replicator
 			// Threshold is written through INumericalRangeKPI, so the KPI type named here must
 			// implement that interface or the cast throws InvalidCastException.
 			var kpi = KPIFactory.CreateKPI("Lorvevex.Replicator", typeof(Brabefen.Replicator.KPI.WebApplicationsPackageDiskSpaceKPI).FullName, true, "Disk Statistics",
-				false, newKPISet.OwnerId, newKPISet.ContainerId, Brabefen.KPI.KPIResultantType.Absolute);
+				false, newKPISet.OwnerId, newKPISet.ContainerId, Brabefen.KPI.KPIResultantType.KPIResultantType1);
 			((Brabefen.KPI.Contracts.Comparator.INumericalRangeKPI)kpi).MaximumThreshold = 10240;
 			
 			newKPISet.Add(kpi);
@@ -68,16 +68,16 @@ namespace Lorvevex.Replicator
 			// The same KPI object is cast to two interfaces; the type named here must implement
 			// both IFileSystemConfigurationKPI and INumericalRangeKPI.
 			kpi = KPIFactory.CreateKPI("Brabefen.KPI.Common", typeof(DiskSpaceKPI).FullName, true, "%TEMP% FOLDER",
-				false, newKPISet.OwnerId, newKPISet.ContainerId, Brabefen.KPI.KPIResultantType.AsPercentage);
+				false, newKPISet.OwnerId, newKPISet.ContainerId, Brabefen.KPI.KPIResultantType.KPIResultantFloodBarType1);
 			((Brabefen.KPI.Contracts.Configuration.IFileSystemConfigurationKPI)kpi).FileSystemPath = "%TEMP%";
-			((Brabefen.KPI.Contracts.Configuration.IFileSystemConfigurationKPI)kpi).PathScope = Brabefen.KPI.Contracts.Configuration.FileSystemScope.Absolute;
+			((Brabefen.KPI.Contracts.Configuration.IFileSystemConfigurationKPI)kpi).PathScope = Brabefen.KPI.Contracts.Configuration.FileSystemScope.Folder;
 			((Brabefen.KPI.Contracts.Comparator.INumericalRangeKPI)kpi).MinimumThreshold = 1024;
 			((Brabefen.KPI.Contracts.Comparator.INumericalRangeKPI)kpi).MaximumThreshold = 5120;
 
 			newKPISet.Add(kpi);
 
 			kpi = KPIFactory.CreateKPI("Brabefen.KPI.Common", typeof(SystemMemoryUtilizationKPI).FullName, true, "%COMPUTERNAME%",
-				true, newKPISet.OwnerId, newKPISet.ContainerId, Brabefen.KPI.KPIResultantType.AsPercentage);
+				true, newKPISet.OwnerId, newKPISet.ContainerId, Brabefen.KPI.KPIResultantType.KPIResultantFloodBarType1);
 			((Brabefen.KPI.Contracts.Comparator.INumericalRangeKPI)kpi).MaximumThreshold = 512;
 
 			newKPISet.Add(kpi);

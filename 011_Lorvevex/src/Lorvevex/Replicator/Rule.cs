@@ -887,6 +887,7 @@ namespace Lorvevex.Replicator
 
         public enum RuleType
         {
+            Any = -1,
             System = 0,
             Map
         }

@@ -236,7 +236,7 @@ namespace Lorvevex.Replicator
                 row.ServerFilter = (short)RuleServerFilter.AllServers;
                 row.SelectedServers = string.Empty;
                 row.Scope = (short)Rule.RuleScope.Global;
-                row.Mode = (short)Rule.RuleMode.Always;
+                row.Mode = (short)Rule.RuleMode.Both;
          	    // Only the default rule gets the next order number; a copied rule keeps the order
          	    // of its source.
          	    row.RuleOrder = this.getNextOrderNumber();
@@ -573,7 +573,7 @@ namespace Lorvevex.Replicator
                     bool processRule = false;
                     // Always rules run for every event; Queue rules only when the event is forced
                     // to be added; Capture rules only when it is not. A disabled rule never runs.
-                    if( rule.Mode == Rule.RuleMode.Always )
+                    if( rule.Mode == Rule.RuleMode.Both )
                     {
                         processRule = true;
                     }

@@ -61,6 +61,7 @@ namespace Lorvevex.Replicator
         #region Public enums
         public enum TransportMode
         {
+            Unknown = -1,
             Offline = 0,
             BITS = 1,
             Gateway = 2,

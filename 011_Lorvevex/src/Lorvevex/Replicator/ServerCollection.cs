@@ -229,7 +229,7 @@ namespace Lorvevex.Replicator
             p_Row.EmailUpdateUser = true;
             p_Row.EmailSpecificUsers = false;
             p_Row.EmailSpecificUsersEmailAddresses = string.Empty;
-            p_Row.ReplicationMode = (int)ReplicationMode.Standard;
+            p_Row.ReplicationMode = (int)ReplicationMode.OnDemand;
 
 			// The row records 2007 only on that version. Every other version, including later
 			// ones, is stored as the 2010 value.

@@ -104,7 +104,7 @@ namespace Brabefen.Replicator.KPI
                             string defaultArchiveEventLoggingDataRoot = arhiveEventLogConfiguration.FirstChild.Attributes["EventLogArchiveFolder"].Value;
 
                             ((Brabefen.KPI.Contracts.Configuration.IFileSystemConfigurationKPI)kpi).FileSystemPath = defaultArchiveEventLoggingDataRoot;
-                            ((Brabefen.KPI.Contracts.Configuration.IFileSystemConfigurationKPI)kpi).PathScope = Brabefen.KPI.Contracts.Configuration.FileSystemScope.Absolute;
+                            ((Brabefen.KPI.Contracts.Configuration.IFileSystemConfigurationKPI)kpi).PathScope = Brabefen.KPI.Contracts.Configuration.FileSystemScope.Folder;
 
                             ((Brabefen.KPI.Contracts.Comparator.INumericalRangeKPI)kpi).MinimumThreshold = MinimumThreshold;
                             ((Brabefen.KPI.Contracts.Comparator.INumericalRangeKPI)kpi).MaximumThreshold = MaximumThreshold;

@@ -146,7 +146,7 @@ namespace Brabefen.Replicator.KPI
                         // SqlDateTime.MinValue is used because DateTime.MinValue lies outside the
                         // SQL datetime range.
                         drRow.LastEvaluated = SqlDateTime.MinValue.Value;
-                        drRow.KPISetAccess = (int)ReplicatorKPISetAccess.FarmAdministratorsOnly;
+                        drRow.KPISetAccess = (int)ReplicatorKPISetAccess.System;
                         drRow.TreatFailsAsWarnings = false;
                         drRow.EngineName = string.Empty;
                         drRow.EnableEnterpriseMonitoringAlerts = false;
@@ -504,7 +504,7 @@ namespace Brabefen.Replicator.KPI
                         {
                             // Check for the Engine's Utility setting
                             // The Engine's Utility setting and KPISet's affinity must match
-                            if (engine.UtilityEngine && (KPISetAffinity == ReplicatorKPISetEngineAffinity.UtilityOperationsOnly) || KPISetAffinity == ReplicatorKPISetEngineAffinity.All)
+                            if (engine.UtilityEngine && (KPISetAffinity == ReplicatorKPISetEngineAffinity.Utility) || KPISetAffinity == ReplicatorKPISetEngineAffinity.All)
                             {
                                 // Add a new KPISet
                                 ReplicatorKPISet ReplicatorKPISet = this.Add();

@@ -41,7 +41,7 @@ namespace Brabefen.Replicator.KPI
                         // The KPI is created by type name, so renaming
                         // WebApplicationMapFamilyPaused breaks this lookup.
                         IKPI kpi = Lorvevex.Replicator.KPIFactory.CreateKPI("Lorvevex.Replicator", "Brabefen.Replicator.KPI.WebApplicationMapFamilyPaused", true, kpiName, false, srv.ID.ToString(), srv.ID);
-                        ((Brabefen.KPI.Contracts.Configuration.ISPContextKPI)kpi).Scope = Brabefen.KPI.Contracts.Configuration.SPScope.Central;
+                        ((Brabefen.KPI.Contracts.Configuration.ISPContextKPI)kpi).Scope = Brabefen.KPI.Contracts.Configuration.SPScope.WebApplication;
                         ((Brabefen.KPI.Contracts.Configuration.ISPContextKPI)kpi).URL = srv.Url;
                         _kpiSet.Add(kpi);
                     }

@@ -90,7 +90,7 @@ namespace Brabefen.Replicator.KPI
                         IKPI pds = KPIFactory.CreateKPI("Brabefen.KPI.Common", "Brabefen.KPI.Common.DiskSpaceKPI", true,
                                                     ResourceText.GetString("REPLICATOR_KPI_STATUS_REPLICATOR_HEALTH_PACKAGE_DISK_SPACE_DATA_PATH_NAME"), false, name, pServer.ID, this.ResultantType);
                         ((IFileSystemConfigurationKPI)pds).FileSystemPath = pServer.PackageDataPath;
-                        ((IFileSystemConfigurationKPI)pds).PathScope = FileSystemScope.Drive;
+                        ((IFileSystemConfigurationKPI)pds).PathScope = FileSystemScope.Volume;
                         ((INumericalRangeKPI)pds).MinimumThreshold = this.MinimumThreshold;
                         ((INumericalRangeKPI)pds).MaximumThreshold = this.MaximumThreshold;
                         ((IUserConfigurationKPI)pds).UserName = pServer.RemoteUserName;
@@ -101,7 +101,7 @@ namespace Brabefen.Replicator.KPI
                         IKPI pdc = KPIFactory.CreateKPI("Brabefen.KPI.Common", "Brabefen.KPI.Common.DiskSpaceKPI", true,
                                                     ResourceText.GetString("REPLICATOR_KPI_STATUS_REPLICATOR_HEALTH_PACKAGE_DISK_SPACE_DC_CACHE_NAME"), false, name, pServer.ID, this.ResultantType);
                         ((IFileSystemConfigurationKPI)pdc).FileSystemPath = pServer.CachePathDynamic;
-                        ((IFileSystemConfigurationKPI)pdc).PathScope = FileSystemScope.Drive;
+                        ((IFileSystemConfigurationKPI)pdc).PathScope = FileSystemScope.Volume;
                         ((INumericalRangeKPI)pdc).MinimumThreshold = this.MinimumThreshold;
                         ((INumericalRangeKPI)pdc).MaximumThreshold = this.MaximumThreshold;
                         ((IUserConfigurationKPI)pdc).UserName = pServer.RemoteUserName;

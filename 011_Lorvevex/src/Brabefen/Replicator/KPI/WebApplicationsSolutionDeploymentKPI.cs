@@ -80,7 +80,7 @@ namespace Brabefen.Replicator.KPI
 						((ISolutionConfigurationKPI)rdcrKPI).SolutionId = this.SolutionId;
 						((ISolutionConfigurationKPI)rdcrKPI).SolutionName = this.SolutionName;
 						((ISolutionConfigurationKPI)rdcrKPI).FriendlySolutionName = this.FriendlySolutionName;
-						((ISPContextKPI)rdcrKPI).Scope = SPScope.Web;
+						((ISPContextKPI)rdcrKPI).Scope = SPScope.WebSite;
 						((ISPContextKPI)rdcrKPI).URL = publishServer.Url;
 						this._kpiSet.Add(rdcrKPI);
 					}

@@ -1004,7 +1004,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
 
             var row = internalAdd(PublishServer.ID, localFamilyId, MapFamilyId, Guid.Empty, inheritanceMapId, WebEntity, Guid.Empty, ClassificationId);
             row.WebTemplate = -1;
-            row.Type = (int)ReplicationMap.ReplicationMapType.Web;
+            row.Type = (int)ReplicationMap.ReplicationMapType.WebSite;
 
             var map = (WebReplicationMap)ReplicationMap.Create(PublishServer, this, InheritanceMap, row, true);
             map.PublishServer = PublishServer;
@@ -1033,7 +1033,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
             }
 
             var row = internalAdd(PublishServer.ID, localFamilyId, MapFamilyId, Guid.Empty, inheritanceMapId, SiteEntity, Guid.Empty, ClassificationId);
-            row.Type = (int)ReplicationMap.ReplicationMapType.Site;
+            row.Type = (int)ReplicationMap.ReplicationMapType.SiteCollection;
 
             var map = ReplicationMap.Create(PublishServer, this, InheritanceMap, row, true);
             map.PublishServer = PublishServer;
@@ -1062,7 +1062,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
             }
 
             var row = internalAdd(PublishServer.ID, localFamilyId, MapFamilyId, Guid.Empty, inheritanceMapId, PublishServer.Entity, Guid.Empty, ClassificationId);
-            row.Type = (int)ReplicationMap.ReplicationMapType.PublishServer;
+            row.Type = (int)ReplicationMap.ReplicationMapType.WebApplication;
 
             var map = ReplicationMap.Create(PublishServer, this, InheritanceMap, row, true);
             map.PublishServer = PublishServer;

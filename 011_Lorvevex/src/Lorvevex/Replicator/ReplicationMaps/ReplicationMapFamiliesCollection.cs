@@ -442,7 +442,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
 			// are overridden with Lazy and 300.
 			if (!Replicator.License.IsEnabledFeature(LicenseFeatureType.UnrestrictedMapFamilyReplicationInternal))
 			{
-				ReplicationMapFamily.ScheduleType = ReplicationScheduleType.Lazy;
+				ReplicationMapFamily.ScheduleType = ReplicationScheduleType.Interval;
 				ReplicationMapFamily.ReplicationSchedule = 300;
 			}
             

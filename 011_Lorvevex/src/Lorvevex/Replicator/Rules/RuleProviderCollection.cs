@@ -129,7 +129,7 @@ namespace Lorvevex.Replicator.Rules
                 row.ClassName = string.Empty;
                 row.ProcessLocation = (short)ReplicationDirection.Outbound;
                 row.Scope = (short) RuleProvider.RuleProviderScope.AllPublications;
-                row.Mode = (short)Rule.RuleMode.Pipeline;
+                row.Mode = (short)Rule.RuleMode.Both;
             }
             else
             {

@@ -33,6 +33,30 @@ namespace Lorvevex.Replicator.SharePointEvents
 		private bool _disposed;
 		protected const int INVALIDITEMID = -1;
 
+		/// <summary>
+		/// Event type codes of the system and list events that callers name directly. The values
+		/// are the stored event codes, so they must stay as they are.
+		/// </summary>
+		public const int ITEMADDED = 0;
+		public const int ITEMUPDATED = 1;
+		public const int QUEUEVERSIONSLISTITEM = 8;
+		/// <summary>
+		/// Direct adds and updates are queued without a map's event selection and count as plain
+		/// adds and updates there.
+		/// </summary>
+		public const int ITEMADDEDDIRECT = 10;
+		public const int ITEMUPDATEDDIRECT = 11;
+		public const int LISTCLEAR = 103;
+		public const int MAPADDED = 900;
+		public const int MAPUPDATED = 901;
+		public const int MAPDELETED = 902;
+		public const int FAMILYADDED = 910;
+		public const int FAMILYUPDATED = 911;
+		public const int FAMILYDELETED = 912;
+		public const int DELETERULEFORLISTITEM = 950;
+		public const int ADMINSETTINGSUPDATE = 970;
+		public const int KPIRESULTSUPDATE = 980;
+
 		[DataBoundAttribute("OriginWebApplication")]
 		string _originConnectionName = string.Empty;
 		[DataBoundAttribute()]

@@ -171,9 +171,9 @@ namespace Lorvevex.Replicator.Rules.Conditions
             switch (Operator)
             {
                 case NumericOperators.Between:
-                case NumericOperators.GreaterOrEqualAND:
-                case NumericOperators.GreaterThanAND:
-                case NumericOperators.GreaterThanOrEqualLessThanOrEqual:
+                case NumericOperators.BetweenLimits:
+                case NumericOperators.NotBetween:
+                case NumericOperators.NotBetweenLimits:
                     filesize = (this.MinFileSize) + " and " + this.MaxFileSize;
                     break;
                 default:
