@@ -39,7 +39,7 @@ namespace Brabefen.Replicator.KPI
 
             // On an error the set's own message is put in front of the details from the base
             // evaluation.
-            if (this.KPIResults.Status == Brabefen.KPI.KPIStatus.Error)
+            if (this.KPIResults.Status == Brabefen.KPI.KPIStatus.Fail)
             {
                 this.KPIResults.AdditionalInfo = Lorvevex.Replicator.Utilities.ResourceText.GetString("REPLICATOR_KPI_SET_WEB_APP_PACKAGE_DISK_PATH_STATUS_ERROR") + System.Environment.NewLine + this.KPIResults.AdditionalInfo;
             }
@@ -104,7 +104,7 @@ namespace Brabefen.Replicator.KPI
                             string defaultArchiveEventLoggingDataRoot = arhiveEventLogConfiguration.FirstChild.Attributes["EventLogArchiveFolder"].Value;
 
                             ((Brabefen.KPI.Contracts.Configuration.IFileSystemConfigurationKPI)kpi).FileSystemPath = defaultArchiveEventLoggingDataRoot;
-                            ((Brabefen.KPI.Contracts.Configuration.IFileSystemConfigurationKPI)kpi).PathScope = Brabefen.KPI.Contracts.Configuration.FileSystemScope.Absolute;
+                            ((Brabefen.KPI.Contracts.Configuration.IFileSystemConfigurationKPI)kpi).PathScope = Brabefen.KPI.Contracts.Configuration.FileSystemScope.Folder;
 
                             ((Brabefen.KPI.Contracts.Comparator.INumericalRangeKPI)kpi).MinimumThreshold = MinimumThreshold;
                             ((Brabefen.KPI.Contracts.Comparator.INumericalRangeKPI)kpi).MaximumThreshold = MaximumThreshold;

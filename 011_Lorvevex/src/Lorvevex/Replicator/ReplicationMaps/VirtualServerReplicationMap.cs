@@ -51,7 +51,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
             get
             {
                 return new Brabefen.Entities.LogicalContainerType[] { Brabefen.Entities.LogicalContainerType.WebApplication,
-                    Brabefen.Entities.LogicalContainerType.SiteCollection, Brabefen.Entities.LogicalContainerType.Web
+                    Brabefen.Entities.LogicalContainerType.SiteCollection, Brabefen.Entities.LogicalContainerType.WebSite
                 };
             }
         }
@@ -68,7 +68,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
                   Replicator.EventGroups[EventGroupIds.WorkFlowEvents]
                 };
                 // Index 5 is the workflow group in the array above.
-                if (!Replicator.License.IsEnabledFeature(Common.LicenseFeatureType.Workflows))
+                if (!Replicator.License.IsEnabledFeature(Common.LicenseFeatureType.SharepointWorkflowSupport))
                     queableEventGroups[5].Enabled = false;
                 return queableEventGroups;
             }
