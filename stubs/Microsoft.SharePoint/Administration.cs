@@ -55,6 +55,7 @@ namespace Microsoft.SharePoint.Administration
 
     public class SPPersistedObjectCollection<T> : SPStubCollection<T> where T : SPPersistedObject
     {
+        public new IEnumerator<T> GetEnumerator() { return Items.ToList().GetEnumerator(); }
         public T this[string name] { get { return Items.FirstOrDefault(o => string.Equals(o.Name, name, StringComparison.OrdinalIgnoreCase)); } }
         public T this[Guid id] { get { return Items.FirstOrDefault(o => o.Id == id); } }
         public T GetValue<U>(string name) where U : T { return this[name]; }
@@ -161,6 +162,7 @@ namespace Microsoft.SharePoint.Administration
         protected SPServiceInstance(string name, SPPersistedObject parent) : base(name, parent) { }
         public SPServer Server { get { return SPServer.Local; } }
         public SPService Service { get; internal set; }
+        public bool Hidden { get; set; }
     }
 
     public class SPServiceInstanceCollection : SPPersistedObjectCollection<SPServiceInstance> { }
@@ -198,6 +200,11 @@ namespace Microsoft.SharePoint.Administration
         }
         public SPWebApplication WebApplication { get; private set; }
         public SPSiteCollection Sites { get { return WebApplication.Sites; } }
+        public bool NeedsUpgrade { get { return false; } }
+
+        /// <summary>The changes of this content database in the change log.</summary>
+        public SPChangeCollection GetChanges(SPChangeQuery query) { Guid id = Id; return SPChangeLog.Read(query, c => c.ContentDbId == id); }
+        public SPChangeCollection GetChanges(SPChangeToken changeToken) { return GetChanges(new SPChangeQuery(true, true) { ChangeTokenStart = changeToken }); }
         public int CurrentSiteCount { get { return WebApplication.Sites.Count; } }
     }
 
@@ -216,7 +223,7 @@ namespace Microsoft.SharePoint.Administration
         internal SPWebService(string name, SPFarm farm) : base(name, farm)
         {
             WebApplications = new SPWebApplicationCollection();
-            Features = new Hashtable();
+            Features = new SPFeatureCollection(SPFeatureScope.Farm);
         }
 
         internal bool IsAdministration { get; set; }
@@ -224,10 +231,17 @@ namespace Microsoft.SharePoint.Administration
         public static SPWebService ContentService { get { return SPFarm.Local.Services.OfType<SPWebService>().First(s => !s.IsAdministration); } }
         public static SPWebService AdministrationService { get { return SPFarm.Local.Services.OfType<SPWebService>().First(s => s.IsAdministration); } }
         public SPWebApplicationCollection WebApplications { get; private set; }
-        public Hashtable Features { get; private set; }
+        public SPFeatureCollection Features { get; private set; }
     }
 
-    public class SPWebServiceInstance : SPServiceInstance { }
+    public class SPWebServiceInstance : SPServiceInstance
+    {
+        private static SPWebServiceInstance _local;
+        private SPWebServiceInstance() : base("SPWebServiceInstance", SPServer.Local) { Service = SPWebService.ContentService; }
+
+        /// <summary>The content web service's instance on this server.</summary>
+        public static SPWebServiceInstance LocalContent { get { return _local ?? (_local = new SPWebServiceInstance()); } }
+    }
 
     public class SPWebApplicationCollection : SPPersistedObjectCollection<SPWebApplication> { }
 
@@ -250,6 +264,15 @@ namespace Microsoft.SharePoint.Administration
     public sealed class SPAlternateUrl
     {
         public SPAlternateUrl(Uri uri, SPUrlZone zone) { Uri = uri; UrlZone = zone; }
+
+        /// <summary>The alternate URL of a web application that the URL starts with, or null.</summary>
+        public static SPAlternateUrl Lookup(Uri uri)
+        {
+            SPWebApplication app = SPWebApplication.Lookup(uri);
+            if (app == null) return null;
+            string authority = uri.GetLeftPart(UriPartial.Authority);
+            return app.AlternateUrls.FirstOrDefault(a => string.Equals(a.Uri.GetLeftPart(UriPartial.Authority), authority, StringComparison.OrdinalIgnoreCase));
+        }
         public Uri Uri { get; private set; }
         public string IncomingUrl { get { return Uri.ToString().TrimEnd('/'); } }
         public SPUrlZone UrlZone { get; private set; }
@@ -278,7 +301,7 @@ namespace Microsoft.SharePoint.Administration
             Prefixes = new SPPrefixCollection();
             Prefixes.Add("", SPPrefixType.ExplicitInclusion);
             Prefixes.Add("sites", SPPrefixType.WildcardInclusion);
-            Features = new Hashtable();
+            Features = new SPFeatureCollection(SPFeatureScope.WebApplication);
             RecycleBinEnabled = true;
             OutboundMailServiceInstance = new SPOutboundMailServiceInstance(SPStubSettings.Get("MailServer", "127.0.0.1"));
         }
@@ -289,10 +312,17 @@ namespace Microsoft.SharePoint.Administration
         public SPContentDatabaseCollection ContentDatabases { get; private set; }
         public SPJobDefinitionCollection JobDefinitions { get; private set; }
         public SPPrefixCollection Prefixes { get; private set; }
-        public Hashtable Features { get; private set; }
+        public SPFeatureCollection Features { get; private set; }
         public bool RecycleBinEnabled { get; set; }
         public bool IsAdministrationWebApplication { get { return WebService.IsAdministration; } }
         public SPOutboundMailServiceInstance OutboundMailServiceInstance { get; private set; }
+        public SPApplicationPool ApplicationPool { get; set; } = new SPApplicationPool(SPStubSettings.Get("AppPoolName", "SharePoint - 80"), SPStubSettings.Get("AppPoolAccount", Environment.UserName));
+
+        /// <summary>The IIS settings of each zone (the stand-in serves the default zone only).</summary>
+        public Dictionary<SPUrlZone, SPIisSettings> IisSettings
+        {
+            get { Uri u = GetResponseUri(SPUrlZone.Default); return new Dictionary<SPUrlZone, SPIisSettings> { { SPUrlZone.Default, new SPIisSettings(u) } }; }
+        }
         public string OutboundMailSenderAddress { get; set; }
 
         internal string RootUrl { get { return AlternateUrls.GetResponseUrl(SPUrlZone.Default).IncomingUrl; } }
@@ -361,6 +391,15 @@ namespace Microsoft.SharePoint.Administration
             service.WebApplications.Add(app);
             return app;
         }
+    }
+
+    /// <summary>The diagnostics (ULS log) service: where its logs go (the "SPStub.LogLocation" setting).</summary>
+    public class SPDiagnosticsService : SPService
+    {
+        private static SPDiagnosticsService _local;
+        private SPDiagnosticsService(SPFarm farm) : base("SPDiagnosticsService", farm) { }
+        public static SPDiagnosticsService Local { get { return _local ?? (_local = new SPDiagnosticsService(SPFarm.Local)); } }
+        public string LogLocation { get; set; } = SPStubSettings.Get("LogLocation", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "spstub", "LOGS"));
     }
 
     /// <summary>The timer service: holds the farm's timer jobs. The stand-in runs no timer of its own.</summary>
@@ -434,16 +473,85 @@ namespace Microsoft.SharePoint.Administration
         public int Interval { get; set; }
     }
 
+    /// <summary>An application pool and its account.</summary>
+    public class SPApplicationPool : SPPersistedObject
+    {
+        internal SPApplicationPool(string name, string username) : base(name, null) { Username = username; }
+        public string Username { get; set; }
+        public string CurrentIdentityType { get { return "SpecificUser"; } }
+    }
+
+    /// <summary>The IIS site of a zone.</summary>
+    public class SPIisSettings
+    {
+        internal SPIisSettings(Uri url)
+        {
+            ServerComment = "SharePoint - " + url.Port;
+            Path = new System.IO.DirectoryInfo(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "spstub", "wss", url.Port.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+            ServerBindings = new List<SPServerBinding> { new SPServerBinding { Port = url.Port, HostHeader = url.Host } };
+            SecureBindings = new List<SPSecureBinding>();
+        }
+        public string ServerComment { get; set; }
+        public System.IO.DirectoryInfo Path { get; set; }
+        public List<SPServerBinding> ServerBindings { get; private set; }
+        public List<SPSecureBinding> SecureBindings { get; private set; }
+        public bool AllowAnonymous { get; set; }
+        public bool UseBasicAuthentication { get; set; }
+        public bool UseWindowsIntegratedAuthentication { get; set; } = true;
+        public bool DisableKerberos { get; set; } = true;
+    }
+
+    public class SPServerBinding
+    {
+        public int Port { get; set; }
+        public string HostHeader { get; set; }
+        public string IPAddress { get; set; }
+    }
+
+    public class SPSecureBinding
+    {
+        public int Port { get; set; }
+        public string IPAddress { get; set; }
+    }
+
+    public enum SPSolutionDeploymentState { NotDeployed = 0, GlobalDeployed = 1, WebApplicationDeployed = 2, GlobalAndWebApplicationDeployed = 3 }
+
+    public enum SPRunningJobStatus { Initialized = 0, Failed = 1, Succeeded = 2, Aborted = 3, Scheduled = 4 }
+
     /// <summary>A solution package added to the farm.</summary>
     public class SPSolution : SPPersistedObject
     {
         internal SPSolution(string name) : base(name, SPFarm.Local) { }
+        private readonly System.Collections.ObjectModel.Collection<SPWebApplication> _deployedTo = new System.Collections.ObjectModel.Collection<SPWebApplication>();
         public bool Deployed { get; private set; }
         public bool ContainsWebApplicationResource { get; set; }
+        public bool JobExists { get { return false; } }
+        public SPSolutionDeploymentState DeploymentState { get { return !Deployed ? SPSolutionDeploymentState.NotDeployed : ContainsWebApplicationResource ? SPSolutionDeploymentState.WebApplicationDeployed : SPSolutionDeploymentState.GlobalDeployed; } }
+        public System.Collections.ObjectModel.Collection<SPServer> DeployedServers { get { return new System.Collections.ObjectModel.Collection<SPServer>(Deployed ? SPFarm.Local.Servers.Items.ToList() : new List<SPServer>()); } }
+        public SPRunningJobStatus JobStatus { get { return SPRunningJobStatus.Succeeded; } }
+        public System.Collections.ObjectModel.Collection<SPWebApplication> DeployedWebApplications { get { return new System.Collections.ObjectModel.Collection<SPWebApplication>(_deployedTo.ToList()); } }
+        public SPSolutionLanguagePack GetLanguagePack(int lcid) { return new SPSolutionLanguagePack(this, lcid); }
+
+        /// <summary>Deploys at once (the stand-in has no timer job to wait for).</summary>
         public void Deploy(DateTime time, bool globalInstallWPPackDlls, bool force) { Deployed = true; }
-        public void Deploy(DateTime time, bool globalInstallWPPackDlls, System.Collections.ObjectModel.Collection<SPWebApplication> webApplications, bool force) { Deployed = true; }
-        public void Retract(DateTime time) { Deployed = false; }
+        public void Deploy(DateTime time, bool globalInstallWPPackDlls, System.Collections.ObjectModel.Collection<SPWebApplication> webApplications, bool force)
+        {
+            foreach (SPWebApplication app in webApplications) if (!_deployedTo.Contains(app)) _deployedTo.Add(app);
+            Deployed = true;
+        }
+        public void Retract(DateTime time) { _deployedTo.Clear(); Deployed = false; }
+        public void Retract(DateTime time, System.Collections.ObjectModel.Collection<SPWebApplication> webApplications)
+        {
+            foreach (SPWebApplication app in webApplications) _deployedTo.Remove(app);
+            Deployed = _deployedTo.Count > 0;
+        }
         public override void Delete() { SPFarm.Local.Solutions.Remove(this); }
+    }
+
+    public class SPSolutionLanguagePack : SPPersistedObject
+    {
+        internal SPSolutionLanguagePack(SPSolution solution, int lcid) : base(solution.Name, solution) { LanguageId = lcid; }
+        public int LanguageId { get; private set; }
     }
 
     public class SPSolutionCollection : SPPersistedObjectCollection<SPSolution>
@@ -463,6 +571,28 @@ namespace Microsoft.SharePoint.Administration
         public SPFeatureDefinition this[string name] { get { return Items.FirstOrDefault(f => string.Equals(f.DisplayName, name, StringComparison.OrdinalIgnoreCase)); } }
         public void Add(SPFeatureDefinition definition) { if (this[definition.Id] == null) Items.Add(definition); }
         public void Remove(Guid featureId) { Items.RemoveAll(f => f.Id == featureId); }
+        public void Remove(Guid featureId, bool force) { Remove(featureId); }
+
+        /// <summary>Installs the feature whose Feature.xml lies at the path under the setup folder's TEMPLATE\FEATURES.</summary>
+        public SPFeatureDefinition Add(string relativePathToFeatureManifest, Guid solutionId) { return Add(relativePathToFeatureManifest, solutionId, false); }
+
+        public SPFeatureDefinition Add(string relativePathToFeatureManifest, Guid solutionId, bool force)
+        {
+            string path = System.IO.Path.Combine(Microsoft.SharePoint.Utilities.SPUtility.GetGenericSetupPath(System.IO.Path.Combine("TEMPLATE", "FEATURES")), relativePathToFeatureManifest.Replace('\\', System.IO.Path.DirectorySeparatorChar));
+            System.Xml.Linq.XElement feature = System.Xml.Linq.XElement.Load(path);
+            SPFeatureScope scope;
+            Enum.TryParse((string)feature.Attribute("Scope") ?? "Web", out scope);
+            SPFeatureDefinition definition = new SPFeatureDefinition(new Guid((string)feature.Attribute("Id")), (string)feature.Attribute("Title") ?? System.IO.Path.GetFileName(System.IO.Path.GetDirectoryName(path)), scope)
+            {
+                Hidden = string.Equals((string)feature.Attribute("Hidden"), "TRUE", StringComparison.OrdinalIgnoreCase),
+                RootDirectory = System.IO.Path.GetDirectoryName(path)
+            };
+            SPFeatureDefinition existing = this[definition.Id];
+            if (existing != null && !force) throw new SPException("A feature with ID " + definition.Id + " has already been installed in this farm.");
+            if (existing != null) Items.Remove(existing);
+            Items.Add(definition);
+            return definition;
+        }
     }
 
     /// <summary>Older (WSS 2) entry to the farm: the virtual servers are the web applications.</summary>
@@ -472,6 +602,23 @@ namespace Microsoft.SharePoint.Administration
         public SPVirtualServerCollection VirtualServers { get { SPVirtualServerCollection c = new SPVirtualServerCollection(); foreach (SPWebApplication a in SPWebService.ContentService.WebApplications) c.Items.Add(new SPVirtualServer(a)); return c; } }
         public SPVirtualServer OpenVirtualServer(Uri url) { SPWebApplication a = SPWebApplication.Lookup(url); return a == null ? null : new SPVirtualServer(a); }
         public Guid ConfigDatabaseId { get { return SPFarm.Local.ConfigDatabase.Id; } }
+        public SPConfigDatabase ConfigDatabase { get { return SPFarm.Local.ConfigDatabase; } }
+        public string ConfigDatabaseName { get { return SPFarm.Local.ConfigDatabase.Name; } }
+        public string ConfigDatabaseServer { get { return SPFarm.Local.ConfigDatabase.Server; } }
+
+        /// <summary>The farm's application pools by id (name) and account.</summary>
+        public IDictionary ApplicationPools
+        {
+            get
+            {
+                Hashtable pools = new Hashtable();
+                foreach (SPWebService s in SPFarm.Local.Services.OfType<SPWebService>())
+                    foreach (SPWebApplication a in s.WebApplications) pools[a.ApplicationPool.Name] = a.ApplicationPool.Username;
+                return pools;
+            }
+        }
+
+        public string AdminPortApplicationPoolId { get { return SPAdministrationWebApplication.Local.ApplicationPool.Name; } }
         public void Dispose() { }
         public void Close() { }
     }
@@ -484,6 +631,11 @@ namespace Microsoft.SharePoint.Administration
         public SPSiteCollection Sites { get { return WebApplication.Sites; } }
         public Guid ID { get { return WebApplication.Id; } }
         public string Description { get { return WebApplication.Name; } }
+        public SPObjectStatus State { get { return WebApplication.Status; } }
+        public string ApplicationPoolId { get { return WebApplication.ApplicationPool.Name; } }
+        public int Port { get { return Url.Port; } }
+        public string HostName { get { return Url.Host; } }
+        public SPIisSettings IisWebSiteSettings { get { return WebApplication.IisSettings[SPUrlZone.Default]; } }
     }
 
     public class SPVirtualServerCollection : SPStubCollection<SPVirtualServer> { }

@@ -149,6 +149,8 @@ namespace Microsoft.SharePoint
             return item;
         }
 
+        public SPView GetView(Guid viewGuid) { return Views[viewGuid]; }
+
         public SPListItem GetItemByIdAllFields(int id) { return GetItemById(id); }
 
         /// <summary>The items a query selects: its folder and scope, its CAML filter and order, its row limit.</summary>
@@ -201,6 +203,7 @@ namespace Microsoft.SharePoint
         public void ResetRoleInheritance() { _roleAssignments = null; }
 
         public bool DoesUserHavePermissions(SPBasePermissions permissionMask) { return true; }
+        public bool DoesUserHavePermissions(SPUser user, SPBasePermissions permissionMask) { return true; }
 
         public SPWorkflowAssociation AddWorkflowAssociation(SPWorkflowAssociation association) { return WorkflowAssociations.Add(association); }
         public void UpdateWorkflowAssociation(SPWorkflowAssociation association) { WorkflowAssociations.Update(association); }
@@ -362,5 +365,6 @@ namespace Microsoft.SharePoint
             Items.Add(new SPForm(list, PAGETYPE.PAGE_NEWFORM, "NewForm.aspx"));
         }
         public SPForm this[PAGETYPE type] { get { return Items.FirstOrDefault(f => f.Type == type); } }
+        public string SchemaXml { get { return "<Forms>" + string.Concat(Items.Select(f => "<Form Type=\"" + f.Type.ToString().Replace("PAGE_", "") + "\" Url=\"" + f.Url + "\" />")) + "</Forms>"; } }
     }
 }

@@ -161,6 +161,13 @@ namespace Microsoft.SharePoint
             Store.WebApplication.Sites.Items.Remove(Store.Canonical);
         }
 
+        /// <summary>The changes of this site collection in the change log.</summary>
+        public SPChangeCollection GetChanges(SPChangeQuery query) { Guid id = ID; return SPChangeLog.Read(query, c => c.SiteId == id); }
+        public SPChangeCollection GetChanges(SPChangeToken changeToken) { return GetChanges(new SPChangeQuery(true, true) { ChangeTokenStart = changeToken }); }
+
+        /// <summary>Drops a cached site lookup; the stand-in keeps no cache, so nothing is dropped.</summary>
+        public static bool InvalidateCacheEntry(Uri uri, Guid siteId) { return false; }
+
         public void Close() { }
         public void Dispose() { }
     }
@@ -202,6 +209,12 @@ namespace Microsoft.SharePoint.Administration
         public SPSite Add(string siteUrl, string title, string description, uint nLCID, string webTemplate, string ownerLogin, string ownerName, string ownerEmail)
         {
             return Add(siteUrl, title, description, nLCID, webTemplate, ownerLogin, ownerName, ownerEmail, null, null, null);
+        }
+
+        public SPSite Add(string siteUrl, string title, string description, uint nLCID, string webTemplate, string ownerLogin, string ownerName, string ownerEmail,
+            string secondaryContactLogin, string secondaryContactName, string secondaryContactEmail, bool useHostHeaderAsSiteName)
+        {
+            return Add(siteUrl, title, description, nLCID, webTemplate, ownerLogin, ownerName, ownerEmail, secondaryContactLogin, secondaryContactName, secondaryContactEmail);
         }
 
         public SPSite Add(string siteUrl, string title, string description, uint nLCID, string webTemplate, string ownerLogin, string ownerName, string ownerEmail,
