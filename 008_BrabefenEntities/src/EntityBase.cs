@@ -28,6 +28,12 @@ namespace Brabefen.Entities
         /// <summary>Version Number used for serialization of objects</summary>
         protected const short XML_MINIMAL_VERSION = 2;
 
+        /// <summary>Prefix of the replicator's XML namespace, for the child elements that entities add</summary>
+        protected const string XML_PREFIX = "rep";
+
+        /// <summary>The replicator's XML namespace, for the child elements that entities add</summary>
+        protected const string XML_NAMESPACE = "urn:Brabefen-Replicator/1";
+
         /// <summary>The parent entity</summary>
         [NonSerialized()]
         private IEntity _parentEntity;

@@ -14,6 +14,7 @@ using Microsoft.SharePoint.Workflow;
 using System;
 using System.Globalization;
 using System.Security.Principal;
+using ResourceText = Brabefen.Replicator.Utilities.ResourceText;
 
 namespace Brabefen.EntityOperations.SOM
 {

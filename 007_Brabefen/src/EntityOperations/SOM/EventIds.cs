@@ -20,6 +20,10 @@ namespace Brabefen.EntityOperations.SOM
             ListUpdate = 101,
             ListDelete = 102,
             ListClear = 103,
+            /// <summary>
+            /// A list form (new, edit or display form page) added to a list.
+            /// </summary>
+            FormAdd = 104,
             ListPermissionAdd = 200,
             ListPermissionUpdate = 201,
             ListPermissionDelete = 202,

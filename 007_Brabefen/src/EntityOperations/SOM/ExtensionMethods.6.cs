@@ -10,6 +10,13 @@ using Brabefen.Replicator.Entities.InfoPath;
 using Brabefen.Replicator.Utilities.InfoPath;
 using Lorvevex.Replicator.Utilities;
 using Microsoft.SharePoint;
+using DataAdapter = Brabefen.Replicator.Entities.InfoPath.DataAdapter;
+using FormDefinitionFile = Brabefen.Replicator.Entities.InfoPath.FormDefinitionFile;
+using InfoPathTemplate = Brabefen.Replicator.Entities.InfoPath.InfoPathTemplate;
+using SharePointListAdapter = Brabefen.Replicator.Entities.InfoPath.SharePointListAdapter;
+using SharePointListAdapterField = Brabefen.Replicator.Entities.InfoPath.SharePointListAdapterField;
+using WebServiceAdapter = Brabefen.Replicator.Entities.InfoPath.WebServiceAdapter;
+using XmlFileAdapter = Brabefen.Replicator.Entities.InfoPath.XmlFileAdapter;
 
 namespace Brabefen.EntityOperations.SOM
 {

@@ -16,6 +16,7 @@ using Brabefen.EntityOperations.SOM.Utilities;
 using Brabefen.Replicator.Utilities;
 using Microsoft.SharePoint.Utilities;
 using Brabefen.Connections;
+using ResourceText = Brabefen.Replicator.Utilities.ResourceText;
 namespace Brabefen.EntityOperations.SOM
 {
 	public static partial class ExtensionMethods

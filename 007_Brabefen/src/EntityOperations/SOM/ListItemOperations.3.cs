@@ -19,6 +19,7 @@ using Brabefen.EntityOperations.SOM.Utilities;
 using Brabefen.EntityOperations.SOM.FieldTypes;
 using Microsoft.SharePoint.Meetings;
 using Brabefen.Replicator.Utilities;
+using ResourceText = Brabefen.Replicator.Utilities.ResourceText;
 
 namespace Brabefen.EntityOperations.SOM
 {

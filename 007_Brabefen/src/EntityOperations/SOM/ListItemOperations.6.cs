@@ -14,6 +14,7 @@ using Microsoft.SharePoint.Workflow;
 
 using Lorvevex.Replicator;
 using Lorvevex.Replicator.Utilities;
+using ResourceText = Brabefen.Replicator.Utilities.ResourceText;
 
 namespace Brabefen.EntityOperations.SOM
 {

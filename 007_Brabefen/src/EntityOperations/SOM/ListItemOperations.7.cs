@@ -13,6 +13,7 @@ using Brabefen.Replicator.Entities;
 using Brabefen.Replicator.Utilities;
 using Lorvevex.Replicator.Utilities;
 using Brabefen.Entities;
+using ResourceText = Brabefen.Replicator.Utilities.ResourceText;
 
 namespace Brabefen.EntityOperations.SOM
 {

@@ -19,6 +19,8 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.Workflow;
+using ResourceText = Brabefen.Replicator.Utilities.ResourceText;
+using InfoPathTemplate = Brabefen.Replicator.Entities.InfoPath.InfoPathTemplate;
 
 namespace Brabefen.EntityOperations.SOM
 {

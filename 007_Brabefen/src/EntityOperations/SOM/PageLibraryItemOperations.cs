@@ -24,6 +24,7 @@ using Brabefen;
 using Lorvevex.Replicator;
 using Brabefen.EntityOperations.SOM.LookAndFeel;
 using LAF = Brabefen.EntityOperations.SOM.LookAndFeel;
+using ResourceText = Brabefen.Replicator.Utilities.ResourceText;
 
 namespace Brabefen.EntityOperations.SOM
 {

@@ -157,8 +157,8 @@ namespace Brabefen.EntityOperations.SOM
             SiteColumnEntity targetEntity = (SiteColumnEntity)TargetEntity;
             Guid lockGuid = ((ReplicatorWebEntity)ParentEntity).EntityId;
             string lockString = String.Empty;
-            if (EventId == (Int32)SOMEventType.SiteColumnAdded ||
-                EventId == (Int32)SOMEventType.SiteColumnUpdated)
+            if (EventId == (Int32)EventIds.WebEvents.SiteColumnAdd ||
+                EventId == (Int32)EventIds.WebEvents.SiteColumnUpdate)
             {
                 if (targetEntity != null)
                 {
@@ -178,7 +178,7 @@ namespace Brabefen.EntityOperations.SOM
                 }
                 lockEntity(IgnoreEvent, ForceAdded, newEntity, targetEntity, lockGuid, lockString);
             }
-            else if (EventId == (Int32)SOMEventType.SiteColumnDeleted)
+            else if (EventId == (Int32)EventIds.WebEvents.SiteColumnDelete)
             {
                 if (oldEntity != null)
                 {
@@ -197,8 +197,8 @@ namespace Brabefen.EntityOperations.SOM
         /// </summary>
         private void lockEntity(bool IgnoreEvent, bool ForceAdded, SiteColumnEntity newSiteColumnEntity, SiteColumnEntity targetSiteColumnEntity, Guid lockGuid, string lockString)
         {
-            this.OperationHost.LockEntity((Int32)SOMEventType.SiteColumnAdded, lockGuid, lockString, IgnoreEvent, ForceAdded);
-            this.OperationHost.LockEntity((Int32)SOMEventType.SiteColumnUpdated, lockGuid, lockString, IgnoreEvent, ForceAdded);
+            this.OperationHost.LockEntity((Int32)EventIds.WebEvents.SiteColumnAdd, lockGuid, lockString, IgnoreEvent, ForceAdded);
+            this.OperationHost.LockEntity((Int32)EventIds.WebEvents.SiteColumnUpdate, lockGuid, lockString, IgnoreEvent, ForceAdded);
         }
 
 
@@ -237,7 +237,7 @@ namespace Brabefen.EntityOperations.SOM
                     // target entity is still null here, so the lock key comes from the incoming
                     // column's internal name or field name.
                     LockEntity(
-                        (Int32)SOMEventType.SiteColumnUpdated
+                        (Int32)EventIds.WebEvents.SiteColumnUpdate
                         , ParentWebEntity
                         , OldEntity
                         , NewEntity
@@ -278,7 +278,7 @@ namespace Brabefen.EntityOperations.SOM
             // When the add did not give a field, the target entity is null, and the lock falls
             // back to the name from the incoming column.
             LockEntity(
-                       (Int32)SOMEventType.SiteColumnUpdated
+                       (Int32)EventIds.WebEvents.SiteColumnUpdate
                        , ParentWebEntity
                        , OldEntity
                        , NewEntity
@@ -357,7 +357,7 @@ namespace Brabefen.EntityOperations.SOM
             SiteColumnEntity TEntity = (SiteColumnEntity)TargetEntity;
 
             // Deletes are not passed on to other sites here.
-            if (EventId == (Int32)SOMEventType.SiteColumnDeleted)
+            if (EventId == (Int32)EventIds.WebEvents.SiteColumnDelete)
                 return;
 
             // Existing locks are released first. The lock with IgnoreEvent false is then taken

@@ -24,6 +24,7 @@ using Brabefen.Replicator.Repositories;
 using Brabefen.Replicator.Utilities;
 
 using Brabefen.EntityOperations.SOM.Utilities;
+using ResourceText = Brabefen.Replicator.Utilities.ResourceText;
 
 namespace Brabefen.EntityOperations.SOM
 {

@@ -21,6 +21,7 @@ using System.Web.Configuration;
 using Brabefen.EntityOperations.SOM;
 using Microsoft.SharePoint.Publishing.Internal.WebControls;
 using System.IO;
+using ResourceText = Brabefen.Replicator.Utilities.ResourceText;
 
 namespace Lorvevex.PresentationPublisher
 {

@@ -11,6 +11,7 @@ using System.Reflection;
 using System.IO;
 using Lorvevex.Replicator.Utilities;
 using Brabefen.Utilities.Extensibility;
+using ResourceText = Brabefen.Replicator.Utilities.ResourceText;
 
 namespace Brabefen.EntityOperations.SOM.FieldTypes
 {

@@ -18,6 +18,7 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes
 	using Brabefen.Replicator.Utilities;
 
     using Brabefen.EntityOperations.SOM.Utilities;
+    using ResourceText = Brabefen.Replicator.Utilities.ResourceText;
 
 	[Serializable]
 	public class LookupField : Field

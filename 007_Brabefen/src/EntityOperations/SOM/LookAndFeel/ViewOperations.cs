@@ -19,6 +19,7 @@ using Lorvevex.Replicator;
 using Lorvevex.Replicator.Utilities;
 using Brabefen.Entities.SOM.LookAndFeel;
 using Brabefen.EntityOperations.SOM.Utilities;
+using ResourceText = Brabefen.Replicator.Utilities.ResourceText;
 
 namespace Brabefen.EntityOperations.SOM.LookAndFeel
 {
@@ -944,11 +945,11 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
                 string viewTitle = spView.Title;
                 // The assembly can rename files through cascade if we don't lock the
                 // file name we will miss the rename event.
-                if (EventId == EventIds.ListEvents.ViewUpdate ||
-                        EventId == EventIds.ListEvents.ViewAdd)
+                if (EventId == (int)EventIds.ViewEvents.ViewUpdate ||
+                        EventId == (int)EventIds.ViewEvents.ViewAdd)
                 {
-                    OperationHost.LockEntity(EventIds.ListEvents.ViewUpdate, listId, viewTitle, IgnoreEvent, ForceAdded);
-                    OperationHost.LockEntity(EventIds.ListEvents.ViewAdd, listId, viewTitle, IgnoreEvent, ForceAdded);
+                    OperationHost.LockEntity((int)EventIds.ViewEvents.ViewUpdate, listId, viewTitle, IgnoreEvent, ForceAdded);
+                    OperationHost.LockEntity((int)EventIds.ViewEvents.ViewAdd, listId, viewTitle, IgnoreEvent, ForceAdded);
                 }
                 else
                 {
@@ -967,7 +968,7 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
                     viewFileName = viewFileNames[viewFileNames.Length - 1];
                 }
                 // Form locks always ignore events, whatever IgnoreEvent is.
-                OperationHost.LockEntity(EventIds.ListEvents.FormAdd, WebEntity.GetSPWeb().ID, viewFileName, true, ForceAdded);
+                OperationHost.LockEntity((int)EventIds.ListEvents.FormAdd, WebEntity.GetSPWeb().ID, viewFileName, true, ForceAdded);
 
                 #endregion
             }
@@ -1014,12 +1015,12 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
                                     // Locking the web parts this view is consuming!
                                     try
                                     {
-                                        OperationHost.LockEntity(EventIds.ListEvents.ViewUpdate, tListId, tViewTitle, IgnoreEvent, ForceAdded);
-                                        OperationHost.LockEntity(EventIds.ListEvents.ViewUpdate, _WpView.ParentList.ParentWeb.ID, tViewTitle, IgnoreEvent, ForceAdded);
-                                        OperationHost.LockEntity(EventIds.ListEvents.ViewAdd, tListId, tViewTitle, IgnoreEvent, ForceAdded);
-                                        OperationHost.LockEntity(EventIds.ListEvents.ViewAdd, _WpView.ParentList.ParentWeb.ID, tViewTitle, IgnoreEvent, ForceAdded);
-                                        OperationHost.LockEntity(EventIds.ListEvents.ViewDelete, tListId, tViewTitle, IgnoreEvent, ForceAdded);
-                                        OperationHost.LockEntity(EventIds.ListEvents.ViewDelete, _WpView.ParentList.ParentWeb.ID, tViewTitle, IgnoreEvent, ForceAdded);
+                                        OperationHost.LockEntity((int)EventIds.ViewEvents.ViewUpdate, tListId, tViewTitle, IgnoreEvent, ForceAdded);
+                                        OperationHost.LockEntity((int)EventIds.ViewEvents.ViewUpdate, _WpView.ParentList.ParentWeb.ID, tViewTitle, IgnoreEvent, ForceAdded);
+                                        OperationHost.LockEntity((int)EventIds.ViewEvents.ViewAdd, tListId, tViewTitle, IgnoreEvent, ForceAdded);
+                                        OperationHost.LockEntity((int)EventIds.ViewEvents.ViewAdd, _WpView.ParentList.ParentWeb.ID, tViewTitle, IgnoreEvent, ForceAdded);
+                                        OperationHost.LockEntity((int)EventIds.ViewEvents.ViewDelete, tListId, tViewTitle, IgnoreEvent, ForceAdded);
+                                        OperationHost.LockEntity((int)EventIds.ViewEvents.ViewDelete, _WpView.ParentList.ParentWeb.ID, tViewTitle, IgnoreEvent, ForceAdded);
                                     }
                                     catch
                                     { }
@@ -1028,33 +1029,33 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
                         }
                     }
                 }
-                OperationHost.LockEntity(EventIds.ListEvents.ViewUpdate, ParEnt.EntityId, NEntity.EntityName, IgnoreEvent, ForceAdded);
-                OperationHost.LockEntity(EventIds.ListEvents.ViewAdd, ParEnt.EntityId, NEntity.EntityName, IgnoreEvent, ForceAdded);
-                OperationHost.LockEntity(EventIds.ListEvents.ViewDelete, ParEnt.EntityId, NEntity.EntityName, IgnoreEvent, ForceAdded);
+                OperationHost.LockEntity((int)EventIds.ViewEvents.ViewUpdate, ParEnt.EntityId, NEntity.EntityName, IgnoreEvent, ForceAdded);
+                OperationHost.LockEntity((int)EventIds.ViewEvents.ViewAdd, ParEnt.EntityId, NEntity.EntityName, IgnoreEvent, ForceAdded);
+                OperationHost.LockEntity((int)EventIds.ViewEvents.ViewDelete, ParEnt.EntityId, NEntity.EntityName, IgnoreEvent, ForceAdded);
                 // Locking by the resource id as this is the way that the GoTo links(Menu) are authored.
                 if (NEntity.TitleResourceId != null && NEntity.TitleResourceId != NEntity.EntityName)
                 {
-                    OperationHost.LockEntity(EventIds.ListEvents.ViewUpdate, ParEnt.EntityId, NEntity.TitleResourceId, IgnoreEvent, ForceAdded);
-                    OperationHost.LockEntity(EventIds.ListEvents.ViewAdd, ParEnt.EntityId, NEntity.TitleResourceId, IgnoreEvent, ForceAdded);
-                    OperationHost.LockEntity(EventIds.ListEvents.ViewDelete, ParEnt.EntityId, NEntity.TitleResourceId, IgnoreEvent, ForceAdded);
+                    OperationHost.LockEntity((int)EventIds.ViewEvents.ViewUpdate, ParEnt.EntityId, NEntity.TitleResourceId, IgnoreEvent, ForceAdded);
+                    OperationHost.LockEntity((int)EventIds.ViewEvents.ViewAdd, ParEnt.EntityId, NEntity.TitleResourceId, IgnoreEvent, ForceAdded);
+                    OperationHost.LockEntity((int)EventIds.ViewEvents.ViewDelete, ParEnt.EntityId, NEntity.TitleResourceId, IgnoreEvent, ForceAdded);
                 }
 
                 #region Lock Form
-                OperationHost.LockEntity(EventIds.ListEvents.FormAdd, WebEntity.GetSPWeb().ID, NEntity.FileName, true, ForceAdded);
+                OperationHost.LockEntity((int)EventIds.ListEvents.FormAdd, WebEntity.GetSPWeb().ID, NEntity.FileName, true, ForceAdded);
                 #endregion
 
             }
 
             // File events are locked under both the empty id and the web id, for the full path and
             // again for the bare name, so either key the event source uses is covered.
-            OperationHost.LockEntity(EventIds.FileEvents.FileUpdate, Guid.Empty, ServerRelativeUrl, true, ForceAdded);
-            OperationHost.LockEntity(EventIds.FileEvents.FileAdd, Guid.Empty, ServerRelativeUrl, true, ForceAdded);
-            OperationHost.LockEntity(EventIds.FileEvents.FileDelete, Guid.Empty, ServerRelativeUrl, true, ForceAdded);
+            OperationHost.LockEntity((int)EventIds.WebFileEvents.WebFileUpdate, Guid.Empty, ServerRelativeUrl, true, ForceAdded);
+            OperationHost.LockEntity((int)EventIds.WebFileEvents.WebFileAdd, Guid.Empty, ServerRelativeUrl, true, ForceAdded);
+            OperationHost.LockEntity((int)EventIds.WebFileEvents.WebFileDelete, Guid.Empty, ServerRelativeUrl, true, ForceAdded);
 
 
-            OperationHost.LockEntity(EventIds.FileEvents.FileUpdate, WebEntity.GetSPWeb().ID, ServerRelativeUrl, true, ForceAdded);
-            OperationHost.LockEntity(EventIds.FileEvents.FileAdd, WebEntity.GetSPWeb().ID, ServerRelativeUrl, true, ForceAdded);
-            OperationHost.LockEntity(EventIds.FileEvents.FileDelete, WebEntity.GetSPWeb().ID, ServerRelativeUrl, true, ForceAdded);
+            OperationHost.LockEntity((int)EventIds.WebFileEvents.WebFileUpdate, WebEntity.GetSPWeb().ID, ServerRelativeUrl, true, ForceAdded);
+            OperationHost.LockEntity((int)EventIds.WebFileEvents.WebFileAdd, WebEntity.GetSPWeb().ID, ServerRelativeUrl, true, ForceAdded);
+            OperationHost.LockEntity((int)EventIds.WebFileEvents.WebFileDelete, WebEntity.GetSPWeb().ID, ServerRelativeUrl, true, ForceAdded);
 
             string lName = ServerRelativeUrl;
             int index = 0;
@@ -1064,22 +1065,22 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
                 lName = lName.Substring(index + 1, lName.Length - index - 1);
             }
 
-            OperationHost.LockEntity(EventIds.FileEvents.FileUpdate, Guid.Empty, lName, true, ForceAdded);
-            OperationHost.LockEntity(EventIds.FileEvents.FileAdd, Guid.Empty, lName, true, ForceAdded);
-            OperationHost.LockEntity(EventIds.FileEvents.FileDelete, Guid.Empty, lName, true, ForceAdded);
-            OperationHost.LockEntity(EventIds.FileEvents.FileUpdate, WebEntity.GetSPWeb().ID, lName, true, ForceAdded);
-            OperationHost.LockEntity(EventIds.FileEvents.FileAdd, WebEntity.GetSPWeb().ID, lName, true, ForceAdded);
-            OperationHost.LockEntity(EventIds.FileEvents.FileDelete, WebEntity.GetSPWeb().ID, lName, true, ForceAdded);
+            OperationHost.LockEntity((int)EventIds.WebFileEvents.WebFileUpdate, Guid.Empty, lName, true, ForceAdded);
+            OperationHost.LockEntity((int)EventIds.WebFileEvents.WebFileAdd, Guid.Empty, lName, true, ForceAdded);
+            OperationHost.LockEntity((int)EventIds.WebFileEvents.WebFileDelete, Guid.Empty, lName, true, ForceAdded);
+            OperationHost.LockEntity((int)EventIds.WebFileEvents.WebFileUpdate, WebEntity.GetSPWeb().ID, lName, true, ForceAdded);
+            OperationHost.LockEntity((int)EventIds.WebFileEvents.WebFileAdd, WebEntity.GetSPWeb().ID, lName, true, ForceAdded);
+            OperationHost.LockEntity((int)EventIds.WebFileEvents.WebFileDelete, WebEntity.GetSPWeb().ID, lName, true, ForceAdded);
             // Lock ALL file operations
-            OperationHost.LockEntity(EventIds.FileEvents.FileDelete, Guid.Empty, string.Empty, true, ForceAdded);
-            OperationHost.LockEntity(EventIds.FileEvents.FileDelete, WebEntity.GetSPWeb().ID, string.Empty, true, ForceAdded);
+            OperationHost.LockEntity((int)EventIds.WebFileEvents.WebFileDelete, Guid.Empty, string.Empty, true, ForceAdded);
+            OperationHost.LockEntity((int)EventIds.WebFileEvents.WebFileDelete, WebEntity.GetSPWeb().ID, string.Empty, true, ForceAdded);
 
             try
             {
                 SPFile OldWebPartPageFile =
                     WebPartPageOperations.Create(OperationHost).findExistingFile(WebEntity.GetSPWeb(), OEntity.DirName, OEntity.FileName);
                 if (OldWebPartPageFile != null)
-                    OperationHost.LockEntity(EventIds.FileEvents.FileDelete, OldWebPartPageFile.UniqueId, string.Empty, true, ForceAdded);
+                    OperationHost.LockEntity((int)EventIds.WebFileEvents.WebFileDelete, OldWebPartPageFile.UniqueId, string.Empty, true, ForceAdded);
             }
             catch
             { }
@@ -1151,7 +1152,7 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
                 {
                     ftitle = tstr[tstr.Length - 1];
                 }
-                OperationHost.LockEntity(EventIds.ListEvents.FormAdd, DestinationWeb.GetSPWeb().ID,
+                OperationHost.LockEntity((int)EventIds.ListEvents.FormAdd, DestinationWeb.GetSPWeb().ID,
                                                     ftitle, true, false);
             }
             catch { }
@@ -1172,9 +1173,9 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
                 tViewTitle = spViewTemp.Title;
                 try
                 {
-                    OperationHost.LockEntity(EventIds.ListEvents.ViewUpdate, spViewTemp.ParentList.ID, tViewTitle, IgnoreEvents, ForceAdded);
-                    OperationHost.LockEntity(EventIds.ListEvents.ViewAdd, spViewTemp.ParentList.ID, tViewTitle, IgnoreEvents, ForceAdded);
-                    OperationHost.LockEntity(EventIds.ListEvents.ViewDelete, spViewTemp.ParentList.ID, tViewTitle, IgnoreEvents, ForceAdded);
+                    OperationHost.LockEntity((int)EventIds.ViewEvents.ViewUpdate, spViewTemp.ParentList.ID, tViewTitle, IgnoreEvents, ForceAdded);
+                    OperationHost.LockEntity((int)EventIds.ViewEvents.ViewAdd, spViewTemp.ParentList.ID, tViewTitle, IgnoreEvents, ForceAdded);
+                    OperationHost.LockEntity((int)EventIds.ViewEvents.ViewDelete, spViewTemp.ParentList.ID, tViewTitle, IgnoreEvents, ForceAdded);
 
                     #region Lock Form
                     string viewFileName = string.Empty;
@@ -1184,7 +1185,7 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
                     {
                         viewFileName = viewFileNames[viewFileNames.Length - 1];
                     }
-                    OperationHost.LockEntity(EventIds.ListEvents.FormAdd, ParentWeb.EntityId, viewFileName, IgnoreEvents, ForceAdded);
+                    OperationHost.LockEntity((int)EventIds.ListEvents.FormAdd, ParentWeb.EntityId, viewFileName, IgnoreEvents, ForceAdded);
                     #endregion
                 }
                 catch
@@ -1202,8 +1203,8 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
                         }
                         catch
                         { }
-                        OperationHost.LockEntity(EventIds.FileEvents.FileUpdate, ParentWeb.EntityId, tfileName, IgnoreEvents, ForceAdded);
-                        OperationHost.LockEntity(EventIds.FileEvents.FileAdd, ParentWeb.EntityId, tfileName, IgnoreEvents, ForceAdded);
+                        OperationHost.LockEntity((int)EventIds.WebFileEvents.WebFileUpdate, ParentWeb.EntityId, tfileName, IgnoreEvents, ForceAdded);
+                        OperationHost.LockEntity((int)EventIds.WebFileEvents.WebFileAdd, ParentWeb.EntityId, tfileName, IgnoreEvents, ForceAdded);
                     }
                 }
                 catch
@@ -1229,7 +1230,7 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
         {
             // Deletes lock only by list id and view title, because the view no longer exists to
             // give a URL or an id.
-            if (EventId != EventIds.ListEvents.ViewDelete)
+            if (EventId != (int)EventIds.ViewEvents.ViewDelete)
             {
                 // Existing locks are released first, so this cascade can record its own event and
                 // lock it fresh without being suppressed.

@@ -23,6 +23,7 @@ using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
 using Microsoft.SharePoint.Publishing;
 using System.Linq;
+using ResourceText = Brabefen.Replicator.Utilities.ResourceText;
 
 namespace Brabefen.EntityOperations.SOM.LookAndFeel
 {

@@ -8,6 +8,7 @@ using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;
 using Brabefen.Replicator.Utilities;
 using Brabefen.EntityOperations.SOM.Utilities;
+using ResourceText = Brabefen.Replicator.Utilities.ResourceText;
 
 namespace Lorvevex.Replicator.Utilities
 {

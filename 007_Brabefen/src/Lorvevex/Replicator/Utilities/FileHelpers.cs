@@ -14,6 +14,7 @@ using System.Xml;
 using Brabefen.EntityOperations.SOM.Utilities;
 using Brabefen.EntityOperations.Interfaces;
 using Brabefen.EntityOperations.SOM;
+using ResourceText = Brabefen.Replicator.Utilities.ResourceText;
 
 namespace Lorvevex.Replicator.Utilities
 {

@@ -14,6 +14,10 @@ namespace Brabefen.Replicator.Entities
 
         public const string ENTITY_ID_ATTRIBUTE = "EntityId";
         public const string ENTITY_NAME_ATTRIBUTE = "EntityName";
+        /// <summary>
+        /// Prefix that entity elements take in the replicator's XML namespace.
+        /// </summary>
+        public const string ReplicatorNamespacePrefix = "rep";
         #endregion
 
         public static XmlElement CreateElement(XmlDocument XmlDoc, string elementName)
