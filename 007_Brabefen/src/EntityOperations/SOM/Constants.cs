@@ -90,5 +90,34 @@ namespace Brabefen.EntityOperations.SOM
     {
       RemapName
     }
+
+    /// <summary>
+    /// Event ids that the folder and item operations lock a folder or item under.
+    /// </summary>
+    internal static class EventId
+    {
+      internal const int Folders = (int)EventIds.ListItemEvents.FolderUpdate;
+      internal const int ListItems = (int)EventIds.ListItemEvents.ListItemUpdate;
+    }
+
+    /// <summary>
+    /// Lock types for the system properties of an item that the operations set themselves, so
+    /// that writing them is not taken for a change; values of their own, outside the ranges of
+    /// the replicated events.
+    /// </summary>
+    internal static class EntityProperty
+    {
+      internal const int Created = 6600;
+      internal const int Modified = 6601;
+      internal const int VersionID = 6602;
+    }
+
+    /// <summary>
+    /// Lock type for the change that adding a file raises on its web.
+    /// </summary>
+    internal static class EntityEvent
+    {
+      internal const int NodeChanged = 6700;
+    }
   }
 }

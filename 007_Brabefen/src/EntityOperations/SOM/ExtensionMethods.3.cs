@@ -20,7 +20,6 @@ using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;
 using Brabefen.Replicator.Entities.LookAndFeel;
 
-using Brabefen.EntityOperations.SOM.Constants;
 
 namespace Brabefen.EntityOperations.SOM
 {

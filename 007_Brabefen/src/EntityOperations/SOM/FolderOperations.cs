@@ -9,7 +9,7 @@ using Brabefen.Replicator;
 using Brabefen.Entities;
 using Brabefen.Replicator.Entities;
 using Microsoft.SharePoint.Meetings;
-using Constants = Brabefen.EntityOperations.SOM.Utilities.Constants;
+using Constants = Brabefen.EntityOperations.SOM.Constants;
 using Microsoft.SharePoint;
 
 namespace Brabefen.EntityOperations.SOM

@@ -178,7 +178,7 @@ namespace Brabefen.EntityOperations.SOM
                                 }
                                 // Created is locked so the save above is not picked up as a new
                                 // creation to replicate.
-                                lockEntity(Lorvevex.Replicator.Constants.EntityProperty.Created, rstTargetListItemEntity, true, false);
+                                lockEntity(Constants.EntityProperty.Created, rstTargetListItemEntity, true, false);
                             }
                         }
                     }
@@ -275,7 +275,7 @@ namespace Brabefen.EntityOperations.SOM
                                     // The Modified property is locked before check-in so that the
                                     // change this check-in raises is not replicated back as a new
                                     // event.
-                                    lockEntity(Lorvevex.Replicator.Constants.EntityProperty.Modified, rstTargetListItemEntity, true, false);
+                                    lockEntity(Constants.EntityProperty.Modified, rstTargetListItemEntity, true, false);
                                     rstTargetListItemEntity.GetSPListItem().File.CheckIn(rstNewListItemEntity.CheckInComment, checkInType);
                                     updateFile = false;
                                 }
@@ -356,7 +356,7 @@ namespace Brabefen.EntityOperations.SOM
 
                                 if ((rstTargetListItemEntity.GetSPListItem().File != null) && (rstTargetListItemEntity.GetSPListItem().File.CheckOutStatus != Microsoft.SharePoint.SPFile.SPCheckOutStatus.None))
                                 {
-                                    lockEntity(Lorvevex.Replicator.Constants.EntityProperty.Modified, rstTargetListItemEntity, true, false);
+                                    lockEntity(Constants.EntityProperty.Modified, rstTargetListItemEntity, true, false);
                                     rstTargetListItemEntity.GetSPListItem().File.CheckIn(rstNewListItemEntity.CheckInComment, checkInType);
                                 }
                             }
@@ -454,8 +454,8 @@ namespace Brabefen.EntityOperations.SOM
                 {
                     // Created and Modified are locked so the check-in itself is not replicated as
                     // a change.
-                    lockEntity(Lorvevex.Replicator.Constants.EntityProperty.Created, rstTargetListItemEntity, true, false);
-                    lockEntity(Lorvevex.Replicator.Constants.EntityProperty.Modified, rstTargetListItemEntity, true, false);
+                    lockEntity(Constants.EntityProperty.Created, rstTargetListItemEntity, true, false);
+                    lockEntity(Constants.EntityProperty.Modified, rstTargetListItemEntity, true, false);
 
                     if (rstNewListItemEntity.IsMajorVersion || (!rstListEntity.GetSPList().EnableMinorVersions))
                     {
@@ -497,16 +497,16 @@ namespace Brabefen.EntityOperations.SOM
                 if (IsNew)
                 {
                     //Prevent Item from re-versioning incase of immediate replicate.
-                    lockEntity(Lorvevex.Replicator.Constants.EntityProperty.Created, rstTargetListItemEntity, true, false);
+                    lockEntity(Constants.EntityProperty.Created, rstTargetListItemEntity, true, false);
                     // VersionID is locked too, so the versions just written are not treated as new
                     // versions if the item is replicated again right away.
-                    lockEntity(Lorvevex.Replicator.Constants.EntityProperty.VersionID, rstTargetListItemEntity, true, false);
+                    lockEntity(Constants.EntityProperty.VersionID, rstTargetListItemEntity, true, false);
                     if (rstTargetListItemEntity.GetSPListItem().File != null)
                     {
                         // The file name is locked for NodeChanged on the parent web, so that
                         // creating the file does not raise a separate web-level change.
                         OperationHost.LockEntity(
-                            Lorvevex.Replicator.Constants.EntityEvent.NodeChanged,
+                            Constants.EntityEvent.NodeChanged,
                             rstWebEntity.EntityId,
                             rstTargetListItemEntity.GetSPListItem().File.Name,
                             true, false);
@@ -580,7 +580,7 @@ namespace Brabefen.EntityOperations.SOM
             object returnValue = null;
             includePropertyBag = OperationHost.TestSetting(includePropertyBag,
                 "Lorvevex.Replicator.EventHandlers.ListItemEvent",
-                Lorvevex.Replicator.Constants.ListItemEventSettings.IncludePropertyBag.ToString(),
+                Constants.ListItemEventSettings.IncludePropertyBag.ToString(),
                 out returnValue);
 
             //Attempt to update and of the system metadata

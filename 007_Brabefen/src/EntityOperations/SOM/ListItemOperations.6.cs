@@ -29,7 +29,7 @@ namespace Brabefen.EntityOperations.SOM
         /// The event codes 2, 7 and 950 are ignored. For all other events the target entity
         /// is locked and the event is queued together with its source data.
         /// </summary>
-        /// <param name="EventId">Identifies the event code. All valid codes are declared in Lorvevex.Replicator.Constants.ListItemEvent in your replicator installation.</param>
+        /// <param name="EventId">Identifies the event code. All valid codes are declared in EventIds.ListItemEvents.</param>
         /// <param name="OldEntity">Previous Entity (Only used in update/delete).</param>
         /// <param name="NewEntity">Entity state that you wish to make TargetEntity</param>
         /// <param name="TargetEntity">Entity to update.</param>

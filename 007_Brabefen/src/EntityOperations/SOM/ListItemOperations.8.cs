@@ -10,7 +10,7 @@ using System.Xml;
 using Lorvevex.Replicator.Utilities;
 using SPObjects = Microsoft.SharePoint;
 using Brabefen.Connections;
-using Constants = Lorvevex.Replicator.Constants;
+using Constants = Brabefen.EntityOperations.SOM.Constants;
 
 using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;

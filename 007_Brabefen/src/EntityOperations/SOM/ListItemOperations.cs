@@ -9,7 +9,7 @@ using Brabefen.Connections;
 using Brabefen.Entities;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;
-using Constants = Brabefen.Replicator.Constants;
+using Constants = Brabefen.EntityOperations.SOM.Constants;
 using Brabefen.Replicator.Exceptions;
 using Lorvevex.Replicator.Utilities;
 

@@ -424,7 +424,7 @@ namespace Brabefen.EntityOperations.SOM
             /// <summary>
             /// Defines how a subset of entries for a given event are locked
             /// </summary>
-            /// <param name="EventId">The ID of the event lock (See Lorvevex.Replicator.Utilities.Constants+SiteEvents)</param>
+            /// <param name="EventId">The ID of the event lock (See EventIds.SiteEvents)</param>
             /// <param name="ParentEntity">Not used</param>
             /// <param name="OldEntity">The source site</param>
             /// <param name="NewEntity">The updated source site</param>
@@ -445,7 +445,7 @@ namespace Brabefen.EntityOperations.SOM
             /// <summary>
             /// Defines how a subset of entries for a given event are locked, happens once after all the entities have been locked
             /// </summary>
-            /// <param name="EventId">The ID of the event lock (See Lorvevex.Replicator.Utilities.Constants+SiteEvents)</param>
+            /// <param name="EventId">The ID of the event lock (See EventIds.SiteEvents)</param>
             /// <param name="OldEntity">The source site</param>
             /// <param name="NewEntity">The updated source site</param>
             /// <param name="TargetEntity">The destination site</param>
@@ -472,18 +472,18 @@ namespace Brabefen.EntityOperations.SOM
 				if (oldSite != null)
 				{
 					if (oldSite.RootWeb != null)
-						this.OperationHost.LockEntity((int)Constants.SiteEvents.WebTitle, Guid.Empty, oldSite.RootWeb.Title, IgnoreEvent, ForceAdded);
+						this.OperationHost.LockEntity((int)EventIds.SiteEvents.SiteCollectionAdd, Guid.Empty, oldSite.RootWeb.Title, IgnoreEvent, ForceAdded);
 					
 					// Leading slashes are trimmed so the URL lock key has the same form
 					// everywhere, for example "/sites/team" becomes "sites/team". The same
 					// trimming is used in CascadeEntity.
 					string siteUrl = oldSite.Url != null ? oldSite.Url.TrimStart(new char[]{'/'}) : string.Empty;
-					this.OperationHost.LockEntity((int)Constants.SiteEvents.SiteURL, Guid.Empty, siteUrl, IgnoreEvent, ForceAdded);
+					this.OperationHost.LockEntity((int)EventIds.SiteEvents.SiteCollectionAdd, Guid.Empty, siteUrl, IgnoreEvent, ForceAdded);
 				}
             }
 
             //if we are deleting the site then remove the destination lock as we don't need this IDs mappings after this site is deleted
-            if (EventId == SOM.Constants.SiteEvents.SiteDeleteFromCascade.GetHashCode())
+            if (EventId == EventIds.SiteEvents.SiteCollectionDelete.GetHashCode())
                 this.OperationHost.LockEntity(-1, Guid.Empty, string.Empty, IgnoreEvent, ForceAdded);
 		}
 
@@ -571,7 +571,7 @@ namespace Brabefen.EntityOperations.SOM
                     this.OperationHost.SetLockPoint(targetSite);
 
                     // Create any site locks that we'll need
-                    lockEntity((int)Constants.SiteEvents.SiteDefault, oldSite, newSite, targetSite, true, false);
+                    lockEntity((int)EventIds.SiteEvents.SiteCollectionUpdate, oldSite, newSite, targetSite, true, false);
                 }
                 catch (ReplicatorException)
                 {
@@ -849,15 +849,15 @@ namespace Brabefen.EntityOperations.SOM
 			if (oldSite != null)
 			{
 				if (oldSite.RootWeb != null)
-					this.OperationHost.LockEntity((int)Constants.SiteEvents.WebTitle, Guid.Empty, oldSite.RootWeb.Title, false, ForceAdd);
+					this.OperationHost.LockEntity((int)EventIds.SiteEvents.SiteCollectionAdd, Guid.Empty, oldSite.RootWeb.Title, false, ForceAdd);
 					
 				string siteUrl = oldSite.Url != null ? oldSite.Url.TrimStart(new char[]{'/'}) : string.Empty;
-				this.OperationHost.LockEntity((int)Constants.SiteEvents.SiteURL, Guid.Empty, siteUrl, false, ForceAdd);
+				this.OperationHost.LockEntity((int)EventIds.SiteEvents.SiteCollectionAdd, Guid.Empty, siteUrl, false, ForceAdd);
 			}
 
 			// Only a URL event carries the destination URL as additional data. Every other event
 			// gets an empty string.
-			string additionalData = (EventId == (int)Constants.SiteEvents.SiteURL) ? targetSite.Url : string.Empty;
+			string additionalData = (EventId == (int)EventIds.SiteEvents.SiteCollectionAdd) ? targetSite.Url : string.Empty;
 			this.OperationHost.AddEvent(OldEntity, TargetEntity, Lorvevex.Replicator.EventGroupIds.WebApplicationEvents, EventId, additionalData, ForceAdd, QueueSetName, ClassificationId);
 		}
 

@@ -8,7 +8,6 @@ using Brabefen.Entities.SOM;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;
 using Brabefen.Replicator.Entities.LookAndFeel;
-using Brabefen.Replicator.Constants;
 
 using Lorvevex.Replicator;
 using Lorvevex.Replicator.Entities;
@@ -29,7 +28,7 @@ using System.Web;
 
 using FieldTypes = Microsoft.SharePoint.SPFieldType;
 
-using Constants = Lorvevex.Replicator.Entities.Constants;
+using Constants = Brabefen.EntityOperations.SOM.Constants;
 
 namespace Brabefen.EntityOperations.SOM.LookAndFeel {
 

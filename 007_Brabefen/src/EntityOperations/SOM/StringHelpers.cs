@@ -1,6 +1,6 @@
 using System.Text;
 
-namespace Brabefen.EntityOperations.SOM.Utilities
+namespace Brabefen.EntityOperations.SOM
 {
     /// <summary>
     /// Helpers for the URL and path strings of SharePoint objects.

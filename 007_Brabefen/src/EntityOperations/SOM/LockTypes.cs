@@ -1,4 +1,4 @@
-namespace Brabefen.EntityOperations.SOM.Utilities
+namespace Brabefen.EntityOperations.SOM
 {
     // The lock types below are event type ids under which the operations lock what they change, so
     // that the change is not captured and replicated back. They take values of their own, outside
@@ -78,17 +78,5 @@ namespace Brabefen.EntityOperations.SOM.Utilities
         AttachmentAdd = 6500,
         AttachmentDelete = 6501,
         Move = 6502
-    }
-
-    /// <summary>
-    /// Event ids that the folder and item operations lock under.
-    /// </summary>
-    public static class Constants
-    {
-        public static class EventId
-        {
-            public const int Folders = (int)EventIds.ListItemEvents.FolderUpdate;
-            public const int ListItems = (int)EventIds.ListItemEvents.ListItemUpdate;
-        }
     }
 }
