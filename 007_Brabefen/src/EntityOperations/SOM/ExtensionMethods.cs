@@ -562,13 +562,13 @@ namespace Brabefen.EntityOperations.SOM
 
 			if ((retUserEntity == null) && ThrowExceptionIfMissing)
 			{
-				ReplicatorException.Level eLevel = ReplicatorException.Level.ERROR;
+				ReplicatorException.Level eLevel = ReplicatorException.Level.Error;
 
 				// ThrowWarningOnMissingUser only lowers the level and needs
 				// ThrowExceptionIfMissing to have any effect.
 				if (ThrowWarningOnMissingUser)
 				{
-					eLevel = ReplicatorException.Level.WARN;
+					eLevel = ReplicatorException.Level.Warning;
 				}
 
 				throw new ReplicatorException(ResourceText.GetString("CANT_FIND_SP_USR", RepUserEntity.EntityName), eLevel);

@@ -202,7 +202,7 @@ namespace Brabefen.EntityOperations.SOM
                 }
                 else
                 {
-                    ReplicatorException.ThrowException(ResourceText.GetString("UNABLE_TO_RENAME_MOVE", ThisFolder.Url, ParentFolder.Url), ReplicatorException.Level.ERROR);
+                    ReplicatorException.ThrowException(ResourceText.GetString("UNABLE_TO_RENAME_MOVE", ThisFolder.Url, ParentFolder.Url), ReplicatorException.Level.Error);
                 }
             }
 

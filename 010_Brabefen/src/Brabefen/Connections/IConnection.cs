@@ -56,6 +56,12 @@ namespace Brabefen.Connections
 
         void AddReplicatorSettings(IEntity Entity, IEntity ParentEntity);
 
+        /// <summary>
+        /// Replaces the user's domain and user name by the user mapping that the connection holds
+        /// for it, if any.
+        /// </summary>
+        void RemapUser(IUserEntity UserEntity);
+
         void Lock(Guid OwnerId, Guid LocalFamilyId, Guid EventID, int EventTypeId, string RepositoryId, int ServerId, Guid LockGuid, string LockString, bool IgnoreEvent, bool ForceAdded, Guid OriginEventId, DateTime OriginEventCaptureTime, string OriginConnectionName, string QueueSetName);
 
         void Unlock(Guid OwnerId);

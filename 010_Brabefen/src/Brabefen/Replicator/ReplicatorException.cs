@@ -447,7 +447,24 @@ namespace Brabefen.Replicator
 		{
 			Error,
 			Warning,
-			Information
+			Information,
+			/// <summary>
+			/// A problem that only earns the event a warning status, such as replication that is
+			/// not needed.
+			/// </summary>
+			Minor,
+			Critical,
+			Exception,
+			Standard,
+			Normal,
+			/// <summary>
+			/// The operation goes on after the problem.
+			/// </summary>
+			Continue,
+			/// <summary>
+			/// The problem ends the current operation only.
+			/// </summary>
+			CurrentOperation
 		}
 
         public enum ErrorNumber

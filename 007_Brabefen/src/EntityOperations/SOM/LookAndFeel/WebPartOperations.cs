@@ -784,7 +784,7 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
 					{
 						throw new ReplicatorException(error, ReplicatorException.Level.Error);
 					}
-					throw new ReplicatorException(error, ReplicatorException.Level.Warn);
+					throw new ReplicatorException(error, ReplicatorException.Level.Warning);
 				}
 			}
 			catch { throw; }
