@@ -7,6 +7,18 @@ namespace Brabefen.Entities
         /// </summary>
         File,
         Folder,
-        ListItem
+        ListItem,
+        /// <summary>
+        /// An item of a discussion board; its title identifies it.
+        /// </summary>
+        Discussion,
+        /// <summary>
+        /// An attachment of a list item.
+        /// </summary>
+        Attachment,
+        /// <summary>
+        /// An item whose kind could not be read.
+        /// </summary>
+        Unknown
     }
 }

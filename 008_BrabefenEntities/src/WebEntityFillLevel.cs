@@ -35,6 +35,14 @@ namespace Brabefen.Entities
         /// </summary>
         ChildrenIds = 4096,
         ChildrenFull = 8192,
-        PropertyBag = 16384
+        PropertyBag = 16384,
+        /// <summary>
+        /// The web's lists.
+        /// </summary>
+        Lists = 32768,
+        /// <summary>
+        /// The web's other settings (theme, locale and the like).
+        /// </summary>
+        Other = 65536
     }
 }

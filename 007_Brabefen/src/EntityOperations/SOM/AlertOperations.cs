@@ -130,7 +130,7 @@ namespace Brabefen.EntityOperations.SOM
                         list.SetSPList(parentWeba, oAlert.Item.ParentList);
                         Brabefen.Replicator.Entities.ReplicatorListItemEntity entity = new Brabefen.Replicator.Entities.ReplicatorListItemEntity();
                         entity.SetSPListItem(list, oAlert.Item);
-                        new ListItemOperations() { OperationHost = this.OperationHost }.FillEntity(entity, EntityFillLevel.AllWithContent, ContentEntityFillLevel.AllLists, String.Empty); 
+                        new ListItemOperations() { OperationHost = this.OperationHost }.FillEntity(entity, (EntityFillLevel.Contents | EntityFillLevel.ChildContainers), ContentEntityFillLevel.Full, String.Empty); 
                         rep_alert.Item = entity;
                     }
 

@@ -13,7 +13,6 @@ using Brabefen.Entities;
 using Brabefen.Connections;
 using Brabefen.EntityOperations.SOM.Utilities;
 
-using Brabefen.Replicator.Entities.Security;
 using Brabefen.EntityOperations.SOM.FieldTypes;
 
 namespace Brabefen.EntityOperations.SOM

@@ -1,6 +1,4 @@
 using Brabefen;
-using Brabefen.DataStructures.Generic;
-using Brabefen.DataStructures.NonGeneric;
 using Brabefen.Entities;
 using Brabefen.EntityOperations;
 using Brabefen.Replicator;
@@ -111,7 +109,7 @@ namespace Brabefen.EntityOperations.SOM
 				platformEntity1.ParentContentType.UpdateWorkflowAssociation(platformEntity1);
 			}
 			// The target entity is refilled at full level so it reflects the saved association.
-			this.FillEntity(contentTypeWorkflowAssociationEntity, EntityFillLevel.FillLevel_Full, EntityFillLevel.FillLevel_Full, string.Empty);
+			this.FillEntity(contentTypeWorkflowAssociationEntity, (EntityFillLevel.Contents | EntityFillLevel.ChildContainers), (EntityFillLevel.Contents | EntityFillLevel.ChildContainers), string.Empty);
 			return contentTypeWorkflowAssociationEntity;
 		}
 
@@ -165,7 +163,7 @@ namespace Brabefen.EntityOperations.SOM
 			contentTypeWorkflowAssociationEntity.PlatformEntity = sPWorkflowAssociation;
 			contentTypeWorkflowAssociationEntity.ParentEntity = ParentEntity;
 			// The new entity is filled only to a barebones level with its id.
-			this.FillEntity(contentTypeWorkflowAssociationEntity, EntityFillLevel.FillLevel_BarebonesWithID, ContentEntityFillLevel.IdOnly, string.Empty);
+			this.FillEntity(contentTypeWorkflowAssociationEntity, EntityFillLevel.Ids, ContentEntityFillLevel.None, string.Empty);
 			return contentTypeWorkflowAssociationEntity;
 		}
 

@@ -42,7 +42,7 @@ namespace Brabefen.EntityOperations.SOM
                     entity.GetSPListItem().Folder.ServerRelativeUrl);
             }
 
-            if (FillLevel == EntityFillLevel.All)
+            if (FillLevel == (EntityFillLevel.Contents | EntityFillLevel.ChildContainers))
             {
                 // Only list item versions carrying ows_ParentItemID in their XML get a parent
                 // link; other replies keep ParentDiscussionBoardEntity null and are later attached
@@ -59,7 +59,7 @@ namespace Brabefen.EntityOperations.SOM
                     newEntity.SetSPListItem(parentList, parentList.GetSPList().GetItemById(Convert.ToInt32(parentID)));
                     // The parent is filled at Primary level, so this block is not reached again
                     // for it and the recursion stops after one step.
-                    FillEntity(newEntity, EntityFillLevel.Primary, EntityCustomFillLevelFlag, AdditionalData);
+                    FillEntity(newEntity, EntityFillLevel.Contents, EntityCustomFillLevelFlag, AdditionalData);
                     entity.ParentDiscussionBoardEntity = newEntity;
                 }
             }

@@ -280,11 +280,11 @@ namespace Brabefen.EntityOperations.SOM
                     // File is checked before Folder. An item with a file is a Document, one with a
                     // folder is a Folder, and anything else is ItemReadOnly.
                     if (ListItem.File != null)
-                        ListItemEntity.Type = ListItemEntityType.Document;
+                        ListItemEntity.Type = ListItemEntityType.File;
                     else if (ListItem.Folder != null)
                         ListItemEntity.Type = ListItemEntityType.Folder;
                     else
-                        ListItemEntity.Type = ListItemEntityType.ItemReadOnly;
+                        ListItemEntity.Type = ListItemEntityType.ListItem;
                 }
                 catch (NullReferenceException)
                 {
@@ -580,7 +580,7 @@ namespace Brabefen.EntityOperations.SOM
 		/// <param name="List">The list object.</param>
 		private static void loadSPList(ReplicatorListEntity ListEntity, SPList List)
 		{
-			ListEntity.FillLevel = EntityFillLevel.Simple;
+			ListEntity.FillLevel = EntityFillLevel.Contents;
 			ListEntity.EntityId = List.ID;
 			// The three GUIDs are joined as "siteId;webId;listId". This is the prefix that folder
 			// RepositoryIds extend.

@@ -931,7 +931,7 @@ namespace Brabefen.EntityOperations.SOM
                             ListOperations oListOperations = new ListOperations();
                             oListOperations.OperationHost = OperationsHost;
                 
-                            oListOperations.FillEntity(oSrcList, Brabefen.Entities.EntityFillLevel.Enumerate, Brabefen.Entities.ContentEntityFillLevel.MetadataOnly, string.Empty);
+                            oListOperations.FillEntity(oSrcList, Brabefen.Entities.EntityFillLevel.Ids, Brabefen.Entities.ContentEntityFillLevel.None, string.Empty);
                             TargetNavigationEntity.SrcLists.Add(oSrcList);
                         }
                         catch

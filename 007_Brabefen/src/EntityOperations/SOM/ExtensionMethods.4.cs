@@ -32,7 +32,7 @@ namespace Brabefen.EntityOperations.SOM
                 listOperation.OperationHost = OperationsHost;
                 foreach (ReplicatorListEntity list in Web.Lists)
                 {
-                    listOperation.FillEntity(list, EntityFillLevel.Info, ContentEntityFillLevel.UserList, string.Empty);
+                    listOperation.FillEntity(list, EntityFillLevel.Contents, ContentEntityFillLevel.Full, string.Empty);
                     // Keys are list titles compared case-sensitively, so "Tasks" and "tasks"
                     // become separate entries.
                     dictionarys.Add(list.Title, list);

@@ -9,7 +9,6 @@ using Microsoft.SharePoint.Publishing;
 
 using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;
-using Brabefen.Replicator.Entities.Site;
 using Brabefen.Replicator.Entities.InfoPath;
 
 using Lorvevex.Replicator;

@@ -79,7 +79,7 @@ namespace Brabefen.EntityOperations.SOM
 
 		private static void loadWeb(ReplicatorWebEntity RepWebEntity, SPWeb SPWeb)
 		{
-			RepWebEntity.FillLevel   = EntityFillLevel.CoreProperties;
+			RepWebEntity.FillLevel   = EntityFillLevel.Contents;
 			RepWebEntity.EntityId    = SPWeb.ID;
 			RepWebEntity.Title       = SPWeb.Title;
 			RepWebEntity.Url         = SPWeb.ServerRelativeUrl;
@@ -376,7 +376,7 @@ namespace Brabefen.EntityOperations.SOM
 
 		private static void loadSite(ReplicatorSiteEntity RepSiteEntity, SPSite SPSite)
 		{
-			RepSiteEntity.FillLevel = EntityFillLevel.CoreProperties;
+			RepSiteEntity.FillLevel = EntityFillLevel.Contents;
 			RepSiteEntity.EntityId = SPSite.ID;
 			RepSiteEntity.RepositoryId = SPSite.ID.ToString();
 			RepSiteEntity.UILocale = (int)SPSite.RootWeb.Language;

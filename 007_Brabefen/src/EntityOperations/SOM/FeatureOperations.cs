@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 
-using Brabefen.DataGateways.SOM;
 using Brabefen.Entities;
 using Brabefen.EntityOperations.SOM.Utilities;
 using Brabefen.Replicator;

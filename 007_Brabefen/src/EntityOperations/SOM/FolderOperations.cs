@@ -76,7 +76,7 @@ namespace Brabefen.EntityOperations.SOM
             if (ThisEntity != null && ThisEntity.GetSPFolder() != null)
             {
 
-                if (TestFill(EntityFillLevel.Children, FillLevel))
+                if (TestFill(EntityFillLevel.ChildContainers, FillLevel))
                 {
                     List<ReplicatorFolderEntity> FoundFolders = new List<ReplicatorFolderEntity>();
                     foreach (SPFolder Child in ThisEntity.GetSPFolder().SubFolders)

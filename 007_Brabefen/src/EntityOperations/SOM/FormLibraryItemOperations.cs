@@ -5,7 +5,6 @@ using Microsoft.SharePoint.Utilities;
 using Brabefen.Entities;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;
-using Lorvevex.Replicator.Utilities.Configuration;
 using Brabefen.EntityOperations.SOM.Utilities;
 
 namespace Brabefen.EntityOperations.SOM

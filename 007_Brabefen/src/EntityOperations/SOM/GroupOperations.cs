@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 
-using Brabefen.EntityOperations.Search.Interfaces;
-using Brabefen.EntityOperations.Searching;
 using Brabefen.Entities;
 using Brabefen.EntityOperations.Interfaces;
-using Brabefen.Interfaces;
 using Brabefen.Replicator.Entities;
 using Microsoft.SharePoint;
 

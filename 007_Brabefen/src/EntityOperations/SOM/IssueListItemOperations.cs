@@ -1,12 +1,7 @@
 using System;
-using Brabefen.Actions;
 using Brabefen.Connections;
 using Brabefen.EntityOperations.Interfaces;
-using Brabefen.EntityOperations.Search.Interfaces;
-using Brabefen.EntityOperations.Searching;
 using Brabefen.Entities;
-using Brabefen.Interfaces;
-using Brabefen.SharePoint;
 using Brabefen.Replicator.Entities;
 using Brabefen.Replicator;
 using Brabefen.Connections.SOM.Interfaces;

@@ -1,9 +1,7 @@
 using System;
-using Brabefen.DataStructures.Generic;
 using Brabefen.Entities;
 using Brabefen.EntityOperations;
 using Brabefen.EntityOperations.Interfaces;
-using Brabefen.EntityOperations.SOA;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;
 using Microsoft.SharePoint;

@@ -56,7 +56,7 @@ namespace Brabefen.EntityOperations.SOM
             if (v.ListItem.Folder != null)
                 e.Type = ListItemEntityType.Folder;
             else if (v.ListItem.File != null)
-                e.Type = ListItemEntityType.Item;
+                e.Type = ListItemEntityType.ListItem;
             else
                 e.Type = ListItemEntityType.Unknown;
             // An id already set on the entity is kept; the item's UniqueId is only used when the
@@ -457,13 +457,13 @@ namespace Brabefen.EntityOperations.SOM
 
             if (TestFillContents(FillLevel))
             {
-                if (TestFillContents(FillLevel, EntityCustomFillLevelFlag, ListItemEntityFillLevel.Properties))
+                if (TestFillContents(FillLevel, EntityCustomFillLevelFlag, ListItemEntityFillLevel.PropertyBag))
                 {
                     e.PropertyBag = new ReplicatorPropertyBagEntity();
                     e.PropertyBag.LoadPropertyBag(e);
                 }
 
-                if (TestFillContents(FillLevel, EntityCustomFillLevelFlag, ListItemEntityFillLevel.Fields))
+                if (TestFillContents(FillLevel, EntityCustomFillLevelFlag, ListItemEntityFillLevel.Metadata))
                 {
                     List<IMetadataEntity> metadata = new List<IMetadataEntity>();
                     foreach (SPField field in v.Fields)
@@ -544,7 +544,7 @@ namespace Brabefen.EntityOperations.SOM
                 }
 
                 if (TestFillContents(FillLevel, EntityCustomFillLevelFlag, ListItemEntityFillLevel.Attachments)
-                     || TestFillContents(FillLevel, EntityCustomFillLevelFlag, ListItemEntityFillLevel.Files))
+                     || TestFillContents(FillLevel, EntityCustomFillLevelFlag, ListItemEntityFillLevel.Attachments))
                 {
                     List<IAttachmentEntity> attachments = new List<IAttachmentEntity>();
                     // Lists with attachments replicate attachments; a document library instead
@@ -689,10 +689,10 @@ namespace Brabefen.EntityOperations.SOM
 
                     }
                 }
-                if (TestFillContents(FillLevel, EntityCustomFillLevelFlag, ListItemEntityFillLevel.ThreeStateWorkflowTasks))
+                if (TestFillContents(FillLevel, EntityCustomFillLevelFlag, ListItemEntityFillLevel.WorkflowData))
                     if ((v.ListItem.ContentType != null ? v.ListItem.ContentType.Name : string.Empty) == Lorvevex.Replicator.WorkflowContentTypes.WorkflowTask)
                         ThreeStateWorkflow(EntityWeb, e, true);
-                if (TestFillContents(FillLevel, EntityCustomFillLevelFlag, ListItemEntityFillLevel.Folders))
+                if (TestFillContents(FillLevel, EntityCustomFillLevelFlag, ListItemEntityFillLevel.ChildrenFull))
                 {
                     List<IListItemEntity> folders = new List<IListItemEntity>();
                     if (v.ListItem != null && v.ListItem.Folder != null)
@@ -703,7 +703,7 @@ namespace Brabefen.EntityOperations.SOM
                             subFolderEntity.SetSPListItem(e.ParentList, subFolder.Item);
                             // Each subfolder is filled only to the ExternalOnly level, so folder
                             // trees are not filled with contents here.
-                            this.FillEntity(subFolderEntity, EntityFillLevel.ExternalOnly);
+                            this.FillEntity(subFolderEntity, EntityFillLevel.Ids);
                             folders.Add(subFolderEntity);
                         }
                         if (folders.Count > 0)

@@ -16,7 +16,6 @@ using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;
 
 using Lorvevex.Replicator.SharePointEntities;
-using Lorvevex.Replicator.SharePointEntities.SOM;
 
 using Brabefen.Connections.SOM.Interfaces;
 

@@ -10,7 +10,6 @@ using Brabefen.Entities;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;
 using Constants = Brabefen.EntityOperations.SOM.Constants;
-using Brabefen.Replicator.Exceptions;
 using Lorvevex.Replicator.Utilities;
 
 namespace Brabefen.EntityOperations.SOM
@@ -214,7 +213,7 @@ namespace Brabefen.EntityOperations.SOM
 
                 // The found target is filled with document details and security before it is
                 // returned; when nothing matched, null is returned unfilled.
-                FillEntity(TargetListItem, EntityFillLevel.Document, ListItemEntityFillLevel.Security, string.Empty);
+                FillEntity(TargetListItem, EntityFillLevel.Contents, ListItemEntityFillLevel.Permissions, string.Empty);
             }
 
             if (GeneralSettings.TraceInfo)

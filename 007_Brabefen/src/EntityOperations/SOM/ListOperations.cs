@@ -539,7 +539,7 @@ namespace Brabefen.EntityOperations.SOM
                             {
                                 IContentTypeEntity contentTypeEntity = new ReplicatorContentTypeEntity( );
                                 contentTypeEntity.SetSPContentType( ListEntity, sourceContentType );
-                                contentTypeOps.FillEntity( contentTypeEntity, EntityFillLevel.MetaData );
+                                contentTypeOps.FillEntity( contentTypeEntity, EntityFillLevel.Contents );
                                 contentTypeEntityList.Add( contentTypeEntity );
                             }
                         }

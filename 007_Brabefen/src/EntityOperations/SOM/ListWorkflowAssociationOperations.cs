@@ -144,7 +144,7 @@ public class ListWorkflowAssociationOperations : WorkflowAssociationOperations
         listWorkflowAssociationEntity3.ParentEntity = ParentEntity;
         // Filled only to Exists level, which is lighter than the Contents fill used after an
         // update.
-        FillEntity(listWorkflowAssociationEntity3, EntityFillLevel.Exists, EntityFillLevel.Exists, string.Empty);
+        FillEntity(listWorkflowAssociationEntity3, EntityFillLevel.Ids, EntityFillLevel.Ids, string.Empty);
         return listWorkflowAssociationEntity3;
     }
 

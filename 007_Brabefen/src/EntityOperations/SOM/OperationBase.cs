@@ -59,16 +59,16 @@ public abstract class OperationBase : IEntityOperation
     /// </summary>
     protected static bool TestFill(EntityFillLevel EntityFillLevel, EntityFillLevel SelectedEntityFillLevel)
     {
-        return (EntityFillLevel & SelectedEntityFillLevel) != EntityFillLevel.Exists;
+        return (EntityFillLevel & SelectedEntityFillLevel) != EntityFillLevel.Ids;
     }
 
     public static bool TestFillContents(EntityFillLevel EntityFillLevel)
     {
-        return TestFillContents(EntityFillLevel, ContentEntityFillLevel.All, ContentEntityFillLevel.All);
+        return TestFillContents(EntityFillLevel, ContentEntityFillLevel.Full, ContentEntityFillLevel.Full);
     }
 
     /// <summary>
-    /// Contents must be set in the fill level. ContentEntityFillLevel.All passes at once. Otherwise
+    /// Contents must be set in the fill level. ContentEntityFillLevel.Full passes at once. Otherwise
     /// every selected custom flag must be present, so for example flags 0b0110 against a selection
     /// of 0b0010 gives true.
     /// </summary>
@@ -78,7 +78,7 @@ public abstract class OperationBase : IEntityOperation
         {
             return false;
         }
-        if (EntityCustomFillLevelFlag is ContentEntityFillLevel && (ContentEntityFillLevel)(object)EntityCustomFillLevelFlag == ContentEntityFillLevel.All)
+        if (EntityCustomFillLevelFlag is ContentEntityFillLevel && (ContentEntityFillLevel)(object)EntityCustomFillLevelFlag == ContentEntityFillLevel.Full)
         {
             return true;
         }
@@ -165,6 +165,6 @@ public abstract class OperationBase : IEntityOperation
     /// </summary>
     public void FillEntity(IEntity Entity, EntityFillLevel FillLevel)
     {
-        FillEntity(Entity, FillLevel, ContentEntityFillLevel.All, string.Empty);
+        FillEntity(Entity, FillLevel, ContentEntityFillLevel.Full, string.Empty);
     }
 }

@@ -1,22 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Brabefen.Contracts.Entities.Services;
 using Microsoft.SharePoint;
-using Brabefen.DataStructures.Generic;
 using Brabefen.Entities;
-using Brabefen.Explorer;
-using Brabefen.Explorer.BaseItems;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;
 using Brabefen.Replicator.Entities.LookAndFeel;
 using System.Reflection;
 using Lorvevex.Replicator.Utilities;
-using Brabefen.Mapping;
-using Brabefen.Replicator.Events;
-using Brabefen.Replicator.MappingEngine;
 using Brabefen.EntityOperations;
-using Brabefen.Options;
 using Brabefen.Replicator.Utilities;
 using Brabefen.EntityOperations.SOM.Utilities;
 using System.IO;
@@ -101,7 +93,7 @@ namespace Brabefen.EntityOperations.SOM
                 // Web parts are read only when file contents are requested and feature 14 is
                 // licensed; a settings value of "FALSE" for IncludeWebParts turns them off, and
                 // any error reading that setting leaves them on.
-                if (TestFillContents(FillLevel, EntityCustomFillLevelFlag, ListItemEntityFillLevel.FileEntity) && OperationHost.IsFeatureLicensed(14))
+                if (TestFillContents(FillLevel, EntityCustomFillLevelFlag, ListItemEntityFillLevel.WebParts) && OperationHost.IsFeatureLicensed(14))
                 {
                     try
                     {
@@ -123,7 +115,7 @@ namespace Brabefen.EntityOperations.SOM
                         
                         WebPartPageOperations Op = WebPartPageOperations.Create(OperationHost);
                         WebPartPageOperations.WebPartPageEntityFillLevel FillFlags = WebPartPageOperations.WebPartPageEntityFillLevel.Metadata | WebPartPageOperations.WebPartPageEntityFillLevel.WebParts | WebPartPageOperations.WebPartPageEntityFillLevel.WebPartConnections | WebPartPageOperations.WebPartPageEntityFillLevel.FileEntity;
-                        Op.FillEntity(WebPartPage, EntityFillLevel.ChildEntity, FillFlags, string.Empty);
+                        Op.FillEntity(WebPartPage, EntityFillLevel.ChildContainers, FillFlags, string.Empty);
 
                         //update settings no check out, not as view
                         WebPartPage.CheckOutPage = false;

@@ -57,7 +57,7 @@ namespace Brabefen.EntityOperations.SOM
                     realEntity.PlatformEntity = permLevel;
                     // Only header data is filled here; description, order and permissions are left
                     // unset.
-                    FillEntity(realEntity, Entities.EntityFillLevel.Header, Entities.ContentEntityFillLevel.None, string.Empty);
+                    FillEntity(realEntity, Entities.EntityFillLevel.Ids, Entities.ContentEntityFillLevel.None, string.Empty);
                 }
             }
             // EntityName or Id does not exist, so return null
@@ -406,7 +406,7 @@ namespace Brabefen.EntityOperations.SOM
                         Entities.IPermissionEntity existingPerm = new Replicator.Entities.ReplicatorPermissionEntity();
                         existingPerm.ParentEntity = web;
                         existingPerm.PlatformEntity = ra;
-                        permOps.FillEntity(existingPerm, Entities.EntityFillLevel.Header);
+                        permOps.FillEntity(existingPerm, Entities.EntityFillLevel.Ids);
                         // Each removed assignment is locked first so its deletion event is not
                         // replicated back.
                         permOps.LockEntity(-1, web, existingPerm, existingPerm, existingPerm, true, false);
@@ -436,7 +436,7 @@ namespace Brabefen.EntityOperations.SOM
                 }
                 else
                 {
-                    permissionsOps.FillEntity(existingPerm, Entities.EntityFillLevel.Contents, Entities.ContentEntityFillLevel.Standard, string.Empty);
+                    permissionsOps.FillEntity(existingPerm, Entities.EntityFillLevel.Contents, Entities.ContentEntityFillLevel.Full, string.Empty);
 
                     if (existingPerm.PermissionNames != null)
                     {

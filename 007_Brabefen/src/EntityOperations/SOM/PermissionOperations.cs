@@ -41,7 +41,7 @@ namespace Brabefen.EntityOperations.SOM
 				replicatorPermissionEntity = new ReplicatorPermissionEntity();
 				replicatorPermissionEntity.ParentEntity = ParentEntity;
 				replicatorPermissionEntity.PlatformEntity = oldEntity.PlatformEntity;
-				this.FillEntity(replicatorPermissionEntity, EntityFillLevel.Standard, ContentEntityFillLevel.Standard, string.Empty);
+				this.FillEntity(replicatorPermissionEntity, EntityFillLevel.Contents, ContentEntityFillLevel.Full, string.Empty);
 			}
 			else
 			{

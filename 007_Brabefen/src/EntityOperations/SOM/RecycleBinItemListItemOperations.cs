@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.SharePoint;
 using Brabefen.Replicator.Utilities;
-using Brabefen.Replicator.Records;
 using Brabefen.Entities;
 using Brabefen.Replicator;
 using Brabefen.EntityOperations.SOM;
@@ -132,7 +131,7 @@ namespace Brabefen.EntityOperations.SOM
             ReplicatorListEntity targetListEntity = (ReplicatorListEntity)ParentEntity;
             // Generic list items are matched by recycle bin id. Any type other than GenericList or
             // Folder is matched by path and title.
-            if (oldListItemEntity.Type == ListItemEntityType.GenericList)
+            if (oldListItemEntity.Type == ListItemEntityType.ListItem)
             {
                 item = getListItemFromRecycleBin(ParentEntity, OldEntity, RecycleBin);
             }

@@ -3,7 +3,6 @@ using Microsoft.SharePoint;
 using Brabefen.Entities;
 using Brabefen.Replicator;
 using Lorvevex.Replicator.Utilities;
-using Brabefen.Replicator.Records;
 
 namespace Brabefen.EntityOperations.SOM
 {

@@ -4,7 +4,6 @@ using Brabefen.EntityOperations.SOM;
 using Brabefen.Replicator.Entities;
 using Microsoft.SharePoint;
 using Brabefen.Replicator.Utilities;
-using Brabefen.Replicator.Records;
 
 namespace Brabefen.EntityOperations.SOM
 {

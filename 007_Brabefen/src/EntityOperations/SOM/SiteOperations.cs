@@ -19,8 +19,6 @@ using Brabefen.Entities;
 using Brabefen.Connections;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;
-using Brabefen.Replicator.Plugins.Development;
-using Brabefen.Replicator.Repositories;
 using Brabefen.Replicator.Utilities;
 
 using Brabefen.EntityOperations.SOM.Utilities;
@@ -324,14 +322,14 @@ namespace Brabefen.EntityOperations.SOM
                     UserOperations userOperations = new UserOperations(this.OperationHost);
                     ReplicatorUserEntity user = new ReplicatorUserEntity();
                     user.SetSPUser(site, site.GetSPSite().Owner);
-                    userOperations.FillEntity(user, EntityFillLevel.Standard, ContentEntityFillLevel.Standard, null);
+                    userOperations.FillEntity(user, EntityFillLevel.Contents, ContentEntityFillLevel.Full, null);
                     site.Owner = user;
 
                     if (site.GetSPSite().SecondaryContact != null)
                     {
                         ReplicatorUserEntity secondaryUser = new ReplicatorUserEntity();
                         secondaryUser.SetSPUser(site, site.GetSPSite().SecondaryContact);
-                        userOperations.FillEntity(secondaryUser, EntityFillLevel.Standard, ContentEntityFillLevel.Standard, null);
+                        userOperations.FillEntity(secondaryUser, EntityFillLevel.Contents, ContentEntityFillLevel.Full, null);
                         site.SecondaryOwner = secondaryUser;
                     }
 
@@ -349,7 +347,7 @@ namespace Brabefen.EntityOperations.SOM
                         {
                             ReplicatorUserEntity user2 = new ReplicatorUserEntity();
                             user2.SetSPUser(site, admin);
-                            userOperations.FillEntity(user2, EntityFillLevel.Standard, ContentEntityFillLevel.Standard, null);
+                            userOperations.FillEntity(user2, EntityFillLevel.Contents, ContentEntityFillLevel.Full, null);
                             admins.Add(user2);
                         }
                         // An empty list leaves Administrators unchanged instead of storing a
@@ -395,14 +393,14 @@ namespace Brabefen.EntityOperations.SOM
 					site.RootWeb.ParentEntity = site;
                     // The root web is filled at the same fill level as the site, so a Complete
                     // site fill also fills the web completely.
-                    new WebOperations(this.OperationHost).FillEntity(site.RootWeb, FillLevel, ContentEntityFillLevel.Standard, string.Empty);
+                    new WebOperations(this.OperationHost).FillEntity(site.RootWeb, FillLevel, ContentEntityFillLevel.Full, string.Empty);
 
 					// For a root web titled "Home" at "/sites/team", the entity name becomes "Home
 					// - /sites/team".
 					site.EntityName = string.Format("{0} - {1}", site.GetSPSite().RootWeb.Title, site.Url);
 				}
 
-				if (TestFill(EntityFillLevel.Complete, FillLevel))
+				if (TestFill((EntityFillLevel.Contents | EntityFillLevel.ChildContainers), FillLevel))
 				{
 					// The root web is exposed as the only child container, and only at the
 					// Complete fill level.

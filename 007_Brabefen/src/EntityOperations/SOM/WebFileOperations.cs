@@ -87,7 +87,7 @@ namespace Brabefen.EntityOperations.SOM
 					targetEntity = new WebFileEntity();
 					targetEntity.PlatformEntity = targetFile;
 					targetEntity.ParentEntity = ParentEntity;
-					this.FillEntity(targetEntity, EntityFillLevel.Standard, ContentEntityFillLevel.None, string.Empty);
+					this.FillEntity(targetEntity, EntityFillLevel.Contents, ContentEntityFillLevel.None, string.Empty);
 				}
 			}
 			catch (System.ArgumentException) { }
@@ -207,7 +207,7 @@ namespace Brabefen.EntityOperations.SOM
 				// Dates are applied before FillEntity so the filled entity reads the final
 				// timestamps.
 				this.setWebFileDateTime(createdEntity, oldEntity, newEntity);
-				this.FillEntity(createdEntity, EntityFillLevel.Standard, ContentEntityFillLevel.None, string.Empty);
+				this.FillEntity(createdEntity, EntityFillLevel.Contents, ContentEntityFillLevel.None, string.Empty);
 				lockEntity(ParentEntity, OldEntity, NewEntity, createdEntity, true, false);
 			}
 			else
@@ -223,7 +223,7 @@ namespace Brabefen.EntityOperations.SOM
 					if (null != createdEntity.PlatformEntity)
 					{
 						createdEntity.ParentEntity = ParentEntity;
-						this.FillEntity(createdEntity, EntityFillLevel.Standard, ContentEntityFillLevel.None, string.Empty);
+						this.FillEntity(createdEntity, EntityFillLevel.Contents, ContentEntityFillLevel.None, string.Empty);
 						// Existing locks are released before locking under the newly provisioned
 						// file's id.
 						base.OperationHost.Unlock();
@@ -273,7 +273,7 @@ namespace Brabefen.EntityOperations.SOM
 			{
 				// Only move if name or location has changed. Saves a few cycles.
 				targetFile.MoveTo(StringHelpers.Combine(newEntity.FolderPath, newEntity.EntityName));
-				this.FillEntity(targetEntity, EntityFillLevel.Standard, ContentEntityFillLevel.None, string.Empty);
+				this.FillEntity(targetEntity, EntityFillLevel.Contents, ContentEntityFillLevel.None, string.Empty);
 			}
 
 			setWebFileDateTime(targetEntity, oldEntity, newEntity);

@@ -4,7 +4,6 @@ using Brabefen.Connections;
 using Brabefen.EntityOperations.SOM.LookAndFeel;
 using Brabefen.EntityOperations.SOM.Utilities;
 using Brabefen.Entities;
-using Brabefen.Entities.Search;
 using Brabefen.Replicator.Entities;
 using Brabefen.Replicator.Utilities;
 using Lorvevex.Replicator.Utilities.STPHelpers;
@@ -224,7 +223,7 @@ namespace Brabefen.EntityOperations.SOM
                     }
                 }
 
-                getAssociateGroups(web, TestFillContents(FillLevel, EntityCustomFillLevelFlag, WebEntityFillLevel.Groups) );
+                getAssociateGroups(web, TestFillContents(FillLevel, EntityCustomFillLevelFlag, WebEntityFillLevel.AddMissingAssociatedGroups) );
 
                 // Other
                 if (TestFillContents(FillLevel, EntityCustomFillLevelFlag, WebEntityFillLevel.Other))
@@ -277,7 +276,7 @@ namespace Brabefen.EntityOperations.SOM
                 }
 
                 // Site Logo & Description
-                if (TestFillContents(FillLevel, EntityCustomFillLevelFlag, WebEntityFillLevel.SiteLogo))
+                if (TestFillContents(FillLevel, EntityCustomFillLevelFlag, WebEntityFillLevel.Logo))
                 {
                     web.SiteLogoDescription = web.GetSPWeb().SiteLogoDescription;
                     SPUrlEntity logo = new SPUrlEntity();
@@ -287,7 +286,7 @@ namespace Brabefen.EntityOperations.SOM
                 }
 
                 // Default Page
-                if (TestFillContents(FillLevel, EntityCustomFillLevelFlag, WebEntityFillLevel.DefaultPage))
+                if (TestFillContents(FillLevel, EntityCustomFillLevelFlag, WebEntityFillLevel.WelcomePage))
                 {
                     if (PublishingHelper.IsPublishingWebNavigation(web.GetSPWeb()))
                     {
@@ -394,7 +393,7 @@ namespace Brabefen.EntityOperations.SOM
 
                 }
                 // LookAndFeel
-                if (TestFillContents(FillLevel, EntityCustomFillLevelFlag, WebEntityFillLevel.SiteMasterPage))
+                if (TestFillContents(FillLevel, EntityCustomFillLevelFlag, WebEntityFillLevel.MasterPage))
                 {
                     SiteMasterPageEntity siteMasterPage = new SiteMasterPageEntity();
                     siteMasterPage.ParentEntity = web;
@@ -475,7 +474,7 @@ namespace Brabefen.EntityOperations.SOM
                 }
 
                 // Navigation
-                if (TestFillContents(FillLevel, EntityCustomFillLevelFlag, WebEntityFillLevel.Navigation))
+                if (TestFillContents(FillLevel, EntityCustomFillLevelFlag, WebEntityFillLevel.SiteNavigation))
                 {
                     web.TreeViewEnabled = web.GetSPWeb().TreeViewEnabled;
                     web.QuickLaunchEnabled = web.GetSPWeb().QuickLaunchEnabled;
@@ -491,7 +490,7 @@ namespace Brabefen.EntityOperations.SOM
                     {
                         ReplicatorListEntity list = new ReplicatorListEntity();
                         list.SetSPList(web, obj);
-                        listOps.FillEntity(list, EntityFillLevel.Childless);
+                        listOps.FillEntity(list, EntityFillLevel.Contents);
                         lists.Add(list);
                     }
 
@@ -540,7 +539,7 @@ namespace Brabefen.EntityOperations.SOM
             }
 
             //Get the lists (calendars, lists, libraries, challenges)
-            if (TestFill(EntityFillLevel.Normal, FillLevel))
+            if (TestFill(EntityFillLevel.Contents, FillLevel))
             {
                 List<IEntity> childContainers = new List<IEntity>();
 

@@ -8,13 +8,10 @@ using Microsoft.SharePoint.Publishing.Fields;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;
 using Brabefen.Replicator.Entities.LookAndFeel;
-using Brabefen.Replicator.Service;
 using Brabefen.Replicator.Utilities;
-using Brabefen.Replicator.Operations;
 using Brabefen.EntityOperations.SOM.Utilities;
 using System.Collections.Generic;
 using Microsoft.SharePoint.Administration;
-using Brabefen.Replicator.Controls;
 using Microsoft.SharePoint.Publishing.Navigation;
 using System.Web;
 using System.Web.Configuration;
@@ -46,7 +43,7 @@ namespace Lorvevex.PresentationPublisher
             WSSVersionHelper.SharePointVersion wssVersion=WSSVersionHelper.GetMajorVersion;
             if (wssVersion == WSSVersionHelper.SharePointVersion.MSF40)
                 helper = (PublishingHelper)WSSVersionHelper.GetAssembly().CreateInstance("Brabefen.Replicator.WSS40.EventHandlers.PresentationPublisher.PublishingHelper");
-            else if ((wssVersion==WSSVersionHelper.SharePointVersion.MSF15 || wssVersion==WSSVersionHelper.SharePointVersion.WSSYC))
+            else if ((wssVersion==WSSVersionHelper.SharePointVersion.MSF15 || wssVersion==WSSVersionHelper.SharePointVersion.MSF16))
                 helper = (PublishingHelper)Brabefen.Replicator.Utilities.WSSVersionHelper.GetMSF15Assembly().CreateInstance("Brabefen.Replicator.MSF15.EventHandlers.PresentationPublisher.PublishingHelper");
             else 
                 helper = new PublishingHelper();

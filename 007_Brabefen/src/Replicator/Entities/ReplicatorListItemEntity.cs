@@ -171,7 +171,7 @@ namespace Brabefen.Replicator.Entities
                 {
                     switch (this.Type)
                     {
-                        case ListItemEntityType.Item:
+                        case ListItemEntityType.ListItem:
                             //For items, we need to consider if it has attachments
                             //If it does, we only need to consider the uniqueness of the attachment
                             if (this.Attachments != null && this.Attachments.Length > 0 && this.Attachments[0] != null)
@@ -360,7 +360,7 @@ namespace Brabefen.Replicator.Entities
         // a folder container. This choice also picks the default XML element name in SaveToXML.
         get
         {
-            if (Type == ListItemEntityType.Item || Type == ListItemEntityType.Discussion)
+            if (Type == ListItemEntityType.ListItem || Type == ListItemEntityType.Discussion)
             {
                 return LogicalContainerType.Leaf;
             }

@@ -2,7 +2,6 @@ using System;
 using System.Xml;
 using System.Collections;
 using Brabefen.Entities;
-using Brabefen.Replicator.Providers.SharePoint;
 
 namespace Brabefen.Replicator.Entities
 {

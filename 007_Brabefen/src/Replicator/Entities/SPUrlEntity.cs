@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Xml;
 using Microsoft.SharePoint.Administration;
 using Brabefen.Entities;
-using Brabefen.Replicator.Providers.SharePoint;
 
 namespace Brabefen.Replicator.Entities
 {	

@@ -1,4 +1,3 @@
-using Brabefen.Replicator.Providers.SharePoint;
 using Brabefen.Entities;
 
 using Microsoft.SharePoint;

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Xml;
 using Brabefen.Entities;
-using Brabefen.Data;
 using Brabefen.Replicator.Entities;
 
 

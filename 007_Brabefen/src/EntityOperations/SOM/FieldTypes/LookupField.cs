@@ -448,7 +448,7 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes
 				listItem.SetSPListItem(repList, sourceItem);
 				ListItemOperations operation = new ListItemOperations();
 				operation.OperationHost=this.OperationsHost;
-				operation.FillEntity(listItem, EntityFillLevel.JustLoaded, ListItemEntityFillLevel.Metadata, string.Empty);
+				operation.FillEntity(listItem, EntityFillLevel.Contents, ListItemEntityFillLevel.Metadata, string.Empty);
 			}
 
 			return listItem;

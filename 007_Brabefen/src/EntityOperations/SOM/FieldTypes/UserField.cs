@@ -10,12 +10,9 @@ using Microsoft.SharePoint.Utilities;
 using Brabefen.Replicator.Utilities;
 using Brabefen.Replicator.Entities;
 using Brabefen.Connections;
-using Brabefen.Replicator.Entities.Interfaces;
 using Brabefen.Utilities;
-using Brabefen.Replicator.Connections.SOM;
 using Brabefen.Entities;
 using Brabefen.Replicator;
-using Brabefen.Replicator.Connections;
 
 namespace Brabefen.EntityOperations.SOM.FieldTypes
 {

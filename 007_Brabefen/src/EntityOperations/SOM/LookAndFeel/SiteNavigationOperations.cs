@@ -1,8 +1,6 @@
 using System;
 using Brabefen.Connections;
 using Brabefen.Connections.SOM;
-using Brabefen.Connections.SOM.Provisioning;
-using Brabefen.Connections.SOM.Provisioning.Common;
 using Brabefen.Entities;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;

@@ -1,6 +1,4 @@
 using System;
-using Brabefen.Connections.SOM.Provisioning;
-using Brabefen.Connections.SOM.Provisioning.Common;
 using Brabefen.Entities;
 using Brabefen.Replicator.Entities;
 using Brabefen.Replicator.Entities.LookAndFeel;

@@ -1,6 +1,4 @@
 using Brabefen.Connections.SOM;
-using Brabefen.Connections.SOM.Provisioning;
-using Brabefen.Connections.SOM.Provisioning.Common;
 using Brabefen.Entities;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;

@@ -379,7 +379,7 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
                         {
                             WebPartPageEntity wpEnt = new WebPartPageEntity();
                             wpEnt.SetWebPartPageFile(wEnt, csFile, (int)WebPartScope);
-                            wpo.FillEntity(wpEnt, EntityFillLevel.Full,
+                            wpo.FillEntity(wpEnt, (EntityFillLevel.Contents | EntityFillLevel.ChildContainers),
                                                 ContentEntityFillLevel.Full, string.Empty);
                             wpEnt.User = View.User;
                             wpEnt.IsPageView = true;

@@ -4,8 +4,6 @@ using System.Runtime.Serialization.Formatters.Binary;
 using System.IO;
 using System.Reflection;
 
-using Brabefen.DataStructures.Generic;
-using Brabefen.Replicator.Reporting;
 using Brabefen.Entities;
 using Brabefen.Entities.SOM;
 using Brabefen.Replicator.Entities;

@@ -10,7 +10,6 @@ using Brabefen.Replicator.Entities;
 using Brabefen.Replicator.Entities.LookAndFeel;
 
 using Lorvevex.Replicator;
-using Lorvevex.Replicator.Entities;
 using Lorvevex.Replicator.Utilities;
 
 using Microsoft.SharePoint;
@@ -241,7 +240,7 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel {
                             WebPartConnectionsEntity connectionsEntity = new WebPartConnectionsEntity();
                             connectionsEntity.SetWebPartConnectionCollection(WebPartPageEntity, spDestLimitedWebPartManager.SPWebPartConnections);
 
-                            WebPartConnectionsOperations.Create(OperationHost).FillEntity(connectionsEntity, EntityFillLevel.Full, ContentEntityFillLevel.Content, String.Empty);
+                            WebPartConnectionsOperations.Create(OperationHost).FillEntity(connectionsEntity, (EntityFillLevel.Contents | EntityFillLevel.ChildContainers), ContentEntityFillLevel.Full, String.Empty);
 
                             WebPartPageEntity.WebPartConnections = connectionsEntity;
                         }
@@ -356,7 +355,7 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel {
                         if (isSupportedWebPartControl || processUnsupportedWebParts) {
                             if (!webPart.GetType().ToString().ToUpper().Equals(MICROSOFT_SHAREPOINT_WEBPARTPAGES_ERRORWEBPART_TYPE_NAME.ToUpper())) {
                                 try {
-                                    WebPartOperations.Create(OperationHost).FillEntity(wpRInfo, EntityFillLevel.Full, ContentEntityFillLevel.Content, String.Empty);
+                                    WebPartOperations.Create(OperationHost).FillEntity(wpRInfo, (EntityFillLevel.Contents | EntityFillLevel.ChildContainers), ContentEntityFillLevel.Full, String.Empty);
                                 }
                                 finally {
                                     if (GeneralSettings.TraceInfo) {

@@ -17,7 +17,6 @@ using Brabefen.EntityOperations.SOM;
 using Microsoft.SharePoint.Publishing.Fields;
 using Brabefen.Entities;
 using Brabefen.Connections;
-using Brabefen.Replicator.Extensibility;
 using InfoPathTemplate = Brabefen.Replicator.Entities.InfoPath.InfoPathTemplate;
 
 namespace Lorvevex.Replicator.Utilities
