@@ -19,11 +19,10 @@ using Brabefen.Entities;
 using Brabefen.Connections;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;
-using Brabefen.Replicator.Plugins.Development;
-using Brabefen.Replicator.Repositories;
 using Brabefen.Replicator.Utilities;
 
 using Brabefen.EntityOperations.SOM.Utilities;
+using ResourceText = Brabefen.Replicator.Utilities.ResourceText;
 
 namespace Brabefen.EntityOperations.SOM
 {
@@ -323,14 +322,14 @@ namespace Brabefen.EntityOperations.SOM
                     UserOperations userOperations = new UserOperations(this.OperationHost);
                     ReplicatorUserEntity user = new ReplicatorUserEntity();
                     user.SetSPUser(site, site.GetSPSite().Owner);
-                    userOperations.FillEntity(user, EntityFillLevel.Standard, ContentEntityFillLevel.Standard, null);
+                    userOperations.FillEntity(user, EntityFillLevel.Contents, ContentEntityFillLevel.Full, null);
                     site.Owner = user;
 
                     if (site.GetSPSite().SecondaryContact != null)
                     {
                         ReplicatorUserEntity secondaryUser = new ReplicatorUserEntity();
                         secondaryUser.SetSPUser(site, site.GetSPSite().SecondaryContact);
-                        userOperations.FillEntity(secondaryUser, EntityFillLevel.Standard, ContentEntityFillLevel.Standard, null);
+                        userOperations.FillEntity(secondaryUser, EntityFillLevel.Contents, ContentEntityFillLevel.Full, null);
                         site.SecondaryOwner = secondaryUser;
                     }
 
@@ -348,7 +347,7 @@ namespace Brabefen.EntityOperations.SOM
                         {
                             ReplicatorUserEntity user2 = new ReplicatorUserEntity();
                             user2.SetSPUser(site, admin);
-                            userOperations.FillEntity(user2, EntityFillLevel.Standard, ContentEntityFillLevel.Standard, null);
+                            userOperations.FillEntity(user2, EntityFillLevel.Contents, ContentEntityFillLevel.Full, null);
                             admins.Add(user2);
                         }
                         // An empty list leaves Administrators unchanged instead of storing a
@@ -394,14 +393,14 @@ namespace Brabefen.EntityOperations.SOM
 					site.RootWeb.ParentEntity = site;
                     // The root web is filled at the same fill level as the site, so a Complete
                     // site fill also fills the web completely.
-                    new WebOperations(this.OperationHost).FillEntity(site.RootWeb, FillLevel, ContentEntityFillLevel.Standard, string.Empty);
+                    new WebOperations(this.OperationHost).FillEntity(site.RootWeb, FillLevel, ContentEntityFillLevel.Full, string.Empty);
 
 					// For a root web titled "Home" at "/sites/team", the entity name becomes "Home
 					// - /sites/team".
 					site.EntityName = string.Format("{0} - {1}", site.GetSPSite().RootWeb.Title, site.Url);
 				}
 
-				if (TestFill(EntityFillLevel.Complete, FillLevel))
+				if (TestFill((EntityFillLevel.Contents | EntityFillLevel.ChildContainers), FillLevel))
 				{
 					// The root web is exposed as the only child container, and only at the
 					// Complete fill level.
@@ -423,7 +422,7 @@ namespace Brabefen.EntityOperations.SOM
             /// <summary>
             /// Defines how a subset of entries for a given event are locked
             /// </summary>
-            /// <param name="EventId">The ID of the event lock (See Lorvevex.Replicator.Utilities.Constants+SiteEvents)</param>
+            /// <param name="EventId">The ID of the event lock (See EventIds.SiteEvents)</param>
             /// <param name="ParentEntity">Not used</param>
             /// <param name="OldEntity">The source site</param>
             /// <param name="NewEntity">The updated source site</param>
@@ -444,7 +443,7 @@ namespace Brabefen.EntityOperations.SOM
             /// <summary>
             /// Defines how a subset of entries for a given event are locked, happens once after all the entities have been locked
             /// </summary>
-            /// <param name="EventId">The ID of the event lock (See Lorvevex.Replicator.Utilities.Constants+SiteEvents)</param>
+            /// <param name="EventId">The ID of the event lock (See EventIds.SiteEvents)</param>
             /// <param name="OldEntity">The source site</param>
             /// <param name="NewEntity">The updated source site</param>
             /// <param name="TargetEntity">The destination site</param>
@@ -471,18 +470,18 @@ namespace Brabefen.EntityOperations.SOM
 				if (oldSite != null)
 				{
 					if (oldSite.RootWeb != null)
-						this.OperationHost.LockEntity((int)Constants.SiteEvents.WebTitle, Guid.Empty, oldSite.RootWeb.Title, IgnoreEvent, ForceAdded);
+						this.OperationHost.LockEntity((int)EventIds.SiteEvents.SiteCollectionAdd, Guid.Empty, oldSite.RootWeb.Title, IgnoreEvent, ForceAdded);
 					
 					// Leading slashes are trimmed so the URL lock key has the same form
 					// everywhere, for example "/sites/team" becomes "sites/team". The same
 					// trimming is used in CascadeEntity.
 					string siteUrl = oldSite.Url != null ? oldSite.Url.TrimStart(new char[]{'/'}) : string.Empty;
-					this.OperationHost.LockEntity((int)Constants.SiteEvents.SiteURL, Guid.Empty, siteUrl, IgnoreEvent, ForceAdded);
+					this.OperationHost.LockEntity((int)EventIds.SiteEvents.SiteCollectionAdd, Guid.Empty, siteUrl, IgnoreEvent, ForceAdded);
 				}
             }
 
             //if we are deleting the site then remove the destination lock as we don't need this IDs mappings after this site is deleted
-            if (EventId == SOM.Constants.SiteEvents.SiteDeleteFromCascade.GetHashCode())
+            if (EventId == EventIds.SiteEvents.SiteCollectionDelete.GetHashCode())
                 this.OperationHost.LockEntity(-1, Guid.Empty, string.Empty, IgnoreEvent, ForceAdded);
 		}
 
@@ -570,7 +569,7 @@ namespace Brabefen.EntityOperations.SOM
                     this.OperationHost.SetLockPoint(targetSite);
 
                     // Create any site locks that we'll need
-                    lockEntity((int)Constants.SiteEvents.SiteDefault, oldSite, newSite, targetSite, true, false);
+                    lockEntity((int)EventIds.SiteEvents.SiteCollectionUpdate, oldSite, newSite, targetSite, true, false);
                 }
                 catch (ReplicatorException)
                 {
@@ -848,15 +847,15 @@ namespace Brabefen.EntityOperations.SOM
 			if (oldSite != null)
 			{
 				if (oldSite.RootWeb != null)
-					this.OperationHost.LockEntity((int)Constants.SiteEvents.WebTitle, Guid.Empty, oldSite.RootWeb.Title, false, ForceAdd);
+					this.OperationHost.LockEntity((int)EventIds.SiteEvents.SiteCollectionAdd, Guid.Empty, oldSite.RootWeb.Title, false, ForceAdd);
 					
 				string siteUrl = oldSite.Url != null ? oldSite.Url.TrimStart(new char[]{'/'}) : string.Empty;
-				this.OperationHost.LockEntity((int)Constants.SiteEvents.SiteURL, Guid.Empty, siteUrl, false, ForceAdd);
+				this.OperationHost.LockEntity((int)EventIds.SiteEvents.SiteCollectionAdd, Guid.Empty, siteUrl, false, ForceAdd);
 			}
 
 			// Only a URL event carries the destination URL as additional data. Every other event
 			// gets an empty string.
-			string additionalData = (EventId == (int)Constants.SiteEvents.SiteURL) ? targetSite.Url : string.Empty;
+			string additionalData = (EventId == (int)EventIds.SiteEvents.SiteCollectionAdd) ? targetSite.Url : string.Empty;
 			this.OperationHost.AddEvent(OldEntity, TargetEntity, Lorvevex.Replicator.EventGroupIds.WebApplicationEvents, EventId, additionalData, ForceAdd, QueueSetName, ClassificationId);
 		}
 
