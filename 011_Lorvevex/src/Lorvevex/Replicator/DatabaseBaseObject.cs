@@ -1,0 +1,228 @@
+using System;
+using System.Data;
+using Lorvevex.Replicator.Utilities.Databases;
+
+namespace Lorvevex.Replicator
+{
+	/// <summary>
+	/// A business object kept in one row of a typed DataSet that its parent DatabaseCollection
+	/// loads and saves. Subclasses read their fields from the row in loadDBState and write them
+	/// back in saveDBState; the collection's saveState sends the row to the database.
+	/// </summary>
+	[Serializable]
+	public abstract class DatabaseBaseObject : BaseObject
+	{
+		[NonSerialized] private DataRow _row;
+		[NonSerialized] private ReplicatorDatabase _replicatorDatabase;
+		[NonSerialized] private bool _isNewRow;
+
+		#region Constructors
+		protected DatabaseBaseObject()
+			: base()
+		{
+		}
+
+		/// <summary>
+		/// Wraps Row, a row of the parent collection's table or a new row made by its
+		/// createNewRow (bNewDSRow), which joins the table when the object is first saved.
+		/// </summary>
+		protected DatabaseBaseObject(BaseCollection ParentCollection, DataRow Row, bool bNewDSRow)
+			: this(ParentCollection, Row, bNewDSRow, true)
+		{
+		}
+
+		/// <summary>
+		/// As above; with bLoadState false the subclass reads the row itself (loadDBState) once
+		/// its own fields are set.
+		/// </summary>
+		protected DatabaseBaseObject(BaseCollection ParentCollection, DataRow Row, bool bNewDSRow, bool bLoadState)
+			: base(ParentCollection)
+		{
+			_row = Row;
+			_isNewRow = bNewDSRow;
+			if (_row != null && bLoadState)
+			{
+				loadDBState();
+			}
+			StateLoaded = bLoadState;
+		}
+		#endregion
+
+		#region Properties
+		/// <summary>
+		/// The row this object reads and writes.
+		/// </summary>
+		protected internal DataRow row
+		{
+			get { return _row; }
+			set { _row = value; }
+		}
+
+		/// <summary>
+		/// The parent collection as the DatabaseCollection that loads this object's rows.
+		/// </summary>
+		internal DatabaseCollection parentDatabaseCollection
+		{
+			get { return parentCollection as DatabaseCollection; }
+		}
+
+		/// <summary>
+		/// The database the object is saved to: the one it was given, else its collection's.
+		/// </summary>
+		public ReplicatorDatabase ReplicatorDatabase
+		{
+			get
+			{
+				if (_replicatorDatabase == null && parentDatabaseCollection != null)
+				{
+					return parentDatabaseCollection.ReplicatorDatabase;
+				}
+				return _replicatorDatabase;
+			}
+			set { _replicatorDatabase = value; }
+		}
+
+		/// <summary>
+		/// True for an object made on a new row until that row has been saved to the database.
+		/// </summary>
+		public bool IsNewRow
+		{
+			get { return _isNewRow; }
+			internal set { _isNewRow = value; }
+		}
+
+		internal bool IsRowNew
+		{
+			get { return IsNewRow; }
+		}
+		#endregion
+
+		#region Load/Save
+		/// <summary>
+		/// Reads the object's fields from its row. Subclasses that keep fields override it.
+		/// </summary>
+		internal virtual void loadDBState()
+		{
+		}
+
+		/// <summary>
+		/// Writes the object's fields into its row. Subclasses that keep fields override it.
+		/// </summary>
+		internal virtual void saveDBState()
+		{
+		}
+
+		public override void LoadState()
+		{
+			base.LoadState();
+			if (_row != null && _row.RowState != DataRowState.Deleted && _row.RowState != DataRowState.Detached)
+			{
+				loadDBState();
+			}
+			StateLoaded = true;
+		}
+
+		/// <summary>
+		/// Writes the fields into the row and puts a new row into its collection's table, so that
+		/// the collection's next save inserts it.
+		/// </summary>
+		internal override void saveState(bool UpdateChildren)
+		{
+			base.saveState(UpdateChildren);
+			if (_row == null || IsDeletePending)
+			{
+				return;
+			}
+			saveDBState();
+			if (_row.RowState == DataRowState.Detached)
+			{
+				DataTable table = parentDatabaseCollection != null ? parentDatabaseCollection.Table : _row.Table;
+				table.Rows.Add(_row);
+			}
+		}
+
+		/// <summary>
+		/// After the collection has saved, the row's errors are looked at (see HandlerRowErrors).
+		/// </summary>
+		internal override void postUpdate(bool UpdateChildren)
+		{
+			base.postUpdate(UpdateChildren);
+			if (_row != null && !IsDeletePending)
+			{
+				HandlerRowErrors(false);
+				if (_row.RowState != DataRowState.Added && _row.RowState != DataRowState.Detached)
+				{
+					_isNewRow = false;
+				}
+			}
+		}
+
+		/// <summary>
+		/// Called once the row has been sent; subclasses throw on the errors they care about.
+		/// </summary>
+		internal virtual void HandlerRowErrors(bool ThrowExceptionOnError)
+		{
+		}
+
+		/// <summary>
+		/// Marks the row deleted, so that the collection's next save deletes it; a row never
+		/// saved simply leaves its table.
+		/// </summary>
+		internal override void deleteInternal()
+		{
+			base.deleteInternal();
+			if (_row != null)
+			{
+				if (_row.RowState == DataRowState.Added)
+				{
+					_row.Table.Rows.Remove(_row);
+				}
+				else if (_row.RowState != DataRowState.Deleted && _row.RowState != DataRowState.Detached)
+				{
+					_row.Delete();
+				}
+			}
+		}
+
+		/// <summary>
+		/// This object takes the place of ObjectToMerge (the same record as loaded from the
+		/// database) in ParentCollection: it takes over its row, so that saving updates that
+		/// record. With ForceRowCopy this object's values are copied into that row first; where
+		/// there is no such object, a new row of the collection's table is made for them.
+		/// </summary>
+		internal virtual void mergeWithExisting(BaseCollection ParentCollection, DatabaseBaseObject ObjectToMerge, bool ForceRowCopy)
+		{
+			DataRow target = ObjectToMerge != null ? ObjectToMerge.row : null;
+			if (target == null && ForceRowCopy && ParentCollection is DatabaseCollection)
+			{
+				target = ((DatabaseCollection)ParentCollection).createNewRow();
+			}
+			if (target != null)
+			{
+				if (ForceRowCopy && _row != null && target != _row)
+				{
+					copyRowValues(_row, target);
+				}
+				_row = target;
+			}
+			if (ObjectToMerge != null && ObjectToMerge._replicatorDatabase != null)
+			{
+				_replicatorDatabase = ObjectToMerge._replicatorDatabase;
+			}
+			parentCollection = ParentCollection;
+		}
+
+		private static void copyRowValues(DataRow source, DataRow target)
+		{
+			DataRowVersion version = source.RowState == DataRowState.Deleted ? DataRowVersion.Original : DataRowVersion.Default;
+			foreach (DataColumn column in target.Table.Columns)
+			{
+				if (source.Table.Columns.Contains(column.ColumnName) && !column.ReadOnly)
+				{
+					target[column] = source[column.ColumnName, version];
+				}
+			}
+		}
+		#endregion
+	}
+}
