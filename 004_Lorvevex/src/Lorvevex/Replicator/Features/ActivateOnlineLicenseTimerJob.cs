@@ -16,6 +16,8 @@ using System.Xml.Serialization;
 
 namespace Lorvevex.Replicator.Features
 {
+    using Server = Brabefen.Licensing.LicenseServer.Server;
+
     /// <summary>
     /// This class handles all access to Activate Replicator License Timer job information
     /// </summary>
