@@ -25,7 +25,6 @@ namespace Lorvevex.Replicator.WorkItems
         private int _serverId;
         private Guid _replicationMapFamilyId = Guid.Empty;
         private string _packageSequenceKey = string.Empty;
-        private string _scope = string.Empty;
         private DateTime _createdTime = DateTime.UtcNow;
         private bool _workPerformed;
 
@@ -129,11 +128,15 @@ namespace Lorvevex.Replicator.WorkItems
         }
 
         /// <summary>
-        /// What the item works on, as the work list describes it.
+        /// What the item works on: the name of its map family, or empty when it names none.
         /// </summary>
         public string Scope
         {
-            get { return this._scope; }
+            get
+            {
+                ReplicationMapFamily family = this.ReplicationMapFamily;
+                return family == null ? string.Empty : family.Name;
+            }
         }
 
         /// <summary>
@@ -208,13 +211,12 @@ namespace Lorvevex.Replicator.WorkItems
         {
             this._id = Row.Id;
             this._engineName = Row.EngineName;
-            this._workItemType = (WorkItemType)Row.WorkItemType;
-            this._createdTime = Row.CreatedTime;
+            this._workItemType = (WorkItemType)Enum.Parse(typeof(WorkItemType), Row.WorkItemType);
+            this._createdTime = Row.Created;
             this._webAppId = Row.IsWebAppIdNull() ? Guid.Empty : Row.WebAppId;
             this._serverId = Row.IsServerIdNull() ? 0 : Row.ServerId;
             this._replicationMapFamilyId = Row.IsReplicationMapFamilyIdNull() ? Guid.Empty : Row.ReplicationMapFamilyId;
             this._packageSequenceKey = Row.IsPackageSequenceKeyNull() ? string.Empty : Row.PackageSequenceKey;
-            this._scope = Row.IsScopeNull() ? string.Empty : Row.Scope;
         }
 
         #endregion Methods

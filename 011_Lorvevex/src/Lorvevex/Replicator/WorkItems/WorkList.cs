@@ -44,7 +44,7 @@ namespace Lorvevex.Replicator.WorkItems
             }
             foreach (WorkItemsDS.WorkItemsRow row in workItemsDS.WorkItems)
             {
-                WorkItem workItem = this.create((WorkItemType)row.WorkItemType);
+                WorkItem workItem = Enum.IsDefined(typeof(WorkItemType), row.WorkItemType) ? this.create((WorkItemType)Enum.Parse(typeof(WorkItemType), row.WorkItemType)) : null;
                 if (workItem != null)
                 {
                     workItem.loadRow(row);
