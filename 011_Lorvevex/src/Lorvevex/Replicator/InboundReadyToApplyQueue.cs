@@ -39,7 +39,7 @@ namespace Lorvevex.Replicator
         private string _packageSequenceKey = String.Empty;
         private Guid _replicationMapFamilyId = Guid.Empty;
 
-        internal InboundReadyToApplyQueue(Brabefen.Replicator.Replicator Replicator, ReplicatorDatabase Database, BaseObject ParentObject, string PackageSequenceKey, Guid ReplicationMapFamilyId) :
+        internal InboundReadyToApplyQueue(Lorvevex.Replicator.Replicator Replicator, ReplicatorDatabase Database, BaseObject ParentObject, string PackageSequenceKey, Guid ReplicationMapFamilyId) :
             base(Replicator, Database, ParentObject, Guid.Empty, ReplicationDirection.Inbound, false, true)
         {
             this._packageSequenceKey = PackageSequenceKey;

@@ -38,7 +38,7 @@ namespace Lorvevex.Replicator
         private string _packageSequenceKey = String.Empty;
         private Guid _replicationMapFamilyId = Guid.Empty;
 
-        internal InboundReplicationQueue(Brabefen.Replicator.Replicator Replicator, ReplicatorDatabase Database, BaseObject ParentObject, string PackageSequenceKey, Guid ReplicationMapFamilyId) : 
+        internal InboundReplicationQueue(Lorvevex.Replicator.Replicator Replicator, ReplicatorDatabase Database, BaseObject ParentObject, string PackageSequenceKey, Guid ReplicationMapFamilyId) : 
             base(Replicator, Database, ParentObject)
         {
             this._packageSequenceKey = PackageSequenceKey;

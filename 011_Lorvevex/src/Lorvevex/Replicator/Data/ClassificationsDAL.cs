@@ -13,7 +13,7 @@ namespace Lorvevex.Replicator.Data
     internal class ClassificationsDAL : BaseDAL
     {
 
-        public ClassificationsDAL(Brabefen.Replicator.Replicator Replicator, Lorvevex.Replicator.Utilities.Databases.ReplicatorDatabase Database) : base(Replicator, Database) { }
+        public ClassificationsDAL(Lorvevex.Replicator.Replicator Replicator, Lorvevex.Replicator.Utilities.Databases.ReplicatorDatabase Database) : base(Replicator, Database) { }
 
 
         /// <summary>

@@ -14,7 +14,7 @@ namespace Lorvevex.Replicator.Data
     internal class PackageConnectionsDAL : BaseDAL
     {
 
-        public PackageConnectionsDAL(Brabefen.Replicator.Replicator Replicator, Lorvevex.Common.Databases.Database Database) : base(Replicator, Database) { }
+        public PackageConnectionsDAL(Lorvevex.Replicator.Replicator Replicator, Lorvevex.Common.Databases.Database Database) : base(Replicator, Database) { }
 
 
         /// <summary>

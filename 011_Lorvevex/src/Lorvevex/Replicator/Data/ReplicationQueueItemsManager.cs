@@ -37,7 +37,7 @@ namespace Lorvevex.Replicator.Data
         /// Replicator, whose settings decide whether SqlExceptions are logged, is handed to BaseDAL
         /// along with the database.
         /// </summary>
-        public ReplicationQueueItemsDAL(BusinessLogic.HOB.Replicator Replicator, Database Database) : base(Replicator, Database) { }
+        public ReplicationQueueItemsDAL(Lorvevex.Replicator.Replicator Replicator, Database Database) : base(Replicator, Database) { }
         #endregion
 
         #region Methods..

@@ -13,7 +13,7 @@ namespace Lorvevex.Replicator.Data
     internal class RuleProvidersDAL : BaseDAL
     {
 
-        public RuleProvidersDAL(Brabefen.Replicator.Replicator Replicator, Lorvevex.Common.Databases.Database Database) : base(Replicator, Database) { }
+        public RuleProvidersDAL(Lorvevex.Replicator.Replicator Replicator, Lorvevex.Common.Databases.Database Database) : base(Replicator, Database) { }
 
         /// <summary>
         /// Loads every provider registered for one virtual server.

@@ -12,7 +12,7 @@ namespace Lorvevex.Replicator.Data
     internal class SharePointEventRulesDAL : BaseDAL
     {
 
-        public SharePointEventRulesDAL(Brabefen.Replicator.Replicator Replicator, Lorvevex.Common.Databases.Database Database) : base(Replicator, Database) { }
+        public SharePointEventRulesDAL(Lorvevex.Replicator.Replicator Replicator, Lorvevex.Common.Databases.Database Database) : base(Replicator, Database) { }
 
         /// <summary>
         /// Loads all rules of one event into the SharePointEventRules table.

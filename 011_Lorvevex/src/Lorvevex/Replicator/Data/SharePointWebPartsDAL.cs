@@ -12,7 +12,7 @@ namespace Lorvevex.Replicator.Data
     /// </summary>
     internal class SharePointWebPartsDAL : BaseDAL
     {
-        public SharePointWebPartsDAL(Brabefen.Replicator.Replicator PresentationPublisher, Lorvevex.Common.Databases.Database Database) : base(PresentationPublisher, Database) { }
+        public SharePointWebPartsDAL(Lorvevex.Replicator.Replicator PresentationPublisher, Lorvevex.Common.Databases.Database Database) : base(PresentationPublisher, Database) { }
 
 
         /// <summary>

@@ -12,7 +12,7 @@ namespace Lorvevex.Replicator.Data
     internal class SupportedWebPartsDAL : BaseDAL
     {
 
-        public SupportedWebPartsDAL(Brabefen.Replicator.Replicator Replicator, Lorvevex.Common.Databases.Database Database) : base(Replicator, Database) { }
+        public SupportedWebPartsDAL(Lorvevex.Replicator.Replicator Replicator, Lorvevex.Common.Databases.Database Database) : base(Replicator, Database) { }
 
 
 

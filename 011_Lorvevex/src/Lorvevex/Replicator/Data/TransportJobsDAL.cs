@@ -14,7 +14,7 @@ namespace Lorvevex.Replicator.Data
     internal class TransportJobsDAL : BaseDAL
     {
 
-        public TransportJobsDAL(Brabefen.Replicator.Replicator Replicator, Lorvevex.Common.Databases.Database Database) : base(Replicator, Database) { }
+        public TransportJobsDAL(Lorvevex.Replicator.Replicator Replicator, Lorvevex.Common.Databases.Database Database) : base(Replicator, Database) { }
 
 
         /// <summary>

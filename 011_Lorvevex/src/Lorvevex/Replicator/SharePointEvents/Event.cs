@@ -142,7 +142,7 @@ namespace Lorvevex.Replicator.SharePointEvents
 		{
 			// Replaces whatever server this event would inherit from its collection with the one
 			// registered for the given web application.
-			Brabefen.Replicator.Replicator rep = new Brabefen.Replicator.Replicator();
+			Lorvevex.Replicator.Replicator rep = new Lorvevex.Replicator.Replicator();
 			_publishServer = (SPPublishServer)rep.PublishServers.GetPublishServerByID(WebApplication.Id, true);
 		}
 		#endregion

@@ -22,13 +22,13 @@ namespace Lorvevex.Replicator.SharePointEvents
 		#region Construction
 		public EventCollection() { }
 
-		public EventCollection(Brabefen.Replicator.Replicator Replicator, ReplicatorDatabase Database, PublishServer PublishServer, BaseObject ParentObject)
+		public EventCollection(Lorvevex.Replicator.Replicator Replicator, ReplicatorDatabase Database, PublishServer PublishServer, BaseObject ParentObject)
 			: base(Replicator, Database, ParentObject)
 		{
 			_publishServer = PublishServer;
 		}
 
-		public EventCollection(Brabefen.Replicator.Replicator Replicator, ReplicatorDatabase Database, PublishServer PublishServer, Guid SiteID, Guid ReplicationMapID, BaseObject ParentObject)
+		public EventCollection(Lorvevex.Replicator.Replicator Replicator, ReplicatorDatabase Database, PublishServer PublishServer, Guid SiteID, Guid ReplicationMapID, BaseObject ParentObject)
 			: base(Replicator, Database, ParentObject)
 		{
 			_publishServer = PublishServer;

@@ -26,7 +26,7 @@ namespace Lorvevex.Replicator.SharePointEvents
             var x = new EventCollection();
             // The collection needs its own Replicator instance because the default branch of the
             // factory looks up unknown codes through ParentCollection.Replicator.
-            x.Replicator = new Brabefen.Replicator.Replicator();
+            x.Replicator = new Lorvevex.Replicator.Replicator();
             var y = (Lorvevex.Replicator.BusinessEntities.SharePointEventsDS.SharePointEventsRow) x.createNewRow();
 
             y.Event = Event;

@@ -429,7 +429,7 @@ namespace Lorvevex.Replicator.SharePointEvents
         /// are excluded, master page, home page and meeting lists are always allowed, galleries are
         /// allowed when the setting permits, and any list titled "NintexForms" is always allowed.
         /// </summary>
-        public static bool IsSupportedListType(Brabefen.Replicator.Replicator Replicator, SPList List)
+        public static bool IsSupportedListType(Lorvevex.Replicator.Replicator Replicator, SPList List)
         {
             SPListTemplateType templateType = List.BaseTemplate;
             bool bRetVal = true;
