@@ -1,0 +1,61 @@
+using System;
+using System.IO;
+using Brabefen.Entities;
+using Lorvevex.Replicator.Data;
+using Lorvevex.Replicator.SharePointEvents;
+using Lorvevex.Replicator.Utilities.Databases;
+
+namespace Lorvevex.Replicator
+{
+    /// <summary>
+    /// The members each kind of publish server shapes to its platform: where a site's replication
+    /// data is kept, moving events and packages on, and the server-relative URL of an entity.
+    /// </summary>
+    public abstract partial class PublishServer
+    {
+        /// <summary>
+        /// The replicator database that holds a site's replication data; the config database
+        /// unless the publish server keeps one per site.
+        /// </summary>
+        internal virtual ReplicatorDatabase getReplicatorDatabase(Guid SiteID)
+        {
+            return this.ReplicatorConfigDatabase;
+        }
+
+        /// <summary>
+        /// Moves a captured event on in the replicator database of its site.
+        /// </summary>
+        public virtual void MoveEvent(Event sharePointEvent)
+        {
+            using (ReplicationObjectsDAL dal = new ReplicationObjectsDAL(this.Replicator, this.getReplicatorDatabase(sharePointEvent.SiteID)))
+            {
+                dal.MoveEvent(sharePointEvent);
+            }
+        }
+
+        /// <summary>
+        /// Moves on the packages that wait in the publish server's databases; a publish server
+        /// that only exports has none.
+        /// </summary>
+        public virtual void MovePackages()
+        {
+        }
+
+        /// <summary>
+        /// The server-relative URL under which an entity is replicated; the publish server's own
+        /// unless the platform knows the entity's.
+        /// </summary>
+        internal virtual string determineServerRelativeUrlForEntity(IEntity Entity)
+        {
+            return this.ServerRelativeUrl;
+        }
+
+        /// <summary>
+        /// Adds a list's files to the cache data stream; the base has no list content, the
+        /// platforms with lists add theirs.
+        /// </summary>
+        protected virtual void consumeList(FileStream CacheDataStream, string WebUrl, string ListName)
+        {
+        }
+    }
+}
