@@ -347,7 +347,7 @@ namespace Lorvevex.Replicator
 
                     if (_systemMapFamily == null)
                     {
-                        _systemMapFamily = tempMaps.Add(SYSTEMMAPFAMILYID, SYSTEMMAPFAMILYID, this.ID, Entity, MapFamilyType.SystemMaps);
+                        _systemMapFamily = tempMaps.Add(SYSTEMMAPFAMILYID, SYSTEMMAPFAMILYID, this.ID, Entity, MapFamilyType.System);
                         (_systemMapFamily as ReplicationMapFamily).Hidden = true;
                         _systemMapFamily.Name = SYSTEMMAPFAMILYNAME;
                         _systemMapFamily.Update();
@@ -382,7 +382,7 @@ namespace Lorvevex.Replicator
 
                     if (_adaptiveSystemMapFamily == null)
                     {
-                        _adaptiveSystemMapFamily = tempMaps.Add(ADAPTIVESYSTEMMAPFAMILYID, ADAPTIVESYSTEMMAPFAMILYID, this.ID, Entity, MapFamilyType.SystemMaps);
+                        _adaptiveSystemMapFamily = tempMaps.Add(ADAPTIVESYSTEMMAPFAMILYID, ADAPTIVESYSTEMMAPFAMILYID, this.ID, Entity, MapFamilyType.System);
                         (_adaptiveSystemMapFamily as ReplicationMapFamily).Hidden = true;
                         _adaptiveSystemMapFamily.Name = ADAPTIVESYSTEMMAPFAMILYNAME;
                         _adaptiveSystemMapFamily.Update();
@@ -591,7 +591,7 @@ namespace Lorvevex.Replicator
             get
             {
                 // Returns false whenever the licence lacks the feature, whatever value is stored.
-                if (!this.Replicator.License.IsEnabledFeature(LicenseFeatureType.ExplorerReplicationLayout))
+                if (!this.Replicator.License.IsEnabledFeature(LicenseFeatureType.AllowUserRemapping))
                 {
                     return false;
                 }
@@ -912,8 +912,8 @@ namespace Lorvevex.Replicator
                     GeneralSettings.TraceExecution("PublishServer::CleanUp", "CleanupThrseshold", now.ToString());
                 }
 
-                this.clearCompletedPackages(now, ReplicationDirection.Export, CleanupSize);
-                this.clearCompletedPackages(now, ReplicationDirection.Import, CleanupSize);
+                this.clearCompletedPackages(now, ReplicationDirection.Outbound, CleanupSize);
+                this.clearCompletedPackages(now, ReplicationDirection.Inbound, CleanupSize);
             }
 
             this.ClearCancelledAndDeletedPackages(false, CancelTheshold);

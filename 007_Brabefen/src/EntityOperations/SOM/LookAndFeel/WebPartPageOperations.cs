@@ -8,10 +8,8 @@ using Brabefen.Entities.SOM;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;
 using Brabefen.Replicator.Entities.LookAndFeel;
-using Brabefen.Replicator.Constants;
 
 using Lorvevex.Replicator;
-using Lorvevex.Replicator.Entities;
 using Lorvevex.Replicator.Utilities;
 
 using Microsoft.SharePoint;
@@ -29,7 +27,7 @@ using System.Web;
 
 using FieldTypes = Microsoft.SharePoint.SPFieldType;
 
-using Constants = Lorvevex.Replicator.Entities.Constants;
+using Constants = Brabefen.EntityOperations.SOM.Constants;
 
 namespace Brabefen.EntityOperations.SOM.LookAndFeel {
 
@@ -242,7 +240,7 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel {
                             WebPartConnectionsEntity connectionsEntity = new WebPartConnectionsEntity();
                             connectionsEntity.SetWebPartConnectionCollection(WebPartPageEntity, spDestLimitedWebPartManager.SPWebPartConnections);
 
-                            WebPartConnectionsOperations.Create(OperationHost).FillEntity(connectionsEntity, EntityFillLevel.Full, ContentEntityFillLevel.Content, String.Empty);
+                            WebPartConnectionsOperations.Create(OperationHost).FillEntity(connectionsEntity, (EntityFillLevel.Contents | EntityFillLevel.ChildContainers), ContentEntityFillLevel.Full, String.Empty);
 
                             WebPartPageEntity.WebPartConnections = connectionsEntity;
                         }
@@ -357,7 +355,7 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel {
                         if (isSupportedWebPartControl || processUnsupportedWebParts) {
                             if (!webPart.GetType().ToString().ToUpper().Equals(MICROSOFT_SHAREPOINT_WEBPARTPAGES_ERRORWEBPART_TYPE_NAME.ToUpper())) {
                                 try {
-                                    WebPartOperations.Create(OperationHost).FillEntity(wpRInfo, EntityFillLevel.Full, ContentEntityFillLevel.Content, String.Empty);
+                                    WebPartOperations.Create(OperationHost).FillEntity(wpRInfo, (EntityFillLevel.Contents | EntityFillLevel.ChildContainers), ContentEntityFillLevel.Full, String.Empty);
                                 }
                                 finally {
                                     if (GeneralSettings.TraceInfo) {

@@ -14,6 +14,7 @@ using System.Xml;
 using Brabefen.EntityOperations.SOM.Utilities;
 using Brabefen.EntityOperations.Interfaces;
 using Brabefen.EntityOperations.SOM;
+using ResourceText = Brabefen.Replicator.Utilities.ResourceText;
 
 namespace Lorvevex.Replicator.Utilities
 {
@@ -251,7 +252,7 @@ namespace Lorvevex.Replicator.Utilities
                 // found. Every failure leaves the passed-in Web as the result.
                 if (SourceSiteEntity != null)
                 {
-                    TargetWeb = (ReplicatorWebEntity)ReferencedConnection.FetchEntityByURL(SourceSiteEntity, ServerRelativeLink, LogicalContainerType.Web, false);
+                    TargetWeb = (ReplicatorWebEntity)ReferencedConnection.FetchEntityByURL(SourceSiteEntity, ServerRelativeLink, LogicalContainerType.WebSite, false);
                 }
             }
             catch (Exception ex)

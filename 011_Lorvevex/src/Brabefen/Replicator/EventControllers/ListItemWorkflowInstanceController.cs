@@ -57,14 +57,14 @@ namespace Brabefen.Replicator.EventControllers
 
             ListItemOperations lio = new ListItemOperations();
             lio.OperationHost = EntityOperations.OperationHost;
-            lio.FillEntity(listItem, EntityFillLevel.INFORMATIONAL, ContentEntityFillLevel.FILLSELF);
+            lio.FillEntity(listItem, EntityFillLevel.Ids, ContentEntityFillLevel.None);
 
             // Add events fill the instance down to its workflow definition, while every other
             // event type fills only its content type.
             if ((EventTypesEnum)this.ControllerReplicatorEvent.EventType == EventTypesEnum.ReplicatorAddEvent)
-                EntityOperations.FillEntity(oldWorkflow, EntityFillLevel.CONTENT, ListItemWorkflowInstanceOperations.WorkflowInstanceEntityFillLevel.WorkflowDefinition);
+                EntityOperations.FillEntity(oldWorkflow, EntityFillLevel.Contents, ListItemWorkflowInstanceOperations.WorkflowInstanceEntityFillLevel.WorkflowDefinition);
             else
-                EntityOperations.FillEntity(oldWorkflow, EntityFillLevel.CONTENT, ListItemWorkflowInstanceOperations.WorkflowInstanceEntityFillLevel.WorkflowContentType);
+                EntityOperations.FillEntity(oldWorkflow, EntityFillLevel.Contents, ListItemWorkflowInstanceOperations.WorkflowInstanceEntityFillLevel.WorkflowContentType);
 
             // FindParent and Apply cast this back to ListItemWorkflowInstanceEntity, so it must
             // stay that type.
@@ -170,7 +170,7 @@ namespace Brabefen.Replicator.EventControllers
             {
                 // A missing target item is raised as a minor error whatever
                 // ThrowExceptionIfMissing says.
-                throw new ReplicatorException(ResourceText.GetString("CANT_FIND_TARGET_LIST_ITEM"), ReplicatorException.Level.MINOR);
+                throw new ReplicatorException(ResourceText.GetString("CANT_FIND_TARGET_LIST_ITEM"), ReplicatorException.Level.Warning);
             }
         }
 

@@ -14,7 +14,7 @@ using Brabefen.Replicator;
 using Brabefen.Utilities;
 using System.Reflection;
 using System.Runtime.Serialization;
-using Microsoft.Practices.Unity;
+using Unity;
 using Lorvevex.HOB.Common.DataStore.Helpers;
 using Lorvevex.HOB.Common.DataStore.Interfaces;
 using Lorvevex.Replicator.Data;
@@ -37,7 +37,7 @@ namespace Lorvevex.Replicator.Data
         /// Replicator, whose settings decide whether SqlExceptions are logged, is handed to BaseDAL
         /// along with the database.
         /// </summary>
-        public ReplicationQueueItemsDAL(BusinessLogic.HOB.Replicator Replicator, Database Database) : base(Replicator, Database) { }
+        public ReplicationQueueItemsDAL(Lorvevex.Replicator.Replicator Replicator, Database Database) : base(Replicator, Database) { }
         #endregion
 
         #region Methods..
