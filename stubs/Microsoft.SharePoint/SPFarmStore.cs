@@ -292,6 +292,30 @@ namespace Microsoft.SharePoint
                 f.VersionList.Select(v => new XElement("FileVersion", new XAttribute("Id", v.ID), new XAttribute("Comment", v.CheckInComment ?? ""), new XAttribute("Created", v.Created.Ticks), Convert.ToBase64String(v.Content))));
         }
 
+        internal static void SaveSiteTo(SPSiteStore site, string file) { SaveSite(site).Save(file); }
+
+        /// <summary>Loads a saved site collection under another URL, as a new site collection.</summary>
+        internal static void RestoreSiteFrom(SPWebApplication app, string serverRelativeUrl, string file)
+        {
+            XElement site = XElement.Load(file);
+            string oldPath = S(site, "Url");
+            foreach (XAttribute a in site.DescendantsAndSelf().Attributes().Where(x => x.Name == "Url" || x.Name == "Folder"))
+            {
+                if (a.Parent.Name == "Node") continue;
+                string v = a.Value;
+                if (!v.StartsWith("/")) continue;
+                if (oldPath == "/") a.Value = serverRelativeUrl == "/" ? v : serverRelativeUrl + v;
+                else if (SPUrl.IsUnder(v, oldPath)) a.Value = (serverRelativeUrl == "/" ? "" : serverRelativeUrl) + v.Substring(oldPath.Length);
+                if (a.Value.Length == 0) a.Value = "/";
+            }
+            site.SetAttributeValue("Id", Guid.NewGuid());
+            bool wasLoading = _loading;
+            _loading = true;
+            try { LoadSite(app, site); }
+            finally { _loading = wasLoading; }
+            Changed();
+        }
+
         // ---------------------------------------------------------------- load
 
         private static void Load(SPFarm farm, XElement root)

@@ -114,7 +114,7 @@ namespace Microsoft.SharePoint
         public string SendToLocationName { get; set; }
         public string SendToLocationUrl { get; set; }
         public string EmailAlias { get; set; }
-        public string AlertTemplate { get; set; }
+        public SPAlertTemplate AlertTemplate { get; set; }
         public string DocumentTemplateUrl { get; set; }
 
         /// <summary>The list's definition as CAML.</summary>

@@ -241,6 +241,30 @@ namespace Microsoft.SharePoint.Administration
             return new SPSite(store, store.Url, null);
         }
 
+        /// <summary>Writes the site collection (its webs, lists, items and files) to a file.</summary>
+        public void Backup(string strSiteUrl, string strFilename, bool bOverwrite)
+        {
+            string path = SPUrl.ServerRelative(strSiteUrl);
+            SPSite site = Items.FirstOrDefault(s => SPUrl.Same(s.ServerRelativeUrl, path));
+            if (site == null) throw new System.IO.FileNotFoundException("The site " + strSiteUrl + " could not be found in the Web application.");
+            if (System.IO.File.Exists(strFilename) && !bOverwrite) throw new SPException("The file " + strFilename + " already exists.");
+            SPFarmStore.SaveSiteTo(site.Store, strFilename);
+        }
+
+        /// <summary>Makes a site collection at the URL from a backup file (replacing one that is there when allowed).</summary>
+        public void Restore(string strSiteUrl, string strFilename, bool bOverwrite) { Restore(strSiteUrl, strFilename, bOverwrite, false); }
+
+        public void Restore(string strSiteUrl, string strFilename, bool bOverwrite, bool hostHeaderAsSiteName)
+        {
+            string path = SPUrl.ServerRelative(strSiteUrl);
+            if (Items.Any(s => SPUrl.Same(s.ServerRelativeUrl, path)))
+            {
+                if (!bOverwrite) throw new SPException("Another site already exists at " + strSiteUrl + ".");
+                Delete(strSiteUrl);
+            }
+            SPFarmStore.RestoreSiteFrom(_app, path, strFilename);
+        }
+
         public void Delete(string strSiteUrl)
         {
             string path = SPUrl.ServerRelative(strSiteUrl);
