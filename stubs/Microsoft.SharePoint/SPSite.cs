@@ -85,7 +85,7 @@ namespace Microsoft.SharePoint
         public SPWebApplication WebApplication { get { return Store.WebApplication; } }
         public SPContentDatabase ContentDatabase { get { return Store.WebApplication.ContentDatabases.Cast<SPContentDatabase>().First(); } }
         public SPWeb RootWeb { get { return Store.RootWeb; } }
-        public SPWebCollection AllWebs { get { return new SPWebCollection(Store.AllWebs, null); } }
+        public SPWebCollection AllWebs { get { return new SPWebCollection(Store.AllWebs, null, Store); } }
         public SPFeatureCollection Features { get { return Store.Features; } }
         public SPRecycleBinItemCollection RecycleBin { get { return Store.RecycleBin; } }
         public SPUser Owner { get { return Store.Owner; } set { Store.Owner = value; } }
@@ -125,9 +125,7 @@ namespace Microsoft.SharePoint
             string path = strUrl.StartsWith("/") ? strUrl : SPUrl.Combine(Store.ServerRelativeUrl, strUrl);
             if (strUrl.Contains("://")) path = SPUrl.ServerRelative(strUrl);
             SPWeb web = Store.AllWebs.FirstOrDefault(w => SPUrl.Same(w.ServerRelativeUrl, path));
-            if (web == null)
-                throw new System.IO.FileNotFoundException("There is no Web named \"" + path + "\".");
-            return web.For(this);
+            return web == null ? SPWeb.Missing(Store, path, Guid.Empty) : web.For(this);
         }
 
         public SPWeb OpenWeb(string strUrl, bool requireExactUrl) { return OpenWeb(strUrl); }
@@ -135,9 +133,7 @@ namespace Microsoft.SharePoint
         public SPWeb OpenWeb(Guid gWebId)
         {
             SPWeb web = Store.AllWebs.FirstOrDefault(w => w.ID == gWebId);
-            if (web == null)
-                throw new System.IO.FileNotFoundException("There is no Web with the id " + gWebId + ".");
-            return web.For(this);
+            return web == null ? SPWeb.Missing(Store, Store.ServerRelativeUrl, gWebId) : web.For(this);
         }
 
         public string MakeFullUrl(string strUrl)

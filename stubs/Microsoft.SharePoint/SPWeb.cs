@@ -85,6 +85,17 @@ namespace Microsoft.SharePoint
             WelcomePage = "default.aspx";
         }
 
+        /// <summary>A web that does not exist (what SharePoint hands back for an unknown URL or id): Exists is false.</summary>
+        private SPWeb(SPSiteStore site, string serverRelativeUrl, Guid id)
+        {
+            S = new WebState { Site = site };
+            S.Canonical = this;
+            S.Values["ID"] = id;
+            S.Values["ServerRelativeUrl"] = SPUrl.ServerRelative(serverRelativeUrl);
+        }
+
+        internal static SPWeb Missing(SPSiteStore site, string serverRelativeUrl, Guid id) { return new SPWeb(site, serverRelativeUrl, id); }
+
         /// <summary>This web as seen through a site opened for a user.</summary>
         internal SPWeb For(SPSite openedBy)
         {
@@ -355,12 +366,18 @@ namespace Microsoft.SharePoint
     public class SPWebCollection : SPStubCollection<SPWeb>
     {
         private readonly SPWeb _parent;
+        private readonly SPSiteStore _site;
 
-        internal SPWebCollection(IEnumerable<SPWeb> webs, SPWeb parent)
+        internal SPWebCollection(IEnumerable<SPWeb> webs, SPWeb parent) : this(webs, parent, parent == null ? null : parent.S.Site) { }
+
+        internal SPWebCollection(IEnumerable<SPWeb> webs, SPWeb parent, SPSiteStore site)
         {
             _parent = parent;
+            _site = site;
             if (webs != null) Items.AddRange(webs);
         }
+
+        private SPSiteStore Site { get { return _site; } }
 
         public SPWeb this[string name]
         {
@@ -369,8 +386,7 @@ namespace Microsoft.SharePoint
                 SPWeb web = Items.FirstOrDefault(w => string.Equals(w.Name, name, StringComparison.OrdinalIgnoreCase)
                     || SPUrl.Same(w.ServerRelativeUrl, name)
                     || (_parent == null && SPUrl.Same(w.ServerRelativeUrl.Substring(w.S.Site.ServerRelativeUrl.Length), name)));
-                if (web == null) throw new System.IO.FileNotFoundException("There is no Web named \"" + name + "\".");
-                return web;
+                return web ?? SPWeb.Missing(Site, name.StartsWith("/") ? name : SPUrl.Combine(_parent == null ? Site.ServerRelativeUrl : _parent.ServerRelativeUrl, name), Guid.Empty);
             }
         }
 
@@ -379,8 +395,7 @@ namespace Microsoft.SharePoint
             get
             {
                 SPWeb web = Items.FirstOrDefault(w => w.ID == id);
-                if (web == null) throw new System.IO.FileNotFoundException("There is no Web with the id " + id + ".");
-                return web;
+                return web ?? SPWeb.Missing(Site, Site.ServerRelativeUrl, id);
             }
         }
 
