@@ -88,6 +88,8 @@ namespace Microsoft.SharePoint
             else if (value is DateTime) { t = "t"; v = ((DateTime)value).Ticks.ToString(CultureInfo.InvariantCulture) + ";" + (int)((DateTime)value).Kind; }
             else if (value is Guid) { t = "g"; v = value.ToString(); }
             else if (value is SPContentTypeId) { t = "ct"; v = value.ToString(); }
+            else if (value is byte[]) { t = "bin"; v = Convert.ToBase64String((byte[])value); }
+            else if (value is long) { t = "l"; v = ((long)value).ToString(CultureInfo.InvariantCulture); }
             else { t = "s"; v = Convert.ToString(value, CultureInfo.InvariantCulture); }
             e.Add(new XAttribute("t", t), v);
             return e;
@@ -105,6 +107,8 @@ namespace Microsoft.SharePoint
                 case "t": string[] p = v.Split(';'); return new DateTime(long.Parse(p[0], CultureInfo.InvariantCulture), (DateTimeKind)int.Parse(p[1], CultureInfo.InvariantCulture));
                 case "g": return new Guid(v);
                 case "ct": return new SPContentTypeId(v);
+                case "bin": return Convert.FromBase64String(v);
+                case "l": return long.Parse(v, CultureInfo.InvariantCulture);
                 default: return v;
             }
         }
@@ -118,7 +122,7 @@ namespace Microsoft.SharePoint
                 root.Add(new XElement("FeatureDefinition", new XAttribute("Id", d.Id), new XAttribute("Name", d.DisplayName ?? ""), new XAttribute("Scope", d.Scope), new XAttribute("Hidden", B(d.Hidden))));
             foreach (SPSolution s in farm.Solutions.Items)
                 root.Add(new XElement("Solution", new XAttribute("Id", s.Id), new XAttribute("Name", s.Name), new XAttribute("Deployed", B(s.Deployed))));
-            foreach (DictionaryEntry p in farm.Properties) root.Add(new XElement("Prop", new XAttribute("k", p.Key), Convert.ToString(p.Value, CultureInfo.InvariantCulture)));
+            root.Add(new XElement("Props", farm.Properties.Cast<DictionaryEntry>().Select(p => Value(Convert.ToString(p.Key, CultureInfo.InvariantCulture), p.Value))));
             foreach (SPChange c in SPChangeLog.All)
             {
                 XElement ce = new XElement("Change", new XAttribute("Kind", c.GetType().Name), new XAttribute("Type", c.ChangeType), new XAttribute("Time", c.Time.Ticks),
@@ -137,7 +141,8 @@ namespace Microsoft.SharePoint
                 {
                     XElement a = new XElement("WebApp", new XAttribute("Id", app.Id), new XAttribute("Name", app.Name ?? ""), new XAttribute("Url", app.RootUrl),
                         new XAttribute("Admin", B(app is SPAdministrationWebApplication)),
-                        new XAttribute("Db", app.ContentDatabases.Items.First().Id), Features(app.Features));
+                        new XAttribute("Db", app.ContentDatabases.Items.First().Id), Features(app.Features),
+                        new XElement("Props", app.Properties.Cast<DictionaryEntry>().Select(p => Value(Convert.ToString(p.Key, CultureInfo.InvariantCulture), p.Value))));
                     foreach (SPSite site in app.Sites.Items) a.Add(SaveSite(site.Store));
                     root.Add(a);
                 }
@@ -206,7 +211,7 @@ namespace Microsoft.SharePoint
                 object v;
                 if (st.Values.TryGetValue(k, out v)) e.Add(Value(k, v is uint ? (object)(int)(uint)v : v));
             }
-            foreach (DictionaryEntry p in st.AllProperties) e.Add(new XElement("Prop", new XAttribute("k", p.Key), Convert.ToString(p.Value, CultureInfo.InvariantCulture)));
+            e.Add(new XElement("Props", st.AllProperties.Cast<DictionaryEntry>().Select(p => Value(Convert.ToString(p.Key, CultureInfo.InvariantCulture), p.Value))));
             foreach (DictionaryEntry p in st.Properties) e.Add(new XElement("Bag", new XAttribute("k", p.Key), p.Value ?? ""));
             e.Add(Features(st.Features));
             if (st.RoleDefinitions != null && !web.IsRootWeb || (web.IsRootWeb))
@@ -331,7 +336,7 @@ namespace Microsoft.SharePoint
                 solution.Id = G(s, "Id");
                 if (B(s, "Deployed")) solution.Deploy(DateTime.Now, false, false);
             }
-            foreach (XElement p in root.Elements("Prop")) farm.Properties[S(p, "k")] = p.Value;
+            foreach (XElement p in root.Elements("Props").Elements("V")) farm.Properties[S(p, "k")] = Value(p);
             foreach (XElement a in root.Elements("WebApp"))
             {
                 SPWebApplication app;
@@ -347,6 +352,7 @@ namespace Microsoft.SharePoint
                 app.Id = G(a, "Id");
                 if (a.Attribute("Db") != null) app.ContentDatabases.Items.First().Id = G(a, "Db");
                 LoadFeatures(app.Features, a);
+                foreach (XElement p in a.Elements("Props").Elements("V")) app.Properties[S(p, "k")] = Value(p);
                 foreach (XElement s in a.Elements("Site")) LoadSite(app, s);
             }
             foreach (XElement j in root.Elements("Job"))
@@ -452,7 +458,7 @@ namespace Microsoft.SharePoint
             }
             SPUser author = st.Site.Principals.OfType<SPUser>().FirstOrDefault(u => u.ID == I(e, "Author"));
             if (author != null) st.Author = author;
-            foreach (XElement p in e.Elements("Prop")) st.AllProperties[S(p, "k")] = p.Value;
+            foreach (XElement p in e.Elements("Props").Elements("V")) st.AllProperties[S(p, "k")] = Value(p);
             foreach (XElement p in e.Elements("Bag")) st.Properties[S(p, "k")] = p.Value;
             LoadFeatures(st.Features, e);
             XElement defs = e.Element("RoleDefinitions");
