@@ -115,7 +115,27 @@ namespace Microsoft.SharePoint
             string path = ToServerRelative(web, url);
             SPFolder folder = ResolveFolder(web, SPUrl.Parent(path));
             SPFile file = folder.Exists ? folder.Files.Items.FirstOrDefault(f => string.Equals(f.Name, SPUrl.Leaf(path), StringComparison.OrdinalIgnoreCase)) : null;
-            return file ?? SPFile.Missing(web, path);
+            return file ?? Attachment(web, path) ?? SPFile.Missing(web, path);
+        }
+
+        /// <summary>An item's attachment at its URL (list root/Attachments/item id/name), or null.</summary>
+        private static SPFile Attachment(SPWeb web, string path)
+        {
+            foreach (SPList list in web.Lists.Items)
+            {
+                string prefix = list.RootFolder.ServerRelativeUrl + "/Attachments/";
+                if (!path.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) continue;
+                string[] parts = path.Substring(prefix.Length).Split('/');
+                int id;
+                if (parts.Length != 2 || !int.TryParse(parts[0], out id)) return null;
+                SPListItem item = list.AllItems.FirstOrDefault(i => i.ID == id);
+                byte[] content = item == null ? null : item.Attachments.Open(parts[1]);
+                if (content == null) return null;
+                SPFile file = new SPFile(new SPFolder(web, null, SPUrl.Parent(path), parts[0]), parts[1]);
+                file.Content = content;
+                return file;
+            }
+            return null;
         }
 
         internal static string ToServerRelative(SPWeb web, string url)
