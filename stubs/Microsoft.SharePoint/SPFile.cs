@@ -265,11 +265,11 @@ namespace Microsoft.SharePoint
         public SPUser ModifiedBy { get; internal set; }
         public SPUser CheckedOutBy { get; internal set; }
         public SPUser CheckedOutByUser { get { return CheckedOutBy; } }
-        public DateTime CheckedOutDate { get; private set; }
-        public SPCheckOutStatus CheckOutStatus { get; private set; }
+        public DateTime CheckedOutDate { get; internal set; }
+        public SPCheckOutStatus CheckOutStatus { get; internal set; }
         public string CheckInComment { get; private set; }
-        public SPFileLevel Level { get; private set; } = SPFileLevel.Published;
-        public int UIVersion { get; private set; } = 512;
+        public SPFileLevel Level { get; internal set; } = SPFileLevel.Published;
+        public int UIVersion { get; internal set; } = 512;
         public string UIVersionLabel { get { return (UIVersion / 512) + "." + (UIVersion % 512); } }
         public int MajorVersion { get { return UIVersion / 512; } }
         public int MinorVersion { get { return UIVersion % 512; } }
@@ -317,7 +317,7 @@ namespace Microsoft.SharePoint
             TimeLastModified = DateTime.UtcNow;
             ModifiedBy = Web.CurrentUser;
             if (CustomizedPageStatus == SPCustomizedPageStatus.Uncustomized) CustomizedPageStatus = SPCustomizedPageStatus.Customized;
-            if (Item != null && Item.ID != 0) Item.Save(true, false);
+            if (Item != null && Item.ID != 0) Item.Save(true, keepVersion);
             else SPFarmStore.Changed();
         }
 
@@ -523,7 +523,8 @@ namespace Microsoft.SharePoint
             if (folder.List != null)
             {
                 SPList list = folder.List;
-                if (list.EnableMinorVersions) { }
+                if (list.EnableVersioning && list.EnableMinorVersions) { created.UIVersion = 1; created.Level = SPFileLevel.Draft; }
+                if (list.ForceCheckout) { created.CheckOutStatus = SPFile.SPCheckOutStatus.ShortTerm; created.CheckedOutBy = created.Author; created.CheckedOutDate = DateTime.UtcNow; created.Level = SPFileLevel.Checkout; }
                 SPListItem item = new SPListItem(list, folder, SPFileSystemObjectType.File);
                 item.File = created;
                 created.Item = item;

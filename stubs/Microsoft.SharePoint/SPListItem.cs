@@ -237,7 +237,8 @@ namespace Microsoft.SharePoint
                 if (!Values.ContainsKey("Modified") || touch) Values["Modified"] = DateTime.Now;
                 if (!Values.ContainsKey("Editor") || touch) Values["Editor"] = UserValue(Web.CurrentUser);
             }
-            if (isNew || (newVersion && ParentList.EnableVersioning) || VersionList.Count == 0)
+            if (isNew || (newVersion && ParentList.EnableVersioning) || VersionList.Count == 0
+                || (File != null && VersionList[VersionList.Count - 1].VersionId != File.UIVersion))
                 AddVersion();
             else if (VersionList.Count > 0)
                 VersionList[VersionList.Count - 1].Snapshot(this);
@@ -247,8 +248,18 @@ namespace Microsoft.SharePoint
             SPEventReceiverRegistry.Raise(ParentList, this, isNew ? SPEventReceiverType.ItemAdded : SPEventReceiverType.ItemUpdated);
         }
 
+        /// <summary>Keeps the item's values as a new version (a file's item takes its file's version number).</summary>
         internal void AddVersion()
         {
+            if (File != null)
+            {
+                SPListItemVersion same = VersionList.FirstOrDefault(x => x.VersionId == File.UIVersion);
+                if (same != null) { same.Snapshot(this); return; }
+                SPListItemVersion fileVersion = new SPListItemVersion(this, File.UIVersion);
+                fileVersion.Snapshot(this);
+                VersionList.Add(fileVersion);
+                return;
+            }
             int major = 1, minor = 0;
             if (VersionList.Count > 0)
             {
