@@ -92,6 +92,7 @@ namespace Microsoft.SharePoint.Administration
                         _local = new SPFarm();
                         _local.Init();
                         SPFarmStore.Load(_local);
+                        _local.Provision();
                     }
                     return _local;
                 }
@@ -107,6 +108,24 @@ namespace Microsoft.SharePoint.Administration
             Services.Add(TimerService);
             SPDatabaseServiceInstance db = new SPDatabaseServiceInstance(SPStubSettings.Get("DatabaseServer", "127.0.0.1"));
             ConfigDatabase = new SPConfigDatabase(SPStubSettings.Get("ConfigDatabaseName", "SharePoint_Config"), db);
+        }
+
+        /// <summary>
+        /// Makes the web applications that the "SPStub.WebApplications" setting lists (URLs separated by ';'), each with a
+        /// root site collection owned by the "SPStub.FarmAdmin" account, where the farm doesn't hold them yet.
+        /// </summary>
+        public override void Provision()
+        {
+            string urls = SPStubSettings.Get("WebApplications", null);
+            if (string.IsNullOrEmpty(urls)) return;
+            foreach (string url in urls.Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                Uri uri = new Uri(url.Trim());
+                if (SPWebApplication.Lookup(uri) != null) continue;
+                SPWebApplication app = new SPWebApplicationBuilder(this) { DefaultZoneUri = uri, ServerComment = "SharePoint - " + uri.Port }.Create();
+                string admin = SPStubSettings.Get("FarmAdmin", Environment.UserDomainName + "\\" + Environment.UserName);
+                app.Sites.Add("/", "Home", "", 1033, "STS#0", admin, admin, "");
+            }
         }
 
         public Version BuildVersion { get; private set; }
