@@ -958,7 +958,7 @@ namespace Brabefen.EntityOperations.SOM
         /// Lists[ListName] throws for a title that is not on the target; the catch then returns the
         /// URL unchanged.
         /// </summary>
-        public static String RemapURLForListRemappingInbound(ReplicatorWebEntity Web, String URL)
+        public static String RemapURLForListRemappingInbound(this ReplicatorWebEntity Web, String URL)
 		{
             String RemappedURL = URL;
 

@@ -426,7 +426,7 @@ namespace Brabefen.EntityOperations.SOM
 				// deleted group; any failure is rethrown as a ReplicatorException that keeps only
 				// the message.
 				rootWeb.GetSPWeb().SiteGroups.Remove(groupEntity.EntityName);
-				groupEntity.SetSPGroup(siteEntity, null);
+				groupEntity.SetSPGroup(siteEntity, (SPGroup)null);
 			}
 			catch (Exception exc)
 			{

@@ -275,6 +275,15 @@ namespace Brabefen.EntityOperations.SOM
         /// added to SharePoint.  Since SOM lock's first and then adds, it must check to see if the list item
         /// is added to SPListItem and then lock accordingly
         /// </summary>
+        /// <summary>
+        /// Locks the item under the event so that the change being made is ignored when it comes
+        /// back as an event; the lock is not force-added.
+        /// </summary>
+        public void lockEntity(int EventId, IEntity TargetEntity)
+        {
+            lockEntity(EventId, TargetEntity, true, false);
+        }
+
         public void lockEntity(int EventId, IEntity TargetEntity, bool IgnoreEvent, bool ForceAdded )
         {
             if( TargetEntity != null )
@@ -346,7 +355,7 @@ namespace Brabefen.EntityOperations.SOM
                 // not present there, the add is rejected with a warning.
                 lNewEntity.MeetingInstance = (ReplicatorListItemEntity)FindEntity(ParentEntity, lNewEntity.MeetingInstance, lNewEntity.MeetingInstance);
 
-                if( lNewEntity.MeetingInstance.GetSPListItem() == null )
+                if( ((ReplicatorListItemEntity)lNewEntity.MeetingInstance).GetSPListItem() == null )
                     throw new ReplicatorException( ResourceText.GetString( "MEETING_INSTANCE_MISSING" ), ReplicatorException.Level.Warning );
             }
 
@@ -378,13 +387,13 @@ namespace Brabefen.EntityOperations.SOM
                         if( lNewEntity.AuthorEntity == null )
                         {
                             lNewEntity.AuthorEntity = new ReplicatorUserEntity();
-                            lNewEntity.AuthorEntity.SetSPUser( lWebEntity.ParentSite, lWebEntity.ParentSite.GetSPSite().Owner );
+                            ((ReplicatorUserEntity)lNewEntity.AuthorEntity).SetSPUser( lWebEntity.ParentSite, lWebEntity.ParentSite.GetSPSite().Owner );
                         }
 
                         if( lNewEntity.EditorEntity == null )
                         {
                             lNewEntity.EditorEntity = new ReplicatorUserEntity();
-                            lNewEntity.EditorEntity.SetSPUser( lWebEntity.ParentSite, lWebEntity.ParentSite.GetSPSite().Owner );
+                            ((ReplicatorUserEntity)lNewEntity.EditorEntity).SetSPUser( lWebEntity.ParentSite, lWebEntity.ParentSite.GetSPSite().Owner );
                         }
                     }
                     checkForItemsFromAppPoolUser( lListEntity );

@@ -314,7 +314,7 @@ namespace Brabefen.EntityOperations.SOM
                                     // For meeting items only an item in the same meeting instance
                                     // counts. A missing or non-int InstanceID is swallowed and
                                     // leaves this item unmatched.
-                                    int instanceIDSource = (int)OldListItemEntity.MeetingInstance.GetSPListItem()["InstanceID"];
+                                    int instanceIDSource = (int)((ReplicatorListItemEntity)OldListItemEntity.MeetingInstance).GetSPListItem()["InstanceID"];
                                     int instanceIDDest = (int)spItem["InstanceID"];
                                     if (instanceIDSource == instanceIDDest)
                                     {
@@ -1003,7 +1003,7 @@ namespace Brabefen.EntityOperations.SOM
                 {
                     try
                     {
-                        ((SPListItem)ListItem.GetSPListItem())["InstanceID"] = (int)NewListItemEntity.MeetingInstance.GetSPListItem()["InstanceID"];
+                        ((SPListItem)ListItem.GetSPListItem())["InstanceID"] = (int)((ReplicatorListItemEntity)NewListItemEntity.MeetingInstance).GetSPListItem()["InstanceID"];
                     }
                     catch
                     {

@@ -127,8 +127,8 @@ namespace Brabefen.EntityOperations.SOM
             int nextAvailableId = -1;
             // lock the attributes we first set
 
-            lockEntity((int)Replicator.Events.ReplicatorEvent.Lock.IsNotSet, newItem);
-            lockEntity((int)Replicator.Events.ReplicatorEvent.Lock.HasBeenUpdated, newItem);
+            lockEntity((int)EventIds.ListItemEvents.ListItemAdd, newItem);
+            lockEntity((int)EventIds.ListItemEvents.ListItemUpdate, newItem);
             
             object tempBool = null;
             // The MaintainItemIds setting can switch off keeping source IDs. The "true" passed in
@@ -223,8 +223,8 @@ namespace Brabefen.EntityOperations.SOM
                 }
             }
 
-            lockEntity((int)Replicator.Events.ReplicatorEvent.Lock.IsNotSet, newItem);
-            lockEntity((int)Replicator.Events.ReplicatorEvent.Lock.HasBeenUpdated, newItem);
+            lockEntity((int)EventIds.ListItemEvents.ListItemAdd, newItem);
+            lockEntity((int)EventIds.ListItemEvents.ListItemUpdate, newItem);
 
             // Fields are copied only for new items, and never for folders. The ID is set first
             // because the Update call on the next line persists the item.
@@ -235,8 +235,8 @@ namespace Brabefen.EntityOperations.SOM
 
                 newItem.Update();
                 // lock the attributes we first set
-                lockEntity((int)Replicator.Events.ReplicatorEvent.Lock.IsNotSet, newItem);
-                lockEntity((int)Replicator.Events.ReplicatorEvent.Lock.HasBeenUpdated, newItem);
+                lockEntity((int)EventIds.ListItemEvents.ListItemAdd, newItem);
+                lockEntity((int)EventIds.ListItemEvents.ListItemUpdate, newItem);
             }
 
 
@@ -259,14 +259,14 @@ namespace Brabefen.EntityOperations.SOM
                     // we have to lock it or else our delete event will delete the file
                     if ((newItem.Type == ListItemEntityType.ListItem) || (newItem.Type == ListItemEntityType.File))
                     {
-                        lockEntity((int)Replicator.Events.ReplicatorEvent.Lock.HasBeenDeleted, newItem);
+                        lockEntity((int)EventIds.ListItemEvents.ListItemDelete, newItem);
                     }
                     else
                     {
-                        lockEntity((int)Replicator.Events.ReplicatorEvent.Lock.AllExceptNotModified, newItem);
+                        lockEntity((int)EventIds.ListItemEvents.FolderDelete, newItem);
                         if (WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.WSS30)
                         {
-                            lockEntity((int)Replicator.Events.ReplicatorEvent.Lock.HasBeenDeleted, newItem);
+                            lockEntity((int)EventIds.ListItemEvents.ListItemDelete, newItem);
                         }
                     }
 
@@ -275,8 +275,8 @@ namespace Brabefen.EntityOperations.SOM
                     // own delete handler from acting on this delete.
                     newItem.GetSPListItem().Delete();
                     newItem = addListItem(Folder, List, NewListItemEntity, ObjectType, Title);
-                    lockEntity((int)Replicator.Events.ReplicatorEvent.Lock.IsNotSet, newItem);
-                    lockEntity((int)Replicator.Events.ReplicatorEvent.Lock.HasBeenUpdated, newItem);
+                    lockEntity((int)EventIds.ListItemEvents.ListItemAdd, newItem);
+                    lockEntity((int)EventIds.ListItemEvents.ListItemUpdate, newItem);
                     newItem.Update();
                     if (GeneralSettings.TraceInfo)
                         GeneralSettings.TraceExecution("ListItemEvent::CreateListItem", "WHILE buildUpListItemIds", "newItem.ID=" + newItem.Id.ToString());

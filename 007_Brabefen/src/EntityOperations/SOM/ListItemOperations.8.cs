@@ -454,7 +454,7 @@ namespace Brabefen.EntityOperations.SOM
                 foreach (SPObjects.Workflow.SPWorkflow workflow in ExistingListItem.Workflows)
                 {
                     // workflow.ParentAssociation.BaseTemplate was null..
-                    if (workflow.ParentAssociation.BaseTemplate != null && workflow.ParentAssociation.BaseTemplate.Id == new Guid(APPROVAL_WF) && workflow.InternalState == SPObjects.Workflow.SPWorkflowState.Running && NewListItem.ModerationStatus == SPObjects.SPModerationStatusType.Approved)
+                    if (workflow.ParentAssociation.BaseTemplate != null && workflow.ParentAssociation.BaseTemplate.Id == new Guid(APPROVAL_WF) && workflow.InternalState == SPObjects.Workflow.SPWorkflowState.Running && (SPObjects.SPModerationStatusType)NewListItem.ModerationStatus == SPObjects.SPModerationStatusType.Approved)
                     {
                         if (GeneralSettings.TraceInfo)
                             GeneralSettings.TraceExecution("Apply Event", "Skipping List Item because the document is already approved.");

@@ -14,7 +14,7 @@ using Lorvevex.Replicator.Utilities;
 
 namespace Brabefen.EntityOperations.SOM
 {
-    public class ListItemOperations : OperationBase
+    public partial class ListItemOperations : OperationBase
     {
         #region Internal Fields
 

@@ -98,7 +98,7 @@ namespace Brabefen.EntityOperations.SOM
                     try
                     {
                         object PageUpdateSetting = null;
-                        if ((OperationHost.TestSetting("Lorvevex.Replicator.EventHandlers.ListItemEvent", Constants.SiteSettingsUpdateEventSettings.IncludeWebParts.ToString(), out PageUpdateSetting) && ((string)PageUpdateSetting).ToUpper() == "FALSE"))
+                        if ((OperationHost.TestSetting(false, "Lorvevex.Replicator.EventHandlers.ListItemEvent", Constants.SiteSettingsUpdateEventSettings.IncludeWebParts.ToString(), out PageUpdateSetting) && ((string)PageUpdateSetting).ToUpper() == "FALSE"))
                         {
                             getWebparts = false;
                         }
@@ -182,8 +182,8 @@ namespace Brabefen.EntityOperations.SOM
                     object SettingVar;
                     // Both settings are read into the same variable and the values are not used
                     // afterwards in this method.
-                    OperationHost.TestSetting("Lorvevex.PresentationPublisher.EventHandlers.WebPartPageUpdateEvent", Constants.WebPartEventSettings.ProcessUnSupportedWebParts.ToString(), out SettingVar);
-                    OperationHost.TestSetting("Lorvevex.PresentationPublisher.EventHandlers.WebPartPageUpdateEvent", Constants.WebPartEventSettings.TreatUnSupportedAsErrors.ToString(), out SettingVar);
+                    OperationHost.TestSetting(false, "Lorvevex.PresentationPublisher.EventHandlers.WebPartPageUpdateEvent", Constants.WebPartEventSettings.ProcessUnSupportedWebParts.ToString(), out SettingVar);
+                    OperationHost.TestSetting(false, "Lorvevex.PresentationPublisher.EventHandlers.WebPartPageUpdateEvent", Constants.WebPartEventSettings.TreatUnSupportedAsErrors.ToString(), out SettingVar);
 
                     //check out file if required
                     bool OldFileWasCheckedOut = false;

@@ -10,7 +10,7 @@ namespace Brabefen.EntityOperations.SOM
     /// Base class for recycle bin restores. Conflicts are never reported, and lock and cascade do
     /// nothing unless a subclass overrides them.
     /// </summary>
-    public class RecycleBinItemOperations : OperationBase
+    public abstract class RecycleBinItemOperations : OperationBase
     {
         public RecycleBinItemOperations()
         {
@@ -85,6 +85,19 @@ namespace Brabefen.EntityOperations.SOM
 
         public override void CascadeEntity(int EventId, IEntity OldEntity, IEntity NewEntity, IEntity TargetEntity, bool ForceAdd, string QueueSetName, Guid ClassificationId)
         {
+        }
+
+        // An item in the recycle bin is only restored (UpdateEntity); it is never created or
+        // deleted through these operations.
+
+        public override IEntity CreateEntity(IEntity OldEntity, IEntity NewEntity, IEntity ParentEntity)
+        {
+            throw new NotSupportedException("Recycle bin items are restored, not created.");
+        }
+
+        public override void DeleteEntity(IEntity OldEntity, IEntity TargetEntity)
+        {
+            throw new NotSupportedException("Recycle bin items are restored, not deleted.");
         }
     }
 }

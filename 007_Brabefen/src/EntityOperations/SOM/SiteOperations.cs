@@ -12,7 +12,6 @@ using System.DirectoryServices;
 using System.Reflection;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using Diagnostic = Lorvevex.Replicator.Diagnostics;
 using Utility = Lorvevex.Replicator.Utilities;
 
 using Brabefen.Entities;

@@ -12,12 +12,26 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
 	/// Shared base for the look-and-feel operations. It never reports a conflict, and it locks the
 	/// target web and its master page galleries.
 	/// </summary>
-	public class SiteSettingsOperations : OperationBase
+	public abstract class SiteSettingsOperations : OperationBase
 	{
 		public SiteSettingsOperations() { }
 
 		public SiteSettingsOperations(IEntityOperationHost OperationHost) : base(OperationHost)
 		{
+		}
+
+		/// <summary>
+		/// A web's look-and-feel settings are only updated on the web; they are not created or
+		/// deleted apart from it.
+		/// </summary>
+		public override IEntity CreateEntity(IEntity OldEntity, IEntity NewEntity, IEntity ParentEntity)
+		{
+			throw new NotSupportedException("Site settings are updated on their web, not created.");
+		}
+
+		public override void DeleteEntity(IEntity OldEntity, IEntity TargetEntity)
+		{
+			throw new NotSupportedException("Site settings are updated on their web, not deleted.");
 		}
 
 		/// <summary>

@@ -64,7 +64,7 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
       WebPartPageEntity webPartPageEntity = ( WebPartPageEntity ) connectionsEntity.ParentEntity ;
 
       SPFile webPartPageFile = webPartPageEntity.GetWebPartPageFile ( ) ;
-      SPWeb webPartPageParentWeb = webPartPageEntity.ParentWeb ;
+      SPWeb webPartPageParentWeb = webPartPageEntity.ParentWeb.GetSPWeb ( ) ;
 
       if ( TestFillContents ( FillLevel ) )
       {
@@ -372,6 +372,30 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
     {
       // Connection sets never report a conflict, so updates are always applied.
       return false ;
+    }
+
+    // The connections of a page are read and rewritten as part of the web part page's own update
+    // (WebPartPageOperations), which also locks and queues the page; they are never created,
+    // deleted, locked or cascaded on their own.
+
+    public override IEntity CreateEntity ( IEntity OldEntity , IEntity NewEntity , IEntity ParentEntity )
+    {
+      throw new NotSupportedException ( "Web part connections are written by updating their page." ) ;
+    }
+
+    public override void DeleteEntity ( IEntity OldEntity , IEntity TargetEntity )
+    {
+      throw new NotSupportedException ( "Web part connections are removed by updating their page." ) ;
+    }
+
+    public override void LockEntity ( int EventId , IEntity ParentEntity , IEntity OldEntity , IEntity NewEntity , IEntity TargetEntity , bool IgnoreEvent , bool ForceAdded )
+    {
+      throw new NotSupportedException ( "Web part connections are locked with their page." ) ;
+    }
+
+    public override void CascadeEntity ( int EventId , IEntity OldEntity , IEntity NewEntity , IEntity TargetEntity , bool ForceAdd , string QueueSetName , Guid ClassificationId )
+    {
+      throw new NotSupportedException ( "Web part connections are queued with their page." ) ;
     }
 
     #endregion

@@ -1389,7 +1389,7 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel {
 
                 // Locks the page update event, keyed by the web's ID and the page file name. The
                 // list item events below are keyed by list ID and editor instead.
-                OperationHost.LockEntity((ulong)ListEvents.WebPartPageUpdate, RepWeb.GetSPWeb().ID, pageName, IgnoreEvent, ForceAdded);
+                OperationHost.LockEntity((int)EventIds.LookAndFeelEvents.WebPartPageUpdate, RepWeb.GetSPWeb().ID, pageName, IgnoreEvent, ForceAdded);
 
                 try {
                     SPFile spPageFile = TargetEntityWebPageEntity.GetWebPartPageFile();
@@ -1409,10 +1409,10 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel {
 
                         Guid spPageListGuid = spPageFile.Item.ParentList.ID;
 
-                        OperationHost.LockEntity((ulong)ListEvents.ListItemAdded, spPageListGuid, editorLoginName, IgnoreEvent, ForceAdded);
-                        OperationHost.LockEntity((ulong)ListEvents.ListItemUpdated, spPageListGuid, editorLoginName, IgnoreEvent, ForceAdded);
-                        OperationHost.LockEntity((ulong)ListEvents.ListItemCheckOut, spPageListGuid, editorLoginName, IgnoreEvent, ForceAdded);
-                        OperationHost.LockEntity((ulong)ListEvents.ListItemCheckIn, spPageListGuid, editorLoginName, IgnoreEvent, ForceAdded);
+                        OperationHost.LockEntity((int)EventIds.ListItemEvents.ListItemAdd, spPageListGuid, editorLoginName, IgnoreEvent, ForceAdded);
+                        OperationHost.LockEntity((int)EventIds.ListItemEvents.ListItemUpdate, spPageListGuid, editorLoginName, IgnoreEvent, ForceAdded);
+                        OperationHost.LockEntity((int)EventIds.ListItemEvents.ListItemCheckout, spPageListGuid, editorLoginName, IgnoreEvent, ForceAdded);
+                        OperationHost.LockEntity((int)EventIds.ListItemEvents.ListItemCheckin, spPageListGuid, editorLoginName, IgnoreEvent, ForceAdded);
                     }
                 }
                 catch {
@@ -1444,6 +1444,18 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel {
             bool forceAdded = false;
 
             return forceAdded;
+        }
+
+        /// <summary>
+        /// A web part page comes and goes with its file (list item or web file operations); this
+        /// operation only reads and updates the web parts on it.
+        /// </summary>
+        public override IEntity CreateEntity(IEntity OldEntity, IEntity NewEntity, IEntity ParentEntity) {
+            throw new NotSupportedException("Web part pages are created with their file.");
+        }
+
+        public override void DeleteEntity(IEntity OldEntity, IEntity TargetEntity) {
+            throw new NotSupportedException("Web part pages are deleted with their file.");
         }
 
         #endregion

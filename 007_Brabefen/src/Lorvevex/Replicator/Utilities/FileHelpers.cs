@@ -646,7 +646,7 @@ namespace Lorvevex.Replicator.Utilities
                             UserCheckout = WSSVersionHelper.GetPropertyValue<SPUser>(SPFile, "CheckedOutByUser");
                         }
                         (Entity as ReplicatorListItemEntity).CheckOutUser = new ReplicatorUserEntity();
-                        (Entity as ReplicatorListItemEntity).CheckOutUser.SetSPUser(SiteEntity, UserCheckout);
+                        ((ReplicatorUserEntity)(Entity as ReplicatorListItemEntity).CheckOutUser).SetSPUser(SiteEntity, UserCheckout);
                     }
                     catch (SPException) { }
                 }

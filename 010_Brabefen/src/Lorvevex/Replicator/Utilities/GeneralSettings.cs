@@ -394,6 +394,18 @@ namespace Lorvevex.Replicator.Utilities
             TraceExecution(Location, Action, Details, string.Empty);
         }
 
+        /// <summary>
+        /// The first value is the action; the others are written, comma-separated, as the details.
+        /// </summary>
+        public static void TraceExecution(string Location, object[] Values)
+        {
+            string action = (Values != null && Values.Length > 0) ? Convert.ToString(Values[0]) : string.Empty;
+            string details = string.Empty;
+            for (int i = 1; Values != null && i < Values.Length; i++)
+                details += (i > 1 ? ", " : string.Empty) + Convert.ToString(Values[i]);
+            TraceExecution(Location, action, details);
+        }
+
         public static void TraceExecution(string Location, string Action, object ItemID)
         {
             TraceExecution(Location, Action, string.Empty, ItemID);
