@@ -1692,7 +1692,7 @@ namespace Brabefen.EntityOperations.SOM
             catch { }
         }
 
-        private ReplicatorUserEntity getWorkflowApprover(ReplicatorSiteEntity Site,
+        internal ReplicatorUserEntity getWorkflowApprover(ReplicatorSiteEntity Site,
                                      string historySchema,
                                      string historyListId,
                                      string itemId,
@@ -1769,7 +1769,7 @@ namespace Brabefen.EntityOperations.SOM
             return returnValue;
         }
 
-        private void updateWorkflowHistoryFlag(ReplicatorSiteEntity  Site,
+        internal void updateWorkflowHistoryFlag(ReplicatorSiteEntity  Site,
                                                string historySchema,
                                                string historyListId,
                                                string itemId,
@@ -1913,7 +1913,7 @@ namespace Brabefen.EntityOperations.SOM
                 connection.UpdateWorkflowHistoryFlag(sqlForwfHistory);
         }
 
-        private void updateWorkflowHistory(ListItemWorkflowInstanceEntity Entity,
+        internal void updateWorkflowHistory(ListItemWorkflowInstanceEntity Entity,
 
                                            ReplicatorSiteEntity Site,
                                            string historySchema,
