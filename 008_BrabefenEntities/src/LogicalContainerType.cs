@@ -48,5 +48,6 @@ namespace Brabefen.Entities
         /// Represents a document library
         /// </summary>
         DocumentLibrary = 128,
+        ManagedPath = 256,
     }
 }

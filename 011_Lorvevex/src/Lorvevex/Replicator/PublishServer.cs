@@ -127,7 +127,7 @@ namespace Lorvevex.Replicator
             string type = row.TypeName;
 			if( string.IsNullOrEmpty(type) )
 			{
-				if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.SharePoint2007)
+				if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.WSS30)
 				{
 					type = PUBLISHSERVER_WSS30_TYPE_NAME;
 				}
@@ -140,7 +140,7 @@ namespace Lorvevex.Replicator
 			string assembly = row.AssemblyName;
 			if(string.IsNullOrEmpty(assembly))
 			{
-				if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.SharePoint2007)
+				if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.WSS30)
 				{
 					assembly = PUBLISHSERVER_WSS30_ASSEMBLY_NAME;
 				}
@@ -476,13 +476,13 @@ namespace Lorvevex.Replicator
 			//the source passphrase was not supplied for a target which requires a passphrase.
 			if (string.IsNullOrEmpty(decSrcPassPhrase) && !string.IsNullOrEmpty(PassPhrase))
 			{
-				throw new ReplicatorException(ResourceText.GetString("CFGCONN_TARGET_REP_PASSPHRASE_REQUIRED"), ReplicatorException.ErrorNumber.AuthenticationError);
+				throw new ReplicatorException(ResourceText.GetString("CFGCONN_TARGET_REP_PASSPHRASE_REQUIRED"), ReplicatorException.ErrorNumber.PassPhraseError);
 			}
 
 			//The source and target passphrase do not match.
 			if (!decSrcPassPhrase.Equals(PassPhrase))
 			{
-				throw new ReplicatorException(ResourceText.GetString("CFGCONN_TARGET_REP_PASSPHRASE_MISMATCH"), ReplicatorException.ErrorNumber.AuthenticationError);
+				throw new ReplicatorException(ResourceText.GetString("CFGCONN_TARGET_REP_PASSPHRASE_MISMATCH"), ReplicatorException.ErrorNumber.PassPhraseError);
 			}
 		}
 		#endregion
@@ -1104,7 +1104,7 @@ namespace Lorvevex.Replicator
 				// the SharePoint version default, which marks the row changed.
 				if( string.IsNullOrEmpty(Row.TypeName))
 				{
-					if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.SharePoint2007)
+					if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.WSS30)
 					{
 						Row.TypeName = PUBLISHSERVER_WSS30_TYPE_NAME;
 					}
@@ -1127,7 +1127,7 @@ namespace Lorvevex.Replicator
 			{
 				if( string.IsNullOrEmpty(Row.AssemblyName))
 				{
-					if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.SharePoint2007)
+					if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.WSS30)
 					{
 						Row.AssemblyName = PUBLISHSERVER_WSS30_ASSEMBLY_NAME;
 					}
@@ -1293,7 +1293,7 @@ namespace Lorvevex.Replicator
 					_entity.RepositoryId = string.Empty; 
 					_entity.EntityId = ID;
 					_entity.EntityName = Name;
-					_entity.FillLevel = Brabefen.Entities.EntityFillLevel.Details; 
+					_entity.FillLevel = Brabefen.Entities.EntityFillLevel.Ids; 
 					_entity.PlatformEntity = this;
 					_entity.Url = "/";
 				}	

@@ -598,7 +598,7 @@ namespace Lorvevex.Replicator
                         {
                             ReplicatorException.LogException("PublishServer"
                                 , ResourceText.GetString("ERR_QUEUEINGTIMERJOB", new string[] { "Deploy " + SolutionIds.siteSolution, webApps[0].Name })
-                                , ReplicatorException.Level.Debug
+                                , ReplicatorException.Level.Information
                                 , true);
 
                             // Deploys to webApps, which postUpdate fills with this web application
@@ -712,7 +712,7 @@ namespace Lorvevex.Replicator
 
                     // Hooks are extended only for enabled servers, only when the caller asks, and
                     // only with the AutomationSynchronization license feature.
-                    if (this.Enabled && UpgradeHooks && this.Replicator.License.IsEnabledFeature(LicenseFeatureType.AutomationSynchronization))
+                    if (this.Enabled && UpgradeHooks && this.Replicator.License.IsEnabledFeature(LicenseFeatureType.AllowDatabaseHooksMode))
                     {
                         extendContentDB(ForceUpgradeHooks, WSSContentDatabase, replicatorDB);
                     }
@@ -853,7 +853,7 @@ namespace Lorvevex.Replicator
 
                 ReplicatorException.LogException("AddVirtualDirectories",
                     ResourceText.GetString("ERR_QUEUEINGTIMERJOB", new string[] { jobName, this.SPWebApplication.Id.ToString() }),
-                    ReplicatorException.Level.Debug,
+                    ReplicatorException.Level.Information,
                     true);
 
 
@@ -933,7 +933,7 @@ namespace Lorvevex.Replicator
 
             ReplicatorException.LogException("RemoveVirtualDirectories",
                 ResourceText.GetString("ERR_QUEUEINGTIMERJOB", new string[] { jobName, this.SPWebApplication.Id.ToString() }),
-                 ReplicatorException.Level.Debug,
+                 ReplicatorException.Level.Information,
                 true);
 
             RemoveVirtualDirectoriesTimerJob t = new RemoveVirtualDirectoriesTimerJob(
@@ -1099,7 +1099,7 @@ namespace Lorvevex.Replicator
 
             // Extending also needs the AutomationSynchronization license. Otherwise the database
             // is returned without hooks.
-            if (ExtendContentDatabase == true && this.Replicator.License.IsEnabledFeature(LicenseFeatureType.AutomationSynchronization))
+            if (ExtendContentDatabase == true && this.Replicator.License.IsEnabledFeature(LicenseFeatureType.AllowDatabaseHooksMode))
             {
                 // Update the current database (from InstallToAllWSSDBs).
                 extendContentDB(ForceExtend, ReplicatorDB.ContentDatabase, ReplicatorDB);
@@ -1457,7 +1457,7 @@ namespace Lorvevex.Replicator
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
                 
-                ReplicatorWebEntity web = (ReplicatorWebEntity)Connection.FetchEntityByURL(null, WebURL, LogicalContainerType.Web, false);
+                ReplicatorWebEntity web = (ReplicatorWebEntity)Connection.FetchEntityByURL(null, WebURL, LogicalContainerType.WebSite, false);
 
                 if (web != null)
                 {

@@ -122,7 +122,7 @@ namespace Lorvevex.Replicator
 
         public LogicalContainerType Scope
         {
-            get { return LogicalContainerType.Web; }
+            get { return LogicalContainerType.WebSite; }
         }
 
 		private Web.UIVersions? _maxUIVersion = null;
@@ -419,7 +419,7 @@ namespace Lorvevex.Replicator
         {
             // Outside SharePoint 2007, when the recycle bin is enabled, Recycle is looked up at
             // run time. If it is not found, the web is deleted outright.
-            if (WSSVersionHelper.GetMajorVersion != WSSVersionHelper.SharePointVersion.SharePoint2007)
+            if (WSSVersionHelper.GetMajorVersion != WSSVersionHelper.SharePointVersion.WSS30)
             {
                 if (SPWeb.Site.WebApplication.RecycleBinEnabled)
                 {

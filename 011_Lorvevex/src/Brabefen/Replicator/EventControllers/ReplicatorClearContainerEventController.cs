@@ -45,13 +45,13 @@ namespace Brabefen.Replicator.EventControllers
 				{
 					description = this.ControllerEvent.OldEntity.EntityName;
 				}
-				this.ControllerEvent.MarkError(markErrorMessage, true, ReplicationDirection.Source);
+				this.ControllerEvent.MarkError(markErrorMessage, true, ReplicationDirection.Outbound);
 			}
 			// A fill from the source is skipped when a storage file supplied the entity. Only the
 			// event description is regenerated in that case.
 			if ((this.ControllerEvent.OldEntity != null) && !storageFileWasDetected)
 			{
-				this.EntityOperations.FillEntity(this.ControllerEvent.OldEntity, Brabefen.Entities.EntityFillLevel.FillBaseProperties, 
+				this.EntityOperations.FillEntity(this.ControllerEvent.OldEntity, Brabefen.Entities.EntityFillLevel.Ids, 
 												 Brabefen.Entities.ContentEntityFillLevel.None, string.Empty);
 			}
 			else if (this.ControllerEvent.OldEntity != null)

@@ -64,7 +64,7 @@ namespace Brabefen.Replicator.KPI
 
             // The link is only rewritten when the base check did not pass; a passing result keeps
             // whatever link the base set.
-            if (kpiresult.Status != Brabefen.KPI.KPIStatus.PASS)
+            if (kpiresult.Status != Brabefen.KPI.KPIStatus.Pass)
             {
                 // The result type exposes no setter for its information link, so the private field
                 // is written by reflection. If the field is renamed or absent, GetField returns
@@ -77,7 +77,7 @@ namespace Brabefen.Replicator.KPI
                     string aboutPageUrl = null;
                     // Any version other than SharePoint12 uses the WSS40 About page; only
                     // SharePoint12 uses the WSS30 page.
-                    if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion != Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.SharePoint12)
+                    if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion != Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.WSS30)
                     {
                         // The response URI of the default zone ends in a slash, which is why the
                         // relative path is appended without one.
