@@ -35,7 +35,9 @@ namespace Microsoft.ApplicationBlocks.Data
             {
                 name = name.Substring(dot + 1);
             }
-            return name.Trim('[', ']', '"').ToLowerInvariant();
+            name = name.Trim('[', ']', '"').ToLowerInvariant();
+            // PostgreSQL keeps the first 63 bytes of a longer name.
+            return name.Length > 63 ? name.Substring(0, 63) : name;
         }
 
         internal static ProcedureInfo Read(NpgsqlConnection connection, string spName)
