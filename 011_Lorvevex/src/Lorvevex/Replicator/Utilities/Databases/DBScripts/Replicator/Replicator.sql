@@ -392,7 +392,7 @@ CREATE TABLE SharePointEvents (
     "addifexsts" boolean,
     "listtitle" text,
     "parentlistid" text,
-    "parentlistitemid" integer,
+    "parentlistitemid" text,
     "createddate" timestamp,
     "forceadd" boolean,
     "version" text,
@@ -410,7 +410,7 @@ CREATE TABLE SharePointEvents (
     "origineventid" uuid,
     "origineventcapturetime" timestamp,
     "originwebapplication" text,
-    "hooklocation" text,
+    "hooklocation" integer,
     "existingeventid" uuid,
     PRIMARY KEY ("eventid")
 );
@@ -663,7 +663,7 @@ CREATE TABLE WorkItems (
     "state" integer,
     "updatedtime" timestamp,
     "webappid" uuid,
-    "workitemtype" text,
+    "workitemtype" integer,
     "lastcompletedtime" timestamp,
     PRIMARY KEY ("id")
 );
@@ -839,7 +839,7 @@ RETURNS timestamp AS $$
 UPDATE WorkItems SET "acceptedtime" = getutcdate(), "updatedtime" = getutcdate(), "state" = 1 WHERE "id" = p_id RETURNING "acceptedtime";
 $$ LANGUAGE sql;
 GO
-CREATE OR REPLACE FUNCTION addEvent(p_specificlocalmapfamilyid uuid, p_specificserver text, p_virtualserverid uuid, p_siteid uuid, p_webid uuid, p_websitetemplateid integer, p_listid uuid, p_sourcedata text, p_listtemplatetype integer, p_listbasetype integer, p_itemid integer, p_itemguid uuid, p_itemname text, p_lockguid uuid, p_lockstring text, p_event integer, p_description text, p_userid text, p_modifeddate timestamp, p_previousmodifieddate timestamp, p_size integer, p_replaceifexists boolean, p_addifexsts boolean, p_listtitle text, p_parentlistid text, p_parentlistitemid integer, p_createddate timestamp, p_forceadd boolean, p_version text, p_cascadeevent boolean, p_queuesetname text, p_eventsettings text, p_sequencekey text, p_classificationid uuid, p_previousname text, p_targetid text, p_repositoryid text, p_parentrepositoryid text, p_oldentity text)
+CREATE OR REPLACE FUNCTION addEvent(p_specificlocalmapfamilyid uuid, p_specificserver text, p_virtualserverid uuid, p_siteid uuid, p_webid uuid, p_websitetemplateid integer, p_listid uuid, p_sourcedata text, p_listtemplatetype integer, p_listbasetype integer, p_itemid integer, p_itemguid uuid, p_itemname text, p_lockguid uuid, p_lockstring text, p_event integer, p_description text, p_userid text, p_modifeddate timestamp, p_previousmodifieddate timestamp, p_size integer, p_replaceifexists boolean, p_addifexsts boolean, p_listtitle text, p_parentlistid text, p_parentlistitemid text, p_createddate timestamp, p_forceadd boolean, p_version text, p_cascadeevent boolean, p_queuesetname text, p_eventsettings text, p_sequencekey text, p_classificationid uuid, p_previousname text, p_targetid text, p_repositoryid text, p_parentrepositoryid text, p_oldentity text)
 RETURNS void AS $$
 -- A captured SharePoint change, waiting to be matched to a replication map. An event for the same
 -- item and kind that is still unmatched is replaced when ReplaceIfExists is set.
@@ -850,7 +850,7 @@ INSERT INTO SharePointEvents ("eventid", "localfamilyid", "processed", "specific
 VALUES (gen_random_uuid(), NULLIF(p_specificlocalmapfamilyid, '00000000-0000-0000-0000-000000000000'), false, p_specificserver, p_virtualserverid, p_siteid, p_webid, p_websitetemplateid, p_listid, p_sourcedata, p_listtemplatetype, p_listbasetype, p_itemid, p_itemguid, p_itemname, p_lockguid, p_lockstring, p_event, p_description, p_userid, p_modifeddate, p_previousmodifieddate, p_size, p_replaceifexists, p_addifexsts, p_listtitle, p_parentlistid, p_parentlistitemid, p_createddate, p_forceadd, p_version, p_cascadeevent, p_queuesetname, p_eventsettings, p_sequencekey, p_classificationid, p_previousname, p_targetid, p_repositoryid, p_parentrepositoryid, p_oldentity);
 $$ LANGUAGE sql;
 GO
-CREATE OR REPLACE FUNCTION addEventEntity(p_specificlocalmapfamilyid uuid, p_specificserver text, p_virtualserverid uuid, p_siteid uuid, p_webid uuid, p_websitetemplateid integer, p_listid uuid, p_sourcedata text, p_listtemplatetype integer, p_listbasetype integer, p_itemid integer, p_itemguid uuid, p_itemname text, p_lockguid uuid, p_lockstring text, p_event integer, p_description text, p_userid text, p_modifeddate timestamp, p_previousmodifieddate timestamp, p_size integer, p_replaceifexists boolean, p_addifexsts boolean, p_listtitle text, p_parentlistid text, p_parentlistitemid integer, p_createddate timestamp, p_forceadd boolean, p_version text, p_cascadeevent boolean, p_queuesetname text, p_eventsettings text, p_sequencekey text, p_classificationid uuid, p_previousname text, p_targetid text, p_repositoryid text, p_parentrepositoryid text, p_oldentity text)
+CREATE OR REPLACE FUNCTION addEventEntity(p_specificlocalmapfamilyid uuid, p_specificserver text, p_virtualserverid uuid, p_siteid uuid, p_webid uuid, p_websitetemplateid integer, p_listid uuid, p_sourcedata text, p_listtemplatetype integer, p_listbasetype integer, p_itemid integer, p_itemguid uuid, p_itemname text, p_lockguid uuid, p_lockstring text, p_event integer, p_description text, p_userid text, p_modifeddate timestamp, p_previousmodifieddate timestamp, p_size integer, p_replaceifexists boolean, p_addifexsts boolean, p_listtitle text, p_parentlistid text, p_parentlistitemid text, p_createddate timestamp, p_forceadd boolean, p_version text, p_cascadeevent boolean, p_queuesetname text, p_eventsettings text, p_sequencekey text, p_classificationid uuid, p_previousname text, p_targetid text, p_repositoryid text, p_parentrepositoryid text, p_oldentity text)
 RETURNS void AS $$
 -- A captured SharePoint change, waiting to be matched to a replication map. An event for the same
 -- item and kind that is still unmatched is replaced when ReplaceIfExists is set.
@@ -1921,7 +1921,7 @@ RETURNS void AS $$
 INSERT INTO ReplicatedEvents ("eventid", "webapplicationid", "serverid", "replicationmapid", "packageid", "event", "eventcapturetime", "originatingeventid", "originatingwebapplication", "replicationdirection", "description", "status", "statusmessage", "statusdate", "user", "siteid", "webid", "listid", "itemid", "itemguid", "itemname", "queuesetname", "classificationid", "packagesequencekey", "packagesequencenumber") VALUES (p_eventid, p_webapplicationid, p_serverid, p_replicationmapid, p_packageid, p_event, p_eventcapturetime, p_originatingeventid, p_originatingwebapplication, p_replicationdirection, p_description, p_status, p_statusmessage, p_statusdate, p_user, p_siteid, p_webid, p_listid, p_itemid, p_itemguid, p_itemname, p_queuesetname, p_classificationid, p_packagesequencekey, p_packagesequencenumber);
 $$ LANGUAGE sql;
 GO
-CREATE OR REPLACE FUNCTION insertReplicationEvent(p_replicationobjectid uuid, p_localfamilyid uuid, p_specificserver text, p_virtualserverid uuid, p_siteid uuid, p_webid uuid, p_websitetemplateid integer, p_listid uuid, p_listtemplatetype integer, p_listbasetype integer, p_itemid integer, p_itemguid uuid, p_itemname text, p_lockguid uuid, p_lockstring text, p_sourcedata text, p_event integer, p_subevent integer, p_description text, p_userid text, p_modifeddate timestamp, p_processed boolean, p_processeddatetime timestamp, p_previousmodifieddate timestamp, p_size integer, p_sourceserverid integer, p_listtitle text, p_parentlistid text, p_parentlistitemid integer, p_createddate timestamp, p_version text, p_cascadeevent boolean, p_origineventid uuid, p_origineventcapturetime timestamp, p_originwebapplication text, p_queuesetname text, p_previousname text, p_forceadd boolean, p_hooklocation text, p_preprocessingrequired boolean, p_eventsettings text, p_sequencekey text, p_classificationid uuid, p_targetid text, p_existingeventid uuid)
+CREATE OR REPLACE FUNCTION insertReplicationEvent(p_replicationobjectid uuid, p_localfamilyid uuid, p_specificserver text, p_virtualserverid uuid, p_siteid uuid, p_webid uuid, p_websitetemplateid integer, p_listid uuid, p_listtemplatetype integer, p_listbasetype integer, p_itemid integer, p_itemguid uuid, p_itemname text, p_lockguid uuid, p_lockstring text, p_sourcedata text, p_event integer, p_subevent integer, p_description text, p_userid text, p_modifeddate timestamp, p_processed boolean, p_processeddatetime timestamp, p_previousmodifieddate timestamp, p_size integer, p_sourceserverid integer, p_listtitle text, p_parentlistid text, p_parentlistitemid text, p_createddate timestamp, p_version text, p_cascadeevent boolean, p_origineventid uuid, p_origineventcapturetime timestamp, p_originwebapplication text, p_queuesetname text, p_previousname text, p_forceadd boolean, p_hooklocation integer, p_preprocessingrequired boolean, p_eventsettings text, p_sequencekey text, p_classificationid uuid, p_targetid text, p_existingeventid uuid)
 RETURNS void AS $$
 -- An event already matched to a map (ReplicationObjectId); an existing event given by ExistingEventID is replaced.
 DELETE FROM SharePointEvents WHERE "eventid" = p_existingeventid;
