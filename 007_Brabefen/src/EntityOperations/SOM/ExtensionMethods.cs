@@ -16,6 +16,7 @@ using Brabefen.EntityOperations.SOM.Utilities;
 using Brabefen.Replicator.Utilities;
 using Microsoft.SharePoint.Utilities;
 using Brabefen.Connections;
+using ResourceText = Brabefen.Replicator.Utilities.ResourceText;
 namespace Brabefen.EntityOperations.SOM
 {
 	public static partial class ExtensionMethods
@@ -78,7 +79,7 @@ namespace Brabefen.EntityOperations.SOM
 
 		private static void loadWeb(ReplicatorWebEntity RepWebEntity, SPWeb SPWeb)
 		{
-			RepWebEntity.FillLevel   = EntityFillLevel.CoreProperties;
+			RepWebEntity.FillLevel   = EntityFillLevel.Contents;
 			RepWebEntity.EntityId    = SPWeb.ID;
 			RepWebEntity.Title       = SPWeb.Title;
 			RepWebEntity.Url         = SPWeb.ServerRelativeUrl;
@@ -375,7 +376,7 @@ namespace Brabefen.EntityOperations.SOM
 
 		private static void loadSite(ReplicatorSiteEntity RepSiteEntity, SPSite SPSite)
 		{
-			RepSiteEntity.FillLevel = EntityFillLevel.CoreProperties;
+			RepSiteEntity.FillLevel = EntityFillLevel.Contents;
 			RepSiteEntity.EntityId = SPSite.ID;
 			RepSiteEntity.RepositoryId = SPSite.ID.ToString();
 			RepSiteEntity.UILocale = (int)SPSite.RootWeb.Language;
@@ -561,13 +562,13 @@ namespace Brabefen.EntityOperations.SOM
 
 			if ((retUserEntity == null) && ThrowExceptionIfMissing)
 			{
-				ReplicatorException.Level eLevel = ReplicatorException.Level.ERROR;
+				ReplicatorException.Level eLevel = ReplicatorException.Level.Error;
 
 				// ThrowWarningOnMissingUser only lowers the level and needs
 				// ThrowExceptionIfMissing to have any effect.
 				if (ThrowWarningOnMissingUser)
 				{
-					eLevel = ReplicatorException.Level.WARN;
+					eLevel = ReplicatorException.Level.Warning;
 				}
 
 				throw new ReplicatorException(ResourceText.GetString("CANT_FIND_SP_USR", RepUserEntity.EntityName), eLevel);

@@ -9,7 +9,7 @@ using Brabefen.Replicator;
 using Brabefen.Entities;
 using Brabefen.Replicator.Entities;
 using Microsoft.SharePoint.Meetings;
-using Constants = Brabefen.EntityOperations.SOM.Utilities.Constants;
+using Constants = Brabefen.EntityOperations.SOM.Constants;
 using Microsoft.SharePoint;
 
 namespace Brabefen.EntityOperations.SOM
@@ -76,7 +76,7 @@ namespace Brabefen.EntityOperations.SOM
             if (ThisEntity != null && ThisEntity.GetSPFolder() != null)
             {
 
-                if (TestFill(EntityFillLevel.Children, FillLevel))
+                if (TestFill(EntityFillLevel.ChildContainers, FillLevel))
                 {
                     List<ReplicatorFolderEntity> FoundFolders = new List<ReplicatorFolderEntity>();
                     foreach (SPFolder Child in ThisEntity.GetSPFolder().SubFolders)
@@ -202,7 +202,7 @@ namespace Brabefen.EntityOperations.SOM
                 }
                 else
                 {
-                    ReplicatorException.ThrowException(ResourceText.GetString("UNABLE_TO_RENAME_MOVE", ThisFolder.Url, ParentFolder.Url), ReplicatorException.Level.ERROR);
+                    ReplicatorException.ThrowException(ResourceText.GetString("UNABLE_TO_RENAME_MOVE", ThisFolder.Url, ParentFolder.Url), ReplicatorException.Level.Error);
                 }
             }
 

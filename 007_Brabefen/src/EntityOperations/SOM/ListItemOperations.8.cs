@@ -10,13 +10,12 @@ using System.Xml;
 using Lorvevex.Replicator.Utilities;
 using SPObjects = Microsoft.SharePoint;
 using Brabefen.Connections;
-using Constants = Lorvevex.Replicator.Constants;
+using Constants = Brabefen.EntityOperations.SOM.Constants;
 
 using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;
 
 using Lorvevex.Replicator.SharePointEntities;
-using Lorvevex.Replicator.SharePointEntities.SOM;
 
 using Brabefen.Connections.SOM.Interfaces;
 

@@ -171,7 +171,7 @@ namespace Brabefen.Replicator.Entities
                 {
                     switch (this.Type)
                     {
-                        case ListItemEntityType.Item:
+                        case ListItemEntityType.ListItem:
                             //For items, we need to consider if it has attachments
                             //If it does, we only need to consider the uniqueness of the attachment
                             if (this.Attachments != null && this.Attachments.Length > 0 && this.Attachments[0] != null)
@@ -360,13 +360,13 @@ namespace Brabefen.Replicator.Entities
         // a folder container. This choice also picks the default XML element name in SaveToXML.
         get
         {
-            if (Type == ListItemEntityType.Item || Type == ListItemEntityType.Discussion)
+            if (Type == ListItemEntityType.ListItem || Type == ListItemEntityType.Discussion)
             {
-                return LogicalContainerType.ItemContainer;
+                return LogicalContainerType.Leaf;
             }
             else
             {
-                return LogicalContainerType.FolderContainer;
+                return LogicalContainerType.Folder;
             }
         }
         }
@@ -496,7 +496,7 @@ namespace Brabefen.Replicator.Entities
             string strElementName = "ListItemEntity";
             // The order of precedence is: the default name, then FolderEntity for folder
             // containers, then any explicit ElementName, which always wins.
-            if (this.LogicalContainerType == LogicalContainerType.FolderContainer)
+            if (this.LogicalContainerType == LogicalContainerType.Folder)
                 strElementName = "FolderEntity";
             if (!string.IsNullOrEmpty(ElementName))
                 strElementName = ElementName;

@@ -447,7 +447,24 @@ namespace Brabefen.Replicator
 		{
 			Error,
 			Warning,
-			Information
+			Information,
+			/// <summary>
+			/// A problem that only earns the event a warning status, such as replication that is
+			/// not needed.
+			/// </summary>
+			Minor,
+			Critical,
+			Exception,
+			Standard,
+			Normal,
+			/// <summary>
+			/// The operation goes on after the problem.
+			/// </summary>
+			Continue,
+			/// <summary>
+			/// The problem ends the current operation only.
+			/// </summary>
+			CurrentOperation
 		}
 
         public enum ErrorNumber
@@ -464,7 +481,17 @@ namespace Brabefen.Replicator
 			FolderNotEmpty = 9,
 			WSCallException = 10,
 			PackageNotProcessedYet = 11,
-			ParentContextMissing = 12
+			ParentContextMissing = 12,
+			AdaptiveHandlerSSLRequired = 13,
+			CouldNotFindReplicationMap = 14,
+			EntityNotFound = 15,
+			InvalidKey = 16,
+			ItemNotInProcession = 17,
+			KeyReplacement = 18,
+			PackageHasAlreadyBeenProcessed = 19,
+			ProvisioningSharedModeError = 20,
+			SPFileSaveConflict = 21,
+			TargetNotReachable = 22
 		}
 
 		public enum SharePointErrorCodes

@@ -341,7 +341,7 @@ namespace Lorvevex.Replicator
                             if (site == null && _repPub is SPPublishServer && ei.DestinationURL != null && ei.DestinationURL.Length > 0)
                             {
                                 SPPublishServer spPub = (SPPublishServer)_repPub;
-                                IEntity entity = _repPub.Connection.FetchEntityByURL(null, ei.DestinationURL, LogicalContainerType.UNKNOWN, false);
+                                IEntity entity = _repPub.Connection.FetchEntityByURL(null, ei.DestinationURL, LogicalContainerType.Unknown, false);
                                 if (entity is ISiteEntity)
                                 {
                                     LastDestinationSiteId = entity.EntityId;
@@ -401,11 +401,11 @@ namespace Lorvevex.Replicator
                             // non-adaptive one by the queue item's own ID.
                             if (bAdaptive)
                             {
-                                package = _repPub.ReplicationPackages.Add(_repPub, ei.PackageID, ReplicationDirection.Inbound, PackageState.Imported, destinationServers, true, LastDestinationSiteId, _repServer.RemoteVirtualServerID, packageSequenceKey, packageSequenceNumber, classification, bAdaptive, false, -1, false);
+                                package = _repPub.ReplicationPackages.Add(_repPub, ei.PackageID, ReplicationDirection.Inbound, PackageState.Received, destinationServers, true, LastDestinationSiteId, _repServer.RemoteVirtualServerID, packageSequenceKey, packageSequenceNumber, classification, bAdaptive, false, -1, false);
                             }
                             else
                             {
-                                package = _repPub.ReplicationPackages.Add(_repPub, ei.ID, ReplicationDirection.Inbound, PackageState.Imported, destinationServers, true, LastDestinationSiteId, _repServer.RemoteVirtualServerID, packageSequenceKey, packageSequenceNumber, classification, bAdaptive, false, -1, false);
+                                package = _repPub.ReplicationPackages.Add(_repPub, ei.ID, ReplicationDirection.Inbound, PackageState.Received, destinationServers, true, LastDestinationSiteId, _repServer.RemoteVirtualServerID, packageSequenceKey, packageSequenceNumber, classification, bAdaptive, false, -1, false);
                             }
 
                             try

@@ -15,7 +15,7 @@ namespace Lorvevex.Replicator
     using System.Web.Services.Protocols;
     using System.Xml;
 
-    using ICSharpCode.SharpZipLib.Checksums;
+    using ICSharpCode.SharpZipLib.Checksum;
 
     using Brabefen.Connections;
     using Brabefen.Diagnostics;
@@ -61,6 +61,7 @@ namespace Lorvevex.Replicator
         #region Public enums
         public enum TransportMode
         {
+            Unknown = -1,
             Offline = 0,
             BITS = 1,
             Gateway = 2,
@@ -209,7 +210,7 @@ namespace Lorvevex.Replicator
                     );
 
                     bool EnterpriseFeature = Replicator.License.EnterpriseLicense
-                        && Replicator.License.IsEnabledFeature(LicenseFeatureType.Workflow);
+                        && Replicator.License.IsEnabledFeature(LicenseFeatureType.EnterpriseMonitoring);
 
                     if (Replicator.IsAdminFarm && EnterpriseFeature && !IsSameFarm) {
                         Replicator.AdministrativeFarmSettings.QueueAdminFarmEvent(this.ServerID.ToString());
@@ -571,7 +572,7 @@ namespace Lorvevex.Replicator
                 {
                     if (_replicationQueue == null)
                     {
-                        _replicationQueue = new ReplicationQueue(parentCollection.Replicator, parentDatabaseCollection.ReplicatorDatabase, this, System.Guid.Empty, ReplicationDirection.None);
+                        _replicationQueue = new ReplicationQueue(parentCollection.Replicator, parentDatabaseCollection.ReplicatorDatabase, this, System.Guid.Empty, ReplicationDirection.Both);
                     }
                     return _replicationQueue;
                 }
@@ -675,7 +676,7 @@ namespace Lorvevex.Replicator
                 {
                     if (_outboundAwaitingStateReplicationQueue == null)
                     {
-                        _outboundAwaitingStateReplicationQueue = new OutboundAwaitingStateReplicationQueue(parentCollection.Replicator, parentDatabaseCollection.ReplicatorDatabase, this, System.Guid.Empty, ReplicationDirection.OutBound);
+                        _outboundAwaitingStateReplicationQueue = new OutboundAwaitingStateReplicationQueue(parentCollection.Replicator, parentDatabaseCollection.ReplicatorDatabase, this, System.Guid.Empty, ReplicationDirection.Outbound);
                         _outboundAwaitingStateReplicationQueue.Refresh();
                     }
                     return _outboundAwaitingStateReplicationQueue;
@@ -2050,12 +2051,12 @@ namespace Lorvevex.Replicator
                             EMail.Subject = ResourceText.GetString("REP_CONFLICT", webUrl);
                             string urlAccept = string.Empty;
                             string urlReject = string.Empty;
-                            if (WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.WSS3)
+                            if (WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.WSS30)
                             {
                                 urlAccept = ResourceText.GetString("CONFLICT_ACCEPT_URL_WSS30", webUrl, Event.ReplicationPackage.CurrentPackageConnection.QueueItem.ID, Event.EventID);
                                 urlReject = ResourceText.GetString("CONFLICT_REJECT_URL_WSS30", webUrl, Event.ReplicationPackage.CurrentPackageConnection.QueueItem.ID, Event.EventID);
                             }
-                            else if (WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.WSS4)
+                            else if (WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.MSF40)
                             {
 	                                urlAccept = ResourceText.GetString("CONFLICT_ACCEPT_URL_WSS40", webUrl, Event.ReplicationPackage.CurrentPackageConnection.QueueItem.ID, Event.EventID);
 	                                urlReject = ResourceText.GetString("CONFLICT_REJECT_URL_WSS40", webUrl, Event.ReplicationPackage.CurrentPackageConnection.QueueItem.ID, Event.EventID);
@@ -2315,7 +2316,7 @@ namespace Lorvevex.Replicator
                 ReplicationQueueItem QueueItem = null;
                 switch (pi.Direction)
                 {
-                    case ReplicationDirection.OutBound:
+                    case ReplicationDirection.Outbound:
                         IReplicationPackage package = null;
                         PackageConnection myPackageConnection = null;
 
@@ -2352,7 +2353,7 @@ namespace Lorvevex.Replicator
                             try
                             {
                                 bool bDestinationIsSet = !pi.Adaptive;
-                                package = PublishServer.ReplicationPackages.Add(PublishServer, searchID, ReplicationDirection.Inbound, PackageState.MetaDataCreated, servers, bDestinationIsSet, pi.SiteID, RemoteVirtualServerID, thisSequenceKey, thisSequenceNumber, classification, pi.Adaptive, true, -1, false);
+                                package = PublishServer.ReplicationPackages.Add(PublishServer, searchID, ReplicationDirection.Inbound, PackageState.Built, servers, bDestinationIsSet, pi.SiteID, RemoteVirtualServerID, thisSequenceKey, thisSequenceNumber, classification, pi.Adaptive, true, -1, false);
                                 package.Destination = pi.DestinationURL;
                                 package.RepositoryId = pi.RepositoryId;
                                 package.FamilyId = pi.FamilyId;
@@ -2375,16 +2376,16 @@ namespace Lorvevex.Replicator
 
                         if (package != null)
                         {
-                            PackageState pState = PackageState.NotificationReceived;
-                            PackageStatus pStatus = PackageStatus.Sent;
+                            PackageState pState = PackageState.Received;
+                            PackageStatus pStatus = PackageStatus.Completed;
 
-                            if(package.LocalStatus == PackageStatus.InError)
+                            if(package.LocalStatus == PackageStatus.Error)
                             {
-                                pState = PackageState.InError;
-                                pStatus = PackageStatus.InError;
+                                pState = PackageState.Invalid;
+                                pStatus = PackageStatus.Error;
                             }
 
-                            PackageDataState dataState = pi.Adaptive ? PackageDataState.MetaDataOnly : PackageDataState.AllPackageDataReceived;
+                            PackageDataState dataState = pi.Adaptive ? PackageDataState.Metadata : PackageDataState.AllPackageDataReceived;
                             if (myPackageConnection == null)
                             {
                                 myPackageConnection = ((ReplicationPackage)package).PackageConnections.Add(ServerID, pState, pStatus, dataState, PackageConnection.PackageConnectionStatus.Available, string.Empty, true, pi.DestinationURL, pi.SiteID, pi.WebID, false);
@@ -2564,7 +2565,7 @@ namespace Lorvevex.Replicator
         {
             foreach (ReplicationQueueItem item in OutboundAwaitingStateReplicationQueue)
             {
-                bool downloadCompleted = item.State >= ReplicationQueueItemState.WaitingForZippingToComplete && item.State != ReplicationQueueItemState.RetrieveDataBlocks && item.State != ReplicationQueueItemState.WaitingForDataBlocks;
+                bool downloadCompleted = item.State >= ReplicationQueueItemState.TransferComplete && item.State != ReplicationQueueItemState.RetrieveDataBlocks && item.State != ReplicationQueueItemState.WaitingForDataBlocks;
                 if (downloadCompleted && !IsActiveTransportConnection)
                 {
                     if (item.DownloadCompletionDate.AddMinutes(this.Replicator.Settings.GeneralSettings.MinutesUntilOrphanedThreshold) <= DateTime.UtcNow)
@@ -3567,8 +3568,8 @@ namespace Lorvevex.Replicator
                 {
                     if (!(QueueItemPackageConnection.Server is Lorvevex.Replicator.ApplyAdaptiveServer))
                     {
-                        QueueItemPackageConnection.RemoteState = Brabefen.Replicator.Interfaces.PackageState.MetaDataCreated;
-                        QueueItemPackageConnection.RemoteStatus = Brabefen.Replicator.Interfaces.PackageStatus.New;
+                        QueueItemPackageConnection.RemoteState = Brabefen.Replicator.Interfaces.PackageState.Built;
+                        QueueItemPackageConnection.RemoteStatus = Brabefen.Replicator.Interfaces.PackageStatus.Active;
                         QueueItemPackageConnection.ConnectionStatusMessage = string.Empty;
                         if(this.ServerReplicationMode == ReplicationMode.Poll)
                         {

@@ -18,6 +18,7 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes
 	using Brabefen.Replicator.Utilities;
 
     using Brabefen.EntityOperations.SOM.Utilities;
+    using ResourceText = Brabefen.Replicator.Utilities.ResourceText;
 
 	[Serializable]
 	public class LookupField : Field
@@ -51,7 +52,7 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes
 						// original URL saved at capture time.
 						if (noOfParentsToListForLookup == -1)
 						{
-							_fieldWeb = (ReplicatorWebEntity)this.Connection.FetchEntityByURL(fieldSite, _originalWebUrl, LogicalContainerType.web, false);
+							_fieldWeb = (ReplicatorWebEntity)this.Connection.FetchEntityByURL(fieldSite, _originalWebUrl, LogicalContainerType.WebSite, false);
 						}
 						else if(noOfParentsToListForLookup == 0)
 						{
@@ -69,7 +70,7 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes
 								lookupFieldWebUrl = lookupFieldWebUrl.Substring(0,lookupFieldWebUrl.LastIndexOf('/'));
 							}
 
-							_fieldWeb = (ReplicatorWebEntity)this.Connection.FetchEntityByURL(fieldSite, lookupFieldWebUrl, LogicalContainerType.web, false);
+							_fieldWeb = (ReplicatorWebEntity)this.Connection.FetchEntityByURL(fieldSite, lookupFieldWebUrl, LogicalContainerType.WebSite, false);
 						}
 					}
 					else
@@ -447,7 +448,7 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes
 				listItem.SetSPListItem(repList, sourceItem);
 				ListItemOperations operation = new ListItemOperations();
 				operation.OperationHost=this.OperationsHost;
-				operation.FillEntity(listItem, EntityFillLevel.JustLoaded, ListItemEntityFillLevel.Metadata, string.Empty);
+				operation.FillEntity(listItem, EntityFillLevel.Contents, ListItemEntityFillLevel.Metadata, string.Empty);
 			}
 
 			return listItem;

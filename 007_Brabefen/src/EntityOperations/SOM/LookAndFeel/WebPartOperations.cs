@@ -4,8 +4,6 @@ using System.Runtime.Serialization.Formatters.Binary;
 using System.IO;
 using System.Reflection;
 
-using Brabefen.DataStructures.Generic;
-using Brabefen.Replicator.Reporting;
 using Brabefen.Entities;
 using Brabefen.Entities.SOM;
 using Brabefen.Replicator.Entities;
@@ -23,6 +21,7 @@ using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
 using Microsoft.SharePoint.Publishing;
 using System.Linq;
+using ResourceText = Brabefen.Replicator.Utilities.ResourceText;
 
 namespace Brabefen.EntityOperations.SOM.LookAndFeel
 {
@@ -783,7 +782,7 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
 					{
 						throw new ReplicatorException(error, ReplicatorException.Level.Error);
 					}
-					throw new ReplicatorException(error, ReplicatorException.Level.Warn);
+					throw new ReplicatorException(error, ReplicatorException.Level.Warning);
 				}
 			}
 			catch { throw; }

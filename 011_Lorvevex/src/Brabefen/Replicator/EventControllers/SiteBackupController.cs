@@ -71,13 +71,13 @@ namespace Brabefen.Replicator.EventControllers
 
                 // The error is recorded on the send direction, but extraction carries on and the
                 // cast below then sees a null old entity.
-                this.ControllerEvent.MarkError(ErrorMessage, true, Brabefen.Replicator.Interfaces.ReplicationDirection.Send);
+                this.ControllerEvent.MarkError(ErrorMessage, true, Brabefen.Replicator.Interfaces.ReplicationDirection.Outbound);
             }
 
             // If the Entity byte[] was filled during the Extract, then do not execute the fill again.
             if (this.ControllerEvent.OldEntity != null && HasEntityBeenFilled == false)
             {
-                this.EntityOperations.FillEntity(this.ControllerEvent.OldEntity, EntityFillLevel.INFORMATIONAL, ContentEntityFillLevel.FILLSELF);
+                this.EntityOperations.FillEntity(this.ControllerEvent.OldEntity, EntityFillLevel.Ids, ContentEntityFillLevel.None);
             }
 
             if (this.ControllerEvent.OldEntity != null)
