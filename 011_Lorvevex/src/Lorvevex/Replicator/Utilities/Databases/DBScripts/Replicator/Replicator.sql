@@ -651,7 +651,7 @@ CREATE TABLE WorkItems (
     "acceptedtime" timestamp,
     "activeitemid" uuid,
     "completedtime" timestamp,
-    "createdtime" timestamp,
+    "created" timestamp,
     "description" text,
     "enginename" text,
     "id" uuid,
@@ -663,8 +663,7 @@ CREATE TABLE WorkItems (
     "state" integer,
     "updatedtime" timestamp,
     "webappid" uuid,
-    "workitemtype" integer,
-    "lastcompletedtime" timestamp,
+    "workitemtype" text,
     PRIMARY KEY ("id")
 );
 GO
@@ -834,6 +833,14 @@ CREATE TABLE RDCCacheLocks (
     PRIMARY KEY (VirtualServerID, CacheFile, PackageID)
 );
 GO
+CREATE TABLE WorkItemRuns (
+    WebAppId uuid NOT NULL,
+    ServerId integer NOT NULL,
+    WorkItemType text NOT NULL,
+    Completed timestamp,
+    PRIMARY KEY (WebAppId, ServerId, WorkItemType)
+);
+GO
 CREATE OR REPLACE FUNCTION acceptWorkItem(p_id uuid, OUT p_acceptedtime timestamp)
 RETURNS timestamp AS $$
 UPDATE WorkItems SET "acceptedtime" = getutcdate(), "updatedtime" = getutcdate(), "state" = 1 WHERE "id" = p_id RETURNING "acceptedtime";
@@ -926,11 +933,13 @@ $$ LANGUAGE sql;
 GO
 CREATE OR REPLACE FUNCTION completeWorkItem(p_id uuid, p_deleteworkitem boolean, p_completedtime timestamp)
 RETURNS void AS $$
--- A completed item is freed for the next round (or removed when DeleteWorkItem).
+-- A finished item (DeleteWorkItem) leaves the list and its run is recorded; a failed one is kept,
+-- completed, for the record.
+INSERT INTO WorkItemRuns (webappid, serverid, workitemtype, completed)
+SELECT "webappid", "serverid", "workitemtype", p_completedtime FROM WorkItems WHERE "id" = p_id AND p_deleteworkitem
+ON CONFLICT (webappid, serverid, workitemtype) DO UPDATE SET completed = EXCLUDED.completed;
 DELETE FROM WorkItems WHERE "id" = p_id AND p_deleteworkitem;
-UPDATE WorkItems SET "enginename" = NULL, "acceptedtime" = NULL, "state" = 2, "completedtime" = p_completedtime,
-    "lastcompletedtime" = p_completedtime, "activeitemid" = NULL
-WHERE "id" = p_id;
+UPDATE WorkItems SET "state" = 2, "completedtime" = p_completedtime, "activeitemid" = NULL WHERE "id" = p_id;
 $$ LANGUAGE sql;
 GO
 CREATE OR REPLACE FUNCTION CreatePerformanceCounterSnapshot(p_serverid integer, p_virtualserverid uuid, p_type integer)
@@ -1876,7 +1885,7 @@ $$ LANGUAGE sql;
 GO
 CREATE OR REPLACE FUNCTION getWorkItems(p_enginename text)
 RETURNS SETOF WorkItems AS $$
-SELECT * FROM WorkItems WHERE "enginename" = p_enginename ORDER BY "priority" DESC, "createdtime";
+SELECT * FROM WorkItems WHERE "enginename" = p_enginename ORDER BY "priority" DESC, "created";
 $$ LANGUAGE sql;
 GO
 CREATE OR REPLACE FUNCTION insertClassification(p_internalid uuid, p_webapplicationid uuid, p_id bigint, p_name text, p_queuenumber integer, p_usesecondaryurl boolean, p_defaultclassification boolean)
@@ -2260,28 +2269,23 @@ $$ LANGUAGE sql;
 GO
 CREATE OR REPLACE FUNCTION retrieveWorkList(p_enginename text, p_maxjobcount integer, p_pingtolerance double precision, p_minreplicationinterval double precision)
 RETURNS SETOF WorkItems AS $$
--- Makes the standing work items of each enabled publish server and connection, frees the items of
--- engines that stopped pinging, and hands this engine free items (not run in the last
--- MinReplicationInterval ms) until it holds MaxJobCount; returns the items it holds.
+-- Makes an Outbound and an Inbound work item for each enabled connection of each enabled publish
+-- server that has none and did not run in the last MinReplicationInterval ms, frees the items of
+-- engines that stopped pinging (PingTolerance ms), hands this engine free items until it holds
+-- MaxJobCount, and returns the items it holds.
 DECLARE held integer;
 BEGIN
     UPDATE ReplicationEngines SET "lastpingtime" = getutcdate() WHERE "enginename" = p_enginename;
 
-    INSERT INTO WorkItems ("id", "workitemtype", "webappid", "serverid", "priority", "state", "createdtime", "scope", "description")
-    SELECT gen_random_uuid(), t.kind, ps."virtualserverid", -1, 0, 0, getutcdate(), ps."name", t.label
-    FROM PublishServers ps
-    CROSS JOIN (VALUES (2, 'Transfer'), (3, 'LookForChanges'), (4, 'MatchEvents'), (5, 'Cleanup'), (6, 'RecordCounters'),
-                       (7, 'ProcessPings'), (8, 'UpdatePackageConnections'), (9, 'KPIPushToMonitor')) AS t(kind, label)
-    WHERE COALESCE(ps."enabled", true)
-      AND NOT EXISTS (SELECT 1 FROM WorkItems w WHERE w."webappid" = ps."virtualserverid" AND w."workitemtype" = t.kind);
-
-    INSERT INTO WorkItems ("id", "workitemtype", "webappid", "serverid", "priority", "state", "createdtime", "scope", "description")
-    SELECT gen_random_uuid(), d.kind, s."virtualserverid", s."serverid", 0, 0, getutcdate(), s."name", d.label
+    INSERT INTO WorkItems ("id", "workitemtype", "webappid", "serverid", "priority", "state", "created", "scope")
+    SELECT gen_random_uuid(), d.kind, s."virtualserverid", s."serverid", 0, 0, getutcdate(), s."name"
     FROM Servers s JOIN PublishServers ps ON ps."virtualserverid" = s."virtualserverid"
-    CROSS JOIN (VALUES (0, 'Outbound'), (1, 'Inbound')) AS d(kind, label)
+    CROSS JOIN (VALUES ('Outbound'), ('Inbound')) AS d(kind)
     WHERE COALESCE(ps."enabled", true) AND s."serverid" > 0
-      AND ((d.kind = 0 AND COALESCE(s."enableoutbound", true)) OR (d.kind = 1 AND COALESCE(s."enableinbound", true)))
-      AND NOT EXISTS (SELECT 1 FROM WorkItems w WHERE w."webappid" = s."virtualserverid" AND w."serverid" = s."serverid" AND w."workitemtype" = d.kind);
+      AND ((d.kind = 'Outbound' AND COALESCE(s."enableoutbound", true)) OR (d.kind = 'Inbound' AND COALESCE(s."enableinbound", true)))
+      AND NOT EXISTS (SELECT 1 FROM WorkItems w WHERE w."webappid" = s."virtualserverid" AND w."serverid" = s."serverid" AND w."workitemtype" = d.kind)
+      AND NOT EXISTS (SELECT 1 FROM WorkItemRuns r WHERE r.webappid = s."virtualserverid" AND r.serverid = s."serverid" AND r.workitemtype = d.kind
+                      AND r.completed + p_minreplicationinterval * interval '1 millisecond' > getutcdate());
 
     UPDATE WorkItems w SET "enginename" = NULL, "acceptedtime" = NULL, "state" = 0
     WHERE w."enginename" IS NOT NULL AND NOT EXISTS (SELECT 1 FROM ReplicationEngines e WHERE e."enginename" = w."enginename"
@@ -2290,15 +2294,11 @@ BEGIN
     SELECT count(*) INTO held FROM WorkItems WHERE "enginename" = p_enginename;
     IF p_maxjobcount > held THEN
         UPDATE WorkItems SET "enginename" = p_enginename, "state" = 0, "acceptedtime" = NULL
-        WHERE "id" IN (SELECT "id" FROM WorkItems
-                       WHERE "enginename" IS NULL
-                         AND ("lastcompletedtime" IS NULL OR "lastcompletedtime" + p_minreplicationinterval * interval '1 millisecond' <= getutcdate())
-                       ORDER BY "priority" DESC, "lastcompletedtime" NULLS FIRST, "createdtime"
-                       LIMIT p_maxjobcount - held
-                       FOR UPDATE SKIP LOCKED);
+        WHERE "id" IN (SELECT "id" FROM WorkItems WHERE "enginename" IS NULL
+                       ORDER BY "priority" DESC, "created" LIMIT p_maxjobcount - held FOR UPDATE SKIP LOCKED);
     END IF;
 
-    RETURN QUERY SELECT * FROM WorkItems WHERE "enginename" = p_enginename ORDER BY "priority" DESC, "createdtime";
+    RETURN QUERY SELECT * FROM WorkItems WHERE "enginename" = p_enginename ORDER BY "priority" DESC, "created";
 END;
 $$ LANGUAGE plpgsql;
 GO
