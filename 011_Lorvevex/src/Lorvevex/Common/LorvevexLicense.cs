@@ -8,6 +8,7 @@ using Brabefen.Licensing.LicenseServer;
 using Brabefen.Licensing.Storage;
 using Brabefen.Licensing.LicenseServer.Service;
 using Lorvevex.Replicator.Utilities;
+using ResourceText = Lorvevex.Replicator.Utilities.ResourceText;
 using System.Data.SqlClient;
 using System.Data.SqlTypes;
 

@@ -10,6 +10,7 @@ using System.ServiceProcess;
 using System.Data.SqlClient;
 using System.Runtime.InteropServices;
 using Lorvevex.Replicator.Utilities;
+using ResourceText = Lorvevex.Replicator.Utilities.ResourceText;
 using Lorvevex.Replicator.BusinessEntities;
 using Lorvevex.Replicator.Utilities.Databases;
 using Brabefen;

@@ -17,6 +17,7 @@ namespace Lorvevex.Replicator
 	using Lorvevex.Replicator.Utilities.Databases;
     using Lorvevex.Replicator.Data;
     using Lorvevex.Replicator.Utilities;
+    using ResourceText = Lorvevex.Replicator.Utilities.ResourceText;
     using Lorvevex.Replicator.BusinessEntities;
     using Lorvevex.Replicator.BusinessEntities.AccountSettings;
     using Brabefen.Replicator;

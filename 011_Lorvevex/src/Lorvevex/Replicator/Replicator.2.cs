@@ -3,6 +3,7 @@ using Lorvevex.Common;
 using Microsoft.SharePoint.Administration;
 using Brabefen.Replicator.Interfaces;
 using Lorvevex.Replicator.Utilities;
+using ResourceText = Lorvevex.Replicator.Utilities.ResourceText;
 using Brabefen.KPI;
 using Brabefen.Replicator.KPI;
 using Brabefen.Replicator.Utilities;

@@ -12,6 +12,7 @@ namespace Lorvevex.Replicator
 	using Lorvevex.Common;
 	using Lorvevex.Replicator.Data;
 	using Lorvevex.Replicator.Utilities;
+	using ResourceText = Lorvevex.Replicator.Utilities.ResourceText;
 	using Lorvevex.Replicator.Utilities.Databases;
 
 	using Brabefen.KPI;

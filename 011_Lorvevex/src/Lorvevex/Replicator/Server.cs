@@ -43,6 +43,7 @@ namespace Lorvevex.Replicator
     using Lorvevex.Replicator.ReplicationMaps;
     using Lorvevex.Replicator.Remote;
     using Lorvevex.Replicator.Utilities;
+    using ResourceText = Lorvevex.Replicator.Utilities.ResourceText;
     using Lorvevex.Replicator.WorkItems;
 
     using Microsoft.SharePoint;

@@ -8,6 +8,7 @@ using Brabefen.Replicator;
 using Brabefen.Replicator.Utilities;
 using Brabefen.Replicator.Entities;
 using Lorvevex.Replicator.Utilities;
+using ResourceText = Lorvevex.Replicator.Utilities.ResourceText;
 
 namespace Lorvevex.Replicator
 {

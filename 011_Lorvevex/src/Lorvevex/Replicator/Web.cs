@@ -7,6 +7,7 @@ using Lorvevex.Replicator.EventHandlers;
 using Lorvevex.Replicator.ReplicationMaps;
 using Lorvevex.Replicator.SharePointEntities;
 using Lorvevex.Replicator.Utilities;
+using ResourceText = Lorvevex.Replicator.Utilities.ResourceText;
 using Lorvevex.Replicator.Utilities.Databases;
 using Lorvevex.Replicator.Utilities.Settings;
 using Brabefen.Connections;

@@ -33,6 +33,7 @@ using Lorvevex.Common;
 using Lorvevex.Replicator;
 using Brabefen.Replicator.Interfaces;
 using Lorvevex.Replicator.Utilities;
+using ResourceText = Lorvevex.Replicator.Utilities.ResourceText;
 using Lorvevex.Replicator.Utilities.Databases;
 using Lorvevex.Replicator.Utilities.Settings;
 using Brabefen.Replicator.Interfaces.ReplicationMaps;

@@ -14,6 +14,7 @@ using Lorvevex.Replicator.SharePointEvents;
 using Brabefen.EntityOperations.SOM;
 using Lorvevex.Replicator.Data;
 using Lorvevex.Replicator.Utilities;
+using ResourceText = Lorvevex.Replicator.Utilities.ResourceText;
 using Lorvevex.Replicator.Utilities.Settings;
 using Lorvevex.Replicator.Utilities.Databases;
 

@@ -4,6 +4,7 @@ using System.Text;
 using Brabefen.Replicator.Entities;
 using Brabefen.Replicator.Utilities;
 using Lorvevex.Replicator.Utilities;
+using ResourceText = Lorvevex.Replicator.Utilities.ResourceText;
 using Brabefen.EntityOperations.SOM;
 using Brabefen.Entities;
 using Brabefen.EntityOperations;

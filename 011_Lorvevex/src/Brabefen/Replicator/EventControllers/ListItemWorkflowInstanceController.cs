@@ -4,6 +4,7 @@ using SharePoint = Microsoft.SharePoint;
 
 using Lorvevex.Replicator.SharePointEvents;
 using Lorvevex.Replicator.Utilities;
+using ResourceText = Lorvevex.Replicator.Utilities.ResourceText;
 
 using Brabefen.Entities;
 using Brabefen.EntityOperations.SOM;

@@ -23,6 +23,7 @@ using Lorvevex.Replicator;
 using Lorvevex.Replicator.ReplicationMaps;
 using SPReplicationMaps = Lorvevex.Replicator.ReplicationMaps;
 using Lorvevex.Replicator.Utilities;
+using ResourceText = Lorvevex.Replicator.Utilities.ResourceText;
 using Brabefen.Replicator.Core;
 using Brabefen.Replicator.Replication;
 using AccessControlEntry = Lorvevex.Replicator.AccessControlEntry;

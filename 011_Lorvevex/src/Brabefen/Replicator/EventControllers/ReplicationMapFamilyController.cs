@@ -15,6 +15,7 @@ using Brabefen.EntityOperations.SOM;
 using Lorvevex.Replicator;
 using Lorvevex.Replicator.ReplicationMaps;
 using Lorvevex.Replicator.Utilities;
+using ResourceText = Lorvevex.Replicator.Utilities.ResourceText;
 using SPReplicationMaps = Lorvevex.Replicator.ReplicationMaps;
 using Brabefen.Events;
 using Brabefen.Events.Interfaces;

@@ -18,6 +18,7 @@ using Microsoft.SharePoint.WebPartPages;
 using Lorvevex.Replicator.EventHandlers;
 using Lorvevex.Replicator.SharePointEvents;
 using Lorvevex.Replicator.Utilities;
+using ResourceText = Lorvevex.Replicator.Utilities.ResourceText;
 using WebPart = System.Web.UI.WebControls.WebParts.WebPart;
 
 

@@ -16,6 +16,7 @@ using Brabefen.Replicator.XmlSerialization;
 using Brabefen.Replicator.Utilities;
 using Lorvevex.Replicator.Serialization.Surrogates;
 using Lorvevex.Replicator.Utilities;
+using ResourceText = Lorvevex.Replicator.Utilities.ResourceText;
 using Lorvevex.Replicator.ReplicationMaps;
 
 namespace Lorvevex.Replicator.EventHandlers

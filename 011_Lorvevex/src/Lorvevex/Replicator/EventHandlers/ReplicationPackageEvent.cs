@@ -27,6 +27,7 @@ using Lorvevex.Replicator.ReplicationMaps;
 using Lorvevex.Replicator.SharePointEntities;
 using Lorvevex.Replicator.SharePointEvents;
 using Lorvevex.Replicator.Utilities;
+using ResourceText = Lorvevex.Replicator.Utilities.ResourceText;
 using Lorvevex.Replicator.Utilities.Databases;
 using Lorvevex.Replicator.Utilities.Settings;
 using Lorvevex.Common.Databases;

@@ -19,6 +19,7 @@ using Brabefen.EntityOperations.SOM;
 
 using Lorvevex.Replicator.Data;
 using Lorvevex.Replicator.Utilities;
+using ResourceText = Lorvevex.Replicator.Utilities.ResourceText;
 using Lorvevex.Replicator.ReplicationMaps;
 using Lorvevex.Replicator.Utilities.Databases;
 using Lorvevex.Replicator.Utilities.Settings;

@@ -8,6 +8,7 @@ using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint;
 using Brabefen.Replicator.Utilities;
 using Lorvevex.Replicator.Utilities;
+using ResourceText = Lorvevex.Replicator.Utilities.ResourceText;
 using Lorvevex.Replicator.Utilities.Settings;
 using Lorvevex.Replicator.Data.Entities;
 using Lorvevex.Replicator.ReplicationMaps;

@@ -5,6 +5,7 @@ using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;
 using Brabefen.Replicator.Entities.LookAndFeel;
 using Lorvevex.Replicator.Utilities;
+using ResourceText = Lorvevex.Replicator.Utilities.ResourceText;
 using Brabefen.Entities;
 using Brabefen.Replicator.EventControllers;
 using Lorvevex.Replicator.ReplicationMaps;

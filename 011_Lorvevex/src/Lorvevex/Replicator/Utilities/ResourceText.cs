@@ -104,5 +104,21 @@ namespace Lorvevex.Replicator.Utilities
             public const string REPLICATOR_SERVICE_DESCRIPTION = "REPLICATOR_SERVICE_DESCRIPTION";
             public const string REPLICATOR_TRANSPORT_SERVICE_DESCRIPTION = "REPLICATOR_TRANSPORT_SERVICE_DESCRIPTION";
         }
+
+        /// <summary>
+        /// Names of the string resources, for callers that name a key by constant.
+        /// </summary>
+        public static class IDs
+        {
+            public const string DEFAULT_REPLICATION_GROUP_NAME = "DEFAULT_REPLICATION_GROUP_NAME";
+            public const string ERR_PP_NOT_LICENSED = "ERR_PP_NOT_LICENSED";
+            public const string ERR_UNABLE_TO_LOCATE_ASSEMBLY = "ERR_UNABLE_TO_LOCATE_ASSEMBLY";
+            public const string ERR_UNABLE_TO_LOCATE_CLASS = "ERR_UNABLE_TO_LOCATE_CLASS";
+            public const string ERR_WI_NOT_LICENSED = "ERR_WI_NOT_LICENSED";
+            public const string GRP_CFG_SERVER_REPLICATION_MODE_UNSUPPORTED = "GRP_CFG_SERVER_REPLICATION_MODE_UNSUPPORTED";
+            public const string INVALID_GROUP_NAME = "INVALID_GROUP_NAME";
+            public const string SHAREPOINT_VERSION_NOT_MATCHING_MAXIMUM = "SHAREPOINT_VERSION_NOT_MATCHING_MAXIMUM";
+            public const string SHAREPOINT_VERSION_NOT_MATCHING_MINIMUM = "SHAREPOINT_VERSION_NOT_MATCHING_MINIMUM";
+        }
     }
 }

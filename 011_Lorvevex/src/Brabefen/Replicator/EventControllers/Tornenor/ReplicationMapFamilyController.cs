@@ -17,6 +17,7 @@ using Brabefen.Replicator.Utilities;
 using Lorvevex.Replicator;
 using Lorvevex.Replicator.ReplicationMaps;
 using Lorvevex.Replicator.Utilities;
+using ResourceText = Lorvevex.Replicator.Utilities.ResourceText;
 
 using System;
 using System.Collections.Generic;
