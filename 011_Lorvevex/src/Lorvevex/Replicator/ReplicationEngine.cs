@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
+using Brabefen.Diagnostics;
 using Brabefen.Replicator.Interfaces;
 using Brabefen.Replicator.Utilities;
 using Brabefen.Replicator.WorkItems;
@@ -253,6 +254,7 @@ namespace Lorvevex.Replicator
                 }
             }
 
+            ReplicatorTelemetry.StartEngine();
             ManualResetEvent stopEvent = new ManualResetEvent(false);
             List<WorkerThread> threadPool = new List<WorkerThread>();
             List<WorkerThread> scheduledThreads = new List<WorkerThread>();
@@ -282,6 +284,7 @@ namespace Lorvevex.Replicator
                     thread.Join(generalSettings.ServerMaxProcessingTime);
                 }
                 this.updateState(EngineState.Stopped);
+                ReplicatorTelemetry.StopEngine();
             }
         }
 
