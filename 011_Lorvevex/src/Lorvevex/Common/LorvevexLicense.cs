@@ -1753,19 +1753,19 @@ namespace Lorvevex.Common
 			}
 			this._licenseFeatures = new Dictionary<LicenseFeatureType, LicenseFeature>();
 
-			this._licenseFeatures.Add(LicenseFeatureType.AdvancedPowershell, 
+			this._licenseFeatures.Add(LicenseFeatureType.AdvancedPowershellSupport, 
 				new LicenseFeature() 
 				{ 
-					Key = LicenseFeatureType.AdvancedPowershell, 
+					Key = LicenseFeatureType.AdvancedPowershellSupport, 
 					Name = ResourceText.GetString("ADVANCED_POWERSHELL_SUPPORT"), 
-					IsEnabled = bool.Parse(items[LicenseFeatureType.AdvancedPowershell.ToString().ToLower()]), 
+					IsEnabled = bool.Parse(items[LicenseFeatureType.AdvancedPowershellSupport.ToString().ToLower()]), 
 					IsVisible = true});
-			this._licenseFeatures.Add(LicenseFeatureType.AdvancedPowershellManagement, 
+			this._licenseFeatures.Add(LicenseFeatureType.AdvancedPowershellSupportManagementCommands, 
 				new LicenseFeature() 
 				{
-					Key = LicenseFeatureType.AdvancedPowershellManagement, 
+					Key = LicenseFeatureType.AdvancedPowershellSupportManagementCommands, 
 					Name = ResourceText.GetString("ADVANCED_POWERSHELL_SUPPORT_MANAGEMENT_COMMANDS"), 
-					IsEnabled = bool.Parse(items[LicenseFeatureType.AdvancedPowershellManagement.ToString().ToLower()]), 
+					IsEnabled = bool.Parse(items[LicenseFeatureType.AdvancedPowershellSupportManagementCommands.ToString().ToLower()]), 
 					IsVisible = true});
 			this._licenseFeatures.Add(LicenseFeatureType.AllowImmediateReplication, 
 				new LicenseFeature() { Key = LicenseFeatureType.AllowImmediateReplication, 
@@ -1776,19 +1776,19 @@ namespace Lorvevex.Common
 				new LicenseFeature() { Key = LicenseFeatureType.UnrestrictedConnectionsPerWebApplication, 
 					Name = ResourceText.GetString("UNRESTRICTED_CONNECTIONS_PER_WEB_APPLICATION"), 
 					IsEnabled = bool.Parse(items[LicenseFeatureType.UnrestrictedConnectionsPerWebApplication.ToString().ToLower()]), IsVisible = true });
-			this._licenseFeatures.Add(LicenseFeatureType.AllowSharepointWorkflow,
+			this._licenseFeatures.Add(LicenseFeatureType.SharepointWorkflowSupport,
 				new LicenseFeature() 
 				{ 
-					Key = LicenseFeatureType.AllowSharepointWorkflow, 
+					Key = LicenseFeatureType.SharepointWorkflowSupport, 
 					Name = ResourceText.GetString("SHAREPOINT_WORKFLOW_SUPPORT"),
-					IsEnabled = bool.Parse(items[LicenseFeatureType.AllowSharepointWorkflow.ToString().ToLower()]), 
+					IsEnabled = bool.Parse(items[LicenseFeatureType.SharepointWorkflowSupport.ToString().ToLower()]), 
 					IsVisible = true });
-			this._licenseFeatures.Add(LicenseFeatureType.ModifySharepointWorkflow,
+			this._licenseFeatures.Add(LicenseFeatureType.ModifySharepointWorkflowSupport,
 				new LicenseFeature()
 				{
-					Key = LicenseFeatureType.ModifySharepointWorkflow,
+					Key = LicenseFeatureType.ModifySharepointWorkflowSupport,
 					Name = ResourceText.GetString("MODIFY_SHAREPOINT_WORKFLOW_SUPPORT"),
-					IsEnabled = bool.Parse(items[LicenseFeatureType.ModifySharepointWorkflow.ToString().ToLower()]), 
+					IsEnabled = bool.Parse(items[LicenseFeatureType.ModifySharepointWorkflowSupport.ToString().ToLower()]), 
 					IsVisible = true });
 			this._licenseFeatures.Add(LicenseFeatureType.AllowEventAuditTracking,
 				new LicenseFeature()
@@ -1797,12 +1797,12 @@ namespace Lorvevex.Common
 					Name = ResourceText.GetString("ALLOW_EVENT_AUDIT_TRACKING"),
 					IsEnabled = bool.Parse(items[LicenseFeatureType.AllowEventAuditTracking.ToString().ToLower()]), 
 					IsVisible = true });
-			this._licenseFeatures.Add(LicenseFeatureType.AllowCopyLiveEventJobsAsEvents,
+			this._licenseFeatures.Add(LicenseFeatureType.AllowReplicationOfCapturedEvents,
 				new LicenseFeature()
 				{
-					Key = LicenseFeatureType.AllowCopyLiveEventJobsAsEvents,
+					Key = LicenseFeatureType.AllowReplicationOfCapturedEvents,
 					Name = ResourceText.GetString("ALLOW_REPLICATION_OF_CAPTURED_EVENTS"),
-					IsEnabled = bool.Parse(items[LicenseFeatureType.AllowCopyLiveEventJobsAsEvents.ToString().ToLower()]), 
+					IsEnabled = bool.Parse(items[LicenseFeatureType.AllowReplicationOfCapturedEvents.ToString().ToLower()]), 
 					IsVisible = true });
 			this._licenseFeatures.Add(LicenseFeatureType.AllowUserRemapping,
 				new LicenseFeature()
@@ -1818,19 +1818,19 @@ namespace Lorvevex.Common
 					Name = ResourceText.GetString("UNRESTRICTED_REPLICATION_INTERVAL"),
 					IsEnabled = bool.Parse(items[LicenseFeatureType.UnrestrictedReplicationInterval.ToString().ToLower()]), 
 					IsVisible = false });
-			this._licenseFeatures.Add(LicenseFeatureType.MinimumReplicationIntervalToSetting,
+			this._licenseFeatures.Add(LicenseFeatureType.AllowFasterScheduling,
 				new LicenseFeature()
 				{
-					Key = LicenseFeatureType.MinimumReplicationIntervalToSetting,
+					Key = LicenseFeatureType.AllowFasterScheduling,
 					Name = ResourceText.GetString("ALLOW_FASTER_SCHEDULING"),
-					IsEnabled = int.Parse(items[LicenseFeatureType.MinimumReplicationIntervalToSetting.ToString().ToLower()]) == 2,
+					IsEnabled = int.Parse(items[LicenseFeatureType.AllowFasterScheduling.ToString().ToLower()]) == 2,
 					IsVisible = false });
-			this._licenseFeatures.Add(LicenseFeatureType.AllowMultiEngine,
+			this._licenseFeatures.Add(LicenseFeatureType.AllowMultiEngineSupport,
 				new LicenseFeature()
 				{
-					Key = LicenseFeatureType.AllowMultiEngine,
+					Key = LicenseFeatureType.AllowMultiEngineSupport,
 					Name = ResourceText.GetString("ALLOW_MULTI-ENGINE_SUPPORT"),
-					IsEnabled = bool.Parse(items[LicenseFeatureType.AllowMultiEngine.ToString().ToLower()]), 
+					IsEnabled = bool.Parse(items[LicenseFeatureType.AllowMultiEngineSupport.ToString().ToLower()]), 
 					IsVisible = true });
 			this._licenseFeatures.Add(LicenseFeatureType.UnrestrictedMapFamilyReplicationInternal,
 				new LicenseFeature()
@@ -1846,12 +1846,12 @@ namespace Lorvevex.Common
 					Name = ResourceText.GetString("ALLOW_CUSTOM_SITE_BINDING"),
 					IsEnabled = bool.Parse(items[LicenseFeatureType.AllowCustomSiteBinding.ToString().ToLower()]), 
 					IsVisible = true });
-			this._licenseFeatures.Add(LicenseFeatureType.AllowLookAndFeel,
+			this._licenseFeatures.Add(LicenseFeatureType.SharepointLookAndFeelSupport,
 				new LicenseFeature()
 				{
-					Key = LicenseFeatureType.AllowLookAndFeel,
+					Key = LicenseFeatureType.SharepointLookAndFeelSupport,
 					Name = ResourceText.GetString("SHAREPOINT_LOOK_AND_FEEL_SUPPORT"),
-					IsEnabled = bool.Parse(items[LicenseFeatureType.AllowLookAndFeel.ToString().ToLower()]), 
+					IsEnabled = bool.Parse(items[LicenseFeatureType.SharepointLookAndFeelSupport.ToString().ToLower()]), 
 					IsVisible = true });
 			this._licenseFeatures.Add(LicenseFeatureType.UnrestrictedProcessingThreads,
 				new LicenseFeature()
@@ -1863,33 +1863,33 @@ namespace Lorvevex.Common
 			
 			this._numberOfAvailableThreads = int.Parse(items["maxnumberofenginethreads"]);
 			
-			this._licenseFeatures.Add(LicenseFeatureType.Archiving,
+			this._licenseFeatures.Add(LicenseFeatureType.ArchiveSettings,
 				new LicenseFeature()
 				{
-					Key = LicenseFeatureType.Archiving,
+					Key = LicenseFeatureType.ArchiveSettings,
 					Name = ResourceText.GetString("ARCHIVE_SETTINGS"),
-					IsEnabled = bool.Parse(items[LicenseFeatureType.Archiving.ToString().ToLower()]), 
+					IsEnabled = bool.Parse(items[LicenseFeatureType.ArchiveSettings.ToString().ToLower()]), 
 					IsVisible = true });
-			this._licenseFeatures.Add(LicenseFeatureType.EnableBetaOptions,
+			this._licenseFeatures.Add(LicenseFeatureType.EnableBetaFeatures,
 				new LicenseFeature()
 				{
-					Key = LicenseFeatureType.EnableBetaOptions,
+					Key = LicenseFeatureType.EnableBetaFeatures,
 					Name = ResourceText.GetString("ENABLE_BETA_FEATURES"),
-					IsEnabled = bool.Parse(items[LicenseFeatureType.EnableBetaOptions.ToString().ToLower()]),
+					IsEnabled = bool.Parse(items[LicenseFeatureType.EnableBetaFeatures.ToString().ToLower()]),
 					IsVisible = false});
-			this._licenseFeatures.Add(LicenseFeatureType.AllowSFTP,
+			this._licenseFeatures.Add(LicenseFeatureType.SftpTransportTypeSupport,
 				new LicenseFeature()
 				{
-					Key = LicenseFeatureType.AllowSFTP,
+					Key = LicenseFeatureType.SftpTransportTypeSupport,
 					Name = ResourceText.GetString("SFTP_TRANSPORT_TYPE_SUPPORT"),
-					IsEnabled = bool.Parse(items[LicenseFeatureType.AllowSFTP.ToString().ToLower()]), 
+					IsEnabled = bool.Parse(items[LicenseFeatureType.SftpTransportTypeSupport.ToString().ToLower()]), 
 					IsVisible = true });
-			this._licenseFeatures.Add(LicenseFeatureType.AllowBinaryPackageSelection,
+			this._licenseFeatures.Add(LicenseFeatureType.AllowSelectionOfPackageFormat,
 				new LicenseFeature()
 				{
-					Key = LicenseFeatureType.AllowBinaryPackageSelection,
+					Key = LicenseFeatureType.AllowSelectionOfPackageFormat,
 					Name = ResourceText.GetString("ALLOW_SELECTION_OF_PACKAGE_FORMAT"),
-					IsEnabled = bool.Parse(items[LicenseFeatureType.AllowBinaryPackageSelection.ToString().ToLower()]), 
+					IsEnabled = bool.Parse(items[LicenseFeatureType.AllowSelectionOfPackageFormat.ToString().ToLower()]), 
 					IsVisible = true });
 			this._licenseFeatures.Add(LicenseFeatureType.EnterpriseMonitoring, 
 				new LicenseFeature() 
@@ -1898,31 +1898,31 @@ namespace Lorvevex.Common
 					Name = ResourceText.GetString("ENTERPRISE_MONITORING"),
 					IsEnabled = bool.Parse(items[LicenseFeatureType.EnterpriseMonitoring.ToString().ToLower()]), 
 					IsVisible = true });
-			this._licenseFeatures.Add(LicenseFeatureType.AllowLegacyOption,
+			this._licenseFeatures.Add(LicenseFeatureType.Legacy,
 				new LicenseFeature()
 				{
-					Key = LicenseFeatureType.AllowLegacyOption,
+					Key = LicenseFeatureType.Legacy,
 					Name = ResourceText.GetString("LEGACY"),
-					IsEnabled = bool.Parse(items[LicenseFeatureType.AllowLegacyOption.ToString().ToLower()]), 
+					IsEnabled = bool.Parse(items[LicenseFeatureType.Legacy.ToString().ToLower()]), 
 					IsVisible = true });
 
 			var enableBinaryFileGeneration = true; 
-			if (items.ContainsKey(LicenseFeatureType.AllowDisableBinaryFileGeneration.ToString().ToLower()))
-				enableBinaryFileGeneration = bool.Parse(items[LicenseFeatureType.AllowDisableBinaryFileGeneration.ToString().ToLower()]);
-			this._licenseFeatures.Add(LicenseFeatureType.AllowDisableBinaryFileGeneration,
+			if (items.ContainsKey(LicenseFeatureType.AllowGenerationLegacyPackages.ToString().ToLower()))
+				enableBinaryFileGeneration = bool.Parse(items[LicenseFeatureType.AllowGenerationLegacyPackages.ToString().ToLower()]);
+			this._licenseFeatures.Add(LicenseFeatureType.AllowGenerationLegacyPackages,
 				new LicenseFeature()
 				{
-					Key = LicenseFeatureType.AllowDisableBinaryFileGeneration,
+					Key = LicenseFeatureType.AllowGenerationLegacyPackages,
 					Name = LorvevexLicense.ALLOW_BINARY_PACKAGE_GENERATION,
-					IsEnabled = enableBinaryFileGeneration && bool.Parse(items[LicenseFeatureType.AllowLegacyOption.ToString().ToLower()]),//You could disable binary files on pregeneration, or only allow them on legacy mode
+					IsEnabled = enableBinaryFileGeneration && bool.Parse(items[LicenseFeatureType.Legacy.ToString().ToLower()]),//You could disable binary files on pregeneration, or only allow them on legacy mode
 					IsVisible = true });
 
-			this._licenseFeatures.Add(LicenseFeatureType.AllowDatabaseHooks,
+			this._licenseFeatures.Add(LicenseFeatureType.AllowDatabaseHooksMode,
 				new LicenseFeature()
 				{
-					Key = LicenseFeatureType.AllowDatabaseHooks,
+					Key = LicenseFeatureType.AllowDatabaseHooksMode,
 					Name = ResourceText.GetString("ALLOW_DATABASE_HOOKS_MODE"),
-					IsEnabled = bool.Parse(items[LicenseFeatureType.AllowDatabaseHooks.ToString().ToLower()]), 
+					IsEnabled = bool.Parse(items[LicenseFeatureType.AllowDatabaseHooksMode.ToString().ToLower()]), 
 					IsVisible = true });
             this._licenseFeatures.Add(LicenseFeatureType.AllowO365Connection,
                 new LicenseFeature()
