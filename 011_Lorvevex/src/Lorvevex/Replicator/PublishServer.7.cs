@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using Brabefen.Entities;
 using Lorvevex.Replicator.Data;
+using Lorvevex.Replicator.PerformanceCounters;
 using Lorvevex.Replicator.SharePointEvents;
 using Lorvevex.Replicator.Utilities.Databases;
 
@@ -9,7 +10,8 @@ namespace Lorvevex.Replicator
 {
     /// <summary>
     /// The members each kind of publish server shapes to its platform: where a site's replication
-    /// data is kept, moving events and packages on, and the server-relative URL of an entity.
+    /// data is kept, moving events and packages on, the server-relative URL of an entity, and
+    /// the data its connections have transferred.
     /// </summary>
     public abstract partial class PublishServer
     {
@@ -48,6 +50,21 @@ namespace Lorvevex.Replicator
         internal virtual string determineServerRelativeUrlForEntity(IEntity Entity)
         {
             return this.ServerRelativeUrl;
+        }
+
+        /// <summary>
+        /// The bytes the web application's connections have transferred, in and out, over their
+        /// lifetime; the data a licence counts.
+        /// </summary>
+        public long LifetimeTransferedDataTotal()
+        {
+            long total = 0;
+            foreach (Server server in this.Servers)
+            {
+                PerformanceCounter counter = server.Stats.PerformanceCounterCurrent;
+                total += counter.TotalTransferredSizeProcessedInbound + counter.TotalTransferredSizeProcessedOutbound;
+            }
+            return total;
         }
 
         /// <summary>
