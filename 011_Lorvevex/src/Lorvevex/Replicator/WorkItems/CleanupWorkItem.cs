@@ -46,7 +46,7 @@ namespace Lorvevex.Replicator.WorkItems
                 GeneralSettings.TraceExecution("Work Item", "Start");
             }
 
-            Replicator.Replicator objReplicator = new Replicator.Replicator();
+            Lorvevex.Replicator.Replicator objReplicator = new Lorvevex.Replicator.Replicator();
             try
             {
                 foreach (PublishServer objPublishServer in objReplicator.PublishServers)

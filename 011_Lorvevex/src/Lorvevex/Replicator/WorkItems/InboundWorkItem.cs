@@ -31,7 +31,7 @@ namespace Lorvevex.Replicator.WorkItems
                 GeneralSettings.TraceExecution("Work Item", "Start");
             }
 
-            Replicator.Replicator objReplicator = new Replicator.Replicator();
+            Lorvevex.Replicator.Replicator objReplicator = new Lorvevex.Replicator.Replicator();
             objReplicator.SupportedWebParts.Refresh();
 
             // With no events loaded the item ends before the using block, so the replicator is not

@@ -57,7 +57,7 @@ namespace Lorvevex.Replicator.WorkItems
                 GeneralSettings.TraceExecution("Work Item", "Start");
             }
 
-            Replicator.Replicator objReplicator = new Replicator.Replicator();
+            Lorvevex.Replicator.Replicator objReplicator = new Lorvevex.Replicator.Replicator();
             // Returning here skips the using block, so the replicator is not disposed on this
             // path.
             if (objReplicator.ReplicatorEventsList.Count == 0)

@@ -30,7 +30,7 @@ namespace Lorvevex.Replicator.WorkItems
                 GeneralSettings.TraceExecution("Work Item", "Start");
             }
 
-            Replicator.Replicator objReplicator = new Replicator.Replicator();
+            Lorvevex.Replicator.Replicator objReplicator = new Lorvevex.Replicator.Replicator();
             objReplicator.SupportedWebParts.Refresh();
 
             // Returning before the using block leaves the replicator undisposed on this path.

@@ -33,13 +33,13 @@ namespace Lorvevex.Replicator.WorkItems
             // one hour and one day and both snapshots are taken on every run.
             var HourlyStart = DateTime.MinValue;
             var DailyStart = DateTime.MinValue;
-            Replicator.Replicator objReplicator = null;
+            Lorvevex.Replicator.Replicator objReplicator = null;
 
             try
             {
                 // If construction fails objReplicator stays null and the loop below throws, which
                 // the next catch logs.
-                objReplicator = new Replicator.Replicator();
+                objReplicator = new Lorvevex.Replicator.Replicator();
             }
             catch (Exception exception)
             {

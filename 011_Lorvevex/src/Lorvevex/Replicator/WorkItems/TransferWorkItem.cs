@@ -31,7 +31,7 @@ namespace Lorvevex.Replicator.WorkItems
                 GeneralSettings.TraceExecution("Work Item", "Start");
             }
 
-            Replicator.Replicator objReplicator = new Replicator.Replicator();
+            Lorvevex.Replicator.Replicator objReplicator = new Lorvevex.Replicator.Replicator();
             using (objReplicator)
             {
                 foreach (PublishServer objPublishServer in objReplicator.PublishServers)
