@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using Microsoft.SharePoint;
-using Lorvevex.Replicator.SharePointEvents.PPEvent;
+using static Lorvevex.Replicator.SharePointEvents.PPEvent;
 using Lorvevex.Replicator.ReplicationMaps;
 using Lorvevex.Replicator.Utilities;
 using Lorvevex.Replicator.Utilities.Settings;

@@ -19,7 +19,7 @@ using Brabefen.Replicator.ArchiveEventLogging.Configurations;
 using Lorvevex.Replicator.Currencies;
 using Lorvevex.Replicator.Data;
 using Lorvevex.Replicator.Exceptions;
-using Lorvevex.Replicator.SharePointEvents.PPEvent;
+using static Lorvevex.Replicator.SharePointEvents.PPEvent;
 using Lorvevex.Replicator.ProxyFactories;
 using Lorvevex.Replicator.ReplicationMaps;
 using Lorvevex.Replicator.Rules;

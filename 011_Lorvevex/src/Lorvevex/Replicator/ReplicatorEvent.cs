@@ -455,6 +455,40 @@ namespace Lorvevex.Replicator
 			SharePoint = 1
 		}
 
+		/// <summary>
+		/// Event codes that callers name directly and that have no class of their own.
+		/// </summary>
+		public enum Events
+		{
+			/// <summary>
+			/// Sub event code of items in the Bamboo list rollup configuration list.
+			/// </summary>
+			BambooListRollup = 14,
+			/// <summary>
+			/// List item event a map selects to replicate personalized client-side web parts of pages.
+			/// </summary>
+			PersonalizeClientsideWebpart = 9040
+		}
+
+		/// <summary>
+		/// Sub event codes of list item events: they choose the entity, mapper and controller of an
+		/// item by the kind of item. 1 is a document library item (ListEvent sets it), 2 a video set
+		/// (the document set mapper keys on it); 10 to 12 belong to ListItemEvent.SubEvents.
+		/// </summary>
+		public enum SubEvents
+		{
+			DocumentAdd = 1,
+			VIDEO_SET_ENTITY = 2,
+			DOC_SET_ENTITY = 3,
+			PAGE_ADD = 4,
+			DiscussionBoardFolder = 5,
+			DiscussionBoardMessage = 6,
+			Issue = 7,
+			DataConnectionLibraryItemEntity = 8,
+			NewsfeedItemEntity = 9,
+			NintexFormListItemEntity = 13
+		}
+
 		public enum VersionMatch
 		{
 			/// <summary>
