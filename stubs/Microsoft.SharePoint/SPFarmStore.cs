@@ -31,7 +31,14 @@ namespace Microsoft.SharePoint
                 Directory.CreateDirectory(Folder);
                 string path = Path.Combine(Folder, FileName);
                 string temp = path + ".tmp";
-                Save(SPFarm.Local).Save(temp);
+                XElement farm = null;
+                // Another thread may change the farm while it is read; the read is then made again.
+                for (int attempt = 0; farm == null; attempt++)
+                {
+                    try { farm = Save(SPFarm.Local); }
+                    catch (InvalidOperationException) { if (attempt == 4) throw; System.Threading.Thread.Sleep(10); }
+                }
+                farm.Save(temp);
                 if (File.Exists(path)) File.Delete(path);
                 File.Move(temp, path);
                 _stamp = File.GetLastWriteTimeUtc(path);
