@@ -56,10 +56,13 @@ namespace Brabefen.EntityOperations.SOM
 			return new ListItemWorkflowInstanceOperations() { OperationHost = this.OperationHost };
 		}
 
-		private static ReplicatorSiteEntity siteEntity(SPSite Site)
+		/// <summary>
+		/// The site collection as an entity under the connection's repository.
+		/// </summary>
+		private ReplicatorSiteEntity siteEntity(SPSite Site)
 		{
 			ReplicatorSiteEntity site = new ReplicatorSiteEntity();
-			site.SetSPSite(null, Site);
+			site.SetSPSite(OperationHost.Connection.RepositoryEntity, Site);
 			return site;
 		}
 	}

@@ -1,0 +1,95 @@
+using System;
+using Brabefen.Entities;
+using Brabefen.EntityOperations.SOM;
+using Brabefen.Replicator.Entities;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
+using Xunit;
+
+namespace Brabefen.Connections.SOM.Tests
+{
+    public class ListItemJobTests
+    {
+        static ListItemJobTests()
+        {
+            // The version-specific assemblies (WSS40, MSF15) are not part of the product here, so
+            // the farm reports WSS 3.0, whose code the operations themselves hold.
+            Environment.SetEnvironmentVariable("SPSTUB_BUILDVERSION", "12.0.0.6421");
+        }
+
+        private static SPSite newSite()
+        {
+            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = 20000 + new Random().Next(10000) }.Create();
+            return app.Sites.Add("/", "DOMAIN\\owner", "owner@example.org");
+        }
+
+        private static ReplicatorListEntity listEntity(SPSite Site, SPWeb Web, SPList List)
+        {
+            ReplicatorSiteEntity siteEntity = new ReplicatorSiteEntity();
+            siteEntity.SetSPSite(new Brabefen.Entities.SOM.ReplicatorWebApplicationEntity(), Site);
+            ReplicatorWebEntity webEntity = new ReplicatorWebEntity();
+            webEntity.SetSPWeb(siteEntity, Web);
+            ReplicatorListEntity entity = new ReplicatorListEntity();
+            entity.SetSPList(webEntity, List);
+            return entity;
+        }
+
+        [Fact]
+        public void FileWithContentIsCreatedInAnotherLibrary()
+        {
+            SPSite site = newSite();
+            SPWeb sourceWeb = site.RootWeb;
+            SPWeb targetWeb = sourceWeb.Webs.Add("target", "Target", "", 1033, "STS#0", false, false);
+            SPList source = sourceWeb.Lists[sourceWeb.Lists.Add("Docs", "", SPListTemplateType.DocumentLibrary)];
+            SPList target = targetWeb.Lists[targetWeb.Lists.Add("Docs", "", SPListTemplateType.DocumentLibrary)];
+            source.RootFolder.Files.Add("plan.txt", System.Text.Encoding.UTF8.GetBytes("first draft"), true);
+            SPFile file = source.RootFolder.Files.Add("plan.txt", System.Text.Encoding.UTF8.GetBytes("second draft"), true);
+
+            TestHost host = new TestHost();
+            ReplicatorListItemEntity itemEntity = new ReplicatorListItemEntity();
+            itemEntity.SetSPListItem(listEntity(site, sourceWeb, source), file.Item);
+            new ListItemOperations(host).FillEntity(itemEntity, EntityFillLevel.Contents, ListItemEntityFillLevel.Metadata | ListItemEntityFillLevel.Attachments, string.Empty);
+
+            new ListItemOperations(host).CreateEntity(itemEntity, itemEntity, listEntity(site, targetWeb, target));
+
+            SPFile copy = targetWeb.GetFile(target.RootFolder.ServerRelativeUrl + "/plan.txt");
+            Assert.True(copy.Exists);
+            Assert.Equal("second draft", System.Text.Encoding.UTF8.GetString(copy.OpenBinary()));
+        }
+
+        [Fact]
+        public void ListItemFilledFromAListIsCreatedInAnotherWeb()
+        {
+            SPSite site = newSite();
+            SPWeb sourceWeb = site.RootWeb;
+            SPWeb targetWeb = sourceWeb.Webs.Add("target", "Target", "", 1033, "STS#0", false, false);
+            SPList sourceList = sourceWeb.Lists[sourceWeb.Lists.Add("Tasks", "", SPListTemplateType.GenericList)];
+            SPList targetList = targetWeb.Lists[targetWeb.Lists.Add("Tasks", "", SPListTemplateType.GenericList)];
+            SPListItem item = sourceList.Items.Add();
+            item["Title"] = "Order office chairs";
+            item.Update();
+
+            ReplicatorSiteEntity siteEntity = new ReplicatorSiteEntity();
+            siteEntity.SetSPSite(new Brabefen.Entities.SOM.ReplicatorWebApplicationEntity(), site);
+            ReplicatorWebEntity sourceWebEntity = new ReplicatorWebEntity();
+            sourceWebEntity.SetSPWeb(siteEntity, sourceWeb);
+            ReplicatorWebEntity targetWebEntity = new ReplicatorWebEntity();
+            targetWebEntity.SetSPWeb(siteEntity, targetWeb);
+            ReplicatorListEntity sourceListEntity = new ReplicatorListEntity();
+            sourceListEntity.SetSPList(sourceWebEntity, sourceList);
+            ReplicatorListEntity targetListEntity = new ReplicatorListEntity();
+            targetListEntity.SetSPList(targetWebEntity, targetList);
+
+            TestHost host = new TestHost();
+            ReplicatorListItemEntity itemEntity = new ReplicatorListItemEntity();
+            itemEntity.SetSPListItem(sourceListEntity, item);
+            new ListItemOperations(host).FillEntity(itemEntity, EntityFillLevel.Contents, ListItemEntityFillLevel.Metadata, string.Empty);
+
+            ReplicatorListItemEntity created = (ReplicatorListItemEntity)new ListItemOperations(host).CreateEntity(itemEntity, itemEntity, targetListEntity);
+
+            Assert.NotNull(created);
+            Assert.Equal(1, targetList.Items.Count);
+            Assert.Equal("Order office chairs", targetList.Items[0]["Title"]);
+        }
+    }
+}

@@ -1,0 +1,60 @@
+using System;
+using Brabefen.Entities;
+using Brabefen.EntityOperations.SOM;
+using Brabefen.Replicator.Entities;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
+using Xunit;
+
+namespace Brabefen.Connections.SOM.Tests
+{
+    public class SecurityJobTests
+    {
+        static SecurityJobTests()
+        {
+            Environment.SetEnvironmentVariable("SPSTUB_BUILDVERSION", "12.0.0.6421");
+        }
+
+        private static ReplicatorWebEntity rootWebEntity(SPSite Site)
+        {
+            ReplicatorSiteEntity siteEntity = new ReplicatorSiteEntity();
+            siteEntity.SetSPSite(new Brabefen.Entities.SOM.ReplicatorWebApplicationEntity(), Site);
+            ReplicatorWebEntity webEntity = new ReplicatorWebEntity();
+            webEntity.SetSPWeb(siteEntity, Site.RootWeb);
+            return webEntity;
+        }
+
+        [Fact]
+        public void GroupAndItsPermissionAreCreatedInAnotherSiteCollection()
+        {
+            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = 40000 + new Random().Next(10000) }.Create();
+            SPSite source = app.Sites.Add("/", "DOMAIN\\owner", "owner@example.org");
+            SPSite target = app.Sites.Add("/sites/target", "DOMAIN\\owner", "owner@example.org");
+            SPWeb sourceWeb = source.RootWeb;
+            sourceWeb.SiteGroups.Add("Project Members", sourceWeb.SiteUsers["DOMAIN\\owner"], null, "People on the project");
+            SPGroup group = sourceWeb.SiteGroups["Project Members"];
+            SPRoleAssignment assignment = new SPRoleAssignment(group);
+            assignment.RoleDefinitionBindings.Add(sourceWeb.RoleDefinitions["Contribute"]);
+            sourceWeb.RoleAssignments.Add(assignment);
+            TestHost host = new TestHost();
+            ReplicatorWebEntity sourceWebEntity = rootWebEntity(source);
+            ReplicatorWebEntity targetWebEntity = rootWebEntity(target);
+
+            ReplicatorGroupEntity groupEntity = new ReplicatorGroupEntity();
+            groupEntity.SetSPGroup(sourceWebEntity.ParentSite, group);
+            new GroupOperations(host).FillEntity(groupEntity, EntityFillLevel.Contents, ContentEntityFillLevel.Full, string.Empty);
+            new GroupOperations(host).CreateEntity(groupEntity, groupEntity, targetWebEntity.ParentSite);
+
+            ReplicatorPermissionEntity permission = new ReplicatorPermissionEntity() { PlatformEntity = sourceWeb.RoleAssignments.GetAssignmentByPrincipal(group) };
+            permission.ParentEntity = sourceWebEntity;
+            new PermissionOperations(host).FillEntity(permission, EntityFillLevel.Contents, ContentEntityFillLevel.Full, string.Empty);
+            permission.PlatformEntity = null;
+            new PermissionOperations(host).CreateEntity(permission, permission, targetWebEntity);
+
+            SPGroup copy = target.RootWeb.SiteGroups["Project Members"];
+            Assert.Equal("People on the project", copy.Description);
+            SPRoleAssignment copyAssignment = target.RootWeb.RoleAssignments.GetAssignmentByPrincipal(copy);
+            Assert.Equal("Contribute", copyAssignment.RoleDefinitionBindings[0].Name);
+        }
+    }
+}
