@@ -36,6 +36,7 @@ namespace Microsoft.SharePoint
             {
                 user = new SPUser(this, NextPrincipalId++, loginName, string.IsNullOrEmpty(name) ? loginName : name, email ?? "");
                 Principals.Add(user);
+                SPFarmStore.Changed();
             }
             return user;
         }
@@ -159,6 +160,7 @@ namespace Microsoft.SharePoint
         public void Delete()
         {
             Store.WebApplication.Sites.Items.Remove(Store.Canonical);
+            SPFarmStore.Changed();
         }
 
         /// <summary>The changes of this site collection in the change log.</summary>
@@ -235,18 +237,45 @@ namespace Microsoft.SharePoint.Administration
             store.RootWeb = root;
             store.AllWebs.Add(root);
             Items.Add(store.Canonical);
+            SPFarmStore.Changed();
             return new SPSite(store, store.Url, null);
+        }
+
+        /// <summary>Writes the site collection (its webs, lists, items and files) to a file.</summary>
+        public void Backup(string strSiteUrl, string strFilename, bool bOverwrite)
+        {
+            string path = SPUrl.ServerRelative(strSiteUrl);
+            SPSite site = Items.FirstOrDefault(s => SPUrl.Same(s.ServerRelativeUrl, path));
+            if (site == null) throw new System.IO.FileNotFoundException("The site " + strSiteUrl + " could not be found in the Web application.");
+            if (System.IO.File.Exists(strFilename) && !bOverwrite) throw new SPException("The file " + strFilename + " already exists.");
+            SPFarmStore.SaveSiteTo(site.Store, strFilename);
+        }
+
+        /// <summary>Makes a site collection at the URL from a backup file (replacing one that is there when allowed).</summary>
+        public void Restore(string strSiteUrl, string strFilename, bool bOverwrite) { Restore(strSiteUrl, strFilename, bOverwrite, false); }
+
+        public void Restore(string strSiteUrl, string strFilename, bool bOverwrite, bool hostHeaderAsSiteName)
+        {
+            string path = SPUrl.ServerRelative(strSiteUrl);
+            if (Items.Any(s => SPUrl.Same(s.ServerRelativeUrl, path)))
+            {
+                if (!bOverwrite) throw new SPException("Another site already exists at " + strSiteUrl + ".");
+                Delete(strSiteUrl);
+            }
+            SPFarmStore.RestoreSiteFrom(_app, path, strFilename);
         }
 
         public void Delete(string strSiteUrl)
         {
             string path = SPUrl.ServerRelative(strSiteUrl);
             Items.RemoveAll(s => SPUrl.Same(s.ServerRelativeUrl, path));
+            SPFarmStore.Changed();
         }
 
         /// <summary>The site collection of the farm that holds the URL (longest match), or null.</summary>
         internal static SPSiteStore Find(string url)
         {
+            SPFarmStore.Refresh();
             Uri uri;
             if (!Uri.TryCreate(url, UriKind.Absolute, out uri)) return null;
             SPWebApplication app = SPWebApplication.Lookup(uri);
@@ -258,6 +287,7 @@ namespace Microsoft.SharePoint.Administration
 
         internal static SPSiteStore Find(Guid id)
         {
+            SPFarmStore.Refresh();
             foreach (SPWebService service in SPFarm.Local.Services.OfType<SPWebService>())
                 foreach (SPWebApplication app in service.WebApplications)
                     foreach (SPSite site in app.Sites.Items)
