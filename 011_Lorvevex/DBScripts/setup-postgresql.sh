@@ -1,0 +1,30 @@
+#!/usr/bin/env bash
+# Sets up this machine's PostgreSQL for the replicator, as the product's own install would set up
+# SQL Server: starts the server, makes the role the SqlHelper stand-in logs on with (setting
+# Lorvevex.PostgreSQL, default Host=127.0.0.1;Username=lorvevex;Password=lorvevex) and, for the
+# stand-in farm's configuration database and each content database (and any name given on the
+# command line), the replicator database "<name>_Lorvevex" (in lower case, as the stand-in maps
+# it) with the schema and procedures of the embedded Replicator.sql and its settings row.
+# Run as root. A database that exists already is left as it is.
+set -euo pipefail
+here=$(cd "$(dirname "$0")" && pwd)
+script="$here/../src/Lorvevex/Replicator/Utilities/Databases/DBScripts/Replicator/Replicator.sql"
+
+version=$(ls /etc/postgresql | sort -n | tail -1)
+pg_ctlcluster "$version" main start >/dev/null 2>&1 || true
+for i in $(seq 30); do pg_isready -q -h 127.0.0.1 && break; sleep 1; done
+
+su postgres -c "psql -qtAc \"SELECT 1 FROM pg_roles WHERE rolname = 'lorvevex'\"" | grep -q 1 ||
+    su postgres -c "psql -qc \"CREATE ROLE lorvevex LOGIN SUPERUSER PASSWORD 'lorvevex'\""
+
+export PGPASSWORD=lorvevex PGOPTIONS="-c client_min_messages=warning"
+for name in SharePoint_Config WSS_Content "$@"; do
+    db=$(echo "${name}_Lorvevex" | tr '[:upper:]' '[:lower:]')
+    psql -qtAh 127.0.0.1 -U lorvevex -d postgres -c "SELECT 1 FROM pg_database WHERE datname = '$db'" | grep -q 1 && continue
+    createdb -h 127.0.0.1 -U lorvevex "$db"
+    # The batches are separated by GO lines (Database.getSQLScripts); psql takes the script without them.
+    sed '/^GO$/d' "$script" | psql -q -v ON_ERROR_STOP=1 -h 127.0.0.1 -U lorvevex -d "$db" >/dev/null
+    # The settings row ReplicatorDatabase.addInitialSettings adds after the script.
+    psql -q -v ON_ERROR_STOP=1 -h 127.0.0.1 -U lorvevex -d "$db" -c "INSERT INTO ReplicatorConfig (Version, FarmState, FarmStateChangeEngine, UNCPath, UNCUserName, UNCPassword, LocalAdminUserName, LocalAdminPassword, EnableTelemetry, EnableMinimalHooksMode, AdminFarmName, AdminFarmID, FarmID, FarmSettingsProxyWebAppID, FarmFriendlyName, AdminFarmReportingEmailAddresses, TornenorUserName, TornenorPassword, EnableKPIPushToMonitor, LastAttemptKPIPushToMonitor, LastSuccessKPIPushToMonitor) VALUES ('7.4.9.5', 0, '', '', '', '', '', '', 1, 0, '', '00000000-0000-0000-0000-000000000000', '00000000-0000-0000-0000-000000000000', '00000000-0000-0000-0000-000000000000', '', '', '', '', 0, getutcdate(), getutcdate())"
+    echo "replicator database $db ready"
+done
