@@ -165,6 +165,19 @@ namespace Brabefen.Replicator.Tests
         }
 
         [Fact]
+        public void DefaultUncPathIsStoredAndReadBack()
+        {
+            using (ReplicatorConfigDAL dal = new ReplicatorConfigDAL(this._db.Database, this._db.Impersonator()))
+            {
+                dal.SetUNCDefaultPath(new UNCDefaultPath { UNCPath = @"\\files\exports", UNCUserName = @"FARM\svc", UNCPassword = "s3cret" });
+                UNCDefaultPath read = dal.GetUNCDefaultPath();
+                Assert.Equal(@"\\files\exports", read.UNCPath);
+                Assert.Equal(@"FARM\svc", read.UNCUserName);
+                Assert.Equal("s3cret", read.UNCPassword);
+            }
+        }
+
+        [Fact]
         public void ClassificationsAreSavedAndReadBack()
         {
             Guid webApplication = Guid.NewGuid();
