@@ -3,125 +3,166 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
+using Brabefen.Replicator.EntityMappers;
 using Brabefen.Replicator.Entities;
 using Brabefen.Replicator.Entities.LookAndFeel;
 using Brabefen.Replicator.Entities.Social;
-using Brabefen.Replicator.EntityMappers;
 using Brabefen.Replicator.Serialization.Surrogates;
+using Lorvevex.Replicator.BusinessEntities;
+using Lorvevex.Replicator.EventHandlers;
 using Lorvevex.Replicator.ReplicationMaps;
 
 namespace Lorvevex.Replicator.Serialization
 {
     /// <summary>
-    /// The binary formatter of replication data: packages, map settings and KPI state. The
-    /// entities in it are written and read through the entity surrogates, and type names bind
-    /// through <see cref="ReplicationBinder"/>, so data written by another version of the
-    /// replicator reads back.
+    /// The binary formatter of replication packages and stored settings: a BinaryFormatter whose
+    /// surrogates write the entities in the stored form of earlier releases, and whose binder reads
+    /// those stored forms back as today's entities. State handed to Create (the package being read
+    /// or written) travels in the streaming context.
     /// </summary>
     public class ReplicationBinaryFormatter : IFormatter
     {
-        private readonly BinaryFormatter _formatter;
-
-        protected ReplicationBinaryFormatter()
+        /// <summary>
+        /// One surrogate: the type it stands for, the type name it writes when that is the name of
+        /// an earlier release's type, and how to make it.
+        /// </summary>
+        internal class SurrogateEntry
         {
-            this._formatter = new BinaryFormatter();
-            this._formatter.Binder = ReplicationBinder.Create();
-            this._formatter.SurrogateSelector = createSurrogateSelector();
+            public SurrogateEntry(Type Type, string LegacyTypeName, Func<ISerializationSurrogate> CreateSurrogate)
+            {
+                this.Type = Type;
+                this.LegacyTypeName = LegacyTypeName;
+                this.CreateSurrogate = CreateSurrogate;
+            }
+
+            public Type Type { get; private set; }
+            public string LegacyTypeName { get; private set; }
+            public Func<ISerializationSurrogate> CreateSurrogate { get; private set; }
         }
 
         /// <summary>
-        /// Creates the formatter. The arguments name the package it is for; every package is
-        /// written and read alike.
+        /// Every surrogate of Brabefen.Replicator.Serialization.Surrogates with the type it handles.
+        /// Where two types write the same legacy name, the first listed is the one read back.
         /// </summary>
-        public static ReplicationBinaryFormatter Create(params object[] args)
+        internal static readonly SurrogateEntry[] Surrogates = new SurrogateEntry[]
         {
-            return new ReplicationBinaryFormatter();
+            new SurrogateEntry(typeof(ReplicatorUserEntity), "Lorvevex.Replicator.Utilities.User", () => new UserSurrogate()),
+            new SurrogateEntry(typeof(ReplicatorGroupEntity), "Lorvevex.Replicator.Utilities.Group", () => new GroupSurrogate()),
+            new SurrogateEntry(typeof(GroupPair), "Lorvevex.Replicator.Utilities.Group", () => new GroupPairSurrogate()),
+            new SurrogateEntry(typeof(ReplicatorPermissionEntity), "Lorvevex.Replicator.Utilities.RoleAssignment", () => new RoleAssignmentSurrogate()),
+            new SurrogateEntry(typeof(PermissionLevelEntityPair), "Lorvevex.Replicator.Utilities.Role", () => new RoleSurrogate()),
+            new SurrogateEntry(typeof(ReplicatorContentTypeEntity), "Lorvevex.Replicator.Utilities.ContentType", () => new ContentTypeSurrogate()),
+            new SurrogateEntry(typeof(ReplicatorListItemEntity), "Lorvevex.Replicator.Utilities.ListItem", () => new LegacyListItemSurrogate()),
+            new SurrogateEntry(typeof(ReplicatorListItemEntity), "Lorvevex.Replicator.Utilities.DocLibItem", () => new LegacyListItemSurrogate()),
+            new SurrogateEntry(typeof(ReplicatorListEntity), "Lorvevex.Replicator.SharePointEntities.List", () => new ListSurrogate()),
+            new SurrogateEntry(typeof(List<ReplicatorListEntity>), null, () => new ListListSurrogate()),
+            new SurrogateEntry(typeof(DataConnectionLibraryItemEntity), "Lorvevex.Replicator.SharePointEntities.DataConnectionLibraryItem", () => new DataConnectionLibraryItemSurrogate()),
+            new SurrogateEntry(typeof(DocSetEntity), "Lorvevex.Replicator.SharePointEntities.DocSet", () => new DocSetSurrogate()),
+            new SurrogateEntry(typeof(VideoSetEntity), null, () => new DocSetSurrogate()),
+            new SurrogateEntry(typeof(VideoSetEntity.VideoRendition), "Lorvevex.Replicator.SharepointEntities.DocSet+VideoRendition", () => new VideoRenditionSurrogate()),
+            new SurrogateEntry(typeof(FeaturesEntity), "Lorvevex.Replicator.SharePointEntities.Features", () => new FeatureSurrogate()),
+            new SurrogateEntry(typeof(FileEntity), "Lorvevex.PresentationPublisher.EventHandlers.FileHelper", () => new FileHelperSurrogate()),
+            new SurrogateEntry(typeof(SocialDataEntity), "Lorvevex.Replicator.SharePointEntities.SocialDataEntity", () => new SocialDataSurrogate()),
+            new SurrogateEntry(typeof(SocialCommentEntity), "Lorvevex.Replicator.SharePointEntities.SocialCommentData", () => new SocialCommentSurrogate()),
+            new SurrogateEntry(typeof(SocialRatingEntity), "Lorvevex.Replicator.SharePointEntities.SocialRatingData", () => new SocialRatingSurrogate()),
+            new SurrogateEntry(typeof(SocialTagEntity), "Lorvevex.Replicator.SharePointEntities.SocialTagData", () => new SocialTagSurrogate()),
+            new SurrogateEntry(typeof(DeletedSocialDataInfo), "Lorvevex.Replicator.SharePointEntities.DeletedSocialDataInfo", () => new DeletedSocialDataInfoSurrogate()),
+            new SurrogateEntry(typeof(SocialUserProfileEntity), "Lorvevex.Replicator.SharePointEntities.SocialUserProfileEntity", () => new SocialUserProfileSurrogate()),
+            new SurrogateEntry(typeof(ListItemWorkflowInstanceEntity), "Lorvevex.Replicator.SharePointEntities.ListItemWorkFlowInstance", () => new ListItemWorkflowInstanceSurrogate()),
+            new SurrogateEntry(typeof(WorkflowInstanceEntity), "Lorvevex.Replicator.SharePointEntities.WebWorkFlowInstance", () => new WebWorkflowInstanceSurrogate()),
+            new SurrogateEntry(typeof(ListWorkflowAssociationEntityPair), "Lorvevex.Replicator.SharePointEntities.ListWorkflowAssociation", () => new ListWorkflowAssociationSurrogate()),
+            new SurrogateEntry(typeof(ContentTypeWorkflowAssociationEntityPair), "Lorvevex.Replicator.SharePointEntities.ContentTypeWorkflowAssociation", () => new ContentTypeWorkflowAssociationSurrogate()),
+            new SurrogateEntry(typeof(SPDWorkflowAssociationEntityPair), "Lorvevex.Replicator.SharePointEntities.SPDWorkflowAssociation", () => new SPDWorkflowAssociationSurrogate()),
+            new SurrogateEntry(typeof(SPDWebWorkflowAssociationEntityPair), "Lorvevex.Replicator.SharePointEntities.SPDWebWorkflowAssociation", () => new SPDWorkflowAssociationSurrogate()),
+            new SurrogateEntry(typeof(WorkflowAssociationEntityPair), "Lorvevex.Replicator.SharePointEntities.WebWorkflowAssociation", () => new WebWorkflowAssociationSurrogate()),
+            new SurrogateEntry(typeof(NavigationNodeEntity), "Lorvevex.PresentationPublisher.EventHandlers.NavigationNode", () => new NavigationNodeSurrogate()),
+            new SurrogateEntry(typeof(SiteNavigationDataEntity), "Lorvevex.PresentationPublisher.SiteNavigationData", () => new SiteNavigationDataSurrogate()),
+            new SurrogateEntry(typeof(AggregationCalendarSettingsEntity), "Lorvevex.Replicator.SharePointEntities.ppAggregationCalendarSettings", () => new PPAggregationCalendarSettingsSurrogate()),
+            new SurrogateEntry(typeof(AggregationCalendarEntity), "Lorvevex.Replicator.SharePointEntities.ppAggregationCalendar", () => new PPAggregationCalendarSurrogate()),
+            new SurrogateEntry(typeof(AggregationCalendarsEntity), "Lorvevex.Replicator.SharePointEntities.ppAggregationCalendars", () => new PPAggregationCalendarsSurrogate()),
+            new SurrogateEntry(typeof(PageUrlFieldsEntity), "Lorvevex.PresentationPublisher.ppPageUrlFields", () => new PPPageUrlFieldsSurrogate()),
+            new SurrogateEntry(typeof(WebPartEntity), "Lorvevex.Replicator.SharePointEntities.ppWebPart", () => new PPWebPartSurrogate()),
+            new SurrogateEntry(typeof(ReplicationPackageEvent.SourceMapContainerInfo), null, () => new SourceMapContainerInfoSurrogate()),
+            new SurrogateEntry(typeof(LegacyReplicationMapFamiliesDS), "Lorvevex.Replicator.BusinessEntities.ReplicationMapFamiliesDS", () => new LegacyReplicationMapFamiliesDSSurrogate()),
+            new SurrogateEntry(typeof(ReplicationMapFamily), null, () => new LegacyReplicationMapFamilySurrogate()),
+            new SurrogateEntry(typeof(Rule), null, () => new LegacyRuleSurrogate()),
+            new SurrogateEntry(typeof(VirtualServerReplicationMap), null, () => new ReplicationMapSurrogate()),
+            new SurrogateEntry(typeof(SiteReplicationMap), null, () => new ReplicationMapSurrogate()),
+            new SurrogateEntry(typeof(ListReplicationMap), null, () => new ReplicationMapSurrogate()),
+            new SurrogateEntry(typeof(FolderReplicationMap), null, () => new ReplicationMapSurrogate()),
+            new SurrogateEntry(typeof(WebReplicationMap), null, () => new WebReplicationMapSurrogate())
+        };
+
+        private readonly BinaryFormatter _formatter;
+
+        private ReplicationBinaryFormatter(object State)
+        {
+            SurrogateSelector selector = new SurrogateSelector();
+            StreamingContext context = new StreamingContext(StreamingContextStates.All, State);
+            HashSet<Type> added = new HashSet<Type>();
+            foreach (SurrogateEntry entry in Surrogates)
+            {
+                if (added.Add(entry.Type))
+                    selector.AddSurrogate(entry.Type, context, entry.CreateSurrogate());
+            }
+            _formatter = new BinaryFormatter(selector, context);
+            _formatter.Binder = ReplicationBinder.Create();
+        }
+
+        /// <summary>
+        /// A formatter without state, for stored settings and KPI sets.
+        /// </summary>
+        public static ReplicationBinaryFormatter Create()
+        {
+            return new ReplicationBinaryFormatter(null);
+        }
+
+        /// <summary>
+        /// A formatter whose streaming context carries the given state, for example the package.
+        /// </summary>
+        public static ReplicationBinaryFormatter Create(object State)
+        {
+            return new ReplicationBinaryFormatter(State);
+        }
+
+        /// <summary>
+        /// A formatter whose streaming context carries the first of the given objects.
+        /// </summary>
+        public static ReplicationBinaryFormatter Create(object[] State)
+        {
+            return new ReplicationBinaryFormatter(State != null && State.Length > 0 ? State[0] : null);
         }
 
         public SerializationBinder Binder
         {
-            get { return this._formatter.Binder; }
-            set { this._formatter.Binder = value; }
+            get { return _formatter.Binder; }
+            set { _formatter.Binder = value; }
         }
 
+        /// <summary>
+        /// The surrogates keep the context they were registered with; a context set here is used by
+        /// the formatter and the ISerializable types it reads and writes.
+        /// </summary>
         public StreamingContext Context
         {
-            get { return this._formatter.Context; }
-            set { this._formatter.Context = value; }
+            get { return _formatter.Context; }
+            set { _formatter.Context = value; }
         }
 
         public ISurrogateSelector SurrogateSelector
         {
-            get { return this._formatter.SurrogateSelector; }
-            set { this._formatter.SurrogateSelector = value; }
+            get { return _formatter.SurrogateSelector; }
+            set { _formatter.SurrogateSelector = value; }
         }
 
         public object Deserialize(Stream serializationStream)
         {
-            return this._formatter.Deserialize(serializationStream);
+            return _formatter.Deserialize(serializationStream);
         }
 
         public void Serialize(Stream serializationStream, object graph)
         {
-            this._formatter.Serialize(serializationStream, graph);
-        }
-
-        /// <summary>
-        /// Each entity type with the surrogate that writes and reads it.
-        /// </summary>
-        private static SurrogateSelector createSurrogateSelector()
-        {
-            Dictionary<Type, ISerializationSurrogate> surrogates = new Dictionary<Type, ISerializationSurrogate>
-            {
-                { typeof(ReplicatorPermissionEntity), new RoleAssignmentSurrogate() },
-                { typeof(PermissionLevelEntityPair), new RoleSurrogate() },
-                { typeof(ReplicatorContentTypeEntity), new ContentTypeSurrogate() },
-                { typeof(GroupPair), new GroupPairSurrogate() },
-                { typeof(ReplicatorGroupEntity), new GroupSurrogate() },
-                { typeof(ReplicatorUserEntity), new UserSurrogate() },
-                { typeof(ReplicatorListItemEntity), new LegacyListItemSurrogate() },
-                { typeof(ReplicatorListEntity), new ListSurrogate() },
-                { typeof(List<ReplicatorListEntity>), new ListListSurrogate() },
-                { typeof(DocSetEntity), new DocSetSurrogate() },
-                { typeof(VideoSetEntity), new DocSetSurrogate() },
-                { typeof(FeaturesEntity), new FeatureSurrogate() },
-                { typeof(DataConnectionLibraryItemEntity), new DataConnectionLibraryItemSurrogate() },
-                { typeof(ListItemWorkflowInstanceEntity), new ListItemWorkflowInstanceSurrogate() },
-                { typeof(WorkflowInstanceEntity), new WebWorkflowInstanceSurrogate() },
-                { typeof(WorkflowAssociationEntityPair), new WebWorkflowAssociationSurrogate() },
-                { typeof(ListWorkflowAssociationEntityPair), new ListWorkflowAssociationSurrogate() },
-                { typeof(ContentTypeWorkflowAssociationEntityPair), new ContentTypeWorkflowAssociationSurrogate() },
-                { typeof(SPDWorkflowAssociationEntityPair), new SPDWorkflowAssociationSurrogate() },
-                { typeof(SPDWebWorkflowAssociationEntityPair), new SPDWorkflowAssociationSurrogate() },
-                { typeof(WebPartEntity), new PPWebPartSurrogate() },
-                { typeof(AggregationCalendarEntity), new PPAggregationCalendarSurrogate() },
-                { typeof(AggregationCalendarsEntity), new PPAggregationCalendarsSurrogate() },
-                { typeof(AggregationCalendarSettingsEntity), new PPAggregationCalendarSettingsSurrogate() },
-                { typeof(SocialCommentEntity), new SocialCommentSurrogate() },
-                { typeof(SocialRatingEntity), new SocialRatingSurrogate() },
-                { typeof(SocialTagEntity), new SocialTagSurrogate() },
-                { typeof(Brabefen.Replicator.Entities.SocialDataEntity), new SocialDataSurrogate() },
-                { typeof(SocialUserProfileEntity), new SocialUserProfileSurrogate() },
-                { typeof(FileEntity), new FileHelperSurrogate() },
-                { typeof(NavigationNodeEntity), new NavigationNodeSurrogate() },
-                { typeof(PageUrlFieldsEntity), new PPPageUrlFieldsSurrogate() },
-                { typeof(SiteNavigationDataEntity), new SiteNavigationDataSurrogate() },
-                { typeof(Rule), new LegacyRuleSurrogate() },
-                { typeof(ReplicationMapFamily), new LegacyReplicationMapFamilySurrogate() },
-                { typeof(ReplicationMap), new ReplicationMapSurrogate() },
-                { typeof(FolderReplicationMap), new ReplicationMapSurrogate() },
-                { typeof(SiteReplicationMap), new ReplicationMapSurrogate() },
-                { typeof(VirtualServerReplicationMap), new ReplicationMapSurrogate() },
-                { typeof(WebReplicationMap), new WebReplicationMapSurrogate() }
-            };
-
-            SurrogateSelector selector = new SurrogateSelector();
-            StreamingContext anyContext = new StreamingContext(StreamingContextStates.All);
-            foreach (KeyValuePair<Type, ISerializationSurrogate> surrogate in surrogates)
-            {
-                selector.AddSurrogate(surrogate.Key, anyContext, surrogate.Value);
-            }
-            return selector;
+            _formatter.Serialize(serializationStream, graph);
         }
     }
 }
