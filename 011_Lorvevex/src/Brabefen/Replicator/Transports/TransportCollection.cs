@@ -148,8 +148,8 @@ namespace Brabefen.Replicator.Transports
                 }
                 newRow.RemoteVirtualServerID = Guid.Empty;
                 newRow.TransportMode = (short)TransportMode.FileCopy;
-                newRow.NotificationType = (short)NotificationType.Poll;
-                newRow.ConfigurationType = (short)ConfigurationType.Automatic;
+                newRow.NotificationType = (short)NotificationType.WebService;
+                newRow.ConfigurationType = (short)ConfigurationType.WebService;
                 newRow.Priority = 1;
                 newRow.ExpectedSpeed = (int)TransportSpeed.Fast;
                 newRow.ActualSpeed = (int)ActualTransportSpeed.Unknown;

@@ -123,7 +123,7 @@ namespace Lorvevex.Replicator.Rules
             if (RuleProvider == null)
             {
                 row.ProviderId = Guid.NewGuid();
-                row.ProviderType = (short)Rule.ProviderType.Unknown;
+                row.ProviderType = (short)RuleProvider.RuleProviderType.Unknown;
                 row.Name = string.Empty;
                 row.AssemblyName = string.Empty;
                 row.ClassName = string.Empty;
