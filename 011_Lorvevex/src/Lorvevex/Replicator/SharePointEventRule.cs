@@ -1,7 +1,8 @@
 using System;
 using Lorvevex.Replicator.BusinessEntities;
+using Lorvevex.Replicator.Rules;
 
-namespace Lorvevex.Replicator.Rules
+namespace Lorvevex.Replicator
 {
     /// <summary>
     /// A rule that acted on a captured SharePoint event (a row of the SharePointEventRules table):

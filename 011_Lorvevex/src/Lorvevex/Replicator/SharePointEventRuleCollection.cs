@@ -5,9 +5,10 @@ using System.Data;
 using Lorvevex.Replicator.BusinessEntities;
 using Lorvevex.Replicator.Data;
 using Lorvevex.Replicator.SharePointEvents;
+using Lorvevex.Replicator.Rules;
 using Lorvevex.Replicator.Utilities.Databases;
 
-namespace Lorvevex.Replicator.Rules
+namespace Lorvevex.Replicator
 {
     /// <summary>
     /// The rules that acted on one captured SharePoint event, in the order they acted.
