@@ -4,6 +4,7 @@ using Brabefen.Entities;
 using Lorvevex.Replicator.Data;
 using Lorvevex.Replicator.SharePointEvents;
 using Lorvevex.Replicator.Utilities.Databases;
+using Microsoft.RDC;
 
 namespace Lorvevex.Replicator
 {
@@ -46,6 +47,21 @@ namespace Lorvevex.Replicator
         internal virtual string determineServerRelativeUrlForEntity(IEntity Entity)
         {
             return this.ServerRelativeUrl;
+        }
+
+        /// <summary>
+        /// Signatures of a package stream for differential transfer. The manifest names the data
+        /// file the stream is kept in: RootPath and ManifestName, or ManifestName alone when the
+        /// path is not to be stored. The signatures have one level, whatever recursion depth is
+        /// asked for.
+        /// </summary>
+        internal SignatureManifest generateRDCSignatures(string RootPath, Stream PackageStream, string ManifestName, short RDCRecursionDepth, bool StoreAbsolutePath)
+        {
+            SignatureManifest manifest = new SignatureManifest();
+            manifest.File = StoreAbsolutePath ? Path.Combine(RootPath, ManifestName) : ManifestName;
+            manifest.FileLength = PackageStream.Length;
+            manifest.Signatures = new RdcServices().GenerateSignatures(PackageStream);
+            return manifest;
         }
 
         /// <summary>
