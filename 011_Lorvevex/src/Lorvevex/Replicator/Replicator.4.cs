@@ -386,7 +386,7 @@ namespace Lorvevex.Replicator
                     }
 
                     // Sharepoint 2013  Site Solution (Parts of WSS, MOSS Solutions now need to be registered as part of wsp)
-                    if (WSSVersionHelper.GetMajorVersion >= WSSVersionHelper.SharePointVersion.WSS15)
+                    if (WSSVersionHelper.GetMajorVersion >= WSSVersionHelper.SharePointVersion.MSF15)
                     {
                         solution = farm.Solutions[SolutionIds.TornenorSolution];
                         if (solution != null)

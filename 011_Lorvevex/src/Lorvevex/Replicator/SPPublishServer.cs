@@ -527,7 +527,7 @@ namespace Lorvevex.Replicator
 
                 // The UI solution is checked only on SharePoint 2010. On other versions it counts
                 // as deployed, so the result depends only on the main solution.
-                if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion == Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.SharePoint2010)
+                if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion == Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.MSF40)
                 {
                     // get deployed web apps
                     SPSolution mainWebAppUiSol = farm.Solutions[SolutionIds.MainWebAppUI];

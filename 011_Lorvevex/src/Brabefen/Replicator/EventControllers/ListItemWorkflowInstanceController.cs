@@ -62,9 +62,9 @@ namespace Brabefen.Replicator.EventControllers
             // Add events fill the instance down to its workflow definition, while every other
             // event type fills only its content type.
             if ((EventTypesEnum)this.ControllerReplicatorEvent.EventType == EventTypesEnum.ReplicatorAddEvent)
-                EntityOperations.FillEntity(oldWorkflow, EntityFillLevel.Contents, ListItemWorkflowInstanceOperations.WorkflowInstanceEntityFillLevel.WorkflowDefinition);
+                EntityOperations.FillEntity(oldWorkflow, EntityFillLevel.Contents, ListItemWorkflowInstanceOperations.WorkflowInstanceEntityFillLevel.New);
             else
-                EntityOperations.FillEntity(oldWorkflow, EntityFillLevel.Contents, ListItemWorkflowInstanceOperations.WorkflowInstanceEntityFillLevel.WorkflowContentType);
+                EntityOperations.FillEntity(oldWorkflow, EntityFillLevel.Contents, ListItemWorkflowInstanceOperations.WorkflowInstanceEntityFillLevel.Modifications);
 
             // FindParent and Apply cast this back to ListItemWorkflowInstanceEntity, so it must
             // stay that type.

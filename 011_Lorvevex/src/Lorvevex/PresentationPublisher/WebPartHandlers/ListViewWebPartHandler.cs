@@ -134,11 +134,11 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                 // The Rendering fill level is on by default and can be turned off through the
                 // host's setting for the view event; fields, list, view and permissions are always
                 // filled.
-                fillJSLink = OperationHost.TestSetting(fillJSLink, "Lorvevex.PresentationPublisher.EventHandlers.ViewEvent", Brabefen.EntityOperations.SOM.LookAndFeel.ViewOperations.ViewEntityFillLevel.Rendering.ToString(), out fillJSLinkValue);
-                Brabefen.EntityOperations.SOM.LookAndFeel.ViewOperations.ViewEntityFillLevel fillLevel = Brabefen.EntityOperations.SOM.LookAndFeel.ViewOperations.ViewEntityFillLevel.Fields | Brabefen.EntityOperations.SOM.LookAndFeel.ViewOperations.ViewEntityFillLevel.List | Brabefen.EntityOperations.SOM.LookAndFeel.ViewOperations.ViewEntityFillLevel.View | Brabefen.EntityOperations.SOM.LookAndFeel.ViewOperations.ViewEntityFillLevel.Permissions;
+                fillJSLink = OperationHost.TestSetting(fillJSLink, "Lorvevex.PresentationPublisher.EventHandlers.ViewEvent", Brabefen.EntityOperations.SOM.LookAndFeel.ViewOperations.ViewEntityFillLevel.WebPartPageFile.ToString(), out fillJSLinkValue);
+                Brabefen.EntityOperations.SOM.LookAndFeel.ViewOperations.ViewEntityFillLevel fillLevel = Brabefen.EntityOperations.SOM.LookAndFeel.ViewOperations.ViewEntityFillLevel.ViewFields | Brabefen.EntityOperations.SOM.LookAndFeel.ViewOperations.ViewEntityFillLevel.Schemas | Brabefen.EntityOperations.SOM.LookAndFeel.ViewOperations.ViewEntityFillLevel.ViewPage | Brabefen.EntityOperations.SOM.LookAndFeel.ViewOperations.ViewEntityFillLevel.Metadata;
                   if (fillJSLink)
                    {
-                       fillLevel |= Brabefen.EntityOperations.SOM.LookAndFeel.ViewOperations.ViewEntityFillLevel.Rendering;
+                       fillLevel |= Brabefen.EntityOperations.SOM.LookAndFeel.ViewOperations.ViewEntityFillLevel.WebPartPageFile;
                    }
                 viewOps.FillEntity(view, Brabefen.Entities.EntityFillLevel.Contents, fillLevel, string.Empty);
                 CustomWebPartPropertyBag.Add("ppView", view);

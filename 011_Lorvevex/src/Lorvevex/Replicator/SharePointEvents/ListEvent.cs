@@ -349,7 +349,7 @@ namespace Lorvevex.Replicator.SharePointEvents
                 {
                     newEntity = (ReplicatorListEntity)EventController.EntityOperations.FindEntity(this.SourceWeb.Entity, eventArgs.OldEntity, eventArgs.NewEntity);
 
-                    // The base fill level of 126 always has NestedCollections added; Fields is
+                    // The base fill level of 126 always has ChildrenFull added; Fields is
                     // added only when the ListEvent setting with value 5 is turned on.
                     ReplicatorListEntity.ListEntityFillLevel fillLevel = (ReplicatorListEntity.ListEntityFillLevel)126;
 
@@ -361,7 +361,7 @@ namespace Lorvevex.Replicator.SharePointEvents
                     {
                         fillLevel = fillLevel | ReplicatorListEntity.ListEntityFillLevel.Fields; //1024
                     }
-                    fillLevel = fillLevel | ReplicatorListEntity.ListEntityFillLevel.NestedCollections; //128
+                    fillLevel = fillLevel | ReplicatorListEntity.ListEntityFillLevel.ChildrenFull;
 
                     EventController.EntityOperations.FillEntity(newEntity, (Brabefen.Entities.EntityFillLevel)2, fillLevel, SourceData);
                 }
