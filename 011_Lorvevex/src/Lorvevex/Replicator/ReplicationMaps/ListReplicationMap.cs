@@ -21,7 +21,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
     /// form relinking) and the full replication of the list's items are those of the list's entry
     /// in its web's map (ReplicationMapList), which this map takes over.
     /// </summary>
-    [Brabefen.Entities.DataBound]
+    [DataBound]
     public class ListReplicationMap : ReplicationMap
     {
         [NonSerialized]
