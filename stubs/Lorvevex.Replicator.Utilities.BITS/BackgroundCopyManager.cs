@@ -90,6 +90,7 @@ namespace Lorvevex.Replicator.Utilities.BITS
         private IBackgroundCopyCallback _callback;
         private NetworkCredential _credentials;
         private CopyError _error;
+        private uint _errorCount;
         private DateTime _created = DateTime.UtcNow;
         private DateTime _modified = DateTime.UtcNow;
         private DateTime _transferred = DateTime.MinValue;
@@ -235,6 +236,11 @@ namespace Lorvevex.Replicator.Utilities.BITS
             }
         }
 
+        /// <summary>
+        /// How many times a transfer of the job has failed.
+        /// </summary>
+        public void GetErrorCount(out uint Errors) { lock (_sync) { Errors = _errorCount; } }
+
         public void GetOwner(out string pVal) { pVal = Environment.UserDomainName + "\\" + Environment.UserName; }
 
         public void GetDisplayName(out string pVal) { pVal = _displayName; }
@@ -308,6 +314,7 @@ namespace Lorvevex.Replicator.Utilities.BITS
                         if (_state != BG_JOB_STATE.BG_JOB_STATE_TRANSFERRING)
                             return;
                         _error = error;
+                        _errorCount++;
                         _state = BG_JOB_STATE.BG_JOB_STATE_ERROR;
                         touch();
                     }

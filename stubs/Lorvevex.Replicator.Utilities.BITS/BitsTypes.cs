@@ -144,6 +144,7 @@ namespace Lorvevex.Replicator.Utilities.BITS
         void GetTimes(out _BG_JOB_TIMES pVal);
         void GetState(out BG_JOB_STATE pVal);
         void GetError(out IBackgroundCopyError ppError);
+        void GetErrorCount(out uint Errors);
         void GetOwner(out string pVal);
         void GetDisplayName(out string pVal);
         void SetDescription(string Val);
