@@ -6,6 +6,7 @@ using System.Xml;
 using Brabefen.Replicator.Transports.Configurations.Interfaces;
 using Brabefen.Replicator.Transports.Interfaces;
 using Brabefen.Replicator.Transports.Notifications.Interfaces;
+using Brabefen.Replicator.Transports.Notifications.Notifications;
 using Brabefen.Replicator.Transports.ProtocolConfigurations;
 using Lorvevex.Replicator;
 using Lorvevex.Replicator.BusinessEntities;
@@ -303,6 +304,42 @@ namespace Brabefen.Replicator.Transports
 
             IConfiguration configuration = (IConfiguration)Activator.CreateInstance(configurationType, true);
             configuration.TestCommunication(Server, ConfirmUser, UseSecondaryUrl);
+        }
+
+        /// <summary>
+        /// Tells the other side, through this transport's notification, that a package is on its
+        /// way. A transport without notification tells nothing and returns false.
+        /// </summary>
+        internal bool cascadePackage(ReplicationPackage Package, PackageConnection PackageConnection, bool UseAdaptiveNotificationType)
+        {
+            INotification notification = createNotification(UseAdaptiveNotificationType);
+            return notification != null && notification.CascadePackage(Package, PackageConnection);
+        }
+
+        /// <summary>
+        /// Asks the other side, through this transport's notification, for the state of a package.
+        /// </summary>
+        internal bool updatePackage(ReplicationPackage Package, PackageConnection PackageConnection)
+        {
+            INotification notification = createNotification(Package.Adaptive);
+            return notification != null && notification.UpdatePackage(Package, PackageConnection);
+        }
+
+        /// <summary>
+        /// The notification of this transport's notification type; adaptive packages are notified
+        /// through the adaptive web service.
+        /// </summary>
+        private INotification createNotification(bool Adaptive)
+        {
+            switch (this.NotificationType)
+            {
+                case NotificationType.WebService:
+                    return Adaptive ? new AdaptiveWebServiceNotification() : new WebServiceNotification();
+                case NotificationType.Tornenor:
+                    return new TornenorNotification();
+                default:
+                    return null;
+            }
         }
 
         /// <summary>
