@@ -245,7 +245,7 @@ namespace Lorvevex.Replicator
             p_Row.TransportPriority = 0;
             p_Row.Kerberos = false;
             p_Row.IgnoreRemoteServerValidation = false;
-            p_Row.CompressionScheme = (int)CompressionSchemes.None;
+            p_Row.CompressionScheme = (int)Server.CompressionScheme.None;
             p_Row.RDCVersion = (int)RDCVersions.Windows;
             // new System.Version() yields "0.0".
             p_Row.ReplicatorVersion = new System.Version().ToString();
