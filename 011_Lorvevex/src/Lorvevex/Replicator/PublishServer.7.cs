@@ -2,22 +2,21 @@ using System;
 using System.IO;
 using Brabefen.Entities;
 using Lorvevex.Replicator.Data;
-using Lorvevex.Replicator.PerformanceCounters;
 using Lorvevex.Replicator.SharePointEvents;
 using Lorvevex.Replicator.Utilities.Databases;
+using Microsoft.RDC;
 
 namespace Lorvevex.Replicator
 {
     /// <summary>
-    /// The members each kind of publish server shapes to its platform: where a site's replication
-    /// data is kept, moving events and packages on, the server-relative URL of an entity, and
-    /// the data its connections have transferred.
+    /// The members each kind of publishing server answers in its own way: where its replicator
+    /// data lives, how events and packages move, and how entities map to its URLs.
     /// </summary>
-    public abstract partial class PublishServer
+    public abstract partial class PublishServer : DatabaseBaseObject, IPublishServer
     {
         /// <summary>
-        /// The replicator database that holds a site's replication data; the config database
-        /// unless the publish server keeps one per site.
+        /// The replicator database that holds the data of a site collection. A server without one
+        /// database per site collection keeps everything in its configuration database.
         /// </summary>
         internal virtual ReplicatorDatabase getReplicatorDatabase(Guid SiteID)
         {
@@ -25,27 +24,25 @@ namespace Lorvevex.Replicator
         }
 
         /// <summary>
-        /// Moves a captured event on in the replicator database of its site.
+        /// Moves a captured event on in the replicator database of its site collection.
         /// </summary>
         public virtual void MoveEvent(Event sharePointEvent)
         {
-            using (ReplicationObjectsDAL dal = new ReplicationObjectsDAL(this.Replicator, this.getReplicatorDatabase(sharePointEvent.SiteID)))
+            ReplicationObjectsDAL reDAL = new ReplicationObjectsDAL(this.Replicator, getReplicatorDatabase(sharePointEvent.SiteID));
+            using (reDAL)
             {
-                dal.MoveEvent(sharePointEvent);
+                reDAL.MoveEvent(sharePointEvent);
             }
         }
 
         /// <summary>
-        /// Moves on the packages that wait in the publish server's databases; a publish server
-        /// that only exports has none.
+        /// Moves on the packages of this server that wait for attention.
         /// </summary>
-        public virtual void MovePackages()
-        {
-        }
+        public abstract void MovePackages();
 
         /// <summary>
-        /// The server-relative URL under which an entity is replicated; the publish server's own
-        /// unless the platform knows the entity's.
+        /// The server relative URL at which an entity is reached; the server's own URL for entities
+        /// it cannot place.
         /// </summary>
         internal virtual string determineServerRelativeUrlForEntity(IEntity Entity)
         {
@@ -53,23 +50,23 @@ namespace Lorvevex.Replicator
         }
 
         /// <summary>
-        /// The bytes the web application's connections have transferred, in and out, over their
-        /// lifetime; the data a licence counts.
+        /// Signatures of a package stream for differential transfer. The manifest names the data
+        /// file the stream is kept in: RootPath and ManifestName, or ManifestName alone when the
+        /// path is not to be stored. The signatures have one level, whatever recursion depth is
+        /// asked for.
         /// </summary>
-        public long LifetimeTransferedDataTotal()
+        internal SignatureManifest generateRDCSignatures(string RootPath, Stream PackageStream, string ManifestName, short RDCRecursionDepth, bool StoreAbsolutePath)
         {
-            long total = 0;
-            foreach (Server server in this.Servers)
-            {
-                PerformanceCounter counter = server.Stats.PerformanceCounterCurrent;
-                total += counter.TotalTransferredSizeProcessedInbound + counter.TotalTransferredSizeProcessedOutbound;
-            }
-            return total;
+            SignatureManifest manifest = new SignatureManifest();
+            manifest.File = StoreAbsolutePath ? Path.Combine(RootPath, ManifestName) : ManifestName;
+            manifest.FileLength = PackageStream.Length;
+            manifest.Signatures = new RdcServices().GenerateSignatures(PackageStream);
+            return manifest;
         }
 
         /// <summary>
-        /// Adds a list's files to the cache data stream; the base has no list content, the
-        /// platforms with lists add theirs.
+        /// Adds the stored data of a list to the cache data stream. A server without lists of its
+        /// own adds nothing; a SharePoint server adds the list's files.
         /// </summary>
         protected virtual void consumeList(FileStream CacheDataStream, string WebUrl, string ListName)
         {
