@@ -170,6 +170,26 @@ namespace Microsoft.SharePoint.Publishing
     }
 }
 
+namespace Microsoft.SharePoint.Publishing
+{
+    /// <summary>A link of a summary links field.</summary>
+    public class SummaryLink
+    {
+        public SummaryLink(string title) { Title = title; }
+        public string Title { get; set; }
+        public string LinkUrl { get; set; }
+        public string Description { get; set; }
+        public string ImageUrl { get; set; }
+        public bool IsGroupHeader { get; set; }
+        public bool OpenInNewWindow { get; set; }
+        public string Style { get; set; }
+        public bool IsPeopleLink { get { return !string.IsNullOrEmpty(LoginName); } }
+        public string LoginName { get; set; }
+    }
+
+    public class SummaryLinkCollection : List<SummaryLink> { }
+}
+
 namespace Microsoft.SharePoint.Publishing.Navigation
 {
     public enum PortalNavigationType { Global = 0, Current = 1, Combined = 2 }
@@ -256,21 +276,6 @@ namespace Microsoft.SharePoint.Publishing.Fields
         public override string ToString() { return "<img alt=\"" + AlternateText + "\" src=\"" + ImageUrl + "\" style=\"BORDER: 0px solid; \">"; }
     }
 
-    /// <summary>A link of a summary links field.</summary>
-    public class SummaryLink
-    {
-        public SummaryLink(string title) { Title = title; }
-        public string Title { get; set; }
-        public string LinkUrl { get; set; }
-        public string Description { get; set; }
-        public string ImageUrl { get; set; }
-        public bool IsGroupHeader { get; set; }
-        public bool OpenInNewWindow { get; set; }
-        public string Style { get; set; }
-    }
-
-    public class SummaryLinkCollection : List<SummaryLink> { }
-
     /// <summary>The value of a summary links field: its links, kept as XML.</summary>
     public class SummaryLinkFieldValue
     {
@@ -280,20 +285,15 @@ namespace Microsoft.SharePoint.Publishing.Fields
             if (string.IsNullOrEmpty(fieldValue)) return;
             System.Xml.Linq.XElement root = System.Xml.Linq.XElement.Parse(fieldValue);
             foreach (System.Xml.Linq.XElement e in root.Descendants().Where(x => x.Name.LocalName == "SummaryLink"))
-                SummaryLinks.Add(new SummaryLink((string)e.Attribute("Title")) { LinkUrl = (string)e.Attribute("LinkUrl"), Description = (string)e.Attribute("Description"), ImageUrl = (string)e.Attribute("ImageUrl") });
+                SummaryLinks.Add(new SummaryLink((string)e.Attribute("Title")) { LinkUrl = (string)e.Attribute("LinkUrl"), Description = (string)e.Attribute("Description"), ImageUrl = (string)e.Attribute("ImageUrl"), LoginName = (string)e.Attribute("LoginName") });
         }
         public SummaryLinkCollection SummaryLinks { get; private set; }
         public override string ToString()
         {
             return new System.Xml.Linq.XElement("SummaryLinks", SummaryLinks.Select(l => new System.Xml.Linq.XElement("SummaryLink",
                 new System.Xml.Linq.XAttribute("Title", l.Title ?? ""), new System.Xml.Linq.XAttribute("LinkUrl", l.LinkUrl ?? ""),
-                new System.Xml.Linq.XAttribute("Description", l.Description ?? ""), new System.Xml.Linq.XAttribute("ImageUrl", l.ImageUrl ?? "")))).ToString(System.Xml.Linq.SaveOptions.DisableFormatting);
+                new System.Xml.Linq.XAttribute("Description", l.Description ?? ""), new System.Xml.Linq.XAttribute("ImageUrl", l.ImageUrl ?? ""),
+                new System.Xml.Linq.XAttribute("LoginName", l.LoginName ?? "")))).ToString(System.Xml.Linq.SaveOptions.DisableFormatting);
         }
     }
-}
-
-namespace Microsoft.SharePoint.Publishing.Internal.WebControls
-{
-    // The code imports this namespace and calls nothing in it; this internal type lets the import resolve.
-    internal static class NamespaceMarker { }
 }

@@ -97,6 +97,7 @@ namespace Microsoft.SharePoint
         public Guid WebId { get; internal set; }
         public SPFileSystemObjectType ObjectType { get; internal set; }
         public string BeforeUrl { get { return InternalUrl; } }
+        public int BeforeId { get { return Id; } }
     }
 
     public class SPChangeFile : SPChange
@@ -145,8 +146,16 @@ namespace Microsoft.SharePoint
             return now;
         }
 
+        internal static List<SPChange> All { get { lock (_log) return _log.ToList(); } }
+
+        internal static void Clear() { lock (_log) _log.Clear(); }
+
+        /// <summary>Puts back a change read from the farm's folder.</summary>
+        internal static void Restore(SPChange change) { lock (_log) _log.Add(change); }
+
         private static void Add(SPChange change, SPWeb web)
         {
+            if (SPFarmStore.Loading) return;
             change.Time = Now();
             change.SiteId = web.S.Site.Id;
             change.ContentDbId = web.S.Site.WebApplication.ContentDatabases.Cast<SPContentDatabase>().First().Id;

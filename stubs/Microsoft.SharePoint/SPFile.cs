@@ -115,7 +115,27 @@ namespace Microsoft.SharePoint
             string path = ToServerRelative(web, url);
             SPFolder folder = ResolveFolder(web, SPUrl.Parent(path));
             SPFile file = folder.Exists ? folder.Files.Items.FirstOrDefault(f => string.Equals(f.Name, SPUrl.Leaf(path), StringComparison.OrdinalIgnoreCase)) : null;
-            return file ?? SPFile.Missing(web, path);
+            return file ?? Attachment(web, path) ?? SPFile.Missing(web, path);
+        }
+
+        /// <summary>An item's attachment at its URL (list root/Attachments/item id/name), or null.</summary>
+        private static SPFile Attachment(SPWeb web, string path)
+        {
+            foreach (SPList list in web.Lists.Items)
+            {
+                string prefix = list.RootFolder.ServerRelativeUrl + "/Attachments/";
+                if (!path.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) continue;
+                string[] parts = path.Substring(prefix.Length).Split('/');
+                int id;
+                if (parts.Length != 2 || !int.TryParse(parts[0], out id)) return null;
+                SPListItem item = list.AllItems.FirstOrDefault(i => i.ID == id);
+                byte[] content = item == null ? null : item.Attachments.Open(parts[1]);
+                if (content == null) return null;
+                SPFile file = new SPFile(new SPFolder(web, null, SPUrl.Parent(path), parts[0]), parts[1]);
+                file.Content = content;
+                return file;
+            }
+            return null;
         }
 
         internal static string ToServerRelative(SPWeb web, string url)
@@ -183,7 +203,7 @@ namespace Microsoft.SharePoint
     /// <summary>A file: binary content, check-out state, versions, its item in a library.</summary>
     public class SPFile
     {
-        public enum SPCheckOutStatus { None = 0, ShortTerm = 1, LongTerm = 2, LongTermOffline = 3 }
+        public enum SPCheckOutStatus { None = 0, Offline = 1, Online = 2, ShortTerm = 3, LongTerm = 4, LongTermOffline = 5 }
 
         internal byte[] Content = new byte[0];
         internal readonly List<SPFileVersion> VersionList = new List<SPFileVersion>();
@@ -196,8 +216,6 @@ namespace Microsoft.SharePoint
             UniqueId = Guid.NewGuid();
             Properties = new Hashtable();
             TimeCreated = DateTime.UtcNow; TimeLastModified = TimeCreated;
-            WebParts = new List<System.Web.UI.WebControls.WebParts.WebPart>();
-            Connections = new List<SPWebPartConnection>();
         }
 
         private SPFile(SPWeb web, string serverRelativeUrl)
@@ -205,8 +223,6 @@ namespace Microsoft.SharePoint
             InFolder = new SPFolderStub(web, SPUrl.Parent(serverRelativeUrl)).Folder;
             _name = SPUrl.Leaf(serverRelativeUrl);
             Properties = new Hashtable();
-            WebParts = new List<System.Web.UI.WebControls.WebParts.WebPart>();
-            Connections = new List<SPWebPartConnection>();
         }
 
         private sealed class SPFolderStub
@@ -215,11 +231,19 @@ namespace Microsoft.SharePoint
             internal SPFolder Folder;
         }
 
+        /// <summary>Gives a loaded file its saved state.</summary>
+        internal void Restore(Guid uniqueId, byte[] content, int uiVersion, SPFileLevel level, string comment, DateTime created, DateTime modified, SPCustomizedPageStatus customized)
+        {
+            UniqueId = uniqueId; Content = content; UIVersion = uiVersion; Level = level; CheckInComment = comment;
+            TimeCreated = created; TimeLastModified = modified; CustomizedPageStatus = customized;
+            VersionList.Clear();
+        }
+
         internal static SPFile Missing(SPWeb web, string serverRelativeUrl) { return new SPFile(web, serverRelativeUrl); }
 
         internal SPFolder InFolder { get; private set; }
-        internal List<System.Web.UI.WebControls.WebParts.WebPart> WebParts { get; private set; }
-        internal List<SPWebPartConnection> Connections { get; private set; }
+        /// <summary>The page's web parts and connections (typed as object so that a file loads where the runtime lacks the web part connection types).</summary>
+        internal object WebPartStore { get; set; }
         internal SPWeb Web { get { return InFolder.ParentWeb; } }
 
         public bool Exists { get { return _exists; } }
@@ -241,11 +265,11 @@ namespace Microsoft.SharePoint
         public SPUser ModifiedBy { get; internal set; }
         public SPUser CheckedOutBy { get; internal set; }
         public SPUser CheckedOutByUser { get { return CheckedOutBy; } }
-        public DateTime CheckedOutDate { get; private set; }
-        public SPCheckOutStatus CheckOutStatus { get; private set; }
+        public DateTime CheckedOutDate { get; internal set; }
+        public SPCheckOutStatus CheckOutStatus { get; internal set; }
         public string CheckInComment { get; private set; }
-        public SPFileLevel Level { get; private set; } = SPFileLevel.Published;
-        public int UIVersion { get; private set; } = 512;
+        public SPFileLevel Level { get; internal set; } = SPFileLevel.Published;
+        public int UIVersion { get; internal set; } = 512;
         public string UIVersionLabel { get { return (UIVersion / 512) + "." + (UIVersion % 512); } }
         public int MajorVersion { get { return UIVersion / 512; } }
         public int MinorVersion { get { return UIVersion % 512; } }
@@ -267,6 +291,7 @@ namespace Microsoft.SharePoint
         public Stream OpenBinaryStream() { return new MemoryStream(OpenBinary(), false); }
         public Stream OpenBinaryStream(SPOpenBinaryOptions options) { return OpenBinaryStream(); }
         public string GetFileContentsAsString() { return Encoding.UTF8.GetString(Content); }
+        public string GetFileContentsAsString(string fileExtension) { return GetFileContentsAsString(); }
 
         /// <summary>Replaces the content; with versioning on, the old content becomes a version.</summary>
         public void SaveBinary(byte[] file) { SaveBinary(file, true); }
@@ -292,7 +317,8 @@ namespace Microsoft.SharePoint
             TimeLastModified = DateTime.UtcNow;
             ModifiedBy = Web.CurrentUser;
             if (CustomizedPageStatus == SPCustomizedPageStatus.Uncustomized) CustomizedPageStatus = SPCustomizedPageStatus.Customized;
-            if (Item != null && Item.ID != 0) Item.Save(true, false);
+            if (Item != null && Item.ID != 0) Item.Save(true, keepVersion);
+            else SPFarmStore.Changed();
         }
 
         private void NextVersion(bool minor)
@@ -384,13 +410,14 @@ namespace Microsoft.SharePoint
             _name = newName;
         }
 
-        public void Update() { if (Item != null && Item.ID != 0) Item.Save(true, false); }
+        public void Update() { if (Item != null && Item.ID != 0) Item.Save(true, false); else SPFarmStore.Changed(); }
 
         public void Delete()
         {
             InFolder.Files.Items.Remove(this);
             if (Item != null && List != null) List.AllItems.Remove(Item);
             if (List != null && Item != null) SPChangeLog.Record(List, Item, SPChangeType.Delete);
+            SPFarmStore.Changed();
         }
 
         public Guid Recycle()
@@ -496,13 +523,14 @@ namespace Microsoft.SharePoint
             if (folder.List != null)
             {
                 SPList list = folder.List;
-                if (list.EnableMinorVersions) { }
+                if (list.EnableVersioning && list.EnableMinorVersions) { created.UIVersion = 1; created.Level = SPFileLevel.Draft; }
+                if (list.ForceCheckout) { created.CheckOutStatus = SPFile.SPCheckOutStatus.ShortTerm; created.CheckedOutBy = created.Author; created.CheckedOutDate = DateTime.UtcNow; created.Level = SPFileLevel.Checkout; }
                 SPListItem item = new SPListItem(list, folder, SPFileSystemObjectType.File);
                 item.File = created;
                 created.Item = item;
                 item.Save(true, false);
-                SPChangeLog.Record(list, item, SPChangeType.Add);
             }
+            else SPFarmStore.Changed();
             return created;
         }
 

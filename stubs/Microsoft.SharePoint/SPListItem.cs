@@ -15,7 +15,7 @@ namespace Microsoft.SharePoint
         public abstract object this[string fieldName] { get; set; }
         public abstract object this[Guid fieldId] { get; set; }
         public abstract object this[int index] { get; set; }
-        public abstract int ID { get; }
+        public abstract int ID { get; set; }
         public abstract SPFieldCollection Fields { get; }
         public abstract void Update();
         public abstract void Delete();
@@ -50,7 +50,8 @@ namespace Microsoft.SharePoint
 
         public SPList ParentList { get; private set; }
         public SPWeb Web { get { return ParentList.ParentWeb; } }
-        public override int ID { get { return _id; } }
+        /// <summary>The item's id; setting it on an unsaved item gives the id it is saved under.</summary>
+        public override int ID { get { return _id != 0 ? _id : PendingId; } set { if (_id == 0) PendingId = value; else _id = value; } }
         public Guid UniqueId { get; private set; }
         public SPFileSystemObjectType FileSystemObjectType { get; private set; }
         public Hashtable Properties { get; private set; }
@@ -76,6 +77,7 @@ namespace Microsoft.SharePoint
 
         public string DisplayName { get { object t; return Values.TryGetValue("Title", out t) && t != null ? t.ToString() : Name; } }
         public string Title { get { object t; return Values.TryGetValue("Title", out t) ? Convert.ToString(t) : null; } }
+        public string RecurrenceID { get { object r; return Values.TryGetValue("RecurrenceID", out r) && r != null ? Convert.ToString(r, CultureInfo.InvariantCulture) : ID.ToString(CultureInfo.InvariantCulture); } }
 
         /// <summary>The item's URL relative to its web.</summary>
         public string Url
@@ -205,6 +207,9 @@ namespace Microsoft.SharePoint
             set { this[ParentList.Fields.Items[index].InternalName] = value; }
         }
 
+        /// <summary>Gives a loaded item its saved id and unique id.</summary>
+        internal void Restore(int id, Guid uniqueId) { _id = id; UniqueId = uniqueId; }
+
         public object GetFormattedValue(string fieldName) { return this[fieldName]; }
 
         /// <summary>Saves the item; with versioning on, a new version is kept.</summary>
@@ -218,6 +223,7 @@ namespace Microsoft.SharePoint
         internal void Save(bool touch, bool newVersion)
         {
             bool isNew = _id == 0;
+            SPEventReceiverRegistry.RaiseBefore(ParentList, this, isNew ? SPEventReceiverType.ItemAdding : SPEventReceiverType.ItemUpdating);
             if (isNew)
             {
                 _id = PendingId != 0 ? PendingId : ParentList.NextItemId;
@@ -231,17 +237,29 @@ namespace Microsoft.SharePoint
                 if (!Values.ContainsKey("Modified") || touch) Values["Modified"] = DateTime.Now;
                 if (!Values.ContainsKey("Editor") || touch) Values["Editor"] = UserValue(Web.CurrentUser);
             }
-            if (isNew || (newVersion && ParentList.EnableVersioning) || VersionList.Count == 0)
+            if (isNew || (newVersion && ParentList.EnableVersioning) || VersionList.Count == 0
+                || (File != null && VersionList[VersionList.Count - 1].VersionId != File.UIVersion))
                 AddVersion();
             else if (VersionList.Count > 0)
                 VersionList[VersionList.Count - 1].Snapshot(this);
             ParentList.Saved(this);
             SPChangeLog.Record(ParentList, this, isNew ? SPChangeType.Add : SPChangeType.Update);
+            SPFarmStore.Changed();
             SPEventReceiverRegistry.Raise(ParentList, this, isNew ? SPEventReceiverType.ItemAdded : SPEventReceiverType.ItemUpdated);
         }
 
+        /// <summary>Keeps the item's values as a new version (a file's item takes its file's version number).</summary>
         internal void AddVersion()
         {
+            if (File != null)
+            {
+                SPListItemVersion same = VersionList.FirstOrDefault(x => x.VersionId == File.UIVersion);
+                if (same != null) { same.Snapshot(this); return; }
+                SPListItemVersion fileVersion = new SPListItemVersion(this, File.UIVersion);
+                fileVersion.Snapshot(this);
+                VersionList.Add(fileVersion);
+                return;
+            }
             int major = 1, minor = 0;
             if (VersionList.Count > 0)
             {
@@ -263,10 +281,12 @@ namespace Microsoft.SharePoint
 
         public override void Delete()
         {
+            SPEventReceiverRegistry.RaiseBefore(ParentList, this, SPEventReceiverType.ItemDeleting);
             ParentList.AllItems.Remove(this);
             if (File != null) File.InFolder.Files.Items.Remove(File);
             if (Folder != null && Folder.ParentFolder != null) Folder.ParentFolder.SubFolders.Items.Remove(Folder);
             SPChangeLog.Record(ParentList, this, SPChangeType.Delete);
+            SPFarmStore.Changed();
             SPEventReceiverRegistry.Raise(ParentList, this, SPEventReceiverType.ItemDeleted);
         }
 

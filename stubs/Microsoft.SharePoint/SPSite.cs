@@ -36,6 +36,7 @@ namespace Microsoft.SharePoint
             {
                 user = new SPUser(this, NextPrincipalId++, loginName, string.IsNullOrEmpty(name) ? loginName : name, email ?? "");
                 Principals.Add(user);
+                SPFarmStore.Changed();
             }
             return user;
         }
@@ -84,7 +85,7 @@ namespace Microsoft.SharePoint
         public SPWebApplication WebApplication { get { return Store.WebApplication; } }
         public SPContentDatabase ContentDatabase { get { return Store.WebApplication.ContentDatabases.Cast<SPContentDatabase>().First(); } }
         public SPWeb RootWeb { get { return Store.RootWeb; } }
-        public SPWebCollection AllWebs { get { return new SPWebCollection(Store.AllWebs, null); } }
+        public SPWebCollection AllWebs { get { return new SPWebCollection(Store.AllWebs, null, Store); } }
         public SPFeatureCollection Features { get { return Store.Features; } }
         public SPRecycleBinItemCollection RecycleBin { get { return Store.RecycleBin; } }
         public SPUser Owner { get { return Store.Owner; } set { Store.Owner = value; } }
@@ -124,9 +125,7 @@ namespace Microsoft.SharePoint
             string path = strUrl.StartsWith("/") ? strUrl : SPUrl.Combine(Store.ServerRelativeUrl, strUrl);
             if (strUrl.Contains("://")) path = SPUrl.ServerRelative(strUrl);
             SPWeb web = Store.AllWebs.FirstOrDefault(w => SPUrl.Same(w.ServerRelativeUrl, path));
-            if (web == null)
-                throw new System.IO.FileNotFoundException("There is no Web named \"" + path + "\".");
-            return web.For(this);
+            return web == null ? SPWeb.Missing(Store, path, Guid.Empty) : web.For(this);
         }
 
         public SPWeb OpenWeb(string strUrl, bool requireExactUrl) { return OpenWeb(strUrl); }
@@ -134,9 +133,7 @@ namespace Microsoft.SharePoint
         public SPWeb OpenWeb(Guid gWebId)
         {
             SPWeb web = Store.AllWebs.FirstOrDefault(w => w.ID == gWebId);
-            if (web == null)
-                throw new System.IO.FileNotFoundException("There is no Web with the id " + gWebId + ".");
-            return web.For(this);
+            return web == null ? SPWeb.Missing(Store, Store.ServerRelativeUrl, gWebId) : web.For(this);
         }
 
         public string MakeFullUrl(string strUrl)
@@ -159,7 +156,15 @@ namespace Microsoft.SharePoint
         public void Delete()
         {
             Store.WebApplication.Sites.Items.Remove(Store.Canonical);
+            SPFarmStore.Changed();
         }
+
+        /// <summary>The changes of this site collection in the change log.</summary>
+        public SPChangeCollection GetChanges(SPChangeQuery query) { Guid id = ID; return SPChangeLog.Read(query, c => c.SiteId == id); }
+        public SPChangeCollection GetChanges(SPChangeToken changeToken) { return GetChanges(new SPChangeQuery(true, true) { ChangeTokenStart = changeToken }); }
+
+        /// <summary>Drops a cached site lookup; the stand-in keeps no cache, so nothing is dropped.</summary>
+        public static bool InvalidateCacheEntry(Uri uri, Guid siteId) { return false; }
 
         public void Close() { }
         public void Dispose() { }
@@ -205,6 +210,12 @@ namespace Microsoft.SharePoint.Administration
         }
 
         public SPSite Add(string siteUrl, string title, string description, uint nLCID, string webTemplate, string ownerLogin, string ownerName, string ownerEmail,
+            string secondaryContactLogin, string secondaryContactName, string secondaryContactEmail, bool useHostHeaderAsSiteName)
+        {
+            return Add(siteUrl, title, description, nLCID, webTemplate, ownerLogin, ownerName, ownerEmail, secondaryContactLogin, secondaryContactName, secondaryContactEmail);
+        }
+
+        public SPSite Add(string siteUrl, string title, string description, uint nLCID, string webTemplate, string ownerLogin, string ownerName, string ownerEmail,
             string secondaryContactLogin, string secondaryContactName, string secondaryContactEmail)
         {
             string path = SPUrl.ServerRelative(siteUrl);
@@ -222,18 +233,45 @@ namespace Microsoft.SharePoint.Administration
             store.RootWeb = root;
             store.AllWebs.Add(root);
             Items.Add(store.Canonical);
+            SPFarmStore.Changed();
             return new SPSite(store, store.Url, null);
+        }
+
+        /// <summary>Writes the site collection (its webs, lists, items and files) to a file.</summary>
+        public void Backup(string strSiteUrl, string strFilename, bool bOverwrite)
+        {
+            string path = SPUrl.ServerRelative(strSiteUrl);
+            SPSite site = Items.FirstOrDefault(s => SPUrl.Same(s.ServerRelativeUrl, path));
+            if (site == null) throw new System.IO.FileNotFoundException("The site " + strSiteUrl + " could not be found in the Web application.");
+            if (System.IO.File.Exists(strFilename) && !bOverwrite) throw new SPException("The file " + strFilename + " already exists.");
+            SPFarmStore.SaveSiteTo(site.Store, strFilename);
+        }
+
+        /// <summary>Makes a site collection at the URL from a backup file (replacing one that is there when allowed).</summary>
+        public void Restore(string strSiteUrl, string strFilename, bool bOverwrite) { Restore(strSiteUrl, strFilename, bOverwrite, false); }
+
+        public void Restore(string strSiteUrl, string strFilename, bool bOverwrite, bool hostHeaderAsSiteName)
+        {
+            string path = SPUrl.ServerRelative(strSiteUrl);
+            if (Items.Any(s => SPUrl.Same(s.ServerRelativeUrl, path)))
+            {
+                if (!bOverwrite) throw new SPException("Another site already exists at " + strSiteUrl + ".");
+                Delete(strSiteUrl);
+            }
+            SPFarmStore.RestoreSiteFrom(_app, path, strFilename);
         }
 
         public void Delete(string strSiteUrl)
         {
             string path = SPUrl.ServerRelative(strSiteUrl);
             Items.RemoveAll(s => SPUrl.Same(s.ServerRelativeUrl, path));
+            SPFarmStore.Changed();
         }
 
         /// <summary>The site collection of the farm that holds the URL (longest match), or null.</summary>
         internal static SPSiteStore Find(string url)
         {
+            SPFarmStore.Refresh();
             Uri uri;
             if (!Uri.TryCreate(url, UriKind.Absolute, out uri)) return null;
             SPWebApplication app = SPWebApplication.Lookup(uri);
@@ -245,6 +283,7 @@ namespace Microsoft.SharePoint.Administration
 
         internal static SPSiteStore Find(Guid id)
         {
+            SPFarmStore.Refresh();
             foreach (SPWebService service in SPFarm.Local.Services.OfType<SPWebService>())
                 foreach (SPWebApplication app in service.WebApplications)
                     foreach (SPSite site in app.Sites.Items)

@@ -85,6 +85,17 @@ namespace Microsoft.SharePoint
             WelcomePage = "default.aspx";
         }
 
+        /// <summary>A web that does not exist (what SharePoint hands back for an unknown URL or id): Exists is false.</summary>
+        private SPWeb(SPSiteStore site, string serverRelativeUrl, Guid id)
+        {
+            S = new WebState { Site = site };
+            S.Canonical = this;
+            S.Values["ID"] = id;
+            S.Values["ServerRelativeUrl"] = SPUrl.ServerRelative(serverRelativeUrl);
+        }
+
+        internal static SPWeb Missing(SPSiteStore site, string serverRelativeUrl, Guid id) { return new SPWeb(site, serverRelativeUrl, id); }
+
         /// <summary>This web as seen through a site opened for a user.</summary>
         internal SPWeb For(SPSite openedBy)
         {
@@ -156,6 +167,13 @@ namespace Microsoft.SharePoint
         public SPWebTemplateCollection GetAvailableWebTemplates(uint lcid) { return new SPWebTemplateCollection(SPWebTemplate.BuiltIn); }
         public SPViewStyleCollection ViewStyles { get { return SPViewStyleCollection.Instance; } }
         public SPUser Author { get { return S.Author; } set { S.Author = value; } }
+        public SPFileCollection Files { get { return RootFolder.Files; } }
+        public bool PortalMember { get { return !string.IsNullOrEmpty(S.Site.PortalUrl); } }
+
+        /// <summary>The changes of this web in the change log.</summary>
+        public SPChangeCollection GetChanges(SPChangeQuery query) { Guid id = ID; return SPChangeLog.Read(query, c => SPChangeLog.WebOf(c) == id); }
+        public SPChangeCollection GetChanges(SPChangeToken changeToken) { SPChangeQuery q = new SPChangeQuery(true, true) { ChangeTokenStart = changeToken }; return GetChanges(q); }
+        public SPChangeCollection GetChanges() { return GetChanges(new SPChangeQuery(true, true)); }
 
         /// <summary>The webs from this one up to the root.</summary>
         internal IEnumerable<SPWeb> WebChain()
@@ -324,7 +342,7 @@ namespace Microsoft.SharePoint
             RootFolder.Rebase(old, nu);
         }
 
-        public void Update() { LastItemModifiedDate = DateTime.UtcNow; }
+        public void Update() { LastItemModifiedDate = DateTime.UtcNow; SPFarmStore.Changed(); }
 
         /// <summary>Removes the web from its site; a web that still holds webs can't be removed.</summary>
         public void Delete()
@@ -333,6 +351,7 @@ namespace Microsoft.SharePoint
             if (IsRootWeb) throw new SPException("The root web of a site collection can't be deleted.");
             S.Site.AllWebs.Remove(S.Canonical);
             S.ParentWeb.S.Webs.Items.Remove(S.Canonical);
+            SPFarmStore.Changed();
         }
 
         public void Recycle() { Delete(); }
@@ -347,12 +366,18 @@ namespace Microsoft.SharePoint
     public class SPWebCollection : SPStubCollection<SPWeb>
     {
         private readonly SPWeb _parent;
+        private readonly SPSiteStore _site;
 
-        internal SPWebCollection(IEnumerable<SPWeb> webs, SPWeb parent)
+        internal SPWebCollection(IEnumerable<SPWeb> webs, SPWeb parent) : this(webs, parent, parent == null ? null : parent.S.Site) { }
+
+        internal SPWebCollection(IEnumerable<SPWeb> webs, SPWeb parent, SPSiteStore site)
         {
             _parent = parent;
+            _site = site;
             if (webs != null) Items.AddRange(webs);
         }
+
+        private SPSiteStore Site { get { return _site; } }
 
         public SPWeb this[string name]
         {
@@ -361,8 +386,7 @@ namespace Microsoft.SharePoint
                 SPWeb web = Items.FirstOrDefault(w => string.Equals(w.Name, name, StringComparison.OrdinalIgnoreCase)
                     || SPUrl.Same(w.ServerRelativeUrl, name)
                     || (_parent == null && SPUrl.Same(w.ServerRelativeUrl.Substring(w.S.Site.ServerRelativeUrl.Length), name)));
-                if (web == null) throw new System.IO.FileNotFoundException("There is no Web named \"" + name + "\".");
-                return web;
+                return web ?? SPWeb.Missing(Site, name.StartsWith("/") ? name : SPUrl.Combine(_parent == null ? Site.ServerRelativeUrl : _parent.ServerRelativeUrl, name), Guid.Empty);
             }
         }
 
@@ -371,8 +395,7 @@ namespace Microsoft.SharePoint
             get
             {
                 SPWeb web = Items.FirstOrDefault(w => w.ID == id);
-                if (web == null) throw new System.IO.FileNotFoundException("There is no Web with the id " + id + ".");
-                return web;
+                return web ?? SPWeb.Missing(Site, Site.ServerRelativeUrl, id);
             }
         }
 
@@ -393,6 +416,7 @@ namespace Microsoft.SharePoint
             Items.Add(web);
             _parent.RootFolder.SubFolders.Items.Add(web.RootFolder);
             if (useUniquePermissions) web.BreakRoleInheritance(false);
+            SPFarmStore.Changed();
             return web;
         }
 

@@ -7,7 +7,7 @@ using System.Linq;
 namespace Microsoft.SharePoint.Workflow
 {
     [Flags]
-    public enum SPWorkflowState { None = 0, Locked = 1, Running = 2, Completed = 4, Cancelled = 8, Expiring = 16, Expired = 32, Faulting = 64, Faulted = 128, Suspended = 256, Orphaned = 512, HasNewEvents = 1024, NotStarted = 2048, All = 4095 }
+    public enum SPWorkflowState { None = 0, Locked = 1, Running = 2, Completed = 4, Cancelled = 8, Expiring = 16, Expired = 32, Faulting = 64, Terminated = 128, Suspended = 256, Orphaned = 512, HasNewEvents = 1024, NotStarted = 2048, All = 4095 }
 
     public enum SPWorkflowStatus { NotStarted = 0, FailedOnStart = 1, InProgress = 2, ErrorOccurred = 3, StoppedByUser = 4, Completed = 5, FailedOnStartRetrying = 6, ErrorOccurredRetrying = 7, ViewQueryOverflow = 8, Canceled = 15, Approved = 16, Rejected = 17, Max = 15 }
 
@@ -221,6 +221,7 @@ namespace Microsoft.SharePoint.Workflow
         public SPWorkflowCollection GetItemWorkflows(SPListItem item, SPWorkflowFilter filter) { return new SPWorkflowCollection(item.Workflows.Items.Where(w => filter == null || (w.InternalState & filter.InclusiveFilterStates) != 0)); }
 
         public SPWorkflowTaskCollection GetWorkflowTasks(SPListItem item, SPWorkflow workflow) { SPWorkflowTaskCollection c = new SPWorkflowTaskCollection(); c.Items.AddRange(workflow.Tasks.Items); return c; }
+        public SPWorkflowTaskCollection GetWorkflowTasks(SPListItem item, Guid workflowInstanceId) { return GetWorkflowTasks(item, workflowInstanceId, null); }
         public SPWorkflowTaskCollection GetWorkflowTasks(SPListItem item, Guid workflowInstanceId, SPWorkflowFilter filter) { SPWorkflow w = item.Workflows[workflowInstanceId]; return w == null ? new SPWorkflowTaskCollection() : GetWorkflowTasks(item, w); }
         public SPWorkflowTaskCollection GetWorkflowTasks(SPListItem item, SPWorkflowFilter filter) { return GetItemTasks(item); }
 

@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 
-using Brabefen.EntityOperations.Search.Interfaces;
-using Brabefen.EntityOperations.Searching;
 using Brabefen.Entities;
 using Brabefen.EntityOperations.Interfaces;
-using Brabefen.Interfaces;
 using Brabefen.Replicator.Entities;
 using Microsoft.SharePoint;
 
@@ -429,7 +426,7 @@ namespace Brabefen.EntityOperations.SOM
 				// deleted group; any failure is rethrown as a ReplicatorException that keeps only
 				// the message.
 				rootWeb.GetSPWeb().SiteGroups.Remove(groupEntity.EntityName);
-				groupEntity.SetSPGroup(siteEntity, null);
+				groupEntity.SetSPGroup(siteEntity, (SPGroup)null);
 			}
 			catch (Exception exc)
 			{

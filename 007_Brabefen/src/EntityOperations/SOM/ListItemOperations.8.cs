@@ -10,13 +10,12 @@ using System.Xml;
 using Lorvevex.Replicator.Utilities;
 using SPObjects = Microsoft.SharePoint;
 using Brabefen.Connections;
-using Constants = Lorvevex.Replicator.Constants;
+using Constants = Brabefen.EntityOperations.SOM.Constants;
 
 using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;
 
 using Lorvevex.Replicator.SharePointEntities;
-using Lorvevex.Replicator.SharePointEntities.SOM;
 
 using Brabefen.Connections.SOM.Interfaces;
 
@@ -455,7 +454,7 @@ namespace Brabefen.EntityOperations.SOM
                 foreach (SPObjects.Workflow.SPWorkflow workflow in ExistingListItem.Workflows)
                 {
                     // workflow.ParentAssociation.BaseTemplate was null..
-                    if (workflow.ParentAssociation.BaseTemplate != null && workflow.ParentAssociation.BaseTemplate.Id == new Guid(APPROVAL_WF) && workflow.InternalState == SPObjects.Workflow.SPWorkflowState.Running && NewListItem.ModerationStatus == SPObjects.SPModerationStatusType.Approved)
+                    if (workflow.ParentAssociation.BaseTemplate != null && workflow.ParentAssociation.BaseTemplate.Id == new Guid(APPROVAL_WF) && workflow.InternalState == SPObjects.Workflow.SPWorkflowState.Running && (SPObjects.SPModerationStatusType)NewListItem.ModerationStatus == SPObjects.SPModerationStatusType.Approved)
                     {
                         if (GeneralSettings.TraceInfo)
                             GeneralSettings.TraceExecution("Apply Event", "Skipping List Item because the document is already approved.");

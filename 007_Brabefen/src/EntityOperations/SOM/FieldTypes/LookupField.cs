@@ -18,6 +18,7 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes
 	using Brabefen.Replicator.Utilities;
 
     using Brabefen.EntityOperations.SOM.Utilities;
+    using ResourceText = Brabefen.Replicator.Utilities.ResourceText;
 
 	[Serializable]
 	public class LookupField : Field
@@ -447,7 +448,7 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes
 				listItem.SetSPListItem(repList, sourceItem);
 				ListItemOperations operation = new ListItemOperations();
 				operation.OperationHost=this.OperationsHost;
-				operation.FillEntity(listItem, EntityFillLevel.JustLoaded, ListItemEntityFillLevel.Metadata, string.Empty);
+				operation.FillEntity(listItem, EntityFillLevel.Contents, ListItemEntityFillLevel.Metadata, string.Empty);
 			}
 
 			return listItem;

@@ -14,6 +14,7 @@ using System.Xml;
 using Brabefen.EntityOperations.SOM.Utilities;
 using Brabefen.EntityOperations.Interfaces;
 using Brabefen.EntityOperations.SOM;
+using ResourceText = Brabefen.Replicator.Utilities.ResourceText;
 
 namespace Lorvevex.Replicator.Utilities
 {
@@ -645,7 +646,7 @@ namespace Lorvevex.Replicator.Utilities
                             UserCheckout = WSSVersionHelper.GetPropertyValue<SPUser>(SPFile, "CheckedOutByUser");
                         }
                         (Entity as ReplicatorListItemEntity).CheckOutUser = new ReplicatorUserEntity();
-                        (Entity as ReplicatorListItemEntity).CheckOutUser.SetSPUser(SiteEntity, UserCheckout);
+                        ((ReplicatorUserEntity)(Entity as ReplicatorListItemEntity).CheckOutUser).SetSPUser(SiteEntity, UserCheckout);
                     }
                     catch (SPException) { }
                 }

@@ -1,175 +1,131 @@
 using System;
 using System.Reflection;
-using Brabefen.Replicator;
 using Brabefen.Replicator.Interfaces;
 using Lorvevex.Replicator.BusinessEntities;
 using Lorvevex.Replicator.Rules.Actions;
 using Lorvevex.Replicator.Rules.Conditions;
-using Lorvevex.Replicator.Utilities;
 
 namespace Lorvevex.Replicator.Rules
 {
     /// <summary>
-    /// A class that rules of a publishing server can use as a condition or an action (a row of the
-    /// RuleProviders table): where it is loaded from, where and when it runs, and the user control
-    /// that edits it in the rule wizard.
+    /// A kind of rule condition or action a web application offers: the class that implements it
+    /// (in the named assembly, or this one), where and when it runs, and the user control that
+    /// edits it.
     /// </summary>
     [Serializable]
-    [DataBound]
     public class RuleProvider : DatabaseBaseObject
     {
-        /// <summary>
-        /// Whether the provider's class is a rule condition or a rule action.
-        /// </summary>
         public enum RuleProviderType
         {
-            Unknown = -1,
             Condition = 0,
             Action = 1
         }
 
         /// <summary>
-        /// Which publications may use the provider: all of them, this server's own, or both kinds.
+        /// Where the provider may be used: on this web application only, on all publications, or
+        /// both.
         /// </summary>
         public enum RuleProviderScope
         {
-            AllPublications = 0,
-            Local = 1,
+            Local = 0,
+            AllPublications = 1,
             Both = 2
         }
 
-        [DataBound("VirtualServerId")]
-        private Guid _virtualServerId;
-        [DataBound]
-        private Guid _providerId;
-        [DataBound]
-        private short _providerType;
-        [DataBound("UIOrder")]
-        private short _uiOrder;
-        [DataBound]
-        private string _name = string.Empty;
-        [DataBound]
-        private string _assemblyName = string.Empty;
-        [DataBound]
-        private string _className = string.Empty;
-        [DataBound]
-        private short _processLocation;
-        [DataBound]
-        private short _scope;
-        [DataBound]
-        private short _mode;
-        [DataBound]
-        private string _userControlName = string.Empty;
-
-        internal RuleProvider(RuleProviderCollection ParentCollection, RuleProvidersDS.RuleProvidersRow Row, bool bNewDSRow)
+        internal RuleProvider(BaseCollection ParentCollection, RuleProvidersDS.RuleProvidersRow Row, bool bNewDSRow)
             : base(ParentCollection, Row, bNewDSRow)
         {
         }
 
-        public Guid VirtualServerID
+        internal RuleProvidersDS.RuleProvidersRow Row
         {
-            get { return _virtualServerId; }
+            get { return (RuleProvidersDS.RuleProvidersRow)row; }
         }
 
         public Guid ProviderId
         {
-            get { return _providerId; }
+            get { return this.Row.ProviderId; }
+        }
+
+        public Guid VirtualServerId
+        {
+            get { return this.Row.VirtualServerId; }
         }
 
         public RuleProviderType ProviderType
         {
-            get { return (RuleProviderType)_providerType; }
+            get { return (RuleProviderType)this.Row.ProviderType; }
         }
 
         public int UIOrder
         {
-            get { return _uiOrder; }
-            set
-            {
-                if (_uiOrder != (short)value)
-                {
-                    _uiOrder = (short)value;
-                    MarkDirty();
-                }
-            }
+            get { return this.Row.UIOrder; }
         }
 
         public string Name
         {
-            get { return _name; }
-            set
-            {
-                if (_name != value)
-                {
-                    _name = value;
-                    MarkDirty();
-                }
-            }
+            get { return this.Row.Name; }
         }
 
         /// <summary>
-        /// Assembly of the provider's class; empty for a class of this assembly.
+        /// The assembly of the implementing class; empty for this assembly.
         /// </summary>
         public string AssemblyName
         {
-            get { return _assemblyName; }
+            get { return this.Row.IsAssemblyNameNull() ? string.Empty : this.Row.AssemblyName; }
         }
 
+        /// <summary>
+        /// The full name of the implementing class.
+        /// </summary>
         public string ClassName
         {
-            get { return _className; }
+            get { return this.Row.ClassName; }
         }
 
         public ReplicationDirection ProcessLocation
         {
-            get { return (ReplicationDirection)_processLocation; }
+            get { return (ReplicationDirection)this.Row.ProcessLocation; }
         }
 
         public RuleProviderScope Scope
         {
-            get { return (RuleProviderScope)_scope; }
+            get { return (RuleProviderScope)this.Row.Scope; }
         }
 
         public Rule.RuleMode Mode
         {
-            get { return (Rule.RuleMode)_mode; }
-        }
-
-        public string UserControlName
-        {
-            get { return _userControlName; }
-            set
-            {
-                if (_userControlName != value)
-                {
-                    _userControlName = value;
-                    MarkDirty();
-                }
-            }
+            get { return (Rule.RuleMode)this.Row.Mode; }
         }
 
         /// <summary>
-        /// A new instance of the provider's condition class.
+        /// The user control that edits a rule step of this provider.
+        /// </summary>
+        public string UserControlName
+        {
+            get { return this.Row.IsUserControlNameNull() ? string.Empty : this.Row.UserControlName; }
+        }
+
+        /// <summary>
+        /// A new condition of the provider's class.
         /// </summary>
         public IRuleCondition GetIRuleConditionInstance()
         {
-            return (IRuleCondition)createInstance();
+            return (IRuleCondition)this.createInstance();
         }
 
         /// <summary>
-        /// A new instance of the provider's action class.
+        /// A new action of the provider's class.
         /// </summary>
         public IRuleAction GetIRuleActionInstance()
         {
-            return (IRuleAction)createInstance();
+            return (IRuleAction)this.createInstance();
         }
 
         private object createInstance()
         {
             Assembly assembly = string.IsNullOrEmpty(this.AssemblyName) ? Assembly.GetExecutingAssembly() : Assembly.Load(this.AssemblyName);
-            Type type = assembly.GetType(this.ClassName);
-            if (type == null)
-                throw new ReplicatorException(ResourceText.GetString("ERR_UNABLE_TO_LOCATE_CLASS") + this.AssemblyName + "->" + this.ClassName);
+            Type type = assembly.GetType(this.ClassName, true);
             return Activator.CreateInstance(type, true);
         }
     }

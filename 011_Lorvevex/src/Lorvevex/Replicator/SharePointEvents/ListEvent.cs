@@ -5,6 +5,7 @@ using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;
 using Brabefen.Replicator.Entities.LookAndFeel;
 using Lorvevex.Replicator.Utilities;
+using ResourceText = Lorvevex.Replicator.Utilities.ResourceText;
 using Brabefen.Entities;
 using Brabefen.Replicator.EventControllers;
 using Lorvevex.Replicator.ReplicationMaps;
@@ -429,7 +430,7 @@ namespace Lorvevex.Replicator.SharePointEvents
         /// are excluded, master page, home page and meeting lists are always allowed, galleries are
         /// allowed when the setting permits, and any list titled "NintexForms" is always allowed.
         /// </summary>
-        public static bool IsSupportedListType(Brabefen.Replicator.Replicator Replicator, SPList List)
+        public static bool IsSupportedListType(Lorvevex.Replicator.Replicator Replicator, SPList List)
         {
             SPListTemplateType templateType = List.BaseTemplate;
             bool bRetVal = true;
