@@ -17,6 +17,7 @@ namespace Lorvevex.Replicator.Rules
     {
         public enum RuleProviderType
         {
+            Unknown = -1,
             Condition = 0,
             Action = 1
         }
