@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using Brabefen.Entities;
 using Lorvevex.Replicator.Data;
+using Lorvevex.Replicator.PerformanceCounters;
 using Lorvevex.Replicator.SharePointEvents;
 using Lorvevex.Replicator.Utilities.Databases;
 using Microsoft.RDC;
@@ -9,14 +10,15 @@ using Microsoft.RDC;
 namespace Lorvevex.Replicator
 {
     /// <summary>
-    /// The members each kind of publishing server answers in its own way: where its replicator
-    /// data lives, how events and packages move, and how entities map to its URLs.
+    /// The members each kind of publish server shapes to its platform: where a site's replication
+    /// data is kept, moving events and packages on, the server-relative URL of an entity, and
+    /// the data its connections have transferred.
     /// </summary>
-    public abstract partial class PublishServer : DatabaseBaseObject, IPublishServer
+    public abstract partial class PublishServer
     {
         /// <summary>
-        /// The replicator database that holds the data of a site collection. A server without one
-        /// database per site collection keeps everything in its configuration database.
+        /// The replicator database that holds a site's replication data; the config database
+        /// unless the publish server keeps one per site.
         /// </summary>
         internal virtual ReplicatorDatabase getReplicatorDatabase(Guid SiteID)
         {
@@ -24,29 +26,46 @@ namespace Lorvevex.Replicator
         }
 
         /// <summary>
-        /// Moves a captured event on in the replicator database of its site collection.
+        /// Moves a captured event on in the replicator database of its site.
         /// </summary>
         public virtual void MoveEvent(Event sharePointEvent)
         {
-            ReplicationObjectsDAL reDAL = new ReplicationObjectsDAL(this.Replicator, getReplicatorDatabase(sharePointEvent.SiteID));
-            using (reDAL)
+            using (ReplicationObjectsDAL dal = new ReplicationObjectsDAL(this.Replicator, this.getReplicatorDatabase(sharePointEvent.SiteID)))
             {
-                reDAL.MoveEvent(sharePointEvent);
+                dal.MoveEvent(sharePointEvent);
             }
         }
 
         /// <summary>
-        /// Moves on the packages of this server that wait for attention.
+        /// Moves on the packages that wait in the publish server's databases; a publish server
+        /// that only exports has none.
         /// </summary>
-        public abstract void MovePackages();
+        public virtual void MovePackages()
+        {
+        }
 
         /// <summary>
-        /// The server relative URL at which an entity is reached; the server's own URL for entities
-        /// it cannot place.
+        /// The server-relative URL under which an entity is replicated; the publish server's own
+        /// unless the platform knows the entity's.
         /// </summary>
         internal virtual string determineServerRelativeUrlForEntity(IEntity Entity)
         {
             return this.ServerRelativeUrl;
+        }
+
+        /// <summary>
+        /// The bytes the web application's connections have transferred, in and out, over their
+        /// lifetime; the data a licence counts.
+        /// </summary>
+        public long LifetimeTransferedDataTotal()
+        {
+            long total = 0;
+            foreach (Server server in this.Servers)
+            {
+                PerformanceCounter counter = server.Stats.PerformanceCounterCurrent;
+                total += counter.TotalTransferredSizeProcessedInbound + counter.TotalTransferredSizeProcessedOutbound;
+            }
+            return total;
         }
 
         /// <summary>
@@ -65,8 +84,8 @@ namespace Lorvevex.Replicator
         }
 
         /// <summary>
-        /// Adds the stored data of a list to the cache data stream. A server without lists of its
-        /// own adds nothing; a SharePoint server adds the list's files.
+        /// Adds a list's files to the cache data stream; the base has no list content, the
+        /// platforms with lists add theirs.
         /// </summary>
         protected virtual void consumeList(FileStream CacheDataStream, string WebUrl, string ListName)
         {
