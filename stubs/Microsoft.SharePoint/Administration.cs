@@ -500,13 +500,6 @@ namespace Microsoft.SharePoint.Administration
         public DateTime Time { get; set; }
     }
 
-    public class SPMinuteSchedule : SPSchedule
-    {
-        public int BeginSecond { get; set; }
-        public int EndSecond { get; set; }
-        public int Interval { get; set; }
-    }
-
     /// <summary>An application pool and its account.</summary>
     public class SPApplicationPool : SPPersistedObject
     {

@@ -11,3 +11,4 @@ namespace Microsoft.SharePoint.WebParts { internal static class NamespaceMarker 
 namespace Microsoft.SharePoint.Services { internal static class NamespaceMarker { } }
 namespace Microsoft.SharePoint.Diagnostics { internal static class NamespaceMarker { } }
 namespace Microsoft.SharePoint.WebPartPages.Communication { internal static class NamespaceMarker { } }
+namespace Microsoft.SharePoint.Security { internal static class NamespaceMarker { } }

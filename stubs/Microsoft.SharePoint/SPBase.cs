@@ -41,11 +41,6 @@ namespace Microsoft.SharePoint
         public SPDuplicateValuesFoundException(string message) : base(message) { }
     }
 
-    public class SPFieldValidationException : SPException
-    {
-        public SPFieldValidationException(string message) : base(message) { }
-    }
-
     public enum SPBaseType { UnspecifiedBaseType = -1, GenericList = 0, DocumentLibrary = 1, Unused = 2, DiscussionBoard = 3, Survey = 4, Issue = 5 }
 
     public enum SPListTemplateType
@@ -73,8 +68,6 @@ namespace Microsoft.SharePoint
     public enum SPCustomizedPageStatus { None = 0, Uncustomized = 1, Customized = 2 }
 
     public enum SPRecycleBinItemType { File = 1, FileVersion = 2, ListItem = 3, List = 4, Folder = 5, FolderWithLists = 6, Attachment = 7, ListItemVersion = 8, CascadeParent = 9, Web = 10 }
-
-    public enum SPRecycleBinItemState { None = 0, FirstStageRecycleBin = 1, SecondStageRecycleBin = 2 }
 
     public enum SPFeatureScope { ScopeInvalid = -1, Farm = 0, WebApplication = 1, Site = 2, Web = 3 }
 
@@ -114,8 +107,6 @@ namespace Microsoft.SharePoint
         ManageAlerts = 274877906944, CreateAlerts = 549755813888, EditMyUserInfo = 1099511627776,
         EnumeratePermissions = 4611686018427387904, FullMask = 9223372036854775807
     }
-
-    public enum SPPrincipalType { None = 0, User = 1, DistributionList = 2, SecurityGroup = 4, SharePointGroup = 8, All = 15 }
 
 
     /// <summary>A token naming the user an <see cref="SPSite"/> is opened for.</summary>

@@ -59,8 +59,6 @@ namespace Microsoft.SharePoint
             return f;
         }
 
-        public SPFeature Add(Guid featureId, bool force, SPFeatureDefinitionScope featdefScope) { return Add(featureId, force); }
-
         public void Remove(Guid featureId) { Remove(featureId, false); }
 
         public void Remove(Guid featureId, bool force)
@@ -69,8 +67,6 @@ namespace Microsoft.SharePoint
                 throw new InvalidOperationException("Feature '" + featureId + "' is not activated at this scope.");
         }
     }
-
-    public enum SPFeatureDefinitionScope { None = 0, Farm = 1, Site = 2, Web = 3 }
 
     /// <summary>An alert of a user on a list or item.</summary>
     public class SPAlert
@@ -147,13 +143,12 @@ namespace Microsoft.SharePoint
         internal SPRecycleBinItem(SPRecycleBinItemCollection bin, object deleted, SPRecycleBinItemType type, string leafName, string dirName, Action restore)
         {
             _bin = bin; Deleted = deleted; ItemType = type; LeafName = leafName; DirName = (dirName ?? "").TrimStart('/'); _restore = restore;
-            ID = Guid.NewGuid(); DeletedDate = DateTime.UtcNow; ItemState = SPRecycleBinItemState.FirstStageRecycleBin;
+            ID = Guid.NewGuid(); DeletedDate = DateTime.UtcNow;
         }
 
         internal object Deleted { get; private set; }
         public Guid ID { get; private set; }
         public SPRecycleBinItemType ItemType { get; private set; }
-        public SPRecycleBinItemState ItemState { get; private set; }
         public string LeafName { get; private set; }
         public string DirName { get; private set; }
         public string Title { get { return LeafName; } }

@@ -250,13 +250,10 @@ namespace Microsoft.SharePoint
         }
     }
 
-    public enum SPFieldUserSelectionMode { PeopleOnly = 0, PeopleAndGroups = 1 }
-
     public class SPFieldUser : SPFieldLookup
     {
         public SPFieldUser(SPFieldCollection fields, string fieldName) : base(fields, "User", fieldName) { }
         public SPFieldUser(SPFieldCollection fields, string typeName, string displayName) : base(fields, typeName, displayName) { }
-        public SPFieldUserSelectionMode SelectionMode { get; set; }
         public override Type FieldValueType { get { return AllowMultipleValues ? typeof(SPFieldUserValueCollection) : typeof(SPFieldUserValue); } }
         public override object GetFieldValue(string value)
         {

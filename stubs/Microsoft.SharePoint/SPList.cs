@@ -304,11 +304,6 @@ namespace Microsoft.SharePoint
             return Add(title, description, template.Type);
         }
 
-        public Guid Add(string title, string description, SPListTemplate template, SPDocTemplate documentTemplate)
-        {
-            return Add(title, description, template.Type);
-        }
-
         public Guid Add(string title, string description, string url, string strFeatureId, int templateType, string docTemplateType)
         {
             return Add(title, description, url, strFeatureId, templateType, docTemplateType, SPListTemplate.QuickLaunchOptions.Off);
@@ -340,12 +335,6 @@ namespace Microsoft.SharePoint
 
         public SPList EnsureSiteAssetsLibrary() { return TryGetList("Site Assets") ?? this[Add("Site Assets", "", "SiteAssets", "", (int)SPListTemplateType.DocumentLibrary, "101")]; }
         public SPList EnsureSitePagesLibrary() { return TryGetList("Site Pages") ?? this[Add("Site Pages", "", "SitePages", "", (int)SPListTemplateType.WebPageLibrary, "101")]; }
-    }
-
-    public class SPDocTemplate
-    {
-        public string Name { get; internal set; }
-        public int Type { get; internal set; }
     }
 
     /// <summary>A form (display, edit, new) of a list.</summary>

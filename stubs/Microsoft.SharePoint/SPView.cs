@@ -301,13 +301,4 @@ namespace Microsoft.SharePoint
         }
     }
 
-    /// <summary>A query over several lists of a site.</summary>
-    public class SPSiteDataQuery
-    {
-        public string Query { get; set; }
-        public string Lists { get; set; }
-        public string Webs { get; set; }
-        public string ViewFields { get; set; }
-        public uint RowLimit { get; set; }
-    }
 }

@@ -9,8 +9,6 @@ namespace Microsoft.SharePoint.Workflow
     [Flags]
     public enum SPWorkflowState { None = 0, Locked = 1, Running = 2, Completed = 4, Cancelled = 8, Expiring = 16, Expired = 32, Faulting = 64, Terminated = 128, Suspended = 256, Orphaned = 512, HasNewEvents = 1024, NotStarted = 2048, All = 4095 }
 
-    public enum SPWorkflowStatus { NotStarted = 0, FailedOnStart = 1, InProgress = 2, ErrorOccurred = 3, StoppedByUser = 4, Completed = 5, FailedOnStartRetrying = 6, ErrorOccurredRetrying = 7, ViewQueryOverflow = 8, Canceled = 15, Approved = 16, Rejected = 17, Max = 15 }
-
     public enum SPWorkflowAssociationType { List = 0, ListContentType = 1, SiteContentType = 2, Web = 3 }
 
     /// <summary>A workflow template installed in the farm.</summary>
@@ -210,11 +208,6 @@ namespace Microsoft.SharePoint.Workflow
             return w;
         }
 
-        public SPWorkflow StartWorkflow(object context, SPWorkflowAssociation association, string eventData, SPWorkflowRunOptions runOptions)
-        {
-            return StartWorkflow((SPListItem)context, association, eventData);
-        }
-
         public static void CancelWorkflow(SPWorkflow workflow) { workflow.InternalState = SPWorkflowState.Cancelled; }
 
         public SPWorkflowCollection GetItemWorkflows(SPListItem item) { return new SPWorkflowCollection(item.Workflows.Items); }
@@ -246,5 +239,4 @@ namespace Microsoft.SharePoint.Workflow
         public SPWorkflowState InclusiveFilterStates { get; set; }
     }
 
-    public enum SPWorkflowRunOptions { Synchronous = 0, Asynchronous = 1, SynchronousAllowPostpone = 2 }
 }

@@ -1,10 +1,8 @@
-// Stands in for Microsoft.SharePoint.Utilities (SPUtility, SPHttpUtility) and Microsoft.SharePoint.Security (SharePointPermissionAttribute): plain helpers over the in-memory farm.
+// Stands in for Microsoft.SharePoint.Utilities (SPUtility, SPHttpUtility): plain helpers over the in-memory farm.
 using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Security;
-using System.Security.Permissions;
 using System.Web;
 
 namespace Microsoft.SharePoint.Utilities
@@ -119,19 +117,5 @@ namespace Microsoft.SharePoint.Utilities
         public static string HtmlEncode(string stringToEncode) { return HttpUtility.HtmlEncode(stringToEncode); }
 
         public static string HtmlDecode(string stringToDecode) { return HttpUtility.HtmlDecode(stringToDecode); }
-    }
-}
-
-namespace Microsoft.SharePoint.Security
-{
-    /// <summary>Demands the SharePoint object model permission; the stand-in grants it.</summary>
-    [AttributeUsage(AttributeTargets.All, AllowMultiple = true)]
-    public sealed class SharePointPermissionAttribute : CodeAccessSecurityAttribute
-    {
-        public SharePointPermissionAttribute(SecurityAction action) : base(action) { }
-        public bool ObjectModel { get; set; }
-        public bool Impersonate { get; set; }
-        public bool UnsafeSaveOnGet { get; set; }
-        public override IPermission CreatePermission() { return new SecurityPermission(PermissionState.Unrestricted); }
     }
 }

@@ -29,11 +29,6 @@ namespace Microsoft.SharePoint.WebControls
         public string LabelText { get; set; }
     }
 
-    public class InputFormCheckBox : CheckBox
-    {
-        public string LabelText { get; set; }
-    }
-
     /// <summary>A titled section of an input form.</summary>
     public class InputFormSection : UserControl
     {
@@ -86,15 +81,6 @@ namespace Microsoft.SharePoint.WebControls
         public bool AllowFiltering { get; set; }
     }
 
-    public class SPMenuField : TemplateField
-    {
-        public string TextFields { get; set; }
-        public string MenuTemplateId { get; set; }
-        public string NavigateUrlFields { get; set; }
-        public string NavigateUrlFormat { get; set; }
-        public string TokenNameAndValueFields { get; set; }
-    }
-
     public class DelegateControl : Control
     {
         public string ControlId { get; set; }
@@ -108,12 +94,6 @@ namespace Microsoft.SharePoint.WebControls
     {
         public string DefaultUrl { get; set; }
         public string Version { get; set; }
-    }
-
-    public class CssRegistration : Control
-    {
-        public string Name { get; set; }
-        public bool After { get; set; }
     }
 
     public class ScriptLink : Control
@@ -184,8 +164,6 @@ namespace Microsoft.SharePoint.WebControls
 
     /// <summary>The form digest of a page that posts back.</summary>
     public class FormDigest : WebControl { }
-
-    public class SPPageStatusSetter : Control { }
 
     /// <summary>Picks an item (a web application, a site) that the page works on.</summary>
     public class ContextSelector<T> : UserControl where T : class

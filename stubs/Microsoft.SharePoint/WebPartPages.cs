@@ -84,18 +84,7 @@ namespace Microsoft.SharePoint.WebPartPages
         public string Xsl { get; set; }
     }
 
-    public class ImageWebPart : WebPart
-    {
-        public string ImageLink { get; set; }
-        public string AlternativeText { get; set; }
-    }
-
     public class ErrorWebPart : WebPart { }
-
-    public class WikiContentWebpart : WebPart
-    {
-        public string Directive { get; set; }
-    }
 
     /// <summary>A web part page call that was refused.</summary>
     public class WebPartPageUserException : Exception
@@ -110,11 +99,6 @@ namespace Microsoft.SharePoint.WebPartPages
         public TransformableFilterValuesToParametersTransformer() { }
         public string[] ProviderFieldNames { get; set; }
         public string[] ConsumerFieldNames { get; set; }
-        public override object Transform(object providerData) { return providerData; }
-    }
-
-    public class TransformableFilterValuesToFilterValuesTransformer : WebPartTransformer
-    {
         public override object Transform(object providerData) { return providerData; }
     }
 
@@ -298,5 +282,4 @@ namespace Microsoft.SharePoint.WebPartPages
 
     public class WebPartPage : System.Web.UI.Page { }
 
-    public class WikiEditPage : WebPartPage { }
 }
