@@ -225,7 +225,6 @@ namespace Microsoft.SharePoint.Administration
         /// <summary>The changes of this content database in the change log.</summary>
         public SPChangeCollection GetChanges(SPChangeQuery query) { Guid id = Id; return SPChangeLog.Read(query, c => c.ContentDbId == id); }
         public SPChangeCollection GetChanges(SPChangeToken changeToken) { return GetChanges(new SPChangeQuery(true, true) { ChangeTokenStart = changeToken }); }
-        public int CurrentSiteCount { get { return WebApplication.Sites.Count; } }
     }
 
     public class SPContentDatabaseCollection : SPPersistedObjectCollection<SPContentDatabase>
@@ -401,9 +400,6 @@ namespace Microsoft.SharePoint.Administration
         public Uri DefaultZoneUri { get; set; }
         public string DatabaseName { get; set; }
         public string DatabaseServer { get; set; }
-        public bool CreateNewDatabase { get; set; }
-        public bool UseNTLMExclusively { get; set; }
-        public bool AllowAnonymousAccess { get; set; }
         public bool UseSecureSocketsLayer { get; set; }
 
         public SPWebApplication Create()
@@ -482,8 +478,6 @@ namespace Microsoft.SharePoint.Administration
         /// <summary>Runs the job's work; the stand-in calls it only when code does.</summary>
         public virtual void Execute(Guid targetInstanceId) { }
 
-        /// <summary>Runs the job now, on the calling thread.</summary>
-        public void RunNow() { LastRunTime = DateTime.Now; Execute(Guid.Empty); }
     }
 
     public abstract class SPSchedule
@@ -505,7 +499,6 @@ namespace Microsoft.SharePoint.Administration
     {
         internal SPApplicationPool(string name, string username) : base(name, null) { Username = username; }
         public string Username { get; set; }
-        public string CurrentIdentityType { get { return "SpecificUser"; } }
     }
 
     /// <summary>The IIS site of a zone.</summary>
@@ -522,10 +515,6 @@ namespace Microsoft.SharePoint.Administration
         public System.IO.DirectoryInfo Path { get; set; }
         public List<SPServerBinding> ServerBindings { get; private set; }
         public List<SPSecureBinding> SecureBindings { get; private set; }
-        public bool AllowAnonymous { get; set; }
-        public bool UseBasicAuthentication { get; set; }
-        public bool UseWindowsIntegratedAuthentication { get; set; } = true;
-        public bool DisableKerberos { get; set; } = true;
     }
 
     public class SPServerBinding
@@ -627,8 +616,6 @@ namespace Microsoft.SharePoint.Administration
     {
         public SPGlobalAdmin() { }
         public SPVirtualServerCollection VirtualServers { get { SPVirtualServerCollection c = new SPVirtualServerCollection(); foreach (SPWebApplication a in SPWebService.ContentService.WebApplications) c.Items.Add(new SPVirtualServer(a)); return c; } }
-        public SPVirtualServer OpenVirtualServer(Uri url) { SPWebApplication a = SPWebApplication.Lookup(url); return a == null ? null : new SPVirtualServer(a); }
-        public Guid ConfigDatabaseId { get { return SPFarm.Local.ConfigDatabase.Id; } }
         public SPConfigDatabase ConfigDatabase { get { return SPFarm.Local.ConfigDatabase; } }
         public string ConfigDatabaseName { get { return SPFarm.Local.ConfigDatabase.Name; } }
         public string ConfigDatabaseServer { get { return SPFarm.Local.ConfigDatabase.Server; } }

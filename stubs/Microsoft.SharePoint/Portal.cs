@@ -59,7 +59,6 @@ namespace Microsoft.SharePoint.Publishing.WebControls
         public string ListGuid { get; set; }
         public string ListUrl { get; set; }
         public string ListName { get; set; }
-        public string ContentTypeBeginsWithId { get; set; }
         public string ServerTemplate { get; set; }
     }
 }

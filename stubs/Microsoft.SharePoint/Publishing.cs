@@ -56,8 +56,6 @@ namespace Microsoft.SharePoint.Publishing
             get { return Web.Lists.TryGetList("Pages") ?? Web.Lists[Web.Lists.Add("Pages", "", "Pages", "", (int)SPListTemplateType.DocumentLibrary, "101")]; }
         }
 
-        public Guid PagesListId { get { return PagesList.ID; } }
-        public string PagesListName { get { return PagesList.RootFolder.Name; } }
 
         /// <summary>The welcome page.</summary>
         public SPFile DefaultPage
@@ -110,11 +108,6 @@ namespace Microsoft.SharePoint.Publishing
             return (Prop(useGlobal ? "__GlobalNavigationExcludes" : "__CurrentNavigationExcludes") ?? "").Contains(item.ToString());
         }
 
-        public PublishingPageCollection GetPublishingPages()
-        {
-            return new PublishingPageCollection(PagesList.Items.Cast<SPListItem>().Where(i => i.File != null).Select(i => new PublishingPage(this, i)));
-        }
-
         public void Update() { Web.Update(); }
         public void Close() { }
     }
@@ -130,7 +123,6 @@ namespace Microsoft.SharePoint.Publishing
         public string Name { get { return ListItem.Name; } }
         public string Title { get { return ListItem.Title; } set { ListItem["Title"] = value; } }
 
-        public static bool IsPublishingPage(SPListItem item) { return item != null && item.File != null && PublishingWeb.IsPublishingWeb(item.Web) && item.ParentList.Title == "Pages"; }
 
         public static PublishingPage GetPublishingPage(SPListItem item)
         {
@@ -151,11 +143,6 @@ namespace Microsoft.SharePoint.Publishing
         }
 
         public void Update() { ListItem.Update(); }
-    }
-
-    public class PublishingPageCollection : SPStubCollection<PublishingPage>
-    {
-        internal PublishingPageCollection(IEnumerable<PublishingPage> pages) { Items.AddRange(pages); }
     }
 
     /// <summary>A site collection with the publishing infrastructure.</summary>
@@ -180,8 +167,6 @@ namespace Microsoft.SharePoint.Publishing
         public string LinkUrl { get; set; }
         public string Description { get; set; }
         public string ImageUrl { get; set; }
-        public bool IsGroupHeader { get; set; }
-        public bool OpenInNewWindow { get; set; }
         public string Style { get; set; }
         public bool IsPeopleLink { get { return !string.IsNullOrEmpty(LoginName); } }
         public string LoginName { get; set; }

@@ -131,7 +131,6 @@ namespace Microsoft.SharePoint
 
         internal SPChangeCollection(IEnumerable<SPChange> changes) { Items.AddRange(changes); }
 
-        public SPChangeToken LastChangeToken { get { SPChange last = Items.LastOrDefault(); return last == null ? null : last.ChangeToken; } }
     }
 
     /// <summary>The farm's change log.</summary>

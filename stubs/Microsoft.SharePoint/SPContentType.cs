@@ -32,7 +32,6 @@ namespace Microsoft.SharePoint
         }
 
         public bool IsChildOf(SPContentTypeId id) { return ToString().StartsWith(id.ToString(), StringComparison.OrdinalIgnoreCase); }
-        public bool IsParentOf(SPContentTypeId id) { return id.IsChildOf(this); }
 
         internal SPContentTypeId NewChild() { return new SPContentTypeId(ToString() + "00" + Guid.NewGuid().ToString("N").ToUpperInvariant()); }
 
@@ -42,12 +41,6 @@ namespace Microsoft.SharePoint
         public override int GetHashCode() { return ToString().ToUpperInvariant().GetHashCode(); }
         public static bool operator ==(SPContentTypeId a, SPContentTypeId b) { return a.Equals(b); }
         public static bool operator !=(SPContentTypeId a, SPContentTypeId b) { return !a.Equals(b); }
-        public static SPContentTypeId FindCommonParent(SPContentTypeId a, SPContentTypeId b)
-        {
-            string x = a.ToString(), y = b.ToString(); int n = 0;
-            while (n < x.Length && n < y.Length && char.ToUpperInvariant(x[n]) == char.ToUpperInvariant(y[n])) n++;
-            return new SPContentTypeId(x.Substring(0, Math.Max(2, n - n % 2)));
-        }
     }
 
     /// <summary>Ids of the built-in content types.</summary>
@@ -121,9 +114,6 @@ namespace Microsoft.SharePoint
         public string DocumentTemplateUrl { get { return string.IsNullOrEmpty(DocumentTemplate) ? "" : SPUrl.Combine(ResourceFolder.ServerRelativeUrl, DocumentTemplate); } }
         public string NewDocumentControl { get; set; }
         public bool RequireClientRenderingOnNew { get; set; } = true;
-        public string NewFormUrl { get; set; }
-        public string EditFormUrl { get; set; }
-        public string DisplayFormUrl { get; set; }
         public string JSLink { get; set; }
         public int Version { get; private set; } = 1;
         public string SchemaXml { get { return "<ContentType ID=\"" + Id + "\" Name=\"" + System.Security.SecurityElement.Escape(Name) + "\" Group=\"" + System.Security.SecurityElement.Escape(Group) + "\"><FieldRefs>" + string.Concat(FieldLinks.Items.Select(l => l.SchemaXml)) + "</FieldRefs></ContentType>"; } }

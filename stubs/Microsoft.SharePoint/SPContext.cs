@@ -37,7 +37,6 @@ namespace Microsoft.SharePoint
         public SPListItem ListItem { get { return null; } }
         public Guid ListId { get { return Guid.Empty; } }
         public int ItemId { get { return 0; } }
-        public bool IsPopUI { get { HttpContext h = HttpContext.Current; return h != null && h.Request.QueryString["IsDlg"] == "1"; } }
     }
 }
 

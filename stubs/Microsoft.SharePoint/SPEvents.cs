@@ -48,7 +48,6 @@ namespace Microsoft.SharePoint
             Items.Add(new SPEventReceiverDefinition { Owner = this, Type = receiverType, Assembly = assembly, Class = className });
         }
 
-        public bool EventReceiverDefinitionExist(Guid eventReceiverId) { return this[eventReceiverId] != null; }
     }
 
     /// <summary>Base of receivers.</summary>
@@ -91,17 +90,14 @@ namespace Microsoft.SharePoint
         public SPListItem ListItem { get; private set; }
         public SPWeb Web { get { return List.ParentWeb; } }
         public SPWeb OpenWeb() { return List.ParentWeb; }
-        public SPSite OpenSite() { return List.ParentWeb.Site; }
         public SPEventReceiverType EventType { get; private set; }
         public string ReceiverData { get; private set; }
         public int ListItemId { get; private set; }
         public Guid ListId { get; private set; }
         public string ListTitle { get { return List.Title; } }
         public string WebUrl { get; private set; }
-        public string RelativeWebUrl { get { return List.ParentWeb.ServerRelativeUrl; } }
         public Guid SiteId { get; private set; }
         public string UserLoginName { get { return List.ParentWeb.CurrentUser.LoginName; } }
-        public string UserDisplayName { get { return List.ParentWeb.CurrentUser.Name; } }
         public string AfterUrl { get; private set; }
         public string BeforeUrl { get; private set; }
         public SPItemEventDataCollection AfterProperties { get; private set; }
@@ -118,7 +114,6 @@ namespace Microsoft.SharePoint
         public object this[string key] { get { return _values[key]; } set { _values[key] = value; } }
         public int Count { get { return _values.Count; } }
         public IEnumerator GetEnumerator() { return _values.GetEnumerator(); }
-        public void ChangedProperties() { }
     }
 
     /// <summary>Raises the receivers registered on an item's list and content type.</summary>

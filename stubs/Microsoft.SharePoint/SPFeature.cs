@@ -87,7 +87,6 @@ namespace Microsoft.SharePoint
         public string Filter { get; set; }
         public DateTime AlertTime { get; set; }
         public SPAlertTemplate AlertTemplate { get; set; }
-        public string AlertTemplateName { get { return AlertTemplate == null ? null : AlertTemplate.Name; } }
         public SPPropertyBag Properties { get; private set; }
         public SPWeb ParentWeb { get { return Owner.Web; } }
 
@@ -154,7 +153,6 @@ namespace Microsoft.SharePoint
         public string Title { get { return LeafName; } }
         public DateTime DeletedDate { get; private set; }
         public SPUser DeletedBy { get; internal set; }
-        public string DeletedByName { get { return DeletedBy == null ? "" : DeletedBy.Name; } }
         public Guid WebId { get; internal set; }
         public long Size { get { return 0; } }
 
@@ -187,7 +185,6 @@ namespace Microsoft.SharePoint
         public void Delete(Guid[] ids) { Items.RemoveAll(i => ids.Contains(i.ID)); }
         public void Restore(Guid[] ids) { foreach (Guid id in ids) { SPRecycleBinItem i = this[id]; if (i != null) i.Restore(); } }
         public void DeleteAll() { Items.Clear(); }
-        public void RestoreAll() { foreach (SPRecycleBinItem i in Items.ToList()) i.Restore(); }
     }
 }
 
@@ -203,9 +200,7 @@ namespace Microsoft.SharePoint.Meetings
 
         public static SPMeeting GetMeetingInformation(SPWeb web) { return new SPMeeting(web); }
 
-        public bool IsRecurring { get { return false; } }
         public int InstanceId { get { return 0; } }
-        public string MeetingWorkspaceUrl { get { return _web.Url; } }
     }
 
     /// <summary>Meeting workspace helpers.</summary>
@@ -231,7 +226,6 @@ namespace Microsoft.SharePoint.Administration
         public string RootDirectory { get; set; }
         public Hashtable Properties { get; private set; }
         public SPFeatureDependencyCollection ActivationDependencies { get; private set; }
-        public string GetTitle(System.Globalization.CultureInfo culture) { return DisplayName; }
         public SPObjectStatus Status { get; set; }
     }
 

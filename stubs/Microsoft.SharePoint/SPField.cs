@@ -51,7 +51,6 @@ namespace Microsoft.SharePoint
         public string StaticName { get; set; }
         public SPFieldType Type { get; set; }
         public string TypeAsString { get; internal set; }
-        public string TypeDisplayName { get { return TypeAsString; } }
         public string Group { get; set; }
         public string Description { get; set; }
         public bool Required { get; set; }
@@ -60,9 +59,6 @@ namespace Microsoft.SharePoint
         public bool Sealed { get; set; }
         public bool CanBeDeleted { get; internal set; }
         public bool CanToggleHidden { get; internal set; }
-        public bool ShowInDisplayForm { get; set; } = true;
-        public bool ShowInEditForm { get; set; } = true;
-        public bool ShowInNewForm { get; set; } = true;
         public bool Indexed { get; set; }
         public bool EnforceUniqueValues { get; set; }
         public string DefaultValue { get; set; }
@@ -120,8 +116,6 @@ namespace Microsoft.SharePoint
 
         public virtual object GetFieldValue(string value) { return value; }
         public virtual string GetFieldValueAsText(object value) { return value == null ? "" : Convert.ToString(value, CultureInfo.InvariantCulture); }
-        public virtual string GetFieldValueAsHtml(object value) { return System.Web.HttpUtility.HtmlEncode(GetFieldValueAsText(value)); }
-        public virtual string GetValidatedString(object value) { return GetFieldValueAsText(value); }
 
         public virtual void Update() { Version++; SPFarmStore.Changed(); }
         public virtual void Update(bool pushChangesToLists) { Update(); }
@@ -148,23 +142,18 @@ namespace Microsoft.SharePoint
         public SPFieldMultiLineText(SPFieldCollection fields, string fieldName) : base(fields, "Note", fieldName) { }
         public SPFieldMultiLineText(SPFieldCollection fields, string typeName, string displayName) : base(fields, typeName, displayName) { }
         public bool RichText { get; set; }
-        public bool AppendOnly { get; set; }
-        public int NumberOfLines { get; set; } = 6;
     }
 
     public class SPFieldNumber : SPField
     {
         public SPFieldNumber(SPFieldCollection fields, string fieldName) : base(fields, "Number", fieldName) { }
         public SPFieldNumber(SPFieldCollection fields, string typeName, string displayName) : base(fields, typeName, displayName) { }
-        public double MinimumValue { get; set; } = double.MinValue;
-        public double MaximumValue { get; set; } = double.MaxValue;
     }
 
     public class SPFieldCurrency : SPFieldNumber
     {
         public SPFieldCurrency(SPFieldCollection fields, string fieldName) : base(fields, "Currency", fieldName) { }
         public SPFieldCurrency(SPFieldCollection fields, string typeName, string displayName) : base(fields, typeName, displayName) { }
-        public int CurrencyLocaleId { get; set; } = 1033;
     }
 
     public class SPFieldBoolean : SPField
@@ -207,7 +196,6 @@ namespace Microsoft.SharePoint
         public SPFieldCalculated(SPFieldCollection fields, string fieldName) : base(fields, "Calculated", fieldName) { }
         public SPFieldCalculated(SPFieldCollection fields, string typeName, string displayName) : base(fields, typeName, displayName) { }
         public string Formula { get; set; }
-        public SPFieldType OutputType { get; set; } = SPFieldType.Text;
     }
 
     public class SPFieldComputed : SPField
@@ -232,9 +220,7 @@ namespace Microsoft.SharePoint
         public string LookupField { get; set; } = "Title";
         public bool AllowMultipleValues { get; set; }
         public bool CountRelated { get; set; }
-        public bool IsRelationship { get; set; }
         public string PrimaryFieldId { get; set; }
-        public bool IsDependentLookup { get { return !string.IsNullOrEmpty(PrimaryFieldId); } }
         public override Type FieldValueType { get { return AllowMultipleValues ? typeof(SPFieldLookupValueCollection) : typeof(SPFieldLookupValue); } }
         public override object GetFieldValue(string value)
         {
@@ -456,7 +442,6 @@ namespace Microsoft.SharePoint
         }
 
         public bool Contains(Guid id) { return Items.Any(x => x.Id == id); }
-        public bool ContainsFieldWithStaticName(string staticName) { return TryGetFieldByStaticName(staticName) != null; }
 
         internal static string MakeInternalName(string displayName)
         {

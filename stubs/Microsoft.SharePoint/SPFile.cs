@@ -257,7 +257,6 @@ namespace Microsoft.SharePoint
         public string Url { get { return SPUrl.Combine(InFolder.Url, _name).TrimStart('/'); } }
         public Hashtable Properties { get; private set; }
         public long Length { get { return Content.LongLength; } }
-        public long TotalLength { get { return Length + VersionList.Sum(v => v.Content.LongLength); } }
         public string CharSetName { get { return "utf-8"; } }
         public DateTime TimeCreated { get; internal set; }
         public DateTime TimeLastModified { get; internal set; }
@@ -363,7 +362,6 @@ namespace Microsoft.SharePoint
             if (Item != null && List != null && List.EnableModeration) Item.ModerationInformation.Status = SPModerationStatusType.Pending;
         }
 
-        public void UnPublish(string comment) { CheckInComment = comment; Level = SPFileLevel.Draft; }
 
         public void Approve(string comment) { SetModeration(SPModerationStatusType.Approved, comment); }
         public void Deny(string comment) { SetModeration(SPModerationStatusType.Denied, comment); }
@@ -572,7 +570,6 @@ namespace Microsoft.SharePoint
         public SPFileVersion GetVersionFromID(int versionId) { return Items.FirstOrDefault(v => v.ID == versionId); }
         public void DeleteAll() { _file.VersionList.Clear(); }
         public void Delete(int index) { _file.VersionList.Remove(Items[index]); }
-        public void DeleteByID(int vid) { _file.VersionList.RemoveAll(v => v.ID == vid); }
         public void RestoreByID(int vid) { SPFileVersion v = GetVersionFromID(vid); if (v != null) _file.SaveBinary(v.Content); }
         public void RestoreByLabel(string label) { SPFileVersion v = GetVersionFromLabel(label); if (v != null) _file.SaveBinary(v.Content); }
     }

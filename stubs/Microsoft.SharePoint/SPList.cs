@@ -103,8 +103,6 @@ namespace Microsoft.SharePoint
         public bool NoCrawl { get; set; }
         public bool AllowEveryoneViewItems { get; set; }
         public bool EnableAssignToEmail { get; set; }
-        public bool EnableSyndication { get; set; }
-        public bool IrmEnabled { get; set; }
         public int ReadSecurity { get; set; }
         public int WriteSecurity { get; set; }
         public int MajorVersionLimit { get; set; }
@@ -151,7 +149,6 @@ namespace Microsoft.SharePoint
 
         public SPView GetView(Guid viewGuid) { return Views[viewGuid]; }
 
-        public SPListItem GetItemByIdAllFields(int id) { return GetItemById(id); }
 
         /// <summary>The items a query selects: its folder and scope, its CAML filter and order, its row limit.</summary>
         public SPListItemCollection GetItems(SPQuery query)
@@ -248,7 +245,6 @@ namespace Microsoft.SharePoint
         public string Url { get { return _file.Url; } }
         public string LeafName { get { return _file.Name; } }
         public SPUser CheckedOutBy { get { return _file.CheckedOutBy; } }
-        public int CheckedOutById { get { return _file.CheckedOutBy == null ? 0 : _file.CheckedOutBy.ID; } }
         public void TakeOverCheckOut() { _file.CheckedOutBy = _file.Web.CurrentUser; }
     }
 
@@ -265,7 +261,6 @@ namespace Microsoft.SharePoint
         internal SPListCollection(SPWeb web) { _web = web; }
 
         public bool IncludeRootFolder { get; set; }
-        public bool ListsForCurrentUser { get; set; }
 
         public SPList this[string strListName]
         {
@@ -333,8 +328,6 @@ namespace Microsoft.SharePoint
 
         public void Delete(Guid uniqueID) { this[uniqueID].Delete(); }
 
-        public SPList EnsureSiteAssetsLibrary() { return TryGetList("Site Assets") ?? this[Add("Site Assets", "", "SiteAssets", "", (int)SPListTemplateType.DocumentLibrary, "101")]; }
-        public SPList EnsureSitePagesLibrary() { return TryGetList("Site Pages") ?? this[Add("Site Pages", "", "SitePages", "", (int)SPListTemplateType.WebPageLibrary, "101")]; }
     }
 
     /// <summary>A form (display, edit, new) of a list.</summary>

@@ -61,7 +61,6 @@ namespace Microsoft.SharePoint
         public SPFile File { get; internal set; }
         public SPFolder Folder { get; internal set; }
         public override SPFieldCollection Fields { get { return ParentList.Fields; } }
-        public bool HasPublishedVersion { get { return VersionList.Any(v => v.Level == SPFileLevel.Published); } }
         public SPFileLevel Level { get { return File != null ? File.Level : SPFileLevel.Published; } }
 
         /// <summary>The item's name: its file's or folder's name, else its title.</summary>
@@ -210,7 +209,6 @@ namespace Microsoft.SharePoint
         /// <summary>Gives a loaded item its saved id and unique id.</summary>
         internal void Restore(int id, Guid uniqueId) { _id = id; UniqueId = uniqueId; }
 
-        public object GetFormattedValue(string fieldName) { return this[fieldName]; }
 
         /// <summary>Saves the item; with versioning on, a new version is kept.</summary>
         public override void Update() { Save(true, true); }
@@ -370,18 +368,6 @@ namespace Microsoft.SharePoint
 
         public void DeleteItemById(int id) { _list.GetItemById(id).Delete(); }
 
-        public System.Data.DataTable GetDataTable()
-        {
-            System.Data.DataTable table = new System.Data.DataTable();
-            foreach (SPField f in _list.Fields.Items) if (!table.Columns.Contains(f.InternalName)) table.Columns.Add(f.InternalName);
-            foreach (SPListItem item in Items)
-            {
-                System.Data.DataRow row = table.NewRow();
-                foreach (System.Data.DataColumn c in table.Columns) { object v = null; try { v = item[c.ColumnName]; } catch (ArgumentException) { } row[c] = v == null ? (object)DBNull.Value : Convert.ToString(v, CultureInfo.InvariantCulture); }
-                table.Rows.Add(row);
-            }
-            return table;
-        }
     }
 
     public class SPListItemCollectionPosition
@@ -450,7 +436,6 @@ namespace Microsoft.SharePoint
 
         /// <summary>Deletes every version but the current one.</summary>
         public void DeleteAll() { _item.VersionList.RemoveAll(v => !v.IsCurrentVersion); }
-        public void RecycleAll() { DeleteAll(); }
         public void RestoreByID(int id) { SPListItemVersion v = GetVersionFromID(id); if (v != null) v.Restore(); }
         public void RestoreByLabel(string label) { SPListItemVersion v = GetVersionFromLabel(label); if (v != null) v.Restore(); }
     }
@@ -474,7 +459,6 @@ namespace Microsoft.SharePoint
             Content[leafName] = data;
         }
 
-        public void AddNow(string leafName, byte[] data) { Add(leafName, data); }
 
         public void Delete(string leafName)
         {

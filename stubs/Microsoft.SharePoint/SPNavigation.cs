@@ -31,7 +31,6 @@ namespace Microsoft.SharePoint.Navigation
 
         public SPNavigationNode GetNodeById(int id) { return AllNodes.FirstOrDefault(n => n.Id == id); }
 
-        public SPNavigationNode GetNodeByUrl(string url) { return AllNodes.FirstOrDefault(n => string.Equals(n.Url, url, StringComparison.OrdinalIgnoreCase)); }
     }
 
     /// <summary>A navigation link with its children.</summary>
@@ -65,14 +64,12 @@ namespace Microsoft.SharePoint.Navigation
         public string Url { get; set; }
         public bool IsExternal { get; private set; }
         public bool IsVisible { get; set; }
-        public bool IsDocLib { get; internal set; }
         public DateTime LastModified { get; private set; }
         public Hashtable Properties { get; private set; }
         public SPNavigationNode Parent { get; private set; }
         public int ParentId { get { return Parent == null ? 0 : Parent.Id; } }
         public SPNavigation Navigation { get { return _navigation; } }
         public SPNavigationNodeCollection Children { get; private set; }
-        public string TargetUrl { get { return Url; } }
 
         public void Update() { LastModified = DateTime.UtcNow; SPFarmStore.Changed(); }
 
@@ -89,7 +86,6 @@ namespace Microsoft.SharePoint.Navigation
         }
 
         public void MoveToFirst(SPNavigationNodeCollection collection) { if (Parent != null) Parent.Children.Items.Remove(this); collection.AddAsFirst(this); }
-        public void MoveToLast(SPNavigationNodeCollection collection) { if (Parent != null) Parent.Children.Items.Remove(this); collection.AddAsLast(this); }
     }
 
     /// <summary>The children of a navigation node, in order.</summary>

@@ -46,14 +46,10 @@ namespace Microsoft.SharePoint
 
         public string Email { get; set; }
         public string Notes { get; set; }
-        public string Sid { get; internal set; }
         public bool IsSiteAdmin { get; set; }
-        public bool IsDomainGroup { get; internal set; }
-        public bool IsSiteAuditor { get; set; }
         public SPRegionalSettings RegionalSettings { get; set; }
         public SPUserToken UserToken { get { return new SPUserToken(LoginName); } }
         public SPGroupCollection Groups { get { return new SPGroupCollection(ParentWeb, Site.Principals.OfType<SPGroup>().Where(g => g.Members.Contains(this))); } }
-        public SPGroupCollection OwnedGroups { get { return new SPGroupCollection(ParentWeb, Site.Principals.OfType<SPGroup>().Where(g => g.Owner == this)); } }
         public SPAlertCollection Alerts { get { return new SPAlertCollection(ParentWeb, Site.AllWebs.SelectMany(w => w.Alerts.Items).Where(a => a.User == this)); } }
     }
 
@@ -73,7 +69,6 @@ namespace Microsoft.SharePoint
         public string RequestToJoinLeaveEmailSetting { get; set; }
         public string DistributionGroupEmail { get { return ""; } }
         public SPUserCollection Users { get { return new SPUserCollection(ParentWeb, Members, this); } }
-        public bool ContainsCurrentUser { get { return false; } }
 
         public void AddUser(SPUser user) { if (!Members.Contains(user)) Members.Add(user); }
         public void AddUser(string loginName, string email, string name, string notes) { AddUser(Site.EnsureUser(loginName, name, email)); }
@@ -110,7 +105,6 @@ namespace Microsoft.SharePoint
             return new SPUserCollection(_web, Items.Where(u => loginNames.Contains(u.LoginName, StringComparer.OrdinalIgnoreCase)), _group);
         }
 
-        public SPUser GetByEmail(string emailAddress) { return Items.FirstOrDefault(x => string.Equals(x.Email, emailAddress, StringComparison.OrdinalIgnoreCase)); }
 
         /// <summary>Adds the user to the site (and to the group or web the collection belongs to).</summary>
         public void Add(string loginName, string email, string name, string notes)
@@ -158,7 +152,6 @@ namespace Microsoft.SharePoint
             return g;
         }
 
-        public SPGroup GetByName(string name) { return Items.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase)); }
 
         /// <summary>Adds a group to the site.</summary>
         public void Add(string name, SPMember owner, SPUser defaultUser, string description)
@@ -351,7 +344,6 @@ namespace Microsoft.SharePoint
 
         public void Remove(SPPrincipal principal) { Items.RemoveAll(x => x.Member.ID == principal.ID); }
         public void Remove(int index) { Items.RemoveAt(index); }
-        public void RemoveById(int id) { Items.RemoveAll(x => x.Member.ID == id); }
     }
 
     /// <summary>Older (WSS 2) roles: the permission levels under their former name.</summary>
@@ -362,7 +354,6 @@ namespace Microsoft.SharePoint
         public int ID { get { return Definition.Id; } }
         public string Name { get { return Definition.Name; } }
         public string Description { get { return Definition.Description; } }
-        public SPRights PermissionMask { get { return (SPRights)(long)Definition.BasePermissions; } }
 
         /// <summary>The users assigned this role in the web.</summary>
         public SPUserCollection Users

@@ -71,7 +71,6 @@ namespace Microsoft.SharePoint
         public string ViewEmpty { get; set; }
         public string JSLink { get; set; }
         public string Method { get; set; }
-        public string HtmlSchemaXml { get { return SchemaXml; } }
         public string SchemaXml
         {
             get
@@ -158,7 +157,6 @@ namespace Microsoft.SharePoint
         public void Add(SPField field) { Add(field.InternalName); }
         public void Delete(string strField) { Names.RemoveAll(n => string.Equals(n, strField, StringComparison.OrdinalIgnoreCase)); }
         public void DeleteAll() { Names.Clear(); }
-        public void MoveFieldTo(string strField, int index) { Delete(strField); Names.Insert(Math.Min(index, Names.Count), strField); }
         public StringCollection ToStringCollection() { StringCollection c = new StringCollection(); c.AddRange(Names.ToArray()); return c; }
     }
 
@@ -180,14 +178,9 @@ namespace Microsoft.SharePoint
         public string Query { get; set; }
         public string ViewAttributes { get; set; }
         public string ViewFields { get; set; }
-        public bool ViewFieldsOnly { get; set; }
         public uint RowLimit { get; set; }
         public SPFolder Folder { get; set; }
         public int MeetingInstanceId { get; set; }
-        public bool IncludeMandatoryColumns { get; set; }
-        public bool IncludeAttachmentUrls { get; set; }
-        public bool IncludePermissions { get; set; }
-        public bool ExpandRecurrence { get; set; }
         public bool DatesInUtc { get; set; }
         public string Lists { get; set; }
         public string Webs { get; set; }

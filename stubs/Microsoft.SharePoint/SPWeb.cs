@@ -121,7 +121,6 @@ namespace Microsoft.SharePoint
         public string Url { get { return SPUrl.Combine(S.Site.WebApplication.RootUrl, ServerRelativeUrl); } }
         public SPSite Site { get { return _openedBy ?? S.Site.Canonical; } }
         public SPWeb ParentWeb { get { return S.ParentWeb; } }
-        public Guid ParentWebId { get { return S.ParentWeb == null ? Guid.Empty : S.ParentWeb.ID; } }
         public bool IsRootWeb { get { return S.ParentWeb == null; } }
         public bool Exists { get { return S.Site.AllWebs.Contains(S.Canonical); } }
         public bool Provisioned { get { return Get<bool>(); } set { Set(value); } }
@@ -145,7 +144,6 @@ namespace Microsoft.SharePoint
         public bool UIVersionConfigurationEnabled { get { return Get<bool>(); } set { Set(value); } }
         public bool HasUniqueRoleAssignments { get { return IsRootWeb || Get<bool>(); } private set { Set(value); } }
         public bool HasUniqueRoleDefinitions { get { return IsRootWeb || Get<bool>(); } private set { Set(value); } }
-        public bool HasUniquePerm { get { return HasUniqueRoleAssignments; } }
         internal string WelcomePage { get { return Get<string>(); } set { Set(value); } }
 
         public SPListCollection Lists { get { return S.Lists; } }
@@ -164,7 +162,6 @@ namespace Microsoft.SharePoint
         public SPRecycleBinItemCollection RecycleBin { get { return S.Site.RecycleBin; } }
         public SPWorkflowTemplateCollection WorkflowTemplates { get { return SPWorkflowTemplateCollection.Instance; } }
         public SPListTemplateCollection ListTemplates { get { return SPListTemplateCollection.BuiltIn(); } }
-        public SPWebTemplateCollection GetAvailableWebTemplates(uint lcid) { return new SPWebTemplateCollection(SPWebTemplate.BuiltIn); }
         public SPViewStyleCollection ViewStyles { get { return SPViewStyleCollection.Instance; } }
         public SPUser Author { get { return S.Author; } set { S.Author = value; } }
         public SPFileCollection Files { get { return RootFolder.Files; } }
@@ -201,9 +198,6 @@ namespace Microsoft.SharePoint
             get { return new SPGroupCollection(this, RoleAssignments.Cast<SPRoleAssignment>().Select(a => a.Member).OfType<SPGroup>()); }
         }
         public IList<SPGroup> AssociatedGroups { get { return S.AssociatedGroups; } }
-        public SPGroup AssociatedOwnerGroup { get; set; }
-        public SPGroup AssociatedMemberGroup { get; set; }
-        public SPGroup AssociatedVisitorGroup { get; set; }
 
         /// <summary>The site's user information list.</summary>
         public SPList SiteUserInfoList
@@ -284,7 +278,6 @@ namespace Microsoft.SharePoint
             return GetFile(fullOrRelativeUrl).GetLimitedWebPartManager(scope);
         }
 
-        public string GetServerRelativeUrlFromUrl(string url) { return SPUrl.ServerRelative(url); }
 
         public SPTimeZone EffectiveTimeZone { get { return RegionalSettings.TimeZone; } }
 
@@ -325,12 +318,6 @@ namespace Microsoft.SharePoint
         }
 
         public void ApplyTheme(string strNewTheme) { Set(strNewTheme ?? "", "Theme"); }
-
-        public void ApplyWebTemplate(string strWebTemplate)
-        {
-            WebTemplate = strWebTemplate.Split('#')[0];
-            WebTemplateId = SPWebTemplate.IdOf(WebTemplate);
-        }
 
         private void MoveTo(string newServerRelativeUrl)
         {
@@ -400,7 +387,6 @@ namespace Microsoft.SharePoint
         }
 
         public string[] Names { get { return Items.Select(w => w.Name).ToArray(); } }
-        public string[] WebsInfo { get { return Names; } }
 
         public SPWeb Add(string strWebUrl) { return Add(strWebUrl, "", "", _parent.Language, (string)null, false, false); }
 
@@ -440,10 +426,6 @@ namespace Microsoft.SharePoint
         public SPRegionalSettings(SPWeb web) : this(web.Language) { }
         internal SPRegionalSettings(uint lcid) { LocaleId = lcid; TimeZone = new SPTimeZone(); }
         public uint LocaleId { get; set; }
-        public uint Collation { get; set; }
-        public short CalendarType { get; set; }
-        public short FirstDayOfWeek { get; set; }
-        public bool Time24 { get; set; }
         public SPTimeZone TimeZone { get; set; }
         public string DecimalSeparator { get { return new CultureInfo((int)LocaleId).NumberFormat.NumberDecimalSeparator; } }
         public SPLanguageCollection InstalledLanguages { get { return new SPLanguageCollection(new[] { new SPLanguage(1033) }); } }
@@ -481,7 +463,6 @@ namespace Microsoft.SharePoint
         public int ID { get; private set; }
         public uint Lcid { get; private set; }
         public string Description { get { return Title; } }
-        public bool IsHidden { get; set; }
 
         internal static readonly SPWebTemplate[] BuiltIn =
         {
@@ -512,7 +493,6 @@ namespace Microsoft.SharePoint
         public string Name { get; private set; }
         public Guid FeatureId { get; internal set; }
         public SPBaseType BaseType { get { return SPList.BaseTypeOf((int)Type); } }
-        public int Type_Client { get { return (int)Type; } }
 
         /// <summary>Whether a new list shows on the quick launch.</summary>
         public enum QuickLaunchOptions { Off = 0, On = 1, Default = 2 }

@@ -41,7 +41,6 @@ namespace Microsoft.SharePoint.Workflow
         }
         public SPWorkflowTemplate this[Guid id] { get { return Items.FirstOrDefault(t => t.Id == id); } }
         public SPWorkflowTemplate GetTemplateByName(string templateName, System.Globalization.CultureInfo fallbackCulture) { return Items.FirstOrDefault(t => string.Equals(t.Name, templateName, StringComparison.OrdinalIgnoreCase)); }
-        public SPWorkflowTemplate GetTemplateByBaseID(Guid baseId) { return Items.FirstOrDefault(t => t.BaseId == baseId); }
     }
 
     /// <summary>A workflow bound to a list, content type or web.</summary>
@@ -74,13 +73,6 @@ namespace Microsoft.SharePoint.Workflow
             return a;
         }
 
-        public static SPWorkflowAssociation CreateWebAssociation(SPWorkflowTemplate template, string name, SPList taskList, SPList historyList)
-        {
-            SPWorkflowAssociation a = new SPWorkflowAssociation(template, name, SPWorkflowAssociationType.Web);
-            a.SetTaskList(taskList); a.SetHistoryList(historyList);
-            return a;
-        }
-
         public Guid Id { get; internal set; }
         public Guid BaseId { get; private set; }
         public string Name { get; set; }
@@ -105,8 +97,6 @@ namespace Microsoft.SharePoint.Workflow
         public SPWeb ParentWeb { get { return ParentList != null ? ParentList.ParentWeb : ParentContentType != null ? ParentContentType.ParentWeb : null; } }
         public SPSite ParentSite { get { SPWeb w = ParentWeb; return w == null ? null : w.Site; } }
         public string InstantiationUrl { get; set; }
-        public string ModificationUrl { get; set; }
-        public int RunningInstances { get { return 0; } }
 
         public void SetTaskList(SPList list) { if (list != null) { TaskListId = list.ID; TaskListTitle = list.Title; } }
         public void SetHistoryList(SPList list) { if (list != null) { HistoryListId = list.ID; HistoryListTitle = list.Title; } }
@@ -163,7 +153,6 @@ namespace Microsoft.SharePoint.Workflow
         public DateTime Created { get; private set; }
         public SPWorkflowState InternalState { get; internal set; }
         public bool IsCompleted { get { return (InternalState & (SPWorkflowState.Completed | SPWorkflowState.Cancelled)) != 0; } }
-        public bool IsLocked { get { return false; } }
         public Guid HistoryListId { get { return ParentAssociation.HistoryListId; } }
         public SPList HistoryList { get { return ParentList.ParentWeb.Lists.Items.FirstOrDefault(l => l.ID == HistoryListId); } }
         public Guid TaskListId { get { return ParentAssociation.TaskListId; } }
@@ -227,7 +216,6 @@ namespace Microsoft.SharePoint.Workflow
 
         public SPWorkflowCollection GetItemActiveWorkflows(SPListItem item) { return new SPWorkflowCollection(item.Workflows.Items.Where(w => !w.IsCompleted)); }
         public SPWorkflowTaskCollection GetItemTasks(SPListItem item) { SPWorkflowTaskCollection c = new SPWorkflowTaskCollection(); foreach (SPWorkflow w in item.Workflows.Items) c.Items.AddRange(w.Tasks.Items); return c; }
-        public void RemoveWorkflowFromListItem(SPWorkflow workflow) { workflow.ParentItem.Workflows.Items.Remove(workflow); }
         public void Dispose() { }
     }
 

@@ -37,11 +37,6 @@ namespace Microsoft.SharePoint.Utilities
             return dtValue.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
         }
 
-        public static DateTime CreateSystemDateTimeFromXmlDataDateTimeFormat(string strDateTime)
-        {
-            return DateTime.Parse(strDateTime, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
-        }
-
         /// <summary>A "$Resources:file,key" string: the stand-in has no resource files, so the key is given back.</summary>
         public static string GetLocalizedString(string source, string defaultResourceFile, uint language)
         {
@@ -91,9 +86,7 @@ namespace Microsoft.SharePoint.Utilities
                     wikiList.RootFolder.Files.Add(page, new byte[0], false);
         }
 
-        public static string ConcatUrls(string firstPart, string secondPart) { return SPUrl.Combine(firstPart, secondPart); }
 
-        public static bool IsLoginValid(SPSite site, string loginName) { return !string.IsNullOrEmpty(loginName); }
     }
 
     /// <summary>URL and HTML encoding as SharePoint does it.</summary>
@@ -112,7 +105,6 @@ namespace Microsoft.SharePoint.Utilities
 
         public static string UrlPathDecode(string urlToDecode, bool allowHashParameter) { return urlToDecode == null ? null : Uri.UnescapeDataString(urlToDecode); }
 
-        public static string UrlKeyValueEncode(string keyOrValueToEncode) { return HttpUtility.UrlEncode(keyOrValueToEncode); }
 
         public static string HtmlEncode(string stringToEncode) { return HttpUtility.HtmlEncode(stringToEncode); }
 

@@ -13,15 +13,11 @@ namespace Microsoft.SharePoint.WebControls
     public class InputFormControl : UserControl
     {
         public string LabelText { get; set; }
-        public string ExampleText { get; set; }
-        public string LabelAssociatedControlId { get; set; }
-        public bool SmallIndent { get; set; }
     }
 
     public class InputFormTextBox : TextBox
     {
         public bool RichText { get; set; }
-        public string RichTextMode { get; set; }
     }
 
     public class InputFormRadioButton : RadioButton
@@ -34,16 +30,12 @@ namespace Microsoft.SharePoint.WebControls
     {
         public string Title { get; set; }
         public string Description { get; set; }
-        public bool Collapsible { get; set; }
         public bool Collapsed { get; set; }
     }
 
     /// <summary>The OK / Cancel row of an admin page.</summary>
     public class ButtonSection : UserControl
     {
-        public bool ShowStandardCancelButton { get; set; } = true;
-        public string TopButtons { get; set; }
-        public string BottomSpacing { get; set; }
     }
 
     /// <summary>A toolbar of buttons.</summary>
@@ -52,7 +44,6 @@ namespace Microsoft.SharePoint.WebControls
         public Control Buttons { get { return FindControl("Buttons") ?? this; } }
         public Control RightButtons { get { return FindControl("RightButtons") ?? this; } }
         public string Title { get; set; }
-        public string CssClass { get; set; }
     }
 
     /// <summary>A button of a toolbar: text, image, link or a click.</summary>
@@ -71,20 +62,10 @@ namespace Microsoft.SharePoint.WebControls
 
     public class SPGridView : GridView
     {
-        public bool AllowGrouping { get; set; }
-        public bool AllowGroupCollapse { get; set; }
-        public string GroupField { get; set; }
-        public string GroupFieldDisplayName { get; set; }
-        public string FilterDataFields { get; set; }
-        public string FilteredDataSourcePropertyName { get; set; }
-        public string FilteredDataSourcePropertyFormat { get; set; }
-        public bool AllowFiltering { get; set; }
     }
 
     public class DelegateControl : Control
     {
-        public string ControlId { get; set; }
-        public bool AllowMultipleControls { get; set; }
         public string Scope { get; set; }
     }
 
@@ -92,14 +73,12 @@ namespace Microsoft.SharePoint.WebControls
 
     public class CssLink : WebControl
     {
-        public string DefaultUrl { get; set; }
         public string Version { get; set; }
     }
 
     public class ScriptLink : Control
     {
         public string Name { get; set; }
-        public bool LoadAfterUI { get; set; }
         public bool Localizable { get; set; }
         public bool OnDemand { get; set; }
         public static void Register(Page page, string name, bool localizable) { }
@@ -113,14 +92,12 @@ namespace Microsoft.SharePoint.WebControls
 
     public class EncodedLiteral : Literal
     {
-        public string EncodeMethod { get; set; }
     }
 
     public class Welcome : UserControl { }
 
     public class SiteLogoImage : WebControl
     {
-        public string LogoImageUrl { get; set; }
         public string AlternateText { get; set; }
     }
 
@@ -132,29 +109,20 @@ namespace Microsoft.SharePoint.WebControls
     /// <summary>Shows its content only to users with the permissions named.</summary>
     public class SPSecurityTrimmedControl : Control
     {
-        public string PermissionsString { get; set; }
         public SPBasePermissions Permissions { get; set; }
-        public string PermissionContext { get; set; }
     }
 
     public class AspMenu : Menu
     {
-        public bool UseSeparateCSS { get; set; }
-        public bool UseSimpleRendering { get; set; }
     }
 
     public class SPNavigationManager : Control
     {
-        public string QuickLaunchControlId { get; set; }
-        public string ContainedControl { get; set; }
     }
 
     /// <summary>The webs of the current site as a hierarchy.</summary>
     public class SPHierarchyDataSourceControl : HierarchicalDataSourceControl
     {
-        public string RootContextObject { get; set; }
-        public bool ShowFolderChildren { get; set; }
-        public bool IncludeDiscussionFolders { get; set; }
         protected override HierarchicalDataSourceView GetHierarchicalView(string viewPath) { return new SiteMapHierarchicalDataSourceView(new SiteMapNodeCollection()); }
     }
 
@@ -169,7 +137,6 @@ namespace Microsoft.SharePoint.WebControls
     public class ContextSelector<T> : UserControl where T : class
     {
         public T CurrentItem { get; set; }
-        public string CurrentId { get; set; }
         public event EventHandler ContextChange;
         protected void OnContextChange(EventArgs e) { EventHandler h = ContextChange; if (h != null) h(this, e); }
     }
@@ -177,6 +144,5 @@ namespace Microsoft.SharePoint.WebControls
     /// <summary>Picks a web application of the farm.</summary>
     public class WebApplicationSelector : ContextSelector<SPWebApplication>
     {
-        public bool AllowAdministrationWebApplication { get; set; }
     }
 }

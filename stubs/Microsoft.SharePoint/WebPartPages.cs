@@ -15,9 +15,7 @@ namespace Microsoft.SharePoint.WebPartPages
         public Guid StorageKey { get; internal set; } = Guid.NewGuid();
         public string ZoneID { get; set; }
         public int PartOrder { get; set; }
-        public bool IsIncluded { get; set; } = true;
         public bool IsVisible { get; set; } = true;
-        public string Qualifier { get { return "g_" + StorageKey.ToString().Replace('-', '_'); } }
     }
 
     public class ListViewWebPart : WebPart
@@ -38,7 +36,6 @@ namespace Microsoft.SharePoint.WebPartPages
         public Guid ListId { get; set; }
         public string ListName { get; set; }
         public string ViewGuid { get; set; }
-        public string XmlDefinition { get; set; }
     }
 
     public class XsltListViewWebPart : BaseXsltListWebPart { }
@@ -73,7 +70,6 @@ namespace Microsoft.SharePoint.WebPartPages
     public class PageViewerWebPart : WebPart
     {
         public string ContentLink { get; set; }
-        public string SourceType { get; set; }
     }
 
     public class XmlWebPart : WebPart
@@ -182,7 +178,6 @@ namespace Microsoft.SharePoint.WebPartPages
 
         public SPWebPartConnectionCollection SPWebPartConnections { get { return new SPWebPartConnectionCollection(Store.Connections); } }
 
-        public Guid GetStorageKey(AspWebPart webPart) { return KeyOf(webPart); }
 
         public string GetZoneID(AspWebPart webPart) { WebPart sp = webPart as WebPart; return (sp != null ? sp.ZoneID : null) ?? PlaceOf(webPart).ZoneId ?? ""; }
 
