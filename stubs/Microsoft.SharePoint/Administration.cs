@@ -112,10 +112,12 @@ namespace Microsoft.SharePoint.Administration
 
         /// <summary>
         /// Makes the web applications that the "SPStub.WebApplications" setting lists (URLs separated by ';'), each with a
-        /// root site collection owned by the "SPStub.FarmAdmin" account, where the farm doesn't hold them yet.
+        /// root site collection owned by the "SPStub.FarmAdmin" account, where the farm doesn't hold them yet, and Central
+        /// Administration where the "SPStub.CentralAdminUrl" setting names it.
         /// </summary>
         public override void Provision()
         {
+            if (SPStubSettings.Get("CentralAdminUrl", null) != null) SPAdministrationWebApplication.GetInstanceLocalToFarm(this);
             string urls = SPStubSettings.Get("WebApplications", null);
             if (string.IsNullOrEmpty(urls)) return;
             foreach (string url in urls.Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries))
