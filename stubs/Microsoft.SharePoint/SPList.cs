@@ -45,6 +45,8 @@ namespace Microsoft.SharePoint
             SPFieldCollection.AddListColumns(this);
             SPContentType baseCt = web.AvailableContentTypes[BaseType == SPBaseType.DocumentLibrary ? SPBuiltInContentTypeId.Document : SPBuiltInContentTypeId.Item];
             if (baseCt != null) ContentTypes.AddCopy(baseCt);
+            SPContentType folderCt = web.AvailableContentTypes[SPBuiltInContentTypeId.Folder];
+            if (folderCt != null) ContentTypes.AddCopy(folderCt).Hidden = true;
             Views.Add("All Items", new System.Collections.Specialized.StringCollection(), "", 30, true, true);
         }
 

@@ -44,7 +44,7 @@ namespace Microsoft.SharePoint
             SPContentType ct = list.ContentTypes.Items.FirstOrDefault(c => type == SPFileSystemObjectType.Folder ? c.Id.IsChildOf(SPBuiltInContentTypeId.Folder) : !c.Id.IsChildOf(SPBuiltInContentTypeId.Folder))
                 ?? list.ContentTypes.Items.FirstOrDefault();
             if (type == SPFileSystemObjectType.Folder)
-                ct = list.ParentWeb.AvailableContentTypes[SPBuiltInContentTypeId.Folder] ?? ct;
+                ct = list.ContentTypes.Items.FirstOrDefault(c => c.Id.IsChildOf(SPBuiltInContentTypeId.Folder)) ?? ct;
             if (ct != null) Values["ContentTypeId"] = ct.Id;
         }
 
