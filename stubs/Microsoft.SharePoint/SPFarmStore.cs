@@ -250,7 +250,7 @@ namespace Microsoft.SharePoint
 
         private static XElement SaveNode(SPNavigationNode n)
         {
-            return new XElement("Node", new XAttribute("Title", n.Title ?? ""), new XAttribute("Url", n.Url ?? ""), new XAttribute("External", B(n.IsExternal)), new XAttribute("Visible", B(n.IsVisible)),
+            return new XElement("Node", new XAttribute("Id", n.Id), new XAttribute("Title", n.Title ?? ""), new XAttribute("Url", n.Url ?? ""), new XAttribute("External", B(n.IsExternal)), new XAttribute("Visible", B(n.IsVisible)),
                 n.Properties.Cast<DictionaryEntry>().Select(p => new XElement("Prop", new XAttribute("k", p.Key), Convert.ToString(p.Value, CultureInfo.InvariantCulture))),
                 n.Children == null ? null : n.Children.Items.Select(SaveNode));
         }
@@ -530,7 +530,7 @@ namespace Microsoft.SharePoint
 
         private static void LoadNode(SPNavigationNodeCollection target, XElement n)
         {
-            SPNavigationNode node = target.AddAsLast(new SPNavigationNode(S(n, "Title"), S(n, "Url"), B(n, "External")) { IsVisible = B(n, "Visible") });
+            SPNavigationNode node = target.AddAsLast(new SPNavigationNode(S(n, "Title"), S(n, "Url"), B(n, "External")) { IsVisible = B(n, "Visible"), Id = n.Attribute("Id") == null ? 0 : I(n, "Id") });
             foreach (XElement p in n.Elements("Prop")) node.Properties[S(p, "k")] = p.Value;
             foreach (XElement c in n.Elements("Node")) LoadNode(node.Children, c);
         }

@@ -55,11 +55,12 @@ namespace Microsoft.SharePoint.Navigation
         {
             _navigation = navigation; Parent = parent;
             if (Id == 0) Id = navigation.NextId++;
+            else if (Id >= navigation.NextId) navigation.NextId = Id + 1;
             if (Children == null) Children = new SPNavigationNodeCollection(this);
             if (!navigation.AllNodes.Contains(this)) navigation.AllNodes.Add(this);
         }
 
-        public int Id { get; private set; }
+        public int Id { get; internal set; }
         public string Title { get; set; }
         public string Url { get; set; }
         public bool IsExternal { get; private set; }
