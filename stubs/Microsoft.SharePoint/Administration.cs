@@ -112,10 +112,12 @@ namespace Microsoft.SharePoint.Administration
 
         /// <summary>
         /// Makes the web applications that the "SPStub.WebApplications" setting lists (URLs separated by ';'), each with a
-        /// root site collection owned by the "SPStub.FarmAdmin" account, where the farm doesn't hold them yet.
+        /// root site collection owned by the "SPStub.FarmAdmin" account, where the farm doesn't hold them yet, and Central
+        /// Administration where the "SPStub.CentralAdminUrl" setting names it.
         /// </summary>
         public override void Provision()
         {
+            if (SPStubSettings.Get("CentralAdminUrl", null) != null) SPAdministrationWebApplication.GetInstanceLocalToFarm(this);
             string urls = SPStubSettings.Get("WebApplications", null);
             if (string.IsNullOrEmpty(urls)) return;
             foreach (string url in urls.Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries))
@@ -225,7 +227,6 @@ namespace Microsoft.SharePoint.Administration
         /// <summary>The changes of this content database in the change log.</summary>
         public SPChangeCollection GetChanges(SPChangeQuery query) { Guid id = Id; return SPChangeLog.Read(query, c => c.ContentDbId == id); }
         public SPChangeCollection GetChanges(SPChangeToken changeToken) { return GetChanges(new SPChangeQuery(true, true) { ChangeTokenStart = changeToken }); }
-        public int CurrentSiteCount { get { return WebApplication.Sites.Count; } }
     }
 
     public class SPContentDatabaseCollection : SPPersistedObjectCollection<SPContentDatabase>
@@ -401,9 +402,6 @@ namespace Microsoft.SharePoint.Administration
         public Uri DefaultZoneUri { get; set; }
         public string DatabaseName { get; set; }
         public string DatabaseServer { get; set; }
-        public bool CreateNewDatabase { get; set; }
-        public bool UseNTLMExclusively { get; set; }
-        public bool AllowAnonymousAccess { get; set; }
         public bool UseSecureSocketsLayer { get; set; }
 
         public SPWebApplication Create()
@@ -482,8 +480,6 @@ namespace Microsoft.SharePoint.Administration
         /// <summary>Runs the job's work; the stand-in calls it only when code does.</summary>
         public virtual void Execute(Guid targetInstanceId) { }
 
-        /// <summary>Runs the job now, on the calling thread.</summary>
-        public void RunNow() { LastRunTime = DateTime.Now; Execute(Guid.Empty); }
     }
 
     public abstract class SPSchedule
@@ -500,19 +496,11 @@ namespace Microsoft.SharePoint.Administration
         public DateTime Time { get; set; }
     }
 
-    public class SPMinuteSchedule : SPSchedule
-    {
-        public int BeginSecond { get; set; }
-        public int EndSecond { get; set; }
-        public int Interval { get; set; }
-    }
-
     /// <summary>An application pool and its account.</summary>
     public class SPApplicationPool : SPPersistedObject
     {
         internal SPApplicationPool(string name, string username) : base(name, null) { Username = username; }
         public string Username { get; set; }
-        public string CurrentIdentityType { get { return "SpecificUser"; } }
     }
 
     /// <summary>The IIS site of a zone.</summary>
@@ -529,10 +517,6 @@ namespace Microsoft.SharePoint.Administration
         public System.IO.DirectoryInfo Path { get; set; }
         public List<SPServerBinding> ServerBindings { get; private set; }
         public List<SPSecureBinding> SecureBindings { get; private set; }
-        public bool AllowAnonymous { get; set; }
-        public bool UseBasicAuthentication { get; set; }
-        public bool UseWindowsIntegratedAuthentication { get; set; } = true;
-        public bool DisableKerberos { get; set; } = true;
     }
 
     public class SPServerBinding
@@ -634,8 +618,6 @@ namespace Microsoft.SharePoint.Administration
     {
         public SPGlobalAdmin() { }
         public SPVirtualServerCollection VirtualServers { get { SPVirtualServerCollection c = new SPVirtualServerCollection(); foreach (SPWebApplication a in SPWebService.ContentService.WebApplications) c.Items.Add(new SPVirtualServer(a)); return c; } }
-        public SPVirtualServer OpenVirtualServer(Uri url) { SPWebApplication a = SPWebApplication.Lookup(url); return a == null ? null : new SPVirtualServer(a); }
-        public Guid ConfigDatabaseId { get { return SPFarm.Local.ConfigDatabase.Id; } }
         public SPConfigDatabase ConfigDatabase { get { return SPFarm.Local.ConfigDatabase; } }
         public string ConfigDatabaseName { get { return SPFarm.Local.ConfigDatabase.Name; } }
         public string ConfigDatabaseServer { get { return SPFarm.Local.ConfigDatabase.Server; } }

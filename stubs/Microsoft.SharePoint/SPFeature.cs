@@ -59,8 +59,6 @@ namespace Microsoft.SharePoint
             return f;
         }
 
-        public SPFeature Add(Guid featureId, bool force, SPFeatureDefinitionScope featdefScope) { return Add(featureId, force); }
-
         public void Remove(Guid featureId) { Remove(featureId, false); }
 
         public void Remove(Guid featureId, bool force)
@@ -69,8 +67,6 @@ namespace Microsoft.SharePoint
                 throw new InvalidOperationException("Feature '" + featureId + "' is not activated at this scope.");
         }
     }
-
-    public enum SPFeatureDefinitionScope { None = 0, Farm = 1, Site = 2, Web = 3 }
 
     /// <summary>An alert of a user on a list or item.</summary>
     public class SPAlert
@@ -91,7 +87,6 @@ namespace Microsoft.SharePoint
         public string Filter { get; set; }
         public DateTime AlertTime { get; set; }
         public SPAlertTemplate AlertTemplate { get; set; }
-        public string AlertTemplateName { get { return AlertTemplate == null ? null : AlertTemplate.Name; } }
         public SPPropertyBag Properties { get; private set; }
         public SPWeb ParentWeb { get { return Owner.Web; } }
 
@@ -147,19 +142,17 @@ namespace Microsoft.SharePoint
         internal SPRecycleBinItem(SPRecycleBinItemCollection bin, object deleted, SPRecycleBinItemType type, string leafName, string dirName, Action restore)
         {
             _bin = bin; Deleted = deleted; ItemType = type; LeafName = leafName; DirName = (dirName ?? "").TrimStart('/'); _restore = restore;
-            ID = Guid.NewGuid(); DeletedDate = DateTime.UtcNow; ItemState = SPRecycleBinItemState.FirstStageRecycleBin;
+            ID = Guid.NewGuid(); DeletedDate = DateTime.UtcNow;
         }
 
         internal object Deleted { get; private set; }
         public Guid ID { get; private set; }
         public SPRecycleBinItemType ItemType { get; private set; }
-        public SPRecycleBinItemState ItemState { get; private set; }
         public string LeafName { get; private set; }
         public string DirName { get; private set; }
         public string Title { get { return LeafName; } }
         public DateTime DeletedDate { get; private set; }
         public SPUser DeletedBy { get; internal set; }
-        public string DeletedByName { get { return DeletedBy == null ? "" : DeletedBy.Name; } }
         public Guid WebId { get; internal set; }
         public long Size { get { return 0; } }
 
@@ -192,7 +185,6 @@ namespace Microsoft.SharePoint
         public void Delete(Guid[] ids) { Items.RemoveAll(i => ids.Contains(i.ID)); }
         public void Restore(Guid[] ids) { foreach (Guid id in ids) { SPRecycleBinItem i = this[id]; if (i != null) i.Restore(); } }
         public void DeleteAll() { Items.Clear(); }
-        public void RestoreAll() { foreach (SPRecycleBinItem i in Items.ToList()) i.Restore(); }
     }
 }
 
@@ -208,9 +200,7 @@ namespace Microsoft.SharePoint.Meetings
 
         public static SPMeeting GetMeetingInformation(SPWeb web) { return new SPMeeting(web); }
 
-        public bool IsRecurring { get { return false; } }
         public int InstanceId { get { return 0; } }
-        public string MeetingWorkspaceUrl { get { return _web.Url; } }
     }
 
     /// <summary>Meeting workspace helpers.</summary>
@@ -236,7 +226,6 @@ namespace Microsoft.SharePoint.Administration
         public string RootDirectory { get; set; }
         public Hashtable Properties { get; private set; }
         public SPFeatureDependencyCollection ActivationDependencies { get; private set; }
-        public string GetTitle(System.Globalization.CultureInfo culture) { return DisplayName; }
         public SPObjectStatus Status { get; set; }
     }
 

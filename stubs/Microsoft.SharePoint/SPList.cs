@@ -45,6 +45,8 @@ namespace Microsoft.SharePoint
             SPFieldCollection.AddListColumns(this);
             SPContentType baseCt = web.AvailableContentTypes[BaseType == SPBaseType.DocumentLibrary ? SPBuiltInContentTypeId.Document : SPBuiltInContentTypeId.Item];
             if (baseCt != null) ContentTypes.AddCopy(baseCt);
+            SPContentType folderCt = web.AvailableContentTypes[SPBuiltInContentTypeId.Folder];
+            if (folderCt != null) ContentTypes.AddCopy(folderCt).Hidden = true;
             Views.Add("All Items", new System.Collections.Specialized.StringCollection(), "", 30, true, true);
         }
 
@@ -103,8 +105,6 @@ namespace Microsoft.SharePoint
         public bool NoCrawl { get; set; }
         public bool AllowEveryoneViewItems { get; set; }
         public bool EnableAssignToEmail { get; set; }
-        public bool EnableSyndication { get; set; }
-        public bool IrmEnabled { get; set; }
         public int ReadSecurity { get; set; }
         public int WriteSecurity { get; set; }
         public int MajorVersionLimit { get; set; }
@@ -151,7 +151,6 @@ namespace Microsoft.SharePoint
 
         public SPView GetView(Guid viewGuid) { return Views[viewGuid]; }
 
-        public SPListItem GetItemByIdAllFields(int id) { return GetItemById(id); }
 
         /// <summary>The items a query selects: its folder and scope, its CAML filter and order, its row limit.</summary>
         public SPListItemCollection GetItems(SPQuery query)
@@ -248,7 +247,6 @@ namespace Microsoft.SharePoint
         public string Url { get { return _file.Url; } }
         public string LeafName { get { return _file.Name; } }
         public SPUser CheckedOutBy { get { return _file.CheckedOutBy; } }
-        public int CheckedOutById { get { return _file.CheckedOutBy == null ? 0 : _file.CheckedOutBy.ID; } }
         public void TakeOverCheckOut() { _file.CheckedOutBy = _file.Web.CurrentUser; }
     }
 
@@ -265,7 +263,6 @@ namespace Microsoft.SharePoint
         internal SPListCollection(SPWeb web) { _web = web; }
 
         public bool IncludeRootFolder { get; set; }
-        public bool ListsForCurrentUser { get; set; }
 
         public SPList this[string strListName]
         {
@@ -304,11 +301,6 @@ namespace Microsoft.SharePoint
             return Add(title, description, template.Type);
         }
 
-        public Guid Add(string title, string description, SPListTemplate template, SPDocTemplate documentTemplate)
-        {
-            return Add(title, description, template.Type);
-        }
-
         public Guid Add(string title, string description, string url, string strFeatureId, int templateType, string docTemplateType)
         {
             return Add(title, description, url, strFeatureId, templateType, docTemplateType, SPListTemplate.QuickLaunchOptions.Off);
@@ -338,14 +330,6 @@ namespace Microsoft.SharePoint
 
         public void Delete(Guid uniqueID) { this[uniqueID].Delete(); }
 
-        public SPList EnsureSiteAssetsLibrary() { return TryGetList("Site Assets") ?? this[Add("Site Assets", "", "SiteAssets", "", (int)SPListTemplateType.DocumentLibrary, "101")]; }
-        public SPList EnsureSitePagesLibrary() { return TryGetList("Site Pages") ?? this[Add("Site Pages", "", "SitePages", "", (int)SPListTemplateType.WebPageLibrary, "101")]; }
-    }
-
-    public class SPDocTemplate
-    {
-        public string Name { get; internal set; }
-        public int Type { get; internal set; }
     }
 
     /// <summary>A form (display, edit, new) of a list.</summary>

@@ -31,7 +31,6 @@ namespace Microsoft.SharePoint.Navigation
 
         public SPNavigationNode GetNodeById(int id) { return AllNodes.FirstOrDefault(n => n.Id == id); }
 
-        public SPNavigationNode GetNodeByUrl(string url) { return AllNodes.FirstOrDefault(n => string.Equals(n.Url, url, StringComparison.OrdinalIgnoreCase)); }
     }
 
     /// <summary>A navigation link with its children.</summary>
@@ -56,23 +55,22 @@ namespace Microsoft.SharePoint.Navigation
         {
             _navigation = navigation; Parent = parent;
             if (Id == 0) Id = navigation.NextId++;
+            else if (Id >= navigation.NextId) navigation.NextId = Id + 1;
             if (Children == null) Children = new SPNavigationNodeCollection(this);
             if (!navigation.AllNodes.Contains(this)) navigation.AllNodes.Add(this);
         }
 
-        public int Id { get; private set; }
+        public int Id { get; internal set; }
         public string Title { get; set; }
         public string Url { get; set; }
         public bool IsExternal { get; private set; }
         public bool IsVisible { get; set; }
-        public bool IsDocLib { get; internal set; }
         public DateTime LastModified { get; private set; }
         public Hashtable Properties { get; private set; }
         public SPNavigationNode Parent { get; private set; }
         public int ParentId { get { return Parent == null ? 0 : Parent.Id; } }
         public SPNavigation Navigation { get { return _navigation; } }
         public SPNavigationNodeCollection Children { get; private set; }
-        public string TargetUrl { get { return Url; } }
 
         public void Update() { LastModified = DateTime.UtcNow; SPFarmStore.Changed(); }
 
@@ -89,7 +87,6 @@ namespace Microsoft.SharePoint.Navigation
         }
 
         public void MoveToFirst(SPNavigationNodeCollection collection) { if (Parent != null) Parent.Children.Items.Remove(this); collection.AddAsFirst(this); }
-        public void MoveToLast(SPNavigationNodeCollection collection) { if (Parent != null) Parent.Children.Items.Remove(this); collection.AddAsLast(this); }
     }
 
     /// <summary>The children of a navigation node, in order.</summary>

@@ -9,8 +9,6 @@ namespace Microsoft.SharePoint.Workflow
     [Flags]
     public enum SPWorkflowState { None = 0, Locked = 1, Running = 2, Completed = 4, Cancelled = 8, Expiring = 16, Expired = 32, Faulting = 64, Terminated = 128, Suspended = 256, Orphaned = 512, HasNewEvents = 1024, NotStarted = 2048, All = 4095 }
 
-    public enum SPWorkflowStatus { NotStarted = 0, FailedOnStart = 1, InProgress = 2, ErrorOccurred = 3, StoppedByUser = 4, Completed = 5, FailedOnStartRetrying = 6, ErrorOccurredRetrying = 7, ViewQueryOverflow = 8, Canceled = 15, Approved = 16, Rejected = 17, Max = 15 }
-
     public enum SPWorkflowAssociationType { List = 0, ListContentType = 1, SiteContentType = 2, Web = 3 }
 
     /// <summary>A workflow template installed in the farm.</summary>
@@ -43,7 +41,6 @@ namespace Microsoft.SharePoint.Workflow
         }
         public SPWorkflowTemplate this[Guid id] { get { return Items.FirstOrDefault(t => t.Id == id); } }
         public SPWorkflowTemplate GetTemplateByName(string templateName, System.Globalization.CultureInfo fallbackCulture) { return Items.FirstOrDefault(t => string.Equals(t.Name, templateName, StringComparison.OrdinalIgnoreCase)); }
-        public SPWorkflowTemplate GetTemplateByBaseID(Guid baseId) { return Items.FirstOrDefault(t => t.BaseId == baseId); }
     }
 
     /// <summary>A workflow bound to a list, content type or web.</summary>
@@ -76,13 +73,6 @@ namespace Microsoft.SharePoint.Workflow
             return a;
         }
 
-        public static SPWorkflowAssociation CreateWebAssociation(SPWorkflowTemplate template, string name, SPList taskList, SPList historyList)
-        {
-            SPWorkflowAssociation a = new SPWorkflowAssociation(template, name, SPWorkflowAssociationType.Web);
-            a.SetTaskList(taskList); a.SetHistoryList(historyList);
-            return a;
-        }
-
         public Guid Id { get; internal set; }
         public Guid BaseId { get; private set; }
         public string Name { get; set; }
@@ -107,8 +97,6 @@ namespace Microsoft.SharePoint.Workflow
         public SPWeb ParentWeb { get { return ParentList != null ? ParentList.ParentWeb : ParentContentType != null ? ParentContentType.ParentWeb : null; } }
         public SPSite ParentSite { get { SPWeb w = ParentWeb; return w == null ? null : w.Site; } }
         public string InstantiationUrl { get; set; }
-        public string ModificationUrl { get; set; }
-        public int RunningInstances { get { return 0; } }
 
         public void SetTaskList(SPList list) { if (list != null) { TaskListId = list.ID; TaskListTitle = list.Title; } }
         public void SetHistoryList(SPList list) { if (list != null) { HistoryListId = list.ID; HistoryListTitle = list.Title; } }
@@ -165,7 +153,6 @@ namespace Microsoft.SharePoint.Workflow
         public DateTime Created { get; private set; }
         public SPWorkflowState InternalState { get; internal set; }
         public bool IsCompleted { get { return (InternalState & (SPWorkflowState.Completed | SPWorkflowState.Cancelled)) != 0; } }
-        public bool IsLocked { get { return false; } }
         public Guid HistoryListId { get { return ParentAssociation.HistoryListId; } }
         public SPList HistoryList { get { return ParentList.ParentWeb.Lists.Items.FirstOrDefault(l => l.ID == HistoryListId); } }
         public Guid TaskListId { get { return ParentAssociation.TaskListId; } }
@@ -210,11 +197,6 @@ namespace Microsoft.SharePoint.Workflow
             return w;
         }
 
-        public SPWorkflow StartWorkflow(object context, SPWorkflowAssociation association, string eventData, SPWorkflowRunOptions runOptions)
-        {
-            return StartWorkflow((SPListItem)context, association, eventData);
-        }
-
         public static void CancelWorkflow(SPWorkflow workflow) { workflow.InternalState = SPWorkflowState.Cancelled; }
 
         public SPWorkflowCollection GetItemWorkflows(SPListItem item) { return new SPWorkflowCollection(item.Workflows.Items); }
@@ -234,7 +216,6 @@ namespace Microsoft.SharePoint.Workflow
 
         public SPWorkflowCollection GetItemActiveWorkflows(SPListItem item) { return new SPWorkflowCollection(item.Workflows.Items.Where(w => !w.IsCompleted)); }
         public SPWorkflowTaskCollection GetItemTasks(SPListItem item) { SPWorkflowTaskCollection c = new SPWorkflowTaskCollection(); foreach (SPWorkflow w in item.Workflows.Items) c.Items.AddRange(w.Tasks.Items); return c; }
-        public void RemoveWorkflowFromListItem(SPWorkflow workflow) { workflow.ParentItem.Workflows.Items.Remove(workflow); }
         public void Dispose() { }
     }
 
@@ -246,5 +227,4 @@ namespace Microsoft.SharePoint.Workflow
         public SPWorkflowState InclusiveFilterStates { get; set; }
     }
 
-    public enum SPWorkflowRunOptions { Synchronous = 0, Asynchronous = 1, SynchronousAllowPostpone = 2 }
 }

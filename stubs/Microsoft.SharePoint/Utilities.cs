@@ -1,10 +1,8 @@
-// Stands in for Microsoft.SharePoint.Utilities (SPUtility, SPHttpUtility) and Microsoft.SharePoint.Security (SharePointPermissionAttribute): plain helpers over the in-memory farm.
+// Stands in for Microsoft.SharePoint.Utilities (SPUtility, SPHttpUtility): plain helpers over the in-memory farm.
 using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Security;
-using System.Security.Permissions;
 using System.Web;
 
 namespace Microsoft.SharePoint.Utilities
@@ -37,11 +35,6 @@ namespace Microsoft.SharePoint.Utilities
         public static string CreateISO8601DateTimeFromSystemDateTime(DateTime dtValue)
         {
             return dtValue.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
-        }
-
-        public static DateTime CreateSystemDateTimeFromXmlDataDateTimeFormat(string strDateTime)
-        {
-            return DateTime.Parse(strDateTime, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
         }
 
         /// <summary>A "$Resources:file,key" string: the stand-in has no resource files, so the key is given back.</summary>
@@ -93,9 +86,7 @@ namespace Microsoft.SharePoint.Utilities
                     wikiList.RootFolder.Files.Add(page, new byte[0], false);
         }
 
-        public static string ConcatUrls(string firstPart, string secondPart) { return SPUrl.Combine(firstPart, secondPart); }
 
-        public static bool IsLoginValid(SPSite site, string loginName) { return !string.IsNullOrEmpty(loginName); }
     }
 
     /// <summary>URL and HTML encoding as SharePoint does it.</summary>
@@ -114,24 +105,9 @@ namespace Microsoft.SharePoint.Utilities
 
         public static string UrlPathDecode(string urlToDecode, bool allowHashParameter) { return urlToDecode == null ? null : Uri.UnescapeDataString(urlToDecode); }
 
-        public static string UrlKeyValueEncode(string keyOrValueToEncode) { return HttpUtility.UrlEncode(keyOrValueToEncode); }
 
         public static string HtmlEncode(string stringToEncode) { return HttpUtility.HtmlEncode(stringToEncode); }
 
         public static string HtmlDecode(string stringToDecode) { return HttpUtility.HtmlDecode(stringToDecode); }
-    }
-}
-
-namespace Microsoft.SharePoint.Security
-{
-    /// <summary>Demands the SharePoint object model permission; the stand-in grants it.</summary>
-    [AttributeUsage(AttributeTargets.All, AllowMultiple = true)]
-    public sealed class SharePointPermissionAttribute : CodeAccessSecurityAttribute
-    {
-        public SharePointPermissionAttribute(SecurityAction action) : base(action) { }
-        public bool ObjectModel { get; set; }
-        public bool Impersonate { get; set; }
-        public bool UnsafeSaveOnGet { get; set; }
-        public override IPermission CreatePermission() { return new SecurityPermission(PermissionState.Unrestricted); }
     }
 }
