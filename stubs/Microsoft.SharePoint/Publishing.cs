@@ -155,6 +155,25 @@ namespace Microsoft.SharePoint.Publishing
 
         public static bool IsPublishingSite(SPSite site) { return site.Features[PublishingSiteFeature] != null || PublishingWeb.IsPublishingWeb(site.RootWeb); }
     }
+
+    /// <summary>A document whose publishing can be scheduled: the start and end its file was scheduled with.</summary>
+    public class ScheduledItem
+    {
+        private ScheduledItem(SPListItem item) { ListItem = item; }
+
+        public SPListItem ListItem { get; private set; }
+        public DateTime StartDate { get { return ListItem.File.ScheduledStart; } }
+        public DateTime EndDate { get { return ListItem.File.ScheduledEnd; } }
+
+        /// <summary>Only items with a file (documents, pages) can be scheduled.</summary>
+        public static bool IsScheduledItem(SPListItem item) { return item != null && item.File != null; }
+
+        public static ScheduledItem GetScheduledItem(SPListItem item)
+        {
+            if (!IsScheduledItem(item)) throw new ArgumentException("The item cannot be scheduled.");
+            return new ScheduledItem(item);
+        }
+    }
 }
 
 namespace Microsoft.SharePoint.Publishing

@@ -63,7 +63,7 @@ namespace Microsoft.SharePoint
         public bool EnforceUniqueValues { get; set; }
         public string DefaultValue { get; set; }
         public string AuthoringInfo { get { return ""; } }
-        public string FieldReferences { get { return null; } }
+        public string[] FieldReferences { get { return null; } }
         public string JSLink { get; set; }
         public string ValidationFormula { get; set; }
         public SPList ParentList { get { return _fields == null ? null : _fields.List; } }

@@ -281,7 +281,8 @@ namespace Microsoft.SharePoint
         public void ScheduleStart(DateTime startDate) { ScheduledStart = startDate; if (Item != null && startDate > DateTime.Now) Item.ModerationInformation.Status = SPModerationStatusType.Scheduled; }
         public void ScheduleStart(DateTime startDate, bool approve, string approvalComment) { ScheduleStart(startDate); if (approve) Approve(approvalComment); }
         public void ScheduleEnd(DateTime endDate) { ScheduledEnd = endDate; }
-        public long LengthByUser { get { return Length; } }
+        /// <summary>The lengths of the users' personal versions of the file; the stand-in keeps none.</summary>
+        public IDictionary<string, long> LengthByUser { get { return new Dictionary<string, long>(); } }
 
         private SPList List { get { return InFolder.List; } }
 

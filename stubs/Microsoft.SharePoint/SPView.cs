@@ -34,7 +34,7 @@ namespace Microsoft.SharePoint
         public SPViewFieldCollection ViewFields { get; private set; }
         public string Query { get; set; }
         public uint RowLimit { get; set; }
-        public bool RowLimitExceeded { get; set; }
+        public string RowLimitExceeded { get; set; }
         public bool Paged { get; set; }
         public bool DefaultView
         {
@@ -51,7 +51,7 @@ namespace Microsoft.SharePoint
         public bool IncludeRootFolder { get; set; }
         public bool EditorModified { get; set; }
         public bool Threaded { get; internal set; }
-        public bool OpenApplicationExtension { get; set; }
+        public string OpenApplicationExtension { get; set; }
         public SPViewScope Scope { get; set; }
         public string Type { get; internal set; }
         public string BaseViewID { get; internal set; }

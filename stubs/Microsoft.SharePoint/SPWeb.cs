@@ -199,7 +199,7 @@ namespace Microsoft.SharePoint
         }
         public IList<SPGroup> AssociatedGroups { get { return S.AssociatedGroups; } }
 
-        /// <summary>The site's user information list.</summary>
+        /// <summary>The site's user information list: an item (with its "About Me" notes) for each user and group.</summary>
         public SPList SiteUserInfoList
         {
             get
@@ -207,14 +207,22 @@ namespace Microsoft.SharePoint
                 SPWeb root = S.Site.RootWeb;
                 SPList list = root.Lists.Cast<SPList>().FirstOrDefault(l => l.BaseTemplate == SPListTemplateType.UserInformation);
                 if (list == null)
+                {
                     list = root.Lists[root.Lists.Add("User Information List", "", "_catalogs/users", "", (int)SPListTemplateType.UserInformation, "")];
-                foreach (SPUser user in S.Site.Principals.OfType<SPUser>())
-                    if (list.Items.Cast<SPListItem>().All(i => i.ID != user.ID))
+                    list.Fields.AddBuiltIn("Notes", "About Me", SPFieldType.Note, SPBuiltInFieldId.Notes, false, false);
+                }
+                foreach (SPPrincipal principal in S.Site.Principals.OfType<SPPrincipal>())
+                    if (list.Items.Cast<SPListItem>().All(i => i.ID != principal.ID))
                     {
-                        SPListItem item = list.AddItemWithId(user.ID);
-                        item["Title"] = user.Name;
-                        item["Name"] = user.LoginName;
-                        item["EMail"] = user.Email;
+                        SPListItem item = list.AddItemWithId(principal.ID);
+                        item["Title"] = principal.Name;
+                        SPUser user = principal as SPUser;
+                        if (user != null)
+                        {
+                            item["Name"] = user.LoginName;
+                            item["EMail"] = user.Email;
+                            item["Notes"] = user.Notes;
+                        }
                         item.Update();
                     }
                 return list;
