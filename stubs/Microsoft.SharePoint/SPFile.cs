@@ -309,16 +309,20 @@ namespace Microsoft.SharePoint
         internal void SetContent(byte[] data, bool keepVersion)
         {
             if (keepVersion && _exists && Content.Length + VersionList.Count > 0)
-            {
-                VersionList.Add(new SPFileVersion(this, UIVersion, Content, CheckInComment, TimeLastModified, ModifiedBy));
-                NextVersion(List != null && List.EnableMinorVersions);
-            }
+                KeepVersion();
             Content = data ?? new byte[0];
             TimeLastModified = DateTime.UtcNow;
             ModifiedBy = Web.CurrentUser;
             if (CustomizedPageStatus == SPCustomizedPageStatus.Uncustomized) CustomizedPageStatus = SPCustomizedPageStatus.Customized;
-            if (Item != null && Item.ID != 0) Item.Save(true, keepVersion);
+            if (Item != null && Item.ID != 0) Item.Save(true, false);
             else SPFarmStore.Changed();
+        }
+
+        /// <summary>Keeps the current content as a version and moves on to the next version number.</summary>
+        internal void KeepVersion()
+        {
+            VersionList.Add(new SPFileVersion(this, UIVersion, Content, CheckInComment, TimeLastModified, ModifiedBy));
+            NextVersion(List != null && List.EnableMinorVersions);
         }
 
         private void NextVersion(bool minor)

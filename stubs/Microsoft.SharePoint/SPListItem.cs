@@ -235,6 +235,9 @@ namespace Microsoft.SharePoint
                 if (!Values.ContainsKey("Modified") || touch) Values["Modified"] = DateTime.Now;
                 if (!Values.ContainsKey("Editor") || touch) Values["Editor"] = UserValue(Web.CurrentUser);
             }
+            // A document's item saved as a new version makes a new version of its file (not while checked out).
+            if (!isNew && newVersion && ParentList.EnableVersioning && File != null && File.CheckOutStatus == SPFile.SPCheckOutStatus.None)
+                File.KeepVersion();
             if (isNew || (newVersion && ParentList.EnableVersioning) || VersionList.Count == 0
                 || (File != null && VersionList[VersionList.Count - 1].VersionId != File.UIVersion))
                 AddVersion();

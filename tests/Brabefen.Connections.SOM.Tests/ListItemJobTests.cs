@@ -42,6 +42,10 @@ namespace Brabefen.Connections.SOM.Tests
             SPWeb targetWeb = sourceWeb.Webs.Add("target", "Target", "", 1033, "STS#0", false, false);
             SPList source = sourceWeb.Lists[sourceWeb.Lists.Add("Docs", "", SPListTemplateType.DocumentLibrary)];
             SPList target = targetWeb.Lists[targetWeb.Lists.Add("Docs", "", SPListTemplateType.DocumentLibrary)];
+            source.EnableVersioning = true;
+            source.Update();
+            target.EnableVersioning = true;
+            target.Update();
             source.RootFolder.Files.Add("plan.txt", System.Text.Encoding.UTF8.GetBytes("first draft"), true);
             SPFile file = source.RootFolder.Files.Add("plan.txt", System.Text.Encoding.UTF8.GetBytes("second draft"), true);
 
@@ -50,11 +54,15 @@ namespace Brabefen.Connections.SOM.Tests
             itemEntity.SetSPListItem(listEntity(site, sourceWeb, source), file.Item);
             new ListItemOperations(host).FillEntity(itemEntity, EntityFillLevel.Contents, ListItemEntityFillLevel.Metadata | ListItemEntityFillLevel.Attachments, string.Empty);
 
-            new ListItemOperations(host).CreateEntity(itemEntity, itemEntity, listEntity(site, targetWeb, target));
+            // As the event controller applies it: the target is created, then updated as new.
+            IEntity created = new ListItemOperations(host).CreateEntity(itemEntity, itemEntity, listEntity(site, targetWeb, target));
+            new ListItemOperations(host).UpdateEntity(itemEntity, itemEntity, created, true);
 
             SPFile copy = targetWeb.GetFile(target.RootFolder.ServerRelativeUrl + "/plan.txt");
             Assert.True(copy.Exists);
             Assert.Equal("second draft", System.Text.Encoding.UTF8.GetString(copy.OpenBinary()));
+            Assert.Equal("2.0", file.Item.Versions[0].VersionLabel);
+            Assert.Equal(file.Item.Versions[0].VersionLabel, copy.Item.Versions[0].VersionLabel);
         }
 
         [Fact]
