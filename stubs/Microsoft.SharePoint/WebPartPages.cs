@@ -118,7 +118,9 @@ namespace Microsoft.SharePoint.WebPartPages
         public string ConsumerConnectionPointID { get; set; }
         public ProviderConnectionPoint ProviderConnectionPoint { get; internal set; }
         public ConsumerConnectionPoint ConsumerConnectionPoint { get; internal set; }
-        public WebPartTransformer Transformer { get; set; }
+        // Kept as object so that the class loads where the runtime (Mono) has no WebPartTransformer.
+        private object _transformer;
+        public WebPartTransformer Transformer { get { return (WebPartTransformer)_transformer; } set { _transformer = value; } }
         public bool IsActive { get { return true; } }
     }
 
