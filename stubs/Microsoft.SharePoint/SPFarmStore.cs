@@ -300,7 +300,7 @@ namespace Microsoft.SharePoint
             return new XElement("File", new XAttribute("Name", f.Name), new XAttribute("Folder", f.InFolder.ServerRelativeUrl), new XAttribute("UniqueId", f.UniqueId),
                 new XAttribute("UIVersion", f.UIVersion), new XAttribute("Level", (int)f.Level), new XAttribute("Comment", f.CheckInComment ?? ""),
                 new XAttribute("Created", f.TimeCreated.Ticks), new XAttribute("Modified", f.TimeLastModified.Ticks), new XAttribute("Customized", (int)f.CustomizedPageStatus),
-                new XElement("Content", Convert.ToBase64String(f.Content)),
+                new XElement("Content", Convert.ToBase64String(f.Content)), Microsoft.SharePoint.WebPartPages.SPLimitedWebPartManager.Save(f),
                 f.VersionList.Select(v => new XElement("FileVersion", new XAttribute("Id", v.ID), new XAttribute("Comment", v.CheckInComment ?? ""), new XAttribute("Created", v.Created.Ticks), Convert.ToBase64String(v.Content))));
         }
 
@@ -635,6 +635,7 @@ namespace Microsoft.SharePoint
         {
             file.Restore(G(f, "UniqueId"), Convert.FromBase64String(f.Element("Content").Value), I(f, "UIVersion"), (SPFileLevel)I(f, "Level"), S(f, "Comment"),
                 new DateTime(long.Parse(S(f, "Created"), CultureInfo.InvariantCulture)), new DateTime(long.Parse(S(f, "Modified"), CultureInfo.InvariantCulture)), (SPCustomizedPageStatus)I(f, "Customized"));
+            if (f.Element("WebParts") != null) Microsoft.SharePoint.WebPartPages.SPLimitedWebPartManager.Load(file, f.Element("WebParts"));
             foreach (XElement v in f.Elements("FileVersion"))
                 file.VersionList.Add(new SPFileVersion(file, I(v, "Id"), Convert.FromBase64String(v.Value), S(v, "Comment"), new DateTime(long.Parse(S(v, "Created"), CultureInfo.InvariantCulture)), null));
         }

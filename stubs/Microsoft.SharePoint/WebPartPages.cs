@@ -193,6 +193,7 @@ namespace Microsoft.SharePoint.WebPartPages
             WebPart sp = webPart as WebPart;
             if (sp != null) { sp.ZoneID = zoneId; sp.PartOrder = zoneIndex; }
             if (!Store.WebParts.Contains(webPart)) Store.WebParts.Add(webPart);
+            SPFarmStore.Changed();
         }
 
         public void MoveWebPart(AspWebPart webPart, string zoneId, int zoneIndex)
@@ -201,18 +202,21 @@ namespace Microsoft.SharePoint.WebPartPages
             p.ZoneId = zoneId; p.ZoneIndex = zoneIndex;
             WebPart sp = webPart as WebPart;
             if (sp != null) { sp.ZoneID = zoneId; sp.PartOrder = zoneIndex; }
+            SPFarmStore.Changed();
         }
 
         /// <summary>Keeps the web part's properties as they are now.</summary>
         public void SaveChanges(AspWebPart webPart)
         {
             if (!Store.WebParts.Contains(webPart)) throw new WebPartPageUserException("The web part is not on this page.");
+            SPFarmStore.Changed();
         }
 
         public void DeleteWebPart(AspWebPart webPart)
         {
             Store.WebParts.Remove(webPart);
             Store.Connections.RemoveAll(c => c.Provider == webPart || c.Consumer == webPart);
+            SPFarmStore.Changed();
         }
 
         public void CloseWebPart(AspWebPart webPart) { WebPart sp = webPart as WebPart; if (sp != null) sp.IsVisible = false; }
@@ -265,6 +269,52 @@ namespace Microsoft.SharePoint.WebPartPages
         public void SPDisconnectWebParts(SPWebPartConnection connection) { Store.Connections.Remove(connection); }
 
         public void Dispose() { }
+
+        private static bool Simple(Type t) { return t == typeof(string) || t.IsPrimitive || t.IsEnum || t == typeof(Guid) || t == typeof(DateTime); }
+
+        private static IEnumerable<PropertyInfo> Kept(AspWebPart part)
+        {
+            return part.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance)
+                .Where(p => p.CanRead && p.CanWrite && p.GetIndexParameters().Length == 0 && Simple(p.PropertyType)
+                    && (p.Name == "Title" || p.DeclaringType.Assembly != typeof(AspWebPart).Assembly));
+        }
+
+        /// <summary>The page's web parts (type, zone, simple properties) as the farm store keeps them, or null.</summary>
+        internal static System.Xml.Linq.XElement Save(SPFile file)
+        {
+            SPFileWebParts store = file.WebPartStore as SPFileWebParts;
+            if (store == null || store.WebParts.Count == 0) return null;
+            return new System.Xml.Linq.XElement("WebParts", store.WebParts.Select(w => new System.Xml.Linq.XElement("WebPart",
+                new System.Xml.Linq.XAttribute("Type", w.GetType().AssemblyQualifiedName), new System.Xml.Linq.XAttribute("ID", w.ID ?? ""),
+                new System.Xml.Linq.XAttribute("Key", KeyOf(w)), new System.Xml.Linq.XAttribute("Zone", PlaceOf(w).ZoneId ?? ""), new System.Xml.Linq.XAttribute("Index", PlaceOf(w).ZoneIndex),
+                Kept(w).Select(p => { object v = p.GetValue(w, null); return v == null ? null : new System.Xml.Linq.XElement("P", new System.Xml.Linq.XAttribute("k", p.Name), Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture)); }))));
+        }
+
+        /// <summary>Puts back a page's saved web parts.</summary>
+        internal static void Load(SPFile file, System.Xml.Linq.XElement parts)
+        {
+            SPLimitedWebPartManager manager = new SPLimitedWebPartManager(file, PersonalizationScope.Shared);
+            foreach (System.Xml.Linq.XElement e in parts.Elements("WebPart"))
+            {
+                Type type = Type.GetType((string)e.Attribute("Type"), false);
+                AspWebPart part = type == null ? null : Activator.CreateInstance(type) as AspWebPart;
+                if (part == null) continue;
+                foreach (System.Xml.Linq.XElement p in e.Elements("P"))
+                {
+                    PropertyInfo pi = Kept(part).FirstOrDefault(x => x.Name == (string)p.Attribute("k"));
+                    if (pi == null) continue;
+                    Type t = pi.PropertyType;
+                    object v = t == typeof(string) ? p.Value : t.IsEnum ? Enum.Parse(t, p.Value) : t == typeof(Guid) ? (object)new Guid(p.Value)
+                        : Convert.ChangeType(p.Value, t, System.Globalization.CultureInfo.InvariantCulture);
+                    pi.SetValue(part, v, null);
+                }
+                part.ID = (string)e.Attribute("ID");
+                WebPart sp = part as WebPart;
+                if (sp != null) sp.StorageKey = new Guid((string)e.Attribute("Key"));
+                else PlaceOf(part).StorageKey = new Guid((string)e.Attribute("Key"));
+                manager.AddWebPart(part, (string)e.Attribute("Zone"), int.Parse((string)e.Attribute("Index"), System.Globalization.CultureInfo.InvariantCulture));
+            }
+        }
     }
 
     /// <summary>The web part manager of a page being rendered.</summary>
