@@ -275,6 +275,9 @@ namespace Microsoft.SharePoint
             e.Add(new XElement("Fields", list.Fields.Items.Select(f => new XElement("Field", f.SchemaXml))));
             e.Add(new XElement("ContentTypes", list.ContentTypes.Items.Select(SaveContentType)));
             e.Add(Receivers(list.EventReceivers));
+            e.Add(new XElement("Workflows", list.WorkflowAssociations.Items.Select(a => new XElement("Workflow", new XAttribute("Id", a.Id), new XAttribute("Template", a.BaseTemplate.Id),
+                new XAttribute("Name", a.Name ?? ""), new XAttribute("Tasks", a.TaskListTitle ?? ""), new XAttribute("History", a.HistoryListTitle ?? ""), new XAttribute("Enabled", B(a.Enabled)),
+                new XAttribute("Manual", B(a.AllowManual)), new XAttribute("OnCreate", B(a.AutoStartCreate)), new XAttribute("OnChange", B(a.AutoStartChange)), a.AssociationData ?? ""))));
             e.Add(new XElement("Views", list.Views.Items.Select(v => new XElement("View", new XAttribute("Id", v.ID), new XAttribute("Title", v.Title ?? ""), new XAttribute("Query", v.Query ?? ""),
                 new XAttribute("RowLimit", v.RowLimit), new XAttribute("Paged", B(v.Paged)), new XAttribute("Default", B(v.DefaultView)), new XAttribute("Hidden", B(v.Hidden)), new XAttribute("Scope", v.Scope),
                 v.ViewFields.Names.Select(n => new XElement("F", n))))));
@@ -576,6 +579,19 @@ namespace Microsoft.SharePoint
             }
             LoadContentTypes(list.ContentTypes, e.Element("ContentTypes"));
             LoadReceivers(list.EventReceivers, e);
+            XElement workflows = e.Element("Workflows");
+            if (workflows != null)
+                foreach (XElement w in workflows.Elements("Workflow"))
+                {
+                    Microsoft.SharePoint.Workflow.SPWorkflowTemplate template = web.WorkflowTemplates[G(w, "Template")];
+                    if (template == null) continue;
+                    Microsoft.SharePoint.Workflow.SPWorkflowAssociation a = Microsoft.SharePoint.Workflow.SPWorkflowAssociation.CreateListAssociation(template, S(w, "Name"),
+                        web.Lists.TryGetList(S(w, "Tasks")), web.Lists.TryGetList(S(w, "History")));
+                    a.Id = G(w, "Id"); a.TaskListTitle = S(w, "Tasks"); a.HistoryListTitle = S(w, "History");
+                    a.Enabled = B(w, "Enabled"); a.AllowManual = B(w, "Manual"); a.AutoStartCreate = B(w, "OnCreate"); a.AutoStartChange = B(w, "OnChange");
+                    a.AssociationData = w.Value;
+                    list.WorkflowAssociations.Add(a);
+                }
             list.Views.Items.Clear();
             foreach (XElement v in e.Element("Views").Elements("View"))
             {

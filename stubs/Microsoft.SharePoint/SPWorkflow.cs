@@ -123,11 +123,12 @@ namespace Microsoft.SharePoint.Workflow
         {
             association.ParentList = _list; association.ParentContentType = _contentType;
             if (!Items.Contains(association)) Items.Add(association);
+            SPFarmStore.Changed();
             return association;
         }
 
-        public void Update(SPWorkflowAssociation association) { association.Modified = DateTime.UtcNow; }
-        public void Remove(SPWorkflowAssociation association) { Items.Remove(association); }
+        public void Update(SPWorkflowAssociation association) { association.Modified = DateTime.UtcNow; SPFarmStore.Changed(); }
+        public void Remove(SPWorkflowAssociation association) { Items.Remove(association); SPFarmStore.Changed(); }
         public void Remove(Guid associationId) { Items.RemoveAll(a => a.Id == associationId); }
     }
 
