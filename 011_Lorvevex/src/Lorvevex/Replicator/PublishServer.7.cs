@@ -5,6 +5,7 @@ using Lorvevex.Replicator.Data;
 using Lorvevex.Replicator.PerformanceCounters;
 using Lorvevex.Replicator.SharePointEvents;
 using Lorvevex.Replicator.Utilities.Databases;
+using Microsoft.RDC;
 
 namespace Lorvevex.Replicator
 {
@@ -65,6 +66,21 @@ namespace Lorvevex.Replicator
                 total += counter.TotalTransferredSizeProcessedInbound + counter.TotalTransferredSizeProcessedOutbound;
             }
             return total;
+        }
+
+        /// <summary>
+        /// Signatures of a package stream for differential transfer. The manifest names the data
+        /// file the stream is kept in: RootPath and ManifestName, or ManifestName alone when the
+        /// path is not to be stored. The signatures have one level, whatever recursion depth is
+        /// asked for.
+        /// </summary>
+        internal SignatureManifest generateRDCSignatures(string RootPath, Stream PackageStream, string ManifestName, short RDCRecursionDepth, bool StoreAbsolutePath)
+        {
+            SignatureManifest manifest = new SignatureManifest();
+            manifest.File = StoreAbsolutePath ? Path.Combine(RootPath, ManifestName) : ManifestName;
+            manifest.FileLength = PackageStream.Length;
+            manifest.Signatures = new RdcServices().GenerateSignatures(PackageStream);
+            return manifest;
         }
 
         /// <summary>
