@@ -275,6 +275,9 @@ namespace Microsoft.SharePoint
             e.Add(new XElement("Fields", list.Fields.Items.Select(f => new XElement("Field", f.SchemaXml))));
             e.Add(new XElement("ContentTypes", list.ContentTypes.Items.Select(SaveContentType)));
             e.Add(Receivers(list.EventReceivers));
+            e.Add(new XElement("Workflows", list.WorkflowAssociations.Items.Select(a => new XElement("Workflow", new XAttribute("Id", a.Id), new XAttribute("Template", a.BaseTemplate.Id),
+                new XAttribute("Name", a.Name ?? ""), new XAttribute("Tasks", a.TaskListTitle ?? ""), new XAttribute("History", a.HistoryListTitle ?? ""), new XAttribute("Enabled", B(a.Enabled)),
+                new XAttribute("Manual", B(a.AllowManual)), new XAttribute("OnCreate", B(a.AutoStartCreate)), new XAttribute("OnChange", B(a.AutoStartChange)), a.AssociationData ?? ""))));
             e.Add(new XElement("Views", list.Views.Items.Select(v => new XElement("View", new XAttribute("Id", v.ID), new XAttribute("Title", v.Title ?? ""), new XAttribute("Query", v.Query ?? ""),
                 new XAttribute("RowLimit", v.RowLimit), new XAttribute("Paged", B(v.Paged)), new XAttribute("Default", B(v.DefaultView)), new XAttribute("Hidden", B(v.Hidden)), new XAttribute("Scope", v.Scope),
                 v.ViewFields.Names.Select(n => new XElement("F", n))))));
@@ -300,7 +303,7 @@ namespace Microsoft.SharePoint
             return new XElement("File", new XAttribute("Name", f.Name), new XAttribute("Folder", f.InFolder.ServerRelativeUrl), new XAttribute("UniqueId", f.UniqueId),
                 new XAttribute("UIVersion", f.UIVersion), new XAttribute("Level", (int)f.Level), new XAttribute("Comment", f.CheckInComment ?? ""),
                 new XAttribute("Created", f.TimeCreated.Ticks), new XAttribute("Modified", f.TimeLastModified.Ticks), new XAttribute("Customized", (int)f.CustomizedPageStatus),
-                new XElement("Content", Convert.ToBase64String(f.Content)),
+                new XElement("Content", Convert.ToBase64String(f.Content)), Microsoft.SharePoint.WebPartPages.SPLimitedWebPartManager.Save(f),
                 f.VersionList.Select(v => new XElement("FileVersion", new XAttribute("Id", v.ID), new XAttribute("Comment", v.CheckInComment ?? ""), new XAttribute("Created", v.Created.Ticks), Convert.ToBase64String(v.Content))));
         }
 
@@ -576,6 +579,19 @@ namespace Microsoft.SharePoint
             }
             LoadContentTypes(list.ContentTypes, e.Element("ContentTypes"));
             LoadReceivers(list.EventReceivers, e);
+            XElement workflows = e.Element("Workflows");
+            if (workflows != null)
+                foreach (XElement w in workflows.Elements("Workflow"))
+                {
+                    Microsoft.SharePoint.Workflow.SPWorkflowTemplate template = web.WorkflowTemplates[G(w, "Template")];
+                    if (template == null) continue;
+                    Microsoft.SharePoint.Workflow.SPWorkflowAssociation a = Microsoft.SharePoint.Workflow.SPWorkflowAssociation.CreateListAssociation(template, S(w, "Name"),
+                        web.Lists.TryGetList(S(w, "Tasks")), web.Lists.TryGetList(S(w, "History")));
+                    a.Id = G(w, "Id"); a.TaskListTitle = S(w, "Tasks"); a.HistoryListTitle = S(w, "History");
+                    a.Enabled = B(w, "Enabled"); a.AllowManual = B(w, "Manual"); a.AutoStartCreate = B(w, "OnCreate"); a.AutoStartChange = B(w, "OnChange");
+                    a.AssociationData = w.Value;
+                    list.WorkflowAssociations.Add(a);
+                }
             list.Views.Items.Clear();
             foreach (XElement v in e.Element("Views").Elements("View"))
             {
@@ -635,6 +651,7 @@ namespace Microsoft.SharePoint
         {
             file.Restore(G(f, "UniqueId"), Convert.FromBase64String(f.Element("Content").Value), I(f, "UIVersion"), (SPFileLevel)I(f, "Level"), S(f, "Comment"),
                 new DateTime(long.Parse(S(f, "Created"), CultureInfo.InvariantCulture)), new DateTime(long.Parse(S(f, "Modified"), CultureInfo.InvariantCulture)), (SPCustomizedPageStatus)I(f, "Customized"));
+            if (f.Element("WebParts") != null) Microsoft.SharePoint.WebPartPages.SPLimitedWebPartManager.Load(file, f.Element("WebParts"));
             foreach (XElement v in f.Elements("FileVersion"))
                 file.VersionList.Add(new SPFileVersion(file, I(v, "Id"), Convert.FromBase64String(v.Value), S(v, "Comment"), new DateTime(long.Parse(S(v, "Created"), CultureInfo.InvariantCulture)), null));
         }
