@@ -9,13 +9,14 @@ namespace Brabefen.Connections.SOM.Tests
 {
     /// <summary>
     /// The host an entity operation runs in, as the tests need it: it records locks and queued
-    /// events, and reads no settings (each setting has its default).
+    /// events; of the boolean settings only those a test names in <see cref="Enabled"/> are on.
     /// </summary>
     internal class TestHost : IEntityOperationHost
     {
         public readonly List<string> Locks = new List<string>();
         public readonly List<int> Events = new List<int>();
         public readonly Dictionary<string, byte[]> Data = new Dictionary<string, byte[]>();
+        public readonly HashSet<string> Enabled = new HashSet<string>();
 
         public TestHost() { Connection = new TestConnection(); AllowQueueEvents = true; }
 
@@ -29,7 +30,7 @@ namespace Brabefen.Connections.SOM.Tests
         public void LockEntity(Guid? LockOwnerId, int EventTypeId, Guid LockGuid, string LockString, bool IgnoreEvent, bool ForceAdded, string RepositoryId) { Locks.Add(EventTypeId + ":" + LockString); }
         public void Unlock() { }
         public void Unlock(Guid OwnerId) { }
-        public bool TestSetting(string SettingsContainerName, string SettingName) { return false; }
+        public bool TestSetting(string SettingsContainerName, string SettingName) { return Enabled.Contains(SettingsContainerName + "/" + SettingName); }
         public bool TestSetting(bool DefaultState, string SettingsContainerName, string SettingName) { return DefaultState; }
         public bool TestSetting(bool DefaultState, string SettingsContainerName, string SettingName, out object SettingValue) { SettingValue = null; return DefaultState; }
         public T GetConfiguration<T>(string ConfigKey) { return default(T); }
