@@ -29,6 +29,10 @@ namespace Microsoft.SharePoint.Administration
     public enum SPSolutionDeploymentJobType { Deploy = 0, Retract = 1 }
 
     /// <summary>Base of the farm's named objects: an id, a name, a property bag and a parent.</summary>
+    /// <summary>Marks a field of a persisted object (a timer job) as kept with it in the farm.</summary>
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed class PersistedAttribute : Attribute { }
+
     public class SPPersistedObject
     {
         private readonly Hashtable _properties = new Hashtable();

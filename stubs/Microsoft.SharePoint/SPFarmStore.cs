@@ -160,7 +160,16 @@ namespace Microsoft.SharePoint
         {
             return new XElement("Job", new XAttribute("Type", job.GetType().AssemblyQualifiedName), new XAttribute("Id", job.Id), new XAttribute("Name", job.Name ?? ""),
                 new XAttribute("Title", job.Title ?? ""), new XAttribute("Schedule", job.Schedule == null ? "" : job.Schedule.ToString()), new XAttribute("Disabled", B(job.IsDisabled)),
-                new XAttribute("Lock", job.LockType), new XAttribute("OwnerKind", ownerKind), new XAttribute("Owner", ownerId));
+                new XAttribute("Lock", job.LockType), new XAttribute("OwnerKind", ownerKind), new XAttribute("Owner", ownerId),
+                PersistedFields(job).Select(f => new XElement("Field", new XAttribute("Name", f.Name), Convert.ToString(f.GetValue(job), CultureInfo.InvariantCulture))));
+        }
+
+        /// <summary>The job's fields marked [Persisted], which are kept with the job definition.</summary>
+        private static IEnumerable<System.Reflection.FieldInfo> PersistedFields(SPJobDefinition job)
+        {
+            for (Type t = job.GetType(); t != typeof(SPJobDefinition); t = t.BaseType)
+                foreach (System.Reflection.FieldInfo f in t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                    if (f.IsDefined(typeof(PersistedAttribute), false)) yield return f;
         }
 
         private static XElement Receivers(SPEventReceiverDefinitionCollection receivers)
@@ -377,6 +386,11 @@ namespace Microsoft.SharePoint
                 job.Title = S(j, "Title");
                 job.IsDisabled = B(j, "Disabled");
                 if (!string.IsNullOrEmpty(S(j, "Schedule"))) job.Schedule = SPSchedule.FromString(S(j, "Schedule"));
+                foreach (System.Reflection.FieldInfo f in PersistedFields(job))
+                {
+                    XElement v = j.Elements("Field").FirstOrDefault(x => S(x, "Name") == f.Name);
+                    if (v != null) f.SetValue(job, Convert.ChangeType(v.Value, f.FieldType, CultureInfo.InvariantCulture));
+                }
                 job.Update();
             }
             foreach (XElement c in root.Elements("Change"))
