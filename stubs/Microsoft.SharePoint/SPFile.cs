@@ -281,7 +281,8 @@ namespace Microsoft.SharePoint
         public void ScheduleStart(DateTime startDate) { ScheduledStart = startDate; if (Item != null && startDate > DateTime.Now) Item.ModerationInformation.Status = SPModerationStatusType.Scheduled; }
         public void ScheduleStart(DateTime startDate, bool approve, string approvalComment) { ScheduleStart(startDate); if (approve) Approve(approvalComment); }
         public void ScheduleEnd(DateTime endDate) { ScheduledEnd = endDate; }
-        public long LengthByUser { get { return Length; } }
+        /// <summary>The lengths of the users' personal versions of the file; the stand-in keeps none.</summary>
+        public IDictionary<string, long> LengthByUser { get { return new Dictionary<string, long>(); } }
 
         private SPList List { get { return InFolder.List; } }
 
@@ -308,16 +309,20 @@ namespace Microsoft.SharePoint
         internal void SetContent(byte[] data, bool keepVersion)
         {
             if (keepVersion && _exists && Content.Length + VersionList.Count > 0)
-            {
-                VersionList.Add(new SPFileVersion(this, UIVersion, Content, CheckInComment, TimeLastModified, ModifiedBy));
-                NextVersion(List != null && List.EnableMinorVersions);
-            }
+                KeepVersion();
             Content = data ?? new byte[0];
             TimeLastModified = DateTime.UtcNow;
             ModifiedBy = Web.CurrentUser;
             if (CustomizedPageStatus == SPCustomizedPageStatus.Uncustomized) CustomizedPageStatus = SPCustomizedPageStatus.Customized;
-            if (Item != null && Item.ID != 0) Item.Save(true, keepVersion);
+            if (Item != null && Item.ID != 0) Item.Save(true, false);
             else SPFarmStore.Changed();
+        }
+
+        /// <summary>Keeps the current content as a version and moves on to the next version number.</summary>
+        internal void KeepVersion()
+        {
+            VersionList.Add(new SPFileVersion(this, UIVersion, Content, CheckInComment, TimeLastModified, ModifiedBy));
+            NextVersion(List != null && List.EnableMinorVersions);
         }
 
         private void NextVersion(bool minor)
