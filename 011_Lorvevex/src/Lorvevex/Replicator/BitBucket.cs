@@ -9,7 +9,6 @@ using System.Linq;
 using System.Text;
 using System.Xml;
 
-using Lorvevex.Replicator.Constants;
 using Lorvevex.Replicator.Utilities;
 using Brabefen.Entities;
 using Brabefen.Replicator;

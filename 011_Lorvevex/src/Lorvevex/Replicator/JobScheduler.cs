@@ -1,17 +1,11 @@
 using System;
-using Lorvevex.Replicator.Replication;
 using System.ComponentModel;
 using Brabefen.Licensing;
-using Lorvevex.Replicator.XmlLogging;
 using System.Xml.Schema;
-using Lorvevex.Replicator.Authentication;
 using Lorvevex.Replicator.Jobs;
-using Lorvevex.Replicator.XmlLogging.Jobs.JobInfo;
 using System.Timers;
-using Lorvevex.Replicator.Log;
 using System.Data.SqlClient;
 using System.Security.Cryptography;
-using Lorvevex.Replicator.XmlLogging.Replication.ReplicationStatus;
 
 namespace Lorvevex.Replicator
 {

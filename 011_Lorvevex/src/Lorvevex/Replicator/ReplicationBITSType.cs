@@ -1,5 +1,3 @@
-using Lorvevex.Replicator.XmlLogging;
-using Lorvevex.Replicator.Authentication;
 using System.Security.Principal;
 
 namespace Lorvevex.Replicator

@@ -16,7 +16,6 @@ namespace Lorvevex.Replicator
 	using Lorvevex.Replicator.Utilities.Databases;
 
 	using Brabefen.KPI;
-	using Brabefen.KPI.Common;
 	using Brabefen.Replicator;
 	using Brabefen.Replicator.Interfaces;
 	using Brabefen.Replicator.KPI;

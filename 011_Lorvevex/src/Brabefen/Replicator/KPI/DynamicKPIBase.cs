@@ -8,7 +8,6 @@ using Brabefen.KPI.Resultant;
 using System.Data.SqlClient;
 using Lorvevex.Replicator.Utilities;
 using Brabefen.KPI.Contracts.Configuration;
-using Brabefen.KPI.Contracts.AggregateDataProviders;
 using Brabefen.Replicator.KPI.Contracts;
 using Brabefen.KPI.Contracts.Comparator;
 

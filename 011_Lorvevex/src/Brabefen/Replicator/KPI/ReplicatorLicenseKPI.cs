@@ -7,7 +7,6 @@ using Brabefen.Licensing.LicenseServer;
 using Brabefen.Licensing.LicenseServer.Service;
 using Lorvevex.Replicator;
 using Lorvevex.Replicator.Utilities;
-using Brabefen.KPI.Common;
 using Brabefen.KPI.Resultant;
 using System.Reflection;
 

@@ -1,9 +1,6 @@
 using System.Data.OleDb;
 using System.Security.Principal;
 using Brabefen;
-using Brabefen.Data;
-using Brabefen.DataStructures.Generic;
-using Brabefen.Exceptions;
 using Brabefen.Replicator.Entities;
 using Brabefen.Entities;
 using Lorvevex.Replicator;

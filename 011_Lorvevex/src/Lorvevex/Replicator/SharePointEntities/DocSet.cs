@@ -3,7 +3,6 @@ using Brabefen.Entities;
 using Brabefen.EntityOperations.SOM;
 using Brabefen.Replicator.Entities;
 using Lorvevex.Replicator;
-using Lorvevex.Replicator.Common;
 
 namespace Lorvevex.Replicator.SharePointEntities
 {

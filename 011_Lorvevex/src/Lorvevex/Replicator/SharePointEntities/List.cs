@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
 using Brabefen;
-using Brabefen.Permissions;
 using Brabefen.Replicator.Entities;
 using Microsoft.SharePoint;
-using Brabefen.Replicator.Logging;
 using Brabefen.Licensing;
-using Brabefen.Replicator.Report;
 namespace Lorvevex.Replicator.SharePointEntities
 {
     [Serializable()]

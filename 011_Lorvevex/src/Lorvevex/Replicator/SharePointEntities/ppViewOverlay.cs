@@ -14,7 +14,6 @@ namespace Lorvevex.Replicator.SharePointEntities
     using Brabefen.Entities;
     using ReplicationReport;
     using ReplicationReport.SharePoint;
-    using SharePointEntities.WebParts;
     using Lorvevex.Replicator.Interfaces;
 
     /// <summary>

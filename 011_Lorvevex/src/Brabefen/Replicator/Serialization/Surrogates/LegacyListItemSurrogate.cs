@@ -5,7 +5,6 @@ using Brabefen.Replicator.Entities;
 using Lorvevex.Replicator.Utilities;
 using Brabefen.Entities;
 using System.Data;
-using Brabefen.Replicator.Commands.ServerViews;
 
 
 namespace Brabefen.Replicator.Serialization.Surrogates

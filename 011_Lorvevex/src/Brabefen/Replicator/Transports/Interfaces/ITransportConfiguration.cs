@@ -1,8 +1,6 @@
 using System;
 using System.Xml;
 using System.Collections;
-using Lorvevex.Replicator.Transports.Configurations;
-using Lorvevex.Replicator.Utilities.Serialization;
 using Lorvevex.Replicator;
 
 namespace Brabefen.Replicator.Transports.Interfaces

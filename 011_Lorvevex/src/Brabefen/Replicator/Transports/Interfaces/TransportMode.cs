@@ -1,4 +1,3 @@
-using Lorvevex.Replicator.Transports.Configurations;
 using Lorvevex.Replicator;
 
 namespace Brabefen.Replicator.Transports.Interfaces
