@@ -295,7 +295,7 @@ namespace Lorvevex.Replicator
         /// static Parse(string), otherwise the result stays default(T). Parsing uses the current
         /// culture, for example "1,5" as a double depends on the thread culture.
         /// </summary>
-        protected T retrieveSetting<T>(string SettingName, XmlNode node, bool throwError) //2.1.08
+        protected T retrieveSetting<T>(string SettingName, XmlNode node, bool throwError = false) //2.1.08
         {
             // node is the Root node of the settings being imported.
             // set each property to the appropriate attribute
@@ -348,7 +348,7 @@ namespace Lorvevex.Replicator
         /// accepts Version. A writable property whose type differs from T throws before the XML is
         /// read, whatever throwError is set to.
         /// </summary>
-        protected void retrieveSettingAndSet<T>(string SettingName, string PropertyName, XmlNode node, bool throwError) //2.1.08
+        protected void retrieveSettingAndSet<T>(string SettingName, string PropertyName, XmlNode node, bool throwError = false) //2.1.08
         {
             // node is the Root node of the settings being imported.
             // set each property to the appropriate attribute
@@ -406,7 +406,7 @@ namespace Lorvevex.Replicator
             }
         }
 
-        protected XmlNode RetrieveChildNodeFromNode(XmlNamespaceManager xmlNS, string xslPath, XmlNode parentNode, bool throwError)
+        protected XmlNode RetrieveChildNodeFromNode(XmlNamespaceManager xmlNS, string xslPath, XmlNode parentNode, bool throwError = false)
         {
             XmlNode node = null;
 

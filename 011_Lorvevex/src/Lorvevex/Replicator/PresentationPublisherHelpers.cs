@@ -13,6 +13,7 @@ using Brabefen.Replicator.Interfaces;
 using Lorvevex.Replicator.Utilities.Databases;
 using Brabefen.Events.Interfaces;
 using Brabefen.Entities;
+using IReplicationMap = Brabefen.Events.Interfaces.IReplicationMap;
 
 namespace Lorvevex.Replicator
 {

@@ -30,6 +30,7 @@ using Lorvevex.Replicator.Utilities;
 using Lorvevex.Common;
 using Brabefen;
 using Microsoft.Office.Excel.WebUI;
+using ResourceText = Lorvevex.Replicator.Utilities.ResourceText;
 
 namespace Lorvevex.Replicator
 {

@@ -12,6 +12,7 @@ using Microsoft.SharePoint.Administration;
 
 using Lorvevex.Replicator;
 using Lorvevex.Replicator.Utilities;
+using ResourceText = Lorvevex.Replicator.Utilities.ResourceText;
 
 namespace Lorvevex.Replicator
 {

@@ -24,6 +24,7 @@ using Lorvevex.Common;
 
 using Brabefen.Replicator.Interfaces.CloudServices;
 using Brabefen.Replicator.Interfaces.Monitor;
+using Connection = Brabefen.Connections.Replicator.Connection;
 
 namespace Lorvevex.Replicator
 {

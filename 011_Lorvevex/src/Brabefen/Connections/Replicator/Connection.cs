@@ -20,6 +20,7 @@ using Lorvevex.Replicator.Rules.Conditions;
 using Lorvevex.Replicator.SharePointEvents;
 using Lorvevex.Replicator.Utilities.Databases;
 using Lorvevex.Replicator.Utilities.Settings;
+using ReplicationObjectsDAL = Lorvevex.Replicator.Data.ReplicationObjectsDAL;
 
 namespace Brabefen.Connections.Replicator
 {

@@ -12,6 +12,7 @@ using Brabefen.KPI.Utilities;
 using Lorvevex.Replicator;
 using Lorvevex.Replicator.WorkItems;
 using Lorvevex.Replicator.Utilities;
+using ExportSettingsAttribute = Lorvevex.Replicator.Utilities.ExportSettingsAttribute;
 
 namespace Brabefen.Replicator.KPI
 {

@@ -8,6 +8,7 @@ using Lorvevex.Replicator;
 using Lorvevex.Replicator.Utilities;
 using Lorvevex.Replicator.Utilities.Databases;
 using Brabefen.KPI.Contracts.Configuration;
+using ExportSettingsAttribute = Lorvevex.Replicator.Utilities.ExportSettingsAttribute;
 
 namespace Brabefen.Replicator.KPI
 {

@@ -16,6 +16,8 @@ using Brabefen.Replicator.KPI.EnterpriseReporting;
 using Brabefen.KPI.Alerts.Triggers;
 using Brabefen.KPI.Alerts.Channels;
 using System.Data.SqlTypes;
+using CmdletOutput = Brabefen.KPI.Utilities.CmdletOutput;
+using ExportSettingsAttribute = Lorvevex.Replicator.Utilities.ExportSettingsAttribute;
 
 namespace Brabefen.Replicator.KPI
 {

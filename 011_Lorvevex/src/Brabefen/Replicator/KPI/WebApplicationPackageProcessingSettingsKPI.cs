@@ -10,6 +10,7 @@ using Brabefen.KPI.Resultant;
 using Brabefen.KPI.Contracts.Configuration;
 using Brabefen.KPI.Utilities;
 using Brabefen.Replicator.KPI.Contracts;
+using ExportSettingsAttribute = Lorvevex.Replicator.Utilities.ExportSettingsAttribute;
 
 namespace Brabefen.Replicator.KPI
 {

@@ -9,6 +9,7 @@ using Brabefen.KPI.Contracts.Configuration;
 using Brabefen.KPI.Resultant;
 using Brabefen.KPI;
 using Brabefen.KPI.Utilities;
+using ExportSettingsAttribute = Lorvevex.Replicator.Utilities.ExportSettingsAttribute;
 
 namespace Brabefen.Replicator.KPI
 {

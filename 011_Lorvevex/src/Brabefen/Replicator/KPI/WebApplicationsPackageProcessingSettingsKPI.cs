@@ -8,6 +8,7 @@ using Brabefen.KPI.Utilities;
 using Lorvevex.Replicator.Utilities;
 using Brabefen.Replicator.KPI.Contracts;
 using Microsoft.SharePoint;
+using ExportSettingsAttribute = Lorvevex.Replicator.Utilities.ExportSettingsAttribute;
 
 namespace Brabefen.Replicator.KPI
 {

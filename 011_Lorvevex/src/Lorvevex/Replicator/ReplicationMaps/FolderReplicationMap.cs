@@ -15,6 +15,7 @@ using Brabefen.Replicator.Interfaces;
 using Microsoft.SharePoint.Workflow;
 using Lorvevex.Replicator.Data;
 using Lorvevex.Common;
+using IReplicationMapFamily = Brabefen.Replicator.Interfaces.IReplicationMapFamily;
 
 namespace Lorvevex.Replicator.ReplicationMaps
 {

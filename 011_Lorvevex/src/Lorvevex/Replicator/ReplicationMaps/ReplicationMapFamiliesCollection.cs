@@ -17,6 +17,7 @@ using Lorvevex.Replicator.BusinessEntities;
 using Lorvevex.Replicator.Data;
 using Lorvevex.Replicator.Utilities;
 using Lorvevex.Replicator.Utilities.Databases;
+using IReplicationMapFamily = Brabefen.Replicator.Interfaces.IReplicationMapFamily;
 
 
 namespace Lorvevex.Replicator.ReplicationMaps

@@ -8,6 +8,8 @@ using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;
 using Brabefen.Replicator.Utilities;
 using Brabefen.Replicator.Entities.ReplicationMaps;
+using Brabefen.Replicator.Interfaces;
+using Brabefen.Replicator.Interfaces.ReplicationMaps;
 using System;
 using System.Collections.Generic;
 using System.Data;
