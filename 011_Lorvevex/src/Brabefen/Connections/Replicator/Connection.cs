@@ -11,23 +11,16 @@ using Brabefen.EntityOperations.SOM;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Data;
 using Brabefen.Replicator.Entities;
-using Brabefen.Replicator.SFTPServer;
-using Brabefen.Replicator.SFTPServer.Interfaces;
 using Brabefen.Replicator.Utilities;
 using Lorvevex.Common.Databases;
 using Lorvevex.Replicator;
 using Lorvevex.Replicator.BusinessEntities;
 using Lorvevex.Replicator.Data;
-using Lorvevex.Replicator.HelperClasses;
-using Lorvevex.Replicator.PackageEvents;
-using Lorvevex.Replicator.PackageEvents.Utilities;
-using Lorvevex.Replicator.ReplicationPackages;
 using Lorvevex.Replicator.Rules.Conditions;
-using Lorvevex.Replicator.RuntimeLogs;
 using Lorvevex.Replicator.SharePointEvents;
-using Lorvevex.Replicator.SystemInventory;
 using Lorvevex.Replicator.Utilities.Databases;
 using Lorvevex.Replicator.Utilities.Settings;
+using ReplicationObjectsDAL = Lorvevex.Replicator.Data.ReplicationObjectsDAL;
 
 namespace Brabefen.Connections.Replicator
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using Brabefen.KPI;
-using Brabefen.KPI.Common;
 using Brabefen.KPI.Contracts.Comparator;
 using Brabefen.KPI.Utilities;
 using Lorvevex.Common.Databases;
@@ -9,6 +8,7 @@ using Lorvevex.Replicator;
 using Lorvevex.Replicator.Utilities;
 using Lorvevex.Replicator.Utilities.Databases;
 using Brabefen.KPI.Contracts.Configuration;
+using ExportSettingsAttribute = Lorvevex.Replicator.Utilities.ExportSettingsAttribute;
 
 namespace Brabefen.Replicator.KPI
 {

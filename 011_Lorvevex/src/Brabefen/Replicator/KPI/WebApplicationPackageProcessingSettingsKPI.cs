@@ -4,13 +4,13 @@ using System.Security.Principal;
 
 using Microsoft.SharePoint;
 
-using Lorvevex.Replicator.WSS;
 using Lorvevex.Replicator.Utilities;
 using Brabefen.KPI;
 using Brabefen.KPI.Resultant;
 using Brabefen.KPI.Contracts.Configuration;
 using Brabefen.KPI.Utilities;
 using Brabefen.Replicator.KPI.Contracts;
+using ExportSettingsAttribute = Lorvevex.Replicator.Utilities.ExportSettingsAttribute;
 
 namespace Brabefen.Replicator.KPI
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using Lorvevex.Replicator;
-using Lorvevex.Replicator.WSS;
 using Brabefen.KPI;
 using Brabefen.KPI.Contracts.Configuration;
 using Brabefen.KPI.Resultant;
@@ -9,6 +8,7 @@ using Brabefen.KPI.Utilities;
 using Lorvevex.Replicator.Utilities;
 using Brabefen.Replicator.KPI.Contracts;
 using Microsoft.SharePoint;
+using ExportSettingsAttribute = Lorvevex.Replicator.Utilities.ExportSettingsAttribute;
 
 namespace Brabefen.Replicator.KPI
 {
