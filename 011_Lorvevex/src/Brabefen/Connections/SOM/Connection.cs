@@ -3216,8 +3216,8 @@ namespace Brabefen.Connections.SOM
 			_operationsContainer.RegisterType<IEntityOperation, IssueListItemOperations>(typeof(IssueListItemEntity).Name);
 			_operationsContainer.RegisterType<IEntityOperation, ListItemWorkflowInstanceOperations>(typeof(ListItemWorkflowInstanceEntity).Name);
 			_operationsContainer.RegisterType<IEntityOperation, PageLibraryItemOperations>(typeof(PageLibraryItemEntity).Name);
-			_operationsContainer.RegisterType<IEntityOperation, PermissionLevelOperations>(typeof(PermissionLevelEntity).Name);
-			_operationsContainer.RegisterType<IEntityOperation, PermissionOperations>(typeof(PermissionEntity).Name);
+			_operationsContainer.RegisterType<IEntityOperation, PermissionLevelOperations>(typeof(ReplicatorPermissionLevelEntity).Name);
+			_operationsContainer.RegisterType<IEntityOperation, PermissionOperations>(typeof(ReplicatorPermissionEntity).Name);
 			_operationsContainer.RegisterType<IEntityOperation, RecycleBinItemListItemOperations>(typeof(RecycleBinListItemEntity).Name);
 			_operationsContainer.RegisterType<IEntityOperation, RecycleBinItemListOperations>(typeof(RecycleBinListEntity).Name);
 			_operationsContainer.RegisterType<IEntityOperation, SiteColumnOperations>(typeof(SiteColumnEntity).Name);

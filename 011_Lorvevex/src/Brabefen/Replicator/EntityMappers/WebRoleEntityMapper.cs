@@ -54,7 +54,7 @@ namespace Brabefen.Replicator.EntityMappers
 		public override System.Xml.XmlElement SaveToXML(System.Xml.XmlDocument XmlDoc, string XmlNamespace, string ElementName, short SchemaVersion, bool SaveContents)
 		{
 			// The element name defaults to "PermissionLevelEntity" when none is given.
-			string elementName = typeof(PermissionLevelEntity).Name;
+			string elementName = "PermissionLevelEntity";
 			if (!string.IsNullOrEmpty(ElementName)) elementName = ElementName;
 			System.Xml.XmlElement elem = base.SaveToXML(XmlDoc, XmlNamespace, elementName, SchemaVersion, SaveContents);
 			elem.Attributes.Append(XmlDoc.CreateAttribute("Description")).Value = Description;

@@ -62,7 +62,7 @@ namespace Brabefen.Replicator.EventControllers
 
             // Add events fill the instance down to its workflow definition, while every other
             // event type fills only its content type.
-            if ((EventTypesEnum)this.ControllerReplicatorEvent.EventType == EventTypesEnum.ReplicatorAddEvent)
+            if (this.ControllerReplicatorEvent.EventType == (int)ListItemEvent.Events.ListItemWorkflowInstanceAdd)
                 EntityOperations.FillEntity(oldWorkflow, EntityFillLevel.Contents, ListItemWorkflowInstanceOperations.WorkflowInstanceEntityFillLevel.New);
             else
                 EntityOperations.FillEntity(oldWorkflow, EntityFillLevel.Contents, ListItemWorkflowInstanceOperations.WorkflowInstanceEntityFillLevel.Modifications);

@@ -37,7 +37,7 @@ namespace Brabefen.Replicator.EventControllers
             // the threshold for the map's web.
             bool isInCreationRange = Event.SharePointEvent.ForceAdd || Event.checkCreationTime(currentMap.Web, Event.SharePointEvent.EventTime, this.Replicator.Settings.GeneralSettings.EntityCreateThreshold);
 
-            if (isInCreationRange && Event.EventType == EventTypesEnum.WebFile_Add && newEntity != null)
+            if (isInCreationRange && Event.EventType == (int)WebFileEvent.Events.WebFileAdd && newEntity != null)
             {
                 try
                 {

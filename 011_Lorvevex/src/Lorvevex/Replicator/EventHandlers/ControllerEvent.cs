@@ -434,7 +434,7 @@ namespace Lorvevex.Replicator.EventHandlers
                     {
                         entity = new ReplicatorWebEntity();
                     }
-                    else if (entityID.ToUpper() == typeof(Brabefen.Entities.PermissionLevelEntity).Name.ToUpper())
+                    else if (entityID.ToUpper() == "PermissionLevelEntity".ToUpper())
                     {
                         entity = new ReplicatorPermissionLevelEntity();
                     }
@@ -442,7 +442,7 @@ namespace Lorvevex.Replicator.EventHandlers
                     {
                         entity = new WorkflowTaskEntity();
                     }
-                    else if (entityID.ToUpper() == typeof(Brabefen.Entities.PermissionEntity).Name.ToUpper())
+                    else if (entityID.ToUpper() == "PermissionEntity".ToUpper())
                     {
                         entity = new ReplicatorPermissionEntity();
                     }

@@ -221,8 +221,8 @@ namespace Lorvevex.Replicator.ReplicationMaps
                         if (parentMap == null) {
                             parentMap = this;
                         }
-                        if (OkToQueueEvent(EventsToQueue, EventsToExclude, (int)EnumEventType.UpdateMetadata))
-                            dlServer.AddEvent(parentMap, sServers, oFolder.ParentList.ParentWeb.GetSPWeb(), oFolder.ParentList, oFolder.GetSPFolder().Item, oFolder.GetSPFolder().Name, oFolder.GetSPFolder().ServerRelativeUrl, (int)EnumEventType.UpdateMetadata, true, true, QueueSetName, EventSettings, Classification.InternalId);
+                        if (OkToQueueEvent(EventsToQueue, EventsToExclude, (int)SharePointEvents.ListItemEvent.Events.FolderUpdate))
+                            dlServer.AddEvent(parentMap, sServers, oFolder.ParentList.ParentWeb.GetSPWeb(), oFolder.ParentList, oFolder.GetSPFolder().Item, oFolder.GetSPFolder().Name, oFolder.GetSPFolder().ServerRelativeUrl, (int)SharePointEvents.ListItemEvent.Events.FolderUpdate, true, true, QueueSetName, EventSettings, Classification.InternalId);
                     }
 
                 } //end using dlServer
@@ -247,7 +247,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
                         catch
                         { }
                     }
-                    else if (OkToQueueEvent(EventsToQueue, EventsToExclude, (int)EnumEventType.ListItemContents) || OkToQueueEvent(EventsToQueue, EventsToExclude, (int)EnumEventType.Workflow))
+                    else if (OkToQueueEvent(EventsToQueue, EventsToExclude, (int)SharePointEvents.ListItemEvent.Events.ListItemAdd) || OkToQueueEvent(EventsToQueue, EventsToExclude, (int)SharePointEvents.ListItemEvent.Events.ListItemWorkflowInstanceAdd))
                     {
                         SPList oSPList = oFolder.ParentList.GetSPList();
 
@@ -396,7 +396,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
                 }
                 catch { }
 
-            if (OkToQueueEvent(EventsToQueue, EventsToExclude, (int)EnumEventType.ListItemContents))
+            if (OkToQueueEvent(EventsToQueue, EventsToExclude, (int)SharePointEvents.ListItemEvent.Events.ListItemAdd))
             {
 
                 if ((bRecurring || QueueItemVersions) && itemSPList.EnableVersioning)
@@ -417,7 +417,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
                     catch { }
                     // A delete is queued before the versions so the target item is rebuilt from
                     // its history rather than merged into an existing copy.
-                    dlServer.AddEvent(this, SpecificServer, Web, oList, item, sItemName, item.ID.ToString(), (int)EnumEventType.DeleteListItem, false, sChildEntities, itemId, string.Empty, false, ForceAdd, QueueSetName, EventSettings, ClassificationId);
+                    dlServer.AddEvent(this, SpecificServer, Web, oList, item, sItemName, item.ID.ToString(), (int)SharePointEvents.ListItemEvent.Events.ListItemDelete, false, sChildEntities, itemId, string.Empty, false, ForceAdd, QueueSetName, EventSettings, ClassificationId);
 
                     // SharePoint lists versions newest first, so walking the index downward queues
                     // them oldest to newest. The target then rebuilds history in order, and
@@ -434,13 +434,13 @@ namespace Lorvevex.Replicator.ReplicationMaps
                             // promote and workflow events, carry the ignore-conflicts flag as
                             // well.
                             EventSettings.AddIgnoreConflicts();
-                            dlServer.AddEvent(this, SpecificServer, Web, oList, item, oList.Title + " - " + sItemName + " - Version " + vers.VersionLabel, string.Empty, (int)EnumEventType.ListItemContents, true, vers.VersionLabel, false, ForceAdd, QueueSetName, EventSettings, ClassificationId);
+                            dlServer.AddEvent(this, SpecificServer, Web, oList, item, oList.Title + " - " + sItemName + " - Version " + vers.VersionLabel, string.Empty, (int)SharePointEvents.ListItemEvent.Events.ListItemAdd, true, vers.VersionLabel, false, ForceAdd, QueueSetName, EventSettings, ClassificationId);
                         }
                     }
 
 
                     // The promote is queued after every version so it acts on the newest copy.
-                    dlServer.AddEvent(this, SpecificServer, Web, oList, item, "", "", (int)EnumEventType.PromoteVersion, false, ForceAdd, QueueSetName, EventSettings, ClassificationId);
+                    dlServer.AddEvent(this, SpecificServer, Web, oList, item, "", "", (int)SharePointEvents.ListItemEvent.Events.ListItemQueueVersionsEvent, false, ForceAdd, QueueSetName, EventSettings, ClassificationId);
                 }
                 else
                 {
@@ -462,14 +462,14 @@ namespace Lorvevex.Replicator.ReplicationMaps
                             if (item.Versions[i].Level != SPFileLevel.Checkout)
                             {
                                 minorVersion = item.Versions[i];
-                                dlServer.AddEvent(this, SpecificServer, Web, oList, item, String.Format("{0} - {1} - Version {2}", oList.Title, sItemName, minorVersion.VersionLabel), string.Empty, (int)EnumEventType.ListItemContents, true, minorVersion.VersionLabel, true, ForceAdd, QueueSetName, EventSettings, ClassificationId);
+                                dlServer.AddEvent(this, SpecificServer, Web, oList, item, String.Format("{0} - {1} - Version {2}", oList.Title, sItemName, minorVersion.VersionLabel), string.Empty, (int)SharePointEvents.ListItemEvent.Events.ListItemAdd, true, minorVersion.VersionLabel, true, ForceAdd, QueueSetName, EventSettings, ClassificationId);
                                 break;
                             }
                         }
                     }
                     else
                     {
-                        dlServer.AddEvent(this, SpecificServer, Web, oList, item, oList.Title + " - " + sItemName, string.Empty, (int)EnumEventType.ListItemContents, false, ForceAdd, QueueSetName, EventSettings, ClassificationId);
+                        dlServer.AddEvent(this, SpecificServer, Web, oList, item, oList.Title + " - " + sItemName, string.Empty, (int)SharePointEvents.ListItemEvent.Events.ListItemAdd, false, ForceAdd, QueueSetName, EventSettings, ClassificationId);
                     }
                 }
 
@@ -478,7 +478,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
 
                 // Check-out events are queued only inside the contents branch, so excluding
                 // contents also drops them.
-                if (OkToQueueEvent(EventsToQueue, EventsToExclude, (int)EnumEventType.FetchListItemCheckOut))
+                if (OkToQueueEvent(EventsToQueue, EventsToExclude, (int)SharePointEvents.ListItemEvent.Events.ListItemCheckout))
                 {
                     if (itemSPList.BaseType == SPBaseType.DocumentLibrary)
                     {
@@ -486,7 +486,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
                         {
                             // Only long-term check-outs are carried over.
                             if (item.File.CheckOutStatus == SPFile.SPCheckOutStatus.LongTerm) //This is needed until we find a way to cehck to see if checkout is required for a doclib
-                                dlServer.AddEvent(this, SpecificServer, Web, oList, item, "", "", (int)EnumEventType.FetchListItemCheckOut, false, ForceAdd, QueueSetName, EventSettings, ClassificationId);
+                                dlServer.AddEvent(this, SpecificServer, Web, oList, item, "", "", (int)SharePointEvents.ListItemEvent.Events.ListItemCheckout, false, ForceAdd, QueueSetName, EventSettings, ClassificationId);
                         }
                     }
                 }
@@ -500,7 +500,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
             {
                 setId = LocalFamilyId;
             }
-            if (OkToQueueEvent(EventsToQueue, EventsToExclude, (int)EnumEventType.Workflow))
+            if (OkToQueueEvent(EventsToQueue, EventsToExclude, (int)SharePointEvents.ListItemEvent.Events.ListItemWorkflowInstanceAdd))
             {
 
                 foreach (SPWorkflow workflow in item.Workflows)
@@ -510,11 +510,11 @@ namespace Lorvevex.Replicator.ReplicationMaps
                     // "Completed" queued for removal.
                     if (!(workflow.IsCompleted))
                     {
-                        dlServer.AddEvent(setId, SequenceKey, SpecificServer, Guid.Empty, SiteID, Web.ID, workflow.ParentList.ID, (int)workflow.ParentList.BaseTemplate, item.ID, workflow.InstanceId, string.Empty, workflow.ParentList.ID, item.ID.ToString(), string.Empty, (int)EnumEventType.Workflow, string.Empty, false, false, ForceAdd, QueueSetName, string.Empty, EventSettings, ClassificationId, string.Empty);
+                        dlServer.AddEvent(setId, SequenceKey, SpecificServer, Guid.Empty, SiteID, Web.ID, workflow.ParentList.ID, (int)workflow.ParentList.BaseTemplate, item.ID, workflow.InstanceId, string.Empty, workflow.ParentList.ID, item.ID.ToString(), string.Empty, (int)SharePointEvents.ListItemEvent.Events.ListItemWorkflowInstanceAdd, string.Empty, false, false, ForceAdd, QueueSetName, string.Empty, EventSettings, ClassificationId, string.Empty);
 
                         if (workflow.InternalState == SPWorkflowState.Cancelled || workflow.InternalState == SPWorkflowState.Terminated)
                         {
-                            dlServer.AddEvent(setId, SequenceKey, SpecificServer, Guid.Empty, SiteID, Web.ID, workflow.ParentList.ID, (int)workflow.ParentList.BaseTemplate, item.ID, workflow.InstanceId, string.Empty, workflow.ParentList.ID, item.ID.ToString(), string.Empty, (int)EnumEventType.PushPendingWorkflow, string.Empty, false, false, ForceAdd, QueueSetName, string.Empty, EventSettings, ClassificationId, string.Empty);
+                            dlServer.AddEvent(setId, SequenceKey, SpecificServer, Guid.Empty, SiteID, Web.ID, workflow.ParentList.ID, (int)workflow.ParentList.BaseTemplate, item.ID, workflow.InstanceId, string.Empty, workflow.ParentList.ID, item.ID.ToString(), string.Empty, (int)SharePointEvents.ListItemEvent.Events.WorkflowInstanceCancel, string.Empty, false, false, ForceAdd, QueueSetName, string.Empty, EventSettings, ClassificationId, string.Empty);
                         }
                         else
                         {
@@ -522,7 +522,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
                             {
                                 if (task["Status"] != null && task["Status"].ToString().Equals("Completed") == true)
                                 {
-                                    dlServer.AddEvent(setId, SequenceKey, SpecificServer, Guid.Empty, SiteID, Web.ID, task.ParentList.ID, (int)task.ParentList.BaseTemplate, task.ID, task.UniqueId, string.Empty, task.ParentList.ID, task.ID.ToString(), string.Empty, (int)EnumEventType.RemoveWorkflowTask, string.Empty, false, false, ForceAdd, QueueSetName, string.Empty, EventSettings, ClassificationId, string.Empty);
+                                    dlServer.AddEvent(setId, SequenceKey, SpecificServer, Guid.Empty, SiteID, Web.ID, task.ParentList.ID, (int)task.ParentList.BaseTemplate, task.ID, task.UniqueId, string.Empty, task.ParentList.ID, task.ID.ToString(), string.Empty, (int)SharePointEvents.ListItemEvent.Events.ListItemUpdate, string.Empty, false, false, ForceAdd, QueueSetName, string.Empty, EventSettings, ClassificationId, string.Empty);
                                 }
                             }
                         }

@@ -492,15 +492,15 @@ namespace Lorvevex.Replicator.ReplicationMaps
                 if (ForceAdd)
                     replicationMap = this.ReplicationMap;
 
-                // Discussion-board threads are folders, so they are queued as AddFile rather than
-                // MkDir.
+                // Discussion-board threads are folders, so they are queued as ListItemAdd rather than
+                // FolderAdd.
                 if (list.GetSPList().BaseTemplate == SPListTemplateType.DiscussionBoard)
                 {
-                    dlServer.AddEvent(replicationMap, specificServerlist, Web, list, Folder.Item, Folder.Name, Folder.ServerRelativeUrl, (int)ReplicationEventTypes.AddFile, true, ForceAdd, QueueSetName, EventSettings, ClassificationId);
+                    dlServer.AddEvent(replicationMap, specificServerlist, Web, list, Folder.Item, Folder.Name, Folder.ServerRelativeUrl, (int)SharePointEvents.ListItemEvent.Events.ListItemAdd, true, ForceAdd, QueueSetName, EventSettings, ClassificationId);
                 }
                 else
                 {
-                    dlServer.AddEvent(replicationMap, specificServerlist, Web, list, Folder.Item, Folder.Name, Folder.ServerRelativeUrl, (int)ReplicationEventTypes.MkDir, true, ForceAdd, QueueSetName, EventSettings, ClassificationId);
+                    dlServer.AddEvent(replicationMap, specificServerlist, Web, list, Folder.Item, Folder.Name, Folder.ServerRelativeUrl, (int)SharePointEvents.ListItemEvent.Events.FolderAdd, true, ForceAdd, QueueSetName, EventSettings, ClassificationId);
                 }
             }
 		}
@@ -588,11 +588,11 @@ namespace Lorvevex.Replicator.ReplicationMaps
                     replicationMap = this.ReplicationMap;
                 if (this.List.GetSPList().BaseTemplate == SPListTemplateType.DiscussionBoard)
                 {
-                    dlServer.AddEvent(replicationMap, specificServer, Web, this.List, folder.Item, folder.Name, folder.ServerRelativeUrl, (int)ReplicationEventTypes.AddFile, true, ForceAdd, QueueSetName, EventSettings, ClassificationId);
+                    dlServer.AddEvent(replicationMap, specificServer, Web, this.List, folder.Item, folder.Name, folder.ServerRelativeUrl, (int)SharePointEvents.ListItemEvent.Events.ListItemAdd, true, ForceAdd, QueueSetName, EventSettings, ClassificationId);
 				}
 				else
 				{
-                    dlServer.AddEvent(replicationMap, specificServer, Web, this.List, folder.Item, folder.Name, folder.ServerRelativeUrl, (int)ReplicationEventTypes.MkDir, true, ForceAdd, QueueSetName, EventSettings, ClassificationId);
+                    dlServer.AddEvent(replicationMap, specificServer, Web, this.List, folder.Item, folder.Name, folder.ServerRelativeUrl, (int)SharePointEvents.ListItemEvent.Events.FolderAdd, true, ForceAdd, QueueSetName, EventSettings, ClassificationId);
 				}
 			}
 
@@ -796,13 +796,13 @@ namespace Lorvevex.Replicator.ReplicationMaps
                     // ClearList is queued first, so the destination list is cleared before any
                     // settings, folders or items arrive.
                     if (ClearList)
-						dlServer.AddEvent(replicationMap, strSpecificServerList, Web, this.List, (int)ReplicationEventTypes.ClearList, ForceAdd,QueueSetName, EventSettings, ClassificationId);
+						dlServer.AddEvent(replicationMap, strSpecificServerList, Web, this.List, (int)SharePointEvents.ListEvent.Events.ListClear, ForceAdd,QueueSetName, EventSettings, ClassificationId);
 
-                    if (this.ReplicationMap.OkToQueueEvent(EventsToQueue, EventsToExclude, (int)ReplicationEventTypes.SetList))
+                    if (this.ReplicationMap.OkToQueueEvent(EventsToQueue, EventsToExclude, (int)Brabefen.Replicator.SharePointEvents.WorkflowAssociationEvent.Events.WorkflowAssociationAdd))
                     {
                         foreach (SPWorkflowAssociation assoc in spList.WorkflowAssociations)
                         {
-                            this.ReplicationMap.PublishServer.AddEvent(null, replicationMap, Servers, Web.Site, Web.Entity, this.List, -1, assoc.Id, string.Empty, this.List.EntityId, assoc.Name, string.Empty, EventGroupIds.ListEvents, (int)ReplicationEventTypes.SetList, assoc.Name, false, ForceAdd, QueueSetName, EventSettings, ClassificationId, null);
+                            this.ReplicationMap.PublishServer.AddEvent(null, replicationMap, Servers, Web.Site, Web.Entity, this.List, -1, assoc.Id, string.Empty, this.List.EntityId, assoc.Name, string.Empty, EventGroupIds.ListEvents, (int)Brabefen.Replicator.SharePointEvents.WorkflowAssociationEvent.Events.WorkflowAssociationAdd, assoc.Name, false, ForceAdd, QueueSetName, EventSettings, ClassificationId, null);
                         }
                         // now loop through the content types list on this list. If this content type has teh workflow association, replicate.
                         foreach (SPContentType ct in spList.ContentTypes)
@@ -812,14 +812,14 @@ namespace Lorvevex.Replicator.ReplicationMaps
                                 // Content-type workflow associations are queued with no list
                                 // entity and the web ID. The content type ID is appended after a
                                 // comma.
-                                this.ReplicationMap.PublishServer.AddEvent(null, replicationMap, Servers, Web.Site, Web.Entity, null, -1, assoc.Id, string.Empty, Web.SPWeb.ID, assoc.Name, "," + ct.Id, EventGroupIds.ListEvents, (int)ReplicationEventTypes.SetList, assoc.Name, false, ForceAdd, QueueSetName, EventSettings, ClassificationId, null);
+                                this.ReplicationMap.PublishServer.AddEvent(null, replicationMap, Servers, Web.Site, Web.Entity, null, -1, assoc.Id, string.Empty, Web.SPWeb.ID, assoc.Name, "," + ct.Id, EventGroupIds.ListEvents, (int)Brabefen.Replicator.SharePointEvents.WorkflowAssociationEvent.Events.WorkflowAssociationAdd, assoc.Name, false, ForceAdd, QueueSetName, EventSettings, ClassificationId, null);
                             }
 
                         }
                     }
                     // The folder pass runs only for a whole-list replication (ListItemID < 0), and
                     // any failure in it is swallowed.
-                    if (ListItemID < 0 && this.ReplicationMap.OkToQueueEvent(EventsToQueue, EventsToExclude, (int)ReplicationEventTypes.MkDir))
+                    if (ListItemID < 0 && this.ReplicationMap.OkToQueueEvent(EventsToQueue, EventsToExclude, (int)SharePointEvents.ListItemEvent.Events.FolderAdd))
 					{
 						try	
 						{
@@ -842,7 +842,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
 							{
 								if (item.Folder != null)
 								{
-                                    if (this.ReplicationMap.OkToQueueEvent(EventsToQueue, EventsToExclude, (int)ReplicationEventTypes.MkDir))
+                                    if (this.ReplicationMap.OkToQueueEvent(EventsToQueue, EventsToExclude, (int)SharePointEvents.ListItemEvent.Events.FolderAdd))
 									{
                                         this.replicateFolder(dlServer, Servers, Web, item.Folder, QueueSetName, EventsToQueue, EventsToExclude, EventSettings, ClassificationId, ForceAdd);
 									}
@@ -867,7 +867,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
                         {
                             // Views are queued only when the licence enables item-level
                             // permissions, and only to servers that capture events.
-                            if (this.ReplicationMap.OkToQueueEvent(EventsToQueue, EventsToExclude, (int)ReplicationEventTypes.spSetView) && this.Replicator.License.IsEnabledFeature(LicenseFeatureType.SharepointLookAndFeelSupport))
+                            if (this.ReplicationMap.OkToQueueEvent(EventsToQueue, EventsToExclude, (int)SharePointEvents.ViewEvent.Events.ViewAdd) && this.Replicator.License.IsEnabledFeature(LicenseFeatureType.SharepointLookAndFeelSupport))
                             {
                                 ppViews views = new ppViews(this.List);
                                 views.SetContext(this.ReplicationMap.PublishServer as SPPublishServer, this.List, this.ReplicationMap);
@@ -881,11 +881,11 @@ namespace Lorvevex.Replicator.ReplicationMaps
                                         srvrSpecified.Add(s);
                                 }
 
-                                views.AddEvent(this.ReplicationMap.PublishServer as SPPublishServer, replicationMap, srvrSpecified, EventGroupIds.ListEvents, (int)ReplicationEventTypes.spSetView, false, ForceAdd, QueueSetName, EventSettings, ClassificationId);
+                                views.AddEvent(this.ReplicationMap.PublishServer as SPPublishServer, replicationMap, srvrSpecified, EventGroupIds.ListEvents, (int)SharePointEvents.ViewEvent.Events.ViewAdd, false, ForceAdd, QueueSetName, EventSettings, ClassificationId);
                             }
                         }
                         catch { }
-                        if (this.ReplicationMap.OkToQueueEvent(EventsToQueue, EventsToExclude, (int)ReplicationEventTypes.AddFile) || this.ReplicationMap.OkToQueueEvent(EventsToQueue, EventsToExclude, (int)ReplicationEventTypes.spSetInstance))
+                        if (this.ReplicationMap.OkToQueueEvent(EventsToQueue, EventsToExclude, (int)SharePointEvents.ListItemEvent.Events.ListItemAdd) || this.ReplicationMap.OkToQueueEvent(EventsToQueue, EventsToExclude, (int)SharePointEvents.ListItemEvent.Events.ListItemWorkflowInstanceAdd))
 						{
 							// Find if the spFolder to be Queued has been set
                             SPQuery query = new SPQuery()
@@ -1070,7 +1070,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
             ReplicationMap repMap = null;
             if (ForceAdd)
                 repMap = this.ReplicationMap;
-			if (this.ReplicationMap.OkToQueueEvent(EventsToQueue, EventsToExclude, (int)ReplicationEventTypes.AddFile))
+			if (this.ReplicationMap.OkToQueueEvent(EventsToQueue, EventsToExclude, (int)SharePointEvents.ListItemEvent.Events.ListItemAdd))
 			{
 				if ((isDocument || QueueItemVersions) && spList.EnableVersioning)
 				{
@@ -1094,7 +1094,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
                         // ignore since lists without version do not have a ParentListItemID column
 					}
                     
-                    dlServer.AddEvent(repMap, SpecificServer, Web, this.List, item, itemTitle, item.ID.ToString(), (int)ReplicationEventTypes.spSetListItem, false, listIDStr, parentItemID, string.Empty, false, ForceAdd, QueueSetName, EventSettings, ClassificationId);
+                    dlServer.AddEvent(repMap, SpecificServer, Web, this.List, item, itemTitle, item.ID.ToString(), (int)SharePointEvents.ListItemEvent.Events.ListItemDelete, false, listIDStr, parentItemID, string.Empty, false, ForceAdd, QueueSetName, EventSettings, ClassificationId);
 					// Update need to occur ?
 					for (int i = item.Versions.Count - 1; i > -1; i--)
 					{
@@ -1102,17 +1102,17 @@ namespace Lorvevex.Replicator.ReplicationMaps
 						if (ltVersion.Level != SPFileLevel.Checkout)
 						{
                             // If EventSettings is null, a new one is created here. It is used for
-                            // the version events and the CleanVersions event that follow.
+                            // the version events and the ListItemQueueVersionsEvent event that follow.
                             if (EventSettings == null)
                                 EventSettings = new EventSettings();
                             // This changes the caller's EventSettings object, so the
-                            // ignore-conflicts flag also applies to the CleanVersions event and to
+                            // ignore-conflicts flag also applies to the ListItemQueueVersionsEvent event and to
                             // later items that share the same settings.
                             EventSettings.AddIgnoreConflicts();
-                            dlServer.AddEvent(repMap, SpecificServer, Web, this.List, item, this.List.Title + " - " + itemTitle + " - Version " + ltVersion.VersionLabel, string.Empty, (int)ReplicationEventTypes.AddFile, true, ltVersion.VersionLabel, false, ForceAdd, QueueSetName, EventSettings, ClassificationId);
+                            dlServer.AddEvent(repMap, SpecificServer, Web, this.List, item, this.List.Title + " - " + itemTitle + " - Version " + ltVersion.VersionLabel, string.Empty, (int)SharePointEvents.ListItemEvent.Events.ListItemAdd, true, ltVersion.VersionLabel, false, ForceAdd, QueueSetName, EventSettings, ClassificationId);
 						}
 					}
-					dlServer.AddEvent(repMap, SpecificServer, Web, this.List, item, "", "", (int)ReplicationEventTypes.CleanVersions, false, ForceAdd, QueueSetName, EventSettings, ClassificationId);
+					dlServer.AddEvent(repMap, SpecificServer, Web, this.List, item, "", "", (int)SharePointEvents.ListItemEvent.Events.ListItemQueueVersionsEvent, false, ForceAdd, QueueSetName, EventSettings, ClassificationId);
 				}
 				else
 				{
@@ -1133,7 +1133,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
 							if (item.Versions[i].Level != SPFileLevel.Checkout)
 							{
 								iVersion = item.Versions[i];
-                                dlServer.AddEvent(repMap, SpecificServer, Web, this.List, item, string.Format("{0} - {1} - Version {2}", this.List.Title, itemTitle, iVersion.VersionLabel), string.Empty, (int)ReplicationEventTypes.AddFile, true, iVersion.VersionLabel, true, ForceAdd, QueueSetName, EventSettings, ClassificationId);
+                                dlServer.AddEvent(repMap, SpecificServer, Web, this.List, item, string.Format("{0} - {1} - Version {2}", this.List.Title, itemTitle, iVersion.VersionLabel), string.Empty, (int)SharePointEvents.ListItemEvent.Events.ListItemAdd, true, iVersion.VersionLabel, true, ForceAdd, QueueSetName, EventSettings, ClassificationId);
 								break;
 							}
 						}
@@ -1165,14 +1165,14 @@ namespace Lorvevex.Replicator.ReplicationMaps
 
                             extListItemID ++;
                         }
-                        dlServer.AddEvent(repMap, SpecificServer, Web, this.List, item, this.List.Title + " - " + itemTitle, listItemID, (int)ReplicationEventTypes.AddFile, isExternalData, ForceAdd, QueueSetName, EventSettings, ClassificationId);
+                        dlServer.AddEvent(repMap, SpecificServer, Web, this.List, item, this.List.Title + " - " + itemTitle, listItemID, (int)SharePointEvents.ListItemEvent.Events.ListItemAdd, isExternalData, ForceAdd, QueueSetName, EventSettings, ClassificationId);
                     }
 				}
 				// A check-out event is queued only for document library files checked out offline,
-				// and only when AddFile is also allowed.
-				if (this.ReplicationMap.OkToQueueEvent(EventsToQueue, EventsToExclude, (int)ReplicationEventTypes.CheckOut) && spList.BaseType == SPBaseType.DocumentLibrary && item.File != null && item.File.CheckOutStatus == SPFile.SPCheckOutStatus.Offline)
+				// and only when ListItemAdd is also allowed.
+				if (this.ReplicationMap.OkToQueueEvent(EventsToQueue, EventsToExclude, (int)SharePointEvents.ListItemEvent.Events.ListItemCheckout) && spList.BaseType == SPBaseType.DocumentLibrary && item.File != null && item.File.CheckOutStatus == SPFile.SPCheckOutStatus.Offline)
 				{
-                    dlServer.AddEvent(repMap, SpecificServer, Web, this.List, item, "", "", (int)ReplicationEventTypes.CheckOut, false, ForceAdd, QueueSetName, EventSettings, ClassificationId);
+                    dlServer.AddEvent(repMap, SpecificServer, Web, this.List, item, "", "", (int)SharePointEvents.ListItemEvent.Events.ListItemCheckout, false, ForceAdd, QueueSetName, EventSettings, ClassificationId);
 				}
 			}
             // The local family ID is passed only when ForceAdd is set; otherwise Guid.Empty is
@@ -1180,18 +1180,18 @@ namespace Lorvevex.Replicator.ReplicationMaps
             Guid localFamilyId = Guid.Empty;
             if (ForceAdd)
                 localFamilyId = this.ReplicationMap.LocalFamilyId;
-			if (this.ReplicationMap.OkToQueueEvent(EventsToQueue, EventsToExclude, (int)ReplicationEventTypes.spSetInstance))
+			if (this.ReplicationMap.OkToQueueEvent(EventsToQueue, EventsToExclude, (int)SharePointEvents.ListItemEvent.Events.ListItemWorkflowInstanceAdd))
 			{
 				foreach (SPWorkflow wflow in item.Workflows)
 				{
 					if (!wflow.IsCompleted)
 					{
-                        dlServer.AddEvent(localFamilyId, SequenceKey, SpecificServer, Guid.Empty, this.ReplicationMap.SiteID, Web.ID, wflow.ParentList.ID, (int)wflow.ParentList.BaseTemplate, item.ID, wflow.InstanceId, "", wflow.ParentList.ID, item.ID.ToString(), "", (int)ReplicationEventTypes.spSetInstance, "", false, false, ForceAdd, QueueSetName, string.Empty, EventSettings, ClassificationId, string.Empty);
-						// A cancelled or terminated workflow gets an extra CommBinMessage event
+                        dlServer.AddEvent(localFamilyId, SequenceKey, SpecificServer, Guid.Empty, this.ReplicationMap.SiteID, Web.ID, wflow.ParentList.ID, (int)wflow.ParentList.BaseTemplate, item.ID, wflow.InstanceId, "", wflow.ParentList.ID, item.ID.ToString(), "", (int)SharePointEvents.ListItemEvent.Events.ListItemWorkflowInstanceAdd, "", false, false, ForceAdd, QueueSetName, string.Empty, EventSettings, ClassificationId, string.Empty);
+						// A cancelled or terminated workflow gets an extra WorkflowInstanceCancel event
 						// after its instance event, and its tasks are not queued.
 						if (wflow.InternalState == SPWorkflowState.Cancelled || wflow.InternalState == SPWorkflowState.Terminated)
 						{
-                            dlServer.AddEvent(localFamilyId, SequenceKey, SpecificServer, Guid.Empty, this.ReplicationMap.SiteID, Web.ID, wflow.ParentList.ID, (int)wflow.ParentList.BaseTemplate, item.ID, wflow.InstanceId, "", wflow.ParentList.ID, item.ID.ToString(), "", (int)ReplicationEventTypes.CommBinMessage, "", false, false, ForceAdd, QueueSetName, string.Empty, EventSettings, ClassificationId, string.Empty);
+                            dlServer.AddEvent(localFamilyId, SequenceKey, SpecificServer, Guid.Empty, this.ReplicationMap.SiteID, Web.ID, wflow.ParentList.ID, (int)wflow.ParentList.BaseTemplate, item.ID, wflow.InstanceId, "", wflow.ParentList.ID, item.ID.ToString(), "", (int)SharePointEvents.ListItemEvent.Events.WorkflowInstanceCancel, "", false, false, ForceAdd, QueueSetName, string.Empty, EventSettings, ClassificationId, string.Empty);
 						}
 						else
 						{
@@ -1201,7 +1201,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
 								// comparison is ordinal and case-sensitive.
 								if (task["Status"] != null && task["Status"].ToString().Equals("Completed"))
 								{
-                                    dlServer.AddEvent(localFamilyId, SequenceKey, SpecificServer, Guid.Empty, this.ReplicationMap.SiteID, Web.ID, task.ParentList.ID, (int)task.ParentList.BaseTemplate, task.ID, task.UniqueId, "", task.ParentList.ID, task.ID.ToString(), "", (int)ReplicationEventTypes.spSetTask, "", false, false, ForceAdd, QueueSetName, string.Empty, EventSettings, ClassificationId, string.Empty);
+                                    dlServer.AddEvent(localFamilyId, SequenceKey, SpecificServer, Guid.Empty, this.ReplicationMap.SiteID, Web.ID, task.ParentList.ID, (int)task.ParentList.BaseTemplate, task.ID, task.UniqueId, "", task.ParentList.ID, task.ID.ToString(), "", (int)SharePointEvents.ListItemEvent.Events.ListItemUpdate, "", false, false, ForceAdd, QueueSetName, string.Empty, EventSettings, ClassificationId, string.Empty);
 								}
 							}
 						}

@@ -670,7 +670,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
                 // list while those columns are added, and is released by lock id.
                 Guid lockId = Guid.NewGuid();
 
-                ReplicationMap.PublishServer.AddItemLock(Guid.Empty, lockId, (int)ReplicationEventType.Unknown, ReplicationMap.SiteID, ReplicationMap.WebID, List.Title, true, false);
+                ReplicationMap.PublishServer.AddItemLock(Guid.Empty, lockId, (int)SharePointEvents.ListItemEvent.Events.Invalid, ReplicationMap.SiteID, ReplicationMap.WebID, List.Title, true, false);
 
                 List.AddReplicatorListColumns(-1, List.ParentWeb, null, false);
 
@@ -1366,7 +1366,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
                                 {
                                     // Only queue if the list is visible...
                                     if (spList.Hidden == false)
-                                        ((WebReplicationMap)ReplicationMap).AddEvent(List, ServerID.ToString(), (int)ReplicationEventType.ListAddUpdateSchema, true, QueueSetName, listEvents, ReplicationMap.PublishServer.Classifications.DefaultClassification.InternalId);
+                                        ((WebReplicationMap)ReplicationMap).AddEvent(List, ServerID.ToString(), (int)SharePointEvents.ListEvent.Events.ListAdd, true, QueueSetName, listEvents, ReplicationMap.PublishServer.Classifications.DefaultClassification.InternalId);
 
                                     queued = true;
                                 }
@@ -1374,11 +1374,11 @@ namespace Lorvevex.Replicator.ReplicationMaps
                                 int eventType = -1;
                                 if (item.Folder == null)
                                 {
-                                    eventType = (int)ReplicationEventType.ItemAddUpdateSchema;
+                                    eventType = (int)SharePointEvents.ListItemEvent.Events.ListItemAdd;
                                 }
                                 else
                                 {
-                                    eventType = (int)ReplicationEventType.FolderAddUpdateSchema;
+                                    eventType = (int)SharePointEvents.ListItemEvent.Events.FolderAdd;
                                 }
 
                                 bool hasCustomSettings = false;
@@ -1417,7 +1417,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
                     // We queue the list definition, even if there are no items that need to be replicated...
                     if ((QueueMissingItems && !spList.Hidden))
                     {
-                        ((WebReplicationMap)ReplicationMap).AddEvent(List, ServerID.ToString(), (int)ReplicationEventType.ListAddUpdateSchema, true, QueueSetName, null, ReplicationMap.PublishServer.Classifications.DefaultClassification.InternalId);
+                        ((WebReplicationMap)ReplicationMap).AddEvent(List, ServerID.ToString(), (int)SharePointEvents.ListEvent.Events.ListAdd, true, QueueSetName, null, ReplicationMap.PublishServer.Classifications.DefaultClassification.InternalId);
                     }
                 }
 
@@ -1532,11 +1532,11 @@ namespace Lorvevex.Replicator.ReplicationMaps
 
                             if (row.Type == (int)ListItemType.Item)
                             {
-                                eventType = (int)ReplicationEventType.ItemDelete;
+                                eventType = (int)SharePointEvents.ListItemEvent.Events.ListItemDelete;
                             }
                             else
                             {
-                                eventType = (int)ReplicationEventType.FolderDelete;
+                                eventType = (int)SharePointEvents.ListItemEvent.Events.FolderDelete;
                             }
                             int remoteID = -1;
                             try { remoteID = row.RemoteID; }

@@ -15,7 +15,7 @@ namespace Brabefen.Replicator.XmlSerialization.XmlMinimal
         #region loadXML
         public object loadXML(XmlElement Element, bool LoadContents, IEntityFactory EntityFactory)
         {
-            IPermissionEntity permission = new PermissionEntity();
+            IPermissionEntity permission = new Brabefen.Replicator.Entities.ReplicatorPermissionEntity();
 
             IEntityXmlSerilizationSurrogate surrogate;
             // The member must be the first child node, and any name other than "UserEntity" is

@@ -347,7 +347,7 @@ namespace Brabefen.Replicator.XmlSerialization.XmlMinimal
                     {
                         // Permissions are loaded through the entity's own LoadXML, not through
                         // PermissionEntityXmlMinimalSurrogate, which is what saveToXml uses.
-                        IPermissionEntity permissionEntity = new PermissionEntity();
+                        IPermissionEntity permissionEntity = new ReplicatorPermissionEntity();
                         ((IEntity)permissionEntity).LoadXML(xmlElement2, LoadContents, EntityFactory);
                         permissionEntities.Add(permissionEntity);
                     }
