@@ -916,7 +916,7 @@ namespace Lorvevex.Replicator.CentralAdmin
 			this.radCaptureEventsOn.Checked = this.RepServer.CaptureEvents;
 			this.radCaptureEventsOff.Checked = !this.RepServer.CaptureEvents;
 
-			if( !this.Replicator.License.IsEnabledFeature(LicenseFeatureType.MODULE_EVENT_CAPTURE_AND_REPLAY))
+			if( !this.Replicator.License.IsEnabledFeature(LicenseFeatureType.AllowReplicationOfCapturedEvents))
 			{
 				this.radCaptureEventsOn.Enabled = false;
 				this.radCaptureEventsOff.Enabled = false;

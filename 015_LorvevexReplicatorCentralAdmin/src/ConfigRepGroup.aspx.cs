@@ -212,7 +212,7 @@ namespace Lorvevex.Replicator.CentralAdmin
             try
             {
                 // If the licence check throws, custom binding is treated as not licensed.
-                adaptiveReplication = ((Lorvevex.Common.LorvevexLicense)this.Replicator.License).IsEnabledFeature(LicenseFeatureType.AllowCustomBinding);
+                adaptiveReplication = ((Lorvevex.Common.LorvevexLicense)this.Replicator.License).IsEnabledFeature(LicenseFeatureType.AllowCustomSiteBinding);
             }
             catch { }
 
@@ -510,7 +510,7 @@ namespace Lorvevex.Replicator.CentralAdmin
                 bool adaptiveReplication = false;
                 try
                 {
-                    adaptiveReplication = ((Lorvevex.Common.LorvevexLicense)this.Replicator.License).IsEnabledFeature(LicenseFeatureType.AllowCustomBinding);
+                    adaptiveReplication = ((Lorvevex.Common.LorvevexLicense)this.Replicator.License).IsEnabledFeature(LicenseFeatureType.AllowCustomSiteBinding);
                 }
                 catch { }
 

@@ -438,8 +438,8 @@ namespace Lorvevex.Replicator.CentralAdmin
                         // Without the SearchRecommendation licence feature, events that require
                         // hooks are left out.
                         bool addEvent = (mandatoryEvent ^ userSelectableEvent) && e2.Visible && e2.Licensed
-                                    && (((LorvevexLicense)this.Replicator.License).IsEnabledFeature(LicenseFeatureType.SearchRecommendation) ||
-                                        (!((LorvevexLicense)this.Replicator.License).IsEnabledFeature(LicenseFeatureType.SearchRecommendation) && !e2.RequiresHooks));
+                                    && (((LorvevexLicense)this.Replicator.License).IsEnabledFeature(LicenseFeatureType.AllowDatabaseHooksMode) ||
+                                        (!((LorvevexLicense)this.Replicator.License).IsEnabledFeature(LicenseFeatureType.AllowDatabaseHooksMode) && !e2.RequiresHooks));
 
                         if (e2.EventGroupID == EventGroup.EventGroupID && addEvent)
 						{

@@ -173,7 +173,7 @@ namespace Lorvevex.Replicator.CentralAdmin
 
             // The cloud-connection button needs the feature flag, an enterprise licence, a
             // platform major version of 15 or later, and an enabled publish server.
-            btnAddTornenorConnection.Visible = ((LorvevexLicense)base.Replicator.License).IsEnabledFeature(LicenseFeatureType.Tornenor_Connection) && ((LorvevexLicense)base.Replicator.License).EnterpriseLicense &&
+            btnAddTornenorConnection.Visible = ((LorvevexLicense)base.Replicator.License).IsEnabledFeature(LicenseFeatureType.AllowO365Connection) && ((LorvevexLicense)base.Replicator.License).EnterpriseLicense &&
                 (int)Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion >= 15 &&
                 this.PublishServer != null && ((PublishServer)this.PublishServer).Enabled;
         }
@@ -218,7 +218,7 @@ namespace Lorvevex.Replicator.CentralAdmin
         {
             // Without the Multiple_Servers feature, at most two connections are allowed: with a
             // count of 2 or more, adding is refused.
-            if (!((LorvevexLicense)Replicator.License).IsEnabledFeature(LicenseFeatureType.Multiple_Servers) && ((PublishServer)this.PublishServer).Servers.Count >= 2)
+            if (!((LorvevexLicense)Replicator.License).IsEnabledFeature(LicenseFeatureType.UnrestrictedConnectionsPerWebApplication) && ((PublishServer)this.PublishServer).Servers.Count >= 2)
                 generateAlert(ResourceText.GetString("MAX_SERVER_LIMIT_REACHED"));
             else
                 SPUtility.Redirect("/_admin/Lorvevex/Replicator/ConfigConnection.aspx", SPRedirectFlags.UseSource, Context);
@@ -228,7 +228,7 @@ namespace Lorvevex.Replicator.CentralAdmin
         {
             // This applies the same two-connection limit as a standard connection, counted across
             // all servers.
-            if (!((LorvevexLicense)Replicator.License).IsEnabledFeature(LicenseFeatureType.Multiple_Servers) && ((PublishServer)this.PublishServer).Servers.Count >= 2)
+            if (!((LorvevexLicense)Replicator.License).IsEnabledFeature(LicenseFeatureType.UnrestrictedConnectionsPerWebApplication) && ((PublishServer)this.PublishServer).Servers.Count >= 2)
                 generateAlert(ResourceText.GetString("MAX_SERVER_LIMIT_REACHED"));
             else
                 SPUtility.Redirect("/_admin/Lorvevex/Replicator/ConfigTornenorConnection.aspx", SPRedirectFlags.UseSource, Context);

@@ -185,7 +185,7 @@ namespace Lorvevex.Replicator.CentralAdmin
             gvReplicationGroups.Columns[4].HeaderText = ResourceText.GetString("MNGGRP_CUST_BIND_COL");
             gvReplicationGroups.Columns[4].SortExpression = SortExpressions.AllowCustomBinding.ToString();
             // The custom binding column is hidden unless the licence enables that feature.
-            if (!Replicator.License.IsEnabledFeature(Lorvevex.Common.LicenseFeatureType.CustomBindings))
+            if (!Replicator.License.IsEnabledFeature(Lorvevex.Common.LicenseFeatureType.AllowCustomSiteBinding))
             {
                 gvReplicationGroups.Columns[4].Visible = false;
             }

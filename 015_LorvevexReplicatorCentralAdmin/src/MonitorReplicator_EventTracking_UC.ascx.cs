@@ -182,7 +182,7 @@ namespace Lorvevex.Replicator.CentralAdmin {
                 }
             }
 
-            if (((LorvevexLicense)base.Replicator.License).IsEnabledFeature(LicenseFeatureType.TornenorConnector) && ((LorvevexLicense)base.Replicator.License).EnterpriseLicense)
+            if (((LorvevexLicense)base.Replicator.License).IsEnabledFeature(LicenseFeatureType.AllowO365Connection) && ((LorvevexLicense)base.Replicator.License).EnterpriseLicense)
             {
                 try
                 {

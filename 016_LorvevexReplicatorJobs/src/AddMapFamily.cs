@@ -176,9 +176,9 @@ namespace Lorvevex.Replicator.Jobs
                 IEntity target = null;
                 IReplicationMapFamily fam = null;
                 ReplicationMap.ReplicationMapType xMapType = (ReplicationMap.ReplicationMapType)Enum.Parse(typeof(ReplicationMap.ReplicationMapType), Type, true);
-                // Without the ReplicationHooks license feature, only ContentFolder families are
+                // Without the database hooks license feature, only ContentFolder families are
                 // allowed.
-                if (!((Common.LorvevexLicense)Replicator.License).IsEnabledFeature(Common.LicenseFeatureType.ReplicationHooks) && xMapType != ReplicationMap.ReplicationMapType.ContentFolder)
+                if (!((Common.LorvevexLicense)Replicator.License).IsEnabledFeature(Common.LicenseFeatureType.AllowDatabaseHooksMode) && xMapType != ReplicationMap.ReplicationMapType.ContentFolder)
                 {
                     throw new ReplicatorException(ResourceText.GetString("ERR_MAP_FAMILY_TYPE_NOT_SUPPORTED_NO_HOOKS"));
                 }

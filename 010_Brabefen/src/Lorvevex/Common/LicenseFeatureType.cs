@@ -37,6 +37,22 @@ namespace Lorvevex.Common
         AllowDatabaseHooksMode,
         AllowO365Connection,
         SoftlockFeature,
-        EncryptionOption
+        EncryptionOption,
+        // Features the admin pages and commands check that no licence record lists: with no
+        // entry in the licence's feature table, IsEnabledFeature refuses them.
+        Adaptive,
+        AdvancedReplicationGroups,
+        CommandLine,
+        DestinationRelativeUrl,
+        FAR,
+        FiltersAndFarmSettingsBulkUpload,
+        MODULE_REPLICATOR_POLL,
+        MODULE_REPLICATOR_REPLICATE_BITS,
+        Parallel,
+        ReplicationGroups,
+        Rule_Actions_and_Conditions,
+        SPSiteMigration,
+        UdaListMonitoring,
+        UnderMigration
     }
 }

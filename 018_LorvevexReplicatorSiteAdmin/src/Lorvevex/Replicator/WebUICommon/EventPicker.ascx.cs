@@ -415,8 +415,8 @@ namespace Lorvevex.Replicator.WebUICommon
 
                         // be sure to include the events that requires hooks when SC2010 premium features are enabled
                         bool forLic = ReplicatorEvent.Visible && ReplicatorEvent.Licensed && (this.Replicator.License.IsEnabledFeature(
-                            Lorvevex.Common.LicenseFeatureType.SC2010PremiumFeatures) || (!(this.Replicator.License.IsEnabledFeature(
-                            Lorvevex.Common.LicenseFeatureType.SC2010PremiumFeatures)) && !(ReplicatorEvent.RequiresHooks)));
+                            Lorvevex.Common.LicenseFeatureType.AllowDatabaseHooksMode) || (!(this.Replicator.License.IsEnabledFeature(
+                            Lorvevex.Common.LicenseFeatureType.AllowDatabaseHooksMode)) && !(ReplicatorEvent.RequiresHooks)));
 
                         if ((ReplicatorEvent.EventGroupID == EventGroup.EventGroupID &&
                             validForContext &&
