@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Brabefen.Entities;
+using Brabefen.Replicator.Interfaces;
 using Lorvevex.Replicator.Data;
 using Lorvevex.Replicator.PerformanceCounters;
 using Lorvevex.Replicator.SharePointEvents;
@@ -66,6 +67,45 @@ namespace Lorvevex.Replicator
                 total += counter.TotalTransferredSizeProcessedInbound + counter.TotalTransferredSizeProcessedOutbound;
             }
             return total;
+        }
+
+        /// <summary>
+        /// Measures, in megabytes, the package files of the inbound (import) and outbound (export)
+        /// queue items and the files of the cache folder, and stores them with the time of
+        /// measuring. Between two measurements at least the service's directory size update
+        /// interval passes.
+        /// </summary>
+        public void UpdateDirectorySizes()
+        {
+            if (this.LastDirectorySizeRefreshTime.AddMilliseconds(this.Replicator.Settings.ServiceSettings.DirectorySizeUpdateInterval) > DateTime.Now)
+                return;
+
+            long importBytes = 0, exportBytes = 0, cacheBytes = 0;
+            foreach (ReplicationQueueItem item in this.ReplicationQueue)
+            {
+                FileInfo packageFile = new FileInfo(this.PackageDataPath + item.FileNameFull);
+                if (!packageFile.Exists)
+                    continue;
+                if (item.ReplicationDirection == ReplicationDirection.Inbound)
+                    importBytes += packageFile.Length;
+                else if (item.ReplicationDirection == ReplicationDirection.Outbound)
+                    exportBytes += packageFile.Length;
+            }
+            DirectoryInfo cacheFolder = new DirectoryInfo(this.CachePath);
+            if (cacheFolder.Exists)
+            {
+                foreach (FileInfo cacheFile in cacheFolder.GetFiles("*", SearchOption.AllDirectories))
+                    cacheBytes += cacheFile.Length;
+            }
+
+            this.ImportDirectorySize = importBytes / 1024f / 1024f;
+            this.ExportDirectorySize = exportBytes / 1024f / 1024f;
+            this.CacheDirectorySize = cacheBytes / 1024f / 1024f;
+            this.LastDirectorySizeRefreshTime = DateTime.Now;
+            using (PublishServersDAL pubserversDAL = new PublishServersDAL(this.Replicator, this.ReplicatorConfigDatabase))
+            {
+                pubserversDAL.UpdateDirectorySizes(this.ID, this.ImportDirectorySize, this.ExportDirectorySize, this.CacheDirectorySize, this.LastDirectorySizeRefreshTime);
+            }
         }
 
         /// <summary>
