@@ -98,6 +98,35 @@ namespace Brabefen.Connections.Replicator
             get { return Replicator.Version; }
         }
 
+        /// <summary>
+        /// The replicator keeps no content of its own, so paths, the root container and user
+        /// remapping are those of the context connection set by SetContext.
+        /// </summary>
+        public string PlatformPath
+        {
+            get { return ContextConnection.PlatformPath; }
+        }
+
+        public string RootContainerUrl
+        {
+            get { return ContextConnection.RootContainerUrl; }
+        }
+
+        public IEntity RootContainerEntity
+        {
+            get { return ContextConnection.RootContainerEntity; }
+        }
+
+        public bool ReMapUserToContainerOwner
+        {
+            get { return ContextConnection.ReMapUserToContainerOwner; }
+        }
+
+        public bool ReMapUserLookup
+        {
+            get { return ContextConnection.ReMapUserLookup; }
+        }
+
         public void InitializeFromConnectionString(string ConnectionString)
         {
         }
@@ -136,6 +165,42 @@ namespace Brabefen.Connections.Replicator
         public IList<IReplicationMap> FetchMapsByEntityContainer(IEntity EventContainer)
         {
             return ContextConnection.FetchMapsByEntityContainer(EventContainer);
+        }
+
+        /// <summary>
+        /// The database that tracks an entity: the context connection's, or the replicator config
+        /// database when no context connection is set.
+        /// </summary>
+        public IConnectionArtifact FetchConnectionArtifactForEntity(IEntity Entity)
+        {
+            if (ContextConnection == null)
+                return ReplicatorConfigDatabase;
+            return ContextConnection.FetchConnectionArtifactForEntity(Entity);
+        }
+
+        public void AddReplicatorSettings(IEntity Entity, IEntity ParentEntity)
+        {
+            ContextConnection.AddReplicatorSettings(Entity, ParentEntity);
+        }
+
+        public void RemapUser(IUserEntity UserEntity)
+        {
+            ContextConnection.RemapUser(UserEntity);
+        }
+
+        /// <summary>
+        /// The replicator captures no events of its own; the events in its config database are
+        /// matched by the publish servers' connections.
+        /// </summary>
+        public void MatchEvents()
+        {
+        }
+
+        /// <summary>
+        /// The replicator has no change log to look through.
+        /// </summary>
+        public void LookForChanges(IEntity ContentEntity, Guid FamilyId, DateTime ChangeStartDate)
+        {
         }
 
         public void AddEvent(IReplicationMap Map, IEntity OldEntity, IEntity Entity, Guid EventGroup, int EventTypeId, string SourceData, bool ForceAdd, string QueueSetName, Guid ClassificationId)
