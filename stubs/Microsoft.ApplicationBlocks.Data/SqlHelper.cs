@@ -241,9 +241,10 @@ namespace Microsoft.ApplicationBlocks.Data
         /// <summary>
         /// Sends each added, changed and deleted row of the table through the insert, update and
         /// delete command. Parameters take their row values from their SourceColumn; a result row
-        /// or output parameters the function returns are written back into the row.
+        /// or output parameters the function returns are written back into the row. Returns true
+        /// when rows of the table are left marked with an error (the callers' ErrorsFound).
         /// </summary>
-        public static void UpdateDataset(SqlCommand insertCommand, SqlCommand deleteCommand, SqlCommand updateCommand, DataSet dataSet, string tableName)
+        public static bool UpdateDataset(SqlCommand insertCommand, SqlCommand deleteCommand, SqlCommand updateCommand, DataSet dataSet, string tableName)
         {
             if (dataSet == null)
             {
@@ -255,6 +256,7 @@ namespace Microsoft.ApplicationBlocks.Data
                 throw new ArgumentException("No table " + tableName + " in the data set.", "tableName");
             }
             UpdateDataset(insertCommand, deleteCommand, updateCommand, table.Rows.Cast<DataRow>().ToArray());
+            return table.HasErrors;
         }
 
         /// <summary>

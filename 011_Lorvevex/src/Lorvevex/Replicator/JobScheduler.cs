@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using Brabefen.Licensing;
 using System.Xml.Schema;
-using Lorvevex.Replicator.Jobs;
 using System.Timers;
 using System.Data.SqlClient;
 using System.Security.Cryptography;

@@ -15,7 +15,6 @@ using Brabefen.Replicator;
 using Brabefen.Replicator.KPI;
 using Brabefen.Replicator.Interfaces.Monitor;
 
-using Lorvevex.Replicator.Jobs;
 using Lorvevex.Replicator.Utilities;
 using System.Configuration;
 

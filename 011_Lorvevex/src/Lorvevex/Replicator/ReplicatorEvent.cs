@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.Reflection;
 using System.Text;
 using System.ComponentModel;

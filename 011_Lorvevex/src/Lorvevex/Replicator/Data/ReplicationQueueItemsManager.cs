@@ -7,7 +7,6 @@ using Brabefen.Replicator.Interfaces;
 using Lorvevex.Replicator.BusinessEntities;
 using Lorvevex.Replicator.Utilities;
 using System.Collections;
-using Lorvevex.Replicator.Features;
 using Brabefen.Replicator;
 using Brabefen.Utilities;
 using System.Reflection;

@@ -1192,8 +1192,8 @@ namespace Lorvevex.Replicator.ReplicationMaps
             get { return _scheduleType; }
             set
             {
-				// ThresholdBased needs the ReplicationSchedulesDetailed license feature.
-				if((value == ReplicationScheduleType.ThresholdBased) && (Replicator.License.IsEnabledFeature(LicenseFeatureType.AllowFasterScheduling) == false))
+				// Immediate (threshold based) needs the ReplicationSchedulesDetailed license feature.
+				if((value == ReplicationScheduleType.Immediate) && (Replicator.License.IsEnabledFeature(LicenseFeatureType.AllowFasterScheduling) == false))
 				{
 					throw new ReplicatorException(ResourceText.GetString("FEATURE_NOT_SUPPORTED_BY_CURRENT_LICENSE"));
 				}
@@ -1206,7 +1206,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
                         // than -1.
                         ReplicationSchedule = -1;
                     }
-                    else if (value == ReplicationScheduleType.ThresholdBased)
+                    else if (value == ReplicationScheduleType.Immediate)
                     {
                         // Threshold schedules reset to 5 when first selected. Reselecting the same
                         // type keeps the current value.
@@ -1246,7 +1246,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
 
                 switch (ScheduleType)
                 {
-                    case ReplicationScheduleType.ThresholdBased:
+                    case ReplicationScheduleType.Immediate:
                         Sched.Append(ResourceText.GetString("IMMEDIATE"));
                         break;
                     case ReplicationScheduleType.Interval:
