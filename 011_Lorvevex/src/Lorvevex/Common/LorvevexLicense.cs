@@ -17,6 +17,7 @@ using System.ServiceProcess;
 using System.Net.Sockets;
 using Lorvevex.Replicator.Features;
 using Microsoft.SharePoint;
+using Brabefen.Replicator.Schema;
 using Microsoft.SharePoint.Administration;
 using System.IO;
 using System.Runtime.Serialization;

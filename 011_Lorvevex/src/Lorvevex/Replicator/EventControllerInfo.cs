@@ -1,7 +1,9 @@
 using System.Xml.Serialization;
 using Lorvevex.Replicator.Serialization;
 using Lorvevex.Replicator.Utilities;
+using Brabefen.Replicator.Queues;
 using System.Data.SqlClient;
+using Lorvevex.Replicator.Replication;
 using System.Xml.Schema;
 using Brabefen.Replicator.EntityMappers;
 

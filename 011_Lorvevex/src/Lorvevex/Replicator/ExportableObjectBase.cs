@@ -158,7 +158,7 @@ namespace Lorvevex.Replicator
                         // exportable objects and ArrayLists become child elements. For any other
                         // ObjectType, only a nested ExportableObjectBase is written, and
                         // everything else is dropped silently.
-                        if (attribute.ObjectType == ExportSettingsAttribute.Type.Value)
+                        if (attribute.ObjectType == ExportSettingsAttribute.ExportableObjectType.Object)
                         {
                             if (tempValue is ExportableObjectBase)
                             {

@@ -1,4 +1,5 @@
 using System.Data;
+using Brabefen.Data;
 
 namespace Lorvevex.Replicator
 {

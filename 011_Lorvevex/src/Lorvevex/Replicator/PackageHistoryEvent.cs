@@ -5,6 +5,7 @@ using System.Text;
 using Microsoft.SharePoint;
 
 using Brabefen;
+using Brabefen.Data;
 
 using Brabefen.Replicator;
 using Brabefen.Replicator.Interfaces;

@@ -14,6 +14,7 @@ using Brabefen.Replicator.Interfaces;
 using Lorvevex.Replicator.ReplicationMaps;
 using Lorvevex.Replicator.Utilities;
 using Lorvevex.Replicator.Utilities.Databases;
+using Lorvevex.Replicator.Utilities.ViewModels;
 
 namespace Lorvevex.Replicator
 {

@@ -16,6 +16,7 @@ namespace Lorvevex.Replicator
 	using Lorvevex.Replicator.Utilities.Databases;
 
 	using Brabefen.KPI;
+	using Brabefen.KPI.Common;
 	using Brabefen.Replicator;
 	using Brabefen.Replicator.Interfaces;
 	using Brabefen.Replicator.KPI;
@@ -644,9 +645,9 @@ namespace Lorvevex.Replicator
 								if (webAppDB.NeedsUpgrade)
 								{
 									match = false;
-									ReplicatorException.LogException(
+									new ReplicatorException(
 										ResourceText.GetString("ERR_SP_CONTENT_DBS_NEED_UPGRADE",
-										webAppDB.Name));
+										webAppDB.Name)).LogException();
 								}
 							}
 						}
@@ -736,7 +737,7 @@ namespace Lorvevex.Replicator
 			try
 			{
 				Brabefen.Diagnostics.Telemetry.Init(string.Format("{0}|{1}|{2}", this.License.ServerID, 
-					string.IsNullOrEmpty(this.License.LicenseKey) ? "DEBUG BUILD" : this.License.LicenseKey, this.EngineName), this.EnableTelemetry);
+					string.IsNullOrEmpty(this.License.LicenseKey) ? "DEBUG BUILD" : this.License.LicenseKey, EngineName), this.EnableTelemetry);
 				Brabefen.Diagnostics.Telemetry.Setup();
 			}
 			catch (Brabefen.Replicator.ReplicatorException rex)

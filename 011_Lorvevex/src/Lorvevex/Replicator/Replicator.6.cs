@@ -7,16 +7,21 @@ using System.Text;
 using System.Web.Services.Protocols;
 using System.Xml;
 using Lorvevex.Replicator.Features;
+using Lorvevex.Replicator.Licensing;
 using Lorvevex.Replicator.Utilities;
 using Brabefen.Licensing;
 using LogLevel = Lorvevex.Replicator.Utilities.LogLevel;
+using Lorvevex.Replicator.AccessControl;
 using Microsoft.SharePoint.Administration;
 using Lorvevex.Replicator.Data;
+using Lorvevex.Revolution;
 using Lorvevex.Replicator.BusinessEntities;
 using Copy = System.IO.File;
 using System.ServiceProcess;
 using Lorvevex.Common;
+using Brabefen.Replicator.Attributes;
 using System.Security.Principal;
+using Lorvevex.Common.Logging;
 using System.Runtime.Serialization;
 using Group = System.Text.RegularExpressions.Group;
 using Reflector = Brabefen.Replicator.Reflection.Reflector;
@@ -87,7 +92,7 @@ namespace Lorvevex.Replicator
 
 			// The DAL is disposed before the rows are walked. The returned DataSet stays usable
 			// once disconnected.
-			using (WorkListDAL workListDAL = new WorkListDAL(this, Brabefen.Connections.Replicator.Connection.ReplicatorConnection.ReplicatorConfigDatabase))
+			using (WorkListDAL workListDAL = new WorkListDAL(this, this.ReplicatorConnection.ReplicatorConfigDatabase))
 			{
 				replicationEnginesDS = workListDAL.RetrieveReplicationEngineStatus();
 			}
@@ -129,7 +134,7 @@ namespace Lorvevex.Replicator
 		#region Internal Methods
 		internal ReplicatorDataStoreEntry GetReplicatorDataStoreEntry(Guid ReplicatorDataStoreID)
 		{
-			ReplicatorConfigDAL replicatorConfigDAL = new ReplicatorConfigDAL(this, Brabefen.Connections.Replicator.Connection.ReplicatorConnection.ReplicatorConfigDatabase);
+			ReplicatorConfigDAL replicatorConfigDAL = new ReplicatorConfigDAL(this, this.ReplicatorConnection.ReplicatorConfigDatabase);
 			ReplicatorDataStoreEntry retVal = null;
 
 			using (replicatorConfigDAL)
@@ -141,7 +146,7 @@ namespace Lorvevex.Replicator
 		}
 		internal ReplicatorDataStoreEntry AddReplicatorDataStoreEntry(Guid ReplicatorDataStoreID, object ReplicatorData, string ObjectAssemblyName, string ObjectClassName)
 		{
-			ReplicatorConfigDAL replicatorConfigDAL = new ReplicatorConfigDAL(this, Brabefen.Connections.Replicator.Connection.ReplicatorConnection.ReplicatorConfigDatabase);
+			ReplicatorConfigDAL replicatorConfigDAL = new ReplicatorConfigDAL(this, this.ReplicatorConnection.ReplicatorConfigDatabase);
 			ReplicatorDataStoreEntry retVal = new ReplicatorDataStoreEntry();
 
 			retVal.ReplicatorDataStoreID = ReplicatorDataStoreID;
@@ -161,7 +166,7 @@ namespace Lorvevex.Replicator
 		}
 		internal void DeleteReplicatorDataStoreEntry(Guid ReplicatorDataStoreID)
 		{
-			ReplicatorConfigDAL replicatorConfigDAL = new ReplicatorConfigDAL(this, Brabefen.Connections.Replicator.Connection.ReplicatorConnection.ReplicatorConfigDatabase);
+			ReplicatorConfigDAL replicatorConfigDAL = new ReplicatorConfigDAL(this, this.ReplicatorConnection.ReplicatorConfigDatabase);
 
 			using (replicatorConfigDAL)
 			{

@@ -1,5 +1,6 @@
 using System;
 using Brabefen.Replicator;
+using Lorvevex.Replicator.Configuration;
 using System.Xml;
 
 namespace Lorvevex.Replicator

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using Brabefen.Replicator.Entities;
+using Brabefen.Replicator.Queues.QueueMessages;
 using Lorvevex.Replicator.EventHandlers;
 
 namespace Brabefen.Replicator.EntityMappers

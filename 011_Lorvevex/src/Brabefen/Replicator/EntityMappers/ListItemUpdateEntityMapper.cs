@@ -1,4 +1,5 @@
 using Lorvevex.Replicator.EventHandlers;
+using Brabefen.Replicator.Queues.QueueMessages;
 
 namespace Brabefen.Replicator.EntityMappers
 {

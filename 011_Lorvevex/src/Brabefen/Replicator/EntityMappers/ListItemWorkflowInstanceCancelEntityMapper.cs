@@ -1,3 +1,4 @@
+using Brabefen.Replicator.Queues.QueueMessages;
 
 namespace Brabefen.Replicator.EntityMappers
 {

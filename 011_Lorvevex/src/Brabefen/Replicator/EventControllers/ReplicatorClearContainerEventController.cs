@@ -1,4 +1,5 @@
 using Brabefen.Connections.SOM;
+using Brabefen.DataConnections;
 using Brabefen.EntityOperations.Interfaces;
 using Brabefen.Entities;
 using Brabefen.Events;
@@ -7,6 +8,7 @@ using ReplicatorConnection = Brabefen.Connections.Replicator.Connection;
 using Lorvevex.Replicator.ReplicationMaps;
 using Lorvevex.Replicator.Utilities;
 using ReplicationDirection = Brabefen.Replicator.Interfaces.ReplicationDirection;
+using Brabefen.Replicator.Core;
 
 namespace Brabefen.Replicator.EventControllers
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using Brabefen.KPI;
+using Brabefen.KPI.Common;
 using Brabefen.KPI.Contracts.Comparator;
 using Brabefen.KPI.Utilities;
 using Lorvevex.Common.Databases;

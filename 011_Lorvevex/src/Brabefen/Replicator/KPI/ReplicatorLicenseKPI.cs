@@ -7,6 +7,7 @@ using Brabefen.Licensing.LicenseServer;
 using Brabefen.Licensing.LicenseServer.Service;
 using Lorvevex.Replicator;
 using Lorvevex.Replicator.Utilities;
+using Brabefen.KPI.Common;
 using Brabefen.KPI.Resultant;
 using System.Reflection;
 

@@ -4,6 +4,7 @@ using System.Security.Principal;
 
 using Microsoft.SharePoint;
 
+using Lorvevex.Replicator.WSS;
 using Lorvevex.Replicator.Utilities;
 using Brabefen.KPI;
 using Brabefen.KPI.Resultant;

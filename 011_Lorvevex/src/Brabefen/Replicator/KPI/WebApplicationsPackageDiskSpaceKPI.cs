@@ -3,11 +3,13 @@ using System;
 using Microsoft.SharePoint;
 
 using Lorvevex.Replicator;
+using Lorvevex.Replicator.WSS;
 using Lorvevex.Replicator.Utilities;
 using Brabefen.KPI.Contracts.Comparator;
 using Brabefen.KPI.Contracts.Configuration;
 using Brabefen.KPI.Resultant;
 using Brabefen.KPI;
+using Brabefen.KPI.Groups;
 using Brabefen.KPI.Utilities;
 using ExportSettingsAttribute = Lorvevex.Replicator.Utilities.ExportSettingsAttribute;
 

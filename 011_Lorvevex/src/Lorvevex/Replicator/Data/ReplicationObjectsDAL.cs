@@ -1,3 +1,4 @@
+using Lorvevex.Processing;
 using System;
 using System.Data;
 using System.Data.SqlClient;

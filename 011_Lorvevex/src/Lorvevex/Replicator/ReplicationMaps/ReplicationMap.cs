@@ -6,6 +6,7 @@ using System.Xml;
 using System.Data;
 
 using Brabefen.Connections;
+using Brabefen.Connections.Parsing;
 using Brabefen.Events;
 using Brabefen.Entities;
 using Brabefen.Replicator;
@@ -32,6 +33,7 @@ using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Security.Principal;
 using Brabefen.Diagnostics;
+using Brabefen.Licensing.Exceptions;
 using Brabefen.Replicator.Utilities;
 using IMapFamily = Brabefen.Replicator.Interfaces.ReplicationMaps.IReplicationMapFamily;
 

@@ -1,5 +1,6 @@
 using Lorvevex.Replicator;
 using Lorvevex.Replicator.Data;
+using Lorvevex.Replicator.Features;
 using System;
 using Lorvevex.Replicator.Utilities.Databases;
 

@@ -14,6 +14,7 @@ namespace Lorvevex.Replicator.SharePointEntities
     using Brabefen.Entities;
     using ReplicationReport;
     using ReplicationReport.SharePoint;
+    using SharePointEntities.WebParts;
     using Lorvevex.Replicator.Interfaces;
 
     /// <summary>

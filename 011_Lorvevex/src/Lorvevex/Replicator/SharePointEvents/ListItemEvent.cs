@@ -4,6 +4,7 @@ using System.Data;
 using Brabefen.Connections;
 using Brabefen.Connections.SOM;
 using Brabefen.EntityOperations.SOM;
+using Brabefen.EntityOperations.SOM.ListItemOperations;
 using Brabefen.Entities;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;

@@ -15,6 +15,7 @@ using Lorvevex.Replicator.Utilities.BITS;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Transports.Interfaces;
 using Brabefen.Replicator.Transports.Transports;
+using Brabefen.Threading;
 using Brabefen.Utilities;
 
 namespace Lorvevex.Replicator.Utilities

@@ -1,4 +1,5 @@
 using System;
+using Lorvevex.Replicator.WSS;
 using Microsoft.SharePoint;
 using Microsoft.ApplicationBlocks.Data;
 using System.Data.SqlClient;

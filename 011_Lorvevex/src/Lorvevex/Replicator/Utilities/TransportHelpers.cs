@@ -1,5 +1,6 @@
 using System;
 using Brabefen.Replicator;
+using Lorvevex.Replicator.DataAccessLayer;
 
 namespace Lorvevex.Replicator.Utilities
 {

@@ -1,4 +1,5 @@
 using Brabefen.Connections;
+using Brabefen.Connections.Fault;
 using Brabefen.Replicator.Data;
 using Brabefen.Replicator.Entities;
 using Brabefen.Replicator.Interfaces;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Lorvevex.Replicator;
+using Brabefen.Connections.Utilities;
 
 namespace Brabefen.Replicator.Transports.Interfaces
 {

@@ -1,5 +1,6 @@
 using Brabefen;
 using Brabefen.Entities;
+using Brabefen.Exceptions;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;
 using System;

@@ -1,5 +1,6 @@
 using Brabefen.Replicator.Transports;
 using Brabefen.Replicator.Transports.Interfaces;
+using Lorvevex.Replicator.Utilities.Serialization;
 using Lorvevex.Replicator;
 
 namespace Brabefen.Replicator.Transports.Configurations.Interfaces
