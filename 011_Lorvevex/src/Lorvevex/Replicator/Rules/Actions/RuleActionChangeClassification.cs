@@ -57,7 +57,7 @@ namespace Lorvevex.Replicator.Rules.Actions {
             // on the event.
             if (PublishServer != null && ClassificationId > -1) {
                 Classification classification = PublishServer.Classifications[ClassificationId];
-                SharePointEvent.ClassificationId = (int)classification.InternalId;
+                SharePointEvent.ClassificationId = classification.InternalId;
             }
         }
 
