@@ -13,7 +13,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
 	/// Collection object representing a collection of ReplicationMapLists.
 	/// </summary>
 	[Serializable()]
-	public class ReplicationMapListCollection : Lorvevex.Replicator.Utilities.Databases.DatabaseCollection
+	public class ReplicationMapListCollection : DatabaseCollection
 	{
         /// <summary>
         /// The dataset and the supported-list cache are not serialized and are null after
