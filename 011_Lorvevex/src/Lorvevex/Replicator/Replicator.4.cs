@@ -36,6 +36,7 @@ using Lorvevex.Common;
 using Lorvevex.Replicator.Events;
 using Brabefen;
 using Microsoft.Office.Excel.WebUI;
+using ResourceText = Lorvevex.Replicator.Utilities.ResourceText;
 
 namespace Lorvevex.Replicator
 {

@@ -92,7 +92,7 @@ namespace Lorvevex.Replicator
 
 			// The DAL is disposed before the rows are walked. The returned DataSet stays usable
 			// once disconnected.
-			using (WorkListDAL workListDAL = new WorkListDAL(this, Brabefen.Connections.Replicator.Connection.ReplicatorConnection.ReplicatorConfigDatabase))
+			using (WorkListDAL workListDAL = new WorkListDAL(this, this.ReplicatorConnection.ReplicatorConfigDatabase))
 			{
 				replicationEnginesDS = workListDAL.RetrieveReplicationEngineStatus();
 			}
@@ -134,7 +134,7 @@ namespace Lorvevex.Replicator
 		#region Internal Methods
 		internal ReplicatorDataStoreEntry GetReplicatorDataStoreEntry(Guid ReplicatorDataStoreID)
 		{
-			ReplicatorConfigDAL replicatorConfigDAL = new ReplicatorConfigDAL(this, Brabefen.Connections.Replicator.Connection.ReplicatorConnection.ReplicatorConfigDatabase);
+			ReplicatorConfigDAL replicatorConfigDAL = new ReplicatorConfigDAL(this, this.ReplicatorConnection.ReplicatorConfigDatabase);
 			ReplicatorDataStoreEntry retVal = null;
 
 			using (replicatorConfigDAL)
@@ -146,7 +146,7 @@ namespace Lorvevex.Replicator
 		}
 		internal ReplicatorDataStoreEntry AddReplicatorDataStoreEntry(Guid ReplicatorDataStoreID, object ReplicatorData, string ObjectAssemblyName, string ObjectClassName)
 		{
-			ReplicatorConfigDAL replicatorConfigDAL = new ReplicatorConfigDAL(this, Brabefen.Connections.Replicator.Connection.ReplicatorConnection.ReplicatorConfigDatabase);
+			ReplicatorConfigDAL replicatorConfigDAL = new ReplicatorConfigDAL(this, this.ReplicatorConnection.ReplicatorConfigDatabase);
 			ReplicatorDataStoreEntry retVal = new ReplicatorDataStoreEntry();
 
 			retVal.ReplicatorDataStoreID = ReplicatorDataStoreID;
@@ -166,7 +166,7 @@ namespace Lorvevex.Replicator
 		}
 		internal void DeleteReplicatorDataStoreEntry(Guid ReplicatorDataStoreID)
 		{
-			ReplicatorConfigDAL replicatorConfigDAL = new ReplicatorConfigDAL(this, Brabefen.Connections.Replicator.Connection.ReplicatorConnection.ReplicatorConfigDatabase);
+			ReplicatorConfigDAL replicatorConfigDAL = new ReplicatorConfigDAL(this, this.ReplicatorConnection.ReplicatorConfigDatabase);
 
 			using (replicatorConfigDAL)
 			{

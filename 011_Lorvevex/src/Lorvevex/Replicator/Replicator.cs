@@ -33,6 +33,7 @@ using Lorvevex.Common.ConnectionPool;
 
 using Brabefen.Replicator.Interfaces.CloudServices;
 using Brabefen.Replicator.Interfaces.Monitor;
+using Connection = Brabefen.Connections.Replicator.Connection;
 
 namespace Lorvevex.Replicator
 {
