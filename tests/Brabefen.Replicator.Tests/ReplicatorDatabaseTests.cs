@@ -19,7 +19,8 @@ namespace Brabefen.Replicator.Tests
     /// </summary>
     public class ReplicatorDatabaseFixture : IDisposable
     {
-        public const string DatabaseName = "lorvevex_tests";
+        /// <summary>One database a test run, so runs side by side on one server leave each other alone.</summary>
+        public static readonly string DatabaseName = "lorvevex_tests_" + System.Diagnostics.Process.GetCurrentProcess().Id;
 
         /// <summary>
         /// Reaches the scripts as ReplicatorDatabase does (Database.getSQLScripts).
@@ -66,6 +67,15 @@ namespace Brabefen.Replicator.Tests
         public void Dispose()
         {
             this.Database.Dispose();
+            Npgsql.NpgsqlConnection.ClearAllPools();
+            string server = Environment.GetEnvironmentVariable("LORVEVEX_POSTGRESQL");
+            NpgsqlConnectionStringBuilder admin = new NpgsqlConnectionStringBuilder(string.IsNullOrEmpty(server) ? "Host=127.0.0.1;Port=5432;Username=lorvevex;Password=lorvevex" : server);
+            admin.Database = "postgres";
+            using (NpgsqlConnection connection = new NpgsqlConnection(admin.ConnectionString))
+            {
+                connection.Open();
+                new NpgsqlCommand("DROP DATABASE IF EXISTS " + DatabaseName + " WITH (FORCE)", connection).ExecuteNonQuery();
+            }
         }
     }
 
