@@ -1,6 +1,5 @@
 using Brabefen;
 using Brabefen.Entities;
-using Brabefen.Exceptions;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;
 using System;
