@@ -441,6 +441,9 @@ namespace Microsoft.SharePoint.Administration
         public void Remove(Guid id) { SPJobDefinition job = this[id]; if (job != null) Items.Remove(job); }
     }
 
+    /// <summary>Marks a field of a persisted object (a timer job) as one SharePoint stores.</summary>
+    [AttributeUsage(AttributeTargets.Field)] public sealed class PersistedAttribute : Attribute { }
+
     /// <summary>A timer job, registered with its web application or service when updated.</summary>
     public class SPJobDefinition : SPPersistedObject
     {

@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.DirectoryServices;
 
-using Lorvevex.Replicator.Features.BitsMgrInterop;
+using BitsMgrInterop;
 using Microsoft.SharePoint.Administration;
 
 
