@@ -28,11 +28,11 @@ namespace Microsoft.SharePoint.Administration
 
     public enum SPSolutionDeploymentJobType { Deploy = 0, Retract = 1 }
 
-    /// <summary>Base of the farm's named objects: an id, a name, a property bag and a parent.</summary>
     /// <summary>Marks a field of a persisted object (a timer job) as kept with it in the farm.</summary>
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class PersistedAttribute : Attribute { }
 
+    /// <summary>Base of the farm's named objects: an id, a name, a property bag and a parent.</summary>
     public class SPPersistedObject
     {
         private readonly Hashtable _properties = new Hashtable();
@@ -444,9 +444,6 @@ namespace Microsoft.SharePoint.Administration
         internal SPJobDefinitionCollection(SPPersistedObject owner) { _owner = owner; }
         public void Remove(Guid id) { SPJobDefinition job = this[id]; if (job != null) Items.Remove(job); }
     }
-
-    /// <summary>Marks a field of a persisted object (a timer job) as one SharePoint stores.</summary>
-    [AttributeUsage(AttributeTargets.Field)] public sealed class PersistedAttribute : Attribute { }
 
     /// <summary>A timer job, registered with its web application or service when updated.</summary>
     public class SPJobDefinition : SPPersistedObject
