@@ -117,7 +117,7 @@ namespace Brabefen.Replicator.KPI
 								((Brabefen.KPI.Contracts.Configuration.ISPContextKPI)_replicationConnectionKPI).URL = _publishServer.Url;
 								((Brabefen.KPI.Contracts.Configuration.IKPIResultantExpiryKPIConfiguration)_replicationConnectionKPI).MinutesUntilExpiry = this.MinutesUntilExpiry;
 
-								this._kpiSet.Add(_replicationConnectionKPI);
+								this._kpiSet.Add((IKPI)_replicationConnectionKPI);
 							}
 						}
 					}

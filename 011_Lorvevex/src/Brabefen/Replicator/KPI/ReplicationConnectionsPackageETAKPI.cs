@@ -134,7 +134,7 @@ namespace Brabefen.Replicator.KPI
 								((Brabefen.KPI.Contracts.Configuration.ISPContextKPI)_replicationConnectionKPI).URL = _publishServer.Url;
 								((Brabefen.KPI.Contracts.Comparator.INumericalRangeKPI)_replicationConnectionKPI).MaximumThreshold = this.MaximumThreshold;
 
-								this._kpiSet.Add(_replicationConnectionKPI);
+								this._kpiSet.Add((IKPI)_replicationConnectionKPI);
 							}
 						}
 					}

@@ -530,7 +530,7 @@ namespace Brabefen.Replicator.KPI
 
         /// <summary>
         /// Enterprise alerts are processed only on the admin farm, and only with an enterprise
-        /// licence that enables the ExecutiveMonitoring feature. The licence is checked only when
+        /// licence that enables the EnterpriseMonitoring feature. The licence is checked only when
         /// the first two conditions hold.
         /// </summary>
         internal bool processEnterpriseKPIMonitoringAlerts
@@ -539,7 +539,7 @@ namespace Brabefen.Replicator.KPI
             {
                 bool result = EnableEnterpriseMonitoringAlerts && Replicator.IsAdminFarm;
                 if (result)
-                    result = Replicator.License.EnterpriseLicense && Replicator.License.IsEnabledFeature((LicenseFeatureType)LicenseFeatureId.ExecutiveMonitoring);
+                    result = Replicator.License.EnterpriseLicense && Replicator.License.IsEnabledFeature(LicenseFeatureType.EnterpriseMonitoring);
 
                 return result;
             }

@@ -45,7 +45,7 @@ namespace Brabefen.Replicator.KPI
                 LicenseInfo li = new LicenseInfo();
                 // A new Replicator is created on every read of this property, so each evaluation
                 // reads the current license state rather than a cached copy.
-                ReplicatorLicense rLicense = (new Replicator()).License;
+                ReplicatorLicense rLicense = (new Lorvevex.Replicator.Replicator()).License;
                 li.Status = rLicense.LicenseStatus;
                 li.Type = rLicense.LicenseTerm;
                 li.LicenseExpiration = rLicense.LicenseExpiration;

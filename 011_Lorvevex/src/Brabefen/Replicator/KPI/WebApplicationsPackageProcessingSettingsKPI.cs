@@ -72,7 +72,7 @@ namespace Brabefen.Replicator.KPI
             _kpiSet.OwnerId = this.OwnerId;
             _kpiSet.ContainerId = this.ContainerId;
 
-            using (Replicator replicator = new Replicator())
+            using (Lorvevex.Replicator.Replicator replicator = new Lorvevex.Replicator.Replicator())
             {
                 foreach (PublishServer pServer in replicator.PublishServers)
                 {
