@@ -86,6 +86,19 @@ namespace Lorvevex.Replicator
 
 		// ---------------------------------------------------------------
 		protected bool IsDeletePending {get {return m_bDeletePending;}}
+		// ---------------------------------------------------------------
+		/// <summary>
+		/// Deleted once a delete is pending, Modified while the object is dirty, else Unmodified.
+		/// </summary>
+		public ObjectState CurrentObjectState
+		{
+			get
+			{
+				if (m_bDeletePending)
+					return ObjectState.Deleted;
+				return m_bDirty ? ObjectState.Modified : ObjectState.Unmodified;
+			}
+		}
 	
 		// ---------------------------------------------------------------
 		public virtual void LoadState()

@@ -13,9 +13,9 @@ namespace Lorvevex.Replicator
 
         internal override bool ProcessingAllowed
         {
-            // Processing is allowed once the item's state has reached WaitingInbound or any later
+            // Processing is allowed once the item's state has reached Waiting or any later
             // state in the enum's order.
-            get { return State >= Brabefen.Replicator.Interfaces.ReplicationQueueItemState.WaitingInbound; }
+            get { return State >= ReplicationQueueItemState.Waiting; }
         }
     }
     #endregion

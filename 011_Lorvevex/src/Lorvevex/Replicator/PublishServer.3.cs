@@ -279,7 +279,7 @@ namespace Lorvevex.Replicator
                     }
                 }
             }
-            else if (Entity is PermissionLevelEntity)
+            else if (Entity is ReplicatorPermissionLevelEntity)
             {
                 IPermissionLevelEntity pLevel = (IPermissionLevelEntity)Entity;
                 ReplicatorWebEntity web = (ReplicatorWebEntity)Entity.ParentEntity;
@@ -301,7 +301,7 @@ namespace Lorvevex.Replicator
 
                 AddEvent(AddEventDatabase, Map, site.GetSPSite().ID, web.GetSPWeb().ID, Guid.Empty, EventGroupIds.WebEvents, pLevel.Id, EventTypeId, web.GetSPWeb().ID, pLevelValue, pLevel.EntityName, pLevel.EntityName, ForceAdd, QueueSetName, null, ClassificationId, string.Empty);
             }
-            else if (Entity is PermissionEntity)
+            else if (Entity is ReplicatorPermissionEntity)
             {
                 IPermissionEntity pEntity = (IPermissionEntity)Entity;
                 string memberType = string.Empty;
@@ -334,7 +334,7 @@ namespace Lorvevex.Replicator
                 }
                 else
                 {
-                    ReplicatorException.LogException(ResourceText.GetString("UNABLE_TO_CASCADE_ENTITY", pEntity.EntityName));
+                    ReplicatorException.LogException(ResourceText.GetString("UNABLE_TO_CASCADE_ENTITY", pEntity.EntityName), ReplicatorException.Level.Warning, true);
                 }
             }
             else if (Entity is SPDWorkflowAssociationEntity)

@@ -3396,6 +3396,16 @@ namespace Lorvevex.Replicator
                             HistoryEvent.HistoryEventData, HistoryEvent.HistoryEventDate);
         }
 
+        internal void logHistoryEvent(PackageHistoryEvent.EventType HistoryEvent, PackageStatus Status, string HistoryEventDetails)
+        {
+            logHistoryEvent(HistoryEvent, Status, HistoryEventDetails, (Server)null);
+        }
+
+        internal void logHistoryEvent(PackageHistoryEvent.EventType HistoryEvent, PackageStatus Status, string HistoryEventDetails, PackageDataState DataState)
+        {
+            logHistoryEvent(HistoryEvent, Status, HistoryEventDetails, DataState, (Server)null);
+        }
+
         internal void logHistoryEvent(PackageHistoryEvent.EventType HistoryEvent, PackageStatus Status, string HistoryEventDetails, Server Server)
         {
             int ServerId = Server != null && !Server.Hidden ? Server.ServerID : -1;
@@ -3411,13 +3421,13 @@ namespace Lorvevex.Replicator
         internal void logHistoryEvent(PackageHistoryEvent.EventType HistoryEvent, PackageStatus Status, PackageDataState DataState, Server Server)
         {
             int ServerId = Server != null && !Server.Hidden ? Server.ServerID : -1;
-            logHistoryEvent(HistoryEvent, Status, InterfacePackageState.Unknown, DataState, DataState.GetStringValue(), ServerId, 0, DateTime.UtcNow);
+            logHistoryEvent(HistoryEvent, Status, InterfacePackageState.Unknown, DataState, StringEnum.GetStringValue(DataState), ServerId, 0, DateTime.UtcNow);
         }
 
         internal void logHistoryEvent(PackageHistoryEvent.EventType HistoryEvent, PackageStatus Status, PackageDataState DataState, Server Server, long HistoryEventData)
         {
             int ServerId = Server != null && !Server.Hidden ? Server.ServerID : -1;
-            logHistoryEvent(HistoryEvent, Status, InterfacePackageState.Unknown, DataState, DataState.GetStringValue(), ServerId, HistoryEventData, DateTime.UtcNow);
+            logHistoryEvent(HistoryEvent, Status, InterfacePackageState.Unknown, DataState, StringEnum.GetStringValue(DataState), ServerId, HistoryEventData, DateTime.UtcNow);
         }
 
         internal void logHistoryEvent(PackageHistoryEvent.EventType HistoryEvent, PackageStatus Status, string HistoryEventDetails, Server Server, long HistoryEventData)
@@ -4457,7 +4467,7 @@ namespace Lorvevex.Replicator
         /// </summary>
         public string StateAsString
         {
-            get { return State.GetStringValue(); }
+            get { return StringEnum.GetStringValue(State); }
         }
 
         #endregion state

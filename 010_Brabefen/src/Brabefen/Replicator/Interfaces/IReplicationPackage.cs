@@ -76,9 +76,9 @@ namespace Brabefen.Replicator.Interfaces
         [StringValue("Blocks")]
         Blocks = 0x1000,
         [StringValue("Adaptive Local")]
-        Adaptive_10_Local = 0x4000,
+        Adaptive_10_Local = 0x8000,
         [StringValue("Source")]
-        Source = 0x8000,
+        Source = 0x4000,
         [StringValue("Source Data Blocks File")]
         SourceDataBlocksFile = 0x10000,
         [StringValue("Memory")]
