@@ -62,9 +62,13 @@ namespace Lorvevex.Replicator
 			get { return Row.IsPackageIDNull() ? Guid.Empty : Row.PackageID; }
 		}
 
-		public Guid ClassificationId
+		/// <summary>
+		/// The package's classification (its Id, as the package XML gives it); -1 when the
+		/// manifest does not say.
+		/// </summary>
+		public int ClassificationId
 		{
-			get { return Row.IsClassificationIdNull() ? Guid.Empty : Row.ClassificationId; }
+			get { return Row.IsClassificationIdNull() ? -1 : Row.ClassificationId; }
 		}
 
 		public string PackageSequenceKey

@@ -79,7 +79,7 @@ namespace Lorvevex.Replicator
 		public ExportQueueItems Add(int ID, string LocalServerName, Guid LocalVirtualServerID, Guid DestinationVirtualServerID, string RemoteServerName,
 			string DestinationURL, Guid DestinationSiteID, Guid DestinationWebID, string ZipFileName, Guid QueueItemID, Guid PackageID,
 			string PackageSequenceKey, long PackageSequenceNumber, string PackageName, Version ReplicatorVersion, ReplicationMode ServerReplicationMode,
-			long TotalPackageSize, long FileCRC, Guid ClassificationId, bool Adaptive)
+			long TotalPackageSize, long FileCRC, int ClassificationId, bool Adaptive)
 		{
 			if (_dsExportQueueItems == null)
 				_dsExportQueueItems = new ExportQueueItemsDS();

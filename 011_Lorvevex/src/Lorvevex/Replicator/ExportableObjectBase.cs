@@ -265,7 +265,7 @@ namespace Lorvevex.Replicator
 
         // IMPORT XML SETTINGS METHODS
 
-        protected string retrieveSetting(string SettingName, XmlNode node, bool throwError)
+        protected string retrieveSetting(string SettingName, XmlNode node, bool throwError = false)
         {
             string value = "";
             XmlAttribute attribute = null;

@@ -148,7 +148,7 @@ namespace Lorvevex.Replicator
                                     queueItem.Server.ServerReplicationMode,
                                     queueItem.TotalPackageSize,
                                     queueItem.FileCRC,
-                                    queueItem.ReplicationPackage.Classification.InternalId,
+                                    queueItem.ReplicationPackage.Classification.Id,
                                     queueItem.ReplicationPackage.Adaptive);
                                 if (exportQueueItem != null)
                                 {

@@ -13,6 +13,9 @@ namespace Lorvevex.Replicator
     {
         internal OutboundAwaitingStateReplicationQueue(Replicator Replicator, ReplicatorDatabase Database, BaseObject ParentObject) : base(Replicator, Database, ParentObject) { }
 
+        internal OutboundAwaitingStateReplicationQueue(Replicator Replicator, ReplicatorDatabase Database, BaseObject ParentObject, Guid WebID, ReplicationDirection Direction)
+            : base(Replicator, Database, ParentObject, WebID, Direction) { }
+
         internal OutboundAwaitingStateReplicationQueue(Replicator Replicator, ReplicatorDatabase Database, BaseObject ParentObject, Guid WebID, ReplicationDirection Direction, bool ConflictsOnly, bool IncludeConflicts)
             : base(Replicator, Database, ParentObject, WebID, Direction, ConflictsOnly, IncludeConflicts) { }
 

@@ -232,6 +232,49 @@ namespace Lorvevex.Replicator
         }
 
         /// <summary>
+        /// Add the event of a user or group of a site collection to the Replicator event queue:
+        /// keyed by the site's ID and the member's name, with the member's ID as the item.
+        /// </summary>
+        public void AddEvent(ReplicatorDatabase ReplicatorDatabase, IReplicationMap RepMap, List<Server> Servers, ReplicatorSiteEntity Site, IEntity Entity,
+                int EventID, bool ForceAdd, string QueueSetName, EventSettings EventSettings, Guid ClassificationId)
+        {
+            string memberId;
+            if (Entity is ReplicatorUserEntity)
+                memberId = ((ReplicatorUserEntity)Entity).Id;
+            else
+                memberId = ((ReplicatorGroupEntity)Entity).Id;
+
+            AddEvent(ReplicatorDatabase, RepMap, Servers, Site, (ReplicatorWebEntity)null, (ReplicatorListEntity)null, int.Parse(memberId), Guid.Empty, string.Empty,
+                     Site.EntityId, Entity.EntityName, Entity.EntityName, EventGroupIds.WebEvents, EventID, Entity.EntityName, false, ForceAdd, QueueSetName,
+                     EventSettings, ClassificationId, (IEntity)null);
+        }
+
+        /// <summary>
+        /// Add an event of a site to the Replicator event queue of the given site's replicator
+        /// database, for the given servers (all servers when no list is given).
+        /// </summary>
+        public void AddEvent(ReplicatorDatabase ReplicatorDatabase, IReplicationMap RepMap, List<Server> Servers, Site SiteContentDB, Site Site,
+                string SourceData, Guid EventGroupID, int EventID, bool ForceAdd, string QueueSetName, EventSettings EventSettings, Guid ClassificationId, IEntity OldEntity)
+        {
+            if (ReplicatorDatabase == null)
+                ReplicatorDatabase = SiteContentDB.ReplicatorDatabase;
+
+            Guid SiteID = Site != null ? Site.ID : SiteContentDB.ID;
+
+            string SpecificServer = string.Empty;
+            if (Servers != null)
+            {
+                foreach (Server server in Servers)
+                    SpecificServer += server.ServerID.ToString() + ",";
+            }
+            SpecificServer = SpecificServer.Trim(',');
+
+            AddEvent(ReplicatorDatabase, RepMap, SpecificServer, SiteID, (ReplicatorSiteEntity)Site, (ReplicatorWebEntity)null, (ReplicatorListEntity)null, -1,
+                     Guid.Empty, string.Empty, Guid.Empty, string.Empty, SourceData, EventGroupID, EventID, string.Empty, false, false, ForceAdd, QueueSetName,
+                     string.Empty, EventSettings, ClassificationId, OldEntity);
+        }
+
+        /// <summary>
         /// Add an event that is known by its ids alone to the Replicator event queue.
         /// </summary>
         public void AddEvent(ReplicatorDatabase ReplicatorDatabase, IReplicationMap RepMap, Guid SiteID, Guid WebID, Guid ListID, Guid EventGroupID, int ItemID, int EventID,

@@ -58,6 +58,14 @@ namespace Lorvevex.Replicator
         {
         }
 
+        /// <summary>
+        /// The queue of a web (all webs for an empty WebID) in one direction, without conflicts.
+        /// </summary>
+        internal ReplicationQueue(Replicator Replicator, ReplicatorDatabase Database, BaseObject ParentObject, Guid WebID, ReplicationDirection Direction)
+            : this(Replicator, Database, ParentObject, WebID, Direction, false, false)
+        {
+        }
+
         internal ReplicationQueue(Replicator Replicator, ReplicatorDatabase Database, BaseObject ParentObject, Guid WebID, ReplicationDirection Direction, bool ConflictsOnly, bool IncludeConflicts)
             : base(Replicator, Database, ParentObject)
         {

@@ -27,6 +27,7 @@ namespace Lorvevex.Replicator
     using Brabefen.Replicator.Interfaces;
     using Brabefen.Replicator.Transports;
     using Brabefen.Replicator.Transports.Configurations;
+    using Brabefen.Replicator.Transports.Configurations.Interfaces;
     using Brabefen.Replicator.Transports.Interfaces;
     using Brabefen.Replicator.Transports.Notifications;
     using Brabefen.Replicator.Transports.Notifications.Interfaces;
@@ -3481,7 +3482,7 @@ namespace Lorvevex.Replicator
                 bool attemptAgain = true;
                 try
                 {
-                    ReplicationHandler.NewReplicationPackage(this.Name, DestinationUrl, QueueItem.ID, DestinationSiteId, DestinationWebId, QueueItem.ID, this.Name, this.PublishServer.RemoteID, Lorvevex.Replicator.Replicator.ReplicatorVersion.ToString(), this.ServerReplicationMode == ReplicationMode.FirewalledSender, (short)outboundItem.DirectPackageState, outboundItem.TotalPackageSize, myCRC,
+                    ReplicationHandler.NewReplicationPackage(this.Name, DestinationUrl, QueueItem.ID, DestinationSiteId, DestinationWebId, QueueItem.ID, this.Name, this.PublishServer.RemoteID, Lorvevex.Replicator.Replicator.ReplicatorVersion.ToString(), this.ServerReplicationMode == ReplicationMode.FirewalledSender, outboundItem.DirectPackageState, outboundItem.TotalPackageSize, myCRC,
                         outboundItem.QueueSetName, QueueItem.ReplicationPackage.Classification.Id, QueueItem.ReplicationPackage.SequenceKey, QueueItem.ReplicationPackage.SequenceNumber);
                 }
                 catch (SoapException soapEx)
@@ -3509,7 +3510,7 @@ namespace Lorvevex.Replicator
                 {
                     try
                     {
-                        ReplicationHandler.NewReplicationPackage(this.Name, DestinationUrl, QueueItem.ID, DestinationSiteId, DestinationWebId, QueueItem.ID, this.Name, this.PublishServer.RemoteID, Lorvevex.Replicator.Replicator.ReplicatorVersion.ToString(), this.ServerReplicationMode == ReplicationMode.FirewalledSender, (short)outboundItem.DirectPackageState, outboundItem.TotalPackageSize, myCRC,
+                        ReplicationHandler.NewReplicationPackage(this.Name, DestinationUrl, QueueItem.ID, DestinationSiteId, DestinationWebId, QueueItem.ID, this.Name, this.PublishServer.RemoteID, Lorvevex.Replicator.Replicator.ReplicatorVersion.ToString(), this.ServerReplicationMode == ReplicationMode.FirewalledSender, outboundItem.DirectPackageState, outboundItem.TotalPackageSize, myCRC,
                             outboundItem.QueueSetName, QueueItem.ReplicationPackage.Classification.Id);
                     }
                     catch (SoapException repEx)
@@ -3522,7 +3523,7 @@ namespace Lorvevex.Replicator
                 {
                     try
                     {
-                        ReplicationHandler.NewReplicationPackage(this.Name, DestinationUrl, QueueItem.ID, DestinationSiteId, DestinationWebId, QueueItem.ID, this.Name, this.PublishServer.RemoteID, Lorvevex.Replicator.Replicator.ReplicatorVersion.ToString(), this.ServerReplicationMode == ReplicationMode.FirewalledSender, (short)outboundItem.DirectPackageState, outboundItem.TotalPackageSize, myCRC,
+                        ReplicationHandler.NewReplicationPackage(this.Name, DestinationUrl, QueueItem.ID, DestinationSiteId, DestinationWebId, QueueItem.ID, this.Name, this.PublishServer.RemoteID, Lorvevex.Replicator.Replicator.ReplicatorVersion.ToString(), this.ServerReplicationMode == ReplicationMode.FirewalledSender, outboundItem.DirectPackageState, outboundItem.TotalPackageSize, myCRC,
                             outboundItem.QueueSetName);
                     }
                     catch (SoapException repEx)
@@ -3535,7 +3536,7 @@ namespace Lorvevex.Replicator
                 {
                     try
                     {
-                        ReplicationHandler.NewReplicationPackage(this.Name, DestinationUrl, DestinationSiteId, DestinationWebId, QueueItem.ID, this.Name, this.PublishServer.RemoteID, Lorvevex.Replicator.Replicator.ReplicatorVersion.ToString(), this.ServerReplicationMode == ReplicationMode.FirewalledSender, (short)outboundItem.DirectPackageState, outboundItem.TotalPackageSize, myCRC,
+                        ReplicationHandler.NewReplicationPackage(this.Name, DestinationUrl, DestinationSiteId, DestinationWebId, QueueItem.ID, this.Name, this.PublishServer.RemoteID, Lorvevex.Replicator.Replicator.ReplicatorVersion.ToString(), this.ServerReplicationMode == ReplicationMode.FirewalledSender, outboundItem.DirectPackageState, outboundItem.TotalPackageSize, myCRC,
                             outboundItem.QueueSetName);
                     }
                     catch (SoapException repEx)
@@ -3549,7 +3550,7 @@ namespace Lorvevex.Replicator
                 {
                     try
                     {
-                        ReplicationHandler.NewReplicationPackage(this.Name, DestinationUrl, DestinationSiteId, DestinationWebId, QueueItem.ID, this.Name, this.PublishServer.RemoteID, Lorvevex.Replicator.Replicator.ReplicatorVersion.ToString(), this.ServerReplicationMode == ReplicationMode.FirewalledSender, (short)outboundItem.DirectPackageState, outboundItem.TotalPackageSize, myCRC);
+                        ReplicationHandler.NewReplicationPackage(this.Name, DestinationUrl, DestinationSiteId, DestinationWebId, QueueItem.ID, this.Name, this.PublishServer.RemoteID, Lorvevex.Replicator.Replicator.ReplicatorVersion.ToString(), this.ServerReplicationMode == ReplicationMode.FirewalledSender, outboundItem.DirectPackageState, outboundItem.TotalPackageSize, myCRC);
                     }
                     catch (SoapException repEx)
                     {
@@ -3560,7 +3561,7 @@ namespace Lorvevex.Replicator
 
                 if (!attemptAgain)
                 {
-                    ReplicationHandler.NewReplicationPackage(this.Name, DestinationSiteId, DestinationWebId, QueueItem.ID, this.Name, this.PublishServer.RemoteID, Lorvevex.Replicator.Replicator.ReplicatorVersion.ToString(), this.ServerReplicationMode == ReplicationMode.FirewalledSender, (short)outboundItem.DirectPackageState, outboundItem.TotalPackageSize, myCRC);
+                    ReplicationHandler.NewReplicationPackage(this.Name, DestinationSiteId, DestinationWebId, QueueItem.ID, this.Name, this.PublishServer.RemoteID, Lorvevex.Replicator.Replicator.ReplicatorVersion.ToString(), this.ServerReplicationMode == ReplicationMode.FirewalledSender, outboundItem.DirectPackageState, outboundItem.TotalPackageSize, myCRC);
                 }
                 #endregion Attempt with Payload
 

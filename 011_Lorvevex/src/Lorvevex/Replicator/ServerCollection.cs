@@ -223,7 +223,7 @@ namespace Lorvevex.Replicator
             p_Row.EnableOutbound = true;
             p_Row.EnableInbound = true;
             p_Row.CaptureEvents = true;
-            p_Row.ConflictProcessing = (int)ServerConflictProcessing.Recommended;
+            p_Row.ConflictProcessing = (int)ServerConflictHandling.GenerateConflict;
             p_Row.EmailSiteAdmins = false;
             p_Row.EmailOriginalUser = true;
             p_Row.EmailUpdateUser = true;
@@ -250,9 +250,9 @@ namespace Lorvevex.Replicator
             // new System.Version() yields "0.0".
             p_Row.ReplicatorVersion = new System.Version().ToString();
             p_Row.RDCSizeThreshold = 1.0f;
-            p_Row.Transport = (int)DataTransportTypes.Database;
-            p_Row.Verbosity = (int)VerbosityLevel.Medium;
-            p_Row.Priority = (int)ReplicationPriorityLevel.Normal;
+            p_Row.Transport = (int)Server.TransportMode.BITS;
+            p_Row.Verbosity = (int)Server.VerbosityLevel.Normal;
+            p_Row.Priority = (int)QueueItemPriority.Normal;
             p_Row.ExpectedSpeed = 0;
             p_Row.ActualSpeed = 3;
             p_Row.SecondaryUrl = string.Empty;

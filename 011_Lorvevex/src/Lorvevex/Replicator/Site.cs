@@ -21,6 +21,7 @@ using Lorvevex.Common;
 using Lorvevex.Replicator.BusinessEntities;
 using Lorvevex.Replicator.Utilities;
 using Lorvevex.Replicator.Utilities.Databases;
+using Lorvevex.Replicator.Data;
 using Database = Lorvevex.Replicator.Utilities.Databases;
 
 using Lorvevex.Replicator.EventHandlers;
