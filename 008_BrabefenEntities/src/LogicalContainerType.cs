@@ -49,5 +49,30 @@ namespace Brabefen.Entities
         /// </summary>
         DocumentLibrary = 128,
         ManagedPath = 256,
+        /// <summary>
+        /// Represents the farm (a map family owned by no site or web)
+        /// </summary>
+        Farm = 512,
+        /// <summary>
+        /// Represents a map family
+        /// </summary>
+        Family = 1024,
+        /// <summary>
+        /// Represents a replication rule
+        /// </summary>
+        Rule = 2048,
+        /// <summary>
+        /// Represents a selectable rule element (a condition type offered for a rule)
+        /// </summary>
+        Selectable = 4096,
+        /// <summary>
+        /// No container type: no child maps are included (All, 0, includes every type), and rule
+        /// conditions and actions are no containers
+        /// </summary>
+        None = 8192,
+        /// <summary>
+        /// Represents a list item (the leaf)
+        /// </summary>
+        Item = Leaf,
     }
 }

@@ -19,7 +19,7 @@ using IReplicationMapFamily = Brabefen.Replicator.Interfaces.IReplicationMapFami
 
 namespace Lorvevex.Replicator.ReplicationMaps
 {
-    [Brabefen.Entities.DataBound]
+    [DataBound]
     public class FolderReplicationMap : ReplicationMap
     {
         internal const string LISTITEMIDFIELDNAME = "ParentListItemID";

@@ -1776,7 +1776,15 @@ namespace Lorvevex.Replicator.ReplicationMaps
         {
             Invalid = 0,
             Unconfirmed = 1,
-            Confirmed = 2
+            Confirmed = 2,
+            /// <summary>
+            /// A binding added to a map stays to be confirmed.
+            /// </summary>
+            Included = Unconfirmed,
+            /// <summary>
+            /// The map does not replicate to this server (the server it is published from).
+            /// </summary>
+            Excluded = 3
         }
 
         public enum ListItemType

@@ -310,9 +310,9 @@ namespace Lorvevex.Replicator.ReplicationMaps
             // A map never replicates to the server it is published from, so that binding is
             // excluded from the start.
             if (Server.IsSameServer)
-                dsSiteServerRow.Status = (int)ReplicationMapServer.MapServerStatuses.Excluded;
+                dsSiteServerRow.Status = (int)ReplicationMapServer.MapServerStatus.Excluded;
             else
-                dsSiteServerRow.Status = (int)ReplicationMapServer.MapServerStatuses.Included;
+                dsSiteServerRow.Status = (int)ReplicationMapServer.MapServerStatus.Included;
 
             ReplicationMapServer msrvr = new ReplicationMapServer(this, dsSiteServerRow, true);
             msrvr.Server = Server;
@@ -469,7 +469,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
             {
                 foreach (ReplicationMapServer mapServer in ReplicationMap.InheritanceReplicationMap.Servers)
                 {
-                    if (mapServer.Status != ReplicationMapServer.MapServerStatuses.Excluded)
+                    if (mapServer.Status != ReplicationMapServer.MapServerStatus.Excluded)
                     {
                         try
                         {

@@ -224,7 +224,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
                     if (Enabled &&
                         OkToQueueEvent(EventsToQueue, EventsToExclude, (Int32)SiteReplicationMap.ReplicationEvents.SocialSiteFeatureBegin) &&
                         WSSVersionHelper.SharePointVersionNumber.Major >= 15 &&
-                        this.Site.RootWeb.SPWeb.WebTemplateId == (Int32)WSSVersionHelper.StsTemplateIds.SPSNEWS)
+                        this.Site.RootWeb.SPWeb.WebTemplateId == (Int32)WebTemplate.SPSNEWS)
                     {
                         SiteHelper helper = SiteHelper.getSiteHelper();
                         helper.QueueSocialSiteEvents(this.PublishServer, this, this.Site, Servers, QueueSetName, EventSettings, Classification);
@@ -293,6 +293,29 @@ namespace Lorvevex.Replicator.ReplicationMaps
             }
 
             return base.resolveMap(SharePointEvent);
+        }
+
+        #endregion
+
+        #region Enums
+
+        /// <summary>
+        /// The stored event codes this map queues and resolves (see EventFactory and
+        /// PublishServer.AddEvent): a site collection restored from the web application is the site
+        /// collection add (800), a relative site delete the site collection delete (802), which the
+        /// publish server queues in the web application group.
+        /// </summary>
+        public enum ReplicationEvents
+        {
+            UserCreate = 300,
+            GroupCreate = 500,
+            SiteCollectionRestore = 800,
+            ByWebAppSiteRestore = 800,
+            BySiteRelativeSiteDelete = 802,
+            SubsiteCreate = 802,
+            SiteFeature = 4400,
+            SocialSiteFeatureBegin = 7000,
+            NavigationState = 9010
         }
 
         #endregion

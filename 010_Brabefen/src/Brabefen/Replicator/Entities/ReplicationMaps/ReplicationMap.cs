@@ -245,6 +245,43 @@ namespace Brabefen.Replicator.Entities.ReplicationMaps
 
         #endregion
 
+        #region Brabefen.Events.Interfaces.IReplicationMap
+
+        /// <summary>
+        /// The portable map knows its family by one id only.
+        /// </summary>
+        Guid Brabefen.Events.Interfaces.IReplicationMap.LocalFamilyId
+        {
+            get { return FamilyId; }
+        }
+
+        /// <summary>
+        /// The map sits on its parent entity, so that entity is its anchor.
+        /// </summary>
+        string Brabefen.Events.Interfaces.IReplicationMap.AnchorRepositoryId
+        {
+            get { return ParentRepositoryId; }
+        }
+
+        IEntity Brabefen.Events.Interfaces.IReplicationMap.MapOwner
+        {
+            get { return ParentEntity; }
+        }
+
+        string Brabefen.Events.Interfaces.IReplicationMap.ContainerPath
+        {
+            get { return Url; }
+        }
+
+        bool Brabefen.Events.Interfaces.IReplicationMap.FullReplication { get; set; }
+
+        bool Brabefen.Events.Interfaces.IReplicationMap.ContainsEvent( Guid EventGroupId, int EventTypeId )
+        {
+            return Brabefen.Replicator.EntityOperations.ExtensionMethods.ContainsEvent( this, EventGroupId, EventTypeId );
+        }
+
+        #endregion
+
         /// <summary>
         /// Writes the map as an element with attributes plus Locations and SelectedEvents children.
         /// XmlNamespace, SchemaVersion and SaveContents are not used; the element always goes in
