@@ -67,7 +67,7 @@ namespace Microsoft.SharePoint
         public string JSLink { get; set; }
         public string ValidationFormula { get; set; }
         public SPList ParentList { get { return _fields == null ? null : _fields.List; } }
-        public Guid SourceId { get; internal set; }
+        public string SourceId { get; internal set; }
         public int Version { get; internal set; } = 1;
 
         /// <summary>The .NET type of the field's values.</summary>
@@ -592,7 +592,7 @@ namespace Microsoft.SharePoint
             copy.Id = field.Id;
             copy.InternalName = field.InternalName;
             copy.StaticName = field.StaticName;
-            copy.SourceId = _web != null && _list == null ? _web.ID : field.SourceId;
+            copy.SourceId = _web != null && _list == null ? _web.ID.ToString("B") : field.SourceId;
             copy.CanBeDeleted = field.CanBeDeleted;
             return copy;
         }

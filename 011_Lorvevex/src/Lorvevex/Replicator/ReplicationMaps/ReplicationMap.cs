@@ -1770,7 +1770,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
       {
         try
         {
-          ReplicationMapEvent rme = Map.SelectedEvents.GetEventByID(EventID);
+          ReplicationMapEvent rme = (ReplicationMapEvent)Map.SelectedEvents.GetEventByID(EventID);
           retval = true;
         }
         catch (ReplicatorException)
@@ -1781,7 +1781,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
         {
           try
           {
-            ReplicationMapEvent rme = Map.SelectedSystemEvents.GetEventByID(EventID);
+            ReplicationMapEvent rme = (ReplicationMapEvent)Map.SelectedSystemEvents.GetEventByID(EventID);
             retval = true;
           }
           catch (ReplicatorException)

@@ -509,7 +509,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
 			newRow.LastEventRowAdded = System.DateTime.UtcNow;
 			newRow.SiteId = System.Guid.Empty;
 			newRow.WebId = System.Guid.Empty;
-            newRow.PackageFileFormat = (int)Brabefen.Replicator.PackageFileFormat.LZ4COMPRESSED;
+            newRow.PackageFileFormat = (int)Brabefen.Replicator.Interfaces.PackageFormat.Compressed;
 			if (this.Replicator != null)
 			{
 				newRow.MaxEventCount = Replicator.Settings.GeneralSettings.MaxPackageEventCount;

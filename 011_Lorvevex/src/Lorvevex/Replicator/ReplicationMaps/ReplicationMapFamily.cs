@@ -497,7 +497,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
             if (IsDeletePending)
             {
                 // Family deleted.  Remove the family from all replicator databases.
-                if (parentCollection._ParentObject is Brabefen.Replicator.SPFarm.PublishServer)
+                if (parentCollection._ParentObject is Lorvevex.Replicator.PublishServer)
                 {
                     foreach (var item in PublishServer.ReplicatorSharePointDatabases)
                     {
@@ -543,25 +543,25 @@ namespace Lorvevex.Replicator.ReplicationMaps
                             // replicator database. The walk goes folder → list → web → site.
                             if (MapFamilyOwner is ReplicatorSiteEntity)
                             {
-                                Brabefen.Replicator.SPFarm.Site site = psp.Sites[MapFamilyOwner.EntityId];
+                                Lorvevex.Replicator.Site site = psp.Sites[MapFamilyOwner.EntityId];
                                 container_repDB = site.ReplicatorDatabase;
                             }
                             else if (MapFamilyOwner is IWebEntity)
                             {
                                 ReplicatorWebEntity web = (ReplicatorWebEntity)MapFamilyOwner;
-                                Brabefen.Replicator.SPFarm.Site site = psp.Sites[web.ParentSite.EntityId];
+                                Lorvevex.Replicator.Site site = psp.Sites[web.ParentSite.EntityId];
                                 container_repDB = site.ReplicatorDatabase;
                             }
                             else if (MapFamilyOwner is ReplicatorListEntity)
                             {
                                 ReplicatorListEntity list = (ReplicatorListEntity)MapFamilyOwner;
-                                Brabefen.Replicator.SPFarm.Site site = psp.Sites[list.ParentWeb.ParentSite.EntityId];
+                                Lorvevex.Replicator.Site site = psp.Sites[list.ParentWeb.ParentSite.EntityId];
                                 container_repDB = site.ReplicatorDatabase;
                             }
                             else if (MapFamilyOwner is ReplicatorFolderEntity)
                             {
                                 ReplicatorFolderEntity folder = (ReplicatorFolderEntity)MapFamilyOwner;
-                                Brabefen.Replicator.SPFarm.Site site = psp.Sites[folder.ParentList.ParentWeb.ParentSite.EntityId];
+                                Lorvevex.Replicator.Site site = psp.Sites[folder.ParentList.ParentWeb.ParentSite.EntityId];
                                 container_repDB = site.ReplicatorDatabase;
                             }
                             else

@@ -51,13 +51,13 @@ namespace Lorvevex.Replicator.ReplicationMaps
         /// held here and in the delete list at the same time.
         /// </summary>
         [NonSerialized]
-        private Dictionary<Int32, Brabefen.Replicator.Engine.Management.Server> _serversThatRequireUpdateEvent = new Dictionary<Int32, Brabefen.Replicator.Engine.Management.Server>();
+        private Dictionary<Int32, Lorvevex.Replicator.Server> _serversThatRequireUpdateEvent = new Dictionary<Int32, Lorvevex.Replicator.Server>();
         /// <summary>
         /// Servers keyed by ServerID that still need a delete event for this map. Adding a server
         /// that is in this list removes it from here instead of queueing an add.
         /// </summary>
         [NonSerialized]
-        private Dictionary<Int32, Brabefen.Replicator.Engine.Management.Server> _serversThatRequireDeleteEvent = new Dictionary<Int32, Brabefen.Replicator.Engine.Management.Server>();
+        private Dictionary<Int32, Lorvevex.Replicator.Server> _serversThatRequireDeleteEvent = new Dictionary<Int32, Lorvevex.Replicator.Server>();
         /// <summary>
         /// When true, addInternal does not record the new server for an add event. quietClear sets
         /// it around Clear.
@@ -283,7 +283,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
         /// Url, or the anchor entity's Url when the map has none. The local server is stored as
         /// Excluded and every other server as Included.
         /// </summary>
-        protected ReplicationMapServer addInternal(Brabefen.Replicator.Engine.Management.Server Server, Guid MapServerID, Guid LocalFamilyId)
+        protected ReplicationMapServer addInternal(Lorvevex.Replicator.Server Server, Guid MapServerID, Guid LocalFamilyId)
         {
             ReplicationObjectServersDS.ReplicationObjectServersRow dsSiteServerRow = dataSet.ReplicationObjectServers.NewReplicationObjectServersRow();
             dsSiteServerRow.ReplicationObjectServerID = MapServerID;
@@ -532,7 +532,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
         /// Rebinds the non-custom bindings for one server to the map's current server-relative URL,
         /// then saves. The root map is left untouched.
         /// </summary>
-        public void ResetRelativeBindings(Brabefen.Replicator.Engine.Management.Server Server)
+        public void ResetRelativeBindings(Lorvevex.Replicator.Server Server)
         {
             if (!ReplicationMap.IsRootMap)
             {

@@ -105,7 +105,7 @@ namespace Lorvevex.Replicator.Rules
         /// </summary>
         public override string ToString()
         {
-            return ConfigListColumn + " " + this.Operator.GetStringValue() + " " + ColumnTitle;
+            return ConfigListColumn + " " + Utilities.StringEnum.GetStringValue(this.Operator) + " " + ColumnTitle;
         }
     }
 }

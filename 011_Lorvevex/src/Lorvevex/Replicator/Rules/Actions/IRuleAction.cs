@@ -15,7 +15,7 @@ namespace Lorvevex.Replicator.Rules.Actions
 
     public interface IRuleAction : IEntity
     {
-        void Execute(PublishServer PublishServer, ReplicatorSiteEntity Site, ReplicatorWebEntity Web, ReplicatorListEntity List, ReplicatorListItemEntity ListItem, Rule Rule, global::Lorvevex.Replicator.RuleAction RuleAction, Event SharePointEvent);
+        void Execute(PublishServer PublishServer, ReplicatorSiteEntity Site, ReplicatorWebEntity Web, ReplicatorListEntity List, ReplicatorListItemEntity ListItem, Rule Rule, RuleAction RuleAction, Event SharePointEvent);
         void ResetState();
     }
 }

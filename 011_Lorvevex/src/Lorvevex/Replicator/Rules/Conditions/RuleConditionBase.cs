@@ -56,7 +56,7 @@ namespace Lorvevex.Replicator.Rules.Conditions
         /// A null parent is ignored and keeps any parent already set; the field is not serialized,
         /// so it must be set again after deserialization.
         /// </summary>
-        public void setContext(Lorvevex.Replicator.Rules.RuleCondition parentRuleCondition)
+        public void setContext(RuleCondition parentRuleCondition)
         {
             if (parentRuleCondition != null)
             {
