@@ -816,7 +816,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
 
     internal void setLocalFamilyId(Guid Id)
     {
-      _localFamilyId = ID;
+      _localFamilyId = Id;
     }
 
     public virtual Guid FamilyId

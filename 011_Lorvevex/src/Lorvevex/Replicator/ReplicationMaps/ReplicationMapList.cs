@@ -802,7 +802,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
                     {
                         foreach (SPWorkflowAssociation assoc in spList.WorkflowAssociations)
                         {
-                            this.ReplicationMap.PublishServer.AddEvent(null, replicationMap, Servers, Web.Site, Web.Entity, this.List, -1, assoc.Id, string.Empty, this.List.EntityId, assoc.Name, string.Empty, EventGroupIds.ListEvents, (int)Brabefen.Replicator.SharePointEvents.WorkflowAssociationEvent.Events.WorkflowAssociationAdd, assoc.Name, false, ForceAdd, QueueSetName, EventSettings, ClassificationId, null);
+                            this.ReplicationMap.PublishServer.AddEvent(null, replicationMap, Servers, Web.Site, (ReplicatorWebEntity)Web.Entity, this.List, -1, assoc.Id, string.Empty, this.List.EntityId, assoc.Name, string.Empty, EventGroupIds.ListEvents, (int)Brabefen.Replicator.SharePointEvents.WorkflowAssociationEvent.Events.WorkflowAssociationAdd, assoc.Name, false, ForceAdd, QueueSetName, EventSettings, ClassificationId, null);
                         }
                         // now loop through the content types list on this list. If this content type has teh workflow association, replicate.
                         foreach (SPContentType ct in spList.ContentTypes)
@@ -812,7 +812,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
                                 // Content-type workflow associations are queued with no list
                                 // entity and the web ID. The content type ID is appended after a
                                 // comma.
-                                this.ReplicationMap.PublishServer.AddEvent(null, replicationMap, Servers, Web.Site, Web.Entity, null, -1, assoc.Id, string.Empty, Web.SPWeb.ID, assoc.Name, "," + ct.Id, EventGroupIds.ListEvents, (int)Brabefen.Replicator.SharePointEvents.WorkflowAssociationEvent.Events.WorkflowAssociationAdd, assoc.Name, false, ForceAdd, QueueSetName, EventSettings, ClassificationId, null);
+                                this.ReplicationMap.PublishServer.AddEvent(null, replicationMap, Servers, Web.Site, (ReplicatorWebEntity)Web.Entity, null, -1, assoc.Id, string.Empty, Web.SPWeb.ID, assoc.Name, "," + ct.Id, EventGroupIds.ListEvents, (int)Brabefen.Replicator.SharePointEvents.WorkflowAssociationEvent.Events.WorkflowAssociationAdd, assoc.Name, false, ForceAdd, QueueSetName, EventSettings, ClassificationId, null);
                             }
 
                         }
