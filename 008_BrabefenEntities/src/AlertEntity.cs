@@ -91,6 +91,9 @@ namespace Brabefen.Entities
         /// <summary>True when the alert is moved, not copied: the source alert is deleted</summary>
         public bool MoveAlert { get; set; }
 
+        /// <summary>The text the alert's events are locked under, carried from source to target</summary>
+        public string LockString { get; set; }
+
         #endregion
 
         #region Methods

@@ -185,7 +185,7 @@ namespace Brabefen.Replicator.EntityMappers
                 Lorvevex.Replicator.Utilities.ContextCollection cFieldCollection = new Lorvevex.Replicator.Utilities.ContextCollection();
                 // Unlike ContentTypes, Fields is iterated without a null check, so it must not be
                 // null when a new entity is serialized.
-                foreach (EntityOperations.SOM.FieldTypes.Field f in newEntity.Fields)
+                foreach (Brabefen.EntityOperations.SOM.FieldTypes.Field f in newEntity.Fields)
                 {
                     cFieldCollection.Add(f);
                 }
@@ -296,7 +296,7 @@ namespace Brabefen.Replicator.EntityMappers
                     List<IMetadataEntity> fields = new List<IMetadataEntity>();
                     foreach (var field in fCol)
                     {
-                        var f = (EntityOperations.SOM.FieldTypes.Field)field;
+                        var f = (Brabefen.EntityOperations.SOM.FieldTypes.Field)field;
                         // A string value is assigned again through the IMetadataEntity interface,
                         // so that interface's setter handles the text.
                         if (f != null && f.Value is string)

@@ -58,7 +58,7 @@ namespace Brabefen.Replicator.EntityMappers
                 // throws here.
                 if (webPartPageWrapper != null && webPartPageWrapper.WebPartPage.WebPartListOrdered != null)
                 {
-                    foreach (LookAndFeel.WebPartEntity webPart in webPartPageWrapper.WebPartPage.WebPartListOrdered)
+                    foreach (Brabefen.Replicator.Entities.LookAndFeel.WebPartEntity webPart in webPartPageWrapper.WebPartPage.WebPartListOrdered)
                     {
                         // Web parts that already carry an origin version keep it; only empty ones
                         // take the source server version.

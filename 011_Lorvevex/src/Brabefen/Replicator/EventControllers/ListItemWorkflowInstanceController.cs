@@ -58,14 +58,14 @@ namespace Brabefen.Replicator.EventControllers
 
             ListItemOperations lio = new ListItemOperations();
             lio.OperationHost = EntityOperations.OperationHost;
-            lio.FillEntity(listItem, EntityFillLevel.Ids, ContentEntityFillLevel.None);
+            lio.FillEntity(listItem, EntityFillLevel.Ids, ContentEntityFillLevel.None, string.Empty);
 
             // Add events fill the instance down to its workflow definition, while every other
             // event type fills only its content type.
             if (this.ControllerReplicatorEvent.EventType == (int)ListItemEvent.Events.ListItemWorkflowInstanceAdd)
-                EntityOperations.FillEntity(oldWorkflow, EntityFillLevel.Contents, ListItemWorkflowInstanceOperations.WorkflowInstanceEntityFillLevel.New);
+                EntityOperations.FillEntity(oldWorkflow, EntityFillLevel.Contents, ListItemWorkflowInstanceOperations.WorkflowInstanceEntityFillLevel.New, string.Empty);
             else
-                EntityOperations.FillEntity(oldWorkflow, EntityFillLevel.Contents, ListItemWorkflowInstanceOperations.WorkflowInstanceEntityFillLevel.Modifications);
+                EntityOperations.FillEntity(oldWorkflow, EntityFillLevel.Contents, ListItemWorkflowInstanceOperations.WorkflowInstanceEntityFillLevel.Modifications, string.Empty);
 
             // FindParent and Apply cast this back to ListItemWorkflowInstanceEntity, so it must
             // stay that type.

@@ -2,6 +2,7 @@ using Brabefen.Connections;
 using Brabefen.Connections.Replicator;
 using Brabefen.Connections.SOM;
 using Brabefen.Entities;
+using Brabefen.EntityOperations.SOM;
 using Brabefen.Replicator.Entities;
 using Brabefen.Replicator.Interfaces;
 using Lorvevex.Replicator;
@@ -166,7 +167,7 @@ namespace Brabefen.Replicator.EventControllers
                 ReplicationMapFamily iMapFamily = findMapFamily(ParentContainer, iReplicationMap.FamilyId);
                 // The target is found by family ID under the parent container, not by the source
                 // map's own ID.
-                ControllerEvent.TargetEntity = Connection.FetchMapByEntityContainer(ParentContainer, iMapFamily.Id, true);
+                ControllerEvent.TargetEntity = (ReplicationMap)Connection.FetchMapByEntityContainer(ParentContainer, iMapFamily.Id, true);
 
                 if (GeneralSettings.TraceInfo)
                     GeneralSettings.TraceExecution("ReplicationMapController::FindTargetEntity", "Target Map Found", ControllerEvent.TargetEntity.EntityName);
@@ -246,11 +247,11 @@ namespace Brabefen.Replicator.EventControllers
 
             // All three map event types are locked, so an add, update or delete for the same map
             // is caught. The cast assumes a replicator connection and throws for any other kind.
-            Connection.Lock(Guid.Empty, iObjectID, Event.EventID, (uint)ReplicationMapEvents.ReplicationMapAdd, iEventSourceInfo, iServer.ServerID, iTargetMapID, ((ReplicatorConnection)Connection).ContextConnection.Id.ToString(),
+            Connection.Lock(Guid.Empty, iObjectID, Event.EventID, (int)ReplicationMapEvents.ReplicationMapAdd, iEventSourceInfo, iServer.ServerID, iTargetMapID, ((ReplicatorConnection)Connection).ContextConnection.Id.ToString(),
                                                                 IgnoreEvent, Event.ForceAdd, Event.OriginEventID, Event.OriginEventCaptureTime, Event.OriginWebApplicationName, Event.QueueSetName);
-            Connection.Lock(Guid.Empty, iObjectID, Event.EventID, (uint)ReplicationMapEvents.ReplicationMapUpdate, iEventSourceInfo, iServer.ServerID, iTargetMapID, ((ReplicatorConnection)Connection).ContextConnection.Id.ToString(),
+            Connection.Lock(Guid.Empty, iObjectID, Event.EventID, (int)ReplicationMapEvents.ReplicationMapUpdate, iEventSourceInfo, iServer.ServerID, iTargetMapID, ((ReplicatorConnection)Connection).ContextConnection.Id.ToString(),
                                                                 IgnoreEvent, Event.ForceAdd, Event.OriginEventID, Event.OriginEventCaptureTime, Event.OriginWebApplicationName, Event.QueueSetName);
-            Connection.Lock(Guid.Empty, iObjectID, Event.EventID, (uint)ReplicationMapEvents.ReplicationMapDelete, iEventSourceInfo, iServer.ServerID, iTargetMapID, ((ReplicatorConnection)Connection).ContextConnection.Id.ToString(),
+            Connection.Lock(Guid.Empty, iObjectID, Event.EventID, (int)ReplicationMapEvents.ReplicationMapDelete, iEventSourceInfo, iServer.ServerID, iTargetMapID, ((ReplicatorConnection)Connection).ContextConnection.Id.ToString(),
                                                                 IgnoreEvent, Event.ForceAdd, Event.OriginEventID, Event.OriginEventCaptureTime, Event.OriginWebApplicationName, Event.QueueSetName);
 
             if (GeneralSettings.TraceInfo)
@@ -310,7 +311,7 @@ namespace Brabefen.Replicator.EventControllers
                     iFamily.Hidden = true;
                     // The generated root map starts disabled and without full replication, until
                     // the values copied by UpdateFromRemote below take effect.
-                    iFamily.RootReplicationMap.Enabled = false;
+                    ((ReplicationMap)iFamily.RootReplicationMap).Enabled = false;
                     ((Brabefen.Events.Interfaces.IReplicationMap)iFamily.RootReplicationMap).FullReplication = false;
 
                     // First look for an existing group

@@ -48,7 +48,7 @@ namespace Brabefen.Replicator.EventControllers
 
 		public const string ENTITY_ELEMENT_NAME = "ReplicationMapFamilyEntity";
 
-		public override void SetParentContext(IConnection Connection, IEntity ParentContainer)
+		public override void SetParentContext(Brabefen.Connections.IConnection Connection, IEntity ParentContainer)
 		{
 			this.Replicator.ReplicatorConnection.SetContext(Connection);
 			base.SetParentContext(this.Replicator.ReplicatorConnection, ParentContainer);

@@ -33,7 +33,7 @@ namespace Brabefen.Replicator.EventControllers
             set { _mapContainer = value; }
         }
 
-        public override void SetParentContext(IConnection Connection, IEntity ParentContainer)
+        public override void SetParentContext(Brabefen.Connections.IConnection Connection, IEntity ParentContainer)
         {
             // Every call is routed through the replicator connection with the incoming connection
             // set as its context. Later casts to ReplicatorConnection rely on this.

@@ -67,7 +67,7 @@ namespace Brabefen.Replicator.EventControllers
 			base.FindTargetEntity(true);
 		}
 
-		public override void Apply(ReplicationQueueItem QueueItem)
+		public override void Apply(Lorvevex.Replicator.ReplicationQueueItem QueueItem)
 		{
 			if (this.ControllerEvent.TargetEntity == null)
 			{

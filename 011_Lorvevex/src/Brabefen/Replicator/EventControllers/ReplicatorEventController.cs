@@ -91,7 +91,7 @@ namespace Brabefen.Replicator.EventControllers
 			set { _operationHost = value; }
 		}
 
-		public Brabefen.Events.Interfaces.IReplicationMap ReplicationMap
+		public Lorvevex.Replicator.ReplicationMaps.ReplicationMap ReplicationMap
 		{
 			get { return Event.ReplicationMap; }
 		}
@@ -355,7 +355,7 @@ namespace Brabefen.Replicator.EventControllers
                     eventDescription);
 				}
 
-				ControllerEvent.MarkError(errorMessage, true);
+				ControllerEvent.MarkError(errorMessage, true, Brabefen.Replicator.Interfaces.ReplicationDirection.Outbound);
 			}
 			// The old entity only needs metadata. The new entity is filled fully, including its
 			// content stream, because it is what gets applied.
@@ -775,11 +775,11 @@ namespace Brabefen.Replicator.EventControllers
 				testState = DefaultState;
 
 				if (GeneralSettings.TraceInfo)
-					GeneralSettings.TraceExecution("ReplicationPackageEvent::testSetting", "Setting value is null", SettingValue, testState);
+					GeneralSettings.TraceExecution("ReplicationPackageEvent::testSetting", "Setting value is null", Convert.ToString(SettingValue), testState);
 			}
 
 			if (GeneralSettings.TraceInfo)
-				GeneralSettings.TraceExecution("ReplicationPackageEvent::testSetting", "End", SettingValue, testState);
+				GeneralSettings.TraceExecution("ReplicationPackageEvent::testSetting", "End", Convert.ToString(SettingValue), testState);
 
 			return testState;
 		}

@@ -19,7 +19,7 @@ using Lorvevex.Replicator.Data;
 using Brabefen.Replicator.Link;
 using Brabefen.EntityOperations.SOM.OperationOutputs;
 using ReplicationObjectsDAL = Lorvevex.Replicator.Data.ReplicationObjectsDAL;
-using ReplicationPackagesDAL = Lorvevex.Replicator.Data.ReplicationPackagesDAL;
+using ReplicationPackagesDAL = Brabefen.Replicator.Data.ReplicationPackagesDAL;
 
 namespace Brabefen.Replicator.EventControllers
 {
@@ -79,7 +79,7 @@ namespace Brabefen.Replicator.EventControllers
             // If the Entity byte[] was filled during the Extract, then do not execute the fill again.
             if (this.ControllerEvent.OldEntity != null && HasEntityBeenFilled == false)
             {
-                this.EntityOperations.FillEntity(this.ControllerEvent.OldEntity, EntityFillLevel.Ids, ContentEntityFillLevel.None);
+                this.EntityOperations.FillEntity(this.ControllerEvent.OldEntity, EntityFillLevel.Ids, ContentEntityFillLevel.None, string.Empty);
             }
 
             if (this.ControllerEvent.OldEntity != null)
@@ -180,7 +180,7 @@ namespace Brabefen.Replicator.EventControllers
                 }
             }
             // publishServer stays null for any other connection type, and this line then throws.
-            ICollection<ReplicationMapFamily> targetFams = publishServer.AllReplicationMapFamilies;
+            ReplicationMapFamiliesCollection targetFams = publishServer.AllReplicationMapFamilies;
 
             //and update other info
             foreach (ReplicationMapFamily family in targetFams)

@@ -82,7 +82,7 @@ namespace Brabefen.Replicator.EventControllers
             // Example: "/a/b" becomes "a/b", and an empty URL becomes "/".
             string newRRU = (string.IsNullOrEmpty(newEntity.RootRelativeUrl)) ? "/" : newEntity.RootRelativeUrl.TrimStart('/');
 
-            string xmlRRU = (RootUrl != null) ? Lorvevex.Replicator.Utilities.StringHelpers.Combine(RootUrl, newRRU) : ("/" + newRRU);
+            string xmlRRU = (RootUrl != null) ? StringHelpers.Combine(RootUrl, newRRU) : ("/" + newRRU);
             
             bool reinitMaps = false;
             // The comparison is made before the update because base.Apply changes the target's

@@ -208,12 +208,12 @@ namespace Brabefen.Replicator.EventControllers.Tornenor
             // Returns null for any other connection type, and for a replicator connection that has
             // no context.
             if (this.Connection is Brabefen.Connections.SOM.Connection)
-                parent = (this.Connection as Brabefen.Connections.SOM.Connection).FetchEntityByRepositoryId(RepositoryId);
+                parent = (this.Connection as Brabefen.Connections.SOM.Connection).FetchEntityByRepositoryId(RepositoryId, false);
             else if (this.Connection is Brabefen.Connections.Replicator.Connection)
             {
                 Brabefen.Connections.Replicator.Connection conn = (this.Connection as Brabefen.Connections.Replicator.Connection);
                 if (conn.ContextConnection != null)
-                    parent = conn.ContextConnection.FetchEntityByRepositoryId(RepositoryId);
+                    parent = conn.ContextConnection.FetchEntityByRepositoryId(RepositoryId, false);
             }
 
             return parent;
