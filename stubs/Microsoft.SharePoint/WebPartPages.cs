@@ -56,7 +56,7 @@ namespace Microsoft.SharePoint.WebPartPages
         public string ListName { get; set; }
         public Microsoft.SharePoint.WebControls.SPControlMode ControlMode { get; set; }
         public string TemplateName { get; set; }
-        public string FormType { get; set; }
+        public int FormType { get; set; }
         public string ListTitle { get; set; }
         public string ViewFlag { get; set; }
     }

@@ -68,7 +68,12 @@ namespace Brabefen.EntityOperations.SOM
             OverwriteReplicatorKey,
             ReplicateKeysOnly,
             MaintainItemIds,
-            DoNotCreateMissingParentFolders
+            DoNotCreateMissingParentFolders,
+            /// <summary>
+            /// Boolean: default (false) - the list item event fetches its attachments with their
+            /// contents.
+            /// </summary>
+            FetchAttachmentContents
         }
 
         internal enum DocLibItemEventSettings

@@ -53,10 +53,14 @@ namespace Lorvevex.Replicator.SharePointEntities
 
         public abstract void AddEvent(SPPublishServer PublishServer, ReplicationMap Map, List<Server> Servers, Guid EventGroupId, int EventId, bool AddIfExists, bool ForceAdd, string QueueSetName, EventSettings EventSettings, Guid ClassificationId);
         public abstract void LoadState(object SharePointEntity, Event SharePointEvent, ReplicationPackageEvent RepEvent);
-        public abstract void SetLockIDs(ReplicationPackageEvent Event);
-        public abstract void CascadeEvent(ReplicationQueueItem QueueItem, ReplicationPackageEvent Event);
-        public abstract void Update(Boolean AddIfMissing, ReplicationQueueItem QueueItem);
-        public abstract void Delete();
+        /// <summary>
+        /// The site, view and overlay entities have no locks, cascades or stored state of their own,
+        /// so these do nothing unless a subclass overrides them.
+        /// </summary>
+        public virtual void SetLockIDs(ReplicationPackageEvent Event) { }
+        public virtual void CascadeEvent(ReplicationQueueItem QueueItem, ReplicationPackageEvent Event) { }
+        public virtual void Update(Boolean AddIfMissing, ReplicationQueueItem QueueItem) { }
+        public virtual void Delete() { }
 
         public virtual void PreSerialize()
         {
@@ -179,6 +183,31 @@ namespace Lorvevex.Replicator.SharePointEntities
         }
 
         public string Url { get; set; }
+
+        public string RepositoryId { get; set; }
+
+        public string RootRelativeUrl { get; set; }
+
+        /// <summary>
+        /// These entities are items, never containers.
+        /// </summary>
+        public bool IsContainer
+        {
+            get
+            {
+                return false;
+            }
+        }
+
+        public bool IsAnchorPoint { get; set; }
+
+        public string Author { get; set; }
+
+        public string Editor { get; set; }
+
+        public DateTime Created { get; set; }
+
+        public DateTime Modified { get; set; }
 
         /// <summary>
         /// Always reports Item, whatever the subclass.

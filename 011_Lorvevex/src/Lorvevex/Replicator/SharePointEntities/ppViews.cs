@@ -108,7 +108,7 @@ namespace Lorvevex.Replicator.SharePointEntities
             }
             catch { }
 
-            SiteNavigationOperations.SiteNavigationLock(OperationHost, DestinationWeb, true, false);
+            SiteNavigationOperations.SiteNavigationLock(OperationHost, DestinationWeb.Entity as IWebEntity, true, false);
         }
         /// <summary>
         /// Queues one event per view with event id 9000, whatever EventId the caller passes. The

@@ -192,7 +192,7 @@ namespace Lorvevex.Replicator.SharePointEvents
 
 		#region Properties
 
-		public EventCollection SharePointEvents { get { return (EventCollection)this.ParentCollection; } }
+		public EventCollection SharePointEvents { get { return (EventCollection)this.parentCollection; } }
 		
 		private PublishServer _publishServer;
 		public PublishServer PublishServer
@@ -1073,7 +1073,7 @@ namespace Lorvevex.Replicator.SharePointEvents
 					// the lookup entirely.
 					if (EventTypeId != 802)
 					{
-						Brabefen.Connections.SOM.Site site = this.SourceSite;
+						Site site = this.SourceSite;
 					}
 				}
 				catch (KeyNotFoundException)
@@ -1091,7 +1091,7 @@ namespace Lorvevex.Replicator.SharePointEvents
 						// continues without access.
 						if (EventTypeId != 702)
 						{
-							Brabefen.Connections.SOM.Web web = this.SourceWeb;
+							Web web = this.SourceWeb;
 						}
 					}
 					catch (KeyNotFoundException)

@@ -231,7 +231,7 @@ namespace Lorvevex.Replicator.SharePointEvents
                 default:
                     // Codes not listed above are resolved through the Replicator's event list; if
                     // GetEventByID finds nothing, evt is null and the next line throws.
-                    Brabefen.Replicator.ReplicatorEvent evt;
+                    Lorvevex.Replicator.ReplicatorEvent evt;
                     evt = ParentCollection.Replicator.ReplicatorEventsList.GetEventByID(Row.Event);
                     oEvent = evt.GetSharePointEventClass(ParentCollection, Row, bNewDSRow);
                     break;

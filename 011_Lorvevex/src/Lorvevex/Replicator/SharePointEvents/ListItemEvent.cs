@@ -4,7 +4,7 @@ using System.Data;
 using Brabefen.Connections;
 using Brabefen.Connections.SOM;
 using Brabefen.EntityOperations.SOM;
-using Brabefen.EntityOperations.SOM.ListItemOperations;
+using static Brabefen.EntityOperations.SOM.ListItemOperations;
 using Brabefen.Entities;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;
@@ -239,7 +239,7 @@ public class ListItemEvent : ListEvent
             SPFolder parentFolder = null;
             if (parent != null)
             {
-                parentFolder = parent.GetParentFolder();
+                parentFolder = ListItemHelpers.GetParentFolder(parent);
             }
             if (parentFolder == null && !string.IsNullOrEmpty(this.FolderPath))
             {
@@ -888,7 +888,7 @@ public class ListItemEvent : ListEvent
 														   "Lorvevex.Replicator.EventHandlers.ListItemEvent",
 														   ListItemEventSettings.FetchAttachmentContents.ToString(),
 														   out o);
-		ListItemEntityFillLevel listItemFillLevel = ListItemEntityFillLevel.AllProperties | ListItemEntityFillLevel.Permissions | ListItemEntityFillLevel.Links;
+		ListItemEntityFillLevel listItemFillLevel = ListItemEntityFillLevel.Metadata | ListItemEntityFillLevel.PropertyBag | ListItemEntityFillLevel.Permissions;
 
         if (ReplicationMap.ContainsEvent(EventGroupIds.ListItemEvents, (int)ReplicatorEvent.Events.PersonalizeClientsideWebpart))
         {
@@ -897,7 +897,7 @@ public class ListItemEvent : ListEvent
 
         if (creatingStickyRemote)
 		{
-			listItemFillLevel |= ListItemEntityFillLevel.Contents;
+			listItemFillLevel |= ListItemEntityFillLevel.Attachments;
 		}
 
 		EntityFilled = true;

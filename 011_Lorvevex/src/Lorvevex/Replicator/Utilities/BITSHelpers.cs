@@ -124,15 +124,15 @@ namespace Lorvevex.Replicator.Utilities
         {
             if (GeneralSettings.TraceInfo) { GeneralSettings.TraceExecution("BITS", "Start - BITSHelpers::getReplicationServicePort"); }
 
-            Replicator.Settings.ReplicatorSettings ReplicatorSettings = null;
+            ReplicatorSettings ReplicatorSettings = null;
             try
             {
-                ReplicatorSettings = (Replicator.Settings.ReplicatorSettings)ConfigurationSettings.GetConfig("Replicator");
+                ReplicatorSettings = (ReplicatorSettings)ConfigurationSettings.GetConfig("Replicator");
             }
             catch (Exception ex)
             {
                 if (GeneralSettings.TraceInfo) { GeneralSettings.TraceExecution("BITS", "BITSHelpers::getReplicationServicePort", "ERROR=" + ex.Message.ToString(), string.Empty, string.Empty); }
-                ReplicatorSettings = new Replicator.Settings.ReplicatorSettings();
+                ReplicatorSettings = new ReplicatorSettings();
             }
 
 
@@ -1220,13 +1220,13 @@ namespace Lorvevex.Replicator.Utilities
             IBackgroundCopyManager Manager = null;
             IBackgroundCopyJob Job = null;
 
-            Replicator.Settings.ReplicatorSettings ReplicatorSettings = null;
+            ReplicatorSettings ReplicatorSettings = null;
             try
             {
-                ReplicatorSettings = (Replicator.Settings.ReplicatorSettings)ConfigurationSettings.GetConfig("Replicator");
+                ReplicatorSettings = (ReplicatorSettings)ConfigurationSettings.GetConfig("Replicator");
             }
             catch { }
-            if (ReplicatorSettings == null) { ReplicatorSettings = new Replicator.Settings.ReplicatorSettings(); }
+            if (ReplicatorSettings == null) { ReplicatorSettings = new ReplicatorSettings(); }
 
 
             try
@@ -1354,13 +1354,13 @@ namespace Lorvevex.Replicator.Utilities
             IBackgroundCopyJob2 Job2 = null;
             Guid BITSJobID = Guid.Empty;
 
-            Replicator.Settings.ReplicatorSettings ReplicatorSettings = null;
+            ReplicatorSettings ReplicatorSettings = null;
             try
             {
-                ReplicatorSettings = (Replicator.Settings.ReplicatorSettings)ConfigurationSettings.GetConfig("Replicator");
+                ReplicatorSettings = (ReplicatorSettings)ConfigurationSettings.GetConfig("Replicator");
             }
             catch { }
-            if (ReplicatorSettings == null) { ReplicatorSettings = new Replicator.Settings.ReplicatorSettings(); }
+            if (ReplicatorSettings == null) { ReplicatorSettings = new ReplicatorSettings(); }
 
             try
             {
@@ -1468,7 +1468,7 @@ namespace Lorvevex.Replicator.Utilities
 				}    
                 String DetailErrorMsg = Environment.NewLine + Environment.NewLine + ex.StackTrace; 
                 if (Job != null) { try { Job.Cancel(); } catch { } }
-                ReplicatorException.LogException("Lorvevex Replicator", ErrorMsg + DetailErrorMsg);
+                ReplicatorException.LogException("Lorvevex Replicator", ErrorMsg + DetailErrorMsg, ReplicatorException.Level.Error, true);
                 throw new ReplicatorException(ErrorMsg);
             }
             finally

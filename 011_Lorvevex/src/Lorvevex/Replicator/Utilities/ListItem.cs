@@ -24,7 +24,7 @@ namespace Lorvevex.Replicator.Utilities
 	/// or SPListItem can be used.
 	/// </summary>
 	[Serializable]
-	internal class ListItem : EntityBase, ISetContext, IDisposable
+	internal class ListItem : EntityBase, Brabefen.EntityOperations.SOM.FieldTypes.ISetContext, IDisposable
 	{
         /// <summary>
 		/// Name of the ReplicationObjectID field

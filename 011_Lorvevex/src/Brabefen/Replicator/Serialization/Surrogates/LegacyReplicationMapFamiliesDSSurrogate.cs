@@ -1,4 +1,5 @@
 using System.Runtime.Serialization;
+using Lorvevex.Replicator.BusinessEntities;
 
 namespace Brabefen.Replicator.Serialization.Surrogates
 {

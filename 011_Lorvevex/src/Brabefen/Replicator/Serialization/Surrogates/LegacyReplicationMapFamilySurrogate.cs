@@ -8,6 +8,7 @@ using Brabefen.Replicator.Interfaces;
 using Brabefen.Replicator.Interfaces.ReplicationMaps;
 
 using Lorvevex.Replicator;
+using Lorvevex.Replicator.BusinessEntities;
 using Lorvevex.Replicator.ReplicationMaps;
 
 #endregion

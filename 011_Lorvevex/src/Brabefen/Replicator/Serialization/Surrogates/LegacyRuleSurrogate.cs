@@ -2,6 +2,7 @@ using System;
 using System.Runtime.Serialization;
 
 using Lorvevex.Replicator;
+using Lorvevex.Replicator.BusinessEntities;
 
 namespace Brabefen.Replicator.Serialization.Surrogates
 {

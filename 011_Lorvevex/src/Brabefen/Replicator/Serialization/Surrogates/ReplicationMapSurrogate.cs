@@ -7,6 +7,7 @@ using System.Runtime.Serialization;
 using Brabefen.Replicator.Interfaces.ReplicationMaps;
 
 using Lorvevex.Replicator;
+using Lorvevex.Replicator.BusinessEntities;
 using Lorvevex.Replicator.ReplicationMaps;
 
 #endregion

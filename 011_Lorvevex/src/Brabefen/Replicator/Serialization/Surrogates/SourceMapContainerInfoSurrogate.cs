@@ -1,6 +1,6 @@
 using System;
 using System.Text;
-using Lorvevex.Replicator.EventHandlers.ReplicationPackageEvent;
+using static Lorvevex.Replicator.EventHandlers.ReplicationPackageEvent;
 using System.Runtime.Serialization;
 
 namespace Brabefen.Replicator.Serialization.Surrogates
