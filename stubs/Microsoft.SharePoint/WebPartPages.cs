@@ -76,8 +76,8 @@ namespace Microsoft.SharePoint.WebPartPages
     {
         public string XmlLink { get; set; }
         public string XslLink { get; set; }
-        public string Xml { get; set; }
-        public string Xsl { get; set; }
+        public System.Xml.XmlElement Xml { get; set; }
+        public System.Xml.XmlElement Xsl { get; set; }
     }
 
     public class ErrorWebPart : WebPart { }

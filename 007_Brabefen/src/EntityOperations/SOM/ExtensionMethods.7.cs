@@ -211,7 +211,7 @@ namespace Brabefen.EntityOperations.SOM
         /// Returns the first view whose server-relative URL contains the name, ignoring case. It
         /// returns null for an empty or null name, when nothing matches, or on any failure.
         /// </summary>
-        public static SPView FindExistingView(ReplicatorListEntity DestList, string OrigFileName)
+        public static SPView FindExistingView(this ReplicatorListEntity DestList, string OrigFileName)
         {
             SPView retVal = null; ;
             try

@@ -253,7 +253,7 @@ namespace Brabefen.EntityOperations.SOM
             UrlEntity.AbsoluteUrl = current;
         }
 
-        public static string fixSiteUrl(ReplicatorWebEntity Web, string CurrentUrl, string sourceWebRelativeUrl, string sourceWebRootUrl)
+        public static string fixSiteUrl(this ReplicatorWebEntity Web, string CurrentUrl, string sourceWebRelativeUrl, string sourceWebRootUrl)
         {
             return fixSiteUrl(GetSPWeb(Web), CurrentUrl, sourceWebRelativeUrl, sourceWebRootUrl);
         }

@@ -2861,8 +2861,8 @@ namespace Brabefen.Connections.SOM
 									itemEntity.ListName = listEntity.Title;
 									itemEntity.ParentListId = itemChange.ListId;
 									itemEntity.ReplicatorId = itemChange.UniqueId;
-									((ListItemEntity)itemEntity).FolderPath = oldItemRelPath.Substring(0, oldItemRelPath.LastIndexOf('/'));
-									((ListItemEntity)itemEntity).ParentRepositoryId = repositoryId;
+									((ReplicatorListItemEntity)itemEntity).FolderPath = oldItemRelPath.Substring(0, oldItemRelPath.LastIndexOf('/'));
+									((ReplicatorListItemEntity)itemEntity).ParentRepositoryId = repositoryId;
 									
 									// Deleted files and folders use event type 2, and deleted
 									// items use 7.
@@ -2880,7 +2880,7 @@ namespace Brabefen.Connections.SOM
 									
 										// add event
 										if (repMap != null && repMap.ContainsEvent(EventGroupIds.ListItemEvents, eventTypeId))
-											_publishServer.AddEvent(repMap, parentSite.EntityId.ToString(), string.Empty, parentSite.EntityId, parentWeb.EntityId, -1, ((ListItemEntity)itemEntity).ParentEntity.EntityId, sourceData, (int)listEntity.GetSPList().BaseTemplate, -1, itemEntity.Id, ((ListItemEntity)itemEntity).EntityId, itemName, ((ListItemEntity)itemEntity).ParentEntity.EntityId, itemEntity.Id.ToString(), eventTypeId, oldItemRelPath, false, false, String.Empty, String.Empty, "-1", false, String.Empty, true, String.Empty, itemName, null, ((ReplicationMapFamily)((ReplicationMap)repMap).Family).Classification.InternalId, String.Empty, Guid.Empty, string.Empty, ((ListItemEntity)itemEntity).ParentRepositoryId, (string)null);
+											_publishServer.AddEvent(repMap, parentSite.EntityId.ToString(), string.Empty, parentSite.EntityId, parentWeb.EntityId, -1, ((ReplicatorListItemEntity)itemEntity).ParentEntity.EntityId, sourceData, (int)listEntity.GetSPList().BaseTemplate, -1, itemEntity.Id, ((ReplicatorListItemEntity)itemEntity).EntityId, itemName, ((ReplicatorListItemEntity)itemEntity).ParentEntity.EntityId, itemEntity.Id.ToString(), eventTypeId, oldItemRelPath, false, false, String.Empty, String.Empty, "-1", false, String.Empty, true, String.Empty, itemName, null, ((ReplicationMapFamily)((ReplicationMap)repMap).Family).Classification.InternalId, String.Empty, Guid.Empty, string.Empty, ((ReplicatorListItemEntity)itemEntity).ParentRepositoryId, (string)null);
 									}
 								}
 							}
@@ -3070,7 +3070,7 @@ namespace Brabefen.Connections.SOM
 									if (repMap != null && repMap.ContainsEvent(EventGroupIds.ListEvents, 9001))
 									{
 										// trigger delete custom 'extra-event' - update database to handle
-	                                    SPChangeQuery query = new SPChangeQuery(false, false);
+	                                    query = new SPChangeQuery(false, false);
 	                                    // A deleted view's page is traced back through the change
 	                                    // log. First comes the view's add change, between list
 	                                    // creation and one minute after the delete. Then comes the
@@ -3081,7 +3081,7 @@ namespace Brabefen.Connections.SOM
 	                                    query.Add = true;
 	                                    query.ChangeTokenStart = new SPChangeToken(SPChangeCollection.CollectionScope.Web, viewChange.WebId, listEntity.Created);
 	                                    query.ChangeTokenEnd = new SPChangeToken(SPChangeCollection.CollectionScope.Web, viewChange.WebId, viewChange.Time.AddMinutes(1));
-	                                    SPChangeCollection changes = webEntity.GetSPWeb().GetChanges(query);
+	                                    changes = webEntity.GetSPWeb().GetChanges(query);
 	                                    // Only view changes are requested, so Cast meets no other
 	                                    // change type.
 	                                    IEnumerable<SPChangeView> viewChanges = changes.Cast<SPChangeView>().Where(delegate(SPChangeView viewChangeIter) { return viewChangeIter.Id == viewChange.Id; });
@@ -3221,7 +3221,7 @@ namespace Brabefen.Connections.SOM
 			_operationsContainer.RegisterType<IEntityOperation, RecycleBinItemListItemOperations>(typeof(RecycleBinListItemEntity).Name);
 			_operationsContainer.RegisterType<IEntityOperation, RecycleBinItemListOperations>(typeof(RecycleBinListEntity).Name);
 			_operationsContainer.RegisterType<IEntityOperation, SiteColumnOperations>(typeof(SiteColumnEntity).Name);
-			_operationsContainer.RegisterType<IEntityOperation, SPDWorkflowAssociationOperations>(typeof(SPDWorkflowAssociationEntity).Name);
+			_operationsContainer.RegisterType<IEntityOperation, ListWorkflowAssociationOperations>(typeof(SPDWorkflowAssociationEntity).Name);
 			_operationsContainer.RegisterType<IEntityOperation, UserOperations>(typeof(ReplicatorUserEntity).Name);
 			_operationsContainer.RegisterType<IEntityOperation, WorkflowTaskOperations>(typeof(WorkflowTaskEntity).Name);
 			_operationsContainer.RegisterType<IEntityOperation, ListItemOperations>(typeof(ReplicatorListItemEntity).Name);

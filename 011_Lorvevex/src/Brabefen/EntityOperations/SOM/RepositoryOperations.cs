@@ -75,5 +75,36 @@ namespace Brabefen.EntityOperations.SOM
                 Entity.ChildContainers = children.ToArray();
             }
         }
+
+        // The repository (the publish server's web application) is only listed; replication
+        // never creates, changes, locks or deletes it.
+
+        public override bool CheckForConflict(int EventId, IEntity OldEntity, IEntity NewEntity, IEntity ParentEntity, IEntity Entity)
+        {
+            return false;
+        }
+
+        public override void LockEntity(int EventId, IEntity ParentEntity, IEntity OldEntity, IEntity NewEntity, IEntity TargetEntity, bool IgnoreEvent, bool ForceAdded)
+        {
+        }
+
+        public override IEntity CreateEntity(IEntity OldEntity, IEntity NewEntity, IEntity ParentEntity)
+        {
+            throw new NotSupportedException("The repository is not created by replication.");
+        }
+
+        public override IEntity UpdateEntity(IEntity OldEntity, IEntity NewEntity, IEntity TargetEntity, bool IsNew)
+        {
+            throw new NotSupportedException("The repository is not updated by replication.");
+        }
+
+        public override void DeleteEntity(IEntity OldEntity, IEntity TargetEntity)
+        {
+            throw new NotSupportedException("The repository is not deleted by replication.");
+        }
+
+        public override void CascadeEntity(int EventId, IEntity OldEntity, IEntity NewEntity, IEntity TargetEntity, bool ForceAdd, string QueueSetName, Guid ClassificationId)
+        {
+        }
     }
 }

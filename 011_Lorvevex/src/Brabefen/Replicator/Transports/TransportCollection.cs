@@ -7,7 +7,9 @@ using Lorvevex.Replicator.BusinessEntities;
 using Lorvevex.Replicator.Data;
 using System.Xml;
 using System.Collections;
+using Brabefen.Replicator.Transports.Configurations.Interfaces;
 using Brabefen.Replicator.Transports.Interfaces;
+using Brabefen.Replicator.Transports.Notifications.Interfaces;
 using Brabefen.Replicator.Transports.ProtocolConfigurations;
 using Lorvevex.Replicator.Utilities;
 
