@@ -7,7 +7,7 @@ using Lorvevex.Replicator.Utilities;
 using Lorvevex.Replicator;
 using Brabefen.Replicator.KPI.Contracts;
 using Brabefen.Replicator.Interfaces;
-using ExportSettingsAttribute = Lorvevex.Replicator.Utilities.ExportSettingsAttribute;
+using ExportSettingsAttribute = Brabefen.KPI.Utilities.ExportSettingsAttribute;
 
 namespace Brabefen.Replicator.KPI
 {

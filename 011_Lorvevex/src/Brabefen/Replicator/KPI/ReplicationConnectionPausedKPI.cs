@@ -8,7 +8,7 @@ using Lorvevex.Replicator;
 using Brabefen.Replicator.KPI.Contracts;
 using Brabefen.Replicator.Interfaces;
 using System.Data.SqlTypes;
-using ExportSettingsAttribute = Lorvevex.Replicator.Utilities.ExportSettingsAttribute;
+using ExportSettingsAttribute = Brabefen.KPI.Utilities.ExportSettingsAttribute;
 
 namespace Brabefen.Replicator.KPI
 {

@@ -11,7 +11,7 @@ using Brabefen.Replicator.KPI.Contracts;
 using Brabefen.KPI.Utilities;
 using Lorvevex.Replicator.Data;
 using Lorvevex.Replicator.Utilities;
-using ExportSettingsAttribute = Lorvevex.Replicator.Utilities.ExportSettingsAttribute;
+using ExportSettingsAttribute = Brabefen.KPI.Utilities.ExportSettingsAttribute;
 
 namespace Brabefen.Replicator.KPI
 {

@@ -12,7 +12,7 @@ using Brabefen.KPI.Utilities;
 using Lorvevex.Replicator;
 using Lorvevex.Replicator.WorkItems;
 using Lorvevex.Replicator.Utilities;
-using ExportSettingsAttribute = Lorvevex.Replicator.Utilities.ExportSettingsAttribute;
+using ExportSettingsAttribute = Brabefen.KPI.Utilities.ExportSettingsAttribute;
 
 namespace Brabefen.Replicator.KPI
 {

@@ -9,7 +9,7 @@ using Lorvevex.Replicator;
 using Lorvevex.Replicator.Utilities;
 using Lorvevex.Replicator.Utilities.Databases;
 using Brabefen.KPI.Contracts.Configuration;
-using ExportSettingsAttribute = Lorvevex.Replicator.Utilities.ExportSettingsAttribute;
+using ExportSettingsAttribute = Brabefen.KPI.Utilities.ExportSettingsAttribute;
 
 namespace Brabefen.Replicator.KPI
 {

@@ -11,7 +11,7 @@ using Brabefen.KPI.Resultant;
 using Brabefen.KPI.Contracts.Configuration;
 using Brabefen.KPI.Utilities;
 using Brabefen.Replicator.KPI.Contracts;
-using ExportSettingsAttribute = Lorvevex.Replicator.Utilities.ExportSettingsAttribute;
+using ExportSettingsAttribute = Brabefen.KPI.Utilities.ExportSettingsAttribute;
 
 namespace Brabefen.Replicator.KPI
 {

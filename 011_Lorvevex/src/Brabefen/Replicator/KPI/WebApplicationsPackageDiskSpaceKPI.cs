@@ -11,7 +11,7 @@ using Brabefen.KPI.Resultant;
 using Brabefen.KPI;
 using Brabefen.KPI.Groups;
 using Brabefen.KPI.Utilities;
-using ExportSettingsAttribute = Lorvevex.Replicator.Utilities.ExportSettingsAttribute;
+using ExportSettingsAttribute = Brabefen.KPI.Utilities.ExportSettingsAttribute;
 
 namespace Brabefen.Replicator.KPI
 {

@@ -9,7 +9,7 @@ using Brabefen.KPI.Utilities;
 using Lorvevex.Replicator.Utilities;
 using Brabefen.Replicator.KPI.Contracts;
 using Microsoft.SharePoint;
-using ExportSettingsAttribute = Lorvevex.Replicator.Utilities.ExportSettingsAttribute;
+using ExportSettingsAttribute = Brabefen.KPI.Utilities.ExportSettingsAttribute;
 
 namespace Brabefen.Replicator.KPI
 {
