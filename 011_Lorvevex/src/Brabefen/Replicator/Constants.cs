@@ -3,6 +3,12 @@ namespace Brabefen.Replicator
     /// <summary>Holds constants used within the Brabefen.Replicator classes.</summary>
     public static class Constants
     {
+        /// <summary>
+        /// The namespace of the farm settings export; its last path segment is the schema version
+        /// an import is checked against. The same namespace the exported objects' settings use.
+        /// </summary>
+        public const string SCHEMA_IDENTIFIER = Lorvevex.Replicator.ExportableObjectBase.VERSIONNAMESPACE;
+
         /// <summary>Names of the replicator's XML serialization.</summary>
         public static class Xml
         {

@@ -1094,7 +1094,7 @@ namespace Lorvevex.Replicator
         {
             ZipFileName += Replicator.Settings.GeneralSettings.QueueItemExtension;
             int compression = 9;
-            if (!Compresss || this.Server.Compression == CompressionMode.None)
+            if (!Compresss || this.Server.Compression == Server.CompressionScheme.None)
             {
                 compression = 0;
             }
@@ -1578,7 +1578,7 @@ namespace Lorvevex.Replicator
 
                 if (!ReplicationPackage.Adaptive && PackageConnection != null)
                 {
-                    if (Server.Transport == PackageServerTransport.Serialize)
+                    if (Server.Transport == Server.TransportMode.Offline)
                     {
                         PackageConnection.AlertState = ReplicationPackage.State;
                         PackageConnection.AlertStatus = ReplicationPackage.LocalStatus;
@@ -2302,7 +2302,7 @@ namespace Lorvevex.Replicator
 
             if (!ReplicationPackage.Adaptive && PackageConnection != null)
             {
-                if (Server.Transport == PackageServerTransport.Serialize)
+                if (Server.Transport == Server.TransportMode.Offline)
                 {
                     PackageConnection.AlertState = ReplicationPackage.State;
                     PackageConnection.AlertStatus = ReplicationPackage.LocalStatus;
@@ -2404,7 +2404,7 @@ namespace Lorvevex.Replicator
 
             if (!ReplicationPackage.Adaptive && PackageConnection != null)
             {
-                if (Server.Transport == PackageServerTransport.Serialize)
+                if (Server.Transport == Server.TransportMode.Offline)
                 {
                     PackageConnection.AlertState = ReplicationPackage.State;
                     PackageConnection.AlertStatus = ReplicationPackage.LocalStatus;

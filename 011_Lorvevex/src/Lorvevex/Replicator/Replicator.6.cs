@@ -298,7 +298,7 @@ namespace Lorvevex.Replicator
 					if (AdaptiveServer)
 						type = typeof(Brabefen.Replicator.Transports.Notifications.Notifications.AdaptiveWebServiceNotification);
 					else
-						type = typeof(Brabefen.Replicator.Transports.Notifications.Notifications.ReplicatorWebServiceNotification);
+						type = typeof(Brabefen.Replicator.Transports.Notifications.Notifications.WebServiceNotification);
 					break;
 				case Brabefen.Replicator.Transports.Notifications.Interfaces.NotificationType.Tornenor:
 					type = typeof(Brabefen.Replicator.Transports.Notifications.Notifications.TornenorNotification);

@@ -233,7 +233,7 @@ namespace Lorvevex.Replicator
 				row.Enabled = false;
 				row.CheckPreviousVersion = false;
                 row.Action = (short)Lorvevex.Replicator.Rules.Actions.RuleActions.Skip;
-                row.ServerFilter = (short)RuleServerFilter.AllServers;
+                row.ServerFilter = (short)Rule.ServerFilterType.All;
                 row.SelectedServers = string.Empty;
                 row.Scope = (short)Rule.RuleScope.Global;
                 row.Mode = (short)Rule.RuleMode.Both;
@@ -761,7 +761,7 @@ namespace Lorvevex.Replicator
                 {
                     // With AllServersFilter set, only rules meant for all servers are copied; with
                     // GlobalRulesOnly set, only global rules are copied.
-                    if( AllServersFilter == false || rule.ServerFilter == RuleServerFilter.AllServers )
+                    if( AllServersFilter == false || rule.ServerFilter == Rule.ServerFilterType.All )
                     {
                         bool addRule = ( GlobalRulesOnly == false || rule.Scope == Rule.RuleScope.Global );
                         if( addRule )

@@ -353,7 +353,7 @@ namespace Lorvevex.Replicator
 									//This table may only exist if we have previously started one of these upgrades.
 									//First upgranding meant flag was not needed.
 									using(reconfigDAL)
-										reconfigDAL.RemoveDatabaseMaintenanceLocks(this.ID);
+										reconfigDAL.RemoveDatabaseMaintenanceLocks(this.ID, null);
 									// Leaves the loop once the maintenance locks are removed. If
 									// removal throws, the empty catch lets the loop run again
 									// until the timeout, repeating the install.
@@ -880,7 +880,7 @@ namespace Lorvevex.Replicator
                     SPSecurity.RunWithElevatedPrivileges(delegate()
                     {
                         // delete any existing first
-                        WEBMaintenance wm = new WEBMaintenance();
+                        Lorvevex.Replicator.Features.WEBMaintenance wm = new Lorvevex.Replicator.Features.WEBMaintenance();
                         // Runs once per IIS zone, keyed by each zone's server comment. Delete
                         // errors are ignored so a missing directory does not stop its recreation.
                         foreach (KeyValuePair<SPUrlZone, SPIisSettings> iisSetting in this.SPWebApplication.IisSettings)
@@ -1211,7 +1211,7 @@ namespace Lorvevex.Replicator
             {
                 using (MemoryStream mem = new MemoryStream(fileContents))
                 {
-                    ZipHelper.RecompressFile(mem, CacheDataStream);
+                    ZipHelper.RecompressFile(mem, CacheDataStream, 0);
                 }
             }
         }
@@ -1368,7 +1368,7 @@ namespace Lorvevex.Replicator
                 {
                     DummyOperationsHost host = new DummyOperationsHost(Connection);
 
-                    ReplicatorUserEntity fetchedUser = tempUser.FindUser(host, Web, false, false, false);
+                    ReplicatorUserEntity fetchedUser = tempUser.FindUser(host, Web, false, false, false, false);
                     admin = fetchedUser.GetSPUser();
                     try
                     {

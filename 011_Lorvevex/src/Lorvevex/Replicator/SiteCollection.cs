@@ -208,7 +208,7 @@ namespace Lorvevex.Replicator
         /// </summary>
         /// <param name="SiteURL"></param>
         /// <returns></returns>
-        public Site GetSiteByURL(string SiteURL, bool MatchUrlExactlyToSC)
+        public Site GetSiteByURL(string SiteURL, bool MatchUrlExactlyToSC = false)
         {
             
             if(GeneralSettings.TraceInfo)
@@ -329,7 +329,7 @@ namespace Lorvevex.Replicator
             if (site == null)
                 return null;
             else
-                return site.Entity;
+                return (ISiteEntity)site.Entity;
         }
 
         public ReplicatorSiteEntity GetSPSiteByID(Guid SiteID)

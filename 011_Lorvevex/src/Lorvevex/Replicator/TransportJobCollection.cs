@@ -91,12 +91,12 @@ namespace Lorvevex.Replicator
             row.DisplayName                 = string.Empty;
 			row.EngineName					= EngineName;
             row.QueueItemId                 = Guid.Empty;
-            row.TransportMode               = (int)Brabefen.Operations.TransferMode.Push;            
+            row.TransportMode               = (int)Server.TransportMode.BITS;            
             row.Owner                       = string.Empty;
             row.Description                 = string.Empty;
-            row.State                       = (int)Brabefen.Operations.JobState.Undefined;
+            row.State                       = (int)TransportJob.TransportStates.TRANSPORT_JOB_STATE_INVALID;
             row.RawState                    = string.Empty;
-            row.JobType                     = (int)JobType.Evaluation;
+            row.JobType                     = (int)TransportJob.TransportTypes.Download;
             row.Priority                    = string.Empty;
             row.BytesTotal                  = Int64.MinValue;
             row.BytesTransferred            = Int64.MinValue;            
@@ -110,7 +110,7 @@ namespace Lorvevex.Replicator
             row.FilesTotal                  = Int32.MinValue;
             row.ErrorCount                  = Int32.MinValue;
             row.ErrorMessage                = string.Empty;
-            row.Action                      = (int)TransportJobAction.None;
+            row.Action                      = (int)TransportJob.TransportActionTypes.None;
 
             var temp = new TransportJob(this, row, true);
 			addObject(temp);
