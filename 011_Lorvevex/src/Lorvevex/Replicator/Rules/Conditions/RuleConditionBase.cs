@@ -18,7 +18,7 @@ using Lorvevex.Replicator.Logging;
 using Lorvevex.Replicator.Rules.Actions;
 
 using Microsoft.SharePoint;
-using PublishServer = Lorvevex.Replicator.PublishConnections.Server.PublishServer;
+using PublishServer = Lorvevex.Replicator.PublishServer;
 using Brabefen.EntityOperations.SOM.FieldTypes;
 using Brabefen.EntityOperations;
 using Brabefen.EntityOperations.SOM;
