@@ -3,7 +3,6 @@ using Lorvevex.Replicator.SharePointEvents;
 using System.Web.UI.WebControls.WebParts;
 using Lorvevex.Replicator.EventHandlers;
 using Lorvevex.Replicator.SharePointEntities;
-using Lorvevex.Replicator.Web;
 using Brabefen.Replicator.Entities;
 using Brabefen.Connections;
 using Lorvevex.Replicator.Utilities;
