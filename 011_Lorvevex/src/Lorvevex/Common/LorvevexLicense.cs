@@ -17,7 +17,6 @@ using System.ServiceProcess;
 using System.Net.Sockets;
 using Lorvevex.Replicator.Features;
 using Microsoft.SharePoint;
-using Brabefen.Replicator.Schema;
 using Microsoft.SharePoint.Administration;
 using System.IO;
 using System.Runtime.Serialization;

@@ -1,9 +1,7 @@
 using System.Xml.Serialization;
 using Lorvevex.Replicator.Serialization;
 using Lorvevex.Replicator.Utilities;
-using Brabefen.Replicator.Queues;
 using System.Data.SqlClient;
-using Lorvevex.Replicator.Replication;
 using System.Xml.Schema;
 using Brabefen.Replicator.EntityMappers;
 

@@ -2,7 +2,6 @@ using System;
 using Lorvevex.Common;
 using Lorvevex.Replicator.Utilities.Databases;
 using Lorvevex.Replicator.Data;
-using Lorvevex.Common.Database;
 using Lorvevex.Replicator.Utilities;
 using Brabefen.Replicator.Interfaces;
 using Brabefen.Diagnostics;

@@ -1,5 +1,4 @@
 using System.Data;
-using Brabefen.Data;
 
 namespace Lorvevex.Replicator
 {

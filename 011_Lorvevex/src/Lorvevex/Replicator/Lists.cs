@@ -9,20 +9,13 @@ using Lorvevex.Replicator.Data;
 using Lorvevex.Replicator.Utilities;
 using System.Xml.Schema;
 using System.Data;
-using Lorvevex.Replicator.Loggers;
-using Lorvevex.Replicator.Filters;
-using Lorvevex.Replicator.Filters.Development;
-using Lorvevex.Replicator.Utilities.Interfaces;
 using Lorvevex.Replicator.Utilities.Databases;
-using Lorvevex.Replicator.Comparer;
 using System.Web.Mail;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;
-using Brabefen.Replicator.Packages.EventHandlers;
 using Brabefen.EntityOperations.SOM;
 using Brabefen.Connections;
 using Brabefen.Entities;
-using Brabefen.Transformers;
 
 namespace Lorvevex.Replicator
 {

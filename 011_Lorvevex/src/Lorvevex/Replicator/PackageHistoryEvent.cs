@@ -5,7 +5,6 @@ using System.Text;
 using Microsoft.SharePoint;
 
 using Brabefen;
-using Brabefen.Data;
 
 using Brabefen.Replicator;
 using Brabefen.Replicator.Interfaces;

@@ -13,19 +13,16 @@ namespace Lorvevex.Replicator
     using Microsoft.RDC;
 
     using Brabefen.Diagnostics;
-    using Brabefen.Explorer;
 	using Brabefen.Licensing;
 	using Brabefen.Replicator;
     using Brabefen.Replicator.ArchiveEventLogging.Configurations;
     using Brabefen.Replicator.Entities;
     using Brabefen.Replicator.Interfaces;
-    using Brabefen.Replicator.Interfaces.Providers;
 
     using Lorvevex.Common;
     using Lorvevex.Replicator.BusinessEntities;
     using Lorvevex.Replicator.Data;
     using Lorvevex.Replicator.ReplicationMaps;
-    using Lorvevex.Replicator.ReplicationPackageAckQueueStrategies;
     using Lorvevex.Replicator.Utilities;
     using Lorvevex.Replicator.Utilities.Databases;
 

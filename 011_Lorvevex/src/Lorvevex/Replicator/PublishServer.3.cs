@@ -12,26 +12,19 @@ using Brabefen.Replicator.Entities;
 using Brabefen.Replicator.Entities.LookAndFeel;
 using Brabefen.Replicator.Interfaces;
 
-using Brabefen.Web.Services;
-using Brabefen.Avidian.PipelineIntegration.Web.Services;
 
-using Lorvevex.Licensing;
 using Lorvevex.Replicator;
 using Lorvevex.Replicator.Utilities;
-using Lorvevex.Replicator.Utilities.Events;
 using Lorvevex.Replicator.Utilities.Databases;
 using Lorvevex.Replicator.Utilities.Settings;
 
 using Brabefen.Licensing;
 
 using Brabefen;
-using Brabefen.Avidian.AgentableReplicator;
-using Brabefen.Avidian.AgentableReplicator.Classification;
 using Brabefen.Entities;
 using Brabefen.EntityOperations.SOM;
 using Brabefen.Events;
 using Brabefen.Events.Interfaces;
-using Brabefen.Replicator.Availability;
 
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
@@ -43,25 +36,13 @@ using Microsoft.SharePoint.Workflow;
 
 using System.Web.Services.Protocols;
 using Brabefen.Connections;
-using Brabefen.Connections.SharePoint;
 
 using Microsoft.SharePoint.Security;
 using Microsoft.SharePoint.Security.Apis;
-using Brabefen.Web.Common.Interfaces;
-using Lorvevex.Common.Util.Timing;
 
-using DBConnection = Brabefen.Connections.DBConnection;
 
 using Newtonsoft.Json;
 using Lorvevex.Replicator;
-using Lorvevex.Replicator.Features.Publications;
-using Lorvevex.Replicator.Utilities.Collections;
-using Lorvevex.Replicator.Utilities.Collections.Interfaces;
-using Lorvevex.Replicator.Utilities.Databases.Connection;
-using Lorvevex.Replicator.Utilities.Extensions;
-using Lorvevex.Replicator.Utilities.Filters;
-using Lorvevex.Replicator.Utilities.SharePoint;
-using Lorvevex.Replicator.Utilities.SOM;
 
 namespace Lorvevex.Replicator
 {

@@ -9,23 +9,18 @@ using Microsoft.SharePoint;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;
 using Brabefen.Replicator.Interfaces;
-using Brabefen.Replicator.ReplicationMaps;
 
 using Brabefen.Events.Interfaces;
 using Brabefen.Entities;
 
 using Brabefen.Replicator.ArchiveEventLogging.Configurations;
 
-using Lorvevex.Replicator.Currencies;
 using Lorvevex.Replicator.Data;
-using Lorvevex.Replicator.Exceptions;
 using static Lorvevex.Replicator.SharePointEvents.PPEvent;
-using Lorvevex.Replicator.ProxyFactories;
 using Lorvevex.Replicator.ReplicationMaps;
 using Lorvevex.Replicator.Rules;
 using Lorvevex.Replicator.Utilities.Databases;
 using Lorvevex.Replicator.Utilities.Settings;
-using Lorvevex.Replicator.Version;
 
 using EntityOpsSOMExtension = Brabefen.EntityOperations.SOM.ExtensionMethods;
 

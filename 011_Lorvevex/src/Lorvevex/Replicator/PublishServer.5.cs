@@ -9,15 +9,11 @@ using Brabefen.Entities;
 using Brabefen.Connections;
 using Brabefen.Connections.SOM;
 using Brabefen.Licensing;
-using Brabefen.SharePoint;
-using Brabefen.Replicator.Filters;
 using Lorvevex.Replicator.Utilities;
 using Lorvevex.Replicator.ReplicationMaps;
-using Brabefen.Replicator.Admin;
 using System.Xml;
 using System.Collections;
 using System.Security.Principal;
-using Brabefen.Replicator.Queues;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 

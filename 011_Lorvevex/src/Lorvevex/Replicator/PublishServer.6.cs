@@ -14,7 +14,6 @@ using Brabefen.Replicator.Interfaces;
 using Lorvevex.Replicator.ReplicationMaps;
 using Lorvevex.Replicator.Utilities;
 using Lorvevex.Replicator.Utilities.Databases;
-using Lorvevex.Replicator.Utilities.ViewModels;
 
 namespace Lorvevex.Replicator
 {

@@ -19,7 +19,6 @@ namespace Lorvevex.Replicator
     using Lorvevex.Replicator.Utilities;
     using ResourceText = Lorvevex.Replicator.Utilities.ResourceText;
     using Lorvevex.Replicator.BusinessEntities;
-    using Lorvevex.Replicator.BusinessEntities.AccountSettings;
     using Brabefen.Replicator;
     using Brabefen.Replicator.Utilities;
 

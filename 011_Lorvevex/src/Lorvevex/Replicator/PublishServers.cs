@@ -16,15 +16,9 @@ using Brabefen.Replicator.KPI;
 using Brabefen.Connections;
 using Brabefen.Connections.SOM;
 using Brabefen.Replicator.ArchiveEventLogging.Configurations;
-using Brabefen.DataStructures.Generic;
 using Brabefen.Entities;
-using Brabefen.DataQuery;
-using Brabefen.SharePoint.Replication.Tasks;
 using Lorvevex.Replicator.BusinessEntities;
-using Lorvevex.Replicator.BusinessEntities.PublishServersDSTableAdapters;
-using Lorvevex.Replicator.CentralAdministration;
 using Lorvevex.Replicator.ReplicationMaps;
-using Lorvevex.Replicator.Replication;
 using Lorvevex.Replicator.Utilities;
 
 namespace Lorvevex.Replicator

@@ -19,21 +19,15 @@ using Brabefen.Connections.SOM;
 using Brabefen.Connections;
 using Brabefen.Licensing;
 using Brabefen.Replicator;
-using Brabefen.Replicator.Features;
 using Brabefen.Replicator.Interfaces;
-using Brabefen.Replicator.SFTPServer;
-using Brabefen.Replicator.Jobs;
 using Brabefen.Replicator.Utilities;
 using Brabefen.KPI;
-using Brabefen.KPI.Common.SPClientEntities;
 
 using System.Data;
 using System.Data.SqlClient;
 
-using Lorvevex.Replicator.Schema;
 using Lorvevex.Replicator.Utilities;
 using Lorvevex.Common;
-using Lorvevex.Replicator.Events;
 using Brabefen;
 using Microsoft.Office.Excel.WebUI;
 using ResourceText = Lorvevex.Replicator.Utilities.ResourceText;

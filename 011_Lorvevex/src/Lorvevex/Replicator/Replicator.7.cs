@@ -9,7 +9,6 @@ using System.ServiceProcess;
 
 
 using Brabefen.Connections.Replicator;
-using Brabefen.DataStructures.Generic;
 using Brabefen.KPI;
 using Brabefen.KPI.Common;
 
@@ -17,21 +16,13 @@ using Brabefen.Replicator;
 using Brabefen.Replicator.KPI;
 using Brabefen.Replicator.Interfaces.Monitor;
 
-using Brabefen.Replicator.Jobs;
-using Lorvevex.Replicator.Jobs;
-using Brabefen.Jobs;
-using Brabefen.Replicator.Services;
 using Lorvevex.Replicator.Utilities;
-using Lorvevex.Common.Threads;
 using System.Configuration;
 
-using Brabefen.SharePoint;
-using Brabefen.Replicator.SharePoint;
 using Microsoft.SharePoint;
 using Lorvevex.Common;
 using Brabefen.Licensing.LicenseServer;
 using Brabefen.Replicator.Interfaces.CloudServices;
-using Brabefen.Replicator.CloudServices;
 using Brabefen.Replicator.Interfaces;
 
 namespace Lorvevex.Replicator

@@ -5,31 +5,22 @@ using System.Security.Cryptography.X509Certificates;
 using System.Diagnostics;
 using System.Xml.XPath;
 using Microsoft.Win32;
-using Lorvevex.Replicator.SPSStorage;
 
 using Brabefen.Connections.Replicator;
 using Brabefen.Connections.SOM;
 using Brabefen.Licensing;
 using Brabefen.Replicator;
 using Brabefen.Replicator.KPI;
-using Brabefen.Replicator.Licensing;
 using Brabefen.Replicator.Utilities;
-using Brabefen.Replicator.WebServices;
-using Brabefen.Replicator.WebServices.AdminWebService;
-using Brabefen.Replicator.WebServices.ReplicatorWebService;
 
 using Lorvevex.Replicator.Features;
 using Lorvevex.Replicator.Utilities;
 using Lorvevex.Replicator.Utilities.Databases;
-using Lorvevex.Replicator.WebServices;
 
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 
 using Lorvevex.Common;
-using Lorvevex.Common.Features;
-using Lorvevex.Common.Utilities;
-using Lorvevex.Common.ConnectionPool;
 
 using Brabefen.Replicator.Interfaces.CloudServices;
 using Brabefen.Replicator.Interfaces.Monitor;

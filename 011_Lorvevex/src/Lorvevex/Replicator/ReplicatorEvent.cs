@@ -6,10 +6,8 @@ using System.ComponentModel;
 using System.Collections.Generic;
 
 using Lorvevex.Replicator.Utilities.Databases;
-using Lorvevex.Replicator.Constants;
 using Lorvevex.Replicator.EventHandlers;
 using Lorvevex.Replicator.SharePointEvents;
-using Lorvevex.Replicator.Persistence;
 using Lorvevex.Replicator.BusinessEntities;
 using Lorvevex.Common;
 using Lorvevex.Replicator.Utilities;

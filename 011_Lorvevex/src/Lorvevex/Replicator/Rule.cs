@@ -13,16 +13,12 @@ namespace Lorvevex.Replicator
     using System.Xml;
     using Lorvevex.Replicator;
     using Lorvevex.Replicator.BusinessEntities;
-    using Lorvevex.Replicator.Collaudo;
-    using Lorvevex.Replicator.Controllers;
     using Lorvevex.Replicator.Data;
     using Lorvevex.Replicator.ReplicationMaps;
     using Lorvevex.Replicator.Rules;
     using Lorvevex.Replicator.Rules.Actions;
     using Lorvevex.Replicator.Rules.Conditions;
-    using Lorvevex.Replicator.SharePointControllers;
     using Lorvevex.Replicator.SharePointEvents;
-    using Lorvevex.Replicator.SharePointProviders;
     using Lorvevex.Replicator.Utilities;
     using Brabefen.Replicator;
     using Brabefen.Entities;

@@ -32,7 +32,6 @@ namespace Lorvevex.Replicator
     using Brabefen.Replicator.Transports.Notifications;
     using Brabefen.Replicator.Transports.Notifications.Interfaces;
     using Brabefen.Replicator.Transports.ProtocolConfigurations;
-    using Brabefen.Replicator.Transports.Static;
     using Brabefen.Replicator.Utilities;
 
     using Lorvevex.Common;

@@ -6,9 +6,6 @@ using System.Data.SqlTypes;
 using System.Web;
 using Brabefen.EntityOperations.SOM;
 using Brabefen.Replicator;
-using Brabefen.SharePoint;
-using Brabefen.SharePoint.Adapters;
-using Brabefen.SharePoint.Adapters.SPServerObjects.Connection;
 using Microsoft.SharePoint.Administration;
 using Lorvevex.Common;
 using Lorvevex.Replicator.ReplicationMaps;
@@ -19,7 +16,6 @@ using Lorvevex.Replicator.BusinessEntities;
 using Lorvevex.Replicator.Utilities;
 using Brabefen.Replicator.Interfaces;
 using Lorvevex.Replicator;
-using Lorvevex.Replicator.Integration;
 using System.Linq;
 using Brabefen.Licensing;
 

@@ -9,14 +9,10 @@ using Brabefen.EntityOperations.SOM;
 using Brabefen.Licensing;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;
-using Brabefen.SharePoint;
-using Brabefen.SharePoint.Adapters;
-using Brabefen.SharePoint.Adapters.SPServerObjects.Security;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Security;
 using Brabefen.Entities;
-using Brabefen.Explorer;
 using Lorvevex.Common;
 using Lorvevex.Replicator.BusinessEntities;
 using Lorvevex.Replicator.Utilities;
@@ -27,10 +23,6 @@ using Database = Lorvevex.Replicator.Utilities.Databases;
 using Lorvevex.Replicator.EventHandlers;
 using Lorvevex.Replicator.Utilities.Settings;
 using Lorvevex.Replicator;
-using Lorvevex.Replicator.CustomActions;
-using Brabefen.SharePoint.Adapters.SCA;
-using FileData = Lorvevex.Replicator.Utilities.FileData;
-using Brabefen.SharePoint.Health;
 
 namespace Lorvevex.Replicator
 {

@@ -1,6 +1,5 @@
 using System;
 using Brabefen.Replicator;
-using Lorvevex.Replicator.Configuration;
 using System.Xml;
 
 namespace Lorvevex.Replicator

@@ -4,9 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Data;
 
-using Brabefen.Actions;
-using Brabefen.DataStructures.Generic;
-using Brabefen.Explorer;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Transports.ProtocolConfigurations;
 

@@ -8,7 +8,6 @@ using Lorvevex.Replicator.Utilities.BITS;
 using TransportPriority=Lorvevex.Replicator.Transport.TransportPriority;
 using Lorvevex.Replicator.Utilities;
 using BitsAuthentication = Lorvevex.Replicator.Utilities.BITSHelpers.BitsAuthentication;
-using Lorvevex.Replicator.DBProvider;
 
 namespace Lorvevex.Replicator
 {

@@ -1,10 +1,6 @@
 using System;
 using System.Data.SqlClient;
 
-using Lorvevex.Common.Directory;
-using Lorvevex.Common.Logging;
-using Lorvevex.Common.Security;
-using Lorvevex.Common.Data;
 using Lorvevex.Replicator.Data;
 using Lorvevex.Replicator.BusinessEntities;
 using Lorvevex.Replicator.Utilities;

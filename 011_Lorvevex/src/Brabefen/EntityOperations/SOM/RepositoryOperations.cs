@@ -7,37 +7,23 @@ using Brabefen.EntityOperations.SOM;
 using Brabefen.Connections.SOM;
 using Brabefen.Entities;
 
-using Brabefen.Replicator.Events;
 using Brabefen.Events.Interfaces;
 using Brabefen.Events;
 using Lorvevex.Replicator.BusinessEntities;
 using Brabefen.Replicator.Utilities;
 using Lorvevex.Replicator.Utilities;
 using Brabefen.Entities.SOM;
-using Brabefen.Replicator.Entities.SOM;
-using Brabefen.Entities.SOM.FieldTypes;
 using Brabefen.EntityOperations;
 using Lorvevex.Replicator.Utilities.Databases;
 using Lorvevex.Replicator.Data;
-using Brabefen.Replicator.SFTPServer.Interfaces;
-using Brabefen.Replicator.SFTPServer;
 
 using Brabefen.Replicator;
 using System.Web;
-using Lorvevex.Replicator.ReplicationPackages;
 using Brabefen.Licensing;
-using Lorvevex.Replicator.HelperClasses;
 using Brabefen.Replicator.Data;
-using Brabefen.Replicator.SFTPServer.Operations;
-using Lorvevex.Replicator.PackageEvents.Utilities;
-using Lorvevex.Replicator.RuntimeLogs;
 
-using Brabefen.Replicator.ReplicationPackages;
 using Lorvevex.Replicator.Rules.Conditions;
 
-using Brabefen.Replicator.Schemas.Mashups;
-using Lorvevex.Replicator.PackageEvents;
-using Lorvevex.Replicator.SystemInventory;
 using Microsoft.Office.Excel.WebUI;
 using System.DirectoryServices;
 using Lang = System.Globalization;

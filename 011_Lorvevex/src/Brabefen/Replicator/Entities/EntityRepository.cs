@@ -9,7 +9,6 @@ using Newtonsoft.Json;
 using Lorvevex.Replicator;
 using Lorvevex.Common.Databases;
 using Brabefen.Replicator.Classes;
-using Brabefen.Replicator.ContainerModels;
 using Brabefen.Replicator.Interfaces;
 
 using Brabefen.Replicator.Utilities;

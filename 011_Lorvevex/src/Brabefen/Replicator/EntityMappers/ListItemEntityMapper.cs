@@ -5,7 +5,6 @@ using System.Linq;
 using Brabefen.EntityOperations.SOM.FieldTypes;
 using Brabefen.Entities;
 using Brabefen.Replicator.Entities;
-using Brabefen.Replicator.Queues.QueueMessages;
 using Lorvevex.Replicator.Utilities;
 using Microsoft.SharePoint;
 using Lorvevex.Replicator.EventHandlers;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using Brabefen.Replicator.Entities;
-using Brabefen.Replicator.Queues.QueueMessages;
 using Lorvevex.Replicator.EventHandlers;
 
 namespace Brabefen.Replicator.EntityMappers

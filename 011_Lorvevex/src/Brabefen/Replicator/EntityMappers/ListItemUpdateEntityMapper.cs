@@ -1,5 +1,4 @@
 using Lorvevex.Replicator.EventHandlers;
-using Brabefen.Replicator.Queues.QueueMessages;
 
 namespace Brabefen.Replicator.EntityMappers
 {

@@ -1,4 +1,3 @@
-using Brabefen.Replicator.Queues.QueueMessages;
 
 namespace Brabefen.Replicator.EntityMappers
 {

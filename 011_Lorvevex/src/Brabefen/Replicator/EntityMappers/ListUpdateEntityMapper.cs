@@ -3,7 +3,6 @@ using System.Web.Services.Protocols;
 using Lorvevex.Replicator.EventHandlers;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;
-using Brabefen.Replicator.Queues.QueueMessages;
 using Brabefen.Entities;
 using Microsoft.SharePoint;
 

@@ -6,16 +6,12 @@ using System.Xml.Serialization;
 using Brabefen;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;
-using Brabefen.Replicator.EventHandlers;
 using Brabefen.Replicator.EntityMappers;
 using Brabefen.Replicator.EntityMappers.Events;
 using Brabefen.Utilities;
-using Brabefen.SharePoint;
 using Brabefen.Entities;
 using Brabefen.Events;
-using Brabefen.UI;
 
-using Lorvevex.Replicator.Entities;
 using Lorvevex.Replicator.EventHandlers;
 
 namespace Brabefen.Replicator.EntityMappers {

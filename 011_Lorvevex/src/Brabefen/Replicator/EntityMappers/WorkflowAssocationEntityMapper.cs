@@ -7,16 +7,12 @@ using Brabefen;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;
 using Brabefen.Replicator.EntityMappers;
-using Brabefen.Replicator.EventHandlers;
 using Brabefen.Replicator.EntityMappers.Events;
 using Brabefen.Utilities;
-using Brabefen.SharePoint;
 using Brabefen.Entities;
 using Brabefen.Events;
-using Brabefen.UI;
 
 using Lorvevex.Replicator.EventHandlers;
-using Lorvevex.Replicator.Entities;
 
 namespace Brabefen.Replicator.EntityMappers {
     /// <summary>

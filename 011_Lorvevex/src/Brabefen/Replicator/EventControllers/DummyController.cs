@@ -1,8 +1,6 @@
 using Lorvevex.Replicator.EventHandlers;
-using Brabefen.SharePoint.Workspace.Controllers;
 using Brabefen.Entities;
 using Lorvevex.Replicator.SharePointEvents;
-using Brabefen.SharePoint;
 using Lorvevex.Replicator;
 
 namespace Brabefen.Replicator.EventControllers

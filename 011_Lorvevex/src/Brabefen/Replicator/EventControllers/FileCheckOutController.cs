@@ -1,9 +1,7 @@
-using Lorvevex.Replicator.EventControllers;
 using Lorvevex.Replicator.EventHandlers;
 using Brabefen.EntityOperations.SOM;
 using Brabefen.Entities;
 using Microsoft.SharePoint;
-using Brabefen.SharePoint;
 using Lorvevex.Replicator;
 
 namespace Brabefen.Replicator.EventControllers

@@ -2,14 +2,10 @@ using System;
 using Brabefen.Connections;
 using Lorvevex.Replicator.EventHandlers;
 using Lorvevex.Replicator;
-using Lorvevex.Replicator.Query;
-using Lorvevex.Replicator.Config;
 using Brabefen.Entities;
 using Brabefen.Replicator.Entities;
-using Brabefen.Connections.Utilities;
 using Lorvevex.Replicator.Utilities;
 using Brabefen.EntityOperations.Interfaces;
-using Brabefen.Replicator.Queues;
 using Brabefen.Replicator.EntityMappers;
 
 namespace Brabefen.Replicator.EventControllers

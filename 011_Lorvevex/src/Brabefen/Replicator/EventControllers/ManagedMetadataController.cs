@@ -5,12 +5,8 @@ using Brabefen.Replicator.SharePointEvents;
 using Brabefen.Utilities;
 using Microsoft.SharePoint.Administration;
 using Brabefen;
-using Brabefen.CopyOptions;
-using Brabefen.DataStores.ADO;
 using Brabefen.Replicator;
-using Brabefen.Search;
 using Brabefen.Entities.SOM;
-using Brabefen.Replicator.Search;
 using Brabefen.Replicator.Entities;
 
 namespace Brabefen.Replicator.EventControllers

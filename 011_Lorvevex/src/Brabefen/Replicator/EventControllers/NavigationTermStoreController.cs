@@ -1,8 +1,6 @@
-using Lorvevex.Replicator.EventControllers;
 using Brabefen.Entities;
 using Brabefen.Replicator.Entities;
 using Lorvevex.Replicator.EventHandlers;
-using Brabefen.SharePoint;
 using Lorvevex.Replicator.SharePointEvents;
 using Lorvevex.Replicator;
 using Microsoft.SharePoint;

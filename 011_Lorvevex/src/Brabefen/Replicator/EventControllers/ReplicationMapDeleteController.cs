@@ -24,9 +24,6 @@ using Lorvevex.Replicator.ReplicationMaps;
 using SPReplicationMaps = Lorvevex.Replicator.ReplicationMaps;
 using Lorvevex.Replicator.Utilities;
 using ResourceText = Lorvevex.Replicator.Utilities.ResourceText;
-using Brabefen.Replicator.Core;
-using Brabefen.Replicator.Replication;
-using AccessControlEntry = Lorvevex.Replicator.AccessControlEntry;
 namespace Brabefen.Replicator.EventControllers
 {
 	/// <summary>

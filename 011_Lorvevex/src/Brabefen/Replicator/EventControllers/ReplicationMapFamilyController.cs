@@ -5,7 +5,6 @@ using ReplicatorConnection = Brabefen.Connections.Replicator.Connection;
 using SPConnection = Brabefen.Connections.SOM.Connection;
 using PackageDAL = Brabefen.Replicator.Data.ReplicationPackagesDAL;
 using Brabefen.Connections.SOM;
-using Brabefen.Connections.Data;
 using Brabefen.Licensing;
 using Brabefen.Replicator.Entities;
 using Brabefen.Entities;
@@ -19,14 +18,10 @@ using ResourceText = Lorvevex.Replicator.Utilities.ResourceText;
 using SPReplicationMaps = Lorvevex.Replicator.ReplicationMaps;
 using Brabefen.Events;
 using Brabefen.Events.Interfaces;
-using Brabefen.Replicator.Core;
-using Brabefen.DataConnections;
-using Brabefen.Data.Utility;
 using Brabefen.EntityOperations;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Utilities;
 using Brabefen.KPI;
-using Brabefen.Replicator.Replication;
 
 namespace Brabefen.Replicator.EventControllers
 {

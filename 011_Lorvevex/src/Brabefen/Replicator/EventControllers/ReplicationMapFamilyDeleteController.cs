@@ -14,10 +14,8 @@ using Lorvevex.Replicator;
 using Lorvevex.Replicator.ReplicationMaps;
 using Lorvevex.Replicator.Utilities;
 using PackageDAL = Brabefen.Replicator.Data.ReplicationPackagesDAL;
-using Brabefen.Replicator.Core;
 using Brabefen.KPI;
 using Brabefen.Licensing;
-using Brabefen.Replicator.Replication;
 
 namespace Brabefen.Replicator.EventControllers
 {

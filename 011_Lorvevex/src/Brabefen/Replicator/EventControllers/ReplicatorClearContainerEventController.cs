@@ -1,5 +1,4 @@
 using Brabefen.Connections.SOM;
-using Brabefen.DataConnections;
 using Brabefen.EntityOperations.Interfaces;
 using Brabefen.Entities;
 using Brabefen.Events;
@@ -8,7 +7,6 @@ using ReplicatorConnection = Brabefen.Connections.Replicator.Connection;
 using Lorvevex.Replicator.ReplicationMaps;
 using Lorvevex.Replicator.Utilities;
 using ReplicationDirection = Brabefen.Replicator.Interfaces.ReplicationDirection;
-using Brabefen.Replicator.Core;
 
 namespace Brabefen.Replicator.EventControllers
 {

@@ -19,33 +19,21 @@ using Lorvevex.Replicator;
 using Lorvevex.Replicator.Utilities;
 using Lorvevex.Replicator.Data;
 using Brabefen.EntityOperations.Interfaces;
-using Brabefen.EntityOperations.Utilities;
 using Brabefen.EntityOperations.SOM;
 using Brabefen.Replicator.EntityMappers;
 using Brabefen.Replicator.Entities;
-using Lorvevex.Replicator.EventHandlers.PersistableEvents;
-using Brabefen.Repository.Categories;
-using Brabefen.Replicator.Update;
-using Brabefen.Replicator.Target;
 
 using Brabefen;
-using Brabefen.Actions;
 using Brabefen.Events;
 using Brabefen.Connections;
 using Brabefen.Entities;
 using Brabefen.KPI;
-using Brabefen.Services;
-using Brabefen.Data;
 
 using Lorvevex.Replicator.EventHandlers;
 
 using System.Linq;
 
-using Lorvevex.Replicator.Queues;
-using Brabefen.Events.Search;
 
-using Lorvevex.Replicator.LicenseDetails;
-using Brabefen.Replicator.SecureText;
 namespace Brabefen.Replicator.EventControllers
 {
 	public class ReplicatorEventController : IReplicatorEventController, IEntityOperationHost, IDisposable

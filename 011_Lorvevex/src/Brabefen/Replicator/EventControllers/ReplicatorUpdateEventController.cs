@@ -7,13 +7,8 @@ using Brabefen.Replicator.Entities;
 using Lorvevex.Replicator.SharePointEvents;
 using Lorvevex.Replicator.Utilities.Databases;
 using Lorvevex.Replicator.ReplicationMaps;
-using Lorvevex.Replicator.SharePointEvents.Filetypes;
 using Lorvevex.Replicator.Data;
 using Brabefen.Replicator.Data;
-using UpdateType = Brabefen.EntityOperations.SOM.ApplicationPagesOperations.UpdateType;
-using ActionType = Brabefen.EntityOperations.SOM.SiteOperations.ActionType;
-using Brabefen.Replicator.Interfaces.Replication;
-using Brabefen.EntityOperations.SOM.OperationOutputs;
 using Brabefen.Connections.SOM;
 
 namespace Brabefen.Replicator.EventControllers

@@ -16,8 +16,6 @@ using Lorvevex.Replicator.Utilities.Databases;
 using Brabefen.Replicator.Data;
 using Lorvevex.Replicator.ReplicationMaps;
 using Lorvevex.Replicator.Data;
-using Brabefen.Replicator.Link;
-using Brabefen.EntityOperations.SOM.OperationOutputs;
 using ReplicationObjectsDAL = Lorvevex.Replicator.Data.ReplicationObjectsDAL;
 using ReplicationPackagesDAL = Brabefen.Replicator.Data.ReplicationPackagesDAL;
 

@@ -9,7 +9,6 @@ using Brabefen.Connections.SOM;
 using SharePoint = Microsoft.SharePoint;
 using Lorvevex.Replicator.SharePointEvents;
 using Lorvevex.Replicator.ReplicationMaps;
-using Lorvevex.Replicator.PresentationPublisher.PresentationObjects;
 
 namespace Brabefen.Replicator.EventControllers
 {

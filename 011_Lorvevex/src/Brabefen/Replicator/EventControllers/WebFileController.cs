@@ -9,7 +9,6 @@ using Lorvevex.Replicator.ReplicationMaps;
 using Lorvevex.Replicator.SharePointEvents;
 using SharePoint = Microsoft.SharePoint;
 
-using Lorvevex.Replicator.ReplicationMaps.OverrideAttributes;
 
 namespace Brabefen.Replicator.EventControllers
 {

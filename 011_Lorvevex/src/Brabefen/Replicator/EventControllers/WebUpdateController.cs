@@ -10,7 +10,6 @@ using Brabefen.Connections.SOM;
 using Brabefen.Events.Interfaces;
 using SharePoint = Microsoft.SharePoint;
 using Lorvevex.Replicator.ReplicationMaps;
-using Lorvevex.Replicator.PresentationPublisher.PresentationObjects;
 using Lorvevex.Replicator.SharePointEvents;
 
 namespace Brabefen.Replicator.EventControllers

@@ -2,7 +2,7 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Workflow;
 
-using Brabefen.Replicator.Entities; using Brabefen.Replicator.Entities.ListItems;
+using Brabefen.Replicator.Entities;
 using Brabefen.Replicator;
 using Brabefen.Connections.SOM;
 using Brabefen.EntityOperations.SOM;

@@ -4,7 +4,6 @@ using System.Security.Principal;
 
 using Microsoft.SharePoint;
 
-using Lorvevex.Replicator.WSS;
 using Lorvevex.Replicator.Utilities;
 using Brabefen.KPI;
 using Brabefen.KPI.Resultant;

@@ -3,13 +3,11 @@ using System;
 using Microsoft.SharePoint;
 
 using Lorvevex.Replicator;
-using Lorvevex.Replicator.WSS;
 using Lorvevex.Replicator.Utilities;
 using Brabefen.KPI.Contracts.Comparator;
 using Brabefen.KPI.Contracts.Configuration;
 using Brabefen.KPI.Resultant;
 using Brabefen.KPI;
-using Brabefen.KPI.Groups;
 using Brabefen.KPI.Utilities;
 using ExportSettingsAttribute = Brabefen.KPI.Utilities.ExportSettingsAttribute;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using Lorvevex.Replicator;
-using Lorvevex.Replicator.WSS;
 using Brabefen.KPI;
 using Brabefen.KPI.Contracts.Configuration;
 using Brabefen.KPI.Resultant;

@@ -3,7 +3,6 @@ using System.Text;
 using Brabefen.KPI.Contracts.Configuration;
 using Brabefen.KPI;
 using Lorvevex.Replicator;
-using Brabefen.SharePoint.Adapters;
 using Brabefen.KPI.Utilities;
 
 namespace Brabefen.Replicator.KPI

@@ -7,7 +7,6 @@ using System.Reflection;
 using Microsoft.SharePoint.Administration;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Interfaces;
-using Lorvevex.Replicator.Actions;
 using Lorvevex.Replicator.ReplicationMaps;
 using Lorvevex.Replicator.SharePointEvents;
 using Lorvevex.Replicator.Utilities;

@@ -8,7 +8,6 @@ using Lorvevex.Replicator.EventHandlers;
 using Lorvevex.Replicator.SharePointEvents;
 using Brabefen.EntityOperations.SOM;
 using Brabefen.Replicator.Entities;
-using Brabefen.Replicator.Entities.Security;
 using System.Web.UI.WebControls.WebParts;
 using Microsoft.SharePoint.Portal.WebControls;
 using Microsoft.SharePoint;

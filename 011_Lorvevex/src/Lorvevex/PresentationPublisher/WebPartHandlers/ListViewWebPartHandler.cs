@@ -6,7 +6,6 @@ using Microsoft.SharePoint;
 using System.Web.UI;
 using System.Web.UI.WebControls.WebParts;
 using Microsoft.SharePoint.WebPartPages;
-using Brabefen.SharePoint;
 using Brabefen;
 using Brabefen.EntityOperations.SOM;
 using WebPart = System.Web.UI.WebControls.WebParts.WebPart;

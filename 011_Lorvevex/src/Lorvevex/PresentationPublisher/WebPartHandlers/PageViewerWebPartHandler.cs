@@ -11,8 +11,6 @@ using Brabefen.Connections;
 using Brabefen.EntityOperations.SOM;
 using System.Web.UI;
 using Brabefen.EntityOperations.SOM.FieldTypes;
-using Brabefen.EntityOperations.SOM.ContentMatrix.Filters;
-using Brabefen.Replicator.Mapping;
 using Microsoft.SharePoint.WebPartPages;
 using Lorvevex.Replicator.SharePointEvents;
 using Lorvevex.Replicator.EventHandlers;

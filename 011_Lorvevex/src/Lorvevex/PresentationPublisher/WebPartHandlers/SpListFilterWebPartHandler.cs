@@ -13,7 +13,6 @@ using System.Web.UI.WebControls.WebParts;
 using Brabefen.EntityOperations.SOM;
 using Brabefen.Replicator.Utilities;
 using Brabefen.EntityOperations.SOM.FieldTypes;
-using Brabefen.EntityOperations.SOM.ContentMatrix.Filters;
 using Microsoft.SharePoint.WebPartPages;
 using Lorvevex.Replicator.EventHandlers;
 using Lorvevex.Replicator.SharePointEvents;

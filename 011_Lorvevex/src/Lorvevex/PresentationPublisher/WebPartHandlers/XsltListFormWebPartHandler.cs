@@ -5,7 +5,6 @@ using Brabefen.Replicator.Entities;
 using Microsoft.SharePoint;
 using System.Web.UI.WebControls.WebParts;
 using Lorvevex.Replicator.SharePointEntities;
-using Brabefen.Replicator.Entities.Content;
 using System.Collections;
 
 namespace Lorvevex.PresentationPublisher.WebPartHandlers

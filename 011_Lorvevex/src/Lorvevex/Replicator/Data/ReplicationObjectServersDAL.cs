@@ -8,9 +8,7 @@ using Microsoft.SharePoint.Administration;
 using System.Web;
 using Microsoft.SharePoint;
 using Brabefen.Replicator;
-using Brabefen.Replicator.Conditions;
 using Lorvevex.Common.Databases;
-using Brabefen.Replicator.Descriptors;
 
 namespace Lorvevex.Replicator.Data
 {

@@ -1,4 +1,3 @@
-using Lorvevex.Processing;
 using System;
 using System.Data;
 using System.Data.SqlClient;

@@ -15,7 +15,6 @@ using Brabefen.Replicator.Entities;
 using Brabefen.Replicator.EventControllers;
 using Brabefen.Replicator.Interfaces;
 using Brabefen.Replicator.SharePointEvents;
-using Brabefen.Replicator.SharePointEvents.Rules;
 using Brabefen.Replicator.Utilities;
 using Brabefen.Replicator.XmlSerialization;
 

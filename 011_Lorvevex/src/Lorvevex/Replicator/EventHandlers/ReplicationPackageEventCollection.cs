@@ -7,20 +7,14 @@ using System.Xml;
 using Microsoft.SharePoint;
 using Brabefen;
 using Brabefen.Replicator.Interfaces;
-using Brabefen.SharePoint;
-using Lorvevex.Replicator.Action;
 using Lorvevex.Replicator.BusinessEntities;
 using Lorvevex.Replicator.Data;
-using Lorvevex.Replicator.Enumerators;
-using Lorvevex.Replicator.EventControllers;
 using Lorvevex.Replicator.Serialization;
 using Lorvevex.Replicator.SharePointEvents;
 using Lorvevex.Replicator.Utilities;
 using Brabefen.Replicator;
 using Lorvevex.Replicator.Utilities.Databases;
-using Lorvevex.Replicator.Exceptions;
 
-using _SP = Brabefen.SharePoint;
 using UTIL = Lorvevex.Replicator.Utilities;
 
 namespace Lorvevex.Replicator.EventHandlers

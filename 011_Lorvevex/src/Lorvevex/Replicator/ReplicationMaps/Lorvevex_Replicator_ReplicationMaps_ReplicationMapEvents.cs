@@ -6,7 +6,6 @@ using System.Collections;
 using Brabefen.Replicator;
 using Brabefen.Events;
 using Brabefen.Events.Interfaces;
-using Brabefen.Events.Exceptions;
 using Brabefen.Events.Interfaces.ReplicationMaps;
 using Lorvevex.Replicator.Data;
 using Lorvevex.Replicator.BusinessEntities;

@@ -6,7 +6,6 @@ using System.Xml;
 using System.Data;
 
 using Brabefen.Connections;
-using Brabefen.Connections.Parsing;
 using Brabefen.Events;
 using Brabefen.Entities;
 using Brabefen.Replicator;
@@ -33,7 +32,6 @@ using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Security.Principal;
 using Brabefen.Diagnostics;
-using Brabefen.Licensing.Exceptions;
 using Brabefen.Replicator.Utilities;
 using IMapFamily = Brabefen.Replicator.Interfaces.ReplicationMaps.IReplicationMapFamily;
 

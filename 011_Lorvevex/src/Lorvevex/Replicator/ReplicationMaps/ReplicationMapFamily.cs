@@ -1,13 +1,11 @@
 using Brabefen.KPI;
 using Lorvevex.Common;
-using Lorvevex.Common.Utilities;
 using Lorvevex.Replicator.BusinessEntities;
 using Brabefen;
 using Brabefen.Diagnostics;
 using Brabefen.Entities;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;
-using Brabefen.Replicator.SPFarm;
 using Brabefen.Replicator.Utilities;
 using Brabefen.Replicator.Entities.ReplicationMaps;
 using Brabefen.Replicator.Interfaces;

@@ -11,8 +11,6 @@ using Lorvevex.Replicator.Data;
 using Brabefen.EntityOperations;
 using Lorvevex.Replicator.Utilities;
 using Lorvevex.Replicator.Utilities.Settings;
-using Lorvevex.Replicator.SharePointQuery;
-using Lorvevex.Replicator.SharePointDatagram;
 using Brabefen.Replicator.Entities;
 using Brabefen.Licensing;
 using Microsoft.SharePoint;

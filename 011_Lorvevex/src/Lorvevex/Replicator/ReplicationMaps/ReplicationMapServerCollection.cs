@@ -13,23 +13,15 @@ using Lorvevex.Replicator.Utilities;
 using Lorvevex.Replicator.BusinessEntities;
 using Lorvevex.Replicator.Data;
 using Lorvevex.Replicator.Utilities.Databases;
-using Lorvevex.Replicator.Data.Entities;
 using Lorvevex.Replicator.ReplicationMaps;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;
-using Brabefen.Replicator.Engine.Management;
 using Brabefen.EntityOperations.SOM;
-using Brabefen.DataStructures.Generic;
 using Brabefen.Entities;
-using Brabefen.Replicator.Utilities.Profiles;
-using Brabefen.Transfer;
 using Brabefen.Utilities;
 using Lorvevex.Replicator.SharePointEvents;
-using Lorvevex.Replicator.Engine;
-using Lorvevex.Replicator.Engine.Management;
 using Lorvevex.Common;
 using Brabefen.Replicator.Interfaces;
-using Brabefen.Replicator.Engine.Administration;
 using Brabefen.Events.Interfaces;
 
 namespace Lorvevex.Replicator.ReplicationMaps

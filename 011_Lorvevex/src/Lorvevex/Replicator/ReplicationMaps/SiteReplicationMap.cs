@@ -13,10 +13,7 @@ using Brabefen.Replicator;
 using Lorvevex.Replicator.Utilities;
 using Lorvevex.Replicator.Utilities.Databases;
 using Lorvevex.Replicator.Utilities.Settings;
-using Lorvevex.Replicator.Engine;
-using Lorvevex.Replicator.Engine.Management;
 using Brabefen.Replicator.Interfaces;
-using Brabefen.Replicator.Engine.Management;
 using Brabefen.EntityOperations.SOM;
 using Microsoft.SharePoint.Publishing;
 

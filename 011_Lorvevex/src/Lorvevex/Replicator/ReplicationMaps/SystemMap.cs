@@ -10,29 +10,17 @@ namespace Lorvevex.Replicator.ReplicationMaps
     // Using SharePoint Library
     using Microsoft.SharePoint;
     using Brabefen.Connections.SOM;
-    using Brabefen.Exceptions;
 
     // Using Other Custom or Special Library
-    using Lorvevex.Replicator.SharePoint;
     using Lorvevex.Replicator.ReplicationMaps;
     using Lorvevex.Replicator.BusinessEntities;
-    using Lorvevex.Replicator.Features.WorkflowActivities;
-    using Brabefen.Replicator.LogTypes;
     using Brabefen.Replicator;
-    using Brabefen.Replicator.Transactions;
-    using Brabefen.Replicator.ReplicationStrategies;
-    using Brabefen.Replicator.Workbooks;
     using Lorvevex.Replicator.SharePointEvents;
     using Brabefen.EntityOperations;
     using Brabefen.Entities;
     using Brabefen.Connections;
     using Brabefen.Licensing;
-    using Brabefen.FunctionInterface;
-    using Lorvevex.Replicator.Install;
-    using Brabefen.DataBinding;
-    using Brabefen.Provisioning.UserManagement;
     using Brabefen;
-    using Brabefen.DataStructures.Generic;
 
     /// A system map is the fixed, root-level map for system-level objects. It is always enabled and valid,
     /// and every event sent with it is accepted.

@@ -1,16 +1,9 @@
 namespace Lorvevex.Replicator.ReplicationMaps
 {
-    using Brabefen.Data;
     using Brabefen.Licensing;
     using Brabefen.Replicator;
     using Brabefen.Replicator.Interfaces;
-    using Brabefen.SharePoint;
-    using Brabefen.SharePoint.Adapters;
     using Lorvevex.Replicator.Data;
-    using Lorvevex.Replicator.LocationMaps;
-    using Lorvevex.Replicator.ReplicationMaps.Configuration;
-    using Lorvevex.Replicator.SharePoint.Adapters;
-    using Lorvevex.Replicator.Utilities.Database;
     using Lorvevex.Replicator.Utilities.Databases;
     using MEW = Brabefen.Replicator;
 

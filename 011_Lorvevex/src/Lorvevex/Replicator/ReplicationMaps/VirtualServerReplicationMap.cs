@@ -10,11 +10,9 @@ using Brabefen.Replicator.Utilities;
 using Lorvevex.Replicator.Utilities;
 using ResourceText = Lorvevex.Replicator.Utilities.ResourceText;
 using Lorvevex.Replicator.Utilities.Settings;
-using Lorvevex.Replicator.Data.Entities;
 using Lorvevex.Replicator.ReplicationMaps;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Interfaces;
-using Brabefen.Replicator.Engine.Management;
 using Brabefen.EntityOperations.SOM;
 
 namespace Lorvevex.Replicator.ReplicationMaps

@@ -7,8 +7,6 @@ using Lorvevex.Replicator;
 using Brabefen.Entities;
 using Brabefen.EntityOperations.SOM;
 using Brabefen.Replicator.Entities;
-using Brabefen.Replicator.Logging;
-using Brabefen.Structures;
 
 namespace Lorvevex.Replicator.SharePointEntities
 {

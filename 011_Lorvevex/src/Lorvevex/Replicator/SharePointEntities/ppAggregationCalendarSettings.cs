@@ -11,8 +11,6 @@ namespace Lorvevex.Replicator.SharePointEntities
     using Lorvevex.Replicator.EventHandlers;
     using Lorvevex.Replicator.SharePointEvents;
     using Lorvevex.Replicator.Utilities;
-    using ReplicationReport;
-    using ReplicationReport.SharePoint;
 
     /// <summary>
     /// Holds where a calendar overlay points (web, list, view) so the setting can be saved on the

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 using Brabefen.Entities;
-using Brabefen.Replicator.Logging;
-using Brabefen.Structures;
 using System.Collections;
 
 namespace Lorvevex.Replicator.SharePointEntities

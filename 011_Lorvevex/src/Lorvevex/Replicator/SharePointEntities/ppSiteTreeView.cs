@@ -6,7 +6,6 @@ using Microsoft.SharePoint.Publishing.Navigation;
 using Microsoft.SharePoint;
 
 using Brabefen.Replicator.Entities;
-using Lorvevex.Replicator.EventHandlers.SharePoint;
 using Lorvevex.Replicator.SharePointEvents;
 using Lorvevex.Replicator.EventHandlers;
 using Lorvevex.Replicator.Rules;

@@ -12,9 +12,6 @@ namespace Lorvevex.Replicator.SharePointEntities
     using Microsoft.SharePoint.Publishing;
     using Brabefen.Replicator.Entities;
     using Brabefen.Entities;
-    using ReplicationReport;
-    using ReplicationReport.SharePoint;
-    using SharePointEntities.WebParts;
     using Lorvevex.Replicator.Interfaces;
 
     /// <summary>

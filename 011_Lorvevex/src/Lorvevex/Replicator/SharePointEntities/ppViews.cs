@@ -17,10 +17,8 @@ using Brabefen.EntityOperations.SOM.LookAndFeel;
 using Microsoft.SharePoint.WebPartPages;
 using Microsoft.SharePoint;
 using Brabefen.EntityOperations.SOM;
-using Brabefen.EntityOperations.SOM.Enums;
 using System.ServiceProcess;
 using System.Xml.Serialization;
-using Lorvevex.Replicator.SharePointEntities.SharePointActions;
 
 namespace Lorvevex.Replicator.SharePointEntities
 {

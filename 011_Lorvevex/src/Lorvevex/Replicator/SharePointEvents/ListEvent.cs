@@ -9,15 +9,12 @@ using ResourceText = Lorvevex.Replicator.Utilities.ResourceText;
 using Brabefen.Entities;
 using Brabefen.Replicator.EventControllers;
 using Lorvevex.Replicator.ReplicationMaps;
-using Brabefen.Replicator.Navigation;
 using Brabefen.Connections;
 using Brabefen.EntityOperations.SOM;
-using Brabefen.Exceptions;
 using Microsoft.SharePoint;
 using Brabefen.Replicator.Utilities;
 using System.Collections.Generic;
 using System.Security;
-using Lorvevex.Connections;
 
 
 namespace Lorvevex.Replicator.SharePointEvents

@@ -1,9 +1,6 @@
-using Brabefen.CopyOptions;
-using Brabefen.DataStores.ADO;
 using Brabefen;
 using Brabefen.Entities;
 using Brabefen.Replicator;
-using Brabefen.Search;
 using System.Data;
 
 namespace Lorvevex.Replicator.SharePointEvents

@@ -15,7 +15,6 @@ using Lorvevex.Replicator.Utilities.BITS;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Transports.Interfaces;
 using Brabefen.Replicator.Transports.Transports;
-using Brabefen.Threading;
 using Brabefen.Utilities;
 
 namespace Lorvevex.Replicator.Utilities

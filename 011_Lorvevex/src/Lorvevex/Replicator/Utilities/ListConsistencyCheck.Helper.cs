@@ -1,5 +1,4 @@
 using System;
-using Lorvevex.Replicator.WSS;
 using Microsoft.SharePoint;
 using Microsoft.ApplicationBlocks.Data;
 using System.Data.SqlClient;

@@ -1,6 +1,5 @@
 using System;
 using Brabefen.Replicator;
-using Lorvevex.Replicator.DataAccessLayer;
 
 namespace Lorvevex.Replicator.Utilities
 {

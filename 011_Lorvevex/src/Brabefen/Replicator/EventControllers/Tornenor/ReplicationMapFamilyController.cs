@@ -1,17 +1,12 @@
 using Brabefen.Connections;
-using Brabefen.Connections.Fault;
 using Brabefen.Connections.Replicator;
 using Brabefen.Connections.SOM;
-using Brabefen.DataStructures.Generic;
 using Brabefen.Entities;
 using Brabefen.Replicator.Data;
 using Brabefen.Replicator.Entities;
-using Brabefen.Replicator.Entities.MetadataPreservation.TermStore;
-using Brabefen.Replicator.Entities.Values;
 using Brabefen.Replicator.EntityOperations;
 using Brabefen.Replicator.Interfaces;
 using Brabefen.Replicator.Interfaces.CloudServices;
-using Brabefen.Replicator.Interfaces.TaxonomyV2.TermStore;
 using Brabefen.Replicator.Utilities;
 
 using Lorvevex.Replicator;

@@ -1,5 +1,4 @@
 using Brabefen.Connections;
-using Brabefen.Connections.Fault;
 using Brabefen.Replicator.Data;
 using Brabefen.Replicator.Entities;
 using Brabefen.Replicator.Interfaces;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Lorvevex.Replicator;
-using Brabefen.Connections.Utilities;
 
 namespace Brabefen.Replicator.Transports.Interfaces
 {

@@ -1,24 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Brabefen.DataStructures.Generic;
 using Lorvevex.Replicator.Utilities;
 using Lorvevex.Replicator.SharePointEvents;
-using Lorvevex.Replicator.Extensions;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;
 using Brabefen.EntityOperations;
-using Brabefen.EntityOperations.SOM.ListItems;
-using Brabefen.EntityOperations.SOM.Lists;
-using Brabefen.EntityOperations.SOM.Web;
-using Brabefen.EntityOperations.SOM.Web.Publishing.Categories;
-using Brabefen.EntityOperations.SOM.Web.Publishing.Class_Catalog;
-using Brabefen.EntityOperations.SOM.Web.Publishing.Image_Catalog;
-using Brabefen.EntityOperations.SOM.Web.Publishing.Pages;
-using Brabefen.EntityOperations.SOM.Users;
-using Brabefen.EntityOperations.SOM.Webs;
-using Brabefen.EntityOperations.SOM.Web.Publishing;
-using Brabefen.EntityOperations.SOM.Catalogs;
 
 
 

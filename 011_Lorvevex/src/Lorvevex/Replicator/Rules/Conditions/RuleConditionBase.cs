@@ -9,12 +9,9 @@ using Brabefen.Utilities;
 
 using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;
-using Brabefen.Replicator.UI;
-using Brabefen.Replicator.UI.Wizards.ListWizard;
 
 using Lorvevex.Replicator.SharePointEvents;
 using Lorvevex.Replicator.Utilities;
-using Lorvevex.Replicator.Logging;
 using Lorvevex.Replicator.Rules.Actions;
 
 using Microsoft.SharePoint;

@@ -12,7 +12,6 @@ namespace Lorvevex.Replicator.Rules.Conditions
 	using Brabefen;
 	using Brabefen.Replicator;
 	using Brabefen.Replicator.Entities;
-	using Brabefen.Replicator.Rules;
 	using Brabefen.Entities;
     using Brabefen.EntityOperations.SOM;
 
@@ -27,7 +26,6 @@ namespace Lorvevex.Replicator.Rules.Conditions
 		using Microsoft.SharePoint;
 		using Microsoft.SharePoint.Utilities;
 		using Microsoft.SharePoint.WebControls;
-		using Brabefen.Replicator.SharePoint;
 	#endif
 
 	using Lorvevex.Replicator;

@@ -9,9 +9,7 @@ namespace Lorvevex.Replicator.Rules.Conditions
     using Brabefen;
 	using Brabefen.Replicator;
 	using Brabefen.Replicator.Entities;
-	using Brabefen.Replicator.Rules;
 	using Brabefen.Entities;
-    using Brabefen.Replicator.SharePoint;
 
 	#if WSS
 		using Brabefen.Connections.SOM;

@@ -10,7 +10,6 @@ namespace Lorvevex.Replicator.Rules.Conditions
 	using Brabefen;
 	using Brabefen.Replicator;
 	using Brabefen.Replicator.Entities;
-	using Brabefen.Replicator.Rules;
 	using Brabefen.Entities;
     using Brabefen.EntityOperations.SOM;
 

@@ -1,6 +1,5 @@
 using Brabefen.Replicator.Transports;
 using Brabefen.Replicator.Transports.Interfaces;
-using Lorvevex.Replicator.Utilities.Serialization;
 using Lorvevex.Replicator;
 
 namespace Brabefen.Replicator.Transports.Configurations.Interfaces

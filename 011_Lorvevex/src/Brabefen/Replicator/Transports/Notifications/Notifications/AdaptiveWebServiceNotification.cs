@@ -1,7 +1,6 @@
 using System;
 using Lorvevex.Replicator.AdaptiveHandler;
 using Brabefen.Replicator.Interfaces;
-using Lorvevex.Replicator.PackagePreflight;
 using Lorvevex.Replicator.Utilities;
 using Lorvevex.Replicator;
 
