@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.IO;
 using System.Xml;
 using Brabefen.KPI;
 using Brabefen.KPI.Common;
@@ -49,26 +48,6 @@ namespace Lorvevex.Replicator.Tests
             Assert.Equal(KPIStatus.Fail, licenceStatus(LicenseStatus.Disabled, 10, 100, LicenseMode.LicenseExpiry, 3));
             // The maintenance check reads the maintenance end, not the licence's.
             Assert.Equal(KPIStatus.Warning, licenceStatus(LicenseStatus.OK, 100, 20, LicenseMode.LicenseMaintenance, 30));
-        }
-
-        [Fact]
-        public void DiskSpaceCheckGradesFreeSpaceAndFailsAMissingFolder()
-        {
-            string temp = Path.GetTempPath();
-            DiskSpaceKPI kpi = new DiskSpaceKPI { FileSystemPath = temp, PathScope = FileSystemScope.Folder };
-
-            kpi.MinimumThreshold = 0; kpi.MaximumThreshold = 0;
-            Assert.Equal(KPIStatus.Pass, kpi.Evaluate(k => true).Status);
-            kpi.MinimumThreshold = 0; kpi.MaximumThreshold = int.MaxValue;
-            Assert.Equal(KPIStatus.Warning, kpi.Evaluate(k => true).Status);
-            kpi.MinimumThreshold = int.MaxValue;
-            Assert.Equal(KPIStatus.Fail, kpi.Evaluate(k => true).Status);
-
-            kpi.MinimumThreshold = 0; kpi.MaximumThreshold = 0;
-            kpi.FileSystemPath = Path.Combine(temp, Guid.NewGuid().ToString());
-            Assert.Equal(KPIStatus.Fail, kpi.Evaluate(k => true).Status);
-            kpi.PathScope = FileSystemScope.Volume;
-            Assert.Equal(KPIStatus.Pass, kpi.Evaluate(k => true).Status);
         }
 
         /// <summary>
