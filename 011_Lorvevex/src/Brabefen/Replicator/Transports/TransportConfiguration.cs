@@ -26,7 +26,7 @@ namespace Brabefen.Replicator.Transports
         /// Class of the configuration that tests a connection for ConfigurationType.WebService,
         /// found by name so that a transport can exist without it.
         /// </summary>
-        private const string WEB_SERVICE_CONFIGURATION_TYPE_NAME = "Lorvevex.Replicator.Transports.Configurations.WebServiceConfiguration";
+        private const string WEB_SERVICE_CONFIGURATION_TYPE_NAME = "Brabefen.Replicator.Transports.Configurations.Configurations.WebServiceConfiguration";
 
         [DataBound]
         private Guid _transportID;
@@ -334,7 +334,7 @@ namespace Brabefen.Replicator.Transports
             switch (this.NotificationType)
             {
                 case NotificationType.WebService:
-                    return Adaptive ? new AdaptiveWebServiceNotification() : new WebServiceNotification();
+                    return Adaptive ? new AdaptiveWebServiceNotification() : new ReplicatorWebServiceNotification();
                 case NotificationType.Tornenor:
                     return new TornenorNotification();
                 default:

@@ -11,7 +11,7 @@ namespace Brabefen.Replicator.Transports.Notifications.Notifications
     /// This connects to the remote Virtual Server replication web service and reports the local
     /// state of the package to it.
     /// </summary>
-    public class WebServiceNotification : Interfaces.INotification
+    public class ReplicatorWebServiceNotification : Interfaces.INotification
     {
         /// <summary>
         /// Method to update a Package with the destination server hosting the subscriber to the replication event
@@ -22,7 +22,7 @@ namespace Brabefen.Replicator.Transports.Notifications.Notifications
         public virtual bool UpdatePackage(ReplicationPackage Package, PackageConnection PackageConnection)
         {
             if (GeneralSettings.TraceInfo)
-                GeneralSettings.TraceExecution("WebServiceNotification::UpdatePackage", "Start");
+                GeneralSettings.TraceExecution("ReplicatorWebServiceNotification::UpdatePackage", "Start");
 
             Server server = PackageConnection.Server;
             bool connectionUpdated = false;
@@ -71,7 +71,7 @@ namespace Brabefen.Replicator.Transports.Notifications.Notifications
                 markConnectionUpdated(Package, PackageConnection);
 
             if (GeneralSettings.TraceInfo)
-                GeneralSettings.TraceExecution("WebServiceNotification::UpdatePackage", "End");
+                GeneralSettings.TraceExecution("ReplicatorWebServiceNotification::UpdatePackage", "End");
 
             return connectionUpdated;
         }
@@ -86,7 +86,7 @@ namespace Brabefen.Replicator.Transports.Notifications.Notifications
         public virtual bool CascadePackage(ReplicationPackage Package, PackageConnection PackageConnection)
         {
             if (GeneralSettings.TraceInfo)
-                GeneralSettings.TraceExecution("WebServiceNotification::CascadePackage", "Start");
+                GeneralSettings.TraceExecution("ReplicatorWebServiceNotification::CascadePackage", "Start");
 
             Server server = PackageConnection.Server;
             try
@@ -111,7 +111,7 @@ namespace Brabefen.Replicator.Transports.Notifications.Notifications
             markConnectionUpdated(Package, PackageConnection);
 
             if (GeneralSettings.TraceInfo)
-                GeneralSettings.TraceExecution("WebServiceNotification::CascadePackage", "End");
+                GeneralSettings.TraceExecution("ReplicatorWebServiceNotification::CascadePackage", "End");
 
             return true;
         }
