@@ -298,7 +298,7 @@ namespace Lorvevex.Replicator
 					if (AdaptiveServer)
 						type = typeof(Brabefen.Replicator.Transports.Notifications.Notifications.AdaptiveWebServiceNotification);
 					else
-						type = typeof(Brabefen.Replicator.Transports.Notifications.Notifications.WebServiceNotification);
+						type = typeof(Brabefen.Replicator.Transports.Notifications.Notifications.ReplicatorWebServiceNotification);
 					break;
 				case Brabefen.Replicator.Transports.Notifications.Interfaces.NotificationType.Tornenor:
 					type = typeof(Brabefen.Replicator.Transports.Notifications.Notifications.TornenorNotification);
