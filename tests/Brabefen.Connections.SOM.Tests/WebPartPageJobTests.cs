@@ -35,14 +35,16 @@ namespace Brabefen.Connections.SOM.Tests
             welcome.Title = "Welcome";
             sourcePage.GetLimitedWebPartManager(PersonalizationScope.Shared).AddWebPart(welcome, "Left", 0);
 
+            Brabefen.Entities.SOM.ReplicatorWebApplicationEntity appEntity = new Brabefen.Entities.SOM.ReplicatorWebApplicationEntity();
             ReplicatorSiteEntity siteEntity = new ReplicatorSiteEntity();
-            siteEntity.SetSPSite(new Brabefen.Entities.SOM.ReplicatorWebApplicationEntity(), site);
+            siteEntity.SetSPSite(appEntity, site);
             ReplicatorWebEntity sourceWebEntity = new ReplicatorWebEntity();
             sourceWebEntity.SetSPWeb(siteEntity, sourceWeb);
             ReplicatorWebEntity targetWebEntity = new ReplicatorWebEntity();
             targetWebEntity.SetSPWeb(sourceWebEntity, targetWeb);
             TestHost host = new TestHost();
-            // The connection that tells supported web parts (011) is not built yet: unsupported ones are taken too.
+            // The replicator's connection tells the supported web parts (from its database; none are listed here), so unsupported ones are taken too.
+            host.Connection = Brabefen.Connections.SOM.Connection.CreateConnection(appEntity);
             host.Enabled.Add("Lorvevex.PresentationPublisher.EventHandlers.WebPartPageUpdateEvent/ProcessUnSupportedWebParts");
 
             // As the view operations read a page and write it to its copy.
