@@ -175,6 +175,26 @@ namespace Brabefen.Replicator.Tests
         }
 
         [Fact]
+        public void RemovingAnItemLockReleasesOnlyItsOwnersLocks()
+        {
+            Guid server = Guid.NewGuid(), owner = Guid.NewGuid(), other = Guid.NewGuid();
+            exec("INSERT INTO ItemLocks (EventID, EventOwnerID, VirtualServerID, Event, AddedDate) VALUES (gen_random_uuid(), @Owner, @Id, 1, getutcdate()), (gen_random_uuid(), @Other, @Id, 1, getutcdate())",
+                new SqlParameter("@Owner", owner), new SqlParameter("@Other", other), new SqlParameter("@Id", server));
+
+            // As ReplicationPackagesDAL.RemoveItemLock calls it; a database that may only time
+            // locks out keeps the lock with its valid-until time set.
+            SqlHelper.ExecuteNonQuery(this._db.Database.Connection, CommandType.StoredProcedure, "removeItemLock",
+                new SqlParameter("@EventOwnerID", other), new SqlParameter("@OnlySetLockValidUntil", true));
+            SqlHelper.ExecuteNonQuery(this._db.Database.Connection, CommandType.StoredProcedure, "removeItemLock",
+                new SqlParameter("@EventOwnerID", owner), new SqlParameter("@OnlySetLockValidUntil", false));
+
+            Assert.Equal(other, (Guid)SqlHelper.ExecuteScalar(this._db.Database.Connection, CommandType.Text,
+                "SELECT EventOwnerID FROM ItemLocks WHERE VirtualServerID = @Id AND LockValidUntil IS NOT NULL", new SqlParameter("@Id", server)));
+            Assert.Equal(1L, Convert.ToInt64(SqlHelper.ExecuteScalar(this._db.Database.Connection, CommandType.Text,
+                "SELECT count(*) FROM ItemLocks WHERE VirtualServerID = @Id", new SqlParameter("@Id", server))));
+        }
+
+        [Fact]
         public void DefaultUncPathIsStoredAndReadBack()
         {
             using (ReplicatorConfigDAL dal = new ReplicatorConfigDAL(this._db.Database, this._db.Impersonator()))

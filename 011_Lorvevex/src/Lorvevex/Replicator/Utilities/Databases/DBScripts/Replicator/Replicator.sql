@@ -816,7 +816,9 @@ GO
 CREATE TABLE ItemLocks (
     EventID uuid, EventOwnerID uuid, VirtualServerID uuid, SiteId uuid, WebId uuid, ListId uuid, ServerID integer,
     LockGuid uuid, LockString text, Event integer, IgnoreEvent boolean, OriginEventID uuid, OriginEventCaptureTime timestamp,
-    OriginWebApplication uuid, QueueSetName text, MapFamilyId uuid, ForceAdded boolean, AddedDate timestamp
+    OriginWebApplication uuid, QueueSetName text, MapFamilyId uuid, ForceAdded boolean, AddedDate timestamp,
+    -- Set instead of deleting the lock when the database may only time locks out (OnlySetLockValidUntil).
+    LockValidUntil timestamp
 );
 GO
 CREATE TABLE DBMaintenanceLocks (
@@ -2069,10 +2071,10 @@ VALUES (p_transportid, p_serverid, p_virtualserverid, p_remotevirtualserverid, p
 RETURNING *;
 $$ LANGUAGE sql;
 GO
-CREATE OR REPLACE FUNCTION insertTransportJob(p_id uuid, p_enginename text, p_queueitemid uuid, p_transportmode integer, p_transportid uuid, p_displayname text, p_owner text, p_description text, p_state integer, p_jobtype integer, p_priority text, p_bytestotal bigint, p_bytestransferred bigint, p_creationtime timestamp, p_modificationtime timestamp, p_transfercompletiontime timestamp, p_filestransferred integer, p_filestotal integer, p_errorcount integer, p_errormessage text)
+CREATE OR REPLACE FUNCTION insertTransportJob(p_id uuid, p_enginename text, p_queueitemid uuid, p_transportmode integer, p_transportid uuid, p_displayname text, p_owner text, p_description text, p_state integer, p_jobtype integer, p_priority text, p_bytestotal bigint, p_bytestransferred bigint, p_creationtime timestamp, p_modificationtime timestamp, p_transfercompletiontime timestamp, p_filestransferred integer, p_filestotal integer, p_errorcount integer, p_errormessage text, p_rawstate text DEFAULT NULL, p_action smallint DEFAULT NULL)
 RETURNS SETOF TransportJobs AS $$
-INSERT INTO TransportJobs ("id", "enginename", "queueitemid", "transportmode", "transportid", "displayname", "owner", "description", "state", "jobtype", "priority", "bytestotal", "bytestransferred", "creationtime", "modificationtime", "transfercompletiontime", "filestransferred", "filestotal", "errorcount", "errormessage")
-VALUES (p_id, p_enginename, p_queueitemid, p_transportmode, p_transportid, p_displayname, p_owner, p_description, p_state, p_jobtype, p_priority, p_bytestotal, p_bytestransferred, p_creationtime, p_modificationtime, p_transfercompletiontime, p_filestransferred, p_filestotal, p_errorcount, p_errormessage)
+INSERT INTO TransportJobs ("id", "enginename", "queueitemid", "transportmode", "transportid", "displayname", "owner", "description", "state", "jobtype", "priority", "bytestotal", "bytestransferred", "creationtime", "modificationtime", "transfercompletiontime", "filestransferred", "filestotal", "errorcount", "errormessage", "rawstate", "action")
+VALUES (p_id, p_enginename, p_queueitemid, p_transportmode, p_transportid, p_displayname, p_owner, p_description, p_state, p_jobtype, p_priority, p_bytestotal, p_bytestransferred, p_creationtime, p_modificationtime, p_transfercompletiontime, p_filestransferred, p_filestotal, p_errorcount, p_errormessage, p_rawstate, p_action)
 RETURNING *;
 $$ LANGUAGE sql;
 GO
@@ -2187,9 +2189,10 @@ ON CONFLICT ("enginename") DO UPDATE SET "pingtolerance" = EXCLUDED."pingtoleran
     "enginestate" = EXCLUDED."enginestate", "lastpingtime" = EXCLUDED."lastpingtime";
 $$ LANGUAGE sql;
 GO
-CREATE OR REPLACE FUNCTION removeAllItemLocks()
+CREATE OR REPLACE FUNCTION removeAllItemLocks(p_virtualserverid uuid, p_onlysetlockvaliduntil boolean)
 RETURNS void AS $$
-DELETE FROM ItemLocks WHERE true;
+UPDATE ItemLocks SET lockvaliduntil = getutcdate() WHERE virtualserverid = p_virtualserverid AND p_onlysetlockvaliduntil;
+DELETE FROM ItemLocks WHERE virtualserverid = p_virtualserverid AND NOT p_onlysetlockvaliduntil;
 $$ LANGUAGE sql;
 GO
 CREATE OR REPLACE FUNCTION removeDBMaintenanceLock(p_virtualserverid uuid, p_enginename text)
@@ -2197,19 +2200,22 @@ RETURNS void AS $$
 DELETE FROM DBMaintenanceLocks WHERE virtualserverid = p_virtualserverid AND (p_enginename IS NULL OR enginename = p_enginename);
 $$ LANGUAGE sql;
 GO
-CREATE OR REPLACE FUNCTION removeItemLock()
+CREATE OR REPLACE FUNCTION removeItemLock(p_eventownerid uuid, p_onlysetlockvaliduntil boolean)
 RETURNS void AS $$
-DELETE FROM ItemLocks WHERE true;
+UPDATE ItemLocks SET lockvaliduntil = getutcdate() WHERE eventownerid = p_eventownerid AND p_onlysetlockvaliduntil;
+DELETE FROM ItemLocks WHERE eventownerid = p_eventownerid AND NOT p_onlysetlockvaliduntil;
 $$ LANGUAGE sql;
 GO
-CREATE OR REPLACE FUNCTION removeItemLockForSiteId()
+CREATE OR REPLACE FUNCTION removeItemLockForSiteId(p_siteid uuid, p_onlysetlockvaliduntil boolean)
 RETURNS void AS $$
-DELETE FROM ItemLocks WHERE true;
+UPDATE ItemLocks SET lockvaliduntil = getutcdate() WHERE siteid = p_siteid AND p_onlysetlockvaliduntil;
+DELETE FROM ItemLocks WHERE siteid = p_siteid AND NOT p_onlysetlockvaliduntil;
 $$ LANGUAGE sql;
 GO
-CREATE OR REPLACE FUNCTION removeStaleItemLocks()
+CREATE OR REPLACE FUNCTION removeStaleItemLocks(p_virtualserverid uuid)
 RETURNS void AS $$
-DELETE FROM ItemLocks WHERE addeddate < getutcdate() - interval '1 day';
+DELETE FROM ItemLocks WHERE virtualserverid = p_virtualserverid
+  AND (addeddate < getutcdate() - interval '1 day' OR lockvaliduntil < getutcdate());
 $$ LANGUAGE sql;
 GO
 CREATE OR REPLACE FUNCTION restartReplicationPackages(p_virtualserverid uuid)
