@@ -1,0 +1,41 @@
+using System.IO;
+using Brabefen.Entities;
+using Brabefen.Replicator.Entities;
+using Lorvevex.Replicator.Serialization;
+using Xunit;
+
+namespace Lorvevex.Replicator.Tests
+{
+    public class SerializationTests
+    {
+        [Fact]
+        public void ContentTypeTravelsInTheLegacyFormWithItsFieldLinks()
+        {
+            ReplicatorContentTypeEntity contentType = new ReplicatorContentTypeEntity();
+            contentType.EntityName = "Contract";
+            contentType.Group = "Legal";
+            MetadataLinkEntity link = new MetadataLinkEntity();
+            link.EntityName = "Amount";
+            link.Title = "Amount";
+            link.Required = true;
+            link.Xml = "<FieldRef Name=\"Amount\" Required=\"TRUE\" />";
+            link.FieldInternalName = "Amount";
+            contentType.MetadataLinks = new IMetadataLinkEntity[] { link };
+
+            MemoryStream stream = new MemoryStream();
+            ReplicationBinaryFormatter.Create().Serialize(stream, contentType);
+            // The stream names the earlier release's classes, not the entity classes.
+            string written = System.Text.Encoding.UTF8.GetString(stream.ToArray());
+            Assert.Contains("Lorvevex.Replicator.Utilities.ContentType", written);
+            Assert.Contains("Lorvevex.Replicator.Utilities.FieldLink", written);
+
+            stream.Position = 0;
+            IContentTypeEntity read = (IContentTypeEntity)ReplicationBinaryFormatter.Create().Deserialize(stream);
+            Assert.Equal("Contract", read.EntityName);
+            IMetadataLinkEntity readLink = Assert.Single(read.MetadataLinks);
+            Assert.Equal("Amount", readLink.EntityName);
+            Assert.True(readLink.Required);
+            Assert.Equal("Amount", readLink.FieldInternalName);
+        }
+    }
+}
