@@ -20,7 +20,7 @@ namespace Brabefen.Connections.SOM.Tests
 
         public TestHost() { Connection = new TestConnection(); AllowQueueEvents = true; }
 
-        public IConnection Connection { get; set; }
+        public IConnection Connection { get; private set; }
         public string RootUrl { get { return null; } }
         public string SourceData { get { return string.Empty; } }
         public bool AllowQueueEvents { get; set; }
