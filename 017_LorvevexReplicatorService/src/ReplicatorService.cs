@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.ServiceProcess;
 using System.Threading;
 using Lorvevex.Replicator;
-using Brabefen.Replicator.Providers;
 using Lorvevex.Replicator.Utilities;
 
 namespace Lorvevex.Replicator.Service
@@ -247,14 +246,18 @@ namespace Lorvevex.Replicator.Service
                 GeneralSettings.TraceExecution("ReplicatorService::Scheduler", "End");
 		}
         /// <summary>
-        /// Asks the service control manager to stop the named service. Any error from Stop is
-        /// ignored.
+        /// Asks the service control manager to stop the named service. Any error from naming or
+        /// stopping it is ignored.
         /// </summary>
         private static void stopService()
         {
             ServiceController serviceController = new ServiceController();
-            serviceController.ServiceName = "Brabefen Replicator Service";
-            try { serviceController.Stop(); }
+            try
+            {
+                // Mono's controller throws on setting the name (no service control manager).
+                serviceController.ServiceName = "Brabefen Replicator Service";
+                serviceController.Stop();
+            }
             catch { }
         }
 		/// <summary>

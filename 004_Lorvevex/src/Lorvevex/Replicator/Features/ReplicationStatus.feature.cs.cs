@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.DirectoryServices;
 
-using Lorvevex.Replicator.Features.BitsMgrInterop;
 
 
 namespace Lorvevex.Replicator.Features
