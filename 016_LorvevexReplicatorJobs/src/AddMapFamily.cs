@@ -7,10 +7,6 @@ using Brabefen.Replicator;
 using Brabefen.Replicator.Interfaces;
 using Brabefen.Diagnostics;
 using Lorvevex.Replicator.Utilities;
-using Brabefen.Entities.SharePoint;
-using Brabefen.Entities.SharePoint.Folders;
-using Brabefen.Entities.SharePoint.Sites;
-using Brabefen.Entities.SharePoint.Lists;
 using Lorvevex.Replicator.ReplicationMaps;
 using Brabefen.Entities;
 

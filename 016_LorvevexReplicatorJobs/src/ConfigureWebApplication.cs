@@ -9,28 +9,15 @@ using Microsoft.SharePoint.Administration.Health;
 using Microsoft.SharePoint;
 
 using Brabefen.Diagnostics;
-using Brabefen.Licensing.WizardControls;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Interfaces;
 using Lorvevex.Replicator;
 using Lorvevex.Replicator.Utilities;
 using Lorvevex.Replicator.ReplicationMaps;
 using Brabefen;
-using Brabefen.Explorer;
 using Brabefen.Licensing;
 using Brabefen.Entities;
 using Lorvevex.SynfoStats;
-using Lorvevex.Replicator.ConfigurationItems;
-using Lorvevex.Replicator.ConfigurationItems.EventsRules;
-using Brabefen.Entities.Common.ContentType;
-using Brabefen.Entities.SharePoint;
-using Brabefen.Entities.SharePoint.Sites;
-using Brabefen.Entities.SharePoint.ContentTypes;
-using Brabefen.Entities.SharePoint.ListTemplates;
-using Brabefen.Entities.SharePoint.Users;
-using Brabefen.Entities.SharePoint.Files;
-using Brabefen.Entities.SharePoint.Lists;
-using Brabefen.Entities.SharePoint.ViewStyles;
 
 
 namespace Lorvevex.Replicator.Jobs

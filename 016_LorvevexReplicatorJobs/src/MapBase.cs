@@ -44,7 +44,7 @@ namespace Lorvevex.Replicator.Jobs
         protected string _mapFamilyName = string.Empty;
 
         protected ReplicationMap.ReplicationMapType _mapType = ReplicationMap.ReplicationMapType.WebSite;
-        protected LogicalContainerType _includeChildTypes = LogicalContainerType.AllContainerTypes;
+        protected LogicalContainerType _includeChildTypes = LogicalContainerType.All;
 
         [NonSerialized]
         private List<Server> _servers;

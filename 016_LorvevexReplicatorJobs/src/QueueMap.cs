@@ -1,27 +1,17 @@
 using System;
 using System.Text;
 using System.Xml.XPath;
-using Brabefen.DataStructures.Generic;
 using Lorvevex.Replicator.Utilities;
 using System.Data;
 using System.Collections;
 using Microsoft.SharePoint.Administration;
-using Brabefen.Replicator.Exceptions;
-using Brabefen.Replicator.Licensing;
 using Brabefen.Replicator.Interfaces;
 using Lorvevex.Replicator.ReplicationMaps;
-using Lorvevex.Replicator.MappingSettings;
 using System.Collections.Generic;
-using Brabefen.Replicator.Activities;
 using System.Linq;
 using Brabefen.Licensing;
 using Brabefen.Replicator.Interfaces.ReplicationMaps;
-using Brabefen.Replicator.Connections;
-using Brabefen.Replicator.Interfaces.Connections;
-using Brabefen.Events.Enums;
 using Settings = Lorvevex.Replicator.Utilities.Settings;
-using Brabefen.Replicator.ADC;
-using Lorvevex.Replicator.EventHandlers.Settings;
 using System.IO;
 
 

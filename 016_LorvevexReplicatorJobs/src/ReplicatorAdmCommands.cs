@@ -9,19 +9,10 @@ using System.Xml;
 
 using Brabefen.Entities;
 using Brabefen.EntityOperations.SOM;
-using Brabefen.ExceptionHandling;
-using Brabefen.Security;
-using Brabefen.Security.Principals;
-using Brabefen.Security.Permissions;
-using Brabefen.Synchronization;
-using Brabefen.SharePoint;
-using Brabefen.SharePoint.Adapters;
-using Brabefen.SharePoint.EntityOperations.SOM;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Interfaces;
 using Brabefen.Replicator.Entities;
 using Brabefen.Replicator.Utilities;
-using Brabefen.Transfer;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 
@@ -29,8 +20,6 @@ using Lorvevex.Replicator;
 using Lorvevex.Replicator.Jobs;
 using Lorvevex.Common;
 using Lorvevex.Replicator.Utilities;
-using Lorvevex.Replicator.PackageProcessing;
-using Lorvevex.Replicator.Queue;
 using Lorvevex.Replicator.ReplicationMaps;
 using Lorvevex.SynfoStats;
 

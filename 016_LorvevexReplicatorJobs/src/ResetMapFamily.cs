@@ -1,11 +1,8 @@
 using System;
 using System.Xml.XPath;
-using Brabefen.DataStructures.Generic;
 using Lorvevex.Replicator.Utilities;
 using System.Data;
 using Microsoft.SharePoint.Administration;
-using Brabefen.Replicator.Exceptions;
-using Brabefen.Replicator.Licensing;
 using Brabefen.Replicator.Interfaces;
 using Lorvevex.Replicator.ReplicationMaps;
 

@@ -1,16 +1,10 @@
 using System;
 using System.Xml.XPath;
-using Brabefen.DataStructures.Generic;
 using Lorvevex.Replicator.Utilities;
 using System.Data;
 using Microsoft.SharePoint.Administration;
-using Brabefen.Replicator.Exceptions;
-using Brabefen.Replicator.Licensing;
 using Brabefen.Replicator.Interfaces;
-using Brabefen.SharePoint.Adapters;
-using Lorvevex.Replicator.MapNavigators;
 using Lorvevex.Replicator.ReplicationMaps;
-using Brabefen.Replicator.ADC;
 using System.Net.NetworkInformation;
 
 namespace Lorvevex.Replicator.Jobs
