@@ -80,11 +80,11 @@ namespace Lorvevex.Replicator.Jobs
             {
                 EnableListsOnOneWebApp(this.PublishServer);
             }
-            else if (this._mapType == ReplicationMap.ReplicationMapType.Site)
+            else if (this._mapType == ReplicationMap.ReplicationMapType.SiteCollection)
             {
                 EnableListsOnOneSite(this.Site, this.PublishServer.ID);
             }
-            else if (this._mapType == ReplicationMap.ReplicationMapType.Web)
+            else if (this._mapType == ReplicationMap.ReplicationMapType.WebSite)
             {
                 EnableListsOnOneWeb(this.Web, this.PublishServer.ID, this.Site.ID);
                 return;
