@@ -50,9 +50,9 @@ namespace Lorvevex.Replicator.RuleUserControls
         private bool _throwExceptionOnSetPublishServer = true;
         private Replicator _replicator = null;
 
-        private Brabefen.Replicator.SPPublishServer _publishServer = null;
-        private Brabefen.Entities.Site _site = null;
-        private Brabefen.Entities.Web _web = null;
+        private Lorvevex.Replicator.SPPublishServer _publishServer = null;
+        private Lorvevex.Replicator.Site _site = null;
+        private Lorvevex.Replicator.Web _web = null;
         private SPSite _spSite = null;
         private SPWeb _spWeb = null;
         private Lorvevex.Replicator.ReplicationMaps.ReplicationMap _map = null;
@@ -85,7 +85,7 @@ namespace Lorvevex.Replicator.RuleUserControls
         }
 
         /// <summary>
-        /// SystemAdmin pages resolve the server from the context web application through
+        /// CentralAdmin pages resolve the server from the context web application through
         /// SetPublishServer, so a missing server either throws or is created there. Other pages
         /// look it up from the context site collection and may get null.
         /// </summary>
@@ -95,7 +95,7 @@ namespace Lorvevex.Replicator.RuleUserControls
             {
                 if (_publishServer == null)
                 {
-                    if (_webType == WebType.SystemAdmin)
+                    if (_webType == WebType.CentralAdmin)
                     {
                         SetPublishServer(SPControl.GetContextWebApplication(Context));
                     }
@@ -166,7 +166,7 @@ namespace Lorvevex.Replicator.RuleUserControls
             }
         }
 
-        public Brabefen.Entities.Site RepSite
+        public Lorvevex.Replicator.Site RepSite
         {
             get
             {
@@ -180,7 +180,7 @@ namespace Lorvevex.Replicator.RuleUserControls
             }
         }
 
-        public Brabefen.Entities.Web RepWeb
+        public Lorvevex.Replicator.Web RepWeb
         {
             get
             {
@@ -246,7 +246,7 @@ namespace Lorvevex.Replicator.RuleUserControls
             {
                 // WSS installs keep application management under /_admin. Other versions serve it
                 // from the root.
-                if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion == Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.WSS)
+                if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion == Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.WSS30)
                 {
                     return @"/_admin/applications.aspx";
                 }
@@ -350,7 +350,7 @@ namespace Lorvevex.Replicator.RuleUserControls
         protected Brabefen.Entities.IEntity retrieveMapContainer()
         {
             Brabefen.Entities.IEntity contextEntity = PublishServer.Entity;
-            Brabefen.Entities.Site site = null;
+            Lorvevex.Replicator.Site site = null;
             if (Request["SiteID"] != null)
             {
                 Guid siteId = new Guid(Request["SiteID"]);

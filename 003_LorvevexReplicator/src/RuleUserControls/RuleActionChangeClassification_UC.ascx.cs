@@ -74,7 +74,7 @@ namespace Lorvevex.Replicator.RuleUserControls
                     // add duplicate entries.
                     if (lbClassifications.Items.Count == 0)
                     {
-                        foreach (Brabefen.Replicator.Classification cls in Map.PublishServer.Classifications)
+                        foreach (Lorvevex.Replicator.Classification cls in Map.PublishServer.Classifications)
                         {
                             lbClassifications.Items.Add(new ListItem(cls.Name, cls.Id.ToString()));
                         }

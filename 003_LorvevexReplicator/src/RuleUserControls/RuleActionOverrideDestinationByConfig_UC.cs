@@ -14,7 +14,7 @@ using Lorvevex.Replicator.Utilities;
 
 namespace Lorvevex.Replicator.RuleUserControls
 {
-    public class RuleActionOverrideDestinationByConfig_UC : Lorvevex.Replicator.ReplicatorUserControl, Lorvevex.Replicator.IRuleActionUserControl
+    public class RuleActionOverrideDestinationByConfig_UC : ReplicatorUserControl, IRuleActionUserControl
     {
         private static string LIST_HIDDEN_FIELD_ATTRIB_NAME = "Hidden";
         private static string LIST_DISPLAY_NAME_FIELD_ATTRIB_NAME = "DisplayName";

@@ -101,10 +101,10 @@ namespace Lorvevex.Replicator.RuleUserControls
                 }
                 if (lbAvailableReplicationGroups.Items.Count == 0)
                 {
-                    Brabefen.Replicator.ReplicationGroup.ReplicationMode mode = Map.Family.ReplicationGroup.Mode;
+                    Lorvevex.Replicator.ReplicationGroup.ReplicationMode mode = ((Lorvevex.Replicator.ReplicationGroup)Map.Family.ReplicationGroup).Mode;
                     // Only groups whose mode matches the mode of the map family's own group are
                     // offered.
-                    foreach (Brabefen.Replicator.ReplicationGroup grp in Map.PublishServer.ReplicationGroups)
+                    foreach (Lorvevex.Replicator.ReplicationGroup grp in Map.PublishServer.ReplicationGroups)
                     {
                         if (grp.Mode == mode)
                         {

@@ -134,7 +134,7 @@ namespace Lorvevex.Replicator.RuleUserControls
                 // postbacks without duplicates.
                 if (lbAvailableRuleConditions.Items.Count == 0)
                 {
-                    foreach (RuleProvider provider in Map.PublishServer.RuleProviders.GetProvidersByType(Lorvevex.Replicator.Rules.RuleProvider.RuleProviderType.Conditon))
+                    foreach (RuleProvider provider in Map.PublishServer.RuleProviders.GetProvidersByType(Lorvevex.Replicator.Rules.RuleProvider.RuleProviderType.Condition))
                     {
                         if (provider != null)
                         {

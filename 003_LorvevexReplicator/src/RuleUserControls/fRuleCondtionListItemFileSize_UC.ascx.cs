@@ -89,10 +89,10 @@ namespace Lorvevex.Replicator.RuleUserControls
             // -1, which falls to the default branch and shows the single value field.
             switch (this.lbSizeOperator.SelectedIndex)
             {
-                case (int)RuleConditionBase.NumericOperators.IsInRange:
-                case (int)RuleConditionBase.NumericOperators.IsNotInRange:
-                case (int)RuleConditionBase.NumericOperators.IsInRangeInclusive:
-                case (int)RuleConditionBase.NumericOperators.IsNotInRangeInclusive:
+                case (int)RuleConditionBase.NumericOperators.Between:
+                case (int)RuleConditionBase.NumericOperators.NotBetween:
+                case (int)RuleConditionBase.NumericOperators.BetweenLimits:
+                case (int)RuleConditionBase.NumericOperators.NotBetweenLimits:
                     InputFormControlFileSizeSingleValue.Visible = false;
                     InputFormControlFileSizeRangeValues.Visible = true;
                     // The hidden single value is cleared so that it cannot be shown or saved
@@ -152,10 +152,10 @@ namespace Lorvevex.Replicator.RuleUserControls
                     // the other set anyway.
                     switch (typedCondition.Operator)
                     {
-                        case RuleConditionBase.NumericOperators.IsInRange:
-                        case RuleConditionBase.NumericOperators.IsNotInRange:
-                        case RuleConditionBase.NumericOperators.IsInRangeInclusive:
-                        case RuleConditionBase.NumericOperators.IsNotInRangeInclusive:
+                        case RuleConditionBase.NumericOperators.Between:
+                        case RuleConditionBase.NumericOperators.NotBetween:
+                        case RuleConditionBase.NumericOperators.BetweenLimits:
+                        case RuleConditionBase.NumericOperators.NotBetweenLimits:
                             this.txtMinFileSize.Text = typedCondition.MinFileSize.ToString();
                             this.txtMaxFileSize.Text = typedCondition.MaxFileSize.ToString();
                             break;
@@ -201,10 +201,10 @@ namespace Lorvevex.Replicator.RuleUserControls
                     {
                         switch (typedCondition.Operator)
                         {
-                            case RuleConditionBase.NumericOperators.IsInRange:
-                            case RuleConditionBase.NumericOperators.IsNotInRange:
-                            case RuleConditionBase.NumericOperators.IsInRangeInclusive:
-                            case RuleConditionBase.NumericOperators.IsNotInRangeInclusive:
+                            case RuleConditionBase.NumericOperators.Between:
+                            case RuleConditionBase.NumericOperators.NotBetween:
+                            case RuleConditionBase.NumericOperators.BetweenLimits:
+                            case RuleConditionBase.NumericOperators.NotBetweenLimits:
                                 // If the maximum fails to parse, the minimum has already been
                                 // stored on the condition before the exception is thrown.
                                 typedCondition.MinFileSize = long.Parse(txtMinFileSize.Text);

@@ -89,10 +89,10 @@ namespace Lorvevex.Replicator.RuleUserControls
             // enables the box.
             switch (lbOperators.SelectedIndex)
             {
-                case (int)RuleConditionBase.Operators.HasChanged:
-                case (int)RuleConditionBase.Operators.HasNotChanged:
-                case (int)RuleConditionBase.Operators.HasValue:
-                case (int)RuleConditionBase.Operators.HasNoValue:
+                case (int)RuleConditionBase.Operators.Exists:
+                case (int)RuleConditionBase.Operators.DoesNotExist:
+                case (int)RuleConditionBase.Operators.ContainsData:
+                case (int)RuleConditionBase.Operators.NotContainsData:
                     txtColumnValue.Enabled = false;
                     // Operators that test for change or presence take no value, so the box is
                     // emptied and an empty ColumnValue gets saved.

@@ -866,6 +866,7 @@ namespace Lorvevex.Replicator
         {
             Outbound = 0,
             Inbound,
+            Both,
         }
 
         public enum RuleMode

@@ -51,7 +51,9 @@ namespace Lorvevex.Replicator.Rules.Actions {
             [StringValue("ends with")]
             EndsWith,
             [StringValue("does not end with")]
-            NotEndsWith
+            NotEndsWith,
+            [StringValue("is not empty")]
+            IsNotEmpty
         }
 
         private string _listTitle = string.Empty;
@@ -450,6 +452,9 @@ namespace Lorvevex.Replicator.Rules.Actions {
                                 }
                             }
                         }
+                        break;
+                    case Operators.IsNotEmpty:
+                        match = ((colValue != null) && (colValue.Length > 0));
                         break;
                     default:
                         break;
