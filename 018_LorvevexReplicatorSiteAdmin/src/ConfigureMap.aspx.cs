@@ -11,17 +11,14 @@ using Microsoft.SharePoint.WebPartPages;
 using Microsoft.SharePoint.Utilities;
 
 using Lorvevex.Replicator.WebUICommon;
+using Lorvevex.Replicator.CentralAdmin;
 using Lorvevex.Replicator.ReplicationMaps;
 using Brabefen.Events;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Interfaces;
 using Brabefen.Replicator.Interfaces.ReplicationMaps;
 
-using Brabefen.SharePoint;
 using Lorvevex.Replicator;
-using Brabefen.Replicator.Connections.SOM;
-using Brabefen.Replicator.Connections;
-using Brabefen.Common;
 using Brabefen;
 using Lorvevex.Common;
 using Brabefen.Entities;

@@ -13,7 +13,6 @@ using Lorvevex.Replicator.WebUICommon;
 using Lorvevex.Replicator.ReplicationMaps;
 using Brabefen.Events;
 using Brabefen.Replicator;
-using Brabefen.SPUserSettings;
 using Brabefen.Replicator.Interfaces;
 using Lorvevex.Replicator.Features;
 

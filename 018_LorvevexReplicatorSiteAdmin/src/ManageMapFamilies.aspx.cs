@@ -5,34 +5,18 @@ using System.Collections;
 using System.Web.UI.WebControls;
 
 using Lorvevex.Replicator.WebUICommon;
+using Lorvevex.Replicator.CentralAdmin;
 
 using Brabefen;
 using Brabefen.Utilities;
-using Brabefen.Replicator.Web;
-using Brabefen.Permissions;
-using Brabefen.Permissions.WebControls;
-using Brabefen.Replicator.Web.UI;
-using Brabefen.Replicator.Web.UI.Actions;
-using Brabefen.Replicator.Web.UI.Conditions;
-using Brabefen.Replicator.Web.UI.MapFolderStructure;
 
 using Lorvevex.Common;
-using Lorvevex.Common.Events;
 using Lorvevex.Replicator;
-using Lorvevex.Replicator.Events;
-using Lorvevex.Replicator.Extensions;
 using Lorvevex.Replicator.ReplicationMaps;
 using Lorvevex.Replicator.Rules;
 using Lorvevex.Replicator.Rules.Actions;
 using Lorvevex.Replicator.Rules.Conditions;
-using Lorvevex.Replicator.Rules.Uls;
 using Lorvevex.Replicator.Utilities;
-using Lorvevex.Replicator.Web;
-using Lorvevex.Replicator.Web.UI;
-using Lorvevex.Replicator.WebUI;
-using Lorvevex.Replicator.WebUI.Actions;
-using Lorvevex.Replicator.WebUI.Conditions;
-using Lorvevex.Replicator.WebUI.MapFolderStructure;
 
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Portal.WebControls;

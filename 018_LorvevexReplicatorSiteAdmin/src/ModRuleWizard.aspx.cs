@@ -4,14 +4,9 @@ using System;
 using Lorvevex.Replicator.Rules;
 using Lorvevex.Replicator.Rules.Actions;
 using Lorvevex.Replicator.Rules.Conditions;
-using Lorvevex.Replicator.WebUI.MapFolderStructure;
-using Lorvevex.Replicator.WebUI;
-using Lorvevex.Replicator.Web;
 using Lorvevex.Replicator.WebUICommon;
 using Lorvevex.Replicator.Utilities;
-using Lorvevex.Replicator.Events;
 using Lorvevex.Replicator.RuleUserControls;
-using Lorvevex.Replicator.Rules.Uls;
 using Microsoft.SharePoint;
 using System.Web.UI;
 using Microsoft.SharePoint.Administration;
@@ -228,7 +223,7 @@ namespace Lorvevex.Replicator.SiteAdmin
 
         private void btnCancel_Click(object sender, EventArgs e)
         {
-            if (_webType == WebType.Site)
+            if (_webType == WebType.SiteAdmin)
                 Response.Redirect(String.Format("ReplicationRules.aspx?FamilyId={0}&ContainerId={3}&SiteId={1}&WebId={2}",
                     Map.FamilyId, Map.SiteID, Map.WebID, Map.AnchorRepositoryId),
                     false);
@@ -249,7 +244,7 @@ namespace Lorvevex.Replicator.SiteAdmin
                     this.txtRuleId.Text = _rule.RuleID.ToString();
                 }
                 Map.Update();
-                if (_webType == WebType.Site)
+                if (_webType == WebType.SiteAdmin)
                     Response.Redirect(String.Format("ReplicationRules.aspx?FamilyId={0}&ContainerId={3}&SiteId={1}&WebId={2}",
                         Map.FamilyId, Map.SiteID, Map.WebID, Map.AnchorRepositoryId,Map.Family.Id), false);
                 else

@@ -11,12 +11,12 @@ using System.Web.UI.WebControls;
 using Brabefen;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Interfaces;
-using Brabefen.Replicator.ShipmentDataProviders;
 using Brabefen.Entities;
 using Lorvevex.Replicator.ReplicationMaps;
 using Lorvevex.Replicator.RuleUserControls;
 using Lorvevex.Replicator.Utilities;
 using Lorvevex.Replicator.WebUICommon;
+using Lorvevex.Replicator.CentralAdmin;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
@@ -51,9 +51,9 @@ namespace Lorvevex.Replicator.SiteAdmin
         private Guid _selectedGroup = Guid.Empty;
         private int _selectedServer = -1;
         private Guid _selectedFamily = Guid.Empty;
-        private Brabefen.Replicator.Interfaces.PackageState _selectedState = PackageState.Any;
-        private Brabefen.Replicator.Interfaces.PackageStatus _selectedLocalStatus = PackageStatus.Any;
-        private Brabefen.Replicator.Interfaces.PackageStatus _selectedRemoteStatus = PackageStatus.Any;
+        private Brabefen.Replicator.Interfaces.PackageState _selectedState = PackageState.Invalid;
+        private Brabefen.Replicator.Interfaces.PackageStatus _selectedLocalStatus = PackageStatus.Unknown;
+        private Brabefen.Replicator.Interfaces.PackageStatus _selectedRemoteStatus = PackageStatus.Unknown;
         private Guid _selectedLocalFamilyId = Guid.Empty;
         private string _selectedQueueSetName = string.Empty;
         private string _selectedReplicationMapName = string.Empty;
@@ -552,7 +552,7 @@ namespace Lorvevex.Replicator.SiteAdmin
             }
 
             //Add package state to the URL
-            if (_selectedState != PackageState.Any)
+            if (_selectedState != PackageState.Invalid)
             {
                 if (tmp.Length > 0)
                     tmp += "&";
@@ -560,7 +560,7 @@ namespace Lorvevex.Replicator.SiteAdmin
             }
 
             //Add local status to the URL
-            if (_selectedLocalStatus != PackageStatus.Any)
+            if (_selectedLocalStatus != PackageStatus.Unknown)
             {
                 if (tmp.Length > 0)
                     tmp += "&";
@@ -568,7 +568,7 @@ namespace Lorvevex.Replicator.SiteAdmin
             }
 
             //Add remote status to the URL
-            if (_selectedRemoteStatus != PackageStatus.Any)
+            if (_selectedRemoteStatus != PackageStatus.Unknown)
             {
                 if (tmp.Length > 0)
                     tmp += "&";
@@ -827,9 +827,9 @@ namespace Lorvevex.Replicator.SiteAdmin
             _selectedQueueID = -1;
             _selectedGroup = Guid.Empty;
             _selectedServer = -1;
-            _selectedState = PackageState.Any;
-            _selectedLocalStatus = PackageStatus.Any;
-            _selectedRemoteStatus = PackageStatus.Any;
+            _selectedState = PackageState.Invalid;
+            _selectedLocalStatus = PackageStatus.Unknown;
+            _selectedRemoteStatus = PackageStatus.Unknown;
             _selectedLocalFamilyId = Guid.Empty;
             _selectedQueueSetName = string.Empty;
             _selectedFamily = Guid.Empty;

@@ -5,7 +5,6 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
-using Brabefen.Sharepoint.Utilities;
 using Brabefen.Replicator;
 using Brabefen.Connections.SOM;
 

@@ -49,7 +49,7 @@ namespace Lorvevex.Replicator.SiteAdmin
                 Response.Redirect(this.SPWeb.Url);
             }
 
-            new Brabefen.Replicator.Replicator();
+            new Lorvevex.Replicator.Replicator();
 
             ReplicationQueueItem queueItem = this.PublishServer.ReplicationQueue.GetInBoundReplicationQueueItemByID(queueItemID);
 

@@ -11,6 +11,7 @@ using System.Web.UI.HtmlControls;
 using System.Linq;
 using System.Collections.Generic;
 using Lorvevex.Replicator.Utilities;
+using Lorvevex.Replicator.CentralAdmin;
 
 namespace Lorvevex.Replicator.SiteAdmin
 {
@@ -59,7 +60,7 @@ namespace Lorvevex.Replicator.SiteAdmin
         protected System.Web.UI.WebControls.Label lblErrorDetailsHeader;
         protected System.Web.UI.WebControls.Label lblErrorDetails;
 
-        protected Brabefen.Replicator.ReplicationPackage _package;
+        protected Lorvevex.Replicator.ReplicationPackage _package;
         protected msgBox mbConfirm;
 
         private enum MessageBoxes
@@ -96,7 +97,7 @@ namespace Lorvevex.Replicator.SiteAdmin
 
             try
             {
-                _package = this.PublishServer.ReplicationPackages[packageID];
+                _package = (Lorvevex.Replicator.ReplicationPackage)this.PublishServer.ReplicationPackages[packageID];
             }
             catch { }
 
@@ -130,7 +131,7 @@ namespace Lorvevex.Replicator.SiteAdmin
                 lblDataState.Text = _package.DataState.ToString();
                 lblLocalStatus.Text = _package.LocalStatus.ToString();
 
-                if (_package.LocalStatus == Brabefen.Replicator.Interfaces.ReplicationStatus.Error)
+                if (_package.LocalStatus == Brabefen.Replicator.Interfaces.PackageStatus.Error)
                     btnRestart.Visible = true;
                 
                 lblLocalState.Text = _package.State.ToString();
@@ -162,13 +163,13 @@ namespace Lorvevex.Replicator.SiteAdmin
                 _package.OnlyBaseEventTypes = true;
 
                 //Only show push source events for which we have a messages
-                if (_package.Direction == Brabefen.Replicator.Interfaces.ReplicationDirection.Push)
+                if (_package.Direction == Brabefen.Replicator.Interfaces.ReplicationDirection.Outbound)
                 {
                     ArrayList filteredEvents = new ArrayList();
 
                     foreach (Lorvevex.Replicator.EventHandlers.ReplicationPackageEvent packageEvent in _package.Events)
                     {
-                        if (packageEvent.Status != Lorvevex.Replicator.EventHandlers.EventStatus.NotSelected)
+                        if (packageEvent.Status != Lorvevex.Replicator.EventHandlers.EventStatus.Skipped)
                         {
                             filteredEvents.Add(packageEvent);
                         }
@@ -254,7 +255,7 @@ namespace Lorvevex.Replicator.SiteAdmin
                 {
                     if (replicationPackageEvent.ErrorDetails.Length > 0)
                         has_error_details = true;
-                            if(this._package.Direction == Brabefen.Replicator.Interfaces.ReplicationDirection.Pull && replicationPackageEvent.Status == Lorvevex.Replicator.EventHandlers.EventStatus.Error)
+                            if(this._package.Direction == Brabefen.Replicator.Interfaces.ReplicationDirection.Inbound && replicationPackageEvent.Status == Lorvevex.Replicator.EventHandlers.EventStatus.Error)
                         {
                             e.Item.Cells[3].Text = string.Empty;
                         }

@@ -12,9 +12,7 @@ using Lorvevex.Replicator.WebUICommon;
 using Lorvevex.Replicator.ReplicationMaps;
 
 using Brabefen;
-using Brabefen.SharePoint;
 using Brabefen.Replicator;
-using Brabefen.Replicator.Schedular;
 using Brabefen.EntityOperations.SOM;
 using Lorvevex.Common;
 using Lorvevex.Replicator.Features;

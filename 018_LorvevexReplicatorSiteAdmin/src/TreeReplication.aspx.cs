@@ -11,6 +11,7 @@ using Brabefen.Entities;
 using Brabefen.Replicator.Interfaces.ReplicationMaps;
 using Lorvevex.Replicator.Utilities;
 using Lorvevex.Replicator.WebUICommon;
+using Lorvevex.Replicator.CentralAdmin;
 
 namespace Lorvevex.Replicator.SiteAdmin
 {

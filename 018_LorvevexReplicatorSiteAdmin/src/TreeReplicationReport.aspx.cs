@@ -4,6 +4,7 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using Lorvevex.Replicator.ReplicationMaps;
 using Lorvevex.Replicator.WebUICommon;
+using Lorvevex.Replicator.CentralAdmin;
 
 namespace Lorvevex.Replicator.SiteAdmin
 {

@@ -410,8 +410,8 @@ namespace Lorvevex.Replicator.WebUICommon
                     // the chosen format.
                     if ((ReplicatorEvent.PackageFormats & this.PackageFileFormat) != 0)
                     {
-                        bool validForContext = ((this.GroupEventsType == ReplicatorGroupEventsType.Captured) && ReplicatorEvent.Capturable);
-                        validForContext = validForContext || ((this.GroupEventsType == ReplicatorGroupEventsType.Queued) && ReplicatorEvent.Queueable);
+                        bool validForContext = ((this.GroupEventsType == ReplicatorGroupEventsType.CAPTURABLE) && ReplicatorEvent.Capturable);
+                        validForContext = validForContext || ((this.GroupEventsType == ReplicatorGroupEventsType.QUEUEABLE) && ReplicatorEvent.Queueable);
 
                         // be sure to include the events that requires hooks when SC2010 premium features are enabled
                         bool forLic = ReplicatorEvent.Visible && ReplicatorEvent.Licensed && (this.Replicator.License.IsEnabledFeature(

@@ -15,7 +15,6 @@ using Lorvevex.Replicator;
 using Brabefen.Replicator;
 
 using Brabefen.Connections;
-using Brabefen.Connections.SOM.SharePoint;
 
 namespace Lorvevex.Replicator.WebUICommon
 {
@@ -28,7 +27,7 @@ namespace Lorvevex.Replicator.WebUICommon
         private WebType _webType;
         public ReplicatorUserControl()
 		{
-            _webType = WebType.Site;
+            _webType = WebType.SiteAdmin;
         }
         public ReplicatorUserControl(WebType WebType)
         {
@@ -103,7 +102,7 @@ namespace Lorvevex.Replicator.WebUICommon
                 if ((this._publishServer == null))
                 {
                     // Both branches look up the publish server by the context web application ID.
-                    if ((_webType == WebType.Central))
+                    if ((_webType == WebType.CentralAdmin))
                     {
                         Guid WebApplicationGUID = SPControl.GetContextWebApplication(this.Context).Id;
                         _publishServer =
@@ -191,7 +190,7 @@ namespace Lorvevex.Replicator.WebUICommon
 			get
 			{
                 // SharePoint 12 maps to the WSS30 folder; every other major version uses WSS40.
-                string version = Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion == Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.SharePoint12  ?  "WSS30/" : "WSS40/"; 
+                string version = Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion == Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.WSS30  ?  "WSS30/" : "WSS40/"; 
                 return LayoutsURL + "/Lorvevex/Replicator/" + version;
 			}
 		}
