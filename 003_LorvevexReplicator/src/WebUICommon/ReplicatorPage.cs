@@ -12,13 +12,12 @@ using Microsoft.SharePoint;
 using Brabefen.Connections.SOM;
 using Brabefen.Entities;
 using Brabefen.Replicator;
-using Lorvevex.Common.Classes.Telemetry;
 using Lorvevex.Replicator.Utilities;
 using System.Security.Cryptography.X509Certificates;
 using Brabefen;
 using Brabefen.Replicator.Utilities;
 using Brabefen.Utilities;
-using Lorvevex.Replicator.Diagnostics;
+using ResourceText = Lorvevex.Replicator.Utilities.ResourceText;
 
 namespace Lorvevex.Replicator.WebUICommon
 {

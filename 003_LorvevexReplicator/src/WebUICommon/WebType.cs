@@ -16,20 +16,12 @@ using System.Security.Principal;
 
 using Lorvevex.Replicator.ReplicationMaps;
 using Lorvevex.Replicator.Utilities;
-using Lorvevex.Replicator.JobManager;
-using Lorvevex.Replicator.StateManager;
-using Lorvevex.Replicator.ConfigurationManager;
 
 using Lorvevex.Replicator.Rules;
 using Lorvevex.Replicator.Rules.Actions;
 using Lorvevex.Replicator.Rules.Conditions;
-using Lorvevex.Replicator.Rules.Values;
-using Lorvevex.Replicator.Rules.SharePoint;
-using Lorvevex.Replicator.Rules.SharePoint.Actions;
-using Lorvevex.Replicator.Rules.SharePoint.Conditions;
 
 using Lorvevex.Common;
-using Lorvevex.Replicator.DataManager;
 
 
 namespace Lorvevex.Replicator.WebUICommon 
