@@ -76,7 +76,7 @@ namespace Lorvevex.Replicator.CentralAdmin
                 // of 4, and then 5 >= 4 raises it to 6.
                 int newId = this.PublishServer.Classifications.Count + 1;
 
-                foreach (var t in this.PublishServer.Classifications)
+                foreach (Classification t in this.PublishServer.Classifications)
                 {
                     if (t.Id >= newId) newId = t.Id + 1;
                 }

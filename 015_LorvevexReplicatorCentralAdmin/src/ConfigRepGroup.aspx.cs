@@ -75,7 +75,7 @@ namespace Lorvevex.Replicator.CentralAdmin
                 // feature the Standard mode is then filtered out of the list.
                 var replicationModes = from groupMode in Enum.GetNames(typeof(ReplicationGroup.ReplicationMode)) select groupMode;
                 if (!((Lorvevex.Common.LorvevexLicense)this.Replicator.License).IsEnabledFeature(LicenseFeatureType.Adaptive))
-                    replicationModes = from groupMode in replicationModes where !groupMode.Equals(ReplicationGroup.ReplicationMode.Standard.ToString()) select groupMode;
+                    replicationModes = from groupMode in replicationModes where !groupMode.Equals(ReplicationGroup.ReplicationMode.Adaptive.ToString()) select groupMode;
 
                 this.cbMode.DataSource = replicationModes;
                 this.cbMode.DataBind();

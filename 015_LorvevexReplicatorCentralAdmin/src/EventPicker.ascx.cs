@@ -432,8 +432,8 @@ namespace Lorvevex.Replicator.CentralAdmin
 					{
                         // XOR with the group type keeps an event only when it qualifies for the
                         // current type: Capturable for Mandatory, Queueable for UserSelectable.
-                        bool mandatoryEvent = this.GroupEventsType == ReplicatorGroupEventsType.Mandatory && e2.Capturable;
-                        bool userSelectableEvent = this.GroupEventsType == ReplicatorGroupEventsType.UserSelectable && e2.Queueable;
+                        bool mandatoryEvent = this.GroupEventsType == ReplicatorGroupEventsType.CAPTURABLE && e2.Capturable;
+                        bool userSelectableEvent = this.GroupEventsType == ReplicatorGroupEventsType.QUEUEABLE && e2.Queueable;
 
                         // Without the SearchRecommendation licence feature, events that require
                         // hooks are left out.

@@ -105,7 +105,7 @@ namespace Lorvevex.Replicator.CentralAdmin
 
                         // The help link is only shown for Failed or Warning results that supply a
                         // URL; a Passed result never shows it.
-                        if (KPIResultIndividual.Status == KPIStatus.Failed || KPIResultIndividual.Status == KPIStatus.Warning)
+                        if (KPIResultIndividual.Status == KPIStatus.Fail || KPIResultIndividual.Status == KPIStatus.Warning)
 						{
 							if (!string.IsNullOrEmpty(KPIResultIndividual.InformationURL)) 
 							{
@@ -345,7 +345,7 @@ namespace Lorvevex.Replicator.CentralAdmin
 					// template defines them.
 					switch(((Brabefen.KPI.Resultant.IKPIResultant)e.Item.DataItem).Status)
 					{
-						case Brabefen.KPI.KPIStatus.Passed:
+						case Brabefen.KPI.KPIStatus.Pass:
 							imgStatus.ImageUrl = "images/BrabefenKPIGreen.png";
 							imgStatus.ToolTip = "Pass";
 							break;
@@ -355,7 +355,7 @@ namespace Lorvevex.Replicator.CentralAdmin
 							imgStatus.ToolTip = "Warning";
 							break;
 
-						case Brabefen.KPI.KPIStatus.Failed:
+						case Brabefen.KPI.KPIStatus.Fail:
 							imgStatus.ImageUrl = "images/BrabefenKPIRed.png";
 							imgStatus.ToolTip = "Fail";							
 							break;

@@ -173,21 +173,21 @@ namespace Lorvevex.Replicator.CentralAdmin
 				                    typesToProcess = new List<LogicalContainerType>()
 				                    {
 				                        LogicalContainerType.WebApplication,
-				                        LogicalContainerType.Site,
-				                        LogicalContainerType.Web,
+				                        LogicalContainerType.SiteCollection,
+				                        LogicalContainerType.WebSite,
 				                        LogicalContainerType.List
 				                    };
 				                    break;
 				                case LogicalContainerType.WebApplication:
-				                case LogicalContainerType.Site:
+				                case LogicalContainerType.SiteCollection:
 				                    typesToProcess = new List<LogicalContainerType>()
 				                    {
-				                        LogicalContainerType.Site,
-				                        LogicalContainerType.Web,
+				                        LogicalContainerType.SiteCollection,
+				                        LogicalContainerType.WebSite,
 				                        LogicalContainerType.List
 				                    };
 				                    break;
-				                case LogicalContainerType.Web:
+				                case LogicalContainerType.WebSite:
 				                case LogicalContainerType.List:
 				                    typesToProcess = new List<LogicalContainerType>()
 				                    {
@@ -416,12 +416,12 @@ namespace Lorvevex.Replicator.CentralAdmin
             // GetSortedReplicationMaps. Maps of any other type appear in neither group.
             foreach (ReplicationMap map in sortedMaps)
             {
-                if (map.Type == ReplicationMap.ReplicationMapType.ListMap)
+                if (map.Type == ReplicationMap.ReplicationMapType.List)
                 {
                     listMaps.Add(map);
                 }
 
-                if (map.Type == ReplicationMap.ReplicationMapType.WebMap)
+                if (map.Type == ReplicationMap.ReplicationMapType.WebSite)
                 {
                     webMaps.Add(map);
                 }

@@ -294,7 +294,7 @@ namespace Lorvevex.Replicator.CentralAdmin
 
             // The format arguments are positional: {3} is the container and {1}/{2} are site and
             // web. Both pages expect the same query keys.
-            if (this._webType == WebType.CA)
+            if (this._webType == WebType.CentralAdmin)
                 Response.Redirect(string.Format("ReplicationRules.aspx?FamilyId={0}&ContainerId={3}&SiteId={1}&WebId={2}", this.Map.Family.Id, this.Map.SiteID, this.Map.WebID, this.Map.AnchorRepositoryId), false);
             else
                 Response.Redirect(string.Format("ManageRules.aspx?FamilyId={0}&ContainerId={3}&SiteId={1}&WebId={2}", this.Map.Family.Id, this.Map.SiteID, this.Map.WebID, this.Map.AnchorRepositoryId), false);
@@ -324,7 +324,7 @@ namespace Lorvevex.Replicator.CentralAdmin
                 {
                     this.Map.SystemUpdate(false);//System Update- needed for ignore optimization rule
                 }
-                if (this._webType == WebType.CA)
+                if (this._webType == WebType.CentralAdmin)
                     Response.Redirect(string.Format("ReplicationRules.aspx?FamilyId={0}&ContainerId={3}&SiteId={1}&WebId={2}", this.Map.Family.Id, this.Map.SiteID, this.Map.WebID, this.Map.AnchorRepositoryId, this.Map.Family.Id), false);
                 else
                     Response.Redirect(string.Format("ManageRules.aspx?FamilyId={0}&ContainerId={3}&SiteId={1}&WebId={2}", this.Map.Family.Id, this.Map.SiteID, this.Map.WebID, this.Map.AnchorRepositoryId, this.Map.Family.Id), false);

@@ -6,25 +6,15 @@ namespace Lorvevex.Replicator.CentralAdmin
     using System.Web.UI;
     using System.Web.UI.WebControls;
     using System.Web.UI.HtmlControls;
-    using Lorvevex.Replicator.Reporting;
     using System.Web.UI.WebControls.WebParts;
     using Brabefen;
-    using Brabefen.Actions;
-    using Brabefen.Connectors;
-    using Brabefen.CrossFire;
-    using Brabefen.DataStructures.Generic;
-    using Brabefen.SharePoint;
-    using Brabefen.SharePoint.Adapters;
 	using Brabefen.Replicator;
-    using Lorvevex.Replicator.Actions;
     using Lorvevex.Replicator.WebUICommon;
 	using SharePoint = Microsoft.SharePoint;
 	using MSWeb = Microsoft.SharePoint.WebControls;
 	using STSAdm = Microsoft.SharePoint.Deployment;
-    using RolesAndPermissions = Brabefen.SharePoint.RolesAndPermissions;
 	using Microsoft.SharePoint.Administration;
 
-	using Lorvevex.Common.Typing;
 
     /// <summary>
     /// Lists content conflicts waiting in the publish server's conflict queue and lets the operator
@@ -42,7 +32,7 @@ namespace Lorvevex.Replicator.CentralAdmin
 		protected System.Web.UI.WebControls.CustomValidator CustomValidator1;
         protected Button btnRefresh;
 
-		public MonitorConflicts_UC() : base(WebType.PartialTrust) { }
+		public MonitorConflicts_UC() : base(WebType.CentralAdmin) { }
 
 		#region Page Functions
 		/// <summary>
@@ -99,7 +89,7 @@ namespace Lorvevex.Replicator.CentralAdmin
                 {
                     foreach (Lorvevex.Replicator.EventHandlers.ReplicationPackageEvent e in package.Events)
                     {
-                        if (e.Status == Lorvevex.Replicator.EventHandlers.EventStatus.contentConflict)
+                        if (e.Status == Lorvevex.Replicator.EventHandlers.EventStatus.Conflict)
                         {
                             ReplicationQueueConflictItem item = new ReplicationQueueConflictItem();
                             item.QueueItemID = queueItem.ID;

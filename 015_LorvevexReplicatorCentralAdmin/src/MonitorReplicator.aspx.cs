@@ -4,13 +4,8 @@ using System.Web;
 using System.Xml.Serialization;
 
 using Lorvevex.Replicator.WebUICommon;
-using Lorvevex.Replicator.WebControls;
 using Brabefen.Replicator;
-using Brabefen.Replicator.Actions;
-using Brabefen.Replicator.Events;
-using Brabefen.Replicator.KPIs;
 using Brabefen.Replicator.Interfaces;
-using Brabefen.Replicator.Namespaces;
 using Brabefen.Utilities;
 
 namespace Lorvevex.Replicator.CentralAdmin
@@ -347,7 +342,7 @@ namespace Lorvevex.Replicator.CentralAdmin
         protected void btnPackages_Click(object sender, System.EventArgs e)
         {
             _selectedSection = SelectedTabs.Packages;
-            if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion != Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.SP2007)
+            if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion != Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.WSS30)
             {
                 Session["pnlPackagesFilter"] = false;
             }

@@ -125,7 +125,7 @@ namespace Lorvevex.Replicator.CentralAdmin
             {
                 foreach (ReplicationQueueItem qi in p.GetConflictsReplicationQueue())
                 {
-                    Brabefen.Replicator.ReplicationPackage rp = qi.ReplicationPackage;
+                    Lorvevex.Replicator.ReplicationPackage rp = qi.ReplicationPackage;
                     if (rp.ContainsConflicts)
                     {
                         foreach (ReplicationPackageEvent ev in rp.Events)
@@ -191,7 +191,7 @@ namespace Lorvevex.Replicator.CentralAdmin
             eventId = new Guid(eventIDString);
             queueItemID = new Guid(queueItemIDString);
 
-            Brabefen.Replicator.ReplicationQueueItem queueItem = Replicator.PublishServers.GetPublishServerByURL(e.Item.Cells[0].Text).ReplicationQueue.GetQueueItemByID(queueItemID);
+            Lorvevex.Replicator.ReplicationQueueItem queueItem = Replicator.PublishServers.GetPublishServerByURL(e.Item.Cells[0].Text).ReplicationQueue.GetQueueItemByID(queueItemID);
 
             // Anything other than "Accept" is treated as reject. Only accept failures are caught
             // and shown; a reject failure propagates.

@@ -11,7 +11,6 @@ using Brabefen.Diagnostics;
 using Brabefen.Replicator.Interfaces;
 using Brabefen.KPI.Resultant;
 using Brabefen.Replicator;
-using Brabefen.Replicator.Connection;
 
 namespace Lorvevex.Replicator.CentralAdmin
 {
@@ -185,7 +184,7 @@ namespace Lorvevex.Replicator.CentralAdmin
             ServerStatisticsEntry[] results;
             List<ServerStatisticsEntry> lResults = new List<ServerStatisticsEntry>();
 
-            Brabefen.Replicator.Replicator repl = new Brabefen.Replicator.Replicator();
+            Lorvevex.Replicator.Replicator repl = new Lorvevex.Replicator.Replicator();
             using (repl)
             {
                 foreach (ReplicatorKPISet kpiSet in repl.AllKPISets.GetKPISetByOwnerID(KPIConstants.KPI_SET_REPLICATOR_HISTORY_ID.ToString()))
@@ -219,7 +218,7 @@ namespace Lorvevex.Replicator.CentralAdmin
         public List<KPIResultantFloodBarType2> getLocalStatistics()
         {
             List<KPIResultantFloodBarType2> lResults = new List<KPIResultantFloodBarType2>();
-            Brabefen.Replicator.Replicator repl = new Brabefen.Replicator.Replicator();
+            Lorvevex.Replicator.Replicator repl = new Lorvevex.Replicator.Replicator();
             using (repl)
             {
                 if (repl.LocalFarmKPISets.GetKPISetByOwnerID(KPIConstants.KPI_SET_REPLICATOR_HISTORY_ID.ToString()).Length > 0)
@@ -260,7 +259,7 @@ namespace Lorvevex.Replicator.CentralAdmin
             // Latest EvaluatedOn across all history KPI sets; stays MinValue when there are none,
             // which the caller shows as "N/A".
             DateTime lastEvaluated = DateTime.MinValue;
-            Brabefen.Replicator.Replicator repl = new Brabefen.Replicator.Replicator();
+            Lorvevex.Replicator.Replicator repl = new Lorvevex.Replicator.Replicator();
             using (repl)
             {
                 foreach (ReplicatorKPISet kpiSet in repl.AllKPISets.GetKPISetByOwnerID(KPIConstants.KPI_SET_REPLICATOR_HISTORY_ID.ToString()))
@@ -283,7 +282,7 @@ namespace Lorvevex.Replicator.CentralAdmin
         private DateTime getLocalStatisticsLastEvaluated()
         {
             DateTime lastEvaluated = DateTime.MinValue;
-            Brabefen.Replicator.Replicator repl = new Brabefen.Replicator.Replicator();
+            Lorvevex.Replicator.Replicator repl = new Lorvevex.Replicator.Replicator();
             using (repl)
             {
                 // Reads only the first local history set; unlike getLocalStatistics it does not

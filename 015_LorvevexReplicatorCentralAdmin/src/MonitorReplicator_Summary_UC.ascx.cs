@@ -10,7 +10,6 @@ using Lorvevex.Replicator;
 using Lorvevex.Replicator.Utilities;
 using Brabefen.Replicator.Interfaces;
 using Brabefen.Replicator;
-using Brabefen.Replicator.Conflict;
 
 namespace Lorvevex.Replicator.CentralAdmin {
     /// <summary>

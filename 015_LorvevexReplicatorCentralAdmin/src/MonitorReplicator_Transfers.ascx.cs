@@ -20,7 +20,7 @@ namespace Lorvevex.Replicator.CentralAdmin
         protected System.Web.UI.WebControls.PlaceHolder PlaceHolderNoTransfers;
         protected System.Web.UI.WebControls.Label lblTransfersNoRows;
         
-        public MonitorReplicator_Transfers_UC() : base(WebType.CentralAdministration)
+        public MonitorReplicator_Transfers_UC() : base(WebType.CentralAdmin)
         {
         }
 

@@ -28,7 +28,7 @@ namespace Lorvevex.Replicator.CentralAdmin
 
         private bool _debugMode = false;
 
-        public MonitorReplicator_WorkItems_UC() : base(WebType.CentralAdministration)
+        public MonitorReplicator_WorkItems_UC() : base(WebType.CentralAdmin)
         {
         }
 
@@ -95,7 +95,7 @@ namespace Lorvevex.Replicator.CentralAdmin
             {
                 // Only EnterpriseToPublic gets the outbound image; any other direction is shown as
                 // inbound, and null gives no image.
-                if ((Brabefen.Replicator.Interfaces.ReplicationDirection)Direction == Brabefen.Replicator.Interfaces.ReplicationDirection.EnterpriseToPublic)
+                if ((Brabefen.Replicator.Interfaces.ReplicationDirection)Direction == Brabefen.Replicator.Interfaces.ReplicationDirection.Outbound)
                 {
                     url = "images/ReplicatorPackageOutbound.png";
                 }

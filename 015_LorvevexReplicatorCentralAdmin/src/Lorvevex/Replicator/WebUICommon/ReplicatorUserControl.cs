@@ -33,7 +33,7 @@ namespace Lorvevex.Replicator.WebUICommon
         protected WebApplicationSelector Selector;
 
         public ReplicatorUserControl()
-            : this(WebType.Site)
+            : this(WebType.SiteAdmin)
         {
             Replicator.InitTelemetry();
         }
@@ -248,7 +248,7 @@ namespace Lorvevex.Replicator.WebUICommon
             get
             {
                 // SP12 hosts the admin page under /_admin; later versions serve it from the root.
-                if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion == Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.SP12)
+                if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion == Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.WSS30)
                     return "/_admin/applications.aspx";
                 else
                     return "/applications.aspx";
@@ -360,7 +360,7 @@ namespace Lorvevex.Replicator.WebUICommon
         {
             get
             {
-                if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion == Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.SP12)
+                if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion == Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.WSS30)
                     return "WSS30";
                 else
                     return "WSS40";
@@ -513,7 +513,7 @@ namespace Lorvevex.Replicator.WebUICommon
 
         public virtual void loadPage()
         {
-            if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion != Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.SP12)
+            if (Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion != Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.WSS30)
                 Session["pnlPackagesFilter"] = false;
         }
 
