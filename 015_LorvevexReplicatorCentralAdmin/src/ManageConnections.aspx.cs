@@ -11,7 +11,6 @@ using System.Data;
 using Microsoft.SharePoint.Utilities;
 using Brabefen.Replicator;
 using Microsoft.SharePoint.WebControls;
-using Lorvevex.Replicator.Diagnostics;
 using Microsoft.SharePoint.Security;
 using System.Xml.Serialization;
 using Lorvevex.Common;
