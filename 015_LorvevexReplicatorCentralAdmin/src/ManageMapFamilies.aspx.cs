@@ -12,7 +12,6 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
 using Lorvevex.Replicator.ReplicationMaps;
-using Lorvevex.Replicator.CentralAdmin.Helpers;
 using Lorvevex.Common;
 using Brabefen.Diagnostics;
 
@@ -511,7 +510,7 @@ namespace Lorvevex.Replicator.CentralAdmin
                         dataRow["FriendlySchedule"] = currentFamily.FriendlySchedule;
                         dataRow["ReplicationGroupName"] = currentFamily.ReplicationGroupName;
                         dataRow["ReplicationGroup"] = currentFamily.ReplicationGroup;
-                        dataRow["ReplicationGroup.Mode"] = currentFamily.ReplicationGroup.Mode.ToString();
+                        dataRow["ReplicationGroup.Mode"] = ((ReplicationGroup)currentFamily.ReplicationGroup).Mode.ToString();
                         dataRow["Modified"] = currentFamily.Modified.ToString();
                         break;
                     }

@@ -49,6 +49,40 @@ namespace Lorvevex.Replicator
         }
 
         /// <summary>
+        /// Gets the names of the map families, system ones aside, that use this classification,
+        /// separated by ", "; empty when none does.
+        /// </summary>
+        public string MapFamiliesUsingClassification
+        {
+            get
+            {
+                System.Collections.Generic.List<string> names = new System.Collections.Generic.List<string>();
+                foreach (Lorvevex.Replicator.ReplicationMaps.ReplicationMapFamily family in _publishServer.AllReplicationMapFamilies)
+                {
+                    if (family.Type != MapFamilyType.System && family.Classification != null && family.Classification.InternalId == this.InternalId)
+                        names.Add(family.Name);
+                }
+                return string.Join(", ", names.ToArray());
+            }
+        }
+
+        /// <summary>
+        /// Gets whether a system map family uses this classification.
+        /// </summary>
+        public bool SystemMapFamilyUsingClassification
+        {
+            get
+            {
+                foreach (Lorvevex.Replicator.ReplicationMaps.ReplicationMapFamily family in _publishServer.AllReplicationMapFamilies)
+                {
+                    if (family.Type == MapFamilyType.System && family.Classification != null && family.Classification.InternalId == this.InternalId)
+                        return true;
+                }
+                return false;
+            }
+        }
+
+        /// <summary>
         /// Gets the unique id of this classification.
         /// </summary>
         [ExportSettings]
