@@ -95,6 +95,14 @@ namespace Brabefen.Replicator.Entities.LookAndFeel
 
 		public int WebPartScope { get; set; }
 
+		/// <summary>
+		/// The <see cref="WebPartScope"/> a page's web parts are read in: a page's shared parts.
+		/// </summary>
+		public static class PresentationType
+		{
+			public const int Page = (int)System.Web.UI.WebControls.WebParts.PersonalizationScope.Shared;
+		}
+
 		public bool CheckOutPage { get; set; }
 
 		public bool ClearPage { get; set; }
