@@ -1,4 +1,3 @@
-using Lorvevex.PresentationPublisher.Logging;
 using Lorvevex.PresentationPublisher.CorasWorksHelpers;
 using Lorvevex.Replicator;
 using Lorvevex.Replicator.SharePointEvents;

@@ -17,7 +17,7 @@ namespace Lorvevex.PresentationPublisher.CorasWorksWebPartHandler
         /// entry goes under a "ppUrl" key named after its property, so ApplyWebPartProperties can
         /// rebuild it on the receiving site.
         /// </summary>
-        public void PersistPartProperties(Replicator.SharePointEvents.Event SharePointEvent, ReplicatorWebEntity Web, IEntityOperationHost OperationHost, SPFile spContainerFile, Hashtable WebPartPropertyBag, ref Hashtable CustomWebPartPropertyBag, WebPart WebPart)
+        public void PersistPartProperties(Lorvevex.Replicator.SharePointEvents.Event SharePointEvent, ReplicatorWebEntity Web, IEntityOperationHost OperationHost, SPFile spContainerFile, Hashtable WebPartPropertyBag, ref Hashtable CustomWebPartPropertyBag, WebPart WebPart)
         {
             try
             {

@@ -1,5 +1,4 @@
 using CorasWSC.Two.Level.Navigation;
-using Lorvevex.PresentationPublisher.Logging;
 using Lorvevex.PresentationPublisher.CorasWorkHelpers;
 using Lorvevex.Replicator;
 using Lorvevex.Replicator.SharePointEvents;

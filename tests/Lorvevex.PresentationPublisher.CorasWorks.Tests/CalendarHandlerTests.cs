@@ -1,0 +1,72 @@
+using System;
+using System.Collections;
+using System.Reflection;
+using Brabefen.EntityOperations.SOM;
+using Brabefen.Replicator.Entities;
+using CorasWorks.Workplace.Common;
+using CorasWorks.Workplace.Data.Engine;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
+using Xunit;
+using WebPart = System.Web.UI.WebControls.WebParts.WebPart;
+
+namespace Lorvevex.PresentationPublisher.CorasWorks.Tests
+{
+    public class CalendarHandlerTests
+    {
+        static CalendarHandlerTests()
+        {
+            Environment.SetEnvironmentVariable("SPSTUB_BUILDVERSION", "12.0.0.6421");
+        }
+
+        private static SPWeb newRootWeb(string Title)
+        {
+            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = 20000 + new Random().Next(10000) }.Create();
+            SPWeb web = app.Sites.Add("/", "DOMAIN\\owner", "owner@example.org").RootWeb;
+            web.Title = Title;
+            web.Lists.Add("Events", "", SPListTemplateType.Events);
+            return web;
+        }
+
+        private static ReplicatorWebEntity webEntity(SPWeb Web)
+        {
+            ReplicatorSiteEntity siteEntity = new ReplicatorSiteEntity();
+            siteEntity.SetSPSite(new Brabefen.Entities.SOM.ReplicatorWebApplicationEntity(), Web.Site);
+            ReplicatorWebEntity entity = new ReplicatorWebEntity();
+            entity.SetSPWeb(siteEntity, Web);
+            return entity;
+        }
+
+        /// <summary>
+        /// As the supported web parts table names it: the handler class, created from its assembly.
+        /// </summary>
+        private static IWebPartHandler handler(string ClassName)
+        {
+            return (IWebPartHandler)Assembly.Load("Lorvevex.PresentationPublisher.CorasWorks").CreateInstance(ClassName);
+        }
+
+        [Fact]
+        public void CalendarListsArePointedAtTheTargetWeb()
+        {
+            SPWeb sourceWeb = newRootWeb("Source");
+            SPWeb targetWeb = newRootWeb("Target");
+            CWWebPartConfigurationCollection configs = new CWWebPartConfigurationCollection();
+            CWWebPartConfiguration view = new CWWebPartConfiguration();
+            view.Lists.Add(new CWList(sourceWeb.Url, "Source", "Events", sourceWeb.Lists["Events"].DefaultViewUrl));
+            configs.ConfigCollection.Add("month", view);
+            CWWebPart source = new CWWebPart { strViews = configs.Serialize() };
+
+            IWebPartHandler calendarHandler = handler("Lorvevex.PresentationPublisher.CorasWorksWebPartHandler.CalendarWebPartHandler");
+            Hashtable custom = new Hashtable();
+            calendarHandler.PersistPartProperties(null, webEntity(sourceWeb), null, null, new Hashtable(), ref custom, source);
+
+            // The page copy brings the part over with its source settings.
+            WebPart target = new CWWebPart { strViews = source.strViews };
+            calendarHandler.ApplyWebPartProperties(null, webEntity(targetWeb), null, null, new Hashtable(), custom, ref target);
+            CWList list = ((CWWebPartConfigurationCollection)CWSerializableBase.Deserialize(((CWWebPart)target).strViews)).ConfigCollection["month"].Lists[0];
+            Assert.Equal(targetWeb.Url, list.ParentWebUrl);
+            Assert.Equal("Target", list.ParentWebTitle);
+            Assert.Equal(targetWeb.Lists["Events"].DefaultViewUrl, list.ListUrl);
+        }
+    }
+}
