@@ -1,6 +1,5 @@
 using Brabefen.Replicator.Entities;
 using Microsoft.SharePoint;
-using Lorvevex.PresentationPublisher.BaseClasses;
 using Lorvevex.PresentationPublisher.OSIsoftHelpers;
 using Lorvevex.Replicator.EventHandlers;
 using Lorvevex.Replicator.SharePointEvents;
@@ -9,7 +8,6 @@ using System.Collections;
 using System.Web.UI.WebControls.WebParts;
 using SP = OSIsoft.PresentationServices.Properties;
 using Gauge = OSIsoft.RtWebParts.RtGauge;
-using ConfigurationDatabase = OSIsoft.RtBaseline.DataAccess.ConfigurationDatabaseApi;
 
 namespace Lorvevex.PresentationPublisher.WebPartHandlers
 {
