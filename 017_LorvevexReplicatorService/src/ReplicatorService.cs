@@ -261,6 +261,16 @@ namespace Lorvevex.Replicator.Service
             catch { }
         }
 		/// <summary>
+		/// Asks the service control manager for more time to stop. Mono's host (mono-service) has
+		/// no such request and waits for OnStop to return.
+		/// </summary>
+		private void requestAdditionalTime(int milliseconds)
+		{
+			try { RequestAdditionalTime(milliseconds); }
+			catch (NotImplementedException) { }
+		}
+
+		/// <summary>
 		/// Called when the service is stopping.  Signals the scheduler to shut
 		/// down and waits up to five minutes for it to finish.
 		/// </summary>
@@ -268,13 +278,13 @@ namespace Lorvevex.Replicator.Service
 		{
 			// Each request extends the control manager's wait by 30 s. The loop polls every 5 s
 			// and re-requests, so the wait does not time out while the engine winds down.
-			RequestAdditionalTime(30 * 1000);
+			requestAdditionalTime(30 * 1000);
 			_serviceShutdownEvent.Set();
 
 			DateTime dt = DateTime.Now;
 			while (_serviceIsShutdownEvent.WaitOne(5 * 1000, false) == false)
 			{
-				RequestAdditionalTime(30 * 1000);
+				requestAdditionalTime(30 * 1000);
 
 				// After 5 minutes OnStop returns even if Scheduler has not signalled.
 				if (dt.AddMinutes(5) < DateTime.Now)
