@@ -38,6 +38,9 @@ namespace Lorvevex.Replicator.Service.Tests
         public ReplicatorServiceTests()
         {
             Environment.SetEnvironmentVariable("SPSTUB_CONFIGDATABASENAME", ConfigDatabaseName);
+            // A SharePoint 12 farm: later versions take the utility engine's jobs from the
+            // version-specific assembly Brabefen.Replicator.WSS40, which no part builds.
+            Environment.SetEnvironmentVariable("SPSTUB_BUILDVERSION", "12.0.4518.1016");
             adminCommand("DROP DATABASE IF EXISTS " + ConfigDatabaseName + "_lorvevex WITH (FORCE)");
             adminCommand("CREATE DATABASE " + ConfigDatabaseName + "_lorvevex");
             this._database = new ScriptDatabase();
@@ -71,19 +74,23 @@ namespace Lorvevex.Replicator.Service.Tests
 
         /// <summary>
         /// OnStart runs the engine of this machine on a pool thread (registered in the configuration
-        /// database, started under the refusing licence's single engine); OnStop ends it, and the engine
-        /// is recorded as stopped.
+        /// database, started under the refusing licence's single engine) until OnStop ends it, and the
+        /// engine is recorded as stopped.
         /// </summary>
         [Fact]
-        public void StartRunsTheEngineAndStopRecordsItStopped()
+        public void StartRunsTheEngineUntilStopRecordsItStopped()
         {
             HostedService service = new HostedService();
             service.Start();
-            DateTime until = DateTime.UtcNow.AddMinutes(1);
-            while (engineState() == null && DateTime.UtcNow < until)
+            DateTime until = DateTime.UtcNow.AddMinutes(2);
+            while (engineState() != (int)ReplicationEngine.EngineState.Started && DateTime.UtcNow < until)
             {
                 System.Threading.Thread.Sleep(200);
             }
+            Assert.Equal((int)ReplicationEngine.EngineState.Started, engineState());
+            System.Threading.Thread.Sleep(2000);
+            Assert.Equal((int)ReplicationEngine.EngineState.Started, engineState());
+
             service.Stop();
 
             Assert.Equal((int)ReplicationEngine.EngineState.Stopped, engineState());
