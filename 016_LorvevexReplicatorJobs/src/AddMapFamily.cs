@@ -172,9 +172,9 @@ namespace Lorvevex.Replicator.Jobs
                 IEntity target = null;
                 IReplicationMapFamily fam = null;
                 ReplicationMap.ReplicationMapType xMapType = (ReplicationMap.ReplicationMapType)Enum.Parse(typeof(ReplicationMap.ReplicationMapType), Type, true);
-                // Without the database hooks license feature, only ContentFolder families are
+                // Without the database hooks license feature, only Folder families are
                 // allowed.
-                if (!((Common.LorvevexLicense)Replicator.License).IsEnabledFeature(Common.LicenseFeatureType.AllowDatabaseHooksMode) && xMapType != ReplicationMap.ReplicationMapType.ContentFolder)
+                if (!((Common.LorvevexLicense)Replicator.License).IsEnabledFeature(Common.LicenseFeatureType.AllowDatabaseHooksMode) && xMapType != ReplicationMap.ReplicationMapType.Folder)
                 {
                     throw new ReplicatorException(ResourceText.GetString("ERR_MAP_FAMILY_TYPE_NOT_SUPPORTED_NO_HOOKS"));
                 }
@@ -208,7 +208,7 @@ namespace Lorvevex.Replicator.Jobs
                             throw new Exception("No Site Collection found at the provided Url.");
                         }
                         break;
-                    case ReplicationMap.ReplicationMapType.Site:
+                    case ReplicationMap.ReplicationMapType.WebSite:
                         try
                         {
                             target = Web.Entity;
@@ -218,7 +218,7 @@ namespace Lorvevex.Replicator.Jobs
                             throw new Exception("No Web Site found at the provided Url.");
                         }
                         break;
-                    case ReplicationMap.ReplicationMapType.Library:
+                    case ReplicationMap.ReplicationMapType.List:
                         try
                         {
                             target = PublishServer.Connection.FetchEntityByURL(null, Url, LogicalContainerType.List, true);
@@ -228,7 +228,7 @@ namespace Lorvevex.Replicator.Jobs
                             throw new Exception("No List found at the provided Url.");
                         }
                         break;
-                    case ReplicationMap.ReplicationMapType.ContentFolder:
+                    case ReplicationMap.ReplicationMapType.Folder:
                         try
                         {
                             target = PublishServer.Connection.FetchEntityByURL(null, Url, LogicalContainerType.Folder, true);
@@ -282,7 +282,7 @@ namespace Lorvevex.Replicator.Jobs
                     // family left disabled skips this step.
                     if (_enabled)
                     {
-                        Brabefen.Events.Interfaces.IReplicationMap cache = (Brabefen.Events.Interfaces.IReplicationMap)fam.RootReplicationMap;
+                        ReplicationMap cache = (ReplicationMap)fam.RootReplicationMap;
                         cache.Update();
                     }
                     Output.WriteVerbose("Map Family added.");

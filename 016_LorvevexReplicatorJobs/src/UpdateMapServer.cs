@@ -143,12 +143,12 @@ namespace Lorvevex.Replicator.Jobs
                 // actually changes. An unreachable target keeps its old Url, IDs and title.
                 if (this.Server.IsAccessible && repServer.CustomBound && !repServer.URL.Equals(relUrl))
                 {
-                    if (replicationMap.Type == ReplicationMap.ReplicationMapType.Web)
+                    if (replicationMap.Type == ReplicationMap.ReplicationMapType.WebSite)
                     {
                         // Web maps resolve the site ID, web ID and title as the current local
                         // user. Other map types resolve only the site ID, so the web ID and title
                         // are reset to empty.
-                        var webUser = CAConnection.PublishServer.FetchUserEntityByID(this.Web.Entity, this.Web.SPWeb.CurrentUser.LoginName);
+                        var webUser = (Brabefen.Entities.IUserEntity)CAConnection.PublishServer.FetchUserEntityByID(this.Web.Entity, this.Web.SPWeb.CurrentUser.LoginName);
                         this.Server.GetWebSiteInfo(webUser, relUrl, out siteId, out webId, out title);
                     }
                     else
@@ -171,7 +171,7 @@ namespace Lorvevex.Replicator.Jobs
                 // root map, the map itself otherwise.
                 repServer.Update();
                 if (replicationMap.IsRootMap)
-                    replicationMap.Family.SystemUpdate(true);
+                    ((ReplicationMapFamily)replicationMap.Family).SystemUpdate(true);
                 else
                     replicationMap.SystemUpdate(true);
 
