@@ -151,15 +151,15 @@ namespace Lorvevex.Replicator.Jobs
                 // keep the same three event types.
                 if (_enable == true)
                 {
-                    this.Map.SelectedEvents.Add(Lorvevex.Replicator.Events.EventGroupIds.WebEvents, Lorvevex.Replicator.Events.EventTypeIds.AlertCreated);
-                    this.Map.SelectedEvents.Add(Lorvevex.Replicator.Events.EventGroupIds.WebEvents, Lorvevex.Replicator.Events.EventTypeIds.AlertUpdated);
-                    this.Map.SelectedEvents.Add(Lorvevex.Replicator.Events.EventGroupIds.WebEvents, Lorvevex.Replicator.Events.EventTypeIds.AlertDeleted);
+                    this.Map.SelectedEvents.Add(Lorvevex.Replicator.EventGroupIds.WebEvents, Lorvevex.Replicator.Events.EventTypeIds.AlertCreated);
+                    this.Map.SelectedEvents.Add(Lorvevex.Replicator.EventGroupIds.WebEvents, Lorvevex.Replicator.Events.EventTypeIds.AlertUpdated);
+                    this.Map.SelectedEvents.Add(Lorvevex.Replicator.EventGroupIds.WebEvents, Lorvevex.Replicator.Events.EventTypeIds.AlertDeleted);
                 }
                 else
                 {
-                    this.Map.SelectedEvents.Remove(Lorvevex.Replicator.Events.EventGroupIds.WebEvents, Lorvevex.Replicator.Events.EventTypeIds.AlertCreated);
-                    this.Map.SelectedEvents.Remove(Lorvevex.Replicator.Events.EventGroupIds.WebEvents, Lorvevex.Replicator.Events.EventTypeIds.AlertUpdated);
-                    this.Map.SelectedEvents.Remove(Lorvevex.Replicator.Events.EventGroupIds.WebEvents, Lorvevex.Replicator.Events.EventTypeIds.AlertDeleted);
+                    this.Map.SelectedEvents.Remove(Lorvevex.Replicator.EventGroupIds.WebEvents, Lorvevex.Replicator.Events.EventTypeIds.AlertCreated);
+                    this.Map.SelectedEvents.Remove(Lorvevex.Replicator.EventGroupIds.WebEvents, Lorvevex.Replicator.Events.EventTypeIds.AlertUpdated);
+                    this.Map.SelectedEvents.Remove(Lorvevex.Replicator.EventGroupIds.WebEvents, Lorvevex.Replicator.Events.EventTypeIds.AlertDeleted);
                 }
                 // The additions and removals are held in memory until this call; without it
                 // nothing is persisted.
