@@ -145,13 +145,13 @@ namespace Lorvevex.Replicator.Jobs
 			{
                 foreach (Server server in this.PublishServer.Servers)
                 {
-                    // Each snapshot is keyed by server id and publish server id, with type WebApp.
-                    PerformanceCounter.CreatePerformanceCounterSnapshot(this.Replicator, server.ServerID, this.PublishServer.ID, PerformanceCounterTypes.WebApp);
+                    // Each snapshot is keyed by server id and publish server id, with type Custom.
+                    PerformanceCounter.CreatePerformanceCounterSnapshot(this.Replicator, server.ServerID, this.PublishServer.ID, PerformanceCounterTypes.Custom);
                 }
             }
             else
             {
-                PerformanceCounter.CreatePerformanceCounterSnapshot(this.Replicator, this.Server.ServerID, this.PublishServer.ID, PerformanceCounterTypes.WebApp);
+                PerformanceCounter.CreatePerformanceCounterSnapshot(this.Replicator, this.Server.ServerID, this.PublishServer.ID, PerformanceCounterTypes.Custom);
             }
         }
 
