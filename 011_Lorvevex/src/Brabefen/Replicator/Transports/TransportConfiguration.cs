@@ -213,6 +213,11 @@ namespace Brabefen.Replicator.Transports
             }
         }
 
+        /// <summary>
+        /// Whether the transport pauses between retries (set from the connection's EnablePauseConnection).
+        /// </summary>
+        public bool EnablePauseDuringRetry { get; set; }
+
         public string LogImportPath
         {
             get { return _logImportPath; }
