@@ -1,7 +1,5 @@
-using Brabefen.Connections.Events;
 using Brabefen.Diagnostics;
 using Brabefen.Entities;
-using Brabefen.Interfaces.SOM.Live.SP2010;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Interfaces;
 using Brabefen.Replicator.Interfaces.ReplicationMaps;
@@ -125,13 +123,13 @@ namespace Lorvevex.Replicator.CentralAdmin
 
                 // The grid has one row per member of the replication group, not only per server
                 // already in the map. Servers without a map entry show unchecked.
-                gvConnections.DataSource = Map.Family.ReplicationGroup.Members;
+                gvConnections.DataSource = ((ReplicationGroup)Map.Family.ReplicationGroup).Members;
                 gvConnections.DataBind();
                 radColumnMatchingOn.Checked = Map.ColumnMatching;
                 radColumnMatchingOff.Checked = (Map.ColumnMatching ? false : true);
 
                 lblReplicationGroupName.Text = Map.Family.ReplicationGroupName;
-                lblReplicationMode.Text = Map.Family.ReplicationGroup.Mode.ToString();
+                lblReplicationMode.Text = ((ReplicationGroup)Map.Family.ReplicationGroup).Mode.ToString();
             }
         }
 
@@ -160,7 +158,7 @@ namespace Lorvevex.Replicator.CentralAdmin
                     if (ViewState["hid_mapChange"] != null && int.Parse(ViewState["hid_mapChange"].ToString()) == 1)
                     {
                         if (Map.IsRootMap)
-                            Map.Family.SystemUpdate(true);
+                            ((Lorvevex.Replicator.ReplicationMaps.ReplicationMapFamily)Map.Family).SystemUpdate(true);
                         else
                             Map.SystemUpdate(true);
                     }
@@ -198,7 +196,7 @@ namespace Lorvevex.Replicator.CentralAdmin
             Server server = PublishServer.Servers[serverId];
 
             // Throws when the id text is not a number. The server is then looked up by that id.
-            if (Map.Servers.Contains(server) && Map.Type != Lorvevex.Replicator.ReplicationMaps.ReplicationMap.ReplicationMapType.Farm)
+            if (Map.Servers.Contains(server) && Map.Type != Lorvevex.Replicator.ReplicationMaps.ReplicationMap.ReplicationMapType.WebApplication)
             {
                 //Verify URL is correct
                 if (!string.IsNullOrEmpty(relativeUrl.Trim()))
@@ -209,7 +207,7 @@ namespace Lorvevex.Replicator.CentralAdmin
                         //Try to get web info based on the url specified
                         try
                         {
-                            if (Map.Type == Lorvevex.Replicator.ReplicationMaps.ReplicationMap.ReplicationMapType.Site)
+                            if (Map.Type == Lorvevex.Replicator.ReplicationMaps.ReplicationMap.ReplicationMapType.SiteCollection)
                             {
                                 string strRepositoryId = string.Format("{0};{1}", SPWeb.Site.ID, SPWeb.ID);
                                 IEntity ieSourceEntity = CAConnection.FetchEntityByRepositoryId(strRepositoryId, false);
@@ -217,7 +215,7 @@ namespace Lorvevex.Replicator.CentralAdmin
 
                                 server.GetWebSiteInfo(iUseEntity, relativeUrl, out siteId, out webId, out webTitle);
                             }
-                            else if (Map.Type == Lorvevex.Replicator.ReplicationMaps.ReplicationMap.ReplicationMapType.Web)
+                            else if (Map.Type == Lorvevex.Replicator.ReplicationMaps.ReplicationMap.ReplicationMapType.WebSite)
                             {
                                 string strRepositoryId = string.Format("{0};{1}", SPWeb.Site.ID, SPWeb.ID);
                                 IEntity ieSourceEntity = CAConnection.FetchEntityByRepositoryId(strRepositoryId, false);
@@ -236,7 +234,7 @@ namespace Lorvevex.Replicator.CentralAdmin
                         {
                             // For Site maps a failed lookup is accepted here. Other map types fail
                             // only when the site cannot be found on the target server.
-                            if (Map.Type != Lorvevex.Replicator.ReplicationMaps.ReplicationMap.ReplicationMapType.Site)
+                            if (Map.Type != Lorvevex.Replicator.ReplicationMaps.ReplicationMap.ReplicationMapType.SiteCollection)
                             {
                                 IReplicationGroup conn = Map.Family.ReplicationGroup;
 
@@ -266,8 +264,8 @@ namespace Lorvevex.Replicator.CentralAdmin
         {
             IReplicationGroup conn = Map.Family.ReplicationGroup;
             // Rows are validated only when the replication group allows custom binding and runs in
-            // ActivePassive mode. Otherwise custom paths are saved without any check.
-            if (conn.AllowCustomBinding && ((ReplicationGroup)conn).Mode == Brabefen.Replicator.ReplicationGroup.ReplicationMode.ActivePassive)
+            // Direct mode. Otherwise custom paths are saved without any check.
+            if (conn.AllowCustomBinding && ((ReplicationGroup)conn).Mode == ReplicationGroup.ReplicationMode.Direct)
             {
                 foreach (GridViewRow row in gvConnections.Rows)
                 {
@@ -398,7 +396,7 @@ namespace Lorvevex.Replicator.CentralAdmin
                     // only with resolved values.
                     if (cfs.IsAccessible && chkUseRelativeUrl.Checked && !crmc.URL.Equals(relativeUrl))
                     {
-                        if (Map.Type == Lorvevex.Replicator.ReplicationMaps.ReplicationMap.ReplicationMapType.Site)
+                        if (Map.Type == Lorvevex.Replicator.ReplicationMaps.ReplicationMap.ReplicationMapType.SiteCollection)
                         {
                             try
                             {
@@ -479,14 +477,14 @@ namespace Lorvevex.Replicator.CentralAdmin
             {
                 if (Map.IsRootMap)
                 {
-                    Map.Family.SystemUpdate(true);
+                    ((Lorvevex.Replicator.ReplicationMaps.ReplicationMapFamily)Map.Family).SystemUpdate(true);
                 }
                 else
                 {
                     Map.SystemUpdate(true);
                 }
 
-                Map.Family.UpdateModifiedDate();
+                ((Lorvevex.Replicator.ReplicationMaps.ReplicationMapFamily)Map.Family).UpdateModifiedDate();
                 Map.Family.UpdateMostRecentMap(Map, false);
 
                 // Calling telemetry function to send telemetry information.
@@ -527,7 +525,7 @@ namespace Lorvevex.Replicator.CentralAdmin
 
                         try
                         {
-                            if (Map.Type == Lorvevex.Replicator.ReplicationMaps.ReplicationMap.ReplicationMapType.Site)
+                            if (Map.Type == Lorvevex.Replicator.ReplicationMaps.ReplicationMap.ReplicationMapType.SiteCollection)
                             {
                                 string strRepositoryId = string.Format("{0};{1}", SPWeb.Site.ID, SPWeb.ID);
                                 IEntity ieSourceEntity = CAConnection.FetchEntityByRepositoryId(strRepositoryId, false);
@@ -535,7 +533,7 @@ namespace Lorvevex.Replicator.CentralAdmin
 
                                 server.GetWebSiteInfo(iUseEntity, txtRelativeUrl.Text, out siteId, out webId, out webTitle);
                             }
-                            else if (Map.Type == Lorvevex.Replicator.ReplicationMaps.ReplicationMap.ReplicationMapType.Web)
+                            else if (Map.Type == Lorvevex.Replicator.ReplicationMaps.ReplicationMap.ReplicationMapType.WebSite)
                             {
                                 string strRepositoryId = string.Format("{0};{1}", SPWeb.Site.ID, SPWeb.ID);
                                 IEntity ieSourceEntity = CAConnection.FetchEntityByRepositoryId(strRepositoryId, false);
@@ -635,9 +633,9 @@ namespace Lorvevex.Replicator.CentralAdmin
                     // Web maps, and only when the group allows custom binding. Otherwise the row
                     // is shown locked and unchecked.
                     if (conn.AllowCustomBinding && Map.IsRootMap &&
-                        (Map.Type != Lorvevex.Replicator.ReplicationMaps.ReplicationMap.ReplicationMapType.Farm) &&
+                        (Map.Type != Lorvevex.Replicator.ReplicationMaps.ReplicationMap.ReplicationMapType.WebApplication) &&
                         (Map.Type != Lorvevex.Replicator.ReplicationMaps.ReplicationMap.ReplicationMapType.List) &&
-                        (Map.Type != Lorvevex.Replicator.ReplicationMaps.ReplicationMap.ReplicationMapType.Web))
+                        (Map.Type != Lorvevex.Replicator.ReplicationMaps.ReplicationMap.ReplicationMapType.WebSite))
                     {
                         chkUseRelativeUrl.Enabled = true;
                         // A new map always starts with custom binding off, whatever the stored
@@ -651,7 +649,7 @@ namespace Lorvevex.Replicator.CentralAdmin
                         // SelectCheckBox_OnCheckedChanged keeps the two in step after postbacks.
                         txtRelativeUrl.Enabled = chkUseRelativeUrl.Checked;
 
-                        if (Map.Type == Lorvevex.Replicator.ReplicationMaps.ReplicationMap.ReplicationMapType.Web)
+                        if (Map.Type == Lorvevex.Replicator.ReplicationMaps.ReplicationMap.ReplicationMapType.WebSite)
                         {
                             btnTest.Enabled = false;
                         }

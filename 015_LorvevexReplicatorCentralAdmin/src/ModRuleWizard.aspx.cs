@@ -10,14 +10,10 @@ using System.Web.UI.HtmlControls;
 using Brabefen.Utilities;
 using Lorvevex.Replicator.WebUICommon;
 using Brabefen.Replicator;
-using Brabefen.Replicator.Mapping;
-using Brabefen.Replicator.Filters;
-using Lorvevex.Replicator.WebControls;
 using Lorvevex.Replicator.RuleUserControls;
 using Lorvevex.Replicator.Rules.Conditions;
 using Lorvevex.Replicator.Rules;
 using Lorvevex.Replicator.Rules.Actions;
-using Lorvevex.Replicator.Rules.Conditions.UniqueDrafts;
 
 namespace Lorvevex.Replicator.CentralAdmin
 {
@@ -314,9 +310,9 @@ namespace Lorvevex.Replicator.CentralAdmin
                 {
                     this.txtRuleId.Text = this._rule.RuleID.ToString();
                 }
-                // If Rule Scope = Job, then update the ReplicationMap object to save the rule changes.
+                // If Rule Scope = Local, then update the ReplicationMap object to save the rule changes.
                 // Else, update the remote maps via the proxy (only do this if scope is not job.
-                if (this._rule.Scope == Rule.RuleScope.Job)
+                if (this._rule.Scope == Rule.RuleScope.Local)
                 {
                     this.Map.Update();
                 }

@@ -1,5 +1,4 @@
 using System.Resources;
-using Brabefen.Actions;
 using System.Data;
 
 using System.Web;
@@ -15,11 +14,6 @@ using Lorvevex.Replicator.Rules.Actions;
 using Lorvevex.Replicator.Rules.Conditions;
 using Lorvevex.Replicator.WebUICommon;
 using Lorvevex.Replicator.ReplicationMaps;
-using Lorvevex.Replicator.Permissions;
-using Lorvevex.Replicator.Rules.SharePoint;
-using Lorvevex.Replicator.Rules.SharePoint.Actions;
-using Lorvevex.Replicator.Rules.SharePoint.Conditions;
-using Lorvevex.Replicator.Rules.SharePoint.Values;
 using Microsoft.SharePoint.Administration;
 using Lorvevex.Replicator.Utilities;
 

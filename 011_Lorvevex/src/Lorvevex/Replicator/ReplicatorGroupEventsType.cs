@@ -8,6 +8,7 @@ namespace Lorvevex.Replicator
     {
         CAPTURABLE = 0,
         QUEUEABLE = 1,
-        BOTH = 2
+        BOTH = 2,
+        NONE = -1
     }
 }
