@@ -796,13 +796,13 @@ namespace Lorvevex.Replicator.CentralAdmin
 			if(!this.IsPostBack)
 			{
 				#region - Transport Selection -
-				List<string> transportModes = new List<string>(Enum.GetNames(typeof(Server.TransportMode)));
+				List<string> transportModes = new List<string>(Enum.GetNames(typeof(Lorvevex.Replicator.Server.TransportMode)));
                 // SFTP is not offered on SharePoint 2007, and it is not offered without the BITS
                 // replication license feature.
-                if ((Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion == Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.SP2007) || !this.Replicator.License.IsEnabledFeature(LicenseFeatureType.MODULE_REPLICATOR_REPLICATE_BITS)) 
-					transportModes.Remove(Server.TransportMode.SFTP.ToString());		// remove SFTP as Transport Option
+                if ((Brabefen.Replicator.Utilities.WSSVersionHelper.GetMajorVersion == Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersion.WSS30) || !this.Replicator.License.IsEnabledFeature(LicenseFeatureType.MODULE_REPLICATOR_REPLICATE_BITS)) 
+					transportModes.Remove(Lorvevex.Replicator.Server.TransportMode.SFTP.ToString());		// remove SFTP as Transport Option
 
-				transportModes.Remove(Server.TransportMode.STATUS.ToString());			// never offered
+				transportModes.Remove(Lorvevex.Replicator.Server.TransportMode.STATUS.ToString());			// never offered
 
 				this.cbTransport.DataSource = transportModes;
 				this.cbTransport.DataBind();
@@ -819,26 +819,26 @@ namespace Lorvevex.Replicator.CentralAdmin
 			loadTransportDefaults();
 
 			#region - Replication Servers -
-			Server.TransportMode transport = this.RepServer.Transport;
+			Lorvevex.Replicator.Server.TransportMode transport = this.RepServer.Transport;
 
 			switch (transport)
 			{
-				case Server.TransportMode.BITS:
+				case Lorvevex.Replicator.Server.TransportMode.BITS:
 					this.setTransportBITS();
 					this.loadTransportBITS();
 
 					break;
 
-				case Server.TransportMode.SFTP:
+				case Lorvevex.Replicator.Server.TransportMode.SFTP:
 					this.setTransportSFTP();
 					this.loadTransportSFTP();
 					break;
 
-				case Server.TransportMode.OFFLINE:
+				case Lorvevex.Replicator.Server.TransportMode.Offline:
 					this.setTransportOffline();
 					break;
 
-				case Server.TransportMode.GATEWAY:
+				case Lorvevex.Replicator.Server.TransportMode.Gateway:
 					this.setTransportGateway();
 					this.loadTransportOffline();
 					break;
@@ -885,15 +885,15 @@ namespace Lorvevex.Replicator.CentralAdmin
 			#region - Conflict Resolution -
 			switch (this.RepServer.ConflictProcessing)
 			{
-				case ServerConflictHandling.Apply:
+				case ServerConflictHandling.ApplyEvent:
 					this.radApplyEvent.Checked = true;
 					break;
 
-				case ServerConflictHandling.Skip:
+				case ServerConflictHandling.SkipEvent:
 					this.radSkipEvent.Checked = true;
 					break;
 
-				case ServerConflictHandling.Conflict:
+				case ServerConflictHandling.GenerateConflict:
 					this.radGenerateConflict.Checked = true;
 					break;
 			}
@@ -972,15 +972,15 @@ namespace Lorvevex.Replicator.CentralAdmin
 
 			switch (this.RepServer.Compression)
 			{
-				case Server.CompressionScheme.None:
+				case Lorvevex.Replicator.Server.CompressionScheme.None:
 					this.radCompressionNone.Checked = true;
 					break;
 
-				case Server.CompressionScheme.ZIP:
+				case Lorvevex.Replicator.Server.CompressionScheme.Zip:
 					this.radCompressionZip.Checked = true;
 					break;
 
-				case Server.CompressionScheme.RDC:
+				case Lorvevex.Replicator.Server.CompressionScheme.DC:
 					this.radCompressionRDC.Checked = true;
 					break;
 
@@ -1004,13 +1004,13 @@ namespace Lorvevex.Replicator.CentralAdmin
 
 			switch (this.RepServer.ServerReplicationMode)
 			{
-				case ReplicationMode.ON_DEMAND:
+				case ReplicationMode.OnDemand:
 					this.radOnDemand.Checked = true;
 					this.radPoll.Checked = false;
 					this.radFirewalled.Checked = false;
 					break;
 
-				case ReplicationMode.POLL:
+				case ReplicationMode.Poll:
 					this.radOnDemand.Checked = false;
 					this.radPoll.Checked = true;
 					this.radFirewalled.Checked = false;
@@ -1018,8 +1018,8 @@ namespace Lorvevex.Replicator.CentralAdmin
 
 				// LIVE and POLL_TO_PUSH both show as "firewalled" with the mode radios locked. The
 				// passphrase field is made visible because saving in this mode requires it.
-				case ReplicationMode.LIVE:
-				case ReplicationMode.POLL_TO_PUSH:
+				case ReplicationMode.FirewalledSender:
+				case ReplicationMode.FirewalledReceiver:
 					this.radOnDemand.Checked = false;
 					this.radPoll.Checked = false;
 					this.radFirewalled.Checked = true;
@@ -1054,7 +1054,7 @@ namespace Lorvevex.Replicator.CentralAdmin
 
 			this.txtName.Text = this.txtName.Text.Trim();
 			this.RepServer.Name = this.txtName.Text;
-			this.RepServer.Transport = (Server.TransportMode)Enum.Parse(typeof(Server.TransportMode), this.cbTransport.SelectedValue);
+			this.RepServer.Transport = (Lorvevex.Replicator.Server.TransportMode)Enum.Parse(typeof(Lorvevex.Replicator.Server.TransportMode), this.cbTransport.SelectedValue);
 			this.RepServer.Protocol = this.cbProtocol.SelectedValue;
 			this.RepServer.Address = this.txtDNSName.Text;
 
@@ -1089,15 +1089,15 @@ namespace Lorvevex.Replicator.CentralAdmin
 			#region - Conflict Resolution -
 			if (this.radApplyEvent.Checked)
 			{
-				this.RepServer.ConflictProcessing = ServerConflictHandling.Apply;
+				this.RepServer.ConflictProcessing = ServerConflictHandling.ApplyEvent;
 			}
 			if (this.radSkipEvent.Checked)
 			{
-				this.RepServer.ConflictProcessing = ServerConflictHandling.Skip;
+				this.RepServer.ConflictProcessing = ServerConflictHandling.SkipEvent;
 			}
 			if (this.radGenerateConflict.Checked)
 			{
-				this.RepServer.ConflictProcessing = ServerConflictHandling.Conflict;
+				this.RepServer.ConflictProcessing = ServerConflictHandling.GenerateConflict;
 			}
 
 			this.RepServer.EmailSiteAdmins = this.chkSiteAdmins.Checked;
@@ -1120,7 +1120,7 @@ namespace Lorvevex.Replicator.CentralAdmin
 			#endregion - Event Capture -
 
 			this.RepServer.TransportPriority = (Transport.TransportPriority)Enum.Parse(typeof(Transport.TransportPriority), this.cbBITSMode.SelectedValue);
-			this.RepServer.Verbosity = (Server.VerbosityLevel)Enum.Parse(typeof(Server.VerbosityLevel), this.cbVerbosity.SelectedValue);
+			this.RepServer.Verbosity = (Lorvevex.Replicator.Server.VerbosityLevel)Enum.Parse(typeof(Lorvevex.Replicator.Server.VerbosityLevel), this.cbVerbosity.SelectedValue);
 
 			#region - Encryption -
 			// With encryption on, the password must be non-empty and must match the retype box.
@@ -1177,30 +1177,30 @@ namespace Lorvevex.Replicator.CentralAdmin
 			#region - Conflict Resolution -
 			if (this.radApplyEvent.Checked)
 			{
-				this.RepServer.ConflictProcessing = ServerConflictHandling.Apply;
+				this.RepServer.ConflictProcessing = ServerConflictHandling.ApplyEvent;
 			}
 			if (this.radSkipEvent.Checked)
 			{
-				this.RepServer.ConflictProcessing = ServerConflictHandling.Skip;
+				this.RepServer.ConflictProcessing = ServerConflictHandling.SkipEvent;
 			}
 			if (this.radGenerateConflict.Checked)
 			{
-				this.RepServer.ConflictProcessing = ServerConflictHandling.Conflict;
+				this.RepServer.ConflictProcessing = ServerConflictHandling.GenerateConflict;
 			}
 			#endregion - Conflict Resolution -
 
 			#region - Compression -
 			if (this.radCompressionNone.Checked)
 			{
-				this.RepServer.Compression = Server.CompressionScheme.None;
+				this.RepServer.Compression = Lorvevex.Replicator.Server.CompressionScheme.None;
 			}
 			if (this.radCompressionZip.Checked)
 			{
-				this.RepServer.Compression = Server.CompressionScheme.ZIP;
+				this.RepServer.Compression = Lorvevex.Replicator.Server.CompressionScheme.Zip;
 			}
 			if (this.radCompressionRDC.Checked)
 			{
-				this.RepServer.Compression = Server.CompressionScheme.RDC;
+				this.RepServer.Compression = Lorvevex.Replicator.Server.CompressionScheme.DC;
 			}
 			try
 			{
@@ -1223,19 +1223,19 @@ namespace Lorvevex.Replicator.CentralAdmin
 
 			if (this.radOnDemand.Checked)
 			{
-				this.RepServer.ServerReplicationMode = ReplicationMode.ON_DEMAND;
+				this.RepServer.ServerReplicationMode = ReplicationMode.OnDemand;
 			}
 
 			if (this.radPoll.Checked)
 			{
-				this.RepServer.ServerReplicationMode = ReplicationMode.POLL;
+				this.RepServer.ServerReplicationMode = ReplicationMode.Poll;
 			}
 
 			// POLL_TO_PUSH also shows as "firewalled" (see the load switch). It is kept as it is
 			// instead of being turned into LIVE.
-			if (this.radFirewalled.Checked && this.RepServer.ServerReplicationMode != ReplicationMode.POLL_TO_PUSH)
+			if (this.radFirewalled.Checked && this.RepServer.ServerReplicationMode != ReplicationMode.FirewalledReceiver)
 			{
-				this.RepServer.ServerReplicationMode = ReplicationMode.LIVE;
+				this.RepServer.ServerReplicationMode = ReplicationMode.FirewalledSender;
 			}
 
 			// The list value "-1" stands for unlimited and is saved as -1. The "0" entry requires
@@ -1302,10 +1302,10 @@ namespace Lorvevex.Replicator.CentralAdmin
 				    // Transports without a remote endpoint get their remote web application ID
 				    // from the box and skip the remote test.
 				    bool testConnection = true;
-					if (this.RepServer.Transport == Server.TransportMode.OFFLINE 
-                        || this.RepServer.Transport == Server.TransportMode.GATEWAY 
-                        || this.RepServer.Transport == Server.TransportMode.SFTP 
-                        || this.RepServer.Transport == Server.TransportMode.STATUS)
+					if (this.RepServer.Transport == Lorvevex.Replicator.Server.TransportMode.Offline 
+                        || this.RepServer.Transport == Lorvevex.Replicator.Server.TransportMode.Gateway 
+                        || this.RepServer.Transport == Lorvevex.Replicator.Server.TransportMode.SFTP 
+                        || this.RepServer.Transport == Lorvevex.Replicator.Server.TransportMode.STATUS)
 					{
 						Guid remoteWebAppId = Guid.Empty;
 						// Guid.Empty.ToString() is 36 characters. Shorter text, including an empty
@@ -1326,7 +1326,7 @@ namespace Lorvevex.Replicator.CentralAdmin
 					this.RepServer.EnablePauseConnection = this.enablePauseConnection.Items[0].Selected;
 					// POLL_TO_PUSH connections are saved without the remote test, as for the
 					// transports above.
-					if (RepServer.ServerReplicationMode == ReplicationMode.POLL_TO_PUSH)
+					if (RepServer.ServerReplicationMode == ReplicationMode.FirewalledReceiver)
 						testConnection = false;
 
 					// A forced add, or a transport with no remote endpoint to reach, is saved
@@ -1388,7 +1388,7 @@ namespace Lorvevex.Replicator.CentralAdmin
 							string originalMessage = string.Empty;
                             // For offline connections the message shows the URL only when no
                             // remote web application ID has been set.
-                            if (this.RepServer.Transport == Server.TransportMode.OFFLINE)
+                            if (this.RepServer.Transport == Lorvevex.Replicator.Server.TransportMode.Offline)
 							{
 								if (this.RepServer.RemoteVirtualServerID == Guid.Empty)
 								{
@@ -1443,7 +1443,7 @@ namespace Lorvevex.Replicator.CentralAdmin
 			}
 		}
 
-		private void generateTransport(Server.TransportMode TransportMode)
+		private void generateTransport(Lorvevex.Replicator.Server.TransportMode TransportMode)
 		{
 			Brabefen.Replicator.Transports.TransportConfiguration tc = null;
 
@@ -1475,7 +1475,7 @@ namespace Lorvevex.Replicator.CentralAdmin
 
 			switch (TransportMode)
 			{
-				case Server.TransportMode.BITS:
+				case Lorvevex.Replicator.Server.TransportMode.BITS:
 					#region - BITS -
 					((Brabefen.Replicator.Transports.ProtocolConfigurations.BITSTransportProtocolConfiguration)tc.ProtocolConfiguration).Address = this.txtDNSName.Text;
 					try
@@ -1501,7 +1501,7 @@ namespace Lorvevex.Replicator.CentralAdmin
 					break;
 					#endregion - BITS -
 
-				case Server.TransportMode.SFTP:
+				case Lorvevex.Replicator.Server.TransportMode.SFTP:
 					#region - SFTP -
 					#region - local transport settings -
 					((Brabefen.Replicator.Transports.ProtocolConfigurations.SFTPTransportProtocolConfiguration)tc.ProtocolConfiguration).ServerUserName = this.txtSFTPLocalUserName.Text;
@@ -1630,21 +1630,21 @@ namespace Lorvevex.Replicator.CentralAdmin
 
 		protected void cbTransport_SelectedIndexChanged(object sender, EventArgs e)
 		{
-			switch ((Server.TransportMode)Enum.Parse(typeof(Server.TransportMode), this.cbTransport.SelectedValue))
+			switch ((Lorvevex.Replicator.Server.TransportMode)Enum.Parse(typeof(Lorvevex.Replicator.Server.TransportMode), this.cbTransport.SelectedValue))
 			{
-				case Server.TransportMode.BITS:
+				case Lorvevex.Replicator.Server.TransportMode.BITS:
 				    this.InputFormSectionAdvancedGlobalTransport.Visible = true;
 					this.setTransportBITS();
 					break;
-				case Server.TransportMode.SFTP:
+				case Lorvevex.Replicator.Server.TransportMode.SFTP:
                     this.InputFormSectionAdvancedGlobalTransport.Visible = true;
 				    this.setTransportSFTP();
 						break;
-				case Server.TransportMode.OFFLINE:
+				case Lorvevex.Replicator.Server.TransportMode.Offline:
 				    this.InputFormSectionAdvancedGlobalTransport.Visible = false;
 					this.setTransportOffline();
 					break;
-				case Server.TransportMode.GATEWAY:
+				case Lorvevex.Replicator.Server.TransportMode.Gateway:
 				    this.InputFormSectionAdvancedGlobalTransport.Visible = false;
 					this.setTransportGateway();
 					break;
@@ -1656,7 +1656,7 @@ namespace Lorvevex.Replicator.CentralAdmin
 
         private void HideDCCompression(string TransportType)
         {
-            if (TransportType != Server.TransportMode.SFTP.ToString())
+            if (TransportType != Lorvevex.Replicator.Server.TransportMode.SFTP.ToString())
             {
                 this.InputFormControlRDCThreshold.Visible = true;
                 this.radCompressionRDC.Visible = true;
@@ -1687,7 +1687,7 @@ namespace Lorvevex.Replicator.CentralAdmin
 					bool testFailed = false;
 					this.RepServer.TestSecondaryCommunication(true, out connectionErrorMessage, out connectionResult, true);
 
-					if (connectionResult && (Server.VerbosityLevel)Enum.Parse(typeof(Server.VerbosityLevel), this.cbVerbosity.SelectedValue) == Server.VerbosityLevel.Verbose)
+					if (connectionResult && (Lorvevex.Replicator.Server.VerbosityLevel)Enum.Parse(typeof(Lorvevex.Replicator.Server.VerbosityLevel), this.cbVerbosity.SelectedValue) == Lorvevex.Replicator.Server.VerbosityLevel.Verbose)
 					{
 						try
 						{
@@ -1769,7 +1769,7 @@ namespace Lorvevex.Replicator.CentralAdmin
 
 				    this.RepServer.TestCommunication(true, out connectionErrorMessage, out connectionResult, true);
 
-					if (connectionResult && (Server.VerbosityLevel)Enum.Parse(typeof(Server.VerbosityLevel), this.cbVerbosity.SelectedValue) == Server.VerbosityLevel.Verbose)
+					if (connectionResult && (Lorvevex.Replicator.Server.VerbosityLevel)Enum.Parse(typeof(Lorvevex.Replicator.Server.VerbosityLevel), this.cbVerbosity.SelectedValue) == Lorvevex.Replicator.Server.VerbosityLevel.Verbose)
 					{
 						try
 						{
@@ -1843,11 +1843,11 @@ namespace Lorvevex.Replicator.CentralAdmin
 
             // The SFTP transport configuration is built before the test, because
             // SftpTestCommunication works from the transport instead of the server fields.
-            generateTransport(Server.TransportMode.SFTP);
+            generateTransport(Lorvevex.Replicator.Server.TransportMode.SFTP);
 
 		    this.RepServer.SftpTestCommunication(false, out connectionErrorMessage, out connectionResult, true);
 
-            if (connectionResult && (Server.VerbosityLevel)Enum.Parse(typeof(Server.VerbosityLevel), this.cbVerbosity.SelectedValue) == Server.VerbosityLevel.Verbose)
+            if (connectionResult && (Lorvevex.Replicator.Server.VerbosityLevel)Enum.Parse(typeof(Lorvevex.Replicator.Server.VerbosityLevel), this.cbVerbosity.SelectedValue) == Lorvevex.Replicator.Server.VerbosityLevel.Verbose)
             {
                 testFailed = true;
             }
@@ -1885,19 +1885,19 @@ namespace Lorvevex.Replicator.CentralAdmin
 
 		protected void btnSubmit_Click(object sender, EventArgs e)
 		{
-			Server.TransportMode transport = (Server.TransportMode)Enum.Parse(typeof(Server.TransportMode), this.cbTransport.SelectedValue);
+			Lorvevex.Replicator.Server.TransportMode transport = (Lorvevex.Replicator.Server.TransportMode)Enum.Parse(typeof(Lorvevex.Replicator.Server.TransportMode), this.cbTransport.SelectedValue);
 
 			// BITS and gateway connections need address, port, domain and user. SFTP only needs
 			// the unique local account check, and offline connections are saved without
 			// validation.
-			if (transport == Server.TransportMode.BITS || transport == Server.TransportMode.GATEWAY)
+			if (transport == Lorvevex.Replicator.Server.TransportMode.BITS || transport == Lorvevex.Replicator.Server.TransportMode.Gateway)
 			{
 				if (this.ValidateConnectionData())
 				{
 					this.RedirectConnectionPage();
 				}
 			}
-			else if (transport == Server.TransportMode.SFTP)
+			else if (transport == Lorvevex.Replicator.Server.TransportMode.SFTP)
 			{
 				if (this.ValidateSFTPConnectionName())
 				{
@@ -2079,7 +2079,7 @@ namespace Lorvevex.Replicator.CentralAdmin
 			{
                 foreach (Server server in publishServer.Servers)
 				{
-                    if (server.Transport == Server.TransportMode.SFTP && server.Transports.Count > 0)
+                    if (server.Transport == Lorvevex.Replicator.Server.TransportMode.SFTP && server.Transports.Count > 0)
 					{
                         Brabefen.Replicator.Transports.ProtocolConfigurations.SFTPTransportProtocolConfiguration protocolConfiguration =
                             (Brabefen.Replicator.Transports.ProtocolConfigurations.SFTPTransportProtocolConfiguration)server.Transports[0].ProtocolConfiguration;
