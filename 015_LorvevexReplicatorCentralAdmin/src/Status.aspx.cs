@@ -19,20 +19,13 @@ using Microsoft.SharePoint.WebPartPages;
 
 
 using Brabefen;
-using Brabefen.CmdLine;
-using Brabefen.Versioning;
 using Brabefen.Connections;
 using Brabefen.Connections.SOM;
-using Brabefen.Data;
 using Brabefen.Entities;
 using Brabefen.Licensing;
 using Brabefen.Replicator;
-using Brabefen.Replicator.Preview;
-using Brabefen.Tools;
-using Brabefen.Design;
 
 using Lorvevex.Replicator;
-using Lorvevex.Replicator.Configuration;
 using Lorvevex.Replicator.CentralAdmin;
 
 namespace Lorvevex.Replicator.CentralAdmin
@@ -40,7 +33,7 @@ namespace Lorvevex.Replicator.CentralAdmin
 	public class Status : Lorvevex.Replicator.WebUICommon.ReplicatorPage
     {
         protected Microsoft.SharePoint.WebControls.ToolBar ToolBar;
-        protected Status_UC Status_UC1;
+        protected MonitorReplicator_Summary_UC Status_UC1;
 
         /// <summary>
         /// Both base flags are passed as false; their meaning lives in ReplicatorPage.
