@@ -10,7 +10,6 @@ using Brabefen.EntityOperations.SOM;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;
 using Microsoft.SharePoint;
-using Bamboo.Chart;
 using Bamboo.WebParts;
 using Lorvevex.Replicator.SharePointEntities;
 using Lorvevex.Replicator.Utilities;

@@ -5,7 +5,6 @@ using Brabefen.Connections;
 using Brabefen.EntityOperations.SOM;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;
-using Lorvevex.Replicator.Publishing.Handlers;
 using Microsoft.SharePoint;
 
 namespace Lorvevex.PresentationPublisher.WebPartHandlers

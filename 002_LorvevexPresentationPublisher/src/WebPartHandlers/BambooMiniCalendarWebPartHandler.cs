@@ -16,7 +16,6 @@ using Brabefen.EntityOperations.SOM;
 using Brabefen;
 using Brabefen.Replicator;
 using Lorvevex.Replicator.Utilities;
-using Brabefen.DataStructures.Generic;
 using ppField = Lorvevex.Replicator.SharePointEntities.ppField;
 
 namespace Lorvevex.PresentationPublisher.WebPartHandlers

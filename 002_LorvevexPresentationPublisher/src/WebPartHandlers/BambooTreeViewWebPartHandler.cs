@@ -6,7 +6,6 @@ using Brabefen.Connections;
 using Brabefen.EntityOperations.SOM;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;
-using Lorvevex.Replicator.Publishing.Handlers;
 
 namespace Lorvevex.PresentationPublisher.WebPartHandlers
 {

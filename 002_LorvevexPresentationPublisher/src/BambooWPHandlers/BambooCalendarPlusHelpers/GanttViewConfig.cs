@@ -4,6 +4,7 @@ using Brabefen.EntityOperations.SOM;
 using Brabefen.Replicator.Entities;
 using Lorvevex.PresentationPublisher.BambooHelpers;
 using Lorvevex.Replicator.SharePointEntities;
+using ppField = Lorvevex.Replicator.SharePointEntities.ppField;
 
 namespace Lorvevex.PresentationPublisher.BambooWPHandlers.BambooCalendarPlusHelpers
 {

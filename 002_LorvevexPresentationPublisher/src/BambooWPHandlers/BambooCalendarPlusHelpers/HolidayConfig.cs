@@ -5,6 +5,7 @@ using Brabefen.Replicator;
 using Brabefen.Replicator.Entities;
 using Lorvevex.PresentationPublisher.BambooHelpers;
 using Lorvevex.Replicator.SharePointEntities;
+using ppField = Lorvevex.Replicator.SharePointEntities.ppField;
 using Lorvevex.Replicator.Utilities;
 
 namespace Lorvevex.PresentationPublisher.BambooWPHandlers.BambooCalendarPlusHelpers

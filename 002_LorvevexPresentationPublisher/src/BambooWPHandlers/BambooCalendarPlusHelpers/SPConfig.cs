@@ -6,6 +6,7 @@ using Brabefen.Replicator.Entities;
 using Microsoft.SharePoint;
 using Lorvevex.PresentationPublisher.BambooHelpers;
 using Lorvevex.Replicator.SharePointEntities;
+using ppField = Lorvevex.Replicator.SharePointEntities.ppField;
 
 namespace Lorvevex.PresentationPublisher.BambooWPHandlers.BambooCalendarPlusHelpers
 {
