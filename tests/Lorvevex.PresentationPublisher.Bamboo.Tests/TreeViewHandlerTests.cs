@@ -1,0 +1,78 @@
+using System;
+using System.Collections;
+using System.Reflection;
+using Brabefen.EntityOperations.SOM;
+using Brabefen.Replicator.Entities;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
+using Xunit;
+using WebPart = System.Web.UI.WebControls.WebParts.WebPart;
+
+namespace Lorvevex.PresentationPublisher.Bamboo.Tests
+{
+    public class TreeViewHandlerTests
+    {
+        static TreeViewHandlerTests()
+        {
+            Environment.SetEnvironmentVariable("SPSTUB_BUILDVERSION", "12.0.0.6421");
+        }
+
+        private static SPWeb newRootWeb()
+        {
+            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = 20000 + new Random().Next(10000) }.Create();
+            SPWeb web = app.Sites.Add("/", "DOMAIN\\owner", "owner@example.org").RootWeb;
+            web.Lists.Add("Tasks", "", SPListTemplateType.Tasks);
+            return web;
+        }
+
+        private static ReplicatorWebEntity webEntity(SPWeb Web)
+        {
+            ReplicatorSiteEntity siteEntity = new ReplicatorSiteEntity();
+            siteEntity.SetSPSite(new Brabefen.Entities.SOM.ReplicatorWebApplicationEntity(), Web.Site);
+            ReplicatorWebEntity entity = new ReplicatorWebEntity();
+            entity.SetSPWeb(siteEntity, Web);
+            return entity;
+        }
+
+        /// <summary>
+        /// As the supported web parts table names it: the handler class, created from its assembly.
+        /// </summary>
+        private static IWebPartHandler handler(string ClassName)
+        {
+            return (IWebPartHandler)Assembly.Load("Lorvevex.PresentationPublisher.Bamboo").CreateInstance(ClassName);
+        }
+
+        [Fact]
+        public void ListAndViewsArePointedAtTheTargetList()
+        {
+            SPWeb sourceWeb = newRootWeb();
+            SPWeb targetWeb = newRootWeb();
+            SPView sourceView = sourceWeb.Lists["Tasks"].DefaultView;
+            global::Bamboo.WebParts.TreeView source = new global::Bamboo.WebParts.TreeView
+            {
+                ListName = "Tasks", ListGuid = sourceWeb.Lists["Tasks"].ID.ToString(),
+                ViewName = sourceView.Title, ViewGuid = sourceView.ID.ToString(),
+                SelectedViewsName = sourceView.Title + ";", SelectedViewsGUID = sourceView.ID + ";"
+            };
+            Hashtable properties = new Hashtable();
+            properties.Add("ListName", source.ListName);
+
+            IWebPartHandler treeHandler = handler("Lorvevex.PresentationPublisher.WebPartHandlers.BambooTreeViewWebPartHandler");
+            Hashtable custom = new Hashtable();
+            treeHandler.PersistPartProperties(null, webEntity(sourceWeb), null, null, properties, ref custom, source);
+
+            // The page copy brings the part over with its source settings.
+            WebPart target = new global::Bamboo.WebParts.TreeView
+            {
+                ListName = source.ListName, ListGuid = source.ListGuid, ViewName = source.ViewName, ViewGuid = source.ViewGuid,
+                SelectedViewsName = source.SelectedViewsName, SelectedViewsGUID = source.SelectedViewsGUID
+            };
+            treeHandler.ApplyWebPartProperties(null, webEntity(targetWeb), null, null, properties, custom, ref target);
+            SPList targetList = targetWeb.Lists["Tasks"];
+            global::Bamboo.WebParts.TreeView applied = (global::Bamboo.WebParts.TreeView)target;
+            Assert.Equal(targetList.ID.ToString(), applied.ListGuid);
+            Assert.Equal(targetList.DefaultView.ID.ToString(), applied.ViewGuid);
+            Assert.Equal(targetList.DefaultView.ID + ";", applied.SelectedViewsGUID);
+        }
+    }
+}
