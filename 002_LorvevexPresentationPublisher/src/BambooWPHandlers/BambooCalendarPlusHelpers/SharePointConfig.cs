@@ -76,10 +76,8 @@ namespace Lorvevex.PresentationPublisher.BambooWPHandlers.BambooCalendarPlusHelp
                 if (xmlDoc != null)
                 {
                     _dataSourceType = BambooViewColumnHelper.GetNodeValue(xmlDoc, "./SharePointConfig/DataSourceType");
-                    // These are relative paths, so they match only direct children of the document
-                    // node.
-                    string listName = BambooViewColumnHelper.GetNodeValue(xmlDoc, "ListName");
-                    string listGuid = BambooViewColumnHelper.GetNodeValue(xmlDoc, "ListGuid");
+                    string listName = BambooViewColumnHelper.GetNodeValue(xmlDoc, "./SharePointConfig/ListName");
+                    string listGuid = BambooViewColumnHelper.GetNodeValue(xmlDoc, "./SharePointConfig/ListGuid");
 
                     ReplicatorListEntity List = null;
                     // Both the name and the GUID must be present; otherwise no list is resolved
