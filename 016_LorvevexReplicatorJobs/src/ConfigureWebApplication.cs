@@ -56,7 +56,7 @@ namespace Lorvevex.Replicator.Jobs
         protected string _packageDataPath = String.Empty;
 
         private bool _packageRetentionSet = false;
-        protected PublishServer.PackageCompletedRetention _maintenanceInterval = PublishServer.PackageCompletedRetention.Day;
+        protected Lorvevex.Replicator.PublishServer.PackageCompletedRetention _maintenanceInterval = Lorvevex.Replicator.PublishServer.PackageCompletedRetention.Day;
 
         private bool _remapToSiteOwnerSet = false;
         protected bool _remapToSiteOwner = false;
@@ -493,7 +493,7 @@ namespace Lorvevex.Replicator.Jobs
                                     {
                                         try
                                         {
-                                            ReplicatorException.LogException("PublishServer", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", "Deploy " + SolutionIds.siteSolution, xTargetWebApps[0].Name), ReplicatorException.Level.Medium, true);
+                                            ReplicatorException.LogException("PublishServer", ResourceText.GetString("ERR_QUEUEINGTIMERJOB", "Deploy " + SolutionIds.siteSolution, xTargetWebApps[0].Name), ReplicatorException.Level.Information, true);
                                             // The deployment is queued as a timer job starting
                                             // now. A failure is logged, not thrown, so the virtual
                                             // directories are still created.
@@ -501,7 +501,7 @@ namespace Lorvevex.Replicator.Jobs
                                         }
                                         catch(Exception ex)
                                         {
-                                            ReplicatorException.LogException(ex, "PublishServer", ResourceText.GetString("ERR_LORVEVEXREPLICATORSOLUTIONS", "Deploy " + SolutionIds.siteSolution), ReplicatorException.Level.High);
+                                            ReplicatorException.LogException(ex, "PublishServer", ResourceText.GetString("ERR_LORVEVEXREPLICATORSOLUTIONS", "Deploy " + SolutionIds.siteSolution), ReplicatorException.Level.Error);
                                         }
                                     }
                                 }
