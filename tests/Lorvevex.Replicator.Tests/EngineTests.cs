@@ -7,6 +7,7 @@ using System.Threading;
 using Lorvevex.Common;
 using Lorvevex.Common.Databases;
 using Lorvevex.Replicator.BusinessEntities;
+using Lorvevex.Replicator.WorkItems;
 using Microsoft.ApplicationBlocks.Data;
 using Npgsql;
 using Xunit;
@@ -150,6 +151,23 @@ namespace Lorvevex.Replicator.Tests
             runEngineUntil(() => Convert.ToInt32(scalar("SELECT EngineState FROM ReplicationEngines WHERE EngineName = @Name", new SqlParameter("@Name", Environment.MachineName)) ?? -1) == (int)ReplicationEngine.EngineState.Started);
 
             Assert.Equal((int)ReplicationEngine.EngineState.Stopped, Convert.ToInt32(scalar("SELECT EngineState FROM ReplicationEngines WHERE EngineName = @Name", new SqlParameter("@Name", Environment.MachineName))));
+        }
+
+        [Fact]
+        public void AcceptedWorkItemIsNotHandedOutAgainWhileItRuns()
+        {
+            WorkList workList = new WorkList(ReplicationEngine.CurrentEngine);
+            Guid running = addWorkItem("Outbound");
+            WorkItem taken = Assert.Single(workList.Retrieve(1));
+            Assert.Equal(running, taken.Id);
+            workList.Accept(taken);
+
+            // The next free thread gets the next item, not the running one.
+            Guid next = addWorkItem("Inbound");
+            Assert.Equal(next, Assert.Single(workList.Retrieve(1)).Id);
+
+            SqlHelper.ExecuteNonQuery(this._db.Database.Connection, CommandType.Text, "DELETE FROM WorkItems WHERE Id IN (@Running, @Next)",
+                new SqlParameter("@Running", running), new SqlParameter("@Next", next));
         }
 
         [Fact]

@@ -2278,7 +2278,8 @@ RETURNS SETOF WorkItems AS $$
 -- Makes an Outbound and an Inbound work item for each enabled connection of each enabled publish
 -- server that has none and did not run in the last MinReplicationInterval ms, frees the items of
 -- engines that stopped pinging (PingTolerance ms), hands this engine free items until it holds
--- MaxJobCount, and returns the items it holds.
+-- MaxJobCount waiting, and returns the items it holds that are not running (an accepted item counts
+-- as running while it was pinged within PingTolerance ms).
 DECLARE held integer;
 BEGIN
     UPDATE ReplicationEngines SET "lastpingtime" = getutcdate() WHERE "enginename" = p_enginename;
@@ -2297,14 +2298,17 @@ BEGIN
     WHERE w."enginename" IS NOT NULL AND NOT EXISTS (SELECT 1 FROM ReplicationEngines e WHERE e."enginename" = w."enginename"
         AND e."lastpingtime" + GREATEST(e."pingtolerance", p_pingtolerance) * interval '1 millisecond' >= getutcdate());
 
-    SELECT count(*) INTO held FROM WorkItems WHERE "enginename" = p_enginename;
+    SELECT count(*) INTO held FROM WorkItems WHERE "enginename" = p_enginename
+      AND ("state" IS DISTINCT FROM 1 OR "updatedtime" + p_pingtolerance * interval '1 millisecond' < getutcdate());
     IF p_maxjobcount > held THEN
         UPDATE WorkItems SET "enginename" = p_enginename, "state" = 0, "acceptedtime" = NULL
         WHERE "id" IN (SELECT "id" FROM WorkItems WHERE "enginename" IS NULL
                        ORDER BY "priority" DESC, "created" LIMIT p_maxjobcount - held FOR UPDATE SKIP LOCKED);
     END IF;
 
-    RETURN QUERY SELECT * FROM WorkItems WHERE "enginename" = p_enginename ORDER BY "priority" DESC, "created";
+    RETURN QUERY SELECT * FROM WorkItems WHERE "enginename" = p_enginename
+      AND ("state" IS DISTINCT FROM 1 OR "updatedtime" + p_pingtolerance * interval '1 millisecond' < getutcdate())
+    ORDER BY "priority" DESC, "created";
 END;
 $$ LANGUAGE plpgsql;
 GO
