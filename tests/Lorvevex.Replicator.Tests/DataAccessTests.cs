@@ -91,6 +91,7 @@ namespace Lorvevex.Replicator.Tests
     /// <summary>
     /// The replicator's state through its own DALs and business classes on PostgreSQL.
     /// </summary>
+    [Collection("Data access")]
     public class DataAccessTests : IClassFixture<DataAccessFixture>
     {
         private readonly DataAccessFixture _db;

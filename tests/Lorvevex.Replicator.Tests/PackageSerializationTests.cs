@@ -12,6 +12,8 @@ using Xunit;
 
 namespace Lorvevex.Replicator.Tests
 {
+    // One data access database at a time: the fixture names it by process.
+    [Collection("Data access")]
     public class PackageSerializationTests : IClassFixture<DataAccessFixture>
     {
         private readonly DataAccessFixture _db;
