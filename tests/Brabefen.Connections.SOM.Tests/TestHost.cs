@@ -5,6 +5,9 @@ using Brabefen.Connections;
 using Brabefen.Entities;
 using Brabefen.Events.Interfaces;
 
+// The stand-in farm is one per process: its tests run one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Brabefen.Connections.SOM.Tests
 {
     /// <summary>

@@ -10,6 +10,9 @@ using Microsoft.SharePoint.Administration;
 using Xunit;
 using WebPart = System.Web.UI.WebControls.WebParts.WebPart;
 
+// The stand-in farm is one per process: its tests run one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Lorvevex.PresentationPublisher.Bamboo.Tests
 {
     public class CalendarPlusHandlerTests
