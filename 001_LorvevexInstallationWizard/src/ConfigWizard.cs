@@ -19,7 +19,6 @@ using DevExpress.XtraGrid.Columns;
 
 using Microsoft.Win32;
 using Brabefen;
-using Brabefen.Explorer;
 using Brabefen.Licensing;
 using Brabefen.Utilities;
 using Lorvevex.InstallationWizard.Utilities;
@@ -176,9 +175,8 @@ namespace Lorvevex.InstallationWizard
                     else if (filter.ToLower() == "install")
                     {
                         // In silent mode the licence is activated here, because the licence page
-                        // is never clicked. A failed activation only prints the message and
-                        // returns, so the services are not installed, and success keeps whatever
-                        // value it already had.
+                        // is never clicked. A failed activation prints the message and returns
+                        // as a failed run, so the services are not installed.
                         if (InstallSilent)
                         {
                             try
@@ -188,6 +186,8 @@ namespace Lorvevex.InstallationWizard
                             catch (Exception ex)
                             {
                                 Console.WriteLine(ex.Message);
+                                Environment.ExitCode = 1;
+                                success = false;
                                 return;
                             }
                         }

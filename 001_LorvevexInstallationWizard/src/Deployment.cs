@@ -19,6 +19,7 @@ using Brabefen.Licensing.LicenseServer;
 using Brabefen.Replicator;
 using Microsoft.SharePoint.Administration;
 using Lorvevex.Replicator.Utilities;
+using Lorvevex.Common;
 using System.Linq;
 namespace Lorvevex.InstallationWizard
 {
@@ -454,7 +455,7 @@ namespace Lorvevex.InstallationWizard
             }
             catch (Exception ex)
             {
-                ReplicatorException.LogException(ex, "DeploymentHelper", "Install PowerShell SnapIn", ReplicatorException.Level.ERROR);
+                ReplicatorException.LogException(ex, "DeploymentHelper", "Install PowerShell SnapIn", ReplicatorException.Level.Error);
                 throw new ReplicatorException(ResourceText.GetString(ResourceText.Tags.CFG_WZRD_DEPLOY_INSTALL_PSSNAPIN_ERR), ex);
             }
         }

@@ -19,6 +19,7 @@ namespace Lorvevex.InstallationWizard
     using Lorvevex.Replicator;
     using Lorvevex.Replicator.Commands;
     using Lorvevex.Replicator.Utilities;
+    using ResourceText = Lorvevex.Replicator.Utilities.ResourceText;
 
     public class PostConfigCheckHelper
     {
@@ -185,7 +186,7 @@ namespace Lorvevex.InstallationWizard
             IsSolutionDeployed(status, backgroundWorker, SolutionIds.CentralAdminWebApp, options);
 
             // The extra central admin solution is only checked on SP15 or later.
-            if (WSSVersionHelper.GetMajorVersion >= WSSVersionHelper.SharePointVersion.SP15)
+            if (WSSVersionHelper.GetMajorVersion >= WSSVersionHelper.SharePointVersion.MSF15)
             {
                 // check central admin solution deployed
                 status = AddRowToList(ResourceText.GetString("CFG_WZRD_CHECK_INSTALL_CA_TORNENOR_SOLUTION_STATUS"), string.Empty, StatusImage.NewRow, backgroundWorker);
@@ -197,7 +198,7 @@ namespace Lorvevex.InstallationWizard
             IsSolutionDeployed(status, backgroundWorker, SolutionIds.MainWebApp, options);
 
             // The UI solution is checked on every version except SP12.
-            if (WSSVersionHelper.GetMajorVersion != WSSVersionHelper.SharePointVersion.SP12)
+            if (WSSVersionHelper.GetMajorVersion != WSSVersionHelper.SharePointVersion.WSS30)
             {
                 // check web app solution deployed
                 status = AddRowToList(ResourceText.GetString("CFG_WZRD_CHECK_INSTALL_WA_UI_SOLUTION_STATUS"), string.Empty, StatusImage.NewRow, backgroundWorker);

@@ -9,7 +9,7 @@ using System.Xml.Linq;
 using System.Xml.XPath;
 using System.Data.SqlClient;
 
-using Lorvevex.Common.Licensing;
+using Lorvevex.Common;
 using Lorvevex.Replicator;
 using Lorvevex.Replicator.Utilities;
 using System.Diagnostics;
@@ -20,6 +20,7 @@ using System.Management;
 using System.DirectoryServices;
 using Brabefen.Replicator.Utilities;
 using System.Reflection;
+using ResourceText = Lorvevex.Replicator.Utilities.ResourceText;
 
 namespace Lorvevex.InstallationWizard
 {

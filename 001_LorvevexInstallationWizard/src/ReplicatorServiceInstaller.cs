@@ -3,9 +3,8 @@ using System.Runtime.InteropServices;
 using System.Configuration.Install;
 using System.ServiceProcess;
 using Lorvevex.Replicator;
-using Lorvevex.Replicator.Exceptions;
-using Brabefen.Diagnostics.Logging;
 using Lorvevex.Replicator.Utilities;
+using Lorvevex.Common;
 
 namespace Lorvevex.InstallationWizard
 {

@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using Microsoft.SharePoint.Administration;
 
 using Lorvevex.Replicator;
-using Lorvevex.Replicator.Exceptions;
 using Brabefen.Replicator;
 
 namespace Lorvevex.InstallationWizard

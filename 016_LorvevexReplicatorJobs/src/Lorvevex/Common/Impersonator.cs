@@ -69,6 +69,14 @@ namespace Lorvevex.Common
             Logon();
         }
 
+        /// <summary>
+        /// The identity that ImpersonateUser takes on
+        /// </summary>
+        public WindowsIdentity WindowsId
+        {
+            get { return _windowsIdentity; }
+        }
+
         public void SetUser(string username, string domain, string password)
         {
             _username = username;
