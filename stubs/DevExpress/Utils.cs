@@ -8,8 +8,7 @@ namespace DevExpress.Utils
     public enum WordWrap
     {
         Default,
-        Wrap,
-        NoWrap
+        Wrap
     }
 
     public enum Trimming

@@ -211,11 +211,6 @@ namespace DevExpress.XtraWizard
         {
             get { return this.ViewInfo.Wizard.CancelButton; }
         }
-
-        public WizardButton FinishButton
-        {
-            get { return this.ViewInfo.Wizard.FinishButton; }
-        }
     }
 
     public delegate void WizardPageChangedEventHandler(object sender, WizardPageChangedEventArgs e);
@@ -249,6 +244,7 @@ namespace DevExpress.XtraWizard
             this.nextButton = this.AddButton("Next >", delegate { this.Go(1, Direction.Forward); });
             this.cancelButton = this.AddButton("Cancel", delegate { this.Close(this.CancelClick); });
             this.finishButton = this.AddButton("Finish", delegate { this.Close(this.FinishClick); });
+            this.Controls.AddRange(new Control[] { this.prevButton, this.nextButton, this.cancelButton, this.finishButton });
         }
 
         public event WizardPageChangingEventHandler SelectedPageChanging;
@@ -291,11 +287,6 @@ namespace DevExpress.XtraWizard
         internal WizardButton CancelButton
         {
             get { return this.cancelButton; }
-        }
-
-        internal WizardButton FinishButton
-        {
-            get { return this.finishButton; }
         }
 
         public void BeginInit()
@@ -359,7 +350,6 @@ namespace DevExpress.XtraWizard
             button.Text = text;
             button.Size = new Size(75, 23);
             button.Click += click;
-            this.Controls.Add(button);
             return button;
         }
 
