@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace Lorvevex.InstallationWizard
@@ -24,11 +25,18 @@ namespace Lorvevex.InstallationWizard
         }
 
         /// <summary>
-        /// Shows the splash screen and runs its messages until it is closed.
+        /// Shows the splash screen and handles its messages until it is closed. The messages are
+        /// taken in turns (DoEvents) rather than by a message loop of its own, so the wizard's
+        /// thread can make its windows meanwhile (Mono's X11 windowing serves one loop at a time).
         /// </summary>
         public void ShowSplashScreen()
         {
-            Application.Run(this);
+            this.Show();
+            while (this.Visible)
+            {
+                Application.DoEvents();
+                Thread.Sleep(50);
+            }
         }
 
         /// <summary>
