@@ -375,6 +375,15 @@ namespace DevExpress.XtraGrid.Views.Grid
             return this.focusedRowHandle >= 0 && this.focusedRowHandle < this.RowCount ? this.focusedRowHandle : -1;
         }
 
+        /// <summary>
+        /// Whether the row is selected in the grid.
+        /// </summary>
+        public bool IsRowSelected(int rowHandle)
+        {
+            ListView list = this.GridControl == null ? null : this.GridControl.List;
+            return list != null && rowHandle >= 0 && rowHandle < list.Items.Count && list.Items[rowHandle].Selected;
+        }
+
         public void MoveFirst()
         {
             this.FocusRow(this.RowCount > 0 ? 0 : -1);
