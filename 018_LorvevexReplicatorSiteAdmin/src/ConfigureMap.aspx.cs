@@ -177,7 +177,7 @@ namespace Lorvevex.Replicator.SiteAdmin
                 }
 
                 ucSupportEventPicker.PackageFileFormat = Map.Family.PackageFileFormat;
-                ucSupportEventPicker.GroupEventsType = ReplicatorGroupEventsType.None;
+                ucSupportEventPicker.GroupEventsType = ReplicatorGroupEventsType.NONE;
                 ucSupportEventPicker.SupportedEventGroups = Map.QueueableEventGroups;
                 ucSupportEventPicker.loadEvents(Map.SelectedEvents);
 

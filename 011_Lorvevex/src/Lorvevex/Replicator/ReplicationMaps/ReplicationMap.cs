@@ -121,7 +121,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
 
     public enum ReadWriteLevel { Read = 0, Write = 1, ReadWrite = 2 }
 
-    public enum ReplicationMapType { Invalid = -3, All = -2, System = -1, WebApplication = 0, SiteCollection = 1, WebSite = 2, List = 3, Folder = 4 };
+    public enum ReplicationMapType { Invalid = -3, All = -2, System = -1, WebApplication = 0, SiteCollection = 1, WebSite = 2, List = 3, Folder = 4, Custom = -4, Parent = -5, MySiteHost = -6, Local = -7 };
 
     public enum ConflictHandling { GenerateConflict = 0, ApplyEvent = 1, SkipEvent = 2 }
 
