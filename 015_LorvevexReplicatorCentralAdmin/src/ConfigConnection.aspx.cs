@@ -1412,10 +1412,10 @@ namespace Lorvevex.Replicator.CentralAdmin
 				}
 
 				// When the save failed and the user has not yet confirmed, the error is rethrown
-				// as User1. RedirectConnectionPage turns that into the "add anyway" dialog. On OK,
+				// as RemoteTestFailed. RedirectConnectionPage turns that into the "add anyway" dialog. On OK,
 				// Page_Load sets forceAddServer, and this block then swallows the same failure.
 				if (!cont && !this.forceAddServer)
-					throw new ReplicatorException(msg, ReplicatorException.ErrorNumber.User1);
+					throw new ReplicatorException(msg, ReplicatorException.ErrorNumber.RemoteTestFailed);
 
 				// Memberships are synced only after a successful or forced save. This loop drops
 				// groups that were deselected, and the next loop adds newly selected ones. A group
@@ -1687,7 +1687,7 @@ namespace Lorvevex.Replicator.CentralAdmin
 					bool testFailed = false;
 					this.RepServer.TestSecondaryCommunication(true, out connectionErrorMessage, out connectionResult, true);
 
-					if (connectionResult && (Lorvevex.Replicator.Server.VerbosityLevel)Enum.Parse(typeof(Lorvevex.Replicator.Server.VerbosityLevel), this.cbVerbosity.SelectedValue) == Lorvevex.Replicator.Server.VerbosityLevel.Verbose)
+					if (connectionResult && (Lorvevex.Replicator.Server.VerbosityLevel)Enum.Parse(typeof(Lorvevex.Replicator.Server.VerbosityLevel), this.cbVerbosity.SelectedValue) == Lorvevex.Replicator.Server.VerbosityLevel.Normal)
 					{
 						try
 						{
@@ -1769,7 +1769,7 @@ namespace Lorvevex.Replicator.CentralAdmin
 
 				    this.RepServer.TestCommunication(true, out connectionErrorMessage, out connectionResult, true);
 
-					if (connectionResult && (Lorvevex.Replicator.Server.VerbosityLevel)Enum.Parse(typeof(Lorvevex.Replicator.Server.VerbosityLevel), this.cbVerbosity.SelectedValue) == Lorvevex.Replicator.Server.VerbosityLevel.Verbose)
+					if (connectionResult && (Lorvevex.Replicator.Server.VerbosityLevel)Enum.Parse(typeof(Lorvevex.Replicator.Server.VerbosityLevel), this.cbVerbosity.SelectedValue) == Lorvevex.Replicator.Server.VerbosityLevel.Normal)
 					{
 						try
 						{
@@ -1847,7 +1847,7 @@ namespace Lorvevex.Replicator.CentralAdmin
 
 		    this.RepServer.SftpTestCommunication(false, out connectionErrorMessage, out connectionResult, true);
 
-            if (connectionResult && (Lorvevex.Replicator.Server.VerbosityLevel)Enum.Parse(typeof(Lorvevex.Replicator.Server.VerbosityLevel), this.cbVerbosity.SelectedValue) == Lorvevex.Replicator.Server.VerbosityLevel.Verbose)
+            if (connectionResult && (Lorvevex.Replicator.Server.VerbosityLevel)Enum.Parse(typeof(Lorvevex.Replicator.Server.VerbosityLevel), this.cbVerbosity.SelectedValue) == Lorvevex.Replicator.Server.VerbosityLevel.Normal)
             {
                 testFailed = true;
             }
@@ -1920,9 +1920,9 @@ namespace Lorvevex.Replicator.CentralAdmin
 			}
 			catch (ReplicatorException rex)
 			{
-				// User1 marks a failed remote test. The user is offered a forced add through the
+				// RemoteTestFailed marks a failed remote test. The user is offered a forced add through the
 				// confirm box instead of a plain error.
-				if (rex.Number == ReplicatorException.ErrorNumber.User1)
+				if (rex.Number == ReplicatorException.ErrorNumber.RemoteTestFailed)
 				{
 					this.mbConfirm.confirm(ResourceText.GetString("FORCE_ADD_SERVER", rex.Message), MessageBoxes.ConfirmAdd.ToString());
 				}

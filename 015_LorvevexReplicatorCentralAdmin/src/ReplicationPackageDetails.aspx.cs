@@ -18,23 +18,16 @@ using Microsoft.SharePoint.WebPartPages;
 
 
 using Brabefen;
-using Brabefen.CmdLine;
 using Brabefen.Connections;
 using Brabefen.Connections.SOM;
-using Brabefen.Data;
 using Brabefen.Entities;
 using Brabefen.Licensing;
 using Brabefen.Replicator;
-using Brabefen.Replicator.Preview;
-using Brabefen.Tools;
-using Brabefen.Versioning;
-using Brabefen.Design;
 
 
 using Lorvevex.Replicator;
-using Lorvevex.Replicator.Configuration;
 using Lorvevex.Replicator.CentralAdmin;
-using Lorvevex.Replicator.Extensions;
+using Lorvevex.Replicator.SiteAdmin;
 using Lorvevex.Replicator.Features;
 
 

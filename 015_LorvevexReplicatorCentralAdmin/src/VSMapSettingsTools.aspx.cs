@@ -21,20 +21,13 @@ using Microsoft.SharePoint.WebPartPages;
 
 
 using Brabefen;
-using Brabefen.CmdLine;
-using Brabefen.Versioning;
 using Brabefen.Connections;
 using Brabefen.Connections.SOM;
-using Brabefen.Data;
 using Brabefen.Entities;
 using Brabefen.Licensing;
 using Brabefen.Replicator;
-using Brabefen.Replicator.Preview;
-using Brabefen.Tools;
-using Brabefen.Design;
 
 using Lorvevex.Replicator.CentralAdmin;
-using Lorvevex.Replicator.Configuration;
 
 namespace Lorvevex.Replicator.CentralAdmin
 {

@@ -67,7 +67,8 @@ namespace Lorvevex.Replicator
             BITS = 1,
             Gateway = 2,
             SFTP = 3,
-            FileCopy = 4
+            FileCopy = 4,
+            STATUS = 5
         }
         public enum VerbosityLevel
         {
