@@ -107,9 +107,9 @@ namespace Lorvevex.Replicator.Jobs
         {
             // The web is fetched by URL and filled before cleaning, so that its entity ID and
             // child containers are available to cleanWeb.
-            Brabefen.Replicator.Entities.ReplicatorWebEntity Web = (Brabefen.Replicator.Entities.ReplicatorWebEntity)this.PublishServer.Connection.FetchEntityByURL(null, Url, Brabefen.Entities.LogicalContainerType.Web, true);
+            Brabefen.Replicator.Entities.ReplicatorWebEntity Web = (Brabefen.Replicator.Entities.ReplicatorWebEntity)this.PublishServer.Connection.FetchEntityByURL(null, Url, Brabefen.Entities.LogicalContainerType.WebSite, true);
             WebOperations WebOps = new WebOperations();
-            WebOps.FillEntity(Web, EntityFillLevel.InitializedNeededByOM);
+            WebOps.FillEntity(Web, EntityFillLevel.ChildContainers);
             cleanWeb(Web, _includeChildren);
         }
     }

@@ -124,10 +124,10 @@ namespace Lorvevex.Replicator.Jobs
 	
 			if (server!=null)
 			{
-				// Export is allowed only for the ObjectModel and OfflineObjectModel transports;
+				// Export is allowed only for the Offline and Gateway transports (as is the import);
 				// any other transport raises ERR_NOT_OFFLINE.
-				if (server.Transport == Server.TransportMode.ObjectModel || 
-					server.Transport == Server.TransportMode.OfflineObjectModel)
+				if (server.Transport == Server.TransportMode.Offline || 
+					server.Transport == Server.TransportMode.Gateway)
 				{
                     OfflineTransport offlineTransport = new OfflineTransport(ps, server);
 					offlineTransport.Export(this._ExportPath, this.Force);

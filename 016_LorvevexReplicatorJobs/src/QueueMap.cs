@@ -874,13 +874,13 @@ namespace Lorvevex.Replicator.Jobs
 
                 // true is passed as the first argument here and in the unfiltered branch below.
                 // After queueing, the family's most recent map is updated in both branches.
-                Map.PerformFullReplication(true, Servers, _includeChildTypes, includedEvents, excludedEvents, QueueVersions, string.Empty, ClearList, ListItemID, WithMetaData: false, QueueSetName: QueueSetName, EventSettings: _eventSettings, nIsBrute: null, classification: repMapFamilyClassification);
+                Map.PerformFullReplication(true, Servers, _includeChildTypes, includedEvents, excludedEvents, QueueVersions, string.Empty, ClearList, ListItemID, ClearPage: false, QueueSetName: QueueSetName, EventSettings: _eventSettings, Classification: repMapFamilyClassification);
                 Map.Family.UpdateMostRecentMap(Map, false);
             }
             else
             {
                 Map.PerformFullReplication(
-                true, Servers, _includeChildTypes, null, null, QueueVersions, string.Empty, ClearList, ListItemID, WithMetaData: false, QueueSetName: QueueSetName, EventSettings: _eventSettings, classification: repMapFamilyClassification);
+                true, Servers, _includeChildTypes, null, null, QueueVersions, string.Empty, ClearList, ListItemID, ClearPage: false, QueueSetName: QueueSetName, EventSettings: _eventSettings, Classification: repMapFamilyClassification);
                 Map.Family.UpdateMostRecentMap(Map, false);
             }
 

@@ -621,7 +621,7 @@ namespace Lorvevex.Replicator.Jobs
 
         /// <summary>
         /// Writes an XML report of every package, on every publish server, whose rollup status is
-        /// Cancelled, Failed, TimedOut or Queued, together with its connections and history.
+        /// Cancelled, Error (failed), TimedOut or Waiting (queued), together with its connections and history.
         /// </summary>
         private string GetPackageData(string path)
         {
@@ -644,9 +644,9 @@ namespace Lorvevex.Replicator.Jobs
                 {
                     // Packages in any other rollup status are left out of the report.
                     if ((package.RollupStatus == PackageStatus.Cancelled) ||
-                       (package.RollupStatus == PackageStatus.Failed) ||
+                       (package.RollupStatus == PackageStatus.Error) ||
                        (package.RollupStatus == PackageStatus.TimedOut) ||
-                       (package.RollupStatus == PackageStatus.Queued))
+                       (package.RollupStatus == PackageStatus.Waiting))
                     {
                         XmlElement packageElement = document.CreateElement("Package");
                         publishServer.AppendChild(packageElement);
@@ -741,8 +741,8 @@ namespace Lorvevex.Replicator.Jobs
                             packageEventDate.Value = phe.HistoryEventDate.ToString();
                             packageEventElement.Attributes.Append(packageEventDate);
 
-                            // State-change events record the package state; data-state and
-                            // transfer events record the data state; other event types carry only
+                            // State-change events record the package state; waiting-for-transfer
+                            // and complete-transfer events record the data state; other event types carry only
                             // the type and date.
                             if(phe.HistoryEventType == PackageHistoryEvent.EventType.StateChange)
                             {
@@ -750,7 +750,7 @@ namespace Lorvevex.Replicator.Jobs
                                 packageEventState.Value = phe.PackageState.ToString();
                                 packageEventElement.Attributes.Append(packageEventState);
                             }
-                            else if(phe.HistoryEventType == PackageHistoryEvent.EventType.DataStateChange || phe.HistoryEventType == PackageHistoryEvent.EventType.DataTransferred)
+                            else if(phe.HistoryEventType == PackageHistoryEvent.EventType.WaitingForTransfer || phe.HistoryEventType == PackageHistoryEvent.EventType.CompleteTransfer)
                             {
                                 XmlAttribute packageEventDataState = document.CreateAttribute("DataState");
                                 packageEventDataState.Value = phe.DataState.ToString();

@@ -212,7 +212,8 @@ namespace Brabefen.Replicator.Interfaces
         NotSent = 5,
         SourcePackager = 6,
         PackageHasAlreadyBeenProcessed = 7,
-        All = -6
+        All = -6,
+        TimedOut = -7
     };
 
     /// <summary>
