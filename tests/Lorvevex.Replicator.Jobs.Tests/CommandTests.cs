@@ -1,4 +1,8 @@
 using System;
+using System.IO;
+using System.Linq;
+using System.IO.Compression;
+using System.Xml;
 using Lorvevex.Replicator;
 using Lorvevex.Replicator.Jobs;
 using Microsoft.SharePoint;
@@ -25,13 +29,50 @@ namespace Lorvevex.Replicator.Jobs.Tests
         public void ConsistencyCheckRunsThroughWithTheReplicatorDatabaseMissing()
         {
             // The replicator database is looked up over SQL Server only (Database.DatabaseExists),
-            // which waits its 60 seconds here and reports it missing: the check has nothing to fix.
+            // which gives up here (App.config: 1 s) and reports it missing: the check has nothing to fix.
             IJob check = job("-o", "RepConsistencyCheck", "-Fix");
 
             check.PreExecuteStatus();
             check.Execute();
 
             Assert.Equal(string.Empty, check.PostExecuteStatus());
+        }
+
+        [Fact]
+        public void DumpInfoZipsLicenceSettingsAndPackageData()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "dumpinfo-" + Guid.NewGuid().ToString("N"));
+            // DumpInfo ends the export directory with a backslash (a Windows path) before it names its files.
+            string zipPath = dir + "\\BrabefenReplicatorStats.zip";
+            try
+            {
+                IJob dump = job("-o", "DumpInfo", "-ExportPath", dir);
+
+                dump.Execute();
+
+                using (ZipArchive zip = ZipFile.OpenRead(zipPath))
+                {
+                    string licence = new StreamReader(zip.GetEntry("LicenseKey.txt").Open()).ReadToEnd();
+                    Assert.Contains("Farm ID: " + SPFarm.Local.Id, licence);
+
+                    XmlDocument packages = new XmlDocument();
+                    packages.Load(zip.GetEntry("PackageData.txt").Open());
+                    Assert.Equal("PackageData", packages.DocumentElement.Name);
+
+                    ZipArchiveEntry settings = zip.Entries.Single(e => e.FullName.EndsWith("ReplicatorSettings.xml"));
+                    XmlDocument export = new XmlDocument();
+                    export.Load(settings.Open());
+                    Assert.Equal("Farm", export.DocumentElement.FirstChild.LocalName);
+                }
+            }
+            finally
+            {
+                File.Delete(zipPath);
+                if (Directory.Exists(dir))
+                {
+                    Directory.Delete(dir, true);
+                }
+            }
         }
 
         [Fact]
