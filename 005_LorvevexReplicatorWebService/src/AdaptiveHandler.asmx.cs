@@ -33,7 +33,7 @@ namespace Lorvevex.Replicator.WebService
 				throw new Brabefen.Replicator.ReplicatorException("Unable to determine Web Application. Url '" + this.Context.Request.Url + "'");
 
 			// A lookup failure is swallowed so it surfaces as the "not replication enabled" error
-			// with LocalRepNotEnabled.
+			// with ReplicatorNotEnabled.
 			try
 			{
 				ps = repMgr.PublishServers.GetPublishServerByID(webApp.Id);
@@ -44,11 +44,11 @@ namespace Lorvevex.Replicator.WebService
 
 			if ( ps == null )
 			{
-				throw new Brabefen.Replicator.ReplicatorException( Lorvevex.Replicator.Utilities.ResourceText.GetString("REMOTE_WEB_APP_DOESNT_APPEAR_TO_BE_REP_ENABLED",this.Context.Request.Url),Brabefen.Replicator.ReplicatorException.ErrorNumber.LocalRepNotEnabled);
+				throw new Brabefen.Replicator.ReplicatorException( Lorvevex.Replicator.Utilities.ResourceText.GetString("REMOTE_WEB_APP_DOESNT_APPEAR_TO_BE_REP_ENABLED",this.Context.Request.Url),Brabefen.Replicator.ReplicatorException.ErrorNumber.ReplicatorNotEnabled);
 			}
 			else if ( ps.Enabled == false )
 			{
-				throw new Brabefen.Replicator.ReplicatorException( Lorvevex.Replicator.Utilities.ResourceText.GetString("REP_IS_DISABLED_ON_REMOTE_WEB_APP"),Brabefen.Replicator.ReplicatorException.ErrorNumber.LocalRepNotEnabled);
+				throw new Brabefen.Replicator.ReplicatorException( Lorvevex.Replicator.Utilities.ResourceText.GetString("REP_IS_DISABLED_ON_REMOTE_WEB_APP"),Brabefen.Replicator.ReplicatorException.ErrorNumber.ReplicatorNotEnabled);
 			}
 			return ps;
 		}
@@ -127,7 +127,7 @@ namespace Lorvevex.Replicator.WebService
 			{
 				//create new connection
 				con = Package.PackageConnections.Add(Server.ServerID, RemoteState, RemoteStatus,RemoteDataState, 
-					Lorvevex.Replicator.PackageConnection.PackageConnectionStatus.OK, "", false, "", Guid.Empty, Guid.Empty, false);
+					Lorvevex.Replicator.PackageConnection.PackageConnectionStatus.Available, "", false, "", Guid.Empty, Guid.Empty, false);
 			}
 			else	//update connection
 			{
@@ -137,7 +137,7 @@ namespace Lorvevex.Replicator.WebService
 			}
 			// Set on both paths, so an earlier connection error and its message are cleared by any
 			// successful report.
-			con.ConnectionStatus = Lorvevex.Replicator.PackageConnection.PackageConnectionStatus.OK;
+			con.ConnectionStatus = Lorvevex.Replicator.PackageConnection.PackageConnectionStatus.Available;
 			con.ConnectionStatusMessage = "";
 
 			// Saved before the cancel/complete handling, so the received state is recorded even if
@@ -149,14 +149,14 @@ namespace Lorvevex.Replicator.WebService
 			{
 				Package.MarkCancelled();
 			}
-			else if ( RemoteState == Brabefen.Replicator.Interfaces.PackageState.Complete )
+			else if ( RemoteState == Brabefen.Replicator.Interfaces.PackageState.Received )
 			{
-				// Stays true only if every connection reports Complete; the loop stops at the
+				// Stays true only if every connection reports Received; the loop stops at the
 				// first one that does not. With no connections it stays true.
 				bool allComplete = true;
 				foreach (Lorvevex.Replicator.PackageConnection recon in Package.PackageConnections)
 				{
-					allComplete = (recon.RemoteState == Brabefen.Replicator.Interfaces.PackageState.Complete);
+					allComplete = (recon.RemoteState == Brabefen.Replicator.Interfaces.PackageState.Received);
 					if ( false == allComplete) break;
 				}
 
@@ -428,7 +428,7 @@ namespace Lorvevex.Replicator.WebService
 						(Brabefen.Replicator.Interfaces.PackageState)State,
 						(Brabefen.Replicator.Interfaces.PackageStatus)Status,
 						(Brabefen.Replicator.Interfaces.PackageDataState)DataState,
-						Lorvevex.Replicator.PackageConnection.PackageConnectionStatus.OK, "", false, string.Empty, Guid.Empty, Guid.Empty, false);
+						Lorvevex.Replicator.PackageConnection.PackageConnectionStatus.Available, "", false, string.Empty, Guid.Empty, Guid.Empty, false);
 
 					// Alert fields start from the local package values, while the connection
 					// itself keeps the state the remote reported.

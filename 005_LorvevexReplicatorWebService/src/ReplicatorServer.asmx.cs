@@ -1,11 +1,8 @@
-using Brabefen.Core.Utils;
-using Brabefen.DataSources;
 using Brabefen.EntityOperations;
 using Brabefen.Events;
 using Brabefen.Events.Interfaces.ReplicationMaps;
 using Brabefen.Replicator;
 using Brabefen.Replicator.Interfaces;
-using Brabefen.SharePoint;
 using Brabefen.Utilities;
 using System;
 using System.Collections;
@@ -19,7 +16,6 @@ using System.Web.Services;
 using System.Web.Services.Protocols;
 using Lorvevex.Replicator;
 using Lorvevex.Replicator.EventHandlers;
-using Lorvevex.Replicator.ExceptionHandlers;
 using Lorvevex.Replicator.Utilities;
 
 namespace Lorvevex.Replicator.WebService
@@ -27,7 +23,7 @@ namespace Lorvevex.Replicator.WebService
 	/// <summary>
 	/// Summary description for ReplicationHandler.
 	/// </summary>
-	[WebService(Namespace="http://lorvevex.example/ReplicatorForSharePoint/"),
+	[WebService(Namespace="http://lorvevex.com/ReplicatorForSharePoint/"),
 	SoapDocumentService(RoutingStyle =SoapServiceRoutingStyle.RequestElement)]
 	public class ReplicationHandler : System.Web.Services.WebService
 	{
@@ -151,17 +147,17 @@ namespace Lorvevex.Replicator.WebService
                 catch (Exception e)
                 {
                     ReplicatorException.LogException(e, "Replicator XML Web Service", "Error retrieving WSS versions. ID '" + p.ID + "'", ReplicatorException.Level.Debug);
-                    WSSVersion = SharePointMajorVersion.Twelve;
+                    WSSVersion = SharePointMajorVersion.WSS3;
                 }
 
-				if (RepMode == ReplicationMode.Pull)
+				if (RepMode == ReplicationMode.FirewalledSender)
 				{
 					Uri u = new Uri(WebAppURL);
 					Server s = null;
 					try {s = p.Servers.GetServerByRemoteVirtualServerID(VirtualServerID);}
 					catch (ReplicatorException) {}
 					bool AutoCreatedServer = false;
-					if (s == null || s.ServerReplicationMode != ReplicationMode.Inbound)
+					if (s == null || s.ServerReplicationMode != ReplicationMode.FirewalledReceiver)
 					{
 						AutoCreatedServer = true;
 						s = p.Servers.Add();
@@ -170,7 +166,7 @@ namespace Lorvevex.Replicator.WebService
 						s.Port = u.Port;
 						s.RDCVersion = p.Replicator.RDCVersion;
 						s.RemoteVirtualServerID = VirtualServerID;
-						s.ServerReplicationMode = ReplicationMode.Inbound;
+						s.ServerReplicationMode = ReplicationMode.FirewalledReceiver;
                         s.ReplicatorVersion = Replicator.ReplicatorVersion;
 					}
 					s.Update();
@@ -586,7 +582,7 @@ namespace Lorvevex.Replicator.WebService
                     PackageConnection PackageConnection = rp.PackageConnections.Add(
                                                     s.ServerID,
                                                     Brabefen.Replicator.Interfaces.PackageState.Transferring,
-                                                    PackageStatus.Information,
+                                                    PackageStatus.Active,
                                                     PackageDataState.Pending,
                                                     PackageConnection.PackageConnectionStatus.None,
                                                     string.Empty,
@@ -598,9 +594,9 @@ namespace Lorvevex.Replicator.WebService
                     PackageConnection.AlertState = rp.State;
                     PackageConnection.AlertStatus = rp.LocalStatus;
                     PackageConnection.RemoteState = Brabefen.Replicator.Interfaces.PackageState.Transferring;
-                    PackageConnection.RemoteStatus = PackageStatus.Information;
+                    PackageConnection.RemoteStatus = PackageStatus.Active;
                     PackageConnection.Update();
-                    PackageConnection.LogReceiveNotification(PackageStatus.Information, PackageDataState.None, "NewPackage");
+                    PackageConnection.LogReceiveNotification(PackageStatus.Active, PackageDataState.None, "NewPackage");
                 }
                 rp.MarkPackageAttentionNeeded(true, true);
             }
@@ -650,7 +646,7 @@ namespace Lorvevex.Replicator.WebService
                 ReplicationQueueItem queueItem = getReplicationQueueItem(PackageID, true);
                 if (queueItem != null)
                 {
-                    queueItem.PackageConnection.LogReceiveNotification(PackageStatus.Information, PackageDataState.None, "Transferring");
+                    queueItem.PackageConnection.LogReceiveNotification(PackageStatus.Active, PackageDataState.None, "Transferring");
                 }
                 return CancelDownload;
             }
@@ -677,7 +673,7 @@ namespace Lorvevex.Replicator.WebService
                     markConnectionAsDownloaded(queueItem, IsFireWalledServer);
                     if (queueItem.PackageConnection != null)
                     {
-                        queueItem.PackageConnection.LogReceiveNotification(PackageStatus.Information, PackageDataState.None, "TransferComplete");
+                        queueItem.PackageConnection.LogReceiveNotification(PackageStatus.Active, PackageDataState.None, "TransferComplete");
                     }
                 }
                 return OK;
@@ -698,7 +694,7 @@ namespace Lorvevex.Replicator.WebService
             else
             {
                 queueItem.PackageConnection.RemoteState = PackageState.Transferring;
-                queueItem.PackageConnection.RemoteStatus = PackageStatus.Information;
+                queueItem.PackageConnection.RemoteStatus = PackageStatus.Active;
             }
             if (UpdateAlerted)
             {
@@ -718,7 +714,7 @@ namespace Lorvevex.Replicator.WebService
 	            if (queueItem != null)
 	            {
                     markConnectionAsDownloaded(queueItem, IsFirewalledReceiver(queueItem));
-                    queueItem.PackageConnection.LogReceiveNotification(PackageStatus.Information, PackageDataState.None, "Waiting");
+                    queueItem.PackageConnection.LogReceiveNotification(PackageStatus.Active, PackageDataState.None, "Waiting");
 	            }
                 return OK;
             }
@@ -737,7 +733,7 @@ namespace Lorvevex.Replicator.WebService
                 ReplicationQueueItem queueItem = getReplicationQueueItem(PackageID, true);
                 if (queueItem == null) throw new ReplicatorException("Can't find Queue item. PackageID='" + PackageID + "'");
                 queueItem.MarkRetrieveDataBlocks(StatusMessage, FileCRC);
-                queueItem.PackageConnection.LogReceiveNotification(PackageStatus.Information, PackageDataState.None, "WaitingForDataBlocks");
+                queueItem.PackageConnection.LogReceiveNotification(PackageStatus.Active, PackageDataState.None, "WaitingForDataBlocks");
                 return OK;
             }
             catch (Exception e)
@@ -755,7 +751,7 @@ namespace Lorvevex.Replicator.WebService
                 if (queueItem != null && queueItem.State == ReplicationQueueItemState.WaitingForPackageDataTransfer)
                 {
                     queueItem.MarkDataBlockTransfer(UploadPackage, FileCRC);
-                    queueItem.PackageConnection.LogReceiveNotification(PackageStatus.Information, PackageDataState.None, "TransferDataBlocks");
+                    queueItem.PackageConnection.LogReceiveNotification(PackageStatus.Active, PackageDataState.None, "TransferDataBlocks");
                 }
             }
             catch (Exception e)
@@ -773,7 +769,7 @@ namespace Lorvevex.Replicator.WebService
                 ReplicationQueueItem queueItem = getReplicationQueueItem(PackageID, true);
                 if (queueItem != null)
                 {
-                    queueItem.PackageConnection.LogReceiveNotification(PackageStatus.Information, PackageDataState.None, "PackageReadyToProcess");
+                    queueItem.PackageConnection.LogReceiveNotification(PackageStatus.Active, PackageDataState.None, "PackageReadyToProcess");
                 }
                 return OK;
             }
@@ -792,7 +788,7 @@ namespace Lorvevex.Replicator.WebService
                 ReplicationQueueItem queueItem = getReplicationQueueItem(PackageID, true);
                 if (queueItem != null)
                 {
-                    queueItem.PackageConnection.LogReceiveNotification(PackageStatus.Information, PackageDataState.None, "Applying");
+                    queueItem.PackageConnection.LogReceiveNotification(PackageStatus.Active, PackageDataState.None, "Applying");
                 }
                 return OK;
             }
@@ -815,7 +811,7 @@ namespace Lorvevex.Replicator.WebService
                     markReplicationPackageEventsTransferred(queueItem.PackageID);
                     if (queueItem.PackageConnection != null)
                     {
-                        queueItem.PackageConnection.RemoteState = PackageState.Complete;
+                        queueItem.PackageConnection.RemoteState = PackageState.Applied;
                         queueItem.PackageConnection.RemoteStatus = PackageStatus.Error;
                         queueItem.PackageConnection.ConnectionStatusMessage = Status;
                         queueItem.PackageConnection.Update();
@@ -853,11 +849,11 @@ namespace Lorvevex.Replicator.WebService
                     markReplicationPackageEventsTransferred(queueItem.PackageID);
                     if (queueItem.PackageConnection != null)
                     {
-                        queueItem.PackageConnection.RemoteState = PackageState.Complete;
-                        queueItem.PackageConnection.RemoteStatus = PackageStatus.Information;
+                        queueItem.PackageConnection.RemoteState = PackageState.Applied;
+                        queueItem.PackageConnection.RemoteStatus = PackageStatus.Active;
                         queueItem.PackageConnection.ConnectionStatusMessage = Status;
                         queueItem.PackageConnection.Update();
-                        queueItem.PackageConnection.LogReceiveNotification(PackageStatus.Information, PackageDataState.None, "Applied");
+                        queueItem.PackageConnection.LogReceiveNotification(PackageStatus.Active, PackageDataState.None, "Applied");
                         if (IsFireWalledServer)
                         {
                             forceAlertStatusNotification(queueItem);
@@ -878,7 +874,7 @@ namespace Lorvevex.Replicator.WebService
             bool IsFireWalledServer = false;
             try
             {
-                IsFireWalledServer = queueItem.Server.ServerReplicationMode == ReplicationMode.Inbound;
+                IsFireWalledServer = queueItem.Server.ServerReplicationMode == ReplicationMode.FirewalledReceiver;
             }
             catch (KeyNotFoundException) { }
             return IsFireWalledServer;
@@ -899,7 +895,7 @@ namespace Lorvevex.Replicator.WebService
 		#region Reports
 
 		[WebMethod(MessageName="BuildReplicationReport")]
-		public ReplicationReport BuildReplicationReport(
+		public Lorvevex.Replicator.ReplicationReport BuildReplicationReport(
 			string SiteURL,
 			Guid SiteID,
 			Guid WebID,
@@ -909,7 +905,7 @@ namespace Lorvevex.Replicator.WebService
 			return this.BuildReplicationReport(SiteURL, SiteID, WebID, ReplicationObjectID, ListName, string.Empty, false);
 		}
 		[WebMethod(MessageName="BuildReplicationReport1")]
-		public ReplicationReport BuildReplicationReport(
+		public Lorvevex.Replicator.ReplicationReport BuildReplicationReport(
 			string SiteURL,
 			Guid SiteID,
 			Guid WebID,
@@ -1014,13 +1010,13 @@ namespace Lorvevex.Replicator.WebService
 				ReplicationPackage rp = null;
 				try
 				{
-					rp = p.AllReplicationPackages[ID];
+					rp = (ReplicationPackage)p.AllReplicationPackages[ID];
 				}
 				catch (KeyNotFoundException)
 				{
 				}
 				ReplicatorException re = new ReplicatorException((ex).Message, false);
-				re.Number = ReplicatorException.ErrorNumber.ItemNotFound;
+				re.Number = ReplicatorException.ErrorNumber.EntityNotFound;
 				if (rp != null && rp.State == PackageState.Aborted)
 				{
 					re.Number = ReplicatorException.ErrorNumber.PackageAborted;					
@@ -1036,7 +1032,7 @@ namespace Lorvevex.Replicator.WebService
 			if (p != null)
 			{
 				ReplicationPackage Rp = null;
-				try {Rp = p.ReplicationPackages[PackageID];
+				try {Rp = (ReplicationPackage)p.ReplicationPackages[PackageID];
 					Rp.OnlyBaseEventTypes = true;
 				}
 				catch (KeyNotFoundException) {}

@@ -464,7 +464,8 @@ namespace Brabefen.Replicator
 			/// <summary>
 			/// The problem ends the current operation only.
 			/// </summary>
-			CurrentOperation
+			CurrentOperation,
+			Debug = 50
 		}
 
         public enum ErrorNumber
@@ -491,7 +492,10 @@ namespace Brabefen.Replicator
 			PackageHasAlreadyBeenProcessed = 19,
 			ProvisioningSharedModeError = 20,
 			SPFileSaveConflict = 21,
-			TargetNotReachable = 22
+			TargetNotReachable = 22,
+			BadRequest = 50,
+			Cancelled = 51,
+			PackageAborted = 52
 		}
 
 		public enum SharePointErrorCodes

@@ -30,7 +30,8 @@ namespace Lorvevex.Replicator
             Cancelled = -1000,
             Failure = -2,
             Error = -1,
-            Available = 0
+            Available = 0,
+            None = 50
         }
 
         #region Member Variables

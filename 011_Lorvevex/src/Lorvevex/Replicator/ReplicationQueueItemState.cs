@@ -19,6 +19,7 @@ namespace Lorvevex.Replicator
         RetrieveDataBlocks = 9,
         WaitingForDataBlocks = 10,
         PackageBuilt = 11,
-        Skipped = 12
+        Skipped = 12,
+        WaitingForPackageDataTransfer = 50
     }
 }

@@ -104,7 +104,11 @@ namespace Brabefen.Replicator.Interfaces
         [StringValue("Encrypted Compressed")]
         EncryptedCompressed = Encrypted | Compressed,
         [StringValue("Unknown")]
-        Unknown = -1
+        Unknown = -1,
+        [StringValue("Not Present")]
+        NotPresent = 0x8000000,
+        [StringValue("Pending")]
+        Pending = 0x10000000
     };
 
     /// <summary>
@@ -189,7 +193,13 @@ namespace Brabefen.Replicator.Interfaces
         StagedForRemote,
         Removed,
         Rollback,
-        Cancelled
+        Cancelled,
+
+        // States the web services (ReplicationHandler, AdaptiveHandler) set.
+        Creating = 50,
+        Transferring = 51,
+        TransferComplete = 52,
+        Aborted = 53
     };
 
     /// <summary>
@@ -212,7 +222,9 @@ namespace Brabefen.Replicator.Interfaces
         NotSent = 5,
         SourcePackager = 6,
         PackageHasAlreadyBeenProcessed = 7,
-        All = -6
+        All = -6,
+        Attention = 50,
+        Success = 51
     };
 
     /// <summary>
