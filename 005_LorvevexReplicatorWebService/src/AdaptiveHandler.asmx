@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" Class="Lorvevex.Replicator.WebService.AdaptiveHandler, Lorvevex.Replicator.WebService" %>

@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" Class="Lorvevex.Replicator.WebService.ReplicationHandler, Lorvevex.Replicator.WebService" %>
