@@ -104,7 +104,11 @@ namespace Brabefen.Replicator.Interfaces
         [StringValue("Encrypted Compressed")]
         EncryptedCompressed = Encrypted | Compressed,
         [StringValue("Unknown")]
-        Unknown = -1
+        Unknown = -1,
+        [StringValue("Not Present")]
+        NotPresent = 0x8000000,
+        [StringValue("Pending")]
+        Pending = 0x10000000
     };
 
     /// <summary>
@@ -189,7 +193,13 @@ namespace Brabefen.Replicator.Interfaces
         StagedForRemote,
         Removed,
         Rollback,
-        Cancelled
+        Cancelled,
+
+        // States the web services (ReplicationHandler, AdaptiveHandler) set.
+        Creating = 50,
+        Transferring = 51,
+        TransferComplete = 52,
+        Aborted = 53
     };
 
     /// <summary>
@@ -213,7 +223,9 @@ namespace Brabefen.Replicator.Interfaces
         SourcePackager = 6,
         PackageHasAlreadyBeenProcessed = 7,
         All = -6,
-        TimedOut = -7
+        TimedOut = -7,
+        Attention = 50,
+        Success = 51
     };
 
     /// <summary>
