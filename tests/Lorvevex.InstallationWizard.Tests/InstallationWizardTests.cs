@@ -91,9 +91,14 @@ namespace Lorvevex.InstallationWizard.Tests
             {
                 return null;
             }
-            string display = ":" + (100 + Process.GetCurrentProcess().Id % 800);
+            int number = 100 + Process.GetCurrentProcess().Id % 800;
+            string display = ":" + number;
             Process xvfb = Process.Start(new ProcessStartInfo("Xvfb", display + " -nolisten tcp") { UseShellExecute = false });
-            Thread.Sleep(2000);
+            // The display is up once its socket is there (a busy machine may take a while).
+            for (int waited = 0; waited < 30000 && !File.Exists("/tmp/.X11-unix/X" + number); waited += 100)
+            {
+                Thread.Sleep(100);
+            }
             Environment.SetEnvironmentVariable("DISPLAY", display);
             return xvfb;
         }
