@@ -74,5 +74,23 @@ namespace Lorvevex.PresentationPublisher.Bamboo.Tests
             Assert.Equal(targetList.DefaultView.ID.ToString(), applied.ViewGuid);
             Assert.Equal(targetList.DefaultView.ID + ";", applied.SelectedViewsGUID);
         }
+
+        /// <summary>
+        /// The Data Viewer's resource path is kept bound to its source web, relative to it, so it
+        /// can be pointed at the target web (SPUrlEntity.SetContext with a URL).
+        /// </summary>
+        [Fact]
+        public void DataViewerResourcePathIsKeptRelativeToItsSourceWeb()
+        {
+            SPWeb sourceWeb = newRootWeb();
+            global::Bamboo.WebParts.BambooSPGridView source = new global::Bamboo.WebParts.BambooSPGridView { ResourcePath = sourceWeb.Url + "/Tasks", ParameterSharepoint = "" };
+
+            Hashtable custom = new Hashtable();
+            handler("Lorvevex.PresentationPublisher.WebPartHandlers.BambooDataViewerWebPartHandler").PersistPartProperties(null, webEntity(sourceWeb), null, null, new Hashtable(), ref custom, source);
+
+            SPUrlEntity resource = (SPUrlEntity)custom["ppUrlFieldResourcePath"];
+            Assert.Equal("/Tasks", resource.RelativeUrl);
+            Assert.Equal(sourceWeb.ServerRelativeUrl, resource.SourceServerSiteRelativeUrl);
+        }
     }
 }

@@ -1070,7 +1070,7 @@ namespace Brabefen.EntityOperations.SOM
             UrlEntity.Url = Url;
             if (!string.IsNullOrEmpty(Url))
             {
-                updateRelativeUrl(UrlEntity);
+                buildRelativeUrl(UrlEntity);
                 updateAbsoluteUrl(UrlEntity);
                 saveAlternateUrls(UrlEntity);
                 // The server-relative URL is taken from the web entity, while the root web URL
