@@ -1,4 +1,4 @@
-// Stands in for Microsoft.SharePoint.SPContext and Microsoft.SharePoint.WebControls.SPControl: the site and web that the current web request names, opened on the in-memory farm.
+// Stands in for Microsoft.SharePoint.SPContext and Microsoft.SharePoint.WebControls.SPControl: the site and web that the current web request names, opened on the in-memory farm for the request's user.
 using System;
 using System.Web;
 using Microsoft.SharePoint.Administration;
@@ -22,7 +22,9 @@ namespace Microsoft.SharePoint
                 if (c != null) return c;
                 string url = http.Request.Url.GetLeftPart(UriPartial.Path);
                 SPSite site;
-                try { site = new SPSite(url); } catch (System.IO.FileNotFoundException) { return null; }
+                // The site is opened for the request's signed-in user (SPRequestModule), else as the system account.
+                SPUserToken user = http.User != null && http.User.Identity.IsAuthenticated ? new SPUserToken(http.User.Identity.Name) : null;
+                try { site = new SPSite(url, user); } catch (System.IO.FileNotFoundException) { return null; }
                 c = new SPContext(site, site.OpenWeb());
                 http.Items[Key] = c;
                 return c;
