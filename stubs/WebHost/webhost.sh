@@ -83,6 +83,9 @@ case $1 in
                 > "$web/$port.log" 2>&1 < /dev/null &
             echo $! > "$web/fastcgi-$port.pid"
         done < "$web/sites"
+        while read -r port fport site; do   # until each listens (60 s at most)
+            for i in $(seq 300); do (exec 3<>/dev/tcp/127.0.0.1/"$fport") 2>/dev/null && break; sleep 0.2; done
+        done < "$web/sites"
         nginx -p "$web" -e "$web/nginx.log" -c "$web/nginx.conf" ;;
     stop)
         [ -f "$web/nginx.pid" ] && kill "$(cat "$web/nginx.pid")" || true

@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Security.Principal;
 using System.Web;
 using System.Web.Services.Protocols;
@@ -60,6 +62,80 @@ namespace Lorvevex.Replicator.WebService.Tests
             IPrincipal anonymous = new GenericPrincipal(new GenericIdentity(""), new string[0]);
             SoapException fault = Assert.Throws<SoapException>(() => ForRequest(new ReplicationHandler(), "ReplicationHandler.asmx", anonymous).TestRemoteConnection());
             Assert.Contains("not authorized", fault.Message);
+        }
+
+        /// <summary>
+        /// The same connection test through the served host (stubs/WebHost: nginx and
+        /// fastcgi-mono-server4), called by 011's client at the web application's URL: answered for a
+        /// local account signed in as the client sends it, refused (401) for an anonymous caller.
+        /// </summary>
+        [Fact]
+        public void ServedConnectionTestAnswersOnlyASignedInUser()
+        {
+            const string account = "lorvevexweb", password = "Web-Pass1";
+            string farm = Path.Combine(Path.GetTempPath(), "lorvevex_webhost_" + Process.GetCurrentProcess().Id);
+            bool madeAccount = Run("id", account) != 0;
+            if (madeAccount)
+            {
+                Assert.Equal(0, Run("useradd", "-M -N -s /usr/sbin/nologin " + account));
+                Assert.Equal(0, Run("chpasswd", null, account + ":" + password));
+            }
+            try
+            {
+                Assert.Equal(0, WebHost("make", farm));
+                Assert.Equal(0, WebHost("start", farm));
+                string url = "http://127.0.0.1:8050/_layouts/Lorvevex/Replicator/ReplicationHandler.asmx";
+
+                Remote.ReplicationHandler signedIn = new Remote.ReplicationHandler { Url = url, PreAuthenticate = true };
+                signedIn.Credentials = new NetworkCredential(account, password, Environment.MachineName);
+                Assert.True(signedIn.TestRemoteConnection());
+
+                Remote.ReplicationHandler anonymous = new Remote.ReplicationHandler { Url = url };
+                WebException refused = Assert.Throws<WebException>(() => anonymous.TestRemoteConnection());
+                Assert.Equal(HttpStatusCode.Unauthorized, ((HttpWebResponse)refused.Response).StatusCode);
+            }
+            finally
+            {
+                WebHost("stop", farm);
+                if (madeAccount)
+                {
+                    Run("userdel", account);
+                }
+                Directory.Delete(farm, true);
+            }
+        }
+
+        /// <summary>The web host's script on a farm of one web application (127.0.0.1:8050, Central Administration 8051, FastCGI 8052-8053).</summary>
+        private static int WebHost(string command, string farm)
+        {
+            string root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "stubs", "WebHost", "webhost.sh")))
+            {
+                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
+            }
+            ProcessStartInfo start = new ProcessStartInfo("bash", Path.Combine(root, "stubs", "WebHost", "webhost.sh") + " " + command + " " + farm) { UseShellExecute = false };
+            start.EnvironmentVariables["SPSTUB_WEBAPPLICATIONS"] = "http://127.0.0.1:8050";
+            start.EnvironmentVariables["SPSTUB_CENTRALADMINURL"] = "http://127.0.0.1:8051";
+            start.EnvironmentVariables["WEBHOST_FASTCGIOFFSET"] = "2";
+            start.EnvironmentVariables["SPSTUB_SETUPPATH"] = Path.Combine(farm, "15");
+            using (Process p = Process.Start(start))
+            {
+                p.WaitForExit();
+                return p.ExitCode;
+            }
+        }
+
+        private static int Run(string file, string arguments, string input = null)
+        {
+            ProcessStartInfo start = new ProcessStartInfo(file, arguments ?? "") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            using (Process p = Process.Start(start))
+            {
+                p.StandardInput.Write(input ?? "");
+                p.StandardInput.Close();
+                p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return p.ExitCode;
+            }
         }
 
         /// <summary>
