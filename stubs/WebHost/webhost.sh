@@ -30,7 +30,8 @@ make_sites() {
         cp "$bin"/*.dll "$site/bin/"
         gcc -shared -fPIC -O2 -o "$site/bin/libadvapi32.so" "$repo/stubs/Win32/advapi32.c" -lcrypt
         cp "$repo"/005_LorvevexReplicatorWebService/src/*.asmx "$site/_layouts/Lorvevex/Replicator/"
-        [ "$url" = "$ca" ] && mkdir -p "$site/_admin/Lorvevex/Replicator"
+        # Central Administration also serves them under _admin (TornenorServer's base URL), beside the admin pages.
+        [ "$url" = "$ca" ] && mkdir -p "$site/_admin/Lorvevex/Replicator" && cp "$site"/_layouts/Lorvevex/Replicator/*.asmx "$site/_admin/Lorvevex/Replicator/"
         cat > "$site/web.config" <<EOF
 <?xml version="1.0" encoding="utf-8"?>
 <configuration>
