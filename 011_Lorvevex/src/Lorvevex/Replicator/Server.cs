@@ -84,7 +84,9 @@ namespace Lorvevex.Replicator
         }
         #endregion
         #region static strings
-        internal static string SERVER_SP_TYPE_NAME="Lorvevex.Replicator.SPServer";
+        // A SharePoint connection is a Server itself: no SPServer type is in the tree (the name would hide
+        // Microsoft.SharePoint.Administration.SPServer, which this namespace uses).
+        internal static string SERVER_SP_TYPE_NAME="Lorvevex.Replicator.Server";
         internal static string SERVER_SP_ASSEMBLY_NAME="Lorvevex.Replicator";
         internal const string LORVEVEX_BASE_URL_PREFIX = "/_layouts/Lorvevex";
         internal const string BRABEFEN_BASE_URL_PREFIX = "/_layouts/Brabefen";

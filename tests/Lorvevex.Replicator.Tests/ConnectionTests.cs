@@ -1,0 +1,53 @@
+using System;
+using Lorvevex.Replicator.BusinessEntities;
+using Lorvevex.Replicator.Data;
+using Xunit;
+
+namespace Lorvevex.Replicator.Tests
+{
+    [Collection("Data access")]
+    public class ConnectionTests : IClassFixture<DataAccessFixture>
+    {
+        private readonly DataAccessFixture _db;
+
+        public ConnectionTests(DataAccessFixture Fixture)
+        {
+            this._db = Fixture;
+        }
+
+        /// <summary>
+        /// A connection added to a web application's publish server as the connection page adds it
+        /// (the default connection type) is saved and read back by its name with its address.
+        /// </summary>
+        [Fact]
+        public void ConnectionAddedToAPublishServerIsReadBack()
+        {
+            Guid id = Guid.NewGuid();
+            using (PublishServersDAL dal = new PublishServersDAL(this._db.Replicator, this._db.Database))
+            {
+                PublishServersDS servers = new PublishServersDS();
+                PublishServersDS.PublishServersRow row = servers.PublishServers.NewPublishServersRow();
+                row.VirtualServerID = id;
+                row.RemoteID = Guid.NewGuid();
+                row.Name = "http://sp1";
+                row.Enabled = true;
+                row.ScheduleMilliseconds = 10000;
+                row.TypeName = PublishServer.PUBLISHSERVER_WSS30_TYPE_NAME;
+                row.AssemblyName = PublishServer.PUBLISHSERVER_WSS30_ASSEMBLY_NAME;
+                servers.PublishServers.AddPublishServersRow(row);
+                dal.UpdateVirtualServerConfigs(servers);
+            }
+            PublishServerCollection publishServers = new PublishServerCollection(this._db.Replicator, this._db.Database, null);
+            publishServers.Refresh();
+            Server added = publishServers.GetPublishServerByID(id).Servers.Add();
+            added.Name = "ToFarm2";
+            added.Address = "127.0.0.1";
+            added.Port = 8060;
+            added.UpdateWithoutRemoteTest();
+
+            PublishServerCollection again = new PublishServerCollection(this._db.Replicator, this._db.Database, null);
+            again.Refresh();
+            Assert.Equal("HTTP://127.0.0.1:8060", again.GetPublishServerByID(id).Servers.GetServerByName("ToFarm2").URL);
+        }
+    }
+}
