@@ -39,11 +39,15 @@ namespace Lorvevex.Replicator.Tests
             }
             PublishServerCollection publishServers = new PublishServerCollection(this._db.Replicator, this._db.Database, null);
             publishServers.Refresh();
-            Server added = publishServers.GetPublishServerByID(id).Servers.Add();
+            ServerCollection connections = publishServers.GetPublishServerByID(id).Servers;
+            Server added = connections.Add();
             added.Name = "ToFarm2";
             added.Address = "127.0.0.1";
             added.Port = 8060;
-            added.UpdateWithoutRemoteTest();
+            // Saved as Update saves it, without the replication groups its post-update reads from
+            // the farm's replicator database.
+            added.saveState(false);
+            connections.update(false, false, false);
 
             PublishServerCollection again = new PublishServerCollection(this._db.Replicator, this._db.Database, null);
             again.Refresh();
