@@ -7,7 +7,7 @@
 # Settings (environment, read by make): SPSTUB_WEBAPPLICATIONS (URLs separated by ';'), SPSTUB_CENTRALADMINURL
 # (http://127.0.0.1:2013), WEBHOST_FASTCGIOFFSET (a site's FastCGI port is its port plus this, 1000),
 # LORVEVEX_POSTGRESQL, LORVEVEX_LICENSESERVERURL (http://127.0.0.1:8091/license/licenseservice.asmx),
-# SPSTUB_DATABASESERVER (127.0.0.1), SPSTUB_BUILDVERSION, SPSTUB_SETUPPATH.
+# SPSTUB_FARMADMIN, SPSTUB_DATABASESERVER (127.0.0.1), SPSTUB_BUILDVERSION, SPSTUB_SETUPPATH.
 set -euo pipefail
 repo=$(cd "$(dirname "$0")/../.." && pwd)
 [ $# -eq 2 ] || { echo "usage: $0 make|start|stop <farm folder>" >&2; exit 2; }
@@ -45,6 +45,7 @@ make_sites() {
     <add key="SPStub.FarmFolder" value="$farm" />
     <add key="SPStub.WebApplications" value="${SPSTUB_WEBAPPLICATIONS:-}" />
     <add key="SPStub.CentralAdminUrl" value="$ca" />
+    <add key="SPStub.FarmAdmin" value="${SPSTUB_FARMADMIN:-}" />
     <add key="SPStub.DatabaseServer" value="${SPSTUB_DATABASESERVER:-127.0.0.1}" />
     <add key="SPStub.BuildVersion" value="${SPSTUB_BUILDVERSION:-}" />
     <add key="SPStub.SetupPath" value="$setup" />
