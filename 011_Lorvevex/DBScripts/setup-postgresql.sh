@@ -5,6 +5,7 @@
 # stand-in farm's configuration database and each content database (and any name given on the
 # command line), the replicator database "<name>_Lorvevex" (in lower case, as the stand-in maps
 # it) with the schema and procedures of the embedded Replicator.sql and its settings row.
+# It also gives a database "master" the view sysdatabases (see below).
 # Run as root. A database that exists already is left as it is.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
@@ -18,6 +19,12 @@ su postgres -c "psql -qtAc \"SELECT 1 FROM pg_roles WHERE rolname = 'lorvevex'\"
     su postgres -c "psql -qc \"CREATE ROLE lorvevex LOGIN SUPERUSER PASSWORD 'lorvevex'\""
 
 export PGPASSWORD=lorvevex PGOPTIONS="-c client_min_messages=warning"
+# SQL Server's master..sysdatabases, which Database.DatabaseExists reads (catalog MASTER): the
+# names of PostgreSQL's databases, compared without regard to case as SQL Server's default collation does.
+psql -qtAh 127.0.0.1 -U lorvevex -d postgres -c "SELECT 1 FROM pg_database WHERE datname = 'master'" | grep -q 1 ||
+    createdb -h 127.0.0.1 -U lorvevex master
+psql -q -v ON_ERROR_STOP=1 -h 127.0.0.1 -U lorvevex -d master -c "CREATE COLLATION IF NOT EXISTS ci (provider = icu, locale = 'und-u-ks-level2', deterministic = false)" \
+    -c "CREATE OR REPLACE VIEW sysdatabases AS SELECT datname::text COLLATE ci AS name FROM pg_database"
 for name in SharePoint_Config WSS_Content "$@"; do
     db=$(echo "${name}_Lorvevex" | tr '[:upper:]' '[:lower:]')
     psql -qtAh 127.0.0.1 -U lorvevex -d postgres -c "SELECT 1 FROM pg_database WHERE datname = '$db'" | grep -q 1 && continue

@@ -2,6 +2,8 @@
 using System;
 using System.Configuration;
 using System.Data.SqlClient;
+using System.Text;
+using System.Text.RegularExpressions;
 using Npgsql;
 
 namespace Microsoft.ApplicationBlocks.Data
@@ -69,6 +71,42 @@ namespace Microsoft.ApplicationBlocks.Data
                 throw SqlErrors.From(ex);
             }
             return pg;
+        }
+
+        private static readonly Regex _literal = new Regex(@"\G('[^']*'?|""[^""]*""?|--[^\n]*|/\*.*?(\*/|$)|(\$[A-Za-z_]*\$).*?(\3|$))", RegexOptions.Singleline);
+
+        /// <summary>
+        /// The T-SQL spellings given SQL uses that PostgreSQL reads otherwise, outside quoted text,
+        /// comments and $-quoted bodies: [name] is the identifier name (quoted when it is not a
+        /// plain one), db..table is the table in db's default schema (public), and COUNT(...) is
+        /// an int, as SQL Server's COUNT is.
+        /// </summary>
+        internal static string Text(string sql)
+        {
+            StringBuilder result = new StringBuilder(sql.Length);
+            int code = 0;
+            for (int i = 0; i < sql.Length; i++)
+            {
+                Match literal = _literal.Match(sql, i);
+                if (literal.Success)
+                {
+                    result.Append(codeText(sql.Substring(code, i - code))).Append(literal.Value);
+                    code = i + literal.Length;
+                    i = code - 1;
+                }
+            }
+            return result.Append(codeText(sql.Substring(code))).ToString();
+        }
+
+        private static string codeText(string code)
+        {
+            code = Regex.Replace(code, @"(?<![\w\])])\[((?:[^\]]|\]\])+)\]", m =>
+            {
+                string name = m.Groups[1].Value.Replace("]]", "]");
+                return Regex.IsMatch(name, @"^[A-Za-z_][A-Za-z0-9_]*$") ? name : "\"" + name.Replace("\"", "\"\"") + "\"";
+            });
+            code = Regex.Replace(code, @"\b([A-Za-z_][A-Za-z0-9_]*)\.\.", "$1.public.");
+            return Regex.Replace(code, @"\bcount\s*\(([^()]*)\)(?!\s*filter\b)", "CAST(COUNT($1) AS int)", RegexOptions.IgnoreCase);
         }
     }
 }

@@ -402,7 +402,7 @@ namespace Microsoft.ApplicationBlocks.Data
                 }
                 else
                 {
-                    cmd.CommandText = commandText;
+                    cmd.CommandText = PostgreSqlMapping.Text(commandText);
                     if (commandParameters != null)
                     {
                         foreach (SqlParameter p in commandParameters)
