@@ -1,0 +1,77 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Threading;
+using Lorvevex.Replicator.BusinessEntities;
+using Lorvevex.Replicator.Data;
+using Lorvevex.Replicator.Utilities.Databases;
+using Xunit;
+
+namespace Lorvevex.Replicator.Tests
+{
+    /// <summary>
+    /// The SQL Server stand-in (stubs/SqlServer) on 127.0.0.1:1433, started in this process when
+    /// nothing listens there yet, and the NTLM_USER_FILE that Mono's SqlClient needs for the code's
+    /// integrated security when the run gives none.
+    /// </summary>
+    internal static class SqlServerStandIn
+    {
+        internal static void Start()
+        {
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("NTLM_USER_FILE")))
+            {
+                string file = Path.Combine(Path.GetTempPath(), "lorvevex-ntlm-user");
+                File.WriteAllText(file, "WORKGROUP:lorvevex:lorvevex\n");
+                Environment.SetEnvironmentVariable("NTLM_USER_FILE", file);
+            }
+            try
+            {
+                using (new TcpClient("127.0.0.1", 1433)) { }
+            }
+            catch (SocketException)
+            {
+                Thread listener = new Thread(() => SqlServer.TdsListener.Main(new[] { "127.0.0.1:1433" }));
+                listener.IsBackground = true;
+                listener.Start();
+                Thread.Sleep(500);
+            }
+        }
+    }
+
+    [Collection("Engine")]
+    public class ConfigurationDatabaseTests
+    {
+        public ConfigurationDatabaseTests(EngineDatabaseFixture Fixture)
+        {
+            SqlServerStandIn.Start();
+        }
+
+        [Fact]
+        public void ReplicatorFindsItsConfigurationDatabaseAndListsTheConnectionsSavedThere()
+        {
+            Replicator replicator = new Replicator();
+            ReplicatorDatabaseConfig database = replicator.ReplicatorConnection.ReplicatorConfigDatabase;
+            Assert.True(database.DatabaseExists);
+            Assert.False(new ReplicatorDatabaseConfig(database.ServerName, "NoSuchFarm_Config", false).DatabaseExists);
+
+            Guid id = Guid.NewGuid();
+            using (PublishServersDAL dal = new PublishServersDAL(replicator, database))
+            {
+                PublishServersDS servers = new PublishServersDS();
+                PublishServersDS.PublishServersRow row = servers.PublishServers.NewPublishServersRow();
+                row.VirtualServerID = id;
+                row.RemoteID = Guid.NewGuid();
+                row.Name = "http://sp1";
+                row.Enabled = true;
+                row.ScheduleMilliseconds = 10000;
+                // The WSS 3.0 farm's publish server, as PublishServerCollection.Add sets it.
+                row.TypeName = PublishServer.PUBLISHSERVER_WSS30_TYPE_NAME;
+                row.AssemblyName = PublishServer.PUBLISHSERVER_WSS30_ASSEMBLY_NAME;
+                servers.PublishServers.AddPublishServersRow(row);
+                dal.UpdateVirtualServerConfigs(servers);
+            }
+            Assert.Contains(id, new Replicator().PublishServers.Cast<PublishServer>().Select(s => s.ID));
+        }
+    }
+}
