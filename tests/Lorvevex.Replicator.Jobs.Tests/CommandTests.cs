@@ -26,10 +26,10 @@ namespace Lorvevex.Replicator.Jobs.Tests
         }
 
         [Fact]
-        public void ConsistencyCheckRunsThroughWithTheReplicatorDatabaseMissing()
+        public void ConsistencyCheckRunsThroughOnTheFarmsReplicatorDatabase()
         {
-            // The replicator database is looked up over SQL Server only (Database.DatabaseExists),
-            // which gives up here (App.config: 1 s) and reports it missing: the check has nothing to fix.
+            // The stand-in farm's replicator database (made by the setup script, found through the
+            // SQL Server stand-in) holds no publish server: the check has nothing to fix.
             IJob check = job("-o", "RepConsistencyCheck", "-Fix");
 
             check.PreExecuteStatus();

@@ -18,19 +18,13 @@ namespace Lorvevex.Replicator.Tests
     /// <summary>
     /// A replicator database of its own for this test run, made from the product's embedded
     /// Replicator.sql on the PostgreSQL server that the setting Lorvevex.PostgreSQL names
-    /// (127.0.0.1 by default). The replicator's own database check reads SQL Server's
-    /// master..sysdatabases, which PostgreSQL lacks; this database answers it from pg_database.
+    /// (127.0.0.1 by default).
     /// </summary>
     public class DataAccessDatabase : ReplicatorDatabaseConfig
     {
         public static readonly string SharePointDatabaseName = "lorvevex_dal_" + System.Diagnostics.Process.GetCurrentProcess().Id;
 
         public DataAccessDatabase() : base("127.0.0.1", SharePointDatabaseName, false) { }
-
-        public override bool DatabaseExists
-        {
-            get { return adminScalar("SELECT count(*) FROM pg_database WHERE datname = @name", this.Name.ToLowerInvariant()) > 0; }
-        }
 
         internal static long adminScalar(string sql, string name)
         {
@@ -56,6 +50,7 @@ namespace Lorvevex.Replicator.Tests
     {
         public DataAccessFixture()
         {
+            SqlServerStandIn.Start();
             string name = (DataAccessDatabase.SharePointDatabaseName + "_Lorvevex").ToLowerInvariant();
             DataAccessDatabase.adminScalar("DROP DATABASE IF EXISTS " + name + " WITH (FORCE)", null);
             DataAccessDatabase.adminScalar("CREATE DATABASE " + name, null);
@@ -69,11 +64,6 @@ namespace Lorvevex.Replicator.Tests
                 "INSERT INTO ReplicatorConfig (Version, FarmState, EnableTelemetry, EnableMinimalHooksMode, EnableKPIPushToMonitor) VALUES (@Version, 0, 0, 0, 0)",
                 new SqlParameter("@Version", "7.4.9.5"));
             this.Replicator = new Replicator();
-            // The licence as ReplicatorLicense.GetLicense hands it out when the configuration database
-            // reports no refresh date; asking takes minutes here, each try waiting on the SQL-Server-only
-            // database check. No key: every licensed feature stays refused.
-            typeof(Replicator).GetField("_license", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(this.Replicator,
-                typeof(ReplicatorLicense).GetField("_replicatorLicense", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null));
         }
 
         public DataAccessDatabase Database { get; private set; }

@@ -11,8 +11,8 @@ namespace Lorvevex.Replicator.WebService.Tests
 {
     /// <summary>
     /// The web methods called in-process for a request to the web application at 127.0.0.1 (xsp4
-    /// does not start here). No publish server can be had (whether its database exists is asked of
-    /// SQL Server), so that web application is not replication enabled.
+    /// does not start here). The stand-in farm's replicator database holds no publish server for it,
+    /// so that web application is not replication enabled.
     /// </summary>
     public class WebServiceTests
     {
