@@ -48,7 +48,7 @@ namespace Lorvevex.Replicator.Tests
         }
 
         [Fact]
-        public void ReplicatorFindsItsConfigurationDatabaseAndListsTheConnectionsSavedThere()
+        public void ReplicatorFindsItsConfigurationDatabaseAndListsThePublishServerSavedThere()
         {
             Replicator replicator = new Replicator();
             ReplicatorDatabaseConfig database = replicator.ReplicatorConnection.ReplicatorConfigDatabase;
