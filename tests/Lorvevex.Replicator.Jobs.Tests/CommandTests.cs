@@ -16,6 +16,9 @@ namespace Lorvevex.Replicator.Jobs.Tests
         static CommandTests()
         {
             Environment.SetEnvironmentVariable("SPSTUB_BUILDVERSION", "12.0.0.6421");
+            // A configuration database of this run's own, whose replicator database is not made: the
+            // setup's shared one holds what other farms' runs put there.
+            Environment.SetEnvironmentVariable("SPSTUB_CONFIGDATABASENAME", "lorvevex_jobs_" + System.Diagnostics.Process.GetCurrentProcess().Id);
         }
 
         private static IJob job(params string[] args)
@@ -26,10 +29,10 @@ namespace Lorvevex.Replicator.Jobs.Tests
         }
 
         [Fact]
-        public void ConsistencyCheckRunsThroughOnTheFarmsReplicatorDatabase()
+        public void ConsistencyCheckRunsThroughWithTheReplicatorDatabaseMissing()
         {
-            // The stand-in farm's replicator database (made by the setup script, found through the
-            // SQL Server stand-in) holds no publish server: the check has nothing to fix.
+            // The replicator database is looked up through SQL Server (Database.DatabaseExists, on the
+            // SQL Server stand-in) and reported missing: the check has nothing to fix.
             IJob check = job("-o", "RepConsistencyCheck", "-Fix");
 
             check.PreExecuteStatus();
