@@ -1,0 +1,2 @@
+<%@ Control Language="C#" Inherits="Lorvevex.Replicator.CentralAdmin.AdminKPIDisplay, Lorvevex.Replicator.CentralAdmin" %>
+<asp:DataList ID="dlAdminKPIs" runat="server" OnItemCommand="dlAdminKPIs_ItemCommand" />

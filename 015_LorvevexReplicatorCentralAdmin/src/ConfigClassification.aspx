@@ -1,0 +1,20 @@
+<%@ Page Language="C#" Inherits="Lorvevex.Replicator.CentralAdmin.ConfigClassification, Lorvevex.Replicator.CentralAdmin" MasterPageFile="_admin/Site1.Master" %>
+<%@ Register TagPrefix="SharePoint" Namespace="Microsoft.SharePoint.WebControls" Assembly="Microsoft.SharePoint" %>
+<asp:Content ContentPlaceHolderID="PlaceHolderMain" runat="server">
+<SharePoint:ButtonSection ID="ButtonSectionTop" runat="server" />
+<asp:Button ID="btnSubmitTop" runat="server" />
+<SharePoint:InputFormSection ID="InputFormSectionWA" runat="server" />
+<SharePoint:InputFormSection ID="InputFormSectionGeneralSettings" runat="server" />
+<SharePoint:InputFormControl ID="InputFormControlID" runat="server" />
+<SharePoint:InputFormTextBox ID="txtInternalId" runat="server" />
+<SharePoint:InputFormTextBox ID="txtId" runat="server" />
+<SharePoint:InputFormControl ID="InputFormControlName" runat="server" />
+<SharePoint:InputFormTextBox ID="txtName" runat="server" />
+<SharePoint:InputFormControl ID="InputFormControlQueueNumber" runat="server" />
+<SharePoint:InputFormTextBox ID="txtQueueNumber" runat="server" />
+<SharePoint:InputFormControl ID="InputFormControlUseSecondaryUrl" runat="server" />
+<asp:CheckBox ID="chkUseSecondaryUrl" runat="server" />
+<SharePoint:ButtonSection ID="ButtonSectionBottom" runat="server" />
+<asp:Button ID="Button1" runat="server" />
+</asp:Content>
+<%-- OTHER HANDLERS: btnSubmit_Click --%>

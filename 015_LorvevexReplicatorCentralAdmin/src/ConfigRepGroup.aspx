@@ -1,0 +1,33 @@
+<%@ Page Language="C#" Inherits="Lorvevex.Replicator.CentralAdmin.ConfigRepGroup, Lorvevex.Replicator.CentralAdmin" MasterPageFile="_admin/Site1.Master" %>
+<%@ Register TagPrefix="SharePoint" Namespace="Microsoft.SharePoint.WebControls" Assembly="Microsoft.SharePoint" %>
+<asp:Content ContentPlaceHolderID="PlaceHolderMain" runat="server">
+<SharePoint:ButtonSection ID="ButtonSection1" runat="server" />
+<asp:Button ID="btnSubmitTop" runat="server" />
+<SharePoint:InputFormSection ID="InputFormSectionWA" runat="server" />
+<SharePoint:InputFormSection ID="InputFormSectionGeneralSettings" runat="server" />
+<SharePoint:InputFormControl ID="InputFormControlReplicationGroup" runat="server" />
+<SharePoint:InputFormTextBox ID="txtID" runat="server" />
+<SharePoint:InputFormTextBox ID="txtName" runat="server" />
+<SharePoint:InputFormControl ID="InputFormControlReplicationMode" runat="server" />
+<asp:DropDownList ID="cbMode" runat="server" OnSelectedIndexChanged="cbMode_SelectedIndexChanged" AutoPostBack="true" />
+<SharePoint:InputFormControl ID="InputFormControlTemplateServer" runat="server" />
+<asp:DropDownList ID="cbTemplateServers" runat="server" />
+<SharePoint:InputFormControl ID="InputFormControlAutoAdd" runat="server" />
+<asp:RadioButton ID="radAutoAddOn" runat="server" GroupName="AutoAdd" />
+<asp:RadioButton ID="radAutoAddOff" runat="server" GroupName="AutoAdd" />
+<SharePoint:InputFormControl ID="InputFormControlCustomBind" runat="server" />
+<asp:RadioButton ID="radCustomBindOn" runat="server" GroupName="CustomBind" />
+<asp:RadioButton ID="radCustomBindOff" runat="server" GroupName="CustomBind" />
+<SharePoint:InputFormSection ID="InputFormSectionReplicationConnections" runat="server" />
+<asp:LinkButton ID="btnAvailConnSort" runat="server" />
+<asp:LinkButton ID="btnSelectConnSort" runat="server" />
+<asp:ListBox ID="lbAvailableConnections" runat="server" />
+<asp:Button ID="btnAddConnection" runat="server" OnClick="btnAddConnection_Click" />
+<asp:Button ID="btnRemoveConnection" runat="server" OnClick="btnRemoveConnection_Click" />
+<asp:ListBox ID="lbSelectedConnections" runat="server" />
+<SharePoint:InputFormSection ID="InputFormSectionReplicationMapFamilies" runat="server" />
+<SharePoint:SPGridView ID="gvReplicationMapFamilies" runat="server" OnPageIndexChanging="gvReplicationMapFamilies_PageIndexChanging" AllowPaging="true" OnSorting="gvReplicationMapFamilies_Sorting" AllowSorting="true" />
+<SharePoint:ButtonSection ID="ButtonSection2" runat="server" />
+<asp:Button ID="btnSubmitBottom" runat="server" />
+</asp:Content>
+<%-- OTHER HANDLERS: btnSubmit_Click btnAvailSort_Click btnSelectSort_Click --%>

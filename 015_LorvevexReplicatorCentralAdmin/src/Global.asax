@@ -1,0 +1,1 @@
+<%@ Application Inherits="Lorvevex.Replicator.CentralAdmin.Global, Lorvevex.Replicator.CentralAdmin" %>

@@ -1,0 +1,15 @@
+<%@ Page Language="C#" Inherits="Lorvevex.Replicator.CentralAdmin.ManageClassifications, Lorvevex.Replicator.CentralAdmin" MasterPageFile="_admin/Site1.Master" %>
+<%@ Register TagPrefix="rep" Namespace="Lorvevex.Replicator.CentralAdmin" Assembly="Lorvevex.Replicator.CentralAdmin" %>
+<%@ Register TagPrefix="SharePoint" Namespace="Microsoft.SharePoint.WebControls" Assembly="Microsoft.SharePoint" %>
+<asp:Content ContentPlaceHolderID="PlaceHolderMain" runat="server">
+<asp:Panel ID="pnlErrorMessage" runat="server" />
+<asp:Image ID="imgErrors" runat="server" />
+<asp:Label ID="lblErrorMessage" runat="server" />
+<SharePoint:ToolBar ID="Toolbar" runat="server" />
+<SharePoint:ToolBarButton ID="btnAddClassification" runat="server" />
+<SharePoint:ToolBarButton ID="btnDeleteClassification" runat="server" />
+<SharePoint:ToolBarButton ID="btnSetDefault" runat="server" />
+<SharePoint:SPGridView ID="gvClassifications" runat="server" />
+<rep:msgBox ID="mbConfirm" runat="server" />
+</asp:Content>
+<%-- OTHER HANDLERS: OnContextChange --%>

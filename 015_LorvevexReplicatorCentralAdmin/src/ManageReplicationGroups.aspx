@@ -1,0 +1,15 @@
+<%@ Page Language="C#" Inherits="Lorvevex.Replicator.CentralAdmin.ManageReplicationGroups, Lorvevex.Replicator.CentralAdmin" MasterPageFile="_admin/Site1.Master" %>
+<%@ Register TagPrefix="rep" Namespace="Lorvevex.Replicator.CentralAdmin" Assembly="Lorvevex.Replicator.CentralAdmin" %>
+<%@ Register TagPrefix="SharePoint" Namespace="Microsoft.SharePoint.WebControls" Assembly="Microsoft.SharePoint" %>
+<asp:Content ContentPlaceHolderID="PlaceHolderMain" runat="server">
+<asp:Panel ID="pnlErrorMessage" runat="server" />
+<asp:Image ID="imgErrors" runat="server" />
+<asp:Label ID="lblErrorMessage" runat="server" />
+<SharePoint:ToolBar ID="Toolbar" runat="server" />
+<SharePoint:ToolBarButton ID="btnAddGroup" runat="server" />
+<SharePoint:ToolBarButton ID="btnSetDefault" runat="server" />
+<SharePoint:ToolBarButton ID="btnClearDefault" runat="server" />
+<SharePoint:ToolBarButton ID="btnDeleteGroups" runat="server" />
+<SharePoint:SPGridView ID="gvReplicationGroups" runat="server" OnSorting="gvReplicationGroups_Sorting" AllowSorting="true" OnPageIndexChanging="gvReplicationGroups_PageIndexChanging" AllowPaging="true" />
+<rep:msgBox ID="mbConfirm" runat="server" />
+</asp:Content>

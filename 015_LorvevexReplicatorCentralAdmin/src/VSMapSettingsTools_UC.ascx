@@ -1,0 +1,1 @@
+<%@ Control Language="C#" Inherits="Lorvevex.Replicator.CentralAdmin.VSMapSettingsTools_UC, Lorvevex.Replicator.CentralAdmin" %>

@@ -1,0 +1,34 @@
+<%@ Page Language="C#" Inherits="Lorvevex.Replicator.SiteAdmin.ConfigureMap, Lorvevex.Replicator.SiteAdmin" MasterPageFile="_layouts/Site1.Master" %>
+<%@ Register TagPrefix="uc" TagName="EventPicker" Src="EventPicker.ascx" %>
+<%@ Register TagPrefix="rep" Namespace="Lorvevex.Replicator.CentralAdmin" Assembly="Lorvevex.Replicator.SiteAdmin" %>
+<%@ Register TagPrefix="SharePoint" Namespace="Microsoft.SharePoint.WebControls" Assembly="Microsoft.SharePoint" %>
+<asp:Content ContentPlaceHolderID="PlaceHolderMain" runat="server">
+<uc:EventPicker ID="ucSupportEventPicker" runat="server" />
+<SharePoint:ButtonSection ID="ButtonSection1" runat="server" />
+<asp:Button ID="btnSubmitTop" runat="server" />
+<SharePoint:InputFormSection ID="InputFormSectionGeneralSettings" runat="server" />
+<SharePoint:InputFormControl ID="InputFormControlMapDetails" runat="server" />
+<SharePoint:InputFormControl ID="InputFormControlEnableMap" runat="server" />
+<asp:RadioButton ID="radEnableMapOn" runat="server" GroupName="EnableMap" />
+<asp:RadioButton ID="radEnableMapOff" runat="server" GroupName="EnableMap" />
+<SharePoint:InputFormControl ID="InputFormControlEnableInherit" runat="server" />
+<asp:RadioButton ID="radEnableInheritOn" runat="server" GroupName="EnableInherit" OnCheckedChanged="radEnableInheritOn_CheckedChanged" AutoPostBack="true" />
+<asp:RadioButton ID="radEnableInheritOff" runat="server" GroupName="EnableInherit" />
+<SharePoint:InputFormControl ID="InputFormControlEnableFullReplication" runat="server" />
+<asp:RadioButton ID="radEnableFullReplicationOn" runat="server" GroupName="EnableFullReplication" />
+<asp:RadioButton ID="radEnableFullReplicationOff" runat="server" GroupName="EnableFullReplication" />
+<SharePoint:InputFormSection ID="InputFormSectionEvents" runat="server" />
+<asp:Panel ID="pnlEvents" runat="server" />
+<SharePoint:InputFormSection ID="InputFormSectionTargetConnections" runat="server" />
+<asp:Label ID="lblReplicationGroupName" runat="server" />
+<SharePoint:SPGridView ID="gvConnections" runat="server" />
+<SharePoint:InputFormSection ID="InputFormSectionAdvanced" runat="server" />
+<SharePoint:InputFormControl ID="InputFormControlEnableColumnMatching" runat="server" />
+<asp:Panel ID="pnlAdvanced" runat="server" />
+<asp:RadioButton ID="radColumnMatchingOn" runat="server" GroupName="ColumnMatching" />
+<asp:RadioButton ID="radColumnMatchingOff" runat="server" GroupName="ColumnMatching" />
+<SharePoint:ButtonSection ID="ButtonSection2" runat="server" />
+<asp:Button ID="btnSubmitBottom" runat="server" />
+<rep:msgBox ID="mbConfirm" runat="server" />
+</asp:Content>
+<%-- OTHER HANDLERS: btnSubmit_Click --%>

@@ -1,0 +1,1 @@
+<%@ Application Inherits="Lorvevex.Replicator.SiteAdmin.Global, Lorvevex.Replicator.SiteAdmin" %>

@@ -1,0 +1,1 @@
+<%@ Control Language="C#" Inherits="Lorvevex.Replicator.WebUICommon.ReplicatorUserControl, Lorvevex.Replicator.SiteAdmin" %>

@@ -1,0 +1,2 @@
+<%@ Control Language="C#" Inherits="Lorvevex.Replicator.SiteAdmin.ProcessConflict_UC, Lorvevex.Replicator.SiteAdmin" AutoEventWireup="false" %>
+<%-- OTHER HANDLERS: ProcessConflict_Error --%>

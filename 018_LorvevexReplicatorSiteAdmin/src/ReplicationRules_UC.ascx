@@ -1,0 +1,1 @@
+<%@ Control Language="C#" Inherits="Lorvevex.Replicator.SiteAdmin.ReplicationRules_UC, Lorvevex.Replicator.SiteAdmin" %>
