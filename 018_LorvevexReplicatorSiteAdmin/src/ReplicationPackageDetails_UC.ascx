@@ -1,5 +1,5 @@
 <%@ Control Language="C#" Inherits="Lorvevex.Replicator.SiteAdmin.ReplicationPackageDetails_UC" AutoEventWireup="false" %>
-<%@ Register TagPrefix="rep" Namespace="Lorvevex.Replicator.CentralAdmin" Assembly="Lorvevex.Replicator.SiteAdmin" %>
+<%@ Register TagPrefix="rep" Namespace="Lorvevex.Replicator.CentralAdmin" %>
 <asp:Label ID="LabelMessage" runat="server" />
 <asp:Label ID="LabelErrorMessage" runat="server" />
 <asp:ValidationSummary ID="ValSummary" runat="server" />

@@ -32,6 +32,26 @@ make_sites() {
         cp "$repo"/005_LorvevexReplicatorWebService/src/*.asmx "$site/_layouts/Lorvevex/Replicator/"
         # Central Administration also serves them under _admin (TornenorServer's base URL), beside the admin pages.
         [ "$url" = "$ca" ] && mkdir -p "$site/_admin/Lorvevex/Replicator" && cp "$site"/_layouts/Lorvevex/Replicator/*.asmx "$site/_admin/Lorvevex/Replicator/"
+        # The admin pages (003, 015, 018; where built): Central Administration's under _admin/Lorvevex/Replicator, the
+        # site administration's under _layouts/Lorvevex/Replicator, the rule wizard's steps under its RuleUserControls.
+        # A page's directive names its own Site1.Master; ReplicatorPage's MasterPageFile setter puts SharePoint's
+        # master path in its place, where the site serves the same Site1.Master.
+        local pages=$repo/018_LorvevexReplicatorSiteAdmin dest=$site/_layouts/Lorvevex/Replicator master=_layouts
+        [ "$url" = "$ca" ] && pages=$repo/015_LorvevexReplicatorCentralAdmin dest=$site/_admin/Lorvevex/Replicator master=_admin
+        if [ -d "$pages/bin/Debug" ]; then
+            cp "$pages"/bin/Debug/*.dll "$site/bin/"
+            mkdir -p "$dest/$master" "$site/_layouts/Lorvevex/Replicator/RuleUserControls" "$site/_layouts/15"
+            cp "$repo"/003_LorvevexReplicator/src/RuleUserControls/*.ascx "$site/_layouts/Lorvevex/Replicator/RuleUserControls/"
+            cp $(find "$pages/src" -name '*.aspx' -o -name '*.ascx') "$dest/"
+            cp "$pages/src/Global.asax" "$site/"
+            cp "$pages/src/$master/Site1.Master" "$dest/$master/"
+            if [ "$url" = "$ca" ]; then
+                cp "$repo/018_LorvevexReplicatorSiteAdmin/src/ReplicationPackageDetails_UC.ascx" "$dest/"
+                cp "$pages/src/$master/Site1.Master" "$site/_admin/Admin.Master"
+            else
+                for m in 15/seattle.master applicationv4.master Application.Master; do cp "$pages/src/$master/Site1.Master" "$site/_layouts/$m"; done
+            fi
+        fi
         cat > "$site/web.config" <<EOF
 <?xml version="1.0" encoding="utf-8"?>
 <configuration>
