@@ -8,15 +8,16 @@
 <%@ Register TagPrefix="uc" TagName="MonitorReplicator_Summary_UC" Src="MonitorReplicator_Summary_UC.ascx" %>
 <%@ Register TagPrefix="uc" TagName="MonitorReplicator_EventTracking_UC" Src="MonitorReplicator_EventTracking_UC.ascx" %>
 <asp:Content ContentPlaceHolderID="PlaceHolderMain" runat="server">
-<table id="tblToolbar" runat="server"></table>
-<asp:LinkButton ID="btnKPI" runat="server" OnClick="btnKPI_Click" />
-<asp:LinkButton ID="btnWorkItems" runat="server" OnClick="btnWorkItems_Click" />
-<asp:LinkButton ID="btnTransfers" runat="server" OnClick="btnTransfers_Click" />
-<asp:LinkButton ID="btnPackages" runat="server" OnClick="btnPackages_Click" />
-<asp:LinkButton ID="btnHistory" runat="server" OnClick="btnHistory_Click" />
-<asp:LinkButton ID="btnConflicts" runat="server" OnClick="btnConflicts_Click" />
-<asp:LinkButton ID="btnSummary" runat="server" OnClick="btnSummary_Click" />
-<asp:LinkButton ID="btnEventTracking" runat="server" OnClick="btnEventTracking_Click" />
+<table id="tblToolbar" runat="server" width="100%"><tr><td><table width="100%"><tr>
+<td width="<%= colWidth %>%"><asp:LinkButton ID="btnKPI" runat="server" style="background-color:transparent;" OnClick="btnKPI_Click" /></td>
+<td width="<%= colWidth %>%"><asp:LinkButton ID="btnWorkItems" runat="server" style="background-color:transparent;" OnClick="btnWorkItems_Click" /></td>
+<td width="<%= colWidth %>%"><asp:LinkButton ID="btnTransfers" runat="server" style="background-color:transparent;" OnClick="btnTransfers_Click" /></td>
+<td width="<%= colWidth %>%"><asp:LinkButton ID="btnPackages" runat="server" style="background-color:transparent;" OnClick="btnPackages_Click" /></td>
+<td width="<%= colWidth %>%"><asp:LinkButton ID="btnHistory" runat="server" style="background-color:transparent;" OnClick="btnHistory_Click" /></td>
+<td width="<%= colWidth %>%"><asp:LinkButton ID="btnConflicts" runat="server" style="background-color:transparent;" OnClick="btnConflicts_Click" /></td>
+<td width="<%= summaryWidth %>%"><asp:LinkButton ID="btnSummary" runat="server" style="background-color:transparent;" OnClick="btnSummary_Click" /></td>
+<td width="<%= summaryWidth %>%"><asp:LinkButton ID="btnEventTracking" runat="server" style="background-color:transparent;" OnClick="btnEventTracking_Click" /></td>
+</tr></table></td></tr></table>
 <uc:MonitorReplicator_KPI_UC ID="MonitorReplicator_KPI_UC" runat="server" />
 <uc:MonitorReplicator_WorkItems_UC ID="MonitorReplicator_WorkItems_UC" runat="server" />
 <uc:MonitorReplicator_Transfers_UC ID="MonitorReplicator_Transfers_UC" runat="server" />
