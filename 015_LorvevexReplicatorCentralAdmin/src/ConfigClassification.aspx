@@ -1,8 +1,9 @@
 <%@ Page Language="C#" Inherits="Lorvevex.Replicator.CentralAdmin.ConfigClassification, Lorvevex.Replicator.CentralAdmin" MasterPageFile="_admin/Site1.Master" %>
 <%@ Register TagPrefix="SharePoint" Namespace="Microsoft.SharePoint.WebControls" Assembly="Microsoft.SharePoint" %>
 <asp:Content ContentPlaceHolderID="PlaceHolderMain" runat="server">
+<SharePoint:WebApplicationSelector ID="Selector" runat="server" OnContextChange="OnContextChange" />
 <SharePoint:ButtonSection ID="ButtonSectionTop" runat="server" />
-<asp:Button ID="btnSubmitTop" runat="server" />
+<asp:Button ID="btnSubmitTop" runat="server" OnClick="btnSubmit_Click" />
 <SharePoint:InputFormSection ID="InputFormSectionWA" runat="server" />
 <SharePoint:InputFormSection ID="InputFormSectionGeneralSettings" runat="server" />
 <SharePoint:InputFormControl ID="InputFormControlID" runat="server" />
@@ -15,6 +16,5 @@
 <SharePoint:InputFormControl ID="InputFormControlUseSecondaryUrl" runat="server" />
 <asp:CheckBox ID="chkUseSecondaryUrl" runat="server" />
 <SharePoint:ButtonSection ID="ButtonSectionBottom" runat="server" />
-<asp:Button ID="Button1" runat="server" />
+<asp:Button ID="Button1" runat="server" OnClick="btnSubmit_Click" />
 </asp:Content>
-<%-- OTHER HANDLERS: btnSubmit_Click --%>

@@ -2,11 +2,12 @@
 <%@ Register TagPrefix="rep" Namespace="Lorvevex.Replicator.CentralAdmin" Assembly="Lorvevex.Replicator.CentralAdmin" %>
 <%@ Register TagPrefix="SharePoint" Namespace="Microsoft.SharePoint.WebControls" Assembly="Microsoft.SharePoint" %>
 <asp:Content ContentPlaceHolderID="PlaceHolderMain" runat="server">
+<SharePoint:WebApplicationSelector ID="Selector" runat="server" OnContextChange="OnContextChange" />
 <asp:Panel ID="pnlErrorMessage" runat="server" />
 <asp:Image ID="imgErrors" runat="server" />
 <asp:Label ID="lblErrorMessage" runat="server" />
 <SharePoint:ButtonSection ID="ButtonSection1" runat="server" />
-<asp:Button ID="btnSubmitTop" runat="server" />
+<asp:Button ID="btnSubmitTop" runat="server" OnClick="btnSubmit_Click" />
 <SharePoint:InputFormSection ID="InputFormSectionWA" runat="server" />
 <SharePoint:InputFormSection ID="InputFormSectionGeneralSettings" runat="server" />
 <SharePoint:InputFormControl ID="InputFormControlName" runat="server" />
@@ -36,8 +37,8 @@
 <SharePoint:InputFormControl ID="InputFormControlSFTPLocalUserName" runat="server" />
 <SharePoint:InputFormTextBox ID="txtSFTPLocalUserName" runat="server" />
 <SharePoint:InputFormControl ID="InputFormControlSFTPLocalAuthenticationType" runat="server" />
-<asp:RadioButton ID="radLocalAuthenticationTypePassword" runat="server" />
-<asp:RadioButton ID="radLocalAuthenticationTypePubKey" runat="server" />
+<asp:RadioButton ID="radLocalAuthenticationTypePassword" runat="server" GroupName="LocalAuthenticationType" AutoPostBack="true" OnCheckedChanged="radLocalAuthenticationType_CheckedChanged" />
+<asp:RadioButton ID="radLocalAuthenticationTypePubKey" runat="server" GroupName="LocalAuthenticationType" AutoPostBack="true" OnCheckedChanged="radLocalAuthenticationType_CheckedChanged" />
 <SharePoint:InputFormControl ID="InputFormControlSFTPLocalPassword" runat="server" />
 <SharePoint:InputFormTextBox ID="txtSFTPLocalPassword" runat="server" />
 <SharePoint:InputFormControl ID="InputFormControlSFTPLocalPublicKey" runat="server" />
@@ -54,8 +55,8 @@
 <SharePoint:InputFormControl ID="InputFormControlSFTPUserName" runat="server" />
 <SharePoint:InputFormTextBox ID="txtSFTPUserName" runat="server" />
 <SharePoint:InputFormControl ID="InputFormControlSFTPAuthenticationType" runat="server" />
-<asp:RadioButton ID="radAuthenticationTypePassword" runat="server" />
-<asp:RadioButton ID="radAuthenticationTypePubKey" runat="server" />
+<asp:RadioButton ID="radAuthenticationTypePassword" runat="server" GroupName="AuthenticationType" AutoPostBack="true" OnCheckedChanged="radAuthenticationType_CheckedChanged" />
+<asp:RadioButton ID="radAuthenticationTypePubKey" runat="server" GroupName="AuthenticationType" AutoPostBack="true" OnCheckedChanged="radAuthenticationType_CheckedChanged" />
 <SharePoint:InputFormControl ID="InputFormControlSFTPPassword" runat="server" />
 <SharePoint:InputFormTextBox ID="txtSFTPPassword" runat="server" />
 <SharePoint:InputFormControl ID="InputFormControlSFTPPrivateKey" runat="server" />
@@ -74,8 +75,8 @@
 <SharePoint:InputFormControl ID="InputFormControlLogParsingPath" runat="server" />
 <SharePoint:InputFormTextBox ID="txtLogParsingPath" runat="server" />
 <SharePoint:InputFormSection ID="InputFormSectionReplicationGroups" runat="server" />
-<asp:LinkButton ID="btnAvailGrpSort" runat="server" />
-<asp:LinkButton ID="btnSelectGrpSort" runat="server" />
+<asp:LinkButton ID="btnAvailGrpSort" runat="server" OnClick="btnAvailSort_Click" />
+<asp:LinkButton ID="btnSelectGrpSort" runat="server" OnClick="btnSelectSort_Click" />
 <asp:ListBox ID="lbAvailableGroups" runat="server" />
 <asp:Button ID="btnAddGroup" runat="server" OnClick="btnAddGroup_Click" />
 <asp:Button ID="btnRemoveGroup" runat="server" OnClick="btnRemoveGroup_Click" />
@@ -87,9 +88,9 @@
 <SharePoint:InputFormTextBox ID="txtRemoteWebAppId" runat="server" />
 <SharePoint:InputFormSection ID="InputFormSectionConflictSettings" runat="server" />
 <SharePoint:InputFormControl ID="InputFormControlChooseConflictSetting" runat="server" />
-<SharePoint:InputFormRadioButton ID="radSkipEvent" runat="server" />
-<SharePoint:InputFormRadioButton ID="radApplyEvent" runat="server" />
-<SharePoint:InputFormRadioButton ID="radGenerateConflict" runat="server" />
+<SharePoint:InputFormRadioButton ID="radSkipEvent" runat="server" GroupName="ConflictAction" />
+<SharePoint:InputFormRadioButton ID="radApplyEvent" runat="server" GroupName="ConflictAction" />
+<SharePoint:InputFormRadioButton ID="radGenerateConflict" runat="server" GroupName="ConflictAction" />
 <SharePoint:InputFormControl ID="InputFormControlChooseConflictSetting2" runat="server" />
 <asp:CheckBox ID="chkSiteAdmins" runat="server" />
 <SharePoint:InputFormControl ID="InputFormControlItemUpdater" runat="server" />
@@ -101,9 +102,9 @@
 <asp:TextBox ID="txtEmailAddresses" runat="server" />
 <SharePoint:InputFormSection ID="InputFormSectionCompression" runat="server" />
 <SharePoint:InputFormControl ID="InputFormControlCompression" runat="server" />
-<asp:RadioButton ID="radCompressionZip" runat="server" />
-<asp:RadioButton ID="radCompressionNone" runat="server" />
-<asp:RadioButton ID="radCompressionRDC" runat="server" />
+<asp:RadioButton ID="radCompressionZip" runat="server" GroupName="Compression" AutoPostBack="true" OnCheckedChanged="radCompression_CheckedChanged" />
+<asp:RadioButton ID="radCompressionNone" runat="server" GroupName="Compression" AutoPostBack="true" OnCheckedChanged="radCompression_CheckedChanged" />
+<asp:RadioButton ID="radCompressionRDC" runat="server" GroupName="Compression" AutoPostBack="true" OnCheckedChanged="radCompression_CheckedChanged" />
 <SharePoint:InputFormControl ID="InputFormControlRDCThreshold" runat="server" />
 <asp:TextBox ID="txtRDCThreshold" runat="server" />
 <SharePoint:InputFormSection ID="InputFormSectionAdvancedTransportBITS" runat="server" />
@@ -112,10 +113,10 @@
 <SharePoint:InputFormControl ID="InputFormControlKerberos" runat="server" />
 <asp:CheckBox ID="chkKerberos" runat="server" />
 <SharePoint:InputFormControl ID="InputFormControlReplicationMode" runat="server" />
-<asp:RadioButton ID="radOnDemand" runat="server" />
+<asp:RadioButton ID="radOnDemand" runat="server" GroupName="Schedule" />
 <asp:Panel ID="radPollPanel" runat="server" />
-<asp:RadioButton ID="radPoll" runat="server" />
-<asp:RadioButton ID="radFirewalled" runat="server" />
+<asp:RadioButton ID="radPoll" runat="server" GroupName="Schedule" />
+<asp:RadioButton ID="radFirewalled" runat="server" GroupName="Schedule" />
 <SharePoint:InputFormControl ID="InputFormControlSecondaryUrl" runat="server" />
 <asp:TextBox ID="txtSecondaryUrl" runat="server" />
 <SharePoint:InputFormControl ID="InputFormControlSecondaryUsername" runat="server" />
@@ -164,7 +165,6 @@
 <SharePoint:InputFormTextBox ID="txtActualSpeed" runat="server" />
 <asp:Label ID="lblSpeedUnitsActual" runat="server" />
 <SharePoint:ButtonSection ID="ButtonSection2" runat="server" />
-<asp:Button ID="btnSubmitBottom" runat="server" />
+<asp:Button ID="btnSubmitBottom" runat="server" OnClick="btnSubmit_Click" />
 <rep:msgBox ID="mbConfirm" runat="server" />
 </asp:Content>
-<%-- OTHER HANDLERS: btnSubmit_Click btnAvailSort_Click btnSelectSort_Click radCompression_CheckedChanged radAuthenticationType_CheckedChanged radLocalAuthenticationType_CheckedChanged --%>

@@ -1,8 +1,9 @@
 <%@ Page Language="C#" Inherits="Lorvevex.Replicator.CentralAdmin.ConfigRepGroup, Lorvevex.Replicator.CentralAdmin" MasterPageFile="_admin/Site1.Master" %>
 <%@ Register TagPrefix="SharePoint" Namespace="Microsoft.SharePoint.WebControls" Assembly="Microsoft.SharePoint" %>
 <asp:Content ContentPlaceHolderID="PlaceHolderMain" runat="server">
+<SharePoint:WebApplicationSelector ID="Selector" runat="server" OnContextChange="OnContextChange" />
 <SharePoint:ButtonSection ID="ButtonSection1" runat="server" />
-<asp:Button ID="btnSubmitTop" runat="server" />
+<asp:Button ID="btnSubmitTop" runat="server" OnClick="btnSubmit_Click" />
 <SharePoint:InputFormSection ID="InputFormSectionWA" runat="server" />
 <SharePoint:InputFormSection ID="InputFormSectionGeneralSettings" runat="server" />
 <SharePoint:InputFormControl ID="InputFormControlReplicationGroup" runat="server" />
@@ -19,8 +20,8 @@
 <asp:RadioButton ID="radCustomBindOn" runat="server" GroupName="CustomBind" />
 <asp:RadioButton ID="radCustomBindOff" runat="server" GroupName="CustomBind" />
 <SharePoint:InputFormSection ID="InputFormSectionReplicationConnections" runat="server" />
-<asp:LinkButton ID="btnAvailConnSort" runat="server" />
-<asp:LinkButton ID="btnSelectConnSort" runat="server" />
+<asp:LinkButton ID="btnAvailConnSort" runat="server" OnClick="btnAvailSort_Click" />
+<asp:LinkButton ID="btnSelectConnSort" runat="server" OnClick="btnSelectSort_Click" />
 <asp:ListBox ID="lbAvailableConnections" runat="server" />
 <asp:Button ID="btnAddConnection" runat="server" OnClick="btnAddConnection_Click" />
 <asp:Button ID="btnRemoveConnection" runat="server" OnClick="btnRemoveConnection_Click" />
@@ -28,6 +29,5 @@
 <SharePoint:InputFormSection ID="InputFormSectionReplicationMapFamilies" runat="server" />
 <SharePoint:SPGridView ID="gvReplicationMapFamilies" runat="server" OnPageIndexChanging="gvReplicationMapFamilies_PageIndexChanging" AllowPaging="true" OnSorting="gvReplicationMapFamilies_Sorting" AllowSorting="true" />
 <SharePoint:ButtonSection ID="ButtonSection2" runat="server" />
-<asp:Button ID="btnSubmitBottom" runat="server" />
+<asp:Button ID="btnSubmitBottom" runat="server" OnClick="btnSubmit_Click" />
 </asp:Content>
-<%-- OTHER HANDLERS: btnSubmit_Click btnAvailSort_Click btnSelectSort_Click --%>

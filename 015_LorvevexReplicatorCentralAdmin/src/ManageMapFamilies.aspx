@@ -2,15 +2,15 @@
 <%@ Register TagPrefix="rep" Namespace="Lorvevex.Replicator.CentralAdmin" Assembly="Lorvevex.Replicator.CentralAdmin" %>
 <%@ Register TagPrefix="SharePoint" Namespace="Microsoft.SharePoint.WebControls" Assembly="Microsoft.SharePoint" %>
 <asp:Content ContentPlaceHolderID="PlaceHolderMain" runat="server">
+<SharePoint:WebApplicationSelector ID="Selector" runat="server" OnContextChange="OnContextChange" />
 <asp:Panel ID="pnlErrorMessage" runat="server" />
 <asp:Image ID="imgErrors" runat="server" />
 <asp:Label ID="lblErrorMessage" runat="server" />
 <SharePoint:ToolBar ID="Toolbar" runat="server" />
 <SharePoint:ToolBarButton ID="btnAddFamily" runat="server" />
-<SharePoint:ToolBarButton ID="btnDeleteMapFamilies" runat="server" />
+<SharePoint:ToolBarButton ID="btnDeleteMapFamilies" runat="server" OnClick="btnDeleteFamilies_Click" />
 <SharePoint:ToolBarButton ID="btnReplicateNow" runat="server" OnClick="btnReplicateNow_Click" />
 <SharePoint:ToolBarButton ID="btnResetMaps" runat="server" OnClick="btnResetMaps_Click" />
 <SharePoint:SPGridView ID="gvMapFamilies" runat="server" OnSorting="gvMapFamilies_Sorting" AllowSorting="true" OnPageIndexChanging="gvMapFamilies_PageIndexChanging" AllowPaging="true" />
 <rep:msgBox ID="mbConfirm" runat="server" />
 </asp:Content>
-<%-- OTHER HANDLERS: OnContextChange btnDeleteFamilies_Click --%>

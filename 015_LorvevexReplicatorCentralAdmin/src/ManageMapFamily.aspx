@@ -2,6 +2,7 @@
 <%@ Register TagPrefix="rep" Namespace="Lorvevex.Replicator.CentralAdmin" Assembly="Lorvevex.Replicator.CentralAdmin" %>
 <%@ Register TagPrefix="SharePoint" Namespace="Microsoft.SharePoint.WebControls" Assembly="Microsoft.SharePoint" %>
 <asp:Content ContentPlaceHolderID="PlaceHolderMain" runat="server">
+<SharePoint:WebApplicationSelector ID="Selector" runat="server" OnContextChange="OnContextChange" />
 <SharePoint:ToolBar ID="Toolbar1" runat="server" />
 <asp:Panel ID="pnlFrequentMaps" runat="server" />
 <SharePoint:SPGridView ID="gvFrequentMaps" runat="server" OnDataBindings="gvFrequentMaps_DataBindings" />
@@ -15,4 +16,3 @@
 <asp:TreeView ID="tvMaps" runat="server" OnTreeNodeExpanded="tvMaps_TreeNodeExpanded" />
 <rep:msgBox ID="mbConfirm" runat="server" />
 </asp:Content>
-<%-- OTHER HANDLERS: OnContextChange --%>

@@ -2,6 +2,7 @@
 <%@ Register TagPrefix="rep" Namespace="Lorvevex.Replicator.CentralAdmin" Assembly="Lorvevex.Replicator.CentralAdmin" %>
 <%@ Register TagPrefix="SharePoint" Namespace="Microsoft.SharePoint.WebControls" Assembly="Microsoft.SharePoint" %>
 <asp:Content ContentPlaceHolderID="PlaceHolderMain" runat="server">
+<SharePoint:WebApplicationSelector ID="Selector" runat="server" OnContextChange="OnContextChange" />
 <asp:Panel ID="pnlErrorMessage" runat="server" />
 <asp:Image ID="imgErrors" runat="server" />
 <asp:Label ID="lblErrorMessage" runat="server" />

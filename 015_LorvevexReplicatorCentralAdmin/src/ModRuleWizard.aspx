@@ -15,6 +15,7 @@
 <%@ Register TagPrefix="uc" TagName="RuleUac_Finish_UC" Src="~/_layouts/Lorvevex/Replicator/RuleUserControls/RuleUac_Finish_UC.ascx" %>
 <%@ Register TagPrefix="SharePoint" Namespace="Microsoft.SharePoint.WebControls" Assembly="Microsoft.SharePoint" %>
 <asp:Content ContentPlaceHolderID="PlaceHolderMain" runat="server">
+<SharePoint:WebApplicationSelector ID="Selector" runat="server" OnContextChange="OnContextChange" />
 <SharePoint:ToolBar ID="ToolBar" runat="server" />
 <asp:Literal ID="lblRuleName" runat="server" />
 <asp:PlaceHolder ID="RulePlaceHolder" runat="server" />
@@ -41,4 +42,3 @@
 <asp:TextBox ID="txtCurrentRuleStep" runat="server" />
 <asp:TextBox ID="txtRuleId" runat="server" />
 </asp:Content>
-<%-- OTHER HANDLERS: OnContextChange --%>

@@ -5,7 +5,7 @@
 <asp:Content ContentPlaceHolderID="PlaceHolderMain" runat="server">
 <uc:EventPicker ID="ucSupportEventPicker" runat="server" />
 <SharePoint:ButtonSection ID="ButtonSection1" runat="server" />
-<asp:Button ID="btnSubmitTop" runat="server" />
+<asp:Button ID="btnSubmitTop" runat="server" OnClick="btnSubmit_Click" />
 <SharePoint:InputFormSection ID="InputFormSectionGeneralSettings" runat="server" />
 <SharePoint:InputFormControl ID="InputFormControlMapDetails" runat="server" />
 <SharePoint:InputFormControl ID="InputFormControlEnableMap" runat="server" />
@@ -28,7 +28,6 @@
 <asp:RadioButton ID="radColumnMatchingOn" runat="server" GroupName="ColumnMatching" />
 <asp:RadioButton ID="radColumnMatchingOff" runat="server" GroupName="ColumnMatching" />
 <SharePoint:ButtonSection ID="ButtonSection2" runat="server" />
-<asp:Button ID="btnSubmitBottom" runat="server" />
+<asp:Button ID="btnSubmitBottom" runat="server" OnClick="btnSubmit_Click" />
 <rep:msgBox ID="mbConfirm" runat="server" />
 </asp:Content>
-<%-- OTHER HANDLERS: btnSubmit_Click --%>

@@ -4,9 +4,8 @@
 <asp:Content ContentPlaceHolderID="PlaceHolderMain" runat="server">
 <SharePoint:ToolBar ID="Toolbar" runat="server" />
 <SharePoint:ToolBarButton ID="btnAddFamily" runat="server" />
-<SharePoint:ToolBarButton ID="btnDeleteMapFamilies" runat="server" />
+<SharePoint:ToolBarButton ID="btnDeleteMapFamilies" runat="server" OnClick="btnDeleteFamilies_Click" />
 <SharePoint:ToolBarButton ID="btnReplicateNow" runat="server" OnClick="btnReplicateNow_Click" />
 <SharePoint:SPGridView ID="gvMapFamilies" runat="server" />
 <rep:msgBox ID="mbConfirm" runat="server" />
 </asp:Content>
-<%-- OTHER HANDLERS: btnDeleteFamilies_Click --%>

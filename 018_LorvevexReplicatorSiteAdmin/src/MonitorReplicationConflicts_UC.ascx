@@ -2,4 +2,3 @@
 <asp:Repeater ID="rptrConflicts" runat="server" />
 <div id="spnServers" runat="server"></div>
 <asp:Label ID="lblError" runat="server" />
-<%-- OTHER HANDLERS: MonitorReplicationConflicts_Error --%>

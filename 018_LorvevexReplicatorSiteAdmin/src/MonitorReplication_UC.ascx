@@ -3,4 +3,3 @@
 <asp:LinkButton ID="btnDelete" runat="server" />
 <asp:Repeater ID="rptrServers" runat="server" />
 <div id="spnServers" runat="server"></div>
-<%-- OTHER HANDLERS: MonitorReplication_Error --%>

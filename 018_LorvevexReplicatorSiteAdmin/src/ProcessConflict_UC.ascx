@@ -1,2 +1,1 @@
 <%@ Control Language="C#" Inherits="Lorvevex.Replicator.SiteAdmin.ProcessConflict_UC, Lorvevex.Replicator.SiteAdmin" AutoEventWireup="false" %>
-<%-- OTHER HANDLERS: ProcessConflict_Error --%>

@@ -10,4 +10,3 @@
 <SharePoint:CssLink ID="CssLink1" runat="server" />
 <SharePoint:Theme ID="Theme1" runat="server" />
 <asp:PlaceHolder ID="PerformFullReplcation" runat="server" />
-<%-- OTHER HANDLERS: ReplicationObjects_Error --%>

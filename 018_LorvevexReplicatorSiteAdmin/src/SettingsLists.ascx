@@ -6,4 +6,3 @@
 <asp:PlaceHolder ID="pnlRelink" runat="server" />
 <asp:Button ID="btnToggleHidden" runat="server" />
 <asp:Button ID="BtnSubmit" runat="server" />
-<%-- OTHER HANDLERS: ReplicationObjectSettings_Error --%>
