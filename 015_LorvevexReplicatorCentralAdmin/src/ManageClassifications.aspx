@@ -10,6 +10,15 @@
 <SharePoint:ToolBarButton ID="btnAddClassification" runat="server" />
 <SharePoint:ToolBarButton ID="btnDeleteClassification" runat="server" />
 <SharePoint:ToolBarButton ID="btnSetDefault" runat="server" />
-<SharePoint:SPGridView ID="gvClassifications" runat="server" />
+<SharePoint:SPGridView ID="gvClassifications" runat="server" AutoGenerateColumns="false" >
+<Columns>
+<asp:TemplateField><ItemTemplate><asp:CheckBox ID="chkSelected" runat="server" /><asp:TextBox ID="txtInternalId" runat="server" Visible="false" Text='<%# Eval("InternalId") %>' /></ItemTemplate></asp:TemplateField>
+<asp:HyperLinkField DataTextField="Id" DataNavigateUrlFields="InternalId" DataNavigateUrlFormatString="ConfigClassification.aspx?InternalId={0}" />
+<asp:BoundField DataField="Name" />
+<asp:BoundField DataField="QueueNumber" />
+<asp:BoundField DataField="UseSecondaryUrl" />
+<asp:BoundField DataField="Default" />
+</Columns>
+</SharePoint:SPGridView>
 <rep:msgBox ID="mbConfirm" runat="server" />
 </asp:Content>
