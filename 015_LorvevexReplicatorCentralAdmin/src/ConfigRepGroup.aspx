@@ -27,7 +27,14 @@
 <asp:Button ID="btnRemoveConnection" runat="server" OnClick="btnRemoveConnection_Click" />
 <asp:ListBox ID="lbSelectedConnections" runat="server" />
 <SharePoint:InputFormSection ID="InputFormSectionReplicationMapFamilies" runat="server" />
-<SharePoint:SPGridView ID="gvReplicationMapFamilies" runat="server" OnPageIndexChanging="gvReplicationMapFamilies_PageIndexChanging" AllowPaging="true" OnSorting="gvReplicationMapFamilies_Sorting" AllowSorting="true" />
+<SharePoint:SPGridView ID="gvReplicationMapFamilies" runat="server" AutoGenerateColumns="false" OnPageIndexChanging="gvReplicationMapFamilies_PageIndexChanging" AllowPaging="true" OnSorting="gvReplicationMapFamilies_Sorting" AllowSorting="true" >
+<Columns>
+<asp:TemplateField><ItemTemplate><asp:TextBox ID="txtId" runat="server" Visible="false" Text='<%# Eval("LocalFamilyId") %>' /></ItemTemplate></asp:TemplateField>
+<asp:BoundField DataField="Name" />
+<asp:BoundField DataField="MapFamilyOwner.LogicalContainerType" />
+<asp:BoundField DataField="MapFamilyOwner.Url" />
+</Columns>
+</SharePoint:SPGridView>
 <SharePoint:ButtonSection ID="ButtonSection2" runat="server" />
 <asp:Button ID="btnSubmitBottom" runat="server" OnClick="btnSubmit_Click" />
 </asp:Content>

@@ -1,8 +1,13 @@
 <%@ Control Language="C#" Inherits="Lorvevex.Replicator.CentralAdmin.EventPicker, Lorvevex.Replicator.CentralAdmin" AutoEventWireup="false" %>
-<asp:Repeater ID="rptrEventGroups" runat="server" />
-<asp:Panel ID="pnlEnabled" runat="server" />
-<asp:CheckBox ID="chkSelected" runat="server" />
-<asp:ListBox ID="lbEvents" runat="server" />
-<asp:Button ID="btnAdvanced" runat="server" />
-<asp:LinkButton ID="btnSelectAll" runat="server" />
-<asp:LinkButton ID="btnClearAll" runat="server" />
+<asp:Panel ID="pnlEnabled" runat="server">
+<asp:Repeater ID="rptrEventGroups" runat="server">
+<ItemTemplate><div>
+<asp:TextBox ID="txtEventGroupID" runat="server" Visible="false" />
+<asp:CheckBox ID="chkSelected" runat="server" Text='<%# Eval("Name") %>' />
+<asp:Button ID="btnAdvanced" runat="server" CommandName="ADVANCED" Text="..." />
+<asp:LinkButton ID="btnSelectAll" runat="server" CommandName="SELECTALL" Visible="false" Text="All" />
+<asp:LinkButton ID="btnClearAll" runat="server" CommandName="CLEARALL" Visible="false" Text="None" />
+<asp:ListBox ID="lbEvents" runat="server" SelectionMode="Multiple" Visible="false" />
+</div></ItemTemplate>
+</asp:Repeater>
+</asp:Panel>

@@ -3,12 +3,12 @@
 <asp:Label ID="LabelMessage" runat="server" />
 <asp:Label ID="LabelErrorMessage" runat="server" />
 <asp:ValidationSummary ID="ValSummary" runat="server" />
-<asp:DataGrid ID="dgReplicationPackageDetails" runat="server" />
-<asp:ImageButton ID="btnEvents" runat="server" />
-<asp:DataGrid ID="dgPackageConnections" runat="server" />
-<asp:ImageButton ID="btnPkgConns" runat="server" />
-<asp:DataGrid ID="dgPackageHistory" runat="server" />
-<asp:ImageButton ID="btnPkgHistory" runat="server" />
+<asp:DataGrid ID="dgReplicationPackageDetails" runat="server" OnItemDataBound="dgReplicationPackageDetails_ItemDataBound" OnItemCommand="dgReplicationPackageDetails_ItemCommand" />
+<asp:ImageButton ID="btnEvents" runat="server" OnClick="btnEvents_OnClick" />
+<asp:DataGrid ID="dgPackageConnections" runat="server" OnItemDataBound="dgPackageConnections_ItemDataBound" />
+<asp:ImageButton ID="btnPkgConns" runat="server" OnClick="btnPkgConns_OnClick" />
+<asp:DataGrid ID="dgPackageHistory" runat="server" OnItemDataBound="dgPackageHistory_ItemDataBound" />
+<asp:ImageButton ID="btnPkgHistory" runat="server" OnClick="btnPkgHistory_OnClick" />
 <asp:CustomValidator ID="CustomValidator1" runat="server" />
 <a id="LinkAddServer" runat="server"></a>
 <asp:DataGrid ID="DataGrid1" runat="server" />
@@ -27,7 +27,7 @@
 <asp:Panel ID="pnlRemote" runat="server" />
 <asp:Label ID="lblGlobalStatus" runat="server" />
 <asp:Label ID="lblGlobalStatusDate" runat="server" />
-<asp:ImageButton ID="btnAdvDebug" runat="server" />
+<asp:ImageButton ID="btnAdvDebug" runat="server" OnClick="btnAdvDebug_OnClick" />
 <asp:Panel ID="pnlAdvDetails" runat="server" />
 <asp:Label ID="lblPackageId" runat="server" />
 <asp:Label ID="lblQueueSetName" runat="server" />

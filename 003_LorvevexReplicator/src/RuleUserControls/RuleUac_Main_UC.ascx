@@ -15,17 +15,17 @@
 <asp:DropDownList ID="lbRuleModes" runat="server" />
 <SharePoint:InputFormSection ID="InputFormSectionRuleConditions" runat="server" />
 <asp:ListBox ID="lbAvailableRuleConditions" runat="server" />
-<asp:Button ID="btnAddRuleCondition" runat="server" />
-<asp:Button ID="btnRemoveRuleCondition" runat="server" />
+<asp:Button ID="btnAddRuleCondition" runat="server" OnClick="btnAddRuleCondition_Click" />
+<asp:Button ID="btnRemoveRuleCondition" runat="server" OnClick="btnRemoveRuleCondition_Click" />
 <asp:Label ID="lblMatchOn" runat="server" />
 <asp:ListBox ID="lbSelectedRuleConditions" runat="server" />
-<asp:Button ID="btnMoveRuleConditionUp" runat="server" />
-<asp:Button ID="btnMoveRuleConditionDown" runat="server" />
+<asp:Button ID="btnMoveRuleConditionUp" runat="server" OnClick="btnMoveRuleConditionUp_Click" />
+<asp:Button ID="btnMoveRuleConditionDown" runat="server" OnClick="btnMoveRuleConditionDown_Click" />
 <SharePoint:InputFormSection ID="InputFormSectionRuleActions" runat="server" />
 <asp:ListBox ID="lbAvailableRuleActions" runat="server" />
-<asp:Button ID="btnAddRuleAction" runat="server" />
-<asp:Button ID="btnRemoveRuleAction" runat="server" />
+<asp:Button ID="btnAddRuleAction" runat="server" OnClick="btnAddRuleAction_Click" />
+<asp:Button ID="btnRemoveRuleAction" runat="server" OnClick="btnRemoveRuleAction_Click" />
 <asp:Label ID="lblApplyActions" runat="server" />
 <asp:ListBox ID="lbSelectedRuleActions" runat="server" />
-<asp:Button ID="btnMoveRuleActionUp" runat="server" />
-<asp:Button ID="btnMoveRuleActionDown" runat="server" />
+<asp:Button ID="btnMoveRuleActionUp" runat="server" OnClick="btnMoveRuleActionUp_Click" />
+<asp:Button ID="btnMoveRuleActionDown" runat="server" OnClick="btnMoveRuleActionDown_Click" />
