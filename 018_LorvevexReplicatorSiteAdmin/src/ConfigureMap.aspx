@@ -3,7 +3,6 @@
 <%@ Register TagPrefix="rep" Namespace="Lorvevex.Replicator.CentralAdmin" Assembly="Lorvevex.Replicator.SiteAdmin" %>
 <%@ Register TagPrefix="SharePoint" Namespace="Microsoft.SharePoint.WebControls" Assembly="Microsoft.SharePoint" %>
 <asp:Content ContentPlaceHolderID="PlaceHolderMain" runat="server">
-<uc:EventPicker ID="ucSupportEventPicker" runat="server" />
 <SharePoint:ButtonSection ID="ButtonSection1" runat="server" />
 <asp:Button ID="btnSubmitTop" runat="server" OnClick="btnSubmit_Click" />
 <SharePoint:InputFormSection ID="InputFormSectionGeneralSettings" runat="server" />
@@ -18,15 +17,23 @@
 <asp:RadioButton ID="radEnableFullReplicationOn" runat="server" GroupName="EnableFullReplication" />
 <asp:RadioButton ID="radEnableFullReplicationOff" runat="server" GroupName="EnableFullReplication" />
 <SharePoint:InputFormSection ID="InputFormSectionEvents" runat="server" />
-<asp:Panel ID="pnlEvents" runat="server" />
+<asp:Panel ID="pnlEvents" runat="server"><uc:EventPicker ID="ucSupportEventPicker" runat="server" /></asp:Panel>
 <SharePoint:InputFormSection ID="InputFormSectionTargetConnections" runat="server" />
 <asp:Label ID="lblReplicationGroupName" runat="server" />
-<SharePoint:SPGridView ID="gvConnections" runat="server" />
+<SharePoint:SPGridView ID="gvConnections" runat="server" AutoGenerateColumns="false">
+<Columns>
+<asp:TemplateField><ItemTemplate><asp:CheckBox ID="chkSelected" runat="server" /><asp:TextBox ID="txtId" runat="server" Visible="false" Text='<%# Eval("Server.ServerID") %>' /></ItemTemplate></asp:TemplateField>
+<asp:TemplateField><ItemTemplate><%# Eval("Server.Name") %></ItemTemplate></asp:TemplateField>
+<asp:TemplateField><ItemTemplate><asp:CheckBox ID="chkUseRelativeUrl" runat="server" /></ItemTemplate></asp:TemplateField>
+<asp:TemplateField><ItemTemplate><asp:TextBox ID="txtRelativeUrl" runat="server" /><asp:Button ID="btnTest" runat="server" CommandName="Test" /></ItemTemplate></asp:TemplateField>
+</Columns>
+</SharePoint:SPGridView>
 <SharePoint:InputFormSection ID="InputFormSectionAdvanced" runat="server" />
 <SharePoint:InputFormControl ID="InputFormControlEnableColumnMatching" runat="server" />
-<asp:Panel ID="pnlAdvanced" runat="server" />
+<asp:Panel ID="pnlAdvanced" runat="server">
 <asp:RadioButton ID="radColumnMatchingOn" runat="server" GroupName="ColumnMatching" />
 <asp:RadioButton ID="radColumnMatchingOff" runat="server" GroupName="ColumnMatching" />
+</asp:Panel>
 <SharePoint:ButtonSection ID="ButtonSection2" runat="server" />
 <asp:Button ID="btnSubmitBottom" runat="server" OnClick="btnSubmit_Click" />
 <rep:msgBox ID="mbConfirm" runat="server" />

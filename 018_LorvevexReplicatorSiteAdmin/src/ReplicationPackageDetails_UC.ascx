@@ -3,11 +3,35 @@
 <asp:Label ID="LabelMessage" runat="server" />
 <asp:Label ID="LabelErrorMessage" runat="server" />
 <asp:ValidationSummary ID="ValSummary" runat="server" />
-<asp:DataGrid ID="dgReplicationPackageDetails" runat="server" OnItemDataBound="dgReplicationPackageDetails_ItemDataBound" OnItemCommand="dgReplicationPackageDetails_ItemCommand" />
+<asp:DataGrid ID="dgReplicationPackageDetails" runat="server" AutoGenerateColumns="false" OnItemDataBound="dgReplicationPackageDetails_ItemDataBound" OnItemCommand="dgReplicationPackageDetails_ItemCommand">
+<Columns>
+<asp:BoundColumn DataField="SequenceNumber" />
+<asp:BoundColumn DataField="EventTitle" />
+<asp:BoundColumn DataField="EventDescription" />
+<asp:BoundColumn DataField="Status" />
+<asp:TemplateColumn><ItemTemplate><asp:Label ID="lblStatusMessage" runat="server" Text='<%# Eval("StatusMessage") %>' /><asp:LinkButton ID="btnErrorDetails" runat="server" Visible="false" Text='<%# Eval("StatusMessage") %>' /></ItemTemplate></asp:TemplateColumn>
+</Columns>
+</asp:DataGrid>
 <asp:ImageButton ID="btnEvents" runat="server" OnClick="btnEvents_OnClick" />
-<asp:DataGrid ID="dgPackageConnections" runat="server" OnItemDataBound="dgPackageConnections_ItemDataBound" />
+<asp:DataGrid ID="dgPackageConnections" runat="server" AutoGenerateColumns="false" OnItemDataBound="dgPackageConnections_ItemDataBound">
+<Columns>
+<asp:HyperLinkColumn DataTextField="ServerName" DataNavigateUrlField="RemotePackageUrl" />
+<asp:BoundColumn DataField="RemoteStatus" />
+<asp:BoundColumn DataField="RemoteDate" />
+<asp:BoundColumn DataField="RemotePackageData" />
+</Columns>
+</asp:DataGrid>
 <asp:ImageButton ID="btnPkgConns" runat="server" OnClick="btnPkgConns_OnClick" />
-<asp:DataGrid ID="dgPackageHistory" runat="server" OnItemDataBound="dgPackageHistory_ItemDataBound" />
+<asp:DataGrid ID="dgPackageHistory" runat="server" AutoGenerateColumns="false" OnItemDataBound="dgPackageHistory_ItemDataBound">
+<Columns>
+<asp:BoundColumn DataField="HistoryEventTypeAsString" />
+<asp:BoundColumn DataField="ConnectionName" />
+<asp:BoundColumn DataField="PackageStatusAsString" />
+<asp:BoundColumn DataField="HistoryEventDetailsString" />
+<asp:BoundColumn DataField="LocalHistoryEventDate" />
+<asp:BoundColumn DataField="HistoryEventCount" />
+</Columns>
+</asp:DataGrid>
 <asp:ImageButton ID="btnPkgHistory" runat="server" OnClick="btnPkgHistory_OnClick" />
 <asp:CustomValidator ID="CustomValidator1" runat="server" />
 <a id="LinkAddServer" runat="server"></a>
