@@ -15,6 +15,21 @@
 <asp:LinkButton ID="btnClearCompleted" runat="server" OnClick="btnClearCompleted_Click" />
 <asp:LinkButton ID="btnClearAll" runat="server" OnClick="btnClearAll_Click" />
 <asp:LinkButton ID="btnReset" runat="server" OnClick="btnReset_Click" />
-<asp:DataGrid ID="dgReplicatedPackages" runat="server" OnItemCommand="dgReplicatedPackages_ItemCommand" />
+<asp:DataGrid ID="dgReplicatedPackages" runat="server" AutoGenerateColumns="false" AllowSorting="true" OnItemCommand="dgReplicatedPackages_ItemCommand">
+<Columns>
+<asp:BoundColumn DataField="PackageID" Visible="false" />
+<asp:BoundColumn DataField="SequenceNumber" />
+<asp:BoundColumn DataField="Direction" />
+<asp:BoundColumn DataField="Name" />
+<asp:BoundColumn DataField="GroupName" />
+<asp:BoundColumn DataField="Classification.Name" />
+<asp:BoundColumn DataField="LocalStatus" />
+<asp:BoundColumn DataField="LocalModifiedTime" />
+<asp:BoundColumn DataField="RollupStatus" />
+<asp:BoundColumn DataField="QueueSetName" />
+<asp:BoundColumn DataField="LocalCreatedDate" />
+<asp:ButtonColumn CommandName="Delete" Text="Delete" />
+</Columns>
+</asp:DataGrid>
 <rep:msgBox ID="mbConfirm" runat="server" />
 </asp:Content>

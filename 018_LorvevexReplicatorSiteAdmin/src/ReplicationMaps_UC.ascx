@@ -4,8 +4,6 @@
 <div id="spnServers" runat="server"></div>
 <asp:Button ID="Button1" runat="server" />
 <asp:TextBox ID="TextBox1" runat="server" />
-<form id="tpItem" runat="server"></form>
-<form id="Form1" runat="server"></form>
 <asp:CheckBox ID="CheckBox1" runat="server" />
 <SharePoint:CssLink ID="CssLink1" runat="server" />
 <SharePoint:Theme ID="Theme1" runat="server" />
