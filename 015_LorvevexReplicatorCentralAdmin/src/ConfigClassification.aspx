@@ -7,7 +7,7 @@
 <SharePoint:InputFormSection ID="InputFormSectionWA" runat="server" />
 <SharePoint:InputFormSection ID="InputFormSectionGeneralSettings" runat="server" />
 <SharePoint:InputFormControl ID="InputFormControlID" runat="server" />
-<SharePoint:InputFormTextBox ID="txtInternalId" runat="server" />
+<SharePoint:InputFormTextBox ID="txtInternalId" runat="server" style="display:none" />
 <SharePoint:InputFormTextBox ID="txtId" runat="server" />
 <SharePoint:InputFormControl ID="InputFormControlName" runat="server" />
 <SharePoint:InputFormTextBox ID="txtName" runat="server" />

@@ -18,7 +18,7 @@
 <SharePoint:WebApplicationSelector ID="Selector" runat="server" OnContextChange="OnContextChange" />
 <SharePoint:ToolBar ID="ToolBar" runat="server" />
 <asp:Literal ID="lblRuleName" runat="server" />
-<asp:PlaceHolder ID="RulePlaceHolder" runat="server" />
+<asp:PlaceHolder ID="RulePlaceHolder" runat="server">
 <uc:RuleUac_Main_UC ID="ucRuleMain" runat="server" />
 <uc:fRuleConditionList_UC ID="ucRuleConditionList" runat="server" />
 <uc:fRuleConditionFolderMatch_UC ID="ucRuleConditionFolderMatch" runat="server" />
@@ -33,12 +33,13 @@
 <uc:RuleActionStopRuleProcessing_UC ID="ucRuleActionStopRuleProcessing" runat="server" />
 <uc:RuleActionDeleteRemote_UC ID="ucRuleActionDeleteRemote" runat="server" />
 <uc:RuleUac_Finish_UC ID="ucRuleFinish" runat="server" />
+</asp:PlaceHolder>
 <asp:Button ID="btnEdit" runat="server" OnClick="btnEdit_Click" />
 <asp:Button ID="btnPrevious" runat="server" />
 <asp:Button ID="btnNext" runat="server" />
 <asp:Button ID="btnFinish" runat="server" />
 <asp:Button ID="btnCancel" runat="server" />
-<asp:TextBox ID="txtRuleSteps" runat="server" />
-<asp:TextBox ID="txtCurrentRuleStep" runat="server" />
-<asp:TextBox ID="txtRuleId" runat="server" />
+<asp:TextBox ID="txtRuleSteps" runat="server" style="display:none" />
+<asp:TextBox ID="txtCurrentRuleStep" runat="server" style="display:none" />
+<asp:TextBox ID="txtRuleId" runat="server" style="display:none" />
 </asp:Content>

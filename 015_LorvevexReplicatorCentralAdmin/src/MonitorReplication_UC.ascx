@@ -7,7 +7,20 @@
 <asp:LinkButton ID="btnClearCompleted" runat="server" />
 <asp:LinkButton ID="btnClearAll" runat="server" />
 <asp:LinkButton ID="btnReset" runat="server" />
-<asp:DataGrid ID="dgReplicatedPackages" runat="server" />
+<asp:DataGrid ID="dgReplicatedPackages" runat="server" AutoGenerateColumns="false" AllowSorting="true" AllowPaging="true">
+<Columns>
+<asp:BoundColumn DataField="ID" Visible="false" />
+<asp:BoundColumn DataField="LogicalDirection" />
+<asp:BoundColumn DataField="ServerName" />
+<asp:BoundColumn DataField="Name" />
+<asp:BoundColumn DataField="State" />
+<asp:BoundColumn DataField="Status" />
+<asp:BoundColumn DataField="StatusMessage" />
+<asp:BoundColumn DataField="StatusDate" />
+<asp:BoundColumn DataField="QueueSetName" />
+<asp:ButtonColumn CommandName="Delete" />
+</Columns>
+</asp:DataGrid>
 <asp:DataGrid ID="DgContentDatabases" runat="server" />
 <asp:CustomValidator ID="CustomValidator1" runat="server" />
 <a id="LinkAddServer" runat="server"></a>

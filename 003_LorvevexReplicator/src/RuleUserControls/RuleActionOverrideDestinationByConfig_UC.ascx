@@ -32,7 +32,7 @@
 <SharePoint:InputFormControl ID="InputFormControlRuleActionDeleteItemsOnMatch" runat="server" />
 <asp:RadioButton ID="radDeleteItemsOnMatchOff" runat="server" GroupName="DeleteItemsOnMatch" />
 <asp:RadioButton ID="radDeleteItemsOnMatchOn" runat="server" GroupName="DeleteItemsOnMatch" />
-<asp:TextBox ID="txtWebApplicationId" runat="server" />
-<asp:TextBox ID="txtMapId" runat="server" />
-<asp:TextBox ID="txtRuleId" runat="server" />
-<asp:TextBox ID="txtActionId" runat="server" />
+<asp:TextBox ID="txtWebApplicationId" runat="server" style="display:none" />
+<asp:TextBox ID="txtMapId" runat="server" style="display:none" />
+<asp:TextBox ID="txtRuleId" runat="server" style="display:none" />
+<asp:TextBox ID="txtActionId" runat="server" style="display:none" />
