@@ -3,9 +3,10 @@
 <%@ Register TagPrefix="SharePoint" Namespace="Microsoft.SharePoint.WebControls" Assembly="Microsoft.SharePoint" %>
 <asp:Content ContentPlaceHolderID="PlaceHolderMain" runat="server">
 <SharePoint:WebApplicationSelector ID="Selector" runat="server" OnContextChange="OnContextChange" />
-<asp:Panel ID="pnlErrorMessage" runat="server" />
+<asp:Panel ID="pnlErrorMessage" runat="server">
 <asp:Image ID="imgErrors" runat="server" />
 <asp:Label ID="lblErrorMessage" runat="server" />
+</asp:Panel>
 <SharePoint:ToolBar ID="Toolbar" runat="server" />
 <SharePoint:ToolBarButton ID="btnAddFamily" runat="server" />
 <SharePoint:ToolBarButton ID="btnDeleteMapFamilies" runat="server" OnClick="btnDeleteFamilies_Click" />

@@ -48,19 +48,22 @@
 <asp:Label ID="lblLocalStatusDate" runat="server" />
 <asp:HyperLink ID="lnkRemotePackage" runat="server" />
 <asp:Button ID="btnRestart" runat="server" />
-<asp:Panel ID="pnlRemote" runat="server" />
+<asp:Panel ID="pnlRemote" runat="server">
 <asp:Label ID="lblGlobalStatus" runat="server" />
 <asp:Label ID="lblGlobalStatusDate" runat="server" />
+</asp:Panel>
 <asp:ImageButton ID="btnAdvDebug" runat="server" OnClick="btnAdvDebug_OnClick" />
-<asp:Panel ID="pnlAdvDetails" runat="server" />
+<asp:Panel ID="pnlAdvDetails" runat="server" Visible="false">
 <asp:Label ID="lblPackageId" runat="server" />
 <asp:Label ID="lblQueueSetName" runat="server" />
 <asp:Label ID="lblReplicationMode" runat="server" />
 <asp:Label ID="lblTotalPackageSize" runat="server" />
 <asp:Label ID="lblTotalTransferredSize" runat="server" />
-<asp:Panel ID="pnlAdvDebug" runat="server" />
+</asp:Panel>
+<asp:Panel ID="pnlAdvDebug" runat="server" Visible="false">
 <asp:Label ID="lblSequenceKey" runat="server" />
 <asp:Label ID="lblSequenceNumber" runat="server" />
+</asp:Panel>
 <asp:Label ID="lblErrorDetailsHeader" runat="server" />
 <asp:Label ID="lblErrorDetails" runat="server" />
 <rep:msgBox ID="mbConfirm" runat="server" />

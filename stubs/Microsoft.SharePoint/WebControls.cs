@@ -9,7 +9,8 @@ using Microsoft.SharePoint.Administration;
 
 namespace Microsoft.SharePoint.WebControls
 {
-    /// <summary>A labelled row of an input form.</summary>
+    /// <summary>A labelled row of an input form; the row's controls are declared inside it.</summary>
+    [ParseChildren(false)]
     public class InputFormControl : UserControl
     {
         public string LabelText { get; set; }
@@ -25,7 +26,8 @@ namespace Microsoft.SharePoint.WebControls
         public string LabelText { get; set; }
     }
 
-    /// <summary>A titled section of an input form.</summary>
+    /// <summary>A titled section of an input form; its rows are declared inside it.</summary>
+    [ParseChildren(false)]
     public class InputFormSection : UserControl
     {
         public string Title { get; set; }
@@ -33,7 +35,8 @@ namespace Microsoft.SharePoint.WebControls
         public bool Collapsed { get; set; }
     }
 
-    /// <summary>The OK / Cancel row of an admin page.</summary>
+    /// <summary>The OK / Cancel row of an admin page; its buttons are declared inside it.</summary>
+    [ParseChildren(false)]
     public class ButtonSection : UserControl
     {
     }
