@@ -430,7 +430,7 @@ namespace Microsoft.SharePoint.Administration
         public string LogLocation { get; set; } = SPStubSettings.Get("LogLocation", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "spstub", "LOGS"));
     }
 
-    /// <summary>The timer service: holds the farm's timer jobs. The stand-in runs no timer of its own.</summary>
+    /// <summary>The timer service: holds the farm's timer jobs. A one-time job runs when it is due (SPJobDefinition.Update); recurring ones are only registered.</summary>
     public class SPTimerService : SPService
     {
         internal SPTimerService(SPFarm farm) : base("SPTimerV4", farm) { }
@@ -470,7 +470,38 @@ namespace Microsoft.SharePoint.Administration
 
         private SPJobDefinitionCollection Owner { get { return WebApplication != null ? WebApplication.JobDefinitions : Service != null ? Service.JobDefinitions : SPFarm.Local.TimerService.JobDefinitions; } }
 
-        public override void Update() { Owner.Add(this); SPFarmStore.Changed(); }
+        private SPSchedule _started;
+
+        /// <summary>
+        /// Registers the job. A job with a one-time schedule is also run once when it is due, on a thread of this process
+        /// (the timer service's part): a failure goes to the ULS log, and the job is then offline.
+        /// </summary>
+        public override void Update()
+        {
+            Owner.Add(this); SPFarmStore.Changed();
+            SPOneTimeSchedule once = Schedule as SPOneTimeSchedule;
+            if (once == null || once == _started) return;
+            _started = once;
+            new System.Threading.Thread(() =>
+            {
+                TimeSpan wait = once.Time - DateTime.Now;
+                if (wait > TimeSpan.Zero) System.Threading.Thread.Sleep(wait);
+                try { Execute(Guid.Empty); }
+                catch (Exception ex) { LogFailure(ex); }
+                LastRunTime = DateTime.Now;
+                Status = SPObjectStatus.Offline;
+            }) { IsBackground = true }.Start();
+        }
+
+        /// <summary>Writes a failed run to this server's ULS log (SERVER-yyyyMMdd.log in the diagnostics service's log location).</summary>
+        private void LogFailure(Exception ex)
+        {
+            string folder = Environment.ExpandEnvironmentVariables(SPDiagnosticsService.Local.LogLocation);
+            System.IO.Directory.CreateDirectory(folder);
+            System.IO.File.AppendAllText(System.IO.Path.Combine(folder, Environment.MachineName + "-" + DateTime.Now.ToString("yyyyMMdd") + ".log"),
+                DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss.ff") + "\tOWSTIMER.EXE\tSharePoint Foundation\tTimer\tUnexpected\tThe job '" + DisplayName + "' failed: " + ex + Environment.NewLine);
+        }
+
         public override void Delete() { Owner.Remove(this); SPFarmStore.Changed(); }
 
         /// <summary>Gives a loaded job its saved id, name and owner.</summary>
@@ -481,7 +512,7 @@ namespace Microsoft.SharePoint.Administration
             Service = owner as SPService;
         }
 
-        /// <summary>Runs the job's work; the stand-in calls it only when code does.</summary>
+        /// <summary>Runs the job's work; the stand-in calls it for a one-time job when it is due.</summary>
         public virtual void Execute(Guid targetInstanceId) { }
 
     }

@@ -1,10 +1,13 @@
 using System;
 using System.IO;
 using System.Security.Cryptography;
+using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Xml.Serialization;
 using Brabefen.Licensing.LicenseServer;
 using Brabefen.Licensing.LicenseServer.Service;
+using Microsoft.SharePoint.Administration;
 using Xunit;
 
 namespace Lorvevex.Replicator.Tests
@@ -48,6 +51,35 @@ namespace Lorvevex.Replicator.Tests
             Assert.True(key.IsValid);
             Assert.False(key.Validate(Product.SharePointReplicatorEnterprise));
             Assert.False(new LicenseKey("not a key").IsValid);
+        }
+    }
+
+    /// <summary>On the stand-in farm, whose timer service runs a one-time job when it is due.</summary>
+    [Collection("Engine")]
+    public class TimerJobLicensingTests
+    {
+        /// <summary>
+        /// Activation through the timer job: the job runs five seconds on, the licence server (the
+        /// stand-in at the App.config's address) refuses the key and its licence data, so the job
+        /// fails with that answer (in the farm's ULS log) and goes offline: the wait ends early, no
+        /// answer is stored, activation fails and the farm stays unlicensed.
+        /// </summary>
+        [Fact]
+        public void ActivationByTimerJobEndsInTheLicenseServersRefusal()
+        {
+            new Thread(() => LicenseService.RefusingLicenseService.Main(new[] { "http://127.0.0.1:8415/license/" })) { IsBackground = true }.Start();
+            SPDiagnosticsService.Local.LogLocation = Path.Combine(Path.GetTempPath(), "lorvevex_timerjob_" + System.Diagnostics.Process.GetCurrentProcess().Id);
+            Replicator replicator = new Replicator();
+            DateTime start = DateTime.Now;
+
+            Assert.Throws<Brabefen.Replicator.ReplicatorException>(() => replicator.License.ActivateOnlineUsingTimerJob("1-A1-B2-C3-D4", "admin", false));
+
+            Assert.True(DateTime.Now - start < TimeSpan.FromSeconds(30), "the wait timed out");
+            Assert.Equal(SPObjectStatus.Offline, SPAdministrationWebApplication.Local.JobDefinitions["Brabefen Replicator Activate License Timer Job"].Status);
+            string log = File.ReadAllText(Directory.GetFiles(SPDiagnosticsService.Local.LogLocation, Environment.MachineName + "*.log").Single());
+            Directory.Delete(SPDiagnosticsService.Local.LogLocation, true);
+            Assert.Contains("Activate License Timer Job' failed: Brabefen.Licensing.LicenseServer.InvalidLicenseException: License key is invalid.", log);
+            Assert.Equal(Lorvevex.Common.LorvevexLicense.LicenseType.Unlicensed, replicator.License.Type);
         }
     }
 }
