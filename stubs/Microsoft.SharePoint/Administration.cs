@@ -474,7 +474,7 @@ namespace Microsoft.SharePoint.Administration
 
         /// <summary>
         /// Registers the job. A job with a one-time schedule is also run once when it is due, on a thread of this process
-        /// (the timer service's part): a failure goes to the ULS log, and the job is then offline.
+        /// (the timer service's part; the process ends only after it): a failure goes to the ULS log, and the job is then offline.
         /// </summary>
         public override void Update()
         {
@@ -490,7 +490,7 @@ namespace Microsoft.SharePoint.Administration
                 catch (Exception ex) { LogFailure(ex); }
                 LastRunTime = DateTime.Now;
                 Status = SPObjectStatus.Offline;
-            }) { IsBackground = true }.Start();
+            }).Start();
         }
 
         /// <summary>Writes a failed run to this server's ULS log (SERVER-yyyyMMdd.log in the diagnostics service's log location).</summary>

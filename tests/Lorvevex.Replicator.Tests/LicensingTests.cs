@@ -70,12 +70,13 @@ namespace Lorvevex.Replicator.Tests
             new Thread(() => LicenseService.RefusingLicenseService.Main(new[] { "http://127.0.0.1:8415/license/" })) { IsBackground = true }.Start();
             SPDiagnosticsService.Local.LogLocation = Path.Combine(Path.GetTempPath(), "lorvevex_timerjob_" + System.Diagnostics.Process.GetCurrentProcess().Id);
             Replicator replicator = new Replicator();
-            DateTime start = DateTime.Now;
 
             Assert.Throws<Brabefen.Replicator.ReplicatorException>(() => replicator.License.ActivateOnlineUsingTimerJob("1-A1-B2-C3-D4", "admin", false));
 
-            Assert.True(DateTime.Now - start < TimeSpan.FromSeconds(30), "the wait timed out");
-            Assert.Equal(SPObjectStatus.Offline, SPAdministrationWebApplication.Local.JobDefinitions["Brabefen Replicator Activate License Timer Job"].Status);
+            // The code waits at most 30 s from scheduling the job 5 s ahead; it went on once the job was offline.
+            SPJobDefinition job = SPAdministrationWebApplication.Local.JobDefinitions["Brabefen Replicator Activate License Timer Job"];
+            Assert.True(DateTime.Now - ((SPOneTimeSchedule)job.Schedule).Time < TimeSpan.FromSeconds(20), "the wait timed out");
+            Assert.Equal(SPObjectStatus.Offline, job.Status);
             string log = File.ReadAllText(Directory.GetFiles(SPDiagnosticsService.Local.LogLocation, Environment.MachineName + "*.log").Single());
             Directory.Delete(SPDiagnosticsService.Local.LogLocation, true);
             Assert.Contains("Activate License Timer Job' failed: Brabefen.Licensing.LicenseServer.InvalidLicenseException: License key is invalid.", log);
