@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
+using System.Reflection;
 using Lorvevex.Replicator.Utilities.Databases;
 
 namespace Lorvevex.Replicator
@@ -99,17 +101,50 @@ namespace Lorvevex.Replicator
 
 		#region Load/Save
 		/// <summary>
-		/// Reads the object's fields from its row. Subclasses that keep fields override it.
+		/// Reads the object's fields from its row: the fields marked DataBound, each from the column
+		/// the attribute names (else the field's name without its underscore). Subclasses that keep
+		/// other fields override it.
 		/// </summary>
 		internal virtual void loadDBState()
 		{
+			foreach (FieldInfo field in dataBoundFields(GetType()))
+			{
+				DataColumn column = _row.Table.Columns[dataBoundColumn(field)];
+				if (column == null || _row.IsNull(column)) continue;
+				object value = _row[column];
+				if (field.FieldType.IsEnum) field.SetValue(this, Enum.ToObject(field.FieldType, value));
+				else if (field.FieldType.IsInstanceOfType(value)) field.SetValue(this, value);
+				else if (value is IConvertible && typeof(IConvertible).IsAssignableFrom(field.FieldType)) field.SetValue(this, Convert.ChangeType(value, field.FieldType));
+			}
 		}
 
 		/// <summary>
-		/// Writes the object's fields into its row. Subclasses that keep fields override it.
+		/// Writes the object's fields into its row: the DataBound fields, as loadDBState reads them.
+		/// Subclasses that keep other fields override it.
 		/// </summary>
 		internal virtual void saveDBState()
 		{
+			foreach (FieldInfo field in dataBoundFields(GetType()))
+			{
+				DataColumn column = _row.Table.Columns[dataBoundColumn(field)];
+				if (column == null || column.ReadOnly) continue;
+				object value = field.GetValue(this);
+				if (value == null) _row[column] = DBNull.Value;
+				else if (column.DataType.IsInstanceOfType(value)) _row[column] = value;
+				else if (value is IConvertible && typeof(IConvertible).IsAssignableFrom(column.DataType)) _row[column] = Convert.ChangeType(value, column.DataType);
+			}
+		}
+
+		private static IEnumerable<FieldInfo> dataBoundFields(Type type)
+		{
+			for (; type != null && type != typeof(DatabaseBaseObject); type = type.BaseType)
+				foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+					if (field.IsDefined(typeof(DataBoundAttribute), false)) yield return field;
+		}
+
+		private static string dataBoundColumn(FieldInfo field)
+		{
+			return ((DataBoundAttribute)field.GetCustomAttributes(typeof(DataBoundAttribute), false)[0]).ColumnName ?? field.Name.TrimStart('_');
 		}
 
 		public override void LoadState()
