@@ -27,6 +27,8 @@ namespace Lorvevex.Replicator
         #region Constructor
         public ReplicatorEventsCollection()
         {
+            // Held in memory only (filled by Add): there is no database to refresh it from.
+            markRefreshed();
         }
         #endregion
 
