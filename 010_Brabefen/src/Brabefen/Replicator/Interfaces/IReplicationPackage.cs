@@ -17,7 +17,8 @@ namespace Brabefen.Replicator.Interfaces
     {
         System,
         SharePoint,
-        Subscriber,
+        // The families kept in the configuration database only, without a replication group: the system families.
+        Subscriber = System,
     };
 
     /// <summary>
