@@ -172,6 +172,13 @@ namespace Lorvevex.Replicator
 			if (_row.RowState == DataRowState.Detached)
 			{
 				DataTable table = parentDatabaseCollection != null ? parentDatabaseCollection.Table : _row.Table;
+				if (table != _row.Table)
+				{
+					// The collection has read its rows again since this row was made: the row joins the table it now holds.
+					DataRow copy = table.NewRow();
+					copy.ItemArray = _row.ItemArray;
+					_row = copy;
+				}
 				table.Rows.Add(_row);
 			}
 		}

@@ -82,12 +82,16 @@ namespace Lorvevex.Replicator
 
 		#region Load/Save
 		/// <summary>
-		/// Empties the collection and reads its rows again; the subclass then wraps each row.
+		/// A refresh reads the collection's rows from the database (retrieveRowsFromDB), then
+		/// wraps them (loadArray, which subclasses also call after merging rows into their DataSet).
 		/// </summary>
-		internal override void loadArray()
+		public override void Refresh()
 		{
-			base.loadArray();
-			retrieveRowsFromDB();
+			if (!_refreshed)
+			{
+				retrieveRowsFromDB();
+			}
+			base.Refresh();
 		}
 
 		/// <summary>
