@@ -47,6 +47,8 @@ namespace Lorvevex.Replicator
         internal RuleCollection()
         {
             _dsRules = new RulesDS();
+            // Held in memory only: there is no owner or database to refresh it from.
+            markRefreshed();
         }
 
         /// <summary>
