@@ -110,6 +110,14 @@ namespace Lorvevex.Replicator.SharePointEvents
 
 		internal override void saveState()
 		{
+			// The matched events (their map, classification and deletions) go back to the database.
+			if (this.IsUpdateOK && this._dsEvents != null)
+			{
+				using (EventsDAL dal = new EventsDAL(this.Replicator, this.ReplicatorDatabase))
+				{
+					this._dsEvents = dal.UpdateSharePointEvents(this._dsEvents);
+				}
+			}
 			base.saveState();
 		}
 
