@@ -93,6 +93,7 @@ namespace Lorvevex.Replicator.WorkItems
                             try
                             {
                                 objPublishServer.Connection.MatchEvents();
+                                (objPublishServer.Connection as Brabefen.Connections.SOM.Connection)?.CreatePackages(); // and packages the matched events
                             }
                             catch (Exception exception)
                             {
@@ -121,6 +122,7 @@ namespace Lorvevex.Replicator.WorkItems
                         try
                         {
                             objPublishServer.Connection.MatchEvents();
+                            (objPublishServer.Connection as Brabefen.Connections.SOM.Connection)?.CreatePackages(); // and packages the matched events
                         }
                         catch (Exception exception)
                         {
