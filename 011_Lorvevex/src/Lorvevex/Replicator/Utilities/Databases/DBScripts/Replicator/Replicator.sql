@@ -78,7 +78,7 @@ CREATE TABLE Servers (
     "passphrase" text,
     "password" text,
     "pauseduration" smallint,
-    "pauseretriesuntiltime" timestamp,
+    "pauseretriesuntiltime" timestamp DEFAULT '1753-01-01',
     "port" integer,
     "priority" integer,
     "protocol" text,
@@ -1258,7 +1258,7 @@ $$ LANGUAGE sql;
 GO
 CREATE OR REPLACE FUNCTION getAllReplicationMapsForAMapFamily(p_familyid uuid, p_virtualserverid uuid)
 RETURNS SETOF ReplicationObjects AS $$
-SELECT * FROM ReplicationObjects WHERE "localfamilyid" = p_familyid AND "virtualserverid" = p_virtualserverid;
+SELECT * FROM ReplicationObjects WHERE "replicationmapfamilyid" = p_familyid AND "virtualserverid" = p_virtualserverid;
 $$ LANGUAGE sql;
 GO
 CREATE OR REPLACE FUNCTION getAllReplicationMapSystemEvents(p_virtualserverid uuid, p_replicationobjectid uuid)
@@ -1894,6 +1894,7 @@ CREATE OR REPLACE FUNCTION insertClassification(p_internalid uuid, p_webapplicat
 RETURNS SETOF Classifications AS $$
 INSERT INTO Classifications ("internalid", "webapplicationid", "id", "name", "queuenumber", "usesecondaryurl", "defaultclassification")
 VALUES (p_internalid, p_webapplicationid, p_id, p_name, p_queuenumber, p_usesecondaryurl, p_defaultclassification)
+ON CONFLICT (internalid) DO UPDATE SET "webapplicationid" = EXCLUDED.webapplicationid, "id" = EXCLUDED.id, "name" = EXCLUDED.name, "queuenumber" = EXCLUDED.queuenumber, "usesecondaryurl" = EXCLUDED.usesecondaryurl, "defaultclassification" = EXCLUDED.defaultclassification
 RETURNING *;
 $$ LANGUAGE sql;
 GO
@@ -2454,7 +2455,7 @@ $$ LANGUAGE sql;
 GO
 CREATE OR REPLACE FUNCTION unpauseServer(p_virtualserverid uuid, p_serverid integer)
 RETURNS void AS $$
-UPDATE Servers SET "pauseretriesuntiltime" = NULL WHERE "virtualserverid" = p_virtualserverid AND "serverid" = p_serverid;
+UPDATE Servers SET "pauseretriesuntiltime" = '1753-01-01' WHERE "virtualserverid" = p_virtualserverid AND "serverid" = p_serverid;
 $$ LANGUAGE sql;
 GO
 CREATE OR REPLACE FUNCTION unregisterReplicationEngine(p_enginename text)
