@@ -187,7 +187,8 @@ namespace Microsoft.SharePoint.Administration
             get
             {
                 string path = SPUrl.ServerRelative(strSiteName);
-                SPSite site = Items.FirstOrDefault(s => SPUrl.Same(s.ServerRelativeUrl, path));
+                // The site collection that holds the URL, as new SPSite(url) finds it.
+                SPSite site = Items.Where(s => SPUrl.IsUnder(path, s.ServerRelativeUrl)).OrderByDescending(s => s.ServerRelativeUrl.Length).FirstOrDefault();
                 if (site == null) throw new ArgumentException("The site " + strSiteName + " does not exist.");
                 return new SPSite(site.Store, site.Url, null);
             }
