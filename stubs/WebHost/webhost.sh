@@ -6,6 +6,7 @@
 #   webhost.sh stop  <farm folder>   stops them
 # Settings (environment, read by make): SPSTUB_WEBAPPLICATIONS (URLs separated by ';'), SPSTUB_CENTRALADMINURL
 # (http://127.0.0.1:2013), WEBHOST_FASTCGIOFFSET (a site's FastCGI port is its port plus this, 1000),
+# WEBHOST_CAFASTCGIPORT (Central Administration's FastCGI port, else by the offset), SPSTUB_CONFIGDATABASENAME, SPSTUB_CONTENTDATABASENAME,
 # LORVEVEX_POSTGRESQL, LORVEVEX_LICENSESERVERURL (http://127.0.0.1:8091/license/licenseservice.asmx),
 # SPSTUB_DATABASESERVER (127.0.0.1), SPSTUB_BUILDVERSION, SPSTUB_SETUPPATH.
 set -euo pipefail
@@ -22,7 +23,7 @@ make_sites() {
     # The features the install reads under the SharePoint root (SPUtility.GetGenericSetupPath).
     local setup=${SPSTUB_SETUPPATH:-${TMPDIR:-/tmp}/spstub/15}
     mkdir -p "$setup/TEMPLATE" && cp -r "$repo/011_Lorvevex/TEMPLATE/FEATURES" "$setup/TEMPLATE/"
-    local url port site
+    local url port fport site
     for url in $(echo "${SPSTUB_WEBAPPLICATIONS:-};$ca" | tr ';,' '  '); do
         port=$(echo "$url" | sed -E 's#^[a-z]+://[^:/]+:?([0-9]*).*#\1#'); port=${port:-80}
         site=$web/$port
@@ -46,6 +47,8 @@ make_sites() {
     <add key="SPStub.WebApplications" value="${SPSTUB_WEBAPPLICATIONS:-}" />
     <add key="SPStub.CentralAdminUrl" value="$ca" />
     <add key="SPStub.DatabaseServer" value="${SPSTUB_DATABASESERVER:-127.0.0.1}" />
+    <add key="SPStub.ConfigDatabaseName" value="${SPSTUB_CONFIGDATABASENAME:-SharePoint_Config}" />
+    <add key="SPStub.ContentDatabaseName" value="${SPSTUB_CONTENTDATABASENAME:-WSS_Content}" />
     <add key="SPStub.BuildVersion" value="${SPSTUB_BUILDVERSION:-}" />
     <add key="SPStub.SetupPath" value="$setup" />
     <add key="Lorvevex.PostgreSQL" value="${LORVEVEX_POSTGRESQL:-}" />
@@ -61,7 +64,8 @@ make_sites() {
   </system.web>
 </configuration>
 EOF
-        echo "$port $((port + ${WEBHOST_FASTCGIOFFSET:-1000})) $site" >> "$web/sites"
+        fport=$((port + ${WEBHOST_FASTCGIOFFSET:-1000})); [ "$url" = "$ca" ] && fport=${WEBHOST_CAFASTCGIPORT:-$fport}
+        echo "$port $fport $site" >> "$web/sites"
     done
     {
         echo "worker_processes 1; pid $web/nginx.pid; error_log $web/nginx.log;"
