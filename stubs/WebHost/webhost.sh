@@ -60,7 +60,7 @@ make_sites() {
     <section name="Replicator" type="Lorvevex.Replicator.Utilities.ReplicatorConfigurationHandler, Brabefen.Replicator" />
   </configSections>
   <Replicator>
-    <General SqlConnectionTimeout="1" />
+    <General />
   </Replicator>
   <appSettings>
     <add key="SPStub.FarmFolder" value="$farm" />
