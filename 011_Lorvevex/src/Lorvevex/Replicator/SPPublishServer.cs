@@ -1971,6 +1971,9 @@ namespace Lorvevex.Replicator
                     Lorvevex.Replicator.SPPublishServer.DatabaseFunction(this.processPackagesThatNeedAttention),
                     replicatorDB);
             }
+            // Then the packages that have arrived in the configuration database are processed there (not moved), as the
+            // connection matches events in the configuration database and the SharePoint databases.
+            processReplicatorDatabase(this.processPackagesThatNeedAttention, this.Replicator.ReplicatorConnection.ReplicatorConfigDatabase);
         }
 
         internal override string determineServerRelativeUrlForEntity(IEntity Entity)

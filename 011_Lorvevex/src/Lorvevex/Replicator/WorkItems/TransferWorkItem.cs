@@ -49,6 +49,9 @@ namespace Lorvevex.Replicator.WorkItems
                         && objPublishServer.IsValid
                         && ReplicationEngine.checkDiskSpaceForAPublishserver(objReplicator, objPublishServer, false))
                     {
+                        // The packages made in the content databases move on to the configuration database (MovePackagesInterval).
+                        objPublishServer.MovePackages();
+
                         foreach (Server objServer in objPublishServer.Servers)
                         {
                             // do not transfer to adaptive servers - they are only exports

@@ -237,15 +237,16 @@ CREATE TABLE ReplicationGroupMembership (
 );
 GO
 CREATE TABLE ReplicationPackages (
+    -- The columns insertReplicationPackage leaves out start as a new package reads them.
     "adaptive" boolean,
     "bitbucketdata" boolean,
     "classificationid" uuid,
     "conflictcount" integer,
-    "connectionsupdated" boolean,
-    "connectionsupdateddate" timestamp,
+    "connectionsupdated" boolean DEFAULT false,
+    "connectionsupdateddate" timestamp DEFAULT '1753-01-01',
     "createddate" timestamp,
     "datastate" integer,
-    "deleted" boolean,
+    "deleted" boolean DEFAULT false,
     "destinationurl" text,
     "direction" integer,
     "eventcount" integer,
@@ -256,17 +257,17 @@ CREATE TABLE ReplicationPackages (
     "localfamilyid" uuid,
     "mapname" text,
     "maptype" integer,
-    "modified" timestamp,
+    "modified" timestamp DEFAULT '1753-01-01',
     "neededdatastate" smallint,
-    "needsattention" boolean,
-    "needsattentiondate" timestamp,
+    "needsattention" boolean DEFAULT false,
+    "needsattentiondate" timestamp DEFAULT '1753-01-01',
     "originalvirtualserverid" uuid,
     "packageid" uuid,
     "prevpackageid" uuid,
     "prevsequencenumber" bigint,
-    "processingqueueitemid" uuid,
-    "processingreplicationengine" text,
-    "processingstarttime" timestamp,
+    "processingqueueitemid" uuid DEFAULT '00000000-0000-0000-0000-000000000000',
+    "processingreplicationengine" text DEFAULT '',
+    "processingstarttime" timestamp DEFAULT '1753-01-01',
     "queueitemcount" integer,
     "queuesetname" text,
     "replicationobjectid" uuid,
@@ -278,7 +279,7 @@ CREATE TABLE ReplicationPackages (
     "specificserver" text,
     "specificserverset" boolean,
     "state" integer,
-    "statechangesequencenumber" bigint,
+    "statechangesequencenumber" bigint DEFAULT 0,
     "statedate" timestamp,
     "status" integer,
     "statusmessage" text,
@@ -473,26 +474,27 @@ CREATE TABLE Classifications (
 );
 GO
 CREATE TABLE PackageConnections (
-    "alertdate" timestamp,
+    -- The columns insertPackageConnection leaves out start as a new package connection reads them.
+    "alertdate" timestamp DEFAULT '1753-01-01',
     "alertpackagedata" smallint,
     "alertstate" integer,
     "alertstatus" integer,
-    "connectionconfirmationneeded" boolean,
+    "connectionconfirmationneeded" boolean DEFAULT false,
     "connectionstatus" integer,
     "connectionstatusmessage" text,
     "connectionupdateattempts" integer,
-    "created" timestamp,
+    "created" timestamp DEFAULT (now() AT TIME ZONE 'utc'),
     "datatransferredsize" bigint,
-    "force" boolean,
+    "force" boolean DEFAULT false,
     "lastconnectionconfirmationattempt" timestamp,
     "lastconnectionupdateattempt" timestamp,
-    "modified" timestamp,
+    "modified" timestamp DEFAULT (now() AT TIME ZONE 'utc'),
     "packageid" uuid,
     "redirected" boolean,
     "redirectedsiteid" uuid,
     "redirectedurl" text,
     "redirectedwebid" uuid,
-    "remotedate" timestamp,
+    "remotedate" timestamp DEFAULT '1753-01-01',
     "remotepackagedata" smallint,
     "remotestate" integer,
     "remotestatus" integer,
@@ -970,11 +972,11 @@ BEGIN
     FOR grp IN
         SELECT e."replicationobjectid" AS mapid, COALESCE(e."sequencekey", '') AS sequencekey,
                COALESCE(e."queuesetname", '') AS queuesetname, e."classificationid" AS classificationid,
-               count(*) AS eventcount
+               e."localfamilyid" AS localfamilyid, count(*) AS eventcount
         FROM SharePointEvents e
         WHERE e."virtualserverid" = p_virtualserverid AND e."replicationobjectid" IS NOT NULL
           AND NOT COALESCE(e."processed", false)
-        GROUP BY 1, 2, 3, 4
+        GROUP BY 1, 2, 3, 4, 5
     LOOP
         pkg := gen_random_uuid();
         SELECT COALESCE(max(p."sequencenumber"), 0) + 1 INTO seq FROM ReplicationPackages p
@@ -990,17 +992,34 @@ BEGIN
         WHERE m."replicationobjectid" = grp.mapid
         LIMIT 1;
         IF NOT FOUND THEN
-            INSERT INTO ReplicationPackages ("packageid", "virtualserverid", "replicationobjectid", "sequencekey", "sequencenumber",
+            -- A map kept in another database (the configuration database's): the events' family, as this database holds it.
+            INSERT INTO ReplicationPackages ("packageid", "virtualserverid", "localfamilyid", "familyid", "mapname", "replicationobjectid", "sequencekey", "sequencenumber",
                 "queuesetname", "classificationid", "state", "status", "statedate", "createddate", "modified", "direction",
                 "eventcount", "queueitemcount", "deleted")
-            VALUES (pkg, p_virtualserverid, grp.mapid, grp.sequencekey, seq, grp.queuesetname, grp.classificationid, 0, 0,
-                getutcdate(), getutcdate(), getutcdate(), 0, grp.eventcount, 0, false);
+            SELECT pkg, p_virtualserverid, grp.localfamilyid, (SELECT f."replicationmapfamilyid" FROM ReplicationMapFamilies f WHERE f."localfamilyid" = grp.localfamilyid LIMIT 1),
+                (SELECT f."name" FROM ReplicationMapFamilies f WHERE f."localfamilyid" = grp.localfamilyid LIMIT 1), grp.mapid, grp.sequencekey, seq, grp.queuesetname, grp.classificationid, 0, 0,
+                getutcdate(), getutcdate(), getutcdate(), 0, grp.eventcount, 0, false;
         END IF;
 
+        -- The package row as ReplicationPackage reads it: the columns the inserts above leave empty get their starting values.
+        UPDATE ReplicationPackages SET "originalvirtualserverid" = p_virtualserverid,
+            "localfamilyid" = COALESCE("localfamilyid", '00000000-0000-0000-0000-000000000000'), "familyid" = COALESCE("familyid", '00000000-0000-0000-0000-000000000000'),
+            "mapname" = COALESCE("mapname", ''), "groupname" = '', "maptype" = COALESCE("maptype", -3), "conflictcount" = 0, "sourceserverid" = 0,
+            "siteid" = COALESCE("siteid", '00000000-0000-0000-0000-000000000000'), "webid" = COALESCE("webid", '00000000-0000-0000-0000-000000000000'),
+            "repositoryid" = '', "targetid" = '00000000-0000-0000-0000-000000000000', "statechangesequencenumber" = 0, "adaptive" = false, "statusmessage" = '',
+            "specificserver" = '', "specificserverset" = false, "prevpackageid" = '00000000-0000-0000-0000-000000000000', "prevsequencenumber" = 0,
+            "destinationurl" = '', "bitbucketdata" = false, "forceadded" = false, "needsattention" = true, "needsattentiondate" = getutcdate(),
+            "connectionsupdated" = false, "connectionsupdateddate" = getutcdate(), "datastate" = 0, "neededdatastate" = 0, "eventslocation" = '',
+            "processingstarttime" = '1753-01-01', "processingqueueitemid" = '00000000-0000-0000-0000-000000000000', "processingreplicationengine" = ''
+        WHERE "packageid" = pkg AND "virtualserverid" = p_virtualserverid;
+
         INSERT INTO ReplicationPackageEvents ("eventid", "virtualserverid", "packageid", "event", "subevent", "description",
-            "sequencenumber", "status", "statusdate", "retrycount")
-        SELECT e."eventid", p_virtualserverid, pkg, e."event", e."subevent", e."description",
-               row_number() OVER (ORDER BY e."createddate", e."eventid"), 0, getutcdate(), 0
+            "sequencenumber", "status", "statusdate", "retrycount", "statusmessage", "errordetails", "origineventid",
+            "origineventcapturetime", "originwebapplication", "retrystartdate")
+        SELECT e."eventid", p_virtualserverid, pkg, e."event", COALESCE(e."subevent", 0), COALESCE(e."description", ''),
+               row_number() OVER (ORDER BY e."createddate", e."eventid"), 0, getutcdate(), 0, '', '',
+               COALESCE(e."origineventid", e."eventid"), COALESCE(e."origineventcapturetime", e."createddate"),
+               COALESCE(e."originwebapplication", ''), getutcdate()
         FROM SharePointEvents e
         WHERE e."virtualserverid" = p_virtualserverid AND e."replicationobjectid" = grp.mapid
           AND NOT COALESCE(e."processed", false) AND COALESCE(e."sequencekey", '') = grp.sequencekey
@@ -1648,7 +1667,7 @@ RETURNS SETOF ReplicationQueueItems AS $$
 SELECT * FROM ReplicationQueueItems WHERE "virtualserverid" = p_virtualserverid AND "serverid" = p_serverid AND "replicationdirection" = 0 AND "state" = 4 AND "status" = 0;
 $$ LANGUAGE sql;
 GO
-CREATE OR REPLACE FUNCTION getPackageConnections(p_webapplicationid uuid, p_packageid uuid, p_modified timestamp)
+CREATE OR REPLACE FUNCTION getPackageConnections(p_webapplicationid uuid, p_packageid uuid, p_modified timestamp DEFAULT NULL)
 RETURNS SETOF PackageConnections AS $$
 SELECT * FROM PackageConnections WHERE "webapplicationid" = p_webapplicationid AND (p_packageid IS NULL OR "packageid" = p_packageid)
   AND (p_modified IS NULL OR "modified" >= p_modified);
