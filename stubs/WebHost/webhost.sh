@@ -8,7 +8,7 @@
 # (http://127.0.0.1:2013), WEBHOST_FASTCGIOFFSET (a site's FastCGI port is its port plus this, 1000),
 # WEBHOST_CAFASTCGIPORT (Central Administration's FastCGI port, else by the offset), SPSTUB_CONFIGDATABASENAME, SPSTUB_CONTENTDATABASENAME,
 # LORVEVEX_POSTGRESQL, LORVEVEX_LICENSESERVERURL (http://127.0.0.1:8091/license/licenseservice.asmx),
-# SPSTUB_DATABASESERVER (127.0.0.1), SPSTUB_BUILDVERSION, SPSTUB_SETUPPATH.
+# SPSTUB_FARMADMIN, SPSTUB_DATABASESERVER (127.0.0.1), SPSTUB_BUILDVERSION, SPSTUB_SETUPPATH.
 set -euo pipefail
 repo=$(cd "$(dirname "$0")/../.." && pwd)
 [ $# -eq 2 ] || { echo "usage: $0 make|start|stop <farm folder>" >&2; exit 2; }
@@ -46,6 +46,7 @@ make_sites() {
     <add key="SPStub.FarmFolder" value="$farm" />
     <add key="SPStub.WebApplications" value="${SPSTUB_WEBAPPLICATIONS:-}" />
     <add key="SPStub.CentralAdminUrl" value="$ca" />
+    <add key="SPStub.FarmAdmin" value="${SPSTUB_FARMADMIN:-}" />
     <add key="SPStub.DatabaseServer" value="${SPSTUB_DATABASESERVER:-127.0.0.1}" />
     <add key="SPStub.ConfigDatabaseName" value="${SPSTUB_CONFIGDATABASENAME:-SharePoint_Config}" />
     <add key="SPStub.ContentDatabaseName" value="${SPSTUB_CONTENTDATABASENAME:-WSS_Content}" />
