@@ -54,9 +54,9 @@ namespace Lorvevex.Replicator.Service.Tests
             run("mono", Path.Combine(repositoryRoot(), "examples", "TwoFarms", "bin", "Debug", "TwoFarms.exe") + " " + arguments);
         }
 
-        private static object content(string sql)
+        private static object scalar(string database, string sql)
         {
-            using (SqlConnection connection = new SqlConnection("data source=127.0.0.1;initial catalog=" + Name + "_content_Lorvevex;integrated security=SSPI"))
+            using (SqlConnection connection = new SqlConnection("data source=127.0.0.1;initial catalog=" + Name + database + "_Lorvevex;integrated security=SSPI"))
             {
                 return SqlHelper.ExecuteScalar(connection, CommandType.Text, sql);
             }
@@ -81,12 +81,14 @@ namespace Lorvevex.Replicator.Service.Tests
 
         /// <summary>
         /// An item a user adds to farm A's mapped list is found in the content database's change log by the service's
-        /// engine, recorded as a list item add event, matched to the list's map and packaged.
+        /// engine, recorded as a list item add event, matched to the list's map, packaged, queued to the connection
+        /// and handed to its transport, which accepts the adaptive package.
         /// </summary>
         [Fact]
         public void ItemAddedToAMappedListIsCapturedMatchedAndPackaged()
         {
             example("enable");
+            example("connect FarmB 127.0.0.1 8204 nobody none");
             example("map " + ListUrl);
             example("additem " + ListUrl + " \"Hello from A\"");
 
@@ -96,7 +98,7 @@ namespace Lorvevex.Replicator.Service.Tests
             using (Process service = Process.Start(start))
             {
                 DateTime until = DateTime.UtcNow.AddMinutes(2);
-                while (Convert.ToInt64(content("SELECT count(*) FROM ReplicationPackages WHERE EventCount > 0")) == 0 && DateTime.UtcNow < until)
+                while (Convert.ToInt64(scalar("_config", "SELECT count(*) FROM ReplicationQueueItems WHERE State = 2 AND Status = 2")) == 0 && DateTime.UtcNow < until)
                 {
                     System.Threading.Thread.Sleep(500);
                 }
@@ -104,8 +106,11 @@ namespace Lorvevex.Replicator.Service.Tests
                 service.WaitForExit();
             }
 
-            Assert.Equal(1L, Convert.ToInt64(content("SELECT count(*) FROM SharePointEvents WHERE Event = 0 AND Processed AND ReplicationObjectID IS NOT NULL")));
-            Assert.Equal(1L, Convert.ToInt64(content("SELECT count(*) FROM ReplicationPackageEvents WHERE Event = 0")));
+            Assert.Equal(1L, Convert.ToInt64(scalar("_content", "SELECT count(*) FROM SharePointEvents WHERE Event = 0 AND Processed AND ReplicationObjectID IS NOT NULL")));
+            Assert.Equal(1L, Convert.ToInt64(scalar("_content", "SELECT count(*) FROM ReplicationPackageEvents WHERE Event = 0")));
+            // The package is built (4) and Completed (1); its queue item to the connection is Accepted (2) and Completed (2).
+            Assert.Equal(1L, Convert.ToInt64(scalar("_config", "SELECT count(*) FROM ReplicationPackages WHERE State = 4 AND Status = 1")));
+            Assert.Equal(1L, Convert.ToInt64(scalar("_config", "SELECT count(*) FROM ReplicationQueueItems WHERE State = 2 AND Status = 2")));
         }
     }
 }

@@ -533,6 +533,9 @@ namespace Lorvevex.Replicator
 									}
 									try
 									{
+										// Its events are saved with it, so the package is built and can be queued.
+										if (LocalStatus != PackageStatus.Completed)
+											MarkPackageBuilt();
 										PackageConnections.attachOutboundQueueItems();
 									}
 									catch (ReplicatorException rpe)

@@ -740,7 +740,7 @@ namespace Lorvevex.Replicator
                 }
 
                       
-                if (item.Status == ReplicationQueueItemStatus.Waiting)
+                if (item.Status == ReplicationQueueItemStatus.Active)
                 {
                     // When the permission test is on, only items whose processing is allowed are
                     // processed.
@@ -774,7 +774,7 @@ namespace Lorvevex.Replicator
                         finally
                         {
                             // Items that were processed or skipped inside the try are disposed.
-                            // Items that are not Waiting, or not allowed to process, are not
+                            // Items that are not Active, or not allowed to process, are not
                             // disposed.
                             item.Dispose();
                         }

@@ -346,7 +346,7 @@ CREATE TABLE ReplicationQueueItems (
     "siteid" uuid,
     "state" integer,
     "status" integer,
-    "statusdate" timestamp,
+    "statusdate" timestamp DEFAULT (now() AT TIME ZONE 'utc'),
     "statusmessage" text,
     "totalpackagesize" bigint,
     "totaltransferredsize" bigint,
@@ -2057,8 +2057,8 @@ $$ LANGUAGE sql;
 GO
 CREATE OR REPLACE FUNCTION insertReplicationQueueItem(p_id uuid, p_packageid uuid, p_replicationmapid uuid, p_replicationmapfamilyid uuid, p_virtualserverid uuid, p_serverid integer, p_siteid uuid, p_webid uuid, p_name text, p_replicationdirection integer, p_priority integer, p_accepteddate timestamp, p_serializationdate timestamp, p_containsconflict boolean, p_retrycount smallint, p_status integer, p_statusmessage text, p_downloadstarteddate timestamp, p_downloadcompletiondate timestamp, p_applyingdate timestamp, p_applieddate timestamp, p_bitsjobid uuid, p_state integer, p_createddate timestamp, p_packagelocation text, p_ignoreerrorevents boolean, p_totalpackagesize bigint, p_filecrc bigint, p_filename text, p_eventcount integer, p_queuesetname text, p_packagesequencekey text, p_packagesequencenumber bigint, p_enginename text)
 RETURNS SETOF ReplicationQueueItems AS $$
-INSERT INTO ReplicationQueueItems ("id", "packageid", "replicationmapid", "replicationmapfamilyid", "virtualserverid", "serverid", "siteid", "webid", "name", "replicationdirection", "priority", "accepteddate", "serializationdate", "containsconflict", "retrycount", "status", "statusmessage", "downloadstarteddate", "downloadcompletiondate", "applyingdate", "applieddate", "bitsjobid", "state", "createddate", "packagelocation", "ignoreerrorevents", "totalpackagesize", "filecrc", "filename", "eventcount", "queuesetname", "packagesequencekey", "packagesequencenumber", "enginename")
-VALUES (p_id, p_packageid, p_replicationmapid, p_replicationmapfamilyid, p_virtualserverid, p_serverid, p_siteid, p_webid, p_name, p_replicationdirection, p_priority, p_accepteddate, p_serializationdate, p_containsconflict, p_retrycount, p_status, p_statusmessage, p_downloadstarteddate, p_downloadcompletiondate, p_applyingdate, p_applieddate, p_bitsjobid, p_state, p_createddate, p_packagelocation, p_ignoreerrorevents, p_totalpackagesize, p_filecrc, p_filename, p_eventcount, p_queuesetname, p_packagesequencekey, p_packagesequencenumber, p_enginename)
+INSERT INTO ReplicationQueueItems ("id", "packageid", "replicationmapid", "replicationmapfamilyid", "virtualserverid", "serverid", "siteid", "webid", "name", "replicationdirection", "logicaldirection", "priority", "accepteddate", "serializationdate", "containsconflict", "retrycount", "status", "statusmessage", "downloadstarteddate", "downloadcompletiondate", "applyingdate", "applieddate", "bitsjobid", "state", "createddate", "packagelocation", "ignoreerrorevents", "totalpackagesize", "filecrc", "filename", "eventcount", "queuesetname", "packagesequencekey", "packagesequencenumber", "enginename")
+VALUES (p_id, p_packageid, p_replicationmapid, p_replicationmapfamilyid, p_virtualserverid, p_serverid, p_siteid, p_webid, p_name, p_replicationdirection, p_replicationdirection, p_priority, p_accepteddate, p_serializationdate, p_containsconflict, p_retrycount, p_status, p_statusmessage, p_downloadstarteddate, p_downloadcompletiondate, p_applyingdate, p_applieddate, p_bitsjobid, p_state, p_createddate, p_packagelocation, p_ignoreerrorevents, p_totalpackagesize, p_filecrc, p_filename, p_eventcount, p_queuesetname, p_packagesequencekey, p_packagesequencenumber, p_enginename)
 RETURNING *;
 $$ LANGUAGE sql;
 GO
