@@ -189,12 +189,14 @@ namespace Brabefen.Replicator.Interfaces
         [StringValue("Package Applied")]
         Applied,
 
-        NotSent,
-        Exported,
+        Exported = 9,
         StagedForRemote,
         Removed,
         Rollback,
         Cancelled,
+
+        // The alert state a package connection is made with (-3, none): nothing sent yet.
+        NotSent = Unknown,
 
         // States the web services (ReplicationHandler, AdaptiveHandler) set.
         Creating = 50,

@@ -2560,10 +2560,12 @@ $$ LANGUAGE sql;
 GO
 CREATE OR REPLACE FUNCTION updatePackageState(p_packageid uuid, p_virtualserverid uuid, p_localfamilyid uuid, p_mapfamilyid uuid, p_bitbucketdata boolean, p_state integer, p_status integer, p_statedate timestamp, p_statusmessage text, p_datastate integer, p_force boolean, p_deleted boolean, OUT p_newstatedate timestamp, OUT p_successful boolean)
 RETURNS record AS $$
--- The state is written unless another writer changed it after StateDate (unless Force).
+-- The state is written unless another writer changed it after StateDate (unless Force). A changed state or
+-- status marks the package's connections for an update (getConnectionUpdatedPackages).
 DECLARE n integer;
 BEGIN
     UPDATE ReplicationPackages SET "state" = p_state, "status" = p_status, "statusmessage" = p_statusmessage,
+        "connectionsupdated" = "connectionsupdated" OR "state" IS DISTINCT FROM p_state OR "status" IS DISTINCT FROM p_status,
         "datastate" = COALESCE(p_datastate, "datastate"), "bitbucketdata" = COALESCE(p_bitbucketdata, "bitbucketdata"),
         "deleted" = COALESCE(p_deleted, "deleted"), "statedate" = getutcdate(), "modified" = getutcdate()
     WHERE "packageid" = p_packageid AND "virtualserverid" = p_virtualserverid
