@@ -414,7 +414,7 @@ namespace Lorvevex.Replicator.WebService
 						rd = Brabefen.Replicator.Interfaces.ReplicationDirection.Outbound;
 
 					package = ps.ReplicationPackages.Add(ps, PackageId, rd,
-						Brabefen.Replicator.Interfaces.PackageState.Creating, 
+						Brabefen.Replicator.Interfaces.PackageState.Built, 
 						cls,
 						true, FixedCascadeServers,
 						SetSpecificServer, TargetID, OriginWebAppId,
