@@ -82,7 +82,7 @@ namespace Lorvevex.Replicator.Service.Tests
         /// <summary>
         /// An item a user adds to farm A's mapped list is found in the content database's change log by the service's
         /// engine, recorded as a list item add event, matched to the list's map, packaged, queued to the connection
-        /// and handed to its transport, which accepts the adaptive package.
+        /// and handed to its transport, which accepts the adaptive package; the map's family update event goes the same way.
         /// </summary>
         [Fact]
         public void ItemAddedToAMappedListIsCapturedMatchedAndPackaged()
@@ -97,8 +97,9 @@ namespace Lorvevex.Replicator.Service.Tests
             ProcessStartInfo start = new ProcessStartInfo("mono-service", "--debug -l:" + Path.Combine(this._farmFolder, "service.lock") + " -d:" + bin + " Lorvevex.Replicator.Service.exe") { UseShellExecute = false };
             using (Process service = Process.Start(start))
             {
+                // The map step's family update event (911) and the item's add event (0) are packaged and queued.
                 DateTime until = DateTime.UtcNow.AddMinutes(2);
-                while (Convert.ToInt64(scalar("_config", "SELECT count(*) FROM ReplicationQueueItems WHERE State = 2 AND Status = 2")) == 0 && DateTime.UtcNow < until)
+                while (Convert.ToInt64(scalar("_config", "SELECT count(*) FROM ReplicationQueueItems WHERE State = 2 AND Status = 2")) < 2 && DateTime.UtcNow < until)
                 {
                     System.Threading.Thread.Sleep(500);
                 }
@@ -108,9 +109,10 @@ namespace Lorvevex.Replicator.Service.Tests
 
             Assert.Equal(1L, Convert.ToInt64(scalar("_content", "SELECT count(*) FROM SharePointEvents WHERE Event = 0 AND Processed AND ReplicationObjectID IS NOT NULL")));
             Assert.Equal(1L, Convert.ToInt64(scalar("_content", "SELECT count(*) FROM ReplicationPackageEvents WHERE Event = 0")));
-            // The package is built (4) and Completed (1); its queue item to the connection is Accepted (2) and Completed (2).
-            Assert.Equal(1L, Convert.ToInt64(scalar("_config", "SELECT count(*) FROM ReplicationPackages WHERE State = 4 AND Status = 1")));
-            Assert.Equal(1L, Convert.ToInt64(scalar("_config", "SELECT count(*) FROM ReplicationQueueItems WHERE State = 2 AND Status = 2")));
+            Assert.Equal(1L, Convert.ToInt64(scalar("_content", "SELECT count(*) FROM ReplicationPackageEvents WHERE Event = 911")));
+            // The packages are built (4) and Completed (1); their queue items to the connection are Accepted (2) and Completed (2).
+            Assert.Equal(2L, Convert.ToInt64(scalar("_config", "SELECT count(*) FROM ReplicationPackages WHERE State = 4 AND Status = 1")));
+            Assert.Equal(2L, Convert.ToInt64(scalar("_config", "SELECT count(*) FROM ReplicationQueueItems WHERE State = 2 AND Status = 2")));
         }
     }
 }

@@ -1314,7 +1314,7 @@ $$ LANGUAGE sql;
 GO
 CREATE OR REPLACE FUNCTION getAllReplicationMapSystemEvents(p_virtualserverid uuid, p_replicationobjectid uuid)
 RETURNS SETOF ReplicationObjectEvents AS $$
-SELECT * FROM ReplicationObjectEvents WHERE "virtualserverid" = p_virtualserverid AND "replicationobjectid" = p_replicationobjectid AND "eventtype" = 1;
+SELECT * FROM ReplicationObjectEvents WHERE "virtualserverid" = p_virtualserverid AND "replicationobjectid" = p_replicationobjectid AND "eventtype" = 0;
 $$ LANGUAGE sql;
 GO
 CREATE OR REPLACE FUNCTION getAllReplicationObjectEvents(p_virtualserverid uuid, p_replicationobjectid uuid, p_eventtype integer)
