@@ -414,7 +414,7 @@ namespace Lorvevex.Replicator.WebService
 						rd = Brabefen.Replicator.Interfaces.ReplicationDirection.Outbound;
 
 					package = ps.ReplicationPackages.Add(ps, PackageId, rd,
-						Brabefen.Replicator.Interfaces.PackageState.Built, 
+						Brabefen.Replicator.Interfaces.PackageState.Creating, 
 						cls,
 						true, FixedCascadeServers,
 						SetSpecificServer, TargetID, OriginWebAppId,

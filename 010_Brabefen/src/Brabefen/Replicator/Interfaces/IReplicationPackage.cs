@@ -198,8 +198,9 @@ namespace Brabefen.Replicator.Interfaces
         // The alert state a package connection is made with (-3, none): nothing sent yet.
         NotSent = Unknown,
 
-        // States the web services (ReplicationHandler, AdaptiveHandler) set.
-        Creating = 50,
+        // States the web services (ReplicationHandler, AdaptiveHandler) set. A package a remote farm
+        // cascades is created to be preprocessed, as processPackage takes an inbound package.
+        Creating = PreProcess,
         Transferring = 51,
         TransferComplete = 52,
         Aborted = 53

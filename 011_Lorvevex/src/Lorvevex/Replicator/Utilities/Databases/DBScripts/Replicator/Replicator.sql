@@ -1733,7 +1733,7 @@ $$ LANGUAGE sql;
 GO
 CREATE OR REPLACE FUNCTION getQueueItemsThatNeedTransfer(p_virtualserverid uuid, p_serverid integer)
 RETURNS SETOF ReplicationQueueItems AS $$
-SELECT * FROM ReplicationQueueItems WHERE "virtualserverid" = p_virtualserverid AND "serverid" = p_serverid AND "state" = 1 ORDER BY "createddate";
+SELECT * FROM ReplicationQueueItems WHERE "virtualserverid" = p_virtualserverid AND "serverid" = p_serverid AND "replicationdirection" = 1 AND "state" BETWEEN 2 AND 4 ORDER BY "createddate";
 $$ LANGUAGE sql;
 GO
 CREATE OR REPLACE FUNCTION getQueueTransferCount(p_serverid integer)
@@ -1928,7 +1928,7 @@ $$ LANGUAGE sql;
 GO
 CREATE OR REPLACE FUNCTION getUnProcessedReplicationPackages(p_virtualserverid uuid, p_includepreprocess boolean)
 RETURNS SETOF ReplicationPackages AS $$
-SELECT * FROM ReplicationPackages WHERE "virtualserverid" = p_virtualserverid AND COALESCE("needsattention", false) AND NOT COALESCE("deleted", false) AND (p_includepreprocess OR "state" <> -4) ORDER BY "sequencekey", "sequencenumber";
+SELECT * FROM ReplicationPackages WHERE "virtualserverid" = p_virtualserverid AND COALESCE("needsattention", false) AND NOT COALESCE("deleted", false) ORDER BY "sequencekey", "sequencenumber";
 $$ LANGUAGE sql;
 GO
 CREATE OR REPLACE FUNCTION getUserMapping(p_virtualserverid uuid, p_olduser text)
