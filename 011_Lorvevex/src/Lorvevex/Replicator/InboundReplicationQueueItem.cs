@@ -538,7 +538,7 @@ namespace Lorvevex.Replicator
                 }
 
                 // Skip item as the corresponding package has encountered an error.
-                if (CurrentPackage.LocalStatus != PackageStatus.Active && this.LogicalDirection != ReplicationDirection.Outbound)
+                if (CurrentPackage.LocalStatus != PackageStatus.Unknown && this.LogicalDirection != ReplicationDirection.Outbound)
                 {
                     MarkCompleteStatus(true);
                     return;
