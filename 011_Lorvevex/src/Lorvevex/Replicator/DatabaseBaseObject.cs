@@ -110,11 +110,23 @@ namespace Lorvevex.Replicator
 			foreach (FieldInfo field in dataBoundFields(GetType()))
 			{
 				DataColumn column = _row.Table.Columns[dataBoundColumn(field)];
-				if (column == null || _row.IsNull(column)) continue;
+				if (column == null || _row.IsNull(column))
+				{
+					continue;
+				}
 				object value = _row[column];
-				if (field.FieldType.IsEnum) field.SetValue(this, Enum.ToObject(field.FieldType, value));
-				else if (field.FieldType.IsInstanceOfType(value)) field.SetValue(this, value);
-				else if (value is IConvertible && typeof(IConvertible).IsAssignableFrom(field.FieldType)) field.SetValue(this, Convert.ChangeType(value, field.FieldType));
+				if (field.FieldType.IsEnum)
+				{
+					field.SetValue(this, Enum.ToObject(field.FieldType, value));
+				}
+				else if (field.FieldType.IsInstanceOfType(value))
+				{
+					field.SetValue(this, value);
+				}
+				else if (value is IConvertible && typeof(IConvertible).IsAssignableFrom(field.FieldType))
+				{
+					field.SetValue(this, Convert.ChangeType(value, field.FieldType));
+				}
 			}
 		}
 
@@ -127,19 +139,38 @@ namespace Lorvevex.Replicator
 			foreach (FieldInfo field in dataBoundFields(GetType()))
 			{
 				DataColumn column = _row.Table.Columns[dataBoundColumn(field)];
-				if (column == null || column.ReadOnly) continue;
+				if (column == null || column.ReadOnly)
+				{
+					continue;
+				}
 				object value = field.GetValue(this);
-				if (value == null) _row[column] = DBNull.Value;
-				else if (column.DataType.IsInstanceOfType(value)) _row[column] = value;
-				else if (value is IConvertible && typeof(IConvertible).IsAssignableFrom(column.DataType)) _row[column] = Convert.ChangeType(value, column.DataType);
+				if (value == null)
+				{
+					_row[column] = DBNull.Value;
+				}
+				else if (column.DataType.IsInstanceOfType(value))
+				{
+					_row[column] = value;
+				}
+				else if (value is IConvertible && typeof(IConvertible).IsAssignableFrom(column.DataType))
+				{
+					_row[column] = Convert.ChangeType(value, column.DataType);
+				}
 			}
 		}
 
 		private static IEnumerable<FieldInfo> dataBoundFields(Type type)
 		{
 			for (; type != null && type != typeof(DatabaseBaseObject); type = type.BaseType)
+			{
 				foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-					if (field.IsDefined(typeof(DataBoundAttribute), false)) yield return field;
+				{
+					if (field.IsDefined(typeof(DataBoundAttribute), false))
+					{
+						yield return field;
+					}
+				}
+			}
 		}
 
 		private static string dataBoundColumn(FieldInfo field)
