@@ -3,8 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
-using Lorvevex.Replicator.BusinessEntities;
-using Lorvevex.Replicator.Data;
 using Lorvevex.Replicator.Utilities.Databases;
 using Xunit;
 
@@ -55,22 +53,7 @@ namespace Lorvevex.Replicator.Tests
             Assert.True(database.DatabaseExists);
             Assert.False(new ReplicatorDatabaseConfig(database.ServerName, "NoSuchFarm_Config", false).DatabaseExists);
 
-            Guid id = Guid.NewGuid();
-            using (PublishServersDAL dal = new PublishServersDAL(replicator, database))
-            {
-                PublishServersDS servers = new PublishServersDS();
-                PublishServersDS.PublishServersRow row = servers.PublishServers.NewPublishServersRow();
-                row.VirtualServerID = id;
-                row.RemoteID = Guid.NewGuid();
-                row.Name = "http://sp1";
-                row.Enabled = true;
-                row.ScheduleMilliseconds = 10000;
-                // The WSS 3.0 farm's publish server, as PublishServerCollection.Add sets it.
-                row.TypeName = PublishServer.PUBLISHSERVER_WSS30_TYPE_NAME;
-                row.AssemblyName = PublishServer.PUBLISHSERVER_WSS30_ASSEMBLY_NAME;
-                servers.PublishServers.AddPublishServersRow(row);
-                dal.UpdateVirtualServerConfigs(servers);
-            }
+            Guid id = DataAccessFixture.SavePublishServer(replicator, database);
             Assert.Contains(id, new Replicator().PublishServers.Cast<PublishServer>().Select(s => s.ID));
         }
     }

@@ -1,6 +1,4 @@
 using System;
-using Lorvevex.Replicator.BusinessEntities;
-using Lorvevex.Replicator.Data;
 using Xunit;
 
 namespace Lorvevex.Replicator.Tests
@@ -22,21 +20,7 @@ namespace Lorvevex.Replicator.Tests
         [Fact]
         public void ConnectionAddedToAPublishServerIsReadBack()
         {
-            Guid id = Guid.NewGuid();
-            using (PublishServersDAL dal = new PublishServersDAL(this._db.Replicator, this._db.Database))
-            {
-                PublishServersDS servers = new PublishServersDS();
-                PublishServersDS.PublishServersRow row = servers.PublishServers.NewPublishServersRow();
-                row.VirtualServerID = id;
-                row.RemoteID = Guid.NewGuid();
-                row.Name = "http://sp1";
-                row.Enabled = true;
-                row.ScheduleMilliseconds = 10000;
-                row.TypeName = PublishServer.PUBLISHSERVER_WSS30_TYPE_NAME;
-                row.AssemblyName = PublishServer.PUBLISHSERVER_WSS30_ASSEMBLY_NAME;
-                servers.PublishServers.AddPublishServersRow(row);
-                dal.UpdateVirtualServerConfigs(servers);
-            }
+            Guid id = DataAccessFixture.SavePublishServer(this._db.Replicator, this._db.Database);
             PublishServerCollection publishServers = new PublishServerCollection(this._db.Replicator, this._db.Database, null);
             publishServers.Refresh();
             ServerCollection connections = publishServers.GetPublishServerByID(id).Servers;

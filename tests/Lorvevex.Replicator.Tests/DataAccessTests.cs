@@ -70,6 +70,30 @@ namespace Lorvevex.Replicator.Tests
 
         public Replicator Replicator { get; private set; }
 
+        /// <summary>
+        /// Saves a WSS 3.0 farm's publish server (as PublishServerCollection.Add sets it) in the
+        /// database through its DAL, and returns its id.
+        /// </summary>
+        internal static Guid SavePublishServer(Replicator Replicator, ReplicatorDatabase Database)
+        {
+            Guid id = Guid.NewGuid();
+            using (PublishServersDAL dal = new PublishServersDAL(Replicator, Database))
+            {
+                PublishServersDS servers = new PublishServersDS();
+                PublishServersDS.PublishServersRow row = servers.PublishServers.NewPublishServersRow();
+                row.VirtualServerID = id;
+                row.RemoteID = Guid.NewGuid();
+                row.Name = "http://sp1";
+                row.Enabled = true;
+                row.ScheduleMilliseconds = 10000;
+                row.TypeName = PublishServer.PUBLISHSERVER_WSS30_TYPE_NAME;
+                row.AssemblyName = PublishServer.PUBLISHSERVER_WSS30_ASSEMBLY_NAME;
+                servers.PublishServers.AddPublishServersRow(row);
+                dal.UpdateVirtualServerConfigs(servers);
+            }
+            return id;
+        }
+
         public void Dispose()
         {
             this.Database.Dispose();
