@@ -123,19 +123,7 @@ namespace Lorvevex.Replicator.Tests
         [Fact]
         public void PublishServerWithAConnectionAndAMapFamilyIsSavedReadBackAndDeleted()
         {
-            Guid id = Guid.NewGuid(), family = Guid.NewGuid();
-            using (PublishServersDAL dal = new PublishServersDAL(this._db.Replicator, this._db.Database))
-            {
-                PublishServersDS servers = new PublishServersDS();
-                PublishServersDS.PublishServersRow row = servers.PublishServers.NewPublishServersRow();
-                row.VirtualServerID = id;
-                row.RemoteID = Guid.NewGuid();
-                row.Name = "http://sp1";
-                row.Enabled = true;
-                row.ScheduleMilliseconds = 10000;
-                servers.PublishServers.AddPublishServersRow(row);
-                dal.UpdateVirtualServerConfigs(servers);
-            }
+            Guid id = DataAccessFixture.SavePublishServer(this._db.Replicator, this._db.Database), family = Guid.NewGuid();
             using (ServersDAL dal = new ServersDAL(this._db.Replicator, this._db.Database))
             {
                 ServersDS connections = new ServersDS();
