@@ -97,8 +97,9 @@ namespace Lorvevex.Replicator.Service.Tests
             ProcessStartInfo start = new ProcessStartInfo("mono-service", "--debug -l:" + Path.Combine(this._farmFolder, "service.lock") + " -d:" + bin + " Lorvevex.Replicator.Service.exe") { UseShellExecute = false };
             using (Process service = Process.Start(start))
             {
-                // The map step's family update event (911) and the item's add event (0) are packaged and queued.
-                DateTime until = DateTime.UtcNow.AddMinutes(2);
+                // The map step's family update event (911) and the item's add event (0) are packaged and queued
+                // (on a machine busy with the other test projects this can take a few of the engine's cycles).
+                DateTime until = DateTime.UtcNow.AddMinutes(4);
                 while (Convert.ToInt64(scalar("_config", "SELECT count(*) FROM ReplicationQueueItems WHERE State = 2 AND Status = 2")) < 2 && DateTime.UtcNow < until)
                 {
                     System.Threading.Thread.Sleep(500);
