@@ -108,6 +108,11 @@ namespace Lorvevex.Replicator.Service
 				ReplicatorSettings = new ReplicatorSettings();
 			}
 
+			// The transport the BITS jobs' notifications report to (BITSHelpers.ReplicationServiceURL).
+			System.Runtime.Remoting.Channels.ChannelServices.RegisterChannel(new System.Runtime.Remoting.Channels.Tcp.TcpChannel((int)ReplicatorSettings.ServiceSettings.ReplicationPort), false);
+			System.Runtime.Remoting.RemotingConfiguration.RegisterWellKnownServiceType(typeof(Brabefen.Replicator.Transports.Transports.BITSTransport),
+				"Replicator/ReplicationService", System.Runtime.Remoting.WellKnownObjectMode.SingleCall);
+
 			ThreadPool.QueueUserWorkItem(new WaitCallback(Scheduler), 
 				new ServiceSettings() { ReplicatorSettings = ReplicatorSettings, ShutdownEvent = _serviceShutdownEvent, IsShutdownEvent = _serviceIsShutdownEvent });
 		}

@@ -86,15 +86,25 @@ make_sites() {
 </configuration>
 EOF
         fport=$((port + ${WEBHOST_FASTCGIOFFSET:-1000})); [ "$url" = "$ca" ] && fport=${WEBHOST_CAFASTCGIPORT:-$fport}
-        echo "$port $fport $site" >> "$web/sites"
+        # The web application's export folder, which the code makes an IIS virtual directory of (SPPublishServer:
+        # _layouts/Lorvevex/Replicator/Export, its package data path): read from the farm's replicator database, so
+        # make runs after replication is enabled; a path that isn't absolute (no install location) isn't served.
+        local id export=
+        id=$(grep -o "<WebApp Id=\"[^\"]*\" Name=\"[^\"]*\" Url=\"$url\"" "$farm/farm.xml" 2>/dev/null | cut -d'"' -f2) || true
+        [ -n "$id" ] && export=$(PGPASSWORD=lorvevex psql -qtAh 127.0.0.1 -U lorvevex -d "$(echo "${SPSTUB_CONFIGDATABASENAME:-SharePoint_Config}_lorvevex" | tr '[:upper:]' '[:lower:]')" \
+            -c "SELECT packagedatapath FROM PublishServers WHERE virtualserverid = '$id'" 2>/dev/null | grep '^/') || true
+        echo "$port $fport $site $export" >> "$web/sites"
     done
     {
         echo "worker_processes 1; pid $web/nginx.pid; error_log $web/nginx.log;"
         echo "events { worker_connections 64; }"
         echo "http { access_log off; client_max_body_size 0; client_body_temp_path $web/tmp; fastcgi_temp_path $web/tmp;"
-        while read -r port fport site; do
+        while read -r port fport site export; do
             echo "  server { listen 127.0.0.1:$port; root $site; location / { fastcgi_pass 127.0.0.1:$fport;"
-            echo "    include /etc/nginx/fastcgi_params; fastcgi_param PATH_INFO \"\"; fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name; } }"
+            echo "    include /etc/nginx/fastcgi_params; fastcgi_param PATH_INFO \"\"; fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name; }"
+            # The code joins the path and a file name with a backslash, which is a plain character in a Linux file name.
+            [ -n "$export" ] && echo "    location /_layouts/Lorvevex/Replicator/Export/ { alias \"${export//\\/\\\\}\\\\\"; }"
+            echo "  }"
         done < "$web/sites"
         echo "}"
     } > "$web/nginx.conf"
@@ -103,13 +113,13 @@ EOF
 case $1 in
     make) make_sites ;;
     start)
-        while read -r port fport site; do
+        while read -r port fport site _; do
             # The sign-in stand-in (libadvapi32.so) is loaded from the site's bin.
             LD_LIBRARY_PATH=$site/bin nohup fastcgi-mono-server4 /applications=/:"$site" /socket=tcp:127.0.0.1:"$fport" \
                 > "$web/$port.log" 2>&1 < /dev/null &
             echo $! > "$web/fastcgi-$port.pid"
         done < "$web/sites"
-        while read -r port fport site; do   # until each listens (60 s at most)
+        while read -r port fport site _; do   # until each listens (60 s at most)
             for i in $(seq 300); do (exec 3<>/dev/tcp/127.0.0.1/"$fport") 2>/dev/null && break; sleep 0.2; done
         done < "$web/sites"
         nginx -p "$web" -e "$web/nginx.log" -c "$web/nginx.conf" ;;

@@ -89,6 +89,13 @@ namespace Lorvevex.Replicator
                 {
                     CurrentPackage.preSerialize(this);
                     SerializePackage(CurrentPackage, PackageFolder);
+                    if (CurrentPackage.Adaptive)
+                    {
+                        // An adaptive package's data files, which its connections fetch, are zipped as the direct send zips its own.
+                        Server template = this.PublishServer.ReplicationGroups[CurrentPackage.ReplicationMapFamily.ReplicationGroupName].TemplateServer;
+                        CurrentPackage.createAdaptiveZipFiles(template, template.Compression != Server.CompressionScheme.None, template.PackagePassword, false);
+                        CurrentPackage.ChangePackageDataState(CurrentPackage.DataState);
+                    }
                     MarkReadyForTransfer();
                 }
 

@@ -30,11 +30,11 @@ namespace Brabefen.Replicator.Interfaces
         Binary = 1,
         XML_Minimal = 2,
         XML_Full = 4,
-        Compressed = 8,
+        Compressed = Binary,
         User = 16,
         ContentOnly = 32,
         nap = 64,
-        pkg = 128,
+        pkg = Binary,
         OnFile = Binary | XML_Minimal | XML_Full
     };
 
@@ -77,7 +77,7 @@ namespace Brabefen.Replicator.Interfaces
         [StringValue("Blocks")]
         Blocks = 0x1000,
         [StringValue("Adaptive Local")]
-        Adaptive_10_Local = 0x8000,
+        Adaptive_10_Local = Metadata,
         [StringValue("Source")]
         Source = 0x4000,
         [StringValue("Source Data Blocks File")]
@@ -105,7 +105,7 @@ namespace Brabefen.Replicator.Interfaces
         [StringValue("Encrypted Compressed")]
         EncryptedCompressed = Encrypted | Compressed,
         [StringValue("Unknown")]
-        Unknown = -1,
+        Unknown = None,
         [StringValue("Not Present")]
         NotPresent = 0x8000000,
         [StringValue("Pending")]

@@ -141,12 +141,13 @@ namespace Lorvevex.Replicator.Serialization
 
         /// <summary>
         /// The surrogates keep the context they were registered with; a context set here is used by
-        /// the formatter and the ISerializable types it reads and writes.
+        /// the formatter and the ISerializable types it reads and writes. Without state of its own it
+        /// keeps the formatter's, which the surrogates are found by.
         /// </summary>
         public StreamingContext Context
         {
             get { return _formatter.Context; }
-            set { _formatter.Context = value; }
+            set { _formatter.Context = new StreamingContext(value.State, value.Context ?? _formatter.Context.Context); }
         }
 
         public ISurrogateSelector SurrogateSelector

@@ -21,6 +21,15 @@ namespace Lorvevex.Replicator.Utilities
 {
     internal class BITSHelpers : TransportHelpers
     {
+        /// <summary>
+        /// Releases a BITS object; one that is no COM object (the BITS stand-in off Windows) holds nothing to release.
+        /// </summary>
+        internal static void releaseComObject(object ComObject)
+        {
+            if (Marshal.IsComObject(ComObject))
+                Marshal.ReleaseComObject(ComObject);
+        }
+
         public enum BitsAuthentication
         { 
             Basic,
@@ -54,8 +63,8 @@ namespace Lorvevex.Replicator.Utilities
             File.GetLocalName(out FilePath);
             // The file enumerator and file objects are released right away. Only the local path is
             // kept for the completion call.
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(File);
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(FileList);
+            releaseComObject(File);
+            releaseComObject(FileList);
             bool PublishComplete = false;
 
             try
@@ -253,8 +262,8 @@ namespace Lorvevex.Replicator.Utilities
             }
             finally
             {
-                if (Job != null) { Marshal.ReleaseComObject(Job); }
-                if (Manager != null) { Marshal.ReleaseComObject(Manager); }
+                if (Job != null) { releaseComObject(Job); }
+                if (Manager != null) { releaseComObject(Manager); }
             }
 
             if (GeneralSettings.TraceInfo) { GeneralSettings.TraceExecution("BITS", "End - BITSHelpers::FinalizeBITSJob2"); }
@@ -515,8 +524,8 @@ namespace Lorvevex.Replicator.Utilities
             }
             finally
             {
-                if (Job != null) { Marshal.ReleaseComObject(Job); }
-                if (Manager != null) { Marshal.ReleaseComObject(Manager); }
+                if (Job != null) { releaseComObject(Job); }
+                if (Manager != null) { releaseComObject(Manager); }
             }
 
             if (GeneralSettings.TraceInfo) { GeneralSettings.TraceExecution("BITS", "End - BITSHelpers::ResumeBITSJob"); }
@@ -568,7 +577,7 @@ namespace Lorvevex.Replicator.Utilities
 
                             ResumeBITSJob(JobID);
                         }
-                        Marshal.ReleaseComObject(Job);
+                        releaseComObject(Job);
                     }
                     catch (System.ExecutionEngineException execex)
                     {
@@ -578,10 +587,10 @@ namespace Lorvevex.Replicator.Utilities
                     {
                         Console.WriteLine(ex.Message);
                     }
-                    Marshal.ReleaseComObject(Job);
+                    releaseComObject(Job);
                 }
 
-                Marshal.ReleaseComObject(Manager);
+                releaseComObject(Manager);
             }
             catch(Exception ex)
             {
@@ -738,8 +747,8 @@ namespace Lorvevex.Replicator.Utilities
             }
             finally
             {
-                if (Job != null) { Marshal.ReleaseComObject(Job); }
-                if (Manager != null) { Marshal.ReleaseComObject(Manager); }
+                if (Job != null) { releaseComObject(Job); }
+                if (Manager != null) { releaseComObject(Manager); }
             }
 
             if (GeneralSettings.TraceInfo) { GeneralSettings.TraceExecution("BITS", "End - BITSHelpers::GetJobStats"); }
@@ -1114,8 +1123,8 @@ namespace Lorvevex.Replicator.Utilities
             }
             finally
             {
-                if (Job != null) { Marshal.ReleaseComObject(Job); }
-                if (Manager != null) { Marshal.ReleaseComObject(Manager); }
+                if (Job != null) { releaseComObject(Job); }
+                if (Manager != null) { releaseComObject(Manager); }
             }
 
             if (GeneralSettings.TraceInfo) { GeneralSettings.TraceExecution("BITS", "End - BITSHelpers::GetCurrentJobStats"); }
@@ -1247,8 +1256,8 @@ namespace Lorvevex.Replicator.Utilities
             }
             finally
             {
-                if (Job != null) { Marshal.ReleaseComObject(Job); }
-                if (Manager != null) { Marshal.ReleaseComObject(Manager); }
+                if (Job != null) { releaseComObject(Job); }
+                if (Manager != null) { releaseComObject(Manager); }
             }
         } // end CancelBITSJob()
 
@@ -1318,7 +1327,7 @@ namespace Lorvevex.Replicator.Utilities
                         // reading the display name or the statistics throws.
                         if (Job != null)
                         {
-                            Marshal.ReleaseComObject(Job);
+                            releaseComObject(Job);
                         }
                     }
                 }
@@ -1334,7 +1343,7 @@ namespace Lorvevex.Replicator.Utilities
             {
                 if (Manager != null)
                 {
-                    Marshal.ReleaseComObject(Manager);
+                    releaseComObject(Manager);
                 }
             }
             if (GeneralSettings.TraceInfo) { GeneralSettings.TraceExecution("BITS", "BITSHelpers::UpdateActiveBITSJobs", "End"); }
@@ -1472,9 +1481,9 @@ namespace Lorvevex.Replicator.Utilities
             }
             finally
             {
-                if (Job != null) { Marshal.ReleaseComObject(Job); }
-                if (Job2 != null) { Marshal.ReleaseComObject(Job2); }
-                if (Manager != null) { Marshal.ReleaseComObject(Manager); }
+                if (Job != null) { releaseComObject(Job); }
+                if (Job2 != null) { releaseComObject(Job2); }
+                if (Manager != null) { releaseComObject(Manager); }
             }
             return BITSJobID;
         } // end FileTransfer()

@@ -200,8 +200,8 @@ namespace Lorvevex.Replicator.Utilities
 
                 // The COM references are released right away instead of waiting for garbage
                 // collection.
-                if (file != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(file);
-                if (enumFiles != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(enumFiles);
+                if (file != null) BITSHelpers.releaseComObject(file);
+                if (enumFiles != null) BITSHelpers.releaseComObject(enumFiles);
             }
             catch { }
 

@@ -315,10 +315,10 @@ CREATE TABLE ReplicationQueueItems (
     "applyingdate" timestamp,
     "bitsjobid" uuid,
     "bitsjobtype" integer,
-    "bitstimeremaining" integer,
+    "bitstimeremaining" integer DEFAULT 0,
     "containsconflict" boolean,
     "createddate" timestamp,
-    "currentsize" bigint,
+    "currentsize" bigint DEFAULT 0,
     "downloadcompletiondate" timestamp,
     "downloadstarteddate" timestamp,
     "enginename" text,
@@ -334,7 +334,7 @@ CREATE TABLE ReplicationQueueItems (
     "packagelocation" text,
     "packagesequencekey" text,
     "packagesequencenumber" bigint,
-    "percenttransfer" smallint,
+    "percenttransfer" smallint DEFAULT 0,
     "priority" integer,
     "queuesetname" text,
     "replicationdirection" integer,
@@ -349,7 +349,7 @@ CREATE TABLE ReplicationQueueItems (
     "statusdate" timestamp DEFAULT (now() AT TIME ZONE 'utc'),
     "statusmessage" text,
     "totalpackagesize" bigint,
-    "totaltransferredsize" bigint,
+    "totaltransferredsize" bigint DEFAULT 0,
     "virtualserverid" uuid,
     "webid" uuid,
     "adapterserverid" integer,
@@ -1263,7 +1263,8 @@ $$ LANGUAGE sql;
 GO
 CREATE OR REPLACE FUNCTION getAllAdaptiveReadyToApplyReplicationQueueItems(p_virtualserverid uuid, p_packagecount integer, p_packagesequencekey text, p_replicationmapfamilyid uuid)
 RETURNS SETOF ReplicationQueueItems AS $$
-SELECT * FROM ReplicationQueueItems WHERE "virtualserverid" = p_virtualserverid AND "serverid" = 0 AND "state" = 6
+-- The adaptive server's items that wait to be applied: Waiting, ReadyToApply or ApplyingPackage (InboundReplicationQueueItem.Process).
+SELECT * FROM ReplicationQueueItems WHERE "virtualserverid" = p_virtualserverid AND "serverid" = 0 AND "state" BETWEEN 5 AND 7
   AND (p_packagesequencekey IS NULL OR p_packagesequencekey = '' OR "packagesequencekey" = p_packagesequencekey)
   AND (p_replicationmapfamilyid IS NULL OR p_replicationmapfamilyid = '00000000-0000-0000-0000-000000000000' OR "replicationmapfamilyid" = p_replicationmapfamilyid)
 ORDER BY "packagesequencenumber" LIMIT CASE WHEN p_packagecount > 0 THEN p_packagecount END;
@@ -1705,7 +1706,7 @@ SELECT * FROM PackageConnections WHERE "webapplicationid" = p_webapplicationid A
   AND (p_modified IS NULL OR "modified" >= p_modified);
 $$ LANGUAGE sql;
 GO
-CREATE OR REPLACE FUNCTION getPackageHistoryEvents(p_webapplicationid uuid, p_packageid uuid, p_historytime timestamp)
+CREATE OR REPLACE FUNCTION getPackageHistoryEvents(p_webapplicationid uuid, p_packageid uuid, p_historytime timestamp DEFAULT NULL)
 RETURNS SETOF PackageHistory AS $$
 SELECT * FROM PackageHistory WHERE "webapplicationid" = p_webapplicationid AND "packageid" = p_packageid
   AND (p_historytime IS NULL OR "historytime" >= p_historytime) ORDER BY "sequencenumber";
@@ -2327,8 +2328,10 @@ $$ LANGUAGE sql;
 GO
 CREATE OR REPLACE FUNCTION retrieveWorkList(p_enginename text, p_maxjobcount integer, p_pingtolerance double precision, p_minreplicationinterval double precision)
 RETURNS SETOF WorkItems AS $$
--- Makes an Outbound and an Inbound work item for each enabled connection of each enabled publish
--- server that has none and did not run in the last MinReplicationInterval ms, frees the items of
+-- Makes an Outbound work item for each enabled connection of each enabled publish server, and an Inbound
+-- one for each package sequence key and map family of a connection's (or the adaptive server's, 0) inbound queue items that wait to
+-- be applied (Waiting or later, Active; InboundReadyToApplyQueue takes them by key), that has none and
+-- did not run in the last MinReplicationInterval ms, frees the items of
 -- engines that stopped pinging (PingTolerance ms), hands this engine free items until it holds
 -- MaxJobCount waiting, and returns the items it holds that are not running (an accepted item counts
 -- as running while it was pinged within PingTolerance ms).
@@ -2336,13 +2339,16 @@ DECLARE held integer;
 BEGIN
     UPDATE ReplicationEngines SET "lastpingtime" = getutcdate() WHERE "enginename" = p_enginename;
 
-    INSERT INTO WorkItems ("id", "workitemtype", "webappid", "serverid", "priority", "state", "created", "scope")
-    SELECT gen_random_uuid(), d.kind, s."virtualserverid", s."serverid", 0, 0, getutcdate(), s."name"
+    INSERT INTO WorkItems ("id", "workitemtype", "webappid", "serverid", "priority", "state", "created", "scope", "packagesequencekey", "replicationmapfamilyid")
+    SELECT gen_random_uuid(), d.kind, s."virtualserverid", s."serverid", 0, 0, getutcdate(), s."name", d.sequencekey, d.familyid
     FROM Servers s JOIN PublishServers ps ON ps."virtualserverid" = s."virtualserverid"
-    CROSS JOIN (VALUES ('Outbound'), ('Inbound')) AS d(kind)
-    WHERE COALESCE(ps."enabled", true) AND s."serverid" > 0
-      AND ((d.kind = 'Outbound' AND COALESCE(s."enableoutbound", true)) OR (d.kind = 'Inbound' AND COALESCE(s."enableinbound", true)))
-      AND NOT EXISTS (SELECT 1 FROM WorkItems w WHERE w."webappid" = s."virtualserverid" AND w."serverid" = s."serverid" AND w."workitemtype" = d.kind)
+    CROSS JOIN LATERAL (SELECT 'Outbound', NULL::text, NULL::uuid WHERE s."serverid" > 0 AND COALESCE(s."enableoutbound", true)
+        UNION SELECT 'Inbound', q."packagesequencekey", q."replicationmapfamilyid" FROM ReplicationQueueItems q
+        WHERE COALESCE(s."enableinbound", true) AND q."virtualserverid" = s."virtualserverid" AND q."serverid" = s."serverid"
+          AND q."replicationdirection" = 1 AND q."state" >= 5 AND q."status" = 0) AS d(kind, sequencekey, familyid)
+    WHERE COALESCE(ps."enabled", true)
+      AND NOT EXISTS (SELECT 1 FROM WorkItems w WHERE w."webappid" = s."virtualserverid" AND w."serverid" = s."serverid" AND w."workitemtype" = d.kind
+                      AND w."packagesequencekey" IS NOT DISTINCT FROM d.sequencekey AND w."replicationmapfamilyid" IS NOT DISTINCT FROM d.familyid)
       AND NOT EXISTS (SELECT 1 FROM WorkItemRuns r WHERE r.webappid = s."virtualserverid" AND r.serverid = s."serverid" AND r.workitemtype = d.kind
                       AND r.completed + p_minreplicationinterval * interval '1 millisecond' > getutcdate());
 
@@ -2560,12 +2566,13 @@ $$ LANGUAGE sql;
 GO
 CREATE OR REPLACE FUNCTION updatePackageState(p_packageid uuid, p_virtualserverid uuid, p_localfamilyid uuid, p_mapfamilyid uuid, p_bitbucketdata boolean, p_state integer, p_status integer, p_statedate timestamp, p_statusmessage text, p_datastate integer, p_force boolean, p_deleted boolean, OUT p_newstatedate timestamp, OUT p_successful boolean)
 RETURNS record AS $$
--- The state is written unless another writer changed it after StateDate (unless Force). A changed state or
--- status marks the package's connections for an update (getConnectionUpdatedPackages).
+-- The state is written unless another writer changed it after StateDate (unless Force). A changed state,
+-- status or data state marks the package's connections for an update (getConnectionUpdatedPackages).
 DECLARE n integer;
 BEGIN
     UPDATE ReplicationPackages SET "state" = p_state, "status" = p_status, "statusmessage" = p_statusmessage,
-        "connectionsupdated" = "connectionsupdated" OR "state" IS DISTINCT FROM p_state OR "status" IS DISTINCT FROM p_status,
+        "connectionsupdated" = "connectionsupdated" OR "state" IS DISTINCT FROM p_state OR "status" IS DISTINCT FROM p_status
+            OR "datastate" IS DISTINCT FROM COALESCE(p_datastate, "datastate"),
         "datastate" = COALESCE(p_datastate, "datastate"), "bitbucketdata" = COALESCE(p_bitbucketdata, "bitbucketdata"),
         "deleted" = COALESCE(p_deleted, "deleted"), "statedate" = getutcdate(), "modified" = getutcdate()
     WHERE "packageid" = p_packageid AND "virtualserverid" = p_virtualserverid
