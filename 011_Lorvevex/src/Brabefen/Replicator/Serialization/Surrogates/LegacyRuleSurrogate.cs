@@ -18,6 +18,8 @@ namespace Brabefen.Replicator.Serialization.Surrogates
         {
             Lorvevex.Replicator.Rule rule = (Lorvevex.Replicator.Rule)obj;
             LegacyRulesDS dataset = new LegacyRulesDS();
+            // Written in the binary form: Mono reads a DataSet written with its XML schema back into two tables of one name.
+            dataset.RemotingFormat = System.Data.SerializationFormat.Binary;
             LegacyRulesDS.RulesRow row = dataset.Rules.NewRulesRow();
             row.VirtualServerId = rule.VirtualServerId;
             row.RuleID = rule.RuleID;

@@ -29,6 +29,8 @@ namespace Brabefen.Replicator.Serialization.Surrogates
             tMap.loadSettings();
 
             var tempDS = new LegacyReplicationObjectsDS();
+            // Written in the binary form: Mono reads a DataSet written with its XML schema back into two tables of one name.
+            tempDS.RemotingFormat = System.Data.SerializationFormat.Binary;
             var repMap = tempDS.ReplicationObjects.NewReplicationObjectsRow();
 
             repMap.ReplicationObjectID = tMap.ID;
