@@ -1,3 +1,5 @@
+using System;
+using System.Reflection;
 using System.Runtime.Serialization;
 using Lorvevex.Replicator.BusinessEntities;
 
@@ -19,8 +21,8 @@ namespace Brabefen.Replicator.Serialization.Surrogates
 
         public object SetObjectData(object obj, SerializationInfo info, StreamingContext context, ISurrogateSelector selector)
         {
-            // Reading returns the formatter's object as it stands, without filling any fields.
-            return obj;
+            // Reading makes the DataSet from the values its GetObjectData wrote (the formatter's object is empty).
+            return Activator.CreateInstance(typeof(LegacyReplicationMapFamiliesDS), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { info, context }, null);
         }
 
         #endregion

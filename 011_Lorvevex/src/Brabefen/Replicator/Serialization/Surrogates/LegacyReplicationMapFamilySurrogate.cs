@@ -26,6 +26,8 @@ namespace Brabefen.Replicator.Serialization.Surrogates
             var mFamily = (ReplicationMapFamily)obj;
 
             var tempDS = new LegacyReplicationMapFamiliesDS();
+            // Written in the binary form: Mono reads a DataSet written with its XML schema back into two tables of one name.
+            tempDS.RemotingFormat = System.Data.SerializationFormat.Binary;
             // The row is filled before being added to the table, and the reader expects exactly
             // this one row at index 0.
             var repFamily = tempDS.ReplicationMapFamilies.NewReplicationMapFamiliesRow();
