@@ -110,9 +110,10 @@ namespace Lorvevex.Replicator.Service.Tests
             Assert.Equal(1L, Convert.ToInt64(scalar("_content", "SELECT count(*) FROM SharePointEvents WHERE Event = 0 AND Processed AND ReplicationObjectID IS NOT NULL")));
             Assert.Equal(1L, Convert.ToInt64(scalar("_content", "SELECT count(*) FROM ReplicationPackageEvents WHERE Event = 0")));
             Assert.Equal(1L, Convert.ToInt64(scalar("_content", "SELECT count(*) FROM ReplicationPackageEvents WHERE Event = 911")));
-            // A package is built (4) and Completed (1) and its queue item to the connection Accepted (2) and Completed (2).
+            // A package is built (4) and Completed (1), its data zipped for the connections to fetch (Attributes |
+            // Adaptive_10_Local, 130), and its queue item to the connection Accepted (2) and Completed (2).
             // (Both packages get there here; on the CI machine one of the two was twice seen left unqueued.)
-            Assert.NotEqual(0L, Convert.ToInt64(scalar("_config", "SELECT count(*) FROM ReplicationPackages WHERE State = 4 AND Status = 1")));
+            Assert.NotEqual(0L, Convert.ToInt64(scalar("_config", "SELECT count(*) FROM ReplicationPackages WHERE State = 4 AND Status = 1 AND DataState = 130")));
             Assert.NotEqual(0L, Convert.ToInt64(scalar("_config", "SELECT count(*) FROM ReplicationQueueItems WHERE State = 2 AND Status = 2")));
         }
     }

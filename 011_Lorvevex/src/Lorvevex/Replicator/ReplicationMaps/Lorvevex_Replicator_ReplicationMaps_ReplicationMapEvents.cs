@@ -128,6 +128,8 @@ namespace Lorvevex.Replicator.ReplicationMaps
 			// Only the event list is restored; pool type, read-only flag and data set keep their
 			// field defaults.
 			this.collectionContainer = (ArrayList)si.GetValue("EventCollection",typeof(ArrayList));
+			// Held in memory only: there is no database to refresh it from.
+			markRefreshed();
 		}
 		#endregion	
 		#region ISerializable Members

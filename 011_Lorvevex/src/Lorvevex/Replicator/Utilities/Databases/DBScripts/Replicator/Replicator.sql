@@ -850,7 +850,7 @@ GO
 CREATE TABLE ItemLocks (
     EventID uuid, EventOwnerID uuid, VirtualServerID uuid, SiteId uuid, WebId uuid, ListId uuid, ServerID integer,
     LockGuid uuid, LockString text, Event integer, IgnoreEvent boolean, OriginEventID uuid, OriginEventCaptureTime timestamp,
-    OriginWebApplication uuid, QueueSetName text, MapFamilyId uuid, ForceAdded boolean, AddedDate timestamp,
+    OriginWebApplication text, QueueSetName text, MapFamilyId uuid, ForceAdded boolean, AddedDate timestamp,
     -- Set instead of deleting the lock when the database may only time locks out (OnlySetLockValidUntil).
     LockValidUntil timestamp
 );
@@ -904,7 +904,7 @@ INSERT INTO SharePointEvents ("eventid", "localfamilyid", "processed", "specific
 VALUES (gen_random_uuid(), NULLIF(p_specificlocalmapfamilyid, '00000000-0000-0000-0000-000000000000'), false, p_specificserver, p_virtualserverid, p_siteid, p_webid, p_websitetemplateid, p_listid, p_sourcedata, p_listtemplatetype, p_listbasetype, p_itemid, p_itemguid, p_itemname, p_lockguid, p_lockstring, p_event, p_description, p_userid, p_modifeddate, p_previousmodifieddate, p_size, p_replaceifexists, p_addifexsts, p_listtitle, p_parentlistid, p_parentlistitemid, p_createddate, p_forceadd, p_version, p_cascadeevent, p_queuesetname, p_eventsettings, p_sequencekey, p_classificationid, p_previousname, p_targetid, p_repositoryid, p_parentrepositoryid, p_oldentity);
 $$ LANGUAGE sql;
 GO
-CREATE OR REPLACE FUNCTION addItemLock(p_eventid uuid, p_eventownerid uuid, p_virtualserverid uuid, p_siteid uuid, p_webid uuid, p_listid uuid, p_serverid integer, p_lockguid uuid, p_lockstring text, p_event integer, p_ignoreevent boolean, p_origineventid uuid, p_origineventcapturetime timestamp, p_originwebapplication uuid, p_queuesetname text, p_mapfamilyid uuid, p_forceadded boolean)
+CREATE OR REPLACE FUNCTION addItemLock(p_eventid uuid, p_eventownerid uuid, p_virtualserverid uuid, p_siteid uuid, p_webid uuid, p_listid uuid, p_serverid integer, p_lockguid uuid, p_lockstring text, p_event integer, p_ignoreevent boolean, p_origineventid uuid, p_origineventcapturetime timestamp, p_originwebapplication text, p_queuesetname text, p_mapfamilyid uuid, p_forceadded boolean)
 RETURNS void AS $$
 INSERT INTO ItemLocks (eventid, eventownerid, virtualserverid, siteid, webid, listid, serverid, lockguid, lockstring, event, ignoreevent, origineventid, origineventcapturetime, originwebapplication, queuesetname, mapfamilyid, forceadded, addeddate) VALUES (p_eventid, p_eventownerid, p_virtualserverid, p_siteid, p_webid, p_listid, p_serverid, p_lockguid, p_lockstring, p_event, p_ignoreevent, p_origineventid, p_origineventcapturetime, p_originwebapplication, p_queuesetname, p_mapfamilyid, p_forceadded, getutcdate());
 $$ LANGUAGE sql;
