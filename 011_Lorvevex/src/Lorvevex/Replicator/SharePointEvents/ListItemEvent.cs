@@ -901,7 +901,7 @@ public class ListItemEvent : ListEvent
 		}
 
 		EntityFilled = true;
-		return this.RetrieveNewEntity(EventController, EntityFillLevel.Ids, listItemFillLevel);
+		return this.RetrieveNewEntity(EventController, EntityFillLevel.Contents, listItemFillLevel);
 	}
 
 	/// <summary>

@@ -29,6 +29,7 @@ namespace Brabefen.Replicator.Serialization.Surrogates
 
         private const string USECOLUMNMATCHING = "_useColumnMatching";
         private const string MATCHFIELDS = "_matchFields";
+        private const string METADATA = "_metadata";
 
         #endregion
 
@@ -62,6 +63,8 @@ namespace Brabefen.Replicator.Serialization.Surrogates
                 info.AddValue(NAME, item.EntityName);
                 info.AddValue(subtype + USECOLUMNMATCHING, item.UseColumnMatching);
                 info.AddValue(subtype + MATCHFIELDS, item.MatchFields);
+                // The field values the item is created or updated with on the other side.
+                info.AddValue(METADATA, item.Metadata);
             }
         }
 
@@ -159,6 +162,15 @@ namespace Brabefen.Replicator.Serialization.Surrogates
                 catch (SerializationException)
                 {
                     item.MatchFields = null;
+                }
+
+                try
+                {
+                    item.Metadata = (IMetadataEntity[])info.GetValue(METADATA, typeof(IMetadataEntity[]));
+                }
+                catch (SerializationException)
+                {
+                    item.Metadata = null;
                 }
             }
 
