@@ -3,6 +3,9 @@ using System.ComponentModel;
 using System.Data;
 using System.Configuration;
 using System.Diagnostics;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Tcp;
 using System.ServiceProcess;
 using System.Threading;
 using Lorvevex.Replicator;
@@ -109,9 +112,9 @@ namespace Lorvevex.Replicator.Service
 			}
 
 			// The transport the BITS jobs' notifications report to (BITSHelpers.ReplicationServiceURL).
-			System.Runtime.Remoting.Channels.ChannelServices.RegisterChannel(new System.Runtime.Remoting.Channels.Tcp.TcpChannel((int)ReplicatorSettings.ServiceSettings.ReplicationPort), false);
-			System.Runtime.Remoting.RemotingConfiguration.RegisterWellKnownServiceType(typeof(Brabefen.Replicator.Transports.Transports.BITSTransport),
-				"Replicator/ReplicationService", System.Runtime.Remoting.WellKnownObjectMode.SingleCall);
+			ChannelServices.RegisterChannel(new TcpChannel((int)ReplicatorSettings.ServiceSettings.ReplicationPort), false);
+			RemotingConfiguration.RegisterWellKnownServiceType(typeof(Brabefen.Replicator.Transports.Transports.BITSTransport),
+				"Replicator/ReplicationService", WellKnownObjectMode.SingleCall);
 
 			ThreadPool.QueueUserWorkItem(new WaitCallback(Scheduler), 
 				new ServiceSettings() { ReplicatorSettings = ReplicatorSettings, ShutdownEvent = _serviceShutdownEvent, IsShutdownEvent = _serviceIsShutdownEvent });
