@@ -261,7 +261,8 @@ namespace Lorvevex.Replicator
 		/// This object takes the place of ObjectToMerge (the same record as loaded from the
 		/// database) in ParentCollection: it takes over its row, so that saving updates that
 		/// record. With ForceRowCopy this object's values are copied into that row first; where
-		/// there is no such object, a new row of the collection's table is made for them.
+		/// there is no such object, a new row of the collection's table is made for them. Without
+		/// it, this object takes the record's values (the overrides put back those they keep).
 		/// </summary>
 		internal virtual void mergeWithExisting(BaseCollection ParentCollection, DatabaseBaseObject ObjectToMerge, bool ForceRowCopy)
 		{
@@ -277,6 +278,10 @@ namespace Lorvevex.Replicator
 					copyRowValues(_row, target);
 				}
 				_row = target;
+				if (!ForceRowCopy)
+				{
+					loadDBState();
+				}
 			}
 			if (ObjectToMerge != null && ObjectToMerge._replicatorDatabase != null)
 			{

@@ -885,23 +885,33 @@ GO
 CREATE OR REPLACE FUNCTION addEvent(p_specificlocalmapfamilyid uuid, p_specificserver text, p_virtualserverid uuid, p_siteid uuid, p_webid uuid, p_websitetemplateid integer, p_listid uuid, p_sourcedata text, p_listtemplatetype integer, p_listbasetype integer, p_itemid integer, p_itemguid uuid, p_itemname text, p_lockguid uuid, p_lockstring text, p_event integer, p_description text, p_userid text, p_modifeddate timestamp, p_previousmodifieddate timestamp, p_size integer, p_replaceifexists boolean, p_addifexsts boolean, p_listtitle text, p_parentlistid text, p_parentlistitemid text, p_createddate timestamp, p_forceadd boolean, p_version text, p_cascadeevent boolean, p_queuesetname text, p_eventsettings text, p_sequencekey text, p_classificationid uuid, p_previousname text, p_targetid text, p_repositoryid text, p_parentrepositoryid text, p_oldentity text)
 RETURNS void AS $$
 -- A captured SharePoint change, waiting to be matched to a replication map. An event for the same
--- item and kind that is still unmatched is replaced when ReplaceIfExists is set.
+-- item and kind that is still unmatched is replaced when ReplaceIfExists is set. A change that the
+-- replicator made itself is not recorded unless forced: its item (or, with an empty lock string,
+-- its whole list) is under a lock of that event which ignores events, held or released since the
+-- last purge of stale locks.
 DELETE FROM SharePointEvents
 WHERE p_replaceifexists AND "virtualserverid" = p_virtualserverid AND "replicationobjectid" IS NULL
   AND "listid" IS NOT DISTINCT FROM p_listid AND "itemguid" IS NOT DISTINCT FROM p_itemguid AND "event" = p_event;
 INSERT INTO SharePointEvents ("eventid", "localfamilyid", "processed", "specificserver", "virtualserverid", "siteid", "webid", "websitetemplateid", "listid", "sourcedata", "listtemplatetype", "listbasetype", "itemid", "itemguid", "itemname", "lockguid", "lockstring", "event", "description", "userid", "modifeddate", "previousmodifieddate", "size", "replaceifexists", "addifexsts", "listtitle", "parentlistid", "parentlistitemid", "createddate", "forceadd", "version", "cascadeevent", "queuesetname", "eventsettings", "sequencekey", "classificationid", "previousname", "targetid", "repositoryid", "parentrepositoryid", "oldentity")
-VALUES (gen_random_uuid(), NULLIF(p_specificlocalmapfamilyid, '00000000-0000-0000-0000-000000000000'), false, p_specificserver, p_virtualserverid, p_siteid, p_webid, p_websitetemplateid, p_listid, p_sourcedata, p_listtemplatetype, p_listbasetype, p_itemid, p_itemguid, p_itemname, p_lockguid, p_lockstring, p_event, p_description, p_userid, p_modifeddate, p_previousmodifieddate, p_size, p_replaceifexists, p_addifexsts, p_listtitle, p_parentlistid, p_parentlistitemid, p_createddate, p_forceadd, p_version, p_cascadeevent, p_queuesetname, p_eventsettings, p_sequencekey, p_classificationid, p_previousname, p_targetid, p_repositoryid, p_parentrepositoryid, p_oldentity);
+SELECT gen_random_uuid(), NULLIF(p_specificlocalmapfamilyid, '00000000-0000-0000-0000-000000000000'), false, p_specificserver, p_virtualserverid, p_siteid, p_webid, p_websitetemplateid, p_listid, p_sourcedata, p_listtemplatetype, p_listbasetype, p_itemid, p_itemguid, p_itemname, p_lockguid, p_lockstring, p_event, p_description, p_userid, p_modifeddate, p_previousmodifieddate, p_size, p_replaceifexists, p_addifexsts, p_listtitle, p_parentlistid, p_parentlistitemid, p_createddate, p_forceadd, p_version, p_cascadeevent, p_queuesetname, p_eventsettings, p_sequencekey, p_classificationid, p_previousname, p_targetid, p_repositoryid, p_parentrepositoryid, p_oldentity
+WHERE p_forceadd OR NOT EXISTS (SELECT 1 FROM ItemLocks WHERE "virtualserverid" = p_virtualserverid AND "ignoreevent"
+  AND "lockguid" = p_lockguid AND "lockstring" IN (p_lockstring, '') AND "event" = p_event);
 $$ LANGUAGE sql;
 GO
 CREATE OR REPLACE FUNCTION addEventEntity(p_specificlocalmapfamilyid uuid, p_specificserver text, p_virtualserverid uuid, p_siteid uuid, p_webid uuid, p_websitetemplateid integer, p_listid uuid, p_sourcedata text, p_listtemplatetype integer, p_listbasetype integer, p_itemid integer, p_itemguid uuid, p_itemname text, p_lockguid uuid, p_lockstring text, p_event integer, p_description text, p_userid text, p_modifeddate timestamp, p_previousmodifieddate timestamp, p_size integer, p_replaceifexists boolean, p_addifexsts boolean, p_listtitle text, p_parentlistid text, p_parentlistitemid text, p_createddate timestamp, p_forceadd boolean, p_version text, p_cascadeevent boolean, p_queuesetname text, p_eventsettings text, p_sequencekey text, p_classificationid uuid, p_previousname text, p_targetid text, p_repositoryid text, p_parentrepositoryid text, p_oldentity text)
 RETURNS void AS $$
 -- A captured SharePoint change, waiting to be matched to a replication map. An event for the same
--- item and kind that is still unmatched is replaced when ReplaceIfExists is set.
+-- item and kind that is still unmatched is replaced when ReplaceIfExists is set. A change that the
+-- replicator made itself is not recorded unless forced: its item (or, with an empty lock string,
+-- its whole list) is under a lock of that event which ignores events, held or released since the
+-- last purge of stale locks.
 DELETE FROM SharePointEvents
 WHERE p_replaceifexists AND "virtualserverid" = p_virtualserverid AND "replicationobjectid" IS NULL
   AND "listid" IS NOT DISTINCT FROM p_listid AND "itemguid" IS NOT DISTINCT FROM p_itemguid AND "event" = p_event;
 INSERT INTO SharePointEvents ("eventid", "localfamilyid", "processed", "specificserver", "virtualserverid", "siteid", "webid", "websitetemplateid", "listid", "sourcedata", "listtemplatetype", "listbasetype", "itemid", "itemguid", "itemname", "lockguid", "lockstring", "event", "description", "userid", "modifeddate", "previousmodifieddate", "size", "replaceifexists", "addifexsts", "listtitle", "parentlistid", "parentlistitemid", "createddate", "forceadd", "version", "cascadeevent", "queuesetname", "eventsettings", "sequencekey", "classificationid", "previousname", "targetid", "repositoryid", "parentrepositoryid", "oldentity")
-VALUES (gen_random_uuid(), NULLIF(p_specificlocalmapfamilyid, '00000000-0000-0000-0000-000000000000'), false, p_specificserver, p_virtualserverid, p_siteid, p_webid, p_websitetemplateid, p_listid, p_sourcedata, p_listtemplatetype, p_listbasetype, p_itemid, p_itemguid, p_itemname, p_lockguid, p_lockstring, p_event, p_description, p_userid, p_modifeddate, p_previousmodifieddate, p_size, p_replaceifexists, p_addifexsts, p_listtitle, p_parentlistid, p_parentlistitemid, p_createddate, p_forceadd, p_version, p_cascadeevent, p_queuesetname, p_eventsettings, p_sequencekey, p_classificationid, p_previousname, p_targetid, p_repositoryid, p_parentrepositoryid, p_oldentity);
+SELECT gen_random_uuid(), NULLIF(p_specificlocalmapfamilyid, '00000000-0000-0000-0000-000000000000'), false, p_specificserver, p_virtualserverid, p_siteid, p_webid, p_websitetemplateid, p_listid, p_sourcedata, p_listtemplatetype, p_listbasetype, p_itemid, p_itemguid, p_itemname, p_lockguid, p_lockstring, p_event, p_description, p_userid, p_modifeddate, p_previousmodifieddate, p_size, p_replaceifexists, p_addifexsts, p_listtitle, p_parentlistid, p_parentlistitemid, p_createddate, p_forceadd, p_version, p_cascadeevent, p_queuesetname, p_eventsettings, p_sequencekey, p_classificationid, p_previousname, p_targetid, p_repositoryid, p_parentrepositoryid, p_oldentity
+WHERE p_forceadd OR NOT EXISTS (SELECT 1 FROM ItemLocks WHERE "virtualserverid" = p_virtualserverid AND "ignoreevent"
+  AND "lockguid" = p_lockguid AND "lockstring" IN (p_lockstring, '') AND "event" = p_event);
 $$ LANGUAGE sql;
 GO
 CREATE OR REPLACE FUNCTION addItemLock(p_eventid uuid, p_eventownerid uuid, p_virtualserverid uuid, p_siteid uuid, p_webid uuid, p_listid uuid, p_serverid integer, p_lockguid uuid, p_lockstring text, p_event integer, p_ignoreevent boolean, p_origineventid uuid, p_origineventcapturetime timestamp, p_originwebapplication text, p_queuesetname text, p_mapfamilyid uuid, p_forceadded boolean)
@@ -1500,7 +1510,7 @@ $$ LANGUAGE sql;
 GO
 CREATE OR REPLACE FUNCTION getConnectionUpdatedPackages(p_virtualserverid uuid, p_serverid integer)
 RETURNS SETOF ReplicationPackages AS $$
-SELECT p.* FROM ReplicationPackages p WHERE p."virtualserverid" = p_virtualserverid AND COALESCE(p."connectionsupdated", false) AND EXISTS (SELECT 1 FROM ReplicationQueueItems q WHERE q."packageid" = p."packageid" AND q."serverid" = p_serverid);
+SELECT p.* FROM ReplicationPackages p WHERE p."virtualserverid" = p_virtualserverid AND COALESCE(p."connectionsupdated", false) AND EXISTS (SELECT 1 FROM PackageConnections c WHERE c."packageid" = p."packageid" AND c."serverid" = p_serverid);
 $$ LANGUAGE sql;
 GO
 CREATE OR REPLACE FUNCTION getCustomizedMapCount(p_virtualserverid uuid, p_mapfamilyid uuid)
