@@ -1500,7 +1500,8 @@ $$ LANGUAGE sql;
 GO
 CREATE OR REPLACE FUNCTION getCancelledReplicationPackages(p_virtualserverid uuid)
 RETURNS SETOF ReplicationPackages AS $$
-SELECT * FROM ReplicationPackages WHERE "virtualserverid" = p_virtualserverid AND "status" = -1000;
+-- The cancelled and the soft deleted packages (PublishServer.ClearCancelledAndDeletedPackages purges them).
+SELECT * FROM ReplicationPackages WHERE "virtualserverid" = p_virtualserverid AND ("status" = -1000 OR "deleted");
 $$ LANGUAGE sql;
 GO
 CREATE OR REPLACE FUNCTION getClasses()
