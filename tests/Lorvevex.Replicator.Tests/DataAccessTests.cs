@@ -55,15 +55,23 @@ namespace Lorvevex.Replicator.Tests
             DataAccessDatabase.adminScalar("DROP DATABASE IF EXISTS " + name + " WITH (FORCE)", null);
             DataAccessDatabase.adminScalar("CREATE DATABASE " + name, null);
             this.Database = new DataAccessDatabase();
-            foreach (string batch in this.Database.ReplicatorScripts())
+            MakeReplicatorDatabase(this.Database);
+            this.Replicator = new Replicator();
+        }
+
+        /// <summary>
+        /// Gives an empty database the replicator's schema (the embedded Replicator.sql) and the
+        /// settings row the install adds after the script (ReplicatorDatabase.addInitialSettings).
+        /// </summary>
+        internal static void MakeReplicatorDatabase(Lorvevex.Common.Databases.Database Database)
+        {
+            foreach (string batch in new DataAccessDatabase().ReplicatorScripts())
             {
-                SqlHelper.ExecuteNonQuery(this.Database.Connection, CommandType.Text, batch);
+                SqlHelper.ExecuteNonQuery(Database.Connection, CommandType.Text, batch);
             }
-            // The settings row the install adds after the script (ReplicatorDatabase.addInitialSettings).
-            SqlHelper.ExecuteNonQuery(this.Database.Connection, CommandType.Text,
+            SqlHelper.ExecuteNonQuery(Database.Connection, CommandType.Text,
                 "INSERT INTO ReplicatorConfig (Version, FarmState, EnableTelemetry, EnableMinimalHooksMode, EnableKPIPushToMonitor) VALUES (@Version, 0, 0, 0, 0)",
                 new SqlParameter("@Version", "7.4.9.5"));
-            this.Replicator = new Replicator();
         }
 
         public DataAccessDatabase Database { get; private set; }

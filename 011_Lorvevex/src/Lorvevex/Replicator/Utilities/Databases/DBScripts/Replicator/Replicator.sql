@@ -69,7 +69,8 @@ CREATE TABLE Servers (
     "expectedspeed" integer,
     "ignoreremoteservervalidation" boolean,
     "kerberos" boolean,
-    "lastpackageprocessingtime" timestamp,
+    -- insertServer leaves it out: none yet, as a new connection reads it (SqlDateTime.MinValue).
+    "lastpackageprocessingtime" timestamp DEFAULT '1753-01-01',
     "lastprocesstime" timestamp,
     "maxretrycount" smallint,
     "maxretrycountbeforepause" smallint,
@@ -429,7 +430,9 @@ CREATE TABLE SharePointEventRules (
 GO
 CREATE TABLE Rules (
     "action" smallint,
+    "actionstate" bytea,
     "checkpreviousversion" boolean,
+    "conditionstate" bytea,
     "description" text,
     "enabled" boolean,
     "itemtype" integer,
@@ -988,18 +991,19 @@ DELETE FROM WorkItems WHERE "id" = p_id AND p_deleteworkitem;
 UPDATE WorkItems SET "state" = 2, "completedtime" = p_completedtime, "activeitemid" = NULL WHERE "id" = p_id;
 $$ LANGUAGE sql;
 GO
-CREATE OR REPLACE FUNCTION CreatePerformanceCounterSnapshot(p_serverid integer, p_virtualserverid uuid, p_type integer)
-RETURNS void AS $$
+-- The connection's Current totals (getPerformanceCounter), kept under the snapshot's type; @@LastRunTime is its time.
+CREATE OR REPLACE FUNCTION CreatePerformanceCounterSnapshot(p_serverid integer, p_virtualserverid uuid, p_type integer, OUT p_lastruntime timestamp) AS $$
+BEGIN
 INSERT INTO PerformanceCounters ("serverid", "virtualserverid", "type", "createddate", "lastmodifieddate",
     "totalitemsprocessedinbound", "totalitemsprocessedoutbound", "totalpackagesizeprocessedinbound", "totalpackagesizeprocessedoutbound",
     "totalpackagesprocessedinbound", "totalpackagesprocessedoutbound", "totaltransferredsizeprocessedinbound", "totaltransferredsizeprocessedoutbound")
 SELECT p_serverid, p_virtualserverid, p_type, getutcdate(), getutcdate(),
-    COALESCE(sum(q."eventcount") FILTER (WHERE q."replicationdirection" = 1), 0), COALESCE(sum(q."eventcount") FILTER (WHERE q."replicationdirection" = 0), 0),
-    COALESCE(sum(q."totalpackagesize") FILTER (WHERE q."replicationdirection" = 1), 0), COALESCE(sum(q."totalpackagesize") FILTER (WHERE q."replicationdirection" = 0), 0),
-    count(*) FILTER (WHERE q."replicationdirection" = 1), count(*) FILTER (WHERE q."replicationdirection" = 0),
-    COALESCE(sum(q."totaltransferredsize") FILTER (WHERE q."replicationdirection" = 1), 0), COALESCE(sum(q."totaltransferredsize") FILTER (WHERE q."replicationdirection" = 0), 0)
-FROM ReplicationQueueItems q WHERE q."virtualserverid" = p_virtualserverid AND q."serverid" = p_serverid AND q."state" >= 8;
-$$ LANGUAGE sql;
+    c."totalitemsprocessedinbound", c."totalitemsprocessedoutbound", c."totalpackagesizeprocessedinbound", c."totalpackagesizeprocessedoutbound",
+    c."totalpackagesprocessedinbound", c."totalpackagesprocessedoutbound", c."totaltransferredsizeprocessedinbound", c."totaltransferredsizeprocessedoutbound"
+FROM getPerformanceCounter(p_serverid, p_virtualserverid, 0) c
+RETURNING "createddate" INTO p_lastruntime;
+END;
+$$ LANGUAGE plpgsql;
 GO
 CREATE OR REPLACE FUNCTION createReplicationPackage(p_virtualserverid uuid)
 RETURNS void AS $$
@@ -1505,8 +1509,8 @@ SELECT * FROM ReplicationPackages WHERE "virtualserverid" = p_virtualserverid AN
 $$ LANGUAGE sql;
 GO
 CREATE OR REPLACE FUNCTION getClasses()
-RETURNS SETOF Classes AS $$
-SELECT * FROM Classes;
+RETURNS TABLE ("Id" text, "FullName" text) AS $$
+SELECT ClassId, concat_ws(', ', ClassName, AssemblyName) FROM Classes;
 $$ LANGUAGE sql;
 GO
 CREATE OR REPLACE FUNCTION getConnectionUpdatedPackages(p_virtualserverid uuid, p_serverid integer)
@@ -1726,7 +1730,16 @@ GO
 CREATE OR REPLACE FUNCTION getPerformanceCounter(p_serverid integer, p_virtualserverid uuid, p_type integer)
 RETURNS SETOF PerformanceCounters AS $$
 SELECT * FROM PerformanceCounters
-WHERE "serverid" = p_serverid AND "virtualserverid" = p_virtualserverid AND "type" = p_type;
+WHERE "serverid" = p_serverid AND "virtualserverid" = p_virtualserverid AND "type" = p_type
+UNION ALL
+-- Current (0) is not stored: the connection's totals as they stand, counted since its first processed queue item.
+SELECT min(q."createddate"), NULL, getutcdate(), p_serverid,
+    COALESCE(sum(q."eventcount") FILTER (WHERE q."replicationdirection" = 1), 0), COALESCE(sum(q."eventcount") FILTER (WHERE q."replicationdirection" = 0), 0),
+    COALESCE(sum(q."totalpackagesize") FILTER (WHERE q."replicationdirection" = 1), 0)::bigint, COALESCE(sum(q."totalpackagesize") FILTER (WHERE q."replicationdirection" = 0), 0)::bigint,
+    count(*) FILTER (WHERE q."replicationdirection" = 1), count(*) FILTER (WHERE q."replicationdirection" = 0),
+    COALESCE(sum(q."totaltransferredsize") FILTER (WHERE q."replicationdirection" = 1), 0)::bigint, COALESCE(sum(q."totaltransferredsize") FILTER (WHERE q."replicationdirection" = 0), 0)::bigint,
+    p_type, p_virtualserverid
+FROM ReplicationQueueItems q WHERE q."virtualserverid" = p_virtualserverid AND q."serverid" = p_serverid AND q."state" >= 8 HAVING p_type = 0;
 $$ LANGUAGE sql;
 GO
 CREATE OR REPLACE FUNCTION getPublishServerPackageProcessingStats(p_virtualserverid uuid, p_packagethreshold integer, OUT p_outboundlastpackage timestamp, OUT p_outboundpackagecountactive integer, OUT p_outboundpackagecountcompleted integer, OUT p_outboundpackagecountwarning integer, OUT p_outboundpackagecounttransferred integer, OUT p_outboundpackagecountunknown integer, OUT p_outboundpackagecounterror integer, OUT p_inboundlastpackage timestamp, OUT p_inboundpackagecountactive integer, OUT p_inboundpackagecountcompleted integer, OUT p_inboundpackagecountwarning integer, OUT p_inboundpackagecounttransferred integer, OUT p_inboundpackagecountunknown integer, OUT p_inboundpackagecounterror integer, OUT p_inboundpackagecountconflict integer)
@@ -1792,9 +1805,11 @@ SELECT * FROM ReplicationObjects
 WHERE "virtualserverid" = p_virtualserverid AND "webid" = p_webid;
 $$ LANGUAGE sql;
 GO
-CREATE OR REPLACE FUNCTION getReplicationPackageCountByStatus(p_virtualserverid uuid, p_replicationdirection integer, p_localstatus integer, p_remotestatus integer)
+CREATE OR REPLACE FUNCTION getReplicationPackageCountByStatus(p_virtualserverid uuid, p_replicationdirection integer, p_localstatus integer DEFAULT NULL, p_remotestatus integer DEFAULT NULL)
 RETURNS integer AS $$
-SELECT count(*)::integer FROM ReplicationPackages WHERE "virtualserverid" = p_virtualserverid AND "direction" = p_replicationdirection AND "status" = p_localstatus;
+SELECT count(*)::integer FROM ReplicationPackages p WHERE p."virtualserverid" = p_virtualserverid AND p."direction" = p_replicationdirection
+  AND (p_localstatus IS NULL OR p."status" = p_localstatus)
+  AND (p_remotestatus IS NULL OR EXISTS (SELECT 1 FROM PackageConnections c WHERE c."webapplicationid" = p_virtualserverid AND c."packageid" = p."packageid" AND c."remotestatus" = p_remotestatus));
 $$ LANGUAGE sql;
 GO
 CREATE OR REPLACE FUNCTION getReplicationReport(p_virtualserverid uuid, p_localfamilyid uuid, p_replicationmapfamilyid uuid, p_siteid uuid, p_webid uuid, p_listid uuid, p_serverid integer)
@@ -2088,10 +2103,10 @@ VALUES (p_eventid, p_eventgroupid, p_eventtitle, p_eventdescription, p_assemblyn
 RETURNING *;
 $$ LANGUAGE sql;
 GO
-CREATE OR REPLACE FUNCTION insertRule(p_virtualserverid uuid, p_ruleid uuid, p_localfamilyid uuid, p_ownerid uuid, p_serverfilter smallint, p_selectedservers text, p_name text, p_description text, p_itemtype integer, p_processlocation smallint, p_enabled boolean, p_checkpreviousversion boolean, p_action smallint, p_scope integer, p_mode integer, p_ruleorder integer)
+CREATE OR REPLACE FUNCTION insertRule(p_virtualserverid uuid, p_ruleid uuid, p_localfamilyid uuid, p_ownerid uuid, p_serverfilter smallint, p_selectedservers text, p_name text, p_description text, p_itemtype integer, p_processlocation smallint, p_enabled boolean, p_conditionstate bytea, p_actionstate bytea, p_checkpreviousversion boolean, p_action smallint, p_scope integer, p_mode integer, p_ruleorder integer)
 RETURNS SETOF Rules AS $$
-INSERT INTO Rules ("virtualserverid", "ruleid", "localfamilyid", "ownerid", "serverfilter", "selectedservers", "name", "description", "itemtype", "processlocation", "enabled", "checkpreviousversion", "action", "scope", "mode", "ruleorder")
-VALUES (p_virtualserverid, p_ruleid, p_localfamilyid, p_ownerid, p_serverfilter, p_selectedservers, p_name, p_description, p_itemtype, p_processlocation, p_enabled, p_checkpreviousversion, p_action, p_scope, p_mode, p_ruleorder)
+INSERT INTO Rules ("virtualserverid", "ruleid", "localfamilyid", "ownerid", "serverfilter", "selectedservers", "name", "description", "itemtype", "processlocation", "enabled", "conditionstate", "actionstate", "checkpreviousversion", "action", "scope", "mode", "ruleorder")
+VALUES (p_virtualserverid, p_ruleid, p_localfamilyid, p_ownerid, p_serverfilter, p_selectedservers, p_name, p_description, p_itemtype, p_processlocation, p_enabled, p_conditionstate, p_actionstate, p_checkpreviousversion, p_action, p_scope, p_mode, p_ruleorder)
 RETURNING *;
 $$ LANGUAGE sql;
 GO
@@ -2723,9 +2738,9 @@ WHERE "eventid" = p_eventid AND "eventgroupid" = p_eventgroupid
 RETURNING *;
 $$ LANGUAGE sql;
 GO
-CREATE OR REPLACE FUNCTION updateRule(p_virtualserverid uuid, p_ruleid uuid, p_serverfilter smallint, p_selectedservers text, p_name text, p_description text, p_itemtype integer, p_processlocation smallint, p_enabled boolean, p_checkpreviousversion boolean, p_action smallint, p_scope integer, p_mode integer, p_ruleorder integer)
+CREATE OR REPLACE FUNCTION updateRule(p_virtualserverid uuid, p_ruleid uuid, p_serverfilter smallint, p_selectedservers text, p_name text, p_description text, p_itemtype integer, p_processlocation smallint, p_enabled boolean, p_conditionstate bytea, p_actionstate bytea, p_checkpreviousversion boolean, p_action smallint, p_scope integer, p_mode integer, p_ruleorder integer)
 RETURNS SETOF Rules AS $$
-UPDATE Rules SET "virtualserverid" = p_virtualserverid, "serverfilter" = p_serverfilter, "selectedservers" = p_selectedservers, "name" = p_name, "description" = p_description, "itemtype" = p_itemtype, "processlocation" = p_processlocation, "enabled" = p_enabled, "checkpreviousversion" = p_checkpreviousversion, "action" = p_action, "scope" = p_scope, "mode" = p_mode, "ruleorder" = p_ruleorder
+UPDATE Rules SET "virtualserverid" = p_virtualserverid, "serverfilter" = p_serverfilter, "selectedservers" = p_selectedservers, "name" = p_name, "description" = p_description, "itemtype" = p_itemtype, "processlocation" = p_processlocation, "enabled" = p_enabled, "conditionstate" = p_conditionstate, "actionstate" = p_actionstate, "checkpreviousversion" = p_checkpreviousversion, "action" = p_action, "scope" = p_scope, "mode" = p_mode, "ruleorder" = p_ruleorder
 WHERE "ruleid" = p_ruleid
 RETURNING *;
 $$ LANGUAGE sql;

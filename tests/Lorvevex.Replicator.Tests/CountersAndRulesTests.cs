@@ -1,0 +1,103 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using Brabefen.Entities;
+using Lorvevex.Common.Databases;
+using Lorvevex.Replicator.PerformanceCounters;
+using Lorvevex.Replicator.ReplicationMaps;
+using Lorvevex.Replicator.Rules.Actions;
+using Lorvevex.Replicator.Rules.Conditions;
+using Microsoft.ApplicationBlocks.Data;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
+using Npgsql;
+using Xunit;
+
+namespace Lorvevex.Replicator.Tests
+{
+    /// <summary>
+    /// A connection's performance counters and a map's rules, through the product's classes on
+    /// the replicator's configuration database (the engine fixture's).
+    /// </summary>
+    [Collection("Engine")]
+    public class CountersAndRulesTests
+    {
+        public CountersAndRulesTests(EngineDatabaseFixture Fixture)
+        {
+            SqlServerStandIn.Start();
+        }
+
+        /// <summary>
+        /// RecordCounters' custom snapshot returns the time it was taken, which the stored snapshot
+        /// carries; the connection's current totals, which its stats (the monitor's History tab)
+        /// read, are there though no snapshot of that type is ever taken.
+        /// </summary>
+        [Fact]
+        public void CustomSnapshotReturnsItsTimeAndTheConnectionsCurrentCounterIsFound()
+        {
+            Replicator replicator = new Replicator();
+            Guid id = DataAccessFixture.SavePublishServer(replicator, replicator.ReplicatorConnection.ReplicatorConfigDatabase);
+            SqlHelper.ExecuteNonQuery(replicator.ReplicatorConnection.ReplicatorConfigDatabase.Connection, CommandType.Text,
+                "INSERT INTO Servers (VirtualServerID, ServerID, Name, EnableOutbound, TypeName, AssemblyName) VALUES (@Id, 1, 'to-sp2', true, '', '')", new SqlParameter("@Id", id));
+
+            DateTime taken = PerformanceCounter.CreatePerformanceCounterSnapshot(replicator, 1, id, PerformanceCounterTypes.Custom);
+
+            Assert.Equal(DateTime.UtcNow, taken, TimeSpan.FromMinutes(1));
+            Assert.Equal(taken, new PerformanceCounter(1, id, PerformanceCounterTypes.Custom).CreatedDate);
+            Assert.NotNull(new Replicator().PublishServers.GetPublishServerByID(id).Servers[1].Stats.PerformanceCounterCurrent);
+        }
+
+        /// <summary>
+        /// A rule saved with a condition and an action (as the rule wizard saves it) keeps both when
+        /// its map's rules are read again.
+        /// </summary>
+        [Fact]
+        public void RuleKeepsItsConditionAndActionWhenReadBackThroughItsMap()
+        {
+            // The web application's content database, with the replicator database that the map family is saved to.
+            Environment.SetEnvironmentVariable("SPSTUB_CONTENTDATABASENAME", "lorvevex_rules_" + System.Diagnostics.Process.GetCurrentProcess().Id);
+            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = 40000 + new Random().Next(10000) }.Create();
+            Environment.SetEnvironmentVariable("SPSTUB_CONTENTDATABASENAME", null);
+            string content = (app.ContentDatabases[0].Name + "_lorvevex").ToLowerInvariant();
+            DataAccessDatabase.adminScalar("CREATE DATABASE " + content, null);
+            try
+            {
+                using (Database database = new Database(content, "127.0.0.1", false, 120))
+                {
+                    DataAccessFixture.MakeReplicatorDatabase(database);
+                }
+                SPSite site = app.Sites.Add("/", "DOMAIN\\owner", "owner@example.org");
+                site.RootWeb.Lists.Add("Docs", "", SPListTemplateType.GenericList);
+                Replicator replicator = new Replicator();
+                PublishServer publishServer = replicator.PublishServers.Add(app);
+                publishServer.Update();
+                IEntity list = publishServer.Connection.FetchEntityByURL(null, site.Url + "/Lists/Docs", LogicalContainerType.List, true);
+                ReplicationMapFamily family = (ReplicationMapFamily)publishServer.AllReplicationMapFamilies.Add(list);
+                family.Name = "Docs";
+                family.ReplicationGroup = publishServer.ReplicationGroups.DefaultReplicationGroup;
+                family.Update(false);
+                ReplicationMap map = (ReplicationMap)family.RootReplicationMap;
+
+                Rule rule = map.Rules.Add();
+                rule.Name = "No text files";
+                // The wizard's step reads the rule's conditions and actions (none yet) before it adds its own.
+                Assert.Equal(0, rule.Conditions.Count + rule.Actions.Count);
+                rule.Conditions.Add(new RuleCondition(Guid.NewGuid(), "Text files", new RuleConditionListItemFileExtension { Extensions = "txt" }));
+                rule.Actions.Add(new RuleAction(Guid.NewGuid(), "Skip", new RuleActionSkipEvent()));
+                rule.Update();
+
+                ReplicationMap read = (ReplicationMap)((ReplicationMapFamily)new Replicator().PublishServers.GetPublishServerByID(app.Id).AllReplicationMapFamilies.GetMapFamilyByLocalId(family.LocalFamilyId)).RootReplicationMap;
+                Rule saved = read.Rules.GetRuleByID(rule.RuleID);
+                Assert.Equal(1, saved.Conditions.Count);
+                Assert.Equal("txt", ((RuleConditionListItemFileExtension)saved.Conditions[0].Condition).Extensions);
+                Assert.Equal(1, saved.Actions.Count);
+                Assert.IsType<RuleActionSkipEvent>(saved.Actions[0].Action);
+            }
+            finally
+            {
+                NpgsqlConnection.ClearAllPools();
+                DataAccessDatabase.adminScalar("DROP DATABASE IF EXISTS " + content + " WITH (FORCE)", null);
+            }
+        }
+    }
+}
