@@ -2,13 +2,16 @@ using System;
 using System.Collections;
 using System.Data;
 using System.Data.SqlClient;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
+using Brabefen.Replicator.KPI;
 using Lorvevex.Common;
 using Lorvevex.Common.Databases;
 using Lorvevex.Replicator.BusinessEntities;
 using Lorvevex.Replicator.WorkItems;
 using Microsoft.ApplicationBlocks.Data;
+using Microsoft.SharePoint.Administration;
 using Npgsql;
 using Xunit;
 
@@ -168,6 +171,42 @@ namespace Lorvevex.Replicator.Tests
 
             SqlHelper.ExecuteNonQuery(this._db.Database.Connection, CommandType.Text, "DELETE FROM WorkItems WHERE Id IN (@Running, @Next)",
                 new SqlParameter("@Running", running), new SqlParameter("@Next", next));
+        }
+
+        /// <summary>The results of the farm's status KPI set (the monitor's KPI tab) once it has been evaluated.</summary>
+        private static int statusKPIResults()
+        {
+            using (Replicator replicator = new Replicator())
+            {
+                ReplicatorKPISet set = replicator.LocalFarmStatusKPISet;
+                return set == null || set.LastEvaluated == System.Data.SqlTypes.SqlDateTime.MinValue.Value ? 0 : set.KPIResults.Cast<object>().Count();
+            }
+        }
+
+        /// <summary>
+        /// On a farm with a replication enabled web application the engine makes the farm's stock
+        /// status KPI set at its start and its KPI job evaluates it: the set the monitor's KPI tab
+        /// shows (Replicator.LocalFarmStatusKPISet) is found, evaluated and holds results.
+        /// </summary>
+        [Fact]
+        public void KPIJobEvaluatesTheFarmsStatusKPISet()
+        {
+            // A content database of its own, which holds no replicator database to extend.
+            Environment.SetEnvironmentVariable("SPSTUB_CONTENTDATABASENAME", "lorvevex_kpicontent_" + System.Diagnostics.Process.GetCurrentProcess().Id);
+            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = 40000 + new Random().Next(10000) }.Create();
+            Environment.SetEnvironmentVariable("SPSTUB_CONTENTDATABASENAME", null);
+            using (Replicator replicator = new Replicator())
+            {
+                // The configuration wizard's step.
+                SPPublishServer publishServer = (SPPublishServer)replicator.PublishServers.Add(app);
+                publishServer.Enabled = true;
+                publishServer.DeploySolutions = false;
+                publishServer.Update();
+            }
+
+            runEngineUntil(() => statusKPIResults() > 0);
+
+            Assert.True(statusKPIResults() > 0, "The farm's status KPI set was not evaluated.");
         }
 
         [Fact]

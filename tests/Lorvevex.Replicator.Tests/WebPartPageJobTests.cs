@@ -156,6 +156,8 @@ namespace Lorvevex.Replicator.Tests
             }
             finally
             {
+                // The row holds only the columns this job reads: the engine's KPI job reads them all.
+                SqlHelper.ExecuteNonQuery(new FarmReplicatorDatabase().Connection, CommandType.Text, "DELETE FROM PublishServers WHERE VirtualServerID = @Id", new SqlParameter("@Id", app.Id));
                 NpgsqlConnection.ClearAllPools();
                 DataAccessDatabase.adminScalar("DROP DATABASE IF EXISTS " + contentDatabase + " WITH (FORCE)", null);
             }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading;
 using Brabefen.Diagnostics;
 using Brabefen.Replicator.Interfaces;
+using Brabefen.Replicator.KPI;
 using Brabefen.Replicator.Utilities;
 using Brabefen.Replicator.WorkItems;
 using Lorvevex.Common;
@@ -19,8 +20,8 @@ namespace Lorvevex.Replicator
     /// A replication engine: the replicator service of one machine, registered by name in the
     /// config database. <see cref="Process"/> starts the engine, then until shutdown takes work
     /// items from its work list and runs them on a pool of worker threads, while its scheduled jobs
-    /// (engine ping, work item pings, transfers, counters and, on the utility engine, the farm-wide
-    /// jobs) run on threads of their own.
+    /// (engine ping, work item pings, transfers, counters, KPI processing and, on the utility
+    /// engine, the farm-wide jobs) run on threads of their own.
     /// </summary>
     public class ReplicationEngine : DatabaseBaseObject
     {
@@ -255,6 +256,7 @@ namespace Lorvevex.Replicator
             }
 
             ReplicatorTelemetry.StartEngine();
+            this.createStockKPISets();
             ManualResetEvent stopEvent = new ManualResetEvent(false);
             List<WorkerThread> threadPool = new List<WorkerThread>();
             List<WorkerThread> scheduledThreads = new List<WorkerThread>();
@@ -331,6 +333,37 @@ namespace Lorvevex.Replicator
         private static TimeSpan pingTolerance(Replicator Replicator)
         {
             return TimeSpan.FromMilliseconds(Replicator.Settings.GeneralSettings.EnginePingTolerance);
+        }
+
+        /// <summary>
+        /// Makes the engine's stock KPI sets it has none of: the farm's status set on the utility
+        /// engine (the set Replicator.LocalFarmStatusKPISet finds) and the history set. The farm id
+        /// the sets carry is stamped in the config database (when none is), as the local farm's
+        /// sets are read by it.
+        /// </summary>
+        private void createStockKPISets()
+        {
+            try
+            {
+                using (Replicator replicator = new Replicator())
+                {
+                    List<string> owners = new List<ReplicatorKPISet>(replicator.AllKPISets.GetKPISetByEngineName(this._name)).ConvertAll(set => set.OwnerId);
+                    if (this._utilityEngine && !owners.Contains(KPIConstants.KPI_SET_REPLICATOR_STATUS_ID.ToString()))
+                    {
+                        replicator.createStockStatusKPIs(this._name);
+                    }
+                    if (!owners.Contains(KPIConstants.KPI_SET_REPLICATOR_HISTORY_ID.ToString()))
+                    {
+                        replicator.createStockHistoryKPIs(this._name);
+                    }
+                    replicator.AllKPISets.update(true, false, false);
+                    replicator.UpdateFarmID();
+                }
+            }
+            catch (Exception ex)
+            {
+                Brabefen.Replicator.ReplicatorException.LogException(ex, "Replication Engine", "Create stock KPI sets");
+            }
         }
 
         /// <summary>
@@ -432,9 +465,9 @@ namespace Lorvevex.Replicator
 
         /// <summary>
         /// Starts the scheduled jobs, each on its own thread: on every engine the engine ping, the
-        /// work item pings, transfers and performance counters; on the utility engine also event
-        /// matching, change polling, cloud event fetching, package connection updates, clean-up
-        /// and the KPI push.
+        /// work item pings, transfers, performance counters and KPI processing; on the utility
+        /// engine also event matching, change polling, cloud event fetching, package connection
+        /// updates, clean-up and the KPI push.
         /// </summary>
         private void startScheduledJobs(WaitHandle StopEvent, List<WorkerThread> ThreadPool, List<WorkerThread> ScheduledThreads)
         {
@@ -445,6 +478,7 @@ namespace Lorvevex.Replicator
             this.schedule(StopEvent, ScheduledThreads, new ProcessPingsWorkItem(ThreadPool), serviceSettings.WorkItemPingTolerance / 2);
             this.schedule(StopEvent, ScheduledThreads, new TransferWorkItem(), generalSettings.MovePackagesInterval);
             this.schedule(StopEvent, ScheduledThreads, new RecordCountersWorkItem(), serviceSettings.PerformanceCounterInterval);
+            this.schedule(StopEvent, ScheduledThreads, new KPIProcessingWorkItem(), generalSettings.KPIProcessingJobInterval);
 
             if (this._utilityEngine)
             {

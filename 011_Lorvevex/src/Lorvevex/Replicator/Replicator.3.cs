@@ -53,7 +53,7 @@ namespace Lorvevex.Replicator
 			// Threshold is written through INumericalRangeKPI, so the KPI type named here must
 			// implement that interface or the cast throws InvalidCastException.
 			var kpi = KPIFactory.CreateKPI("Lorvevex.Replicator", typeof(Brabefen.Replicator.KPI.WebApplicationsPackageDiskSpaceKPI).FullName, true, "Disk Statistics",
-				false, newKPISet.OwnerId, newKPISet.ContainerId, Brabefen.KPI.KPIResultantType.KPIResultantType1);
+				false, newKPISet.OwnerId, newKPISet.ContainerId, Brabefen.KPI.KPIResultantType.KPIResultantFloodBarType2);
 			((Brabefen.KPI.Contracts.Comparator.INumericalRangeKPI)kpi).MaximumThreshold = 10240;
 			
 			newKPISet.Add(kpi);

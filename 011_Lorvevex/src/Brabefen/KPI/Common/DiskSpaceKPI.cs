@@ -117,7 +117,9 @@ namespace Brabefen.KPI.Common
 
                 this.internalEvaluate();
 
-                if (this.ResultantType == KPIResultantType.KPIResultantFloodBarType1)
+                if (this.ResultantType == KPIResultantType.KPIResultantFloodBarType2)
+                    result = new KPIResultantFloodBarType2(this.Name, this.Id, this.Status, additionalInfo, this.EvaluationLocation, this.ResultExpiry, totalMB - freeMB, totalMB, path);
+                else if (this.ResultantType == KPIResultantType.KPIResultantFloodBarType1)
                     result = new KPIResultantFloodBarType1(this.Name, this.Id, this.Status, additionalInfo, this.EvaluationLocation, this.ResultExpiry, totalMB - freeMB, totalMB);
                 else
                     result = new KPIResultantType1(this.Name, this.Id, this.Status, additionalInfo, this.EvaluationLocation, this.ResultExpiry);

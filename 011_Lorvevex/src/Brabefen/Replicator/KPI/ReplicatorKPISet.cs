@@ -115,6 +115,9 @@ namespace Brabefen.Replicator.KPI
             // The row is copied into a fresh typed DataSet so it can be serialized together with
             // its table schema. The deserializing constructor reads it back as row 0.
             KPISetsDS TempDS = new KPISetsDS();
+            // Written in the binary form: Mono reads a DataSet written with its XML schema back
+            // into two tables of one name.
+            TempDS.RemotingFormat = System.Data.SerializationFormat.Binary;
             TempDS.KPISets.ImportRow(row);
             si.AddValue("tempDS", TempDS);
             si.AddValue(KPI_STATE_NODE_NAME, _KPIs);
