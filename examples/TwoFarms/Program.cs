@@ -42,6 +42,9 @@ internal static class Program
         SPFarm.Local.Provision();
         using (Replicator replicator = new Replicator())
         {
+            // The wizard's farm settings (Deployment): the farm id the local farm's KPI sets are read by.
+            replicator.FarmID = SPFarm.Local.Id;
+            replicator.UpdateFarmID();
             foreach (SPWebApplication app in SPWebService.ContentService.WebApplications)
             {
                 using (SPSite site = new SPSite(app.GetResponseUri(SPUrlZone.Default).ToString()))

@@ -197,7 +197,9 @@ namespace Lorvevex.Replicator.Tests
             Environment.SetEnvironmentVariable("SPSTUB_CONTENTDATABASENAME", null);
             using (Replicator replicator = new Replicator())
             {
-                // The configuration wizard's step.
+                // The configuration wizard's steps: the farm id (Deployment) and the web application.
+                replicator.FarmID = SPFarm.Local.Id;
+                replicator.UpdateFarmID();
                 SPPublishServer publishServer = (SPPublishServer)replicator.PublishServers.Add(app);
                 publishServer.Enabled = true;
                 publishServer.DeploySolutions = false;

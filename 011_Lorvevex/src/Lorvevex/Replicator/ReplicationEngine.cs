@@ -337,9 +337,7 @@ namespace Lorvevex.Replicator
 
         /// <summary>
         /// Makes the engine's stock KPI sets it has none of: the farm's status set on the utility
-        /// engine (the set Replicator.LocalFarmStatusKPISet finds) and the history set. The farm id
-        /// the sets carry is stamped in the config database (when none is), as the local farm's
-        /// sets are read by it.
+        /// engine (the set Replicator.LocalFarmStatusKPISet finds) and the history set.
         /// </summary>
         private void createStockKPISets()
         {
@@ -357,7 +355,6 @@ namespace Lorvevex.Replicator
                         replicator.createStockHistoryKPIs(this._name);
                     }
                     replicator.AllKPISets.update(true, false, false);
-                    replicator.UpdateFarmID();
                 }
             }
             catch (Exception ex)
