@@ -1,6 +1,7 @@
 /* Stands in for advapi32.dll's LogonUser under Mono (libadvapi32.so): signs in an account of this machine by its password. */
 #include <crypt.h>
 #include <errno.h>
+#include <pthread.h>
 #include <pwd.h>
 #include <shadow.h>
 #include <string.h>
@@ -12,8 +13,12 @@
 /* The domain must name this machine (its host name up to the first dot, or "."); the password is
    checked against the account's hash in the shadow file (readable by root only), and a locked or
    empty one never signs in. The token given is the account's user id, which is what Mono's
-   WindowsIdentity takes as a token on Unix. A refusal leaves ERROR_LOGON_FAILURE as the last error. */
-int LogonUser(const char *user, const char *domain, const char *password, int logonType, int logonProvider, void **token)
+   WindowsIdentity takes as a token on Unix. A refusal leaves ERROR_LOGON_FAILURE as the last error.
+   The web host signs in its requests on several threads at once, and crypt and the account lookups
+   share their buffers, so one sign-in runs at a time. */
+static pthread_mutex_t signingIn = PTHREAD_MUTEX_INITIALIZER;
+
+static int signIn(const char *user, const char *domain, const char *password, int logonType, int logonProvider, void **token)
 {
     char host[256];
     struct passwd *account;
@@ -53,4 +58,14 @@ int LogonUser(const char *user, const char *domain, const char *password, int lo
 refused:
     errno = ERROR_LOGON_FAILURE;
     return 0;
+}
+
+int LogonUser(const char *user, const char *domain, const char *password, int logonType, int logonProvider, void **token)
+{
+    int signedIn;
+
+    pthread_mutex_lock(&signingIn);
+    signedIn = signIn(user, domain, password, logonType, logonProvider, token);
+    pthread_mutex_unlock(&signingIn);
+    return signedIn;
 }
