@@ -30,7 +30,7 @@ namespace Lorvevex.Replicator.Tests
         /// <summary>
         /// RecordCounters' custom snapshot returns the time it was taken, which the stored snapshot
         /// carries; the connection's current totals, which its stats (the monitor's History tab)
-        /// read, are there though no snapshot of that type is ever taken.
+        /// read, count its completed packages though no snapshot of that type is ever taken.
         /// </summary>
         [Fact]
         public void CustomSnapshotReturnsItsTimeAndTheConnectionsCurrentCounterIsFound()
@@ -39,12 +39,18 @@ namespace Lorvevex.Replicator.Tests
             Guid id = DataAccessFixture.SavePublishServer(replicator, replicator.ReplicatorConnection.ReplicatorConfigDatabase);
             SqlHelper.ExecuteNonQuery(replicator.ReplicatorConnection.ReplicatorConfigDatabase.Connection, CommandType.Text,
                 "INSERT INTO Servers (VirtualServerID, ServerID, Name, EnableOutbound, TypeName, AssemblyName) VALUES (@Id, 1, 'to-sp2', true, '', '')", new SqlParameter("@Id", id));
+            Guid package = Guid.NewGuid();
+            SqlHelper.ExecuteNonQuery(replicator.ReplicatorConnection.ReplicatorConfigDatabase.Connection, CommandType.Text,
+                "INSERT INTO ReplicationPackages (PackageID, VirtualServerID, Direction, EventCount, Status) VALUES (@Package, @Id, 0, 3, 1);" +
+                "INSERT INTO PackageConnections (WebApplicationID, PackageID, ServerID) VALUES (@Id, @Package, 1)", new SqlParameter("@Package", package), new SqlParameter("@Id", id));
 
             DateTime taken = PerformanceCounter.CreatePerformanceCounterSnapshot(replicator, 1, id, PerformanceCounterTypes.Custom);
 
             Assert.Equal(DateTime.UtcNow, taken, TimeSpan.FromMinutes(1));
             Assert.Equal(taken, new PerformanceCounter(1, id, PerformanceCounterTypes.Custom).CreatedDate);
-            Assert.NotNull(new Replicator().PublishServers.GetPublishServerByID(id).Servers[1].Stats.PerformanceCounterCurrent);
+            PerformanceCounter current = new Replicator().PublishServers.GetPublishServerByID(id).Servers[1].Stats.PerformanceCounterCurrent;
+            Assert.Equal(1L, current.TotalPackagesProcessedOutbound);
+            Assert.Equal(3L, current.TotalItemsProcessedOutbound);
         }
 
         /// <summary>

@@ -1732,14 +1732,16 @@ RETURNS SETOF PerformanceCounters AS $$
 SELECT * FROM PerformanceCounters
 WHERE "serverid" = p_serverid AND "virtualserverid" = p_virtualserverid AND "type" = p_type
 UNION ALL
--- Current (0) is not stored: the connection's totals as they stand, counted since its first processed queue item.
-SELECT min(q."createddate"), NULL, getutcdate(), p_serverid,
-    COALESCE(sum(q."eventcount") FILTER (WHERE q."replicationdirection" = 1), 0), COALESCE(sum(q."eventcount") FILTER (WHERE q."replicationdirection" = 0), 0),
-    COALESCE(sum(q."totalpackagesize") FILTER (WHERE q."replicationdirection" = 1), 0)::bigint, COALESCE(sum(q."totalpackagesize") FILTER (WHERE q."replicationdirection" = 0), 0)::bigint,
-    count(*) FILTER (WHERE q."replicationdirection" = 1), count(*) FILTER (WHERE q."replicationdirection" = 0),
-    COALESCE(sum(q."totaltransferredsize") FILTER (WHERE q."replicationdirection" = 1), 0)::bigint, COALESCE(sum(q."totaltransferredsize") FILTER (WHERE q."replicationdirection" = 0), 0)::bigint,
+-- Current (0) is not stored: the connection's totals as they stand, from its packages that the engine has finished
+-- with (Completed), by their direction (outbound 0, inbound 1), counted since the first of them.
+SELECT min(c."created"), NULL, getutcdate(), p_serverid,
+    COALESCE(sum(p."eventcount") FILTER (WHERE p."direction" = 1), 0), COALESCE(sum(p."eventcount") FILTER (WHERE p."direction" = 0), 0),
+    0::bigint, 0::bigint,
+    count(*) FILTER (WHERE p."direction" = 1), count(*) FILTER (WHERE p."direction" = 0),
+    COALESCE(sum(c."datatransferredsize") FILTER (WHERE p."direction" = 1), 0)::bigint, COALESCE(sum(c."datatransferredsize") FILTER (WHERE p."direction" = 0), 0)::bigint,
     p_type, p_virtualserverid
-FROM ReplicationQueueItems q WHERE q."virtualserverid" = p_virtualserverid AND q."serverid" = p_serverid AND q."state" >= 8 HAVING p_type = 0;
+FROM PackageConnections c JOIN ReplicationPackages p ON p."packageid" = c."packageid" AND p."virtualserverid" = c."webapplicationid"
+WHERE c."webapplicationid" = p_virtualserverid AND c."serverid" = p_serverid AND p."status" = 1 HAVING p_type = 0;
 $$ LANGUAGE sql;
 GO
 CREATE OR REPLACE FUNCTION getPublishServerPackageProcessingStats(p_virtualserverid uuid, p_packagethreshold integer, OUT p_outboundlastpackage timestamp, OUT p_outboundpackagecountactive integer, OUT p_outboundpackagecountcompleted integer, OUT p_outboundpackagecountwarning integer, OUT p_outboundpackagecounttransferred integer, OUT p_outboundpackagecountunknown integer, OUT p_outboundpackagecounterror integer, OUT p_inboundlastpackage timestamp, OUT p_inboundpackagecountactive integer, OUT p_inboundpackagecountcompleted integer, OUT p_inboundpackagecountwarning integer, OUT p_inboundpackagecounttransferred integer, OUT p_inboundpackagecountunknown integer, OUT p_inboundpackagecounterror integer, OUT p_inboundpackagecountconflict integer)
