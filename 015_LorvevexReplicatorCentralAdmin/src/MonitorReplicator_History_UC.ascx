@@ -5,9 +5,17 @@
 <asp:BoundColumn DataField="ID" Visible="false" />
 <asp:TemplateColumn><ItemTemplate><a href='<%# GetMonitorUrl(Container.DataItem, null, null) %>'><%# Eval("Url") %></a></ItemTemplate></asp:TemplateColumn>
 <asp:TemplateColumn><ItemTemplate><asp:Image ID="imgEnabled" runat="server" /></ItemTemplate></asp:TemplateColumn>
-<asp:TemplateColumn /><asp:TemplateColumn /><asp:TemplateColumn /><asp:TemplateColumn /><asp:TemplateColumn />
-<asp:TemplateColumn /><asp:TemplateColumn /><asp:TemplateColumn /><asp:TemplateColumn /><asp:TemplateColumn />
-<asp:TemplateColumn />
+<asp:TemplateColumn><ItemTemplate><%# Eval("PackageProcessingStats.LocalOutboundLastPackage") %></ItemTemplate></asp:TemplateColumn>
+<asp:TemplateColumn HeaderText="Active"><ItemTemplate><a href='<%# GetMonitorUrl(Container.DataItem, "Outbound", "Active") %>'><%# Eval("PackageProcessingStats.OutboundActivePackageCount") %></a></ItemTemplate></asp:TemplateColumn>
+<asp:TemplateColumn HeaderText="Completed"><ItemTemplate><a href='<%# GetMonitorUrl(Container.DataItem, "Outbound", "Completed") %>'><%# Eval("PackageProcessingStats.OutboundCompletedPackageCount") %></a></ItemTemplate></asp:TemplateColumn>
+<asp:TemplateColumn HeaderText="Warning"><ItemTemplate><a href='<%# GetMonitorUrl(Container.DataItem, "Outbound", "Warning") %>'><%# Eval("PackageProcessingStats.OutboundWarningPackageCount") %></a></ItemTemplate></asp:TemplateColumn>
+<asp:TemplateColumn HeaderText="Error"><ItemTemplate><a href='<%# GetMonitorUrl(Container.DataItem, "Outbound", "Error") %>'><%# Eval("PackageProcessingStats.OutboundErrorPackageCount") %></a></ItemTemplate></asp:TemplateColumn>
+<asp:TemplateColumn><ItemTemplate><%# Eval("PackageProcessingStats.LocalInboundLastPackage") %></ItemTemplate></asp:TemplateColumn>
+<asp:TemplateColumn HeaderText="Active"><ItemTemplate><a href='<%# GetMonitorUrl(Container.DataItem, "Inbound", "Active") %>'><%# Eval("PackageProcessingStats.InboundActivePackageCount") %></a></ItemTemplate></asp:TemplateColumn>
+<asp:TemplateColumn HeaderText="Completed"><ItemTemplate><a href='<%# GetMonitorUrl(Container.DataItem, "Inbound", "Completed") %>'><%# Eval("PackageProcessingStats.InboundCompletedPackageCount") %></a></ItemTemplate></asp:TemplateColumn>
+<asp:TemplateColumn HeaderText="Warning"><ItemTemplate><a href='<%# GetMonitorUrl(Container.DataItem, "Inbound", "Warning") %>'><%# Eval("PackageProcessingStats.InboundWarningPackageCount") %></a></ItemTemplate></asp:TemplateColumn>
+<asp:TemplateColumn HeaderText="Error"><ItemTemplate><a href='<%# GetMonitorUrl(Container.DataItem, "Inbound", "Error") %>'><%# Eval("PackageProcessingStats.InboundErrorPackageCount") %></a></ItemTemplate></asp:TemplateColumn>
+<asp:TemplateColumn><ItemTemplate><%# Eval("PackageProcessingStats.InboundConflictPackageCount") %></ItemTemplate></asp:TemplateColumn>
 </Columns>
 </asp:DataGrid>
 <asp:Label ID="lblConnectionsTotalsSince" runat="server" />
@@ -16,7 +24,9 @@
 <asp:BoundColumn DataField="ServerID" Visible="false" />
 <asp:TemplateColumn><ItemTemplate><%# Eval("PublishServer.Url") %></ItemTemplate></asp:TemplateColumn>
 <asp:BoundColumn DataField="Name" />
-<asp:TemplateColumn /><asp:TemplateColumn /><asp:TemplateColumn />
+<asp:TemplateColumn><ItemTemplate><%# Eval("Stats.LastPackageProcessingTime") %></ItemTemplate></asp:TemplateColumn>
+<asp:TemplateColumn><ItemTemplate><%# Eval("Stats.LifeTimeTotalTransferredSizeProcessedOutboundAsMB", "{0:0.00}") %></ItemTemplate></asp:TemplateColumn>
+<asp:TemplateColumn><ItemTemplate><%# Eval("Stats.LifeTimeTotalTransferredSizeProcessedInboundAsMB", "{0:0.00}") %></ItemTemplate></asp:TemplateColumn>
 <asp:TemplateColumn Visible="false"><ItemTemplate><%# Eval("PublishServer.RemoteID") %></ItemTemplate></asp:TemplateColumn>
 </Columns>
 </asp:DataGrid>

@@ -28,9 +28,11 @@ namespace Lorvevex.Replicator.Tests
         }
 
         /// <summary>
-        /// RecordCounters' custom snapshot returns the time it was taken, which the stored snapshot
-        /// carries; the connection's current totals, which its stats (the monitor's History tab)
-        /// read, count its completed packages though no snapshot of that type is ever taken.
+        /// RecordCounters' custom snapshot returns the time it was taken; the Custom counter read
+        /// back is the latest snapshot, with that time and the totals of then. The connection's
+        /// current totals, which its stats (the monitor's History tab) read, count its completed
+        /// packages though no snapshot of that type is ever taken, and its last package is its
+        /// latest package's.
         /// </summary>
         [Fact]
         public void CustomSnapshotReturnsItsTimeAndTheConnectionsCurrentCounterIsFound()
@@ -39,6 +41,7 @@ namespace Lorvevex.Replicator.Tests
             Guid id = DataAccessFixture.SavePublishServer(replicator, replicator.ReplicatorConnection.ReplicatorConfigDatabase);
             SqlHelper.ExecuteNonQuery(replicator.ReplicatorConnection.ReplicatorConfigDatabase.Connection, CommandType.Text,
                 "INSERT INTO Servers (VirtualServerID, ServerID, Name, EnableOutbound, TypeName, AssemblyName) VALUES (@Id, 1, 'to-sp2', true, '', '')", new SqlParameter("@Id", id));
+            PerformanceCounter.CreatePerformanceCounterSnapshot(replicator, 1, id, PerformanceCounterTypes.Custom);
             Guid package = Guid.NewGuid();
             SqlHelper.ExecuteNonQuery(replicator.ReplicatorConnection.ReplicatorConfigDatabase.Connection, CommandType.Text,
                 "INSERT INTO ReplicationPackages (PackageID, VirtualServerID, Direction, EventCount, Status) VALUES (@Package, @Id, 0, 3, 1);" +
@@ -47,10 +50,37 @@ namespace Lorvevex.Replicator.Tests
             DateTime taken = PerformanceCounter.CreatePerformanceCounterSnapshot(replicator, 1, id, PerformanceCounterTypes.Custom);
 
             Assert.Equal(DateTime.UtcNow, taken, TimeSpan.FromMinutes(1));
-            Assert.Equal(taken, new PerformanceCounter(1, id, PerformanceCounterTypes.Custom).CreatedDate);
-            PerformanceCounter current = new Replicator().PublishServers.GetPublishServerByID(id).Servers[1].Stats.PerformanceCounterCurrent;
-            Assert.Equal(1L, current.TotalPackagesProcessedOutbound);
-            Assert.Equal(3L, current.TotalItemsProcessedOutbound);
+            PerformanceCounter custom = new PerformanceCounter(1, id, PerformanceCounterTypes.Custom);
+            Assert.Equal(taken, custom.CreatedDate);
+            Assert.Equal(1L, custom.TotalPackagesProcessedOutbound);
+            Assert.Equal(3L, custom.TotalItemsProcessedOutbound);
+            ServerStats stats = new Replicator().PublishServers.GetPublishServerByID(id).Servers[1].Stats;
+            Assert.Equal(1L, stats.PerformanceCounterCurrent.TotalPackagesProcessedOutbound);
+            Assert.Equal(3L, stats.PerformanceCounterCurrent.TotalItemsProcessedOutbound);
+            // The connection's last package (the History tab's connection grid).
+            Assert.Equal(DateTime.UtcNow, stats.LastPackageProcessingTime, TimeSpan.FromMinutes(1));
+        }
+
+        /// <summary>
+        /// The History tab's time interval: a package created two hours ago is counted in the
+        /// publish server's package stats for the last day and for all, not for the last hour.
+        /// </summary>
+        [Fact]
+        public void PackageStatsCountThePackagesOfTheTimeInterval()
+        {
+            Replicator replicator = new Replicator();
+            Guid id = DataAccessFixture.SavePublishServer(replicator, replicator.ReplicatorConnection.ReplicatorConfigDatabase);
+            SqlHelper.ExecuteNonQuery(replicator.ReplicatorConnection.ReplicatorConfigDatabase.Connection, CommandType.Text,
+                "INSERT INTO ReplicationPackages (PackageID, VirtualServerID, Direction, EventCount, Status, CreatedDate) VALUES (@Package, @Id, 0, 1, 1, getutcdate() - interval '2 hours')",
+                new SqlParameter("@Package", Guid.NewGuid()), new SqlParameter("@Id", id));
+            PublishServerPackageProcessingStats stats = new Replicator().PublishServers.GetPublishServerByID(id).PackageProcessingStats;
+
+            stats.PackageThreshold = 24;
+            Assert.Equal(1, stats.OutboundCompletedPackageCount);
+            stats.PackageThreshold = -1;
+            Assert.Equal(1, stats.OutboundCompletedPackageCount);
+            stats.PackageThreshold = 1;
+            Assert.Equal(0, stats.OutboundCompletedPackageCount);
         }
 
         /// <summary>

@@ -1729,8 +1729,10 @@ $$ LANGUAGE sql;
 GO
 CREATE OR REPLACE FUNCTION getPerformanceCounter(p_serverid integer, p_virtualserverid uuid, p_type integer)
 RETURNS SETOF PerformanceCounters AS $$
-SELECT * FROM PerformanceCounters
+-- A stored type (Hourly 1, Daily 2, Custom 3): the connection's latest snapshot of it.
+(SELECT * FROM PerformanceCounters
 WHERE "serverid" = p_serverid AND "virtualserverid" = p_virtualserverid AND "type" = p_type
+ORDER BY "createddate" DESC, "id" DESC LIMIT 1)
 UNION ALL
 -- Current (0) is not stored: the connection's totals as they stand, from its packages that the engine has finished
 -- with (Completed), by their direction (outbound 0, inbound 1), counted since the first of them.
@@ -1755,7 +1757,9 @@ SELECT max("createddate") FILTER (WHERE "direction" = 0),
        count(*) FILTER (WHERE "direction" = 1 AND "status" = -1)::integer, count(*) FILTER (WHERE "direction" = 1 AND "status" = -5)::integer,
        count(*) FILTER (WHERE "direction" = 1 AND "status" = -4)::integer, count(*) FILTER (WHERE "direction" = 1 AND "status" = -3)::integer,
        count(*) FILTER (WHERE "direction" = 1 AND "status" = -2)::integer
-FROM ReplicationPackages WHERE "virtualserverid" = p_virtualserverid;
+-- The packages created in the last p_packagethreshold hours (the History tab's time interval), all of them for -1.
+FROM ReplicationPackages WHERE "virtualserverid" = p_virtualserverid
+  AND (p_packagethreshold = -1 OR "createddate" >= getutcdate() - p_packagethreshold * interval '1 hour');
 $$ LANGUAGE sql;
 GO
 CREATE OR REPLACE FUNCTION getQueueItemsThatNeedTransfer(p_virtualserverid uuid, p_serverid integer)
@@ -1891,7 +1895,9 @@ SELECT s."virtualserverid", s."name", s."enableinbound", s."enableoutbound",
     (SELECT count(*)::integer FROM ReplicationQueueItems q WHERE q."virtualserverid" = s."virtualserverid" AND q."serverid" = s."serverid" AND q."replicationdirection" = 0 AND q."state" NOT IN (8)),
     (SELECT count(*)::integer FROM ReplicationQueueItems q WHERE q."virtualserverid" = s."virtualserverid" AND q."serverid" = s."serverid" AND q."replicationdirection" = 1),
     (SELECT count(*)::integer FROM ReplicationQueueItems q WHERE q."virtualserverid" = s."virtualserverid" AND q."serverid" = s."serverid" AND q."replicationdirection" = 0),
-    COALESCE(s."lastpackageprocessingtime", s."lastprocesstime"),
+    -- The time the connection's last package was taken on (its package connections); no package: the column's 1753-01-01.
+    COALESCE((SELECT max(c."created") FROM PackageConnections c WHERE c."webapplicationid" = s."virtualserverid" AND c."serverid" = s."serverid"),
+        s."lastpackageprocessingtime", s."lastprocesstime"),
     (SELECT count(*)::integer FROM ReplicationQueueItems q WHERE q."virtualserverid" = s."virtualserverid" AND q."serverid" = s."serverid" AND q."replicationdirection" = 1 AND q."status" = 0),
     (SELECT count(*)::integer FROM ReplicationQueueItems q WHERE q."virtualserverid" = s."virtualserverid" AND q."serverid" = s."serverid" AND q."replicationdirection" = 0 AND q."status" = 0),
     (SELECT COALESCE(avg(extract(epoch FROM q."applieddate" - q."createddate")), 0)::real FROM ReplicationQueueItems q WHERE q."virtualserverid" = s."virtualserverid" AND q."serverid" = s."serverid" AND q."replicationdirection" = 1 AND q."applieddate" IS NOT NULL),
