@@ -474,6 +474,8 @@ namespace Lorvevex.InstallationWizard
             // All solution work runs as the given account.
             Impersonator imp = new Impersonator(userName, password);
             imp.ImpersonateUser();
+            try
+            {
 
             this.deploymentWorker.ReportProgress(0, testSolutions);
 
@@ -556,7 +558,11 @@ namespace Lorvevex.InstallationWizard
                     replicator.DeleteDatabases();
                 }
             }
-            imp.RevertToPreviousIdentity();
+            }
+            finally
+            {
+                imp.RevertToPreviousIdentity();
+            }
 
         }
 
