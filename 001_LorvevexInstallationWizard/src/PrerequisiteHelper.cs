@@ -842,8 +842,10 @@ namespace Lorvevex.InstallationWizard
             {
                 installed = false;
             }
-
-            impersonator.RevertToPreviousIdentity();
+            finally
+            {
+                impersonator.RevertToPreviousIdentity();
+            }
 
             return installed;
         }
@@ -876,6 +878,8 @@ namespace Lorvevex.InstallationWizard
             Impersonator impersonator = new Impersonator(userName, password);
             impersonator.ImpersonateUser();
 
+            try
+            {
             SPServiceCollection services = SPFarm.Local.Services;
             List<string> attemptedConnections = new List<string>();
             foreach (SPService service in services)
@@ -943,7 +947,17 @@ namespace Lorvevex.InstallationWizard
                 }
             }
 
-            impersonator.RevertToPreviousIdentity();
+            }
+            catch (Exception ex)
+            {
+                supported = false;
+                EventLogHelper lh = new EventLogHelper();
+                lh.LogError(ex.Message);
+            }
+            finally
+            {
+                impersonator.RevertToPreviousIdentity();
+            }
 
             return supported;
         }
