@@ -358,6 +358,7 @@ namespace Lorvevex.InstallationWizard
                              try
                              {
                                  sc.Stop();
+                                 sc.WaitForStatus(ServiceControllerStatus.Stopped);
                                  sc.Refresh();
                              }
                              catch { }
@@ -422,7 +423,7 @@ namespace Lorvevex.InstallationWizard
                             , SERVICE_WIN32_OWN_PROCESS, SERVICE_AUTO_START, SERVICE_ERROR_NORMAL, svcPath, null, 0,
                            DependsOn, username, password);
 
-                        if (svcHandle.ToInt32() == 0)
+                        if (svcHandle.ToInt64() == 0)
                         {
                             logger.LogError("Error creating service: " + GetLastError().ToString());
                         }
@@ -547,7 +548,7 @@ namespace Lorvevex.InstallationWizard
                 catch { }
             }
 
-            if (sc_handle.ToInt32() != 0)
+            if (sc_handle.ToInt64() != 0)
             {
 
                 // DELETE is the standard access right that DeleteService requires.
@@ -555,7 +556,7 @@ namespace Lorvevex.InstallationWizard
 
                 IntPtr svc_handle = OpenService(sc_handle, svcName, DELETE);
 
-                if (svc_handle.ToInt32() != 0)
+                if (svc_handle.ToInt64() != 0)
                 {
                     int i = DeleteService(svc_handle);
                     if (i != 0)
