@@ -198,6 +198,8 @@ namespace Lorvevex.InstallationWizard
             // no job, or a job still running, sets the result back to in progress.
             if (!returnValue && repUISol != null)
             {
+                returnValue = true;
+
                 //check for job existance
                 if (repUISol.JobExists)
                 {
