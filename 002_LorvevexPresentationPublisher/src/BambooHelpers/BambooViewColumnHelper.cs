@@ -157,7 +157,10 @@ namespace Lorvevex.PresentationPublisher.BambooHelpers
             string sDisplayName = string.Empty;
 
             sInternalName = BambooViewColumnHelper.GetNodeValue(spSettings, InternalNameXPath);
-            sDisplayName = BambooViewColumnHelper.GetNodeValue(spSettings, DisplayNameXPath);
+            if (!string.IsNullOrEmpty(DisplayNameXPath))
+            {
+                sDisplayName = BambooViewColumnHelper.GetNodeValue(spSettings, DisplayNameXPath);
+            }
 
             if (!string.IsNullOrEmpty(sInternalName))
             {
