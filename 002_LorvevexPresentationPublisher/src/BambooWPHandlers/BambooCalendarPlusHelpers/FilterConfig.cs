@@ -66,8 +66,8 @@ namespace Lorvevex.PresentationPublisher.BambooWPHandlers.BambooCalendarPlusHelp
                     }
                 }
 
-                // Only views found at the source are added, so this list can be shorter than the
-                // number of ViewsSelected nodes.
+                // A view not found at the source is recorded as an empty URL, so this list stays
+                // aligned with the ViewsSelected nodes that have a non-empty GUID.
                 _viewsSelected = new ArrayList();
 
                 XmlNodeList xnlViewsSelected = NodeSettings.SelectNodes("ViewsSelected/View");
@@ -89,6 +89,10 @@ namespace Lorvevex.PresentationPublisher.BambooWPHandlers.BambooCalendarPlusHelp
                                 if (webView != null)
                                 {
                                     ViewsSelected.Add(webView.Url);
+                                }
+                                else
+                                {
+                                    ViewsSelected.Add(string.Empty);
                                 }
                             }
                         }
@@ -132,9 +136,8 @@ namespace Lorvevex.PresentationPublisher.BambooWPHandlers.BambooCalendarPlusHelp
 
                             if (viewGuid != Guid.Empty)
                             {
-                                // If a source view was not found during LoadData, the pairing
-                                // drifts, and more valid nodes than stored URLs makes this index
-                                // run past the end and throw.
+                                // A source view not found during LoadData has an empty URL
+                                // here, and its node keeps its source GUID.
                                 string categoryValue = ViewsSelected[viewIndex].ToString();
 
                                 if (!string.IsNullOrEmpty(categoryValue))
