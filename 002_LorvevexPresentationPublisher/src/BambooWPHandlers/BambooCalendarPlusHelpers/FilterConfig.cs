@@ -56,7 +56,14 @@ namespace Lorvevex.PresentationPublisher.BambooWPHandlers.BambooCalendarPlusHelp
 
                     if (viewGuid != Guid.Empty)
                     {
-                        SPView webView = List.GetViews()[viewGuid];
+                        SPView webView = null;
+                        try
+                        {
+                            webView = List.GetViews()[viewGuid];
+                        }
+                        catch (ArgumentException)
+                        {
+                        }
 
                         if (webView != null)
                         {
@@ -84,7 +91,14 @@ namespace Lorvevex.PresentationPublisher.BambooWPHandlers.BambooCalendarPlusHelp
 
                             if (ViewSelectGuid != Guid.Empty)
                             {
-                                SPView webView = List.GetViews()[ViewSelectGuid];
+                                SPView webView = null;
+                                try
+                                {
+                                    webView = List.GetViews()[ViewSelectGuid];
+                                }
+                                catch (ArgumentException)
+                                {
+                                }
 
                                 if (webView != null)
                                 {

@@ -142,7 +142,15 @@ namespace Lorvevex.PresentationPublisher.BambooWPHandlers.BambooCalendarPlusHelp
             {
               // The view is found by its source GUID only to get its Url. UpdateData matches by
               // that Url, because view GUIDs change on the target.
-              SPView view = list.GetSPList().Views[new Guid(viewGuid)];
+              SPView view = null;
+              try
+              {
+                view = list.GetSPList().Views[new Guid(viewGuid)];
+              }
+              catch (ArgumentException)
+              {
+                view = null;
+              }
               if (view != null)
               {
                 _viewName = view.Title;

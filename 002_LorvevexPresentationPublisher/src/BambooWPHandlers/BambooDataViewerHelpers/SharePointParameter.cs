@@ -262,7 +262,14 @@ namespace Lorvevex.PresentationPublisher.BambooWPHandlers.BambooDataViewerHelper
                         // later matches on.
                         if (!string.IsNullOrEmpty(_viewName) && !string.IsNullOrEmpty(viewGuid))
                         {
-                            SPView sp_view = originalList.GetViews()[new Guid(viewGuid)];
+                            SPView sp_view = null;
+                            try
+                            {
+                                sp_view = originalList.GetViews()[new Guid(viewGuid)];
+                            }
+                            catch (ArgumentException)
+                            {
+                            }
 
                             if (sp_view != null)
                             {

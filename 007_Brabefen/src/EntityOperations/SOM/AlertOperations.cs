@@ -144,10 +144,13 @@ namespace Brabefen.EntityOperations.SOM
                     if (!String.IsNullOrEmpty(oAlert.Properties[VIEW_ID]))
                     {
                         Guid viewID = new Guid(oAlert.Properties[VIEW_ID]);
-                        if (oAlert.List.Views[viewID] != null)
+                        try
                         {
                             SPView view = oAlert.List.Views[viewID];
                             rep_alert.ViewName = view.Title;
+                        }
+                        catch (ArgumentException)
+                        {
                         }
                     }
 

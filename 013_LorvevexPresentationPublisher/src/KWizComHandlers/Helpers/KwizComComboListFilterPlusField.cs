@@ -91,7 +91,14 @@ class KwizComComboListFilterPlusField
 			{
 				// The view is stored by URL and title, not by ID, because IDs differ between
 				// sites.
-				SPView spSourceView = rSourceList.GetViews()[new Guid(sourceview_internal)];
+				SPView spSourceView = null;
+				try
+				{
+					spSourceView = rSourceList.GetViews()[new Guid(sourceview_internal)];
+				}
+				catch (ArgumentException)
+				{
+				}
 				if(spSourceView != null)
 				{
 					_sourceViewUrl = spSourceView.Url;
