@@ -88,7 +88,10 @@ namespace Lorvevex.PresentationPublisher.BambooWPHandlers.BambooDataViewerHelper
 
                     ReplicatorListEntity parentList = null;
 
-                    parentList = _sharePointParameters.GetSPParamList(Web, xdoc.SelectSingleNode("./SharePointParameter"));
+                    if (_sharePointParameters != null)
+                    {
+                        parentList = _sharePointParameters.GetSPParamList(Web, xdoc.SelectSingleNode("./SharePointParameter"));
+                    }
 
                     if (_sharePointParametersForNested != null)
                     {
