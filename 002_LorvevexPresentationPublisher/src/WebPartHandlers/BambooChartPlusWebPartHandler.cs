@@ -65,7 +65,9 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 								chartList.SetSPList(Web, Web.GetSPWeb().Lists[listName]);
 							}
 							catch
-							{} // End try-catch
+							{
+								chartList = null;
+							} // End try-catch
 						} // End if
 
 						// The ViewGuid node holds the view ID, despite the variable name. It is
@@ -127,7 +129,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 							xmlDoc = new XmlDocument();
 							xmlDoc.LoadXml(sharepointConfiguration);
 
-							if (CustomWebPartPropertyBag.ContainsKey("ppSiteUrl"))
+							if (CustomWebPartPropertyBag.ContainsKey("ppSiteUrl") && CustomWebPartPropertyBag["ppSiteUrl"] != null)
 							{
 								SPUrlEntity chartUrl = (SPUrlEntity)CustomWebPartPropertyBag["ppSiteUrl"];
 								// The saved URL entity is re-based on the target web, which
@@ -137,11 +139,10 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 							} // End if
 
 							ReplicatorListEntity chartList = null;
-							if (CustomWebPartPropertyBag.ContainsKey("chartList"))
+							if (CustomWebPartPropertyBag.ContainsKey("chartList") && CustomWebPartPropertyBag["chartList"] != null)
 							{
 								// If the list was not found at persist time, the stored value is
-								// null and the call below throws. The outer catch then ends the
-								// whole remap.
+								// null and the list remap is skipped.
 								chartList = (ReplicatorListEntity)CustomWebPartPropertyBag["chartList"];
 								chartList.SetSPList(Web, Web.GetSPWeb().Lists[chartList.Title]);
 								BambooViewColumnHelper.SetNodeValue(xmlDoc, "./SPConfig/ListName", chartList.Title);
