@@ -44,8 +44,8 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
             // The using block disposes the live web part once its settings have been read.
             using (CrossList crossListWebPart = (CrossList)WebPart)
             {
-                // Any failure stops the persist before anything is added to the bag, so apply then
-                // leaves the part unchanged.
+                // Any failure stops the persist before anything is added to the bag and is passed
+                // on to the caller.
                 try
                 {
                     sListName = crossListWebPart.ListName;
@@ -137,7 +137,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                 }
                 catch
                 {
-                    return;
+                    throw;
                 }
 
             }
@@ -208,8 +208,8 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                 if (!string.IsNullOrEmpty(sListName))
                 {
                     ReplicatorListEntity ChartList = new ReplicatorListEntity();
-                    // Throws if the target web has no list with this title; the outer catch then
-                    // abandons the remaining elements without reporting.
+                    // Throws if the target web has no list with this title; the error is passed on
+                    // to the caller and the remaining elements are not applied.
                     ChartList.SetSPList(Web, Web.GetSPWeb().Lists[sListName]);
                     Guid EntityGUID = ChartList.EntityId;
 
@@ -228,7 +228,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                         }
                         else
                         {
-                            // This exception is also swallowed by the outer catch, so a missing
+                            // This exception is also passed on to the caller, so a missing
                             // view leaves the later elements unapplied.
                             throw new ReplicatorException(Replicator.Utilities.ResourceText.GetString("PP_ERROR_VIEW_NOT_FOUND", sViewURLAfterReplication));
                         }
@@ -301,7 +301,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
             }
             catch
             {
-                return;
+                throw;
             }
 
 
