@@ -135,7 +135,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 								// The saved URL entity is re-based on the target web, which
 								// produces the target URL.
 								chartUrl.SetContext(Web);
-								BambooViewColumnHelper.SetNodeValue(xmlDoc, "./SPConfig/SiteUrl", chartUrl.Url);
+								BambooViewColumnHelper.SetNodeValue(xmlDoc, "./SPConfig/SiteUrl", chartUrl.ContextUrl);
 							} // End if
 
 							ReplicatorListEntity chartList = null;

@@ -108,9 +108,10 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                     {
                         
                         SPUrlEntity resource = (SPUrlEntity)CustomWebPartPropertyBag["ppUrlFieldResourcePath"];
-                        // Rebinding to the target web updates only the entity; its result is not
-                        // written back to ResourcePath.
+                        // Rebinding to the target web resolves the path, which is written back to
+                        // ResourcePath.
                         resource.SetContext(Web);
+                        bamboodataviewer.ResourcePath = resource.ContextUrl;
                     }
                     #endregion
 

@@ -59,12 +59,12 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 			{
 				using (LRGridViewWebPart wp = (LRGridViewWebPart)WebPart)
 				{
-					// The saved URL entity is re-based on the target web before its Url is read.
+					// The saved URL entity is re-based on the target web before its target URL is read.
 					if (CustomWebPartPropertyBag.ContainsKey("ppSiteUrl"))
 					{
 						SPUrlEntity lrSitesUrl = (SPUrlEntity)CustomWebPartPropertyBag["ppSiteUrl"];
 						lrSitesUrl.SetContext(Web);
-						wp.SiteURL = lrSitesUrl.Url;
+						wp.SiteURL = lrSitesUrl.ContextUrl;
 					}
 				}
 			}

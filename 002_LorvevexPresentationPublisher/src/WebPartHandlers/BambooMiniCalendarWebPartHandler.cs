@@ -188,7 +188,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                         {
                             SPUrlEntity spUrl = (SPUrlEntity)CustomWebPartPropertyBag["ppURLCalendarPlusSite"];
                             spUrl.SetContext(Web);
-                            webpart.URLCalendarPlusSite = spUrl.Url;
+                            webpart.URLCalendarPlusSite = spUrl.ContextUrl;
                         }
                     }
                 }

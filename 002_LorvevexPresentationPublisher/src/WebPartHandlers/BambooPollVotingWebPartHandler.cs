@@ -74,14 +74,14 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 					{
 						SPUrlEntity spSiteUrl = (SPUrlEntity)CustomWebPartPropertyBag["ppSiteUrl"];
 						spSiteUrl.SetContext(Web);
-						ppSiteUrl = spSiteUrl.Url;
+						ppSiteUrl = spSiteUrl.ContextUrl;
 					}
 
 					if (CustomWebPartPropertyBag.ContainsKey("ppDestinationURL") && CustomWebPartPropertyBag["ppDestinationURL"] != null)
 					{
 						SPUrlEntity spDestUrl = (SPUrlEntity)CustomWebPartPropertyBag["ppDestinationURL"];
 						spDestUrl.SetContext(Web);
-						ppDestinationUrl = spDestUrl.Url;
+						ppDestinationUrl = spDestUrl.ContextUrl;
 					}
 
 					// Both properties are always assigned. A URL that was not saved, or failed to

@@ -77,7 +77,7 @@ namespace Lorvevex.PresentationPublisher.CorasWorksWebPartHandler
                     SPUrlEntity strUrlField = (SPUrlEntity)CustomWebPartPropertyBag["ppURLXMLURL"];
 
                     strUrlField.SetContext(Web);
-                    cwGridWebpart.XMLURL = strUrlField.Url;
+                    cwGridWebpart.XMLURL = strUrlField.ContextUrl;
                 }
                 if (CustomWebPartPropertyBag.ContainsKey("ppURLMappingXSL"))
                 {
@@ -92,7 +92,7 @@ namespace Lorvevex.PresentationPublisher.CorasWorksWebPartHandler
                         else
                             cwGridWebpart.MappingXSL = string.Empty;
 
-                        cwGridWebpart.MappingXSL += strUrlField.Url;
+                        cwGridWebpart.MappingXSL += strUrlField.ContextUrl;
                     }
                     else
                     {

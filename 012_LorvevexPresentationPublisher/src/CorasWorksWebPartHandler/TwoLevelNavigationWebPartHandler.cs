@@ -94,39 +94,39 @@ namespace Lorvevex.PresentationPublisher.CorasWorksWebPartHandler
                     // throw. Properties later in this sequence are then left unchanged.
                     SPUrlEntity entity = (SPUrlEntity)CustomWebPartPropertyBag["ppUrlNavigationXml"];
                     // Rebinding to the receiving web re-resolves the stored link against that
-                    // site. Url is read only after this call.
+                    // site. ContextUrl is read only after this call.
                     entity.SetContext(Web);
-                    item.NavigationXml = entity.Url;
+                    item.NavigationXml = entity.ContextUrl;
                 }
                 if (CustomWebPartPropertyBag.ContainsKey("ppUrlUrlToTabsXml"))
                 {
                     SPUrlEntity entity2 = (SPUrlEntity)CustomWebPartPropertyBag["ppUrlUrlToTabsXml"];
                     entity2.SetContext(Web);
-                    item.UrlToTabsXml = entity2.Url;
+                    item.UrlToTabsXml = entity2.ContextUrl;
                 }
                 if (CustomWebPartPropertyBag.ContainsKey("ppUrlTabsXml"))
                 {
                     SPUrlEntity entity3 = (SPUrlEntity)CustomWebPartPropertyBag["ppUrlTabsXml"];
                     entity3.SetContext(Web);
-                    item.TabsXml = entity3.Url;
+                    item.TabsXml = entity3.ContextUrl;
                 }
                 if (CustomWebPartPropertyBag.ContainsKey("ppUrlUrlToNavigationItemsXml"))
                 {
                     SPUrlEntity entity4 = (SPUrlEntity)CustomWebPartPropertyBag["ppUrlUrlToNavigationItemsXml"];
                     entity4.SetContext(Web);
-                    item.UrlToNavigationItemsXml = entity4.Url;
+                    item.UrlToNavigationItemsXml = entity4.ContextUrl;
                 }
                 if (CustomWebPartPropertyBag.ContainsKey("ppUrlNavXml"))
                 {
                     SPUrlEntity entity5 = (SPUrlEntity)CustomWebPartPropertyBag["ppUrlNavXml"];
                     entity5.SetContext(Web);
-                    item.NavXml = entity5.Url;
+                    item.NavXml = entity5.ContextUrl;
                 }                
                 if (CustomWebPartPropertyBag.ContainsKey("ppUrlPassThroughXML"))
                 {
                     SPUrlEntity entity6 = (SPUrlEntity)CustomWebPartPropertyBag["ppUrlPassThroughXML"];
                     entity6.SetContext(Web);
-                    item.PassThroughXML = entity6.Url;
+                    item.PassThroughXML = entity6.ContextUrl;
                 }
             }
             catch

@@ -65,7 +65,7 @@ namespace Lorvevex.PresentationPublisher.BambooWPHandlers.BambooCalendarPlusHelp
       else
       {
         _ppHolidayConfigSiteUrl.SetContext(Web);
-        holidaySiteUrl = _ppHolidayConfigSiteUrl.Url;
+        holidaySiteUrl = _ppHolidayConfigSiteUrl.ContextUrl;
       }
 
       string holidayListName = string.Empty;
@@ -138,7 +138,7 @@ namespace Lorvevex.PresentationPublisher.BambooWPHandlers.BambooCalendarPlusHelp
           if (_ppHolidayConfigSiteUrl != null)
           {
             _ppHolidayConfigSiteUrl.SetContext(Web);
-            BambooViewColumnHelper.SetNodeValue(NodeSettings, "HolidaySiteUrl", _ppHolidayConfigSiteUrl.Url);
+            BambooViewColumnHelper.SetNodeValue(NodeSettings, "HolidaySiteUrl", _ppHolidayConfigSiteUrl.ContextUrl);
           }
 
           if (ppHolidayDisplayColumn != null)

@@ -98,7 +98,7 @@ namespace Lorvevex.PresentationPublisher.BambooWPHandlers.BambooCalendarPlusHelp
       else
       {
         _ppSharePointSiteUrl.SetContext(Web);
-        spSharePointSiteUrl = _ppSharePointSiteUrl.Url;
+        spSharePointSiteUrl = _ppSharePointSiteUrl.ContextUrl;
       }
 
       if (!string.IsNullOrEmpty(ListName))
@@ -186,7 +186,7 @@ namespace Lorvevex.PresentationPublisher.BambooWPHandlers.BambooCalendarPlusHelp
           if (_ppSharePointSiteUrl != null)
           {
             _ppSharePointSiteUrl.SetContext(Web);
-            BambooViewColumnHelper.SetNodeValue(NodeSettings, "SharePointSite", _ppSharePointSiteUrl.Url);
+            BambooViewColumnHelper.SetNodeValue(NodeSettings, "SharePointSite", _ppSharePointSiteUrl.ContextUrl);
           }
 
           // ListName is rewritten on every update, while the ListGuid node is never changed here.

@@ -197,7 +197,7 @@ namespace Lorvevex.PresentationPublisher.BambooWPHandlers.BambooDataViewerHelper
             else
             {
                 _ppUrlFieldSiteUrl.SetContext(Web);
-                srcSiteUrl = _ppUrlFieldSiteUrl.Url;
+                srcSiteUrl = _ppUrlFieldSiteUrl.ContextUrl;
             }
 
             string listName = string.Empty;
@@ -311,7 +311,7 @@ namespace Lorvevex.PresentationPublisher.BambooWPHandlers.BambooDataViewerHelper
             if (NodeSettings != null && _ppUrlFieldSiteUrl != null)
             {
                 _ppUrlFieldSiteUrl.SetContext(Web);
-                BambooViewColumnHelper.SetNodeValue(NodeSettings, "SiteUrl", _ppUrlFieldSiteUrl.Url);
+                BambooViewColumnHelper.SetNodeValue(NodeSettings, "SiteUrl", _ppUrlFieldSiteUrl.ContextUrl);
 
                 // With no recorded list title, only SiteUrl is rewritten.
                 if (!string.IsNullOrEmpty(_listName))
