@@ -122,14 +122,15 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
         }
 
         /// <summary>
-        /// Runs at the destination. Any missing key or lookup failure is swallowed, and the web
-        /// part keeps whatever values it already had.
+        /// Runs at the destination. Any missing key or lookup failure other than a missing view is
+        /// swallowed, and the web part keeps whatever values it already had.
         /// </summary>
         public void ApplyWebPartProperties(ReplicationPackageEvent RepEvent, ReplicatorWebEntity Web, IEntityOperationHost OperationHost, SPFile spContainerFile, Hashtable WebPartPropertyBag, Hashtable CustomWebPartPropertyBag, ref WebPart WebPart)
         {
             string viewUrl = string.Empty;
             string viewName = string.Empty;
             string listName = string.Empty;
+            ReplicatorException viewNotFound = null;
             try
             {
                 viewName = CustomWebPartPropertyBag["BambooViewName"].ToString();
@@ -164,8 +165,9 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                             else
                             {
                                 // This throw is caught by the outer catch, so the view, column and
-                                // site settings that come after it are not applied.
-                                throw new ReplicatorException(ResourceText.GetString("PP_ERROR_VIEW_NOT_FOUND", viewUrl));
+                                // site settings that come after it are not applied; it is raised
+                                // again once the outer catch has run.
+                                throw viewNotFound = new ReplicatorException(ResourceText.GetString("PP_ERROR_VIEW_NOT_FOUND", viewUrl));
                             }
                         }
 
@@ -196,6 +198,8 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
             catch
             {
             }
+            if (viewNotFound != null)
+                throw viewNotFound;
 
         }
 
