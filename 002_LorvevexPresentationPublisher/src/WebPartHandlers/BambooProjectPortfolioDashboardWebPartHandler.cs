@@ -94,6 +94,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                         // Reset the view ID to the newly loaded view
                         //*******************************************************
                         viewSettings.Attributes["ID"].InnerText = newView.ID.ToString();
+                        xml = xmlDoc.OuterXml;
                     }                                       
                     else
                     {
@@ -105,9 +106,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
             }
             catch
             {
-                // The return is needed because xml is a ref parameter but is never reassigned from
-                // xmlDoc. The new view ID stays in the discarded document, and the caller keeps
-                // the original string.
+                // On any failure xml is not reassigned, and the caller keeps the original string.
                 return;
             }
             finally
@@ -419,9 +418,8 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                     // aborts the whole apply without any error.
                     local_List.SetSPList(Web, Web.GetSPWeb().Lists[listName]);
 
-                    // View IDs are re-pointed before columns are processed. Because
-                    // processViewsInbound does not write back, these strings reach the column pass
-                    // unchanged.
+                    // View IDs are re-pointed before columns are processed, so the column pass
+                    // works on the updated strings.
                     processViewsInbound(local_List, ref activeProjectBudget, "/SerializeBarChart/View", 
                                         activeProjectBudgetViewUrl);
                     processViewsInbound(local_List, ref typesOfActiveProjects, "/ViewConfigurationTypesOfActiveProjects/View", 
