@@ -28,7 +28,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
             // Unlike the MiniCalendar handler, failures here are rethrown to the caller.
             try
             {
-                using (BambooCalendar webpart = (BambooCalendarWebPart.BambooCalendar)WebPart)
+                BambooCalendar webpart = (BambooCalendarWebPart.BambooCalendar)WebPart;
                 {
                     String SharePointConfig = webpart.SharePointConfiguration;
                     SharePointConfig spConfig = new SharePointConfig();
@@ -48,7 +48,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
         {
             try
             {
-                using (BambooCalendar webpart = (BambooCalendarWebPart.BambooCalendar)WebPart)
+                BambooCalendar webpart = (BambooCalendarWebPart.BambooCalendar)WebPart;
                 {                        
                     // The presence of the raw-string key is used as the marker that the source
                     // step ran.

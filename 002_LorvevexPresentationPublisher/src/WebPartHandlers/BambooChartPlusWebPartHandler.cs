@@ -39,7 +39,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 
 			try
 			{
-				using (Bamboo.WebParts.Chart wp = (Bamboo.WebParts.Chart)WebPart)
+				Bamboo.WebParts.Chart wp = (Bamboo.WebParts.Chart)WebPart;
 				{
 					string sharepointConfiguration = wp.SharePointConfiguration;
 					// Only the "SP" data source type carries list settings in the XML. For other
@@ -118,7 +118,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 		{
 			try
 			{
-				using (Bamboo.WebParts.Chart wp = (Bamboo.WebParts.Chart)WebPart)
+				Bamboo.WebParts.Chart wp = (Bamboo.WebParts.Chart)WebPart;
 				{
 					XmlDocument xmlDoc = null;
 					if (CustomWebPartPropertyBag.ContainsKey("BambooSharePointConfiguration"))

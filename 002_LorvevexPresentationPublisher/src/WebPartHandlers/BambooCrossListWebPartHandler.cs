@@ -41,8 +41,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
             ReplicatorListEntity LookupList = null;
 
 
-            // The using block disposes the live web part once its settings have been read.
-            using (CrossList crossListWebPart = (CrossList)WebPart)
+            CrossList crossListWebPart = (CrossList)WebPart;
             {
                 // Any failure stops the persist before anything is added to the bag and is passed
                 // on to the caller.

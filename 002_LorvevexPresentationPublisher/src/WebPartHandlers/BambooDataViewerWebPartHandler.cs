@@ -36,9 +36,8 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 
             try
             {
-                // Unlike the cross-list handler, failures here are rethrown to the caller rather
-                // than swallowed.
-                using (BambooSPGridView bamboodataviewer = (BambooSPGridView)WebPart)
+                // Failures here are rethrown to the caller rather than swallowed.
+                BambooSPGridView bamboodataviewer = (BambooSPGridView)WebPart;
                 {
                     #region //Display GridView Settings...
                     string sViewSettings = bamboodataviewer.ParameterSharepoint;
@@ -92,7 +91,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
             try
             {
 
-                using (BambooSPGridView bamboodataviewer = (BambooSPGridView)WebPart)
+                BambooSPGridView bamboodataviewer = (BambooSPGridView)WebPart;
                 {
                     #region //Handle Display Settings...
                     if (CustomWebPartPropertyBag.ContainsKey("BambooDataViewConfiguration"))

@@ -32,8 +32,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 			ReplicatorListEntity ppList = null;
 			ArrayList groupNames = null;
 
-			// The using block disposes the passed-in web part when this method returns.
-			using (Bamboo.WebParts.GroupEmail wpTarget = (Bamboo.WebParts.GroupEmail)WebPart)
+			Bamboo.WebParts.GroupEmail wpTarget = (Bamboo.WebParts.GroupEmail)WebPart;
 			{
 				try
 				{

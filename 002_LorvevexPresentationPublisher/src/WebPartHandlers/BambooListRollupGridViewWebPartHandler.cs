@@ -25,9 +25,9 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 		{
 			try
 			{
-				// The web part is cast and disposed here. Unlike the other handlers, errors are
+				// The web part is cast here. Unlike the other handlers, errors are
 				// rethrown to the caller.
-				using (LRGridViewWebPart wp = (LRGridViewWebPart)WebPart)
+				LRGridViewWebPart wp = (LRGridViewWebPart)WebPart;
 				{
 					string siteUrl = wp.SiteURL;
 
@@ -57,7 +57,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 		{
 			try
 			{
-				using (LRGridViewWebPart wp = (LRGridViewWebPart)WebPart)
+				LRGridViewWebPart wp = (LRGridViewWebPart)WebPart;
 				{
 					// The saved URL entity is re-based on the target web before its target URL is read.
 					if (CustomWebPartPropertyBag.ContainsKey("ppSiteUrl"))

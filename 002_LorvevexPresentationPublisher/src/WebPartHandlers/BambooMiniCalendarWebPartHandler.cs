@@ -45,7 +45,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
             ReplicatorListEntity List = null;
             try
             {
-                using (Bamboo.WebParts.MiniCalendar webpart = (MiniCalendar)WebPart)
+                Bamboo.WebParts.MiniCalendar webpart = (MiniCalendar)WebPart;
                 {
                     listName = webpart.ListName;
                     viewName = webpart.ViewName;
@@ -141,7 +141,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                 // left untouched.
                 if (!string.IsNullOrEmpty(listName))
                 {
-                    using (Bamboo.WebParts.MiniCalendar webpart = (MiniCalendar)WebPart)
+                    Bamboo.WebParts.MiniCalendar webpart = (MiniCalendar)WebPart;
                     {
                         ReplicatorListEntity List = new ReplicatorListEntity();
                         List.SetSPList(Web, Web.GetSPWeb().Lists[listName]);

@@ -23,7 +23,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 											ref Hashtable CustomWebPartPropertyBag, 
 											WebPart WebPart)
 		{
-			using (Bamboo.WebParts.PollVoting wpPoll = (Bamboo.WebParts.PollVoting)WebPart)
+			Bamboo.WebParts.PollVoting wpPoll = (Bamboo.WebParts.PollVoting)WebPart;
 			{
 				string siteUrl = string.Empty;
 				string destinationUrl = string.Empty;
@@ -68,7 +68,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 
 			try
 			{
-				using (Bamboo.WebParts.PollVoting wpPoll = (Bamboo.WebParts.PollVoting)WebPart)
+				Bamboo.WebParts.PollVoting wpPoll = (Bamboo.WebParts.PollVoting)WebPart;
 				{
 					if (CustomWebPartPropertyBag.ContainsKey("ppSiteUrl") && CustomWebPartPropertyBag["ppSiteUrl"] != null)
 					{

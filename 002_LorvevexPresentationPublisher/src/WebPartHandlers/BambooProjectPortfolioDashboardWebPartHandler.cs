@@ -278,9 +278,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
         {
             try
             {
-                // The using block disposes the web part passed in by the host once the properties
-                // are read.
-                using (ProjectPortfolioDashboard webPart = (ProjectPortfolioDashboard)WebPart)
+                ProjectPortfolioDashboard webPart = (ProjectPortfolioDashboard)WebPart;
                 {
 
                     // Falls back to the default list name when the part has none.
@@ -404,9 +402,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 
                 string listName = CustomWebPartPropertyBag["ListName"].ToString();
 
-                // The using block disposes the web part while it is still held by the caller's ref
-                // argument.
-                using (ProjectPortfolioDashboard webPart = (ProjectPortfolioDashboard)WebPart)
+                ProjectPortfolioDashboard webPart = (ProjectPortfolioDashboard)WebPart;
                 {
                     if (string.IsNullOrEmpty(listName))
                     {

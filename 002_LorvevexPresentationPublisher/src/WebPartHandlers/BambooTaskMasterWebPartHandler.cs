@@ -60,8 +60,8 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 
             try
             {
-                // The using block disposes the web part passed in by the host.
-                using (TaskMaster webPart = (TaskMaster)WebPart)
+                // The web part passed in by the host stays owned by the host.
+                TaskMaster webPart = (TaskMaster)WebPart;
                 {
                     foreach (ViewColumn column in webPart.ShowColumns)
                     {
@@ -178,7 +178,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                 arrColorCodeValues = (IList)CustomWebPartPropertyBag["ColorCodeValuesValues"];
                 arrProgressBarColumn = (IList)CustomWebPartPropertyBag["ProgressBarColumnValues"];
               
-                using (TaskMaster webPart = (TaskMaster)WebPart)
+                TaskMaster webPart = (TaskMaster)WebPart;
                 {
                     // The collections are cleared first so the source columns replace the target
                     // ones instead of being appended to them.

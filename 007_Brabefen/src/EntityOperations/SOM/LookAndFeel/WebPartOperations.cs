@@ -189,7 +189,7 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
 					// resolved to the list title so that the target list can be matched by name.
 					if (webPart.GetType() == typeof(ListViewWebPart))
 					{
-						using(ListViewWebPart lvWP = (ListViewWebPart)webPart)
+						ListViewWebPart lvWP = (ListViewWebPart)webPart;
 						{
 							if (TestFillContents(FillLevel, EntityCustomFillLevelFlag, WebPartEntityFillLevel.Metadata))
 							{

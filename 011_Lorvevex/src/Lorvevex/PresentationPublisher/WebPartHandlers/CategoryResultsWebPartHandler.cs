@@ -19,9 +19,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
     {
         public void PersistPartProperties(Event SharePointEvent, ReplicatorWebEntity Web, IEntityOperationHost OperationHost, SPFile spContainerFile, Hashtable WebPartPropertyBag, ref Hashtable CustomWebPartPropertyBag, WebPart WebPart)
         {
-            // The using disposes the web part passed in by the caller once the properties are
-            // read.
-            using (CategoryResultsWebPart categoryResultsWebPart = (CategoryResultsWebPart)WebPart)
+            CategoryResultsWebPart categoryResultsWebPart = (CategoryResultsWebPart)WebPart;
             {
                 SPUrlEntity spurlEntity = new SPUrlEntity();
                 spurlEntity.ParentEntity = Web;
@@ -32,7 +30,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 
         public void ApplyWebPartProperties(ReplicationPackageEvent RepEvent, ReplicatorWebEntity Web, IEntityOperationHost OperationHost, SPFile spContainerFile, Hashtable WebPartPropertyBag, Hashtable CustomWebPartPropertyBag, ref WebPart WebPart)
         {
-            using (CategoryResultsWebPart categoryResultsWebPart = (CategoryResultsWebPart)WebPart)
+            CategoryResultsWebPart categoryResultsWebPart = (CategoryResultsWebPart)WebPart;
             {
                 if (CustomWebPartPropertyBag.Contains("ppUrlField"))
                 {

@@ -10,21 +10,21 @@ using Microsoft.SharePoint;
 namespace Lorvevex.PresentationPublisher.WebPartHandlers
 {
     /// <summary>
-    /// Registers the category web part with no properties carried. Both methods only cast and
-    /// dispose the part.
+    /// Registers the category web part with no properties carried. Both methods only cast the
+    /// part.
     /// </summary>
     internal class CategoryWebPartHandler : IWebPartHandler
     {
         public void PersistPartProperties(Event SharePointEvent, ReplicatorWebEntity Web, IEntityOperationHost OperationHost, SPFile spContainerFile, Hashtable WebPartPropertyBag, ref Hashtable CustomWebPartPropertyBag, WebPart WebPart)
         {
-            using (CategoryWebPart categoryWebPart = (CategoryWebPart)WebPart)
+            CategoryWebPart categoryWebPart = (CategoryWebPart)WebPart;
             {
             }
         }
 
         public void ApplyWebPartProperties(ReplicationPackageEvent RepEvent, ReplicatorWebEntity Web, IEntityOperationHost OperationHost, SPFile spContainerFile, Hashtable WebPartPropertyBag, Hashtable CustomWebPartPropertyBag, ref WebPart WebPart)
         {
-            using (CategoryWebPart categoryWebPart = (CategoryWebPart)WebPart)
+            CategoryWebPart categoryWebPart = (CategoryWebPart)WebPart;
             {
             }
         }

@@ -22,7 +22,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
     {
         public void PersistPartProperties(Event SharePointEvent, ReplicatorWebEntity Web, IEntityOperationHost OperationHost, SPFile spContainerFile, Hashtable WebPartPropertyBag, ref Hashtable CustomWebPartPropertyBag, WebPart WebPart)
         {
-            using (ContactFieldControl contactFieldControl = (ContactFieldControl)WebPart)
+            ContactFieldControl contactFieldControl = (ContactFieldControl)WebPart;
             {
                 ReplicatorUserEntity EmployeeUser = null;
                 // Contact holds the item id in the site user information list.
@@ -58,7 +58,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 
         public void ApplyWebPartProperties(ReplicationPackageEvent RepEvent, ReplicatorWebEntity Web, IEntityOperationHost OperationHost, SPFile spContainerFile, Hashtable WebPartPropertyBag, Hashtable CustomWebPartPropertyBag, ref WebPart WebPart)
         {
-            using (ContactFieldControl contactFieldControl = (ContactFieldControl)WebPart)
+            ContactFieldControl contactFieldControl = (ContactFieldControl)WebPart;
             {
                 string text = string.Empty;
                 string text2 = string.Empty;

@@ -22,7 +22,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
     {
         public void PersistPartProperties(Event SharePointEvent, ReplicatorWebEntity Web, IEntityOperationHost OperationHost, SPFile spContainerFile, Hashtable WebPartPropertyBag, ref Hashtable CustomWebPartPropertyBag, WebPart WebPart)
         {
-            using (ContentByQueryWebPart contentByQueryWebPart = (ContentByQueryWebPart)WebPart)
+            ContentByQueryWebPart contentByQueryWebPart = (ContentByQueryWebPart)WebPart;
             {
                 string text = string.Empty;
                 string webUrl = contentByQueryWebPart.WebUrl;
@@ -75,7 +75,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 
         public void ApplyWebPartProperties(ReplicationPackageEvent RepEvent, ReplicatorWebEntity Web, IEntityOperationHost OperationHost, SPFile spContainerFile, Hashtable WebPartPropertyBag, Hashtable CustomWebPartPropertyBag, ref WebPart WebPart)
         {
-            using (ContentByQueryWebPart contentByQueryWebPart = (ContentByQueryWebPart)WebPart)
+            ContentByQueryWebPart contentByQueryWebPart = (ContentByQueryWebPart)WebPart;
             {
                 string text = string.Empty;
                 string text2 = string.Empty;

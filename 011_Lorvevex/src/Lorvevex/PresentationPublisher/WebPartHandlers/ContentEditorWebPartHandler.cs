@@ -21,7 +21,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
     {
         public void PersistPartProperties(Event SharePointEvent, ReplicatorWebEntity Web, IEntityOperationHost OperationHost, SPFile spContainerFile, Hashtable WebPartPropertyBag, ref Hashtable CustomWebPartPropertyBag, WebPart WebPart)
         {
-            using (ContentEditorWebPart contentEditorWebPart = (ContentEditorWebPart)WebPart)
+            ContentEditorWebPart contentEditorWebPart = (ContentEditorWebPart)WebPart;
             {
                 System.Xml.XmlElement content = contentEditorWebPart.Content;
                 string contentLink = contentEditorWebPart.ContentLink;
@@ -46,7 +46,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 
         public void ApplyWebPartProperties(ReplicationPackageEvent RepEvent, ReplicatorWebEntity Web, IEntityOperationHost OperationHost, SPFile spContainerFile, Hashtable WebPartPropertyBag, Hashtable CustomWebPartPropertyBag, ref WebPart WebPart)
         {
-            using (ContentEditorWebPart contentEditorWebPart = (ContentEditorWebPart)WebPart)
+            ContentEditorWebPart contentEditorWebPart = (ContentEditorWebPart)WebPart;
             {
                 System.Xml.XmlDocument xmlDocument = new System.Xml.XmlDocument();
                 System.Xml.XmlElement xmlElement = xmlDocument.CreateElement(CustomWebPartPropertyBag["ElementName"].ToString());

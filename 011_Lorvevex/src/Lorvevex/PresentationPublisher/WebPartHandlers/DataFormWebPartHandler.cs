@@ -911,9 +911,8 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
         /// <param name="WebPart">actual web part</param>
         public void PersistPartProperties(Event SharePointEvent, ReplicatorWebEntity Web, IEntityOperationHost OperationHost, SPFile spContainerFile, Hashtable WebPartPropertyBag, ref Hashtable CustomWebPartPropertyBag, WebPart WebPart)
         {
-            // The cast throws for any part that is not a DataFormWebPart, and the using block
-            // disposes the part when the method ends.
-            using (DataFormWebPart dataFormWP = (DataFormWebPart)WebPart)
+            // The cast throws for any part that is not a DataFormWebPart.
+            DataFormWebPart dataFormWP = (DataFormWebPart)WebPart;
             {
                 // list name
                 string listName = string.Empty;
@@ -1273,7 +1272,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
         /// <param name="WebPart">webpart</param>
         public void ApplyWebPartProperties(ReplicationPackageEvent RepEvent, ReplicatorWebEntity Web, IEntityOperationHost OperationHost, SPFile spContainerFile, Hashtable WebPartPropertyBag, Hashtable CustomWebPartPropertyBag, ref WebPart WebPart)
         {
-            using (DataFormWebPart dataFormWP = (DataFormWebPart)WebPart)
+            DataFormWebPart dataFormWP = (DataFormWebPart)WebPart;
             {
                 // list name
                 string listName = string.Empty;

@@ -25,9 +25,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
         public virtual void PersistPartProperties(Lorvevex.Replicator.SharePointEvents.Event SharePointEvent, Brabefen.Replicator.Entities.ReplicatorWebEntity Web, Brabefen.Connections.IEntityOperationHost OperationHost, SPFile spContainerFile,
             Hashtable WebPartPropertyBag, ref Hashtable CustomWebPartPropertyBag, WebPart WebPart)
         {
-            // The using block disposes the passed component when the method returns, so the caller
-            // must not use it afterwards.
-            using (ListViewWebPart lvwp = (ListViewWebPart)WebPart)
+            ListViewWebPart lvwp = (ListViewWebPart)WebPart;
             {
                 string lListName = lvwp.ListName;
                 Brabefen.Replicator.Entities.SPUrlEntity urlEntity = null;
@@ -156,7 +154,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
             int toolbarType = 0;
             try
             {
-                using (ListViewWebPart lvwp = (ListViewWebPart)WebPart)
+                ListViewWebPart lvwp = (ListViewWebPart)WebPart;
                 {
                     list = CustomWebPartPropertyBag["ListName"].ToString();
                     // Throws if the bag lacks ListName or ToolBarType, which the catch below turns
@@ -236,7 +234,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
             {
                 if (CustomWebPartPropertyBag.Contains("ppView"))
                 {
-                    using (ListViewWebPart lvwp = (ListViewWebPart)WebPart)
+                    ListViewWebPart lvwp = (ListViewWebPart)WebPart;
                     {
                         list = CustomWebPartPropertyBag["ListName"].ToString();
 

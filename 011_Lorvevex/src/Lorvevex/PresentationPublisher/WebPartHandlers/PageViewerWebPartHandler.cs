@@ -31,7 +31,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
         public void PersistPartProperties(Event SharePointEvent, ReplicatorWebEntity Web, IEntityOperationHost OperationHost, SPFile spContainerFile, Hashtable WebPartPropertyBag, ref Hashtable CustomWebPartPropertyBag, WebPart WebPart)
         {
             try     {
-                using (PageViewerWebPart lppf = (PageViewerWebPart)WebPart)
+                PageViewerWebPart lppf = (PageViewerWebPart)WebPart;
                 {
 
                     string contentLink = lppf.ContentLink;
@@ -61,7 +61,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
             string sourceWeb = string.Empty;
             try
             {
-                using (PageViewerWebPart lppf = (PageViewerWebPart)WebPart)
+                PageViewerWebPart lppf = (PageViewerWebPart)WebPart;
                 {
 
                     // The link is rewritten only when the source step stored it; otherwise the

@@ -22,7 +22,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 
         public void PersistPartProperties(Event SharePointEvent, ReplicatorWebEntity Web, IEntityOperationHost OperationHost, SPFile spContainerFile, Hashtable WebPartPropertyBag, ref Hashtable CustomWebPartPropertyBag, System.Web.UI.WebControls.WebParts.WebPart WebPart)
         {
-            using (SPSlicerChoicesWebPart spscwp = (SPSlicerChoicesWebPart)WebPart)
+            SPSlicerChoicesWebPart spscwp = (SPSlicerChoicesWebPart)WebPart;
             {
                 // Each value, description and description flag is copied into a helper so the list
                 // can be serialized with the custom property bag.
@@ -40,7 +40,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
         }
         public void ApplyWebPartProperties(ReplicationPackageEvent RepEvent, ReplicatorWebEntity Web, IEntityOperationHost OperationHost, SPFile spContainerFile, Hashtable WebPartPropertyBag, Hashtable CustomWebPartPropertyBag, ref System.Web.UI.WebControls.WebParts.WebPart WebPart)
         {
-            using (SPSlicerChoicesWebPart spscwp = (SPSlicerChoicesWebPart)WebPart)
+            SPSlicerChoicesWebPart spscwp = (SPSlicerChoicesWebPart)WebPart;
             {
                 ArrayList ar = null;
                 FilterValuePairCollection fvpc = null;

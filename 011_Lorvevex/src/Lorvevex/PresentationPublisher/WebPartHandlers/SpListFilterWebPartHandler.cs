@@ -33,7 +33,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
         public void PersistPartProperties(Event SharePointEvent, ReplicatorWebEntity Web, IEntityOperationHost OperationHost, SPFile spContainerFile, Hashtable WebPartPropertyBag, ref Hashtable CustomWebPartPropertyBag, WebPart WebPart)
         {
 
-            using (SpListFilterWebPart spfw = (SpListFilterWebPart)WebPart)
+            SpListFilterWebPart spfw = (SpListFilterWebPart)WebPart;
             {
                 Guid viewGuid = spfw.ViewGuid;
                 Guid descriptionFieldGuid = spfw.DescriptionFieldGuid;

@@ -26,7 +26,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
         {
             Hashtable htUsers = new Hashtable();
             Hashtable htUrls = new Hashtable();
-            using (SummaryLinkWebPart sfwp = (SummaryLinkWebPart)WebPart)
+            SummaryLinkWebPart sfwp = (SummaryLinkWebPart)WebPart;
             {
                 // iIndex is the link's position in SummaryLinks, and apply writes back by that
                 // position, so both sides must hold links in the same order.
@@ -61,7 +61,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
         }
         public void ApplyWebPartProperties(ReplicationPackageEvent RepEvent, ReplicatorWebEntity Web, IEntityOperationHost OperationHost, SPFile spContainerFile, Hashtable WebPartPropertyBag, Hashtable CustomWebPartPropertyBag, ref System.Web.UI.WebControls.WebParts.WebPart WebPart)
         {
-            using (SummaryLinkWebPart sfwp = (SummaryLinkWebPart)WebPart)
+            SummaryLinkWebPart sfwp = (SummaryLinkWebPart)WebPart;
             {
                 if (CustomWebPartPropertyBag.Contains("SummaryLinkUsers"))
                 {

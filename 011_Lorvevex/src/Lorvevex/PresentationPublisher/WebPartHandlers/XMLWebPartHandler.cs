@@ -26,7 +26,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
         {
             try
             {
-                using (XmlWebPart xwp = (XmlWebPart)WebPart)
+                XmlWebPart xwp = (XmlWebPart)WebPart;
                 {
                     // InnerXml keeps only the element's content, so the wrapper element on the
                     // target part is reused on apply.
@@ -58,7 +58,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
             string ErrorMessage = string.Empty;
             try
             {
-                using (XmlWebPart xwp = (XmlWebPart)WebPart)
+                XmlWebPart xwp = (XmlWebPart)WebPart;
                 {
                     string strXML = string.Empty;
                     string strXSL = string.Empty;
