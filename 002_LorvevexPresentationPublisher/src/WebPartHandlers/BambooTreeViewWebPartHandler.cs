@@ -38,7 +38,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 				// part itself.
 				if (WebPartPropertyBag.Contains("ListName"))
 				{
-					using (Bamboo.WebParts.TreeView wp = (Bamboo.WebParts.TreeView)WebPart)
+					Bamboo.WebParts.TreeView wp = (Bamboo.WebParts.TreeView)WebPart;
 					{
 						listName = wp.ListName;
 						
@@ -105,7 +105,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 				
 				if (!string.IsNullOrEmpty(ppListName))
 				{
-					using (Bamboo.WebParts.TreeView wp = (Bamboo.WebParts.TreeView)WebPart)
+					Bamboo.WebParts.TreeView wp = (Bamboo.WebParts.TreeView)WebPart;
 					{
 						ReplicatorListEntity list = new Brabefen.Replicator.Entities.ReplicatorListEntity();
 						list.SetSPList(Web, Web.GetSPWeb().Lists[ppListName]);
