@@ -221,7 +221,7 @@ namespace Lorvevex.Replicator.RuleUserControls
                 {
                     txtSiteURL.Text = "/";
                 }
-                LoadLists(Map.PublishServer);
+                LoadLists(PublishServer);
                 if (!string.IsNullOrEmpty(configAction.ListTitle))
                 {
                     //Set the list that has been previously selected
