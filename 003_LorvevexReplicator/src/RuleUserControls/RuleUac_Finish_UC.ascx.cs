@@ -186,7 +186,7 @@ namespace Lorvevex.Replicator.RuleUserControls
 			if(HttpContext.Current.Request.QueryString["enableRule"] != null)
 				isEnabled = Convert.ToBoolean(HttpContext.Current.Request.QueryString["enableRule"]);
 			else
-				isEnabled = radEnabledOn.Checked;
+				isEnabled = IsPostBack ? radEnabledOn.Checked : Rule.Enabled;
 
 			// The summary is built before Enabled is assigned, so the summary itself never depends
 			// on the enabled choice.
