@@ -179,7 +179,7 @@ namespace Lorvevex.Replicator.RuleUserControls
             Rule.RuleProcessLocation = (Rule.ProcessLocation)Convert.ToInt32(lbRuleDirections.SelectedValue);
             Rule.Scope = (Rule.RuleScope)Convert.ToInt32(lbRuleScopes.SelectedValue);
             Rule.Mode = (Rule.RuleMode)Convert.ToInt32(lbRuleModes.SelectedValue);
-            Rule.RuleOrder = Convert.ToInt32(lbRuleOrder.SelectedValue);
+            Rule.RuleOrder = lbRuleOrder.SelectedValue.Length > 0 ? Convert.ToInt32(lbRuleOrder.SelectedValue) : 0;
             
             ArrayList selectedRuleActions = new ArrayList();
             foreach(ListItem item in this.lbSelectedRuleActions.Items)
@@ -229,7 +229,7 @@ namespace Lorvevex.Replicator.RuleUserControls
             if (lbRuleOrder.Items.Count == 0)
             {
                 // Order choices are 1..Map.Rules.Count; with 0 rules the list stays empty and
-                // Convert.ToInt32 returns 0 on save, since a null string converts to 0.
+                // save stores 0.
                 int tempCount = Map.Rules.Count;
                 for (int i = 1; i <= tempCount; i++)
                 {
@@ -304,21 +304,22 @@ namespace Lorvevex.Replicator.RuleUserControls
                         Rule.Conditions.RemoveCondition(Rule.Conditions[((RuleCondition)Conditions[k]).Id]);
                     }
                 }
-                // Conditions whose names already exist are not added again, so a kept condition
-                // keeps its original object and position in the collection.
+                // Conditions are re-added in list box order; a condition whose name already exists
+                // keeps its original object but takes its place from the list box.
                 foreach (RuleCondition condition in selectedRuleConditions)
                 {
-                    bool found = false;
+                    RuleCondition found = null;
                     foreach(RuleCondition ruleCondition in Rule.Conditions)
                     {
                         if(condition.Name.Equals(ruleCondition.Name))
                         {
-                            found = true;
+                            found = ruleCondition;
                             break;
                         }
                     }
-                    if(!found)
-                        Rule.Conditions.Add(condition);
+                    if(found != null)
+                        Rule.Conditions.RemoveCondition(found);
+                    Rule.Conditions.Add(found != null ? found : condition);
                 
                 }
             }
@@ -380,21 +381,22 @@ namespace Lorvevex.Replicator.RuleUserControls
                         Rule.Actions.RemoveItem(Rule.Actions[((RuleAction)Actions[k]).Id]);
                     }
                 }
-                // Only actions with new names are appended; kept ones retain their place, so a
-                // reordered list box does not reorder existing actions here.
+                // Actions are re-added in list box order; kept ones retain their original object
+                // but take their place from the list box.
                 foreach (RuleAction action in selectedRuleActions)
                 {
-                    bool found = false;
+                    RuleAction found = null;
                     foreach (RuleAction ruleAction in Rule.Actions)
                     {
                         if (action.Name.Equals(ruleAction.Name))
                         {
-                            found = true;
+                            found = ruleAction;
                             break;
                         }
                     }
-                    if (!found)
-                        Rule.Actions.Add(action);
+                    if (found != null)
+                        Rule.Actions.RemoveItem(found);
+                    Rule.Actions.Add(found != null ? found : action);
 
                 }
             }
