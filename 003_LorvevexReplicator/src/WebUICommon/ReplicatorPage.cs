@@ -593,6 +593,7 @@ namespace Lorvevex.Replicator.WebUICommon
             catch (ReplicatorException)
             {
                 //Server does not exist
+                _publishServer = null;
             }
             if (_publishServer == null)
             {
