@@ -176,6 +176,8 @@ namespace Lorvevex.Replicator.Features
 
         internal string getConnectionStringForDBName(string ContentDBName)
         {
+            GetDBAndServerName();
+
             string ConnectionString = "data source=" + _serverName + ";" +
                 "Connect Timeout=" + 300 + ";" +
                "initial catalog=" + ContentDBName;
