@@ -34,7 +34,7 @@ namespace Lorvevex.Replicator.Features
             // Expects four ';'-separated parts: web application id, web id, list id, item id. Each
             // part is parsed on its own, so a missing or malformed part becomes Guid.Empty or -1
             // instead of failing the whole value.
-            string[] idparts = value.Split(';');
+            string[] idparts = (value ?? string.Empty).Split(';');
             Guid webApplicationId = Guid.Empty, webId = Guid.Empty, listId = Guid.Empty;
             int itemId = -1;
             try
