@@ -347,8 +347,8 @@ namespace Lorvevex.Replicator.Features
         {
             // Steps run in order: recreate the virtual directory, enable BITS uploads on it, allow
             // overwrites, create the application, remove one ASP.NET script map. Errors are
-            // printed to the console and never thrown. A COMException other than
-            // CLASS_NOT_REGISTERED produces no output.
+            // printed to the console and never thrown. A COMException of CLASS_NOT_REGISTERED
+            // reports that the BITS server extension is missing.
             try
             {
                 int n = 0;
@@ -404,6 +404,12 @@ namespace Lorvevex.Replicator.Features
                 {
                     Console.ForegroundColor = ConsoleColor.Red;
                     Console.Error.WriteLine(string.Format("Background Intelligent Transfer Service (BITS) IIS Server Extension is not installed, please install it if you are using the firewall mode and rerun the command. Details '{0}'.", comEx.Message));
+                    Console.ForegroundColor = ConsoleColor.White;
+                }
+                else
+                {
+                    Console.ForegroundColor = ConsoleColor.Red;
+                    Console.Error.WriteLine(string.Format("Import Replicator Data Folder has not been configured on this system. Details '{0}'.", comEx.Message));
                     Console.ForegroundColor = ConsoleColor.White;
                 }
             }
