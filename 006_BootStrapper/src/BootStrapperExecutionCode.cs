@@ -149,7 +149,7 @@ namespace BootStrapper
                 do
                 {
                     var filteredProcess = Process.GetProcesses().Where(p => p.MainWindowHandle != IntPtr.Zero && p.Id == procId);
-                    if (filteredProcess.Count() == 1)
+                    if (filteredProcess.Count() == 1 || startInfo.HasExited)
                     {
                         //Exit outer loop to resume actions and process installer results
                         monitorProcess = false;
