@@ -52,8 +52,8 @@ namespace Brabefen.EntityOperations.SOM
         ParentEntity = (Brabefen.Entities.IEntity) parentWeb
       };
       entity1.UrlFieldLRSiteURL.SetUrl(contextUrl1);
-      // The order of ListNames matches these LRList nodes, and updateXMLQuery reads ListNames by
-      // the same index, so a list that fails to resolve here shifts every later pairing.
+      // ListNames holds one title per LRList node that has a Name, in node order; updateXMLQuery
+      // skips the nodes without one in the same way.
       XmlNodeList elementsByTagName1 = xmlDocument.SelectNodes("./QueryXml/LRSite/LREntity/LRList");
       if (elementsByTagName1 != null && elementsByTagName1.Count > 0)
       {
@@ -113,9 +113,8 @@ namespace Brabefen.EntityOperations.SOM
           entity1.MasterListName = listByListName1.Title;
           if (listByListName1 != null)
           {
-            // LRColumns is filled only for columns with an InternalName, yet updateXMLQuery
-            // indexes it by node position, so a column node without one misaligns every later
-            // column.
+            // LRColumns is filled only for columns with an InternalName; updateXMLQuery skips the
+            // column nodes without one in the same way.
             XmlNodeList elementsByTagName3 = xmlDocument.SelectNodes("./QueryXml/Master/LRColumns/LRColumn");
             if (elementsByTagName3 != null && elementsByTagName3.Count > 0)
             {
@@ -360,13 +359,14 @@ namespace Brabefen.EntityOperations.SOM
         XmlNodeList elementsByTagName1 = xmlDocument.SelectNodes("./QueryXml/LRSite/LREntity/LRList");
         if (elementsByTagName1 != null && elementsByTagName1.Count > 0)
         {
-          for (int i = 0; i < elementsByTagName1.Count; i++)
+          for (int i = 0, n = 0; i < elementsByTagName1.Count; i++)
           {
             XmlNode xmlNode = elementsByTagName1[i];
             Brabefen.Replicator.Entities.ReplicatorListEntity list = (Brabefen.Replicator.Entities.ReplicatorListEntity) null;
-            // ListNames is indexed by node position and is null when no list resolved during the
-            // fill, so the count and order must match the LRList nodes.
-            string ListName = NewEntity.ListNames[i].ToString();
+            // ListNames holds an entry only for the nodes with a Name, as the fill adds them.
+            if (string.IsNullOrEmpty(this.getAttributeValue(xmlNode, "Name")))
+              continue;
+            string ListName = NewEntity.ListNames[n++].ToString();
             if (!string.IsNullOrEmpty(ListName))
               list = this.getList(str3, parentWeb, ListName);
             if (list != null)
@@ -415,10 +415,12 @@ namespace Brabefen.EntityOperations.SOM
             XmlNodeList elementsByTagName3 = xmlDocument.SelectNodes("./QueryXml/Master/LRColumns/LRColumn");
             if (elementsByTagName3 != null && elementsByTagName3.Count > 0)
             {
-              for (int i = 0; i < elementsByTagName3.Count; i++)
+              for (int i = 0, n = 0; i < elementsByTagName3.Count; i++)
               {
                 XmlNode node = elementsByTagName3[i];
-                Brabefen.Replicator.Entities.ppField ppField = (Brabefen.Replicator.Entities.ppField) NewEntity.LRColumns[i];
+                if (string.IsNullOrEmpty(this.getAttributeValue(node, "InternalName")))
+                  continue;
+                Brabefen.Replicator.Entities.ppField ppField = (Brabefen.Replicator.Entities.ppField) NewEntity.LRColumns[n++];
                 ppField.SetContext(replicatorListEntity);
                 // Matching uses the source column's internal name and title against the target
                 // master list, so renamed columns can still be found.
