@@ -348,7 +348,7 @@ namespace Brabefen.EntityOperations.SOM
 			SPContentType _spContentType = _spContentTypeCollection.Add(_NewContentType);
 
 			IContentTypeEntity _ContentTypeReplicator = createEntity(_NewContentTypeReplicator);
-			_ContentTypeReplicator.SetSPContentType(_ParentWeb, _spContentType);
+			_ContentTypeReplicator.SetSPContentType(ParentEntity, _spContentType);
 
 			if (_NewContentType != null)
 				OperationHost.LockEntity(3101, _ParentWeb.EntityId, _NewContentType.Id.ToString(), true, false);
@@ -388,12 +388,15 @@ namespace Brabefen.EntityOperations.SOM
 
 			try
 			{
-				// The type is looked up by name in the web's collection even when it belongs to a
-				// list. With no name nothing is deleted, and any failure is ignored.
+				// The type is looked up by name in the collection of the list or web it belongs
+				// to. With no name nothing is deleted, and any failure is ignored.
 				if (!string.IsNullOrEmpty(_ContentTypeReplicator.EntityName))
 				{
-					SPContentType _SPContentType = _ParentWeb.GetSPWeb().ContentTypes[_ContentTypeReplicator.EntityName];
-					_ParentWeb.GetSPWeb().ContentTypes.Delete(_SPContentType.Id);
+					SPContentTypeCollection _spContentTypes = (_ContentTypeReplicator.ParentEntity is ReplicatorListEntity)
+						? ((ReplicatorListEntity)_ContentTypeReplicator.ParentEntity).GetSPList().ContentTypes
+						: _ParentWeb.GetSPWeb().ContentTypes;
+					SPContentType _SPContentType = _spContentTypes[_ContentTypeReplicator.EntityName];
+					_spContentTypes.Delete(_SPContentType.Id);
 				}
 			}
 			catch { }
@@ -513,7 +516,11 @@ namespace Brabefen.EntityOperations.SOM
 						_spContentType.FieldLinks.Delete(_NewFieldLink.Id);
 
 						//Add new
-						_NewFieldLink = addFieldLink(fields, _spContentType, _Link);
+						try
+						{
+							_NewFieldLink = addFieldLink(fields, _spContentType, _Link);
+						}
+						catch { continue; }
 						_field = fields[_NewFieldLink.Id];
 					}
 					else
@@ -752,7 +759,7 @@ namespace Brabefen.EntityOperations.SOM
 				catch { }
 			}
 
-			if (_field.Title != existingFieldLink.FieldTitle)
+			if (_field != null && _field.Title != existingFieldLink.FieldTitle)
 			{
 				_field = Fields[existingFieldLink.FieldTitle];
 			}
