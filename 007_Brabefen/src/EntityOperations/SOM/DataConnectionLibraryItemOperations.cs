@@ -453,11 +453,9 @@ namespace Brabefen.EntityOperations.SOM
 
                         if (selectCommand != null)
                         {
-                            // This assumes the SelectCommand node contains WebUrl, ServiceUrl,
-                            // Query and ListId children. A missing child makes SelectSingleNode
-                            // return null, and the resulting exception is rethrown by the outer
-                            // catch.
-                            string webUrl = selectCommand.SelectSingleNode(WEB_URL_XPATH, nsmgr).InnerXml;
+                            // The SelectCommand node may contain WebUrl, ServiceUrl, Query and
+                            // ListId children. A missing child is read as an empty value.
+                            string webUrl = selectCommand.SelectSingleNode(WEB_URL_XPATH, nsmgr) != null ? selectCommand.SelectSingleNode(WEB_URL_XPATH, nsmgr).InnerXml : String.Empty;
                             if (!String.IsNullOrEmpty(webUrl))
                             {
                                 SPUrlEntity webUrlEntity = new SPUrlEntity();
@@ -470,7 +468,7 @@ namespace Brabefen.EntityOperations.SOM
                             }
 
                             // If ServiceUrl (WSS 2007), getting it
-                            string serviceUrl = selectCommand.SelectSingleNode(SERVICE_URL_XPATH, nsmgr).InnerXml;
+                            string serviceUrl = selectCommand.SelectSingleNode(SERVICE_URL_XPATH, nsmgr) != null ? selectCommand.SelectSingleNode(SERVICE_URL_XPATH, nsmgr).InnerXml : String.Empty;
 
                             if (!string.IsNullOrEmpty(serviceUrl))
                             {
@@ -484,7 +482,7 @@ namespace Brabefen.EntityOperations.SOM
                             }
 
                             // If Query (WSS 2007), getting it
-                            string queryUrl = selectCommand.SelectSingleNode(QUERY_XPATH, nsmgr).InnerXml;
+                            string queryUrl = selectCommand.SelectSingleNode(QUERY_XPATH, nsmgr) != null ? selectCommand.SelectSingleNode(QUERY_XPATH, nsmgr).InnerXml : String.Empty;
                             if (!String.IsNullOrEmpty(queryUrl))
                             {
                                 SPUrlEntity queryUrlEntity = new SPUrlEntity();
@@ -498,7 +496,7 @@ namespace Brabefen.EntityOperations.SOM
 
                             #region ListId
                             // GetListId (WSS 2007)
-                            String listIdString = selectCommand.SelectSingleNode(LISTID_XPATH, nsmgr).InnerXml;
+                            String listIdString = selectCommand.SelectSingleNode(LISTID_XPATH, nsmgr) != null ? selectCommand.SelectSingleNode(LISTID_XPATH, nsmgr).InnerXml : String.Empty;
 
                             if (!String.IsNullOrEmpty(listIdString))
                             {
@@ -561,9 +559,9 @@ namespace Brabefen.EntityOperations.SOM
 
                         if (updateCommand != null)
                         {
-                            // The UpdateCommand node is likewise expected to hold FolderName,
-                            // Submit and ServiceUrl children.
-                            string folderName = updateCommand.SelectSingleNode(FOLDER_NAME_XPATH, nsmgr).InnerXml;
+                            // The UpdateCommand node may likewise hold FolderName, Submit and
+                            // ServiceUrl children; a missing one is read as an empty value.
+                            string folderName = updateCommand.SelectSingleNode(FOLDER_NAME_XPATH, nsmgr) != null ? updateCommand.SelectSingleNode(FOLDER_NAME_XPATH, nsmgr).InnerXml : String.Empty;
 
                             if (!String.IsNullOrEmpty(folderName))
                             {
@@ -576,7 +574,7 @@ namespace Brabefen.EntityOperations.SOM
                                     GeneralSettings.TraceExecution("DataConnectionLibraryItem::getDataConnectionInfo", FOLDER_NAME_XPATH, "updateFolderName=" + folderName);
                             }
 
-                            string submitUrl = updateCommand.SelectSingleNode(SUBMIT_XPATH, nsmgr).InnerXml;
+                            string submitUrl = updateCommand.SelectSingleNode(SUBMIT_XPATH, nsmgr) != null ? updateCommand.SelectSingleNode(SUBMIT_XPATH, nsmgr).InnerXml : String.Empty;
                             if (!String.IsNullOrEmpty(submitUrl))
                             {
                                 SPUrlEntity submitUrlEntity = new SPUrlEntity();
@@ -588,7 +586,7 @@ namespace Brabefen.EntityOperations.SOM
                                     GeneralSettings.TraceExecution("DataConnectionLibraryItem::getDataConnectionInfo", SUBMIT_XPATH, "updateSubmitUrl=" + submitUrl);
                             }
 
-                            string serviceUrl = updateCommand.SelectSingleNode(SERVICE_URL_XPATH, nsmgr).InnerXml;
+                            string serviceUrl = updateCommand.SelectSingleNode(SERVICE_URL_XPATH, nsmgr) != null ? updateCommand.SelectSingleNode(SERVICE_URL_XPATH, nsmgr).InnerXml : String.Empty;
                             if (!String.IsNullOrEmpty(serviceUrl))
                             {
                                 SPUrlEntity serviceUrlEntity = new SPUrlEntity();
