@@ -153,9 +153,9 @@ namespace Brabefen.EntityOperations.SOM
 
             if (!string.IsNullOrEmpty(RelativePath))
             {
-                // Paths containing "HTTP" in any case are treated as absolute and compared against
+                // Paths starting with "HTTP" in any case are treated as absolute and compared against
                 // the web URL instead of the server-relative root.
-                if (RelativePath.ToUpper().IndexOf("HTTP") > -1)
+                if (RelativePath.StartsWith("HTTP", StringComparison.OrdinalIgnoreCase))
                 {
                     serverRelativePath = SourceList.ParentWeb.Url + "/" + SourceList.RootFolder.Url + "/";
                 }

@@ -126,9 +126,9 @@ namespace Lorvevex.Replicator.SharePointEvents
             }
             if (!string.IsNullOrEmpty(RelativePath))
             {
-                // Matches "HTTP" anywhere in the upper-cased path, not only at the start, so such
-                // paths are compared against the full web URL of the source list.
-                if (RelativePath.ToUpper().IndexOf("HTTP") > -1)
+                // A path starting with "HTTP" in any case is a full URL, compared against the
+                // full web URL of the source list.
+                if (RelativePath.StartsWith("HTTP", StringComparison.OrdinalIgnoreCase))
                 {
                     // The full-URL root is always taken from the source list, even when a
                     // different OldList is passed in.

@@ -624,7 +624,7 @@ namespace Lorvevex.Replicator.Utilities
             string listRelativePath;
             // A full URL is compared against web URL plus root folder, and a server-relative path
             // against the root folder's server-relative URL. Both forms end in '/'.
-            if (RelativePath.ToUpper().IndexOf("HTTP") > -1)
+            if (RelativePath.StartsWith("HTTP", StringComparison.OrdinalIgnoreCase))
                 listRelativePath = List.GetSPList().ParentWeb.Url + "/" + List.GetSPList().RootFolder.Url + "/";
             else
                 listRelativePath = List.GetSPList().RootFolder.ServerRelativeUrl + "/";

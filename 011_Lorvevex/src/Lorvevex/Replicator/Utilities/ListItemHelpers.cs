@@ -102,7 +102,7 @@ using Microsoft.SharePoint.Utilities;
             {
                 //RelativeUrl of item is full path to item if it's not in a subfolder; otherwise, it's Subfolder/Item.
                 //It does not contain the root folder of the list or the path to the list.
-                if (RelativePath.ToUpper().IndexOf("HTTP") > -1)
+                if (RelativePath.StartsWith("HTTP", StringComparison.OrdinalIgnoreCase))
                 {
                     // For a full URL, the prefix here is built from the web's server-relative URL,
                     // so it only matches when the path contains that server-relative part. The
