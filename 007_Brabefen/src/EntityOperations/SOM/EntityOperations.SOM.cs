@@ -564,6 +564,7 @@ namespace Brabefen.EntityOperations.SOM
                                             TopNode.Update();
                                             HomeAdded = false;
                                         }
+                                        HomeAdded = false;
                                     }
                                     else if (WebTitle == spNavigationNodeCloned.Children[0].Title)
                                     {
@@ -1035,18 +1036,17 @@ namespace Brabefen.EntityOperations.SOM
                         prefixindex = strDirName.IndexOf("/", (index + searchString.Length));
                         if (prefixindex >= 0)
                         {
-                            // The name is read from offset 6, the length of "Lists/", so the input
-                            // is expected to start with Lists/ once leading slashes are trimmed.
+                            // The name is read from just after the first "Lists/" in the input.
                             // Example: "/Lists/Tasks/AllItems.aspx" gives prefixindex 11 and the
                             // name "Tasks". "Lists/Tasks", with no further slash, gives the same
                             // name.
-                            substringindex = searchString.Length;
-                            listNameLength = prefixindex - searchString.Length + 1;
+                            substringindex = index + searchString.Length;
+                            listNameLength = prefixindex - substringindex + 1;
                         }
                         else
                         {
-                            substringindex = searchString.Length;
-                            listNameLength = strDirName.Length - searchString.Length + 1;
+                            substringindex = index + searchString.Length;
+                            listNameLength = strDirName.Length - substringindex + 1;
                         }
                         ListName = strDirName.Substring(substringindex, listNameLength - 1);
                     }
@@ -1057,10 +1057,11 @@ namespace Brabefen.EntityOperations.SOM
                     index = DirName.IndexOf(searchString);
                     if (index >= 0)
                     {
-                        // Everything before the first "/Forms" is the name, minus one leading
-                        // slash. Example: "/sites/hr/Shared Documents/Forms/AllItems.aspx" gives
-                        // "sites/hr/Shared Documents".
+                        // The last path segment before the first "/Forms" is the name.
+                        // Example: "/sites/hr/Shared Documents/Forms/AllItems.aspx" gives
+                        // "Shared Documents".
                         ListName = DirName.Substring(0, index);
+                        ListName = ListName.Substring(ListName.LastIndexOf("/") + 1);
                         if (ListName.IndexOf("/") == 0)
                         {
                             ListName = ListName.Substring(1, ListName.Length - 1);
