@@ -139,7 +139,7 @@ namespace Brabefen.EntityOperations.SOM
 				{
 					// The cast throws InvalidCastException for plain ASP.NET web parts. It is
 					// swallowed and the zone stays empty.
-					using(Microsoft.SharePoint.WebPartPages.WebPart oDSPart = (Microsoft.SharePoint.WebPartPages.WebPart)wp)
+					Microsoft.SharePoint.WebPartPages.WebPart oDSPart = (Microsoft.SharePoint.WebPartPages.WebPart)wp;
 					{
 						sZone = oDSPart.ZoneID;
 					}
@@ -207,7 +207,7 @@ namespace Brabefen.EntityOperations.SOM
 						// For ListViewWebParts, check parent list as well
 						if (wp.GetType() == typeof(Microsoft.SharePoint.WebPartPages.ListViewWebPart) && !string.IsNullOrEmpty(ParentListTitle))
 						{
-							using(Microsoft.SharePoint.WebPartPages.ListViewWebPart listViewWP = (Microsoft.SharePoint.WebPartPages.ListViewWebPart)wp)
+							Microsoft.SharePoint.WebPartPages.ListViewWebPart listViewWP = (Microsoft.SharePoint.WebPartPages.ListViewWebPart)wp;
 							{
 								// ListName holds the list id as a guid string. A value not in guid
 								// form throws FormatException here.
@@ -301,7 +301,7 @@ namespace Brabefen.EntityOperations.SOM
 					}
 					catch { }
 
-					if (sZone.ToUpper().Equals(ZoneId.ToUpper()))
+					if (sZone != null && sZone.ToUpper().Equals(ZoneId.ToUpper()))
 					{
 						part = wp;
 						break;
@@ -438,7 +438,7 @@ namespace Brabefen.EntityOperations.SOM
 								// For ListViewWebParts, check parent list as well
 								if (wp.GetType() == typeof(Microsoft.SharePoint.WebPartPages.ListViewWebPart) && ParentListTitle != null && ParentListTitle.Length > 0)
 								{
-									using (Microsoft.SharePoint.WebPartPages.ListViewWebPart listViewWP = (Microsoft.SharePoint.WebPartPages.ListViewWebPart)wp)
+									Microsoft.SharePoint.WebPartPages.ListViewWebPart listViewWP = (Microsoft.SharePoint.WebPartPages.ListViewWebPart)wp;
 									{
 										if (oParentSPWeb.Lists[new Guid(listViewWP.ListName)].Title == ParentListTitle)
 										{
@@ -475,17 +475,17 @@ namespace Brabefen.EntityOperations.SOM
 			}
 			finally
 			{
-				if (titleOnlypart != null)
+				if (titleOnlypart != null && titleOnlypart != part)
 				{
 					titleOnlypart.Dispose();
 				}
 
-                if (titleZonePart != null)
+                if (titleZonePart != null && titleZonePart != part)
                 {
                     titleZonePart.Dispose();
                 }
 
-                if (zonePart != null)
+                if (zonePart != null && zonePart != part)
                 {
                     zonePart.Dispose();
                 }
