@@ -512,8 +512,8 @@ namespace Brabefen.EntityOperations.SOM
 
         /// <summary>
         /// Reads the adapters of the main query, under xsf:xDocumentClass/xsf:query. The list is
-        /// replaced on each call. An adapter whose details fail to load is logged and left out, and
-        /// the remaining adapters are still processed.
+        /// replaced on each call. An adapter whose details fail to load is logged and kept, so the
+        /// list stays aligned with the nodes, and the remaining adapters are still processed.
         /// </summary>
         private static void getQuerySPListAdapters(FormDefinitionFile FormDefinitionFile, IConnection Connection, ReplicatorListEntity List, ContentTypeHelper ContentType, XmlDocument XmlDoc, string TemplateFilePath)
         {
@@ -532,8 +532,8 @@ namespace Brabefen.EntityOperations.SOM
                     try
                     {
                         sharePointListAdapter = new SharePointListAdapter();
-                        LoadAdapterDetails(sharePointListAdapter, Connection, List, ContentType, xmlNode, TemplateFilePath, FormDefinitionFile.NamespaceManager);
                         FormDefinitionFile.SharePointListAdapters.Add(sharePointListAdapter);
+                        LoadAdapterDetails(sharePointListAdapter, Connection, List, ContentType, xmlNode, TemplateFilePath, FormDefinitionFile.NamespaceManager);
                     }
                     catch (Exception exception)
                     {
@@ -572,8 +572,8 @@ namespace Brabefen.EntityOperations.SOM
                     try
                     {
                         sharePointListAdapter = new SharePointListAdapter();
-                        LoadAdapterDetails(sharePointListAdapter, Connection, List, ContentType, xmlNode, TemplateFilePath, FormDefinitionFile.NamespaceManager);
                         FormDefinitionFile.DataObjectsSharePointListAdapters.Add(sharePointListAdapter);
+                        LoadAdapterDetails(sharePointListAdapter, Connection, List, ContentType, xmlNode, TemplateFilePath, FormDefinitionFile.NamespaceManager);
                     }
                     catch (Exception exception)
                     {
@@ -594,7 +594,7 @@ namespace Brabefen.EntityOperations.SOM
         /// <summary>
         /// Collects web service adapters from the xsf:dataObject queries into a fresh
         /// WebServiceAdapters list. An adapter that fails to load is logged with its service and
-        /// WSDL URLs and skipped.
+        /// WSDL URLs and kept in its place.
         /// </summary>
         private static void getDataObjectsWebServiceAdapters(FormDefinitionFile FormDefinitionFile, ReplicatorListEntity List, XmlDocument XmlDoc, string TemplateFilePath)
         {
@@ -613,8 +613,8 @@ namespace Brabefen.EntityOperations.SOM
                     try
                     {
                         webServiceAdapter = new WebServiceAdapter();
-                        LoadAdapterDetails(webServiceAdapter, List, xmlNode, TemplateFilePath, FormDefinitionFile.NamespaceManager);
                         FormDefinitionFile.WebServiceAdapters.Add(webServiceAdapter);
+                        LoadAdapterDetails(webServiceAdapter, List, xmlNode, TemplateFilePath, FormDefinitionFile.NamespaceManager);
                     }
                     catch (Exception exception)
                     {
@@ -634,7 +634,7 @@ namespace Brabefen.EntityOperations.SOM
 
         /// <summary>
         /// Collects XML file adapters from the xsf:dataObject queries into a fresh XmlFileAdapters
-        /// list. An adapter that fails to load is logged with its FileURL and skipped.
+        /// list. An adapter that fails to load is logged with its FileURL and kept in its place.
         /// </summary>
         private static void getDataObjectsXmlFileAdapters(FormDefinitionFile FormDefinitionFile, ReplicatorListEntity List, XmlDocument XmlDoc, string TemplateFilePath)
         {
@@ -653,8 +653,8 @@ namespace Brabefen.EntityOperations.SOM
                     try
                     {
                         xmlFileAdapter = new XmlFileAdapter();
-                        LoadAdapterDetails(xmlFileAdapter, List, xmlNode, TemplateFilePath, FormDefinitionFile.NamespaceManager);
                         FormDefinitionFile.XmlFileAdapters.Add(xmlFileAdapter);
+                        LoadAdapterDetails(xmlFileAdapter, List, xmlNode, TemplateFilePath, FormDefinitionFile.NamespaceManager);
                     }
                     catch (Exception exception)
                     {

@@ -43,10 +43,10 @@ namespace Brabefen.EntityOperations.SOM
                         // The adapter is created before loading, so the catch can log whatever
                         // Name and FolderURL were filled in before the failure.
                         DataAdapter = new DataAdapter();
-                        LoadAdapterDetails(DataAdapter, List, FormDefinitionXmlNode, TemplateFilePath, FormDefinitionFile.NamespaceManager);
-                        // The adapter is added only after loading succeeds. A node that fails is
-                        // logged, left out, and the loop moves on to the next node.
+                        // The adapter is added before loading, so the list stays aligned with the
+                        // node list. A node that fails is logged and the loop moves on.
                         FormDefinitionFile.DataAdapters.Add(DataAdapter);
+                        LoadAdapterDetails(DataAdapter, List, FormDefinitionXmlNode, TemplateFilePath, FormDefinitionFile.NamespaceManager);
                     }
                     catch (Exception ex)
                     {
@@ -97,10 +97,10 @@ namespace Brabefen.EntityOperations.SOM
                     try
                     {
                         DataAdapter = new DataAdapter();
-                        LoadAdapterDetails(DataAdapter, List, FormDefinitionXmlNode, TemplateFilePath, FormDefinitionFile.NamespaceManager);
-                        // As with data adapters, a node whose details fail to load is logged and
-                        // skipped, not added.
+                        // As with data adapters, the adapter is added before loading, so a node
+                        // whose details fail to load is logged and keeps its position.
                         FormDefinitionFile.SubmitDataAdapters.Add(DataAdapter);
+                        LoadAdapterDetails(DataAdapter, List, FormDefinitionXmlNode, TemplateFilePath, FormDefinitionFile.NamespaceManager);
                     }
                     catch (Exception ex)
                     {
@@ -156,7 +156,7 @@ namespace Brabefen.EntityOperations.SOM
                             // carry the same namespace prefix the file uses.
                             foreach (XmlNode element in GetXmlDefinitionFile(FormDefinitionFile).GetElementsByTagName(InfoPathUrl.ElementName))
                             {
-                                if (element.Attributes.GetNamedItem(InfoPathUrl.AttributeName).Value != null)
+                                if (element.Attributes.GetNamedItem(InfoPathUrl.AttributeName) != null && element.Attributes.GetNamedItem(InfoPathUrl.AttributeName).Value != null)
                                 {
                                     // This is an ordinal, case-sensitive string comparison. A
                                     // value that differs only in case or in a trailing character
@@ -426,9 +426,8 @@ namespace Brabefen.EntityOperations.SOM
         }
         /// <summary>
         /// Second pass over the folder adapters that getDataAdapters loaded. It re-runs the same
-        /// XPath and relies on DataAdapters[i] belonging to the i-th node. Because nodes that
-        /// failed to load were left out of the list, entries after such a gap meet a different
-        /// node.
+        /// XPath and relies on DataAdapters[i] belonging to the i-th node. Nodes that failed to
+        /// load are still kept in the list, so the pairing holds.
         /// </summary>
         private static void updateDataAdapters(Brabefen.Replicator.Entities.InfoPath.FormDefinitionFile FormDefinitionFile, ReplicatorListEntity List, XmlDocument XmlDoc, string TemplateFilePath)
         {
@@ -498,8 +497,7 @@ namespace Brabefen.EntityOperations.SOM
                         try
                         {
                             DataAdapter = FormDefinitionFile.SubmitDataAdapters[i];
-                            // A skipped node during loading shifts every later pairing by one,
-                            // because lookup is by position only.
+                            // Lookup is by position only; loading keeps an entry for every node.
                             XmlNode FormDefinitionXmlNode = xmlNodeList[i];
 
                             UpdateAdapterDetails(DataAdapter, List, ref FormDefinitionXmlNode, TemplateFilePath, FormDefinitionFile.NamespaceManager);
