@@ -296,6 +296,7 @@ namespace Brabefen.EntityOperations.SOM
                         {
                             GeneralSettings.TraceExecution("SharePointListAdapter::UpdateAdapterDetails", "Unable to Locate List=" + SharePointListAdapter.SharePointListTitle, "ERROR=" + e.Message);
                         }
+                        InfoPathList = null;
                     }
 
                     if (InfoPathList != null)
@@ -331,10 +332,9 @@ namespace Brabefen.EntityOperations.SOM
                                 }
                                 catch { }
 
-                                // Only a non-empty contentTypeID is overwritten, so an empty
-                                // attribute stays empty. A missing attribute throws here and is
-                                // rethrown below.
-                                if (!string.IsNullOrEmpty(ListAdapter.Attributes["contentTypeID"].Value))
+                                // Only a non-empty contentTypeID is overwritten, and only with a
+                                // non-empty ID, so an empty or missing attribute is left as it is.
+                                if (!string.IsNullOrEmpty(ContentTypeID) && ListAdapter.Attributes["contentTypeID"] != null && !string.IsNullOrEmpty(ListAdapter.Attributes["contentTypeID"].Value))
                                 {
                                     ListAdapter.Attributes["contentTypeID"].Value = ContentTypeID;
                                 }
