@@ -46,9 +46,9 @@ namespace Brabefen.EntityOperations.SOM
                                 {
                                     // Walks from the last index down, so deleting a node does not
                                     // shift the indexes still to visit.
-                                    for (int x = SPNavigationNodeRoot.Children.Count - 1; x >= 0; x--)
+                                    for (int x = childNode.Children.Count - 1; x >= 0; x--)
                                     {
-                                        SPNavigationNode grandChildNode = SPNavigationNodeRoot.Children[x];
+                                        SPNavigationNode grandChildNode = childNode.Children[x];
                                         deleteAllChildNodes(NavigationNodeEntity, Web, grandChildNode);
                                     }
                                 }
