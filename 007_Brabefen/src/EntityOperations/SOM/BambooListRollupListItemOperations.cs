@@ -218,13 +218,9 @@ namespace Brabefen.EntityOperations.SOM
           (object) SiteURL
         }), false, false);
 
-      // The looked-up SPSite is disposed once the entity has been built from it; the entity must
-      // not depend on that object staying open.
-      using (SPSite sPSite = sp)
-      {
-        replicatorSiteEntity = new Brabefen.Replicator.Entities.ReplicatorSiteEntity();
-        replicatorSiteEntity.SetSPSite(Web.ParentSite.ParentEntity, sPSite);
-      }
+      // The looked-up SPSite stays open: getWebByURL opens webs through the entity's site.
+      replicatorSiteEntity = new Brabefen.Replicator.Entities.ReplicatorSiteEntity();
+      replicatorSiteEntity.SetSPSite(Web.ParentSite.ParentEntity, sp);
       if (Lorvevex.Replicator.Utilities.GeneralSettings.TraceInfo)
         Lorvevex.Replicator.Utilities.GeneralSettings.TraceExecution("Inbound Work Item", "End GetSiteByURL");
       return replicatorSiteEntity;
@@ -247,11 +243,9 @@ namespace Brabefen.EntityOperations.SOM
       try
       {
         UriBuilder uriBuilder = new UriBuilder(WebURL);
-        using (Microsoft.SharePoint.SPSite sharePointSite = new Microsoft.SharePoint.SPSite(WebURL))
-        {
-          spWeb = sharePointSite.OpenWeb();
-          guid = spWeb.ID;
-        }
+        // The site stays open because the returned web depends on it.
+        spWeb = new Microsoft.SharePoint.SPSite(WebURL).OpenWeb();
+        guid = spWeb.ID;
       }
       catch
       {
@@ -267,10 +261,6 @@ namespace Brabefen.EntityOperations.SOM
         {
         }
       }
-      // The web is disposed before SetSPWeb receives it, so the entity gets an already disposed
-      // SPWeb.
-      if (spWeb != null)
-        spWeb.Dispose();
       if (guid == Guid.Empty)
         throw new Brabefen.Replicator.ReplicatorException(ResourceText.GetString("UNABLE_TO_FIND_WEB", new object[1]
         {

@@ -266,9 +266,16 @@ namespace Brabefen.EntityOperations.SOM
 				// built from the parent site's ID.
 				SPSecurity.RunWithElevatedPrivileges(delegate()
 				{
-					using (SPSite elevatedSite = new SPSite(RepWebEntity.ParentSite.EntityId))
+					// The site stays open because the returned web depends on it.
+					SPSite elevatedSite = new SPSite(RepWebEntity.ParentSite.EntityId);
+					try
 					{
 						childWeb = elevatedSite.OpenWeb(WebID);
+					}
+					catch
+					{
+						elevatedSite.Dispose();
+						throw;
 					}
 				});
 

@@ -169,10 +169,8 @@ namespace Lorvevex.Replicator
 				// falls through to a second attempt with the site's own SPSite.
 				SPSecurity.RunWithElevatedPrivileges(delegate()
 				{
-					using(SPSite tempsite =  new SPSite(this.Site.ID))
-					{
-						webTemp = tempsite.OpenWeb(WebID);
-					}
+					// The site stays open because the returned web depends on it.
+					webTemp = new SPSite(this.Site.ID).OpenWeb(WebID);
 				});
 				webTemp.Lists.IncludeRootFolder = true;
 			}
