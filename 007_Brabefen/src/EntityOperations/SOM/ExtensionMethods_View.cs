@@ -288,7 +288,8 @@ namespace Brabefen.EntityOperations.SOM
                             if (!CurrentUrl.StartsWith("/"))
                                 CurrentUrl = "/" + CurrentUrl;
 
-                            if (CurrentUrl.StartsWith(sourceWebRelativeUrl))
+                            if (CurrentUrl.StartsWith(sourceWebRelativeUrl) &&
+                                (sourceWebRelativeUrl.EndsWith("/") || CurrentUrl.Length == sourceWebRelativeUrl.Length || CurrentUrl[sourceWebRelativeUrl.Length] == '/'))
                             {
                                 // A root source path "/" strips nothing, so "/Pages/a.aspx" with
                                 // destination "/sites/new" becomes "/sites/new/Pages/a.aspx".

@@ -76,7 +76,8 @@ namespace Lorvevex.PresentationPublisher
                         if (!CurrentUrl.StartsWith("/"))
                             CurrentUrl = "/" + CurrentUrl;
 
-                        if (CurrentUrl.StartsWith(sourceWebRelativeUrl))
+                        if (CurrentUrl.StartsWith(sourceWebRelativeUrl) &&
+                            (sourceWebRelativeUrl.EndsWith("/") || CurrentUrl.Length == sourceWebRelativeUrl.Length || CurrentUrl[sourceWebRelativeUrl.Length] == '/'))
                         {
                             if (GeneralSettings.TraceVerbose)
                                 GeneralSettings.TraceExecution("ppUrlField::FixSiteUrl", "Current starts with SourceWebRelative");
