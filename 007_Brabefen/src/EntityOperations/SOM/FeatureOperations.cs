@@ -207,18 +207,18 @@ namespace Brabefen.EntityOperations.SOM
 
         private void FeaturesToActivate(FeaturesEntity FeaturesEntity, SPFeatureCollection destCollection)
         {
-            foreach (DictionaryEntry entry in FeaturesEntity.ActivatedFeatures)
+            foreach (DictionaryEntry entry in new Hashtable(FeaturesEntity.ActivatedFeatures))
             {
                 // Entry keys are unboxed as Guid, so every key placed in ActivatedFeatures must be
                 // a Guid or this cast throws.
                 Guid key = (Guid)entry.Key;
 
-                // Only entries whose key is absent from the destination collection are added back
-                // into the same ActivatedFeatures table being enumerated, so the table holds each
+                // Only entries whose key is absent from the destination collection are written back
+                // into the ActivatedFeatures table while a copy is enumerated, so the table holds each
                 // key at most once and an entry is re-added only when the destination lacks that
                 // feature.
                 if (destCollection[key] == null)
-                    FeaturesEntity.ActivatedFeatures.Add((Guid)entry.Key, entry.Value);
+                    FeaturesEntity.ActivatedFeatures[(Guid)entry.Key] = entry.Value;
             }
         }
 
