@@ -93,11 +93,11 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes
                 GeneralSettings.TraceExecution("Rules", "Start - BooleanField::GetRuleValueToCompare");
             }
 
-            // A null Value falls through with the default of true, so an unset field is written as
-            // "YES". A string that does not parse also yields "NO", because TryParse sets its
+            // A null Value falls through with the default of false, so an unset field is written as
+            // "NO". A string that does not parse also yields "NO", because TryParse sets its
             // output to false.
             string valueToCompare = string.Empty;
-            bool valueAsBoolean = true;
+            bool valueAsBoolean = false;
 
 
             if (Value != null)
