@@ -52,7 +52,8 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes
         }
         public static implicit operator string(ContentTypeIdField Field)
         {
-            return Field.Value.ToString();
+            object value = Field.Value;
+            return value == null ? null : value.ToString();
         }
         #endregion
 
