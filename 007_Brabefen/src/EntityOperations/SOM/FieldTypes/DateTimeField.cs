@@ -229,9 +229,8 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes
                         GeneralSettings.TraceExecution("Rules", "DateTimeField::CompareTo", "objAsDateTime.Date=" + objAsDateTime.Date.ToString());
                     }
 
-                    // Only the field side is truncated to its date. The rule value parsed without
-                    // a time part already sits at midnight.
-                    returnVal = valueToCompareAsDateTime.Date.CompareTo(objAsDateTime);
+                    // Both sides are truncated to their date, so a rule time is ignored.
+                    returnVal = valueToCompareAsDateTime.Date.CompareTo(objAsDateTime.Date);
                 }
                 else
                 {
@@ -265,12 +264,12 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes
                 {
                     GeneralSettings.TraceExecution("Rules", "DateTimeField::CompareTo", "Compare as string");
                     GeneralSettings.TraceExecution("Rules", "DateTimeField::CompareTo", "valueToCompareAsString=" + valueToCompareAsString.ToString());
-                    GeneralSettings.TraceExecution("Rules", "DateTimeField::CompareTo", "obj=" + obj.ToString());
+                    GeneralSettings.TraceExecution("Rules", "DateTimeField::CompareTo", "obj=" + obj);
                 }
 
                 // Used when the rule value is not a date. The comparison is culture-sensitive, on
-                // the field's default ToString text. A null obj reaches here and throws.
-                returnVal = valueToCompareAsString.CompareTo(obj.ToString());
+                // the field's default ToString text. A null obj compares as a null string.
+                returnVal = valueToCompareAsString.CompareTo(obj == null ? null : obj.ToString());
                 
                 #endregion
             }
@@ -381,8 +380,8 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes
         /// <summary>
         /// The base loader is called with contents off so it does not parse the date itself. Both
         /// UTC attributes must be present, because an empty attribute makes XmlConvert.ToBoolean
-        /// throw. Only a child Value element is read, so a value saved with schema version 2 or
-        /// lower as direct element text is not restored.
+        /// throw. A child Value element is read; otherwise a value saved with schema version 2 or
+        /// lower as direct element text is read.
         /// </summary>
         public override void LoadXML(XmlElement Element, bool LoadContents, IEntityFactory EntityFactory)
         {
@@ -394,6 +393,10 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes
                 if (Element["Value"] != null)
                 {
                     this._value = System.Xml.XmlConvert.ToDateTime(Element["Value"].InnerText);
+                }
+                else if (Element.ChildNodes.Count == 1 && Element.FirstChild.NodeType == XmlNodeType.Text)
+                {
+                    this._value = System.Xml.XmlConvert.ToDateTime(Element.InnerText);
                 }
             }
         }
