@@ -405,7 +405,7 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes {
 
 		public virtual string SPQueryRuleValue(string SPQueryOperator, string FieldNameForComparison, string FieldTypeForComparison) {
 			string result = string.Empty;
-			string stringValue = RuleValue != null ? RuleValue.ToString() : string.Empty;
+			string stringValue = RuleValue != null ? System.Security.SecurityElement.Escape(RuleValue.ToString()) : string.Empty;
 			result = string.Format("<{0}>", SPQueryOperator) + string.Format("<FieldRef Name='{0}' />", FieldNameForComparison) + string.Format("<Value Type='{0}'>{1}</Value>", FieldTypeForComparison, stringValue) + string.Format("</{0}>", SPQueryOperator);
 			return result;
 		}
@@ -979,9 +979,9 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes {
 
 			try {
 				parsedSourceText = double.TryParse(destTextAsString, out srcTextAsDouble);
-				// This second parse overwrites the first result, so whether obj is numeric decides
-				// the numeric branch.
-				parsedSourceText = double.TryParse(obj.ToString(), out objAsDouble);
+				// Both the stored value and obj must be numeric for the numeric branch.
+				parsedSourceText = double.TryParse(obj.ToString(), out objAsDouble) && parsedSourceText;
+				parsedDestText = DateTime.TryParse(destTextAsString, out destDateObj) & DateTime.TryParse(obj.ToString(), out dateObj);
 			} catch {
 			}
 			if (parsedSourceText && srcTextAsDouble != Double.MinValue) {
