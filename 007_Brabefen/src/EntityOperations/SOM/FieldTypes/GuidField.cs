@@ -61,9 +61,13 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes
 
 			// Load the specific data
 			if((LoadContents) && 
-				(false == String.IsNullOrEmpty(Element.InnerText)) &&
-				(null != Element["Value"]))
-                _value = XmlConvert.ToGuid(Element["Value"].InnerText);
+				(false == String.IsNullOrEmpty(Element.InnerText)))
+			{
+				if(null != Element["Value"])
+					_value = XmlConvert.ToGuid(Element["Value"].InnerText);
+				else if((1 == Element.ChildNodes.Count) && (XmlNodeType.Text == Element.FirstChild.NodeType))
+					_value = XmlConvert.ToGuid(Element.InnerText);
+			}
 		}
 	}
 }
