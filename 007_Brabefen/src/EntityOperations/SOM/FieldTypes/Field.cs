@@ -1015,7 +1015,7 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes {
 			string name_text = ((XmlAttribute)sourceDoc.DocumentElement.Attributes.GetNamedItem("Name")).InnerText;
 			name.InnerText = name_text;
 			XmlAttribute displayName = (XmlAttribute)xmlschemaDoc.DocumentElement.Attributes.GetNamedItem("DisplayName");
-			string displayName_text = ((XmlAttribute)sourceDoc.DocumentElement.Attributes.GetNamedItem("Name")).InnerText;
+			string displayName_text = ((XmlAttribute)sourceDoc.DocumentElement.Attributes.GetNamedItem("DisplayName")).InnerText;
 			displayName.InnerText = displayName_text;
 			_updateXMLSchema = xmlschemaDoc.OuterXml;
 
@@ -1023,8 +1023,7 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes {
 
 		/// <summary>
 		/// When the target list template differs, the column is rebuilt from a plain Text template
-		/// with a new ID. StaticName and Name are taken from the source, and DisplayName is also
-		/// set from the source Name.
+		/// with a new ID. StaticName, Name and DisplayName are taken from the source.
 		/// </summary>
 		public virtual void PrepareField(SPListTemplateType sourceTemplateType, ReplicatorListEntity targetDestination, string sourceXMLSchema) {
 			if (sourceTemplateType != targetDestination.GetSPList().BaseTemplate) {

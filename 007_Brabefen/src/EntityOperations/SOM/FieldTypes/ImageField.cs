@@ -74,8 +74,8 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes
             attribName.InnerText = sourceName;
 
             XmlAttribute attribDispName = (XmlAttribute)xDoc.DocumentElement.Attributes.GetNamedItem("DisplayName");
-            // DisplayName is set from the source Name attribute, not from the source DisplayName.
-            string sourceDispName = ((XmlAttribute)sourceSchemaDoc.DocumentElement.Attributes.GetNamedItem("Name")).InnerText;
+            // DisplayName is set from the source DisplayName attribute.
+            string sourceDispName = ((XmlAttribute)sourceSchemaDoc.DocumentElement.Attributes.GetNamedItem("DisplayName")).InnerText;
             attribDispName.InnerText = sourceDispName;
             _xmlSchema = xDoc.OuterXml;
         }

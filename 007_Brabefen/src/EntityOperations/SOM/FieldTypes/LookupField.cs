@@ -568,9 +568,8 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes
 			nameAttribute.InnerText = name;
 
 			XmlAttribute displayNameAttribute = (XmlAttribute)destinationXMLDocument.DocumentElement.Attributes.GetNamedItem("DisplayName");
-			// The display name is taken from the source's Name attribute, not from its
-			// DisplayName.
-			string displayName = ((XmlAttribute)sourceXMLDocument.DocumentElement.Attributes.GetNamedItem("Name")).InnerText;
+			// The display name is taken from the source's DisplayName attribute.
+			string displayName = ((XmlAttribute)sourceXMLDocument.DocumentElement.Attributes.GetNamedItem("DisplayName")).InnerText;
             displayNameAttribute.InnerText = displayName;
 
 			XmlAttribute listAttribute = (XmlAttribute)destinationXMLDocument.DocumentElement.Attributes.GetNamedItem("List");

@@ -220,8 +220,8 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes
             string name = ((XmlAttribute)sourceDocument.DocumentElement.Attributes.GetNamedItem("Name")).InnerText;
             nameAttribute.InnerText = name;
             XmlAttribute displayNameAttribute = (XmlAttribute)targetDocument.DocumentElement.Attributes.GetNamedItem("DisplayName");
-            // DisplayName is copied from the source's Name attribute, not from its DisplayName.
-            string text = ((XmlAttribute)sourceDocument.DocumentElement.Attributes.GetNamedItem("Name")).InnerText;
+            // DisplayName is copied from the source's DisplayName attribute.
+            string text = ((XmlAttribute)sourceDocument.DocumentElement.Attributes.GetNamedItem("DisplayName")).InnerText;
             displayNameAttribute.InnerText = text;
             this._xmlSchema = targetDocument.OuterXml;
         }
