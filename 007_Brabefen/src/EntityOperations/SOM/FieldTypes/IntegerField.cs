@@ -37,8 +37,8 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes
         public static implicit operator int(IntegerField Field) { return (int)Field.Value; }
 
         /// <summary>
-        /// This compares only when Value is boxed as a double and obj parses as one; in every other
-        /// case it returns -1. Values set from an item are int, so those compare as -1.
+        /// This compares only when Value is boxed as a double or an int and obj parses as a double;
+        /// in every other case it returns -1.
         /// </summary>
         public override int CompareTo(object obj)
         {
@@ -49,9 +49,9 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes
             double toCompare2 = double.MinValue;
 
             if (Value != null)
-                if (Value is System.Double)
+                if (Value is System.Double || Value is System.Int32)
                 {
-                    toCompare1 = (double)Value;
+                    toCompare1 = Convert.ToDouble(Value);
                     if (obj != null)
                         boolOut = double.TryParse(obj.ToString(), out toCompare2);
                 }
@@ -97,15 +97,19 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes
 
         public override void LoadXML(XmlElement Element, bool LoadContents, IEntityFactory EntityFactory)
         {
-            // Contents are loaded here only, from the Value child; an element with text but no
-            // Value child leaves _value unchanged.
+            // Contents are loaded here only, from the Value child, or from the element text when
+            // the element holds only text (schema version 2 and below).
             base.LoadXML(Element, false, EntityFactory);
 
             // Load the specific data
             if ((LoadContents) &&
-                (false == String.IsNullOrEmpty(Element.InnerText)) &&
-                (null != Element["Value"]))
-                _value = XmlConvert.ToInt32(Element["Value"].InnerText);
+                (false == String.IsNullOrEmpty(Element.InnerText)))
+            {
+                if (null != Element["Value"])
+                    _value = XmlConvert.ToInt32(Element["Value"].InnerText);
+                else if (Element.FirstChild is XmlText)
+                    _value = XmlConvert.ToInt32(Element.InnerText);
+            }
         }
     }
 }
