@@ -285,7 +285,7 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes
 					}
 
 					DependantLookupField newDependantLookupField = new DependantLookupField();
-					newDependantLookupField.lookupFieldInternalName = dependantLookupField.InternalName;
+					newDependantLookupField.lookupFieldInternalName = ((SPFieldLookup)dependantLookupField).LookupField;
 					newDependantLookupField.dependantLookupFieldInternalName = dependantLookupInternalName;					
 					newDependantLookupField.isLinkToItem = WSSVersionHelper.GetPropertyValue<bool>(dependantLookupField,"LinkToItem");
 
@@ -301,6 +301,7 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes
 		private void processDependantLookupColumns(SPField Field)
 		{
 			SPFieldLookup spFieldLookup = (SPFieldLookup)Field;
+			SPFieldCollection dependantFields = spFieldLookup.ParentList != null ? spFieldLookup.ParentList.Fields : Web.GetSPWeb().Fields;
 
 			// Now get the internal names of the dependent lookups.
 			List<string> currentDependentFieldsInternalNames = (List<string>)WSSVersionHelper.CallMethod(spFieldLookup, "GetDependentLookupInternalNames", null);
@@ -314,7 +315,7 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes
 			{
 				foreach (DependantLookupField dependantLookupField in this.DependantLookupFields)
 				{
-					SPList dependantList = this.Web.GetSPWeb().Lists[new Guid(spFieldLookup.LookupList)];
+					SPList dependantList = this.FieldWeb.GetSPWeb().Lists[new Guid(spFieldLookup.LookupList)];
 					SPField lookupField = null;
 
 					try 
@@ -338,10 +339,10 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes
 							dependantLookupFieldDisplayName += " " + lookupField.AuthoringInfo;
 
 						//Create dependant column
-						string dependantFieldInternalName = (string)WSSVersionHelper.CallMethod(Web.GetSPWeb().Fields, "AddDependentLookup", dependantLookupFieldDisplayName, spFieldLookup.Id);
+						string dependantFieldInternalName = (string)WSSVersionHelper.CallMethod(dependantFields, "AddDependentLookup", dependantLookupFieldDisplayName, spFieldLookup.Id);
 
 						//Get the dependant field
-						SPFieldLookup dependantField = Web.GetSPWeb().Fields.GetFieldByInternalName(dependantFieldInternalName) as SPFieldLookup;
+						SPFieldLookup dependantField = dependantFields.GetFieldByInternalName(dependantFieldInternalName) as SPFieldLookup;
 
 						//Update the lookupField
 						dependantField.LookupField = lookupField.InternalName;
@@ -364,7 +365,7 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes
 			// delete unused dependent lookup fields.
 			foreach (string deleteInternalName in unusedDependentFieldsInternalNames)
 			{
-				Web.GetSPWeb().Fields.GetFieldByInternalName(deleteInternalName).Delete();
+				dependantFields.GetFieldByInternalName(deleteInternalName).Delete();
 				webUpdated = true;
 			}
 
@@ -967,9 +968,18 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes
 					//search for the 'same' item in the destination list. We will use the item value here.
                     foundItemEntity = (ReplicatorListItemEntity)listItemOperations.FindEntity(destinationItemlist, _listItem, null);
 
-                    //item found in the destination list, will add it to the list set
-					SPFieldLookupValue lookupValue = new SPFieldLookupValue(foundItemEntity.Id, foundItemEntity.Title);
-					setValueInternal(lookupValue);
+                    if (foundItemEntity == null)
+                    {
+                        warningListItemValueNotFound = true;
+                        warningMsg = ResourceText.GetString("WARNING_CANNOT_FIND_LOOKUP_FIELD_VALUE_MULTIPLE", this.Title);
+                        setValueInternal(null);
+                    }
+                    else
+                    {
+                        //item found in the destination list, will add it to the list set
+                        SPFieldLookupValue lookupValue = new SPFieldLookupValue(foundItemEntity.Id, foundItemEntity.Title);
+                        setValueInternal(lookupValue);
+                    }
 				}
 			}
 
