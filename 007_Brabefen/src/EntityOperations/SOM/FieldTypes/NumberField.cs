@@ -64,7 +64,7 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes
             if ((_value != null) & SaveContents)
             {
                 // Schema versions above 2 put the number in a "Value" child. Older versions put it
-                // in the element's own text, which LoadXML does not read back.
+                // in the element's own text.
                 if (SchemaVersion > 2)
                 {
                     XmlElement valueElement = null;
@@ -98,6 +98,10 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes
             if ((LoadContents && !string.IsNullOrEmpty(Element.InnerText)) && (Element["Value"] != null))
             {
                 this._value = XmlConvert.ToDouble(Element["Value"].InnerText);
+            }
+            else if (LoadContents && (Element.ChildNodes.Count == 1) && (Element.FirstChild.NodeType == XmlNodeType.Text))
+            {
+                this._value = XmlConvert.ToDouble(Element.InnerText);
             }
         }
     }
