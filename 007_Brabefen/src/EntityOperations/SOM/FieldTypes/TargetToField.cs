@@ -203,14 +203,14 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes
                     // are fewer, this throws and the outer catch drops the whole update.
                     string path = strArray[i];
                     IUserEntity group = (IUserEntity)this._groups[i];
-                    // Matches the first "dc" in the path, case-insensitively, and keeps the rest
-                    // from that point as the domain part.
-                    int index = path.ToLower().IndexOf("dc");
+                    // Matches the first ",dc=" component in the path, case-insensitively, and keeps
+                    // the rest from that component as the domain part.
+                    int index = path.ToLower().IndexOf(",dc=");
                     if (index >= 0)
                     {
                         try
                         {
-                            string pathName = path.Substring(index);
+                            string pathName = path.Substring(index + 1);
                             ADGroup adGroup = new ADGroup("LDAP://", pathName);
                             // Rebuilds the group path within that domain from the target account's
                             // name.
