@@ -181,10 +181,12 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes
                             ReplicatorGroupEntity dge = (ReplicatorGroupEntity)buddy[i];
                             dge.ParentEntity = Web;
                             // Looks up the group on the target site by its stored identity. A
-                            // group that is not found makes dge null, and the following line then
-                            // throws.
+                            // group that is not found is left out of the collection.
                             dge = dge.FindGroup(null, Web.ParentSite, false, true);
-                            fuCollection.Add(new SPFieldUserValue(Web.GetSPWeb(), dge.MemberString.ToString()));
+                            if (dge != null)
+                            {
+                                fuCollection.Add(new SPFieldUserValue(Web.GetSPWeb(), dge.MemberString.ToString()));
+                            }
                         }
                         else
                         {
