@@ -199,6 +199,7 @@ namespace Brabefen.EntityOperations.SOM
                     OperationHost.LockEntity((int)ReplicatorOptions.GUIDTypeEnum.listid, ListEntity.EntityId, ParentFolder.Item.ID.ToString(), true, false);
                     OperationHost.LockEntity((int)ReplicatorOptions.GUIDTypeEnum.folderids, ListEntity.EntityId, ParentFolder.Item.ID.ToString(), true, false);
                     ThisFolder.ParentFolder.SubFolders.Delete(ThisFolder.Url);
+                    TargetFolderEntity.SetSPListItem(ListEntity, ParentFolder.Item);
                 }
                 else
                 {
