@@ -373,7 +373,12 @@ namespace Brabefen.EntityOperations.SOM
 				}
 				else
 				{
+					List<SPUser> currentUsers = new List<SPUser>();
 					foreach (SPUser user in group.Users)
+					{
+						currentUsers.Add(user);
+					}
+					foreach (SPUser user in currentUsers)
 					{
 						group.RemoveUser(user);
 					}
