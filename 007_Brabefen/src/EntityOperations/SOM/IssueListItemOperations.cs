@@ -77,20 +77,19 @@ namespace Brabefen.EntityOperations.SOM
 				//attachment so the updateunderlying may fix this.
 				bool throwExc = true;
 				// Only a COMException with this error code gets a second attempt, with the fifth
-				// flag set to false. Any other COMException is rethrown, and a non-COM exception
-				// is swallowed, returning null.
+				// flag set to false. Any other exception is rethrown.
 				if ((ecx.InnerException != null) && (ecx.InnerException is System.Runtime.InteropServices.COMException))
 				{
 					if (((System.Runtime.InteropServices.COMException)(ecx.InnerException)).ErrorCode == -2147217873)
 					{
-						// The result of the retry is discarded, so this path also returns null.
-						CreateListItem(parentWeb, folder, parentList,
+						// The result of the retry is returned.
+						newListItem = CreateListItem(parentWeb, folder, parentList,
 						   old, newListItemEntity, spItemType, newListItemEntity.Title, false, true);
 						throwExc = false;
 					}
-					if (throwExc)
-						throw;
 				}
+				if (throwExc)
+					throw;
 
 			}
 
