@@ -35,7 +35,7 @@ namespace Brabefen.EntityOperations.SOM
 
             bool queueEvent = !IgnoreEvent && OperationHost.AllowQueueEvents;
             if (OperationHost.AllowQueueEvents)
-                queueEvent = OperationHost.AllowQueueEvents;
+                queueEvent = !IgnoreEvent;
 
             if (EventId == 8 )
             {
@@ -150,7 +150,7 @@ namespace Brabefen.EntityOperations.SOM
                     // In the master page catalog, files come in .htm/.html and .js pairs with the
                     // same base name. The partner file is locked as well, so an update to it does
                     // not echo back. For example, "a.html" leads to "a.js".
-                    if( lListEntity != null && lListEntity.GetSPList().BaseTemplate == SPListTemplateType.MasterPageCatalog )
+                    if( lListEntity != null && lListEntity.GetSPList().BaseTemplate == SPListTemplateType.MasterPageCatalog && lTargetEntity.GetSPListItem().File != null )
                     {
                         SPFile lXailFile = lTargetEntity.GetSPListItem().File;
                         string sSearchFileExtension = string.Empty;
