@@ -470,12 +470,13 @@ namespace Brabefen.EntityOperations.SOM
                     {
                         rstTargetListItemEntity.GetSPListItem().File.CheckIn(rstNewListItemEntity.CheckInComment, checkInTypeFinal);
                     }
-                    // A target that was checked out before this update is checked out again, so
-                    // the user's checkout survives the replication.
-                    if (isCheckedOut && (rstTargetListItemEntity.GetSPListItem().File.CheckOutStatus == Microsoft.SharePoint.SPFile.SPCheckOutStatus.None))
-                    {
-                        rstTargetListItemEntity.GetSPListItem().File.CheckOut();
-                    }
+                }
+
+                // A target that was checked out before this update is checked out again, so
+                // the user's checkout survives the replication.
+                if (isCheckedOut && (rstTargetListItemEntity.GetSPListItem().File != null) && (rstTargetListItemEntity.GetSPListItem().File.CheckOutStatus == Microsoft.SharePoint.SPFile.SPCheckOutStatus.None))
+                {
+                    rstTargetListItemEntity.GetSPListItem().File.CheckOut();
                 }
 
                 // Any checkout this method created is released here. A checkout that existed
@@ -809,11 +810,11 @@ namespace Brabefen.EntityOperations.SOM
             {
                 strFirstKeyName = OldListItemEnitity.MatchFields[0].InternalName;
                 // Value.ToString() throws when a match field value is null.
-                strFirstKeyValue = OldListItemEnitity.MatchFields[0].Value.ToString();
+                strFirstKeyValue = System.Security.SecurityElement.Escape(OldListItemEnitity.MatchFields[0].Value.ToString());
                 if (OldListItemEnitity.MatchFields.Length > 1)
                 {
                     strSeconKeyName = OldListItemEnitity.MatchFields[1].InternalName;
-                    strSecondKeyValue = OldListItemEnitity.MatchFields[1].Value.ToString();
+                    strSecondKeyValue = System.Security.SecurityElement.Escape(OldListItemEnitity.MatchFields[1].Value.ToString());
                 }
             }
             // Create the query for First Key
