@@ -321,9 +321,14 @@ namespace Brabefen.EntityOperations.SOM
                                         newExistingItem = createEntity(OldListItemEntity);
                                         newExistingItem.SetSPListItem(ParentList, spItem);
                                     }
+                                    else
+                                    {
+                                        continue;
+                                    }
                                 }
                                 catch
                                 {
+                                    continue;
                                 }
                             }
                             else
