@@ -4,6 +4,7 @@ using System;
 using System.Collections;
 using System.Globalization;
 using System.IO;
+using System.Security;
 using System.Threading;
 using System.Xml;
 using Brabefen.Connections.SOM;
@@ -458,8 +459,8 @@ namespace Brabefen.EntityOperations.SOM
                                     if (displayName != null &&
                                         displayName.Length > 0)
                                     {
-                                        newReviewers += "<my:Person><my:DisplayName>" + displayName + "</my:DisplayName><my:AccountId>" +
-                                                        accountID +
+                                        newReviewers += "<my:Person><my:DisplayName>" + SecurityElement.Escape(displayName) + "</my:DisplayName><my:AccountId>" +
+                                                        SecurityElement.Escape(accountID) +
                                                         "</my:AccountId><my:AccountType>User</my:AccountType></my:Person>";
                                         userEmails.Add(userEmail);
                                         if (userEmail.Length > 0 && userEmail.Contains("@"))
@@ -903,8 +904,8 @@ namespace Brabefen.EntityOperations.SOM
                             GeneralSettings.TraceExecution("ListItemWorkflowInstance::StartWorkflow",
                                                            "Views locked. Starting workflow.");
                         // Association data is absent: the workflow starts as the initiator's user
-                        // token under elevated privileges. Any failure here, including from
-                        // locking, is swallowed.
+                        // token under elevated privileges. Failures here other than replicator
+                        // exceptions, including from locking, are swallowed.
                         SPSecurity.RunWithElevatedPrivileges(() =>
                         {
                             using (var elevatedSite = new SPSite(parentSite.EntityId,
@@ -935,6 +936,10 @@ namespace Brabefen.EntityOperations.SOM
                         if (GeneralSettings.TraceInfo)
                             GeneralSettings.TraceExecution("ListItemWorkflowInstance::StartWorkflow",
                                                            "Workflow started.");
+                    }
+                    catch (ReplicatorException)
+                    {
+                        throw;
                     }
                     catch { }
                 }
@@ -975,7 +980,7 @@ namespace Brabefen.EntityOperations.SOM
                         // ModifiedUsers, so only new assignees get remapped.
                         if (!OldWorkflowInstance.SerialTask)
                         {
-                            checkParallelTaskUsers(targetWorkflowInstance, site, web, platformWorkFlow);
+                            checkParallelTaskUsers(OldWorkflowInstance, site, web, platformWorkFlow);
                         }
                         
                         for (var ri = 0; ri < OldWorkflowInstance.ModifiedUsers.Count; ri++)
@@ -1027,9 +1032,9 @@ namespace Brabefen.EntityOperations.SOM
                             if (displayName != null &&
                                 displayName.Length > 0)
                             {
-                                reviewer = reviewer + "<my:Person><my:DisplayName>" + displayName +
+                                reviewer = reviewer + "<my:Person><my:DisplayName>" + SecurityElement.Escape(displayName) +
                                            "</my:DisplayName><my:AccountId>" +
-                                           accountID + "</my:AccountId><my:AccountType>User</my:AccountType></my:Person>";
+                                           SecurityElement.Escape(accountID) + "</my:AccountId><my:AccountType>User</my:AccountType></my:Person>";
                             }
                         }
 
@@ -1044,7 +1049,7 @@ namespace Brabefen.EntityOperations.SOM
                         if (!OldWorkflowInstance.SerialTask)
                         {
                             
-                            checkParallelTaskUsers(targetWorkflowInstance, site, web, platformWorkFlow);
+                            checkParallelTaskUsers(OldWorkflowInstance, site, web, platformWorkFlow);
                         }
 
                         if (assignmentElements.Count > 0 && OldWorkflowInstance.ModifiedUsers != null)
@@ -1067,11 +1072,11 @@ namespace Brabefen.EntityOperations.SOM
 
                                     var usersInAssignment = assignmentElement.GetElementsByTagName("pc:Person");
 
-                                    // From the second assignment on, the index into ModifiedUsers
+                                    // Before the first assignment, the index into ModifiedUsers
                                     // skips past the users that came from the parallel-task scan.
                                     // Worked example: 5 ModifiedUsers and 3 pc:Person nodes start
-                                    // the second assignment at index 2.
-                                    if (i == 1)
+                                    // the first assignment at index 2.
+                                    if (i == 0)
                                     {
                                         assignmentsUserTraker = OldWorkflowInstance.ModifiedUsers.Count -
                                                                 taskComRoot.GetElementsByTagName
@@ -1177,9 +1182,8 @@ namespace Brabefen.EntityOperations.SOM
 
                 if (platformWorkFlow.Modifications.Count > 0)
                 {
-                    // The return value is not kept, so dueDateModification stays empty and the
-                    // block below never runs.
-                    updateDueDate(platformWorkFlow,
+                    // The rebuilt due-date XML is kept; it is empty or null when nothing changed.
+                    dueDateModification = updateDueDate(platformWorkFlow,
                                   OldWorkflowInstance.DueDateModification);
                 }
 
@@ -2128,7 +2132,7 @@ namespace Brabefen.EntityOperations.SOM
             }
 
             remappedUser = "<pc:Person xmlns:pc=\"http://schemas.microsoft.com/office/infopath/2007/PartnerControls\"><pc:DisplayName>" +
-                           displayName + "</pc:DisplayName><pc:AccountId>" + accountID +
+                           SecurityElement.Escape(displayName) + "</pc:DisplayName><pc:AccountId>" + SecurityElement.Escape(accountID) +
                            "</pc:AccountId><pc:AccountType>User</pc:AccountType></pc:Person>";
 
 
@@ -2169,8 +2173,8 @@ namespace Brabefen.EntityOperations.SOM
                         displayName.Length > 0)
                     {
                         destinationUsers.Add(spGroup);
-                        remappedUser = "<pc:Person><pc:DisplayName>" + displayName + "</pc:DisplayName><pc:AccountId>" +
-                                       accountID +
+                        remappedUser = "<pc:Person><pc:DisplayName>" + SecurityElement.Escape(displayName) + "</pc:DisplayName><pc:AccountId>" +
+                                       SecurityElement.Escape(accountID) +
                                        "</pc:AccountId><pc:AccountType>SharePointGroup</pc:AccountType></pc:Person>";
                     }
 
@@ -2194,8 +2198,8 @@ namespace Brabefen.EntityOperations.SOM
                         displayName.Length > 0)
                     {
                         destinationUsers.Add(spUser);
-                        remappedUser = "<pc:Person><pc:DisplayName>" + displayName + "</pc:DisplayName><pc:AccountId>" +
-                                       accountID +
+                        remappedUser = "<pc:Person><pc:DisplayName>" + SecurityElement.Escape(displayName) + "</pc:DisplayName><pc:AccountId>" +
+                                       SecurityElement.Escape(accountID) +
                                        "</pc:AccountId><pc:AccountType>User</pc:AccountType></pc:Person>";
                     }
                 }
@@ -2298,16 +2302,19 @@ namespace Brabefen.EntityOperations.SOM
 
                         userEntity = (ReplicatorUserEntity) new UserOperations(OperationHost).FindEntity(ParentSite, userEntity, null);
 
+                        // A user missing on this site, or a task with no assignee, matches nothing.
+                        if (userEntity == null || platformTask[Microsoft.SharePoint.SPBuiltInFieldId.AssignedTo] == null)
+                            continue;
+
                         var spUser = userEntity.GetSPUser();
 
                         // The AssignedTo value has the form "id;#login"; everything after the
-                        // first '#' is compared to the login name. A task with no assignee throws
-                        // here.
+                        // first '#' is compared to the login name.
                         if (platformTask[Microsoft.SharePoint.SPBuiltInFieldId.AssignedTo].ToString().Substring(platformTask[Microsoft.SharePoint.SPBuiltInFieldId.AssignedTo].ToString().IndexOf("#") + 1) == spUser.LoginName)
                         {
                             // Removes only the first matching user for each task, then moves on to
                             // the next task.
-                            Entity.ModifiedUsers.Remove(userEntity);
+                            Entity.ModifiedUsers.RemoveAt(i);
                             break;
                         }
                     }
