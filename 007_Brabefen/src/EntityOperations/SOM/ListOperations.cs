@@ -1061,7 +1061,7 @@ namespace Brabefen.EntityOperations.SOM
             {
                 // Any deletable, visible, user-editable column on the target starts as a deletion
                 // candidate; the loop over the incoming fields removes every column it finds or
-                // adds, and whatever remains is deleted further down.
+                // adds, and whatever remains is deleted further down when fields were packaged.
                 if ( ( !currentField.ReadOnlyField || currentField.Type == SPFieldType.Calculated
                        || currentField.Type == SPFieldType.Lookup )
                      && !checkFieldOmitList( currentField ) && !currentField.Hidden
@@ -1123,6 +1123,11 @@ namespace Brabefen.EntityOperations.SOM
                 }
             }
 
+            if ( newList.Fields == null )
+            {
+                fieldOmitList.Clear( );
+            }
+
             foreach( string fieldToDelete in fieldOmitList )
             {
                 try
@@ -1136,10 +1141,9 @@ namespace Brabefen.EntityOperations.SOM
                         targetList.ReservedTimeStampField = (string) outSetting;
                     }
 
-                    // If the arrival-stamp setting is off, outSetting stays null and the ToUpper
-                    // call throws; the empty catch then swallows it, so no omitted field is
-                    // deleted for that run.
-                    if ( ( (string) outSetting ).ToUpper( ) != fieldToDelete.ToUpper( ) )
+                    // If the arrival-stamp setting is off, outSetting stays null and the omitted
+                    // field is deleted without comparing it to the arrival-stamp name.
+                    if ( outSetting == null || ( (string) outSetting ).ToUpper( ) != fieldToDelete.ToUpper( ) )
                     {
                         SPField field = targetList.GetSPList( ).Fields.GetFieldByInternalName( fieldToDelete );
 
