@@ -243,15 +243,15 @@ public class ListWorkflowAssociationOperations : WorkflowAssociationOperations
         ListWorkflowAssociationEntity listWorkflowAssociationEntity2 = (ListWorkflowAssociationEntity)NewEntity;
         ReplicatorWebEntity replicatorWebEntity = (ReplicatorWebEntity)ParentEntity;
         ReplicatorListEntity replicatorListEntity = new ReplicatorListEntity();
-        // This dereferences OldEntity before the null check below, so a null OldEntity fails here.
-        replicatorListEntity.SetSPList(replicatorWebEntity, replicatorWebEntity.GetSPWeb().Lists[listWorkflowAssociationEntity.ListTitle]);
+        // The list is resolved from OldEntity, or from NewEntity when OldEntity is null.
+        replicatorListEntity.SetSPList(replicatorWebEntity, replicatorWebEntity.GetSPWeb().Lists[(listWorkflowAssociationEntity ?? listWorkflowAssociationEntity2).ListTitle]);
         if (listWorkflowAssociationEntity != null && !string.IsNullOrEmpty(listWorkflowAssociationEntity.ListTitle))
         {
             base.OperationHost.LockEntity(4000, replicatorListEntity.EntityId, listWorkflowAssociationEntity.EntityName, true, false);
             base.OperationHost.LockEntity(4001, replicatorListEntity.EntityId, listWorkflowAssociationEntity.EntityName, true, false);
             base.OperationHost.LockEntity(4002, replicatorListEntity.EntityId, listWorkflowAssociationEntity.EntityName, true, false);
         }
-        if (listWorkflowAssociationEntity2 != null && listWorkflowAssociationEntity.EntityName != listWorkflowAssociationEntity2.EntityName)
+        if (listWorkflowAssociationEntity2 != null && (listWorkflowAssociationEntity == null || listWorkflowAssociationEntity.EntityName != listWorkflowAssociationEntity2.EntityName))
         {
             base.OperationHost.LockEntity(4000, replicatorListEntity.EntityId, listWorkflowAssociationEntity2.EntityName, true, false);
             base.OperationHost.LockEntity(4001, replicatorListEntity.EntityId, listWorkflowAssociationEntity2.EntityName, true, false);
