@@ -88,7 +88,11 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
 					spNavNode = source.SiteNavigation.UpdateNavigation(OperationHost.Connection, repWeb);
 				}
 			}
-			catch { }
+			catch
+			{
+				target.SiteNavigation.SPNavNode = spNavNode;
+				throw;
+			}
 
 			// This is set after the try so that lockEntity can lock the node by its title. It
 			// stays null when the first UpdateNavigation did not complete.
