@@ -370,7 +370,7 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
                         SPFile csFile = wpo.findExistingFile(wEnt.GetSPWeb(), View.DirName, View.FileName);
                         // There appears to be a problem affecting the content stream and it being blank
                         // this is just a quick fix!
-                        if (!csFile.Exists)
+                        if (csFile == null || !csFile.Exists)
                         {
                             csFile = wEnt.GetSPWeb().GetFile(View.GetSPView().Url);
                         }
@@ -918,7 +918,7 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
             // The public entry point always ignores events and locks across all servers, whatever
             // IgnoreEvent says.
             lockEntity(EventId, ParentEntity, OldEntity, NewEntity, TargetEntity, true,
-                        true, ForceAdded);
+                        ForceAdded, true);
         }
 
         protected virtual void lockEntity(int EventId,
