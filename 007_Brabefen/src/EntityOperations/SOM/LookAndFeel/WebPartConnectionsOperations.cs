@@ -97,19 +97,22 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
       {
         SPFile webPartPageFile = WebPartPageEntity.GetWebPartPageFile ( ) ;
         SPLimitedWebPartManager webPartMgr = webPartPageFile.GetLimitedWebPartManager ( ( PersonalizationScope ) WebPartPageEntity.WebPartScope ) ;
+        try
+        {
 
         SPWebPartConnection spConnection = WebPartConnectionEntity.GetWebPartConnection ( ) ;
 
-        // Only connections with a transformer are described. For the others the connection entity
-        // keeps its default IDs, type and names.
-        if ( spConnection.Transformer != null )
+        // Every connection is described. A connection without a transformer keeps the default
+        // connection type.
+        if ( spConnection != null )
         {
           // The file level is stored so that FindExistingWebPart can look at the same version
           // level of the target page.
           WebPartConnectionEntity.FileLevel = ( Int32 ) webPartPageFile.Level ;
           // The full type name is stored and compared later against the transformer type-name
           // constants.
-          WebPartConnectionEntity.ConnectionType = spConnection.Transformer.GetType ( ).ToString ( ) ;
+          if ( spConnection.Transformer != null )
+            WebPartConnectionEntity.ConnectionType = spConnection.Transformer.GetType ( ).ToString ( ) ;
           if ( spConnection.Transformer is TransformableFilterValuesToParametersTransformer )
           {
             TransformableFilterValuesToParametersTransformer transform = ( TransformableFilterValuesToParametersTransformer ) spConnection.Transformer ;
@@ -193,6 +196,12 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
             if ( consumerWP != null )           consumerWP.Dispose ( ) ;
           }
         }
+        }
+        finally
+        {
+          webPartMgr.Web.Dispose ( ) ;
+          webPartMgr.Dispose ( ) ;
+        }
       }
     }
 
@@ -215,9 +224,17 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
       // writes to.
       SPLimitedWebPartManager webPartMgr = newWebPartPageFile.GetLimitedWebPartManager ( ( PersonalizationScope ) NewWebPartPageEntity.WebPartScope ) ;
 
-      foreach ( SPWebPartConnection spConnection in webPartMgr.SPWebPartConnections )
+      try
       {
-        webPartMgr.SPDisconnectWebParts ( spConnection ) ;
+        foreach ( SPWebPartConnection spConnection in new ArrayList ( webPartMgr.SPWebPartConnections ) )
+        {
+          webPartMgr.SPDisconnectWebParts ( spConnection ) ;
+        }
+      }
+      finally
+      {
+        webPartMgr.Web.Dispose ( ) ;
+        webPartMgr.Dispose ( ) ;
       }
 
       return TargetWebPartPageEntity ;
@@ -231,6 +248,8 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
       // The page file comes from the target, but the personalization scope comes from the new
       // entity, so the connections are written in the source's scope.
       SPLimitedWebPartManager webPartMgr = targetWebPartPageFile.GetLimitedWebPartManager ( ( PersonalizationScope ) newWebPartPageEntity.WebPartScope ) ;
+      try
+      {
 
       if ( newWebPartPageEntity.WebPartConnections.Connections != null )
       {
@@ -337,6 +356,12 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
             if ( consumerWP != null )           consumerWP.Dispose ( ) ;
           }
         }
+      }
+      }
+      finally
+      {
+        webPartMgr.Web.Dispose ( ) ;
+        webPartMgr.Dispose ( ) ;
       }
       return targetWebPartPageEntity ;
     }
