@@ -635,7 +635,7 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
 						newWebPartEntity.EntityName, newWebPartEntity.GetWebPartType(),
 						newWebPartEntity.ListName, level, OperationHost);
 				}
-				if (webPart != null)
+				if (webPart == null)
 				{
 					webPart = parentWebPartPageEntity.FindExistingWebPart(newWebPartEntity.ZoneId, newWebPartEntity.ZoneIndex,
 						newWebPartEntity.EntityName, newWebPartEntity.GetWebPartType(),
@@ -643,6 +643,9 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
 
 				}
 			}
+
+			spLimitedWebPartManager.Web.Dispose();
+			spLimitedWebPartManager.Dispose();
 
 			if (webPart != null)
 			{
@@ -664,6 +667,8 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
 			ReplicatorWebEntity webEntity = parentWebPartPageEntity.ParentWeb;
 
 			SPLimitedWebPartManager spLimitedWebPartManager = file.GetLimitedWebPartManager((System.Web.UI.WebControls.WebParts.PersonalizationScope)parentWebPartPageEntity.WebPartScope);
+			spLimitedWebPartManager.Web.Dispose();
+			spLimitedWebPartManager.Dispose();
 
             bool processUnSupportedWebParts = OperationHost.TestSetting(WEB_PART_PAGE_UPDATE_EVENT_TYPE_NAME, Constants.WebPartEventSettings.ProcessUnSupportedWebParts.ToString());
             bool treatUnSupportedWebPartsAsErrors = OperationHost.TestSetting(WEB_PART_PAGE_UPDATE_EVENT_TYPE_NAME, Constants.WebPartEventSettings.TreatUnSupportedAsErrors.ToString());
@@ -772,11 +777,11 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
 					string error = string.Empty;
 					if (processUnSupportedWebParts)
 					{
-						error = ResourceText.GetString("ERR_UNSUPPORTED_WEB_PART_PROCESSING") + " (" + newWebPartEntity.GetWebPartType().ToString() + ")";
+						error = ResourceText.GetString("ERR_UNSUPPORTED_WEB_PART_PROCESSING") + " (" + newWebPartEntity.WebPartTypeString + ")";
 					}
 					else
 					{
-						error = ResourceText.GetString("ERR_UNSUPPORTED_WEB_PART") + " (" + newWebPartEntity.GetWebPartType().ToString() + ")";
+						error = ResourceText.GetString("ERR_UNSUPPORTED_WEB_PART") + " (" + newWebPartEntity.WebPartTypeString + ")";
 					}
 					if (treatUnSupportedWebPartsAsErrors)
 					{
