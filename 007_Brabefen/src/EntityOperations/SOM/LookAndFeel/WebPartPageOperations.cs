@@ -310,7 +310,7 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel {
                     // part could not be loaded in the current context, so it is re-read at the
                     // same index with a synthetic HttpContext.
                     if (webPart.GetType().ToString().ToUpper().Equals(MICROSOFT_SHAREPOINT_WEBPARTPAGES_ERRORWEBPART_TYPE_NAME.ToUpper())) {
-                        webPart = getSpecialWP(RepWeb, wpc, WebPartPageEntity);
+                        webPart = getSpecialWP(RepWeb, wpc, WebPartPageEntity) ?? webPart;
 
                         //webPart is still error web part
                         if (webPart.GetType().ToString().ToUpper().Equals(MICROSOFT_SHAREPOINT_WEBPARTPAGES_ERRORWEBPART_TYPE_NAME.ToUpper())) {
@@ -720,6 +720,8 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel {
 
                     // The manager is reopened after clearing, so WebParts.Count reflects the
                     // deletions rather than the earlier snapshot.
+                    disposeManager(spDestLimitedWebPartManager);
+                    spDestLimitedWebPartManager = null;
                     spDestLimitedWebPartManager = spWebPartPageFile.GetLimitedWebPartManager((PersonalizationScope)newWebPartPageEntity.WebPartScope);
 
                     bool removeMessage = false;
@@ -749,6 +751,8 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel {
                     }
 
                     if (removeMessage) {
+                        disposeManager(spDestLimitedWebPartManager);
+                        spDestLimitedWebPartManager = null;
                         spDestLimitedWebPartManager = spWebPartPageFile.GetLimitedWebPartManager((PersonalizationScope)newWebPartPageEntity.WebPartScope);
                     }
                 }
@@ -811,6 +815,8 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel {
 
                             spWebPartPageFile = targetWebPartPageEntity.ParentWeb.GetSPWeb().GetFile(spWebPartPageFile.UniqueId);
 
+                            disposeManager(spDestLimitedWebPartManager);
+                            spDestLimitedWebPartManager = null;
                             spDestLimitedWebPartManager = spWebPartPageFile.GetLimitedWebPartManager(PersonalizationScope.Shared);
 
                             if (HttpContext.Current != null && md5Used) {
@@ -1105,6 +1111,7 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel {
                         GeneralSettings.TraceExecution("WebPartPageOperations-UpdateEntity", "WebPartPageOperations.clearWebPartsFromPage - AfterClear, WebPartCount=" + spDestLimitedWebPartManager.WebParts.Count.ToString());
                         GeneralSettings.TraceExecution("WebPartPageOperations-UpdateEntity", "End - WebPartPageOperations.clearWebPartsFromPage");
                     }
+                    disposeManager(spDestLimitedWebPartManager);
                 }
             }
         }
@@ -1345,6 +1352,14 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel {
             catch { }
 
             return spGuid;
+        }
+
+        private static void disposeManager(SPLimitedWebPartManager manager) {
+            if (manager != null) {
+                if (manager.Web != null)
+                    manager.Web.Dispose();
+                manager.Dispose();
+            }
         }
 
         private Guid convertToSPGuid(String Id) {
