@@ -56,8 +56,11 @@ public class NintexFormListItemOperations : ListItemOperations
         NintexFormListItemEntity nintexFormListItemEntity = (NintexFormListItemEntity)NewEntity;
         // The id is stored in braces form ("B"), for example
         // {xxxxxxxx-xxxx-xxxx-xxxx-xxxxxxxxxxxx}.
-        nintexEntity.GetSPListItem()["FormListId"] = (nintexEntity.GetSPListItem()).ParentList.ParentWeb.Lists[nintexFormListItemEntity.FormListName].ID.ToString("B");
-        nintexEntity.GetSPListItem()["FormContentTypeId"] = (nintexEntity.GetSPListItem()).ParentList.ParentWeb.Lists[nintexFormListItemEntity.FormListName].ContentTypes[nintexFormListItemEntity.FormListContentType].Id.ToString();
+        if (nintexFormListItemEntity.FormListName != null)
+        {
+            nintexEntity.GetSPListItem()["FormListId"] = (nintexEntity.GetSPListItem()).ParentList.ParentWeb.Lists[nintexFormListItemEntity.FormListName].ID.ToString("B");
+            nintexEntity.GetSPListItem()["FormContentTypeId"] = (nintexEntity.GetSPListItem()).ParentList.ParentWeb.Lists[nintexFormListItemEntity.FormListName].ContentTypes[nintexFormListItemEntity.FormListContentType].Id.ToString();
+        }
         // SystemUpdate(false) saves the item without creating a new version.
         nintexEntity.GetSPListItem().SystemUpdate(false);
 
