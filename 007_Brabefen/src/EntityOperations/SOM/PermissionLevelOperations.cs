@@ -40,9 +40,9 @@ namespace Brabefen.EntityOperations.SOM
 
                 if (found)
                 {
-                    // Once a match exists, a positive Id is preferred over the name, so a level
-                    // renamed on the source is still found on the target by its Id.
-                    if (oldPermission.Id > 0)
+                    // Once a match exists, a positive Id present on the target is preferred over the
+                    // name, so a level renamed on the source is still found on the target by its Id.
+                    if (oldPermission.Id > 0 && web.GetSPWeb().RoleDefinitions.Cast<SPRoleDefinition>().Any(r => r.Id == oldPermission.Id))
                     {
                         permLevel = web.GetSPWeb().RoleDefinitions.GetById(oldPermission.Id);
                     }
@@ -160,7 +160,7 @@ namespace Brabefen.EntityOperations.SOM
                 && web.GetSPWeb().HasUniqueRoleDefinitions
                 && (!web.GetSPWeb().IsRootWeb))
             {
-                web.GetSPWeb().ResetRoleInheritance();
+                this.resetRoleInheritance(web);
 
                 realEntity = FindEntity(web, OldEntity, NewEntity) as Entities.IPermissionLevelEntity;
             }
