@@ -75,13 +75,12 @@ namespace Brabefen.EntityOperations.SOM
             if (!string.IsNullOrEmpty(sourceEntity.FolderPath))
             {
                 // Only a folder path is joined with a single slash. Without one, the lock name
-                // runs straight on from the root folder URL with no separator.
+                // follows the root folder URL directly.
                 listSeverRelativeUrl = listSeverRelativeUrl.TrimEnd(new char[] { '/' }) + @"/" + sourceEntity.FolderPath.TrimStart(new char[] { '/' });
             }
 
-            // The path and name are joined with no separator, so any slash must already end the
-            // path.
-            string itemLockName = listSeverRelativeUrl + lockName;
+            // The path and name are joined with a single slash.
+            string itemLockName = listSeverRelativeUrl.TrimEnd(new char[] { '/' }) + @"/" + lockName;
 
             OperationHost.LockEntity(EventId, parentSiteId, itemLockName, IgnoreEvent, ForceAdded);
         }
@@ -151,9 +150,9 @@ namespace Brabefen.EntityOperations.SOM
                     }
                     folderPath = folderPath.TrimEnd(new char[] { '/' }) + @"/" + oldListItemEntity.FolderPath.TrimStart(new char[] { '/' });
                 }
-                // Folder entities are matched against File entries by EntityName. Other types are
-                // matched against Folder entries by Title.
-                item = getRecycleBinItem(folderPath, OldEntity.EntityName, SPRecycleBinItemType.File, RecycleBin);
+                // Folder entities are matched against Folder entries by EntityName. Other types are
+                // matched against File entries by Title.
+                item = getRecycleBinItem(folderPath, OldEntity.EntityName, SPRecycleBinItemType.Folder, RecycleBin);
             }
             else
             {
@@ -171,7 +170,7 @@ namespace Brabefen.EntityOperations.SOM
                 {
                     directory = directory.TrimEnd(new char[] { '/' }) + @"/" + oldListItemEntity.FolderPath.TrimStart(new char[] { '/' });
                 }
-                item = getRecycleBinItem(directory, oldListItemEntity.Title, SPRecycleBinItemType.Folder, RecycleBin);
+                item = getRecycleBinItem(directory, oldListItemEntity.Title, SPRecycleBinItemType.File, RecycleBin);
             }
             return item;
         }
