@@ -83,9 +83,9 @@ namespace Brabefen.EntityOperations.SOM
             ReplicatorWebEntity oldWebEntity = (ReplicatorWebEntity)OldEntity;
             ReplicatorWebEntity targetEntity = (ReplicatorWebEntity)ParentEntity;
 
-            // The root web gives "/" here instead of an empty string. With no ParentRelativeUrl,
+            // The root web gives an empty string here. With no ParentRelativeUrl,
             // trimming turns it into an empty string.
-            string directoryString = (!targetEntity.GetSPWeb().ServerRelativeUrl.Equals(@"/") ? targetEntity.GetSPWeb().ServerRelativeUrl.TrimStart(new char[] { '/' }) + "/" : "/");
+            string directoryString = (!targetEntity.GetSPWeb().ServerRelativeUrl.Equals(@"/") ? targetEntity.GetSPWeb().ServerRelativeUrl.TrimStart(new char[] { '/' }) + "/" : "");
             if (string.IsNullOrEmpty(oldWebEntity.ParentRelativeUrl))
             {
                 directoryString = directoryString.TrimEnd(new char[] { '/' });
