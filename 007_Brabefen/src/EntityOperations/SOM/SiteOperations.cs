@@ -464,7 +464,7 @@ namespace Brabefen.EntityOperations.SOM
 				// made during replication are not reported back as new events.
 				this.OperationHost.LockEntity(EventId, targetSite.EntityId, string.Empty, IgnoreEvent, ForceAdded);
 				if (targetSite.RootWeb != null && newSite != null)
-					new WebOperations(this.OperationHost).LockEntity(-1, targetSite, oldSite.RootWeb, newSite.RootWeb, targetSite.RootWeb, IgnoreEvent, ForceAdded);
+					new WebOperations(this.OperationHost).LockEntity(-1, targetSite, oldSite != null ? oldSite.RootWeb : null, newSite.RootWeb, targetSite.RootWeb, IgnoreEvent, ForceAdded);
 
 				if (oldSite != null)
 				{
@@ -497,7 +497,9 @@ namespace Brabefen.EntityOperations.SOM
             // because the mutex name is machine-wide. The wait is capped at 600000 ms (ten
             // minutes), and its result is not checked, so creation goes ahead once the wait ends
             // either way.
-            SiteCollectionCreationMutex.WaitOne(600000, false);
+            Mutex creationMutex = SiteCollectionCreationMutex;
+            if (creationMutex != null)
+                creationMutex.WaitOne(600000, false);
 			ISiteEntity oldSite = (ISiteEntity)OldEntity;
 			ISiteEntity newSite = (ISiteEntity)NewEntity;
 			ReplicatorSiteEntity targetSite = null;
@@ -635,7 +637,8 @@ namespace Brabefen.EntityOperations.SOM
             {
                 // This pairs with the WaitOne at the top of CreateEntity, so every exit path,
                 // including a thrown exception, releases the mutex.
-                SiteCollectionCreationMutex.ReleaseMutex();
+                if (creationMutex != null)
+                    creationMutex.ReleaseMutex();
             }
 			return targetSite;
 		}
@@ -1136,7 +1139,7 @@ namespace Brabefen.EntityOperations.SOM
             // A trailing slash is added first, so "/sites/team" becomes "/sites/team/", and
             // getManagedPath then yields "sites".
             string RelativeSitePath = NewSiteEntity.Url.EndsWith("/") ? NewSiteEntity.Url : NewSiteEntity.Url + "/";
-            if (NewSiteEntity.HostHeaderUrl || NewSiteEntity.Url.ToLower().StartsWith("http://"))
+            if (NewSiteEntity.HostHeaderUrl || NewSiteEntity.Url.ToLower().StartsWith("http://") || NewSiteEntity.Url.ToLower().StartsWith("https://"))
             {
                 Uri u = new Uri(RelativeSitePath);
                 RelativeSitePath = u.AbsolutePath;
@@ -1235,7 +1238,7 @@ namespace Brabefen.EntityOperations.SOM
                             {
                                 personalSite = up.PersonalSite;
                                 siteEntity = new ReplicatorSiteEntity();
-                                siteEntity.SetSPSite(OperationHost.Connection.RepositoryEntity, personalSite);
+                                siteEntity.SetSPSite(OperationHost.Connection.RepositoryEntity, webApp.Sites[personalSite.ServerRelativeUrl]);
                             }
                             finally
                             {
