@@ -900,7 +900,7 @@ namespace Brabefen.EntityOperations.SOM
                     if (!targetWeb.GetSPWeb().HasUniqueRoleAssignments)
                         targetWeb.GetSPWeb().BreakRoleInheritance(true);
                 }
-                else if (targetWeb.GetSPWeb().HasUniqueRoleAssignments) targetWeb.GetSPWeb().ResetRoleInheritance();
+                else if (newWeb.HasUniquePermissions != null && targetWeb.GetSPWeb().HasUniqueRoleAssignments) targetWeb.GetSPWeb().ResetRoleInheritance();
             }
 
             //Apply Theme (only applies if needed)
@@ -971,7 +971,7 @@ namespace Brabefen.EntityOperations.SOM
                 // replication events.
                 if (IsNew && foundeditor && targetWeb.GetSPWeb().WebTemplate.Equals("BLOG"))
                 {
-                    string postsListName = SPUtility.GetLocalizedString("$Resources:posts_schema_blg_title", "core", (uint)Thread.CurrentThread.CurrentUICulture.LCID);
+                    string postsListName = SPUtility.GetLocalizedString("$Resources:posts_schema_blg_title", "core", targetWeb.GetSPWeb().Language);
                     ReplicatorListEntity bList = new ReplicatorListEntity();
                     bList.SetSPList(targetWeb, targetWeb.GetSPWeb().Lists[postsListName]);
                     foreach (SPListItem item in bList.GetAllItems())
@@ -1313,7 +1313,7 @@ namespace Brabefen.EntityOperations.SOM
                 if (GeneralSettings.TraceInfo)
                     GeneralSettings.TraceExecution("WebOperations::determineWebTemplateFromBaseTemplates", "WebAddEvent.determineWebTemplateFromBaseTemplates", "No Template found, reading config file for default.", string.Empty, string.Empty);
                 object missingWebTemplate = null;
-                if (OperationHost.TestSetting(true, "Lorvevex.Replicator.EventHandlers.WebAddEvent", Constants.WebEventSettings.MissingWebTemplateDefault.ToString(),out missingWebTemplate))
+                if (OperationHost.TestSetting(true, "Lorvevex.Replicator.EventHandlers.WebAddEvent", Constants.WebEventSettings.MissingWebTemplateDefault.ToString(),out missingWebTemplate) && missingWebTemplate != null)
                     newWebTemplateName = (string)missingWebTemplate;
             }
 
