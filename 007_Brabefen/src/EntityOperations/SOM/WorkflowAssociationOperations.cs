@@ -387,7 +387,7 @@ namespace Brabefen.EntityOperations.SOM
                     {
                         for (int j = 0; j < childNodes.Count; j++)
                         {
-                            if (childNodes[j].Name.Contains(":Person"))
+                            if (childNodes[j].Name.Contains(":Person") && count < newEntity.Users.Length)
                             {
                                 string userName = string.Empty;
                                 string usertEntityName = string.Empty;
@@ -396,9 +396,12 @@ namespace Brabefen.EntityOperations.SOM
                                 {
                                     ReplicatorGroupEntity groupEntity = new ReplicatorGroupEntity();
                                     ReplicatorGroupEntity MappedGroupEntity = (ReplicatorGroupEntity)(new GroupOperations(OperationHost)).FindEntity(parentSite, (ReplicatorGroupEntity)newEntity.Users[count], null);
-                                    userName = MappedGroupEntity.EntityName;
-                                    usertEntityName = MappedGroupEntity.EntityName;
-                                    accountType = "SharePointGroup";
+                                    if (MappedGroupEntity != null)
+                                    {
+                                        userName = MappedGroupEntity.EntityName;
+                                        usertEntityName = MappedGroupEntity.EntityName;
+                                        accountType = "SharePointGroup";
+                                    }
 
                                 }
                                 else
@@ -441,11 +444,11 @@ namespace Brabefen.EntityOperations.SOM
                                     // the same prefix family for one association.
                                     if (associationDataElement.InnerXml.Contains("my:Reviewers"))
                                     {
-                                        personsNode = personsNode + "<my:Person><my:DisplayName>" + userName + "</my:DisplayName><my:AccountId>" + usertEntityName + "</my:AccountId><my:AccountType>" + accountType + "</my:AccountType></my:Person>";
+                                        personsNode = personsNode + "<my:Person><my:DisplayName>" + System.Security.SecurityElement.Escape(userName) + "</my:DisplayName><my:AccountId>" + System.Security.SecurityElement.Escape(usertEntityName) + "</my:AccountId><my:AccountType>" + accountType + "</my:AccountType></my:Person>";
                                     }
                                     else
                                     {
-                                        personsNode = personsNode + "<pc:Person><pc:DisplayName>" + userName + "</pc:DisplayName><pc:AccountId>" + usertEntityName + "</pc:AccountId><pc:AccountType>" + accountType + "</pc:AccountType></pc:Person>";
+                                        personsNode = personsNode + "<pc:Person><pc:DisplayName>" + System.Security.SecurityElement.Escape(userName) + "</pc:DisplayName><pc:AccountId>" + System.Security.SecurityElement.Escape(usertEntityName) + "</pc:AccountId><pc:AccountType>" + accountType + "</pc:AccountType></pc:Person>";
                                     }
 
                                 }
@@ -480,9 +483,12 @@ namespace Brabefen.EntityOperations.SOM
                     {
                         ReplicatorGroupEntity ggroupEntity = (ReplicatorGroupEntity)(newEntity.Users[i]);
                         ReplicatorGroupEntity MappedGroupEntity = (ReplicatorGroupEntity)(new GroupOperations(OperationHost)).FindEntity(parentSite, ggroupEntity, null);
-                        userName = MappedGroupEntity.EntityName;
-                        usertEntityName = MappedGroupEntity.EntityName;
-                        accountType = "SharePointGroup";
+                        if (MappedGroupEntity != null)
+                        {
+                            userName = MappedGroupEntity.EntityName;
+                            usertEntityName = MappedGroupEntity.EntityName;
+                            accountType = "SharePointGroup";
+                        }
 
                     }
                     else
@@ -508,11 +514,11 @@ namespace Brabefen.EntityOperations.SOM
                     {
                         if (associationDataElement.InnerXml.Contains("my:Reviewers"))
                         {
-                            personsNode = personsNode + "<my:Person><my:DisplayName>" + userName + "</my:DisplayName><my:AccountId>" + usertEntityName + "</my:AccountId><my:AccountType>" + accountType + "</my:AccountType></my:Person>";
+                            personsNode = personsNode + "<my:Person><my:DisplayName>" + System.Security.SecurityElement.Escape(userName) + "</my:DisplayName><my:AccountId>" + System.Security.SecurityElement.Escape(usertEntityName) + "</my:AccountId><my:AccountType>" + accountType + "</my:AccountType></my:Person>";
                         }
                         else
                         {
-                            personsNode = personsNode + "<pc:Person><pc:DisplayName>" + userName + "</pc:DisplayName><pc:AccountId>" + usertEntityName + "</pc:AccountId><pc:AccountType>" + accountType + "</pc:AccountType></pc:Person>";
+                            personsNode = personsNode + "<pc:Person><pc:DisplayName>" + System.Security.SecurityElement.Escape(userName) + "</pc:DisplayName><pc:AccountId>" + System.Security.SecurityElement.Escape(usertEntityName) + "</pc:AccountId><pc:AccountType>" + accountType + "</pc:AccountType></pc:Person>";
                         }
                     }
                 }
