@@ -801,7 +801,7 @@ namespace Lorvevex.PresentationPublisher
         }
 
         /// <summary>
-        /// Only assigns values that differ; nothing here saves the item.
+        /// Only assigns values that differ, and saves the page's web, which holds them, when a value changed.
         /// </summary>
         public static void SetPublishingPageNavSettings(SPListItem pageItem, bool TopBarNavigationVisible, bool QuickLaunchVisible)
         {
@@ -812,10 +812,19 @@ namespace Lorvevex.PresentationPublisher
                 thePage = PublishingPage.GetPublishingPage(pageItem);
                 if (thePage != null)
                 {
+                    bool Updated = false;
                     if (thePage.IncludeInGlobalNavigation != TopBarNavigationVisible)
+                    {
                         thePage.IncludeInGlobalNavigation = TopBarNavigationVisible;
+                        Updated = true;
+                    }
                     if (thePage.IncludeInCurrentNavigation != QuickLaunchVisible)
+                    {
                         thePage.IncludeInCurrentNavigation = QuickLaunchVisible;
+                        Updated = true;
+                    }
+                    if (Updated)
+                        thePage.PublishingWeb.Update();
                 }
             }
             catch
@@ -863,8 +872,7 @@ namespace Lorvevex.PresentationPublisher
             //Get Settings for the Page
             try
             {
-                // Disposes spWeb.Site on exit.
-                using (spWeb.Site)
+                // Uses spWeb.Site without disposing it, since the caller owns it.
                 {
                     using (SPWeb publishingWeb = spWeb.Site.OpenWeb(spWeb.ID))
                     {
