@@ -104,7 +104,7 @@ namespace Lorvevex.Replicator.Utilities
 			_description  = ContentType.Description;      
 			// Slots are filled by field link index, and any slot whose link or field lookup fails
 			// below stays null.
-			_fieldLinks = new FieldLink[ContentType.Fields.Count];
+			_fieldLinks = new FieldLink[ContentType.FieldLinks.Count];
 			_requireClientRenderingOnNew = ContentType.RequireClientRenderingOnNew;            
 			_newDocumentControl = ContentType.NewDocumentControl;
             _newDocumentControlSet = true;
