@@ -322,10 +322,10 @@ namespace Lorvevex.Replicator.Utilities
             {
                 using (MemoryStream MemStream = new MemoryStream())
                 {
-                    // The saved bytes are UTF-16 little-endian with no byte order mark. When these
+                    // The saved bytes are UTF-8 with no byte order mark. When these
                     // bytes are read back, they decode according to the file's CharSetName, or as
                     // UTF-8 if no byte order mark is found.
-                    byte[] FileBytes = (new System.Text.UnicodeEncoding()).GetBytes(pageLayoutAspx);
+                    byte[] FileBytes = (new System.Text.UTF8Encoding(false)).GetBytes(pageLayoutAspx);
                     MemStream.Write(FileBytes, 0, FileBytes.Length);
                     byte[] FileContent = MemStream.ToArray();
                     if (MemStream != null)
@@ -728,7 +728,7 @@ namespace Lorvevex.Replicator.Utilities
                     try
                     {
                         SPListItem Item = FileObject.Item;
-                        if ((FileObject.CheckOutStatus != SPFile.SPCheckOutStatus.None) && (FileObject.CheckedOutBy.LoginName.ToUpper() != ((ReplicatorListItemEntity)Entity).CheckOutUser.EntityName.ToUpper()) && (FileObject.CheckedOutBy.LoginName.ToUpper() != Item.ParentList.ParentWeb.CurrentUser.LoginName.ToUpper()))
+                        if ((FileObject.CheckOutStatus != SPFile.SPCheckOutStatus.None) && (FileObject.CheckedOutBy.LoginName.ToUpper() != ((ReplicatorListItemEntity)OldEntity).CheckOutUser.EntityName.ToUpper()) && (FileObject.CheckedOutBy.LoginName.ToUpper() != Item.ParentList.ParentWeb.CurrentUser.LoginName.ToUpper()))
                         {
                             return true;
                         }
