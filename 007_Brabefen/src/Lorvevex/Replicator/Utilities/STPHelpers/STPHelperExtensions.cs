@@ -97,13 +97,13 @@ namespace Lorvevex.Replicator.Utilities.STPHelpers
                 uint Language = WebSource.GetSPWeb().Language;
 
                 SPQuery q = new SPQuery();
-                q.Query = "<Query><Where><And><And><Eq><FieldRef Name='LanguageDisplay' /><Value Type='Computed'>" +
+                q.Query = "<Where><And><And><Eq><FieldRef Name='LanguageDisplay' /><Value Type='Computed'>" +
                           Language.ToString() + "</Value></Eq>" +
                           "<Eq><FieldRef Name='Configuration' /><Value Type='Integer'>" + Configuration.ToString() + "</Value></Eq>" +
                           "</And>" +
                           "<Eq><FieldRef Name='TemplateId' /><Value Type='Integer'>" + WebTemplateId.ToString() + "</Value></Eq>" +
                           "</And>" +
-                          "</Where></Query>";
+                          "</Where>";
 
 
 
@@ -218,7 +218,7 @@ namespace Lorvevex.Replicator.Utilities.STPHelpers
 
             string[] eles = RepHint.Split('=');
             string Type = eles[0];
-            string Condition = eles[1];
+            string Condition = eles.Length > 1 ? eles[1] : string.Empty;
 
             // Only the condition is trimmed, so spaces around the type name make it unrecognised.
             Condition = Condition.TrimEnd();
