@@ -87,8 +87,7 @@ namespace Brabefen.Replicator.Entities
         /// </summary>
         public override XmlElement SaveToXML(XmlDocument XmlDoc, string XmlNamespace, string ElementName, short SchemaVersion, bool SaveContents)
         {
-            // Always uses ENTITY_ELEMENT_NAME and ignores the ElementName argument.
-            XmlElement XmlObj = base.SaveToXML(XmlDoc, XmlNamespace, ENTITY_ELEMENT_NAME, SchemaVersion, SaveContents);
+            XmlElement XmlObj = base.SaveToXML(XmlDoc, XmlNamespace, String.IsNullOrEmpty(ElementName) ? ENTITY_ELEMENT_NAME : ElementName, SchemaVersion, SaveContents);
 
             // With SaveContents false, only the base element is written, and none of the rollup
             // settings.

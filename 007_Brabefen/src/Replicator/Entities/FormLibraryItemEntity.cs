@@ -32,7 +32,7 @@ namespace Brabefen.Replicator.Entities
 
         public override System.Xml.XmlElement SaveToXML(System.Xml.XmlDocument XmlDoc, string XmlNamespace, string ElementName, short SchemaVersion, Boolean SaveContents)
         {
-            XmlElement OutEl = base.SaveToXML(XmlDoc, XmlNamespace, ENTITY_ELEMENT_NAME, SchemaVersion, SaveContents);
+            XmlElement OutEl = base.SaveToXML(XmlDoc, XmlNamespace, String.IsNullOrEmpty(ElementName) ? ENTITY_ELEMENT_NAME : ElementName, SchemaVersion, SaveContents);
 
             if (SaveContents)
             {

@@ -70,8 +70,7 @@ namespace Brabefen.Replicator.Entities
         /// <returns>The xml element containing all of the exported values.</returns>
         public override System.Xml.XmlElement SaveToXML(XmlDocument XmlDoc, string XmlNamespace, string ElementName, short SchemaVersion, bool SaveContents)
         {
-            // ElementName is ignored, and the element is always named "NewsfeedItemEntity".
-            XmlElement newElement = base.SaveToXML(XmlDoc, XmlNamespace, ENTITY_ELEMENT_NAME, SchemaVersion, SaveContents);
+            XmlElement newElement = base.SaveToXML(XmlDoc, XmlNamespace, String.IsNullOrEmpty(ElementName) ? ENTITY_ELEMENT_NAME : ElementName, SchemaVersion, SaveContents);
 
             // With SaveContents false, only the base list item data is written, and none of the
             // post-specific attributes or elements are included.

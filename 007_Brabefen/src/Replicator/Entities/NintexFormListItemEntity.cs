@@ -58,8 +58,7 @@ namespace Brabefen.Replicator.Entities
         /// <returns>The XmlElement payload</returns>
         public override XmlElement SaveToXML(XmlDocument XmlDoc, string XmlNamespace, string ElementName, short SchemaVersion, bool SaveContents)
         {
-            // ElementName is not used; the element is always named NintexFormListItemEntity.
-            XmlElement Element = base.SaveToXML(XmlDoc, XmlNamespace, ENTITY_ELEMENT_NAME, SchemaVersion, SaveContents);
+            XmlElement Element = base.SaveToXML(XmlDoc, XmlNamespace, String.IsNullOrEmpty(ElementName) ? ENTITY_ELEMENT_NAME : ElementName, SchemaVersion, SaveContents);
             if (SaveContents)
             {
                 // The two attributes are written only when SaveContents is true, and they are

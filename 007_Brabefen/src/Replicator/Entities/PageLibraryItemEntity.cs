@@ -54,8 +54,7 @@ namespace Brabefen.Replicator.Entities
 		/// <returns>The xml element containing all of the exported values.</returns>
 		public override XmlElement SaveToXML(XmlDocument XmlDoc, string XmlNamespace, string ElementName, short SchemaVersion, bool SaveContents)
 		{
-			// ElementName is ignored, and the element is always named "PageLibraryItemEntity".
-			var newElement = base.SaveToXML(XmlDoc, XmlNamespace, ENTITY_ELEMENT_NAME, SchemaVersion, SaveContents);
+			var newElement = base.SaveToXML(XmlDoc, XmlNamespace, String.IsNullOrEmpty(ElementName) ? ENTITY_ELEMENT_NAME : ElementName, SchemaVersion, SaveContents);
 
 			if (SaveContents)
 			{

@@ -88,14 +88,13 @@ namespace Brabefen.Replicator.Entities
         /// </summary>
         /// <param name="XmlDoc">The <see cref="XmlDocument"/> to save the object to.</param>
         /// <param name="XmlNamespace">The XML Namespace with which to save the entity [must not be null]</param>
-        /// <param name="ElementName">The name of the XML element; the entity always uses its own element name.</param>
+        /// <param name="ElementName">The name of the XML element; empty gives the entity's own element name.</param>
         /// <param name="SchemaVersion">Version of schema to use for saving entity to XML.</param>
         /// <param name="SaveContents">True if the renditions should be saved as well.</param>
         /// <returns>A serialized <see cref="XmlElement"/> containing the entity information in the specified format and schema version.</returns>
         public override XmlElement SaveToXML(XmlDocument XmlDoc, string XmlNamespace, string ElementName, short SchemaVersion, bool SaveContents)
         {
-            // ElementName is ignored; the entity is always saved as "VideoSetEntity".
-            XmlElement xmlNode = base.SaveToXML(XmlDoc, XmlNamespace, ENTITY_ELEMENT_NAME, SchemaVersion, SaveContents);
+            XmlElement xmlNode = base.SaveToXML(XmlDoc, XmlNamespace, String.IsNullOrEmpty(ElementName) ? ENTITY_ELEMENT_NAME : ElementName, SchemaVersion, SaveContents);
 
             // Save contents if set to true
             if (SaveContents && Renditions != null)
