@@ -199,6 +199,8 @@ namespace Brabefen.Replicator.Entities.LookAndFeel
                 // 0.
                 if (Element.Attributes[THEME_CUSTOMIZED] != null)
                     this.ThemeCustomized = XmlConvert.ToBoolean(Element.Attributes[THEME_CUSTOMIZED].Value);
+                if (Element.Attributes[IS_INHERITTING] != null)
+                    this.IsInheritting = XmlConvert.ToBoolean(Element.Attributes[IS_INHERITTING].Value);
                 // The Version constructor throws on text that is not two to four dot-separated
                 // non-negative integers, for example "15".
                 if (Element.Attributes[SOURCE_SHAREPOINT_VERSION] != null)
