@@ -414,7 +414,7 @@ namespace Brabefen.Replicator.Entities.LookAndFeel
 		}
 
 		/// <summary>
-		/// Written on every full save by calling ToString on it.
+		/// Written on a full save when set, by calling ToString on it.
 		/// </summary>
 		public Version SourceSharePointVersion
 		{
@@ -933,7 +933,10 @@ namespace Brabefen.Replicator.Entities.LookAndFeel
 
 				// The version is saved with Version.ToString(), which is the form the Version
 				// constructor in LoadXML expects.
-				elmView.Attributes.Append(XmlDoc.CreateAttribute(SOURCE_SHAREPOINT_VERSION_ATTRIBUTE_NAME)).Value = this.SourceSharePointVersion.ToString();
+				if (this.SourceSharePointVersion != null)
+				{
+					elmView.Attributes.Append(XmlDoc.CreateAttribute(SOURCE_SHAREPOINT_VERSION_ATTRIBUTE_NAME)).Value = this.SourceSharePointVersion.ToString();
+				}
 
 				#region Child Entities, Strings, etc.
 				if (this.ViewFileContents != null)
