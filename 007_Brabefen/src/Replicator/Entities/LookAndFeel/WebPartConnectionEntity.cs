@@ -322,9 +322,9 @@ namespace Brabefen.Replicator.Entities.LookAndFeel
 					providerWebPartAssemblyName = Element.Attributes[PROVIDER_WEB_PART_ASSEMBLY_NAME_ATTRIBUTE_NAME].Value;
 				if (Element.Attributes[PROVIDER_WEB_PART_TYPE_NAME_ATTRIBUTE_NAME] != null)
 					providerWebPartTypeName = Element.Attributes[PROVIDER_WEB_PART_TYPE_NAME_ATTRIBUTE_NAME].Value;
-				// Only TypeLoadException is caught, which leaves ProviderWebPartType null. An
-				// assembly that cannot be found or loaded raises a different exception, and that
-				// one escapes this method.
+				// TypeLoadException and FileNotFoundException are caught, which leaves
+				// ProviderWebPartType null. An assembly that is found but cannot be loaded raises
+				// a different exception, and that one escapes this method.
 				try
 				{
 					if (!String.IsNullOrEmpty(providerWebPartAssemblyName) && !String.IsNullOrEmpty(providerWebPartTypeName))
@@ -336,6 +336,10 @@ namespace Brabefen.Replicator.Entities.LookAndFeel
 				catch (TypeLoadException)
 				{
 					//do nothing, the type could not be loaded
+				}
+				catch (System.IO.FileNotFoundException)
+				{
+					//do nothing, the assembly is not installed
 				}
 				if (Element.Attributes[PROVIDER_WEB_PART_TITLE_ATTRIBUTE_NAME] != null)
 					this.ProviderWebPartTitle = Element.Attributes[PROVIDER_WEB_PART_TITLE_ATTRIBUTE_NAME].Value;
@@ -365,9 +369,7 @@ namespace Brabefen.Replicator.Entities.LookAndFeel
 					consumerWebPartAssemblyName = Element.Attributes[CONSUMER_WEB_PART_ASSEMBLY_NAME_ATTRIBUTE_NAME].Value;
 				if (Element.Attributes[CONSUMER_WEB_PART_TYPE_NAME_ATTRIBUTE_NAME] != null)
 					consumerWebPartTypeName = Element.Attributes[CONSUMER_WEB_PART_TYPE_NAME_ATTRIBUTE_NAME].Value;
-				// The consumer type is restored the same way as the provider type: a
-				// TypeLoadException leaves ConsumerWebPartType null, and other load failures
-				// propagate.
+				// The consumer type is restored the same way as the provider type.
 				try
 				{
 					if (!String.IsNullOrEmpty(consumerWebPartAssemblyName) && !String.IsNullOrEmpty(consumerWebPartTypeName))
@@ -379,6 +381,10 @@ namespace Brabefen.Replicator.Entities.LookAndFeel
 				catch (TypeLoadException)
 				{
 					//do nothing, the type could not be loaded
+				}
+				catch (System.IO.FileNotFoundException)
+				{
+					//do nothing, the assembly is not installed
 				}
 				if (Element.Attributes[CONSUMER_WEB_PART_TITLE_ATTRIBUTE_NAME] != null)
 					this.ConsumerWebPartTitle = Element.Attributes[CONSUMER_WEB_PART_TITLE_ATTRIBUTE_NAME].Value;
