@@ -504,6 +504,21 @@ namespace Brabefen.Replicator.Entities.LookAndFeel
 									case "SYSTEM.UINT64":
 										webPartProperty = XmlConvert.ToUInt64(WebPartPropertyElement.InnerText);
 										break;
+									case "SYSTEM.DOUBLE":
+										webPartProperty = Convert.ToDouble(WebPartPropertyElement.InnerText);
+										break;
+									case "SYSTEM.SINGLE":
+										webPartProperty = Convert.ToSingle(WebPartPropertyElement.InnerText);
+										break;
+									case "SYSTEM.BYTE":
+										webPartProperty = Convert.ToByte(WebPartPropertyElement.InnerText);
+										break;
+									case "SYSTEM.SBYTE":
+										webPartProperty = Convert.ToSByte(WebPartPropertyElement.InnerText);
+										break;
+									case "SYSTEM.CHAR":
+										webPartProperty = Convert.ToChar(WebPartPropertyElement.InnerText);
+										break;
 									default:
 										webPartProperty = WebPartPropertyElement.InnerText;
 										break;
