@@ -613,6 +613,7 @@ namespace Brabefen.Replicator.Entities
                     {
                         IListItemEntity rootFolder = (IListItemEntity)EntityFactory.CreateEntity("FolderEntity");
                         rootFolder.LoadXML(rootFolderElement, LoadContents, EntityFactory);
+                        this.RootFolder = (IFolderEntity)rootFolder;
                     }
                 }
 
