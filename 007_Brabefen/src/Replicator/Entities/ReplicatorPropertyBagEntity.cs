@@ -120,14 +120,14 @@ namespace Brabefen.Replicator.Entities
 			}
 			XmlElement xmlElements = base.SaveToXML(XmlDoc, str1, str, SchemaVersion, SaveContents);
 			// Keys and values are stored through ToString. On reload every value comes back as a
-			// string, and a null value throws a NullReferenceException.
+			// string, and a null value is stored as an empty string.
 			if (SaveContents)
 			{
 				foreach (DictionaryEntry itemProperty in this.ItemProperties)
 				{
 					XmlNode xmlNodes = XmlDoc.CreateElement("Property", "urn:Brabefen-Entities/1");
 					xmlNodes.Attributes.Append(XmlDoc.CreateAttribute("PropertyName")).Value = itemProperty.Key.ToString();
-					xmlNodes.InnerText = itemProperty.Value.ToString();
+					xmlNodes.InnerText = Convert.ToString(itemProperty.Value);
 					xmlElements.AppendChild(xmlNodes);
 				}
 			}
