@@ -295,8 +295,8 @@ namespace Brabefen.Replicator.Entities
                     XmlElement nlListId = XMLHelpers.CreateElement(XmlDoc, Brabefen.Replicator.Entities.SPDWorkflowAssociationEntity.LIST_GUID_ELEMENT_NAME, XmlNamespace);
                     nlListGuids.AppendChild(nlListId);
 
-                    // Each entry is stored as "key,value". The load splits on the first comma, so
-                    // a key must not contain a comma, while the value may. For example,
+                    // Each entry is stored as "key,value". The load splits on the last comma, so
+                    // a key may contain a comma; a Guid holds none. For example,
                     // "Tasks,<guid>" loads back as key "Tasks" with the text after the comma
                     // parsed as a Guid.
                     nlListId.InnerText = de.Key.ToString() + "," + de.Value.ToString();
@@ -353,7 +353,7 @@ namespace Brabefen.Replicator.Entities
                     nXsnFilesss.AppendChild(file);
 
                     // Values must be byte arrays; any other type makes this cast throw. Base64
-                    // output never contains a comma, so splitting on the first comma during load
+                    // output never contains a comma, so splitting on the last comma during load
                     // always gives back the whole name and the whole payload.
                     file.InnerText = de.Key.ToString() + ',' + Convert.ToBase64String((byte[])de.Value);
                 }
@@ -394,10 +394,10 @@ namespace Brabefen.Replicator.Entities
 
                 foreach (System.Xml.XmlElement e in nlListGuids)
                 {
-                    // IndexOf returns -1 for an entry with no comma, and Substring(0, -1) then
+                    // LastIndexOf returns -1 for an entry with no comma, and Substring(0, -1) then
                     // throws. The text after the comma must parse as a Guid, or the constructor
                     // throws a FormatException.
-                    this.ListGuids.Add(e.InnerText.Substring(0, e.InnerText.IndexOf(',')), new System.Guid(e.InnerText.Substring(e.InnerText.IndexOf(',') + 1)));
+                    this.ListGuids.Add(e.InnerText.Substring(0, e.InnerText.LastIndexOf(',')), new System.Guid(e.InnerText.Substring(e.InnerText.LastIndexOf(',') + 1)));
                 }
             }
 
@@ -446,7 +446,7 @@ namespace Brabefen.Replicator.Entities
                 {
                     // The payload must be valid Base64, or FromBase64String throws a
                     // FormatException. An empty payload loads back as a zero-length array.
-                    this.XSNFiles.Add(e.InnerText.Substring(0, e.InnerText.IndexOf(',')), Convert.FromBase64String(e.InnerText.Substring(e.InnerText.IndexOf(',') + 1)));
+                    this.XSNFiles.Add(e.InnerText.Substring(0, e.InnerText.LastIndexOf(',')), Convert.FromBase64String(e.InnerText.Substring(e.InnerText.LastIndexOf(',') + 1)));
                 }
             }
             this.Description = Element[DESCRIPTION_ELEMENT_NAME].InnerText;
