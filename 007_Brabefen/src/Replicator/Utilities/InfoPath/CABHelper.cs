@@ -25,13 +25,14 @@ namespace Brabefen.Replicator.Utilities.InfoPath
             {
                 GeneralSettings.TraceExecution("CABHelper::Unpack", "Start");
             }
+            string tmp = null;
             
             string workingDirectory = "";            
             try
             {
                 // GetTempFileName creates an empty file, so opening with FileMode.Open succeeds
                 // and the bytes are written into it.
-                string tmp = Path.GetTempFileName();
+                tmp = Path.GetTempFileName();
                 FileStream outfile = File.Open(tmp, FileMode.Open);
                 // A null fileBytes throws here and is wrapped as an unpacking failure.
                 outfile.Write(fileBytes, 0, fileBytes.Length);
@@ -42,7 +43,7 @@ namespace Brabefen.Replicator.Utilities.InfoPath
                 workingDirectory = Path.Combine(workingDirectory, Guid.NewGuid().ToString());
 
                 CabInfo ci = new CabInfo(tmp);
-                // The temporary archive file in tmp is not deleted on this path.
+                // The temporary archive file in tmp is deleted in the finally block.
                 ci.Unpack(workingDirectory);
             }
             catch (Exception ex)
@@ -55,6 +56,10 @@ namespace Brabefen.Replicator.Utilities.InfoPath
                 // Every failure surfaces as a ReplicatorException, with the cause kept as the
                 // inner exception.
                 throw new ReplicatorException("InfoPath template unpacking failed.", ex);
+            }
+            finally
+            {
+                TryDeleteFile(tmp);
             }
             if (GeneralSettings.TraceInfo)
             {
