@@ -64,8 +64,7 @@ namespace Brabefen.Replicator.Utilities.InfoPath
         protected virtual void TryToLoadFormService() { }
 
         /// <summary>
-        /// Returns null for empty input; otherwise returns the document's first child, which can be
-        /// an XML declaration rather than the root element.
+        /// Returns null for empty input; otherwise returns the document's root element.
         /// </summary>
         public XmlNode StringToXmlNode(string sXml)
         {
@@ -76,7 +75,7 @@ namespace Brabefen.Replicator.Utilities.InfoPath
             {
                 XmlDocument ResultSchema = new XmlDocument();
                 ResultSchema.LoadXml(sXml);
-                return ResultSchema.FirstChild;
+                return ResultSchema.DocumentElement;
             }
             catch (Exception e)
             {
