@@ -113,7 +113,7 @@ namespace Brabefen.Entities
         {
             // Values that are null or equal to default(T) are skipped unless SetIfNullOrDefault is
             // true; e.g. Guid.Empty, false and DateTime.MinValue are not written. With a null
-            // value and the flag set, the ToString branch throws.
+            // value and the flag set, an empty attribute is written.
             if (((AttributeValue != null && !AttributeValue.Equals(default(T))) || SetIfNullOrDefault))
             {
                 XmlAttribute xmlAttribute = Element.Attributes.Append(XmlDoc.CreateAttribute(AttributeName));
@@ -128,7 +128,7 @@ namespace Brabefen.Entities
                     // lost on reading.
                     xmlAttribute.Value = XmlConvert.ToString((DateTime)AttributeValue, XmlDateTimeSerializationMode.Unspecified);
                 }
-                else if (typeof(T).IsEnum)
+                else if (typeof(T).IsEnum && AttributeValue != null)
                 {
                     // The unboxing cast needs a value whose runtime type is int or an enum backed
                     // by int; a boxed enum of another underlying type throws.
@@ -136,7 +136,7 @@ namespace Brabefen.Entities
                 }
                 else
                 {
-                    xmlAttribute.Value = AttributeValue.ToString();
+                    xmlAttribute.Value = AttributeValue == null ? String.Empty : AttributeValue.ToString();
                 }
             }
         }
