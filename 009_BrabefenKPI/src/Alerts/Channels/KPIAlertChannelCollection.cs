@@ -87,7 +87,7 @@ namespace Brabefen.KPI.Alerts.Channels
       // Dictionary.Add throw.
       if (_kpiAlertChannels.ContainsValue(kpiAlertChannel) == false)
       {
-        _kpiAlertChannels.Add(kpiAlertChannel.Id, kpiAlertChannel);
+        _kpiAlertChannels.Add(kpiAlertChannel is KPIAlertChannelCollection ? Guid.NewGuid() : kpiAlertChannel.Id, kpiAlertChannel);
         _isDirty = true;
       }
     }
