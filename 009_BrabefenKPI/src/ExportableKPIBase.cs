@@ -167,9 +167,12 @@ namespace Brabefen.KPI
                         if (!String.IsNullOrEmpty(attribute.XMLFriendlyName))
                             elementName = ((ExportSettingsAttribute)attribtues[0]).XMLFriendlyName;
 
-                        object o = retrieveSettingGenericMethod.MakeGenericMethod(prop.PropertyType).Invoke(this, new object[] { elementName, Node, false });
+                        if (Node.Attributes != null && Node.Attributes[elementName] != null)
+                        {
+                            object o = retrieveSettingGenericMethod.MakeGenericMethod(prop.PropertyType).Invoke(this, new object[] { elementName, Node, false });
 
-                        prop.SetValue(this, o, null);
+                            prop.SetValue(this, o, null);
+                        }
                     }
                 }
             }
@@ -206,7 +209,7 @@ namespace Brabefen.KPI
 
         protected void addSetting(XmlDocument XmlDocument, XmlElement classificationElement, String SettingName, Object SettingValue)
         {
-            if (!String.IsNullOrEmpty(this.settingsAttribute.XMLFriendlyName))
+            if (String.IsNullOrEmpty(SettingName) && !String.IsNullOrEmpty(this.settingsAttribute.XMLFriendlyName))
                 SettingName = this.settingsAttribute.XMLFriendlyName;
 
             XmlAttribute attribute = XmlDocument.CreateAttribute(SettingName);
