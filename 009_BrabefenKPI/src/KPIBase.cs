@@ -149,7 +149,7 @@ namespace Brabefen.KPI
                 this._KPIStatus = KPIStatus.Warning;
 
 
-            if (this._KPIStatus == KPIStatus.Unknown)
+            if (this.Enabled && this._KPIStatus == KPIStatus.Unknown)
                 _KPIStatus = KPIStatus.Pass;
         }
 
