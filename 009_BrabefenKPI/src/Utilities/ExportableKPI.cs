@@ -37,7 +37,6 @@ namespace Brabefen.KPI.Utilities
         {
             get
             {
-                _direction = Direction.Both;
                 return _direction;
             }
             set { _direction = value; }

@@ -41,7 +41,6 @@ namespace Lorvevex.Replicator.Utilities
         {
             get
             {
-                _direction = Direction.Both;
                 return _direction;
             }
             set { _direction = value; }
