@@ -103,6 +103,11 @@ namespace Brabefen.Replicator.Data
 				}
 				throw;
 			}
+			finally
+			{
+				if (sqlDR != null)
+					sqlDR.Close();
+			}
         }
 
         /// <summary>
@@ -155,6 +160,11 @@ namespace Brabefen.Replicator.Data
 					ReplicatorException.LogWarningException(sExc);
 				}
 				throw;
+			}
+			finally
+			{
+				if (sqlDR != null)
+					sqlDR.Close();
 			}
 		}
 
