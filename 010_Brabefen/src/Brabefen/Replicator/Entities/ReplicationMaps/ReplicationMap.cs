@@ -298,8 +298,8 @@ namespace Brabefen.Replicator.Entities.ReplicationMaps
             }
             XmlElement result = XmlDoc.CreateElement( BRABEFEN_REPLICATOR_NAMESPACE_PREFIX, eleName, BRABEFEN_REPLICATOR_NAMESPACE );
             result.Attributes.Append( XmlDoc.CreateAttribute( "EntityId" ) ).Value = XmlConvert.ToString( this.EntityId );
-            // The EntityName attribute holds Name, while LoadXML reads it back into EntityName and
-            // not Name.
+            // The EntityName attribute holds Name, and LoadXML reads it back into both EntityName
+            // and Name.
             result.Attributes.Append( XmlDoc.CreateAttribute( "EntityName" ) ).Value = this.Name;
             result.Attributes.Append( XmlDoc.CreateAttribute( "FamilyId" ) ).Value = XmlConvert.ToString( this.FamilyId );
             result.Attributes.Append( XmlDoc.CreateAttribute( "Enabled" ) ).Value = XmlConvert.ToString( this.Enabled );
@@ -351,6 +351,7 @@ namespace Brabefen.Replicator.Entities.ReplicationMaps
         {
             this.EntityId = XmlConvert.ToGuid( Element.GetAttribute( "EntityId" ) );
             this.EntityName = Element.GetAttribute( "EntityName" );
+            this.Name = Element.GetAttribute( "EntityName" );
             this.FamilyId = XmlConvert.ToGuid( Element.GetAttribute( "FamilyId" ) );
             this.Enabled = XmlConvert.ToBoolean( Element.GetAttribute( "Enabled" ) );
             this.Author = Element.GetAttribute( "Author" );
