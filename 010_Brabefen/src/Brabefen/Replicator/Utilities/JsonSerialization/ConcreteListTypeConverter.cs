@@ -31,7 +31,7 @@ namespace Brabefen.Replicator.Utilities.JsonSerialization
         /// <returns>System.Object.</returns>
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
-            return serializer.Deserialize<List<TImplementation>>(reader).ConvertAll(x => (TInterface)x);   //so this will deserialize with TImplementation, 
+            return serializer.Deserialize<List<TImplementation>>(reader)?.ConvertAll(x => (TInterface)x);   //so this will deserialize with TImplementation, 
             //it will then iterated through the collection conversion each item to TInterface
         }
 
