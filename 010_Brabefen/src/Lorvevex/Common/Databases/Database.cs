@@ -836,6 +836,8 @@ namespace Lorvevex.Common.Databases
                             if (sqlTran != null)
                             {
                                 sqlTran.Rollback();
+                                sqlTran = null;
+                                break;
                             }
                         }
                     }
@@ -1064,6 +1066,8 @@ namespace Lorvevex.Common.Databases
             // The name is bound as a parameter, so no escaping is needed; 128 characters is the
             // sysname length.
             cmd.Parameters.Add("@UserName", System.Data.SqlDbType.NVarChar, 128).Value = UserName;
+
+            beginDBOperation();
 
 
             SqlConnection sqlEmptyDBConn = new SqlConnection(ConnectionString);
