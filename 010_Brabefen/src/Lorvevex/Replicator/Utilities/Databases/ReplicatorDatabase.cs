@@ -336,7 +336,7 @@ namespace Lorvevex.Replicator.Utilities.Databases
                                             settings = (ReplicatorSettings)settingsProperty.GetValue(this.ReplicatorObject, null);
                                             if (settings != null)
                                             {
-                                                int Result = replicatorConfig.UpdateDatabaseMaintenanceLocks(ContextConnection.Id, settings.GeneralSettings.DatabaseCreationTimeout, DateTime.Now, EngineName);
+                                                int Result = replicatorConfig.UpdateDatabaseMaintenanceLocks(ContextConnection != null ? ContextConnection.Id : Guid.Empty, settings.GeneralSettings.DatabaseCreationTimeout, DateTime.Now, EngineName);
                                                 if (Result == REPLICATORDBMAINTLOCKFAIL)
                                                 {
                                                     success = false;
@@ -618,8 +618,8 @@ namespace Lorvevex.Replicator.Utilities.Databases
 
         /// <summary>
         /// Walks every map family and calls deleteInternal on each one that IsMapFamilyOrphaned
-        /// reports as not orphaned. It then saves the collection once with update(false, false,
-        /// false).
+        /// reports false for: it is true while a publish server still lists the family. It then
+        /// saves the collection once with update(false, false, false).
         /// </summary>
         public void CleanupOrphanedMapFamilies()
         {
