@@ -40,6 +40,7 @@ namespace Lorvevex.Replicator.Utilities
             if (_hashedEvents == null)
             {
                 _hashedEvents = new Hashtable();
+                if (this.Events != null)
                 foreach (ReplicationEventSettings repEventSettings in this.Events)
                 {
                     try
