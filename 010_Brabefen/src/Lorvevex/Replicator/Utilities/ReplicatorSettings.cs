@@ -39,9 +39,9 @@ namespace Lorvevex.Replicator.Utilities
                     SettingSections section = SettingSections.Invalid;
                     try
                     {
-                        // Element names match the enum ignoring case, so "general" and "General"
-                        // both select the same group.
-                        section = (SettingSections)Enum.Parse(typeof(SettingSections), settingsNode.Name, true);
+                        // Element names must match the enum exactly, including case, because the
+                        // serializer below requires the exact root element name.
+                        section = (SettingSections)Enum.Parse(typeof(SettingSections), settingsNode.Name, false);
                     }
                     catch
                     {
