@@ -161,14 +161,14 @@ namespace Lorvevex.Replicator.Utilities.Settings
 
         public void Add(ReplicationEvent ReplicationEvent)
         {
-            // The indexer also returns the base event when no name matches, so the null test only
-            // passes when neither a matching event nor a base event is present.
-            if (this[ReplicationEvent.EventName] == null)
+            // The indexer also returns the base event when no name matches, so the list is
+            // searched by name directly.
+            if (!this.ReplicationEvents.Exists(delegate(ReplicationEvent rp) { return rp.EventName.ToUpper() == ReplicationEvent.EventName.ToUpper(); }))
             {
                 if (ReplicationEvent.EventName != REP_PKG_EVENT_NAME)
                 {
                     if (this.BaseReplicationPackageEvent != null)
-                        ReplicationEvent.MergeSettings(this.ReplicationEvents[REP_PKG_EVENT_ID]);
+                        ReplicationEvent.MergeSettings(this.BaseReplicationPackageEvent);
                 }
 
                 this.ReplicationEvents.Add(ReplicationEvent);
@@ -210,9 +210,9 @@ namespace Lorvevex.Replicator.Utilities.Settings
                     //replace EventSettings with EventSetting
                     innerXML = innerXML.Replace("<EventSettings", "<EventSetting");
                     innerXML = innerXML.Replace("</EventSettings>", "</EventSetting>");
-                    // Rewrites the first child node's content. This assumes the first child is the
-                    // EventSettings root, with no declaration or comment before it.
-                    XMLDoc.ChildNodes[0].InnerXml = innerXML;
+                    // Rewrites the content of the EventSettings root, whatever declaration or
+                    // comment comes before it.
+                    XMLDoc.SelectSingleNode("/EventSettings").InnerXml = innerXML;
 
                     XML = XMLDoc.OuterXml;
                 }
@@ -232,12 +232,12 @@ namespace Lorvevex.Replicator.Utilities.Settings
                 {
                     try
                     {
-                        // Deserialization errors are swallowed, and the caller then gets the empty
-                        // default instance. Bad data cannot be told apart from no data.
+                        // Deserialization errors reach the caller, so bad data is not mistaken
+                        // for no data.
                         rtn = (EventSettings)s.Deserialize(r);
                     }
                     catch
-                    {}
+                    { throw; }
                 }
             }
 
@@ -282,7 +282,7 @@ namespace Lorvevex.Replicator.Utilities.Settings
                             rtn = LoadSettings(r.ReadToEnd());
                         }
                         catch
-                        { }
+                        { throw; }
                     }
                 }
             }
@@ -335,12 +335,15 @@ namespace Lorvevex.Replicator.Utilities.Settings
                 while (reader.NodeType == XmlNodeType.Element)
                 {
                     XmlSerializer x = new XmlSerializer(typeof(ReplicationEvent));
-                    // Deserialize leaves the reader after the event element. ReadToNextSibling
-                    // then moves it to the next ReplicationEvent; when there is none, the node
-                    // type is no longer Element and the loop ends.
+                    // Deserialize leaves the reader after the event element. MoveToContent skips
+                    // any whitespace, and ReadToNextSibling skips other elements, so the reader
+                    // sits on the next ReplicationEvent; when there is none, the node type is no
+                    // longer Element and the loop ends.
                     ReplicationEvent evt = (ReplicationEvent)x.Deserialize(reader);
                     this.ReplicationEvents.Add(evt);
-                    reader.ReadToNextSibling("ReplicationEvent");
+                    reader.MoveToContent();
+                    if (reader.NodeType == XmlNodeType.Element && reader.LocalName != "ReplicationEvent")
+                        reader.ReadToNextSibling("ReplicationEvent");
                 }
             }
         }
@@ -642,7 +645,7 @@ namespace Lorvevex.Replicator.Utilities.Settings
         }
 
         /// <summary>
-        /// Returns null for empty input. Unlike EventSettings.LoadSettings, deserialization errors
+        /// Returns null for empty input. Like EventSettings.LoadSettings, deserialization errors
         /// reach the caller.
         /// </summary>
         public static ReplicationEvent LoadSettings(string XML)
