@@ -64,21 +64,22 @@ namespace Lorvevex.Replicator.Utilities
                 while (entry != null)
                 {
                     ZipEntry newEntry = new ZipEntry(entry.Name);
-                    // The copy loop below reads exactly this many bytes, taken from the source
-                    // header.
-                    newEntry.Size = entry.Size;
+                    // When the source header gives a size, the copy loop below reads exactly this
+                    // many bytes; otherwise it reads to the end of the entry.
+                    if (entry.Size >= 0) newEntry.Size = entry.Size;
                     zos.PutNextEntry(newEntry);
 
                     int remaining = (int)newEntry.Size;
                     while (remaining != 0) 
                     {
-                        int len = zs.Read(buf, 0, Math.Min(remaining, buf.Length));
+                        int len = zs.Read(buf, 0, remaining < 0 ? buf.Length : Math.Min(remaining, buf.Length));
                         // A zero-length read before Size bytes arrive means the entry is
                         // truncated.
                         if (len == 0 && remaining > 0) 
                         {
                             throw new ZipException(Brabefen.Replicator.Utilities.ResourceText.GetString("UNABLE_TO_READ_ZIP_ENTRY", entry.Name));
                         }
+                        if (len == 0) break;
 
                         zos.Write(buf, 0, len);
                         remaining -= len;
