@@ -2412,8 +2412,9 @@ namespace Brabefen.Connections.SOM
 						}
 						
 						// get container
-						var eventContainer = FetchEntityByRepositoryId(parentRepId, false);
+						var eventContainer = parentRepId != null ? FetchEntityByRepositoryId(parentRepId, false) : null;
 						
+						enabled = true;
 						if (eventContainer is IWebEntity)
 							enabled = spEvent.SourceWeb.IsSupportedTemplate;	
 
