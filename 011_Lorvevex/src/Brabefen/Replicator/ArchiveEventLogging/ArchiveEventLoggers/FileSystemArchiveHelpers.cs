@@ -17,8 +17,10 @@ namespace Brabefen.Replicator.ArchiveEventLogging.ArchiveEventLoggers
 			{
 				Lorvevex.Replicator.Replicator Replicator = new Lorvevex.Replicator.Replicator();
 				// Existence check and creation run under the admin identity, which is restored
-				// only when no exception is thrown.
+				// when the method exits, whether or not an exception is thrown.
 				Replicator.Impersonator.ImpersonateAdmin();
+				try
+				{
 				bool DirExists = Directory.Exists(DirPath);
 				if (!DirExists)
 				{
@@ -45,7 +47,11 @@ namespace Brabefen.Replicator.ArchiveEventLogging.ArchiveEventLoggers
 						throw new ReplicatorException(ResourceText.GetString("ERR_CREATING_FLDR", DirName));
 					}
 				}
-				Replicator.Impersonator.RevertToPreviousIdentity();
+				}
+				finally
+				{
+					Replicator.Impersonator.RevertToPreviousIdentity();
+				}
 			}
 
 		#endregion
