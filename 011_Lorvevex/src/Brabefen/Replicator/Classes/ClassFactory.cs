@@ -30,15 +30,17 @@ namespace Brabefen.Replicator.Classes
                 // Checked inside the lock so concurrent first callers fill the map only once.
                 if (_classMappings == null)
                 {
-                    // The field is assigned before it is filled, so a caller outside the lock may
-                    // see a partially filled or empty map.
-                    _classMappings = new Dictionary<Guid, string>();
+                    // The field is assigned only after the map is filled, so a caller outside the
+                    // lock never sees a partially filled map.
+                    var classMappings = new Dictionary<Guid, string>();
 
                     using (Lorvevex.Replicator.Replicator rep = new Lorvevex.Replicator.Replicator())
                     {
                         // The stored procedure is run under the admin identity; the revert below
-                        // only runs when no exception is thrown.
+                        // runs whether or not an exception is thrown.
                         rep.Impersonator.ImpersonateAdmin();
+                        try
+                        {
 
                         var cnn = ((Database)rep.ReplicatorConnection.ReplicatorConfigDatabase).Connection;
 
@@ -51,15 +53,21 @@ namespace Brabefen.Replicator.Classes
                                 Guid seriesID = new Guid(reader["Id"].ToString());
                                 string fullClassName = reader["FullName"].ToString();
                                 // Duplicate ids keep the first row returned and ignore later ones.
-                                if (!_classMappings.ContainsKey(seriesID))
+                                if (!classMappings.ContainsKey(seriesID))
                                 {
-                                    _classMappings.Add(seriesID, fullClassName);
+                                    classMappings.Add(seriesID, fullClassName);
                                 }
                             }
                         }
 
-                        rep.Impersonator.RevertToPreviousIdentity();
+                        }
+                        finally
+                        {
+                            rep.Impersonator.RevertToPreviousIdentity();
+                        }
                     }
+
+                    _classMappings = classMappings;
                 }
             }
         }
@@ -76,8 +84,9 @@ namespace Brabefen.Replicator.Classes
 
             if (_classMappings != null)
             {
-                // An id absent from the map throws KeyNotFoundException instead of returning null.
-                string fullClassName = _classMappings[ClassId];
+                // An id absent from the map gives a null type.
+                string fullClassName;
+                _classMappings.TryGetValue(ClassId, out fullClassName);
 
                 if (!string.IsNullOrEmpty(fullClassName))
                 {
