@@ -112,9 +112,9 @@ namespace Brabefen.Replicator.Entities
         #region Methods
 
         /// <summary>
-		/// Cleans-up the EntityRepository before releasing.
+		/// Holds no unmanaged resources; the connection and impersonation are released only by Dispose.
 		/// </summary>
-		~EntityRepository() { Dispose(); }
+		~EntityRepository() { }
 
 
 		/// <summary>
@@ -431,8 +431,8 @@ namespace Brabefen.Replicator.Entities
 		/// </summary>
 		public void Dispose()
 		{
-			// Suppressing finalization first keeps the finalizer from running Dispose again after
-			// an explicit call.
+			// Suppressing finalization first keeps the finalizer from running after an explicit
+			// call.
 			GC.SuppressFinalize(this);
 			// Impersonation began only when a connection was taken, so reverting is tied to having
 			// one.
