@@ -100,13 +100,17 @@ namespace Brabefen.Replicator.EntityMappers
                 // Keeping NEW_TITLE filled from the old title means the receiver always finds a
                 // title, even for an event with only an old entity.
                 if (newEntity == null)  //A delete event may not have a new entity
+                {
                     Fields[NEW_TITLE] = oldEntity.Title;
+                    Fields[LIST_ID] = oldEntity.EntityId;
+                    Fields[ROOT_FOLDER_NAME] = oldEntity.RootFolderName;
+                }
             }
 
             if (newEntity != null)
             {
                 // Everything from here down is written only when a new entity exists; a
-                // delete-only event sends just the titles and the omit list.
+                // delete-only event sends the titles, list ID, root folder and the omit list.
                 Fields[LIST_ID] = newEntity.EntityId;
 
                 Utilities.InfoPath.InfoPathTemplate infoPathTemplate = null;
@@ -215,7 +219,7 @@ namespace Brabefen.Replicator.EntityMappers
             {
                 oldEntity.Title = getField<string>(Fields, OLD_TITLE);
                 // The old entity takes ROOT_FOLDER_NAME and LIST_ID, which Serialize writes from
-                // the new entity, so both are empty when the sender had no new entity.
+                // the new entity, or from the old entity when the sender had no new entity.
                 oldEntity.RootFolderName = getField<string>(Fields, ROOT_FOLDER_NAME);
                 oldEntity.EntityId = getField<Guid>(Fields, LIST_ID);
             }
@@ -260,11 +264,10 @@ namespace Brabefen.Replicator.EntityMappers
                 newEntity.OnQuickLaunch = getField<bool>(Fields, ON_QUICK_LAUNCH);
                 newEntity.SendToLocationName = getField<string>(Fields, SEND_TO_LOCATION_NAME);
                 newEntity.SendToLocationUrl = getField<string>(Fields, SEND_TO_LOCATION_URL);
-                // The -1 placeholder and false are assigned as real values; the "set" flags
-                // written by Serialize are never read, so an originally missing value comes back
-                // as -1 or false instead of null.
-                newEntity.DefaultItemOpen = getField<int>(Fields, DEFAULT_ITEM_OPEN);
-                newEntity.DefaultItemOpenUseListSetting = getField<bool>(Fields, DEFAULT_ITEM_OPEN_USE_LIST_SETTING);
+                // The "set" flags written by Serialize decide whether the value is used, so an
+                // originally missing value comes back as null.
+                newEntity.DefaultItemOpen = getField<bool>(Fields, DEFAULT_ITEM_OPEN_SET) ? getField<int>(Fields, DEFAULT_ITEM_OPEN) : (int?)null;
+                newEntity.DefaultItemOpenUseListSetting = getField<bool>(Fields, DEFAULT_ITEM_OPEN_USE_LIST_SETTING_SET) ? getField<bool>(Fields, DEFAULT_ITEM_OPEN_USE_LIST_SETTING) : (bool?)null;
                 newEntity.NoCrawl = getField<bool>(Fields, NO_CRAWL);
                 newEntity.ExcludeFromOfflineClient = getField<bool>(Fields, EXCLUDE_FROM_OFFLINE_CLIENT);
                 newEntity.IsSiteAssetsLibrary = getField<bool>(Fields, IS_SITE_ASSETS_LIBRARY);
