@@ -187,9 +187,11 @@ namespace Brabefen.Replicator.EntityMappers
 
                 if (NewEntity.MeetingInstance != null)
                 {
-                    // Only the presence of a meeting instance is sent, as an empty placeholder
-                    // item; none of the instance's own values are copied here.
+                    // The meeting instance is sent as a placeholder item carrying only its
+                    // unique id and replicator id.
                     ListItem tmpMeetingInstance = new ListItem();
+                    tmpMeetingInstance.UniqueId = NewEntity.MeetingInstance.EntityId;
+                    tmpMeetingInstance.ReplicatorId = NewEntity.MeetingInstance.ReplicatorId;
                     Fields[MEETING_INSTANCE] = tmpMeetingInstance;
                 }
 
