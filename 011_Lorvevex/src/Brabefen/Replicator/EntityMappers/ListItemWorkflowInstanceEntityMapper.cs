@@ -152,8 +152,8 @@ namespace Brabefen.Replicator.EntityMappers
 
             if (WFIEntity != null)
             {
-                // The event id is used as the entity id for both the instance and the parent item
-                // at 577; the UNIQUE_ID key that was sent is never read back.
+                // The event id is used as the entity id for the instance; the parent item reads
+                // back the UNIQUE_ID key that was sent.
                 WFIEntity.EntityId = Event.EventID;
 
                 // The copy is written as a ListItemWorkflowInstanceEntity and read as
@@ -179,7 +179,7 @@ namespace Brabefen.Replicator.EntityMappers
                 WFIEntity.DueDateModification = getField<String>(Fields, MODIFIEDDUEDATE);
 
                 ReplicatorListItemEntity item = new ReplicatorListItemEntity();
-                item.EntityId = Event.EventID;
+                item.EntityId = getField<Guid>(Fields, UNIQUE_ID);
                 item.ReplicatorId = getField<Guid>(Fields, REPLICATOR_ID);
                 item.OnlyContainsKeys = getField<Boolean>(Fields, ONLY_CONTAINS_KEYS);
 
