@@ -84,6 +84,7 @@ namespace Brabefen.Replicator.EntityMappers.LookAndFeel
 
                     // Web parts without an origin platform version take the event's source
                     // platform version when that is known.
+                    if (newWebPartPageEntity.WebPartListOrdered != null)
                     foreach (Brabefen.Replicator.Entities.LookAndFeel.WebPartEntity webpartEntity in newWebPartPageEntity.WebPartListOrdered)
                     {
                         if (String.IsNullOrEmpty(webpartEntity.OriginPlatformVersion) &&
