@@ -81,9 +81,9 @@ namespace Brabefen.Replicator.EntityMappers
                 Fields[ITEM_ID] = ownedItem.Id;
                 Fields[ITEM_NAME] = ownedItem.EntityName;
 
-                // A site at the root URL "/" adds no prefix. For a site at "/sites/a" the prefix
+                // A web at the root URL "/" adds no prefix. For a web at "/sites/a" the prefix
                 // is "sites/a/", so the list root folder "Docs" gives "sites/a/Docs".
-                String relativeUrlPath = ownedItem.ParentList.GetSPList().ParentWeb.Site.ServerRelativeUrl.Equals("/") ? string.Empty : ownedItem.ParentList.GetSPList().ParentWeb.Site.ServerRelativeUrl.TrimStart(new char[] { '/' }) + "/";
+                String relativeUrlPath = ownedItem.ParentList.GetSPList().ParentWeb.ServerRelativeUrl.Equals("/") ? string.Empty : ownedItem.ParentList.GetSPList().ParentWeb.ServerRelativeUrl.TrimStart(new char[] { '/' }) + "/";
                 relativeUrlPath = relativeUrlPath + ownedItem.ParentList.GetSPList().RootFolder.Url;
                 // Joins the folder path with exactly one slash, e.g. "sites/a/Docs/" plus "/x/y"
                 // gives "sites/a/Docs/x/y".
