@@ -49,13 +49,22 @@ namespace Brabefen.Replicator.EntityMappers
             ReplicatorSiteEntity oldSPSite = (ReplicatorSiteEntity)Event.OldEntity;
             ReplicatorSiteEntity newSPSite = (ReplicatorSiteEntity)Event.NewEntity;
 
-            // Url, host header and title are taken from the old site, so an event with no old site
-            // sends no URL.
+            // Url, host header and title are taken from the old site, or from the new site when
+            // there is no old site.
             if (oldSPSite != null)
             {
                 Fields[URL_PATH] = oldSPSite.Url;
                 Fields[HOST_HEADER_URL] = oldSPSite.HostHeaderUrl;
                 Fields[WEB_TITLE] = oldSPSite.RootWeb.Title;
+            }
+            else if (newSPSite != null)
+            {
+                Fields[URL_PATH] = newSPSite.Url;
+                Fields[HOST_HEADER_URL] = newSPSite.HostHeaderUrl;
+                if (newSPSite.RootWeb != null)
+                {
+                    Fields[WEB_TITLE] = newSPSite.RootWeb.Title;
+                }
             }
 
             if (newSPSite != null)
