@@ -57,7 +57,15 @@ namespace Brabefen.Replicator.EntityMappers
             List<SocialDataEntity> socialDataList = null;
             try
             {
-                socialDataList = this.getField<List<SocialDataEntity>>(Fields, SOCIAL_DATA_ENTITIES);
+                IList rawList = this.getField<IList>(Fields, SOCIAL_DATA_ENTITIES);
+                if (rawList != null)
+                {
+                    socialDataList = new List<SocialDataEntity>();
+                    foreach (object item in rawList)
+                    {
+                        socialDataList.Add((SocialDataEntity)item);
+                    }
+                }
             }
             catch (System.InvalidCastException)
             {
