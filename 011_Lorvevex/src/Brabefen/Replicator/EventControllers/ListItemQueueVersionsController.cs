@@ -46,7 +46,7 @@ namespace Brabefen.Replicator.EventControllers
             {
 
 
-                // Every failure while queuing is swallowed, so part of the events may already be
+                // Every failure while queuing is passed on to the caller, so part of the events may already be
                 // queued when an error stops the rest.
                 try
                 {
@@ -96,6 +96,7 @@ namespace Brabefen.Replicator.EventControllers
                 }
                 catch
                 {
+                    throw;
                 }
             }
         }
