@@ -164,11 +164,13 @@ namespace Brabefen.Replicator.EventControllers
 			}
 			else
 			{
-				// MapContainer is a local variable that shadows the property. The result is
-				// dropped when the method returns and ParentContainer is left unchanged.
+				// The result is stored in ParentContainer below; when nothing resolves,
+				// ParentContainer keeps the container it was given.
 				MapContainer = this.resolveMapContainer(oldMap.ContainerPath,
 												((ReplicationMap)oldMap).Type);
 			}
+			if (MapContainer != null)
+				ParentContainer = MapContainer;
 		}
 
 		/// <summary>
