@@ -1158,9 +1158,9 @@ namespace Brabefen.Replicator.EventControllers
 			// -- Step 2: Add attachments if any to the `fileDetails` list.
 			foreach (Brabefen.Entities.IAttachmentEntity item in NewListItemEntity.Attachments)
 			{
-				// Only the text between the first and second dot becomes the extension, so
-				// "report.final.docx" gives ".final" and a name with no dot gives none.
-				string extension = item.EntityName.Contains(".") ? String.Format(".{0}", item.EntityName.Split('.')[1]) : string.Empty;
+				// Only the text after the last dot becomes the extension, so
+				// "report.final.docx" gives ".docx" and a name with no dot gives none.
+				string extension = item.EntityName.Contains(".") ? String.Format(".{0}", item.EntityName.Split('.').Last()) : string.Empty;
 				// The temp file name is the event ID, the ordinal and the extension run together
 				// with no separator, e.g. event ID G, ordinal 3 and ".pdf" give "TempPath\G3.pdf".
 				string savelocation = String.Format("{0}\\{1}{2}{3}", this.Replicator.Settings.ServiceSettings.TempPath.TrimEnd('\\'), this.Event.EventID, item.Ordinal, extension);
