@@ -53,7 +53,7 @@ namespace Brabefen.Replicator.EventControllers
             }
 
             // assume those are the only two of interest for now...
-            if (parentWeb == null)
+            if (parentWeb == null && parentSite != null)
             {
                 string destinationURLHint = (string)ControllerEvent.ControllerHints[DESTINATION_URL_HIST];
 
@@ -118,6 +118,7 @@ namespace Brabefen.Replicator.EventControllers
                     }
                     catch
                     {
+                        loadedWeb = null;
                     }
                 }
             }
