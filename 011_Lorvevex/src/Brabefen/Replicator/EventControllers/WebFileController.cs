@@ -80,7 +80,7 @@ namespace Brabefen.Replicator.EventControllers
                 { }
 
                 bool skipFile = false;
-                if (newEntity.Customized != null)
+                if (newEntity != null && newEntity.Customized != null)
                 {
                     // Uncustomized files with no source path are not copied, presumably because
                     // they still match their definition on the target.
