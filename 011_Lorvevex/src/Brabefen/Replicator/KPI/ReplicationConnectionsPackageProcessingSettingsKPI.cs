@@ -69,11 +69,10 @@ namespace Brabefen.Replicator.KPI
                             // match is an exact, case-sensitive comparison.
                             if (String.IsNullOrEmpty(ConnectionName) || conn.Name.Equals(ConnectionName))
                             {
-                                // Unlike the sibling sets, the child name passed here is the
-                                // configured connection name, which is empty when all connections
-                                // are matched.
+                                // As in the sibling sets, the child name passed here is the
+                                // matched connection's own name.
                                 var kpi = KPIFactory.CreateKPI("Lorvevex.Replicator", "Brabefen.Replicator.KPI.ReplicationConnectionPackageProcessingSettingsKPI", true,
-                                    ConnectionName, false, conn.ServerID.ToString(),
+                                    conn.Name, false, conn.ServerID.ToString(),
                                     pub.ID, ResultantType);
 
                                 (kpi as IReplicationConnectionKPI).ConnectionName = conn.Name;
