@@ -60,7 +60,8 @@ namespace Brabefen.Replicator.KPI
         }
         else
         {
-          Lorvevex.Replicator.Replicator replicator = new Lorvevex.Replicator.Replicator();
+          using (Lorvevex.Replicator.Replicator replicator = new Lorvevex.Replicator.Replicator())
+          {
             ReplicationPackagesDAL replicationPackageDAL = new ReplicationPackagesDAL(replicator, replicator.ReplicatorConnection.ReplicatorConfigDatabase);
 
             using (replicationPackageDAL)
@@ -85,6 +86,7 @@ namespace Brabefen.Replicator.KPI
                     statusMessage = ResourceText.GetString("WEB_APP_PACKAGE_STATUS_COUNT_KPI_STATUS_WARNING_EXCEPTION", new object[]{ReplicationPackageStatus.ToString(), URL, ex.Message});
                 }
             }
+          }
         }
 
 
