@@ -57,13 +57,12 @@ namespace Brabefen.Replicator.KPI
         string statusMessage = string.Empty;
         if (requiredEngine != null)
         {
-          // An empty queue passes without entering the loop. Otherwise the status is left to the
-          // items below.
-          if (requiredEngine.WorkItems.Count == 0)
-            _KPIStatus = KPIStatus.Pass;
+          // Starts as Pass, so an empty queue or one with no matching item passes. Otherwise the
+          // status is left to the items below.
+          _KPIStatus = KPIStatus.Pass;
 
-          // Each matching item overwrites the status and message. The last item decides, so an old
-          // item followed by a fresh one ends as Pass.
+          // A matching item only raises the status, never lowers it, so the oldest item decides
+          // and an error is not hidden by a later, fresher item.
           foreach (WorkItem wi in ReplicationEngine.CurrentEngine.WorkItems)
             {
             // Compares by underlying integer value, so the WorkItemType and ReplicationDirection
@@ -80,7 +79,7 @@ namespace Brabefen.Replicator.KPI
 
               // Both bounds are exclusive here. An age equal to the minimum passes, and an age
               // equal to the maximum is an error.
-              if (timeSinceWiCreation.TotalSeconds > this.MinimumThreshold && timeSinceWiCreation.TotalSeconds < this.MaximumThreshold)
+              if (timeSinceWiCreation.TotalSeconds > this.MinimumThreshold && timeSinceWiCreation.TotalSeconds < this.MaximumThreshold && _KPIStatus != KPIStatus.Fail)
               {
                 _KPIStatus = KPIStatus.Warning;
                   statusMessage = ResourceText.GetString(@"REP_WORK_ITEM_KPI_STATUS_WARNING_ERROR",
@@ -94,7 +93,7 @@ namespace Brabefen.Replicator.KPI
                         Direction.ToString().ToLower(),
                       wi.Scope, destination, formatThreshold(this.MaximumThreshold));
               }
-              else
+              else if (_KPIStatus == KPIStatus.Pass)
               {
                 _KPIStatus = KPIStatus.Pass;
               }
