@@ -327,12 +327,12 @@ namespace Brabefen.Replicator.KPI
             foreach (IKPI kpiX in kpis)
             {
                 // Nested sets are kept and only pruned by owner id; every other indicator is
-                // removed whatever its owner.
+                // removed when its owner id matches.
                 if (kpiX is KPISet)
                 {
                     ((KPISet)kpiX).RemoveByOwnerID(OwnerID);
                 }
-                else
+                else if (Convert.ToString(kpiX.OwnerId) == OwnerID)
                 {
                     Remove(kpiX);
                 }
