@@ -56,6 +56,7 @@ namespace Brabefen.Replicator.KPI
         private KPIStatus _rollupStatus;
         private Version _version;
         private Predicate<IKPI> ShouldEvaluate = x => x.Enabled;
+        private bool _kpiAlertTriggersImportCleared;
 
         #endregion
 
@@ -228,6 +229,7 @@ namespace Brabefen.Replicator.KPI
                         KPIResults.Add(evaluatedKPIResult);
                 }
 
+                _rollupStatus = KPIStatus.Unknown;
                 //Can't modify enumerated collection as constituent KPI Id's get replaced.
                 foreach (IKPIResultant currentResult in KPIResults)
                 {
@@ -749,6 +751,7 @@ namespace Brabefen.Replicator.KPI
         public override void ImportSettings(System.Xml.XmlNamespaceManager xmlNS, System.Xml.XmlNode Node, System.Collections.Hashtable ImportSettings)
         {
             base.ImportSettings(xmlNS, Node, ImportSettings);
+            _kpiAlertTriggersImportCleared = false;
 
             Version kpiVersion = new Version(KPISET_DEPRECATED_VERSION);
 
@@ -872,9 +875,13 @@ namespace Brabefen.Replicator.KPI
             //If we are here we definitely have something to import. Wipe out existing and import fresh.
             if (Node != null)
             {
-                // Existing triggers are cleared first, so the import replaces them rather than
+                // Existing triggers are cleared once per import, so the import replaces them rather than
                 // merging with them.
-                this.KPIAlertTriggers.Clear();
+                if (!_kpiAlertTriggersImportCleared)
+                {
+                    this.KPIAlertTriggers.Clear();
+                    _kpiAlertTriggersImportCleared = true;
+                }
 
                 //We need to do something with our kpi set here.
                 foreach (XmlNode kpiNode in Node.ChildNodes)
