@@ -148,20 +148,34 @@ namespace Brabefen.Replicator.Serialization.Surrogates
                 {
                     // Column matching defaults to off and match fields to null when the stored
                     // data has no such keys.
-                    item.UseColumnMatching = info.GetBoolean(USECOLUMNMATCHING);
+                    item.UseColumnMatching = info.GetBoolean(SUB_TYPE_PREFIX + USECOLUMNMATCHING);
                 }
                 catch (SerializationException)
                 {
-                    item.UseColumnMatching = false;
+                    try
+                    {
+                        item.UseColumnMatching = info.GetBoolean(USECOLUMNMATCHING);
+                    }
+                    catch (SerializationException)
+                    {
+                        item.UseColumnMatching = false;
+                    }
                 }
 
                 try
                 {
-                    item.MatchFields = (IMetadataEntity[])info.GetValue(MATCHFIELDS, typeof(IMetadataEntity[]));
+                    item.MatchFields = (IMetadataEntity[])info.GetValue(SUB_TYPE_PREFIX + MATCHFIELDS, typeof(IMetadataEntity[]));
                 }
                 catch (SerializationException)
                 {
-                    item.MatchFields = null;
+                    try
+                    {
+                        item.MatchFields = (IMetadataEntity[])info.GetValue(MATCHFIELDS, typeof(IMetadataEntity[]));
+                    }
+                    catch (SerializationException)
+                    {
+                        item.MatchFields = null;
+                    }
                 }
 
                 try
