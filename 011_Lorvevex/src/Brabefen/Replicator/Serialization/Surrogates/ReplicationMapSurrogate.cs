@@ -60,6 +60,8 @@ namespace Brabefen.Replicator.Serialization.Surrogates
 
 
 
+            tempDS.ReplicationObjects.Rows.Add(repMap);
+
             // The map's own row is imported as well, so the table can hold two rows. The reader
             // uses only the row at index 0, which is the one filled above.
             tempDS.ReplicationObjects.ImportRow(tMap.row);
