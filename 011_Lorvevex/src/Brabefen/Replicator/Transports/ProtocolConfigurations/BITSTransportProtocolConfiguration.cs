@@ -157,7 +157,7 @@ namespace Brabefen.Replicator.Transports.ProtocolConfigurations
             {
                 // The XML is rewritten only when the value actually changes. An empty value is
                 // stored as is rather than encrypted.
-                if (Lorvevex.Replicator.Utilities.Security.DecryptMessage(_passPhrase) != value)
+                if (PassPhrase != value)
                 {
                     if (!string.IsNullOrEmpty(value))
                         value = Lorvevex.Replicator.Utilities.Security.EncryptMessage(value);
@@ -226,11 +226,17 @@ namespace Brabefen.Replicator.Transports.ProtocolConfigurations
         }
         /// <summary>
         /// The public lower-case property wraps the private upper-case one. It is saved under the
-        /// key "isPausedDisable", but its getter never reads that key from the XML.
+        /// key "isPausedDisable", and its getter reads that key from the XML.
         /// </summary>
         public bool enablePaused
         {
-            get { return EnablePaused; }
+            get
+            {
+                bool storedPaused;
+                if (bool.TryParse(retrieveSettingFromProtocolConfigurationXML<string>("isPausedDisable"), out storedPaused))
+                    EnablePaused = storedPaused;
+                return EnablePaused;
+            }
             set
             {
                 EnablePaused = value;
