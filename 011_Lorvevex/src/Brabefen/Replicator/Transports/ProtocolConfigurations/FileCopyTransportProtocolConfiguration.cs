@@ -142,12 +142,18 @@ namespace Brabefen.Replicator.Transports.ProtocolConfigurations
 
         public bool EnablePaused
         {
-            get { return enablePaused; }
+            get
+            {
+                bool stored;
+                if (bool.TryParse(retrieveSettingFromProtocolConfigurationXML<string>("isPausedDisable"), out stored))
+                    enablePaused = stored;
+                return enablePaused;
+            }
             set
             {
                 enablePaused = value;
                 // The flag is written under the XML key "isPausedDisable", and its getter reads
-                // only the in-memory value, never the XML.
+                // it back from the XML when a value is stored there.
                 updateSettingOnProtocolConfigurationXML<string>("isPausedDisable", enablePaused.ToString());
             }
         }
