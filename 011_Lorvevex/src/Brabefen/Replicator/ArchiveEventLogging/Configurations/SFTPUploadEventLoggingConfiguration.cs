@@ -163,7 +163,7 @@ namespace Brabefen.Replicator.ArchiveEventLogging.Configurations
 				{
 					// Writes only when the decrypted current value differs, so setting the same
 					// pass phrase again leaves the XML untouched.
-					if (Lorvevex.Replicator.Utilities.Security.DecryptMessage(_passPhrase) != value)
+					if (this.PassPhrase != value)
 					{
 						// An empty pass phrase is stored as empty rather than encrypted, keeping
 						// PassPhraseIsSet false after it is cleared.

@@ -196,7 +196,7 @@ namespace Brabefen.Replicator.Transports.ProtocolConfigurations
             {
                 // Comparing against the decrypted current value skips rewriting the XML when the
                 // same pass phrase is assigned again.
-                if (Security.DecryptMessage(_passPhrase) != value)
+                if (PassPhrase != value)
                 {
                     // An empty pass phrase is stored as is rather than encrypted, so clearing it
                     // leaves an empty attribute.
