@@ -158,6 +158,10 @@ namespace Brabefen.Replicator.Transports.ProtocolConfigurations
 
 		protected void updateSettingOnProtocolConfigurationXML<T> (string SettingName, T SettingValue)
 		{
+			if (this.ProtocolConfigurationAsXml == null && string.IsNullOrEmpty (this.ProtocolConfigurationString))
+			{
+				this.ProtocolConfigurationString = "<TransportProtocolConfiguration />";
+			}
 			XmlAttribute objAttribute = this.ProtocolConfigurationAsXml.Attributes[SettingName];
 			if (objAttribute == null)
 			{
@@ -184,6 +188,9 @@ namespace Brabefen.Replicator.Transports.ProtocolConfigurations
 			set
 			{
 				_protocolConfiguration = value;
+				_transportPriority = null;
+				_verbosityLevel = null;
+				_maxRetryCount = -1;
 				// Clearing the node forces ProtocolConfigurationAsXml to reparse the new string on
 				// its next use.
 				_protocolConfigurationAsXml = null;
@@ -199,9 +206,9 @@ namespace Brabefen.Replicator.Transports.ProtocolConfigurations
 					_transportPriority = retrieveSettingFromProtocolConfigurationXML<TransportPriority> ("TransportPriority");
 				}
 
-				// With no XML, the nullable stays empty and .Value throws
-				// InvalidOperationException.
-				return _transportPriority.Value;
+				// With no XML, the nullable stays empty and the default priority is
+				// returned.
+				return _transportPriority.GetValueOrDefault ();
 			}
 			set
 			{
@@ -218,7 +225,7 @@ namespace Brabefen.Replicator.Transports.ProtocolConfigurations
 				{
 					_verbosityLevel = retrieveSettingFromProtocolConfigurationXML<VerbosityLevel> ("VerbosityLevel");
 				}
-				return _verbosityLevel.Value;
+				return _verbosityLevel.GetValueOrDefault ();
 			}
 			set
 			{
