@@ -118,15 +118,15 @@ namespace Brabefen.Replicator.XmlSerialization.XmlMinimal
                     
                     // Element names are compared case-insensitively. Any other entity type aborts
                     // the whole event load.
-                    if (entityType.ToUpper() == "LISTITEMENTITY")
+                    if (entityType.ToUpperInvariant() == "LISTITEMENTITY")
                     {
                         listItemXmlSerializer = new ReplicatorListItemEntityXmlMinimalSurrogate();
                     }
-                    else if (entityType.ToUpper() == "PAGELIBRARYITEMENTITY")
+                    else if (entityType.ToUpperInvariant() == "PAGELIBRARYITEMENTITY")
                     {
                         listItemXmlSerializer = new PageLibraryItemEntityXmlMinimalSurrogate();
                     }
-                    else if (entityType.ToUpper() == "FORMLIBRARYITEMENTITY")
+                    else if (entityType.ToUpperInvariant() == "FORMLIBRARYITEMENTITY")
                     {
                         listItemXmlSerializer = new FormLibraryItemEntityXmlMinimalSurrogate();
                     }

@@ -187,11 +187,11 @@ namespace Brabefen.Replicator.XmlSerialization.XmlMinimal
         {
             ReplicatorListItemEntity replicatorListItemEntity = null;
             string str = Element.LocalName;
-            if (str.ToUpper() != "LISTITEMENTITY")
+            if (str.ToUpperInvariant() != "LISTITEMENTITY")
             {
-                if (str.ToUpper() != "PAGELIBRARYITEMENTITY")
+                if (str.ToUpperInvariant() != "PAGELIBRARYITEMENTITY")
                 {
-                    if (str.ToUpper() != "FORMLIBRARYITEMENTITY")
+                    if (str.ToUpperInvariant() != "FORMLIBRARYITEMENTITY")
                     {
                         throw new ReplicatorException(ResourceText.GetString("UNSUPPORTED_ENTITY_TYPE_XML_MIN"));
                     }
@@ -247,6 +247,10 @@ namespace Brabefen.Replicator.XmlSerialization.XmlMinimal
             if (Element.Attributes["ContentTypeName"] != null)
             {
                 replicatorListItemEntity.ContentTypeName = Element.Attributes["ContentTypeName"].Value;
+            }
+            if (Element["ContentTypeName"] != null)
+            {
+                replicatorListItemEntity.ContentTypeName = Element["ContentTypeName"].InnerText;
             }
             if (Element.Attributes["ContentTypeOrder"] != null)
             {
