@@ -346,7 +346,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
             }
 
             // serialize to xml
-            string mXml = mXmlRoot.OuterXml;
+            string mXml = mXmlRoot != null ? mXmlRoot.OuterXml : string.Empty;
 
             // put back into the original source string
             if (!string.IsNullOrEmpty(mXml))
@@ -1564,7 +1564,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 
                     // add xml doc version and namespaces so
                     // that we can process an xml document
-                    paramBindingsXmlStr = "<ParameterBindings>" + (paramBindings + "</ParameterBindings>");
+                    paramBindingsXmlStr = "<ParameterBindings>" + (dataFormWP.ParameterBindings + "</ParameterBindings>");
 
                     // load doc
                     paramBindingsDoc.LoadXml(paramBindingsXmlStr);
