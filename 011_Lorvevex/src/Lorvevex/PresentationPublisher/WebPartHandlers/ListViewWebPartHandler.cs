@@ -366,9 +366,9 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
             // SPLimitedWebPartManager doesn't expose a member holding its internal SPWebPartManager. But it uses it in every method,
             // so it should be safe to access it by reflection (it isn't optimized for speed but it doesn't matter).
             System.Reflection.PropertyInfo fieldInfo = typeof(SPLimitedWebPartManager).GetProperty("WebPartManager", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-            // The internal manager comes from the non-public WebPartManager property; disposing it
-            // here ends its use with this call.
-            using (SPWebPartManager internalWebPartManager = (SPWebPartManager)fieldInfo.GetValue(limitedWebPartManager,null))
+            // The internal manager comes from the non-public WebPartManager property; it stays owned
+            // by the limited manager.
+            SPWebPartManager internalWebPartManager = (SPWebPartManager)fieldInfo.GetValue(limitedWebPartManager,null);
             {
 
                 // This internal SPWebPartManager actually has an SPWebParts collection, which has an ApplyViewToListWebPart
