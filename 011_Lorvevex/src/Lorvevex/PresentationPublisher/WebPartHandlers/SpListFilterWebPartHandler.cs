@@ -176,7 +176,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 
         public void ApplyWebPartProperties(ReplicationPackageEvent RepEvent, ReplicatorWebEntity Web, IEntityOperationHost OperationHost, SPFile spContainerFile, Hashtable WebPartPropertyBag, Hashtable CustomWebPartPropertyBag, ref WebPart WebPart)
         {
-            using (SpListFilterWebPart spfw = (SpListFilterWebPart)WebPart)
+            SpListFilterWebPart spfw = (SpListFilterWebPart)WebPart;
             {
                 string listTitle = getValue<string>(CustomWebPartPropertyBag, "ListTitle", false);
                 string descriptionFieldInternalName = getValue<string>(CustomWebPartPropertyBag,"DescriptionFieldInternalName", false);
