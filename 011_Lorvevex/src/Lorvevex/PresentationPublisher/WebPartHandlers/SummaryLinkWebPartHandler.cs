@@ -11,6 +11,7 @@ using Microsoft.SharePoint.Publishing.WebControls;
 using System.Collections;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Publishing;
+using Microsoft.SharePoint.Publishing.Fields;
 
 namespace Lorvevex.PresentationPublisher.WebPartHandlers
 {
@@ -66,6 +67,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                 if (CustomWebPartPropertyBag.Contains("SummaryLinkUsers"))
                 {
                     Hashtable htUsers = (Hashtable)CustomWebPartPropertyBag["SummaryLinkUsers"];
+                    SummaryLinkFieldValue slvUsers = sfwp.SummaryLinkValue;
                     foreach (DictionaryEntry de in htUsers)
                     {
                         int iIndex = Convert.ToInt32(de.Key);
@@ -74,18 +76,23 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                         {
                             Brabefen.EntityOperations.SOM.UserOperations ueo = new Brabefen.EntityOperations.SOM.UserOperations(OperationHost);
                             // The user is looked up on the target site; if no match is found,
-                            // reading EntityName on the result fails and stops the remaining
-                            // links.
+                            // the link keeps its login and the remaining links are still
+                            // processed.
                             ReplicatorUserEntity LocalSPUser = (ReplicatorUserEntity)ueo.FindEntity((Brabefen.Entities.IEntity)Web.ParentSite, spUser, spUser);
                             // Assigning by index assumes the target part already has at least as
                             // many links as the source had.
-                            sfwp.SummaryLinkValue.SummaryLinks[iIndex].LoginName = LocalSPUser.EntityName;
+                            if (LocalSPUser != null)
+                            {
+                                slvUsers.SummaryLinks[iIndex].LoginName = LocalSPUser.EntityName;
+                            }
                         }
                     }
+                    sfwp.SummaryLinkValue = slvUsers;
                 }
                 if (CustomWebPartPropertyBag.Contains("SummaryLinks"))
                 {
                     Hashtable htUrls = (Hashtable)CustomWebPartPropertyBag["SummaryLinks"];
+                    SummaryLinkFieldValue slvUrls = sfwp.SummaryLinkValue;
                     foreach (DictionaryEntry de in htUrls)
                     {
                         int iIndex = Convert.ToInt32(de.Key);
@@ -94,8 +101,9 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                         // rebuilt relative to the target site.
                         spUrl.ParentEntity = Web;
                         spUrl.UpdateUrl();
-                        sfwp.SummaryLinkValue.SummaryLinks[iIndex].LinkUrl = spUrl.ContextUrl;                        
+                        slvUrls.SummaryLinks[iIndex].LinkUrl = spUrl.ContextUrl;                        
                     }
+                    sfwp.SummaryLinkValue = slvUrls;
                 }
             }
         }
