@@ -259,7 +259,7 @@ namespace Lorvevex.Replicator
                 string fileName = ((fileDesc)de.Value).FileStreamName;
                 string prefixedFileName = null;
 
-                if (_individualStreams)
+                if (_individualStreams || Path.GetExtension(fileName) != StorageFileExtension)
                 {
                     // Names already carrying the prefix are left as they are, so the prefix is
                     // never added twice.
@@ -343,7 +343,8 @@ namespace Lorvevex.Replicator
                 {
                     foreach (string file in FileStreams.Keys)
                     {
-                        FileInfo info = new System.IO.FileInfo(Path.Combine(_filePath, file));
+                        string prefixedFile = file.StartsWith(_streamFilePrefix) ? file : string.Format("{0}{1}", _streamFilePrefix, file);
+                        FileInfo info = new System.IO.FileInfo(Path.Combine(_filePath, prefixedFile));
                         if (info.Exists)
                             _totalStorageSize += info.Length;
                     }
@@ -499,7 +500,9 @@ namespace Lorvevex.Replicator
 
             fileDesc file = new fileDesc();
             // The position is read before writing; in the consolidated file each item is appended
-            // where the shared stream currently stands.
+            // at the end of the shared stream.
+            if (!(_individualStreams || ForceNewStream))
+                storageStream.Seek(0, SeekOrigin.End);
             int originalStart = (int)storageStream.Position;
             file.startPos = (int)storageStream.Position;
             file.zipCompressed = ZipCompressed;
