@@ -53,7 +53,7 @@ namespace Lorvevex.Replicator
                         // Falls back to a created entry with Id 0 that is marked default. Passing
                         // false means an existing entry with the same name is returned rather than
                         // a second one added.
-                        _defaultClassification = Add(0, ResourceText.GetString("MISSING_CLASSIFICATION"), 0, false, true, true);
+                        _defaultClassification = Add(0, ResourceText.GetString("MISSING_CLASSIFICATION"), 0, false, true, false);
                     }
                 }
                 return _defaultClassification;
