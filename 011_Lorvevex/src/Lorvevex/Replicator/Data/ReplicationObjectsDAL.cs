@@ -933,7 +933,7 @@ new System.Xml.Serialization.XmlSerializer(typeof(ReplicationReport));
                         ms.Close();
                 }
 
-                byte[] body = ms.GetBuffer();
+                byte[] body = ms.ToArray();
 
 
 
