@@ -1082,6 +1082,7 @@ namespace Lorvevex.Replicator.Data
             {
                 SqlParameter parSKey = new SqlParameter("@SystemNeutralSequenceKey", SKey);
                 parSKey.Direction = ParameterDirection.Output;
+                parSKey.Size = -1;
 
                 SqlParameter parLastProcessedPackageId = new SqlParameter("@LastProcessedPackageId", LastProcessedPackageId);
                 parLastProcessedPackageId.Direction = ParameterDirection.Output;
