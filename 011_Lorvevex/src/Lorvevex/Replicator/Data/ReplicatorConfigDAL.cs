@@ -237,6 +237,11 @@ namespace Lorvevex.Replicator.Data
                     Brabefen.Replicator.ReplicatorException.LogWarningException(ex);
                 throw;
             }
+            finally
+            {
+                if (retDataReader != null)
+                    retDataReader.Close();
+            }
         }
 
         public void SetUNCDefaultPath(Brabefen.Replicator.UNCDefaultPath path)
@@ -285,6 +290,11 @@ namespace Lorvevex.Replicator.Data
                 if( this.Replicator.Settings.DataBaseSettings.LogExceptions)
                     Brabefen.Replicator.ReplicatorException.LogWarningException(ex);
                 throw;
+            }
+            finally
+            {
+                if (retDataReader != null)
+                    retDataReader.Close();
             }
         }
 
@@ -506,7 +516,7 @@ namespace Lorvevex.Replicator.Data
                     // de-serialize the object
                     System.Runtime.Serialization.Formatters.Binary.BinaryFormatter binForm = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
 
-                    if (obj != null)
+                    if ((obj != null) && (obj != DBNull.Value))
                     {
                         using (System.IO.MemoryStream ms = new System.IO.MemoryStream((byte[])obj))
                         {
