@@ -96,8 +96,8 @@ namespace Lorvevex.Replicator.Data
                 // it, and fails with a SqlException if it declares none.
                 SqlHelper.FillDataset(Connection, CommandType.StoredProcedure, "getSequenceKeyDetails", dsSequenceKeys, new string[] { "PackageProcessingStats" },
                                       new SqlParameter("@VirtualServerID", ConnectionId),
-                                      new SqlParameter("@LocalFamilyId", MapFamilyId),
-                                      new SqlParameter("@MapFamilyId", LocalFamilyId),
+                                      new SqlParameter("@LocalFamilyId", LocalFamilyId),
+                                      new SqlParameter("@MapFamilyId", MapFamilyId),
                                       new SqlParameter("@Direction", System.DBNull.Value));
 
                 return dsSequenceKeys;
