@@ -793,7 +793,7 @@ namespace Lorvevex.Replicator.EventHandlers
         {
             get
             {
-                return _retryCount = 0;
+                return _retryCount;
             }
             set
             {
@@ -2397,7 +2397,7 @@ namespace Lorvevex.Replicator.EventHandlers
         {
             // An existing Error status is never downgraded to Warning. If a status was already
             // set, the message becomes a summary instead.
-            if (_status != (int)EventStatus.Error)
+            if (_status != (int)EventStatus.Error && _status != (int)EventStatus.ErrorOnOutbound)
             {
                 _status = (int)EventStatus.Warning;
                 _statusMessage = Reason;
