@@ -206,9 +206,9 @@ namespace Lorvevex.Replicator
             foreach (PropertyInfo property in this.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
             {
                 object[] attributes = property.GetCustomAttributes(typeof(ExportSettingsAttribute), true);
-                // Only writable marked properties are imported. Every one of them is set,
-                // including when its attribute is missing from the node. In that case it receives
-                // default(T), because the lookup below passes throwError as false.
+                // Only writable marked properties are imported. A property whose attribute is
+                // missing from the node keeps its current value. A value that fails to parse
+                // becomes default(T), because the lookup below passes throwError as false.
                 if (property.CanWrite && attributes.Length > 0)
                 {
                     ExportSettingsAttribute tempAttribute = (ExportSettingsAttribute)attributes[0];
@@ -218,20 +218,22 @@ namespace Lorvevex.Replicator
                         string keyName = property.Name;
                         if (!string.IsNullOrEmpty(tempAttribute.XMLFriendlyName))
                         {
-                            // Import looks properties up by the property's own XMLFriendlyName. On
-                            // export, addSetting names attributes by the class's XMLFriendlyName.
-                            // A round trip only matches when both are unset.
+                            // Import looks properties up by the property's own XMLFriendlyName,
+                            // which is also the name addSetting writes on export.
                             keyName = ((ExportSettingsAttribute)attributes[0]).XMLFriendlyName;
                         }
 
-                        MethodInfo getGenericMethod = null;
-                        getGenericMethod = this.retrieveSettingGenericMethod.MakeGenericMethod(new Type[] { property.PropertyType });
+                        if (Node.Attributes != null && Node.Attributes[keyName] != null)
+                        {
+                            MethodInfo getGenericMethod = null;
+                            getGenericMethod = this.retrieveSettingGenericMethod.MakeGenericMethod(new Type[] { property.PropertyType });
 
-                        // Invoke wraps any exception thrown inside the call in a
-                        // TargetInvocationException. With throwError false, however, failures come
-                        // back as default(T) rather than as exceptions.
-                        object temp = getGenericMethod.Invoke(this, new object[] { keyName, Node, false });
-                        property.SetValue(this, temp, null);
+                            // Invoke wraps any exception thrown inside the call in a
+                            // TargetInvocationException. With throwError false, however, failures come
+                            // back as default(T) rather than as exceptions.
+                            object temp = getGenericMethod.Invoke(this, new object[] { keyName, Node, false });
+                            property.SetValue(this, temp, null);
+                        }
                     }
                 }
             }
@@ -241,19 +243,19 @@ namespace Lorvevex.Replicator
 
         protected void addSetting(XmlDocument XmlDocument, XmlElement classificationElement, MemberInfo Info, object SettingValue)
         {
-            this.addSetting(XmlDocument, classificationElement, Info.Name, SettingValue);
+            string settingName = Info.Name;
+            object[] memberAttributes = Info.GetCustomAttributes(typeof(ExportSettingsAttribute), true);
+            if (memberAttributes.Length > 0 && !string.IsNullOrEmpty(((ExportSettingsAttribute)memberAttributes[0]).XMLFriendlyName))
+            {
+                settingName = ((ExportSettingsAttribute)memberAttributes[0]).XMLFriendlyName;
+            }
+            this.addSetting(XmlDocument, classificationElement, settingName, SettingValue);
         }
 
         protected void addSetting(XmlDocument XmlDocument, XmlElement classificationElement, string SettingName, object SettingValue)
         {
-            // When the class has an XMLFriendlyName, every attribute written through this method
-            // takes that same name. A second Append with the same name replaces the first
-            // attribute, so only the last value survives.
-            if (!string.IsNullOrEmpty(this.settingsAttribute.XMLFriendlyName))
-            {
-                SettingName = this.settingsAttribute.XMLFriendlyName;
-            }
-
+            // The attribute takes the given SettingName. The class's XMLFriendlyName names only
+            // the element.
             XmlAttribute attribute = XmlDocument.CreateAttribute(SettingName);
             if (SettingValue == null)
                 attribute.Value = string.Empty;
