@@ -92,5 +92,23 @@ namespace Lorvevex.PresentationPublisher.Bamboo.Tests
             Assert.Equal("/Tasks", resource.RelativeUrl);
             Assert.Equal(sourceWeb.ServerRelativeUrl, resource.SourceServerSiteRelativeUrl);
         }
+
+        /// <summary>
+        /// Applied on a web at another path, the Data Viewer's resource path points into that web.
+        /// </summary>
+        [Fact]
+        public void DataViewerResourcePathIsPointedAtTheTargetWeb()
+        {
+            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = 20000 + new Random().Next(10000) }.Create();
+            SPWeb sourceWeb = app.Sites.Add("/sites/source", "DOMAIN\\owner", "owner@example.org").RootWeb;
+            SPWeb targetWeb = app.Sites.Add("/sites/target", "DOMAIN\\owner", "owner@example.org").RootWeb;
+            IWebPartHandler dataViewer = handler("Lorvevex.PresentationPublisher.WebPartHandlers.BambooDataViewerWebPartHandler");
+            Hashtable custom = new Hashtable();
+            dataViewer.PersistPartProperties(null, webEntity(sourceWeb), null, null, new Hashtable(), ref custom, new global::Bamboo.WebParts.BambooSPGridView { ResourcePath = "/sites/source/Tasks", ParameterSharepoint = "" });
+
+            WebPart target = new global::Bamboo.WebParts.BambooSPGridView { ResourcePath = "/sites/source/Tasks", ParameterSharepoint = "" };
+            dataViewer.ApplyWebPartProperties(null, webEntity(targetWeb), null, null, new Hashtable(), custom, ref target);
+            Assert.Equal("/sites/target/Tasks", ((global::Bamboo.WebParts.BambooSPGridView)target).ResourcePath);
+        }
     }
 }
