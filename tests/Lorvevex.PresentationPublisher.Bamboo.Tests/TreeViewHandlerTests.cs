@@ -110,5 +110,25 @@ namespace Lorvevex.PresentationPublisher.Bamboo.Tests
             dataViewer.ApplyWebPartProperties(null, webEntity(targetWeb), null, null, new Hashtable(), custom, ref target);
             Assert.Equal("/sites/target/Tasks", ((global::Bamboo.WebParts.BambooSPGridView)target).ResourcePath);
         }
+
+        /// <summary>
+        /// A chart on a list of its own web (no SiteUrl) is pointed at the target list.
+        /// </summary>
+        [Fact]
+        public void ChartOfItsOwnWebIsPointedAtTheTargetList()
+        {
+            SPWeb sourceWeb = newRootWeb();
+            SPWeb targetWeb = newRootWeb();
+            SPList sourceList = sourceWeb.Lists["Tasks"];
+            string settings = "<SPConfig><ListName>Tasks</ListName><ListGuid>" + sourceList.ID + "</ListGuid><ViewGuid>" + sourceList.DefaultView.ID
+                + "</ViewGuid><ViewName>" + sourceList.DefaultView.Title + "</ViewName></SPConfig>";
+            IWebPartHandler chart = handler("Lorvevex.PresentationPublisher.WebPartHandlers.BambooChartPlusWebPartHandler");
+            Hashtable custom = new Hashtable();
+            chart.PersistPartProperties(null, webEntity(sourceWeb), null, null, new Hashtable(), ref custom, new global::Bamboo.WebParts.Chart { DataSourcesType = "SP", SharePointConfiguration = settings });
+
+            WebPart target = new global::Bamboo.WebParts.Chart { DataSourcesType = "SP", SharePointConfiguration = settings };
+            chart.ApplyWebPartProperties(null, webEntity(targetWeb), null, null, new Hashtable(), custom, ref target);
+            Assert.Contains("<ListGuid>" + targetWeb.Lists["Tasks"].ID + "</ListGuid>", ((global::Bamboo.WebParts.Chart)target).SharePointConfiguration);
+        }
     }
 }
