@@ -130,5 +130,31 @@ namespace Lorvevex.PresentationPublisher.Bamboo.Tests
             chart.ApplyWebPartProperties(null, webEntity(targetWeb), null, null, new Hashtable(), custom, ref target);
             Assert.Contains("<ListGuid>" + targetWeb.Lists["Tasks"].ID + "</ListGuid>", ((global::Bamboo.WebParts.Chart)target).SharePointConfiguration);
         }
+
+        /// <summary>
+        /// The dashboard's chart view is pointed at the target list's view of the same URL.
+        /// </summary>
+        [Fact]
+        public void DashboardViewIsPointedAtTheTargetView()
+        {
+            SPWeb sourceWeb = newRootWeb();
+            SPWeb targetWeb = newRootWeb();
+            global::Bamboo.WebParts.ProjectPortfolioDashboard source = new global::Bamboo.WebParts.ProjectPortfolioDashboard { ListName = "Tasks" };
+            foreach (PropertyInfo configuration in source.GetType().GetProperties())
+            {
+                if (configuration.Name.EndsWith("Configuration"))
+                {
+                    configuration.SetValue(source, "", null);
+                }
+            }
+            source.ActiveProjectBudgetConfiguration = "<SerializeBarChart><View ID=\"" + sourceWeb.Lists["Tasks"].DefaultView.ID + "\" Title=\"All\" /></SerializeBarChart>";
+            IWebPartHandler dashboard = handler("Lorvevex.PresentationPublisher.WebPartHandlers.BambooProjectPortfolioDashboardWebPartHandler");
+            Hashtable custom = new Hashtable();
+            dashboard.PersistPartProperties(null, webEntity(sourceWeb), null, null, new Hashtable(), ref custom, source);
+
+            WebPart target = new global::Bamboo.WebParts.ProjectPortfolioDashboard();
+            dashboard.ApplyWebPartProperties(null, webEntity(targetWeb), null, null, new Hashtable(), custom, ref target);
+            Assert.Contains(targetWeb.Lists["Tasks"].DefaultView.ID.ToString(), ((global::Bamboo.WebParts.ProjectPortfolioDashboard)target).ActiveProjectBudgetConfiguration);
+        }
     }
 }
