@@ -99,5 +99,20 @@ namespace Brabefen.Connections.SOM.Tests
             Assert.Equal(1, targetList.Items.Count);
             Assert.Equal("Order office chairs", targetList.Items[0]["Title"]);
         }
+
+        [Fact]
+        public void DiscussionThreadWithHttpInItsSubjectIsFilled()
+        {
+            SPSite site = newSite();
+            SPWeb web = site.RootWeb;
+            SPList board = web.Lists[web.Lists.Add("Team Discussion", "", SPListTemplateType.DiscussionBoard)];
+            SPFolder thread = board.RootFolder.SubFolders.Add("HTTP proxy settings");
+
+            DiscussionBoardItemEntity entity = new DiscussionBoardItemEntity();
+            entity.SetSPListItem(listEntity(site, web, board), thread.Item);
+            new DiscussionBoardItemOperations { OperationHost = new TestHost() }.FillEntity(entity, EntityFillLevel.Contents, ListItemEntityFillLevel.Metadata, string.Empty);
+
+            Assert.Equal("HTTP proxy settings/", entity.FolderPath);
+        }
     }
 }
