@@ -114,5 +114,27 @@ namespace Brabefen.Connections.SOM.Tests
 
             Assert.Equal("HTTP proxy settings/", entity.FolderPath);
         }
+
+        [Fact]
+        public void NumberSavedInTheOlderSchemaIsReadBack()
+        {
+            SPSite site = newSite();
+            SPWeb web = site.RootWeb;
+            SPList list = web.Lists[web.Lists.Add("Projects", "", SPListTemplateType.GenericList)];
+            list.Fields.Add("Budget", SPFieldType.Number, false);
+            SPListItem item = list.Items.Add();
+            item["Title"] = "Office move";
+            item["Budget"] = 1234.5;
+            item.Update();
+
+            ReplicatorListItemEntity entity = new ReplicatorListItemEntity();
+            entity.SetSPListItem(listEntity(site, web, list), item);
+            new ListItemOperations(new TestHost()).FillEntity(entity, EntityFillLevel.Contents, ListItemEntityFillLevel.Metadata, string.Empty);
+            // Schema versions 2 and below keep a field's value as the element's own text.
+            ReplicatorListItemEntity copy = new ReplicatorListItemEntity();
+            copy.LoadXML(entity.SaveToXML(new System.Xml.XmlDocument(), "urn:Brabefen-Replicator/1", string.Empty, 2, true), true, new Brabefen.EntityOperations.SOM.FieldTypes.FieldFactory());
+
+            Assert.Equal(1234.5, Array.Find(copy.Metadata, m => ((Brabefen.EntityOperations.SOM.FieldTypes.Field)m).InternalName == "Budget").Value);
+        }
     }
 }
