@@ -63,5 +63,27 @@ namespace Brabefen.Connections.SOM.Tests
             Assert.NotNull(target.RootWeb.Fields.GetFieldByInternalName(budget.InternalName));
             Assert.NotNull(target.RootWeb.ContentTypes["Project"]);
         }
+
+        [Fact]
+        public void ColumnDroppedFromTheSourceListIsDroppedFromTheTargetList()
+        {
+            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = 30000 + new Random().Next(10000) }.Create();
+            SPSite source = app.Sites.Add("/", "DOMAIN\\owner", "owner@example.org");
+            SPSite target = app.Sites.Add("/sites/target", "DOMAIN\\owner", "owner@example.org");
+            SPList sourceList = source.RootWeb.Lists[source.RootWeb.Lists.Add("Tasks", "", SPListTemplateType.GenericList)];
+            SPList targetList = target.RootWeb.Lists[target.RootWeb.Lists.Add("Tasks", "", SPListTemplateType.GenericList)];
+            targetList.Fields.Add("Obsolete", SPFieldType.Text, false);
+            TestHost host = new TestHost();
+
+            ReplicatorListEntity list = new ReplicatorListEntity();
+            list.SetSPList(rootWebEntity(source), sourceList);
+            new ListOperations { OperationHost = host }.FillEntity(list, EntityFillLevel.Contents, ReplicatorListEntity.ListEntityFillLevel.Fields, string.Empty);
+            ReplicatorListEntity targetEntity = new ReplicatorListEntity();
+            targetEntity.SetSPList(rootWebEntity(target), targetList);
+            new ListOperations { OperationHost = host }.UpdateEntity(list, list, targetEntity, false);
+
+            Assert.False(target.RootWeb.Lists["Tasks"].Fields.ContainsField("Obsolete"));
+            Assert.True(target.RootWeb.Lists["Tasks"].Fields.ContainsField("Title"));
+        }
     }
 }
