@@ -136,5 +136,22 @@ namespace Brabefen.Connections.SOM.Tests
 
             Assert.Equal(1234.5, Array.Find(copy.Metadata, m => ((Brabefen.EntityOperations.SOM.FieldTypes.Field)m).InternalName == "Budget").Value);
         }
+
+        [Fact]
+        public void FileRecycledOnTheTargetIsRestored()
+        {
+            SPSite site = newSite();
+            SPWeb web = site.RootWeb;
+            SPList docs = web.Lists[web.Lists.Add("Docs", "", SPListTemplateType.DocumentLibrary)];
+            docs.RootFolder.Files.Add("plan.txt", System.Text.Encoding.UTF8.GetBytes("draft"), true).Recycle();
+
+            // The file as the restore event describes it.
+            ReplicatorListItemEntity restored = new ReplicatorListItemEntity { Type = ListItemEntityType.File, Title = "plan.txt", EntityName = "plan.txt" };
+            RecycleBinItemListItemOperations operations = new RecycleBinItemListItemOperations { OperationHost = new TestHost() };
+            IEntity target = operations.FindEntity(listEntity(site, web, docs), restored, restored);
+            operations.UpdateEntity(restored, restored, target, false);
+
+            Assert.True(web.GetFile(docs.RootFolder.ServerRelativeUrl + "/plan.txt").Exists);
+        }
     }
 }
