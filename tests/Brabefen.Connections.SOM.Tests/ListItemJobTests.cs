@@ -153,5 +153,19 @@ namespace Brabefen.Connections.SOM.Tests
 
             Assert.True(web.GetFile(docs.RootFolder.ServerRelativeUrl + "/plan.txt").Exists);
         }
+
+        [Fact]
+        public void PageLayoutMovedToThisVersionIsSavedAsTheTextThatIsReadBack()
+        {
+            SPWeb web = newSite().RootWeb;
+            SPList pages = web.Lists[web.Lists.Add("Pages", "", SPListTemplateType.DocumentLibrary)];
+            string layout = "<%@ Register Assembly=\"Microsoft.SharePoint, Version=14.0.0.0, Culture=neutral, PublicKeyToken=71e9bce111e9429c\" %>Über uns";
+            SPFile file = pages.RootFolder.Files.Add("About.aspx", System.Text.Encoding.UTF8.GetBytes(layout), true);
+
+            Assert.True(Lorvevex.Replicator.Utilities.FileHelpers.UpdateAssemblyReferences(ref layout, false, ref file));
+
+            Assert.Contains("Version=12.0.0.0", layout);
+            Assert.Equal(layout, Lorvevex.Replicator.Utilities.FileHelpers.GetPageContentsAsString(file));
+        }
     }
 }
