@@ -59,6 +59,18 @@ namespace Brabefen.KPI.Tests
         }
 
         [Fact]
+        public void DisabledKpiIsLeftOutOfTheSetInsteadOfPassing()
+        {
+            KPISet set = new KPISet { Name = "Farm" };
+            FixedStatusKPI disk = kpi("Disk", KPIStatus.Fail);
+            disk.Enabled = false;
+            set.Add(disk);
+
+            Assert.Null(((KPIResultantSet)set.Evaluate(k => true))[disk.Id]);
+            Assert.Equal(KPIStatus.Unknown, disk.Status);
+        }
+
+        [Fact]
         public void ExpiredChildResultFailsTheSet()
         {
             KPISet set = new KPISet { Name = "Farm" };
