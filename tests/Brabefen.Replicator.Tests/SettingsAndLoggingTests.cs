@@ -1,9 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Xml;
 using Brabefen.Replicator;
 using Lorvevex.Replicator.Utilities;
+using Lorvevex.Replicator.Utilities.Settings;
 using Xunit;
 
 namespace Brabefen.Replicator.Tests
@@ -28,6 +30,21 @@ namespace Brabefen.Replicator.Tests
             Assert.Equal(30000, settings.GeneralSettings.MinProcessTime);
             // A group the section leaves out keeps its defaults.
             Assert.NotNull(settings.ServiceSettings);
+        }
+
+        [Fact]
+        public void EventSettingsWithABaseEventReadBackWithEveryEvent()
+        {
+            // As a map with ignored conflicts holds them, and as an inheriting map copies them through XML.
+            EventSettings settings = new EventSettings();
+            settings.AddIgnoreConflicts();
+            settings.Add(new ReplicationEvent("ListItemAdd", 0));
+            settings.Add(new ReplicationEvent("ListItemUpdate", 1));
+
+            EventSettings read = EventSettings.LoadSettings(settings.XML);
+
+            Assert.Equal(new[] { "Lorvevex.Replicator.EventHandlers.ReplicationPackageEvent", "ListItemAdd", "ListItemUpdate" },
+                read.ReplicationEvents.Select(e => e.EventName));
         }
 
         [Fact]
