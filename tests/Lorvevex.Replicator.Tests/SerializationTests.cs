@@ -1,6 +1,9 @@
+using System.Collections;
 using System.IO;
 using Brabefen.Entities;
 using Brabefen.Replicator.Entities;
+using Brabefen.Replicator.EntityMappers;
+using Lorvevex.Replicator.EventHandlers;
 using Lorvevex.Replicator.Serialization;
 using Xunit;
 
@@ -36,6 +39,25 @@ namespace Lorvevex.Replicator.Tests
             Assert.Equal("Amount", readLink.EntityName);
             Assert.True(readLink.Required);
             Assert.Equal("Amount", readLink.FieldInternalName);
+        }
+
+        [Fact]
+        public void SocialDataSetAddArrivesWithItsEntries()
+        {
+            SocialDataEntity entry = new SocialDataEntity();
+            entry.SPItemUrl = "http://farm/Lists/Shared/1_.000";
+            SocialDataSetEntity set = new SocialDataSetEntity();
+            set.OriginListName = "Shared";
+            set.SocialDataEntities = new[] { entry };
+            SocialDataSetAddEntityMapper mapper = new SocialDataSetAddEntityMapper();
+            Hashtable fields = new Hashtable();
+            mapper.Serialize(new ControllerEvent { NewEntity = set }, fields);
+
+            ControllerEvent arrived = new ControllerEvent();
+            mapper.Deserialize(arrived, fields, typeof(SocialDataSetEntity));
+
+            SocialDataEntity read = Assert.Single(((SocialDataSetEntity)arrived.NewEntity).SocialDataEntities);
+            Assert.Equal(entry.SPItemUrl, read.SPItemUrl);
         }
     }
 }
