@@ -59,5 +59,17 @@ namespace Lorvevex.Replicator.Tests
             SocialDataEntity read = Assert.Single(((SocialDataSetEntity)arrived.NewEntity).SocialDataEntities);
             Assert.Equal(entry.SPItemUrl, read.SPItemUrl);
         }
+
+        [Fact]
+        public void DocumentItemKeepsItsColumnMatchingInTheLegacyForm()
+        {
+            ReplicatorListItemEntity item = new ReplicatorListItemEntity();
+            item.Type = ListItemEntityType.File;
+            item.UseColumnMatching = true;
+            MemoryStream stream = new MemoryStream();
+            ReplicationBinaryFormatter.Create().Serialize(stream, item);
+            stream.Position = 0;
+            Assert.True(((ReplicatorListItemEntity)ReplicationBinaryFormatter.Create().Deserialize(stream)).UseColumnMatching);
+        }
     }
 }
