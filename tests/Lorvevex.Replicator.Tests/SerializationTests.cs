@@ -71,5 +71,23 @@ namespace Lorvevex.Replicator.Tests
             stream.Position = 0;
             Assert.True(((ReplicatorListItemEntity)ReplicationBinaryFormatter.Create().Deserialize(stream)).UseColumnMatching);
         }
+
+        [Fact]
+        public void ConsolidatedBitBucketKeepsEachItemWhenOneIsReadBetweenAdds()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "bitbucket" + System.Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            System.Guid id = System.Guid.NewGuid();
+            using (BitBucket bucket = new BitBucket(1024))
+            {
+                bucket.setFileLocation("pkg", folder, FileAccess.ReadWrite, true, false);
+                bucket.AddItem(id, "a", "a.txt", false, new byte[] { 1, 1, 1 }, false, 0);
+                bucket.AddItem(id, "b", "b.txt", false, new byte[] { 2, 2, 2 }, false, 0);
+                Assert.Equal(new byte[] { 1, 1, 1 }, bucket.GetItem(id, "a"));
+                bucket.AddItem(id, "c", "c.txt", false, new byte[] { 3, 3, 3 }, false, 0);
+                Assert.Equal(new byte[] { 2, 2, 2 }, bucket.GetItem(id, "b"));
+            }
+            Directory.Delete(folder, true);
+        }
     }
 }
