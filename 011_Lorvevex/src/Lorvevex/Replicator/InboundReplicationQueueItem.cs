@@ -1138,9 +1138,11 @@ namespace Lorvevex.Replicator
                         if (SourceSignatureManifest.FileLength == 0)
                             ReplicatorException.ThrowException(ResourceText.GetString("CORRUPT_RDC_SIGNATURES"), false);
 
-                        // The cache is locked for this item while blocks are read from it. An
-                        // exception thrown before unlockCache leaves it locked.
+                        // The cache is locked for this item while blocks are read from it, and
+                        // unlocked when the build ends, even after an exception.
                         PublishServer.lockCache(ID);
+                        try
+                        {
 
                         SignatureManifest Manifest = SourceSignatureManifest;
 
@@ -1182,7 +1184,11 @@ namespace Lorvevex.Replicator
                             MarkWaitingForData(string.Empty, true);
                         }
 
-                        PublishServer.unlockCache(ID);
+                        }
+                        finally
+                        {
+                            PublishServer.unlockCache(ID);
+                        }
                         break;
                     case (PackageDataState.RDCNeedList | PackageDataState.RDCSignatures | PackageDataState.SourceDataBlocksFile | PackageDataState.Metadata):
                         bool thisIsWrong = false;
@@ -1822,12 +1828,12 @@ namespace Lorvevex.Replicator
             }
             catch { }
 
-            // A wrong target size fails the build only for a source pass, or when the item's need
+            // A wrong target size fails the build only for a source pass, or when the passed need
             // list claims the target is complete. A partial seed build may still be short.
             if (ExpectedSourceFileSize != -1L && FileSize != SourceSignatureManifest.FileLength)
             {
                 if (NeedType == ReplicatorNeed.ReplicatorNeedType.Source ||
-                    RDCNeedList.TargetComplete)
+                    ReplicatorNeedList.TargetComplete)
                 {
                     throw (new ReplicatorException(ResourceText.GetString("RDC_TARGET_SIZE_INCORRECT")));
                 }
