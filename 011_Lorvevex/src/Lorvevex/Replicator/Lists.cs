@@ -116,12 +116,13 @@ namespace Lorvevex.Replicator
                 catch (Exception e)
                 {
                     // Only a missing-key failure is turned into KeyNotFoundException; any other
-                    // exception is swallowed and a null list is passed on to SetSPList.
+                    // exception propagates to the caller.
                     if (e is ArgumentException || (e is SPException && ((SPException)e).ErrorCode == -2130575322))
                     {
                         // The given key was not present in the dictionary
                         throw new KeyNotFoundException(ResourceText.GetString("LIST_DNE"));
                     }
+                    throw;
                 }
 
                 var entity = new ReplicatorListEntity();
