@@ -997,10 +997,10 @@ namespace Lorvevex.Replicator
         {
             if (this.QueueItem != null)
             {
-                // A queue item whose status is not the default is deleted and dropped from the
-                // cache, so a new one can be created. An item with the default status is restarted
-                // in place.
-                if (this.QueueItem.Status != default(ReplicationQueueItemStatus))
+                // When DeleteIfCompleted is set, a queue item whose status is not the default is
+                // deleted and dropped from the cache, so a new one can be created. Any other item
+                // is restarted in place.
+                if (DeleteIfCompleted && (this.QueueItem.Status != default(ReplicationQueueItemStatus)))
                 {
                     this.QueueItem.Delete();
                     this.QueueItem = null;
