@@ -133,8 +133,10 @@ namespace Lorvevex.Replicator
                     }
                     else
                     {
+                        // A final element with a new priority forms a run of its own.
+                        bool lastInOwnRun = listIndex2 == conList.Count - 1 && priority != pcon2.Server.Priority;
                         // if we have only one left also take it and run anyway!
-                        if (listIndex2 == conList.Count - 1)
+                        if (listIndex2 == conList.Count - 1 && !lastInOwnRun)
                             viewList.Add(pcon2);
 
                         priority = pcon2.Server.Priority;
@@ -163,7 +165,10 @@ namespace Lorvevex.Replicator
                             viewList = new ArrayList();
                         }
                         // The element that broke the run becomes the first member of the next run.
-                        viewList.Add(pcon2);
+                        if (lastInOwnRun)
+                            alternateList.Add(pcon2);
+                        else
+                            viewList.Add(pcon2);
                     }
                 }
                 // make list alternate and save off...
@@ -872,7 +877,7 @@ namespace Lorvevex.Replicator
                 {   }
 
                 // Add it if the group is null or it and doesn't have a group...
-                if (group == null || !con.Server.ReplicationGroups.Contains(group.Id))
+                if (group == null || (con.Server != null && !con.Server.ReplicationGroups.Contains(group.Id)))
                 {
                     yield return con;
                 }
