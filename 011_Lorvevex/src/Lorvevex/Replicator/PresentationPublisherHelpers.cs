@@ -175,16 +175,15 @@ namespace Lorvevex.Replicator
                 // Reading Title forces the web to load, so a web that does not exist throws here.
                 string sTest = SubWeb.Title;
             }
-            finally
+            catch
             {
-                // SubWeb is set to null in the finally block, so the check below is never true and
-                // the method always returns null.
+                // If the lookup fails, SubWeb is closed and the error is passed on to the caller.
                 if (SubWeb != null)
                 {
                     SubWeb.Close();
                     SubWeb = null;
                 }
-
+                throw;
             }
             ReplicatorWebEntity _web = null;
             if (SubWeb != null)
