@@ -219,12 +219,12 @@ namespace Lorvevex.Replicator
         public void CopyTemplateFiles(string destDir)
         {
             this.Replicator.Impersonator.ImpersonateAdmin();
-
+            try
+            {
             string templateFolderPath = Replicator.SDCTemplatePath;
             DirectoryInfo dirTemplates = new DirectoryInfo(templateFolderPath);
-            // GetFiles here throws before the try block when the template folder is missing; this
-            // happens while impersonating, so the caller sees the exception without the revert
-            // running.
+            // GetFiles here throws before the inner try block when the template folder is missing;
+            // the caller sees the exception, and the revert still runs in the finally block.
             FileInfo[] fileTemplates = dirTemplates.GetFiles();
             try
             {
@@ -248,7 +248,11 @@ namespace Lorvevex.Replicator
             catch
             {
             }
-            this.Replicator.Impersonator.RevertToPreviousIdentity();
+            }
+            finally
+            {
+                this.Replicator.Impersonator.RevertToPreviousIdentity();
+            }
         }
         /// <summary>
         /// Creates the folder only when it is missing. Any failure comes back as ERR_CREATING_FLDR
@@ -257,7 +261,8 @@ namespace Lorvevex.Replicator
         internal void internalCreateDirectory(string DirPath, string DirName)
         {
             this.Replicator.Impersonator.ImpersonateAdmin();
-
+            try
+            {
             bool DirExists = Directory.Exists(DirPath);
             if (!DirExists)
             {
@@ -283,7 +288,11 @@ namespace Lorvevex.Replicator
                     throw new ReplicatorException(ResourceText.GetString("ERR_CREATING_FLDR", DirName));
                 }
             }
-            this.Replicator.Impersonator.RevertToPreviousIdentity();
+            }
+            finally
+            {
+                this.Replicator.Impersonator.RevertToPreviousIdentity();
+            }
         }
         public string CachePath
         {
@@ -1190,6 +1199,8 @@ namespace Lorvevex.Replicator
         {
             if (this.RDCMutex.WaitOne(5000, false))
             {
+                try
+                {
                 using (PublishServersDAL pubserversDAL = new PublishServersDAL(this.Replicator, this.ReplicatorConfigDatabase))
                 {
                     // Registers a lock for this queue item against the current data-block file
@@ -1197,7 +1208,11 @@ namespace Lorvevex.Replicator
                     // file name.
                     pubserversDAL.UpdateRDCCacheLockCount(this.ID, this.CacheDataBlockFileName, QueueItemID, true);
                 }
-                this.RDCMutex.ReleaseMutex();
+                }
+                finally
+                {
+                    this.RDCMutex.ReleaseMutex();
+                }
                 return true;
             }
             return false;
