@@ -551,7 +551,7 @@ namespace Lorvevex.Replicator
             ReplicatedEventsDAL _DAL = new ReplicatedEventsDAL(Replicator, Replicator.ReplicatorConnection.ReplicatorConfigDatabase);
             // Events older than (date minus ReplicatedEventsHistorySizeDays) trigger the archive;
             // with 30 history days and date 2024-03-31 the cutoff is 2024-03-01. The purge itself
-            // is then called with date, not with this cutoff.
+            // is then called with this cutoff.
             var DateOnly = date - new System.TimeSpan(ReplicatedEventsHistorySizeDays, 0, 0, 0);
             using (_DAL)
             {
@@ -566,7 +566,7 @@ namespace Lorvevex.Replicator
                     string reportText = this.RetrieveReplicatedEventsReport(eventDate, date, "");
                     WriteReportToFile(reportText);
                     this.ArchiveReports();
-                    _DAL.PurgeReplicatedEvent(ID, date);
+                    _DAL.PurgeReplicatedEvent(ID, DateOnly);
                 }
             }
         }
