@@ -528,12 +528,20 @@ namespace Lorvevex.Replicator
 							ThreadPool.QueueUserWorkItem(
 							           delegate (object arg)
 							           {
-									     // Set runs only after UpdateConnection returns normally.
-									     // UpdateConnection catches its own failures, but an
-									     // exception escaping it would leave the event unset and
-									     // WaitAll would block forever.
-									     UpdateConnection(state);
-										 mrEvent.Set();
+									     // Set runs in finally, so the event is set even when
+									     // UpdateConnection throws; such an exception is logged here.
+									     try
+									     {
+										     UpdateConnection(state);
+									     }
+									     catch (System.Exception uex)
+									     {
+										     ReplicatorException.LogException(uex, "PublishServer::UpdateConnection", uex.Message);
+									     }
+									     finally
+									     {
+										     mrEvent.Set();
+									     }
 							           }); 
 						}
 						else
@@ -1154,6 +1162,7 @@ namespace Lorvevex.Replicator
 			set
 			{
 				this.Row.Configuration = value;
+				_configurationAsXml = null;
 			}
 		}
 
@@ -1166,7 +1175,7 @@ namespace Lorvevex.Replicator
 		{
 			// The configuration is parsed once and the root node is cached. Malformed XML leaves
 			// the cache null, so parsing is retried on every access and settings read as default
-			// values. Assigning Configuration does not clear this cache.
+			// values. Assigning Configuration clears this cache.
 			get
 			{
 				if( _configurationAsXml == null)

@@ -851,7 +851,7 @@ namespace Lorvevex.Replicator
         public string Configuration
         {
             get { return Row.Configuration; }
-            set { Row.Configuration = value; }
+            set { Row.Configuration = value; _configurationAsXml = null; }
         }
 
         protected XmlNode ConfigurationAsXml
