@@ -50,8 +50,8 @@ namespace Lorvevex.Replicator
 		{
 			get
 			{
-				// The result is cached on first read and never cleared here, so a later change to
-				// the default flags does not show until a new collection is built.
+				// The result is cached on first read and cleared only by SetDefaultGroup, so any other
+				// change to the default flags does not show until a new collection is built.
 				if (_defaultReplicationGroup == null)
 				{
 					//if the server only has one group then that group
@@ -367,6 +367,7 @@ namespace Lorvevex.Replicator
 			// The base update follows the per-group updates so the changed flags are saved
 			// together.
 			update(false, false, false);
+			_defaultReplicationGroup = null;
 
 		}
 
