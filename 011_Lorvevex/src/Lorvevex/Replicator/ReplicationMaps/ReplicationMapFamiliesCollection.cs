@@ -94,10 +94,11 @@ namespace Lorvevex.Replicator.ReplicationMaps
         
         public override void Refresh()
         {
-            // Only the primary dictionary is cleared before reloading. The site and local-id
-            // indexes keep their entries, which is why the comment above calls them not guaranteed
-            // to be up to date.
+            // The primary dictionary and the site and local-id indexes are all cleared before
+            // reloading.
             collection.Clear();
+            collectionSite.Clear();
+            collectionLocalIds.Clear();
             base.Refresh();
         }
 
@@ -130,6 +131,8 @@ namespace Lorvevex.Replicator.ReplicationMaps
             {
                 collectionSite[tmpReplicationMapFamily.SiteId].Remove(tmpReplicationMapFamily);
             }
+            if (collectionLocalIds.ContainsKey(tmpReplicationMapFamily.LocalFamilyId) && collectionLocalIds[tmpReplicationMapFamily.LocalFamilyId] == tmpReplicationMapFamily)
+                collectionLocalIds.Remove(tmpReplicationMapFamily.LocalFamilyId);
         }
 
         public override System.Collections.IEnumerator GetEnumerator()
@@ -530,7 +533,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
 			{
 				if (this.collectionContainer.Count > 0)
 				{
-					foreach (ReplicationMapFamily tempRepMapFam in this.collectionContainer)
+					foreach (ReplicationMapFamily tempRepMapFam in this.collection.Values)
 					{
 						// When a family is passed in, it is excluded so it does not collide with
 						// its own name on rename. A null family is checked against every entry.
