@@ -678,7 +678,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
 		public void PerformFullReplication(List<Server> Servers, Web Web, IList EventsToQueue, string QueueSetName, DateTime StartDate, DateTime EndDate, EventSettings EventSettings, Guid ClassificationId, bool ForceAdd)
 		{
             // Full List Replication
-            this.PerformFullReplication(Servers, Web, EventsToQueue, null, false, string.Empty, false, -1, QueueSetName, DateTime.MinValue, DateTime.MaxValue, EventSettings, ClassificationId, ForceAdd);
+            this.PerformFullReplication(Servers, Web, EventsToQueue, null, false, string.Empty, false, -1, QueueSetName, StartDate, EndDate, EventSettings, ClassificationId, ForceAdd);
         }
         /// <summary>
         /// Queues events to Publish the entire List to the default server
