@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Text;
 using System.Data;
+using System.Runtime.Serialization;
 
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
@@ -64,6 +65,13 @@ namespace Lorvevex.Replicator.ReplicationMaps
         internal ReplicationMapServerCollection(Replicator Replicator, ReplicatorDatabase Database, BaseObject ParentObject)
             : base(Replicator, Database, ParentObject)
         {
+        }
+
+        [OnDeserialized]
+        private void onDeserialized(StreamingContext context)
+        {
+            _serversThatRequireUpdateEvent = new Dictionary<Int32, Lorvevex.Replicator.Server>();
+            _serversThatRequireDeleteEvent = new Dictionary<Int32, Lorvevex.Replicator.Server>();
         }
 
         #endregion
@@ -216,9 +224,10 @@ namespace Lorvevex.Replicator.ReplicationMaps
                     // The adapter's returned data set replaces the current one.
                     dataSet = adapter.UpdateReplicationObjectServers(dataSet);
                 }
-                // The pending dictionaries are not cleared here. A second save on the same
-                // instance would queue the same events again.
+                // The pending dictionaries are cleared once their events are queued.
                 queueNeededMapEvents();
+                _serversThatRequireUpdateEvent.Clear();
+                _serversThatRequireDeleteEvent.Clear();
             }
             base.saveState();
         }
