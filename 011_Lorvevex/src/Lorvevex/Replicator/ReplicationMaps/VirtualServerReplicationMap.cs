@@ -112,8 +112,8 @@ namespace Lorvevex.Replicator.ReplicationMaps
             if (!this.PublishServer.Enabled)
                 throw new ReplicatorException(ResourceText.GetString("ERR_WEBAPP_NOT_ENABLED"));
 
-            // The SPSite is opened outside the elevated block and never disposed here.
-            SPSite site = new SPSite(this.PublishServer.Url);
+            // The SPSite is opened outside the elevated block and disposed once the block returns.
+            using (SPSite site = new SPSite(this.PublishServer.Url))
 			SPSecurity.RunWithElevatedPrivileges(delegate()
 			{
 				String ReplicationServers = string.Empty;
