@@ -1289,6 +1289,24 @@ namespace Lorvevex.Replicator.ReplicationMaps
                     }
                 }
             }
+
+            if (_mapLists != null)
+            {
+                foreach (ReplicationMapList mapList in _mapLists)
+                {
+                    if (string.IsNullOrEmpty(ListTitle) || string.Equals(mapList.Title, ListTitle, StringComparison.OrdinalIgnoreCase))
+                    {
+                        try
+                        {
+                            saveReport(list, Web.Lists[GetRemappedListTitle(mapList.Title)], mapList);
+                        }
+                        catch (Exception ex)
+                        {
+                            Console.WriteLine(string.Format("{0} - '{1}'", ex.Message, mapList.Title));
+                        }
+                    }
+                }
+            }
         }
 
         private void saveReport(ReplicatorListEntity ExportList, ReplicatorListEntity List, ReplicationMapList MapList)
