@@ -325,6 +325,8 @@ namespace Lorvevex.Replicator
 			si.AddValue("_queueSetName", _queueSetName);
 			if (_publishServer != null)
 				si.AddValue("_originWebApplicationId", _publishServer.RemoteID);
+			else
+				si.AddValue("_originWebApplicationId", _originWebApplicationId);
 			si.AddValue("_sequenceKey", _sequenceKey);
 			si.AddValue("_sequenceNumber", _sequenceNumber);
 			si.AddValue("_prevSequenceNumber", _prevSequenceNumber);
@@ -4439,7 +4441,7 @@ namespace Lorvevex.Replicator
                         _packageComplete = totalPackages == 0;
                     }
                 }
-                return _packageComplete.Value;
+                return _packageComplete.GetValueOrDefault();
 
             }
         }
@@ -5045,7 +5047,7 @@ namespace Lorvevex.Replicator
             List<PackageDataState> missingStates = retrieveMissingDataStates(out NewDataState);
             if (missingStates.Count > 0)
             {
-				missingStates = createAdaptiveZipFiles(missingStates, RG.TemplateServer.Compression != Server.CompressionScheme.None, password, false);
+				missingStates = createAdaptiveZipFiles(missingStates, RG != null && RG.TemplateServer.Compression != Server.CompressionScheme.None, password, false);
                 InterfacePackageState NewState = State;
                 PackageStatus NewStatus = LocalStatus;
                 ChangePackageDataState(NewDataState);
