@@ -346,7 +346,7 @@ namespace Lorvevex.Replicator
             // ClassificationId, and always verifies sequence numbers and throws on a repeat.
             return Add(PublishServer, PackageID, Direction, -1, State,
                 Brabefen.Replicator.Interfaces.PackageStatus.Unknown, PublishServer.Classifications.DefaultClassification,
-                Adaptive, SpecficServers, SpecificServerSet, null, SiteId, WebId, OriginalVirtualServerId, SequenceKey, SequenceNumber, PrevPackageId, long.MinValue, FamilyId, LocalFamilyId, ReplicationMapId, string.Empty, string.Empty, ReplicationMap.ReplicationMapType.WebApplication, (ReplicatorDatabase)this.Replicator.ReplicatorConnection.ReplicatorConfigDatabase, ClassificationId, true, true, EventCount);
+                Adaptive, SpecficServers, SpecificServerSet, null, SiteId, WebId, RepositoryId, OriginalVirtualServerId, SequenceKey, SequenceNumber, PrevPackageId, long.MinValue, FamilyId, LocalFamilyId, ReplicationMapId, string.Empty, string.Empty, ReplicationMap.ReplicationMapType.WebApplication, (ReplicatorDatabase)this.Replicator.ReplicatorConnection.ReplicatorConfigDatabase, ClassificationId, true, true, EventCount);
         }
 
         /// <summary>
