@@ -696,19 +696,21 @@ namespace Lorvevex.Replicator
             {
                 NeedList = origNeedList;
                 ReplicatorException.LogErrorException(ex);
+                return NeedList;
             }
 
             if (newNeedList.SourceByteCount > 0 && origNeedList != null)
             {
                 NeedList = mergeNeedList(origNeedList, newNeedList);
-                newNeedList.Dispose();
+                if (!ReferenceEquals(NeedList, newNeedList))
+                    newNeedList.Dispose();
             }
             else
             {
                 NeedList = newNeedList;
             }
 
-            if (origNeedList != null)
+            if (origNeedList != null && !ReferenceEquals(origNeedList, NeedList))
                 origNeedList.Dispose();
 
             return NeedList;
@@ -1034,7 +1036,7 @@ namespace Lorvevex.Replicator
                             XmlWriterSettings writerSettings = new XmlWriterSettings();
                             writerSettings.Indent = true;
 
-                            using (System.Xml.XmlWriter writer = System.Xml.XmlWriter.Create(PackageFolder + ReplicationPackage.MetaDataFileName, writerSettings))
+                            using (System.Xml.XmlWriter writer = System.Xml.XmlWriter.Create(SerializationPath + ReplicationPackage.MetaDataFileName, writerSettings))
                             {
                                 document.Save(writer);
                             }
