@@ -292,14 +292,18 @@ namespace Lorvevex.Replicator
                         }
 
                         // Reactivates the event receiver only on the sites it was removed from
-                        // above. This runs right after the deploy is queued, not after it
-                        // completes.
-                        foreach (Guid sid in sidl)
+                        // above. This runs once the deploy job has finished or the wait has
+                        // timed out, and only if the feature definition is installed.
+                        WaitForSolutionDeployment(solution.Id);
+                        if (farm.FeatureDefinitions[erFeatureID] != null)
                         {
-                            // The SPSite is disposed here because this code opened it itself.
-                            using (SPSite site = new SPSite(sid))
+                            foreach (Guid sid in sidl)
                             {
-                                site.RootWeb.Features.Add(erFeatureID);
+                                // The SPSite is disposed here because this code opened it itself.
+                                using (SPSite site = new SPSite(sid))
+                                {
+                                    site.RootWeb.Features.Add(erFeatureID);
+                                }
                             }
                         }
 
