@@ -482,9 +482,9 @@ namespace Lorvevex.Replicator
 						else
 						{
 							ReplicatorWriteVerbose.WriteVerbose("Farm information for local host exists. OverwriteExisting not specified. Exiting");
-							// This ends the whole process with exit code 0, so the file is never
+							// This returns to the caller, so the file is never
 							// rewritten and no success message is logged.
-							Environment.Exit(0);
+							return;
 						}
 					}
 				}
@@ -559,6 +559,9 @@ namespace Lorvevex.Replicator
 				{
 					throw new ReplicatorException(ResourceText.GetString("ERR_EXPORT_REP_SETTINGS_ROOT_NODE_NAME"));
 				}
+
+				XmlElement replicatorKPISetCollectionElement = CreateKPISetsElement(XMLDoc, ExportSettings);
+				docElement.AppendChild(replicatorKPISetCollectionElement);
 			}
 
 			StreamWriter streamWriter = new StreamWriter(ExportFilePath);
