@@ -163,14 +163,19 @@ namespace Lorvevex.Replicator
 
         xmlNS.AddNamespace("Rep", NSurl);
         // The service is stopped only while web application settings are applied, and is restarted
-        // only if it was running before. An exception from ProcessWebApplications leaves it
-        // stopped.
+        // only if it was running before, even when ProcessWebApplications throws.
         bool suspendedService = controlReplicatorService(false);
-        ProcessWebApplications(xmlNS, farmNode, ClearConfiguration, ImportSettings);
-        // Enable the Replicator Service.
-        if (suspendedService)
+        try
         {
-            controlReplicatorService(true);
+            ProcessWebApplications(xmlNS, farmNode, ClearConfiguration, ImportSettings);
+        }
+        finally
+        {
+            // Enable the Replicator Service.
+            if (suspendedService)
+            {
+                controlReplicatorService(true);
+            }
         }
         // Timer jobs are forced both before and after solution deployment so the deployment runs
         // on the state the import just wrote.
@@ -285,10 +290,11 @@ namespace Lorvevex.Replicator
             {
                 if (status == ServiceControllerStatus.Running)
                 {
-                    // Set before Stop so the caller learns the service was running. Stop is not
-                    // waited on, so the service may still be stopping when the import begins.
+                    // Set before Stop so the caller learns the service was running. Stop is
+                    // waited on, so the service has stopped when the import begins.
                     suspendedService = true;
                     svcCtrl.Stop();
+                    svcCtrl.WaitForStatus(ServiceControllerStatus.Stopped);
                     ReplicatorWriteVerbose.WriteVerbose(string.Format("Successfully stopped {0}", serviceName));
                 }
             }
