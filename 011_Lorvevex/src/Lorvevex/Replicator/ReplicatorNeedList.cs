@@ -224,8 +224,7 @@ namespace Lorvevex.Replicator
 		public bool PackageFocused = false;
 
 		/// <summary>
-		/// Running total of Source block lengths; it only grows, since nothing shown removes needs
-		/// or subtracts from it.
+		/// Running total of Source block lengths; ReplaceNeedList starts it again from zero.
 		/// </summary>
 		private ulong _sourceByteCount;
 		/// <summary>
@@ -346,15 +345,17 @@ namespace Lorvevex.Replicator
 		}
 
 		/// <summary>
-		/// Adds all of the ReplicatorNeed objects specified in the NeedList.  Sometimes updated lists are returned
+		/// Replaces the needs with all of the ReplicatorNeed objects specified in the NeedList.  Sometimes updated lists are returned
 		/// from the target server.
 		/// </summary>
 		/// <param name="NeedList">The ReplicatorNeedList of ReplicatorNeed objest to be added to this
 		/// NeedList collection</param>
 		public void ReplaceNeedList(ReplicatorNeedList NeedList)
 		{
-			// Appends rather than replaces: existing needs and their byte count stay, so an
-			// updated list adds to SourceByteCount.
+			// Replaces the existing needs: the current list and its byte count are cleared before
+			// the updated needs are added.
+			this.NeedList.Clear();
+			_sourceByteCount = 0;
 			foreach(ReplicatorNeed n in NeedList.NeedList)
 			{
 				this.AddNeed(n);
@@ -419,7 +420,9 @@ namespace Lorvevex.Replicator
 				if (this.FileSize == 0)
 					return 0;
 				// Example: FileSize 1000 with SourceByteCount 250 gives 75. If the source bytes
-				// exceed FileSize, the unsigned subtraction wraps around.
+				// reach or exceed FileSize, 0 is reported.
+				if (this.SourceByteCount >= this.FileSize)
+					return 0;
 				return (uint)((this.FileSize - this.SourceByteCount) * 100 / this.FileSize);
 			}
 		}
