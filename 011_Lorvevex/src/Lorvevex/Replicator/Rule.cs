@@ -391,7 +391,11 @@ namespace Lorvevex.Replicator
         internal override void saveState(bool UpdateChildren)
         {
             _ownerID = Rules.RuleOwner.ID;
+            RuleConditionCollection assignedConditions = _conditions;
+            RuleActionCollection assignedActions = _actions;
             loadConditionAndActionState();
+            if (assignedConditions != null) _conditions = assignedConditions;
+            if (assignedActions != null) _actions = assignedActions;
             SerializeConditionState();
             SerializeActionState();
             base.saveState(UpdateChildren);
