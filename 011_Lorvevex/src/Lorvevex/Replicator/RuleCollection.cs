@@ -599,22 +599,24 @@ namespace Lorvevex.Replicator
 
                     if( processRule )
                     {
-                        // A rule for another process location keeps the match result of the rule
-                        // before it, which can lead to that rule's actions being run.
+                        // A rule for another process location does not match, so its actions are
+                        // not run; the returned result keeps the last tested match.
+                        bool ruleMatch = false;
                         if( rule.RuleProcessLocation == ProcessLocation )
                         {
                             try
                             {
                                 // A rule with no conditions matches every event; an error while
-                                // testing is logged and keeps the earlier result.
+                                // testing is logged and the rule does not match.
                                 if( rule.Conditions.Count == 0 )
                                 {
-                                    isProcessRule = true;
+                                    ruleMatch = true;
                                 }
                                 else
                                 {
-                                    isProcessRule = rule.TestRule( SharePointEvent, rule.CheckPreviousVersion );
+                                    ruleMatch = rule.TestRule( SharePointEvent, rule.CheckPreviousVersion );
                                 }
+                                isProcessRule = ruleMatch;
                             }
                             catch( Exception ex )
                             {
@@ -624,10 +626,10 @@ namespace Lorvevex.Replicator
 
                         if( GeneralSettings.TraceInfo )
                         {
-                            GeneralSettings.TraceExecution( "Rules", "RuleCollection::ProcessRules", "ruleMatch=" + isProcessRule.ToString(), string.Empty, string.Empty );
+                            GeneralSettings.TraceExecution( "Rules", "RuleCollection::ProcessRules", "ruleMatch=" + ruleMatch.ToString(), string.Empty, string.Empty );
                         }
 
-                        if( isProcessRule )
+                        if( ruleMatch )
                         {
                             SPPublishServer sPPublishServer = null;
                             Site sourceSite = null;
