@@ -262,25 +262,22 @@ namespace Lorvevex.Replicator.Rules.Actions {
         }
 
         /// <summary>
-        /// Builds the CAML Where clause. With more than one mapping all conditions are wrapped in a
-        /// single And. For example, mappings A and B give &lt;Where&gt;&lt;And&gt;A
+        /// Builds the CAML Where clause. With more than one CAML condition they are wrapped in nested
+        /// Ands of two. For example, mappings A and B give &lt;Where&gt;&lt;And&gt;A
         /// B&lt;/And&gt;&lt;/Where&gt;.
         /// </summary>
         private string prepareQueryForConfigListItems(out ArrayList OperatorsToPostProcess) {
             OperatorsToPostProcess = new ArrayList();
             string query = "<Where>";
 
-            // The And wrapper is decided by the total number of mappings, not by how many of them
-            // produce CAML. A mapping that goes to post-processing can therefore leave an And
-            // holding fewer than two conditions.
-            if (ConfigListMappings.Count > 1) {
-                query += "<And>";
-            }
+            // The And wrappers are decided by how many mappings produce CAML, and each And holds
+            // exactly two conditions.
+            List<string> conditions = new List<string>();
             foreach (RuleConfigListEntry config in ConfigListMappings) {
                 string columnType = config.ConfigListField.FieldType.ToString();
                 if (!string.IsNullOrEmpty(config.OperatorToSPQueryType)) {
                     string itemValue = (config.Field.RuleValue != null) ? config.Field.RuleValue.ToString() : string.Empty;
-                    query += config.Field.SPQueryRuleValue(config.OperatorToSPQueryType, config.ConfigListField.Name, columnType);
+                    conditions.Add(config.Field.SPQueryRuleValue(config.OperatorToSPQueryType, config.ConfigListField.Name, columnType));
                 }
                 else {
                     // Mappings with no CAML operator are sent to post-processing and evaluated in
@@ -288,9 +285,11 @@ namespace Lorvevex.Replicator.Rules.Actions {
                     OperatorsToPostProcess.Add(config);
                 }
             }
-            if (ConfigListMappings.Count > 1) {
-                query += "</And>";
+            string combined = string.Empty;
+            for (int i = 0; i < conditions.Count; i++) {
+                combined = (i == 0) ? conditions[i] : "<And>" + combined + conditions[i] + "</And>";
             }
+            query += combined;
             query += "</Where>";
             return query;
         }
@@ -443,13 +442,15 @@ namespace Lorvevex.Replicator.Rules.Actions {
                         break;
                     case Operators.NotEndsWith:
                         if ((colValue != null) && (colValue.Length > 0)) {
-                            // Strictly greater than, unlike EndsWith. A value that is the same
-                            // length as ColumnValue, or shorter, never matches NotEndsWith.
-                            if ((colValue.Length > ColumnValue.Length)) {
+                            // A value shorter than ColumnValue cannot end with it, so it matches.
+                            if ((colValue.Length >= ColumnValue.Length)) {
                                 int iIndex = colValue.Length - ColumnValue.Length;
                                 if (colValue.LastIndexOf(ColumnValue) != iIndex) {
                                     match = true;
                                 }
+                            }
+                            else {
+                                match = true;
                             }
                         }
                         break;

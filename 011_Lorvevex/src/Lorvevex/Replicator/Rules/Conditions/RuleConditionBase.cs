@@ -228,15 +228,18 @@ namespace Lorvevex.Replicator.Rules.Conditions
                 case RuleConditionBase.ListTitleOperators.NotEndsWith:
                     if (ListTitle != null && ListTitle.Length > 0)
                     {
-                        // Needs the title strictly longer than the value, so a title equal to the
-                        // value gives false here.
-                        if (ListTitle.Length > Value.Length)
+                        // A title shorter than the value cannot end with it, so it matches.
+                        if (ListTitle.Length >= Value.Length)
                         {
                             int endIndex = ListTitle.Length - Value.Length;
                             if (ListTitle.IndexOf(Value) != endIndex)
                             {
                                 result = true;
                             }
+                        }
+                        else
+                        {
+                            result = true;
                         }
                     }
                     break;
