@@ -209,15 +209,15 @@ namespace Lorvevex.Replicator.Rules.Conditions
                     }
                     break;
 
-                // EndsWith takes the first occurrence; a title that also holds the value earlier
-                // fails this test. For "AB-AB" and "AB" IndexOf gives 0, not the end index 3.
+                // EndsWith takes the last occurrence, so a title that also holds the value earlier
+                // still passes this test. For "AB-AB" and "AB" LastIndexOf gives the end index 3.
                 case RuleConditionBase.ListTitleOperators.EndsWith:
                     if (ListTitle != null && ListTitle.Length > 0)
                     {
                         if (ListTitle.Length >= Value.Length)
                         {
                             int endIndex = ListTitle.Length - Value.Length;
-                            if (ListTitle.IndexOf(Value) == endIndex)
+                            if (ListTitle.LastIndexOf(Value) == endIndex)
                             {
                                 result = true;
                             }
@@ -232,7 +232,7 @@ namespace Lorvevex.Replicator.Rules.Conditions
                         if (ListTitle.Length >= Value.Length)
                         {
                             int endIndex = ListTitle.Length - Value.Length;
-                            if (ListTitle.IndexOf(Value) != endIndex)
+                            if (ListTitle.LastIndexOf(Value) != endIndex)
                             {
                                 result = true;
                             }
