@@ -314,7 +314,7 @@ namespace Lorvevex.Replicator.RuleConditions
 
                         // The operator is handed over as its member-name text from ToString, so
                         // renaming a member here changes what StringEnum.Parse receives.
-                        IsMatch = CompareValues(ColumnName, ColumnValue,
+                        IsMatch = !_metadataCompareEnabled || CompareValues(ColumnName, ColumnValue,
                             (RuleConditionBase.Operators)StringEnum.Parse(typeof(RuleConditionBase.Operators), _operator.ToString()),
                             PublishServer, Web, List, ListItem, bContentTypeMatch, Rule.CheckPreviousVersion);
 

@@ -147,7 +147,7 @@ namespace Lorvevex.Replicator.Rules.Conditions
                         Event = (ListItemEvent)SharePointEvent;
 
                         Web VirtualWeb = Event.SourceWeb;
-                        result = CompareValues(this.ColumnName, this.ColumnValue, this._operator, PublishServer, Web, List, ListItem, previousVersion, this.CheckPreviousVersion);
+                        result = !this.MetadataCompareEnabled || CompareValues(this.ColumnName, this.ColumnValue, this._operator, PublishServer, Web, List, ListItem, previousVersion, this.CheckPreviousVersion);
                     }
                     finally
                     {
