@@ -174,7 +174,11 @@ namespace Lorvevex.Replicator.Rules.Conditions
 
         public override void LoadXML(XmlElement Element, bool LoadContents, IEntityFactory EntityFactory)
         {
-            this.ListTitle = Element.GetAttribute("Name");
+            string name = Element.GetAttribute("Name");
+            if (name.Trim() == string.Empty && !XmlConvert.ToBoolean(Element.GetAttribute("ListTitleCompareEnabled")))
+                this._listTitle = string.Empty;
+            else
+                this.ListTitle = name;
             this.ListTitleOperator = (RuleConditionBase.ListTitleOperators)XmlConvert.ToInt16(Element.GetAttribute("ListTitleOperator"));
             this.ListTitleCompareEnabled = XmlConvert.ToBoolean(Element.GetAttribute("ListTitleCompareEnabled"));
         }
