@@ -386,12 +386,28 @@ namespace Lorvevex.Replicator
         internal void setServerCertificateValidationCallBackOverride(){
 			if (this.Protocol.Equals("Https",System.StringComparison.InvariantCultureIgnoreCase) && this.IgnoreRemoteServerValidation)
 			{
+				RemoteCertificateValidationCallback previous = System.Net.ServicePointManager.ServerCertificateValidationCallback;
 				System.Net.ServicePointManager.ServerCertificateValidationCallback =
 				delegate(object sender, X509Certificate certificate,
 				X509Chain chain, SslPolicyErrors sslPolicyErrors) 
 				{
-					//We trust everything
-					return true;
+					//We trust the hosts of this connection only
+					HttpWebRequest request = sender as HttpWebRequest;
+					if (request != null && this.IgnoreRemoteServerValidation)
+					{
+						string requestHost = request.RequestUri.Host;
+						Uri secondaryUri;
+						if (string.Equals(requestHost, this.Address, StringComparison.OrdinalIgnoreCase)
+							|| (Uri.TryCreate(this.SecondaryUrl, UriKind.Absolute, out secondaryUri) && string.Equals(requestHost, secondaryUri.Host, StringComparison.OrdinalIgnoreCase)))
+						{
+							return true;
+						}
+					}
+					if (previous != null)
+					{
+						return previous(sender, certificate, chain, sslPolicyErrors);
+					}
+					return sslPolicyErrors == SslPolicyErrors.None;
 				};
 			}
         }
@@ -2370,8 +2386,15 @@ namespace Lorvevex.Replicator
                                     exMessage = repEx.Message;
                                     package = PublishServer.ReplicationPackages.addErrorPackage(PublishServer, searchID, RemoteVirtualServerID, thisSequenceKey, thisSequenceNumber);
                                 }
+                                else
+                                {
+                                    ReplicatorException.LogException(repEx, "CheckForNewInboundReplicationPackages");
+                                }
                             }
-                            package.Update();
+                            if (package != null)
+                            {
+                                package.Update();
+                            }
                         }
                         else
                         {
@@ -2693,7 +2716,9 @@ namespace Lorvevex.Replicator
                         }
                         else
                         {
+                            _replicationHandler = null;
                             ReplicationHandler rh = GetReplicationHandler(true);
+                            _replicationHandler = null;
                             if (this.ReplicatorVersion < Versions.ClaimsBasedAuthVersion)
                             {
                                 rh.TestRemoteConnection();
@@ -2881,8 +2906,11 @@ namespace Lorvevex.Replicator
             {
                 foreach (ReplicationMap rMap in this.PublishServer.AllReplicationMaps)
                 {
-                    thisServerMapServer = rMap.Servers.GetReplicationMapServerByServerID(this.ServerID);
-                    thisServerMapServer.Delete();    
+                    if (rMap.Servers.Contains(this.ServerID))
+                    {
+                        thisServerMapServer = rMap.Servers.GetReplicationMapServerByServerID(this.ServerID);
+                        thisServerMapServer.Delete();
+                    }
                 }
             }
             catch
@@ -3165,7 +3193,7 @@ namespace Lorvevex.Replicator
             retrieveSettingAndSet<bool>("value", "EmailOriginalUser", RetrieveChildNodeFromNode(xmlNS, "Rep:Setting[@name='EmailItemOwner']", Node, false), false);
             retrieveSettingAndSet<bool>("value", "EmailSpecificUsers", RetrieveChildNodeFromNode(xmlNS, "Rep:Setting[@name='EmailSpecificEmailAddress']", Node, false), false);
             retrieveSettingAndSet<string>("emailAddresses", "EmailSpecificUsersEmailAddresses", RetrieveChildNodeFromNode(xmlNS, "Rep:Setting[@name='EmailSpecificEmailAddress']", Node, false), false);
-            retrieveSettingAndSet<string>("value", "Configuration", RetrieveChildNodeFromNode(xmlNS, "RepSetting[@name='Configuration']", Node, false), false);
+            retrieveSettingAndSet<string>("value", "Configuration", RetrieveChildNodeFromNode(xmlNS, "Rep:Setting[@name='Configuration']", Node, false), false);
 
             bool testConnection = true;
             Uri connectionUri = null;
