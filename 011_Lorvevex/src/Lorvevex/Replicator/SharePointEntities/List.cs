@@ -43,8 +43,8 @@ namespace Lorvevex.Replicator.SharePointEntities
         }
 
         /// <summary>
-        /// Writes the stored settings back to the entity. DefaultItemOpen is read in
-        /// loadListSettings but not written here, so it never reaches the target list.
+        /// Writes the stored settings back to the entity. A DefaultItemOpen of -1 is
+        /// written back as no value.
         /// </summary>
         internal void saveListSettings(ReplicatorListEntity ListEntity)
         {
@@ -54,6 +54,7 @@ namespace Lorvevex.Replicator.SharePointEntities
             ListEntity.DocumentTemplateURL        =   _documentTemplateUrl;
             ListEntity.SendToLocationName         =   _sendToLocationName;
             ListEntity.SendToLocationUrl          =   _sendToLocationUrl;
+            ListEntity.DefaultItemOpen            =   _defaultItemOpen == -1 ? (int?)null : _defaultItemOpen;
             ListEntity.NoCrawl                    =   _noCrawl;
             ListEntity.ExcludeFromOfflineClient   =   _excludeFromOfflineClient;
             ListEntity.IsSiteAssetsLibrary        =   _isSiteAssetLibrary;
