@@ -11,6 +11,7 @@ namespace Lorvevex.Replicator.SharePointEntities.ManagedMetadataTypes
     /// <summary>
     /// Holds a term as a plain object, so the caller has to cast it back.
     /// </summary>
+    [Serializable]
     public class SerializationHolder
     {
         public object Holder { get; set; }
