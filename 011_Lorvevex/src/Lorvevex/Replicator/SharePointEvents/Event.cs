@@ -419,7 +419,7 @@ namespace Lorvevex.Replicator.SharePointEvents
                                         // parent, or when the owner is a folder whose parent id
                                         // contains the container's id. For example, a container
                                         // "S;W" matches an owner parent of "S;W;L".
-                                        if (parentEntity.RepositoryId == systemRootReplicationMap.MapOwner.ParentRepositoryId || (systemRootReplicationMap.MapOwner is IFolderEntity && systemRootReplicationMap.MapOwner.ParentRepositoryId.Contains(parentEntity.RepositoryId)))
+                                        if (parentEntity != null && (parentEntity.RepositoryId == systemRootReplicationMap.MapOwner.ParentRepositoryId || (systemRootReplicationMap.MapOwner is IFolderEntity && systemRootReplicationMap.MapOwner.ParentRepositoryId.Contains(parentEntity.RepositoryId))))
 										{
                                             this._replicationMap = (ReplicationMap)ReplicationMapFamily.RootReplicationMap;
 										}
