@@ -28,7 +28,7 @@ namespace Brabefen.Replicator.SharePointEvents
             foreach (Lorvevex.Replicator.BusinessEntities.SharePointEventsDS.SharePointEventsRow objRow in _dsEvents.SharePointEvents)
             {
                 Lorvevex.Replicator.SharePointEvents.Event objEvent = Lorvevex.Replicator.SharePointEvents.EventFactory.CreateSharePointEvent(this, objRow, false);
-                if (!collection.ContainsKey(objEvent.EventID))
+                if (objEvent != null && !collection.ContainsKey(objEvent.EventID))
                     addObject(objEvent);
             }
         }

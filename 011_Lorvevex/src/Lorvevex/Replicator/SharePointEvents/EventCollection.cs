@@ -70,7 +70,7 @@ namespace Lorvevex.Replicator.SharePointEvents
 				// loadArray runs again after every single-event merge and walks the whole dataset.
 				// Events already held are skipped, because addObject would throw on a duplicate
 				// key.
-				if (!collection.ContainsKey(spEvent.EventID))
+				if (spEvent != null && !collection.ContainsKey(spEvent.EventID))
 				{
 					this.addObject(spEvent);
 				}
