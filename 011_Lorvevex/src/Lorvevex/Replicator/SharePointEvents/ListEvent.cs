@@ -217,7 +217,7 @@ namespace Lorvevex.Replicator.SharePointEvents
                 else
                 {
                     // Set the path to be relative to the list
-                    listRelativePath = RelativePath.Substring((listRootURL).Length);
+                    listRelativePath = RelativePath.Substring(iSearchIndex + (listRootURL).Length);
                 }
             }
             return listRelativePath;
