@@ -248,7 +248,7 @@ public class ListItemEvent : ListEvent
                 // path relative to the site; "/sites/a/Docs/F" under "/sites/a" becomes "Docs/F".
                 if (relativeUrl.TrimStart('/').StartsWith(this.SourceSite.ServerRelativeUrl.TrimStart('/')))
                 {
-                    relativeUrl = relativeUrl.Substring(this.SourceSite.ServerRelativeUrl.TrimStart('/').Length).TrimStart('/');
+                    relativeUrl = relativeUrl.TrimStart('/').Substring(this.SourceSite.ServerRelativeUrl.TrimStart('/').Length).TrimStart('/');
                 }
                 parentFolder = this.SourceWeb.SPWeb.Site.RootWeb.GetFolder(relativeUrl);
             }
