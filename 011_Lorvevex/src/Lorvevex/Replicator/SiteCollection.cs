@@ -304,7 +304,7 @@ namespace Lorvevex.Replicator
                     spUrl = spSite.ServerRelativeUrl.TrimEnd(new char[] { '/' }).ToUpper();      
 
                     // The exact mode accepts only the site collection's own path. The other mode
-                    // accepts any URL whose path starts with it.
+                    // accepts that path or any path beneath it.
                     if (MatchUrlExactlyToSC)
                     {
                         // match the incoming url with the SC url exactly
@@ -312,7 +312,7 @@ namespace Lorvevex.Replicator
                             siteID = spSite.ID;
 
                     }
-                    else if(targetSiteURL.StartsWith(spUrl))
+                    else if(targetSiteURL == spUrl || targetSiteURL.StartsWith(spUrl + "/"))
                         siteID = spSite.ID;
                 }
                 // When the path does not match, siteID stays Guid.Empty.
