@@ -82,8 +82,7 @@ namespace Lorvevex.Replicator
         /// <summary>
         /// Each element is read in its own try block, so a missing or malformed child node keeps
         /// that field's default instead of aborting the rest. A missing node makes SelectSingleNode
-        /// return null, and the InnerText call then throws into the empty catch. The portal script
-        /// fields are never read here and always keep their defaults.
+        /// return null, and the InnerText call then throws into the empty catch.
         /// </summary>
         internal SupportedWSSVersion(XmlElement WSSVersionElement)
             : base(null, null, false)
@@ -136,6 +135,18 @@ namespace Lorvevex.Replicator
             try
             {
                 this._contentDBUnExtendScript = WSSVersionElement.SelectSingleNode("descendant::ContentDBUnExtendScript").InnerText;
+            }
+            catch { }
+
+            try
+            {
+                this._contentDBPortalExtendScript = WSSVersionElement.SelectSingleNode("descendant::ContentDBPortalExtendScript").InnerText;
+            }
+            catch { }
+
+            try
+            {
+                this._contentDBPortalUnExtendScript = WSSVersionElement.SelectSingleNode("descendant::ContentDBPortalUnExtendScript").InnerText;
             }
             catch { }
 

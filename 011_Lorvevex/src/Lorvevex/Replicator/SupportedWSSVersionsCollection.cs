@@ -373,6 +373,20 @@ namespace Lorvevex.Replicator
 
                     try
                     {
+                        contentDBPortalExtendScript = xmlElement.SelectSingleNode("descendant::ContentDBPortalExtendScript").InnerText;
+                    }
+                    catch
+                    { }
+
+                    try
+                    {
+                        contentDBPortalUnExtendScript = xmlElement.SelectSingleNode("descendant::ContentDBPortalUnExtendScript").InnerText;
+                    }
+                    catch
+                    { }
+
+                    try
+                    {
                         configDBExtendScript = xmlElement.SelectSingleNode("descendant::ConfigDBExtendScript").InnerText;
                     }
                     catch
