@@ -369,6 +369,17 @@ namespace Lorvevex.Replicator
                 return;
             }
 
+            if (Disposing)
+            {
+                IDisposable disposableConnection = _connection as IDisposable;
+                if (disposableConnection != null)
+                {
+                    disposableConnection.Dispose();
+                }
+                _connection = null;
+            }
+            _disposed = true;
+            base.Dispose(Disposing);
         }
 
         #endregion
