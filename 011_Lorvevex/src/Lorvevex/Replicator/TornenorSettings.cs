@@ -110,8 +110,8 @@ namespace Lorvevex.Replicator
         {
             get
             {
-                // If the configuration database does not exist the value stays null, and the cast
-                // below then throws InvalidOperationException.
+                // If the configuration database does not exist the value stays null, and false
+                // is returned until a later read finds it.
                 if(_enableKPIPushToMonitor == null)
                 { 
                     if (this.Replicator.ReplicatorConnection.ReplicatorConfigDatabaseExists)
@@ -123,7 +123,7 @@ namespace Lorvevex.Replicator
                         }
                     }
                 }
-                return (bool)_enableKPIPushToMonitor;
+                return _enableKPIPushToMonitor.GetValueOrDefault();
             }
             set
             {
