@@ -194,16 +194,19 @@ namespace Lorvevex.Replicator
                         catch (System.IO.IOException ex)
                         {
                             queueItem.MarkDownloadRetry(ex.Message, FailIfError);
+                            return;
                         }
                         catch (Exception ex)
                         {
                             if (ThrowErrorIfFileIsMissing)
+                            {
                                 queueItem.MarkError(ex.Message, false,false,ex);
+                                return;
+                            }
                         }
                     }
 
-                    // This runs after a retry or error was recorded as well, so the last mark made
-                    // on the item is always the completed one.
+                    // This runs only when no retry or error was recorded for the item.
                     queueItem.MarkDownloadComplete(DateTime.UtcNow,PreStateChange,false);
                 }
             }
