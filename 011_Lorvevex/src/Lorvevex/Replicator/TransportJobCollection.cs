@@ -171,11 +171,15 @@ namespace Lorvevex.Replicator
                 else
                 {
                     TransportJobsDAL dal = new TransportJobsDAL(this.Replicator, this.ReplicatorDatabase);
-                    using (dal) { _dsTransportJobs = dal.getTransportJobsEngineById(null, JobId); }
+                    TransportJobsDS dsJob;
+                    using (dal) { dsJob = dal.getTransportJobsEngineById(null, JobId); }
 
-                    if (_dsTransportJobs.TransportJobs.Count > 0)
+                    if (dsJob.TransportJobs.Count > 0)
                     {
-                        job = new TransportJob(this, _dsTransportJobs.TransportJobs[0], true);
+                        if (_dsTransportJobs == null)
+                            _dsTransportJobs = new TransportJobsDS();
+                        _dsTransportJobs.TransportJobs.ImportRow(dsJob.TransportJobs[0]);
+                        job = new TransportJob(this, _dsTransportJobs.TransportJobs[_dsTransportJobs.TransportJobs.Count - 1], true);
                         _transportDictionary[JobId] = job;
                     }
                     else
