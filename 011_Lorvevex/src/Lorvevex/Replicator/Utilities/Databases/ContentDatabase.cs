@@ -231,7 +231,7 @@ namespace Lorvevex.Replicator.Utilities.Databases
         protected string buildFolderPathRelativeToList(string ListTitle, SPFolder Folder)
         {
             if (Folder.Name == ListTitle)
-                return Folder.Name;
+                return Folder.Name + "/";
 
             return buildFolderPathRelativeToList(ListTitle, Folder.ParentFolder) + Folder.Name + "/";
         }
@@ -275,6 +275,9 @@ namespace Lorvevex.Replicator.Utilities.Databases
                             deadlockOccured = true;
                         }
                     }
+
+                    if (!deadlockOccured)
+                        throw;
                 }
 
                 if (deadlockOccured) // try again
@@ -326,7 +329,7 @@ namespace Lorvevex.Replicator.Utilities.Databases
             if (OldUser.GetSPUser() != null && NewUser.GetSPUser() != null)
             {
                 DateTime checkedOutDate = ListItemEntity.GetSPListItem().File.CheckedOutDate;
-                this.UpdateCheckOut(ParentWeb, ListItemEntity.GetSPListItem(), checkedOutDate, checkedOutDate, OldUser.GetSPUser(), NewUser.GetSPUser());
+                this.UpdateCheckOut(ParentWeb, ListItemEntity.GetSPListItem(), checkedOutDate, NewCheckoutDate, OldUser.GetSPUser(), NewUser.GetSPUser());
             }
         }
 
