@@ -107,10 +107,17 @@ namespace Lorvevex.Replicator.Utilities.Databases
                                 {
                                     foreach (SPSite site in contDB.Sites)
                                     {
-                                        if (site.ID == family.SiteId)
+                                        try
                                         {
-                                            addMap = true;
-                                            break;
+                                            if (site.ID == family.SiteId)
+                                            {
+                                                addMap = true;
+                                                break;
+                                            }
+                                        }
+                                        finally
+                                        {
+                                            site.Dispose();
                                         }
                                     }
                                     break;
