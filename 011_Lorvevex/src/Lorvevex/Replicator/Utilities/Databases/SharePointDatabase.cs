@@ -643,9 +643,9 @@ namespace Lorvevex.Replicator.Utilities.Databases
 				this.Connection.Open();
 				this.Connection.ChangeDatabase(this.Name);
 
-				recycleBinItemGUID = (Guid)SqlHelper.ExecuteScalar(this.Connection, CommandType.StoredProcedure, "proc_LorvevexReplicatorFindRecycledItemId",
+				recycleBinItemGUID = (Guid?)SqlHelper.ExecuteScalar(this.Connection, CommandType.StoredProcedure, "proc_LorvevexReplicatorFindRecycledItemId",
 					new SqlParameter("@DirName", ItemPath),
-					new SqlParameter("@DocLibRowId", ItemID));
+					new SqlParameter("@DocLibRowId", ItemID)) ?? Guid.Empty;
 			}
 			catch (InvalidOperationException) { }
 			finally
@@ -876,7 +876,7 @@ namespace Lorvevex.Replicator.Utilities.Databases
 				SqlHelper.FillDataset(this.Connection, storedProc, ListReport,
 					new string[] { "ListItems" },
 					new SqlParameter("@ListID", List.EntityId),
-					new SqlParameter("@ReplicationObjectID", List.EntityId),
+					new SqlParameter("@ReplicationObjectID", ReplicationObjectID),
 					new SqlParameter("@ListBaseType", list.BaseType),
 					new SqlParameter("@ListTitle", List.Title),
 					new SqlParameter("@ListRelativeURL", ListRelativeUrl),
