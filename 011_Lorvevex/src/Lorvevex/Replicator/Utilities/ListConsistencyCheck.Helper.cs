@@ -66,7 +66,7 @@ namespace Lorvevex.Replicator.Utilities
                     int IndexOfChar = -1;
                     // The site URL must appear in the given URL for a web path to be taken out;
                     // otherwise the root web is opened.
-                    IndexOfChar = WebURL.IndexOf(spSite.Url);
+                    IndexOfChar = WebURL.IndexOf(spSite.Url, StringComparison.OrdinalIgnoreCase);
 
                     if (IndexOfChar > -1 && (spSite.Url.ToUpper() != WebURL.ToUpper()))
                     {
@@ -84,6 +84,7 @@ namespace Lorvevex.Replicator.Utilities
                         // ConnectionString builds on these values.
                         _SQLserverName = spWeb.Site.ContentDatabase.Server;
                         _dbName = spWeb.Site.ContentDatabase.Name;
+                        _connection.ConnectionString = ConnectionString;
 
                         try
                         {
