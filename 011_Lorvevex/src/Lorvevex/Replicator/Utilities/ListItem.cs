@@ -534,6 +534,7 @@ namespace Lorvevex.Replicator.Utilities
 		{
 			SPListItemCollection oList;
 			SPQuery oQuery = new SPQuery();
+			oQuery.DatesInUtc = true;
 			oQuery.Query = Query;
 
 			oList = List.GetItems(oQuery);
@@ -869,8 +870,10 @@ namespace Lorvevex.Replicator.Utilities
 			// into Where.
 			if (baseFieldsQuery.Length > 0 && addFieldsQuery.Length > 0)
 				whereQueryType = "<Where><And>{0}{1}</And></Where>";
-			else
+			else if (baseFieldsQuery.Length > 0 || addFieldsQuery.Length > 0)
 				whereQueryType = "<Where>{0}{1}</Where>";
+			else
+				return string.Empty;
 
 			Query = string.Format(whereQueryType, baseFieldsQuery, addFieldsQuery);
 			return Query;
