@@ -123,7 +123,7 @@ using Microsoft.SharePoint.Utilities;
                 int index = RelativePath.IndexOf(listRelativePath);
                 if (index == -1)
                     throw new ReplicatorException(ResourceText.GetString("UNABLE_DETERMINE_FLDR", RelativePath));
-                returnRelativePath = RelativePath.Substring(listRelativePath.Length);
+                returnRelativePath = RelativePath.Substring(index + listRelativePath.Length);
             }
             
             return returnRelativePath;
@@ -153,7 +153,7 @@ using Microsoft.SharePoint.Utilities;
                     break;
                 }
             }
-            // A missing non-empty segment recurses with a null folder unless the only remaining
+            // A missing non-empty segment returns null unless the only remaining
             // segment is the empty one after a final '/'. In that case the current folder is
             // returned.
             if (newFolder == null)
@@ -170,6 +170,7 @@ using Microsoft.SharePoint.Utilities;
                 {
                     return ParentFolder;
                 }
+                return null;
             }
             return FindFolder(FolderPath, RootList, newFolder);
         }
