@@ -34,7 +34,8 @@ namespace Lorvevex.Replicator.Utilities
 			{
 				if (SoapException != null)
 				{
-					return SoapException.Detail.SelectSingleNode("description").InnerText;
+					System.Xml.XmlNode descriptionNode = SoapException.Detail.SelectSingleNode("description");
+					return descriptionNode != null ? descriptionNode.InnerText : "";
 				}
 				else
 				{
