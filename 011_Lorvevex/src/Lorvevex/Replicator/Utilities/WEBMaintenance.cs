@@ -90,7 +90,7 @@ namespace Lorvevex.Replicator.Utilities
         }
         /// <summary>
         /// Recreates the virtual directory from scratch; if the site is not found nothing is
-        /// created, but the success message is still printed.
+        /// created and an exception is thrown.
         /// </summary>
         public void CreateVirtualDirectory(string server, string sourceWebSiteName, string newVDName, string pathToRoot, string UserName, string Password)
         {   
@@ -146,6 +146,10 @@ namespace Lorvevex.Replicator.Utilities
                     // the new, already-populated child.
                     dir.CommitChanges();
     
+                }
+                if (sourceWEBSiteID <= 0)
+                {
+                    throw new Exception(ResourceText.GetString("CANT_FIND_WEB_SITE", sourceWebSiteName));
                 }
                 Console.WriteLine(ResourceText.GetString("VIRTUAL_DIR_CREATED_ON_WEBSITE_ON_SERV_AT_LOC", new object[] { newVDName,sourceWebSiteName,server,pathToRoot  }));
 
