@@ -133,7 +133,13 @@ namespace Lorvevex.Replicator
 			{
 				if(_maxUIVersion == null)
 				{
-					_maxUIVersion = (UIVersions) System.Enum.Parse(typeof(UIVersions), WSSVersionHelper.SharePointVersionNumber.Major.ToString());
+					int majorVersion = WSSVersionHelper.SharePointVersionNumber.Major;
+					if(majorVersion == 12)
+						_maxUIVersion = UIVersions.WSS3;
+					else if(majorVersion == 14)
+						_maxUIVersion = UIVersions.MSF4;
+					else
+						_maxUIVersion = (UIVersions) System.Enum.Parse(typeof(UIVersions), majorVersion.ToString());
 				}
 				return (Web.UIVersions)_maxUIVersion;
 			}

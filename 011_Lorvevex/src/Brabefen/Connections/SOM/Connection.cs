@@ -50,8 +50,8 @@ namespace Brabefen.Connections.SOM
 	public class Connection : IConnection, IDisposable
 	{
 		/// <summary>
-		/// Values equal SharePoint major version numbers, so MaxUIVersion can parse the farm's
-		/// major version directly.
+		/// Values are the UI versions of the SharePoint releases: 3 for 2007 (major version 12), 4 for
+		/// 2010 (major version 14) and 15 for 2013 (major version 15).
 		/// </summary>
 		public enum UIVersions
 		{
@@ -240,10 +240,18 @@ namespace Brabefen.Connections.SOM
 		{
 			get
 			{
-				// Enum.Parse accepts the numeric string, so major 15 maps to MSF15. A major
-				// without a member still parses to its raw number.
+				// Major 12 and 14 map to the UI versions 3 and 4. Enum.Parse accepts the numeric
+				// string, so major 15 maps to MSF15. Any other major parses to its raw number.
 				if (_maxUIVersion == null)
-					_maxUIVersion = (UIVersions)Enum.Parse(typeof(UIVersions), WSSVersionHelper.SharePointVersionNumber.Major.ToString());
+				{
+					int majorVersion = WSSVersionHelper.SharePointVersionNumber.Major;
+					if (majorVersion == 12)
+						_maxUIVersion = UIVersions.WSS3;
+					else if (majorVersion == 14)
+						_maxUIVersion = UIVersions.MSF4;
+					else
+						_maxUIVersion = (UIVersions)Enum.Parse(typeof(UIVersions), majorVersion.ToString());
+				}
 				return (UIVersions)_maxUIVersion;
 			}
 		}
