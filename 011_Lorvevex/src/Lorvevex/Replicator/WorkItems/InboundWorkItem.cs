@@ -34,14 +34,15 @@ namespace Lorvevex.Replicator.WorkItems
             Lorvevex.Replicator.Replicator objReplicator = new Lorvevex.Replicator.Replicator();
             objReplicator.SupportedWebParts.Refresh();
 
-            // With no events loaded the item ends before the using block, so the replicator is not
-            // disposed on this path.
+            // With no events loaded the item ends before the using block, so the replicator is
+            // disposed on this path before returning.
             if (objReplicator.ReplicatorEventsList.Count == 0)
             {
                 if (GeneralSettings.TraceInfo)
                 {
                     GeneralSettings.TraceExecution("Work Item", "No events loaded");
                 }
+                objReplicator.Dispose();
                 return;
             }
 
