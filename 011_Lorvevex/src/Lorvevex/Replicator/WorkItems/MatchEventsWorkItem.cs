@@ -58,14 +58,15 @@ namespace Lorvevex.Replicator.WorkItems
             }
 
             Lorvevex.Replicator.Replicator objReplicator = new Lorvevex.Replicator.Replicator();
-            // Returning here skips the using block, so the replicator is not disposed on this
-            // path.
+            // Returning here skips the using block, so the replicator is disposed explicitly on
+            // this path.
             if (objReplicator.ReplicatorEventsList.Count == 0)
             {
                 if (GeneralSettings.TraceInfo)
                 {
                     GeneralSettings.TraceExecution("Work Item", "No events loaded");
                 }
+                objReplicator.Dispose();
                 return;
             }
 
