@@ -33,13 +33,14 @@ namespace Lorvevex.Replicator.WorkItems
             Lorvevex.Replicator.Replicator objReplicator = new Lorvevex.Replicator.Replicator();
             objReplicator.SupportedWebParts.Refresh();
 
-            // Returning before the using block leaves the replicator undisposed on this path.
+            // Returning before the using block requires disposing the replicator on this path.
             if (objReplicator.ReplicatorEventsList.Count == 0)
             {
                 if (GeneralSettings.TraceInfo)
                 {
                     GeneralSettings.TraceExecution("Work Item", "No events loaded");
                 }
+                objReplicator.Dispose();
                 return;
             }
     
