@@ -94,9 +94,9 @@ namespace Lorvevex.PresentationPublisher.CorasWorkHelpers
                 }
                 Uri rootUri = new Uri(rootUrl);
                 // The test looks for "HTTP" anywhere in the address, ignoring case. Addresses that
-                // match are kept as they are and later prefixed at the target. Any other address
-                // becomes relative to the root, with trailing slashes removed.
-                if(_SiteUrl.ToUpper().IndexOf("HTTP") >= 0)
+                // match become relative to the root, with trailing slashes removed, and are later
+                // prefixed at the target. Any other address is kept as it is.
+                if(_SiteUrl.ToUpper().IndexOf("HTTP") < 0)
                 {
                 _RelativeURL = true;
                 }
@@ -214,8 +214,8 @@ namespace Lorvevex.PresentationPublisher.CorasWorkHelpers
                     {
                         foreach (XmlNode node in nodeList)
                         {
-                            string guid = node.SelectSingleNode("GUID").InnerXml.ToString();
-                            string display = node.SelectSingleNode("Display").InnerXml.ToString();
+                            string guid = node.SelectSingleNode("GUID").InnerText.ToString();
+                            string display = node.SelectSingleNode("Display").InnerText.ToString();
                             CorasWorksListName cwUpdater = new CorasWorksListName(spWeb, guid, display);
                             _listNames.Add(cwUpdater);
                         }
@@ -263,8 +263,8 @@ namespace Lorvevex.PresentationPublisher.CorasWorkHelpers
                         XmlNode node = nodeList[i];
                         XmlNode guid = node.SelectSingleNode("GUID");
                         XmlNode display = node.SelectSingleNode("Display");
-                        guid.InnerXml = clistNames[i].GUIDValue;
-                        display.InnerXml = clistNames[i].DisplayValue;
+                        guid.InnerText = clistNames[i].GUIDValue;
+                        display.InnerText = clistNames[i].DisplayValue;
                     }
                     object listnamesObj = (object)xd.InnerXml.ToString();
                     CorusWorksWebPart.GetType().GetProperty("ListNames").SetValue(CorusWorksWebPart, listnamesObj, null);
