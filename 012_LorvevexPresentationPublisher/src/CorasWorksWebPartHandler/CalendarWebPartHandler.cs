@@ -99,9 +99,8 @@ namespace Lorvevex.PresentationPublisher.CorasWorksWebPartHandler
                                 {
                                     parentWebUrl = currentWeb.Url;
                                     parentWebTitle = currentWeb.Title;
-                                    // The list is looked up by title in the part's own web, not in
-                                    // the opened web.
-                                    Microsoft.SharePoint.SPList list = Web.GetSPWeb().Lists[listHelper.Title];
+                                    // The list is looked up by title in the opened web.
+                                    Microsoft.SharePoint.SPList list = currentWeb.Lists[listHelper.Title];
                                     listTitle = list.Title;
                                     listUrl = list.DefaultViewUrl;
                                 }
