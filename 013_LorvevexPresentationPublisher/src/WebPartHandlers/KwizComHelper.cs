@@ -31,7 +31,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                     {
                         targetWeb = Web.GetSPWeb().Url;
                     }
-                    using (SPSite spSite = new SPSite(targetWeb))
+                    SPSite spSite = new SPSite(targetWeb);
                     {
 
                         using (SPWeb spWeb = spSite.OpenWeb(url.RelativeUrl))
@@ -81,7 +81,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
             {
                 SPUrlEntity webUrl = new SPUrlEntity();
                 webUrl.SetContext(targetRepWeb, sourceWebUrl);
-                using (SPSite spSite = new SPSite(webUrl.AbsoluteUrl))
+                SPSite spSite = new SPSite(webUrl.AbsoluteUrl);
                 {
                     ReplicatorSiteEntity res = new ReplicatorSiteEntity();
                     res.SetSPSite(((EntityBase)Web.ParentSite).ParentEntity, spSite);
