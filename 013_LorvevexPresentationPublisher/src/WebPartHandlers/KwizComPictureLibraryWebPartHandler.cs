@@ -160,8 +160,8 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
         }
 
         /// <summary>
-        /// "WebUrl", "ListName", "ViewName" and "FolderPath" must all be in the bag. For a missing
-        /// key the Hashtable indexer returns null, and ToString then throws NullReferenceException.
+        /// "WebUrl", "ListName", "ViewName" and "FolderPath" are read from the bag. For a missing
+        /// key or a stored null the Hashtable indexer returns null, which is carried across as null.
         /// </summary>
         public void ApplyWebPartProperties(Lorvevex.Replicator.EventHandlers.ReplicationPackageEvent RepEvent, ReplicatorWebEntity Web,
                 IEntityOperationHost OperationHost, SPFile spContainerFile, System.Collections.Hashtable WebPartPropertyBag, System.Collections.Hashtable CustomWebPartPropertyBag, ref System.Web.UI.WebControls.WebParts.WebPart WebPart)
@@ -183,10 +183,10 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                 System.Collections.ArrayList PropertiesPresentationCol = null;
                 System.Collections.ArrayList PropertiesTooltipCol = null;
 
-                WebUrl = CustomWebPartPropertyBag["WebUrl"].ToString();
-                ListName = CustomWebPartPropertyBag["ListName"].ToString();
-                ViewName = CustomWebPartPropertyBag["ViewName"].ToString();
-                FolderPath = CustomWebPartPropertyBag["FolderPath"].ToString();
+                WebUrl = CustomWebPartPropertyBag["WebUrl"] as string;
+                ListName = CustomWebPartPropertyBag["ListName"] as string;
+                ViewName = CustomWebPartPropertyBag["ViewName"] as string;
+                FolderPath = CustomWebPartPropertyBag["FolderPath"] as string;
 
                 if (CustomWebPartPropertyBag.Contains("ppUrlField"))
                 {
