@@ -54,6 +54,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                     }
                     catch
                     {
+                        SPList = null;
                     }
                 }
 
@@ -88,14 +89,14 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                 //cast the sharepoint webpart as a QuickPoll webpart
                 QuickPoll QPWebPart = (KWizCom.SharePoint.WebParts.QuickPoll.QuickPoll)WebPart;
 
-                // Nothing is changed when "ListName" is absent. When it is present, "ListUrl" must
-                // hold a non-null value, or the ToString call below throws.
+                // Nothing is changed when "ListName" is absent. When it is present, a null "ListUrl"
+                // is carried across as null.
                 if (CustomWebPartPropertyBag.Contains("ListName"))
                 {
                     String listName = string.Empty;
                     string tempListUrl = string.Empty;
                     listName = CustomWebPartPropertyBag["ListName"].ToString();
-                    tempListUrl = CustomWebPartPropertyBag["ListUrl"].ToString();
+                    tempListUrl = CustomWebPartPropertyBag["ListUrl"] as string;
 
                     QPWebPart.PWPProperties.ListName = listName;
 
