@@ -70,6 +70,7 @@ namespace Lorvevex.Replicator.CentralAdmin
 
                 // SelectedItem is only set when dlKPIs was bound with a DataSource, which the KPIs
                 // setter assigns before Load.
+                dlKPIs.DataBind();
                 if (dlKPIs.Items.Count > 0 && dlKPIs.SelectedItem != null)
                 {
                     Label lblKPISetID = (Label)dlKPIs.SelectedItem.FindControl("lblKPISetID");
@@ -90,9 +91,9 @@ namespace Lorvevex.Replicator.CentralAdmin
 
                         Brabefen.KPI.Resultant.IKPIResultant KPIResultIndividual = kpiResultsSelected[iSelectedItem];
 
-						// Replace runs before the empty check, so a null AdditionalInfo throws
-						// here instead of falling back to the resource text.
-						string combinedInfo = KPIResultIndividual.AdditionalInfo.Replace("\r\n", "<br>");
+						// A null AdditionalInfo is treated as empty so it falls back to the
+						// resource text.
+						string combinedInfo = (KPIResultIndividual.AdditionalInfo ?? string.Empty).Replace("\r\n", "<br>");
 						if (string.IsNullOrEmpty(combinedInfo))  
 						{
 							//No additional information
