@@ -103,9 +103,9 @@ namespace Lorvevex.Replicator.WebUICommon
 
         public void SetPublishServer(SPWebApplication VirtualServerWebApp, bool ThrowException)
         {
-            // The ID lookup runs first with its own throw turned on or off; only when it leaves
+            // The ID lookup runs first without throwing; only when it leaves
             // the server null does this overload try to create one or throw.
-            this.SetPublishServer(VirtualServerWebApp.Id, ThrowException);
+            this.SetPublishServer(VirtualServerWebApp.Id, false);
 
             if (this._publishServer == null)
             {
