@@ -442,18 +442,15 @@ namespace Lorvevex.Replicator.CentralAdmin
                 dt.Columns.Add("StatusMessage");
             }
 
-            // The table is rebuilt from the rows the grid currently holds, so it only covers what
-            // was bound on the last DataBind; with paging enabled that is the visible page, not
-            // every server.
-            foreach (GridViewRow row in gvConnections.Rows)
+            // The table is built from every server in the collection, not just the rows the
+            // grid currently holds, so paging and sorting cover all servers.
+            foreach (Server cur in ((PublishServer)this.PublishServer).Servers)
             {
                 DataRow dr = dt.NewRow();
-                dr["ServerID"] = ((TextBox)row.Cells[0].FindControl(TXTID)).Text;
+                dr["ServerID"] = cur.ServerID;
 
-                // Values are read fresh from the server collection by the hidden id rather than
-                // from cell text, so sorting works on the underlying values and not on the
-                // "<BR>"-replaced HTML.
-                Server cur = ((PublishServer)this.PublishServer).Servers[Int32.Parse(dr["ServerID"].ToString())];
+                // Values are read fresh from the server collection rather than from cell text,
+                // so sorting works on the underlying values and not on the "<BR>"-replaced HTML.
                 dr["Name"] = cur.Name;
                 dr["FullURL"] = cur.FullURL;
                 dr["Priority"] = cur.Priority;

@@ -432,8 +432,7 @@ namespace Lorvevex.Replicator.CentralAdmin
         #region GridView Handlers
         protected void gvMapFamilies_Sorting(object sender, GridViewSortEventArgs e)
         {
-            // The grid is bound again first so that Rows reflects the current families before the
-            // sort table is built from them.
+            // The grid is bound again first with the current families.
             bindMapFamilies();
             // The page index is captured before rebinding and restored afterwards, so a sort keeps
             // the user on the same page.
@@ -486,17 +485,16 @@ namespace Lorvevex.Replicator.CentralAdmin
                 // ToString text.
                 dataSource.Columns.Add("Modified");
             }
-            // GridView.Rows holds only the rows of the page being shown, so the table is rebuilt
-            // from those rows and not from every family.
-            foreach (GridViewRow mapFamilyRow in gvMapFamilies.Rows)
+            // The table is built from every family that is bound, not only from the rows of the
+            // page being shown.
+            foreach (ReplicationMapFamily mapFamily in this.getMapFamiliesToBind())
             {
                 DataRow dataRow = dataSource.NewRow();
-                dataRow["RepositoryId"] = ((System.Web.UI.WebControls.TextBox)mapFamilyRow.Cells[0].FindControl("txtId")).Text;
+                dataRow["RepositoryId"] = mapFamily.RepositoryId;
                 //have to do this because some colums are being set with DataItem
                 string mapFamilyRepositoryId = dataRow["RepositoryId"].ToString();
-                // Each grid row scans the whole family list, which is rows times families. The
-                // first family with a matching RepositoryId fills the row. If none matches, only
-                // RepositoryId is set and the other columns stay empty.
+                // Each family is looked up again in the family list, which is families times
+                // families. The first family with a matching RepositoryId fills the row.
                 foreach (ReplicationMapFamily currentFamily in this.getMapFamiliesToBind())
                 {
                     if (currentFamily.RepositoryId.Equals(mapFamilyRepositoryId))
