@@ -481,9 +481,8 @@ namespace Lorvevex.Replicator.CentralAdmin
                 replicationGroupColumn.ColumnName = "ReplicationGroup";
                 dataSource.Columns.Add(replicationGroupColumn);
                 dataSource.Columns.Add("ReplicationGroup.Mode");
-                // Columns added by name alone are string columns, so Modified is held as its
-                // ToString text.
-                dataSource.Columns.Add("Modified");
+                // Modified is typed as DateTime so that sorting is by date, not by text.
+                dataSource.Columns.Add("Modified", typeof(DateTime));
             }
             // The table is built from every family that is bound, not only from the rows of the
             // page being shown.
@@ -509,7 +508,7 @@ namespace Lorvevex.Replicator.CentralAdmin
                         dataRow["ReplicationGroupName"] = currentFamily.ReplicationGroupName;
                         dataRow["ReplicationGroup"] = currentFamily.ReplicationGroup;
                         dataRow["ReplicationGroup.Mode"] = ((ReplicationGroup)currentFamily.ReplicationGroup).Mode.ToString();
-                        dataRow["Modified"] = currentFamily.Modified.ToString();
+                        dataRow["Modified"] = currentFamily.Modified;
                         break;
                     }
                 }

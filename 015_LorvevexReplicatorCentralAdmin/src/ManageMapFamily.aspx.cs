@@ -627,7 +627,7 @@ namespace Lorvevex.Replicator.CentralAdmin
             registeredMaps.Columns.Add("AnchorRepositoryId");
             registeredMaps.Columns.Add("IsPinned");
             registeredMaps.Columns.Add("TickCount");
-            registeredMaps.Columns.Add("Modified");
+            registeredMaps.Columns.Add("Modified", typeof(DateTime));
 
             IEnumerable<KeyValuePair<string, RecentReplicationMapInfo>> maps =
                 MapFamily.RecentMapCollection.RecentReplicationMaps.Where(
