@@ -535,8 +535,8 @@ namespace Lorvevex.Replicator.CentralAdmin
         }        
         protected void gvReplicationMapFamilies_PageIndexChanging(object sender, GridViewPageEventArgs e)
         {
-            // The table is rebuilt from the rows the grid currently holds, then sorted and bound
-            // before the page index changes.
+            // The table is rebuilt from the group's map families, then sorted and bound before
+            // the page index changes.
             this.gvReplicationMapFamilies.DataSource = this.SortDataTable(this.GetDataSourceAsDataTable(), true);
             this.gvReplicationMapFamilies.PageIndex = e.NewPageIndex;
             this.gvReplicationMapFamilies.DataBind();
@@ -570,11 +570,11 @@ namespace Lorvevex.Replicator.CentralAdmin
                 generatedTable.Columns.Add("MapFamilyOwner.Url");
             }
 
-            foreach (GridViewRow resultSetRow in this.gvReplicationMapFamilies.Rows)
+            // Every map family of the group is copied, not only the rows of the page being shown.
+            foreach (ReplicationMapFamily mapFamily in this.PublishServer.ReplicationGroups[new Guid(this.Request["GroupId"])].ReplicationMapFamilies)
             {
                 System.Data.DataRow currentRow = generatedTable.NewRow();
-                // Each row's local family id is read from the txtId TextBox in the first cell.
-                currentRow["LocalFamilyId"] = ((TextBox)resultSetRow.Cells[0].FindControl("txtId")).Text;
+                currentRow["LocalFamilyId"] = mapFamily.LocalFamilyId;
 
                 try
                 {

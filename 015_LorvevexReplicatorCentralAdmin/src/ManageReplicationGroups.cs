@@ -342,8 +342,8 @@ namespace Lorvevex.Replicator.CentralAdmin
 
 
         /// <summary>
-        /// Only the rows currently in the grid are copied. Each is re-read from the server by the
-        /// Guid in its hidden textbox.
+        /// Every replication group on the server is copied, not only the rows currently in the
+        /// grid.
         /// </summary>
         protected override DataTable GetDataSourceAsDataTable()
         {
@@ -357,11 +357,10 @@ namespace Lorvevex.Replicator.CentralAdmin
                 table.Columns.Add("AllowCustomBinding");
                 table.Columns.Add("DefaultGroup");
             }
-            foreach (GridViewRow row in gvReplicationGroups.Rows)
+            foreach (ReplicationGroup rep in PublishServer.ReplicationGroups)
             {
                 DataRow dr = table.NewRow();
-                dr["Id"] = ((TextBox)row.Cells[0].FindControl(TXTGROUPID)).Text;
-                ReplicationGroup rep = PublishServer.ReplicationGroups[new Guid(dr["Id"].ToString())];
+                dr["Id"] = rep.Id.ToString();
                 dr["Name"] = rep.Name;
                 dr["Mode"] = rep.Mode;
                 dr["AutoAddNewConnections"] = rep.AutoAddNewConnections;
