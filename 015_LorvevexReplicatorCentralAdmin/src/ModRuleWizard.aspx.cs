@@ -27,11 +27,10 @@ namespace Lorvevex.Replicator.CentralAdmin
     {
 
         /// <summary>
-        /// This field is static, so it is shared by every request in the application. One user
-        /// opening an existing rule flips it for another user mid-wizard, and that decides whether
-        /// Cancel deletes the rule.
+        /// Set on every request from the RuleID query value. It decides whether Cancel deletes
+        /// the rule.
         /// </summary>
-        private static bool isNewRule = true;
+        private bool isNewRule = true;
 
         protected System.Web.UI.UserControl ucCurrentConditionUserControl;
         private string[] rulesteps;  // holds the selected values of the wizard to be traced through.
@@ -151,8 +150,9 @@ namespace Lorvevex.Replicator.CentralAdmin
                 {
                     case "RuleMain_UC":
                         ucCurrentConditionUserControl = ucRuleMain;
-                        // Showing the main step always re-enables the rule.
-                        _rule.Enabled = true;
+                        // Showing the main step enables a new rule.
+                        if (isNewRule)
+                            _rule.Enabled = true;
                         break;
                         //Conditions
                     case "RuleConditionContentType_UC":
@@ -647,6 +647,7 @@ namespace Lorvevex.Replicator.CentralAdmin
                 }
 
             }//end of master if IsPostBack
+            isNewRule = string.IsNullOrEmpty(Request["RuleID"]);
 
 
 
