@@ -36,14 +36,17 @@ namespace Lorvevex.Replicator.CentralAdmin
 
 		#region Page Functions
 		/// <summary>
-		/// The conflict list is re-read and rebound on every load, postbacks included. DataBind on
+		/// The conflict list is read and bound on the first load; postbacks keep the rendered items. DataBind on
 		/// the control binds all its child controls.
 		/// </summary>
 		protected override void Page_Load(object sender, System.EventArgs e)
 		{			
             base.Page_Load(sender, e);
-            this.rptrConflicts.DataSource = this.getEvents(base.PublishServer);
-			this.DataBind();
+            if (!this.Page.IsPostBack)
+            {
+                this.rptrConflicts.DataSource = this.getEvents(base.PublishServer);
+                this.DataBind();
+            }
 		}
 
         private void btnRefresh_Click(object sender, System.EventArgs e)
@@ -134,6 +137,9 @@ namespace Lorvevex.Replicator.CentralAdmin
                 catch (ReplicatorException exp)
                 {
                     lblError.Text = exp.Message;
+                    this.rptrConflicts.DataSource = this.getEvents(base.PublishServer);
+                    this.DataBind();
+                    return;
                 }
             }
             else

@@ -25,8 +25,11 @@ namespace Lorvevex.Replicator.SiteAdmin
 		{
 			base.Page_Load (sender, e);
 		
+            if (!IsPostBack)
+            {
                 rptrConflicts.DataSource = this.getEvents(this.PublishServer);
                 this.DataBind();
+            }
 		}
 
         private ReplicationQueueConflictItem[] getEvents(PublishServer PublishServer)
