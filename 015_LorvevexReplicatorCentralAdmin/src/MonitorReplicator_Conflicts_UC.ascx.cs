@@ -204,14 +204,15 @@ namespace Lorvevex.Replicator.CentralAdmin
                 catch (Brabefen.Replicator.ReplicatorException ex)
                 {
                     lblError.Text = ex.Message;
+                    return;
                 }
             }
             else
             {
                 queueItem.RejectConflict(eventId);
             }
-            // Returns to the referring page so the list is rebuilt on a fresh GET. This redirect
-            // ends the response, so lblError text set on an accept failure is not seen.
+            // Returns to the referring page so the list is rebuilt on a fresh GET. An accept
+            // failure returns before this point, so its lblError text is shown.
             Response.Redirect(Request.UrlReferrer.ToString());
         }
         #endregion
