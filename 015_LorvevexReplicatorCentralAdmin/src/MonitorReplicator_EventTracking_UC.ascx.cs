@@ -256,7 +256,11 @@ namespace Lorvevex.Replicator.CentralAdmin {
         {
             int totalRows = 0;
             // The GUID is parsed without a try, so a malformed value in application state throws
-            // here. If PublishServer is still null after this block, the call further down throws.
+            // here. If PublishServer is still null after this block, the grid is bound empty.
+            if (PublishServer == null && lbEventTrackingPublishServers != null && !string.IsNullOrEmpty(lbEventTrackingPublishServers.SelectedValue))
+            {
+                this.SetPublishServer(new Guid(lbEventTrackingPublishServers.SelectedValue), this.ThrowExceptionOnSetPublishServer);
+            }
             if (PublishServer == null && Context.Application[WEBAPPLICATIONID] !=null && new Guid(Context.Application[WEBAPPLICATIONID].ToString()) != Guid.Empty)
             {
                 this.SetPublishServer(new Guid(Context.Application[WEBAPPLICATIONID].ToString()), this.ThrowExceptionOnSetPublishServer);
@@ -272,7 +276,7 @@ namespace Lorvevex.Replicator.CentralAdmin {
             }
             // PageIndex is 1-based. totalRows returns the count of all matching rows, used for the
             // pager.
-            dgEvents.DataSource = this.PublishServer.RetrieveFilteredPagedReplicatedEvents(PageIndex, EVENTS_GRID_ROW_LIMIT, searchText, out totalRows);
+            dgEvents.DataSource = this.PublishServer != null ? this.PublishServer.RetrieveFilteredPagedReplicatedEvents(PageIndex, EVENTS_GRID_ROW_LIMIT, searchText, out totalRows) : null;
             dgEvents.DataBind();
 
             updatePagingRepeater(PageIndex, totalRows);
