@@ -40,14 +40,18 @@ namespace Lorvevex.Replicator.CentralAdmin {
         {
             get
             {
-                // Falls back to the id in application state, then to the request; a malformed id
-                // is ignored and leaves the server unset.
+                // Uses the server selected in the list, then the id in application state, then the
+                // request; a malformed id is ignored and leaves the server unset.
                 if (this._publishServer == null)
                 {
                     Guid pubServerId = Guid.Empty;
                     try                    
                     {
-                        if (this.Context.Application[WEBAPPLICATIONID] != null)
+                        if (this.lbSummaryPublishServers != null && !string.IsNullOrEmpty(this.lbSummaryPublishServers.SelectedValue))
+                        {
+                            pubServerId = new Guid(this.lbSummaryPublishServers.SelectedValue);
+                        }
+                        else if (this.Context.Application[WEBAPPLICATIONID] != null)
                         {
                             pubServerId = new Guid(this.Context.Application[WEBAPPLICATIONID].ToString());
                         }
@@ -202,7 +206,13 @@ namespace Lorvevex.Replicator.CentralAdmin {
             // Cleared first so the families of a previously selected server do not remain in the
             // list.
             lbMapFamilies.Items.Clear();
-            // PublishServer must not be null here; it is null when no server could be resolved.
+            // PublishServer is null when no server could be resolved; the grids are then hidden.
+            if (this.PublishServer == null)
+            {
+                dgOutboundSequenceKeys.Visible = false;
+                dgInboundSequenceKeys.Visible = false;
+                return;
+            }
             foreach (Lorvevex.Replicator.ReplicationMaps.ReplicationMapFamily mapFamily in PublishServer.AllReplicationMapFamilies)
             {
                 ListItem item = new ListItem(string.Format("{0} - {1}", mapFamily.Name, mapFamily.Url), mapFamily.Id.ToString());
