@@ -188,11 +188,11 @@ namespace Lorvevex.Replicator.CentralAdmin
         /// <returns>as %age</returns>
         protected String GetTransportJobRatio(object ByteCount1, object ByteCount2)
         {
-            // The first argument is printed without a suffix and the second with one, for example
-            // 524288 and 1048576 give "512/1 MB".
+            // Both arguments are printed with their own suffix, for example
+            // 524288 and 1048576 give "512 KB/1 MB".
             long total = (long)Convert.ToDouble(ByteCount1);
             long transfered = (long)Convert.ToDouble(ByteCount2);
-            return BytesToString(total, false) + "/" + BytesToString(transfered, true);
+            return BytesToString(total, true) + "/" + BytesToString(transfered, true);
         }
 
         protected void bindTransfers()
