@@ -184,6 +184,11 @@ namespace Lorvevex.Replicator.Jobs
 			{
 				throw new Exception ("Url parameter is invalid.");			
 			}
+
+			if (_connectionName.Length > 0 && this.Server == null)
+			{
+				throw new Exception ("Connection parameter is invalid.");
+			}
 			
 			// With a Type given, only that snapshot is printed, and one failure ends the whole run
 			// with a single message. Without a Type, every snapshot type is tried for each server,

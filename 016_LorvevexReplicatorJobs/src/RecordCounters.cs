@@ -139,8 +139,12 @@ namespace Lorvevex.Replicator.Jobs
                 throw new System.Exception("Url parameter is invalid.");
             }
 
-			// Snapshots are taken for every connection when no name is given or the name matches
-			// no server, so a misspelled name does not raise an error.
+			if (this._connectionName.Length > 0 && this.Server == null)
+			{
+				throw new System.Exception("Connection parameter is invalid.");
+			}
+
+			// Snapshots are taken for every connection when no name is given.
 			if (this.Server == null || this._connectionName.Length == 0)
 			{
                 foreach (Server server in this.PublishServer.Servers)
