@@ -284,8 +284,7 @@ namespace Lorvevex.Replicator.Jobs
                 throw new Exception("No web maps for the given map type at that Url.");
             }
 
-            // With ThrowErrors false and no maps, this falls through, and the index [0] below
-            // throws for an empty list.
+            // With ThrowErrors false and no maps, this falls through and null is returned.
             if (this.getAllMapsForAContainer(this.MapContainer).Count == 0)
             {
 
@@ -320,9 +319,9 @@ namespace Lorvevex.Replicator.Jobs
                         throw new Exception("More than one Replication Map Family available, please provide a Replication Map Family name.");
                     }
                 }
-                else
+                else if (this.getAllMapsForAContainer(this.MapContainer).Count == 1)
                 {
-                    // Reached only when exactly one map exists, or none exist and errors are off.
+                    // Reached only when exactly one map exists.
                     map = (ReplicationMap)this.getAllMapsForAContainer(this.MapContainer)[0];
                 }
             }
