@@ -248,9 +248,9 @@ namespace Lorvevex.Replicator.Jobs
                                         // integer value is 0.
                                         string oldValue = " |" + ((int)objAlert.AlertType) + "|" + _disableoutbound.ToString() + "|" + _disableinbound.ToString() + "|" + _moveAlert.ToString();
                                         int itemid = -1;
-                                        // ItemID is read only for list alerts; every other alert
+                                        // ItemID is read only for item alerts; every other alert
                                         // type sends -1.
-                                        if (objAlert.AlertType == Microsoft.SharePoint.SPAlertType.List)
+                                        if (objAlert.AlertType == Microsoft.SharePoint.SPAlertType.Item)
                                         {
                                             itemid = objAlert.ItemID;
                                         }
@@ -304,7 +304,7 @@ namespace Lorvevex.Replicator.Jobs
                                 {
                                     string oldValue = " |" + ((int)objAlert.AlertType) + "|" + _disableoutbound.ToString() + "|" + _disableinbound.ToString() + "|" + _moveAlert.ToString();
                                     int itemid = -1;
-                                    if (objAlert.AlertType == Microsoft.SharePoint.SPAlertType.List)
+                                    if (objAlert.AlertType == Microsoft.SharePoint.SPAlertType.Item)
                                     {
                                         itemid = objAlert.ItemID;
                                     }
@@ -328,7 +328,16 @@ namespace Lorvevex.Replicator.Jobs
                         {
                             if (!string.IsNullOrEmpty(_username))
                             {
-                                spalert = web.SPWeb.SiteUsers[_username.ToUpper().Replace("\\", @"\")].Alerts;
+                                if (web.SPWeb.SiteUsers.GetCollection(new string[] { _username }).Count != 0)
+                                {
+                                    spalert = web.SPWeb.SiteUsers[_username.ToUpper().Replace("\\", @"\")].Alerts;
+                                }
+                                else
+                                {
+                                    Output.WriteVerbose(String.Format("The user {0} doesn't exist in the Site {1}.", _username, web.Url));
+                                    Output.WriteVerbose(Environment.NewLine);
+                                    spalert = null;
+                                }
                             }
                             else
                             {
@@ -342,7 +351,7 @@ namespace Lorvevex.Replicator.Jobs
                                     {
                                         string oldValue = " |" + ((int)objAlert.AlertType) + "|" + _disableoutbound.ToString() + "|" + _disableinbound.ToString() + "|" + _moveAlert.ToString();
                                         int itemid = -1;
-                                        if (objAlert.AlertType == Microsoft.SharePoint.SPAlertType.List)
+                                        if (objAlert.AlertType == Microsoft.SharePoint.SPAlertType.Item)
                                         {
                                             itemid = objAlert.ItemID;
                                         }

@@ -604,7 +604,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
                                             {
                                                 string other = " |" + ((int)a.AlertType).ToString() + "|false|false|false";
                                                 int itemId = -1;
-                                                if (a.AlertType == SPAlertType.List)
+                                                if (a.AlertType == SPAlertType.Item)
                                                 {
                                                     itemId = a.ItemID;
                                                 }
