@@ -110,9 +110,8 @@ namespace Lorvevex.Replicator.Jobs
             {
                 if (_server == null)
                 {
-                    // Uses _serverName, not _connectionName, so the -Connection argument is never
-                    // used in this lookup.
-                    _server = PublishServer.Servers.GetServerByName(_serverName);
+                    // Uses the -Connection argument, falling back to _serverName when it is unset.
+                    _server = PublishServer.Servers.GetServerByName(_connectionName ?? _serverName);
                 }
 
                 return _server;
