@@ -106,13 +106,14 @@ namespace Lorvevex.Replicator.Jobs
                 if (System.IO.Directory.Exists(path))
                 {
                     folder = new System.IO.DirectoryInfo(path);
-                    // The probe name is fixed, so an existing test.txt in the folder is
-                    // overwritten and then deleted.
-                    using (System.IO.StreamWriter writer = System.IO.File.CreateText(folder.FullName + "\\test.txt"))
+                    // The probe name is unique, so no existing file in the folder is
+                    // overwritten or deleted.
+                    String probeFile = folder.FullName + "\\" + Guid.NewGuid().ToString("N") + ".tmp";
+                    using (System.IO.StreamWriter writer = System.IO.File.CreateText(probeFile))
                     {
                         // create temp file to test access
                     }
-                    System.IO.File.Delete(folder.FullName + "\\test.txt");
+                    System.IO.File.Delete(probeFile);
                 }
                 else
                 {

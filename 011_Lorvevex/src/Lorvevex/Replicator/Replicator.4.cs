@@ -126,11 +126,11 @@ namespace Lorvevex.Replicator
                 if (Directory.Exists(path))
                 {
                     dirInfo = new DirectoryInfo(path);
-                    // Write access is tested by creating an empty test.txt file and deleting it
-                    // again. A file of that name that already exists is overwritten and then
-                    // removed.
-                    using (StreamWriter sw = File.CreateText(dirInfo.FullName + "\\test.txt")) { }
-                    File.Delete((dirInfo.FullName + "\\test.txt"));
+                    // Write access is tested by creating an empty probe file of a unique name and
+                    // deleting it again, so no existing file in the folder is touched.
+                    string probeFile = dirInfo.FullName + "\\" + Guid.NewGuid().ToString("N") + ".tmp";
+                    using (StreamWriter sw = File.CreateText(probeFile)) { }
+                    File.Delete(probeFile);
                 }
                 else
                 {
