@@ -202,7 +202,10 @@ namespace Lorvevex.Replicator.Service
                             System.Diagnostics.Process.GetCurrentProcess().Kill();
                         }
                         else
+                        {
+                            bRun = false;
                             stopService();
+                        }
                     }
                     catch (Exception ex)
                     {
