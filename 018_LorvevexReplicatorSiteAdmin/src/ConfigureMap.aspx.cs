@@ -592,7 +592,11 @@ namespace Lorvevex.Replicator.SiteAdmin
             {
                 savePage(true);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                mbConfirm.alert(ex.Message);
+                return;
+            }
 
 
             SPUtility.Redirect(this.PostDestinationUrl, SPRedirectFlags.UseSource, this.Context);
