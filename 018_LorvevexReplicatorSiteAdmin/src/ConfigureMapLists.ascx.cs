@@ -58,7 +58,10 @@ namespace Lorvevex.Replicator.SiteAdmin
                 chkReplicateAllLists.Enabled = true;
             }
             
-            lblMapName.Text = "Map Name: " + Map.Name;
+            if (Map != null)
+            {
+                lblMapName.Text = "Map Name: " + Map.Name;
+            }
 
             // List binding and the replicate-all state are applied on the first request only.
             // After that, chkReplicateAllLists_CheckedChanged keeps them in step.
