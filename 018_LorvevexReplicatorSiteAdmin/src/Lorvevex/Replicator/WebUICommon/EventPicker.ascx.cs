@@ -312,6 +312,10 @@ namespace Lorvevex.Replicator.WebUICommon
                                 // taken before is used.
                                 eventCopy.Remove(Convert.ToInt32(listItem.Value));
                             }
+                            else if (Events.Contains(EventGroup.EventGroupID, Convert.ToInt32(listItem.Value)))
+                            {
+                                Events.Remove(EventGroup.EventGroupID, Convert.ToInt32(listItem.Value));
+                            }
                         }
                     }
                 }
