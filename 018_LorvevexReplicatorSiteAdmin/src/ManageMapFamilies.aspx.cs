@@ -98,7 +98,11 @@ namespace Lorvevex.Replicator.SiteAdmin
             {
                 if (!mf.Hidden)
                 {
-                    if (mf.WebId == RepWeb.ID || (SPWeb.IsRootWeb && mf.AnchorRepositoryId == RepSite.Entity.RepositoryId))
+                    if (mf.WebId == RepWeb.ID)
+                    {
+                        mapFamilies.Add(mf);
+                    }
+                    else if (SPWeb.IsRootWeb && mf.AnchorRepositoryId == RepSite.Entity.RepositoryId)
                     {
                         mapFamilies.Add(mf);
                         nonEditableMapFamilies.Add(mf);
