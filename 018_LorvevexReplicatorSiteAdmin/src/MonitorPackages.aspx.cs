@@ -653,6 +653,7 @@ namespace Lorvevex.Replicator.SiteAdmin
         protected void btnClearCompleted_Click(object sender, EventArgs e)
         {
             // Clearing applies to the packages matched by the current filters.
+            readRequestHeader();
             ReplicationPackageCollection packages = getFilteredPackages();
 
             packages.ClearCompletedPackages(false);
@@ -662,6 +663,7 @@ namespace Lorvevex.Replicator.SiteAdmin
 
         protected void btnClearAll_Click(object sender, EventArgs e)
         {
+            readRequestHeader();
             ReplicationPackageCollection packages = getFilteredPackages();
 
             // ReplicationDirection.Both and DateTime.MinValue are passed as fixed arguments, so
@@ -684,6 +686,7 @@ namespace Lorvevex.Replicator.SiteAdmin
 
         private void resetAllPackages()
         {
+            readRequestHeader();
             ReplicationPackageCollection packages = getFilteredPackages();
             // Clear acts on the filtered collection, so only the current filter selection is
             // affected.
