@@ -37,13 +37,15 @@ namespace Lorvevex.SynfoStats
 			dc = new DataColumn("Name", System.Type.GetType("System.String"));
 			_sites.Columns.Add(dc);
 
-			// A single try covers the whole loop and the sort. If one SPWeb throws, for example
-			// when opening a site without access, the remaining sites are skipped and _sites keeps
-			// the unsorted partial table.
+			// Each site is read in its own try. If one SPWeb throws, for example when opening a
+			// site without access, the error is written out and the remaining sites are still
+			// read and sorted.
 			try
 			{
 				for(int x=0; x<_spSites.Count; x++)
 				{
+					try
+					{
 					// Each SPWeb is disposed after its row is written, because an SPWeb opened by
 					// index has to be released.
 					using (SPWeb s = _spSites[x])
@@ -93,6 +95,12 @@ namespace Lorvevex.SynfoStats
 						
 						_sites.Rows.Add(drow);
 
+					}
+					}
+					catch(Exception ex)
+					{
+						string ReturnString = "Unable to read site " + x + ". ERROR:" + ex.ToString() + "." ;
+						Console.WriteLine(Environment.NewLine + ReturnString + Environment.NewLine);
 					}
 				}
 
