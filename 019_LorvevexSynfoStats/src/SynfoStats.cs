@@ -293,9 +293,9 @@ namespace Lorvevex.SynfoStats
 				xmlServersNode.AppendChild(xmlLocalServerNode);
 				xmlFarmNode.AppendChild(xmlServersNode);
 				string errMessage = @"Unable to process Farm. ERROR:" + ex.ToString() + @".";
-				// Setting InnerText on an element replaces its children, so this error text
-				// removes the Servers element appended just above.
-				xmlFarmNode.InnerText += errMessage;
+				// The error text is added as its own text node, so the Servers element appended
+				// just above is kept.
+				xmlFarmNode.AppendChild(xmlDoc.CreateTextNode(errMessage));
 				Console.WriteLine(Environment.NewLine + errMessage + Environment.NewLine);
 			}
 			xmlSynfoStatsNode.AppendChild(xmlFarmNode);
@@ -428,9 +428,9 @@ namespace Lorvevex.SynfoStats
 					processLocal(ref xmlDoc, ref xmlLocalServerNode);
 					xmlServersNode.AppendChild(xmlLocalServerNode);
 					string errMessage = @"Unable to access SPServerCollection object. ERROR:" + ex.ToString() + @".";
-					// Setting InnerText replaces the children, so this error text removes the
-					// local Server element appended just above.
-					xmlServersNode.InnerText += errMessage;
+					// The error text is added as its own text node, so the local Server element
+					// appended just above is kept.
+					xmlServersNode.AppendChild(xmlDoc.CreateTextNode(errMessage));
 					Console.WriteLine(Environment.NewLine + errMessage + Environment.NewLine);
 				}
 				// farmName may stay null if the display name cannot be read; it is then passed on
