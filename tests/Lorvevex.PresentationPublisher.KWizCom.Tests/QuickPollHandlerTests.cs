@@ -55,5 +55,20 @@ namespace Lorvevex.PresentationPublisher.KWizCom.Tests
             Assert.Equal("Votes", ((QuickPoll)target).PWPProperties.ListName);
             Assert.Equal("[SITE COLLECTION]", ((QuickPoll)target).PWPProperties.ListUrl);
         }
+
+        /// <summary>
+        /// The KWizCom handlers resolve a web part's site URL to the child web it names.
+        /// </summary>
+        [Fact]
+        public void FullUrlFindsTheChildWeb()
+        {
+            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = 20000 + new Random().Next(10000) }.Create();
+            SPSite site = app.Sites.Add("/sites/pp", "DOMAIN\\owner", "owner@example.org");
+            SPWeb team = site.RootWeb.Webs.Add("team");
+
+            ReplicatorWebEntity found = Lorvevex.Replicator.PresentationPublisherHelpers.GetWebByFullUrl(webEntity(site, site.RootWeb), team.ServerRelativeUrl);
+            Assert.NotNull(found);
+            Assert.Equal(team.ID, found.GetSPWeb().ID);
+        }
     }
 }
