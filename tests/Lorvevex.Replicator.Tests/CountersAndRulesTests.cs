@@ -135,5 +135,53 @@ namespace Lorvevex.Replicator.Tests
                 DataAccessDatabase.adminScalar("DROP DATABASE IF EXISTS " + content + " WITH (FORCE)", null);
             }
         }
+
+        /// <summary>
+        /// Conditions given to a saved rule before its own were read (as a rule read from a
+        /// package gets them) are the ones that its next save keeps.
+        /// </summary>
+        [Fact]
+        public void RuleSavesTheConditionsGivenToItBeforeItsOwnWereRead()
+        {
+            Environment.SetEnvironmentVariable("SPSTUB_CONTENTDATABASENAME", "lorvevex_rules2_" + System.Diagnostics.Process.GetCurrentProcess().Id);
+            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = 40000 + new Random().Next(10000) }.Create();
+            Environment.SetEnvironmentVariable("SPSTUB_CONTENTDATABASENAME", null);
+            string content = (app.ContentDatabases[0].Name + "_lorvevex").ToLowerInvariant();
+            DataAccessDatabase.adminScalar("CREATE DATABASE " + content, null);
+            try
+            {
+                using (Database database = new Database(content, "127.0.0.1", false, 120))
+                {
+                    DataAccessFixture.MakeReplicatorDatabase(database);
+                }
+                SPSite site = app.Sites.Add("/", "DOMAIN\\owner", "owner@example.org");
+                site.RootWeb.Lists.Add("Docs", "", SPListTemplateType.GenericList);
+                PublishServer publishServer = new Replicator().PublishServers.Add(app);
+                publishServer.Update();
+                IEntity list = publishServer.Connection.FetchEntityByURL(null, site.Url + "/Lists/Docs", LogicalContainerType.List, true);
+                ReplicationMapFamily family = (ReplicationMapFamily)publishServer.AllReplicationMapFamilies.Add(list);
+                family.Name = "Docs";
+                family.ReplicationGroup = publishServer.ReplicationGroups.DefaultReplicationGroup;
+                family.Update(false);
+                Rule rule = ((ReplicationMap)family.RootReplicationMap).Rules.Add();
+                rule.Name = "No text files";
+                rule.Conditions.Add(new RuleCondition(Guid.NewGuid(), "Text files", new RuleConditionListItemFileExtension { Extensions = "txt" }));
+                rule.Update();
+                Func<Rule> read = () => ((ReplicationMap)((ReplicationMapFamily)new Replicator().PublishServers.GetPublishServerByID(app.Id).AllReplicationMapFamilies.GetMapFamilyByLocalId(family.LocalFamilyId)).RootReplicationMap).Rules.GetRuleByID(rule.RuleID);
+
+                Rule saved = read();
+                RuleConditionCollection conditions = new RuleConditionCollection(saved.Replicator, saved);
+                conditions.Add(new RuleCondition(Guid.NewGuid(), "Word files", new RuleConditionListItemFileExtension { Extensions = "docx" }));
+                saved.Conditions = conditions;
+                saved.Update();
+
+                Assert.Equal("docx", ((RuleConditionListItemFileExtension)read().Conditions[0].Condition).Extensions);
+            }
+            finally
+            {
+                NpgsqlConnection.ClearAllPools();
+                DataAccessDatabase.adminScalar("DROP DATABASE IF EXISTS " + content + " WITH (FORCE)", null);
+            }
+        }
     }
 }
