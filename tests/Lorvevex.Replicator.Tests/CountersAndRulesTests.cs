@@ -183,5 +183,26 @@ namespace Lorvevex.Replicator.Tests
                 DataAccessDatabase.adminScalar("DROP DATABASE IF EXISTS " + content + " WITH (FORCE)", null);
             }
         }
+
+        /// <summary>
+        /// A list title ends with the rule's value when its last occurrence is at its end, though
+        /// the value stands earlier in the title too; a shorter title does not end with it.
+        /// </summary>
+        [Fact]
+        public void ListTitleEndsWithLooksAtTheTitlesEnd()
+        {
+            ListTitleProbe probe = new ListTitleProbe();
+            Assert.True(probe.Compare(RuleConditionBase.ListTitleOperators.EndsWith, "Docs and Docs", "Docs"));
+            Assert.False(probe.Compare(RuleConditionBase.ListTitleOperators.NotEndsWith, "Docs and Docs", "Docs"));
+            Assert.True(probe.Compare(RuleConditionBase.ListTitleOperators.NotEndsWith, "Doc", "Docs"));
+        }
+
+        private class ListTitleProbe : RuleConditionListMatch
+        {
+            public bool Compare(RuleConditionBase.ListTitleOperators Operator, string Title, string Value)
+            {
+                return compareListTitle(Operator, Title, Value);
+            }
+        }
     }
 }
