@@ -197,6 +197,19 @@ namespace Lorvevex.Replicator.Tests
             Assert.True(probe.Compare(RuleConditionBase.ListTitleOperators.NotEndsWith, "Doc", "Docs"));
         }
 
+        /// <summary>
+        /// A list match saved with its title comparison off and no title is loaded back.
+        /// </summary>
+        [Fact]
+        public void ListMatchWithoutTitleComparisonLoadsBack()
+        {
+            RuleConditionListMatch saved = new RuleConditionListMatch { ListTitleCompareEnabled = false };
+            System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
+            RuleConditionListMatch loaded = new RuleConditionListMatch();
+            loaded.LoadXML(saved.SaveToXML(doc, null, null, 0, true), true, null);
+            Assert.False(loaded.ListTitleCompareEnabled);
+        }
+
         private class ListTitleProbe : RuleConditionListMatch
         {
             public bool Compare(RuleConditionBase.ListTitleOperators Operator, string Title, string Value)
