@@ -218,6 +218,20 @@ namespace Lorvevex.Replicator.Tests
         }
 
         [Fact]
+        public void StoredEventsLoadPastARestoreOfAnUnknownRecycleBinStage()
+        {
+            SharePointEvents.EventCollection events = new SharePointEvents.EventCollection();
+            SharePointEventsDS.SharePointEventsRow row = events._dsEvents.SharePointEvents.NewSharePointEventsRow();
+            row.EventId = Guid.NewGuid();
+            row.Event = 3301;
+            row.SubEvent = 3;
+            events._dsEvents.SharePointEvents.AddSharePointEventsRow(row);
+
+            events.loadArray();
+            Assert.Empty(events.collectionContainer);
+        }
+
+        [Fact]
         public void WorkItemIsAcceptedAndCompletedForARegisteredEngine()
         {
             Guid item = Guid.NewGuid();
