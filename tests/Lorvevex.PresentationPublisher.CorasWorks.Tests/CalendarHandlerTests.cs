@@ -68,5 +68,28 @@ namespace Lorvevex.PresentationPublisher.CorasWorks.Tests
             Assert.Equal("Target", list.ParentWebTitle);
             Assert.Equal(targetWeb.Lists["Events"].DefaultViewUrl, list.ListUrl);
         }
+
+        [Fact]
+        public void CalendarListsOfTheParentWebArePointedAtTheTargetParentWeb()
+        {
+            SPWeb sourceRoot = newRootWeb("Source");
+            SPWeb targetRoot = newRootWeb("Target");
+            CWWebPartConfigurationCollection configs = new CWWebPartConfigurationCollection();
+            CWWebPartConfiguration view = new CWWebPartConfiguration();
+            view.Lists.Add(new CWList(sourceRoot.Url, "Source", "Events", sourceRoot.Lists["Events"].DefaultViewUrl));
+            configs.ConfigCollection.Add("month", view);
+            CWWebPart source = new CWWebPart { strViews = configs.Serialize() };
+
+            // The part lives in a subweb and shows the list of its parent web.
+            IWebPartHandler calendarHandler = handler("Lorvevex.PresentationPublisher.CorasWorksWebPartHandler.CalendarWebPartHandler");
+            Hashtable custom = new Hashtable();
+            calendarHandler.PersistPartProperties(null, webEntity(sourceRoot.Webs.Add("sub")), null, null, new Hashtable(), ref custom, source);
+
+            WebPart target = new CWWebPart { strViews = source.strViews };
+            calendarHandler.ApplyWebPartProperties(null, webEntity(targetRoot.Webs.Add("sub")), null, null, new Hashtable(), custom, ref target);
+            CWList list = ((CWWebPartConfigurationCollection)CWSerializableBase.Deserialize(((CWWebPart)target).strViews)).ConfigCollection["month"].Lists[0];
+            Assert.Equal(targetRoot.Url, list.ParentWebUrl);
+            Assert.Equal(targetRoot.Lists["Events"].DefaultViewUrl, list.ListUrl);
+        }
     }
 }
