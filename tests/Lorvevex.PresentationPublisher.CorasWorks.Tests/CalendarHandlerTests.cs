@@ -91,5 +91,30 @@ namespace Lorvevex.PresentationPublisher.CorasWorks.Tests
             Assert.Equal(targetRoot.Url, list.ParentWebUrl);
             Assert.Equal(targetRoot.Lists["Events"].DefaultViewUrl, list.ListUrl);
         }
+
+        /// <summary>A rollup part: its handler reads and writes these two settings by name.</summary>
+        private class RollupPart : WebPart
+        {
+            public string SiteURL { get; set; }
+            public string ListNames { get; set; }
+        }
+
+        [Fact]
+        public void RollupEntriesAreRebasedOnTheTargetSite()
+        {
+            SPWeb sourceRoot = newRootWeb("Source");
+            SPWeb targetRoot = newRootWeb("Target");
+            Guid targetList = targetRoot.Webs.Add("sub").Lists.Add("Docs", "", SPListTemplateType.GenericList);
+            RollupPart source = new RollupPart { SiteURL = sourceRoot.Url, ListNames = "<AllSitesLists><SiteList><GUID>" + sourceRoot.Url +
+                "/sub|" + Guid.NewGuid() + "|Docs</GUID><Display>Sub | Docs</Display></SiteList></AllSitesLists>" };
+
+            IWebPartHandler rollupHandler = handler("Lorvevex.PresentationPublisher.WebPartHandlers.CorasWorksRollupHandler");
+            Hashtable custom = new Hashtable();
+            rollupHandler.PersistPartProperties(null, webEntity(sourceRoot), null, null, new Hashtable(), ref custom, source);
+
+            WebPart target = new RollupPart { SiteURL = source.SiteURL, ListNames = source.ListNames };
+            rollupHandler.ApplyWebPartProperties(null, webEntity(targetRoot), null, null, new Hashtable(), custom, ref target);
+            Assert.Contains("<GUID>" + targetRoot.Url + "/sub|" + targetList + "|Docs</GUID>", ((RollupPart)target).ListNames);
+        }
     }
 }
