@@ -3,6 +3,7 @@ using System.Collections;
 using System.Reflection;
 using Brabefen.EntityOperations.SOM;
 using Brabefen.Replicator.Entities;
+using KWizCom.SharePoint.WebParts.ImageGallery;
 using KWizCom.SharePoint.WebParts.QuickPoll;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
@@ -69,6 +70,25 @@ namespace Lorvevex.PresentationPublisher.KWizCom.Tests
             ReplicatorWebEntity found = Lorvevex.Replicator.PresentationPublisherHelpers.GetWebByFullUrl(webEntity(site, site.RootWeb), team.ServerRelativeUrl);
             Assert.NotNull(found);
             Assert.Equal(team.ID, found.GetSPWeb().ID);
+        }
+
+        [Fact]
+        public void PictureLibraryWithUnsetWebViewAndFolderIsApplied()
+        {
+            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = 20000 + new Random().Next(10000) }.Create();
+            SPSite site = app.Sites.Add("/", "DOMAIN\\owner", "owner@example.org");
+            site.RootWeb.Lists.Add("Pictures", "", SPListTemplateType.PictureLibrary);
+            ImageGallery source = new ImageGallery();
+            source.IMProperties.ListName = "Pictures";
+
+            IWebPartHandler galleryHandler = handler("Lorvevex.PresentationPublisher.WebPartHandlers.KwizComPictureLibraryWebPartHandler");
+            Hashtable custom = new Hashtable();
+            galleryHandler.PersistPartProperties(null, webEntity(site, site.RootWeb), null, null, new Hashtable(), ref custom, source);
+
+            WebPart target = new ImageGallery();
+            galleryHandler.ApplyWebPartProperties(null, webEntity(site, site.RootWeb), null, null, new Hashtable(), custom, ref target);
+            Assert.Equal("Pictures", ((ImageGallery)target).IMProperties.ListName);
+            Assert.Null(((ImageGallery)target).IMProperties.FolderPath);
         }
     }
 }
