@@ -45,25 +45,33 @@ namespace Lorvevex.PresentationPublisher.CorasWorks.Tests
             return (IWebPartHandler)Assembly.Load("Lorvevex.PresentationPublisher.CorasWorks").CreateInstance(ClassName);
         }
 
-        [Fact]
-        public void CalendarListsArePointedAtTheTargetWeb()
+        /// <summary>
+        /// A calendar part on PartWeb showing the list "Events" of ListWeb, persisted, then applied on
+        /// TargetPartWeb as the page copy brings it over with its source settings: the list as applied.
+        /// </summary>
+        private static CWList copiedCalendarList(SPWeb ListWeb, SPWeb PartWeb, SPWeb TargetPartWeb)
         {
-            SPWeb sourceWeb = newRootWeb("Source");
-            SPWeb targetWeb = newRootWeb("Target");
             CWWebPartConfigurationCollection configs = new CWWebPartConfigurationCollection();
             CWWebPartConfiguration view = new CWWebPartConfiguration();
-            view.Lists.Add(new CWList(sourceWeb.Url, "Source", "Events", sourceWeb.Lists["Events"].DefaultViewUrl));
+            view.Lists.Add(new CWList(ListWeb.Url, ListWeb.Title, "Events", ListWeb.Lists["Events"].DefaultViewUrl));
             configs.ConfigCollection.Add("month", view);
             CWWebPart source = new CWWebPart { strViews = configs.Serialize() };
 
             IWebPartHandler calendarHandler = handler("Lorvevex.PresentationPublisher.CorasWorksWebPartHandler.CalendarWebPartHandler");
             Hashtable custom = new Hashtable();
-            calendarHandler.PersistPartProperties(null, webEntity(sourceWeb), null, null, new Hashtable(), ref custom, source);
+            calendarHandler.PersistPartProperties(null, webEntity(PartWeb), null, null, new Hashtable(), ref custom, source);
 
-            // The page copy brings the part over with its source settings.
             WebPart target = new CWWebPart { strViews = source.strViews };
-            calendarHandler.ApplyWebPartProperties(null, webEntity(targetWeb), null, null, new Hashtable(), custom, ref target);
-            CWList list = ((CWWebPartConfigurationCollection)CWSerializableBase.Deserialize(((CWWebPart)target).strViews)).ConfigCollection["month"].Lists[0];
+            calendarHandler.ApplyWebPartProperties(null, webEntity(TargetPartWeb), null, null, new Hashtable(), custom, ref target);
+            return ((CWWebPartConfigurationCollection)CWSerializableBase.Deserialize(((CWWebPart)target).strViews)).ConfigCollection["month"].Lists[0];
+        }
+
+        [Fact]
+        public void CalendarListsArePointedAtTheTargetWeb()
+        {
+            SPWeb sourceWeb = newRootWeb("Source");
+            SPWeb targetWeb = newRootWeb("Target");
+            CWList list = copiedCalendarList(sourceWeb, sourceWeb, targetWeb);
             Assert.Equal(targetWeb.Url, list.ParentWebUrl);
             Assert.Equal("Target", list.ParentWebTitle);
             Assert.Equal(targetWeb.Lists["Events"].DefaultViewUrl, list.ListUrl);
@@ -74,20 +82,8 @@ namespace Lorvevex.PresentationPublisher.CorasWorks.Tests
         {
             SPWeb sourceRoot = newRootWeb("Source");
             SPWeb targetRoot = newRootWeb("Target");
-            CWWebPartConfigurationCollection configs = new CWWebPartConfigurationCollection();
-            CWWebPartConfiguration view = new CWWebPartConfiguration();
-            view.Lists.Add(new CWList(sourceRoot.Url, "Source", "Events", sourceRoot.Lists["Events"].DefaultViewUrl));
-            configs.ConfigCollection.Add("month", view);
-            CWWebPart source = new CWWebPart { strViews = configs.Serialize() };
-
             // The part lives in a subweb and shows the list of its parent web.
-            IWebPartHandler calendarHandler = handler("Lorvevex.PresentationPublisher.CorasWorksWebPartHandler.CalendarWebPartHandler");
-            Hashtable custom = new Hashtable();
-            calendarHandler.PersistPartProperties(null, webEntity(sourceRoot.Webs.Add("sub")), null, null, new Hashtable(), ref custom, source);
-
-            WebPart target = new CWWebPart { strViews = source.strViews };
-            calendarHandler.ApplyWebPartProperties(null, webEntity(targetRoot.Webs.Add("sub")), null, null, new Hashtable(), custom, ref target);
-            CWList list = ((CWWebPartConfigurationCollection)CWSerializableBase.Deserialize(((CWWebPart)target).strViews)).ConfigCollection["month"].Lists[0];
+            CWList list = copiedCalendarList(sourceRoot, sourceRoot.Webs.Add("sub"), targetRoot.Webs.Add("sub"));
             Assert.Equal(targetRoot.Url, list.ParentWebUrl);
             Assert.Equal(targetRoot.Lists["Events"].DefaultViewUrl, list.ListUrl);
         }
