@@ -218,6 +218,31 @@ namespace Lorvevex.Replicator.Tests
         }
 
         [Fact]
+        public void AConnectionSavedFromAnEarlierReadKeepsALaterRemoteReport()
+        {
+            Guid server = Guid.NewGuid(), package = Guid.NewGuid();
+            SqlHelper.ExecuteNonQuery(this._db.Database.Connection, CommandType.Text,
+                "INSERT INTO PackageConnections (WebApplicationID, PackageID, ServerID, RemotePackageData) VALUES (@Id, @Package, 1, 0)",
+                new SqlParameter("@Id", server), new SqlParameter("@Package", package));
+            using (PackageConnectionsDAL dal = new PackageConnectionsDAL(this._db.Replicator, this._db.Database))
+            {
+                PackageConnectionsDS service = dal.GetAllPackageConnections(server, package);
+                // The web service records the other farm's report, stamped as PackageConnection stamps it.
+                PackageConnectionsDS report = dal.GetAllPackageConnections(server, package);
+                report.PackageConnections[0].RemotePackageData = 130;
+                report.PackageConnections[0].RemoteDate = DateTime.UtcNow;
+                dal.UpdatePackageConnections(report);
+                // The service then saves the copy it read before, with a change of its own.
+                service.PackageConnections[0].ConnectionStatusMessage = "Unable to connect";
+                dal.UpdatePackageConnections(service);
+
+                PackageConnectionsDS stored = dal.GetAllPackageConnections(server, package);
+                Assert.Equal((short)130, stored.PackageConnections[0].RemotePackageData);
+                Assert.Equal("Unable to connect", stored.PackageConnections[0].ConnectionStatusMessage);
+            }
+        }
+
+        [Fact]
         public void StoredEventsLoadPastARestoreOfAnUnknownRecycleBinStage()
         {
             SharePointEvents.EventCollection events = new SharePointEvents.EventCollection();

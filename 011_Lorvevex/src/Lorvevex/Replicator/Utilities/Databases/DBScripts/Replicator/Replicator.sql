@@ -2584,7 +2584,14 @@ $$ LANGUAGE sql;
 GO
 CREATE OR REPLACE FUNCTION updatePackageConnection(p_webapplicationid uuid, p_packageid uuid, p_serverid integer, p_remotestate integer, p_remotestatus integer, p_remotepackagedata smallint, p_remotedate timestamp, p_alertstate integer, p_alertstatus integer, p_alertpackagedata smallint, p_alertdate timestamp, p_connectionstatus integer, p_connectionstatusmessage text, p_connectionupdateattempts integer, p_lastconnectionupdateattempt timestamp, p_lastconnectionconfirmationattempt timestamp, p_datatransferredsize bigint, p_redirected boolean, p_redirectedurl text, p_redirectedsiteid uuid, p_redirectedwebid uuid, p_force boolean)
 RETURNS SETOF PackageConnections AS $$
-UPDATE PackageConnections SET "remotestate" = p_remotestate, "remotestatus" = p_remotestatus, "remotepackagedata" = p_remotepackagedata, "remotedate" = p_remotedate, "alertstate" = p_alertstate, "alertstatus" = p_alertstatus, "alertpackagedata" = p_alertpackagedata, "alertdate" = p_alertdate, "connectionstatus" = p_connectionstatus, "connectionstatusmessage" = p_connectionstatusmessage, "connectionupdateattempts" = p_connectionupdateattempts, "lastconnectionupdateattempt" = p_lastconnectionupdateattempt, "lastconnectionconfirmationattempt" = p_lastconnectionconfirmationattempt, "datatransferredsize" = p_datatransferredsize, "redirected" = p_redirected, "redirectedurl" = p_redirectedurl, "redirectedsiteid" = p_redirectedsiteid, "redirectedwebid" = p_redirectedwebid, "force" = p_force
+-- The remote and the alert fields are kept where the row holds a later remote or alert date than the caller's
+-- (PackageConnection stamps the date whenever it changes them), so a writer that read the row earlier loses no report.
+UPDATE PackageConnections SET "remotestate" = CASE WHEN "remotedate" > p_remotedate THEN "remotestate" ELSE p_remotestate END,
+    "remotestatus" = CASE WHEN "remotedate" > p_remotedate THEN "remotestatus" ELSE p_remotestatus END,
+    "remotepackagedata" = CASE WHEN "remotedate" > p_remotedate THEN "remotepackagedata" ELSE p_remotepackagedata END, "remotedate" = GREATEST("remotedate", p_remotedate),
+    "alertstate" = CASE WHEN "alertdate" > p_alertdate THEN "alertstate" ELSE p_alertstate END,
+    "alertstatus" = CASE WHEN "alertdate" > p_alertdate THEN "alertstatus" ELSE p_alertstatus END,
+    "alertpackagedata" = CASE WHEN "alertdate" > p_alertdate THEN "alertpackagedata" ELSE p_alertpackagedata END, "alertdate" = GREATEST("alertdate", p_alertdate), "connectionstatus" = p_connectionstatus, "connectionstatusmessage" = p_connectionstatusmessage, "connectionupdateattempts" = p_connectionupdateattempts, "lastconnectionupdateattempt" = p_lastconnectionupdateattempt, "lastconnectionconfirmationattempt" = p_lastconnectionconfirmationattempt, "datatransferredsize" = p_datatransferredsize, "redirected" = p_redirected, "redirectedurl" = p_redirectedurl, "redirectedsiteid" = p_redirectedsiteid, "redirectedwebid" = p_redirectedwebid, "force" = p_force
 WHERE "webapplicationid" = p_webapplicationid AND "packageid" = p_packageid AND "serverid" = p_serverid
 RETURNING *;
 $$ LANGUAGE sql;
