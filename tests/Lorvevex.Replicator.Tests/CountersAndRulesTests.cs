@@ -90,28 +90,8 @@ namespace Lorvevex.Replicator.Tests
         [Fact]
         public void RuleKeepsItsConditionAndActionWhenReadBackThroughItsMap()
         {
-            // The web application's content database, with the replicator database that the map family is saved to.
-            Environment.SetEnvironmentVariable("SPSTUB_CONTENTDATABASENAME", "lorvevex_rules_" + System.Diagnostics.Process.GetCurrentProcess().Id);
-            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = 40000 + new Random().Next(10000) }.Create();
-            Environment.SetEnvironmentVariable("SPSTUB_CONTENTDATABASENAME", null);
-            string content = (app.ContentDatabases[0].Name + "_lorvevex").ToLowerInvariant();
-            DataAccessDatabase.adminScalar("CREATE DATABASE " + content, null);
-            try
+            withDocsFamily("lorvevex_rules_", (app, family) =>
             {
-                using (Database database = new Database(content, "127.0.0.1", false, 120))
-                {
-                    DataAccessFixture.MakeReplicatorDatabase(database);
-                }
-                SPSite site = app.Sites.Add("/", "DOMAIN\\owner", "owner@example.org");
-                site.RootWeb.Lists.Add("Docs", "", SPListTemplateType.GenericList);
-                Replicator replicator = new Replicator();
-                PublishServer publishServer = replicator.PublishServers.Add(app);
-                publishServer.Update();
-                IEntity list = publishServer.Connection.FetchEntityByURL(null, site.Url + "/Lists/Docs", LogicalContainerType.List, true);
-                ReplicationMapFamily family = (ReplicationMapFamily)publishServer.AllReplicationMapFamilies.Add(list);
-                family.Name = "Docs";
-                family.ReplicationGroup = publishServer.ReplicationGroups.DefaultReplicationGroup;
-                family.Update(false);
                 ReplicationMap map = (ReplicationMap)family.RootReplicationMap;
 
                 Rule rule = map.Rules.Add();
@@ -128,12 +108,7 @@ namespace Lorvevex.Replicator.Tests
                 Assert.Equal("txt", ((RuleConditionListItemFileExtension)saved.Conditions[0].Condition).Extensions);
                 Assert.Equal(1, saved.Actions.Count);
                 Assert.IsType<RuleActionSkipEvent>(saved.Actions[0].Action);
-            }
-            finally
-            {
-                NpgsqlConnection.ClearAllPools();
-                DataAccessDatabase.adminScalar("DROP DATABASE IF EXISTS " + content + " WITH (FORCE)", null);
-            }
+            });
         }
 
         /// <summary>
@@ -143,7 +118,31 @@ namespace Lorvevex.Replicator.Tests
         [Fact]
         public void RuleSavesTheConditionsGivenToItBeforeItsOwnWereRead()
         {
-            Environment.SetEnvironmentVariable("SPSTUB_CONTENTDATABASENAME", "lorvevex_rules2_" + System.Diagnostics.Process.GetCurrentProcess().Id);
+            withDocsFamily("lorvevex_rules2_", (app, family) =>
+            {
+                Rule rule = ((ReplicationMap)family.RootReplicationMap).Rules.Add();
+                rule.Name = "No text files";
+                rule.Conditions.Add(new RuleCondition(Guid.NewGuid(), "Text files", new RuleConditionListItemFileExtension { Extensions = "txt" }));
+                rule.Update();
+                Func<Rule> read = () => ((ReplicationMap)((ReplicationMapFamily)new Replicator().PublishServers.GetPublishServerByID(app.Id).AllReplicationMapFamilies.GetMapFamilyByLocalId(family.LocalFamilyId)).RootReplicationMap).Rules.GetRuleByID(rule.RuleID);
+
+                Rule saved = read();
+                RuleConditionCollection conditions = new RuleConditionCollection(saved.Replicator, saved);
+                conditions.Add(new RuleCondition(Guid.NewGuid(), "Word files", new RuleConditionListItemFileExtension { Extensions = "docx" }));
+                saved.Conditions = conditions;
+                saved.Update();
+
+                Assert.Equal("docx", ((RuleConditionListItemFileExtension)read().Conditions[0].Condition).Extensions);
+            });
+        }
+
+        /// <summary>
+        /// A web application whose content database (named from the prefix) has its replicator
+        /// database, and the map family of its list "Docs" in the default replication group.
+        /// </summary>
+        private static void withDocsFamily(string contentPrefix, Action<SPWebApplication, ReplicationMapFamily> test)
+        {
+            Environment.SetEnvironmentVariable("SPSTUB_CONTENTDATABASENAME", contentPrefix + System.Diagnostics.Process.GetCurrentProcess().Id);
             SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = 40000 + new Random().Next(10000) }.Create();
             Environment.SetEnvironmentVariable("SPSTUB_CONTENTDATABASENAME", null);
             string content = (app.ContentDatabases[0].Name + "_lorvevex").ToLowerInvariant();
@@ -163,19 +162,7 @@ namespace Lorvevex.Replicator.Tests
                 family.Name = "Docs";
                 family.ReplicationGroup = publishServer.ReplicationGroups.DefaultReplicationGroup;
                 family.Update(false);
-                Rule rule = ((ReplicationMap)family.RootReplicationMap).Rules.Add();
-                rule.Name = "No text files";
-                rule.Conditions.Add(new RuleCondition(Guid.NewGuid(), "Text files", new RuleConditionListItemFileExtension { Extensions = "txt" }));
-                rule.Update();
-                Func<Rule> read = () => ((ReplicationMap)((ReplicationMapFamily)new Replicator().PublishServers.GetPublishServerByID(app.Id).AllReplicationMapFamilies.GetMapFamilyByLocalId(family.LocalFamilyId)).RootReplicationMap).Rules.GetRuleByID(rule.RuleID);
-
-                Rule saved = read();
-                RuleConditionCollection conditions = new RuleConditionCollection(saved.Replicator, saved);
-                conditions.Add(new RuleCondition(Guid.NewGuid(), "Word files", new RuleConditionListItemFileExtension { Extensions = "docx" }));
-                saved.Conditions = conditions;
-                saved.Update();
-
-                Assert.Equal("docx", ((RuleConditionListItemFileExtension)read().Conditions[0].Condition).Extensions);
+                test(app, family);
             }
             finally
             {
