@@ -28,8 +28,8 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                 // Contact holds the item id in the site user information list.
                 int contact = Convert.ToInt32(contactFieldControl.Contact);
                 SPListItem spListItem = null;
-                string text = string.Empty;
-                string text2 = string.Empty;
+                string displayName = string.Empty;
+                string accountLogin = string.Empty;
                 // Any lookup failure is swallowed and leaves empty strings, so a missing user
                 // still produces the three bag entries.
                 try
@@ -37,22 +37,22 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 #pragma warning disable 618
                     spListItem = Web.GetSPWeb().SiteUserInfoList.GetItemById(contact);
 #pragma warning restore 618
-                    text = spListItem.DisplayName;
-                    text2 = spListItem["Account"].ToString();
+                    displayName = spListItem.DisplayName;
+                    accountLogin = spListItem["Account"].ToString();
                 }
                 catch
                 {
                 }
-                if (!string.IsNullOrEmpty(text2))
+                if (!string.IsNullOrEmpty(accountLogin))
                 {
                     EmployeeUser = new ReplicatorUserEntity();
-                    EmployeeUser.SetSPUser(Web.ParentSite, text2);
+                    EmployeeUser.SetSPUser(Web.ParentSite, accountLogin);
                     UserOperations.DenormalizeLogonName(EmployeeUser, OperationHost.Connection);
                 }
                 // RepUser is null when no account was found. Apply handles that case.
                 CustomWebPartPropertyBag.Add("RepUser", EmployeeUser);
-                CustomWebPartPropertyBag.Add("DisplayName", text);
-                CustomWebPartPropertyBag.Add("AccountLogin", text2);
+                CustomWebPartPropertyBag.Add("DisplayName", displayName);
+                CustomWebPartPropertyBag.Add("AccountLogin", accountLogin);
             }
         }
 
@@ -60,14 +60,14 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
         {
             ContactFieldControl contactFieldControl = (ContactFieldControl)WebPart;
             {
-                string text = string.Empty;
-                string text2 = string.Empty;
+                string displayName = string.Empty;
+                string accountLogin = string.Empty;
                 ReplicatorUserEntity replicatorUserEntity = null;
                 // All three keys are read with no Contains check, so a bag from another handler
                 // would throw here.
                 replicatorUserEntity = (ReplicatorUserEntity)CustomWebPartPropertyBag["RepUser"];
-                text2 = CustomWebPartPropertyBag["AccountLogin"].ToString();
-                text = CustomWebPartPropertyBag["DisplayName"].ToString();
+                accountLogin = CustomWebPartPropertyBag["AccountLogin"].ToString();
+                displayName = CustomWebPartPropertyBag["DisplayName"].ToString();
 
                 // Check the user might be different web so find the source user entity and use that
                 
@@ -78,10 +78,10 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                     if (replicatorUserEntity != null)
                     {
                         UserOperations userOperations = new UserOperations(OperationHost);
-                        ReplicatorUserEntity replicatorUserEntity2 = (ReplicatorUserEntity)userOperations.FindEntity(Web.ParentSite, replicatorUserEntity, replicatorUserEntity);
-                        if (replicatorUserEntity2 != null)
+                        ReplicatorUserEntity destinationUser = (ReplicatorUserEntity)userOperations.FindEntity(Web.ParentSite, replicatorUserEntity, replicatorUserEntity);
+                        if (destinationUser != null)
                         {
-                            text2 = replicatorUserEntity2.GetSPUser().LoginName;
+                            accountLogin = destinationUser.GetSPUser().LoginName;
                         }
                     }
                 }
@@ -89,27 +89,27 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                 {
                 }
 
-                if (!string.IsNullOrEmpty(text2))
+                if (!string.IsNullOrEmpty(accountLogin))
                 {
 #pragma warning disable 618
                     SPList siteUserInfoList = Web.GetSPWeb().SiteUserInfoList;
 #pragma warning restore 618
                     SPQuery spQuery = new SPQuery();
                     // The login is escaped so characters such as & or < cannot break the CAML XML.
-                    spQuery.Query = "<Where><Eq><FieldRef Name='Name'/><Value Type='Text'>" + System.Security.SecurityElement.Escape(text2) + "</Value></Eq></Where>";
+                    spQuery.Query = "<Where><Eq><FieldRef Name='Name'/><Value Type='Text'>" + System.Security.SecurityElement.Escape(accountLogin) + "</Value></Eq></Where>";
                     SPListItemCollection items = siteUserInfoList.GetItems(spQuery);
 
                     if (items.Count > 0)
                     {
                         SPListItem spListItem = items[0];
-                        string text4 = spListItem.RecurrenceID;
-                        contactFieldControl.Contact = Convert.ToInt32(text4);
+                        string contactId = spListItem.RecurrenceID;
+                        contactFieldControl.Contact = Convert.ToInt32(contactId);
                     }
                     else
                     {
                         // A user missing from the destination fails the whole apply, unlike the
                         // swallowed lookups above.
-                        throw new ReplicatorException(ResourceText.GetString("ERR_UNABLE_TO_LOCATE_USER") + text2);
+                        throw new ReplicatorException(ResourceText.GetString("ERR_UNABLE_TO_LOCATE_USER") + accountLogin);
                     }
                 }
             }
