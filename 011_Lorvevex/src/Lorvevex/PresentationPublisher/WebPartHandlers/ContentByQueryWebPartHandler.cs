@@ -24,10 +24,10 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
         {
             ContentByQueryWebPart contentByQueryWebPart = (ContentByQueryWebPart)WebPart;
             {
-                string text = string.Empty;
+                string listName = string.Empty;
                 string webUrl = contentByQueryWebPart.WebUrl;
-                string value = contentByQueryWebPart.WebUrl;
-                string text2 = string.Empty;
+                string originalWebUrl = contentByQueryWebPart.WebUrl;
+                string sourceWebUrl = string.Empty;
                 string listGuid = contentByQueryWebPart.ListGuid;
                 ReplicatorListEntity replicatorListEntity = null;
                 if (!string.IsNullOrEmpty(webUrl))
@@ -43,7 +43,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                         // Replace removes every slash, not just the first: "/a/b" becomes "ab".
                         webUrl = webUrl.Replace("/", "");
                     }
-                    text2 = webUrl;
+                    sourceWebUrl = webUrl;
                     using (Web.GetSPWeb().Site.OpenWeb(webUrl))
                     {
                         if (!string.IsNullOrEmpty(listGuid))
@@ -62,14 +62,14 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                 }
                 if (replicatorListEntity != null && replicatorListEntity.GetSPList() != null)
                 {
-                    text = replicatorListEntity.Title;
+                    listName = replicatorListEntity.Title;
                 }
                 // ListName is empty when no list GUID was set or the list could not be resolved.
-                CustomWebPartPropertyBag.Add("ListName", text);
+                CustomWebPartPropertyBag.Add("ListName", listName);
                 // WebUrl keeps the untouched value. SourceWebUrl keeps the normalized path used to
                 // rebase it.
-                CustomWebPartPropertyBag.Add("WebUrl", value);
-                CustomWebPartPropertyBag.Add("SourceWebUrl", text2);
+                CustomWebPartPropertyBag.Add("WebUrl", originalWebUrl);
+                CustomWebPartPropertyBag.Add("SourceWebUrl", sourceWebUrl);
             }
         }
 
@@ -77,41 +77,41 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
         {
             ContentByQueryWebPart contentByQueryWebPart = (ContentByQueryWebPart)WebPart;
             {
-                string text = string.Empty;
-                string text2 = string.Empty;
-                string text4 = string.Empty;
+                string listName = string.Empty;
+                string webUrl = string.Empty;
+                string sourceWebUrl = string.Empty;
                 if (CustomWebPartPropertyBag.Contains("ListName"))
                 {
-                    text = CustomWebPartPropertyBag["ListName"].ToString();
+                    listName = CustomWebPartPropertyBag["ListName"].ToString();
                 }
                 if (CustomWebPartPropertyBag.Contains("WebUrl"))
                 {
-                    text2 = CustomWebPartPropertyBag["WebUrl"].ToString();
+                    webUrl = CustomWebPartPropertyBag["WebUrl"].ToString();
                 }
                 if (CustomWebPartPropertyBag.Contains("SourceWebUrl"))
                 {
-                    text4 = CustomWebPartPropertyBag["SourceWebUrl"].ToString();
+                    sourceWebUrl = CustomWebPartPropertyBag["SourceWebUrl"].ToString();
                 }
 
-                if (!string.IsNullOrEmpty(text2))
+                if (!string.IsNullOrEmpty(webUrl))
                 {
-                    if (text2.Contains("~sitecollection"))
+                    if (webUrl.Contains("~sitecollection"))
                     {
-                        text2 = text2.Replace("~sitecollection", "");
+                        webUrl = webUrl.Replace("~sitecollection", "");
                     }
-                    if (text2.StartsWith("/"))
+                    if (webUrl.StartsWith("/"))
                     {
-                        text2 = text2.Replace("/", "");
+                        webUrl = webUrl.Replace("/", "");
                     }
                     // No root URL is passed, so the query-string replacement in FixSiteUrl is
                     // skipped.
-                    text2 = ppUrlField.FixSiteUrl(Web, text2, text4, string.Empty);
-                    using (Web.GetSPWeb().Site.OpenWeb(text2))
+                    webUrl = ppUrlField.FixSiteUrl(Web, webUrl, sourceWebUrl, string.Empty);
+                    using (Web.GetSPWeb().Site.OpenWeb(webUrl))
                     {
-                        if (!string.IsNullOrEmpty(text))
+                        if (!string.IsNullOrEmpty(listName))
                         {
                             ReplicatorListEntity replicatorListEntity = new ReplicatorListEntity();
-                            replicatorListEntity.SetSPList(Web, Web.GetSPWeb().Lists[text]);
+                            replicatorListEntity.SetSPList(Web, Web.GetSPWeb().Lists[listName]);
                             contentByQueryWebPart.ListGuid = replicatorListEntity.EntityId.ToString();
                         }
                         // Returns here so the same-web list lookup below runs only when no web URL
@@ -119,11 +119,11 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                         return;
                     }
                 }
-                if (!string.IsNullOrEmpty(text))
+                if (!string.IsNullOrEmpty(listName))
                 {
-                    ReplicatorListEntity replicatorListEntity2 = new ReplicatorListEntity();
-                    replicatorListEntity2.SetSPList(Web, Web.GetSPWeb().Lists[text]);
-                    contentByQueryWebPart.ListGuid = replicatorListEntity2.EntityId.ToString();
+                    ReplicatorListEntity replicatorListEntity = new ReplicatorListEntity();
+                    replicatorListEntity.SetSPList(Web, Web.GetSPWeb().Lists[listName]);
+                    contentByQueryWebPart.ListGuid = replicatorListEntity.EntityId.ToString();
                 }
             }
         }
