@@ -25,7 +25,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
             {
                 System.Xml.XmlElement content = contentEditorWebPart.Content;
                 string contentLink = contentEditorWebPart.ContentLink;
-                string text = Web.GetSPWeb().ServerRelativeUrl;
+                string sourceWebUrl = Web.GetSPWeb().ServerRelativeUrl;
                 // URL fields are captured only when the body has text. Apply checks for the key
                 // before using it.
                 if (!string.IsNullOrEmpty(content.InnerText))
@@ -37,7 +37,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                 }
                 CustomWebPartPropertyBag.Add("ContentLink", contentLink);
                 // The source web path is stored so the content link can be rebased later.
-                CustomWebPartPropertyBag.Add("SourceServerSiteRelativeUrl", text);
+                CustomWebPartPropertyBag.Add("SourceServerSiteRelativeUrl", sourceWebUrl);
                 CustomWebPartPropertyBag.Add("InnerText", content.InnerText);
                 CustomWebPartPropertyBag.Add("InnerXml", content.InnerXml);
                 CustomWebPartPropertyBag.Add("ElementName", content.Name);
@@ -50,30 +50,30 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
             {
                 System.Xml.XmlDocument xmlDocument = new System.Xml.XmlDocument();
                 System.Xml.XmlElement xmlElement = xmlDocument.CreateElement(CustomWebPartPropertyBag["ElementName"].ToString());
-                string text = CustomWebPartPropertyBag["InnerText"].ToString();
-                string text2 = string.Empty;
-                string text3 = string.Empty;
+                string innerText = CustomWebPartPropertyBag["InnerText"].ToString();
+                string contentLink = string.Empty;
+                string sourceWebUrl = string.Empty;
                 // The key is absent for empty bodies, so the text is restored unchanged.
                 if (CustomWebPartPropertyBag.Contains("ppPageUrlFields") && CustomWebPartPropertyBag["ppPageUrlFields"] != null && CustomWebPartPropertyBag["ppPageUrlFields"] is PageUrlFieldsEntity)
                 {
                     PageUrlFieldsEntity pageUrlFieldsEntity = (PageUrlFieldsEntity)CustomWebPartPropertyBag["ppPageUrlFields"];
                     pageUrlFieldsEntity.ParentEntity = Web;
-                    pageUrlFieldsEntity.UpdateUrls(ref text);
+                    pageUrlFieldsEntity.UpdateUrls(ref innerText);
                 }
                     
                 // Only the text is restored. InnerXml is saved but never applied, so markup inside
                 // the element is not rebuilt.
-                xmlElement.InnerText = text;
+                xmlElement.InnerText = innerText;
                 contentEditorWebPart.Content = xmlElement;
                 // A content link that fails to rebase is ignored, so the body still gets applied.
                 try
                 {
                     if (CustomWebPartPropertyBag.Contains("ContentLink"))
                     {
-                        text2 = CustomWebPartPropertyBag["ContentLink"].ToString();
-                        text3 = CustomWebPartPropertyBag["SourceServerSiteRelativeUrl"].ToString();
-                        text2 = ppUrlField.FixSiteUrl(Web, text2, text3, string.Empty);
-                        contentEditorWebPart.ContentLink = text2;
+                        contentLink = CustomWebPartPropertyBag["ContentLink"].ToString();
+                        sourceWebUrl = CustomWebPartPropertyBag["SourceServerSiteRelativeUrl"].ToString();
+                        contentLink = ppUrlField.FixSiteUrl(Web, contentLink, sourceWebUrl, string.Empty);
+                        contentEditorWebPart.ContentLink = contentLink;
                     }
                 }
                 catch
