@@ -237,9 +237,9 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                                 spfw.ValueFieldGuid = valField.Id;
                             }
                         }
-                        catch (Exception e3)
+                        catch (Exception ex)
                         {
-                            throw new ReplicatorException(ResourceText.GetString("ERR_UNABLE_TO_LOCATE_LIST", listTitle, ws.Url), e3);
+                            throw new ReplicatorException(ResourceText.GetString("ERR_UNABLE_TO_LOCATE_LIST", listTitle, ws.Url), ex);
                         }
                         try
                         { 
@@ -261,9 +261,9 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                             }                     
                             return;
                         }
-                        catch (Exception e2)
+                        catch (Exception ex)
                         {
-                            throw new ReplicatorException(ResourceText.GetString("ERR_UNABLE_TO_LOCATE_VIEW") + viewUrl, e2);
+                            throw new ReplicatorException(ResourceText.GetString("ERR_UNABLE_TO_LOCATE_VIEW") + viewUrl, ex);
                         }
                     }
                 }
