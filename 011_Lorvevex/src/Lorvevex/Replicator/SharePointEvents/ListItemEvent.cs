@@ -47,9 +47,9 @@ public class ListItemEvent : ListEvent
 
 	public enum FSOType
 	{
-		File = (int)0,
-		Folder = (int)1,
-		Unknown = (int)-1
+		File = 0,
+		Folder = 1,
+		Unknown = -1
 	}
 
 	internal const int PAGE_LIBRARY_BASE_TEMPLATE_TYPE = 850;
@@ -62,17 +62,17 @@ public class ListItemEvent : ListEvent
 	/// </summary>
 	internal enum Settings
 	{
-		AddArrivalStamp = (int)0,
-		AddVersionStamp = (int)1,
-		ColumnMatching = (int)2,
-		RepFileContentsOnlyIfChanged = (int)3,
-		TreatUserErrorsAsWarnings = (int)4,
-		IncludePropertyBag = (int)5,
-		RelinkForms = (int)6,
-		OverwriteReplicatorKey = (int)7,
-		ReplicateKeysOnly = (int)8,
-		MaintainItemIds = (int)9,
-		DoNotCreateMissingParentFolders = (int)10
+		AddArrivalStamp = 0,
+		AddVersionStamp = 1,
+		ColumnMatching = 2,
+		RepFileContentsOnlyIfChanged = 3,
+		TreatUserErrorsAsWarnings = 4,
+		IncludePropertyBag = 5,
+		RelinkForms = 6,
+		OverwriteReplicatorKey = 7,
+		ReplicateKeysOnly = 8,
+		MaintainItemIds = 9,
+		DoNotCreateMissingParentFolders = 10
 	}
 
 	#endregion
