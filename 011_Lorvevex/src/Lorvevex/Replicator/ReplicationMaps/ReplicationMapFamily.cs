@@ -1700,7 +1700,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
                             _recentMapCollection = (ReplicationMapRecentCollection)recentCollections[0];
                             _recentMapCollection.Connection = PublishServer.Connection;
                         }
-                        ((IDisposable)repository).Dispose();
+                        repository.Dispose();
                         repository = null;
                     }
 
