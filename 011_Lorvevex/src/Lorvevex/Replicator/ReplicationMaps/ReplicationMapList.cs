@@ -1302,7 +1302,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
                 this._localFamilyId = this.ReplicationMap.LocalFamilyId;
             }
 
-			//Note: #2255: IsDeletePending and DSRow true if current Map has been fully removed
+			//Note: IsDeletePending and DSRow true if current Map has been fully removed
             if (!this.IsDeletePending && this.row != null && this.row.RowState != DataRowState.Deleted)
             {
                 this.refreshListSettings();

@@ -414,7 +414,7 @@ namespace Lorvevex.Replicator.SharePointEvents
                 ReplicatorException.ThrowException(ResourceText.GetString("ERR_WEB_MISSING"), ReplicatorException.Level.Information);
             }
 
-            // fix for 22512 - list events fail when targeting hidden doc libraries
+            // List events fail when targeting hidden doc libraries
             if ((this.EventTypeId == (int)ListEvent.Events.ListAdd || this.EventTypeId == (int)ListEvent.Events.ListUpdate)
                 && this.SourceList?.PlatformEntity != null && !ListEvent.IsSupportedListType(this.Replicator, (SPList)this.SourceList.PlatformEntity))
             {

@@ -619,7 +619,7 @@ public class ListItemEvent : ListEvent
 		}
 
         //Always open the FileStream _before_ creating the report (otherwise, we don't get
-        //the error until after we've told the user we've succeeded) Case 12805
+        //the error until after we've told the user we've succeeded)
 		if (EventTypeId != (int)ListItemEvent.Events.ListItemDelete &&
 			EventTypeId != (int)ListItemEvent.Events.FolderAdd &&
 			EventTypeId != (int)ListItemEvent.Events.FolderUpdate &&

@@ -590,7 +590,7 @@ namespace Lorvevex.Replicator.Rules.Actions {
                             }
                             catch { }
                         }
-                        // Delete the ConfigList connection matches (bug 8527304)
+                        // Delete the ConfigList connection matches
                         if (this.DeleteListItemsAfterMatch) {
                             // Matching rows are deleted only after every row's destinations have
                             // been added. A failed delete is logged as a warning and does not stop

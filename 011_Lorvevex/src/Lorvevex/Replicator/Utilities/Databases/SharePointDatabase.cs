@@ -329,7 +329,7 @@ namespace Lorvevex.Replicator.Utilities.Databases
 
 				string DirName = File.ServerRelativeUrl.Replace("/" + File.Name, "");
 
-				//Per 'tweak' bug 54203 : Some DirName URLs begin with an '/' character.
+				//Some DirName URLs begin with an '/' character.
 				if (DirName.StartsWith("/"))
 				{
 					DirName = DirName.Remove(0, 1);
