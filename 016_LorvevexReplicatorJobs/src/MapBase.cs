@@ -176,19 +176,18 @@ namespace Lorvevex.Replicator.Jobs
         protected bool isCorrectWEBURLFound()
         {
             bool valid = true;
-            string mes = this.Web.SPWeb.Url;
+            string webUrl = this.Web.SPWeb.Url;
 
             string relativeUrl = this.Web.SPWeb.ServerRelativeUrl.ToUpper();
-            string _urlnew = _url.ToUpper();
 
             //Ex: http://<Server:port>/<Site>/<SubSite>
-            string _url1 = _url.ToUpper();
+            string expectedRelativeUrl = _url.ToUpper();
 
             relativeUrl = relativeUrl.TrimEnd();
             relativeUrl = relativeUrl.TrimStart();
 
-            _url1 = _url1.TrimEnd();
-            _url1 = _url1.TrimStart();
+            expectedRelativeUrl = expectedRelativeUrl.TrimEnd();
+            expectedRelativeUrl = expectedRelativeUrl.TrimStart();
 
             // Throws on an empty server-relative URL; a site at the root has "/" here, which
             // becomes empty.
@@ -196,26 +195,26 @@ namespace Lorvevex.Replicator.Jobs
                 relativeUrl = relativeUrl.Substring(0, relativeUrl.Length - 1);
 
             //Find If Server name is Present
-            int httpIndex = _url1.IndexOf("://");
+            int httpIndex = expectedRelativeUrl.IndexOf("://");
             if (httpIndex > -1)
             {
-                int slashIndex = _url1.IndexOf("/", httpIndex + 3);
+                int slashIndex = expectedRelativeUrl.IndexOf("/", httpIndex + 3);
 
                 if (slashIndex > -1)
-                    _url1 = _url1.Substring(slashIndex, _url1.Length - slashIndex);
+                    expectedRelativeUrl = expectedRelativeUrl.Substring(slashIndex, expectedRelativeUrl.Length - slashIndex);
                 else
-                    _url1 = "";
+                    expectedRelativeUrl = "";
             }
 
-            if (_url1.Length > 0)
-                if (_url1[_url1.Length - 1] == '/')
-                    _url1 = _url1.Substring(0, _url1.Length - 1);
+            if (expectedRelativeUrl.Length > 0)
+                if (expectedRelativeUrl[expectedRelativeUrl.Length - 1] == '/')
+                    expectedRelativeUrl = expectedRelativeUrl.Substring(0, expectedRelativeUrl.Length - 1);
 
             // Both sides are upper-cased, so case differences never cause a mismatch.
-            if (relativeUrl != _url1)
+            if (relativeUrl != expectedRelativeUrl)
             {
                 valid = false;
-                Output.WriteVerbose(Environment.NewLine + string.Format("Invalid Site Url specified. Found Site {0} where {1} expected.", mes, _url));
+                Output.WriteVerbose(Environment.NewLine + string.Format("Invalid Site Url specified. Found Site {0} where {1} expected.", webUrl, _url));
             }
 
             return valid;
@@ -535,11 +534,11 @@ namespace Lorvevex.Replicator.Jobs
                     // trailing comma are skipped.
                     string[] serverArray = serverName.Split(new char[] { ',' });
 
-                    foreach (string serverName1 in serverArray)
+                    foreach (string listedServerName in serverArray)
                     {
-                        if (!string.IsNullOrEmpty(serverName1))
+                        if (!string.IsNullOrEmpty(listedServerName))
                         {
-                            _servers.Add(this.PublishServer.Servers.GetServerByName(serverName1));
+                            _servers.Add(this.PublishServer.Servers.GetServerByName(listedServerName));
                         }
                     }
                 }
