@@ -351,20 +351,20 @@ namespace Lorvevex.Replicator.Features
             // reports that the BITS server extension is missing.
             try
             {
-                int n = 0;
+                int siteNumber = 0;
                 DirectoryEntry objWebVDir = null;
                 String iisPath = "IIS://" + server + "/W3SVC";
 
                 DirectoryEntry iisRoot = new DirectoryEntry(iisPath);
-                n = getDirectoryEntry(server, sourceWebSiteName, ref iisRoot);
+                siteNumber = getDirectoryEntry(server, sourceWebSiteName, ref iisRoot);
 
                 // Must run before the BITS setup, because GetObject binds to the virtual
                 // directory's path.
                 CreateVirtualDirectory(server, sourceWebSiteName, newVDName, pathToRoot, UserName, Password);
 
-                if (n > 0)
+                if (siteNumber > 0)
                 {
-                    string nextpath = "IIS://" + server + "/W3SVC/" + n + "/Root";
+                    string nextpath = "IIS://" + server + "/W3SVC/" + siteNumber + "/Root";
                     IBITSExtensionSetup bitsSetup =
                         ((IBITSExtensionSetupFactory)new BITSExtensionSetupFactoryClass()).GetObject(nextpath + "/" + newVDName);
                     bitsSetup.EnableBITSUploads();
@@ -382,14 +382,14 @@ namespace Lorvevex.Replicator.Features
 
                     PropertyValueCollection pvc = null;
                     pvc = objWebVDir.Properties["ScriptMaps"];
-                    foreach (object ksf in pvc)
+                    foreach (object scriptMap in pvc)
                     {
                         // Only the first map containing the ASP.NET "ALL" entry is removed. The
                         // loop must break right after the removal, because the enumerated
                         // collection has changed.
-                        if (ksf.ToString().IndexOf("aspnet_isapi.dll, 0, ALL") > 0)
+                        if (scriptMap.ToString().IndexOf("aspnet_isapi.dll, 0, ALL") > 0)
                         {
-                            pvc.Remove(ksf);
+                            pvc.Remove(scriptMap);
                             objWebVDir.Properties["ScriptMaps"].Value = pvc.Value;
                             objWebVDir.CommitChanges();
                             break;
