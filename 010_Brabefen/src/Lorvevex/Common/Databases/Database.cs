@@ -393,7 +393,7 @@ namespace Lorvevex.Common.Databases
 		{
 			get
 			{
-				bool blnRtner = false;
+				bool exists = false;
 				SqlConnection sqlConn = null;
 				try
 				{
@@ -415,7 +415,7 @@ namespace Lorvevex.Common.Databases
 
 					if (DBCount > 0)
 					{
-						blnRtner = true;
+						exists = true;
 					}
                     
 				}
@@ -424,7 +424,7 @@ namespace Lorvevex.Common.Databases
 					sqlConn.Close();
 					endDBOperation();
 				}
-				return blnRtner;
+				return exists;
 			}
 		}
 
