@@ -380,14 +380,14 @@ namespace Lorvevex.Replicator.Jobs
 
                     Replicator repInst = new Replicator();
 
-                    PublishServerCollection at = repInst.PublishServers;
+                    PublishServerCollection publishServers = repInst.PublishServers;
 
                     try
                     {
                         // When no match is found, the lookup throws ReplicatorException rather
                         // than returning null. The empty catch below turns that into the "not
                         // registered" path.
-                        _publishServer = (SPPublishServer)at.GetPublishServerByURL(_url);
+                        _publishServer = (SPPublishServer)publishServers.GetPublishServerByURL(_url);
                         Output.WriteVerbose("Existing Web Application found in Replicator. Id '{0}'", _publishServer.ID);
                     }
                     catch (ReplicatorException)
