@@ -206,7 +206,7 @@ namespace Lorvevex.Replicator.Jobs
                 _help = string.Format("{0} \t\t[-ExcludeEvents <Event1;Event2;etc>]{1}{2}", _help, Environment.NewLine, Environment.NewLine);
 
                 // Flag to control if database exists and if it is safe to proceed.
-                bool bFlag = true;
+                bool databaseExists = true;
 
                 Replicator _replicator = new Replicator();
                 try
@@ -216,10 +216,10 @@ namespace Lorvevex.Replicator.Jobs
                 }
                 catch // If database does not exist exception will be thrown, set flag to false.
                 {
-                    bFlag = false;
+                    databaseExists = false;
                 }
 
-                if (bFlag)
+                if (databaseExists)
                 {
                     _help = string.Format("{0} \t\t\tSupported Events:{1}{2}", _help, Environment.NewLine, Environment.NewLine);
                     bool _checkedPresentationEvent = false;

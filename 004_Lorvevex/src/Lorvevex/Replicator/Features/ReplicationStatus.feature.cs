@@ -58,23 +58,23 @@ namespace Lorvevex.Replicator.Features
             }
             catch { }
 
-            string value_find_string = string.Empty;
+            string status = string.Empty;
             // The lookup runs under elevated privileges, so the status does not depend on the
             // current user's rights.
             Microsoft.SharePoint.SPSecurity.RunWithElevatedPrivileges(
                delegate()
                {
                 ReplicatedEventsDAL repEventsDal = new ReplicatedEventsDAL();
-                value_find_string = repEventsDal.RetrieveMostRecentReplicatedEventStatus(webApplicationId, webId, listId, itemId, _urlSPWeb);
+                status = repEventsDal.RetrieveMostRecentReplicatedEventStatus(webApplicationId, webId, listId, itemId, _urlSPWeb);
             }
             );
                     
             // A null or empty status is returned as an empty string, so the field never yields
             // null.
-            if (string.IsNullOrEmpty(value_find_string))
+            if (string.IsNullOrEmpty(status))
                 return string.Empty;
             else
-                return value_find_string;
+                return status;
         }
     }
 }

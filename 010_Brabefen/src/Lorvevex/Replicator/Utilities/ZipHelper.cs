@@ -217,13 +217,13 @@ namespace Lorvevex.Replicator.Utilities
         private static bool isFileLocked(string fileName, out string ErrorMessage)
         {
             ErrorMessage = null;
-            FileInfo fif = new FileInfo(fileName);
+            FileInfo fileInfo = new FileInfo(fileName);
             try
             {
                 // FileShare.None fails while any other handle is open. A missing file also raises
                 // an IOException, so it is reported as locked. Access-denied errors are not
                 // caught.
-                using (fif.Open(FileMode.Open, FileAccess.Read, FileShare.None))
+                using (fileInfo.Open(FileMode.Open, FileAccess.Read, FileShare.None))
                     return false;
             }
             catch (IOException ex)
