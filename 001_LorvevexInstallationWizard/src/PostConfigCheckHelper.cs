@@ -284,16 +284,16 @@ namespace Lorvevex.InstallationWizard
 
                 // Only enabled web apps affect the flags; a status other than Failed counts as
                 // success.
-                foreach (var status1 in webAppStatuses)
+                foreach (var webAppStatus in webAppStatuses)
                 {
-                    if (status1.Enabled)
+                    if (webAppStatus.Enabled)
                     {
                         checkedAny = true;
 
-                        if (status1.SolutionDeployed == WebAppSetupStatus.Failed)
+                        if (webAppStatus.SolutionDeployed == WebAppSetupStatus.Failed)
                             solutionsOk = false;
 
-                        if (status1.VirtualDirectoriesCreated == WebAppSetupStatus.Failed)
+                        if (webAppStatus.VirtualDirectoriesCreated == WebAppSetupStatus.Failed)
                             directoriesOk = false;
                     }
 
