@@ -100,54 +100,54 @@ namespace Lorvevex.SynfoStats
 
                 if (regKeySub != null)
                 {
-                    object obj = null;
+                    object registryValue = null;
                     try
                     {
                         // Each value is read in its own try block, so one failing value leaves
                         // only that column empty and the others are still filled.
-                        obj = regKeySub.GetValue("DisplayName");
-                        if (obj != null)
+                        registryValue = regKeySub.GetValue("DisplayName");
+                        if (registryValue != null)
                         {
-                            str_DisplayName = obj.ToString();
+                            str_DisplayName = registryValue.ToString();
                         }
                     }
                     catch
                     {
                     }
 
-                    obj = null;
+                    registryValue = null;
                     try
                     {
-                        obj = regKeySub.GetValue("Publisher");
-                        if (obj != null)
+                        registryValue = regKeySub.GetValue("Publisher");
+                        if (registryValue != null)
                         {
-                            str_CompanyName = obj.ToString();
+                            str_CompanyName = registryValue.ToString();
                         }
                     }
                     catch
                     {
                     }
 
-                    obj = null;
+                    registryValue = null;
                     try
                     {
-                        obj = regKeySub.GetValue("DisplayVersion");
-                        if (obj != null)
+                        registryValue = regKeySub.GetValue("DisplayVersion");
+                        if (registryValue != null)
                         {
-                            str_Version = obj.ToString();
+                            str_Version = registryValue.ToString();
                         }
                     }
                     catch
                     {
                     }
 
-                    obj = null;
+                    registryValue = null;
                     try
                     {
-                        obj = regKeySub.GetValue("InstallDate");
-                        if (obj != null)
+                        registryValue = regKeySub.GetValue("InstallDate");
+                        if (registryValue != null)
                         {
-                            str_InstallDate = obj.ToString();
+                            str_InstallDate = registryValue.ToString();
                         }
                     }
                     catch
