@@ -102,8 +102,7 @@ namespace Lorvevex.SynfoStats
                 {
                     // Only positive counts widen the range; zero or negative values keep today
                     // only.
-                    int tmp = _numDays * -1;
-                    startDate = DateTime.Today.AddDays(tmp);
+                    startDate = DateTime.Today.AddDays(_numDays * -1);
                 }
 
                 //Get the replicated events
