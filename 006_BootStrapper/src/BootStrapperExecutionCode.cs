@@ -32,8 +32,8 @@ namespace BootStrapper
         {
             try
             {
-                string assemblyPath = Path.GetTempPath();
-                var file = Path.Combine(assemblyPath, installerFile);
+                string tempPath = Path.GetTempPath();
+                var file = Path.Combine(tempPath, installerFile);
 
                 if (File.Exists(file))
                 {
@@ -90,7 +90,7 @@ namespace BootStrapper
             _bw.ReportProgress(progressCounter);
 
             bool doChecks;
-            Process startInfo = null;
+            Process startedProcess = null;
             string mostRecentInstallerFile;
 
             // The match is case-sensitive, so a name ending in ".EXE" falls to the documentation
@@ -108,7 +108,7 @@ namespace BootStrapper
                 doChecks = true;
                 // Redirecting streams requires UseShellExecute false. Standard output is read once
                 // the window check ends.
-                startInfo = new Process { StartInfo = new ProcessStartInfo { WindowStyle = ProcessWindowStyle.Normal, CreateNoWindow = true, RedirectStandardError = true, RedirectStandardOutput = true, RedirectStandardInput = true, UseShellExecute = false, FileName = installerSetup } };
+                startedProcess = new Process { StartInfo = new ProcessStartInfo { WindowStyle = ProcessWindowStyle.Normal, CreateNoWindow = true, RedirectStandardError = true, RedirectStandardOutput = true, RedirectStandardInput = true, UseShellExecute = false, FileName = installerSetup } };
             }
             else if (worker.FileName.EndsWith(".msi"))
             {
@@ -121,7 +121,7 @@ namespace BootStrapper
 
                 doChecks = true;
                 // The path is quoted because installer names contain spaces.
-                startInfo = new Process { StartInfo = new ProcessStartInfo { WindowStyle = ProcessWindowStyle.Normal, CreateNoWindow = true, RedirectStandardError = true, RedirectStandardOutput = true, RedirectStandardInput = true, UseShellExecute = false, FileName = "MSIEXEC.EXE", Arguments = "/i \"" + installerSetup + "\"" } };
+                startedProcess = new Process { StartInfo = new ProcessStartInfo { WindowStyle = ProcessWindowStyle.Normal, CreateNoWindow = true, RedirectStandardError = true, RedirectStandardOutput = true, RedirectStandardInput = true, UseShellExecute = false, FileName = "MSIEXEC.EXE", Arguments = "/i \"" + installerSetup + "\"" } };
             }
             else
             {
@@ -134,22 +134,22 @@ namespace BootStrapper
                 doChecks = false;
                 // Shell execute opens the document with its associated program. No streams can be
                 // redirected in this mode.
-                startInfo = new Process { StartInfo = new ProcessStartInfo { WindowStyle = ProcessWindowStyle.Normal, CreateNoWindow = true, RedirectStandardError = false, RedirectStandardOutput = false, RedirectStandardInput = false, UseShellExecute = true, FileName = installerGuide } };
+                startedProcess = new Process { StartInfo = new ProcessStartInfo { WindowStyle = ProcessWindowStyle.Normal, CreateNoWindow = true, RedirectStandardError = false, RedirectStandardOutput = false, RedirectStandardInput = false, UseShellExecute = true, FileName = installerGuide } };
             }
 
             // if file is installer then wait until its window appears
-            startInfo.Start();
+            startedProcess.Start();
             if (doChecks)
             {
                 // Polls every 100 ms until the started process owns a main window. The counter
                 // starts at 1 and is reported only below 100. The bar therefore climbs 2..99 over
                 // about 9.8 s and then waits at 99.
-                int procId = startInfo.Id;
+                int procId = startedProcess.Id;
                 var monitorProcess = true;
                 do
                 {
                     var filteredProcess = Process.GetProcesses().Where(p => p.MainWindowHandle != IntPtr.Zero && p.Id == procId);
-                    if (filteredProcess.Count() == 1 || startInfo.HasExited)
+                    if (filteredProcess.Count() == 1 || startedProcess.HasExited)
                     {
                         //Exit outer loop to resume actions and process installer results
                         monitorProcess = false;
@@ -174,7 +174,7 @@ namespace BootStrapper
 
             // ReadToEnd blocks until the installer closes its output, normally when it exits.
             // Completion therefore follows the installer's end. Documents yield an empty result.
-            mostRecentInstallerFile = doChecks ? startInfo.StandardOutput.ReadToEnd().Trim() : "";
+            mostRecentInstallerFile = doChecks ? startedProcess.StandardOutput.ReadToEnd().Trim() : "";
 
             e.Result = mostRecentInstallerFile;
         }
