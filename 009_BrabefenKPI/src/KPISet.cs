@@ -345,32 +345,32 @@ namespace Brabefen.KPI
                     id = this.retrieveSetting<Guid>("Id", childNode, false);
                     name = this.retrieveSetting("Name", childNode, false);
 
-                    IKPIAlertTrigger IKPIAlertTrigger = null;
+                    IKPIAlertTrigger alertTrigger = null;
 
                     //check to see if we don't have an id, or if the id doesn't exist
                     if (id != Guid.Empty)
                     {
                         try
                         {
-                            IKPIAlertTrigger = (Brabefen.KPI.Alerts.Triggers.IKPIAlertTrigger)this.KPIAlertTriggers[id];
+                            alertTrigger = (Brabefen.KPI.Alerts.Triggers.IKPIAlertTrigger)this.KPIAlertTriggers[id];
                         }
                         catch (KeyNotFoundException)
                         {
                         }
                     }
 
-                    if (IKPIAlertTrigger == null)
+                    if (alertTrigger == null)
                     {
                         //if the old process provided the information, this should never throw an error
                         string assemblyName = retrieveSetting("AssemblyName", childNode, false);
                         string typeName = retrieveSetting("TypeName", childNode, false);
-                        IKPIAlertTrigger = createInstanceOf<IKPIAlertTrigger>(assemblyName, typeName);
-                        IKPIAlertTrigger.KpiId = KPIId;
-                        this.KPIAlertTriggers.Add(IKPIAlertTrigger);
+                        alertTrigger = createInstanceOf<IKPIAlertTrigger>(assemblyName, typeName);
+                        alertTrigger.KpiId = KPIId;
+                        this.KPIAlertTriggers.Add(alertTrigger);
                     }
 
-                    if (IKPIAlertTrigger != null)
-                        ((IExportableKPI)IKPIAlertTrigger).ImportSettings(xmlNS, childNode, ImportSettings);
+                    if (alertTrigger != null)
+                        ((IExportableKPI)alertTrigger).ImportSettings(xmlNS, childNode, ImportSettings);
                 }
             }
         }
