@@ -343,7 +343,7 @@ namespace Brabefen.KPI
                     if (info != null)
                         value = (T)info.Invoke(null, new Object[] { attribute.Value });
                 }
-                prop.SetValue(this, (Object)value, null);
+                prop.SetValue(this, value, null);
             }
             catch
             {

@@ -352,7 +352,7 @@ namespace Brabefen.KPI
                     {
                         try
                         {
-                            alertTrigger = (Brabefen.KPI.Alerts.Triggers.IKPIAlertTrigger)this.KPIAlertTriggers[id];
+                            alertTrigger = this.KPIAlertTriggers[id];
                         }
                         catch (KeyNotFoundException)
                         {
@@ -427,7 +427,7 @@ namespace Brabefen.KPI
 
         public IKPI this[int index]
         {
-            get { return (IKPI)_kpiList[index]; }
+            get { return _kpiList[index]; }
         }
 
         public IKPI this[string kpiName]

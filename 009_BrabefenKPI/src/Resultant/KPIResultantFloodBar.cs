@@ -75,7 +75,7 @@ namespace Brabefen.KPI.Resultant
                 if (FloodValue == 0 && FloodMax == 0)
                     return 0;
                 else
-                    return (int)(((double)FloodValue / (double)FloodMax) * 100.0);
+                    return (int)((FloodValue / FloodMax) * 100.0);
             }
         }
         #endregion
