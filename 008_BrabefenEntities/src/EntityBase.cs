@@ -230,7 +230,7 @@ namespace Brabefen.Entities
                 }
 
                 //we're garunteed this value is not null
-                return _settingsAttribute as EntityAttribute;
+                return _settingsAttribute;
             }
         }
 

@@ -168,7 +168,7 @@ namespace Brabefen.Entities
         {
             T attrValue = default(T);
 
-            XmlAttribute attr = (XmlAttribute)ParentNode.Attributes[AttributeName];
+            XmlAttribute attr = ParentNode.Attributes[AttributeName];
 
             if (attr == null)
             {
@@ -247,7 +247,7 @@ namespace Brabefen.Entities
             // and default(T) is returned.
             try
             {
-                element = (XmlElement)ParentNode[elementName];
+                element = ParentNode[elementName];
 
                 if (element == null)
                 {
