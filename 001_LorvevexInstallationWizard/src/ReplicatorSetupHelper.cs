@@ -114,7 +114,7 @@ namespace Lorvevex.InstallationWizard
                                 }
                                 else
                                 {
-                                    appStatus.VirtualDirectoriesCreated = 4;
+                                    appStatus.VirtualDirectoriesCreated = WebAppSetupStatus.Failed;
                                     
                                     if (logFailures)
                                     {
@@ -139,7 +139,7 @@ namespace Lorvevex.InstallationWizard
                                     else
                                     {
                                         //The deployment checks have timed out.  Time to mark that as a failure.
-                                        appStatus.SolutionDeployed = 4;
+                                        appStatus.SolutionDeployed = WebAppSetupStatus.Failed;
                                         if (logFailures)
                                         {
                                             logger.LogError(appStatus.Url + " solution deployment failed.");
