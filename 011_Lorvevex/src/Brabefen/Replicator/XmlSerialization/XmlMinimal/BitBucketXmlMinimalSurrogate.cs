@@ -69,33 +69,33 @@ namespace Brabefen.Replicator.XmlSerialization.XmlMinimal
 		{
 			BitBucket bitBucket = (BitBucket)entity;
 			XmlAttribute xmlAttribute = null;
-			XmlElement str = XmlDoc.CreateElement("Files", XmlNamespace);
-			xmlAttribute = str.Attributes.Append(XmlDoc.CreateAttribute("ConsolidatedStorage"));
+			XmlElement filesElement = XmlDoc.CreateElement("Files", XmlNamespace);
+			xmlAttribute = filesElement.Attributes.Append(XmlDoc.CreateAttribute("ConsolidatedStorage"));
 			xmlAttribute.Value = XmlConvert.ToString(!bitBucket.IndividualStreams);
-			foreach (DictionaryEntry items in bitBucket.getItems())
+			foreach (DictionaryEntry entry in bitBucket.getItems())
 			{
-				XmlElement xmlElements = XmlDoc.CreateElement("File", XmlNamespace);
-				str.AppendChild(xmlElements);
-				xmlAttribute = xmlElements.Attributes.Append(XmlDoc.CreateAttribute("ID"));
-				xmlAttribute.Value = items.Key.ToString();
-				xmlAttribute = xmlElements.Attributes.Append(XmlDoc.CreateAttribute("PackagedName"));
-				xmlAttribute.Value = ((BitBucket.fileDesc)items.Value).FileStreamName;
-				xmlAttribute = xmlElements.Attributes.Append(XmlDoc.CreateAttribute("StartPosition"));
+				XmlElement fileElement = XmlDoc.CreateElement("File", XmlNamespace);
+				filesElement.AppendChild(fileElement);
+				xmlAttribute = fileElement.Attributes.Append(XmlDoc.CreateAttribute("ID"));
+				xmlAttribute.Value = entry.Key.ToString();
+				xmlAttribute = fileElement.Attributes.Append(XmlDoc.CreateAttribute("PackagedName"));
+				xmlAttribute.Value = ((BitBucket.fileDesc)entry.Value).FileStreamName;
+				xmlAttribute = fileElement.Attributes.Append(XmlDoc.CreateAttribute("StartPosition"));
 				XmlAttribute xmlAttribute1 = xmlAttribute;
-				int fieldValue = ((BitBucket.fileDesc)items.Value).startPos;
+				int fieldValue = ((BitBucket.fileDesc)entry.Value).startPos;
 				xmlAttribute1.Value = fieldValue.ToString();
-				xmlAttribute = xmlElements.Attributes.Append(XmlDoc.CreateAttribute("Length"));
+				xmlAttribute = fileElement.Attributes.Append(XmlDoc.CreateAttribute("Length"));
 				XmlAttribute xmlAttribute2 = xmlAttribute;
-				fieldValue = ((BitBucket.fileDesc)items.Value).length;
+				fieldValue = ((BitBucket.fileDesc)entry.Value).length;
 				xmlAttribute2.Value = fieldValue.ToString();
-				xmlAttribute = xmlElements.Attributes.Append(XmlDoc.CreateAttribute("ZipCompressed"));
-				xmlAttribute.Value = XmlConvert.ToString(((BitBucket.fileDesc)items.Value).zipCompressed);
-				xmlAttribute = xmlElements.Attributes.Append(XmlDoc.CreateAttribute("ZipOriginalCompressionLevel"));
+				xmlAttribute = fileElement.Attributes.Append(XmlDoc.CreateAttribute("ZipCompressed"));
+				xmlAttribute.Value = XmlConvert.ToString(((BitBucket.fileDesc)entry.Value).zipCompressed);
+				xmlAttribute = fileElement.Attributes.Append(XmlDoc.CreateAttribute("ZipOriginalCompressionLevel"));
 				XmlAttribute xmlAttribute3 = xmlAttribute;
-				fieldValue = ((BitBucket.fileDesc)items.Value).zipOriginalCompressionLevel;
+				fieldValue = ((BitBucket.fileDesc)entry.Value).zipOriginalCompressionLevel;
 				xmlAttribute3.Value = fieldValue.ToString();
 			}
-			return str;
+			return filesElement;
 		}
 	}
 }

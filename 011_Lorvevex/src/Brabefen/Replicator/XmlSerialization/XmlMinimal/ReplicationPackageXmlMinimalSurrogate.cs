@@ -43,13 +43,13 @@ namespace Brabefen.Replicator.XmlSerialization.XmlMinimal
 			// empty or missing value throws from the Guid constructor or the parse call.
 			replicationPackage.PackageID = new Guid(Element.GetAttribute("ID"));
 			replicationPackage.GroupName = Element.Attributes["GroupName"].Value;
-			int num = int.Parse(Element.GetAttribute("Classification"));
+			int classificationId = int.Parse(Element.GetAttribute("Classification"));
 			Type type = typeof(ReplicationPackage);
 			// Classification is restored by writing the private _classificationId field through
 			// reflection. Renaming that field makes GetField return null, and SetValue then
 			// throws.
 			FieldInfo field = type.GetField("_classificationId", BindingFlags.Instance | BindingFlags.NonPublic);
-			field.SetValue(replicationPackage, num);
+			field.SetValue(replicationPackage, classificationId);
 			// DateTime.Parse uses the current culture, while the writer uses XmlConvert in
 			// Unspecified mode.
 			replicationPackage.CreatedDate = DateTime.Parse(Element.GetAttribute("CreatedDate"));
@@ -65,15 +65,15 @@ namespace Brabefen.Replicator.XmlSerialization.XmlMinimal
 			{
 				replicationPackage.Adaptive = false;
 			}
-			XmlElement item = Element["ReplicationDetails"];
-			replicationPackage.FamilyId = new Guid(item.GetAttribute("MapFamilyID"));
-			replicationPackage.SequenceKey = item.GetAttribute("SequenceKey");
-			replicationPackage.SequenceNumber = long.Parse(item.GetAttribute("SequenceNumber"));
-			replicationPackage.PrevPackageID = new Guid(item.GetAttribute("PreviousID"));
-			replicationPackage.PrevSequenceNumber = long.Parse(item.GetAttribute("PreviousSequenceNumber"));
-			replicationPackage.OriginWebApplicationId = new Guid(item.GetAttribute("OriginPlatformId"));
-			XmlElement xmlElements = item["TargetInfo"];
-			replicationPackage.Destination = xmlElements.GetAttribute("Destination");
+			XmlElement detailsElement = Element["ReplicationDetails"];
+			replicationPackage.FamilyId = new Guid(detailsElement.GetAttribute("MapFamilyID"));
+			replicationPackage.SequenceKey = detailsElement.GetAttribute("SequenceKey");
+			replicationPackage.SequenceNumber = long.Parse(detailsElement.GetAttribute("SequenceNumber"));
+			replicationPackage.PrevPackageID = new Guid(detailsElement.GetAttribute("PreviousID"));
+			replicationPackage.PrevSequenceNumber = long.Parse(detailsElement.GetAttribute("PreviousSequenceNumber"));
+			replicationPackage.OriginWebApplicationId = new Guid(detailsElement.GetAttribute("OriginPlatformId"));
+			XmlElement targetInfoElement = detailsElement["TargetInfo"];
+			replicationPackage.Destination = targetInfoElement.GetAttribute("Destination");
 			BitBucketXmlMinimalSurrogate bitBucketXmlMinimalSurrogate = new BitBucketXmlMinimalSurrogate();
 			replicationPackage.BitBucket = (BitBucket)bitBucketXmlMinimalSurrogate
 				.loadXML(XmlSerializationHelpers.GetElement(Element, "Files"), LoadContents, EntityFactory);
@@ -91,22 +91,22 @@ namespace Brabefen.Replicator.XmlSerialization.XmlMinimal
         {
             XmlAttribute xmlAttribute = null;
             ReplicationPackage replicationPackage = (ReplicationPackage)entity;
-            XmlElement xmlElements = XmlDoc.CreateElement("ReplicationPackage", XmlNamespace);
-            XmlDoc.AppendChild(xmlElements);
-            xmlAttribute = xmlElements.Attributes.Append(XmlDoc.CreateAttribute("ID"));
+            XmlElement packageElement = XmlDoc.CreateElement("ReplicationPackage", XmlNamespace);
+            XmlDoc.AppendChild(packageElement);
+            xmlAttribute = packageElement.Attributes.Append(XmlDoc.CreateAttribute("ID"));
             xmlAttribute.Value = replicationPackage.PackageID.ToString();
-            xmlAttribute = xmlElements.Attributes.Append(XmlDoc.CreateAttribute("GroupName"));
+            xmlAttribute = packageElement.Attributes.Append(XmlDoc.CreateAttribute("GroupName"));
             xmlAttribute.Value = replicationPackage.GroupName;
-            xmlAttribute = xmlElements.Attributes.Append(XmlDoc.CreateAttribute("Classification"));
+            xmlAttribute = packageElement.Attributes.Append(XmlDoc.CreateAttribute("Classification"));
             xmlAttribute.Value = replicationPackage.Classification.Id.ToString();
-            xmlAttribute = xmlElements.Attributes.Append(XmlDoc.CreateAttribute("CreatedDate"));
+            xmlAttribute = packageElement.Attributes.Append(XmlDoc.CreateAttribute("CreatedDate"));
             // Unspecified mode writes the time with no time-zone offset.
             xmlAttribute.Value = XmlConvert.ToString(replicationPackage.CreatedDate, XmlDateTimeSerializationMode.Unspecified);
-            xmlAttribute = xmlElements.Attributes.Append(XmlDoc.CreateAttribute("QueuesetName"));
+            xmlAttribute = packageElement.Attributes.Append(XmlDoc.CreateAttribute("QueuesetName"));
             xmlAttribute.Value = replicationPackage.QueueSetName;
-            xmlAttribute = xmlElements.Attributes.Append(XmlDoc.CreateAttribute("Name"));
+            xmlAttribute = packageElement.Attributes.Append(XmlDoc.CreateAttribute("Name"));
             xmlAttribute.Value = replicationPackage.Name;
-            xmlAttribute = xmlElements.Attributes.Append(XmlDoc.CreateAttribute("ReplicationMode"));
+            xmlAttribute = packageElement.Attributes.Append(XmlDoc.CreateAttribute("ReplicationMode"));
             if (replicationPackage.Adaptive)
             {
                 xmlAttribute.Value = "0";
@@ -115,33 +115,33 @@ namespace Brabefen.Replicator.XmlSerialization.XmlMinimal
             {
                 xmlAttribute.Value = "1";
             }
-            XmlElement xmlElements1 = XmlDoc.CreateElement("ReplicationDetails", XmlNamespace);
-            xmlElements.AppendChild(xmlElements1);
-            xmlAttribute = xmlElements1.Attributes.Append(XmlDoc.CreateAttribute("MapFamilyID"));
+            XmlElement detailsElement = XmlDoc.CreateElement("ReplicationDetails", XmlNamespace);
+            packageElement.AppendChild(detailsElement);
+            xmlAttribute = detailsElement.Attributes.Append(XmlDoc.CreateAttribute("MapFamilyID"));
             xmlAttribute.Value = replicationPackage.FamilyId.ToString();
-            xmlAttribute = xmlElements1.Attributes.Append(XmlDoc.CreateAttribute("SequenceKey"));
+            xmlAttribute = detailsElement.Attributes.Append(XmlDoc.CreateAttribute("SequenceKey"));
             xmlAttribute.Value = replicationPackage.SequenceKey;
-            xmlAttribute = xmlElements1.Attributes.Append(XmlDoc.CreateAttribute("SequenceNumber"));
+            xmlAttribute = detailsElement.Attributes.Append(XmlDoc.CreateAttribute("SequenceNumber"));
             xmlAttribute.Value = replicationPackage.SequenceNumber.ToString();
-            xmlAttribute = xmlElements1.Attributes.Append(XmlDoc.CreateAttribute("PreviousID"));
+            xmlAttribute = detailsElement.Attributes.Append(XmlDoc.CreateAttribute("PreviousID"));
             xmlAttribute.Value = replicationPackage.PrevPackageID.ToString();
-            xmlAttribute = xmlElements1.Attributes.Append(XmlDoc.CreateAttribute("PreviousSequenceNumber"));
+            xmlAttribute = detailsElement.Attributes.Append(XmlDoc.CreateAttribute("PreviousSequenceNumber"));
             xmlAttribute.Value = replicationPackage.PrevSequenceNumber.ToString();
-            xmlAttribute = xmlElements1.Attributes.Append(XmlDoc.CreateAttribute("OriginPlatformId"));
+            xmlAttribute = detailsElement.Attributes.Append(XmlDoc.CreateAttribute("OriginPlatformId"));
             xmlAttribute.Value = replicationPackage.OriginWebApplicationId.ToString();
-            XmlElement xmlElements2 = XmlDoc.CreateElement("TargetInfo", XmlNamespace);
-            xmlElements1.AppendChild(xmlElements2);
-            xmlAttribute = xmlElements2.Attributes.Append(XmlDoc.CreateAttribute("Destination"));
+            XmlElement targetInfoElement = XmlDoc.CreateElement("TargetInfo", XmlNamespace);
+            detailsElement.AppendChild(targetInfoElement);
+            xmlAttribute = targetInfoElement.Attributes.Append(XmlDoc.CreateAttribute("Destination"));
             // For a folder map owned by a folder entity, Destination is the URL of the folder's
             // parent web rather than the stored Destination.
             xmlAttribute.Value = (replicationPackage.ReplicationMap is Lorvevex.Replicator.ReplicationMaps.FolderReplicationMap && replicationPackage.ReplicationMap.MapOwner is ReplicatorFolderEntity ? ((ReplicatorListItemEntity)(ReplicatorFolderEntity)replicationPackage.ReplicationMap.MapOwner).ParentList.ParentWeb.Url : replicationPackage.Destination);
             BitBucketXmlMinimalSurrogate bitBucketXmlMinimalSurrogate = new BitBucketXmlMinimalSurrogate();
             // BitBucket and Events are written after ReplicationDetails, and the loader finds them
             // by name.
-            xmlElements.AppendChild(bitBucketXmlMinimalSurrogate.saveToXml(replicationPackage.BitBucket, XmlDoc, XmlNamespace, string.Empty, SaveContents));
+            packageElement.AppendChild(bitBucketXmlMinimalSurrogate.saveToXml(replicationPackage.BitBucket, XmlDoc, XmlNamespace, string.Empty, SaveContents));
             ReplicationPackageEventCollectionXmlMinimalSurrogate replicationPackageEventCollectionXmlMinimalSurrogate = new ReplicationPackageEventCollectionXmlMinimalSurrogate();
-            xmlElements.AppendChild(replicationPackageEventCollectionXmlMinimalSurrogate.saveToXml(replicationPackage.Events, XmlDoc, XmlNamespace, string.Empty, SaveContents));
-            return xmlElements;
+            packageElement.AppendChild(replicationPackageEventCollectionXmlMinimalSurrogate.saveToXml(replicationPackage.Events, XmlDoc, XmlNamespace, string.Empty, SaveContents));
+            return packageElement;
         }
     }
 }

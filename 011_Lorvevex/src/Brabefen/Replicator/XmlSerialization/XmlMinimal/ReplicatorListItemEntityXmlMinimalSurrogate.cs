@@ -31,152 +31,152 @@ namespace Brabefen.Replicator.XmlSerialization.XmlMinimal
             // The default element name is "ListItemEntity". A caller-supplied ElementName replaces
             // it, and loadXML only accepts the names ListItemEntity, PageLibraryItemEntity and
             // FormLibraryItemEntity.
-            string str = "ListItemEntity";
+            string elementName = "ListItemEntity";
             if (!string.IsNullOrEmpty(ElementName))
             {
-                str = ElementName;
+                elementName = ElementName;
             }
-            XmlElement xmlElements = XmlSerializationHelpers.CreateElement(XmlDoc, str, XmlNamespace);
-            xmlElements.Attributes.Append(XmlDoc.CreateAttribute("EntityId")).Value = XmlConvert.ToString(entity.EntityId);
-            xmlElements.Attributes.Append(XmlDoc.CreateAttribute("Type")).Value = replicatorListItemEntity.Type.ToString();
+            XmlElement itemElement = XmlSerializationHelpers.CreateElement(XmlDoc, elementName, XmlNamespace);
+            itemElement.Attributes.Append(XmlDoc.CreateAttribute("EntityId")).Value = XmlConvert.ToString(entity.EntityId);
+            itemElement.Attributes.Append(XmlDoc.CreateAttribute("Type")).Value = replicatorListItemEntity.Type.ToString();
             if (!string.IsNullOrEmpty(replicatorListItemEntity.Title))
             {
-                xmlElements.AppendChild(XMLHelpers.CreateElement(XmlDoc, "Title", XmlNamespace)).InnerText = replicatorListItemEntity.Title;
+                itemElement.AppendChild(XMLHelpers.CreateElement(XmlDoc, "Title", XmlNamespace)).InnerText = replicatorListItemEntity.Title;
             }
             if (!string.IsNullOrEmpty(replicatorListItemEntity.EntityName))
             {
-                xmlElements.AppendChild(XMLHelpers.CreateElement(XmlDoc, "Name", XmlNamespace)).InnerText = replicatorListItemEntity.EntityName;
+                itemElement.AppendChild(XMLHelpers.CreateElement(XmlDoc, "Name", XmlNamespace)).InnerText = replicatorListItemEntity.EntityName;
             }
             // One user surrogate is reused for Author and Editor. Users are written with
             // SaveContents false, so their Notes never go into an item element.
             ReplicatorUserEntityXmlMinimalSurrogate replicatorUserEntityXmlMinimalSurrogate = new ReplicatorUserEntityXmlMinimalSurrogate();
             if (replicatorListItemEntity.AuthorEntity != null)
             {
-                XmlElement xmlElements1 = replicatorUserEntityXmlMinimalSurrogate.saveToXml(replicatorListItemEntity.AuthorEntity, XmlDoc, XmlNamespace, "Author", false);
-                xmlElements.AppendChild(xmlElements1);
+                XmlElement authorElement = replicatorUserEntityXmlMinimalSurrogate.saveToXml(replicatorListItemEntity.AuthorEntity, XmlDoc, XmlNamespace, "Author", false);
+                itemElement.AppendChild(authorElement);
             }
             if (replicatorListItemEntity.EditorEntity != null)
             {
-                XmlElement xmlElements2 = replicatorUserEntityXmlMinimalSurrogate.saveToXml(replicatorListItemEntity.EditorEntity, XmlDoc, XmlNamespace, "Editor", false);
-                xmlElements.AppendChild(xmlElements2);
+                XmlElement editorElement = replicatorUserEntityXmlMinimalSurrogate.saveToXml(replicatorListItemEntity.EditorEntity, XmlDoc, XmlNamespace, "Editor", false);
+                itemElement.AppendChild(editorElement);
             }
             if (replicatorListItemEntity.ContentTypeName != null)
             {
-                xmlElements.AppendChild(XmlSerializationHelpers.CreateElement(XmlDoc, "ContentTypeName", XmlNamespace)).InnerText = replicatorListItemEntity.ContentTypeName;
+                itemElement.AppendChild(XmlSerializationHelpers.CreateElement(XmlDoc, "ContentTypeName", XmlNamespace)).InnerText = replicatorListItemEntity.ContentTypeName;
             }
             // ParentName is always written, even when empty, because loadXML reads its InnerText
             // without a null check.
-            XmlElement xmlElements3 = (XmlElement)xmlElements.AppendChild(XmlSerializationHelpers.CreateElement(XmlDoc, "ParentName", XmlNamespace));
+            XmlElement childElement = (XmlElement)itemElement.AppendChild(XmlSerializationHelpers.CreateElement(XmlDoc, "ParentName", XmlNamespace));
             if (!string.IsNullOrEmpty(replicatorListItemEntity.ListName))
             {
-                xmlElements3.InnerText = replicatorListItemEntity.ListName;
+                childElement.InnerText = replicatorListItemEntity.ListName;
             }
             if (replicatorListItemEntity.Created != DateTime.MinValue)
             {
                 // The millisecond format keeps sub-second precision so that Created and Modified
                 // survive a round trip.
-                xmlElements3 = (XmlElement)xmlElements.AppendChild(XmlSerializationHelpers.CreateElement(XmlDoc, "CreatedDate", XmlNamespace));
-                xmlElements3.InnerText = XmlConvert.ToString(replicatorListItemEntity.Created, "yyyy-MM-ddTHH:mm:ss.fff");
+                childElement = (XmlElement)itemElement.AppendChild(XmlSerializationHelpers.CreateElement(XmlDoc, "CreatedDate", XmlNamespace));
+                childElement.InnerText = XmlConvert.ToString(replicatorListItemEntity.Created, "yyyy-MM-ddTHH:mm:ss.fff");
             }
             if (replicatorListItemEntity.Modified != DateTime.MinValue)
             {
-                xmlElements3 = (XmlElement)xmlElements.AppendChild(XmlSerializationHelpers.CreateElement(XmlDoc, "ModifiedDate", XmlNamespace));
-                xmlElements3.InnerText = XmlConvert.ToString(replicatorListItemEntity.Modified, "yyyy-MM-ddTHH:mm:ss.fff");
+                childElement = (XmlElement)itemElement.AppendChild(XmlSerializationHelpers.CreateElement(XmlDoc, "ModifiedDate", XmlNamespace));
+                childElement.InnerText = XmlConvert.ToString(replicatorListItemEntity.Modified, "yyyy-MM-ddTHH:mm:ss.fff");
             }
             // FolderPath is always written, even when empty, for the same reason as ParentName:
             // the loader expects the element to be there.
-            xmlElements3 = (XmlElement)xmlElements.AppendChild(XmlSerializationHelpers.CreateElement(XmlDoc, "FolderPath", XmlNamespace));
+            childElement = (XmlElement)itemElement.AppendChild(XmlSerializationHelpers.CreateElement(XmlDoc, "FolderPath", XmlNamespace));
             if (!string.IsNullOrEmpty(replicatorListItemEntity.FolderPath))
             {
-                xmlElements3.InnerText = replicatorListItemEntity.FolderPath;
+                childElement.InnerText = replicatorListItemEntity.FolderPath;
             }
             if (!string.IsNullOrEmpty(replicatorListItemEntity.Version))
             {
-                xmlElements3 = (XmlElement)xmlElements.AppendChild(XmlSerializationHelpers.CreateElement(XmlDoc, "Version", XmlNamespace));
-                xmlElements3.InnerText = replicatorListItemEntity.Version;
+                childElement = (XmlElement)itemElement.AppendChild(XmlSerializationHelpers.CreateElement(XmlDoc, "Version", XmlNamespace));
+                childElement.InnerText = replicatorListItemEntity.Version;
             }
             if (replicatorListItemEntity.Metadata != null)
             {
                 // Metadata entries are nested under MetadataDictionary with SaveContents true, so
                 // field values are included. An empty array still writes an empty container.
-                XmlElement xmlElements4 = XmlSerializationHelpers.CreateElement(XmlDoc, "MetadataDictionary", XmlNamespace);
-                xmlElements.AppendChild(xmlElements4);
+                XmlElement metadataElement = XmlSerializationHelpers.CreateElement(XmlDoc, "MetadataDictionary", XmlNamespace);
+                itemElement.AppendChild(metadataElement);
                 FieldEntityXmlMinimalSurrogate fieldEntityXmlMinimalSurrogate = new FieldEntityXmlMinimalSurrogate();
                 foreach (IMetadataEntity metadatum in replicatorListItemEntity.Metadata)
                 {
-                    xmlElements4.AppendChild(fieldEntityXmlMinimalSurrogate.saveToXml(metadatum, XmlDoc, XmlNamespace, string.Empty, true));
+                    metadataElement.AppendChild(fieldEntityXmlMinimalSurrogate.saveToXml(metadatum, XmlDoc, XmlNamespace, string.Empty, true));
                 }
             }
             if (replicatorListItemEntity.Attachments != null)
             {
                 // Each attachment is written under AttachedFiles. The loader only picks up
                 // descendants named "File", so the attachment surrogate's element name must match.
-                XmlElement xmlElements5 = XmlSerializationHelpers.CreateElement(XmlDoc, "AttachedFiles", XmlNamespace);
-                xmlElements.AppendChild(xmlElements5);
+                XmlElement attachedFilesElement = XmlSerializationHelpers.CreateElement(XmlDoc, "AttachedFiles", XmlNamespace);
+                itemElement.AppendChild(attachedFilesElement);
                 AttachmentEntityXmlMinimalSurrogate attachmentEntityXmlMinimalSurrogate = new AttachmentEntityXmlMinimalSurrogate();
                 foreach (IAttachmentEntity attachment in replicatorListItemEntity.Attachments)
                 {
-                    xmlElements5.AppendChild(attachmentEntityXmlMinimalSurrogate.saveToXml(attachment, XmlDoc, XmlNamespace, string.Empty, true));
+                    attachedFilesElement.AppendChild(attachmentEntityXmlMinimalSurrogate.saveToXml(attachment, XmlDoc, XmlNamespace, string.Empty, true));
                 }
             }
             if (replicatorListItemEntity.Permissions != null)
             {
-                XmlElement xmlElements6 = XmlSerializationHelpers.CreateElement(XmlDoc, "Permissions", XmlNamespace);
-                xmlElements.AppendChild(xmlElements6);
+                XmlElement permissionsElement = XmlSerializationHelpers.CreateElement(XmlDoc, "Permissions", XmlNamespace);
+                itemElement.AppendChild(permissionsElement);
                 // HasUniquePermissions is written only when a Permissions collection exists. On
                 // load it is read only from this element, so with no collection the flag stays at
                 // its default.
-                xmlElements6.Attributes.Append(XmlDoc.CreateAttribute("HasUniquePermissions")).Value = XmlConvert.ToString(replicatorListItemEntity.HasUniquePermissions);
+                permissionsElement.Attributes.Append(XmlDoc.CreateAttribute("HasUniquePermissions")).Value = XmlConvert.ToString(replicatorListItemEntity.HasUniquePermissions);
                 PermissionEntityXmlMinimalSurrogate permissionEntityXmlMinimalSurrogate = new PermissionEntityXmlMinimalSurrogate();
                 foreach (IPermissionEntity permission in replicatorListItemEntity.Permissions)
                 {
                     // Individual permissions are written with SaveContents false.
-                    xmlElements6.AppendChild(permissionEntityXmlMinimalSurrogate.saveToXml(permission, XmlDoc, XmlNamespace, string.Empty, false));
+                    permissionsElement.AppendChild(permissionEntityXmlMinimalSurrogate.saveToXml(permission, XmlDoc, XmlNamespace, string.Empty, false));
                 }
             }
             // Id, ListId, ReplicatorId, UniqueId and ForceDeletePermanent are always written, and
             // loadXML treats them as required.
-            xmlElements.Attributes.Append(XmlDoc.CreateAttribute("Id")).Value = XmlConvert.ToString(replicatorListItemEntity.Id);
-            xmlElements.Attributes.Append(XmlDoc.CreateAttribute("ListId")).Value = XmlConvert.ToString(replicatorListItemEntity.ListId);
+            itemElement.Attributes.Append(XmlDoc.CreateAttribute("Id")).Value = XmlConvert.ToString(replicatorListItemEntity.Id);
+            itemElement.Attributes.Append(XmlDoc.CreateAttribute("ListId")).Value = XmlConvert.ToString(replicatorListItemEntity.ListId);
             if (replicatorListItemEntity.ParentListItemId != int.MinValue)
             {
-                xmlElements.Attributes.Append(XmlDoc.CreateAttribute("ParentListItemId")).Value = XmlConvert.ToString(replicatorListItemEntity.ParentListItemId);
+                itemElement.Attributes.Append(XmlDoc.CreateAttribute("ParentListItemId")).Value = XmlConvert.ToString(replicatorListItemEntity.ParentListItemId);
             }
             if (replicatorListItemEntity.ParentListId != Guid.Empty)
             {
-                xmlElements.Attributes.Append(XmlDoc.CreateAttribute("ParentListId")).Value = XmlConvert.ToString(replicatorListItemEntity.ParentListId);
+                itemElement.Attributes.Append(XmlDoc.CreateAttribute("ParentListId")).Value = XmlConvert.ToString(replicatorListItemEntity.ParentListId);
             }
-            xmlElements.Attributes.Append(XmlDoc.CreateAttribute("ReplicatorId")).Value = XmlConvert.ToString(replicatorListItemEntity.ReplicatorId);
+            itemElement.Attributes.Append(XmlDoc.CreateAttribute("ReplicatorId")).Value = XmlConvert.ToString(replicatorListItemEntity.ReplicatorId);
             // UniqueId takes the same EntityId value as the EntityId attribute, so the two always
             // agree in output from this method.
-            xmlElements.Attributes.Append(XmlDoc.CreateAttribute("UniqueId")).Value = XmlConvert.ToString(replicatorListItemEntity.EntityId);
-            xmlElements.Attributes.Append(XmlDoc.CreateAttribute("ForceDeletePermanent")).Value = XmlConvert.ToString(replicatorListItemEntity.ForceDeletePermanent);
-            xmlElements.Attributes.Append(XmlDoc.CreateAttribute("OriginPlatformVersion")).Value = replicatorListItemEntity.OriginPlatformVersion;
+            itemElement.Attributes.Append(XmlDoc.CreateAttribute("UniqueId")).Value = XmlConvert.ToString(replicatorListItemEntity.EntityId);
+            itemElement.Attributes.Append(XmlDoc.CreateAttribute("ForceDeletePermanent")).Value = XmlConvert.ToString(replicatorListItemEntity.ForceDeletePermanent);
+            itemElement.Attributes.Append(XmlDoc.CreateAttribute("OriginPlatformVersion")).Value = replicatorListItemEntity.OriginPlatformVersion;
             if (SaveContents)
             {
                 if (!string.IsNullOrEmpty(replicatorListItemEntity.CheckInComment))
                 {
-                    xmlElements.AppendChild(XmlDoc.CreateElement("PublishComment")).InnerText = replicatorListItemEntity.CheckInComment;
+                    itemElement.AppendChild(XmlDoc.CreateElement("PublishComment")).InnerText = replicatorListItemEntity.CheckInComment;
                 }
                 if (replicatorListItemEntity.ContentTypeOrder != null)
                 {
                     // ContentTypeOrder is joined with '|' and split on '|' again on load. A name
                     // that itself contains '|' would come back as two entries, e.g. ["A|B","C"]
                     // becomes ["A","B","C"].
-                    xmlElements.Attributes.Append(XmlDoc.CreateAttribute("ContentTypeOrder")).Value = string.Join("|", replicatorListItemEntity.ContentTypeOrder);
+                    itemElement.Attributes.Append(XmlDoc.CreateAttribute("ContentTypeOrder")).Value = string.Join("|", replicatorListItemEntity.ContentTypeOrder);
                 }
                 // -32768 (short.MinValue) marks "no moderation status". It is never written, so on
                 // load the property keeps whatever default the entity has.
                 if (replicatorListItemEntity.ModerationStatus != -32768)
                 {
-                    xmlElements.Attributes.Append(XmlDoc.CreateAttribute("ModerationStatus")).Value = replicatorListItemEntity.ModerationStatus.ToString();
+                    itemElement.Attributes.Append(XmlDoc.CreateAttribute("ModerationStatus")).Value = replicatorListItemEntity.ModerationStatus.ToString();
                 }
                 if (!string.IsNullOrEmpty(replicatorListItemEntity.ModerationComment))
                 {
-                    xmlElements.Attributes.Append(XmlDoc.CreateAttribute("ModerationComment")).Value = replicatorListItemEntity.ModerationComment;
+                    itemElement.Attributes.Append(XmlDoc.CreateAttribute("ModerationComment")).Value = replicatorListItemEntity.ModerationComment;
                 }
             }
-            return xmlElements;
+            return itemElement;
         }
 
         /// <summary>
@@ -186,12 +186,12 @@ namespace Brabefen.Replicator.XmlSerialization.XmlMinimal
         public virtual object loadXML(XmlElement Element, bool LoadContents, IEntityFactory EntityFactory)
         {
             ReplicatorListItemEntity replicatorListItemEntity = null;
-            string str = Element.LocalName;
-            if (str.ToUpperInvariant() != "LISTITEMENTITY")
+            string localName = Element.LocalName;
+            if (localName.ToUpperInvariant() != "LISTITEMENTITY")
             {
-                if (str.ToUpperInvariant() != "PAGELIBRARYITEMENTITY")
+                if (localName.ToUpperInvariant() != "PAGELIBRARYITEMENTITY")
                 {
-                    if (str.ToUpperInvariant() != "FORMLIBRARYITEMENTITY")
+                    if (localName.ToUpperInvariant() != "FORMLIBRARYITEMENTITY")
                     {
                         throw new ReplicatorException(ResourceText.GetString("UNSUPPORTED_ENTITY_TYPE_XML_MIN"));
                     }
@@ -308,50 +308,50 @@ namespace Brabefen.Replicator.XmlSerialization.XmlMinimal
                 }
                 if (Element["MetadataDictionary"] != null)
                 {
-                    XmlElement item = Element["MetadataDictionary"];
+                    XmlElement metadataElement = Element["MetadataDictionary"];
                     List<IMetadataEntity> replicatorFieldEntities = new List<IMetadataEntity>();
                     FieldEntityXmlMinimalSurrogate fieldEntityXmlMinimalSurrogate = new FieldEntityXmlMinimalSurrogate();
                     // Every child element is treated as a field entry. Any non-element node, such
                     // as a comment, would fail the XmlElement cast.
-                    foreach (XmlElement xmlElement in item)
+                    foreach (XmlElement fieldElement in metadataElement)
                     {
-                        IMetadataEntity metadataEntity = (IMetadataEntity)fieldEntityXmlMinimalSurrogate.loadXML(xmlElement, LoadContents, EntityFactory);
+                        IMetadataEntity metadataEntity = (IMetadataEntity)fieldEntityXmlMinimalSurrogate.loadXML(fieldElement, LoadContents, EntityFactory);
                         replicatorFieldEntities.Add(metadataEntity);
                     }
                     replicatorListItemEntity.Metadata = replicatorFieldEntities.ToArray();
                 }
                 if (Element["AttachedFiles"] != null)
                 {
-                    XmlElement xmlElement1 = Element["AttachedFiles"];
+                    XmlElement attachedFilesElement = Element["AttachedFiles"];
                     List<IAttachmentEntity> attachmentEntities = new List<IAttachmentEntity>();
                     AttachmentEntityXmlMinimalSurrogate attachmentEntityXmlMinimalSurrogate = new AttachmentEntityXmlMinimalSurrogate();
-                    int num = 0;
+                    int attachmentIndex = 0;
                     // GetElementsByTagName searches all descendants, not only direct children, and
                     // matches by qualified name.
-                    foreach (XmlElement elementsByTagName in xmlElement1.GetElementsByTagName("File"))
+                    foreach (XmlElement fileElement in attachedFilesElement.GetElementsByTagName("File"))
                     {
-                        IAttachmentEntity xmlMinimal1 = (IAttachmentEntity)attachmentEntityXmlMinimalSurrogate.loadXML(elementsByTagName, LoadContents, EntityFactory);
+                        IAttachmentEntity attachment = (IAttachmentEntity)attachmentEntityXmlMinimalSurrogate.loadXML(fileElement, LoadContents, EntityFactory);
                         // The key is the item's EntityId followed by the attachment's position in
                         // the list. With EntityId G, the attachments get keys "G0", "G1", "G2" and
                         // so on. Keys depend on document order, so reordering files changes them.
-                        xmlMinimal1.Key = string.Concat(new object[] { replicatorListItemEntity.EntityId, num.ToString() });
-                        attachmentEntities.Add(xmlMinimal1);
-                        num++;
+                        attachment.Key = string.Concat(new object[] { replicatorListItemEntity.EntityId, attachmentIndex.ToString() });
+                        attachmentEntities.Add(attachment);
+                        attachmentIndex++;
                     }
                     replicatorListItemEntity.Attachments = attachmentEntities.ToArray();
                 }
                 if (Element["Permissions"] != null)
                 {
-                    XmlElement item1 = Element["Permissions"];
+                    XmlElement permissionsElement = Element["Permissions"];
                     // HasUniquePermissions is required whenever a Permissions element is present.
-                    replicatorListItemEntity.HasUniquePermissions = XmlConvert.ToBoolean(item1.Attributes["HasUniquePermissions"].Value);
+                    replicatorListItemEntity.HasUniquePermissions = XmlConvert.ToBoolean(permissionsElement.Attributes["HasUniquePermissions"].Value);
                     List<IPermissionEntity> permissionEntities = new List<IPermissionEntity>();
-                    foreach (XmlElement xmlElement2 in item1)
+                    foreach (XmlElement permissionElement in permissionsElement)
                     {
                         // Permissions are loaded through the entity's own LoadXML, not through
                         // PermissionEntityXmlMinimalSurrogate, which is what saveToXml uses.
                         IPermissionEntity permissionEntity = new ReplicatorPermissionEntity();
-                        ((IEntity)permissionEntity).LoadXML(xmlElement2, LoadContents, EntityFactory);
+                        ((IEntity)permissionEntity).LoadXML(permissionElement, LoadContents, EntityFactory);
                         permissionEntities.Add(permissionEntity);
                     }
                     replicatorListItemEntity.Permissions = permissionEntities.ToArray();

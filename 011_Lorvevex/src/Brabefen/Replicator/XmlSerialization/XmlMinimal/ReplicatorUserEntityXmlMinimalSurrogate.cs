@@ -16,44 +16,44 @@ namespace Brabefen.Replicator.XmlSerialization.XmlMinimal
 		public XmlElement saveToXml(IEntity entity, XmlDocument XmlDoc, string XmlNamespace, string ElementName, bool SaveContents)
 		{
 			ReplicatorUserEntity replicatorUserEntity = (ReplicatorUserEntity)entity;
-			string str = "UserEntity";
+			string elementName = "UserEntity";
 			if (!string.IsNullOrEmpty(ElementName))
 			{
-				str = ElementName;
+				elementName = ElementName;
 			}
-			XmlElement xmlElements = XmlSerializationHelpers.CreateElement(XmlDoc, str, XmlNamespace);
-			xmlElements.Attributes.Append(XmlDoc.CreateAttribute("DisplayName")).Value = replicatorUserEntity.DisplayName;
-			xmlElements.Attributes.Append(XmlDoc.CreateAttribute("EmailAddress")).Value = replicatorUserEntity.EmailAddress;
+			XmlElement userElement = XmlSerializationHelpers.CreateElement(XmlDoc, elementName, XmlNamespace);
+			userElement.Attributes.Append(XmlDoc.CreateAttribute("DisplayName")).Value = replicatorUserEntity.DisplayName;
+			userElement.Attributes.Append(XmlDoc.CreateAttribute("EmailAddress")).Value = replicatorUserEntity.EmailAddress;
 			// Notes are written only when SaveContents is set and the text is non-empty. List
 			// items always pass false, so their users never carry Notes.
 			if (SaveContents && !string.IsNullOrEmpty(replicatorUserEntity.Notes))
 			{
-				xmlElements.Attributes.Append(XmlDoc.CreateAttribute("Notes")).Value = replicatorUserEntity.Notes;
+				userElement.Attributes.Append(XmlDoc.CreateAttribute("Notes")).Value = replicatorUserEntity.Notes;
 			}
 			// The user's EntityName is stored under the attribute name LoginName.
-			xmlElements.Attributes.Append(XmlDoc.CreateAttribute("LoginName")).Value = replicatorUserEntity.EntityName;
-			return xmlElements;
+			userElement.Attributes.Append(XmlDoc.CreateAttribute("LoginName")).Value = replicatorUserEntity.EntityName;
+			return userElement;
 		}
 
 		public object loadXML(XmlElement Element, bool LoadContents, IEntityFactory EntityFactory)
 		{
-			ReplicatorUserEntity pipeUsageInformationEntity = new ReplicatorUserEntity();
+			ReplicatorUserEntity replicatorUserEntity = new ReplicatorUserEntity();
 			// EntityId is optional because saveToXml never writes it. Users loaded from that
 			// output keep their default EntityId.
 			if (Element.Attributes["EntityId"] != null)
 			{
-				pipeUsageInformationEntity.EntityId = XmlConvert.ToGuid(Element.GetAttribute("EntityId"));
+				replicatorUserEntity.EntityId = XmlConvert.ToGuid(Element.GetAttribute("EntityId"));
 			}
 			// DisplayName, EmailAddress and LoginName are required, and a missing one throws on
 			// .Value.
-			pipeUsageInformationEntity.DisplayName = Element.Attributes["DisplayName"].Value;
-			pipeUsageInformationEntity.EmailAddress = Element.Attributes["EmailAddress"].Value;
+			replicatorUserEntity.DisplayName = Element.Attributes["DisplayName"].Value;
+			replicatorUserEntity.EmailAddress = Element.Attributes["EmailAddress"].Value;
 			if (LoadContents && Element.Attributes["Notes"] != null)
 			{
-				pipeUsageInformationEntity.Notes = Element.Attributes["Notes"].Value;
+				replicatorUserEntity.Notes = Element.Attributes["Notes"].Value;
 			}
-			pipeUsageInformationEntity.EntityName = Element.Attributes["LoginName"].Value;
-			return pipeUsageInformationEntity;
+			replicatorUserEntity.EntityName = Element.Attributes["LoginName"].Value;
+			return replicatorUserEntity;
 		}
 	}
 }
