@@ -52,7 +52,7 @@ namespace Brabefen.Replicator.XmlSerialization.XmlMinimal
 				{
 					// A placeholder entry records each distinct packaged stream name once, with no
 					// stream opened yet. Files that share a packaged name share one entry.
-					bitBucket.FileStreams[fileDesc.FileStreamName] = (FileStream)null;
+					bitBucket.FileStreams[fileDesc.FileStreamName] = null;
 				}
 				// Adding a duplicate ID throws if the item collection rejects duplicate keys.
 				bitBucket.getItems().Add(childNode.GetAttribute("ID"), fileDesc);
@@ -81,19 +81,16 @@ namespace Brabefen.Replicator.XmlSerialization.XmlMinimal
 				xmlAttribute = fileElement.Attributes.Append(XmlDoc.CreateAttribute("PackagedName"));
 				xmlAttribute.Value = ((BitBucket.fileDesc)entry.Value).FileStreamName;
 				xmlAttribute = fileElement.Attributes.Append(XmlDoc.CreateAttribute("StartPosition"));
-				XmlAttribute xmlAttribute1 = xmlAttribute;
 				int fieldValue = ((BitBucket.fileDesc)entry.Value).startPos;
-				xmlAttribute1.Value = fieldValue.ToString();
+				xmlAttribute.Value = fieldValue.ToString();
 				xmlAttribute = fileElement.Attributes.Append(XmlDoc.CreateAttribute("Length"));
-				XmlAttribute xmlAttribute2 = xmlAttribute;
 				fieldValue = ((BitBucket.fileDesc)entry.Value).length;
-				xmlAttribute2.Value = fieldValue.ToString();
+				xmlAttribute.Value = fieldValue.ToString();
 				xmlAttribute = fileElement.Attributes.Append(XmlDoc.CreateAttribute("ZipCompressed"));
 				xmlAttribute.Value = XmlConvert.ToString(((BitBucket.fileDesc)entry.Value).zipCompressed);
 				xmlAttribute = fileElement.Attributes.Append(XmlDoc.CreateAttribute("ZipOriginalCompressionLevel"));
-				XmlAttribute xmlAttribute3 = xmlAttribute;
 				fieldValue = ((BitBucket.fileDesc)entry.Value).zipOriginalCompressionLevel;
-				xmlAttribute3.Value = fieldValue.ToString();
+				xmlAttribute.Value = fieldValue.ToString();
 			}
 			return filesElement;
 		}
