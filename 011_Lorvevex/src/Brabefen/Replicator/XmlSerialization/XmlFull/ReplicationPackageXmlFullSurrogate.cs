@@ -179,8 +179,8 @@ namespace Brabefen.Replicator.XmlSerialization.XmlFull
 			// matching the split in loadXML.
 			if (replicationPackage.SpecificReplicationGroups.Count > 0)
 			{
-				string[] tstArray = replicationPackage.SpecificReplicationGroups.Select((g) => { return g.Name; }).ToArray<string>();
-				attr.Value = string.Join(";", tstArray.ToArray<string>());
+				string[] groupNames = replicationPackage.SpecificReplicationGroups.Select((g) => { return g.Name; }).ToArray<string>();
+				attr.Value = string.Join(";", groupNames.ToArray<string>());
 			}
 
 			attr = ReplicationPackageElement.Attributes.Append(XmlDoc.CreateAttribute("Classification"));
