@@ -27,7 +27,7 @@ namespace Brabefen.Replicator.Serialization.Surrogates
             {
                 ReplicatorListEntity listEntity = new ReplicatorListEntity();
                 listEntity.SetSPList(webEntity, list);
-                Lorvevex.Replicator.ReplicationMaps.ReplicationMap map = (Lorvevex.Replicator.ReplicationMaps.ReplicationMap)(object)webReplicationMap.PublishServer.AllReplicationMaps.GetMapForEntity(listEntity, false);
+                Lorvevex.Replicator.ReplicationMaps.ReplicationMap map = (Lorvevex.Replicator.ReplicationMaps.ReplicationMap)webReplicationMap.PublishServer.AllReplicationMaps.GetMapForEntity(listEntity, false);
                 // Only maps that are owned by a list and enabled are counted; a map found for the
                 // parent web is skipped.
                 if (map != null && map.MapOwner is ReplicatorListEntity && map.Enabled)
