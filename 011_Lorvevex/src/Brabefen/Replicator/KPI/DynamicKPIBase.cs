@@ -62,8 +62,8 @@ namespace Brabefen.Replicator.KPI
 
 				foreach (IKPIResultant resultant in this.KPIResults)
 				{
-					KPIStatus x = resultant.Status;
-					if (x > this._KPIStatus)
+					KPIStatus status = resultant.Status;
+					if (status > this._KPIStatus)
 						this._KPIStatus = resultant.Status;
 
 					String strInformationUrl = resultant.InformationURL;

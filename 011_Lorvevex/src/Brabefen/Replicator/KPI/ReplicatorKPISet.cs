@@ -761,10 +761,10 @@ namespace Brabefen.Replicator.KPI
             {
                 string xPath = "Rep:KPIs";
 
-                XmlNode x = Node.SelectSingleNode(xPath, xmlNS);
-                if (x != null)
+                XmlNode kpisNode = Node.SelectSingleNode(xPath, xmlNS);
+                if (kpisNode != null)
                 {
-                    ImportKPIStateSettings(xmlNS, x, ImportSettings);
+                    ImportKPIStateSettings(xmlNS, kpisNode, ImportSettings);
                 }
 
                 //Added support for Importing the KPI-based alert triggers.
@@ -788,12 +788,12 @@ namespace Brabefen.Replicator.KPI
         /// </summary>
         private void importTriggersNodeMethod(XmlNamespaceManager xmlNS, XmlNode Node, Hashtable ImportSettings)
         {
-            string xPath2 = "Rep:AlertTriggers";
+            string xPath = "Rep:AlertTriggers";
 
-            XmlNode y = Node.SelectSingleNode(xPath2, xmlNS);
-            if (y != null)
+            XmlNode alertTriggersNode = Node.SelectSingleNode(xPath, xmlNS);
+            if (alertTriggersNode != null)
             {
-                ImportKPIAlertTriggersSettings(xmlNS, y, ImportSettings);
+                ImportKPIAlertTriggersSettings(xmlNS, alertTriggersNode, ImportSettings);
             }
         }
 
