@@ -86,7 +86,7 @@ namespace Brabefen.Replicator.EventControllers
             if (this.OldReplicatorKPIResultsEntity != null)
             {
                 Server Server = this.CurrentQueueItem.Server;
-                // Relocks should overwrite the previous lock (TS 96357). ForceAdd must be added to prevent any uncaught exceptions. TS 100161. 
+                // Relocks should overwrite the previous lock. ForceAdd must be added to prevent any uncaught exceptions. 
                 ((PublishServer)((Brabefen.Connections.SOM.Connection)this.Connection).PublishServer).AddItemLock(this.Event, Server, Guid.Empty, 
                     this.OldReplicatorKPIResultsEntity.FarmId, this.OldReplicatorKPIResultsEntity.OwnerId, 
                     IgnoreEvent, this.Event.ForceAdd);
@@ -139,7 +139,7 @@ namespace Brabefen.Replicator.EventControllers
                             // Ensure that the local UPS does not have more recent results (KPIResultsVersion).  
                             // This might just be a scheduling detail, but we don't want to allow older data in which is the
                             // cause of conflicts for other items as common ancestors are not seen.  Operations should be
-                            // done one at a time.  TS: 93060
+                            // done one at a time.
                             string errorMsg = string.Empty;
                             // Newer local results cause the incoming ones to be dropped. An equal
                             // version is also dropped, but logged as a warning. Both cases log and
@@ -167,7 +167,6 @@ namespace Brabefen.Replicator.EventControllers
 
                             //If the entity already exists in the admin farm and the remote farm name changes,
                             //the KPI set name is updated to reflect the remote farm name.
-                            //TS 99558
                             if (RenameToFarmName && !rSet.Name.Equals(OldReplicatorKPIResultsEntity.FarmName))
                             {
                                 // The rename only applies when the setting is on and the stored
@@ -186,7 +185,7 @@ namespace Brabefen.Replicator.EventControllers
 
                             // Fall back to the owner ID if name isn't set
                             string kpiSetName = this.OldReplicatorKPIResultsEntity.EntityName;
-                            //TS 99558 set name when rename to farm name setting is off.
+                            //set name when rename to farm name setting is off.
                             if (RenameToFarmName)
                             {
                                 // With the rename setting on, the farm name replaces the entity
@@ -225,7 +224,7 @@ namespace Brabefen.Replicator.EventControllers
                             // Convert string results into resultset object
                             using (MemoryStream ms = new MemoryStream())
                             {
-                                // 95429: Test whether the results are actually a KPIResultantSet
+                                // Test whether the results are actually a KPIResultantSet
                                 KPIResultantSet resultSet;
                                 // The results arrive as serialized XML text. They are written to a
                                 // stream and rewound so that DataContractSerializer reads from the
@@ -242,7 +241,6 @@ namespace Brabefen.Replicator.EventControllers
                                     // AllKPISets.update below still runs.
                                     if (resultSet != null)
                                     {
-                                        //TS 99558
                                         if (RenameToFarmName)
                                         {
                                             //KPI result's name is not serialized due to attribute [IgnoreDataMember]. This means that
@@ -258,7 +256,6 @@ namespace Brabefen.Replicator.EventControllers
 
                                         //Send alerts for replicated resultant sets that are set to
                                         //send out alerts when results fall within a certain threshold.
-                                        //Ticket 95401
                                         ReplicatorKPIEnterpriseAlerting.ProcessAlerts(kpiResultSet, resultSet);
 
                                         // Assign possibly changed id and reset other results fields and replace results
@@ -325,7 +322,7 @@ namespace Brabefen.Replicator.EventControllers
         #endregion
         
         #region Private Methods
-        //Ticket: 101105: A replicated resultant set cannot be retrieved if the Max age of a source set has a setting of more than 233 days
+        //A replicated resultant set cannot be retrieved if the Max age of a source set has a setting of more than 233 days
         //Use new syntax for ResultExpiry: DateTime.Now instead of DateTime.MaxValue
         private void updateMinutesUntilExpiryForResultantSet(KPIResultantSet KPIResultantSet)
         {
