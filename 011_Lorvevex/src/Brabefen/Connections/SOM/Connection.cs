@@ -1151,8 +1151,7 @@ namespace Brabefen.Connections.SOM
 			}
 
 			// create new entity
-			var entity = (ReplicatorWebEntity)PublishServer.Sites[ParentSite.EntityId].AllWebs.GetWebByID(WebID).Entity;
-			return entity;
+			return (ReplicatorWebEntity)PublishServer.Sites[ParentSite.EntityId].AllWebs.GetWebByID(WebID).Entity;
 		}
 
 		internal ReplicatorListEntity getListByURL(ReplicatorWebEntity ParentWeb, string ListURL, LogicalContainerType ContainerType)

@@ -171,9 +171,7 @@ namespace Brabefen.Replicator.KPI
                     drRow.FarmID = this.Replicator.FarmID;
                     drRow.RemoteFarmID = Guid.Empty;
 
-                    ReplicatorKPISet NewKPISet = new ReplicatorKPISet(this, drRow, true);
-
-                    return NewKPISet;
+                    return new ReplicatorKPISet(this, drRow, true);
                 }
 
 

@@ -9,8 +9,7 @@ namespace Brabefen.Replicator.Utilities
 	{
 		internal static ListItemHelper getListItemHelper()
 		{
-			ListItemHelper ListItemHelper = new ListItemHelper();
-			return ListItemHelper;
+			return new ListItemHelper();
 		}
         /// <summary>
         /// Determine if an SPFolder object is treated as a folder rather than a discussion thread.

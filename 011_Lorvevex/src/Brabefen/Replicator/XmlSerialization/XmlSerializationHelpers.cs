@@ -30,9 +30,7 @@ namespace Brabefen.Replicator.XmlSerialization
 				string elementName = GetElementName(ElementName, XmlNamespacePrefix);
 				// The indexer matches on the qualified name, so the prefix must match the one used
 				// in the document; returns null when absent.
-				XmlElement element = ParentElement[elementName];
-
-				return element;
+				return ParentElement[elementName];
 			}
 
 			public static XmlElement GetElement(XmlElement ParentElement, string ElementName)

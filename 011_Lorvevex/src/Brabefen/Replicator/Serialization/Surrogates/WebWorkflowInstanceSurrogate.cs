@@ -16,8 +16,7 @@ namespace Brabefen.Replicator.Serialization.Surrogates
 
 		public override object SetObjectData(object obj, SerializationInfo info, StreamingContext context, ISurrogateSelector selector)
 		{
-			Entities.WorkflowInstanceEntity ent = (Entities.WorkflowInstanceEntity)base.SetObjectData(obj, info, context, selector);
-			return ent;
+			return (Entities.WorkflowInstanceEntity)base.SetObjectData(obj, info, context, selector);
 		}
 	}
 }

@@ -79,8 +79,7 @@ namespace Brabefen.Replicator.Transports.Transports
          {
              // Guid.Empty means no transfer job exists; the BITS CancelTransfer treats this value
              // as "nothing to cancel".
-             Guid jobGuid = Guid.Empty;
-             return jobGuid;
+             return Guid.Empty;
          }
 
         public void StartTransfer(Guid TransferJobID)

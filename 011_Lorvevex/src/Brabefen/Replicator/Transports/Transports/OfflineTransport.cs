@@ -78,8 +78,7 @@ namespace Brabefen.Replicator.Transports.Transports
         public Guid CreateSendPackage(Brabefen.Replicator.Transports.Interfaces.ITransportProtocolConfiguration TransportProtocolConfiguration, Guid PackageID, Guid QueueItemID, string LocalFileName, string RemoteFile, string AuthenticationMode)
         {
             // No upload job exists; callers should treat Guid.Empty as "no transfer".
-            Guid jobGuid = Guid.Empty;
-            return jobGuid;
+            return Guid.Empty;
         }
 
         public void StartTransfer(Guid TransferJobID)
