@@ -232,7 +232,7 @@ namespace Brabefen.Replicator
                 long remainingSpace = currentStream.Length - currentStream.Position;
                 if (remainingSpace > 0)
                 {
-                    writeCount = (int)Math.Min(remainingSpace, (long)writeCount);
+                    writeCount = (int)Math.Min(remainingSpace, writeCount);
 
                 }
                 currentStream.Write(Buffer, Offset + bytesWritten, writeCount);

@@ -1629,12 +1629,12 @@ namespace Brabefen.Connections.SOM
 
 			if (EventDatabase != null)
 			{
-				var col = new EventCollection(PublishServer.Replicator, EventDatabase, (PublishServer)PublishServer, Guid.Empty, Guid.Empty, (BaseObject)null);
+				var col = new EventCollection(PublishServer.Replicator, EventDatabase, PublishServer, Guid.Empty, Guid.Empty, (BaseObject)null);
 
 				eventObj = col.GetEventByID(EventID);
 			}
 			
-			return (IEvent)eventObj;
+			return eventObj;
 		}
 
 		/// <summary>
@@ -2275,7 +2275,7 @@ namespace Brabefen.Connections.SOM
             processReplicatorDatabase(matchSharePointEventsToMaps, _publishServer.Replicator.ReplicatorConnection.ReplicatorConfigDatabase);
             foreach (KeyValuePair<String, ReplicatorDatabase> database in _publishServer.ReplicatorSharePointDatabases)
             {
-                ReplicatorDatabase currentDB = (ReplicatorDatabase)database.Value;
+                ReplicatorDatabase currentDB = database.Value;
                 processReplicatorDatabase(matchSharePointEventsToMaps, currentDB);
             }
         }
@@ -2288,7 +2288,7 @@ namespace Brabefen.Connections.SOM
             processReplicatorDatabase(createReplicationPackages, _publishServer.Replicator.ReplicatorConnection.ReplicatorConfigDatabase);
             foreach (KeyValuePair<String, ReplicatorDatabase> database in _publishServer.ReplicatorSharePointDatabases)
             {
-                ReplicatorDatabase currentDB = (ReplicatorDatabase)database.Value;
+                ReplicatorDatabase currentDB = database.Value;
                 processReplicatorDatabase(createReplicationPackages, currentDB);
             }
         }
@@ -2465,7 +2465,7 @@ namespace Brabefen.Connections.SOM
 										// the container is the parent of the root map owner and
 										// the event's item is the owner itself.
 										string containerRepID = eventContainer.RepositoryId;
-										IReplicationMap rootMap = (IReplicationMap)mapFamily.RootReplicationMap;
+										IReplicationMap rootMap = mapFamily.RootReplicationMap;
 										if (containerRepID == rootMap.MapOwner.ParentRepositoryId && spEvent.ItemGuid == rootMap.MapOwner.EntityId)
 										{
 		                                   currentRepMap = (ReplicationMap)mapFamily.RootReplicationMap; // for Media Maps the IPublishBrabefen doesn't register.
@@ -2836,7 +2836,7 @@ namespace Brabefen.Connections.SOM
 								if (change.ChangeType == SPChangeType.Delete)
 								{
 									itemEntity = new ReplicatorListItemEntity();
-									((ReplicatorListItemEntity)itemEntity).ParentEntity = listEntity;
+									itemEntity.ParentEntity = listEntity;
 									
 									// The deleted entry's kind is taken from its name. A
 									// character, an underscore, any one character and 000 marks a
@@ -2869,8 +2869,8 @@ namespace Brabefen.Connections.SOM
 									itemEntity.ListName = listEntity.Title;
 									itemEntity.ParentListId = itemChange.ListId;
 									itemEntity.ReplicatorId = itemChange.UniqueId;
-									((ReplicatorListItemEntity)itemEntity).FolderPath = oldItemRelPath.Substring(0, oldItemRelPath.LastIndexOf('/'));
-									((ReplicatorListItemEntity)itemEntity).ParentRepositoryId = repositoryId;
+									itemEntity.FolderPath = oldItemRelPath.Substring(0, oldItemRelPath.LastIndexOf('/'));
+									itemEntity.ParentRepositoryId = repositoryId;
 									
 									// Deleted files and folders use event type 2, and deleted
 									// items use 7.
@@ -2888,7 +2888,7 @@ namespace Brabefen.Connections.SOM
 									
 										// add event
 										if (repMap != null && repMap.ContainsEvent(EventGroupIds.ListItemEvents, eventTypeId))
-											_publishServer.AddEvent(repMap, parentSite.EntityId.ToString(), string.Empty, parentSite.EntityId, parentWeb.EntityId, -1, ((ReplicatorListItemEntity)itemEntity).ParentEntity.EntityId, sourceData, (int)listEntity.GetSPList().BaseTemplate, -1, itemEntity.Id, ((ReplicatorListItemEntity)itemEntity).EntityId, itemName, ((ReplicatorListItemEntity)itemEntity).ParentEntity.EntityId, itemEntity.Id.ToString(), eventTypeId, oldItemRelPath, false, false, String.Empty, String.Empty, "-1", false, String.Empty, true, String.Empty, itemName, null, ((ReplicationMapFamily)((ReplicationMap)repMap).Family).Classification.InternalId, String.Empty, Guid.Empty, string.Empty, ((ReplicatorListItemEntity)itemEntity).ParentRepositoryId, (string)null);
+											_publishServer.AddEvent(repMap, parentSite.EntityId.ToString(), string.Empty, parentSite.EntityId, parentWeb.EntityId, -1, itemEntity.ParentEntity.EntityId, sourceData, (int)listEntity.GetSPList().BaseTemplate, -1, itemEntity.Id, itemEntity.EntityId, itemName, itemEntity.ParentEntity.EntityId, itemEntity.Id.ToString(), eventTypeId, oldItemRelPath, false, false, String.Empty, String.Empty, "-1", false, String.Empty, true, String.Empty, itemName, null, ((ReplicationMapFamily)((ReplicationMap)repMap).Family).Classification.InternalId, String.Empty, Guid.Empty, string.Empty, itemEntity.ParentRepositoryId, (string)null);
 									}
 								}
 							}
@@ -2959,7 +2959,7 @@ namespace Brabefen.Connections.SOM
 								if (change.ChangeType == SPChangeType.Delete)
 								{
 									listEntity = new ReplicatorListEntity();
-									((ReplicatorListEntity)listEntity).ParentEntity = webEntity;
+									listEntity.ParentEntity = webEntity;
 									
 									string itemName = string.Empty;
 									string oldItemRelPath = string.Empty;
@@ -2990,11 +2990,11 @@ namespace Brabefen.Connections.SOM
 									ReplicatorSiteEntity parentSite = webEntity.ParentSite;
 									
 									// get map
-									IReplicationMap repMap = FetchMapByRepositoryId(((ReplicatorWebEntity)webEntity).RepositoryId, FamilyId, false);
+									IReplicationMap repMap = FetchMapByRepositoryId(webEntity.RepositoryId, FamilyId, false);
 									
 									// add event
 									if (repMap != null && repMap.ContainsEvent(EventGroupIds.WebEvents, 102))
-										_publishServer.AddEvent(repMap, parentSite.EntityId.ToString(), string.Empty, parentSite.EntityId, webEntity.EntityId, -1, ((ReplicatorListEntity)listEntity).EntityId, itemName, -1, -1, -1, Guid.Empty, itemName, listEntity.EntityId, string.Empty, 102, itemName, false, false, String.Empty, String.Empty, "-1", false, String.Empty, true, String.Empty, itemName, null, ((ReplicationMapFamily)((ReplicationMap)repMap).Family).Classification.InternalId, String.Empty, Guid.Empty, string.Empty, listEntity.ParentRepositoryId, (string)null);
+										_publishServer.AddEvent(repMap, parentSite.EntityId.ToString(), string.Empty, parentSite.EntityId, webEntity.EntityId, -1, listEntity.EntityId, itemName, -1, -1, -1, Guid.Empty, itemName, listEntity.EntityId, string.Empty, 102, itemName, false, false, String.Empty, String.Empty, "-1", false, String.Empty, true, String.Empty, itemName, null, ((ReplicationMapFamily)((ReplicationMap)repMap).Family).Classification.InternalId, String.Empty, Guid.Empty, string.Empty, listEntity.ParentRepositoryId, (string)null);
 								}
 							}
 						}

@@ -42,7 +42,7 @@ namespace Brabefen.Replicator.Classes
                         try
                         {
 
-                        var cnn = ((Database)rep.ReplicatorConnection.ReplicatorConfigDatabase).Connection;
+                        var cnn = rep.ReplicatorConnection.ReplicatorConfigDatabase.Connection;
 
                         SqlDataReader reader = SqlHelper.ExecuteReader(cnn, System.Data.CommandType.StoredProcedure, "getClasses");
                        

@@ -65,7 +65,7 @@ namespace Brabefen.Replicator.EntityMappers
                 if(undoCheckout)
                     Event.ControllerHints[@"UndoCheckoutHint"] = true;
                 if (oldEntity.EditorEntity == null)
-                    oldEntity.EditorEntity = (IUserEntity)getField<ReplicatorUserEntity>(Fields, EDITOR);
+                    oldEntity.EditorEntity = getField<ReplicatorUserEntity>(Fields, EDITOR);
             }
 
             if (newEntity != null)

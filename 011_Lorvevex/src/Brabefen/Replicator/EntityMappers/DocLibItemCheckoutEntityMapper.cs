@@ -36,7 +36,7 @@ namespace Brabefen.Replicator.EntityMappers
             ReplicatorListItemEntity newEntity = (ReplicatorListItemEntity)Event.NewEntity;
 
             if (newEntity != null)
-                newEntity.CheckOutUser = (IUserEntity)getField<ReplicatorUserEntity>(Fields, CHECKOUT_USER);
+                newEntity.CheckOutUser = getField<ReplicatorUserEntity>(Fields, CHECKOUT_USER);
 
             if (Event.SubEventType != (int)DocumentLibraryEvent.DocumentLibrarySubEventType.VersionCheckin)
                 Event.SubEventType = (int)DocumentLibraryEvent.DocumentLibrarySubEventType.VersionCheckin;

@@ -279,8 +279,8 @@ namespace Brabefen.Replicator.EntityMappers
             NewEntity.ListId = getField<Guid>(Fields, LIST_ID);
             NewEntity.ListSupportsAttachments = getField<Boolean>(Fields, LIST_SUPPORTS_ATTACHMENTS);
 
-            NewEntity.AuthorEntity = (IUserEntity)getField<ReplicatorUserEntity>(Fields, AUTHOR);
-            NewEntity.EditorEntity = (IUserEntity)getField<ReplicatorUserEntity>(Fields, EDITOR);
+            NewEntity.AuthorEntity = getField<ReplicatorUserEntity>(Fields, AUTHOR);
+            NewEntity.EditorEntity = getField<ReplicatorUserEntity>(Fields, EDITOR);
 
             NewEntity.Created = getField<DateTime>(Fields, CREATED_DATE);
             NewEntity.Modified = getField<DateTime>(Fields, MODIFIED_DATE);
@@ -308,10 +308,10 @@ namespace Brabefen.Replicator.EntityMappers
             NewEntity.ModerationStatus = (Int16)getField<SPModerationStatusType>(Fields, MODERATION_STATUS);
             NewEntity.FolderPath = getField<String>(Fields, NEW_FOLDER_PATH) ?? String.Empty;
 
-            NewEntity.PropertyBag = (IPropertyBagEntity)getField<ReplicatorPropertyBagEntity>(Fields, PROPERTY_BAG);
+            NewEntity.PropertyBag = getField<ReplicatorPropertyBagEntity>(Fields, PROPERTY_BAG);
 
             NewEntity.WorkflowCreatedDate = getField<DateTime>(Fields, WORKFLOW_CREATED_DATE);
-            NewEntity.WorkflowInitiator = (IUserEntity)getField<ReplicatorUserEntity>(Fields, WORKFLOW_INITIATOR_USER);
+            NewEntity.WorkflowInitiator = getField<ReplicatorUserEntity>(Fields, WORKFLOW_INITIATOR_USER);
 
             OldEntity.UseColumnMatching = getField<Boolean>(Fields, USE_COLUMN_MATCHING);
             // Read as Boolean to match the type stored from MatchCreatedTime.

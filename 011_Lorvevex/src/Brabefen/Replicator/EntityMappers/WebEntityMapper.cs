@@ -153,8 +153,8 @@ namespace Brabefen.Replicator.EntityMappers
                     rwe.Features = (Guid[])features.ToArray(typeof(System.Guid));
 				}
 			}
-			rwe.ContentAuthor = (IUserEntity)getField<ReplicatorUserEntity>(Fields, WEB_BLOG_AUTHOR);
-			rwe.ContentEditor = (IUserEntity)getField<ReplicatorUserEntity>(Fields, WEB_BLOG_MODIFIER);
+			rwe.ContentAuthor = getField<ReplicatorUserEntity>(Fields, WEB_BLOG_AUTHOR);
+			rwe.ContentEditor = getField<ReplicatorUserEntity>(Fields, WEB_BLOG_MODIFIER);
 			rwe.ContentModifiedTime= getField<DateTime>(Fields, WEB_BLOG_MODIFIED_TIME);
 			Event.OldEntity = rwe;
 			Event.NewEntity = rwe;

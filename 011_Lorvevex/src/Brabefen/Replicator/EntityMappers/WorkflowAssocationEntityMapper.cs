@@ -101,7 +101,7 @@ namespace Brabefen.Replicator.EntityMappers {
                     else if (newWorkflow.GetType() == typeof(SPDWorkflowAssociationEntity)) {
                         // A list title on the association selects the site list sub event; without
                         // one the event type chooses between declarative and content type.
-                        if(!string.IsNullOrEmpty(((ListWorkflowAssociationEntity)(Event.OldEntity as SPDWorkflowAssociationEntity)).ListTitle))
+                        if(!string.IsNullOrEmpty((Event.OldEntity as SPDWorkflowAssociationEntity).ListTitle))
                             Event.SubEventType = (int)WorkflowEvents.ADD_SITE_LIST;
                         else if (Event.EventType == (int)ControllerEventType.ADD_DECLARATIVE_WORKFLOW)
                             Event.SubEventType = (int)WorkflowEvents.ADD_DECLARATIVE_WORKFLOW_ASSOCIATION;

@@ -144,8 +144,8 @@ namespace Brabefen.Replicator.EventControllers
                     {
                         // A folder entity is cast to a list item entity to reach its list, so the
                         // folder types must stay related for this cast to work.
-                        ParentWeb = ((ReplicatorListItemEntity)((ReplicatorFolderEntity)this.ParentContainer)).ParentList.ParentWeb;
-                        this.ParentEntity = ((ReplicatorListItemEntity)((ReplicatorFolderEntity)this.ParentContainer)).ParentList;
+                        ParentWeb = ((ReplicatorFolderEntity)this.ParentContainer).ParentList.ParentWeb;
+                        this.ParentEntity = ((ReplicatorFolderEntity)this.ParentContainer).ParentList;
                     }
 
                     // Determine parent url for possible logging in case of no match

@@ -98,7 +98,7 @@ namespace Brabefen.Replicator.EventControllers
                     {
                         // If the container is none of these types, ParentWeb stays null and the
                         // next line throws a NullReferenceException, which the outer catch wraps.
-                        ParentWeb = ((ReplicatorListItemEntity)((ReplicatorFolderEntity)this.ParentContainer)).ParentList.ParentWeb;
+                        ParentWeb = ((ReplicatorFolderEntity)this.ParentContainer).ParentList.ParentWeb;
                     }
                     // Set root folder
                     ParentWeb.GetSPWeb().Lists.IncludeRootFolder = true;

@@ -64,7 +64,7 @@ namespace Brabefen.Replicator.EventControllers
                     catch { }
                     // The destination URI has the form "1:" followed by the parent list id.
                     string destUri = ("1:" + this.TargetListItemEntity.ParentListId.ToString());
-                    RepdDAL.AddEvent(this.Event.ReplicationMap, string.Empty, this.ParentList.ParentWeb.GetSPWeb(), (ReplicatorListEntity)((ReplicatorListItemEntity)TargetListItemEntity).ParentEntity, TargetListItemEntity.GetSPListItem(), title, this.TargetListItemEntity.Id.ToString(), 2, false, destUri, SpId, string.Empty, false, true, QueueItem.QueueSetName, null, QueueItem.ReplicationPackage.Classification.InternalId);
+                    RepdDAL.AddEvent(this.Event.ReplicationMap, string.Empty, this.ParentList.ParentWeb.GetSPWeb(), (ReplicatorListEntity)TargetListItemEntity.ParentEntity, TargetListItemEntity.GetSPListItem(), title, this.TargetListItemEntity.Id.ToString(), 2, false, destUri, SpId, string.Empty, false, true, QueueItem.QueueSetName, null, QueueItem.ReplicationPackage.Classification.InternalId);
 
                     //Add each version to the database so they are queued separately.
                     SPListItem li = TargetListItemEntity.GetSPListItem();
@@ -86,12 +86,12 @@ namespace Brabefen.Replicator.EventControllers
                         }
                         EvtSettings.AddIgnoreConflicts();
                         //Action 0 is add.
-                        RepdDAL.AddEvent(this.Event.ReplicationMap, string.Empty, this.ParentList.ParentWeb.GetSPWeb(), (ReplicatorListEntity)((ReplicatorListItemEntity)TargetListItemEntity).ParentEntity, li, versionTitle, string.Empty, 0, true, oItem.VersionLabel, false, true, QueueItem.QueueSetName, EvtSettings, QueueItem.ReplicationPackage.Classification.InternalId);
+                        RepdDAL.AddEvent(this.Event.ReplicationMap, string.Empty, this.ParentList.ParentWeb.GetSPWeb(), (ReplicatorListEntity)TargetListItemEntity.ParentEntity, li, versionTitle, string.Empty, 0, true, oItem.VersionLabel, false, true, QueueItem.QueueSetName, EvtSettings, QueueItem.ReplicationPackage.Classification.InternalId);
 
                     }
 
                     //Version completion action.
-                    RepdDAL.AddEvent(this.Event.ReplicationMap, string.Empty, this.ParentList.ParentWeb.GetSPWeb(), (ReplicatorListEntity)((ReplicatorListItemEntity)TargetListItemEntity).ParentEntity, li, "", "",
+                    RepdDAL.AddEvent(this.Event.ReplicationMap, string.Empty, this.ParentList.ParentWeb.GetSPWeb(), (ReplicatorListEntity)TargetListItemEntity.ParentEntity, li, "", "",
                         8, true, true, QueueItem.QueueSetName, null, this.Event.ReplicationPackage.Classification.InternalId);
                 }
                 catch

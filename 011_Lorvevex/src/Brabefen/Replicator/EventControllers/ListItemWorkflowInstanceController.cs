@@ -39,9 +39,9 @@ namespace Brabefen.Replicator.EventControllers
 
             ListItemWorkflowInstanceEntity oldWorkflow = new ListItemWorkflowInstanceEntity();
             ReplicatorListItemEntity listItem = new ReplicatorListItemEntity();
-            listItem.ParentEntity = (IEntity)spEvent.SourceList;
+            listItem.ParentEntity = spEvent.SourceList;
 
-            listItem.SetSPListItem((ReplicatorListEntity)spEvent.SourceList, spEvent.SourceListItem);
+            listItem.SetSPListItem(spEvent.SourceList, spEvent.SourceListItem);
 
             // A source item that no longer exists cannot be replicated, so the event is skipped
             // rather than failed and no old entity is recorded.

@@ -312,7 +312,7 @@ namespace Brabefen.Replicator.EventControllers
                     // The generated root map starts disabled and without full replication, until
                     // the values copied by UpdateFromRemote below take effect.
                     ((ReplicationMap)iFamily.RootReplicationMap).Enabled = false;
-                    ((Brabefen.Events.Interfaces.IReplicationMap)iFamily.RootReplicationMap).FullReplication = false;
+                    iFamily.RootReplicationMap.FullReplication = false;
 
                     // First look for an existing group
                     ReplicationGroup iReplicationGroup = null;

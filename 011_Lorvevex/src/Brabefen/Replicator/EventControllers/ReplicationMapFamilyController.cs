@@ -306,7 +306,7 @@ namespace Brabefen.Replicator.EventControllers
 
 		public override void Unlock()
 		{
-			PackageDAL DAL = new PackageDAL((Lorvevex.Common.Databases.Database)this.Replicator.ReplicatorConnection.ReplicatorConfigDatabase, this.Replicator.Impersonator);
+			PackageDAL DAL = new PackageDAL(this.Replicator.ReplicatorConnection.ReplicatorConfigDatabase, this.Replicator.Impersonator);
 
 			// The package lock row is removed before the connection-level lock is released.
 			using (DAL)

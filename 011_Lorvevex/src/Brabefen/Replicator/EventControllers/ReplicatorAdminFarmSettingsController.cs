@@ -50,7 +50,7 @@ namespace Brabefen.Replicator.EventControllers
                 // The lock is keyed on this farm's ID plus the admin farm name with an empty item
                 // Guid.
                 Lorvevex.Replicator.Server server = this.CurrentQueueItem.Server;
-                ((Lorvevex.Replicator.PublishServer)((Brabefen.Connections.SOM.Connection)Connection).PublishServer).AddItemLock(Event, server, Guid.Empty, Replicator.FarmID, OldReplicatorAdminFarmSettingsEntity.AdminFarmName, IgnoreEvent, Event.ForceAdd);
+                ((Brabefen.Connections.SOM.Connection)Connection).PublishServer.AddItemLock(Event, server, Guid.Empty, Replicator.FarmID, OldReplicatorAdminFarmSettingsEntity.AdminFarmName, IgnoreEvent, Event.ForceAdd);
             }
         }
 

@@ -422,21 +422,21 @@ namespace Brabefen.Replicator.EventControllers
 				{
 					ReplicatorWebEntity webEntity = (ReplicatorWebEntity)ParentContainer;
 					ReplicatorSiteEntity siteEntity = new ReplicatorSiteEntity();
-					siteEntity.SetSPSite((IEntity)webEntity.ParentSite, ((IWebEntity)webEntity).GetSPWeb().Site);
+					siteEntity.SetSPSite(webEntity.ParentSite, webEntity.GetSPWeb().Site);
 					lockPoint = siteEntity;
 				}
 				else if (ParentContainer is IListEntity)
 				{
 					ReplicatorListEntity listEntity = (ReplicatorListEntity)ParentContainer;
 					ReplicatorSiteEntity siteEntity = new ReplicatorSiteEntity();
-					siteEntity.SetSPSite((IEntity)listEntity.ParentWeb.ParentSite, listEntity.GetSPList().ParentWeb.Site);
+					siteEntity.SetSPSite(listEntity.ParentWeb.ParentSite, listEntity.GetSPList().ParentWeb.Site);
 					lockPoint = siteEntity;
 				}
 				else if (ParentContainer is ReplicatorFolderEntity)
 				{
 					ReplicatorFolderEntity folderEntity = (ReplicatorFolderEntity)ParentContainer;
 					ReplicatorSiteEntity siteEntity = new ReplicatorSiteEntity();
-					siteEntity.SetSPSite((IEntity)folderEntity.ParentList.ParentWeb.ParentSite, folderEntity.GetSPFolder().ParentWeb.Site);
+					siteEntity.SetSPSite(folderEntity.ParentList.ParentWeb.ParentSite, folderEntity.GetSPFolder().ParentWeb.Site);
 					lockPoint = siteEntity;
 				}
 			}
@@ -866,7 +866,7 @@ namespace Brabefen.Replicator.EventControllers
 			if (CurrentQueueItem != null)
 			{
 				Server server = CurrentQueueItem.Server;
-				serverId = (int)server.ServerID;
+				serverId = server.ServerID;
 			}
 
 			Guid WebApplicationId = Guid.Empty;

@@ -87,7 +87,7 @@ namespace Brabefen.Replicator.EventControllers
             {
                 Server Server = this.CurrentQueueItem.Server;
                 // Relocks should overwrite the previous lock. ForceAdd must be added to prevent any uncaught exceptions. 
-                ((PublishServer)((Brabefen.Connections.SOM.Connection)this.Connection).PublishServer).AddItemLock(this.Event, Server, Guid.Empty, 
+                ((Brabefen.Connections.SOM.Connection)this.Connection).PublishServer.AddItemLock(this.Event, Server, Guid.Empty, 
                     this.OldReplicatorKPIResultsEntity.FarmId, this.OldReplicatorKPIResultsEntity.OwnerId, 
                     IgnoreEvent, this.Event.ForceAdd);
             }

@@ -163,7 +163,7 @@ namespace Brabefen.Replicator.KPI
 				//convert time threshold
 				double adjustedThreshold = (double)thresholdInMinutes / (double)60;
 
-				returnVal = ResourceText.GetString("REPLICATOR_KPI_SET_THRESHOLD_AS_HOURS", (double)adjustedThreshold);
+				returnVal = ResourceText.GetString("REPLICATOR_KPI_SET_THRESHOLD_AS_HOURS", adjustedThreshold);
 			}
 			return returnVal;
 		}

@@ -129,7 +129,7 @@ namespace Brabefen.Replicator.KPI
                   if (ps is Lorvevex.Replicator.SPPublishServer)
                   {
                     Lorvevex.Replicator.SPPublishServer sqlP = (Lorvevex.Replicator.SPPublishServer)ps;
-                    Lorvevex.Replicator.Site site = sqlP.Sites[((Brabefen.Replicator.Entities.ReplicatorListItemEntity)folder).ParentList.ParentWeb.ParentSite.EntityId];
+                    Lorvevex.Replicator.Site site = sqlP.Sites[folder.ParentList.ParentWeb.ParentSite.EntityId];
                     if (!dbs.Contains(site.ReplicatorDatabase))
                       dbs.Add(site.ReplicatorDatabase);
                   }

@@ -206,7 +206,7 @@ namespace Brabefen.Replicator.Transports
 
         public TransportConfiguration Add(TransportMode TransportMode)
         {
-            TransportConfiguration t = (TransportConfiguration)Add();
+            TransportConfiguration t = Add();
             // The new transport is created with FileCopy defaults and then has its mode
             // overwritten, so its protocol configuration stays the "<Configuration />" default.
             t.TransportMode = TransportMode;

@@ -36,8 +36,8 @@ namespace Brabefen.Replicator.KPI.EnterpriseReporting
 				{
 					// The result sets are cast to IKPIResultant, so both must implement it or the
 					// cast throws.
-					IKPIResultant OldKPIResult = (IKPIResultant)PreviousKPIResultSet;
-					IKPIResultant NewKPIResult = (IKPIResultant)NewKPIResultSet;
+					IKPIResultant OldKPIResult = PreviousKPIResultSet;
+					IKPIResultant NewKPIResult = NewKPIResultSet;
 
 					StateChangeKPIAlertTrigger kpiAlertTriggerStatusWarmningOrFail = new StateChangeKPIAlertTrigger();
 					kpiAlertTriggerStatusWarmningOrFail.PreviousState = KPIStatus.Pass.ToString();

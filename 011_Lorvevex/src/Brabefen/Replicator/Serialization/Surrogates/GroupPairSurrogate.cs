@@ -106,7 +106,7 @@ namespace Brabefen.Replicator.Serialization.Surrogates
 				ent.Owner = ent;
 			}
 
-			ent.Users = (IUserEntity[])(Entities.ReplicatorUserEntity[])info.GetValue(USERS, typeof(Entities.ReplicatorUserEntity[]));
+			ent.Users = (Entities.ReplicatorUserEntity[])info.GetValue(USERS, typeof(Entities.ReplicatorUserEntity[]));
 			
 			newEnt.EntityName = info.GetString(OLDNAME);
 			

@@ -94,7 +94,7 @@ namespace Brabefen.Replicator.Serialization.Surrogates
             newGroup.Owner = (IEntity)info.GetValue(OWNER, typeof(IEntity));
             // Members must come back as a ReplicatorUserEntity array; the array is then used as
             // IUserEntity[].
-            newGroup.Users = (IUserEntity[])(ReplicatorUserEntity[])info.GetValue(USERS, typeof(ReplicatorUserEntity[]));
+            newGroup.Users = (ReplicatorUserEntity[])info.GetValue(USERS, typeof(ReplicatorUserEntity[]));
 
             return newGroup;
 

@@ -56,7 +56,7 @@ namespace Brabefen.Replicator.Serialization.Surrogates
             info.AddValue(CUSTOM_WEB_PART_PROPERTY_BAG, wp.CustomWebPartPropertyBag);
             info.AddValue(WEB_PART_TYPE_STRING, wp.WebPartTypeString);
             // The legacy field "_Title" carries the entity name from EntityBase.
-            info.AddValue(TITLE, ((EntityBase)wp).EntityName);
+            info.AddValue(TITLE, wp.EntityName);
             info.AddValue(ZONE_ID, wp.ZoneId);
             info.AddValue(ZONE_INDEX, wp.ZoneIndex);
             info.AddValue(BASE_VIEW_ID, wp.BaseViewId);
@@ -79,7 +79,7 @@ namespace Brabefen.Replicator.Serialization.Surrogates
             wp.WebPartPropertyBag = (Hashtable)info.GetValue(WEB_PART_PROPERTY_BAG, typeof(Hashtable));
             wp.CustomWebPartPropertyBag = (Hashtable)info.GetValue(CUSTOM_WEB_PART_PROPERTY_BAG, typeof(Hashtable));
             wp.WebPartTypeString = info.GetString(WEB_PART_TYPE_STRING);
-            ((EntityBase)wp).EntityName = info.GetString(TITLE);
+            wp.EntityName = info.GetString(TITLE);
             wp.ZoneId = info.GetString(ZONE_ID);
             // An OverflowException while reading the zone index is swallowed and ZoneIndex keeps
             // its default; any other exception still propagates.

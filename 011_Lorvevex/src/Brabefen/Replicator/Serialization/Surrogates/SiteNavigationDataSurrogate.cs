@@ -46,7 +46,7 @@ namespace Brabefen.Replicator.Serialization.Surrogates
 			info.AddValue(IS_FILE, surrogateEntity.IsFile);
 			// The entity name is stored under the title key, and the cast reads EntityBase's
 			// EntityName rather than any member of the same name on the derived type.
-			info.AddValue(TITLE, ((EntityBase)surrogateEntity).EntityName);
+			info.AddValue(TITLE, surrogateEntity.EntityName);
 		}
 
 		/// <summary>
@@ -67,7 +67,7 @@ namespace Brabefen.Replicator.Serialization.Surrogates
 			entity.TopBarNavigationVisible = info.GetBoolean(TOP_NAVIGATION_VISIBLE);
 			entity.QuickLaunchVisible = info.GetBoolean(QUICK_LAUNCH_VISIBLE);
 			entity.IsFile = info.GetBoolean(IS_FILE);
-			((EntityBase)entity).EntityName = info.GetString(TITLE);
+			entity.EntityName = info.GetString(TITLE);
 			return entity;
 		}
 	}

@@ -134,7 +134,7 @@ namespace Brabefen.Replicator.XmlSerialization.XmlMinimal
             xmlAttribute = targetInfoElement.Attributes.Append(XmlDoc.CreateAttribute("Destination"));
             // For a folder map owned by a folder entity, Destination is the URL of the folder's
             // parent web rather than the stored Destination.
-            xmlAttribute.Value = (replicationPackage.ReplicationMap is Lorvevex.Replicator.ReplicationMaps.FolderReplicationMap && replicationPackage.ReplicationMap.MapOwner is ReplicatorFolderEntity ? ((ReplicatorListItemEntity)(ReplicatorFolderEntity)replicationPackage.ReplicationMap.MapOwner).ParentList.ParentWeb.Url : replicationPackage.Destination);
+            xmlAttribute.Value = (replicationPackage.ReplicationMap is Lorvevex.Replicator.ReplicationMaps.FolderReplicationMap && replicationPackage.ReplicationMap.MapOwner is ReplicatorFolderEntity ? ((ReplicatorFolderEntity)replicationPackage.ReplicationMap.MapOwner).ParentList.ParentWeb.Url : replicationPackage.Destination);
             BitBucketXmlMinimalSurrogate bitBucketXmlMinimalSurrogate = new BitBucketXmlMinimalSurrogate();
             // BitBucket and Events are written after ReplicationDetails, and the loader finds them
             // by name.

@@ -351,7 +351,7 @@ namespace Brabefen.Replicator.XmlSerialization.XmlMinimal
                         // Permissions are loaded through the entity's own LoadXML, not through
                         // PermissionEntityXmlMinimalSurrogate, which is what saveToXml uses.
                         IPermissionEntity permissionEntity = new ReplicatorPermissionEntity();
-                        ((IEntity)permissionEntity).LoadXML(permissionElement, LoadContents, EntityFactory);
+                        permissionEntity.LoadXML(permissionElement, LoadContents, EntityFactory);
                         permissionEntities.Add(permissionEntity);
                     }
                     replicatorListItemEntity.Permissions = permissionEntities.ToArray();

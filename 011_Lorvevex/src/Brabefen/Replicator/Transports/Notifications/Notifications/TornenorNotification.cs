@@ -86,7 +86,7 @@ namespace Brabefen.Replicator.Transports.Notifications.Notifications
                     {
                         //Get the queue item from the publish server
                         ReplicationQueueItem queueItem = this.getReplicationQueueItem(queueID, publishServer, true);
-                        packageDestination = (ReplicationPackage)queueItem.ReplicationPackage;
+                        packageDestination = queueItem.ReplicationPackage;
                     }
                     // Set on the destination copy before its connection is updated below.
                     packageDestination.OnlyBaseEventTypes = true;
