@@ -34,52 +34,52 @@ namespace Lorvevex.Replicator
 
         private XmlElement CreateReplicationMapElement(XmlDocument XmlDocument, ReplicationMap repMap, Hashtable ExportSettings)
         {
-            XmlElement XmlNode = null;
-            XmlNode = XmlDocument.CreateElement("ReplicationMap", VERSIONNAMESPACE);
+            XmlElement mapElement = null;
+            mapElement = XmlDocument.CreateElement("ReplicationMap", VERSIONNAMESPACE);
             ReplicatorWriteVerbose.WriteVerbose("Map name: " + repMap.Name);
             ReplicatorWriteVerbose.WriteVerbose("Map url: " + repMap.Url);
             ReplicatorWriteVerbose.WriteVerbose($"Map Id: {repMap.ID}");
             ReplicatorWriteVerbose.WriteVerbose($"Map scope: {repMap.Type}");
-            XmlNode.AppendChild(CreateSettingElement(XmlDocument, "Id", repMap.ID.ToString()));
-            XmlNode.AppendChild(CreateSettingElement(XmlDocument, "Name", repMap.Name));
-            XmlNode.AppendChild(CreateSettingElement(XmlDocument, "Scope", repMap.Type.ToString()));
-            XmlNode.AppendChild(CreateSettingElement(XmlDocument, "Enabled", repMap.Enabled.ToString()));
+            mapElement.AppendChild(CreateSettingElement(XmlDocument, "Id", repMap.ID.ToString()));
+            mapElement.AppendChild(CreateSettingElement(XmlDocument, "Name", repMap.Name));
+            mapElement.AppendChild(CreateSettingElement(XmlDocument, "Scope", repMap.Type.ToString()));
+            mapElement.AppendChild(CreateSettingElement(XmlDocument, "Enabled", repMap.Enabled.ToString()));
             // The root map has no Url setting; only maps below it export their server-relative
             // URL.
             if (!repMap.IsRootMap)
-                XmlNode.AppendChild(CreateSettingElement(XmlDocument, "Url", repMap.ServerRelativeUrl));
-            XmlNode.AppendChild(CreateSettingElement(XmlDocument, "InheritParentSettings",
+                mapElement.AppendChild(CreateSettingElement(XmlDocument, "Url", repMap.ServerRelativeUrl));
+            mapElement.AppendChild(CreateSettingElement(XmlDocument, "InheritParentSettings",
                 repMap.InheritParentSettings.ToString()));
-            XmlNode.AppendChild(CreateSettingElement(XmlDocument, "EnableFullReplication",
+            mapElement.AppendChild(CreateSettingElement(XmlDocument, "EnableFullReplication",
                 repMap.FullReplication.ToString()));
-            XmlNode.AppendChild(CreateSettingElement(XmlDocument, "ColumnMatching", repMap.ColumnMatching.ToString()));
-            XmlNode.AppendChild(CreateSettingElement(XmlDocument, "ReplicationMapID", repMap.ID.ToString()));
+            mapElement.AppendChild(CreateSettingElement(XmlDocument, "ColumnMatching", repMap.ColumnMatching.ToString()));
+            mapElement.AppendChild(CreateSettingElement(XmlDocument, "ReplicationMapID", repMap.ID.ToString()));
             // Replication Lists
             if (repMap is WebReplicationMap)
             {
                 ReplicatorWriteVerbose.WriteVerbose("Begin processing lists.");
-                var xmlElement = XmlDocument.CreateElement("Lists", VERSIONNAMESPACE);
-                var xmlNode = XmlDocument.CreateAttribute("ReplicateAllLists");
-                xmlElement.Attributes.Append(xmlNode);
+                var listsElement = XmlDocument.CreateElement("Lists", VERSIONNAMESPACE);
+                var replicateAllListsAttribute = XmlDocument.CreateAttribute("ReplicateAllLists");
+                listsElement.Attributes.Append(replicateAllListsAttribute);
                 var webReplicationMap = (WebReplicationMap)repMap;
                 // The site and web handles are disposed right after the Lists element is created.
                 // The element gets an empty ReplicateAllLists attribute and no list entries.
                 webReplicationMap.Site.SPSite.Dispose();
                 webReplicationMap.Web.SPWeb.Dispose();
-                XmlNode.AppendChild(xmlElement);
+                mapElement.AppendChild(listsElement);
                 ReplicatorWriteVerbose.WriteVerbose("Successfully completed processing lists.");
             }
 
             // Replication Rules
             ReplicatorWriteVerbose.WriteVerbose("Begin processing rules.");
-            var XmlElement = repMap.Rules.ExportSettings(XmlDocument, ExportSettings);
-            if (XmlElement != null)
+            var rulesElement = repMap.Rules.ExportSettings(XmlDocument, ExportSettings);
+            if (rulesElement != null)
             {
-                XmlNode.AppendChild(XmlElement);
+                mapElement.AppendChild(rulesElement);
             }
 
             ReplicatorWriteVerbose.WriteVerbose("Successfully completed processing rules.");
-            var xmlElement2 = XmlDocument.CreateElement("SelectedEvents", VERSIONNAMESPACE);
+            var selectedEventsElement = XmlDocument.CreateElement("SelectedEvents", VERSIONNAMESPACE);
             foreach (ReplicationMapEvent EventObject in repMap.SelectedEvents)
             {
                 var hashtable = new Hashtable();
@@ -101,36 +101,36 @@ namespace Lorvevex.Replicator
                 }
 
                 if (ReplicationEvent != null)
-                    xmlElement2.AppendChild(CreateSettingElement(XmlDocument, "Name", ReplicationEvent.EventTitle,
+                    selectedEventsElement.AppendChild(CreateSettingElement(XmlDocument, "Name", ReplicationEvent.EventTitle,
                         eventSettings));
             }
 
-            XmlNode.AppendChild(xmlElement2);
+            mapElement.AppendChild(selectedEventsElement);
             // Replication Servers
-            var xmlElement3 = XmlDocument.CreateElement("ReplicationServers", VERSIONNAMESPACE);
+            var serversElement = XmlDocument.CreateElement("ReplicationServers", VERSIONNAMESPACE);
             foreach (ReplicationMapServer ReplicationServer in repMap.Servers)
             {
-                var xmlElement4 = XmlDocument.CreateElement("ReplicationServer", VERSIONNAMESPACE);
-                var xmlAttribute = XmlDocument.CreateAttribute("name");
-                xmlAttribute.Value = ReplicationServer.Name;
-                xmlElement4.Attributes.Append(xmlAttribute);
-                var xmlAttribute2 = XmlDocument.CreateAttribute("destinationurl");
-                xmlAttribute2.Value = ReplicationServer.URL;
-                xmlElement4.Attributes.Append(xmlAttribute2);
-                var xmlAttribute3 = XmlDocument.CreateAttribute("siteid");
-                xmlAttribute3.Value = ReplicationServer.SiteID.ToString();
-                xmlElement4.Attributes.Append(xmlAttribute3);
-                var xmlAttribute4 = XmlDocument.CreateAttribute("webid");
-                xmlAttribute4.Value = ReplicationServer.WebID.ToString();
-                xmlElement4.Attributes.Append(xmlAttribute4);
-                var xmlAttribute5 = XmlDocument.CreateAttribute("absolutebinding");
-                xmlAttribute5.Value = ReplicationServer.CustomBound.ToString();
-                xmlElement4.Attributes.Append(xmlAttribute5);
-                xmlElement3.AppendChild(xmlElement4);
+                var serverElement = XmlDocument.CreateElement("ReplicationServer", VERSIONNAMESPACE);
+                var nameAttribute = XmlDocument.CreateAttribute("name");
+                nameAttribute.Value = ReplicationServer.Name;
+                serverElement.Attributes.Append(nameAttribute);
+                var destinationUrlAttribute = XmlDocument.CreateAttribute("destinationurl");
+                destinationUrlAttribute.Value = ReplicationServer.URL;
+                serverElement.Attributes.Append(destinationUrlAttribute);
+                var siteIdAttribute = XmlDocument.CreateAttribute("siteid");
+                siteIdAttribute.Value = ReplicationServer.SiteID.ToString();
+                serverElement.Attributes.Append(siteIdAttribute);
+                var webIdAttribute = XmlDocument.CreateAttribute("webid");
+                webIdAttribute.Value = ReplicationServer.WebID.ToString();
+                serverElement.Attributes.Append(webIdAttribute);
+                var absoluteBindingAttribute = XmlDocument.CreateAttribute("absolutebinding");
+                absoluteBindingAttribute.Value = ReplicationServer.CustomBound.ToString();
+                serverElement.Attributes.Append(absoluteBindingAttribute);
+                serversElement.AppendChild(serverElement);
             }
 
-            XmlNode.AppendChild(xmlElement3);
-            return (XmlElement)XmlNode;
+            mapElement.AppendChild(serversElement);
+            return (XmlElement)mapElement;
         }
 
         private bool determineIfAddMap(ReplicationMap repMap, Hashtable ExportSettings)
@@ -289,14 +289,14 @@ namespace Lorvevex.Replicator
                                 continue;
                             }
                         }
-                        catch (Exception ex2)
+                        catch (Exception ex)
                         {
                             processResult = false;
-                            Brabefen.Replicator.ReplicatorException.LogErrorException(ex2);
+                            Brabefen.Replicator.ReplicatorException.LogErrorException(ex);
                             try
                             {
                                 replicationPackage.logHistoryEvent(PackageHistoryEvent.EventType.Error,
-                                    Brabefen.Replicator.Interfaces.PackageStatus.Error, ex2.Message);
+                                    Brabefen.Replicator.Interfaces.PackageStatus.Error, ex.Message);
                             }
                             catch
                             {
@@ -307,7 +307,7 @@ namespace Lorvevex.Replicator
                             // in error. Tracing for this package is not closed on this path,
                             // because its thread context is not popped.
                             if (retryPackageWithErrors) break;
-                            replicationPackage.MarkPackageError(ex2.Message, false);
+                            replicationPackage.MarkPackageError(ex.Message, false);
                         }
 
                         // The result of the map lookup above is discarded here; only
@@ -321,15 +321,15 @@ namespace Lorvevex.Replicator
                             // throws no exception counts as a success.
                             processResult = true;
                         }
-                        catch (Exception ex3)
+                        catch (Exception ex)
                         {
                             processResult = false;
-                            Brabefen.Replicator.ReplicatorException.LogException(ex3,
+                            Brabefen.Replicator.ReplicatorException.LogException(ex,
                                 ResourceText.GetString("REP_PACKAGE_CREATION"));
                             try
                             {
                                 replicationPackage.logHistoryEvent(PackageHistoryEvent.EventType.Error,
-                                    Brabefen.Replicator.Interfaces.PackageStatus.Error, ex3.Message);
+                                    Brabefen.Replicator.Interfaces.PackageStatus.Error, ex.Message);
                             }
                             catch
                             {
@@ -339,7 +339,7 @@ namespace Lorvevex.Replicator
                             // enabled, the loop stops and the package keeps its state for a later
                             // pass.
                             if (retryPackageWithErrors) break;
-                            replicationPackage.MarkPackageError(ex3.Message, false);
+                            replicationPackage.MarkPackageError(ex.Message, false);
                         }
 
                         if (processResult) replicationPackage.MarkPackageAttentionCompleted();
