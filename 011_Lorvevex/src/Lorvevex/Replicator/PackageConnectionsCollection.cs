@@ -120,26 +120,26 @@ namespace Lorvevex.Replicator
             // take all connection pairs from conList and alternate them.
             if (conList.Count > 1)
             {
-                for (int listIndex2 = 0; listIndex2 < conList.Count; listIndex2++)
+                for (int listIndex = 0; listIndex < conList.Count; listIndex++)
                 {
-                    PackageConnection pcon2 = (PackageConnection)conList[listIndex2];
+                    PackageConnection pcon = (PackageConnection)conList[listIndex];
 
                     // A change of priority, or reaching the final element, closes the current run
                     // and sends it to the pairing loop below.
-                    if (priority == pcon2.Server.Priority && listIndex2 != conList.Count - 1)
+                    if (priority == pcon.Server.Priority && listIndex != conList.Count - 1)
                     {
                         // catch any item in the critical path that would fail
-                        viewList.Add(pcon2);
+                        viewList.Add(pcon);
                     }
                     else
                     {
                         // A final element with a new priority forms a run of its own.
-                        bool lastInOwnRun = listIndex2 == conList.Count - 1 && priority != pcon2.Server.Priority;
+                        bool lastInOwnRun = listIndex == conList.Count - 1 && priority != pcon.Server.Priority;
                         // if we have only one left also take it and run anyway!
-                        if (listIndex2 == conList.Count - 1 && !lastInOwnRun)
-                            viewList.Add(pcon2);
+                        if (listIndex == conList.Count - 1 && !lastInOwnRun)
+                            viewList.Add(pcon);
 
-                        priority = pcon2.Server.Priority;
+                        priority = pcon.Server.Priority;
                         if (viewList.Count > 0)
                         {
                             // grab the entries we found. They have the same priority so process them
@@ -166,9 +166,9 @@ namespace Lorvevex.Replicator
                         }
                         // The element that broke the run becomes the first member of the next run.
                         if (lastInOwnRun)
-                            alternateList.Add(pcon2);
+                            alternateList.Add(pcon);
                         else
-                            viewList.Add(pcon2);
+                            viewList.Add(pcon);
                     }
                 }
                 // make list alternate and save off...
