@@ -1168,13 +1168,13 @@ namespace Lorvevex.Replicator
                             catch { }
                         }
                         ensureWithinFolder(DestFolder, tempFile);
-                        using (FileStream stream2 = new FileStream(DestFolder + tempFile, FileMode.Create))
+                        using (FileStream outStream = new FileStream(DestFolder + tempFile, FileMode.Create))
                         {
                             int size = 4096;
                             byte[] data = new byte[size];
 
                             Stream inStream = zipFile.GetInputStream(entry);
-                            StreamUtils.Copy(inStream, stream2, data);
+                            StreamUtils.Copy(inStream, outStream, data);
                         }
                     }
                 }
