@@ -312,12 +312,12 @@ namespace Lorvevex.Replicator
                             // folder makes every version using it report unsupported.
                             string executable = "Brabefen.Replicator.Utilities.Databases.DBScripts.SharePoint." +
                                 this.Row.ContentDBExtendScript;
-                            System.IO.Stream oStream2 = thisExe.GetManifestResourceStream(executable);
+                            System.IO.Stream scriptStream = thisExe.GetManifestResourceStream(executable);
 
                             // GetManifestResourceStream returns null when no resource has that
                             // name, and in that case the version is marked unsupported. The stream
                             // that is found is never read or closed here.
-                            if (oStream2 == null) this._supported = false;
+                            if (scriptStream == null) this._supported = false;
                         }
                     }
                     catch { _supported = false; }
