@@ -13,12 +13,12 @@ namespace Lorvevex.Replicator
         /// </summary>
         public int Compare(object info1, object info2)
         {
-            var fileInfo = info1 as FileInfo;
-            var fileInfo2 = info2 as FileInfo;
-            var value = fileInfo == null ? SqlDateTime.MinValue.Value : fileInfo.LastWriteTime;
-            var value2 = fileInfo2 == null ? SqlDateTime.MinValue.Value : fileInfo2.LastWriteTime;
-            if (value < value2) return 1;
-            if (value > value2) return -1;
+            var file1 = info1 as FileInfo;
+            var file2 = info2 as FileInfo;
+            var lastWrite1 = file1 == null ? SqlDateTime.MinValue.Value : file1.LastWriteTime;
+            var lastWrite2 = file2 == null ? SqlDateTime.MinValue.Value : file2.LastWriteTime;
+            if (lastWrite1 < lastWrite2) return 1;
+            if (lastWrite1 > lastWrite2) return -1;
             return 0;
         }
     }
