@@ -82,12 +82,8 @@ namespace Lorvevex.Replicator
             var selectedEventsElement = XmlDocument.CreateElement("SelectedEvents", VERSIONNAMESPACE);
             foreach (ReplicationMapEvent EventObject in repMap.SelectedEvents)
             {
-                var hashtable = new Hashtable();
-                Hashtable eventSettings = hashtable;
-                var EventID = "EventID";
-                var EventObject2 = EventObject;
-                var value = EventObject2.EventID.ToString();
-                eventSettings.Add(EventID, value);
+                Hashtable eventSettings = new Hashtable();
+                eventSettings.Add("EventID", EventObject.EventID.ToString());
                 eventSettings.Add("EventGroupID", EventObject.EventGroupID.ToString());
                 ReplicatorEvent ReplicationEvent = null;
                 // An event that cannot be resolved is left out of SelectedEvents without an error,
@@ -130,7 +126,7 @@ namespace Lorvevex.Replicator
             }
 
             mapElement.AppendChild(serversElement);
-            return (XmlElement)mapElement;
+            return mapElement;
         }
 
         private bool determineIfAddMap(ReplicationMap repMap, Hashtable ExportSettings)
