@@ -1662,8 +1662,7 @@ namespace Lorvevex.Replicator
         internal static XmlElement GetElement(XmlElement ParentElement, string ElementName, string XmlNamespacePrefix)
         {
             string fullElementName = ReplicationPackage.GetElementName(ElementName, XmlNamespacePrefix);
-            XmlElement theElement = ParentElement[fullElementName];
-            return theElement;
+            return ParentElement[fullElementName];
         }
 
 

@@ -290,8 +290,7 @@ namespace Lorvevex.Replicator
         {
             get
             {
-                ReplicationDirection direction = (ReplicationDirection)this.Row.ReplicationDirection;
-                return direction;
+                return (ReplicationDirection)this.Row.ReplicationDirection;
             }
             internal set
             {
@@ -304,8 +303,7 @@ namespace Lorvevex.Replicator
         {
             get
             {
-                ReplicationDirection direction = (ReplicationDirection)this.Row.LogicalDirection;
-                return direction;
+                return (ReplicationDirection)this.Row.LogicalDirection;
             }
         }
 
@@ -313,8 +311,7 @@ namespace Lorvevex.Replicator
         {
             get
             {
-                QueueItemPriority priority = (QueueItemPriority)this.Row.Priority;
-                return priority;
+                return (QueueItemPriority)this.Row.Priority;
             }
             internal set
             {

@@ -525,8 +525,7 @@ namespace Lorvevex.Replicator
 
     private XmlElement CreateKPISetsElement(XmlDocument XmlDoc, Hashtable ExportSettings)
     {
-      XmlElement kpiSets = LocalFarmKPISets.ExportSettings(XmlDoc, ExportSettings);
-      return kpiSets;
+      return LocalFarmKPISets.ExportSettings(XmlDoc, ExportSettings);
     }
 
     #region MonitorConnection

@@ -178,8 +178,7 @@ namespace Lorvevex.Replicator
 		{
 			get
 			{
-				string retVal = "tcp://localhost:" + getTransportPort() + "/Replicator/Transport";
-				return retVal;
+				return "tcp://localhost:" + getTransportPort() + "/Replicator/Transport";
 			}
 		}
 

@@ -320,8 +320,7 @@ namespace Lorvevex.Replicator
         internal Event GetSharePointEventClass(EventCollection ParentCollection, SharePointEventsDS.SharePointEventsRow Row, bool bNewDSRow)
         {
             //Go get the wrapper event class
-            Event sharepointEvent = this.CreateSharePointEvent(ParentCollection, Row, bNewDSRow);
-            return sharepointEvent;
+            return this.CreateSharePointEvent(ParentCollection, Row, bNewDSRow);
         }
 
         internal Event CreateSharePointEvent(EventCollection ParentCollection, SharePointEventsDS.SharePointEventsRow Row, bool bNewDSRow)

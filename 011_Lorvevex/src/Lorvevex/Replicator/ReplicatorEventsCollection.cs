@@ -124,8 +124,7 @@ namespace Lorvevex.Replicator
         {
             // Defaults used here: enabled, added to maps, the installed SharePoint major version,
             // and empty lower and upper version limits.
-            ReplicatorEvent newReplicatorEvent = Add(EventID, EventGroupID, EventTitle, EventDescription, AssemblyName, ReplicationPackageEventClass, SharePointEventClass, Visible, true, true, Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersionNumber.Major, string.Empty, string.Empty);
-            return newReplicatorEvent;
+            return Add(EventID, EventGroupID, EventTitle, EventDescription, AssemblyName, ReplicationPackageEventClass, SharePointEventClass, Visible, true, true, Brabefen.Replicator.Utilities.WSSVersionHelper.SharePointVersionNumber.Major, string.Empty, string.Empty);
         }
 
         /// <summary>

@@ -2454,8 +2454,7 @@ namespace Lorvevex.Replicator
                     queueItems.Add(item.PackageInfo);
                 }
             }
-            PackageInfo[] result = (PackageInfo[])queueItems.ToArray(typeof(PackageInfo));
-            return result;
+            return (PackageInfo[])queueItems.ToArray(typeof(PackageInfo));
         }
 
         public PackageInfo[] RetrieveLocalPackageStatus()
@@ -2466,8 +2465,7 @@ namespace Lorvevex.Replicator
             {
                 queueItems.Add(item.PackageInfo);
             }
-            PackageInfo[] result = (PackageInfo[])queueItems.ToArray(typeof(PackageInfo));
-            return result;
+            return (PackageInfo[])queueItems.ToArray(typeof(PackageInfo));
         }
 
         public System.Guid RetrieveReplicationMapID(ReplicationMapServer MapServer)

@@ -328,8 +328,7 @@ namespace Lorvevex.Replicator
 		{
 			get
 			{
-				string webUrl = SPWeb.ServerRelativeUrl;
-				return webUrl;
+				return SPWeb.ServerRelativeUrl;
 			}
 		}
 
@@ -619,8 +618,7 @@ namespace Lorvevex.Replicator
 		/// <returns></returns>
 		protected SPFolder createFolder(string FolderPath, SPFolder RootFolder)
 		{
-			SPFolder returnValue = findFolder(FolderPath, RootFolder, true);
-			return returnValue;
+			return findFolder(FolderPath, RootFolder, true);
 		}
 
 		public SPFolder AddFolder(string FolderPath)
