@@ -485,7 +485,7 @@ namespace Lorvevex.Replicator
                 // The number is Count+1 at the time of the call, so "abc.doc" added as the 4th
                 // item becomes prefix+"4.doc". After a merge or UpdateKey the count may repeat an
                 // earlier number and reuse that file.
-                string disambiguator = ((int)(_items.Count + 1)).ToString();
+                string disambiguator = (_items.Count + 1).ToString();
                 StreamFileName = string.Format("{0}{1}{2}", _streamFilePrefix, disambiguator, Path.GetExtension(ItemFileName));
                 streamExtension = string.Format("{0}{1}", disambiguator, Path.GetExtension(ItemFileName));
             }

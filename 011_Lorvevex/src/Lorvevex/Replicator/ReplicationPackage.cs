@@ -354,7 +354,7 @@ namespace Lorvevex.Replicator
 			si.AddValue("_destinationSiteID", Guid.Empty);
 			si.AddValue("_destinationWebID", Guid.Empty);
 			si.AddValue("_destinationURL", string.Empty);
-			si.AddValue("_status", (PackageStatus)PackageStatus.Unknown);
+			si.AddValue("_status", PackageStatus.Unknown);
 			si.AddValue("_statusDate", DateTime.UtcNow);
 			si.AddValue("_specificServerID", -1);
 		}
@@ -5098,7 +5098,7 @@ namespace Lorvevex.Replicator
                             continue;
                     }
 
-                    if (((PackageDataState)NewDataState & state) == state)
+                    if ((NewDataState & state) == state)
                     {
                         string file = string.Empty;
                         if (Adaptive)

@@ -117,7 +117,7 @@ namespace Lorvevex.Replicator
                 // the sum of all publish servers. The same HealthCheck objects held by the servers
                 // are returned.
                 healthCheck.PerformHealthCheck();
-                retVal.Add((HealthCheck)healthCheck);
+                retVal.Add(healthCheck);
             }
 
 			return (HealthCheck[])retVal.ToArray(typeof(HealthCheck));
