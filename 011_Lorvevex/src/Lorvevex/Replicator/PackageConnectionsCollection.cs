@@ -437,7 +437,6 @@ namespace Lorvevex.Replicator
             StringBuilder errorMessages = new StringBuilder();
             foreach (PackageConnection currentConnection in this)
             {
-                // [ALM 1280]: Made the replication to occur for remote farms only when the connection synach is complete for the concrned farm.
                 if (ServerId == -1 || currentConnection.ServerId == ServerId) 
                 {
                     try
@@ -457,7 +456,6 @@ namespace Lorvevex.Replicator
                                 // date, so they keep their place for the next pass.
                                 if (!currentConnection.Server.IsPaused)
                                 {
-                                    // ALM 1280: Synach Complete. Fixed the sequemce issues.
                                     success &= currentConnection.UpdateConnection();
 
                                     if (currentConnection.ConnectionConfirmationNeeded)
@@ -474,7 +472,6 @@ namespace Lorvevex.Replicator
                                 }
                                 else
                                 {
-                                    // [ALM 1131]
                                     if (GeneralSettings.TraceInfo)
                                     {
                                         GeneralSettings.TraceExecution("PackageConnectionsCollection::UpdateConnections", "Connection Paused");
@@ -483,7 +480,6 @@ namespace Lorvevex.Replicator
                             }
                             catch (Exception innerEx)
                             {
-                                // [ALM 1280]: Exceptions on Remote farms must not halt the replication from occuring on the concerned farm.
                                 // Capture the error but continue processing for other servers.
                                 thereAreErrors = true;
                                 // Only the message text is kept, and one line is added per failing
@@ -493,7 +489,6 @@ namespace Lorvevex.Replicator
                         }
                         else
                         {
-                            // [ALM 1131]
                             if (GeneralSettings.TraceInfo)
                             {
                                 GeneralSettings.TraceExecution("PackageConnection::UpdateConnection", "Connection Doesn't exist.", currentConnection.ServerId);
@@ -503,7 +498,7 @@ namespace Lorvevex.Replicator
                     }
                     catch (Exception exUpdateConnection)
                     {
-                        // [ALM 1280]: Exceptions on the concerned farm as well are captured and processed but they dont halt entire replication process.      
+                        // Exceptions on the concerned farm as well are captured and processed but they dont halt entire replication process.      
                         ReplicatorException.LogErrorException(exUpdateConnection);
                         success = false;
                     }

@@ -453,7 +453,7 @@ namespace Lorvevex.Replicator
                     PublishedVersionsList = _DAL.RetrieveReplicatedEvents(ID, StartDate, EndDate, EventDescription);
                     // The DataSet namespace is set before it is converted to XML, so the exported
                     // document carries this schema namespace.
-                    PublishedVersionsList.Namespace = "http://schemas.example/ReplicatedEvents.xsd"; // BugFix #1115292: Group By does not work properly in exported list events 
+                    PublishedVersionsList.Namespace = "http://schemas.example/ReplicatedEvents.xsd";
                     if (PublishedVersionsList != null && PublishedVersionsList.ReplicatedEvents.Rows.Count > 0)
                     {
                         System.Xml.XmlDataDocument xmlPages = new System.Xml.XmlDataDocument(PublishedVersionsList);
@@ -476,7 +476,7 @@ namespace Lorvevex.Replicator
             {
                 Lorvevex.Replicator.BusinessEntities.ReplicatedEventsDS PublishedVersionsList = null;
                 PublishedVersionsList = _DAL.RetrieveReplicatedEvents(ID, NumberOfEvents);
-                PublishedVersionsList.Namespace = "http://schemas.example/ReplicatedEvents.xsd"; // BugFix #1115292: Group By does not work properly in exported list events 
+                PublishedVersionsList.Namespace = "http://schemas.example/ReplicatedEvents.xsd";
                 if (PublishedVersionsList != null && PublishedVersionsList.ReplicatedEvents.Rows.Count > 0)
                 {
                     System.Xml.XmlDataDocument xmlPages = new System.Xml.XmlDataDocument(PublishedVersionsList);

@@ -1495,7 +1495,6 @@ namespace Lorvevex.Replicator
                 try
                 {
                     // we need the SPMembership objonce we are running with elevated privelege (on the database level)
-                    //Bug- 00023976 - User which had user rights got deleted from Site, but was still showing bold in new ACL selector but wasn't being replicated as orphaned user.
                     try
                     {
                         userToUse = User.ID.ToString();

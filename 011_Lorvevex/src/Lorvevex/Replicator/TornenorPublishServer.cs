@@ -422,7 +422,6 @@ namespace Lorvevex.Replicator
                 // collection, or any exception other than SqlException, also gives false.
                 try
                 {
-                    // S2K16-16296
                     if (this.Servers != null && this.Servers[0] != null)
                     {
                         isValid = true;
@@ -430,7 +429,7 @@ namespace Lorvevex.Replicator
                 }
                 catch (SqlException)
                 {
-                    // SEP-18410: Failed to connect to SQL
+                    // Failed to connect to SQL
                     // SharePoint server connection
                     // should be kept because SQL server
                     // won't be contacted to verify if
