@@ -763,7 +763,7 @@ namespace Lorvevex.Replicator
                             result = false;
 
                             // A MaxRetryCount of -1 means retries never run out.
-                            if ((this.Server.MaxRetryCount == -1) || (this.ConnectionUpdateAttempts < this.Server.MaxRetryCount))
+                            if ((this.Server.MaxRetryCount == Server.INFINITERETRYCOUNT) || (this.ConnectionUpdateAttempts < this.Server.MaxRetryCount))
                             {
                                 // If the process hasn't surpassed its retry limit, pause the server connection if the number of retries
                                 // is a multiple of the server's MaxRetryCountBeforePause

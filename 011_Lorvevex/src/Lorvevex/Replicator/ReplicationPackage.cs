@@ -5851,7 +5851,7 @@ namespace Lorvevex.Replicator
             string zipFile = PublishServer.PackageDataPath + QueueItem.ID;
 
             bool compressZip = true;
-            bool allowRetry = QueueItem.Server.MaxRetryCount == -1 || QueueItem.RetryCount < QueueItem.Server.MaxRetryCount;
+            bool allowRetry = QueueItem.Server.MaxRetryCount == Server.INFINITERETRYCOUNT || QueueItem.RetryCount < QueueItem.Server.MaxRetryCount;
             int totalFiles = 1;
             if (GeneralSettings.TraceInfo)
                 GeneralSettings.TraceExecution("ReplicationPackage::createPtPZipFiles", "BitBucketNeeded",

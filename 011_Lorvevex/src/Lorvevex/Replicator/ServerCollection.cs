@@ -208,9 +208,9 @@ namespace Lorvevex.Replicator
             p_Row.Domain = string.Empty;
             p_Row.Username = string.Empty;
             p_Row.Password = string.Empty;
-            p_Row.MaxRetryCount = -1;
-            p_Row.MaxRetryCountBeforePause = 25;
-            p_Row.PauseDuration = 5;
+            p_Row.MaxRetryCount = Server.INFINITERETRYCOUNT;
+            p_Row.MaxRetryCountBeforePause = Server.DEFAULT_MAXRETRYCOUNTBEFOREPAUSE;
+            p_Row.PauseDuration = Server.DEFAULT_PAUSEDURATION;
             p_Row.Status = (int)ServerStatus.ServerStatusType.Ready;
             p_Row.LastProcessTime = DateTime.UtcNow;
             // Uses the SQL datetime minimum instead of DateTime.MinValue, because the column
