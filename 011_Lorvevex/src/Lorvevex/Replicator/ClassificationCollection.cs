@@ -339,30 +339,30 @@ namespace Lorvevex.Replicator
                 ReplicatorWriteVerbose.WriteVerbose("Begin applying classification settings.....");
                 foreach (XmlNode xmlNode in Node.ChildNodes)
                 {
-                    Guid guid = Guid.Empty;
-                    int num = int.MinValue;
-                    string text = string.Empty;
-                    guid = this.retrieveSetting<Guid>("InternalId", xmlNode, false);
-                    num = this.retrieveSetting<int>("Id", xmlNode, false);
-                    text = this.retrieveSetting("Name", xmlNode, false);
+                    Guid internalId = Guid.Empty;
+                    int id = int.MinValue;
+                    string name = string.Empty;
+                    internalId = this.retrieveSetting<Guid>("InternalId", xmlNode, false);
+                    id = this.retrieveSetting<int>("Id", xmlNode, false);
+                    name = this.retrieveSetting("Name", xmlNode, false);
                     Classification classification = null;
-                    if (guid != Guid.Empty)
+                    if (internalId != Guid.Empty)
                     {
                         try
                         {
-                            classification = this[guid];
+                            classification = this[internalId];
                         }
                         catch (KeyNotFoundException)
                         {
                         }
                     }
-                    // Lookup by Id is a dictionary key lookup, so this[num] throws
+                    // Lookup by Id is a dictionary key lookup, so this[id] throws
                     // KeyNotFoundException when the Id is absent rather than returning null.
-                    if (classification == null && num > 0)
+                    if (classification == null && id > 0)
                     {
                         try
                         {
-                            classification = this[num];
+                            classification = this[id];
                         }
                         catch (KeyNotFoundException)
                         {
@@ -374,11 +374,11 @@ namespace Lorvevex.Replicator
                         // new entry needs both an Id and a name. A node with Id 0 or a negative Id
                         // is only matched by InternalId, so it reaches here and is added with that
                         // Id.
-                        if (num == int.MinValue || string.IsNullOrEmpty(text))
+                        if (id == int.MinValue || string.IsNullOrEmpty(name))
                         {
                             throw new ReplicatorException(ResourceText.GetString("MISSING_CLASSIFICATION_NAME_OR_ID"));
                         }
-                        classification = this.Add(num, text);
+                        classification = this.Add(id, name);
                     }
                     classification.ImportSettings(xmlNS, xmlNode, ImportSettings);
                     // The imported settings may change the default flag. Earlier entries are not
