@@ -37,10 +37,10 @@ namespace Lorvevex.Replicator
             {
                 if (this._settingsAttribute == null)
                 {
-                    object[] array = this.GetType().GetCustomAttributes(typeof(ExportSettingsAttribute), true);
-                    if (array.Length > 0)
+                    object[] attributes = this.GetType().GetCustomAttributes(typeof(ExportSettingsAttribute), true);
+                    if (attributes.Length > 0)
                     {
-                        this._settingsAttribute = (ExportSettingsAttribute)array[0];
+                        this._settingsAttribute = (ExportSettingsAttribute)attributes[0];
                     }
                     else
                     {
