@@ -90,9 +90,9 @@ public abstract class OperationBase : IEntityOperation
         }
         // Round-trips through the name to reach the underlying int. This assumes the enum's
         // underlying type is int.
-        int num = (int)Enum.Parse(EntityCustomFillLevelFlag.GetType(), EntityCustomFillLevelFlag.ToString());
-        int num2 = (int)Enum.Parse(SelectedCustomFillLevel.GetType(), SelectedCustomFillLevel.ToString());
-        return (num & num2) == num2;
+        int entityFlags = (int)Enum.Parse(EntityCustomFillLevelFlag.GetType(), EntityCustomFillLevelFlag.ToString());
+        int selectedFlags = (int)Enum.Parse(SelectedCustomFillLevel.GetType(), SelectedCustomFillLevel.ToString());
+        return (entityFlags & selectedFlags) == selectedFlags;
     }
 
     protected void testProperty(object Value, string PropertyName)
