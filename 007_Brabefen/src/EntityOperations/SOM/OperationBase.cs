@@ -78,7 +78,7 @@ public abstract class OperationBase : IEntityOperation
         {
             return false;
         }
-        if (EntityCustomFillLevelFlag is ContentEntityFillLevel && (ContentEntityFillLevel)(object)EntityCustomFillLevelFlag == ContentEntityFillLevel.Full)
+        if (EntityCustomFillLevelFlag is ContentEntityFillLevel && (ContentEntityFillLevel)EntityCustomFillLevelFlag == ContentEntityFillLevel.Full)
         {
             return true;
         }
