@@ -116,15 +116,15 @@ namespace Brabefen.EntityOperations.SOM
 			entity.EntityName = platformEntity.Member.Name;
 			if (OperationBase.TestFillContents(FillLevel))
 			{
-				List<string> strs = new List<string>();
+				List<string> permissionNames = new List<string>();
 				foreach (SPRoleDefinition roleDefinitionBinding in platformEntity.RoleDefinitionBindings)
 				{
-					strs.Add(roleDefinitionBinding.Name);
+					permissionNames.Add(roleDefinitionBinding.Name);
 				}
 				// PermissionNames is left untouched when the assignment has no bindings.
-				if (strs.Count > 0)
+				if (permissionNames.Count > 0)
 				{
-					entity.PermissionNames = strs.ToArray();
+					entity.PermissionNames = permissionNames.ToArray();
 				}
 			}
 		}
@@ -340,28 +340,28 @@ namespace Brabefen.EntityOperations.SOM
 		/// </summary>
 		private static bool setPermissionNames(IPermissionEntity newPermission, ReplicatorWebEntity parentWeb, SPRoleAssignment roleAssignment)
 		{
-			bool flag = false;
+			bool bindingsChanged = false;
 			// Throws on an empty array but not on a null one; UpdateEntity screens both out before
 			// calling.
 			if ((int)newPermission.PermissionNames.Length == 0)
 			{
 				ReplicatorException.ThrowException("PERMISSION_MISSING_PERMISSION_NAMES", ReplicatorException.Level.Normal);
 			}
-			List<SPRoleDefinition> sPRoleDefinitions = new List<SPRoleDefinition>();
+			List<SPRoleDefinition> definitionsToAdd = new List<SPRoleDefinition>();
 			// Starts as every current binding; each requested name found already bound is taken
 			// out, so whatever is left at the end is a binding to remove. Example: bound {Read,
 			// Edit}, requested {Read, Design} leaves {Edit} to remove and {Design} to add.
-			Dictionary<string, SPRoleDefinition> strs = new Dictionary<string, SPRoleDefinition>();
+			Dictionary<string, SPRoleDefinition> bindingsToRemove = new Dictionary<string, SPRoleDefinition>();
 			foreach (SPRoleDefinition roleDefinitionBinding in roleAssignment.RoleDefinitionBindings)
 			{
-				strs.Add(roleDefinitionBinding.Name, roleDefinitionBinding);
+				bindingsToRemove.Add(roleDefinitionBinding.Name, roleDefinitionBinding);
 			}
 			for (int i = 0; i < (int)newPermission.PermissionNames.Length; i++)
 			{
-				SPRoleDefinition item = null;
+				SPRoleDefinition roleDefinition = null;
 				try
 				{
-					item = parentWeb.GetSPWeb().RoleDefinitions[newPermission.PermissionNames[i]];
+					roleDefinition = parentWeb.GetSPWeb().RoleDefinitions[newPermission.PermissionNames[i]];
 				}
 				catch (SPException sPException)
 				{
@@ -377,36 +377,36 @@ namespace Brabefen.EntityOperations.SOM
 						GeneralSettings.TraceExecution("PermissionOperations::UpdateEntity", "Unable to find matching Role Def", newPermission.PermissionNames[i]);
 					}
 				}
-				if (item != null)
+				if (roleDefinition != null)
 				{
-					bool flag1 = false;
-					foreach (SPRoleDefinition roleDefinitionBinding1 in roleAssignment.RoleDefinitionBindings)
+					bool alreadyBound = false;
+					foreach (SPRoleDefinition boundDefinition in roleAssignment.RoleDefinitionBindings)
 					{
-						if (roleDefinitionBinding1.Name != item.Name)
+						if (boundDefinition.Name != roleDefinition.Name)
 						{
 							continue;
 						}
 						if (GeneralSettings.TraceInfo)
 						{
-							GeneralSettings.TraceExecution("PermissionOperations::UpdateEntity", "Role Def already exists", item.Name);
+							GeneralSettings.TraceExecution("PermissionOperations::UpdateEntity", "Role Def already exists", roleDefinition.Name);
 						}
-						flag1 = true;
+						alreadyBound = true;
 						break;
 					}
-					if (!flag1)
+					if (!alreadyBound)
 					{
-						if (item.Type != SPRoleType.Guest)
+						if (roleDefinition.Type != SPRoleType.Guest)
 						{
-							sPRoleDefinitions.Add(item);
+							definitionsToAdd.Add(roleDefinition);
 						}
 					}
 					else
 					{
-						strs.Remove(item.Name);
+						bindingsToRemove.Remove(roleDefinition.Name);
 					}
 				}
 			}
-			if (strs.Count > 0 || sPRoleDefinitions.Count > 0)
+			if (bindingsToRemove.Count > 0 || definitionsToAdd.Count > 0)
 			{
 				// Changing bindings on an object that still inherits would change the parent's
 				// permissions, so inheritance is broken first, copying the current assignments.
@@ -414,15 +414,15 @@ namespace Brabefen.EntityOperations.SOM
 				{
 					roleAssignment.Parent.BreakRoleInheritance(true);
 				}
-				foreach (KeyValuePair<string, SPRoleDefinition> str in strs)
+				foreach (KeyValuePair<string, SPRoleDefinition> binding in bindingsToRemove)
 				{
-					roleAssignment.RoleDefinitionBindings.Remove(str.Value);
+					roleAssignment.RoleDefinitionBindings.Remove(binding.Value);
 					if (GeneralSettings.TraceInfo)
 					{
-						GeneralSettings.TraceExecution("PermissionOperations::UpdateEntity", "Existing Role Definition Removed", str.Value.Name);
+						GeneralSettings.TraceExecution("PermissionOperations::UpdateEntity", "Existing Role Definition Removed", binding.Value.Name);
 					}
 				}
-				foreach (SPRoleDefinition sPRoleDefinition in sPRoleDefinitions)
+				foreach (SPRoleDefinition sPRoleDefinition in definitionsToAdd)
 				{
 					roleAssignment.RoleDefinitionBindings.Add(sPRoleDefinition);
 					if (!GeneralSettings.TraceInfo)
@@ -431,9 +431,9 @@ namespace Brabefen.EntityOperations.SOM
 					}
 					GeneralSettings.TraceExecution("PermissionOperations::UpdateEntity", "Role Definition Added", sPRoleDefinition.Name);
 				}
-				flag = true;
+				bindingsChanged = true;
 			}
-			return flag;
+			return bindingsChanged;
 		}
 
 		public override void DeleteEntity(IEntity OldEntity, IEntity TargetEntity)
@@ -518,8 +518,8 @@ namespace Brabefen.EntityOperations.SOM
 			}
 			else
 			{
-				ReplicatorWebEntity parentEntity1 = (ReplicatorWebEntity)ParentEntity;
-				ParentSite = parentEntity1.ParentSite;
+				ReplicatorWebEntity parentWeb = (ReplicatorWebEntity)ParentEntity;
+				ParentSite = parentWeb.ParentSite;
 				SecurityRoot = ((ReplicatorWebEntity)ParentEntity).GetSPWeb();
 			}
 			if (Permission.Member != null)
