@@ -365,10 +365,9 @@ namespace Brabefen.EntityOperations.SOM
 				}
 				catch (SPException sPException)
 				{
-					SPException sPException1 = sPException;
 					// Only the "role definition not found" code is tolerated; any other platform
 					// error is rethrown unchanged.
-					if (sPException1.ErrorCode != -2146232832)
+					if (sPException.ErrorCode != -2146232832)
 					{
 						throw;
 					}
