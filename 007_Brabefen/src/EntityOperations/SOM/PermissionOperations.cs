@@ -321,7 +321,7 @@ namespace Brabefen.EntityOperations.SOM
 			SPRoleAssignment platformEntity = (SPRoleAssignment)targetEntity.PlatformEntity;
 			// A null or empty name list means the member should hold no rights here, so its whole
 			// assignment is removed from the securable object rather than updated.
-			if (newEntity.PermissionNames == null || (int)newEntity.PermissionNames.Length == 0)
+			if (newEntity.PermissionNames == null || newEntity.PermissionNames.Length == 0)
 			{
 				platformEntity.Parent.RoleAssignments.Remove(platformEntity.Member);
 			}
@@ -343,7 +343,7 @@ namespace Brabefen.EntityOperations.SOM
 			bool bindingsChanged = false;
 			// Throws on an empty array but not on a null one; UpdateEntity screens both out before
 			// calling.
-			if ((int)newPermission.PermissionNames.Length == 0)
+			if (newPermission.PermissionNames.Length == 0)
 			{
 				ReplicatorException.ThrowException("PERMISSION_MISSING_PERMISSION_NAMES", ReplicatorException.Level.Normal);
 			}
@@ -356,7 +356,7 @@ namespace Brabefen.EntityOperations.SOM
 			{
 				bindingsToRemove.Add(roleDefinitionBinding.Name, roleDefinitionBinding);
 			}
-			for (int i = 0; i < (int)newPermission.PermissionNames.Length; i++)
+			for (int i = 0; i < newPermission.PermissionNames.Length; i++)
 			{
 				SPRoleDefinition roleDefinition = null;
 				try
