@@ -174,7 +174,6 @@ namespace Brabefen.EntityOperations.SOM
                             // schedule call and no overwrite update is made.
                             if (ListItem.GetSPListItem().ModerationInformation.Status != (SPModerationStatusType)NewListItemEntity.ModerationStatus)
                             {
-                                // Related to issue 92048
                                 if (ListItem.GetSPListItem().File != null)
                                 {
                                     if (NewListItemEntity.ModerationStatus == (int)SPModerationStatusType.Approved)
