@@ -165,7 +165,6 @@ namespace Brabefen.EntityOperations.SOM
             if (this.OperationHost != null && this.OperationHost.RootUrl != null)
             {
                 string rootRelativeUrl = string.Empty;
-                //Bug 21279
                 //If HostHeaderIsSiteName then GetRootRelativeURL() will return only the "/..". 
                 //This would cause the wrong filter to be created in ListOperations and items returned from other site collections. 
                 //Therefore we must set RootRelativeUrl on the web to be checked against its host site's root url. 
@@ -255,7 +254,7 @@ namespace Brabefen.EntityOperations.SOM
                     
                     if( web.GetSPWeb().Navigation != null )
                         web.InheritNavigation = web.GetSPWeb().Navigation.UseShared;
-                    // bug 28587: get a version tab only when the platform version is above WSS30
+                    // Get a version tab only when the platform version is above WSS30
                     if (WSSVersionHelper.GetMajorVersion != WSSVersionHelper.SharePointVersion.WSS30)
                     {
                         web.UIVersion = WSSVersionHelper.GetPropertyValue<int>(spWeb, "UIVersion");

@@ -34,7 +34,7 @@ namespace Brabefen.Replicator.Utilities
                 // When the build version cannot be read, Major is 0. That is not WSS30, so
                 // later-version helpers are chosen.
                 SharePointVersion sharePointVersion = (SharePointVersion)SharePointVersionNumber.Major;
-                //Bug #115559 - when running on demand discover on a on-prem target
+                //When running on demand discover on a on-prem target
                 if (sharePointVersion == SharePointVersion.MSF16)
                 {
                     // Version 16 is folded into 15, so code comparing against MSF16 never sees it

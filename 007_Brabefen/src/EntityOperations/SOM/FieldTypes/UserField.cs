@@ -144,7 +144,6 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes
                             }
                             else
                             {
-                                //Bug 9042
                                 SetValue(null);
                             }
                         }
