@@ -30,15 +30,15 @@ namespace Brabefen.EntityOperations.SOM
       if (!OperationBase.TestFillContents(FillLevel))
         return;
 
-      Brabefen.Replicator.Entities.BambooListRollupListItemEntity entity1 = (Brabefen.Replicator.Entities.BambooListRollupListItemEntity) Entity;
-      Brabefen.Replicator.Entities.ReplicatorWebEntity parentWeb = entity1.ParentList.ParentWeb;
-      string fieldValue = entity1.GetFieldValue("QueryXML").ToString();
+      Brabefen.Replicator.Entities.BambooListRollupListItemEntity rollupEntity = (Brabefen.Replicator.Entities.BambooListRollupListItemEntity) Entity;
+      Brabefen.Replicator.Entities.ReplicatorWebEntity parentWeb = rollupEntity.ParentList.ParentWeb;
+      string fieldValue = rollupEntity.GetFieldValue("QueryXML").ToString();
       if (string.IsNullOrEmpty(fieldValue))
         return;
 
       // The raw XML is kept as the template that updateXMLQuery edits in place, so any element
       // left unresolved passes to the target unchanged.
-      entity1.XMLQuery = fieldValue;
+      rollupEntity.XMLQuery = fieldValue;
       XmlDocument xmlDocument = new XmlDocument();
       // A null resolver stops LoadXml from fetching external DTDs or entities named in the stored
       // field.
@@ -46,90 +46,90 @@ namespace Brabefen.EntityOperations.SOM
       xmlDocument.LoadXml(fieldValue);
       // URLs in the query are stored XML-name-encoded, so they are decoded here and re-encoded on
       // write.
-      string contextUrl1 = XmlConvert.DecodeName(this.getAttributeValue(xmlDocument, "./QueryXml/LRSite", "URL"));
-      entity1.UrlFieldLRSiteURL = new Brabefen.Replicator.Entities.SPUrlEntity()
+      string siteUrl = XmlConvert.DecodeName(this.getAttributeValue(xmlDocument, "./QueryXml/LRSite", "URL"));
+      rollupEntity.UrlFieldLRSiteURL = new Brabefen.Replicator.Entities.SPUrlEntity()
       {
         ParentEntity = (Brabefen.Entities.IEntity) parentWeb
       };
-      entity1.UrlFieldLRSiteURL.SetUrl(contextUrl1);
+      rollupEntity.UrlFieldLRSiteURL.SetUrl(siteUrl);
       // ListNames holds one title per LRList node that has a Name, in node order; updateXMLQuery
       // skips the nodes without one in the same way.
-      XmlNodeList elementsByTagName1 = xmlDocument.SelectNodes("./QueryXml/LRSite/LREntity/LRList");
-      if (elementsByTagName1 != null && elementsByTagName1.Count > 0)
+      XmlNodeList listNodes = xmlDocument.SelectNodes("./QueryXml/LRSite/LREntity/LRList");
+      if (listNodes != null && listNodes.Count > 0)
       {
-        for (int i = 0; i < elementsByTagName1.Count; i++)
+        for (int i = 0; i < listNodes.Count; i++)
         {
-          string str = string.Empty;
-          XmlNode node = elementsByTagName1[i];
+          string listName = string.Empty;
+          XmlNode node = listNodes[i];
           Brabefen.Replicator.Entities.ReplicatorListEntity listByListName = (Brabefen.Replicator.Entities.ReplicatorListEntity) null;
           // List names may carry "_x0020_" for spaces; getList also replaces that sequence itself.
-          str = XmlConvert.DecodeName(this.getAttributeValue(node, "Name"));
-          if (!string.IsNullOrEmpty(str))
-            listByListName = this.getList(contextUrl1, parentWeb, str);
+          listName = XmlConvert.DecodeName(this.getAttributeValue(node, "Name"));
+          if (!string.IsNullOrEmpty(listName))
+            listByListName = this.getList(siteUrl, parentWeb, listName);
           if (listByListName != null)
           {
-            if (entity1.ListNames == null)
-              entity1.ListNames = new ArrayList();
-            entity1.ListNames.Add((object) listByListName.Title);
+            if (rollupEntity.ListNames == null)
+              rollupEntity.ListNames = new ArrayList();
+            rollupEntity.ListNames.Add((object) listByListName.Title);
           }
         }
       }
       // One URL entity is added per node even when the Site attribute is empty, so ExcludeListURLs
       // keeps the node order and count that updateXMLQuery indexes by.
-      XmlNodeList elementsByTagName2 = xmlDocument.SelectNodes("./QueryXml/ExcludeLists/LRList");
-      if (elementsByTagName2 != null && elementsByTagName2.Count > 0)
+      XmlNodeList excludeListNodes = xmlDocument.SelectNodes("./QueryXml/ExcludeLists/LRList");
+      if (excludeListNodes != null && excludeListNodes.Count > 0)
       {
-        for (int i = 0; i < elementsByTagName2.Count; i++)
+        for (int i = 0; i < excludeListNodes.Count; i++)
         {
-          XmlNode xmlNode = elementsByTagName2[i];
-          string contextUrl2 = XmlConvert.DecodeName(this.getAttributeValue(xmlNode, "Site"));
+          XmlNode xmlNode = excludeListNodes[i];
+          string excludeSiteUrl = XmlConvert.DecodeName(this.getAttributeValue(xmlNode, "Site"));
           Brabefen.Replicator.Entities.SPUrlEntity spUrlEntity = new Brabefen.Replicator.Entities.SPUrlEntity()
           {
             ParentEntity = (Brabefen.Entities.IEntity) parentWeb
           };
-          spUrlEntity.SetUrl(contextUrl2);
-          if (entity1.ExcludeListURLs == null)
-            entity1.ExcludeListURLs = new ArrayList();
-          entity1.ExcludeListURLs.Add((object) spUrlEntity);
+          spUrlEntity.SetUrl(excludeSiteUrl);
+          if (rollupEntity.ExcludeListURLs == null)
+            rollupEntity.ExcludeListURLs = new ArrayList();
+          rollupEntity.ExcludeListURLs.Add((object) spUrlEntity);
         }
       }
-      string contextUrl3 = XmlConvert.DecodeName(this.getAttributeValue(xmlDocument, "./QueryXml/Master", "URL"));
+      string masterUrl = XmlConvert.DecodeName(this.getAttributeValue(xmlDocument, "./QueryXml/Master", "URL"));
       // The Length test adds nothing once IsNullOrEmpty has passed; both must hold.
-      if (!string.IsNullOrEmpty(contextUrl3) & contextUrl3.Length > 0)
+      if (!string.IsNullOrEmpty(masterUrl) & masterUrl.Length > 0)
       {
-        Brabefen.Replicator.Entities.SPUrlEntity spUrlEntity1 = new Brabefen.Replicator.Entities.SPUrlEntity()
+        Brabefen.Replicator.Entities.SPUrlEntity masterUrlEntity = new Brabefen.Replicator.Entities.SPUrlEntity()
         {
           ParentEntity = (Brabefen.Entities.IEntity) parentWeb
         };
-        spUrlEntity1.SetUrl(contextUrl3);
-        entity1.UrlFieldLMasterURL = spUrlEntity1;
-        entity1.MasterListName = this.getAttributeValue(xmlDocument, "./QueryXml/Master", "Name");
-        if (!string.IsNullOrEmpty(entity1.MasterListName))
+        masterUrlEntity.SetUrl(masterUrl);
+        rollupEntity.UrlFieldLMasterURL = masterUrlEntity;
+        rollupEntity.MasterListName = this.getAttributeValue(xmlDocument, "./QueryXml/Master", "Name");
+        if (!string.IsNullOrEmpty(rollupEntity.MasterListName))
         {
-          Brabefen.Replicator.Entities.ReplicatorListEntity listByListName1 = (Brabefen.Replicator.Entities.ReplicatorListEntity) null;
-          listByListName1 = this.getList(contextUrl3, parentWeb, entity1.MasterListName);
+          Brabefen.Replicator.Entities.ReplicatorListEntity masterList = (Brabefen.Replicator.Entities.ReplicatorListEntity) null;
+          masterList = this.getList(masterUrl, parentWeb, rollupEntity.MasterListName);
           // Title is read before the null check, so a master list that cannot be resolved throws
           // here instead of being skipped.
-          entity1.MasterListName = listByListName1.Title;
-          if (listByListName1 != null)
+          rollupEntity.MasterListName = masterList.Title;
+          if (masterList != null)
           {
             // LRColumns is filled only for columns with an InternalName; updateXMLQuery skips the
             // column nodes without one in the same way.
-            XmlNodeList elementsByTagName3 = xmlDocument.SelectNodes("./QueryXml/Master/LRColumns/LRColumn");
-            if (elementsByTagName3 != null && elementsByTagName3.Count > 0)
+            XmlNodeList columnNodes = xmlDocument.SelectNodes("./QueryXml/Master/LRColumns/LRColumn");
+            if (columnNodes != null && columnNodes.Count > 0)
             {
-              for (int i = 0; i < elementsByTagName3.Count; i++)
+              for (int i = 0; i < columnNodes.Count; i++)
               {
-                string internalName = this.getAttributeValue(elementsByTagName3[i], "InternalName");
+                string internalName = this.getAttributeValue(columnNodes[i], "InternalName");
                 if (!string.IsNullOrEmpty(internalName))
                 {
                   // Field lookup by internal name runs against the source master list; ppField
                   // carries the field so it can be matched again on the target.
-                  Microsoft.SharePoint.SPField spField = listByListName1.GetSPList().Fields.GetFieldByInternalName(internalName);
-                  Brabefen.Replicator.Entities.ppField ppField = new Brabefen.Replicator.Entities.ppField(listByListName1, spField);
-                  if (entity1.LRColumns == null)
-                    entity1.LRColumns = new ArrayList();
-                  entity1.LRColumns.Add((object) ppField);
+                  Microsoft.SharePoint.SPField spField = masterList.GetSPList().Fields.GetFieldByInternalName(internalName);
+                  Brabefen.Replicator.Entities.ppField ppField = new Brabefen.Replicator.Entities.ppField(masterList, spField);
+                  if (rollupEntity.LRColumns == null)
+                    rollupEntity.LRColumns = new ArrayList();
+                  rollupEntity.LRColumns.Add((object) ppField);
                 }
               }
             }
@@ -144,14 +144,14 @@ namespace Brabefen.EntityOperations.SOM
 
       foreach (string loadExcludeUrl in NodeValue.Split(new char[1]{ ';' }))
       {
-        Brabefen.Replicator.Entities.SPUrlEntity spUrlEntity2 = new Brabefen.Replicator.Entities.SPUrlEntity()
+        Brabefen.Replicator.Entities.SPUrlEntity loadExcludeUrlEntity = new Brabefen.Replicator.Entities.SPUrlEntity()
         {
           ParentEntity = (Brabefen.Entities.IEntity) parentWeb
         };
-        spUrlEntity2.SetUrl(loadExcludeUrl);
-        if (entity1.LoadExcludeUrls == null)
-          entity1.LoadExcludeUrls = new ArrayList();
-        entity1.LoadExcludeUrls.Add((object) spUrlEntity2);
+        loadExcludeUrlEntity.SetUrl(loadExcludeUrl);
+        if (rollupEntity.LoadExcludeUrls == null)
+          rollupEntity.LoadExcludeUrls = new ArrayList();
+        rollupEntity.LoadExcludeUrls.Add((object) loadExcludeUrlEntity);
       }
     }
 
@@ -162,23 +162,23 @@ namespace Brabefen.EntityOperations.SOM
     public override Brabefen.Entities.IEntity UpdateEntity(Brabefen.Entities.IEntity OldEntity, Brabefen.Entities.IEntity NewEntity, Brabefen.Entities.IEntity TargetEntity, bool IsNew)
     {
       base.UpdateEntity(OldEntity, NewEntity, TargetEntity, IsNew);
-      Brabefen.Replicator.Entities.BambooListRollupListItemEntity entity1 = (Brabefen.Replicator.Entities.BambooListRollupListItemEntity) NewEntity;
-      Brabefen.Replicator.Entities.BambooListRollupListItemEntity entity2 = (Brabefen.Replicator.Entities.BambooListRollupListItemEntity) TargetEntity;
-      if (entity2.GetSPListItem() != null)
+      Brabefen.Replicator.Entities.BambooListRollupListItemEntity newRollupEntity = (Brabefen.Replicator.Entities.BambooListRollupListItemEntity) NewEntity;
+      Brabefen.Replicator.Entities.BambooListRollupListItemEntity targetRollupEntity = (Brabefen.Replicator.Entities.BambooListRollupListItemEntity) TargetEntity;
+      if (targetRollupEntity.GetSPListItem() != null)
       {
         // Refresh makes the item reflect the base update before the field is overwritten and saved
         // again.
-        entity2.Refresh();
-        Microsoft.SharePoint.SPListItem spListItem = entity2.GetSPListItem();
-        string xmlQuery = this.updateXMLQuery(entity1, entity2);
+        targetRollupEntity.Refresh();
+        Microsoft.SharePoint.SPListItem spListItem = targetRollupEntity.GetSPListItem();
+        string xmlQuery = this.updateXMLQuery(newRollupEntity, targetRollupEntity);
         // An empty result means the source held no query, and the target field is left as is.
         if (!string.IsNullOrEmpty(xmlQuery))
         {
           spListItem["QueryXML"] = (object) xmlQuery;
-          this.saveListItem((Brabefen.Replicator.Entities.ReplicatorListItemEntity) entity1, entity2.ParentList.ParentWeb, (Brabefen.Replicator.Entities.ReplicatorListItemEntity) entity2, true, false, false, ListItemOperations.ListItemUpdateType.SystemOverwrite, IsNew);
+          this.saveListItem((Brabefen.Replicator.Entities.ReplicatorListItemEntity) newRollupEntity, targetRollupEntity.ParentList.ParentWeb, (Brabefen.Replicator.Entities.ReplicatorListItemEntity) targetRollupEntity, true, false, false, ListItemOperations.ListItemUpdateType.SystemOverwrite, IsNew);
         }
       }
-      return (Brabefen.Entities.IEntity) entity2;
+      return (Brabefen.Entities.IEntity) targetRollupEntity;
     }
 
     /// <summary>
@@ -192,8 +192,8 @@ namespace Brabefen.EntityOperations.SOM
       if (ListName.Contains("_x0020_"))
         ListName = ListName.Replace("_x0020_", " ");
       Brabefen.Replicator.Entities.ReplicatorSiteEntity siteByUrl = this.getSiteByURL(Web, URL, false);
-      string str = URL.Replace(siteByUrl.Url, "");
-      Brabefen.Replicator.Entities.ReplicatorWebEntity webByUrl = this.getWebByURL(siteByUrl, str);
+      string webUrl = URL.Replace(siteByUrl.Url, "");
+      Brabefen.Replicator.Entities.ReplicatorWebEntity webByUrl = this.getWebByURL(siteByUrl, webUrl);
       Brabefen.Replicator.Entities.ReplicatorListEntity replicatorListEntity = new Brabefen.Replicator.Entities.ReplicatorListEntity();
       // The list indexer on the web throws when no list has that title, so a missing list surfaces
       // as an exception, not null.
@@ -277,13 +277,13 @@ namespace Brabefen.EntityOperations.SOM
 
     private string getNodeValue(XmlDocument xmlDoc, string XPath)
     {
-      string str = string.Empty;
+      string value = string.Empty;
       if (xmlDoc != null)
       {
         XmlNode xmlNode = xmlDoc.SelectSingleNode(XPath);
-        str = this.getNodeValue(xmlNode);
+        value = this.getNodeValue(xmlNode);
       }
-      return str;
+      return value;
     }
 
     /// <summary>
@@ -291,34 +291,34 @@ namespace Brabefen.EntityOperations.SOM
     /// </summary>
     private string getNodeValue(XmlNode xmlNode)
     {
-      string str = string.Empty;
+      string value = string.Empty;
       if (xmlNode != null)
-        str = xmlNode.InnerXml;
-      return str;
+        value = xmlNode.InnerXml;
+      return value;
     }
 
     private string getAttributeValue(XmlDocument xmlDoc, string XPath, string AttributeName)
     {
-      string str = string.Empty;
+      string value = string.Empty;
       if (xmlDoc != null)
       {
         XmlNode xmlNode = xmlDoc.SelectSingleNode(XPath);
         if (xmlNode != null)
-          str = this.getAttributeValue(xmlNode, AttributeName);
+          value = this.getAttributeValue(xmlNode, AttributeName);
       }
-      return str;
+      return value;
     }
 
     private string getAttributeValue(XmlNode xmlNode, string AttributeName)
     {
-      string str = string.Empty;
+      string value = string.Empty;
       if (xmlNode != null)
       {
         XmlAttribute attribute = xmlNode.Attributes[AttributeName];
         if (attribute != null)
-          str = attribute.Value;
+          value = attribute.Value;
       }
-      return str;
+      return value;
     }
 
     /// <summary>
@@ -327,15 +327,15 @@ namespace Brabefen.EntityOperations.SOM
     /// </summary>
     private string updateXMLQuery(Brabefen.Replicator.Entities.BambooListRollupListItemEntity NewEntity, Brabefen.Replicator.Entities.BambooListRollupListItemEntity TargetEntity)
     {
-      string str1 = string.Empty;
+      string updatedQuery = string.Empty;
       Brabefen.Replicator.Entities.ReplicatorWebEntity parentWeb = TargetEntity.ParentList.ParentWeb;
-      string str2 = NewEntity != null ? NewEntity.XMLQuery : string.Empty;
-      if (!string.IsNullOrEmpty(str2))
+      string sourceQuery = NewEntity != null ? NewEntity.XMLQuery : string.Empty;
+      if (!string.IsNullOrEmpty(sourceQuery))
       {
         XmlDocument xmlDocument = new XmlDocument();
         xmlDocument.XmlResolver = null;
-        xmlDocument.LoadXml(str2);
-        string str3 = string.Empty;
+        xmlDocument.LoadXml(sourceQuery);
+        string siteUrl = string.Empty;
         string URL = string.Empty;
         if (NewEntity.UrlFieldLRSiteURL != null)
         {
@@ -343,22 +343,22 @@ namespace Brabefen.EntityOperations.SOM
           // target location.
           NewEntity.UrlFieldLRSiteURL.ParentEntity = (Brabefen.Entities.IEntity) parentWeb;
           NewEntity.UrlFieldLRSiteURL.UpdateUrl();
-          str3 = NewEntity.UrlFieldLRSiteURL.ContextUrl;
+          siteUrl = NewEntity.UrlFieldLRSiteURL.ContextUrl;
           this.setAttributeValue(xmlDocument, "./QueryXml/LRSite", "URL", XmlConvert.EncodeName(NewEntity.UrlFieldLRSiteURL.ContextUrl));
         }
-        XmlNodeList elementsByTagName1 = xmlDocument.SelectNodes("./QueryXml/LRSite/LREntity/LRList");
-        if (elementsByTagName1 != null && elementsByTagName1.Count > 0)
+        XmlNodeList listNodes = xmlDocument.SelectNodes("./QueryXml/LRSite/LREntity/LRList");
+        if (listNodes != null && listNodes.Count > 0)
         {
-          for (int i = 0, n = 0; i < elementsByTagName1.Count; i++)
+          for (int i = 0, n = 0; i < listNodes.Count; i++)
           {
-            XmlNode xmlNode = elementsByTagName1[i];
+            XmlNode xmlNode = listNodes[i];
             Brabefen.Replicator.Entities.ReplicatorListEntity list = (Brabefen.Replicator.Entities.ReplicatorListEntity) null;
             // ListNames holds an entry only for the nodes with a Name, as the fill adds them.
             if (string.IsNullOrEmpty(this.getAttributeValue(xmlNode, "Name")))
               continue;
             string ListName = NewEntity.ListNames[n++].ToString();
             if (!string.IsNullOrEmpty(ListName))
-              list = this.getList(str3, parentWeb, ListName);
+              list = this.getList(siteUrl, parentWeb, ListName);
             if (list != null)
             {
               this.setAttributeValue(xmlNode, "Name", list.Title);
@@ -366,12 +366,12 @@ namespace Brabefen.EntityOperations.SOM
             }
           }
         }
-        XmlNodeList elementsByTagName2 = xmlDocument.SelectNodes("./QueryXml/ExcludeLists/LRList");
-        if (elementsByTagName2 != null && elementsByTagName2.Count > 0)
+        XmlNodeList excludeListNodes = xmlDocument.SelectNodes("./QueryXml/ExcludeLists/LRList");
+        if (excludeListNodes != null && excludeListNodes.Count > 0)
         {
-          for (int i = 0; i < elementsByTagName2.Count; i++)
+          for (int i = 0; i < excludeListNodes.Count; i++)
           {
-            XmlNode xmlNode = elementsByTagName2[i];
+            XmlNode xmlNode = excludeListNodes[i];
             if (NewEntity.ExcludeListURLs != null)
             {
               // Indexed by position; the fill adds one entry per ExcludeLists node, which keeps
@@ -402,12 +402,12 @@ namespace Brabefen.EntityOperations.SOM
           }
           if (replicatorListEntity != null)
           {
-            XmlNodeList elementsByTagName3 = xmlDocument.SelectNodes("./QueryXml/Master/LRColumns/LRColumn");
-            if (elementsByTagName3 != null && elementsByTagName3.Count > 0)
+            XmlNodeList columnNodes = xmlDocument.SelectNodes("./QueryXml/Master/LRColumns/LRColumn");
+            if (columnNodes != null && columnNodes.Count > 0)
             {
-              for (int i = 0, n = 0; i < elementsByTagName3.Count; i++)
+              for (int i = 0, n = 0; i < columnNodes.Count; i++)
               {
-                XmlNode node = elementsByTagName3[i];
+                XmlNode node = columnNodes[i];
                 if (string.IsNullOrEmpty(this.getAttributeValue(node, "InternalName")))
                   continue;
                 Brabefen.Replicator.Entities.ppField ppField = (Brabefen.Replicator.Entities.ppField) NewEntity.LRColumns[n++];
@@ -444,9 +444,9 @@ namespace Brabefen.EntityOperations.SOM
           }
           this.setNodeValue(xmlDocument, "./QueryXml/LoadExclude", XmlConvert.EncodeName(NodeValue));
         }
-        str1 = xmlDocument.OuterXml;
+        updatedQuery = xmlDocument.OuterXml;
       }
-      return str1;
+      return updatedQuery;
     }
 
     private void setNodeValue(XmlDocument xmlDoc, string XPath, string NodeValue)
