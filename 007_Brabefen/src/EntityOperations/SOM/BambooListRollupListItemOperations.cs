@@ -49,7 +49,7 @@ namespace Brabefen.EntityOperations.SOM
       string siteUrl = XmlConvert.DecodeName(this.getAttributeValue(xmlDocument, "./QueryXml/LRSite", "URL"));
       rollupEntity.UrlFieldLRSiteURL = new Brabefen.Replicator.Entities.SPUrlEntity()
       {
-        ParentEntity = (Brabefen.Entities.IEntity) parentWeb
+        ParentEntity = parentWeb
       };
       rollupEntity.UrlFieldLRSiteURL.SetUrl(siteUrl);
       // ListNames holds one title per LRList node that has a Name, in node order; updateXMLQuery
@@ -61,7 +61,7 @@ namespace Brabefen.EntityOperations.SOM
         {
           string listName = string.Empty;
           XmlNode node = listNodes[i];
-          Brabefen.Replicator.Entities.ReplicatorListEntity listByListName = (Brabefen.Replicator.Entities.ReplicatorListEntity) null;
+          Brabefen.Replicator.Entities.ReplicatorListEntity listByListName = null;
           // List names may carry "_x0020_" for spaces; getList also replaces that sequence itself.
           listName = XmlConvert.DecodeName(this.getAttributeValue(node, "Name"));
           if (!string.IsNullOrEmpty(listName))
@@ -70,7 +70,7 @@ namespace Brabefen.EntityOperations.SOM
           {
             if (rollupEntity.ListNames == null)
               rollupEntity.ListNames = new ArrayList();
-            rollupEntity.ListNames.Add((object) listByListName.Title);
+            rollupEntity.ListNames.Add(listByListName.Title);
           }
         }
       }
@@ -85,12 +85,12 @@ namespace Brabefen.EntityOperations.SOM
           string excludeSiteUrl = XmlConvert.DecodeName(this.getAttributeValue(xmlNode, "Site"));
           Brabefen.Replicator.Entities.SPUrlEntity spUrlEntity = new Brabefen.Replicator.Entities.SPUrlEntity()
           {
-            ParentEntity = (Brabefen.Entities.IEntity) parentWeb
+            ParentEntity = parentWeb
           };
           spUrlEntity.SetUrl(excludeSiteUrl);
           if (rollupEntity.ExcludeListURLs == null)
             rollupEntity.ExcludeListURLs = new ArrayList();
-          rollupEntity.ExcludeListURLs.Add((object) spUrlEntity);
+          rollupEntity.ExcludeListURLs.Add(spUrlEntity);
         }
       }
       string masterUrl = XmlConvert.DecodeName(this.getAttributeValue(xmlDocument, "./QueryXml/Master", "URL"));
@@ -99,14 +99,14 @@ namespace Brabefen.EntityOperations.SOM
       {
         Brabefen.Replicator.Entities.SPUrlEntity masterUrlEntity = new Brabefen.Replicator.Entities.SPUrlEntity()
         {
-          ParentEntity = (Brabefen.Entities.IEntity) parentWeb
+          ParentEntity = parentWeb
         };
         masterUrlEntity.SetUrl(masterUrl);
         rollupEntity.UrlFieldLMasterURL = masterUrlEntity;
         rollupEntity.MasterListName = this.getAttributeValue(xmlDocument, "./QueryXml/Master", "Name");
         if (!string.IsNullOrEmpty(rollupEntity.MasterListName))
         {
-          Brabefen.Replicator.Entities.ReplicatorListEntity masterList = (Brabefen.Replicator.Entities.ReplicatorListEntity) null;
+          Brabefen.Replicator.Entities.ReplicatorListEntity masterList = null;
           masterList = this.getList(masterUrl, parentWeb, rollupEntity.MasterListName);
           // Title is read before the null check, so a master list that cannot be resolved throws
           // here instead of being skipped.
@@ -129,7 +129,7 @@ namespace Brabefen.EntityOperations.SOM
                   Brabefen.Replicator.Entities.ppField ppField = new Brabefen.Replicator.Entities.ppField(masterList, spField);
                   if (rollupEntity.LRColumns == null)
                     rollupEntity.LRColumns = new ArrayList();
-                  rollupEntity.LRColumns.Add((object) ppField);
+                  rollupEntity.LRColumns.Add(ppField);
                 }
               }
             }
@@ -146,12 +146,12 @@ namespace Brabefen.EntityOperations.SOM
       {
         Brabefen.Replicator.Entities.SPUrlEntity loadExcludeUrlEntity = new Brabefen.Replicator.Entities.SPUrlEntity()
         {
-          ParentEntity = (Brabefen.Entities.IEntity) parentWeb
+          ParentEntity = parentWeb
         };
         loadExcludeUrlEntity.SetUrl(loadExcludeUrl);
         if (rollupEntity.LoadExcludeUrls == null)
           rollupEntity.LoadExcludeUrls = new ArrayList();
-        rollupEntity.LoadExcludeUrls.Add((object) loadExcludeUrlEntity);
+        rollupEntity.LoadExcludeUrls.Add(loadExcludeUrlEntity);
       }
     }
 
@@ -174,11 +174,11 @@ namespace Brabefen.EntityOperations.SOM
         // An empty result means the source held no query, and the target field is left as is.
         if (!string.IsNullOrEmpty(xmlQuery))
         {
-          spListItem["QueryXML"] = (object) xmlQuery;
-          this.saveListItem((Brabefen.Replicator.Entities.ReplicatorListItemEntity) newRollupEntity, targetRollupEntity.ParentList.ParentWeb, (Brabefen.Replicator.Entities.ReplicatorListItemEntity) targetRollupEntity, true, false, false, ListItemOperations.ListItemUpdateType.SystemOverwrite, IsNew);
+          spListItem["QueryXML"] = xmlQuery;
+          this.saveListItem(newRollupEntity, targetRollupEntity.ParentList.ParentWeb, targetRollupEntity, true, false, false, ListItemOperations.ListItemUpdateType.SystemOverwrite, IsNew);
         }
       }
-      return (Brabefen.Entities.IEntity) targetRollupEntity;
+      return targetRollupEntity;
     }
 
     /// <summary>
@@ -206,7 +206,7 @@ namespace Brabefen.EntityOperations.SOM
       if (Lorvevex.Replicator.Utilities.GeneralSettings.TraceInfo)
         Lorvevex.Replicator.Utilities.GeneralSettings.TraceExecution("Inbound Work Item", "Start GetSiteByURL - SiteURL=" + SiteURL + " MatchUrlExactlyToSC=" + MatchUrlExactlyToSC.ToString());
 
-      Brabefen.Replicator.Entities.ReplicatorSiteEntity replicatorSiteEntity = (Brabefen.Replicator.Entities.ReplicatorSiteEntity) null;
+      Brabefen.Replicator.Entities.ReplicatorSiteEntity replicatorSiteEntity = null;
       string guidString = SiteURL;
       // Input longer than 128 characters is cut before the site collection lookup by URL.
       if (guidString.Length > 128)
@@ -215,7 +215,7 @@ namespace Brabefen.EntityOperations.SOM
       if (sp == null)
         throw new Brabefen.Replicator.ReplicatorException(ResourceText.GetString("CANT_FIND_DESTINATION_SITE_COLLECTION", new object[1]
         {
-          (object) SiteURL
+          SiteURL
         }), false, false);
 
       // The looked-up SPSite stays open: getWebByURL opens webs through the entity's site.
@@ -232,8 +232,8 @@ namespace Brabefen.EntityOperations.SOM
     /// </summary>
     public Brabefen.Replicator.Entities.ReplicatorWebEntity getWebByURL(Brabefen.Replicator.Entities.ReplicatorSiteEntity ParentSite, string WebURL)
     {
-      Brabefen.Replicator.Entities.ReplicatorWebEntity replicatorWebEntity = (Brabefen.Replicator.Entities.ReplicatorWebEntity) null;
-      Microsoft.SharePoint.SPWeb spWeb = (Microsoft.SharePoint.SPWeb) null;
+      Brabefen.Replicator.Entities.ReplicatorWebEntity replicatorWebEntity = null;
+      Microsoft.SharePoint.SPWeb spWeb = null;
       Guid guid = Guid.Empty;
       // A path without a scheme or leading slash gets one, e.g. "b" becomes "/b", which OpenWeb
       // expects as server-relative.
@@ -264,7 +264,7 @@ namespace Brabefen.EntityOperations.SOM
       if (guid == Guid.Empty)
         throw new Brabefen.Replicator.ReplicatorException(ResourceText.GetString("UNABLE_TO_FIND_WEB", new object[1]
         {
-          (object) WebURL
+          WebURL
         }));
 
       if (spWeb != null)
@@ -341,7 +341,7 @@ namespace Brabefen.EntityOperations.SOM
         {
           // Re-parenting to the target web before UpdateUrl makes ContextUrl point at the matching
           // target location.
-          NewEntity.UrlFieldLRSiteURL.ParentEntity = (Brabefen.Entities.IEntity) parentWeb;
+          NewEntity.UrlFieldLRSiteURL.ParentEntity = parentWeb;
           NewEntity.UrlFieldLRSiteURL.UpdateUrl();
           siteUrl = NewEntity.UrlFieldLRSiteURL.ContextUrl;
           this.setAttributeValue(xmlDocument, "./QueryXml/LRSite", "URL", XmlConvert.EncodeName(NewEntity.UrlFieldLRSiteURL.ContextUrl));
@@ -352,7 +352,7 @@ namespace Brabefen.EntityOperations.SOM
           for (int i = 0, n = 0; i < listNodes.Count; i++)
           {
             XmlNode xmlNode = listNodes[i];
-            Brabefen.Replicator.Entities.ReplicatorListEntity list = (Brabefen.Replicator.Entities.ReplicatorListEntity) null;
+            Brabefen.Replicator.Entities.ReplicatorListEntity list = null;
             // ListNames holds an entry only for the nodes with a Name, as the fill adds them.
             if (string.IsNullOrEmpty(this.getAttributeValue(xmlNode, "Name")))
               continue;
@@ -377,7 +377,7 @@ namespace Brabefen.EntityOperations.SOM
               // Indexed by position; the fill adds one entry per ExcludeLists node, which keeps
               // the two aligned.
               Brabefen.Replicator.Entities.SPUrlEntity excludeListUrl = (Brabefen.Replicator.Entities.SPUrlEntity) NewEntity.ExcludeListURLs[i];
-              excludeListUrl.ParentEntity = (Brabefen.Entities.IEntity) parentWeb;
+              excludeListUrl.ParentEntity = parentWeb;
               excludeListUrl.UpdateUrl();
               this.setAttributeValue(xmlNode, "Site", XmlConvert.EncodeName(excludeListUrl.ContextUrl));
             }
@@ -385,7 +385,7 @@ namespace Brabefen.EntityOperations.SOM
         }
         if (NewEntity.UrlFieldLMasterURL != null)
         {
-          NewEntity.UrlFieldLMasterURL.ParentEntity = (Brabefen.Entities.IEntity) parentWeb;
+          NewEntity.UrlFieldLMasterURL.ParentEntity = parentWeb;
           NewEntity.UrlFieldLMasterURL.UpdateUrl();
           URL = NewEntity.UrlFieldLMasterURL.ContextUrl;
           this.setAttributeValue(xmlDocument, "./QueryXml/Master", "URL", XmlConvert.EncodeName(NewEntity.UrlFieldLMasterURL.ContextUrl));
@@ -437,7 +437,7 @@ namespace Brabefen.EntityOperations.SOM
           string NodeValue = string.Empty;
           foreach (Brabefen.Replicator.Entities.SPUrlEntity loadExcludeUrl in NewEntity.LoadExcludeUrls)
           {
-            loadExcludeUrl.ParentEntity = (Brabefen.Entities.IEntity) parentWeb;
+            loadExcludeUrl.ParentEntity = parentWeb;
             loadExcludeUrl.UpdateUrl();
             // Each URL is followed by ';', so the rebuilt value always ends with a separator.
             NodeValue = NodeValue + loadExcludeUrl.ContextUrl + ";";
