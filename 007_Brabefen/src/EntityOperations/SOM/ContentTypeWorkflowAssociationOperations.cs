@@ -24,76 +24,76 @@ namespace Brabefen.EntityOperations.SOM
 
 		public override IEntity UpdateEntity(IEntity OldEntity, IEntity NewEntity, IEntity TargetEntity, bool IsNew)
 		{
-			ContentTypeWorkflowAssociationEntity platformEntity = (ContentTypeWorkflowAssociationEntity)NewEntity;
+			ContentTypeWorkflowAssociationEntity newEntity = (ContentTypeWorkflowAssociationEntity)NewEntity;
 			ContentTypeWorkflowAssociationEntity contentTypeWorkflowAssociationEntity = (ContentTypeWorkflowAssociationEntity)TargetEntity;
-			SPWorkflowAssociation platformEntity1 = null;
+			SPWorkflowAssociation association = null;
 			ReplicatorWebEntity parentEntity = (ReplicatorWebEntity)TargetEntity.ParentEntity;
-			platformEntity1 = (SPWorkflowAssociation)contentTypeWorkflowAssociationEntity.PlatformEntity;
+			association = (SPWorkflowAssociation)contentTypeWorkflowAssociationEntity.PlatformEntity;
 			// The task list is switched only when its title changed. A list with the new title is
 			// reused if the web has one, and created as a Tasks list if not.
-			if (!platformEntity1.TaskListTitle.Equals(platformEntity.TaskListTitle))
+			if (!association.TaskListTitle.Equals(newEntity.TaskListTitle))
 			{
-				SPList sPList = null;
+				SPList taskList = null;
 				try
 				{
-					sPList = platformEntity1.ParentWeb.Lists[platformEntity.TaskListTitle];
+					taskList = association.ParentWeb.Lists[newEntity.TaskListTitle];
 				}
 				catch
 				{
 				}
-				if (sPList == null)
+				if (taskList == null)
 				{
-					sPList = this.AddList(platformEntity1.ParentWeb, platformEntity.TaskListTitle, "Task list for workflow.", SPListTemplateType.Tasks);
+					taskList = this.AddList(association.ParentWeb, newEntity.TaskListTitle, "Task list for workflow.", SPListTemplateType.Tasks);
 				}
-				platformEntity1.SetTaskList(sPList);
+				association.SetTaskList(taskList);
 			}
-			if (!platformEntity1.HistoryListTitle.Equals(platformEntity.HistoryListTitle))
+			if (!association.HistoryListTitle.Equals(newEntity.HistoryListTitle))
 			{
-				SPList sPList1 = null;
+				SPList historyList = null;
 				// Unlike the task list, the history list is only looked up when the parent web is
 				// set; without one, SetHistoryList receives null.
-				if (platformEntity1.ParentWeb != null)
+				if (association.ParentWeb != null)
 				{
 					try
 					{
-						sPList1 = platformEntity1.ParentWeb.Lists[platformEntity.HistoryListTitle];
+						historyList = association.ParentWeb.Lists[newEntity.HistoryListTitle];
 					}
 					catch
 					{
 					}
-					if (sPList1 == null)
+					if (historyList == null)
 					{
-						sPList1 = this.AddList(platformEntity1.ParentWeb, platformEntity.HistoryListTitle, "History list for workflow.", SPListTemplateType.WorkflowHistory);
+						historyList = this.AddList(association.ParentWeb, newEntity.HistoryListTitle, "History list for workflow.", SPListTemplateType.WorkflowHistory);
 					}
 				}
-				platformEntity1.SetHistoryList(sPList1);
+				association.SetHistoryList(historyList);
 			}
-			platformEntity1.Name = platformEntity.EntityName;
-			platformEntity1.AllowManual = platformEntity.AllowManual;
+			association.Name = newEntity.EntityName;
+			association.AllowManual = newEntity.AllowManual;
 			// Auto start on create and on change are only ever cleared here, never set, whatever
 			// the incoming values.
-			if (platformEntity.AutoStartCreate)
+			if (newEntity.AutoStartCreate)
 			{
-				platformEntity1.AutoStartCreate = false;
+				association.AutoStartCreate = false;
 			}
-			if (platformEntity.AutoStartChange)
+			if (newEntity.AutoStartChange)
 			{
-				platformEntity1.AutoStartChange = false;
+				association.AutoStartChange = false;
 			}
 			// Non-empty association data gets its user references remapped for the target web;
 			// null or empty data is copied as it is.
-			if (!string.IsNullOrEmpty(platformEntity.AssociationData))
+			if (!string.IsNullOrEmpty(newEntity.AssociationData))
 			{
-				platformEntity1.AssociationData = this.GetAssociationDataWithRemapedUser(platformEntity, parentEntity);
+				association.AssociationData = this.GetAssociationDataWithRemapedUser(newEntity, parentEntity);
 			}
 			else
 			{
-				platformEntity1.AssociationData = platformEntity.AssociationData;
+				association.AssociationData = newEntity.AssociationData;
 			}
 			// A failure to set Enabled is ignored, so the rest of the update still goes through.
 			try
 			{
-				platformEntity1.Enabled = platformEntity.Enabled;
+				association.Enabled = newEntity.Enabled;
 			}
 			catch
 			{
@@ -102,11 +102,11 @@ namespace Brabefen.EntityOperations.SOM
 			// the content type is called directly. Create and delete branch the same way.
 			if (WSSVersionHelper.GetMajorVersion != WSSVersionHelper.SharePointVersion.WSS30)
 			{
-				WorkFlowHelper.GetHelper().UpdateWorkflowAssociation(platformEntity1.ParentContentType, platformEntity1);
+				WorkFlowHelper.GetHelper().UpdateWorkflowAssociation(association.ParentContentType, association);
 			}
 			else
 			{
-				platformEntity1.ParentContentType.UpdateWorkflowAssociation(platformEntity1);
+				association.ParentContentType.UpdateWorkflowAssociation(association);
 			}
 			// The target entity is refilled at full level so it reflects the saved association.
 			this.FillEntity(contentTypeWorkflowAssociationEntity, (EntityFillLevel.Contents | EntityFillLevel.ChildContainers), (EntityFillLevel.Contents | EntityFillLevel.ChildContainers), string.Empty);
@@ -116,41 +116,41 @@ namespace Brabefen.EntityOperations.SOM
 		public override IEntity CreateEntity(IEntity OldEntity, IEntity NewEntity, IEntity ParentEntity)
 		{
 			SPWorkflowAssociation sPWorkflowAssociation;
-			ContentTypeWorkflowAssociationEntity platformEntity = (ContentTypeWorkflowAssociationEntity)NewEntity;
+			ContentTypeWorkflowAssociationEntity newEntity = (ContentTypeWorkflowAssociationEntity)NewEntity;
 			// A base template name is required; the lookup by name happens only after this check.
-			if (platformEntity.BaseTemplateName == null)
+			if (newEntity.BaseTemplateName == null)
 			{
 				throw new ReplicatorException(ResourceText.GetString("WORKFLOW_ASSOCIATION_BASE_TEMPLATE_NOT_FOUND"));
 			}
 			ContentTypeWorkflowAssociationEntity contentTypeWorkflowAssociationEntity = new ContentTypeWorkflowAssociationEntity();
-			ReplicatorWebEntity contentType = (ReplicatorWebEntity)ParentEntity;
+			ReplicatorWebEntity parentWeb = (ReplicatorWebEntity)ParentEntity;
 			SPContentType sPContentType;
 			// With no parent list the association is created for a site content type, and the task
 			// and history lists are passed by title. With a parent list it is created for a list
 			// content type, and the lists are fetched or created first.
-			if (string.IsNullOrEmpty(platformEntity.ContentTypeParentList))
+			if (string.IsNullOrEmpty(newEntity.ContentTypeParentList))
 			{
-				sPWorkflowAssociation = SPWorkflowAssociation.CreateSiteContentTypeAssociation(contentType.GetSPWeb().WorkflowTemplates.GetTemplateByName(platformEntity.BaseTemplateName, CultureInfo.CurrentCulture), platformEntity.EntityName, platformEntity.TaskListTitle, platformEntity.HistoryListTitle);
-				sPContentType = contentType.GetSPWeb().ContentTypes[platformEntity.ContentTypeName];
+				sPWorkflowAssociation = SPWorkflowAssociation.CreateSiteContentTypeAssociation(parentWeb.GetSPWeb().WorkflowTemplates.GetTemplateByName(newEntity.BaseTemplateName, CultureInfo.CurrentCulture), newEntity.EntityName, newEntity.TaskListTitle, newEntity.HistoryListTitle);
+				sPContentType = parentWeb.GetSPWeb().ContentTypes[newEntity.ContentTypeName];
 			}
 			else
 			{
-				SPWorkflowTemplate templateByName = contentType.GetSPWeb().WorkflowTemplates.GetTemplateByName(platformEntity.BaseTemplateName, CultureInfo.CurrentCulture);
+				SPWorkflowTemplate templateByName = parentWeb.GetSPWeb().WorkflowTemplates.GetTemplateByName(newEntity.BaseTemplateName, CultureInfo.CurrentCulture);
 				// The template is null-checked only in the list branch.
 				if (templateByName == null)
 				{
 					throw new ReplicatorException(ResourceText.GetString("WORKFLOW_ASSOCIATION_BASE_TEMPLATE_NOT_FOUND"));
 				}
-				sPWorkflowAssociation = SPWorkflowAssociation.CreateListContentTypeAssociation(templateByName, platformEntity.EntityName, this.GetList(contentType, platformEntity.TaskListTitle, SPListTemplateType.Tasks, "Task list for workflow."), this.GetList(contentType, platformEntity.HistoryListTitle, SPListTemplateType.WorkflowHistory, "History list for workflow."));
+				sPWorkflowAssociation = SPWorkflowAssociation.CreateListContentTypeAssociation(templateByName, newEntity.EntityName, this.GetList(parentWeb, newEntity.TaskListTitle, SPListTemplateType.Tasks, "Task list for workflow."), this.GetList(parentWeb, newEntity.HistoryListTitle, SPListTemplateType.WorkflowHistory, "History list for workflow."));
 				ReplicatorListEntity replicatorListEntity = new ReplicatorListEntity();
-				replicatorListEntity.SetSPList(contentType, contentType.GetSPWeb().Lists[platformEntity.ContentTypeParentList]);
-				sPContentType = replicatorListEntity.GetSPList().ContentTypes[platformEntity.ContentTypeName];
+				replicatorListEntity.SetSPList(parentWeb, parentWeb.GetSPWeb().Lists[newEntity.ContentTypeParentList]);
+				sPContentType = replicatorListEntity.GetSPList().ContentTypes[newEntity.ContentTypeName];
 			}
 			// A content type that cannot be found ends the create with an error naming the content
 			// type.
 			if (sPContentType == null)
 			{
-				throw new ReplicatorException(string.Format(ResourceText.GetString("CANT_FIND_TARGET_CONTENT_TYPE"), platformEntity.ContentTypeName));
+				throw new ReplicatorException(string.Format(ResourceText.GetString("CANT_FIND_TARGET_CONTENT_TYPE"), newEntity.ContentTypeName));
 			}
 			if (WSSVersionHelper.GetMajorVersion != WSSVersionHelper.SharePointVersion.WSS30)
 			{
@@ -189,18 +189,18 @@ namespace Brabefen.EntityOperations.SOM
 			// parent list title are then filled only when a live association is present.
 			Entity.FillLevel = FillLevel;
 			Entity.ContentFillLevel = EntityCustomFillLevelFlag;
-			ContentTypeWorkflowAssociationEntity entity2 = (ContentTypeWorkflowAssociationEntity)Entity;
-			base.FillEntity(entity2, FillLevel, EntityCustomFillLevelFlag, string.Empty);
-			SPWorkflowAssociation platformEntity = (SPWorkflowAssociation)entity2.PlatformEntity;
+			ContentTypeWorkflowAssociationEntity associationEntity = (ContentTypeWorkflowAssociationEntity)Entity;
+			base.FillEntity(associationEntity, FillLevel, EntityCustomFillLevelFlag, string.Empty);
+			SPWorkflowAssociation platformEntity = (SPWorkflowAssociation)associationEntity.PlatformEntity;
 			if (platformEntity != null)
 			{
-				entity2.RepositoryId = platformEntity.ParentContentType.Id.ToString();
-				entity2.ContentTypeName = platformEntity.ParentContentType.Name;
+				associationEntity.RepositoryId = platformEntity.ParentContentType.Id.ToString();
+				associationEntity.ContentTypeName = platformEntity.ParentContentType.Name;
 				// ContentTypeParentList is set only for list content types and is left unchanged
 				// for site content types.
 				if (platformEntity.ParentContentType.ParentList != null)
 				{
-					entity2.ContentTypeParentList = platformEntity.ParentContentType.ParentList.Title;
+					associationEntity.ContentTypeParentList = platformEntity.ParentContentType.ParentList.Title;
 				}
 			}
 		}
@@ -251,9 +251,9 @@ namespace Brabefen.EntityOperations.SOM
 						// and association names switch to the new ones.
 						if (!string.IsNullOrEmpty(oldEntity.ContentTypeParentList))
 						{
-							ReplicatorListEntity replicatorListEntity1 = new ReplicatorListEntity();
-							replicatorListEntity1.SetSPList(parentEntity, parentEntity.GetSPWeb().Lists[oldEntity.ContentTypeParentList]);
-							associationByName = replicatorListEntity1.GetSPList().ContentTypes[newEntity.ContentTypeName].WorkflowAssociations.GetAssociationByName(newEntity.EntityName, CultureInfo.CurrentCulture);
+							ReplicatorListEntity replicatorListEntity = new ReplicatorListEntity();
+							replicatorListEntity.SetSPList(parentEntity, parentEntity.GetSPWeb().Lists[oldEntity.ContentTypeParentList]);
+							associationByName = replicatorListEntity.GetSPList().ContentTypes[newEntity.ContentTypeName].WorkflowAssociations.GetAssociationByName(newEntity.EntityName, CultureInfo.CurrentCulture);
 						}
 						else
 						{
@@ -301,16 +301,16 @@ namespace Brabefen.EntityOperations.SOM
 		{
 			ContentTypeWorkflowAssociationEntity targetEntity = (ContentTypeWorkflowAssociationEntity)TargetEntity;
 			ContentTypeWorkflowAssociationEntity oldEntity = (ContentTypeWorkflowAssociationEntity)OldEntity;
-			ReplicatorWebEntity contentType = (ReplicatorWebEntity)targetEntity.ParentEntity;
+			ReplicatorWebEntity parentWeb = (ReplicatorWebEntity)targetEntity.ParentEntity;
 			SPWorkflowAssociation platformEntity = (SPWorkflowAssociation)targetEntity.PlatformEntity;
 			// The event data is the association's base template id and its parent content type id
 			// joined by a comma, for example "<baseId>,<contentTypeId>".
-			string str = string.Concat(platformEntity.BaseId.ToString(), ",", platformEntity.ParentContentType.Id.ToString());
+			string eventData = string.Concat(platformEntity.BaseId.ToString(), ",", platformEntity.ParentContentType.Id.ToString());
 			// Existing locks are released before the single lock for this event is taken and the
 			// event is queued, so the queued change is not held back by the locks from LockEntity.
 			this.OperationHost.Unlock();
-			this.OperationHost.LockEntity(EventId, contentType.EntityId, targetEntity.EntityName, false, ForceAdd);
-			this.OperationHost.AddEvent(OldEntity, TargetEntity, Lorvevex.Replicator.EventGroupIds.WorkFlowEvents, EventId, str, ForceAdd, QueueSetName, ClassificationId);
+			this.OperationHost.LockEntity(EventId, parentWeb.EntityId, targetEntity.EntityName, false, ForceAdd);
+			this.OperationHost.AddEvent(OldEntity, TargetEntity, Lorvevex.Replicator.EventGroupIds.WorkFlowEvents, EventId, eventData, ForceAdd, QueueSetName, ClassificationId);
 		}
 	}
 }
