@@ -25,92 +25,92 @@ public class ListWorkflowAssociationOperations : WorkflowAssociationOperations
     /// </summary>
     public override IEntity UpdateEntity(IEntity OldEntity, IEntity NewEntity, IEntity TargetEntity, bool IsNew)
     {
-        ListWorkflowAssociationEntity listWorkflowAssociationEntity = (ListWorkflowAssociationEntity)NewEntity;
-        ListWorkflowAssociationEntity listWorkflowAssociationEntity2 = (ListWorkflowAssociationEntity)TargetEntity;
+        ListWorkflowAssociationEntity newEntity = (ListWorkflowAssociationEntity)NewEntity;
+        ListWorkflowAssociationEntity targetEntity = (ListWorkflowAssociationEntity)TargetEntity;
         SPWorkflowAssociation sPWorkflowAssociation = null;
         ReplicatorWebEntity replicatorWebEntity = (ReplicatorWebEntity)TargetEntity.ParentEntity;
-        sPWorkflowAssociation = (SPWorkflowAssociation)listWorkflowAssociationEntity2.PlatformEntity;
+        sPWorkflowAssociation = (SPWorkflowAssociation)targetEntity.PlatformEntity;
         // The task list is switched only when its title differs, which avoids a needless
         // SetTaskList call. A list that cannot be found by title is created as a Tasks list.
-        if (!sPWorkflowAssociation.TaskListTitle.Equals(listWorkflowAssociationEntity.TaskListTitle))
+        if (!sPWorkflowAssociation.TaskListTitle.Equals(newEntity.TaskListTitle))
         {
-            SPList sPList = null;
+            SPList taskList = null;
             try
             {
                 // The title indexer throws when no such list exists. The empty catch turns that
                 // into null so that the list gets created below.
-                sPList = sPWorkflowAssociation.ParentWeb.Lists[listWorkflowAssociationEntity.TaskListTitle];
+                taskList = sPWorkflowAssociation.ParentWeb.Lists[newEntity.TaskListTitle];
             }
             catch
             {
             }
-            if (sPList == null)
+            if (taskList == null)
             {
-                sPList = AddList(sPWorkflowAssociation.ParentWeb, listWorkflowAssociationEntity.TaskListTitle, "Task list for workflow.", SPListTemplateType.Tasks);
+                taskList = AddList(sPWorkflowAssociation.ParentWeb, newEntity.TaskListTitle, "Task list for workflow.", SPListTemplateType.Tasks);
             }
-            sPWorkflowAssociation.SetTaskList(sPList);
+            sPWorkflowAssociation.SetTaskList(taskList);
         }
         // Unlike the task list branch, this checks ParentWeb for null. If ParentWeb is null,
         // SetHistoryList receives null.
-        if (!sPWorkflowAssociation.HistoryListTitle.Equals(listWorkflowAssociationEntity.HistoryListTitle))
+        if (!sPWorkflowAssociation.HistoryListTitle.Equals(newEntity.HistoryListTitle))
         {
-            SPList sPList2 = null;
+            SPList historyList = null;
             if (sPWorkflowAssociation.ParentWeb != null)
             {
                 try
                 {
-                    sPList2 = sPWorkflowAssociation.ParentWeb.Lists[listWorkflowAssociationEntity.HistoryListTitle];
+                    historyList = sPWorkflowAssociation.ParentWeb.Lists[newEntity.HistoryListTitle];
                 }
                 catch
                 {
                 }
-                if (sPList2 == null)
+                if (historyList == null)
                 {
-                    sPList2 = AddList(sPWorkflowAssociation.ParentWeb, listWorkflowAssociationEntity.HistoryListTitle, "History list for workflow.", SPListTemplateType.WorkflowHistory);
+                    historyList = AddList(sPWorkflowAssociation.ParentWeb, newEntity.HistoryListTitle, "History list for workflow.", SPListTemplateType.WorkflowHistory);
                 }
             }
-            sPWorkflowAssociation.SetHistoryList(sPList2);
+            sPWorkflowAssociation.SetHistoryList(historyList);
         }
-        sPWorkflowAssociation.Name = listWorkflowAssociationEntity.EntityName;
-        sPWorkflowAssociation.AllowManual = listWorkflowAssociationEntity.AllowManual;
+        sPWorkflowAssociation.Name = newEntity.EntityName;
+        sPWorkflowAssociation.AllowManual = newEntity.AllowManual;
         // A true flag on the source clears auto-start on the target, and a false flag leaves the
         // target's setting unchanged, so the source value is never copied across.
-        if (listWorkflowAssociationEntity.AutoStartCreate)
+        if (newEntity.AutoStartCreate)
         {
             sPWorkflowAssociation.AutoStartCreate = false;
         }
-        if (listWorkflowAssociationEntity.AutoStartChange)
+        if (newEntity.AutoStartChange)
         {
             sPWorkflowAssociation.AutoStartChange = false;
         }
         // User references are remapped only when there is association data. Null or empty data is
         // copied as is.
-        if (!string.IsNullOrEmpty(listWorkflowAssociationEntity.AssociationData))
+        if (!string.IsNullOrEmpty(newEntity.AssociationData))
         {
-            sPWorkflowAssociation.AssociationData = GetAssociationDataWithRemapedUser(listWorkflowAssociationEntity, replicatorWebEntity);
+            sPWorkflowAssociation.AssociationData = GetAssociationDataWithRemapedUser(newEntity, replicatorWebEntity);
         }
         else
         {
-            sPWorkflowAssociation.AssociationData = listWorkflowAssociationEntity.AssociationData;
+            sPWorkflowAssociation.AssociationData = newEntity.AssociationData;
         }
         // When AlertFlag is set, this overwrites the remapped data from just above with data built
         // from the source entity.
-        if (listWorkflowAssociationEntity.AlertFlag)
+        if (newEntity.AlertFlag)
         {
-            sPWorkflowAssociation.AssociationData = ClearReplicatorAlertFlag(listWorkflowAssociationEntity);
+            sPWorkflowAssociation.AssociationData = ClearReplicatorAlertFlag(newEntity);
         }
         // Any failure while setting Enabled is ignored, so the remaining changes are still saved.
         try
         {
-            sPWorkflowAssociation.Enabled = listWorkflowAssociationEntity.Enabled;
+            sPWorkflowAssociation.Enabled = newEntity.Enabled;
         }
         catch
         {
         }
         // Nothing changed above takes effect until the parent list saves the association.
         sPWorkflowAssociation.ParentList.UpdateWorkflowAssociation(sPWorkflowAssociation);
-        FillEntity(listWorkflowAssociationEntity2, EntityFillLevel.Contents, EntityFillLevel.Contents, string.Empty);
-        return listWorkflowAssociationEntity2;
+        FillEntity(targetEntity, EntityFillLevel.Contents, EntityFillLevel.Contents, string.Empty);
+        return targetEntity;
     }
 
     /// <summary>
@@ -120,32 +120,32 @@ public class ListWorkflowAssociationOperations : WorkflowAssociationOperations
     /// </summary>
     public override IEntity CreateEntity(IEntity OldEntity, IEntity NewEntity, IEntity ParentEntity)
     {
-        ListWorkflowAssociationEntity listWorkflowAssociationEntity = (ListWorkflowAssociationEntity)OldEntity;
-        ListWorkflowAssociationEntity listWorkflowAssociationEntity2 = (ListWorkflowAssociationEntity)NewEntity;
-        if (listWorkflowAssociationEntity2.BaseTemplateName == null)
+        ListWorkflowAssociationEntity oldEntity = (ListWorkflowAssociationEntity)OldEntity;
+        ListWorkflowAssociationEntity newEntity = (ListWorkflowAssociationEntity)NewEntity;
+        if (newEntity.BaseTemplateName == null)
         {
             throw new ReplicatorException(ResourceText.GetString("WORKFLOW_ASSOCIATION_BASE_TEMPLATE_NOT_FOUND"));
         }
-        ListWorkflowAssociationEntity listWorkflowAssociationEntity3 = new ListWorkflowAssociationEntity();
+        ListWorkflowAssociationEntity createdEntity = new ListWorkflowAssociationEntity();
         ReplicatorWebEntity replicatorWebEntity = ParentEntity as ReplicatorWebEntity;
         ReplicatorListEntity replicatorListEntity = new ReplicatorListEntity();
         // Throws if the web has no list with OldEntity's ListTitle.
-        replicatorListEntity.SetSPList(replicatorWebEntity, replicatorWebEntity.GetSPWeb().Lists[listWorkflowAssociationEntity.ListTitle]);
-        SPWorkflowTemplate baseTemplate = GetBaseTemplate(replicatorListEntity, listWorkflowAssociationEntity2.BaseTemplateName);
+        replicatorListEntity.SetSPList(replicatorWebEntity, replicatorWebEntity.GetSPWeb().Lists[oldEntity.ListTitle]);
+        SPWorkflowTemplate baseTemplate = GetBaseTemplate(replicatorListEntity, newEntity.BaseTemplateName);
         if (baseTemplate == null)
         {
             throw new ReplicatorException(ResourceText.GetString("WORKFLOW_ASSOCIATION_BASE_TEMPLATE_NOT_FOUND"));
         }
         // GetList resolves each task and history list by title, passing a template type and
         // description along with it.
-        SPWorkflowAssociation sPWorkflowAssociation = SPWorkflowAssociation.CreateListAssociation(baseTemplate, listWorkflowAssociationEntity2.EntityName, GetList(replicatorListEntity.ParentWeb, listWorkflowAssociationEntity2.TaskListTitle, SPListTemplateType.Tasks, "Task list for workflow."), GetList(replicatorListEntity.ParentWeb, listWorkflowAssociationEntity2.HistoryListTitle, SPListTemplateType.WorkflowHistory, "History list for workflow."));
+        SPWorkflowAssociation sPWorkflowAssociation = SPWorkflowAssociation.CreateListAssociation(baseTemplate, newEntity.EntityName, GetList(replicatorListEntity.ParentWeb, newEntity.TaskListTitle, SPListTemplateType.Tasks, "Task list for workflow."), GetList(replicatorListEntity.ParentWeb, newEntity.HistoryListTitle, SPListTemplateType.WorkflowHistory, "History list for workflow."));
         replicatorListEntity.GetSPList().AddWorkflowAssociation(sPWorkflowAssociation);
-        listWorkflowAssociationEntity3.PlatformEntity = sPWorkflowAssociation;
-        listWorkflowAssociationEntity3.ParentEntity = ParentEntity;
+        createdEntity.PlatformEntity = sPWorkflowAssociation;
+        createdEntity.ParentEntity = ParentEntity;
         // Filled only to Exists level, which is lighter than the Contents fill used after an
         // update.
-        FillEntity(listWorkflowAssociationEntity3, EntityFillLevel.Ids, EntityFillLevel.Ids, string.Empty);
-        return listWorkflowAssociationEntity3;
+        FillEntity(createdEntity, EntityFillLevel.Ids, EntityFillLevel.Ids, string.Empty);
+        return createdEntity;
     }
 
     public override void FillEntity(IEntity Entity, EntityFillLevel FillLevel, Enum EntityCustomFillLevelFlag, string AdditionalData)
@@ -169,28 +169,28 @@ public class ListWorkflowAssociationOperations : WorkflowAssociationOperations
     /// </summary>
     public override IEntity FindEntity(IEntity ParentEntity, IEntity OldEntity, IEntity NewEntity)
     {
-        ListWorkflowAssociationEntity listWorkflowAssociationEntity = (ListWorkflowAssociationEntity)OldEntity;
+        ListWorkflowAssociationEntity oldEntity = (ListWorkflowAssociationEntity)OldEntity;
         _ = (ListWorkflowAssociationEntity)NewEntity;
-        ListWorkflowAssociationEntity listWorkflowAssociationEntity2 = null;
+        ListWorkflowAssociationEntity foundEntity = null;
         ReplicatorWebEntity replicatorWebEntity = (ReplicatorWebEntity)ParentEntity;
-        if (listWorkflowAssociationEntity.PlatformEntity != null)
+        if (oldEntity.PlatformEntity != null)
         {
-            listWorkflowAssociationEntity2 = new ListWorkflowAssociationEntity();
-            listWorkflowAssociationEntity2.PlatformEntity = listWorkflowAssociationEntity.PlatformEntity;
+            foundEntity = new ListWorkflowAssociationEntity();
+            foundEntity.PlatformEntity = oldEntity.PlatformEntity;
         }
-        if (listWorkflowAssociationEntity2 == null)
+        if (foundEntity == null)
         {
             SPWorkflowAssociation sPWorkflowAssociation = null;
             ReplicatorListEntity replicatorListEntity = new ReplicatorListEntity();
             // Throws if the list named by OldEntity's ListTitle is missing on this web.
-            replicatorListEntity.SetSPList(replicatorWebEntity, replicatorWebEntity.GetSPWeb().Lists[listWorkflowAssociationEntity.ListTitle]);
+            replicatorListEntity.SetSPList(replicatorWebEntity, replicatorWebEntity.GetSPWeb().Lists[oldEntity.ListTitle]);
             SPList sPList = replicatorListEntity.GetSPList();
             Guid id = Guid.Empty;
             // Any failure reading EntityId is ignored and treated as Guid.Empty, which skips the
             // lookup by id.
             try
             {
-                id = listWorkflowAssociationEntity.EntityId;
+                id = oldEntity.EntityId;
             }
             catch
             {
@@ -201,16 +201,16 @@ public class ListWorkflowAssociationOperations : WorkflowAssociationOperations
             }
             if (sPWorkflowAssociation == null)
             {
-                sPWorkflowAssociation = sPList.WorkflowAssociations.GetAssociationByName(listWorkflowAssociationEntity.EntityName, CultureInfo.CurrentCulture);
+                sPWorkflowAssociation = sPList.WorkflowAssociations.GetAssociationByName(oldEntity.EntityName, CultureInfo.CurrentCulture);
                 // An empty ListTitle would already have failed in the list lookup above, so this
                 // check only runs after that lookup has succeeded.
-                if (string.IsNullOrEmpty(listWorkflowAssociationEntity.ListTitle))
+                if (string.IsNullOrEmpty(oldEntity.ListTitle))
                 {
-                    ReplicatorException.ThrowException(ResourceText.GetString("CANT_FIND_TARGET_LIST", listWorkflowAssociationEntity.ListTitle));
+                    ReplicatorException.ThrowException(ResourceText.GetString("CANT_FIND_TARGET_LIST", oldEntity.ListTitle));
                 }
                 if (sPWorkflowAssociation == null)
                 {
-                    sPWorkflowAssociation = replicatorListEntity.GetSPList().WorkflowAssociations.GetAssociationByName(listWorkflowAssociationEntity.EntityName, CultureInfo.CurrentCulture);
+                    sPWorkflowAssociation = replicatorListEntity.GetSPList().WorkflowAssociations.GetAssociationByName(oldEntity.EntityName, CultureInfo.CurrentCulture);
                 }
                 // Falls back to the new name so that an association renamed at the source can
                 // still be matched.
@@ -220,16 +220,16 @@ public class ListWorkflowAssociationOperations : WorkflowAssociationOperations
                 }
                 if (sPWorkflowAssociation != null)
                 {
-                    listWorkflowAssociationEntity2 = new ListWorkflowAssociationEntity();
-                    listWorkflowAssociationEntity2.EntityId = sPWorkflowAssociation.Id;
-                    listWorkflowAssociationEntity2.EntityName = sPWorkflowAssociation.Name;
-                    listWorkflowAssociationEntity2.PlatformEntity = sPWorkflowAssociation;
-                    listWorkflowAssociationEntity2.ParentEntity = ParentEntity;
-                    listWorkflowAssociationEntity2.ListTitle = replicatorListEntity.Title;
+                    foundEntity = new ListWorkflowAssociationEntity();
+                    foundEntity.EntityId = sPWorkflowAssociation.Id;
+                    foundEntity.EntityName = sPWorkflowAssociation.Name;
+                    foundEntity.PlatformEntity = sPWorkflowAssociation;
+                    foundEntity.ParentEntity = ParentEntity;
+                    foundEntity.ListTitle = replicatorListEntity.Title;
                 }
             }
         }
-        return listWorkflowAssociationEntity2;
+        return foundEntity;
     }
 
     /// <summary>
@@ -239,23 +239,23 @@ public class ListWorkflowAssociationOperations : WorkflowAssociationOperations
     public override void LockEntity(int EventId, IEntity ParentEntity, IEntity OldEntity, IEntity NewEntity, IEntity TargetEntity, bool IgnoreEvent, bool ForceAdded)
     {
         base.LockEntity(EventId, ParentEntity, OldEntity, NewEntity, TargetEntity, IgnoreEvent, ForceAdded);
-        ListWorkflowAssociationEntity listWorkflowAssociationEntity = (ListWorkflowAssociationEntity)OldEntity;
-        ListWorkflowAssociationEntity listWorkflowAssociationEntity2 = (ListWorkflowAssociationEntity)NewEntity;
+        ListWorkflowAssociationEntity oldEntity = (ListWorkflowAssociationEntity)OldEntity;
+        ListWorkflowAssociationEntity newEntity = (ListWorkflowAssociationEntity)NewEntity;
         ReplicatorWebEntity replicatorWebEntity = (ReplicatorWebEntity)ParentEntity;
         ReplicatorListEntity replicatorListEntity = new ReplicatorListEntity();
         // The list is resolved from OldEntity, or from NewEntity when OldEntity is null.
-        replicatorListEntity.SetSPList(replicatorWebEntity, replicatorWebEntity.GetSPWeb().Lists[(listWorkflowAssociationEntity ?? listWorkflowAssociationEntity2).ListTitle]);
-        if (listWorkflowAssociationEntity != null && !string.IsNullOrEmpty(listWorkflowAssociationEntity.ListTitle))
+        replicatorListEntity.SetSPList(replicatorWebEntity, replicatorWebEntity.GetSPWeb().Lists[(oldEntity ?? newEntity).ListTitle]);
+        if (oldEntity != null && !string.IsNullOrEmpty(oldEntity.ListTitle))
         {
-            base.OperationHost.LockEntity(4000, replicatorListEntity.EntityId, listWorkflowAssociationEntity.EntityName, true, false);
-            base.OperationHost.LockEntity(4001, replicatorListEntity.EntityId, listWorkflowAssociationEntity.EntityName, true, false);
-            base.OperationHost.LockEntity(4002, replicatorListEntity.EntityId, listWorkflowAssociationEntity.EntityName, true, false);
+            base.OperationHost.LockEntity(4000, replicatorListEntity.EntityId, oldEntity.EntityName, true, false);
+            base.OperationHost.LockEntity(4001, replicatorListEntity.EntityId, oldEntity.EntityName, true, false);
+            base.OperationHost.LockEntity(4002, replicatorListEntity.EntityId, oldEntity.EntityName, true, false);
         }
-        if (listWorkflowAssociationEntity2 != null && (listWorkflowAssociationEntity == null || listWorkflowAssociationEntity.EntityName != listWorkflowAssociationEntity2.EntityName))
+        if (newEntity != null && (oldEntity == null || oldEntity.EntityName != newEntity.EntityName))
         {
-            base.OperationHost.LockEntity(4000, replicatorListEntity.EntityId, listWorkflowAssociationEntity2.EntityName, true, false);
-            base.OperationHost.LockEntity(4001, replicatorListEntity.EntityId, listWorkflowAssociationEntity2.EntityName, true, false);
-            base.OperationHost.LockEntity(4002, replicatorListEntity.EntityId, listWorkflowAssociationEntity2.EntityName, true, false);
+            base.OperationHost.LockEntity(4000, replicatorListEntity.EntityId, newEntity.EntityName, true, false);
+            base.OperationHost.LockEntity(4001, replicatorListEntity.EntityId, newEntity.EntityName, true, false);
+            base.OperationHost.LockEntity(4002, replicatorListEntity.EntityId, newEntity.EntityName, true, false);
         }
     }
 
@@ -265,14 +265,14 @@ public class ListWorkflowAssociationOperations : WorkflowAssociationOperations
     /// </summary>
     public override void CascadeEntity(int EventId, IEntity OldEntity, IEntity NewEntity, IEntity TargetEntity, bool ForceAdd, string QueueSetName, Guid ClassificationId)
     {
-        ListWorkflowAssociationEntity listWorkflowAssociationEntity = (ListWorkflowAssociationEntity)TargetEntity;
-        ListWorkflowAssociationEntity listWorkflowAssociationEntity2 = (ListWorkflowAssociationEntity)OldEntity;
-        ReplicatorWebEntity replicatorWebEntity = (ReplicatorWebEntity)listWorkflowAssociationEntity.ParentEntity;
+        ListWorkflowAssociationEntity targetEntity = (ListWorkflowAssociationEntity)TargetEntity;
+        ListWorkflowAssociationEntity oldEntity = (ListWorkflowAssociationEntity)OldEntity;
+        ReplicatorWebEntity replicatorWebEntity = (ReplicatorWebEntity)targetEntity.ParentEntity;
         ReplicatorListEntity replicatorListEntity = new ReplicatorListEntity();
         // The list is resolved by OldEntity's title but combined with TargetEntity's web.
-        replicatorListEntity.SetSPList(replicatorWebEntity, replicatorWebEntity.GetSPWeb().Lists[listWorkflowAssociationEntity2.ListTitle]);
+        replicatorListEntity.SetSPList(replicatorWebEntity, replicatorWebEntity.GetSPWeb().Lists[oldEntity.ListTitle]);
         base.OperationHost.Unlock();
-        base.OperationHost.LockEntity(EventId, replicatorListEntity.EntityId, listWorkflowAssociationEntity.EntityName, false, ForceAdd);
+        base.OperationHost.LockEntity(EventId, replicatorListEntity.EntityId, targetEntity.EntityName, false, ForceAdd);
         base.OperationHost.AddEvent(OldEntity, TargetEntity, EventGroupIds.WorkFlowEvents, EventId, string.Empty, ForceAdd, QueueSetName, ClassificationId);
     }
 }
