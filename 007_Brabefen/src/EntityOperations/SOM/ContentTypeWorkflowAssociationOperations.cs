@@ -284,16 +284,16 @@ namespace Brabefen.EntityOperations.SOM
 			ReplicatorWebEntity parentEntity = (ReplicatorWebEntity)ParentEntity;
 			// Locks under event ids 4000, 4001 and 4002 are keyed by the parent web id and the old
 			// association name, so all three are taken for every change to this association.
-			this.OperationHost.LockEntity(4000, parentEntity.EntityId, oldEntity.EntityName, true, ForceAdded);
-			this.OperationHost.LockEntity(4001, parentEntity.EntityId, oldEntity.EntityName, true, ForceAdded);
-			this.OperationHost.LockEntity(4002, parentEntity.EntityId, oldEntity.EntityName, true, ForceAdded);
+			this.OperationHost.LockEntity((int)EventIds.WorkflowEvents.WorkflowAssociationAdd, parentEntity.EntityId, oldEntity.EntityName, true, ForceAdded);
+			this.OperationHost.LockEntity((int)EventIds.WorkflowEvents.WorkflowAssociationUpdate, parentEntity.EntityId, oldEntity.EntityName, true, ForceAdded);
+			this.OperationHost.LockEntity((int)EventIds.WorkflowEvents.WorkflowAssociationDelete, parentEntity.EntityId, oldEntity.EntityName, true, ForceAdded);
 			// A rename needs the same three locks under the new name as well; with no new entity,
 			// as on a delete, only the old name is locked.
 			if (newEntity != null && oldEntity.EntityName != newEntity.EntityName)
 			{
-				this.OperationHost.LockEntity(4000, parentEntity.EntityId, newEntity.EntityName, true, ForceAdded);
-				this.OperationHost.LockEntity(4001, parentEntity.EntityId, newEntity.EntityName, true, ForceAdded);
-				this.OperationHost.LockEntity(4002, parentEntity.EntityId, newEntity.EntityName, true, ForceAdded);
+				this.OperationHost.LockEntity((int)EventIds.WorkflowEvents.WorkflowAssociationAdd, parentEntity.EntityId, newEntity.EntityName, true, ForceAdded);
+				this.OperationHost.LockEntity((int)EventIds.WorkflowEvents.WorkflowAssociationUpdate, parentEntity.EntityId, newEntity.EntityName, true, ForceAdded);
+				this.OperationHost.LockEntity((int)EventIds.WorkflowEvents.WorkflowAssociationDelete, parentEntity.EntityId, newEntity.EntityName, true, ForceAdded);
 			}
 		}
 

@@ -247,15 +247,15 @@ public class ListWorkflowAssociationOperations : WorkflowAssociationOperations
         replicatorListEntity.SetSPList(replicatorWebEntity, replicatorWebEntity.GetSPWeb().Lists[(oldEntity ?? newEntity).ListTitle]);
         if (oldEntity != null && !string.IsNullOrEmpty(oldEntity.ListTitle))
         {
-            base.OperationHost.LockEntity(4000, replicatorListEntity.EntityId, oldEntity.EntityName, true, false);
-            base.OperationHost.LockEntity(4001, replicatorListEntity.EntityId, oldEntity.EntityName, true, false);
-            base.OperationHost.LockEntity(4002, replicatorListEntity.EntityId, oldEntity.EntityName, true, false);
+            base.OperationHost.LockEntity((int)EventIds.WorkflowEvents.WorkflowAssociationAdd, replicatorListEntity.EntityId, oldEntity.EntityName, true, false);
+            base.OperationHost.LockEntity((int)EventIds.WorkflowEvents.WorkflowAssociationUpdate, replicatorListEntity.EntityId, oldEntity.EntityName, true, false);
+            base.OperationHost.LockEntity((int)EventIds.WorkflowEvents.WorkflowAssociationDelete, replicatorListEntity.EntityId, oldEntity.EntityName, true, false);
         }
         if (newEntity != null && (oldEntity == null || oldEntity.EntityName != newEntity.EntityName))
         {
-            base.OperationHost.LockEntity(4000, replicatorListEntity.EntityId, newEntity.EntityName, true, false);
-            base.OperationHost.LockEntity(4001, replicatorListEntity.EntityId, newEntity.EntityName, true, false);
-            base.OperationHost.LockEntity(4002, replicatorListEntity.EntityId, newEntity.EntityName, true, false);
+            base.OperationHost.LockEntity((int)EventIds.WorkflowEvents.WorkflowAssociationAdd, replicatorListEntity.EntityId, newEntity.EntityName, true, false);
+            base.OperationHost.LockEntity((int)EventIds.WorkflowEvents.WorkflowAssociationUpdate, replicatorListEntity.EntityId, newEntity.EntityName, true, false);
+            base.OperationHost.LockEntity((int)EventIds.WorkflowEvents.WorkflowAssociationDelete, replicatorListEntity.EntityId, newEntity.EntityName, true, false);
         }
     }
 
