@@ -258,7 +258,7 @@ namespace Brabefen.EntityOperations.SOM
             this.OperationHost.Unlock();
 
             //Now lock the new entity to that any changes detected later are ignored
-            LockEntity(4300, ParentEntity, OldEntity, NewEntity, null, true, true);
+            LockEntity((int)EventIds.WebEvents.AlertAdd, ParentEntity, OldEntity, NewEntity, null, true, true);
             
             // Update(false) saves without sending the confirmation mail.
             oTempAlert.Update(false);
@@ -341,7 +341,7 @@ namespace Brabefen.EntityOperations.SOM
 
 
                 //Now lock the new entity to that any changes detected later are ignored
-                LockEntity(4301, currentAlert.ParentEntity, OldEntity, NewEntity, TargetEntity, true, true);
+                LockEntity((int)EventIds.WebEvents.AlertUpdate, currentAlert.ParentEntity, OldEntity, NewEntity, TargetEntity, true, true);
 
                 oTempAlert.Update(false); 
             }

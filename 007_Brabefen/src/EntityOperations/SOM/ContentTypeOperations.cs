@@ -298,13 +298,13 @@ namespace Brabefen.EntityOperations.SOM
 			}
 			else
 			{
-				OperationHost.LockEntity(3100, ParentEntity.EntityId,
+				OperationHost.LockEntity((int)EventIds.WebEvents.ContentTypeAdd, ParentEntity.EntityId,
 					_TargetContentTypeReplicator.ContentTypeId, false, ForceAdded);
 
-				OperationHost.LockEntity(3101, ParentEntity.EntityId,
+				OperationHost.LockEntity((int)EventIds.WebEvents.ContentTypeUpdate, ParentEntity.EntityId,
 					_TargetContentTypeReplicator.ContentTypeId, false, ForceAdded);
 
-				OperationHost.LockEntity(3102, ParentEntity.EntityId,
+				OperationHost.LockEntity((int)EventIds.WebEvents.ContentTypeDelete, ParentEntity.EntityId,
 					_TargetContentTypeReplicator.ContentTypeId, false, ForceAdded);
 			}
 		}
@@ -340,7 +340,7 @@ namespace Brabefen.EntityOperations.SOM
 
 			// The parent's id is locked before the new type is added, and the new type's id after,
 			// so the events these steps raise on the target are not replicated back.
-			OperationHost.LockEntity(3101, _ParentWeb.EntityId, _ExistingParentContentType.Id.ToString(), true, false);
+			OperationHost.LockEntity((int)EventIds.WebEvents.ContentTypeUpdate, _ParentWeb.EntityId, _ExistingParentContentType.Id.ToString(), true, false);
 
 			SPContentType _NewContentType = new SPContentType(_ExistingParentContentType, _spContentTypeCollection, _NewContentTypeReplicator.EntityName);
 			_NewContentType.Group = _NewContentTypeReplicator.Group;
@@ -351,7 +351,7 @@ namespace Brabefen.EntityOperations.SOM
 			_ContentTypeReplicator.SetSPContentType(ParentEntity, _spContentType);
 
 			if (_NewContentType != null)
-				OperationHost.LockEntity(3101, _ParentWeb.EntityId, _NewContentType.Id.ToString(), true, false);
+				OperationHost.LockEntity((int)EventIds.WebEvents.ContentTypeUpdate, _ParentWeb.EntityId, _NewContentType.Id.ToString(), true, false);
 			return _ContentTypeReplicator;
 		}
 

@@ -465,12 +465,12 @@ namespace Brabefen.EntityOperations.SOM
                                         userEmails.Add(userEmail);
                                         if (userEmail.Length > 0 && userEmail.Contains("@"))
                                         {
-                                            OperationHost.LockEntity(301,
+                                            OperationHost.LockEntity((int)EventIds.WebEvents.WebUserUpdate,
                                                                      parentSite.EntityId,
                                                                      accountID,
                                                                      true,
                                                                      false);
-                                            OperationHost.LockEntity(501,
+                                            OperationHost.LockEntity((int)EventIds.WebEvents.GroupUpdate,
                                                                      parentSite.EntityId,
                                                                      accountID,
                                                                      true,
@@ -809,7 +809,7 @@ namespace Brabefen.EntityOperations.SOM
                         if (user is SPGroup)
                         {
                             var group = (SPGroup)user;
-                            OperationHost.LockEntity(501,
+                            OperationHost.LockEntity((int)EventIds.WebEvents.GroupUpdate,
                                                      parentSite.EntityId,
                                                      group.Name,
                                                      true,
@@ -818,7 +818,7 @@ namespace Brabefen.EntityOperations.SOM
                         else
                         {
                             var spUser = (SPUser)user;
-                            OperationHost.LockEntity(301,
+                            OperationHost.LockEntity((int)EventIds.WebEvents.WebUserUpdate,
                                                      parentSite.EntityId,
                                                      spUser.LoginName,
                                                      true,

@@ -642,8 +642,8 @@ namespace Brabefen.EntityOperations.SOM
                     // Each event is locked twice, once with an empty key and once with the current
                     // title, so events keyed either way are suppressed. Failures are ignored so
                     // one lock can't stop the others.
-                    OperationHost.LockEntity(9016, Web.EntityId, string.Empty, true, false);
-                    OperationHost.LockEntity(9016, Web.EntityId, Web.GetSPWeb().Title, true, false);
+                    OperationHost.LockEntity((int)EventIds.LookAndFeelEvents.SiteTitleUpdate, Web.EntityId, string.Empty, true, false);
+                    OperationHost.LockEntity((int)EventIds.LookAndFeelEvents.SiteTitleUpdate, Web.EntityId, Web.GetSPWeb().Title, true, false);
                 }
                 catch
                 {
@@ -657,8 +657,8 @@ namespace Brabefen.EntityOperations.SOM
             {
                 try
                 {
-                    OperationHost.LockEntity(9018, Web.EntityId, string.Empty, true, false);
-                    OperationHost.LockEntity(9018, Web.EntityId, Web.GetSPWeb().Title, true, false);
+                    OperationHost.LockEntity((int)EventIds.LookAndFeelEvents.SiteTreeViewUpdate, Web.EntityId, string.Empty, true, false);
+                    OperationHost.LockEntity((int)EventIds.LookAndFeelEvents.SiteTreeViewUpdate, Web.EntityId, Web.GetSPWeb().Title, true, false);
                 }
                 catch
                 {
@@ -672,8 +672,8 @@ namespace Brabefen.EntityOperations.SOM
             {
                 try
                 {
-                    OperationHost.LockEntity(9019, Web.EntityId, string.Empty, true, false);
-                    OperationHost.LockEntity(9019, Web.EntityId, Web.GetSPWeb().Title, true, false);
+                    OperationHost.LockEntity((int)EventIds.LookAndFeelEvents.SiteThemeUpdate, Web.EntityId, string.Empty, true, false);
+                    OperationHost.LockEntity((int)EventIds.LookAndFeelEvents.SiteThemeUpdate, Web.EntityId, Web.GetSPWeb().Title, true, false);
                 }
                 catch
                 {
@@ -687,8 +687,8 @@ namespace Brabefen.EntityOperations.SOM
             {
                 try
                 {
-                    OperationHost.LockEntity(9017, Web.EntityId, string.Empty, true, false);
-                    OperationHost.LockEntity(9017, Web.EntityId, Web.GetSPWeb().Title, true, false);
+                    OperationHost.LockEntity((int)EventIds.LookAndFeelEvents.SiteWelcomePageUpdate, Web.EntityId, string.Empty, true, false);
+                    OperationHost.LockEntity((int)EventIds.LookAndFeelEvents.SiteWelcomePageUpdate, Web.EntityId, Web.GetSPWeb().Title, true, false);
                 }
                 catch
                 {
@@ -702,8 +702,8 @@ namespace Brabefen.EntityOperations.SOM
             {
                 try
                 {
-                    OperationHost.LockEntity(9015, Web.EntityId, string.Empty, true, false);
-                    OperationHost.LockEntity(9015, Web.EntityId, Web.GetSPWeb().Title, true, false);
+                    OperationHost.LockEntity((int)EventIds.LookAndFeelEvents.SiteMasterPageUpdate, Web.EntityId, string.Empty, true, false);
+                    OperationHost.LockEntity((int)EventIds.LookAndFeelEvents.SiteMasterPageUpdate, Web.EntityId, Web.GetSPWeb().Title, true, false);
                 }
                 catch
                 {
@@ -1056,7 +1056,7 @@ namespace Brabefen.EntityOperations.SOM
                         // refreshed so the collection is current.
                         if (targetWeb.GetSPWeb().Features[newFeature] == null && isValidFeatureToAdd(newFeature))
                         {
-                            OperationHost.LockEntity(4400, rootSite.EntityId, targetWeb.EntityId.ToString(), true, false);
+                            OperationHost.LockEntity((int)EventIds.FeatureUpdateEvents.FeatureUpdate, rootSite.EntityId, targetWeb.EntityId.ToString(), true, false);
                             targetWeb.Refresh();
                             targetWeb.GetSPWeb().Features.Add(newFeature, true);
                         }

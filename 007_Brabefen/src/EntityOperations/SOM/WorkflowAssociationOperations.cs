@@ -322,9 +322,9 @@ namespace Brabefen.EntityOperations.SOM
 
             // The three standard list forms are locked under the parent web id with the same event
             // code.
-            OperationHost.LockEntity(703, parentWeb.EntityId, "DispForm.aspx", true, ForceAdded);
-            OperationHost.LockEntity(703, parentWeb.EntityId, "EditForm.aspx", true, ForceAdded);
-            OperationHost.LockEntity(703, parentWeb.EntityId, "NewForm.aspx", true, ForceAdded);
+            OperationHost.LockEntity((int)EventIds.WebFileEvents.WebFileAdd, parentWeb.EntityId, "DispForm.aspx", true, ForceAdded);
+            OperationHost.LockEntity((int)EventIds.WebFileEvents.WebFileAdd, parentWeb.EntityId, "EditForm.aspx", true, ForceAdded);
+            OperationHost.LockEntity((int)EventIds.WebFileEvents.WebFileAdd, parentWeb.EntityId, "NewForm.aspx", true, ForceAdded);
         }
 
         /// <summary>	

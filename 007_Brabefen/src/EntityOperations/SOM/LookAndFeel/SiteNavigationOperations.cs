@@ -63,8 +63,8 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
 						// Both locks are taken before the list is changed, with IgnoreEvent true,
 						// so the OnQuickLaunch update does not raise replication events of its
 						// own.
-						OperationHost.LockEntity(100, repWeb.EntityId, missingList.Title, true, false);
-						OperationHost.LockEntity(101, missingList.GetSPList().ID, string.Empty, true, false);
+						OperationHost.LockEntity((int)EventIds.ListEvents.ListAdd, repWeb.EntityId, missingList.Title, true, false);
+						OperationHost.LockEntity((int)EventIds.ListEvents.ListUpdate, missingList.GetSPList().ID, string.Empty, true, false);
 						missingList.GetSPList().OnQuickLaunch = true;
 						missingList.GetSPList().Update();
 					}
@@ -156,39 +156,39 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
 			if (OperationHost != null)
 			{
 				// lock web
-				try { OperationHost.LockEntity(9010, Web.EntityId, Web.GetSPWeb().Title, IgnoreEvent, ForceAdded); }
+				try { OperationHost.LockEntity((int)EventIds.LookAndFeelEvents.SiteNavigationUpdate, Web.EntityId, Web.GetSPWeb().Title, IgnoreEvent, ForceAdded); }
 				catch { }
 
 				// lock quick launch node
-				try { OperationHost.LockEntity(9010, Web.EntityId, Web.GetSPWeb().Navigation.QuickLaunch.Parent.Title, IgnoreEvent, ForceAdded); }
+				try { OperationHost.LockEntity((int)EventIds.LookAndFeelEvents.SiteNavigationUpdate, Web.EntityId, Web.GetSPWeb().Navigation.QuickLaunch.Parent.Title, IgnoreEvent, ForceAdded); }
 				catch { }
 
 				// lock top navigation node
-				try { OperationHost.LockEntity(9010, Web.EntityId, Web.GetSPWeb().Navigation.TopNavigationBar.Parent.Title, IgnoreEvent, ForceAdded); }
+				try { OperationHost.LockEntity((int)EventIds.LookAndFeelEvents.SiteNavigationUpdate, Web.EntityId, Web.GetSPWeb().Navigation.TopNavigationBar.Parent.Title, IgnoreEvent, ForceAdded); }
 				catch { }
 
 				// This lock is outside a try, so a failure here propagates to the caller. The
 				// three title locks above are each guarded on their own, so a missing node only
 				// skips its own lock.
-				OperationHost.LockEntity(9010, Web.EntityId, string.Empty, IgnoreEvent, ForceAdded);
+				OperationHost.LockEntity((int)EventIds.LookAndFeelEvents.SiteNavigationUpdate, Web.EntityId, string.Empty, IgnoreEvent, ForceAdded);
 
 				if (Web.GetSPWeb() != null && !Web.GetSPWeb().IsRootWeb)
 				{
 					Microsoft.SharePoint.SPWeb parentWeb = Web.GetSPWeb().ParentWeb;
 
 					// lock web
-					try { OperationHost.LockEntity(9010, parentWeb.ID, parentWeb.Title, IgnoreEvent, ForceAdded); }
+					try { OperationHost.LockEntity((int)EventIds.LookAndFeelEvents.SiteNavigationUpdate, parentWeb.ID, parentWeb.Title, IgnoreEvent, ForceAdded); }
 					catch { }
 
 					// lock quick launch node
-					try { OperationHost.LockEntity(9010, parentWeb.ID, parentWeb.Navigation.QuickLaunch.Parent.Title, IgnoreEvent, ForceAdded); }
+					try { OperationHost.LockEntity((int)EventIds.LookAndFeelEvents.SiteNavigationUpdate, parentWeb.ID, parentWeb.Navigation.QuickLaunch.Parent.Title, IgnoreEvent, ForceAdded); }
 					catch { }
 
 					// lock top navigation node
-					try { OperationHost.LockEntity(9010, parentWeb.ID, parentWeb.Navigation.TopNavigationBar.Parent.Title, IgnoreEvent, ForceAdded); }
+					try { OperationHost.LockEntity((int)EventIds.LookAndFeelEvents.SiteNavigationUpdate, parentWeb.ID, parentWeb.Navigation.TopNavigationBar.Parent.Title, IgnoreEvent, ForceAdded); }
 					catch { }
 
-					OperationHost.LockEntity(9010, parentWeb.ID, string.Empty, IgnoreEvent, ForceAdded);
+					OperationHost.LockEntity((int)EventIds.LookAndFeelEvents.SiteNavigationUpdate, parentWeb.ID, string.Empty, IgnoreEvent, ForceAdded);
 				}
 			}
 		}

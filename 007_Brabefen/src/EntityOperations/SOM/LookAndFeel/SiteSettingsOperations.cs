@@ -120,15 +120,15 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
 				SiteNavigationOperations.SiteNavigationLock(OperationHost, repWeb, IgnoreEvent, ForceAdded);
 
 				// roll up web
-				OperationHost.LockEntity(701, Guid.Empty, repWeb.GetSPWeb().Title, true, ForceAdded);
-				OperationHost.LockEntity(700, Guid.Empty, repWeb.GetSPWeb().Title, true, ForceAdded);
+				OperationHost.LockEntity((int)EventIds.WebEvents.WebUpdate, Guid.Empty, repWeb.GetSPWeb().Title, true, ForceAdded);
+				OperationHost.LockEntity((int)EventIds.WebEvents.WebAdd, Guid.Empty, repWeb.GetSPWeb().Title, true, ForceAdded);
 
 				// lock parent web.
 				if (repWeb != null && !repWeb.GetSPWeb().IsRootWeb)
 					parentWebId = repWeb.GetSPWeb().ParentWeb.ID;
 
-				OperationHost.LockEntity(701, parentWebId, string.Empty, true, ForceAdded);
-				OperationHost.LockEntity(700, parentWebId, string.Empty, true, ForceAdded);
+				OperationHost.LockEntity((int)EventIds.WebEvents.WebUpdate, parentWebId, string.Empty, true, ForceAdded);
+				OperationHost.LockEntity((int)EventIds.WebEvents.WebAdd, parentWebId, string.Empty, true, ForceAdded);
 			}
 		}
 
