@@ -182,27 +182,27 @@ namespace Brabefen.EntityOperations.SOM
         private void LockFeature(SPSite DestinationSite)
         {
 
-            OperationHost.LockEntity(100, DestinationSite.RootWeb.ID, STYLE_LIBRARY_LIST_NAME, true, true);
-            OperationHost.LockEntity(100, DestinationSite.RootWeb.ID, MASTER_PAGE_LIBRARY_LIST_NAME, true, true);
-            OperationHost.LockEntity(100, DestinationSite.RootWeb.ID, CACHE_PROFILES_LIST_NAME, true, true);
-            OperationHost.LockEntity(100, DestinationSite.RootWeb.ID, QUICK_DEPLOY_ITEMS_LIST_NAME, true, true);
-            OperationHost.LockEntity(100, DestinationSite.RootWeb.ID, WORKFLOW_TASKS_LIST_NAME, true, true);
-            OperationHost.LockEntity(100, DestinationSite.RootWeb.ID, SITE_COLLECTION_DOCUMENTS_LIST_NAME, true, true);
-            OperationHost.LockEntity(100, DestinationSite.RootWeb.ID, SITE_COLLECTION_IMAGES_LIST_NAME, true, true);
-            OperationHost.LockEntity(100, DestinationSite.RootWeb.ID, LONG_RUNNING_OPERATION_STATUS_LIST_NAME, true, true);
-            OperationHost.LockEntity(100, DestinationSite.RootWeb.ID, NOTIFICATION_LIST_LIST_NAME, true, true);
-            OperationHost.LockEntity(100, DestinationSite.RootWeb.ID, CONTENT_AND_STRUCTURE_REPORTS_LIST_NAME, true, true);
+            OperationHost.LockEntity((int)EventIds.ListEvents.ListAdd, DestinationSite.RootWeb.ID, STYLE_LIBRARY_LIST_NAME, true, true);
+            OperationHost.LockEntity((int)EventIds.ListEvents.ListAdd, DestinationSite.RootWeb.ID, MASTER_PAGE_LIBRARY_LIST_NAME, true, true);
+            OperationHost.LockEntity((int)EventIds.ListEvents.ListAdd, DestinationSite.RootWeb.ID, CACHE_PROFILES_LIST_NAME, true, true);
+            OperationHost.LockEntity((int)EventIds.ListEvents.ListAdd, DestinationSite.RootWeb.ID, QUICK_DEPLOY_ITEMS_LIST_NAME, true, true);
+            OperationHost.LockEntity((int)EventIds.ListEvents.ListAdd, DestinationSite.RootWeb.ID, WORKFLOW_TASKS_LIST_NAME, true, true);
+            OperationHost.LockEntity((int)EventIds.ListEvents.ListAdd, DestinationSite.RootWeb.ID, SITE_COLLECTION_DOCUMENTS_LIST_NAME, true, true);
+            OperationHost.LockEntity((int)EventIds.ListEvents.ListAdd, DestinationSite.RootWeb.ID, SITE_COLLECTION_IMAGES_LIST_NAME, true, true);
+            OperationHost.LockEntity((int)EventIds.ListEvents.ListAdd, DestinationSite.RootWeb.ID, LONG_RUNNING_OPERATION_STATUS_LIST_NAME, true, true);
+            OperationHost.LockEntity((int)EventIds.ListEvents.ListAdd, DestinationSite.RootWeb.ID, NOTIFICATION_LIST_LIST_NAME, true, true);
+            OperationHost.LockEntity((int)EventIds.ListEvents.ListAdd, DestinationSite.RootWeb.ID, CONTENT_AND_STRUCTURE_REPORTS_LIST_NAME, true, true);
 
-            OperationHost.LockEntity(101, DestinationSite.RootWeb.ID, STYLE_LIBRARY_LIST_NAME, true, true);
-            OperationHost.LockEntity(101, DestinationSite.RootWeb.ID, MASTER_PAGE_LIBRARY_LIST_NAME, true, true);
-            OperationHost.LockEntity(101, DestinationSite.RootWeb.ID, CACHE_PROFILES_LIST_NAME, true, true);
-            OperationHost.LockEntity(101, DestinationSite.RootWeb.ID, QUICK_DEPLOY_ITEMS_LIST_NAME, true, true);
-            OperationHost.LockEntity(101, DestinationSite.RootWeb.ID, WORKFLOW_TASKS_LIST_NAME, true, true);
-            OperationHost.LockEntity(101, DestinationSite.RootWeb.ID, SITE_COLLECTION_DOCUMENTS_LIST_NAME, true, true);
-            OperationHost.LockEntity(101, DestinationSite.RootWeb.ID, SITE_COLLECTION_IMAGES_LIST_NAME, true, true);
-            OperationHost.LockEntity(101, DestinationSite.RootWeb.ID, LONG_RUNNING_OPERATION_STATUS_LIST_NAME, true, true);
-            OperationHost.LockEntity(101, DestinationSite.RootWeb.ID, NOTIFICATION_LIST_LIST_NAME, true, true);
-            OperationHost.LockEntity(101, DestinationSite.RootWeb.ID, CONTENT_AND_STRUCTURE_REPORTS_LIST_NAME, true, true);
+            OperationHost.LockEntity((int)EventIds.ListEvents.ListUpdate, DestinationSite.RootWeb.ID, STYLE_LIBRARY_LIST_NAME, true, true);
+            OperationHost.LockEntity((int)EventIds.ListEvents.ListUpdate, DestinationSite.RootWeb.ID, MASTER_PAGE_LIBRARY_LIST_NAME, true, true);
+            OperationHost.LockEntity((int)EventIds.ListEvents.ListUpdate, DestinationSite.RootWeb.ID, CACHE_PROFILES_LIST_NAME, true, true);
+            OperationHost.LockEntity((int)EventIds.ListEvents.ListUpdate, DestinationSite.RootWeb.ID, QUICK_DEPLOY_ITEMS_LIST_NAME, true, true);
+            OperationHost.LockEntity((int)EventIds.ListEvents.ListUpdate, DestinationSite.RootWeb.ID, WORKFLOW_TASKS_LIST_NAME, true, true);
+            OperationHost.LockEntity((int)EventIds.ListEvents.ListUpdate, DestinationSite.RootWeb.ID, SITE_COLLECTION_DOCUMENTS_LIST_NAME, true, true);
+            OperationHost.LockEntity((int)EventIds.ListEvents.ListUpdate, DestinationSite.RootWeb.ID, SITE_COLLECTION_IMAGES_LIST_NAME, true, true);
+            OperationHost.LockEntity((int)EventIds.ListEvents.ListUpdate, DestinationSite.RootWeb.ID, LONG_RUNNING_OPERATION_STATUS_LIST_NAME, true, true);
+            OperationHost.LockEntity((int)EventIds.ListEvents.ListUpdate, DestinationSite.RootWeb.ID, NOTIFICATION_LIST_LIST_NAME, true, true);
+            OperationHost.LockEntity((int)EventIds.ListEvents.ListUpdate, DestinationSite.RootWeb.ID, CONTENT_AND_STRUCTURE_REPORTS_LIST_NAME, true, true);
         }
 
         private void FeaturesToActivate(FeaturesEntity FeaturesEntity, SPFeatureCollection destCollection)

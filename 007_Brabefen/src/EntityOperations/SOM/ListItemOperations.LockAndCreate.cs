@@ -54,7 +54,7 @@ namespace Brabefen.EntityOperations.SOM
             {
                 // Marks the list as busy for the account running this code, so changes the
                 // replication itself makes under that account are not picked up as new events.
-                OperationHost.LockEntity(0, lListEntity.EntityId, lWebEntity.GetSPWeb().CurrentUser.ID.ToString(), true, ForceAdded);
+                OperationHost.LockEntity((int)EventIds.ListItemEvents.ListItemAdd, lListEntity.EntityId, lWebEntity.GetSPWeb().CurrentUser.ID.ToString(), true, ForceAdded);
 
                 SPUser lUser = null;
                 try
@@ -75,7 +75,7 @@ namespace Brabefen.EntityOperations.SOM
                 {
                     // If no user was found, lUser is null and the lock is skipped through the
                     // empty catch.
-                    OperationHost.LockEntity(0, lListEntity.EntityId, lUser.ID.ToString(), true, ForceAdded);
+                    OperationHost.LockEntity((int)EventIds.ListItemEvents.ListItemAdd, lListEntity.EntityId, lUser.ID.ToString(), true, ForceAdded);
                 }
                 catch { }
 
@@ -85,7 +85,7 @@ namespace Brabefen.EntityOperations.SOM
                     {
                         // Meeting workspace items are also locked by their meeting instance id,
                         // since the item is tied to a single meeting occurrence.
-                        OperationHost.LockEntity(0, lListEntity.EntityId, lNewEntity.MeetingInstanceId, true, ForceAdded);
+                        OperationHost.LockEntity((int)EventIds.ListItemEvents.ListItemAdd, lListEntity.EntityId, lNewEntity.MeetingInstanceId, true, ForceAdded);
                     }
                     catch { }
                 }
@@ -94,9 +94,9 @@ namespace Brabefen.EntityOperations.SOM
                 {
                     // The same lock string is registered under events 0, 1 and 5 so that any of
                     // those echo events on the list is suppressed.
-                    OperationHost.LockEntity(0, lListEntity.EntityId, lNewEntity.LockString, true, ForceAdded);
-                    OperationHost.LockEntity(1, lListEntity.EntityId, lNewEntity.LockString, true, ForceAdded);
-                    OperationHost.LockEntity(5, lListEntity.EntityId, lNewEntity.LockString, true, ForceAdded);
+                    OperationHost.LockEntity((int)EventIds.ListItemEvents.ListItemAdd, lListEntity.EntityId, lNewEntity.LockString, true, ForceAdded);
+                    OperationHost.LockEntity((int)EventIds.ListItemEvents.ListItemUpdate, lListEntity.EntityId, lNewEntity.LockString, true, ForceAdded);
+                    OperationHost.LockEntity((int)EventIds.ListItemEvents.FolderAdd, lListEntity.EntityId, lNewEntity.LockString, true, ForceAdded);
                 }
 
                 // The process identity is matched against the Name column of the User Information
@@ -142,10 +142,10 @@ namespace Brabefen.EntityOperations.SOM
                     // item by its title.
                     string lName = lTargetEntity.GetSPListItem().File != null ? lTargetEntity.EntityName : lTargetEntity.Title;
                     if (lName != null)
-                        OperationHost.LockEntity(9030, lWebEntity.EntityId, lName, true, ForceAdded);
+                        OperationHost.LockEntity((int)EventIds.LookAndFeelEvents.WebPartPageUpdate, lWebEntity.EntityId, lName, true, ForceAdded);
                     //lock on file name
                     if (lTargetEntity.GetSPListItem().File != null)
-                        OperationHost.LockEntity(0, lListEntity.EntityId, lTargetEntity.EntityName, true, ForceAdded); 
+                        OperationHost.LockEntity((int)EventIds.ListItemEvents.ListItemAdd, lListEntity.EntityId, lTargetEntity.EntityName, true, ForceAdded); 
                     
                     // In the master page catalog, files come in .htm/.html and .js pairs with the
                     // same base name. The partner file is locked as well, so an update to it does
@@ -199,18 +199,18 @@ namespace Brabefen.EntityOperations.SOM
                     // locked by list title.
                     if( lListEntity.GetSPList().ItemCount == 0 || lXml )
                     {
-                        OperationHost.LockEntity(101, lWebEntity.EntityId, lListEntity.Title, true, ForceAdded);
-                        OperationHost.LockEntity(100, lWebEntity.EntityId, lListEntity.Title, true, ForceAdded);
+                        OperationHost.LockEntity((int)EventIds.ListEvents.ListUpdate, lWebEntity.EntityId, lListEntity.Title, true, ForceAdded);
+                        OperationHost.LockEntity((int)EventIds.ListEvents.ListAdd, lWebEntity.EntityId, lListEntity.Title, true, ForceAdded);
                     }
 
                     if (lXml)
                     {
-                        OperationHost.LockEntity(9000, lListEntity.EntityId, string.Empty, true, ForceAdded);
-                        OperationHost.LockEntity(9002, lListEntity.EntityId, string.Empty, true, ForceAdded);
+                        OperationHost.LockEntity((int)EventIds.ViewEvents.ViewAdd, lListEntity.EntityId, string.Empty, true, ForceAdded);
+                        OperationHost.LockEntity((int)EventIds.ViewEvents.ViewUpdate, lListEntity.EntityId, string.Empty, true, ForceAdded);
                     }
 
                     if (lListEntity.GetSPList().BaseTemplate == SPListTemplateType.DiscussionBoard && lListEntity.GetSPList().ItemCount == 0 && lListEntity.GetSPList().ItemCount == 1)
-                        OperationHost.LockEntity(101, lWebEntity.EntityId, lListEntity.Title, true, ForceAdded);
+                        OperationHost.LockEntity((int)EventIds.ListEvents.ListUpdate, lWebEntity.EntityId, lListEntity.Title, true, ForceAdded);
                 }
             }
         }

@@ -143,9 +143,9 @@ namespace Brabefen.EntityOperations.SOM
 
             // Three event kinds are locked for the web: 400 keyed by name, 401 and 402 keyed by
             // Id.
-            OperationHost.LockEntity(400, web.EntityId, permissionName, IgnoreEvent, ForceAdded);
-            OperationHost.LockEntity(401, web.EntityId, permissionId, IgnoreEvent, ForceAdded);
-            OperationHost.LockEntity(402, web.EntityId, permissionId, IgnoreEvent, ForceAdded);
+            OperationHost.LockEntity((int)EventIds.WebEvents.WebPermissionLevelAdd, web.EntityId, permissionName, IgnoreEvent, ForceAdded);
+            OperationHost.LockEntity((int)EventIds.WebEvents.WebPermissionLevelUpdate, web.EntityId, permissionId, IgnoreEvent, ForceAdded);
+            OperationHost.LockEntity((int)EventIds.WebEvents.WebPermissionLevelDelete, web.EntityId, permissionId, IgnoreEvent, ForceAdded);
         }
 
         public override Entities.IEntity CreateEntity(Entities.IEntity OldEntity, Entities.IEntity NewEntity, Entities.IEntity ParentEntity)

@@ -179,9 +179,9 @@ namespace Brabefen.EntityOperations.SOM
 				empty = (!(member is ReplicatorUserEntity) ? ((ReplicatorGroupEntity)member).Id : ((ReplicatorUserEntity)member).Id);
 				// All three permission events are locked for the member so that applying one
 				// change does not queue echoes of the others.
-				base.OperationHost.LockEntity(600, parentEntity.EntityId, empty, IgnoreEvent, ForceAdded);
-				base.OperationHost.LockEntity(601, parentEntity.EntityId, empty, IgnoreEvent, ForceAdded);
-				base.OperationHost.LockEntity(602, parentEntity.EntityId, empty, IgnoreEvent, ForceAdded);
+				base.OperationHost.LockEntity((int)EventIds.WebEvents.WebPermissionAdd, parentEntity.EntityId, empty, IgnoreEvent, ForceAdded);
+				base.OperationHost.LockEntity((int)EventIds.WebEvents.WebPermissionUpdate, parentEntity.EntityId, empty, IgnoreEvent, ForceAdded);
+				base.OperationHost.LockEntity((int)EventIds.WebEvents.WebPermissionDelete, parentEntity.EntityId, empty, IgnoreEvent, ForceAdded);
 				return;
 			}
 			// A missing member is an error only on event 602, and it is raised at Continue level;
@@ -243,18 +243,18 @@ namespace Brabefen.EntityOperations.SOM
 							// The member's group or user events are locked too, since breaking
 							// inheritance and adding the assignment can raise them on the site.
 							// Groups are locked by name; users are locked by name and by Id.
-							base.OperationHost.LockEntity(500, replicatorSiteEntity.EntityId, replicatorGroupEntity.EntityName, true, false);
-							base.OperationHost.LockEntity(501, replicatorSiteEntity.EntityId, replicatorGroupEntity.EntityName, true, false);
-							base.OperationHost.LockEntity(502, replicatorSiteEntity.EntityId, replicatorGroupEntity.EntityName, true, false);
+							base.OperationHost.LockEntity((int)EventIds.WebEvents.GroupAdd, replicatorSiteEntity.EntityId, replicatorGroupEntity.EntityName, true, false);
+							base.OperationHost.LockEntity((int)EventIds.WebEvents.GroupUpdate, replicatorSiteEntity.EntityId, replicatorGroupEntity.EntityName, true, false);
+							base.OperationHost.LockEntity((int)EventIds.WebEvents.GroupDelete, replicatorSiteEntity.EntityId, replicatorGroupEntity.EntityName, true, false);
 						}
 						else
 						{
 							ReplicatorUserEntity replicatorUserEntity = (ReplicatorUserEntity)member;
-							base.OperationHost.LockEntity(300, replicatorSiteEntity.EntityId, replicatorUserEntity.EntityName, true, false);
-							base.OperationHost.LockEntity(301, replicatorSiteEntity.EntityId, replicatorUserEntity.Id.ToString(), true, false);
-							base.OperationHost.LockEntity(301, replicatorSiteEntity.EntityId, replicatorUserEntity.EntityName.ToString(), true, false);
-							base.OperationHost.LockEntity(302, replicatorSiteEntity.EntityId, replicatorUserEntity.Id.ToString(), true, false);
-							base.OperationHost.LockEntity(302, replicatorSiteEntity.EntityId, replicatorUserEntity.EntityName.ToString(), true, false);
+							base.OperationHost.LockEntity((int)EventIds.WebEvents.WebUserAdd, replicatorSiteEntity.EntityId, replicatorUserEntity.EntityName, true, false);
+							base.OperationHost.LockEntity((int)EventIds.WebEvents.WebUserUpdate, replicatorSiteEntity.EntityId, replicatorUserEntity.Id.ToString(), true, false);
+							base.OperationHost.LockEntity((int)EventIds.WebEvents.WebUserUpdate, replicatorSiteEntity.EntityId, replicatorUserEntity.EntityName.ToString(), true, false);
+							base.OperationHost.LockEntity((int)EventIds.WebEvents.WebUserDelete, replicatorSiteEntity.EntityId, replicatorUserEntity.Id.ToString(), true, false);
+							base.OperationHost.LockEntity((int)EventIds.WebEvents.WebUserDelete, replicatorSiteEntity.EntityId, replicatorUserEntity.EntityName.ToString(), true, false);
 						}
 					}
 					SPRoleAssignment sPRoleAssignment = new SPRoleAssignment(sPPrincipal);

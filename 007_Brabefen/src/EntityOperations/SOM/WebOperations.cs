@@ -977,8 +977,8 @@ namespace Brabefen.EntityOperations.SOM
                     {
                         ReplicatorUserEntity editor = new ReplicatorUserEntity();
                         editor.SetSPUser(rootSite, (string)item["Editor"]);
-                        OperationHost.LockEntity(0, bList.EntityId, editor.Id, true, false);
-                        OperationHost.LockEntity(1, bList.EntityId, item.ID.ToString(), true, false);
+                        OperationHost.LockEntity((int)EventIds.ListItemEvents.ListItemAdd, bList.EntityId, editor.Id, true, false);
+                        OperationHost.LockEntity((int)EventIds.ListItemEvents.ListItemUpdate, bList.EntityId, item.ID.ToString(), true, false);
                         if (foundauthor)
                             item["Author"] = srcAuthor.MemberString;
 
