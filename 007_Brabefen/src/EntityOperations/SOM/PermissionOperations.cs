@@ -174,14 +174,14 @@ namespace Brabefen.EntityOperations.SOM
 			}
 			if (member != null)
 			{
-				string empty = string.Empty;
+				string memberId = string.Empty;
 				// Locks are keyed by the member's Id, for a user or a group alike.
-				empty = (!(member is ReplicatorUserEntity) ? ((ReplicatorGroupEntity)member).Id : ((ReplicatorUserEntity)member).Id);
+				memberId = (!(member is ReplicatorUserEntity) ? ((ReplicatorGroupEntity)member).Id : ((ReplicatorUserEntity)member).Id);
 				// All three permission events are locked for the member so that applying one
 				// change does not queue echoes of the others.
-				base.OperationHost.LockEntity((int)EventIds.WebEvents.WebPermissionAdd, parentEntity.EntityId, empty, IgnoreEvent, ForceAdded);
-				base.OperationHost.LockEntity((int)EventIds.WebEvents.WebPermissionUpdate, parentEntity.EntityId, empty, IgnoreEvent, ForceAdded);
-				base.OperationHost.LockEntity((int)EventIds.WebEvents.WebPermissionDelete, parentEntity.EntityId, empty, IgnoreEvent, ForceAdded);
+				base.OperationHost.LockEntity((int)EventIds.WebEvents.WebPermissionAdd, parentEntity.EntityId, memberId, IgnoreEvent, ForceAdded);
+				base.OperationHost.LockEntity((int)EventIds.WebEvents.WebPermissionUpdate, parentEntity.EntityId, memberId, IgnoreEvent, ForceAdded);
+				base.OperationHost.LockEntity((int)EventIds.WebEvents.WebPermissionDelete, parentEntity.EntityId, memberId, IgnoreEvent, ForceAdded);
 				return;
 			}
 			// A missing member is an error only on event 602, and it is raised at Continue level;
