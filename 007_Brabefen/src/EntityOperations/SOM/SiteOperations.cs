@@ -344,10 +344,10 @@ namespace Brabefen.EntityOperations.SOM
                         List<ReplicatorUserEntity> admins = new List<ReplicatorUserEntity>();
                         foreach (SPUser admin in site.GetSPSite().RootWeb.SiteAdministrators)
                         {
-                            ReplicatorUserEntity user2 = new ReplicatorUserEntity();
-                            user2.SetSPUser(site, admin);
-                            userOperations.FillEntity(user2, EntityFillLevel.Contents, ContentEntityFillLevel.Full, null);
-                            admins.Add(user2);
+                            ReplicatorUserEntity adminUser = new ReplicatorUserEntity();
+                            adminUser.SetSPUser(site, admin);
+                            userOperations.FillEntity(adminUser, EntityFillLevel.Contents, ContentEntityFillLevel.Full, null);
+                            admins.Add(adminUser);
                         }
                         // An empty list leaves Administrators unchanged instead of storing a
                         // zero-length array. The same rule applies to Features below.
@@ -732,18 +732,18 @@ namespace Brabefen.EntityOperations.SOM
                 foreach (var admin in newSite.Administrators)
                 {
                     var replAdmin = (ReplicatorUserEntity)admin;
-                    var user2 = (ReplicatorUserEntity)userOperations.FindEntity(targetSite, replAdmin, null);
+                    var targetAdmin = (ReplicatorUserEntity)userOperations.FindEntity(targetSite, replAdmin, null);
                     // The lock is taken before any CreateEntity call, so adding the user on the
                     // destination does not echo back.
-                    userOperations.LockEntity(-1, targetSite, null, replAdmin, user2, true, false);
+                    userOperations.LockEntity(-1, targetSite, null, replAdmin, targetAdmin, true, false);
     				
-                    if (user2 == null)
+                    if (targetAdmin == null)
                     {
                         // A failed user creation is ignored here. The null result is handled just
                         // below by the owner fallback or the exception.
                         try
                         {
-                            user2 = (ReplicatorUserEntity)userOperations.CreateEntity(replAdmin, replAdmin, targetSite);
+                            targetAdmin = (ReplicatorUserEntity)userOperations.CreateEntity(replAdmin, replAdmin, targetSite);
                         }
                         catch
                         {
@@ -751,9 +751,9 @@ namespace Brabefen.EntityOperations.SOM
                     }
     				
                     SPUser spAdmin = null;
-                    if (user2 != null)
-                        spAdmin = user2.GetSPUser();
-                    else if(user2 == null && this.OperationHost.ReMapUserToContainerOwner)
+                    if (targetAdmin != null)
+                        spAdmin = targetAdmin.GetSPUser();
+                    else if(targetAdmin == null && this.OperationHost.ReMapUserToContainerOwner)
                         spAdmin = targetSite.GetSPSite().Owner;
                     else
                         throw new ReplicatorException(ResourceText.GetString("CANT_FIND_SP_USR", replAdmin.EntityName));
