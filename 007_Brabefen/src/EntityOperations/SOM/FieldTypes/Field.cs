@@ -547,11 +547,11 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes {
 		public static void RemoveVersionAttrib(ref string SchemaXML) {
 			XmlDocument doc = new XmlDocument();
 			doc.LoadXml(SchemaXML);
-			XmlElement xe1 = doc.DocumentElement;
+			XmlElement fieldElement = doc.DocumentElement;
 			try {
-				XmlAttribute xa = xe1.Attributes["Version"];
+				XmlAttribute xa = fieldElement.Attributes["Version"];
 				if (xa != null)
-					xe1.Attributes.Remove(xa);
+					fieldElement.Attributes.Remove(xa);
 			} catch {
 			}
 			SchemaXML = doc.OuterXml;
@@ -744,24 +744,24 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes {
 			UpdateNeeded = false;
 			XmlDocument doc = new XmlDocument();
 			doc.LoadXml(SchemaXML);
-			XmlElement xe1 = doc.DocumentElement;
+			XmlElement fieldElement = doc.DocumentElement;
 
-			ArrayList attribList1 = new ArrayList();
-			foreach (XmlAttribute xa1 in xe1.Attributes) {
+			ArrayList unmatchedAttributes = new ArrayList();
+			foreach (XmlAttribute existingAttribute in fieldElement.Attributes) {
 				bool AddAttrib = true;
 				foreach (string s in _omitAttributes) {
-					if (s.ToUpper() == xa1.Name.ToUpper()) {
+					if (s.ToUpper() == existingAttribute.Name.ToUpper()) {
 						AddAttrib = false;
 						break;
 					}
 				}
 				if (AddAttrib)
-					attribList1.Add(xa1.Name);
+					unmatchedAttributes.Add(existingAttribute.Name);
 			}
 			foreach (DictionaryEntry d in Attributes) {
-				XmlAttribute xa = xe1.Attributes[d.Key.ToString()];
+				XmlAttribute xa = fieldElement.Attributes[d.Key.ToString()];
 				if (xa == null) {
-					xe1.SetAttribute(d.Key.ToString(), d.Value.ToString());
+					fieldElement.SetAttribute(d.Key.ToString(), d.Value.ToString());
 					UpdateNeeded = true;
 				} else {
 					// Values are compared case-insensitively, so a change of case alone does not
@@ -778,22 +778,22 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes {
 							UpdateNeeded = true;
 						}
 					}
-					attribList1.Remove(xa.Name);
+					unmatchedAttributes.Remove(xa.Name);
 				}
 			}
-			foreach (string s in attribList1) {
-				XmlAttribute xa = xe1.Attributes[s];
+			foreach (string s in unmatchedAttributes) {
+				XmlAttribute xa = fieldElement.Attributes[s];
 				if (xa != null) {
-					xe1.Attributes.Remove(xa);
+					fieldElement.Attributes.Remove(xa);
 					UpdateNeeded = true;
 				}
 			}
 
 			// Version is always stripped, which lets the server assign its own.
 			try {
-				XmlAttribute xa = xe1.Attributes["Version"];
+				XmlAttribute xa = fieldElement.Attributes["Version"];
 				if (xa != null) {
-					xe1.Attributes.Remove(xa);
+					fieldElement.Attributes.Remove(xa);
 					UpdateNeeded = true;
 				}
 			} catch {
@@ -801,8 +801,8 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes {
 
 			// The child elements, such as Formula and FieldRefs, are replaced as a whole when they
 			// differ, ignoring case.
-			if (xe1.InnerXml.ToUpper() != fieldBody.ToUpper()) {
-				xe1.InnerXml = fieldBody;
+			if (fieldElement.InnerXml.ToUpper() != fieldBody.ToUpper()) {
+				fieldElement.InnerXml = fieldBody;
 				UpdateNeeded = true;
 			}
 
@@ -812,10 +812,10 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes {
 			FieldBody = string.Empty;
 			XmlDocument doc = new XmlDocument();
 			doc.LoadXml(SchemaXML);
-			XmlElement xe1 = doc.DocumentElement;
-			FieldBody = xe1.InnerXml;
+			XmlElement fieldElement = doc.DocumentElement;
+			FieldBody = fieldElement.InnerXml;
 			Hashtable result = new Hashtable();
-			foreach (XmlAttribute xa in xe1.Attributes) {
+			foreach (XmlAttribute xa in fieldElement.Attributes) {
 				bool AddAttrib = true;
 				foreach (string s in _omitAttributes) {
 					if (s.ToUpper() == xa.Name.ToUpper()) {
