@@ -43,33 +43,33 @@ namespace Lorvevex.PresentationPublisher.CorasWorksWebPartHandler
                 }
                 if (!string.IsNullOrEmpty(urlToTabsXml))
                 {
-                    SPUrlEntity entity2 = new SPUrlEntity();
-                    entity2.SetContext(Web, urlToTabsXml);
-                    CustomWebPartPropertyBag.Add("ppUrlUrlToTabsXml", entity2);
+                    SPUrlEntity urlToTabsXmlEntity = new SPUrlEntity();
+                    urlToTabsXmlEntity.SetContext(Web, urlToTabsXml);
+                    CustomWebPartPropertyBag.Add("ppUrlUrlToTabsXml", urlToTabsXmlEntity);
                 }
                 if (!string.IsNullOrEmpty(tabsXml))
                 {
-                    SPUrlEntity entity3 = new SPUrlEntity();
-                    entity3.SetContext(Web, tabsXml);
-                    CustomWebPartPropertyBag.Add("ppUrlTabsXml", entity3);
+                    SPUrlEntity tabsXmlEntity = new SPUrlEntity();
+                    tabsXmlEntity.SetContext(Web, tabsXml);
+                    CustomWebPartPropertyBag.Add("ppUrlTabsXml", tabsXmlEntity);
                 }
                 if (!string.IsNullOrEmpty(urlToNavigationItemsXml))
                 {
-                    SPUrlEntity entity4 = new SPUrlEntity();
-                    entity4.SetContext(Web, urlToNavigationItemsXml);
-                    CustomWebPartPropertyBag.Add("ppUrlUrlToNavigationItemsXml", entity4);
+                    SPUrlEntity urlToNavigationItemsXmlEntity = new SPUrlEntity();
+                    urlToNavigationItemsXmlEntity.SetContext(Web, urlToNavigationItemsXml);
+                    CustomWebPartPropertyBag.Add("ppUrlUrlToNavigationItemsXml", urlToNavigationItemsXmlEntity);
                 }
                 if (!string.IsNullOrEmpty(navXml))
                 {
-                    SPUrlEntity entity5 = new SPUrlEntity();
-                    entity5.SetContext(Web, navXml);
-                    CustomWebPartPropertyBag.Add("ppUrlNavXml", entity5);
+                    SPUrlEntity navXmlEntity = new SPUrlEntity();
+                    navXmlEntity.SetContext(Web, navXml);
+                    CustomWebPartPropertyBag.Add("ppUrlNavXml", navXmlEntity);
                 }                
                 if (!string.IsNullOrEmpty(passThroughXML))
                 {
-                    SPUrlEntity entity6 = new SPUrlEntity();
-                    entity6.SetContext(Web, passThroughXML);
-                    CustomWebPartPropertyBag.Add("ppUrlPassThroughXML", entity6);
+                    SPUrlEntity passThroughXmlEntity = new SPUrlEntity();
+                    passThroughXmlEntity.SetContext(Web, passThroughXML);
+                    CustomWebPartPropertyBag.Add("ppUrlPassThroughXML", passThroughXmlEntity);
                 }
             }
             catch
@@ -100,33 +100,33 @@ namespace Lorvevex.PresentationPublisher.CorasWorksWebPartHandler
                 }
                 if (CustomWebPartPropertyBag.ContainsKey("ppUrlUrlToTabsXml"))
                 {
-                    SPUrlEntity entity2 = (SPUrlEntity)CustomWebPartPropertyBag["ppUrlUrlToTabsXml"];
-                    entity2.SetContext(Web);
-                    item.UrlToTabsXml = entity2.ContextUrl;
+                    SPUrlEntity urlToTabsXmlEntity = (SPUrlEntity)CustomWebPartPropertyBag["ppUrlUrlToTabsXml"];
+                    urlToTabsXmlEntity.SetContext(Web);
+                    item.UrlToTabsXml = urlToTabsXmlEntity.ContextUrl;
                 }
                 if (CustomWebPartPropertyBag.ContainsKey("ppUrlTabsXml"))
                 {
-                    SPUrlEntity entity3 = (SPUrlEntity)CustomWebPartPropertyBag["ppUrlTabsXml"];
-                    entity3.SetContext(Web);
-                    item.TabsXml = entity3.ContextUrl;
+                    SPUrlEntity tabsXmlEntity = (SPUrlEntity)CustomWebPartPropertyBag["ppUrlTabsXml"];
+                    tabsXmlEntity.SetContext(Web);
+                    item.TabsXml = tabsXmlEntity.ContextUrl;
                 }
                 if (CustomWebPartPropertyBag.ContainsKey("ppUrlUrlToNavigationItemsXml"))
                 {
-                    SPUrlEntity entity4 = (SPUrlEntity)CustomWebPartPropertyBag["ppUrlUrlToNavigationItemsXml"];
-                    entity4.SetContext(Web);
-                    item.UrlToNavigationItemsXml = entity4.ContextUrl;
+                    SPUrlEntity urlToNavigationItemsXmlEntity = (SPUrlEntity)CustomWebPartPropertyBag["ppUrlUrlToNavigationItemsXml"];
+                    urlToNavigationItemsXmlEntity.SetContext(Web);
+                    item.UrlToNavigationItemsXml = urlToNavigationItemsXmlEntity.ContextUrl;
                 }
                 if (CustomWebPartPropertyBag.ContainsKey("ppUrlNavXml"))
                 {
-                    SPUrlEntity entity5 = (SPUrlEntity)CustomWebPartPropertyBag["ppUrlNavXml"];
-                    entity5.SetContext(Web);
-                    item.NavXml = entity5.ContextUrl;
+                    SPUrlEntity navXmlEntity = (SPUrlEntity)CustomWebPartPropertyBag["ppUrlNavXml"];
+                    navXmlEntity.SetContext(Web);
+                    item.NavXml = navXmlEntity.ContextUrl;
                 }                
                 if (CustomWebPartPropertyBag.ContainsKey("ppUrlPassThroughXML"))
                 {
-                    SPUrlEntity entity6 = (SPUrlEntity)CustomWebPartPropertyBag["ppUrlPassThroughXML"];
-                    entity6.SetContext(Web);
-                    item.PassThroughXML = entity6.ContextUrl;
+                    SPUrlEntity passThroughXmlEntity = (SPUrlEntity)CustomWebPartPropertyBag["ppUrlPassThroughXML"];
+                    passThroughXmlEntity.SetContext(Web);
+                    item.PassThroughXML = passThroughXmlEntity.ContextUrl;
                 }
             }
             catch
