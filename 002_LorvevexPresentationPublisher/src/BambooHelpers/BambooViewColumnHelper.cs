@@ -381,7 +381,7 @@ namespace Lorvevex.PresentationPublisher.BambooHelpers
 
                         if (Columns[i] != null)
                         {
-                            ppField field = ((ppField)Columns[i]) as ppField;
+                            ppField field = (ppField)Columns[i];
 
                             if (field != null)
                             {

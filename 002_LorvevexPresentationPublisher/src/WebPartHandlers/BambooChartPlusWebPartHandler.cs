@@ -155,7 +155,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 								string viewName = CustomWebPartPropertyBag["viewName"].ToString();
 								string viewUrl = CustomWebPartPropertyBag["viewUrl"].ToString();
 
-								Microsoft.SharePoint.SPView spView = (Microsoft.SharePoint.SPView)chartList.FindExistingView(viewUrl);
+								Microsoft.SharePoint.SPView spView = chartList.FindExistingView(viewUrl);
 								if (spView != null)
 								{
 									BambooViewColumnHelper.SetNodeValue(xmlDoc, "./SPConfig/ViewGuid", spView.ID.ToString());

@@ -146,7 +146,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 
 					if (!string.IsNullOrEmpty(ppViewURL))
 					{
-						Microsoft.SharePoint.SPView spView = (Microsoft.SharePoint.SPView) ppList.FindExistingView(ppViewURL);
+						Microsoft.SharePoint.SPView spView = ppList.FindExistingView(ppViewURL);
 						if (spView != null)
 						{
 							Guid spViewGuid = Guid.Empty;
@@ -208,7 +208,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 					foreach (Brabefen.Replicator.Entities.ReplicatorGroupEntity groupTitle in GroupNames)
 					{
 						groupTitle.ParentEntity = Web;
-						ReplicatorGroupEntity foundGroup = (ReplicatorGroupEntity) groupTitle.FindGroup(null, Web.ParentSite, false, true);
+						ReplicatorGroupEntity foundGroup = groupTitle.FindGroup(null, Web.ParentSite, false, true);
 						newId = newId + foundGroup.Id + ";";
 					}
 					groupIds = newId;

@@ -115,7 +115,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 							
 						if (!string.IsNullOrEmpty(ppViewURL))
 						{
-							Microsoft.SharePoint.SPView spView = (Microsoft.SharePoint.SPView) list.FindExistingView(ppViewURL);
+							Microsoft.SharePoint.SPView spView = list.FindExistingView(ppViewURL);
 							if (spView != null)
 							{
 								Guid spViewGuid = Guid.Empty;
@@ -137,7 +137,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 							ppSelectedViewNames = string.Empty;
 							foreach (string ppSelectedViewUrl in ppSelectedViewUrls)
 							{
-								Microsoft.SharePoint.SPView seletedView = (Microsoft.SharePoint.SPView)list.FindExistingView(ppSelectedViewUrl);
+								Microsoft.SharePoint.SPView seletedView = list.FindExistingView(ppSelectedViewUrl);
 								if (seletedView != null)
 								{
 									Guid spViewGuid = Guid.Empty;

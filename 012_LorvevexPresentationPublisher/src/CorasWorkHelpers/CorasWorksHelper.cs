@@ -266,11 +266,11 @@ namespace Lorvevex.PresentationPublisher.CorasWorkHelpers
                         guid.InnerText = clistNames[i].GUIDValue;
                         display.InnerText = clistNames[i].DisplayValue;
                     }
-                    object listnamesObj = (object)xd.InnerXml.ToString();
+                    object listnamesObj = xd.InnerXml.ToString();
                     CorusWorksWebPart.GetType().GetProperty("ListNames").SetValue(CorusWorksWebPart, listnamesObj, null);
 
                     // SiteURL is written only when ListNames was present and parsed.
-                    object siteURL = (object)spDestWeb.Site.Url;
+                    object siteURL = spDestWeb.Site.Url;
                     CorusWorksWebPart.GetType().GetProperty("SiteURL").SetValue(CorusWorksWebPart, siteURL, null);
                 }
 

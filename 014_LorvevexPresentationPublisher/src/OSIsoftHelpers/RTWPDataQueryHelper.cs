@@ -31,7 +31,7 @@ namespace Lorvevex.PresentationPublisher.OSIsoftHelpers
                 {
                     Hashtable _rtWebPartProperties = new Hashtable();
 
-                    PropertyInfo[] piList = ((object)w).GetType().GetProperties();
+                    PropertyInfo[] piList = w.GetType().GetProperties();
                     for (int i = 0; i < piList.Length; i++)
                     {
                         PropertyInfo pi = (PropertyInfo)piList.GetValue(i);
@@ -39,7 +39,7 @@ namespace Lorvevex.PresentationPublisher.OSIsoftHelpers
                         {
                             object o = new object();
                             string strName = pi.Name.ToString();
-                            o = pi.GetValue((object)w, null);
+                            o = pi.GetValue(w, null);
                             // Only non-null serializable values are kept, because the helper
                             // itself has to serialize together with them.
                             if (o != null && o.GetType().IsSerializable)
@@ -88,7 +88,7 @@ namespace Lorvevex.PresentationPublisher.OSIsoftHelpers
                     // Each query is built new instead of updating the target's queries, so target
                     // queries that are not in the package are dropped.
                     RtWPDataQuery Query = new RtWPDataQuery();
-                    PropertyInfo[] piList = ((object)Query).GetType().GetProperties();
+                    PropertyInfo[] piList = Query.GetType().GetProperties();
 
                     for (int i = 0; i < piList.Length; i++)
                     {
