@@ -477,7 +477,7 @@ namespace Lorvevex.Replicator.CentralAdmin
 				this.txtActualSpeed.Enabled = false;
 
 				Brabefen.Replicator.Transports.ProtocolConfigurations.TransportProtocolConfiguration protocolConfiguration =
-					(Brabefen.Replicator.Transports.ProtocolConfigurations.TransportProtocolConfiguration)transportConfiguration.ProtocolConfiguration;
+					transportConfiguration.ProtocolConfiguration;
 				// A MaxRetryCount of -1 means unlimited retries. It selects the -1 list entry and
 				// leaves the count box empty and disabled.
 				if (protocolConfiguration.MaxRetryCount == -1)

@@ -329,7 +329,7 @@ namespace Lorvevex.Replicator.SiteAdmin
                             try
                             {
                                 String strRepositoryId = string.Format("{0};{1}", SPWeb.Site.ID, SPWeb.ID);                                
-                                IEntity iSourceWeb = (IEntity)CAConnection.FetchEntityByRepositoryId(strRepositoryId, false);
+                                IEntity iSourceWeb = CAConnection.FetchEntityByRepositoryId(strRepositoryId, false);
                                 IUserEntity iSourceUser = (IUserEntity)CAConnection.PublishServer.FetchUserEntityByID(iSourceWeb, SPWeb.CurrentUser.LoginName);
 
                                 server.GetWebSiteInfo(iSourceUser, strTrimmedURL,  out siteID, out webID, out title);
@@ -453,7 +453,7 @@ namespace Lorvevex.Replicator.SiteAdmin
                         if (Map.Type == ReplicationMap.ReplicationMapType.MySiteHost)
                         {
                             String strRepositoryId = string.Format("{0};{1}", SPWeb.Site.ID, SPWeb.ID);
-                            IEntity iSourceWeb = (IEntity)CAConnection.FetchEntityByRepositoryId(strRepositoryId, false);
+                            IEntity iSourceWeb = CAConnection.FetchEntityByRepositoryId(strRepositoryId, false);
                             IUserEntity iSourceUser = (IUserEntity)CAConnection.PublishServer.FetchUserEntityByID(iSourceWeb, SPWeb.CurrentUser.LoginName);
 
                             // The test uses the URL text exactly as typed, without the trimming

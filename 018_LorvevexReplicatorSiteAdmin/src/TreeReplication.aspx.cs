@@ -315,7 +315,7 @@ namespace Lorvevex.Replicator.SiteAdmin
                     lnkRuleCount.OnClientClick = string.Format("javascript:(window.open('{0}', '{1}', 'toolbar=no,resizable=yes,status=yes'  ))", string.Concat(oRepMap.ConfigureRulesURL, "&PDT=CloseDialog"), "Rules"+DateTime.Now.Ticks);
                 }
 
-                if (((IReplicationMapFamily)oRepMap.Family).Enabled)
+                if (oRepMap.Family.Enabled)
                 {
                     lnkQueue.Enabled = true;
                     lnkQueue.OnClientClick = string.Format("javascript:(window.open('{0}', '{1}', 'toolbar=no,resizable=yes,status=yes'  ))", string.Concat(oRepMap.QueueMapURL, "&PDT=CloseDialog"), "Queue"+DateTime.Now.Ticks);
@@ -338,7 +338,7 @@ namespace Lorvevex.Replicator.SiteAdmin
         {
             Tooltip = string.Empty;
 
-            if (Map.Enabled && ((IReplicationMapFamily)Map.Family).Enabled)
+            if (Map.Enabled && Map.Family.Enabled)
             {
                 if (Map.HasMapBeenCustomized)
                 {

@@ -62,7 +62,7 @@ namespace Lorvevex.Replicator.RuleUserControls
                 if (_publishServer == null && !string.IsNullOrEmpty(this.txtWebApplicationId.Text))
                 {
                     Replicator r = new Replicator();
-                    _publishServer = (SPPublishServer)(PublishServer)r.PublishServers.GetPublishServerByID(new System.Guid(this.txtWebApplicationId.Text));
+                    _publishServer = (SPPublishServer)r.PublishServers.GetPublishServerByID(new System.Guid(this.txtWebApplicationId.Text));
                 }
                 return _publishServer;
             }

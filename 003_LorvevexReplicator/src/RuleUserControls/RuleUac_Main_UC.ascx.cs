@@ -266,7 +266,7 @@ namespace Lorvevex.Replicator.RuleUserControls
 
                     if (tempProvider != null)
                     {
-                        IRuleCondition tempCondition = (IRuleCondition)tempProvider.GetIRuleConditionInstance();
+                        IRuleCondition tempCondition = tempProvider.GetIRuleConditionInstance();
 
                         // A new condition gets a fresh Guid and takes the item text as its name,
                         // which addItemToList makes unique in the list box.
@@ -349,7 +349,7 @@ namespace Lorvevex.Replicator.RuleUserControls
 
                     if (tempProvider != null)
                     {
-                        IRuleAction tempAction = (IRuleAction)tempProvider.GetIRuleActionInstance();
+                        IRuleAction tempAction = tempProvider.GetIRuleActionInstance();
 
                         RuleAction tempRuleAction = new RuleAction(Guid.NewGuid(), tempItemName, tempAction);
                         selectedRuleActions.Add(tempRuleAction);
