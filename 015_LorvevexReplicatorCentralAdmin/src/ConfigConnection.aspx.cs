@@ -248,7 +248,7 @@ namespace Lorvevex.Replicator.CentralAdmin
 
 				// The value "-1" is the unlimited entry, and the count box stays disabled while it
 				// is selected.
-				this.txtRetryCount.Enabled = this.lbRetryType.SelectedValue != ((int)-1).ToString();
+				this.txtRetryCount.Enabled = this.lbRetryType.SelectedValue != Lorvevex.Replicator.Server.INFINITERETRYCOUNT.ToString();
 			   
                if (chkSpecificEmailAddress.Checked)
 				{
@@ -480,7 +480,7 @@ namespace Lorvevex.Replicator.CentralAdmin
 					transportConfiguration.ProtocolConfiguration;
 				// A MaxRetryCount of -1 means unlimited retries. It selects the -1 list entry and
 				// leaves the count box empty and disabled.
-				if (protocolConfiguration.MaxRetryCount == -1)
+				if (protocolConfiguration.MaxRetryCount == Lorvevex.Replicator.Server.INFINITERETRYCOUNT)
 				{
 					this.lbRetryType.SelectedValue = protocolConfiguration.MaxRetryCount.ToString();
 					this.txtRetryCount.Text = "";
@@ -1240,9 +1240,9 @@ namespace Lorvevex.Replicator.CentralAdmin
 
 			// The list value "-1" stands for unlimited and is saved as -1. The "0" entry requires
 			// a typed count.
-			if (this.lbRetryType.SelectedValue == ((int)-1).ToString())
+			if (this.lbRetryType.SelectedValue == Lorvevex.Replicator.Server.INFINITERETRYCOUNT.ToString())
 			{
-				this.RepServer.MaxRetryCount = -1;
+				this.RepServer.MaxRetryCount = Lorvevex.Replicator.Server.INFINITERETRYCOUNT;
 			}
 			else
 			{
@@ -2349,7 +2349,7 @@ namespace Lorvevex.Replicator.CentralAdmin
 
 		protected void lbRetryType_SelectedIndexChanged(object sender, EventArgs e)
 		{
-			if (this.lbRetryType.SelectedValue == ((int)-1).ToString())
+			if (this.lbRetryType.SelectedValue == Lorvevex.Replicator.Server.INFINITERETRYCOUNT.ToString())
 			{
 				this.txtRetryCount.Enabled = false;
 			}
