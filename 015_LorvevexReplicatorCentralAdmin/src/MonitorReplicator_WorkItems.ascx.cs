@@ -285,10 +285,10 @@ namespace Lorvevex.Replicator.CentralAdmin
 
                 // Cell 3 is the "running for" column; its tooltip shows the creation time in
                 // server local time.
-                System.Web.UI.WebControls.TableCell cell1 = e.Item.Cells[3];
+                System.Web.UI.WebControls.TableCell runningTimeCell = e.Item.Cells[3];
                 DateTime dt = wi.CreatedTime;
                 dt = dt.ToLocalTime();
-                cell1.ToolTip = dt.ToString();
+                runningTimeCell.ToolTip = dt.ToString();
             }
         }
 
