@@ -482,8 +482,8 @@ namespace Lorvevex.Replicator.RuleUserControls
                 lbOperators.DataBind();
                 lbOperators.SelectedValue = StringEnum.GetStringValue(RuleActionOverrideDestinationByConfig.Operators.IsNotEmpty);
 
-                SortedList r2 = processFieldCollectionSchemaXml(_configList.GetFields().SchemaXml);
-                foreach (System.Collections.DictionaryEntry e in r2)
+                SortedList configListFields = processFieldCollectionSchemaXml(_configList.GetFields().SchemaXml);
+                foreach (System.Collections.DictionaryEntry e in configListFields)
                 {
                     lbConfigListOperator.Items.Add(new ListItem(e.Key.ToString(), e.Value.ToString()));
                 }
