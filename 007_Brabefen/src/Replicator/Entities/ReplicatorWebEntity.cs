@@ -381,7 +381,6 @@ namespace Brabefen.Replicator.Entities
 			xmlElement.Attributes.Append(XmlDoc.CreateAttribute("ParentRelativeUrl")).Value = this.ParentRelativeUrl;
 			xmlElement.Attributes.Append(XmlDoc.CreateAttribute("SiteRelativeUrl")).Value = this.SiteRelativeUrl;
 			xmlElement.Attributes.Append(XmlDoc.CreateAttribute("Title")).Value = this.Title;
-			XmlElement xmlElement1 = xmlElement;
 			if (SaveContents)
 			{
 				// Nullable settings are written only when they hold a value, so on load a missing
@@ -414,13 +413,13 @@ namespace Brabefen.Replicator.Entities
 				{
 					// Users, groups and lists are saved without their contents, so only their
 					// identity goes into the site XML.
-					XmlElement xmlElement2 = this.ContentAuthor.SaveToXML(XmlDoc, "urn:Brabefen-Entities/1", "ContentAuthor", SchemaVersion, false);
-					xmlElement.AppendChild(xmlElement2);
+					XmlElement contentAuthorElement = this.ContentAuthor.SaveToXML(XmlDoc, "urn:Brabefen-Entities/1", "ContentAuthor", SchemaVersion, false);
+					xmlElement.AppendChild(contentAuthorElement);
 				}
 				if (this.ContentEditor != null)
 				{
-					XmlElement xmlElement3 = this.ContentEditor.SaveToXML(XmlDoc, "urn:Brabefen-Entities/1", "ContentEditor", SchemaVersion, false);
-					xmlElement.AppendChild(xmlElement3);
+					XmlElement contentEditorElement = this.ContentEditor.SaveToXML(XmlDoc, "urn:Brabefen-Entities/1", "ContentEditor", SchemaVersion, false);
+					xmlElement.AppendChild(contentEditorElement);
 				}
 				if (this.LCID.HasValue)
 				{
@@ -441,37 +440,37 @@ namespace Brabefen.Replicator.Entities
 				}
 				if (this.Features != null)
 				{
-					XmlElement xmlElement4 = XMLHelpers.CreateElement(XmlDoc, "Features", "urn:Brabefen-Entities/1");
-					xmlElement.AppendChild(xmlElement4);
+					XmlElement featuresElement = XMLHelpers.CreateElement(XmlDoc, "Features", "urn:Brabefen-Entities/1");
+					xmlElement.AppendChild(featuresElement);
 					Guid[] features = this.Features;
 					for (int i = 0; i < (int)features.Length; i++)
 					{
 						Guid guid = features[i];
-						XmlElement xmlElement5 = XMLHelpers.CreateElement(XmlDoc, "Feature", "urn:Brabefen-Entities/1");
-						xmlElement4.AppendChild(xmlElement5);
-						xmlElement5.Attributes.Append(XmlDoc.CreateAttribute("FeatureId")).Value = XmlConvert.ToString(guid);
+						XmlElement featureElement = XMLHelpers.CreateElement(XmlDoc, "Feature", "urn:Brabefen-Entities/1");
+						featuresElement.AppendChild(featureElement);
+						featureElement.Attributes.Append(XmlDoc.CreateAttribute("FeatureId")).Value = XmlConvert.ToString(guid);
 					}
 				}
 				if (this.AssociatedGroups != null)
 				{
-					XmlElement xmlElement6 = XMLHelpers.CreateElement(XmlDoc, "AssociatedGroups", "urn:Brabefen-Entities/1");
-					xmlElement.AppendChild(xmlElement6);
+					XmlElement associatedGroupsElement = XMLHelpers.CreateElement(XmlDoc, "AssociatedGroups", "urn:Brabefen-Entities/1");
+					xmlElement.AppendChild(associatedGroupsElement);
 					IGroupEntity[] associatedGroups = this.AssociatedGroups;
 					for (int j = 0; j < (int)associatedGroups.Length; j++)
 					{
-						XmlElement xmlElement7 = associatedGroups[j].SaveToXML(XmlDoc, "urn:Brabefen-Entities/1", "Group", SchemaVersion, false);
-						xmlElement6.AppendChild(xmlElement7);
+						XmlElement groupElement = associatedGroups[j].SaveToXML(XmlDoc, "urn:Brabefen-Entities/1", "Group", SchemaVersion, false);
+						associatedGroupsElement.AppendChild(groupElement);
 					}
 				}
 				if (this.Lists != null)
 				{
-					XmlElement xmlElement8 = XMLHelpers.CreateElement(XmlDoc, "Lists", "urn:Brabefen-Entities/1");
-					xmlElement.AppendChild(xmlElement8);
+					XmlElement listsElement = XMLHelpers.CreateElement(XmlDoc, "Lists", "urn:Brabefen-Entities/1");
+					xmlElement.AppendChild(listsElement);
 					IListEntity[] lists = this.Lists;
 					for (int k = 0; k < (int)lists.Length; k++)
 					{
 						IListEntity listEntity = lists[k];
-						xmlElement8.AppendChild(listEntity.SaveToXML(XmlDoc, "urn:Brabefen-Entities/1", "ListEntity", SchemaVersion, false));
+						listsElement.AppendChild(listEntity.SaveToXML(XmlDoc, "urn:Brabefen-Entities/1", "ListEntity", SchemaVersion, false));
 					}
 				}
 				// An empty property bag writes no element at all, which the loader treats the same
@@ -481,51 +480,50 @@ namespace Brabefen.Replicator.Entities
 					xmlElement.AppendChild(this.PropertyBag.SaveToXML(XmlDoc, "urn:Brabefen-Entities/1", "PropertyBag", SchemaVersion, SaveContents));
 				}
 			}
-			XmlElement xmlElement9 = xmlElement1;
 			// Look-and-feel elements were added in schema version 3; versions 2 and below get only
 			// the core site data.
 			if (SaveContents && SchemaVersion > 2)
 			{
 				if (this.SiteLogoUrl != null)
 				{
-					XmlElement xmlElement10 = this.SiteLogoUrl.SaveToXML(XmlDoc, XmlNamespace, string.Format("{0}:{1}", "rep", "SiteLogoUrl"), SchemaVersion, SaveContents);
-					xmlElement9.AppendChild(xmlElement10);
+					XmlElement siteLogoUrlElement = this.SiteLogoUrl.SaveToXML(XmlDoc, XmlNamespace, string.Format("{0}:{1}", "rep", "SiteLogoUrl"), SchemaVersion, SaveContents);
+					xmlElement.AppendChild(siteLogoUrlElement);
 				}
 				if (this.SiteLogoDescription != null)
 				{
-					xmlElement9.AppendChild(XMLHelpers.CreateElement(XmlDoc, string.Format("{0}:{1}", "rep", "SiteLogoDescription"), XmlNamespace)).InnerText = this.SiteLogoDescription;
+					xmlElement.AppendChild(XMLHelpers.CreateElement(XmlDoc, string.Format("{0}:{1}", "rep", "SiteLogoDescription"), XmlNamespace)).InnerText = this.SiteLogoDescription;
 				}
 				if (this.SiteMasterPage != null)
 				{
-					XmlElement xmlElement11 = this.SiteMasterPage.SaveToXML(XmlDoc, XmlNamespace, string.Format("{0}:{1}", "rep", "SiteMasterPage"), SchemaVersion, SaveContents);
-					xmlElement9.AppendChild(xmlElement11);
+					XmlElement siteMasterPageElement = this.SiteMasterPage.SaveToXML(XmlDoc, XmlNamespace, string.Format("{0}:{1}", "rep", "SiteMasterPage"), SchemaVersion, SaveContents);
+					xmlElement.AppendChild(siteMasterPageElement);
 				}
 				if (this.DefaultPageUrl != null)
 				{
-					xmlElement9.AppendChild(XMLHelpers.CreateElement(XmlDoc, string.Format("{0}:{1}", "rep", "DefaultPageUrl"), XmlNamespace)).InnerText = this.DefaultPageUrl;
+					xmlElement.AppendChild(XMLHelpers.CreateElement(XmlDoc, string.Format("{0}:{1}", "rep", "DefaultPageUrl"), XmlNamespace)).InnerText = this.DefaultPageUrl;
 				}
 				if (this.SiteTheme != null)
 				{
-					XmlElement xmlElement12 = this.SiteTheme.SaveToXML(XmlDoc, XmlNamespace, string.Format("{0}:{1}", "rep", "SiteTheme"), SchemaVersion, SaveContents);
-					xmlElement9.AppendChild(xmlElement12);
+					XmlElement siteThemeElement = this.SiteTheme.SaveToXML(XmlDoc, XmlNamespace, string.Format("{0}:{1}", "rep", "SiteTheme"), SchemaVersion, SaveContents);
+					xmlElement.AppendChild(siteThemeElement);
 				}
-				xmlElement9.AppendChild(XMLHelpers.CreateElement(XmlDoc, string.Format("{0}:{1}", "rep", "TreeViewEnabled"), XmlNamespace)).InnerText = XmlConvert.ToString(this.TreeViewEnabled);
-				xmlElement9.AppendChild(XMLHelpers.CreateElement(XmlDoc, string.Format("{0}:{1}", "rep", "QuickLaunchEnabled"), XmlNamespace)).InnerText = XmlConvert.ToString(this.QuickLaunchEnabled);
+				xmlElement.AppendChild(XMLHelpers.CreateElement(XmlDoc, string.Format("{0}:{1}", "rep", "TreeViewEnabled"), XmlNamespace)).InnerText = XmlConvert.ToString(this.TreeViewEnabled);
+				xmlElement.AppendChild(XMLHelpers.CreateElement(XmlDoc, string.Format("{0}:{1}", "rep", "QuickLaunchEnabled"), XmlNamespace)).InnerText = XmlConvert.ToString(this.QuickLaunchEnabled);
 				if (this.SiteNavigation != null)
 				{
-					xmlElement9.AppendChild(this.SiteNavigation.SaveToXML(XmlDoc, XmlNamespace, string.Format("{0}:{1}", "rep", "SiteNavigation"), SchemaVersion, SaveContents));
+					xmlElement.AppendChild(this.SiteNavigation.SaveToXML(XmlDoc, XmlNamespace, string.Format("{0}:{1}", "rep", "SiteNavigation"), SchemaVersion, SaveContents));
 				}
 				// Guid.Empty marks "no app", so nothing is written for it.
 				if (this.AppProductID != Guid.Empty)
 				{
-					xmlElement9.AppendChild(XMLHelpers.CreateElement(XmlDoc, string.Format("{0}:{1}", "rep", "AppProductID"), XmlNamespace)).InnerText = XmlConvert.ToString(this.AppProductID);
+					xmlElement.AppendChild(XMLHelpers.CreateElement(XmlDoc, string.Format("{0}:{1}", "rep", "AppProductID"), XmlNamespace)).InnerText = XmlConvert.ToString(this.AppProductID);
 				}
 				if (this.AppSource != -1)
 				{
-					xmlElement9.AppendChild(XMLHelpers.CreateElement(XmlDoc, string.Format("{0}:{1}", "rep", "AppSource"), XmlNamespace)).InnerText = XmlConvert.ToString(this.AppSource);
+					xmlElement.AppendChild(XMLHelpers.CreateElement(XmlDoc, string.Format("{0}:{1}", "rep", "AppSource"), XmlNamespace)).InnerText = XmlConvert.ToString(this.AppSource);
 				}
 			}
-			return xmlElement9;
+			return xmlElement;
 		}
 
 		/// <summary>
@@ -596,23 +594,23 @@ namespace Brabefen.Replicator.Entities
 				{
 					this.ContentModifiedTime = XmlConvert.ToDateTime(Element.GetAttribute("ContentModifiedTime"), XmlDateTimeSerializationMode.RoundtripKind);
 				}
-				XmlElement element = XMLHelpers.GetElement(Element, "ContentAuthor", "urn:Brabefen-Entities/1");
-				if (element != null)
+				XmlElement contentAuthorElement = XMLHelpers.GetElement(Element, "ContentAuthor", "urn:Brabefen-Entities/1");
+				if (contentAuthorElement != null)
 				{
 					this.ContentAuthor = (IUserEntity)EntityFactory.CreateEntity("UserEntity");
-					this.ContentAuthor.LoadXML(element, false, EntityFactory);
+					this.ContentAuthor.LoadXML(contentAuthorElement, false, EntityFactory);
 				}
-				XmlElement xmlElement = XMLHelpers.GetElement(Element, "ContentEditor", "urn:Brabefen-Entities/1");
-				if (xmlElement != null)
+				XmlElement contentEditorElement = XMLHelpers.GetElement(Element, "ContentEditor", "urn:Brabefen-Entities/1");
+				if (contentEditorElement != null)
 				{
 					this.ContentEditor = (IUserEntity)EntityFactory.CreateEntity("UserEntity");
-					this.ContentEditor.LoadXML(xmlElement, false, EntityFactory);
+					this.ContentEditor.LoadXML(contentEditorElement, false, EntityFactory);
 				}
-				XmlElement element1 = XMLHelpers.GetElement(Element, "Features", "urn:Brabefen-Entities/1");
-				if (element1 != null)
+				XmlElement featuresElement = XMLHelpers.GetElement(Element, "Features", "urn:Brabefen-Entities/1");
+				if (featuresElement != null)
 				{
 					List<Guid> guids = new List<Guid>();
-					foreach (XmlElement childNode in element1)
+					foreach (XmlElement childNode in featuresElement)
 					{
 						Guid guid = XmlConvert.ToGuid(childNode.GetAttribute("FeatureId"));
 						guids.Add(guid);
@@ -624,14 +622,14 @@ namespace Brabefen.Replicator.Entities
 						this.Features = guids.ToArray();
 					}
 				}
-				XmlElement element2 = XMLHelpers.GetElement(Element, "AssociatedGroups");
-				if (element2 != null)
+				XmlElement associatedGroupsElement = XMLHelpers.GetElement(Element, "AssociatedGroups");
+				if (associatedGroupsElement != null)
 				{
 					List<IGroupEntity> groupEntities = new List<IGroupEntity>();
-					foreach (XmlElement xmlElements in element2)
+					foreach (XmlElement groupElement in associatedGroupsElement)
 					{
 						IGroupEntity groupEntity = (IGroupEntity)EntityFactory.CreateEntity(typeof(IGroupEntity).Name);
-						groupEntity.LoadXML(xmlElements, false, EntityFactory);
+						groupEntity.LoadXML(groupElement, false, EntityFactory);
 						groupEntities.Add(groupEntity);
 					}
 					if (groupEntities.Count > 0)
@@ -641,16 +639,16 @@ namespace Brabefen.Replicator.Entities
 				}
 				if (XMLHelpers.ElementExists(Element, "Lists"))
 				{
-					XmlElement element3 = XMLHelpers.GetElement(Element, "Lists");
-					if (element3 != null)
+					XmlElement listsElement = XMLHelpers.GetElement(Element, "Lists");
+					if (listsElement != null)
 					{
 						List<IListEntity> listEntities = new List<IListEntity>();
-						foreach (XmlElement xmlElements1 in element3)
+						foreach (XmlElement listElement in listsElement)
 						{
 							// The child element's local name picks the concrete list type, so each
 							// list element name must be a type the factory knows.
-							IListEntity listEntity = (IListEntity)EntityFactory.CreateEntity(xmlElements1.LocalName);
-							listEntity.LoadXML(xmlElements1, LoadContents, EntityFactory);
+							IListEntity listEntity = (IListEntity)EntityFactory.CreateEntity(listElement.LocalName);
+							listEntity.LoadXML(listElement, LoadContents, EntityFactory);
 							listEntities.Add(listEntity);
 						}
 						if (listEntities.Count > 0)
@@ -672,76 +670,76 @@ namespace Brabefen.Replicator.Entities
 			// prefix used by SaveToXML.
 			if (LoadContents)
 			{
-				String str = string.Format("{0}:{1}", "rep", "SiteLogoUrl");
-				if (Element[str] != null)
+				String siteLogoUrlName = string.Format("{0}:{1}", "rep", "SiteLogoUrl");
+				if (Element[siteLogoUrlName] != null)
 				{
-					XmlElement item = Element[str];
+					XmlElement siteLogoUrlElement = Element[siteLogoUrlName];
 					if (this.SiteLogoUrl == null)
 					{
 						this.SiteLogoUrl = new SPUrlEntity();
 					}
-					this.SiteLogoUrl.LoadXML(item, LoadContents, EntityFactory);
+					this.SiteLogoUrl.LoadXML(siteLogoUrlElement, LoadContents, EntityFactory);
 				}
-				String str1 = string.Format("{0}:{1}", "rep", "SiteLogoDescription");
-				if (Element[str1] != null)
+				String siteLogoDescriptionName = string.Format("{0}:{1}", "rep", "SiteLogoDescription");
+				if (Element[siteLogoDescriptionName] != null)
 				{
-					this.SiteLogoDescription = Element[str1].InnerText;
+					this.SiteLogoDescription = Element[siteLogoDescriptionName].InnerText;
 				}
-				String str2 = string.Format("{0}:{1}", "rep", "SiteMasterPage");
-				if (Element[str2] != null)
+				String siteMasterPageName = string.Format("{0}:{1}", "rep", "SiteMasterPage");
+				if (Element[siteMasterPageName] != null)
 				{
-					XmlElement xmlElement1 = Element[str2];
+					XmlElement siteMasterPageElement = Element[siteMasterPageName];
 					// Unlike the logo, theme and navigation, the master page is always replaced by
 					// a new instance rather than loaded into the existing one.
 					this.SiteMasterPage = new SiteMasterPageEntity();
-					this.SiteMasterPage.LoadXML(xmlElement1, LoadContents, EntityFactory);
+					this.SiteMasterPage.LoadXML(siteMasterPageElement, LoadContents, EntityFactory);
 				}
-				String str3 = string.Format("{0}:{1}", "rep", "TreeViewEnabled");
-				if (Element[str3] != null)
+				String treeViewEnabledName = string.Format("{0}:{1}", "rep", "TreeViewEnabled");
+				if (Element[treeViewEnabledName] != null)
 				{
 					// Convert.ToBoolean accepts "true"/"false" in any case but throws on "1" or
 					// "0", which XmlConvert would allow.
-					this.TreeViewEnabled = Convert.ToBoolean(Element[str3].InnerText);
+					this.TreeViewEnabled = Convert.ToBoolean(Element[treeViewEnabledName].InnerText);
 				}
-				String str4 = string.Format("{0}:{1}", "rep", "QuickLaunchEnabled");
-				if (Element[str4] != null)
+				String quickLaunchEnabledName = string.Format("{0}:{1}", "rep", "QuickLaunchEnabled");
+				if (Element[quickLaunchEnabledName] != null)
 				{
-					this.QuickLaunchEnabled = Convert.ToBoolean(Element[str4].InnerText);
+					this.QuickLaunchEnabled = Convert.ToBoolean(Element[quickLaunchEnabledName].InnerText);
 				}
-				String str5 = string.Format("{0}:{1}", "rep", "DefaultPageUrl");
-				if (Element[str5] != null)
+				String defaultPageUrlName = string.Format("{0}:{1}", "rep", "DefaultPageUrl");
+				if (Element[defaultPageUrlName] != null)
 				{
-					this.DefaultPageUrl = Element[str5].InnerText;
+					this.DefaultPageUrl = Element[defaultPageUrlName].InnerText;
 				}
-				String str6 = string.Format("{0}:{1}", "rep", "SiteTheme");
-				if (Element[str6] != null)
+				String siteThemeName = string.Format("{0}:{1}", "rep", "SiteTheme");
+				if (Element[siteThemeName] != null)
 				{
-					XmlElement item1 = Element[str6];
+					XmlElement siteThemeElement = Element[siteThemeName];
 					if (this.SiteTheme == null)
 					{
 						this.SiteTheme = new SiteThemeEntity();
 					}
-					this.SiteTheme.LoadXML(item1, LoadContents, EntityFactory);
+					this.SiteTheme.LoadXML(siteThemeElement, LoadContents, EntityFactory);
 				}
-				String str7 = string.Format("{0}:{1}", "rep", "SiteNavigation");
-				if (Element[str7] != null)
+				String siteNavigationName = string.Format("{0}:{1}", "rep", "SiteNavigation");
+				if (Element[siteNavigationName] != null)
 				{
-					XmlElement item2 = Element[str7];
+					XmlElement siteNavigationElement = Element[siteNavigationName];
 					if (this.SiteNavigation == null)
 					{
 						this.SiteNavigation = new SiteNavigationEntity();
 					}
-					this.SiteNavigation.LoadXML(item2, LoadContents, EntityFactory);
+					this.SiteNavigation.LoadXML(siteNavigationElement, LoadContents, EntityFactory);
 				}
-				String str8 = string.Format("{0}:{1}", "rep", "AppProductID");
-				if (Element[str8] != null)
+				String appProductIdName = string.Format("{0}:{1}", "rep", "AppProductID");
+				if (Element[appProductIdName] != null)
 				{
-					this.AppProductID = XmlConvert.ToGuid(Element[str8].InnerText);
+					this.AppProductID = XmlConvert.ToGuid(Element[appProductIdName].InnerText);
 				}
-				String str9 = string.Format("{0}:{1}", "rep", "AppSource");
-				if (Element[str9] != null)
+				String appSourceName = string.Format("{0}:{1}", "rep", "AppSource");
+				if (Element[appSourceName] != null)
 				{
-					this.AppSource = XmlConvert.ToInt32(Element[str9].InnerText);
+					this.AppSource = XmlConvert.ToInt32(Element[appSourceName].InnerText);
 				}
 			}
 		}
