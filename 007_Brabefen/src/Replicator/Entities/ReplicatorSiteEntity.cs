@@ -179,13 +179,13 @@ namespace Brabefen.Replicator.Entities
 				{
 					// Owner is saved with its contents while SecondaryOwner is not, so a reload
 					// restores only the owner's display name and email.
-					XmlElement xmlElements1 = this.Owner.SaveToXML(XmlDoc, "urn:Brabefen-Entities/1", "Owner", SchemaVersion, true);
-					xmlElements.AppendChild(xmlElements1);
+					XmlElement ownerElement = this.Owner.SaveToXML(XmlDoc, "urn:Brabefen-Entities/1", "Owner", SchemaVersion, true);
+					xmlElements.AppendChild(ownerElement);
 				}
 				if (this.SecondaryOwner != null)
 				{
-					XmlElement xmlElements2 = this.SecondaryOwner.SaveToXML(XmlDoc, "urn:Brabefen-Entities/1", "SecondaryOwner", SchemaVersion, false);
-					xmlElements.AppendChild(xmlElements2);
+					XmlElement secondaryOwnerElement = this.SecondaryOwner.SaveToXML(XmlDoc, "urn:Brabefen-Entities/1", "SecondaryOwner", SchemaVersion, false);
+					xmlElements.AppendChild(secondaryOwnerElement);
 				}
 				xmlElements.Attributes.Append(XmlDoc.CreateAttribute("CompatibilityLevel")).Value = XmlConvert.ToString(this.CompatibilityLevel);
 				// Null PortalUrl or PortalName yields an empty attribute, which reloads as an
@@ -195,26 +195,26 @@ namespace Brabefen.Replicator.Entities
 				xmlElements.Attributes.Append(XmlDoc.CreateAttribute("UIVersionConfigurationEnabled")).Value = XmlConvert.ToString(this.UIVersionConfigurationEnabled);
 				if (this.Administrators != null)
 				{
-					XmlElement xmlElements3 = XMLHelpers.CreateElement(XmlDoc, "Administrators", "urn:Brabefen-Entities/1");
-					xmlElements.AppendChild(xmlElements3);
+					XmlElement administratorsElement = XMLHelpers.CreateElement(XmlDoc, "Administrators", "urn:Brabefen-Entities/1");
+					xmlElements.AppendChild(administratorsElement);
 					IUserEntity[] administrators = this.Administrators;
 					for (int i = 0; i < (int)administrators.Length; i++)
 					{
-						XmlElement xmlElements4 = administrators[i].SaveToXML(XmlDoc, "urn:Brabefen-Entities/1", string.Empty, SchemaVersion, false);
-						xmlElements3.AppendChild(xmlElements4);
+						XmlElement administratorElement = administrators[i].SaveToXML(XmlDoc, "urn:Brabefen-Entities/1", string.Empty, SchemaVersion, false);
+						administratorsElement.AppendChild(administratorElement);
 					}
 				}
 				if (this.Features != null)
 				{
-					XmlElement xmlElements5 = XMLHelpers.CreateElement(XmlDoc, "Features", "urn:Brabefen-Entities/1");
-					xmlElements.AppendChild(xmlElements5);
+					XmlElement featuresElement = XMLHelpers.CreateElement(XmlDoc, "Features", "urn:Brabefen-Entities/1");
+					xmlElements.AppendChild(featuresElement);
 					Guid[] features = this.Features;
 					for (int j = 0; j < (int)features.Length; j++)
 					{
 						Guid guid = features[j];
-						XmlElement xmlElements6 = XMLHelpers.CreateElement(XmlDoc, "Feature", "urn:Brabefen-Entities/1");
-						xmlElements5.AppendChild(xmlElements6);
-						xmlElements6.Attributes.Append(XmlDoc.CreateAttribute("FeatureId")).Value = XmlConvert.ToString(guid);
+						XmlElement featureElement = XMLHelpers.CreateElement(XmlDoc, "Feature", "urn:Brabefen-Entities/1");
+						featuresElement.AppendChild(featureElement);
+						featureElement.Attributes.Append(XmlDoc.CreateAttribute("FeatureId")).Value = XmlConvert.ToString(guid);
 					}
 				}
 			}
@@ -222,8 +222,8 @@ namespace Brabefen.Replicator.Entities
 			// passes the flag down to its own save.
 			if (this.RootWeb != null)
 			{
-				XmlElement xmlElements7 = this.RootWeb.SaveToXML(XmlDoc, XmlNamespace, "RootWeb", SchemaVersion, SaveContents);
-				xmlElements.AppendChild(xmlElements7);
+				XmlElement rootWebElement = this.RootWeb.SaveToXML(XmlDoc, XmlNamespace, "RootWeb", SchemaVersion, SaveContents);
+				xmlElements.AppendChild(rootWebElement);
 			}
 			if (this.PortalUrlField != null)
 			{
@@ -295,19 +295,19 @@ namespace Brabefen.Replicator.Entities
 				this.RootWeb = (IWebEntity)EntityFactory.CreateEntity("WebEntity");
 				this.RootWeb.LoadXML(Element["RootWeb"], LoadContents, EntityFactory);
 			}
-			string str = string.Format("{0}:{1}", "rep", "RootWeb");
-			if (Element[str] != null)
+			string rootWebName = string.Format("{0}:{1}", "rep", "RootWeb");
+			if (Element[rootWebName] != null)
 			{
 				this.RootWeb = (IWebEntity)EntityFactory.CreateEntity("WebEntity");
-				this.RootWeb.LoadXML(Element[str], LoadContents, EntityFactory);
+				this.RootWeb.LoadXML(Element[rootWebName], LoadContents, EntityFactory);
 			}
 			// Only the prefixed PortalUrlField is read back, so a field saved without the
 			// replicator namespace is not restored.
-			string str1 = string.Format("{0}:{1}", "rep", "PortalUrlField");
-			if (Element[str1] != null)
+			string portalUrlFieldName = string.Format("{0}:{1}", "rep", "PortalUrlField");
+			if (Element[portalUrlFieldName] != null)
 			{
 				this.PortalUrlField = new SPUrlEntity();
-				this.PortalUrlField.LoadXML(Element[str1], true, EntityFactory);
+				this.PortalUrlField.LoadXML(Element[portalUrlFieldName], true, EntityFactory);
 			}
 			if (Element.Attributes["IsWebApplicationAppCatalog"] != null)
 			{
