@@ -130,33 +130,33 @@ namespace Brabefen.Replicator.Entities.LookAndFeel
 			// "rep:WebPartPageEntity". A name that already carries a prefix is used as it is.
 			if (elementName.IndexOf(':') == -1)
 			{
-				string[] str = new string[3];
-				str[0] = "rep";
-				str[1] = ":";
+				string[] nameParts = new string[3];
+				nameParts[0] = "rep";
+				nameParts[1] = ":";
 				string strArrays = elementName;
-				str[2] = strArrays;
-				elementName = string.Concat(str);
+				nameParts[2] = strArrays;
+				elementName = string.Concat(nameParts);
 			}
 			XmlElement element = base.SaveToXML(XmlDoc, XmlNamespace, elementName, SchemaVersion, SaveContents);
 			// A null string is skipped rather than written as an empty attribute. On load, the
 			// missing attribute leaves the property as it already was.
 			if (this.FileName != null)
 			{
-				XmlAttribute xmlAttribute = XmlDoc.CreateAttribute("FileName");
-				xmlAttribute.Value = this.FileName;
-				element.Attributes.Append(xmlAttribute);
+				XmlAttribute fileNameAttribute = XmlDoc.CreateAttribute("FileName");
+				fileNameAttribute.Value = this.FileName;
+				element.Attributes.Append(fileNameAttribute);
 			}
 			if (this.DirName != null)
 			{
-				XmlAttribute xmlAttribute1 = XmlDoc.CreateAttribute("DirName");
-				xmlAttribute1.Value = this.DirName;
-				element.Attributes.Append(xmlAttribute1);
+				XmlAttribute dirNameAttribute = XmlDoc.CreateAttribute("DirName");
+				dirNameAttribute.Value = this.DirName;
+				element.Attributes.Append(dirNameAttribute);
 			}
 			if (this.WebRelativeUrl != null)
 			{
-				XmlAttribute xmlAttribute2 = XmlDoc.CreateAttribute("WebRelativeUrl");
-				xmlAttribute2.Value = this.WebRelativeUrl;
-				element.Attributes.Append(xmlAttribute2);
+				XmlAttribute webRelativeUrlAttribute = XmlDoc.CreateAttribute("WebRelativeUrl");
+				webRelativeUrlAttribute.Value = this.WebRelativeUrl;
+				element.Attributes.Append(webRelativeUrlAttribute);
 			}
 			// Location attributes are written on every save. Page options and child elements are
 			// written only when contents are saved, and LoadXML reads them only when LoadContents
@@ -166,74 +166,74 @@ namespace Brabefen.Replicator.Entities.LookAndFeel
 				// FileLevel, the flags and WebPartScope are always written when contents are
 				// saved. A default value such as 0 or false therefore round-trips explicitly and
 				// is not taken as missing.
-				XmlAttribute xmlAttribute3 = XmlDoc.CreateAttribute("FileLevel");
-				xmlAttribute3.Value = XmlConvert.ToString(this.FileLevel);
-				element.Attributes.Append(xmlAttribute3);
-				XmlAttribute xmlAttribute4 = XmlDoc.CreateAttribute("ProcessUnsupportedWebParts");
-				xmlAttribute4.Value = XmlConvert.ToString(this.ProcessUnSupportedWebParts);
-				element.Attributes.Append(xmlAttribute4);
+				XmlAttribute fileLevelAttribute = XmlDoc.CreateAttribute("FileLevel");
+				fileLevelAttribute.Value = XmlConvert.ToString(this.FileLevel);
+				element.Attributes.Append(fileLevelAttribute);
+				XmlAttribute processUnsupportedWebPartsAttribute = XmlDoc.CreateAttribute("ProcessUnsupportedWebParts");
+				processUnsupportedWebPartsAttribute.Value = XmlConvert.ToString(this.ProcessUnSupportedWebParts);
+				element.Attributes.Append(processUnsupportedWebPartsAttribute);
 				if (this.WarningMessages != null)
 				{
-					XmlAttribute xmlAttribute5 = XmlDoc.CreateAttribute("WarningMessages");
-					xmlAttribute5.Value = this.WarningMessages;
-					element.Attributes.Append(xmlAttribute5);
+					XmlAttribute warningMessagesAttribute = XmlDoc.CreateAttribute("WarningMessages");
+					warningMessagesAttribute.Value = this.WarningMessages;
+					element.Attributes.Append(warningMessagesAttribute);
 				}
-				XmlAttribute xmlAttribute6 = XmlDoc.CreateAttribute("IsWikiPage");
-				xmlAttribute6.Value = XmlConvert.ToString(this.IsWikiPage);
-				element.Attributes.Append(xmlAttribute6);
-				XmlAttribute xmlAttribute7 = XmlDoc.CreateAttribute("WebPartScope");
-				xmlAttribute7.Value = XmlConvert.ToString(this.WebPartScope);
-				element.Attributes.Append(xmlAttribute7);
-				XmlAttribute xmlAttribute8 = XmlDoc.CreateAttribute("CheckOutPage");
-				xmlAttribute8.Value = XmlConvert.ToString(this.CheckOutPage);
-				element.Attributes.Append(xmlAttribute8);
-				XmlAttribute xmlAttribute9 = XmlDoc.CreateAttribute("ClearPage");
-				xmlAttribute9.Value = XmlConvert.ToString(this.ClearPage);
-				element.Attributes.Append(xmlAttribute9);
-				XmlAttribute xmlAttribute10 = XmlDoc.CreateAttribute("IsPageView");
-				xmlAttribute10.Value = XmlConvert.ToString(this.IsPageView);
-				element.Attributes.Append(xmlAttribute10);
+				XmlAttribute isWikiPageAttribute = XmlDoc.CreateAttribute("IsWikiPage");
+				isWikiPageAttribute.Value = XmlConvert.ToString(this.IsWikiPage);
+				element.Attributes.Append(isWikiPageAttribute);
+				XmlAttribute webPartScopeAttribute = XmlDoc.CreateAttribute("WebPartScope");
+				webPartScopeAttribute.Value = XmlConvert.ToString(this.WebPartScope);
+				element.Attributes.Append(webPartScopeAttribute);
+				XmlAttribute checkOutPageAttribute = XmlDoc.CreateAttribute("CheckOutPage");
+				checkOutPageAttribute.Value = XmlConvert.ToString(this.CheckOutPage);
+				element.Attributes.Append(checkOutPageAttribute);
+				XmlAttribute clearPageAttribute = XmlDoc.CreateAttribute("ClearPage");
+				clearPageAttribute.Value = XmlConvert.ToString(this.ClearPage);
+				element.Attributes.Append(clearPageAttribute);
+				XmlAttribute isPageViewAttribute = XmlDoc.CreateAttribute("IsPageView");
+				isPageViewAttribute.Value = XmlConvert.ToString(this.IsPageView);
+				element.Attributes.Append(isPageViewAttribute);
 				if (this.User != null)
 				{
-					string[] xmlNamespace = new string[3];
-					xmlNamespace[0] = "rep";
-					xmlNamespace[1] = ":";
+					string[] userNameParts = new string[3];
+					userNameParts[0] = "rep";
+					userNameParts[1] = ":";
 					string strArrays1 = "User";
-					xmlNamespace[2] = strArrays1;
-					string str1 = string.Concat(xmlNamespace);
+					userNameParts[2] = strArrays1;
+					string userElementName = string.Concat(userNameParts);
 					// The user is always written with SaveContents set to false, whatever this
 					// call was given, so only the part of the user that the entity writes without
 					// contents is kept.
-					XmlElement xmlElement = this.User.SaveToXML(XmlDoc, XmlNamespace, str1, SchemaVersion, false);
-					element.AppendChild(xmlElement);
+					XmlElement userElement = this.User.SaveToXML(XmlDoc, XmlNamespace, userElementName, SchemaVersion, false);
+					element.AppendChild(userElement);
 				}
 				if (this.FileEntity != null)
 				{
-					XmlElement xmlElement1 = this.FileEntity.SaveToXML(XmlDoc, XmlNamespace, "FileEntity", SchemaVersion, SaveContents);
-					element.AppendChild(xmlElement1);
+					XmlElement fileEntityElement = this.FileEntity.SaveToXML(XmlDoc, XmlNamespace, "FileEntity", SchemaVersion, SaveContents);
+					element.AppendChild(fileEntityElement);
 				}
 				if (this.WebPartListOrdered != null)
 				{
-					string[] strArrays = new string[3];
-					strArrays[0] = "rep";
-					strArrays[1] = ":";
+					string[] webPartListOrderedNameParts = new string[3];
+					webPartListOrderedNameParts[0] = "rep";
+					webPartListOrderedNameParts[1] = ":";
 					string strArrays2 = "WebPartListOrdered";
-					strArrays[2] = strArrays2;
-					string str2 = string.Concat(strArrays);
-					XmlElement xmlElement2 = XMLHelpers.CreateElement(XmlDoc, str2, XmlNamespace);
+					webPartListOrderedNameParts[2] = strArrays2;
+					string webPartListOrderedElementName = string.Concat(webPartListOrderedNameParts);
+					XmlElement webPartListOrderedElement = XMLHelpers.CreateElement(XmlDoc, webPartListOrderedElementName, XmlNamespace);
 					// Every item must be a WebPartEntity. The foreach cast throws on anything else
 					// in the list.
 					foreach (WebPartEntity webPartEntity in this.WebPartListOrdered)
 					{
-						XmlElement xmlElement3 = webPartEntity.SaveToXML(XmlDoc, XmlNamespace, "WebPart", SchemaVersion, SaveContents);
-						xmlElement2.AppendChild(xmlElement3);
+						XmlElement webPartElement = webPartEntity.SaveToXML(XmlDoc, XmlNamespace, "WebPart", SchemaVersion, SaveContents);
+						webPartListOrderedElement.AppendChild(webPartElement);
 					}
-					element.AppendChild(xmlElement2);
+					element.AppendChild(webPartListOrderedElement);
 				}
 				if (this.WebPartConnections != null)
 				{
-					XmlElement xmlElement4 = this.WebPartConnections.SaveToXML(XmlDoc, XmlNamespace, "WebPartConnections", SchemaVersion, SaveContents);
-					element.AppendChild(xmlElement4);
+					XmlElement webPartConnectionsElement = this.WebPartConnections.SaveToXML(XmlDoc, XmlNamespace, "WebPartConnections", SchemaVersion, SaveContents);
+					element.AppendChild(webPartConnectionsElement);
 				}
 			}
 			return element;
@@ -296,8 +296,8 @@ namespace Brabefen.Replicator.Entities.LookAndFeel
 				{
 					this.IsPageView = XmlConvert.ToBoolean(Element.Attributes["IsPageView"].Value);
 				}
-				string str = string.Format("{0}:{1}", "rep", "User");
-				if (Element[str] != null)
+				string userElementName = string.Format("{0}:{1}", "rep", "User");
+				if (Element[userElementName] != null)
 				{
 					// An existing child entity is reused and loaded over. A new one is created
 					// through the factory only when none is set yet.
@@ -305,19 +305,19 @@ namespace Brabefen.Replicator.Entities.LookAndFeel
 					{
 						this.User = (IUserEntity)EntityFactory.CreateEntity("UserEntity");
 					}
-					this.User.LoadXML(Element[str], LoadContents, EntityFactory);
+					this.User.LoadXML(Element[userElementName], LoadContents, EntityFactory);
 				}
-				string str1 = string.Format("{0}:{1}", "rep", "FileEntity");
-				if (Element[str1] != null)
+				string fileEntityElementName = string.Format("{0}:{1}", "rep", "FileEntity");
+				if (Element[fileEntityElementName] != null)
 				{
 					if (this.FileEntity == null)
 					{
 						this.FileEntity = (FileEntity)EntityFactory.CreateEntity("FileEntity");
 					}
-					this.FileEntity.LoadXML(Element[str1], LoadContents, EntityFactory);
+					this.FileEntity.LoadXML(Element[fileEntityElementName], LoadContents, EntityFactory);
 				}
-				string str2 = string.Format("{0}:{1}", "rep", "WebPartListOrdered");
-				if (Element[str2] != null)
+				string webPartListOrderedElementName = string.Format("{0}:{1}", "rep", "WebPartListOrdered");
+				if (Element[webPartListOrderedElementName] != null)
 				{
 					// The list is created only when the element exists, so a page saved without
 					// web parts keeps a null list rather than an empty one.
@@ -328,21 +328,21 @@ namespace Brabefen.Replicator.Entities.LookAndFeel
 					// Each child element becomes a new WebPartEntity, added in document order, so
 					// the saved page order is restored. Entries are appended to any list already
 					// present rather than replacing it.
-					foreach (XmlElement childNode in Element[str2].ChildNodes)
+					foreach (XmlElement childNode in Element[webPartListOrderedElementName].ChildNodes)
 					{
 						IEntity entity = EntityFactory.CreateEntity("WebPartEntity");
 						entity.LoadXML(childNode, LoadContents, EntityFactory);
 						this.WebPartListOrdered.Add(entity);
 					}
 				}
-				string str3 = string.Format("{0}:{1}", "rep", "WebPartConnections");
-				if (Element[str3] != null)
+				string webPartConnectionsElementName = string.Format("{0}:{1}", "rep", "WebPartConnections");
+				if (Element[webPartConnectionsElementName] != null)
 				{
 					if (this.WebPartConnections == null)
 					{
 						this.WebPartConnections = (WebPartConnectionsEntity)EntityFactory.CreateEntity("WebPartConnectionsEntity");
 					}
-					this.WebPartConnections.LoadXML(Element[str3], LoadContents, EntityFactory);
+					this.WebPartConnections.LoadXML(Element[webPartConnectionsElementName], LoadContents, EntityFactory);
 				}
 			}
 		}
