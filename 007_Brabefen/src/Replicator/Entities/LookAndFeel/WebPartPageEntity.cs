@@ -133,8 +133,7 @@ namespace Brabefen.Replicator.Entities.LookAndFeel
 				string[] nameParts = new string[3];
 				nameParts[0] = "rep";
 				nameParts[1] = ":";
-				string strArrays = elementName;
-				nameParts[2] = strArrays;
+				nameParts[2] = elementName;
 				elementName = string.Concat(nameParts);
 			}
 			XmlElement element = base.SaveToXML(XmlDoc, XmlNamespace, elementName, SchemaVersion, SaveContents);
@@ -198,8 +197,7 @@ namespace Brabefen.Replicator.Entities.LookAndFeel
 					string[] userNameParts = new string[3];
 					userNameParts[0] = "rep";
 					userNameParts[1] = ":";
-					string strArrays1 = "User";
-					userNameParts[2] = strArrays1;
+					userNameParts[2] = "User";
 					string userElementName = string.Concat(userNameParts);
 					// The user is always written with SaveContents set to false, whatever this
 					// call was given, so only the part of the user that the entity writes without
@@ -217,8 +215,7 @@ namespace Brabefen.Replicator.Entities.LookAndFeel
 					string[] webPartListOrderedNameParts = new string[3];
 					webPartListOrderedNameParts[0] = "rep";
 					webPartListOrderedNameParts[1] = ":";
-					string strArrays2 = "WebPartListOrdered";
-					webPartListOrderedNameParts[2] = strArrays2;
+					webPartListOrderedNameParts[2] = "WebPartListOrdered";
 					string webPartListOrderedElementName = string.Concat(webPartListOrderedNameParts);
 					XmlElement webPartListOrderedElement = XMLHelpers.CreateElement(XmlDoc, webPartListOrderedElementName, XmlNamespace);
 					// Every item must be a WebPartEntity. The foreach cast throws on anything else
