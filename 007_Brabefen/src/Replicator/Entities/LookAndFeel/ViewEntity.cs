@@ -576,13 +576,13 @@ namespace Brabefen.Replicator.Entities.LookAndFeel
 				if (this.User != null)
 				{
 					XmlElement elmUser;
-					string elementName2;
+					string childElementName;
 
-					elementName2 = String.Format("{0}:{1}", NAMESPACE_PREFIX, USER_ELEMENT_NAME);
+					childElementName = String.Format("{0}:{1}", NAMESPACE_PREFIX, USER_ELEMENT_NAME);
 
 					// The user is always written in short form (SaveContents false). LoadXML reads
 					// it back the same way, so the two calls must stay matched.
-					elmUser = this.User.SaveToXML(XmlDoc, XmlNamespace, elementName2, SchemaVersion, false);
+					elmUser = this.User.SaveToXML(XmlDoc, XmlNamespace, childElementName, SchemaVersion, false);
 					elmView.AppendChild(elmUser);
 				}
 
@@ -593,11 +593,11 @@ namespace Brabefen.Replicator.Entities.LookAndFeel
 				if (this.AggregationCalendars != null)
 				{
 					XmlElement elmAggregationCalendars;
-					string elementName2;
+					string childElementName;
 
-					elementName2 = String.Format("{0}:{1}", NAMESPACE_PREFIX, AGGREGATION_CALENDARS_ELEMENT_NAME);
+					childElementName = String.Format("{0}:{1}", NAMESPACE_PREFIX, AGGREGATION_CALENDARS_ELEMENT_NAME);
 
-					elmAggregationCalendars = this.AggregationCalendars.SaveToXML(XmlDoc, XmlNamespace, elementName2, SchemaVersion, SaveContents);
+					elmAggregationCalendars = this.AggregationCalendars.SaveToXML(XmlDoc, XmlNamespace, childElementName, SchemaVersion, SaveContents);
 					elmView.AppendChild(elmAggregationCalendars);
 				}
 				elmView.Attributes.Append(XmlDoc.CreateAttribute(AGGREGATIONS_ATTRIBUTE_NAME)).Value = this.Aggregations;
@@ -619,11 +619,11 @@ namespace Brabefen.Replicator.Entities.LookAndFeel
 				if (this.GroupByFooter != null)
 				{
 					XmlElement elmGroupByFooter;
-					string elementName2;
+					string childElementName;
 
-					elementName2 = String.Format("{0}:{1}", NAMESPACE_PREFIX, GROUP_BY_FOOTER_ELEMENT_NAME);
+					childElementName = String.Format("{0}:{1}", NAMESPACE_PREFIX, GROUP_BY_FOOTER_ELEMENT_NAME);
 
-					elmGroupByFooter = XMLHelpers.CreateElement(XmlDoc, elementName2, XmlNamespace);
+					elmGroupByFooter = XMLHelpers.CreateElement(XmlDoc, childElementName, XmlNamespace);
 					// InnerText escapes markup, so the footer XML is stored as text and comes back
 					// as the same string. This avoids needing it to be well formed here.
 					elmGroupByFooter.InnerText = this.GroupByFooter;
@@ -632,11 +632,11 @@ namespace Brabefen.Replicator.Entities.LookAndFeel
 				if (this.GroupByHeader != null)
 				{
 					XmlElement elmGroupByHeader;
-					string elementName2;
+					string childElementName;
 
-					elementName2 = String.Format("{0}:{1}", NAMESPACE_PREFIX, GROUP_BY_HEADER_ELEMENT_NAME);
+					childElementName = String.Format("{0}:{1}", NAMESPACE_PREFIX, GROUP_BY_HEADER_ELEMENT_NAME);
 
-					elmGroupByHeader = XMLHelpers.CreateElement(XmlDoc, elementName2, XmlNamespace);
+					elmGroupByHeader = XMLHelpers.CreateElement(XmlDoc, childElementName, XmlNamespace);
 					elmGroupByHeader.InnerText = this.GroupByHeader;
 					elmView.AppendChild(elmGroupByHeader);
 				}
@@ -687,19 +687,19 @@ namespace Brabefen.Replicator.Entities.LookAndFeel
 				if (this.ViewFilesMappedInternalName != null)
 				{
 					XmlElement elmViewFilesMappedInternalNames;
-					string elementName2;
+					string childElementName;
 
-					elementName2 = String.Format("{0}:{1}", NAMESPACE_PREFIX, VIEW_FILES_MAPPED_INTERNAL_NAMES_ELEMENT_NAME);
+					childElementName = String.Format("{0}:{1}", NAMESPACE_PREFIX, VIEW_FILES_MAPPED_INTERNAL_NAMES_ELEMENT_NAME);
 
-					elmViewFilesMappedInternalNames = XMLHelpers.CreateElement(XmlDoc, elementName2, XmlNamespace);
+					elmViewFilesMappedInternalNames = XMLHelpers.CreateElement(XmlDoc, childElementName, XmlNamespace);
 
 					foreach (string viewFilesMappedInternalName in this.ViewFilesMappedInternalName)
 					{
 						XmlElement elmViewFilesMappedInternalName;
 
-						elementName2 = String.Format("{0}:{1}", NAMESPACE_PREFIX, VIEW_FILES_MAPPED_INTERNAL_NAME_ELEMENT_NAME);
+						childElementName = String.Format("{0}:{1}", NAMESPACE_PREFIX, VIEW_FILES_MAPPED_INTERNAL_NAME_ELEMENT_NAME);
 
-						elmViewFilesMappedInternalName = XMLHelpers.CreateElement(XmlDoc, elementName2, XmlNamespace);
+						elmViewFilesMappedInternalName = XMLHelpers.CreateElement(XmlDoc, childElementName, XmlNamespace);
 						elmViewFilesMappedInternalName.InnerText = viewFilesMappedInternalName;
 
 						elmViewFilesMappedInternalNames.AppendChild(elmViewFilesMappedInternalName);
@@ -711,19 +711,19 @@ namespace Brabefen.Replicator.Entities.LookAndFeel
 				if (this.ViewFilesMappedFieldTitles != null)
 				{
 					XmlElement elmViewFilesMappedFieldTitles;
-					string elementName2;
+					string childElementName;
 
-					elementName2 = String.Format("{0}:{1}", NAMESPACE_PREFIX, VIEW_FILES_MAPPED_FIELD_TITLES_ELEMENT_NAME);
+					childElementName = String.Format("{0}:{1}", NAMESPACE_PREFIX, VIEW_FILES_MAPPED_FIELD_TITLES_ELEMENT_NAME);
 
-					elmViewFilesMappedFieldTitles = XMLHelpers.CreateElement(XmlDoc, elementName2, XmlNamespace);
+					elmViewFilesMappedFieldTitles = XMLHelpers.CreateElement(XmlDoc, childElementName, XmlNamespace);
 
 					foreach (string viewFilesMappedFieldTitle in this.ViewFilesMappedFieldTitles)
 					{
 						XmlElement elmViewFilesMappedFieldTitle;
 
-						elementName2 = String.Format("{0}:{1}", NAMESPACE_PREFIX, VIEW_FILES_MAPPED_FIELD_TITLE_ELEMENT_NAME);
+						childElementName = String.Format("{0}:{1}", NAMESPACE_PREFIX, VIEW_FILES_MAPPED_FIELD_TITLE_ELEMENT_NAME);
 
-						elmViewFilesMappedFieldTitle = XMLHelpers.CreateElement(XmlDoc, elementName2, XmlNamespace);
+						elmViewFilesMappedFieldTitle = XMLHelpers.CreateElement(XmlDoc, childElementName, XmlNamespace);
 						elmViewFilesMappedFieldTitle.InnerText = viewFilesMappedFieldTitle;
 
 						elmViewFilesMappedFieldTitles.AppendChild(elmViewFilesMappedFieldTitle);
@@ -735,11 +735,11 @@ namespace Brabefen.Replicator.Entities.LookAndFeel
 				if (this.ViewFieldsMapped != null)
 				{
 					XmlElement elmViewFieldsMapped;
-					string elementName2;
+					string childElementName;
 
-					elementName2 = String.Format("{0}:{1}", NAMESPACE_PREFIX, VIEW_FIELDS_MAPPED_ELEMENT_NAME);
+					childElementName = String.Format("{0}:{1}", NAMESPACE_PREFIX, VIEW_FIELDS_MAPPED_ELEMENT_NAME);
 
-					elmViewFieldsMapped = XMLHelpers.CreateElement(XmlDoc, elementName2, XmlNamespace);
+					elmViewFieldsMapped = XMLHelpers.CreateElement(XmlDoc, childElementName, XmlNamespace);
 
 					// Hashtable enumeration order is not defined, so the order of mapped fields in
 					// the XML can change between saves. LoadXML does not depend on that order.
@@ -748,9 +748,9 @@ namespace Brabefen.Replicator.Entities.LookAndFeel
 						XmlElement elmViewFieldMapped;
 						XmlAttribute attViewFieldName;
 
-						elementName2 = String.Format("{0}:{1}", NAMESPACE_PREFIX, VIEW_FIELD_MAPPED_ELEMENT_NAME);
+						childElementName = String.Format("{0}:{1}", NAMESPACE_PREFIX, VIEW_FIELD_MAPPED_ELEMENT_NAME);
 
-						elmViewFieldMapped = XMLHelpers.CreateElement(XmlDoc, elementName2, XmlNamespace);
+						elmViewFieldMapped = XMLHelpers.CreateElement(XmlDoc, childElementName, XmlNamespace);
 
 						attViewFieldName = XmlDoc.CreateAttribute(VIEW_FIELD_NAME_ATTRIBUTE_NAME);
 						// Keys and values are written with ToString(), so any non-string entries
@@ -769,11 +769,11 @@ namespace Brabefen.Replicator.Entities.LookAndFeel
 				if (this.Query != null)
 				{
 					XmlElement elmQuery;
-					string elementName2;
+					string childElementName;
 
-					elementName2 = String.Format("{0}:{1}", NAMESPACE_PREFIX, QUERY_ELEMENT_NAME);
+					childElementName = String.Format("{0}:{1}", NAMESPACE_PREFIX, QUERY_ELEMENT_NAME);
 
-					elmQuery = XMLHelpers.CreateElement(XmlDoc, elementName2, XmlNamespace);
+					elmQuery = XMLHelpers.CreateElement(XmlDoc, childElementName, XmlNamespace);
 					// The query markup is stored as escaped text, not as child nodes. The same
 					// applies to the other markup strings below.
 					elmQuery.InnerText = this.Query;
@@ -783,11 +783,11 @@ namespace Brabefen.Replicator.Entities.LookAndFeel
 				if (this.ViewBody != null)
 				{
 					XmlElement elmViewBody;
-					string elementName2;
+					string childElementName;
 
-					elementName2 = String.Format("{0}:{1}", NAMESPACE_PREFIX, VIEW_BODY_ELEMENT_NAME);
+					childElementName = String.Format("{0}:{1}", NAMESPACE_PREFIX, VIEW_BODY_ELEMENT_NAME);
 
-					elmViewBody = XMLHelpers.CreateElement(XmlDoc, elementName2, XmlNamespace);
+					elmViewBody = XMLHelpers.CreateElement(XmlDoc, childElementName, XmlNamespace);
 					elmViewBody.InnerText = this.ViewBody;
 					elmView.AppendChild(elmViewBody);
 				}
@@ -795,11 +795,11 @@ namespace Brabefen.Replicator.Entities.LookAndFeel
 				if (this.ViewData != null)
 				{
 					XmlElement elmViewData;
-					string elementName2;
+					string childElementName;
 
-					elementName2 = String.Format("{0}:{1}", NAMESPACE_PREFIX, VIEW_DATA_ELEMENT_NAME);
+					childElementName = String.Format("{0}:{1}", NAMESPACE_PREFIX, VIEW_DATA_ELEMENT_NAME);
 
-					elmViewData = XMLHelpers.CreateElement(XmlDoc, elementName2, XmlNamespace);
+					elmViewData = XMLHelpers.CreateElement(XmlDoc, childElementName, XmlNamespace);
 					elmViewData.InnerText = this.ViewData;
 					elmView.AppendChild(elmViewData);
 				}
@@ -807,11 +807,11 @@ namespace Brabefen.Replicator.Entities.LookAndFeel
 				if (this.ViewEmpty != null)
 				{
 					XmlElement elmViewEmpty;
-					string elementName2;
+					string childElementName;
 
-					elementName2 = String.Format("{0}:{1}", NAMESPACE_PREFIX, VIEW_EMPTY_ELEMENT_NAME);
+					childElementName = String.Format("{0}:{1}", NAMESPACE_PREFIX, VIEW_EMPTY_ELEMENT_NAME);
 
-					elmViewEmpty = XMLHelpers.CreateElement(XmlDoc, elementName2, XmlNamespace);
+					elmViewEmpty = XMLHelpers.CreateElement(XmlDoc, childElementName, XmlNamespace);
 					elmViewEmpty.InnerText = this.ViewEmpty;
 					elmView.AppendChild(elmViewEmpty);
 				}
@@ -819,11 +819,11 @@ namespace Brabefen.Replicator.Entities.LookAndFeel
 				if (this.ViewHeader != null)
 				{
 					XmlElement elmViewHeader;
-					string elementName2;
+					string childElementName;
 
-					elementName2 = String.Format("{0}:{1}", NAMESPACE_PREFIX, VIEW_HEADER_ELEMENT_NAME);
+					childElementName = String.Format("{0}:{1}", NAMESPACE_PREFIX, VIEW_HEADER_ELEMENT_NAME);
 
-					elmViewHeader = XMLHelpers.CreateElement(XmlDoc, elementName2, XmlNamespace);
+					elmViewHeader = XMLHelpers.CreateElement(XmlDoc, childElementName, XmlNamespace);
 					elmViewHeader.InnerText = this.ViewHeader;
 					elmView.AppendChild(elmViewHeader);
 				}
@@ -831,11 +831,11 @@ namespace Brabefen.Replicator.Entities.LookAndFeel
 				if (this.ViewFooter != null)
 				{
 					XmlElement elmViewFooter;
-					string elementName2;
+					string childElementName;
 
-					elementName2 = String.Format("{0}:{1}", NAMESPACE_PREFIX, VIEW_FOOTER_ELEMENT_NAME);
+					childElementName = String.Format("{0}:{1}", NAMESPACE_PREFIX, VIEW_FOOTER_ELEMENT_NAME);
 
-					elmViewFooter = XMLHelpers.CreateElement(XmlDoc, elementName2, XmlNamespace);
+					elmViewFooter = XMLHelpers.CreateElement(XmlDoc, childElementName, XmlNamespace);
 					elmViewFooter.InnerText = this.ViewFooter;
 					elmView.AppendChild(elmViewFooter);
 				}
@@ -843,19 +843,19 @@ namespace Brabefen.Replicator.Entities.LookAndFeel
 				if (this.ViewFields != null)
 				{
 					XmlNode elmViewFields;
-					string elementName2;
+					string childElementName;
 
-					elementName2 = String.Format("{0}:{1}", NAMESPACE_PREFIX, VIEW_FIELDS_ELEMENT_NAME);
+					childElementName = String.Format("{0}:{1}", NAMESPACE_PREFIX, VIEW_FIELDS_ELEMENT_NAME);
 
-					elmViewFields = XMLHelpers.CreateElement(XmlDoc, elementName2, XmlNamespace);
+					elmViewFields = XMLHelpers.CreateElement(XmlDoc, childElementName, XmlNamespace);
 
 					foreach (string viewField in this.ViewFields)
 					{
 						XmlNode elmViewField;
 
-						elementName2 = String.Format("{0}:{1}", NAMESPACE_PREFIX, VIEW_FIELD_ELEMENT_NAME);
+						childElementName = String.Format("{0}:{1}", NAMESPACE_PREFIX, VIEW_FIELD_ELEMENT_NAME);
 
-						elmViewField = XMLHelpers.CreateElement(XmlDoc, elementName2, XmlNamespace);
+						elmViewField = XMLHelpers.CreateElement(XmlDoc, childElementName, XmlNamespace);
 						elmViewField.InnerText = viewField;
 
 						elmViewFields.AppendChild(elmViewField);
@@ -893,22 +893,22 @@ namespace Brabefen.Replicator.Entities.LookAndFeel
 				if (this.ListViewXml != null)
 				{
 					XmlElement elmListViewXml;
-					string elementName2;
+					string childElementName;
 
-					elementName2 = String.Format("{0}:{1}", NAMESPACE_PREFIX, LIST_VIEW_XML_ELEMENT_NAME);
+					childElementName = String.Format("{0}:{1}", NAMESPACE_PREFIX, LIST_VIEW_XML_ELEMENT_NAME);
 
-					elmListViewXml = XMLHelpers.CreateElement(XmlDoc, elementName2, XmlNamespace);
+					elmListViewXml = XMLHelpers.CreateElement(XmlDoc, childElementName, XmlNamespace);
 					elmListViewXml.InnerText = this.ListViewXml;
 					elmView.AppendChild(elmListViewXml);
 				}
 				if (this.SchemaXml != null)
 				{
 					XmlElement elmSchemaXml;
-					string elementName2;
+					string childElementName;
 
-					elementName2 = String.Format("{0}:{1}", NAMESPACE_PREFIX, SCHEMA_XML_ELEMENT_NAME);
+					childElementName = String.Format("{0}:{1}", NAMESPACE_PREFIX, SCHEMA_XML_ELEMENT_NAME);
 
-					elmSchemaXml = XMLHelpers.CreateElement(XmlDoc, elementName2, XmlNamespace);
+					elmSchemaXml = XMLHelpers.CreateElement(XmlDoc, childElementName, XmlNamespace);
 					elmSchemaXml.InnerText = this.SchemaXml;
 					elmView.AppendChild(elmSchemaXml);
 				}
@@ -942,11 +942,11 @@ namespace Brabefen.Replicator.Entities.LookAndFeel
 				if (this.ViewFileContents != null)
 				{
 					XmlElement elmViewFileContents;
-					string elementName2;
+					string childElementName;
 
-					elementName2 = String.Format("{0}:{1}", NAMESPACE_PREFIX, VIEW_FILE_CONTENTS_ELEMENT_NAME);
+					childElementName = String.Format("{0}:{1}", NAMESPACE_PREFIX, VIEW_FILE_CONTENTS_ELEMENT_NAME);
 
-					elmViewFileContents = XMLHelpers.CreateElement(XmlDoc, elementName2, XmlNamespace);
+					elmViewFileContents = XMLHelpers.CreateElement(XmlDoc, childElementName, XmlNamespace);
 					elmViewFileContents.InnerText = this.ViewFileContents;
 					elmView.AppendChild(elmViewFileContents);
 				}
@@ -959,13 +959,13 @@ namespace Brabefen.Replicator.Entities.LookAndFeel
 				if (this.WebPartPage != null)
 				{
 					XmlElement elmWebPartPage;
-					string elementName2;
+					string childElementName;
 
-					elementName2 = String.Format("{0}:{1}", NAMESPACE_PREFIX, WEB_PART_PAGE_ELEMENT_NAME);
+					childElementName = String.Format("{0}:{1}", NAMESPACE_PREFIX, WEB_PART_PAGE_ELEMENT_NAME);
 
 					// The page gets the same SaveContents flag as this view, unlike the user
 					// element.
-					elmWebPartPage = WebPartPage.SaveToXML(XmlDoc, XmlNamespace, elementName2, SchemaVersion, SaveContents);
+					elmWebPartPage = WebPartPage.SaveToXML(XmlDoc, XmlNamespace, childElementName, SchemaVersion, SaveContents);
 					elmView.AppendChild(elmWebPartPage);
 				}
 				#endregion
