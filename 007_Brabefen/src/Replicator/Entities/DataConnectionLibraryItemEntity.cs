@@ -116,87 +116,87 @@ namespace Brabefen.Replicator.Entities
 
 			if (LoadContents)
 			{
-				String key1 = String.Format("{0}:{1}", XML_PREFIX, "SelectCommandListTitle");
-				if (Element[key1] != null)
-					SelectCommandListTitle = Element[key1].InnerText;
+				String selectCommandListTitleKey = String.Format("{0}:{1}", XML_PREFIX, "SelectCommandListTitle");
+				if (Element[selectCommandListTitleKey] != null)
+					SelectCommandListTitle = Element[selectCommandListTitleKey].InnerText;
 
-				String key2 = String.Format("{0}:{1}", XML_PREFIX, "SelectCommandWebUrl");
-				if (Element[key2] != null)
+				String selectCommandWebUrlKey = String.Format("{0}:{1}", XML_PREFIX, "SelectCommandWebUrl");
+				if (Element[selectCommandWebUrlKey] != null)
 				{
-					XmlElement key2Element = Element[key2];
+					XmlElement selectCommandWebUrlElement = Element[selectCommandWebUrlKey];
 					// An existing SPUrlEntity is reused and overwritten in place rather than
 					// replaced.
 					if (SelectCommandWebUrl == null)
 						SelectCommandWebUrl = new SPUrlEntity();
 
-					SelectCommandWebUrl.LoadXML(key2Element, LoadContents, EntityFactory);
+					SelectCommandWebUrl.LoadXML(selectCommandWebUrlElement, LoadContents, EntityFactory);
 				}
 
-				String key3 = String.Format("{0}:{1}", XML_PREFIX, "SelectCommandServiceUrl");
-				if (Element[key3] != null)
+				String selectCommandServiceUrlKey = String.Format("{0}:{1}", XML_PREFIX, "SelectCommandServiceUrl");
+				if (Element[selectCommandServiceUrlKey] != null)
 				{
-					XmlElement key3Element = Element[key3];
+					XmlElement selectCommandServiceUrlElement = Element[selectCommandServiceUrlKey];
 					if (SelectCommandServiceUrl == null)
 						SelectCommandServiceUrl = new SPUrlEntity();
 
-					SelectCommandServiceUrl.LoadXML(key3Element, LoadContents, EntityFactory);
+					SelectCommandServiceUrl.LoadXML(selectCommandServiceUrlElement, LoadContents, EntityFactory);
 				}
 
-				String key4 = String.Format("{0}:{1}", XML_PREFIX, "SelectCommandQuery");
-				if (Element[key4] != null)
+				String selectCommandQueryKey = String.Format("{0}:{1}", XML_PREFIX, "SelectCommandQuery");
+				if (Element[selectCommandQueryKey] != null)
 				{
-					XmlElement key4Element = Element[key4];
+					XmlElement selectCommandQueryElement = Element[selectCommandQueryKey];
 					if (SelectCommandQuery == null)
 						SelectCommandQuery = new SPUrlEntity();
 
-					SelectCommandQuery.LoadXML(key4Element, LoadContents, EntityFactory);
+					SelectCommandQuery.LoadXML(selectCommandQueryElement, LoadContents, EntityFactory);
 				}
 
-				String key5 = String.Format("{0}:{1}", XML_PREFIX, "UpdateCommandServiceUrl");
-				if (Element[key5] != null)
+				String updateCommandServiceUrlKey = String.Format("{0}:{1}", XML_PREFIX, "UpdateCommandServiceUrl");
+				if (Element[updateCommandServiceUrlKey] != null)
 				{
-					XmlElement key5Element = Element[key5];
+					XmlElement updateCommandServiceUrlElement = Element[updateCommandServiceUrlKey];
 					if (UpdateCommandServiceUrl == null)
 						UpdateCommandServiceUrl = new SPUrlEntity();
 
-					UpdateCommandServiceUrl.LoadXML(key5Element, LoadContents, EntityFactory);
+					UpdateCommandServiceUrl.LoadXML(updateCommandServiceUrlElement, LoadContents, EntityFactory);
 				}
 
-				String key6 = String.Format("{0}:{1}", XML_PREFIX, "UpdateSubmitUrl");
-				if (Element[key6] != null)
+				String updateSubmitUrlKey = String.Format("{0}:{1}", XML_PREFIX, "UpdateSubmitUrl");
+				if (Element[updateSubmitUrlKey] != null)
 				{
-					XmlElement key6Element = Element[key6];
+					XmlElement updateSubmitUrlElement = Element[updateSubmitUrlKey];
 					if (UpdateSubmitUrl == null)
 						UpdateSubmitUrl = new SPUrlEntity();
 
-					UpdateSubmitUrl.LoadXML(key6Element, LoadContents, EntityFactory);
+					UpdateSubmitUrl.LoadXML(updateSubmitUrlElement, LoadContents, EntityFactory);
 				}
 
-				String key7 = String.Format("{0}:{1}", XML_PREFIX, "UpdateFolderName");
-				if (Element[key7] != null)
+				String updateFolderNameKey = String.Format("{0}:{1}", XML_PREFIX, "UpdateFolderName");
+				if (Element[updateFolderNameKey] != null)
 				{
-					XmlElement key7Element = Element[key7];
+					XmlElement updateFolderNameElement = Element[updateFolderNameKey];
 					if (UpdateFolderName == null)
 						UpdateFolderName = new SPUrlEntity();
 
-					UpdateFolderName.LoadXML(key7Element, LoadContents, EntityFactory);
+					UpdateFolderName.LoadXML(updateFolderNameElement, LoadContents, EntityFactory);
 				}
 
-				String key8 = String.Format("{0}:{1}", XML_PREFIX, "WsdlUrl");
-				if (Element[key8] != null)
+				String wsdlUrlKey = String.Format("{0}:{1}", XML_PREFIX, "WsdlUrl");
+				if (Element[wsdlUrlKey] != null)
 				{
-					XmlElement key8Element = Element[key8];
+					XmlElement wsdlUrlElement = Element[wsdlUrlKey];
 					if (WsdlUrl == null)
 						WsdlUrl = new SPUrlEntity();
 
-					WsdlUrl.LoadXML(key8Element, LoadContents, EntityFactory);
+					WsdlUrl.LoadXML(wsdlUrlElement, LoadContents, EntityFactory);
 				}
 
 				// Enum.Parse is case-sensitive here and throws on any name not in ConnectionTypes,
 				// so renaming a member breaks reading XML written before the rename.
-				String key9 =String.Format("{0}:{1}", XML_PREFIX, "ConnectionType");
-				if (Element[key9] != null)
-					ConnectionType = (ConnectionTypes)Enum.Parse(typeof(ConnectionTypes), Element[key9].InnerText);
+				String connectionTypeKey =String.Format("{0}:{1}", XML_PREFIX, "ConnectionType");
+				if (Element[connectionTypeKey] != null)
+					ConnectionType = (ConnectionTypes)Enum.Parse(typeof(ConnectionTypes), Element[connectionTypeKey].InnerText);
 			}
 		}
 
