@@ -1378,10 +1378,10 @@ namespace Brabefen.EntityOperations.SOM
                                     }
                                     else
                                     {
-                                        var taskUser001 = new ReplicatorUserEntity();
-                                        taskUser001.SetSPUser(parentSite,
+                                        var taskUserEntity = new ReplicatorUserEntity();
+                                        taskUserEntity.SetSPUser(parentSite,
                                                               taskUser.User);
-                                        ListItemWorkflowInstanceEntity.Users.Add(taskUser001);
+                                        ListItemWorkflowInstanceEntity.Users.Add(taskUserEntity);
                                     }
                                 }
                             }
@@ -1479,8 +1479,8 @@ namespace Brabefen.EntityOperations.SOM
 
             var doc = new XmlDocument();
             doc.LoadXml(historySchema);
-            var nodeList2 = doc.GetElementsByTagName("Field");
-            foreach (XmlNode node in nodeList2)
+            var fieldNodes = doc.GetElementsByTagName("Field");
+            foreach (XmlNode node in fieldNodes)
             {
                 if (node.Attributes["StaticName"] != null)
                 {
@@ -1609,10 +1609,10 @@ namespace Brabefen.EntityOperations.SOM
                         }
                         else
                         {
-                            var taskUser001 = new ReplicatorUserEntity();
-                            taskUser001.SetSPUser(parentSite,
+                            var taskUserEntity = new ReplicatorUserEntity();
+                            taskUserEntity.SetSPUser(parentSite,
                                                   taskUser.User);
-                            ListItemWorkflowInstanceEntity.ModifiedUsers.Add(taskUser001);
+                            ListItemWorkflowInstanceEntity.ModifiedUsers.Add(taskUserEntity);
                         }
                     }
                 }                
@@ -1711,8 +1711,8 @@ namespace Brabefen.EntityOperations.SOM
 
             var doc = new XmlDocument();
             doc.LoadXml(historySchema);
-            var nodeList2 = doc.GetElementsByTagName("Field");
-            foreach (XmlNode node in nodeList2)
+            var fieldNodes = doc.GetElementsByTagName("Field");
+            foreach (XmlNode node in fieldNodes)
             {
                 if (node.Attributes["StaticName"] != null)
                 {
@@ -1785,8 +1785,8 @@ namespace Brabefen.EntityOperations.SOM
 
             var doc = new XmlDocument();
             doc.LoadXml(historySchema);
-            var nodeList2 = doc.GetElementsByTagName("Field");
-            foreach (XmlNode node in nodeList2)
+            var fieldNodes = doc.GetElementsByTagName("Field");
+            foreach (XmlNode node in fieldNodes)
             {
                 if (node.Attributes["StaticName"] != null)
                 {
@@ -1848,8 +1848,8 @@ namespace Brabefen.EntityOperations.SOM
 
             var doc = new XmlDocument();
             doc.LoadXml(historySchema);
-            var nodeList2 = doc.GetElementsByTagName("Field");
-            foreach (XmlNode node in nodeList2)
+            var fieldNodes = doc.GetElementsByTagName("Field");
+            foreach (XmlNode node in fieldNodes)
             {
                 if (node.Attributes["StaticName"] != null)
                 {
@@ -1937,8 +1937,8 @@ namespace Brabefen.EntityOperations.SOM
 
             var doc = new XmlDocument();
             doc.LoadXml(historySchema);
-            var nodeList2 = doc.GetElementsByTagName("Field");
-            foreach (XmlNode node in nodeList2)
+            var fieldNodes = doc.GetElementsByTagName("Field");
+            foreach (XmlNode node in fieldNodes)
             {
                 if (node.Attributes["StaticName"] != null)
                 {
@@ -2000,10 +2000,10 @@ namespace Brabefen.EntityOperations.SOM
         private String updateDueDate(SPWorkflow workflow,
                                            string dueDateMod)
         {
-            string dueDate1 = null;
-            string dueDateDescription1 = null;
-            string dueDate2 = null;
-            string dueDateDescription2 = null;
+            string currentDueDate = null;
+            string currentDueDateDescription = null;
+            string newDueDate = null;
+            string newDueDateDescription = null;
 
             var doc = new XmlDocument();
             doc.LoadXml("<my:myFields xml:lang=\"en-us\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:my=\"http://schemas.microsoft.com/office/infopath/2003/myXSD\"></my:myFields>");
@@ -2027,13 +2027,13 @@ namespace Brabefen.EntityOperations.SOM
             var dueDateToUse = root.GetElementsByTagName("my:DueDate");
             if (dueDateToUse.Count > 0 && (dueDateToUse[0].InnerText.Length > 0))
             {
-                dueDate1 = Convert.ToDateTime(dueDateToUse[0].InnerText).ToString("yyyy/MM/dd");
+                currentDueDate = Convert.ToDateTime(dueDateToUse[0].InnerText).ToString("yyyy/MM/dd");
             }
 
             var descriptionToUse = root.GetElementsByTagName("my:Description");
             if (descriptionToUse.Count > 0 && (descriptionToUse[0].InnerText.Length > 0))
             {
-                dueDateDescription1 = descriptionToUse[0].InnerText;
+                currentDueDateDescription = descriptionToUse[0].InnerText;
             }
 
             root.InnerXml = dueDateMod;
@@ -2041,22 +2041,22 @@ namespace Brabefen.EntityOperations.SOM
             dueDateToUse = root.GetElementsByTagName("my:DueDate");
             if (dueDateToUse.Count > 0 && (dueDateToUse[0].InnerText.Length > 0))
             {
-                dueDate2 = Convert.ToDateTime(dueDateToUse[0].InnerText).ToString("yyyy/MM/dd");
+                newDueDate = Convert.ToDateTime(dueDateToUse[0].InnerText).ToString("yyyy/MM/dd");
             }
 
             descriptionToUse = root.GetElementsByTagName("my:Description");
             if (descriptionToUse.Count > 0 && (descriptionToUse[0].InnerText.Length > 0))
             {
-                dueDateDescription2 = descriptionToUse[0].InnerText;
+                newDueDateDescription = descriptionToUse[0].InnerText;
             }
             // Not on WSS 3.0: serial-task duration is set to whole days until the incoming due
             // date. For example, due three and a half days from now gives "3", since TimeSpan.Days
             // truncates.
-            if (!string.IsNullOrEmpty(dueDate2) && WSSVersionHelper.GetMajorVersion != WSSVersionHelper.SharePointVersion.WSS30)
+            if (!string.IsNullOrEmpty(newDueDate) && WSSVersionHelper.GetMajorVersion != WSSVersionHelper.SharePointVersion.WSS30)
             {
                 try
                 {
-                    var dateToMeassure = Convert.ToDateTime(dueDate2);
+                    var dateToMeassure = Convert.ToDateTime(newDueDate);
                     var timeSpan = new TimeSpan(0);
                     timeSpan = dateToMeassure.Subtract(DateTime.Now);
 
@@ -2072,7 +2072,7 @@ namespace Brabefen.EntityOperations.SOM
 
             // Returns the rebuilt XML only when the date or description differs from the current
             // modification, otherwise null.
-            if ((dueDate2 != dueDate1) || (dueDateDescription2 != dueDateDescription1))
+            if ((newDueDate != currentDueDate) || (newDueDateDescription != currentDueDateDescription))
             {
                 return doc.InnerXml;
             }
