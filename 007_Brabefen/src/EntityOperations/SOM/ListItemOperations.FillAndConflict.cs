@@ -125,7 +125,7 @@ namespace Brabefen.EntityOperations.SOM
 
                 //List Item Matching
                 List<IMetadataEntity> MatchFields = new List<IMetadataEntity>();
-                IMetadataEntity match1 = null, match2 = null;
+                IMetadataEntity primaryMatch = null, additionalMatch = null;
                 string textMatch = null;
                 try
                 {
@@ -136,15 +136,15 @@ namespace Brabefen.EntityOperations.SOM
                 catch (ArgumentException) { }
                 if (!string.IsNullOrEmpty(textMatch))
                 {
-                    match1 = new MetadataEntity();
-                    match1.InternalName = "Title";
-                    match1.Value = textMatch;
+                    primaryMatch = new MetadataEntity();
+                    primaryMatch.InternalName = "Title";
+                    primaryMatch.Value = textMatch;
                 }
                 else if (l.BaseTemplate == SPListTemplateType.Links)
                 {
                     try
                     {
-                        match1 = new MetadataEntity();
+                        primaryMatch = new MetadataEntity();
                         string urlTitle = string.Empty;
                         try
                         {
@@ -152,18 +152,18 @@ namespace Brabefen.EntityOperations.SOM
                             int index = urlTitle.IndexOf(", ");//if single link it will try to export description (invalid) so we grab the URL
                             if (index > -1)
                                 urlTitle = urlTitle.Substring(0, index);
-                            match1.InternalName = "URL";
+                            primaryMatch.InternalName = "URL";
                         }
                         catch
                         {
                             // When the URL column cannot be read or cast, Title is the fallback;
-                            // if Title also fails, the outer catch leaves match1 as an empty
+                            // if Title also fails, the outer catch leaves primaryMatch as an empty
                             // MetadataEntity with no name or value.
                             urlTitle = (v["Title"]).ToString();
-                            match1.InternalName = "Title";
+                            primaryMatch.InternalName = "Title";
                         }
 
-                        match1.Value = urlTitle;
+                        primaryMatch.Value = urlTitle;
                     }
                     catch
                     {
@@ -172,7 +172,7 @@ namespace Brabefen.EntityOperations.SOM
 
                 // The text-column search runs only when no Title or URL match was found and the
                 // SearchForUniqueTextColumn setting is on.
-                if (match1 == null && OperationHost.GetConfiguration<bool>("Replicator.Settings.GeneralSettings.SearchForUniqueTextColumn"))
+                if (primaryMatch == null && OperationHost.GetConfiguration<bool>("Replicator.Settings.GeneralSettings.SearchForUniqueTextColumn"))
                 {
                     ArrayList requiredFirst = new ArrayList();
                     SPFieldCollection fc = v.Fields;
@@ -206,9 +206,9 @@ namespace Brabefen.EntityOperations.SOM
                         {
                             try
                             {
-                                match1 = new MetadataEntity();
-                                match1.Value = Value;
-                                match1.InternalName = fieldName;
+                                primaryMatch = new MetadataEntity();
+                                primaryMatch.Value = Value;
+                                primaryMatch.InternalName = fieldName;
                                 break;
                             }
                             catch { break; }
@@ -221,11 +221,11 @@ namespace Brabefen.EntityOperations.SOM
                     case SPListTemplateType.Contacts:
                         try
                         {
-                            match2 = new MetadataEntity();
+                            additionalMatch = new MetadataEntity();
                             // FirstName is a second key so contacts sharing a Title can still be
                             // told apart; a null FirstName still yields a match entry.
-                            match2.Value = ((string)v["FirstName"]);
-                            match2.InternalName = "FirstName";
+                            additionalMatch.Value = ((string)v["FirstName"]);
+                            additionalMatch.InternalName = "FirstName";
                         }
                         catch
                         {
@@ -235,11 +235,11 @@ namespace Brabefen.EntityOperations.SOM
                     case SPListTemplateType.DiscussionBoard:
                         try
                         {
-                            match2 = new MetadataEntity();
-                            // A missing or non-double Order throws, but match2 has already been
+                            additionalMatch = new MetadataEntity();
+                            // A missing or non-double Order throws, but additionalMatch has already been
                             // created, so an empty match entry may still be added below.
-                            match2.Value = Convert.ToString((double)v["Order"]);
-                            match2.InternalName = "Order";
+                            additionalMatch.Value = Convert.ToString((double)v["Order"]);
+                            additionalMatch.InternalName = "Order";
                         }
                         catch
                         {
@@ -255,9 +255,9 @@ namespace Brabefen.EntityOperations.SOM
                             e.ParentList.ParentWeb.Refresh();
                             SPListItem s = e.ParentList.ParentWeb.GetSPWeb().Lists[e.ListName].Items.GetItemById(e.Id);
 
-                            match2 = new MetadataEntity();
-                            match2.Value = ((int)s["InstanceID"]).ToString();
-                            match2.InternalName = "InstanceID";
+                            additionalMatch = new MetadataEntity();
+                            additionalMatch.Value = ((int)s["InstanceID"]).ToString();
+                            additionalMatch.InternalName = "InstanceID";
                             // Recurring meeting instances are told apart by InstanceID, so created
                             // time is not matched for them.
                             e.MatchCreatedTime = false;
@@ -269,9 +269,9 @@ namespace Brabefen.EntityOperations.SOM
                     case SPListTemplateType.MeetingUser:
                         try
                         {
-                            match2 = new MetadataEntity();
-                            match2.Value = ((string)v["Attendance"]).ToString();
-                            match2.InternalName = "Attendance";
+                            additionalMatch = new MetadataEntity();
+                            additionalMatch.Value = ((string)v["Attendance"]).ToString();
+                            additionalMatch.InternalName = "Attendance";
                             e.MatchCreatedTime = false;
                         }
                         catch
@@ -281,10 +281,10 @@ namespace Brabefen.EntityOperations.SOM
                 }
                 // Only matches that were created are added; the array may be empty when no match
                 // could be built.
-                if (match1 != null)
-                    MatchFields.Add(match1);
-                if (match2 != null)
-                    MatchFields.Add(match2);
+                if (primaryMatch != null)
+                    MatchFields.Add(primaryMatch);
+                if (additionalMatch != null)
+                    MatchFields.Add(additionalMatch);
                 e.MatchFields = MatchFields.ToArray();
             }
             if (TestFillContents(FillLevel))
