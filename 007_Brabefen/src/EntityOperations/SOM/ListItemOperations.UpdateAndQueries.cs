@@ -784,14 +784,14 @@ namespace Brabefen.EntityOperations.SOM
                     "Start - getListQueryByTitle");
             }
             string query = string.Empty;
-            string query2 = string.Empty;
-            string query3 = string.Empty;
+            string keyCondition = string.Empty;
+            string createdCondition = string.Empty;
 
             if (MatchCreated)
             {
                 // Created is compared with its time part and in storage time zone, so only an item
                 // created at the same moment matches.
-                query3 =
+                createdCondition =
                     "<Eq><FieldRef Name='Created'/>" +
                     "<Value Type='DateTime' IncludeTimeValue='TRUE' StorageTZ='TRUE'>" +
                     SPUtility.CreateISO8601DateTimeFromSystemDateTime(NewListItemEnitity.Created) +
@@ -824,7 +824,7 @@ namespace Brabefen.EntityOperations.SOM
                 // has.
                 if (ParentList.GetSPList().BaseType == Microsoft.SharePoint.SPBaseType.Issue)
                 {
-                    query2 = "<Eq><FieldRef Name='IssueID'/>" +
+                    keyCondition = "<Eq><FieldRef Name='IssueID'/>" +
                         "<Value Type='Counter'>" + strFirstKeyValue + "</Value></Eq>";
                 }
                 else
@@ -840,37 +840,37 @@ namespace Brabefen.EntityOperations.SOM
                                 {
                                     strFirstKeyName = "FirstName";
                                 }
-                                query2 = "<And><Eq><FieldRef Name='" + strFirstKeyName + "'/>" +
+                                keyCondition = "<And><Eq><FieldRef Name='" + strFirstKeyName + "'/>" +
                                     "<Value Type='Text'>" + strFirstKeyValue + "</Value></Eq>" +
                                     "<Eq><FieldRef Name='" + strSeconKeyName + "'/>" +
                                     "<Value Type='Text'>" + strSecondKeyValue + "</Value></Eq></And>";
                             }
                             else
                             {
-                                query2 = "<Eq><FieldRef Name='" + strFirstKeyName + "'/>" +
+                                keyCondition = "<Eq><FieldRef Name='" + strFirstKeyName + "'/>" +
                                     "<Value Type='Text'>" + strFirstKeyValue + "</Value></Eq>";
                             }
                             break;
                         case Microsoft.SharePoint.SPListTemplateType.Links:
-                            query2 = "<Eq><FieldRef Name='" + strFirstKeyName + "'/>" +
+                            keyCondition = "<Eq><FieldRef Name='" + strFirstKeyName + "'/>" +
                                 "<Value Type='Text'>" + strFirstKeyValue + "</Value></Eq>";
                             break;
                         case Microsoft.SharePoint.SPListTemplateType.Meetings:
                             // Meeting items are told apart by InstanceID as well, so recurring
                             // meeting instances with the same key do not collide.
-                            query2 = "<And><Eq><FieldRef Name='" + strFirstKeyName + "'/>" +
+                            keyCondition = "<And><Eq><FieldRef Name='" + strFirstKeyName + "'/>" +
                                 "<Value Type='Text'>" + strFirstKeyValue + "</Value></Eq>" +
                                 "<Eq><FieldRef Name='InstanceID'/>" +
                                 "<Value Type='int'>" + strSecondKeyValue + "</Value></Eq></And>";
                             break;
                         case Microsoft.SharePoint.SPListTemplateType.MeetingUser:
-                            query2 = "<And><Eq><FieldRef Name='" + strFirstKeyName + "'/>" +
+                            keyCondition = "<And><Eq><FieldRef Name='" + strFirstKeyName + "'/>" +
                                 "<Value Type='Text'>" + strFirstKeyValue + "</Value></Eq>" +
                                 "<Eq><FieldRef Name='" + strSeconKeyName + "'/>" +
                                 "<Value Type='Text'>" + strSecondKeyValue + "</Value></Eq></And>";
                             break;
                         default:
-                            query2 = "<Eq><FieldRef Name='" + strFirstKeyName + "'/>" +
+                            keyCondition = "<Eq><FieldRef Name='" + strFirstKeyName + "'/>" +
                                 "<Value Type='Text'>" + strFirstKeyValue + "</Value></Eq>";
                             break;
                     }
@@ -879,12 +879,12 @@ namespace Brabefen.EntityOperations.SOM
 
             #endregion
 
-            if (!string.IsNullOrEmpty(query2))
+            if (!string.IsNullOrEmpty(keyCondition))
             {
                 string queryTags = string.Empty;
                 // The two conditions are wrapped in And only when both exist. Otherwise the empty
                 // one adds nothing to the format.
-                if (query2.Length > 0 && query3.Length > 0)
+                if (keyCondition.Length > 0 && createdCondition.Length > 0)
                 {
                     queryTags = @"<Where><And>{0}{1}</And></Where>";
                 }
@@ -892,7 +892,7 @@ namespace Brabefen.EntityOperations.SOM
                 {
                     queryTags = @"<Where>{0}{1}</Where>";
                 }
-                query = string.Format(queryTags, query2, query3);
+                query = string.Format(queryTags, keyCondition, createdCondition);
             }
 
             if (Lorvevex.Replicator.Utilities.GeneralSettings.TraceInfo)
