@@ -367,11 +367,11 @@ namespace Brabefen.EntityOperations.SOM
                                 //We may opt back out of this in the future.
                                 try
                                 {                                    
-                                    object val2 = null;
-                                    bool settingValue = OperationHost.TestSetting(false, "Lorvevex.PresentationPublisher.EventHandlers.SiteNavigationUpdateEvent", Constants.SiteSettingsUpdateEventSettings.IncludeGroups.ToString(), out val2);
-                                    if (settingValue && ((string)val2).ToUpper() == "TRUE")
+                                    object includeGroupsValue = null;
+                                    bool settingValue = OperationHost.TestSetting(false, "Lorvevex.PresentationPublisher.EventHandlers.SiteNavigationUpdateEvent", Constants.SiteSettingsUpdateEventSettings.IncludeGroups.ToString(), out includeGroupsValue);
+                                    if (settingValue && ((string)includeGroupsValue).ToUpper() == "TRUE")
                                         siteNavigationEntity.AddGroupIfMissing = true;
-                                    if (settingValue && ((string)val2).ToUpper() == "FALSE")
+                                    if (settingValue && ((string)includeGroupsValue).ToUpper() == "FALSE")
                                         siteNavigationEntity.AddGroupIfMissing = false;
 
 
