@@ -351,7 +351,7 @@ namespace Brabefen.EntityOperations.SOM
             List<IMetadataLinkEntity> links = new List<IMetadataLinkEntity>();
             foreach (FieldLink fieldLink in ContentType.FieldLinks)
             {
-                IMetadataLinkEntity entity = (IMetadataLinkEntity) new MetadataLinkEntity();
+                IMetadataLinkEntity entity = new MetadataLinkEntity();
                 entity.EntityName = fieldLink.Name;
                 entity.Title = fieldLink.Title;
                 entity.DisplayName = fieldLink.DisplayName;
@@ -385,7 +385,7 @@ namespace Brabefen.EntityOperations.SOM
                 List<IDefaultDocumentEntity> entities = new List<IDefaultDocumentEntity>();
                 foreach (DefaultDocumentItem item in ContentType.DefaultDocuments)
                 {
-                    IDefaultDocumentEntity entity = (IDefaultDocumentEntity) new Brabefen.Entities.SOM.DefaultDocumentEntity();
+                    IDefaultDocumentEntity entity = new Brabefen.Entities.SOM.DefaultDocumentEntity();
                     entity.ContentTypeId = item.ContentTypeId;
                     entity.Name = item.Name;
                     entities.Add(entity);
@@ -532,7 +532,7 @@ namespace Brabefen.EntityOperations.SOM
                 }
                 else
                 {
-                    ReplicatorWebEntity web = (ReplicatorWebEntity)((ReplicatorListEntity)ContentTypeWorkflowAssociationEntity.ParentEntity).ParentWeb;
+                    ReplicatorWebEntity web = ((ReplicatorListEntity)ContentTypeWorkflowAssociationEntity.ParentEntity).ParentWeb;
                     ct = web.GetSPWeb().AvailableContentTypes[ContentTypeWorkflowAssociationEntity.ContentTypeName];
                 }
             }

@@ -868,7 +868,7 @@ namespace Brabefen.EntityOperations.SOM
 
 				if (TargetNavigationEntity.Eid > 0)
 				{
-					wrSPNavigationNodeRoot = pweRoot.GetSPWeb().Navigation.GetNodeById((int)TargetNavigationEntity.Eid);
+					wrSPNavigationNodeRoot = pweRoot.GetSPWeb().Navigation.GetNodeById(TargetNavigationEntity.Eid);
 
 					TargetNavigationEntity.NavNodeRootTitle = wrSPNavigationNodeRoot.Title;
 

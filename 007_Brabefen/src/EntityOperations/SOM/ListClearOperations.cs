@@ -156,7 +156,7 @@ namespace Brabefen.EntityOperations.SOM
 			ReplicatorListEntity pTargetEntity = (ReplicatorListEntity)TargetEntity;
 			OperationHost.Unlock();
 			OperationHost.LockEntity(OperationType.ClearItems, pTargetEntity.ParentEntity.EntityId, pTargetEntity.LockString, false, ForceAdd);
-			OperationHost.AddEvent(OldEntity, TargetEntity, EventGroupIds.ListEvents, (int)OperationType.ClearItems, string.Empty, ForceAdd, QueueSetName, ClassificationId);
+			OperationHost.AddEvent(OldEntity, TargetEntity, EventGroupIds.ListEvents, OperationType.ClearItems, string.Empty, ForceAdd, QueueSetName, ClassificationId);
 		}
 	}
 }

@@ -707,7 +707,7 @@ namespace Brabefen.EntityOperations.SOM
         /// <param name="IsNew">Indicates whether the target item has just been created.</param>
         protected virtual void updateItemAttachments(ReplicatorListItemEntity NewListItemEntity, ReplicatorListItemEntity ListItem, bool IsNew)
         {
-            ReplicatorListEntity spListEnt = (ReplicatorListEntity)((ReplicatorListItemEntity)ListItem).ParentEntity;
+            ReplicatorListEntity spListEnt = (ReplicatorListEntity)ListItem.ParentEntity;
             if (spListEnt.GetSPList().EnableAttachments == true)
             {
                 // Clear the Attachments on the RelatedItem if attachments are enabled on the list

@@ -94,7 +94,7 @@ namespace Brabefen.EntityOperations.SOM
             }
             e.ListSupportsAttachments = l.EnableAttachments;
             if (OperationHost != null)
-                e.ListName = (string)OperationHost.GetRemappedEntityName(((ReplicatorListEntity)e.ParentEntity).Title);
+                e.ListName = OperationHost.GetRemappedEntityName(((ReplicatorListEntity)e.ParentEntity).Title);
 
             if (GeneralSettings.TraceVerbose && OperationHost != null)
             {

@@ -995,8 +995,8 @@ namespace Brabefen.EntityOperations.SOM
 
                     if (MtgUtility.IsRecurringOrMultipleMWS(replicatorListEntity.ParentWeb.GetSPWeb()))
                     {
-                        ((SPListItem)ListItem.GetSPListItem())["UID"] = ((SPListItem)replicatorListEntity.GetAllItems()[0])["UID"];
-                        ((SPListItem)ListItem.GetSPListItem())["EventUrl"] = ((SPListItem)replicatorListEntity.GetAllItems()[0])["EventUrl"];
+                        ListItem.GetSPListItem()["UID"] = replicatorListEntity.GetAllItems()[0]["UID"];
+                        ListItem.GetSPListItem()["EventUrl"] = replicatorListEntity.GetAllItems()[0]["EventUrl"];
                         return; 
                     }
                     
@@ -1008,11 +1008,11 @@ namespace Brabefen.EntityOperations.SOM
                 {
                     try
                     {
-                        ((SPListItem)ListItem.GetSPListItem())["InstanceID"] = (int)((ReplicatorListItemEntity)NewListItemEntity.MeetingInstance).GetSPListItem()["InstanceID"];
+                        ListItem.GetSPListItem()["InstanceID"] = (int)((ReplicatorListItemEntity)NewListItemEntity.MeetingInstance).GetSPListItem()["InstanceID"];
                     }
                     catch
                     {
-                        ((SPListItem)ListItem.GetSPListItem())["InstanceID"] = (int)0;
+                        ListItem.GetSPListItem()["InstanceID"] = 0;
                     }
 
 

@@ -317,7 +317,7 @@ namespace Brabefen.EntityOperations.SOM
                                     // The item is fetched again by its unique id before the status
                                     // is set, so the approval goes onto the current version and
                                     // not onto a copy cached before the check-in.
-                                    rstTargetListItemEntity.SetSPListItem(rstListEntity, rstListEntity.GetSPList().GetItemByUniqueId((System.Guid)rstTargetListItemEntity.EntityId));
+                                    rstTargetListItemEntity.SetSPListItem(rstListEntity, rstListEntity.GetSPList().GetItemByUniqueId(rstTargetListItemEntity.EntityId));
                                     // On a moderated list a major step is approved at once, so
                                     // that the next step builds on an approved major version
                                     // rather than a pending one.

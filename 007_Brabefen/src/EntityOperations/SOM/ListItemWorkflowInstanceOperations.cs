@@ -517,7 +517,7 @@ namespace Brabefen.EntityOperations.SOM
                                 var newReviewers = "";
 
                                 var newAssignmentsElement =
-                                    (XmlElement) usersDocument.DocumentElement["my:NewAssignments"];
+                                    usersDocument.DocumentElement["my:NewAssignments"];
                                 if (newAssignmentsElement != null)
                                 {
                                     var assignmentsElements =

@@ -1050,7 +1050,7 @@ namespace Brabefen.EntityOperations.SOM
                                            true, LIST_EVENT_SETTINTGS_CONTAINER, ListEventSettings.AddReplicationColumn.ToString( ) ) )
             {
                 targetList.AddReplicatorListColumns( -1, targetList.ParentWeb, OperationHost, false );
-                this.OperationHost.Connection.AddReplicatorSettings( (IEntity)targetList, (IEntity)targetList.ParentWeb );
+                this.OperationHost.Connection.AddReplicatorSettings( targetList, targetList.ParentWeb );
             }
 
             // Update - Keyword Metadata

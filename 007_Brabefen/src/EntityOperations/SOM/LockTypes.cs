@@ -74,7 +74,7 @@ namespace Brabefen.EntityOperations.SOM
     /// </summary>
     public enum ListItemChangeCode
     {
-        Delete = (int)EventIds.ListItemEvents.ListItemDelete,
+        Delete = EventIds.ListItemEvents.ListItemDelete,
         AttachmentAdd = 6500,
         AttachmentDelete = 6501,
         Move = 6502

@@ -31,7 +31,7 @@ public class NintexFormListItemOperations : ListItemOperations
                 // logged and does not stop the fill.
                 try
                 {
-                    SPList list = (SPList)item.ParentList.ParentWeb.Lists[new Guid(item["FormListId"].ToString())];
+                    SPList list = item.ParentList.ParentWeb.Lists[new Guid(item["FormListId"].ToString())];
                     nintexEntity.FormListName = list.Title;
                     SPContentType contentType = list.ContentTypes[new SPContentTypeId(item["FormContentTypeId"].ToString())];
                     nintexEntity.FormListContentType = contentType.Name;

@@ -148,7 +148,7 @@ namespace Brabefen.EntityOperations.SOM
             // unlicensed host ignores any captured web parts.
             if (OperationHost.IsFeatureLicensed(14))
             {
-                WebPartPageEntity WebParts = ((PageLibraryItemEntity)NewListItem).WebPartPageFile;
+                WebPartPageEntity WebParts = NewListItem.WebPartPageFile;
                 if (WebParts != null)
                 {
                     SPListItem DOMListItem = TargetListItem.GetSPListItem();
@@ -196,7 +196,7 @@ namespace Brabefen.EntityOperations.SOM
                         OldFileWasCheckedOut = true;
                     }
                      
-                    SPFile OldPageFile = (SPFile)DOMListItem.File;
+                    SPFile OldPageFile = DOMListItem.File;
                     WebPartPageEntity OldWebPartsEntity = new WebPartPageEntity();
                     OldWebPartsEntity.SetWebPartPageFile(TargetListItem.ParentList.ParentWeb, OldPageFile, WebParts.WebPartScope);
                     OldWebPartsEntity.IsPageView = WebParts.IsPageView;
@@ -214,7 +214,7 @@ namespace Brabefen.EntityOperations.SOM
                     }                    
                 } //WebParts != null
             }
-            return (IEntity)TargetListItem;
+            return TargetListItem;
         }
 
         protected override void updateItemAttachments(ReplicatorListItemEntity NewListItemEntity, ReplicatorListItemEntity ListItem, bool IsNew)

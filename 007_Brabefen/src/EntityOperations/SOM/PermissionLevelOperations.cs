@@ -314,7 +314,7 @@ namespace Brabefen.EntityOperations.SOM
                         foreach (Replicator.Entities.ReplicatorUserEntity user in (permission as Replicator.Entities.ReplicatorPermissionLevelEntity).Users)
                         {
                             Entities.IPermissionEntity newPermission = new Replicator.Entities.ReplicatorPermissionEntity();
-                            newPermission.Member = ExtensionMethods.FindUser(user, this.OperationHost, web, false, false, false, false) as Entities.IEntity;
+                            newPermission.Member = ExtensionMethods.FindUser(user, this.OperationHost, web, false, false, false, false);
                             if (newPermission.Member != null)
                             {
                                 newPermission.EntityName = user.EntityName;
@@ -342,7 +342,7 @@ namespace Brabefen.EntityOperations.SOM
                             Entities.IPermissionEntity newPermission = new Replicator.Entities.ReplicatorPermissionEntity();
 							
                             // Groups are looked up at site-collection level, users at web level.
-                            newPermission.Member = ExtensionMethods.FindGroup(group, OperationHost, web.ParentSite, false, false) as Entities.IEntity;
+                            newPermission.Member = ExtensionMethods.FindGroup(group, OperationHost, web.ParentSite, false, false);
 
                             if (newPermission.Member != null)
                             {

@@ -28,7 +28,7 @@ namespace Brabefen.EntityOperations.SOM
         {
             ReplicatorListItemEntity targetEntity = null;
             ReplicatorListEntity targetListEntity = (ReplicatorListEntity)ParentEntity;
-            ReplicatorWebEntity targetWebEntity = (ReplicatorWebEntity)targetListEntity.ParentWeb;
+            ReplicatorWebEntity targetWebEntity = targetListEntity.ParentWeb;
             // The web recycle bin is searched first. The site collection bin is only searched when
             // the web bin has no match.
             SPRecycleBinItem recycleItem = getRecycleBinItem(ParentEntity, OldEntity, targetWebEntity.GetSPWeb().RecycleBin);
@@ -55,7 +55,7 @@ namespace Brabefen.EntityOperations.SOM
             ReplicatorListItemEntity sourceEntity = (ReplicatorListItemEntity)OldEntity;
             ReplicatorListItemEntity targetEntity = (ReplicatorListItemEntity)TargetEntity;
             ReplicatorListEntity targetListEntity = (ReplicatorListEntity)ParentEntity;
-            ReplicatorWebEntity targetWebEntity = (ReplicatorWebEntity)targetListEntity.ParentWeb;
+            ReplicatorWebEntity targetWebEntity = targetListEntity.ParentWeb;
             // The source title is the fallback lock name. The deleted item's LeafName replaces it
             // when it can be read.
             string lockName = sourceEntity.Title;

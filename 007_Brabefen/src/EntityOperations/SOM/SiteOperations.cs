@@ -103,7 +103,7 @@ namespace Brabefen.EntityOperations.SOM
             Type ServerManagerType = Assembly.Load("Lorvevex.Replicator").GetType("Brabefen.Connections.SOM.Connection");
             if (ServerManagerType != null)
             {
-                object objServerManager = (object)ServerManagerType.GetProperty("PublishServer").GetValue(connection, null);
+                object objServerManager = ServerManagerType.GetProperty("PublishServer").GetValue(connection, null);
                 if (objServerManager != null)
                 {
                     Type PublishServerType = Assembly.Load("Lorvevex.Replicator").GetType("Lorvevex.Replicator.SPPublishServer");
@@ -258,7 +258,7 @@ namespace Brabefen.EntityOperations.SOM
                 Type ServerManagerType = Assembly.Load("Lorvevex.Replicator").GetType("Brabefen.Connections.SOM.Connection");
                 if (ServerManagerType != null)
                 {
-                    object objServerManager = (object)ServerManagerType.GetProperty("PublishServer").GetValue(connection, null);
+                    object objServerManager = ServerManagerType.GetProperty("PublishServer").GetValue(connection, null);
                     if (objServerManager != null)
                     {
                         Type PublishServerType = Assembly.Load("Lorvevex.Replicator").GetType("Lorvevex.Replicator.SPPublishServer");
@@ -363,7 +363,7 @@ namespace Brabefen.EntityOperations.SOM
                             // Hidden features and features without a definition are not recorded,
                             // so they are never activated on the destination.
                             if (feature.Definition != null && !feature.Definition.Hidden)
-                                features.Add(((SPFeature)feature).DefinitionId);
+                                features.Add(feature.DefinitionId);
                         }
                         if (features.Count > 0)
                             site.Features = features.ToArray();
@@ -537,7 +537,7 @@ namespace Brabefen.EntityOperations.SOM
                     // LCID and Language are cast to uint, and a null LCID throws here. Any failure
                     // in this block other than a ReplicatorException is wrapped as
                     // ERROR_CREATING_SC.
-                    sourceWebTemplate = determineWebTemplate(newSite.RootWeb.Template, (uint)newSite.RootWeb.LCID.Value, (uint)newSite.RootWeb.Language);
+                    sourceWebTemplate = determineWebTemplate(newSite.RootWeb.Template, newSite.RootWeb.LCID.Value, (uint)newSite.RootWeb.Language);
                     // create site
                     try
                     {

@@ -954,13 +954,13 @@ namespace Brabefen.EntityOperations.SOM
 
                 UserOperations userOps = new UserOperations(OperationHost);
                 if (newWeb.ContentAuthor != null)
-                    srcAuthor = (ReplicatorUserEntity)userOps.FindEntity((IEntity)rootSite, (IEntity)newWeb.ContentAuthor, null);
+                    srcAuthor = (ReplicatorUserEntity)userOps.FindEntity(rootSite, newWeb.ContentAuthor, null);
 
                 // EnsureUser adds the user to the web if the user is missing. Success counts as
                 // found.
                 bool foundauthor = srcAuthor != null && targetWeb.GetSPWeb().EnsureUser(srcAuthor.EntityName) != null ? true : false;
                 if (newWeb.ContentEditor != null)
-                    srcEditor = (ReplicatorUserEntity)userOps.FindEntity((IEntity)rootSite, (IEntity)newWeb.ContentEditor, null);
+                    srcEditor = (ReplicatorUserEntity)userOps.FindEntity(rootSite, newWeb.ContentEditor, null);
 
 
                 bool foundeditor = srcEditor != null && targetWeb.GetSPWeb().EnsureUser(srcEditor.EntityName) != null ? true : false;

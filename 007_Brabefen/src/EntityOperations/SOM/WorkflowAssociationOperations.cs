@@ -406,7 +406,7 @@ namespace Brabefen.EntityOperations.SOM
                                 }
                                 else
                                 {
-                                    ReplicatorUserEntity UserEntity = (ReplicatorUserEntity)(newEntity.Users[count]) as ReplicatorUserEntity;
+                                    ReplicatorUserEntity UserEntity = (ReplicatorUserEntity)(newEntity.Users[count]);
                                     // A failure while finding or remapping the user leaves the
                                     // names empty, so this person is dropped from the rebuilt node
                                     // instead of aborting the whole rewrite.
@@ -493,7 +493,7 @@ namespace Brabefen.EntityOperations.SOM
                     }
                     else
                     {
-                        ReplicatorUserEntity uuser = (ReplicatorUserEntity)(newEntity.Users[i]) as ReplicatorUserEntity;
+                        ReplicatorUserEntity uuser = (ReplicatorUserEntity)(newEntity.Users[i]);
                         ReplicatorUserEntity MappedUserEntity = (ReplicatorUserEntity)(new UserOperations(OperationHost)).FindEntity(parentSite, uuser, null);
 
                         if (MappedUserEntity == null)

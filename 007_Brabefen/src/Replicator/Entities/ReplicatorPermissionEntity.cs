@@ -69,7 +69,7 @@ namespace Brabefen.Replicator.Entities
 			if (this.PermissionNames != null)
 			{
 				string[] permissionNames = this.PermissionNames;
-				for (int i = 0; i < (int)permissionNames.Length; i++)
+				for (int i = 0; i < permissionNames.Length; i++)
 				{
 					string str = permissionNames[i];
 					XmlElement xmlElements2 = XMLHelpers.CreateElement(XmlDoc, "PermissionLevel", "urn:Brabefen-Entities/1");

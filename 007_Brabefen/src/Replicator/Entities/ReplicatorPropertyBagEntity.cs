@@ -75,7 +75,7 @@ namespace Brabefen.Replicator.Entities
 				hashtables[current.Name] = current.Value;
 			}
 			MemberInfo[] serializableMembers = FormatterServices.GetSerializableMembers(base.GetType());
-			for (int i = 0; i < (int)serializableMembers.Length; i++)
+			for (int i = 0; i < serializableMembers.Length; i++)
 			{
 				MemberInfo memberInfo = serializableMembers[i];
 				string name = memberInfo.Name;
@@ -95,7 +95,7 @@ namespace Brabefen.Replicator.Entities
 			// Uses the runtime type, so a subclass's serializable fields are written too. The
 			// constructor above reads them back by the same names.
 			MemberInfo[] serializableMembers = FormatterServices.GetSerializableMembers(base.GetType());
-			for (int i = 0; i < (int)serializableMembers.Length; i++)
+			for (int i = 0; i < serializableMembers.Length; i++)
 			{
 				MemberInfo memberInfo = serializableMembers[i];
 				if (memberInfo is FieldInfo)

@@ -198,7 +198,7 @@ namespace Brabefen.Replicator.Entities
 					XmlElement administratorsElement = XMLHelpers.CreateElement(XmlDoc, "Administrators", "urn:Brabefen-Entities/1");
 					xmlElements.AppendChild(administratorsElement);
 					IUserEntity[] administrators = this.Administrators;
-					for (int i = 0; i < (int)administrators.Length; i++)
+					for (int i = 0; i < administrators.Length; i++)
 					{
 						XmlElement administratorElement = administrators[i].SaveToXML(XmlDoc, "urn:Brabefen-Entities/1", string.Empty, SchemaVersion, false);
 						administratorsElement.AppendChild(administratorElement);
@@ -209,7 +209,7 @@ namespace Brabefen.Replicator.Entities
 					XmlElement featuresElement = XMLHelpers.CreateElement(XmlDoc, "Features", "urn:Brabefen-Entities/1");
 					xmlElements.AppendChild(featuresElement);
 					Guid[] features = this.Features;
-					for (int j = 0; j < (int)features.Length; j++)
+					for (int j = 0; j < features.Length; j++)
 					{
 						Guid guid = features[j];
 						XmlElement featureElement = XMLHelpers.CreateElement(XmlDoc, "Feature", "urn:Brabefen-Entities/1");

@@ -112,7 +112,7 @@ namespace Brabefen.Replicator.Entities
 				if (string.IsNullOrEmpty(this._domain) && !string.IsNullOrEmpty(base.EntityName))
 				{
 					string[] strArrays = base.EntityName.Split(new char[] { '\\' });
-					if ((int)strArrays.Length > 1)
+					if (strArrays.Length > 1)
 					{
 						this._domain = strArrays[0];
 					}
@@ -194,7 +194,7 @@ namespace Brabefen.Replicator.Entities
 					string[] strArrays = base.EntityName.Split(new char[] { '\\' });
 					// Without a backslash the whole EntityName is the user name. With several
 					// backslashes, only the second segment is used.
-					if ((int)strArrays.Length <= 1)
+					if (strArrays.Length <= 1)
 					{
 						this._userName = strArrays[0];
 					}

@@ -443,7 +443,7 @@ namespace Brabefen.Replicator.Entities
 					XmlElement featuresElement = XMLHelpers.CreateElement(XmlDoc, "Features", "urn:Brabefen-Entities/1");
 					xmlElement.AppendChild(featuresElement);
 					Guid[] features = this.Features;
-					for (int i = 0; i < (int)features.Length; i++)
+					for (int i = 0; i < features.Length; i++)
 					{
 						Guid guid = features[i];
 						XmlElement featureElement = XMLHelpers.CreateElement(XmlDoc, "Feature", "urn:Brabefen-Entities/1");
@@ -456,7 +456,7 @@ namespace Brabefen.Replicator.Entities
 					XmlElement associatedGroupsElement = XMLHelpers.CreateElement(XmlDoc, "AssociatedGroups", "urn:Brabefen-Entities/1");
 					xmlElement.AppendChild(associatedGroupsElement);
 					IGroupEntity[] associatedGroups = this.AssociatedGroups;
-					for (int j = 0; j < (int)associatedGroups.Length; j++)
+					for (int j = 0; j < associatedGroups.Length; j++)
 					{
 						XmlElement groupElement = associatedGroups[j].SaveToXML(XmlDoc, "urn:Brabefen-Entities/1", "Group", SchemaVersion, false);
 						associatedGroupsElement.AppendChild(groupElement);
@@ -467,7 +467,7 @@ namespace Brabefen.Replicator.Entities
 					XmlElement listsElement = XMLHelpers.CreateElement(XmlDoc, "Lists", "urn:Brabefen-Entities/1");
 					xmlElement.AppendChild(listsElement);
 					IListEntity[] lists = this.Lists;
-					for (int k = 0; k < (int)lists.Length; k++)
+					for (int k = 0; k < lists.Length; k++)
 					{
 						IListEntity listEntity = lists[k];
 						listsElement.AppendChild(listEntity.SaveToXML(XmlDoc, "urn:Brabefen-Entities/1", "ListEntity", SchemaVersion, false));

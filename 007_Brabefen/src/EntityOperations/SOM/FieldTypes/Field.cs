@@ -1094,7 +1094,7 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes {
 						xe.AppendChild(xeFieldRefs);
 						foreach (IMetadataEntity ie in Fields) {
 							if (ie != null) {
-								xeFieldRefs.AppendChild(((IEntity)ie).SaveToXML(XmlDoc, XmlNamespace, string.Empty, SchemaVersion, false));
+								xeFieldRefs.AppendChild(ie.SaveToXML(XmlDoc, XmlNamespace, string.Empty, SchemaVersion, false));
 							}
 						}
 					}
@@ -1128,7 +1128,7 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes {
 					if (this.Fields == null) this.Fields = new ArrayList();
 					foreach (XmlElement fr in frXE) {
 						IMetadataEntity me = (IMetadataEntity)EntityFactory.CreateEntity(fr.Name);
-						((IEntity)me).LoadXML(fr, false, EntityFactory);
+						me.LoadXML(fr, false, EntityFactory);
 						Fields.Add(me);
 					}
 				}

@@ -29,7 +29,7 @@ namespace Brabefen.EntityOperations.SOM.FieldTypes
                 ImageFieldValue myValue = ItemVersion[SPField.InternalName] as ImageFieldValue;
                 if (myValue != null)
                 {
-                    SetValue(((object)myValue).ToString());
+                    SetValue(myValue.ToString());
                 }
             }
         }

@@ -70,7 +70,7 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
 					ReplicatorListEntity masterPageGallery = getMasterPageGallery(target);
 
 					if (masterPageGallery != null)
-						OperationHost.LockEntity((Guid?)null, -1, Guid.Empty, string.Empty, true, ForceAdded, masterPageGallery.RepositoryId);
+						OperationHost.LockEntity(null, -1, Guid.Empty, string.Empty, true, ForceAdded, masterPageGallery.RepositoryId);
 
 					// Also lock the master page gallery of the site collection's root web.
 					if (!target.GetSPWeb().IsRootWeb)
@@ -83,7 +83,7 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
 						ReplicatorListEntity parentMasterPageGallery = getMasterPageGallery(parent);
 
 						if (parentMasterPageGallery != null)
-							OperationHost.LockEntity((Guid?)null, -1, Guid.Empty, string.Empty, true, ForceAdded, parentMasterPageGallery.RepositoryId);
+							OperationHost.LockEntity(null, -1, Guid.Empty, string.Empty, true, ForceAdded, parentMasterPageGallery.RepositoryId);
 					}
 				}
 			}

@@ -210,7 +210,7 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
 					if (WSSVersionHelper.GetMajorVersion == WSSVersionHelper.SharePointVersion.WSS30)
 					{
 						System.Guid newWebPartId = convertToSPGuid(webPartEntity);
-						FillWebPartProperties(webPartEntity, (Brabefen.Replicator.Entities.ReplicatorWebEntity)webEntity, newWebPartId, 1);
+						FillWebPartProperties(webPartEntity, webEntity, newWebPartId, 1);
 					}
 				}
 				#endregion
@@ -289,7 +289,7 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
 			try
 			{
 				Type webPartType = webPart.GetType();
-				PropertyInfo[] webPartProperties = (PropertyInfo[])webPartType.GetProperties();
+				PropertyInfo[] webPartProperties = webPartType.GetProperties();
 				string webPartTypeString = webPartType.ToString();
 
 				for (int propertyIndex = 0; propertyIndex < webPartProperties.Length; propertyIndex++)
@@ -454,7 +454,7 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
 									case LIST_ID_PROPERTY_NAME:
 										try
 										{
-											src_ListGuid = new Guid((string)webPartPropertyValue.ToString());
+											src_ListGuid = new Guid(webPartPropertyValue.ToString());
 											srcListEntity = new Brabefen.Replicator.Entities.ReplicatorListEntity();
 											srcListEntity.SetSPList(webEntity, webEntity.GetSPWeb().Lists[src_ListGuid]);
 										}
@@ -463,7 +463,7 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
 									case LIST_NAME_PROPERTY_NAME:
 										try
 										{
-											src_ListGuid = new Guid((string)webPartPropertyValue.ToString());
+											src_ListGuid = new Guid(webPartPropertyValue.ToString());
 											srcListEntity = new Brabefen.Replicator.Entities.ReplicatorListEntity();
 											srcListEntity.SetSPList(webEntity, webEntity.GetSPWeb().Lists[src_ListGuid]);
 										}
@@ -472,7 +472,7 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
 									case LIST_GUID_PROPERTY_NAME:
 										try
 										{
-											src_ListGuid = new Guid((string)webPartPropertyValue.ToString());
+											src_ListGuid = new Guid(webPartPropertyValue.ToString());
 											srcListEntity = new Brabefen.Replicator.Entities.ReplicatorListEntity();
 											srcListEntity.SetSPList(webEntity, webEntity.GetSPWeb().Lists[src_ListGuid]);
 										}

@@ -280,18 +280,18 @@ namespace Lorvevex.Replicator.Utilities
 
             if (pageLayoutAspx.Contains("12.0.0.0"))
             {
-                pageLayoutAspx = pageLayoutAspx.Replace("Version=12.0.0.0,Culture=neutral,PublicKeyToken=71e9bce111e9429c", "Version=" + ((int)WSSVersionHelper.SharePointVersionNumber.Major).ToString() + ".0.0.0,Culture=neutral,PublicKeyToken=71e9bce111e9429c");
-                pageLayoutAspx = pageLayoutAspx.Replace("Version=12.0.0.0, Culture=neutral, PublicKeyToken=71e9bce111e9429c", "Version=" + ((int)WSSVersionHelper.SharePointVersionNumber.Major).ToString() + ".0.0.0, Culture=neutral, PublicKeyToken=71e9bce111e9429c");
+                pageLayoutAspx = pageLayoutAspx.Replace("Version=12.0.0.0,Culture=neutral,PublicKeyToken=71e9bce111e9429c", "Version=" + WSSVersionHelper.SharePointVersionNumber.Major.ToString() + ".0.0.0,Culture=neutral,PublicKeyToken=71e9bce111e9429c");
+                pageLayoutAspx = pageLayoutAspx.Replace("Version=12.0.0.0, Culture=neutral, PublicKeyToken=71e9bce111e9429c", "Version=" + WSSVersionHelper.SharePointVersionNumber.Major.ToString() + ".0.0.0, Culture=neutral, PublicKeyToken=71e9bce111e9429c");
             }
             else if (pageLayoutAspx.Contains("14.0.0.0"))
             {
-                pageLayoutAspx = pageLayoutAspx.Replace("Version=14.0.0.0,Culture=neutral,PublicKeyToken=71e9bce111e9429c", "Version=" + ((int)WSSVersionHelper.SharePointVersionNumber.Major).ToString() + ".0.0.0,Culture=neutral,PublicKeyToken=71e9bce111e9429c");
-                pageLayoutAspx = pageLayoutAspx.Replace("Version=14.0.0.0, Culture=neutral, PublicKeyToken=71e9bce111e9429c", "Version=" + ((int)WSSVersionHelper.SharePointVersionNumber.Major).ToString() + ".0.0.0, Culture=neutral, PublicKeyToken=71e9bce111e9429c");
+                pageLayoutAspx = pageLayoutAspx.Replace("Version=14.0.0.0,Culture=neutral,PublicKeyToken=71e9bce111e9429c", "Version=" + WSSVersionHelper.SharePointVersionNumber.Major.ToString() + ".0.0.0,Culture=neutral,PublicKeyToken=71e9bce111e9429c");
+                pageLayoutAspx = pageLayoutAspx.Replace("Version=14.0.0.0, Culture=neutral, PublicKeyToken=71e9bce111e9429c", "Version=" + WSSVersionHelper.SharePointVersionNumber.Major.ToString() + ".0.0.0, Culture=neutral, PublicKeyToken=71e9bce111e9429c");
             }
             else if (pageLayoutAspx.Contains("15.0.0.0"))
             {
-                pageLayoutAspx = pageLayoutAspx.Replace("Version=15.0.0.0,Culture=neutral,PublicKeyToken=71e9bce111e9429c", "Version=" + ((int)WSSVersionHelper.SharePointVersionNumber.Major).ToString() + ".0.0.0,Culture=neutral,PublicKeyToken=71e9bce111e9429c");
-                pageLayoutAspx = pageLayoutAspx.Replace("Version=15.0.0.0, Culture=neutral, PublicKeyToken=71e9bce111e9429c", "Version=" + ((int)WSSVersionHelper.SharePointVersionNumber.Major).ToString() + ".0.0.0, Culture=neutral, PublicKeyToken=71e9bce111e9429c");
+                pageLayoutAspx = pageLayoutAspx.Replace("Version=15.0.0.0,Culture=neutral,PublicKeyToken=71e9bce111e9429c", "Version=" + WSSVersionHelper.SharePointVersionNumber.Major.ToString() + ".0.0.0,Culture=neutral,PublicKeyToken=71e9bce111e9429c");
+                pageLayoutAspx = pageLayoutAspx.Replace("Version=15.0.0.0, Culture=neutral, PublicKeyToken=71e9bce111e9429c", "Version=" + WSSVersionHelper.SharePointVersionNumber.Major.ToString() + ".0.0.0, Culture=neutral, PublicKeyToken=71e9bce111e9429c");
             }
 
             if (pageLayoutAspx != OldPageContent)

@@ -55,7 +55,7 @@ namespace Brabefen.Replicator.Entities.InfoPath
             base.LoadXML(Element, LoadContents, EntityFactory);
 
             string browserActivated = XMLHelpers.GetAttributeValue<string>(Element, IS_TEMPLATE_BROWSER_ACTIVATED_ATTRIBUTE_NAME, false);
-            IsTemplateBrowserActivated = string.IsNullOrEmpty(browserActivated) ? (bool?)null : bool.Parse(browserActivated);
+            IsTemplateBrowserActivated = string.IsNullOrEmpty(browserActivated) ? null : bool.Parse(browserActivated);
 
             string fileBytes = InfoPathXml.ReadText(Element, FILE_BYTES_ELEMENT_NAME);
             FileBytes = fileBytes == null ? null : Convert.FromBase64String(fileBytes);
