@@ -534,7 +534,7 @@ namespace Brabefen.EntityOperations.SOM
                 // load template information
                 try
                 {
-                    // LCID and Language are cast to uint, and a null LCID throws here. Any failure
+                    // LCID and Language are taken as uint, and a null LCID throws here. Any failure
                     // in this block other than a ReplicatorException is wrapped as
                     // ERROR_CREATING_SC.
                     sourceWebTemplate = determineWebTemplate(newSite.RootWeb.Template, newSite.RootWeb.LCID.Value, (uint)newSite.RootWeb.Language);
