@@ -1492,7 +1492,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                                             {
                                                 // set new guid
                                                 string destGuid = string.Empty;
-                                                destGuid = ((ReplicatorListEntity)destEnt).EntityId.ToString().ToUpper();
+                                                destGuid = destEnt.EntityId.ToString().ToUpper();
 
                                                 // replace
                                                 if (!string.IsNullOrEmpty(destGuid))

@@ -78,7 +78,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                             // The user is looked up on the target site; if no match is found,
                             // the link keeps its login and the remaining links are still
                             // processed.
-                            ReplicatorUserEntity LocalSPUser = (ReplicatorUserEntity)ueo.FindEntity((Brabefen.Entities.IEntity)Web.ParentSite, spUser, spUser);
+                            ReplicatorUserEntity LocalSPUser = (ReplicatorUserEntity)ueo.FindEntity(Web.ParentSite, spUser, spUser);
                             // Assigning by index assumes the target part already has at least as
                             // many links as the source had.
                             if (LocalSPUser != null)
