@@ -601,7 +601,7 @@ namespace Lorvevex.Replicator.Data
             return Microsoft.ApplicationBlocks.Data.SqlHelper.UpdateDataset(insertCmd,
                                                   deleteCmd,
                                                   updateCmd,
-                                                  (DataRow[])(new ReplicationQueueItemsDS.ReplicationQueueItemsRow[1] { QueueItemRow }));
+                                                  new ReplicationQueueItemsDS.ReplicationQueueItemsRow[1] { QueueItemRow });
         }
 
         /// <summary>
@@ -702,7 +702,7 @@ namespace Lorvevex.Replicator.Data
                 // As the summary describes, rows that fail are marked through RowError and
                 // reported through ErrorsFound. Callers must check the flag before treating the
                 // whole dataset as saved. ErrorsFound is assigned only when this call returns.
-                ErrorsFound = Microsoft.ApplicationBlocks.Data.SqlHelper.UpdateDataset(insertCmd, deleteCmd, updateCmd, (DataSet)dsReplicationQueueItems, "ReplicationQueueItems");
+                ErrorsFound = Microsoft.ApplicationBlocks.Data.SqlHelper.UpdateDataset(insertCmd, deleteCmd, updateCmd, dsReplicationQueueItems, "ReplicationQueueItems");
                 // The method returns the same instance the caller passed in, now holding the
                 // written state and any RowError marks. No copy is made.
                 return dsReplicationQueueItems;
