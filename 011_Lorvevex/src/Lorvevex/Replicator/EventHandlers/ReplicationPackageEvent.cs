@@ -1462,7 +1462,7 @@ namespace Lorvevex.Replicator.EventHandlers
             {
             }
 
-            pack.logHistoryEvent(PackageHistoryEvent.EventType.EventStatus, (PackageStatus)0, _statusMessage, tserver, SequenceNumber);
+            pack.logHistoryEvent(PackageHistoryEvent.EventType.EventStatus, 0, _statusMessage, tserver, SequenceNumber);
         }
 
         #endregion
@@ -2482,9 +2482,9 @@ namespace Lorvevex.Replicator.EventHandlers
                 {
                 }
             }
-            if (LockDatabase != null && ((Database)LockDatabase).DatabaseExists)
+            if (LockDatabase != null && LockDatabase.DatabaseExists)
             {
-                using (Brabefen.Replicator.Data.ReplicationPackagesDAL rpd = new Brabefen.Replicator.Data.ReplicationPackagesDAL((Database)LockDatabase, this.Replicator.Impersonator))
+                using (Brabefen.Replicator.Data.ReplicationPackagesDAL rpd = new Brabefen.Replicator.Data.ReplicationPackagesDAL(LockDatabase, this.Replicator.Impersonator))
                 {
                     rpd.RemoveItemLock(EventID);
                 }

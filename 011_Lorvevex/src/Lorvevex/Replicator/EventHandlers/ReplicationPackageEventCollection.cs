@@ -601,7 +601,7 @@ namespace Lorvevex.Replicator.EventHandlers
                     }
                     catch (Exception ex)
                     {
-                        this.ReplicationPackage.logHistoryEvent(PackageHistoryEvent.EventType.Error, PackageStatus.Error, ResourceText.GetString("ERROR_PREPROCESS_EVENT", new object[] { repPackageEvent.EventDescription, ex.Message }), (Server)null);
+                        this.ReplicationPackage.logHistoryEvent(PackageHistoryEvent.EventType.Error, PackageStatus.Error, ResourceText.GetString("ERROR_PREPROCESS_EVENT", new object[] { repPackageEvent.EventDescription, ex.Message }), null);
                         ReplicatorException.LogErrorException(ex);
                     }
                 }
