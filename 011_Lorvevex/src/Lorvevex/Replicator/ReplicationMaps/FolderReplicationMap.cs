@@ -75,7 +75,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
 
                     // The result takes the form "<family name> - /sites/a/docs/Sub -
                     // <TypeAsString>". An owner that is not an IFolderEntity gets just "/".
-                    sFolderPath = String.Format("{0} - {1} - {2}", ((IReplicationMapFamily)this.Family).Name, sFolderPath, this.TypeAsString);
+                    sFolderPath = String.Format("{0} - {1} - {2}", this.Family.Name, sFolderPath, this.TypeAsString);
                 }
                 return sFolderPath;
               }

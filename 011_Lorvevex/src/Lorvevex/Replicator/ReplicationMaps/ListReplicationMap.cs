@@ -51,7 +51,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
                     if (!sListPath.StartsWith("/"))
                         sListPath = String.Format("/{0}", sListPath);
                     // The result takes the form "<family name> - /sites/a/Docs - <TypeAsString>".
-                    sListPath = String.Format("{0} - {1} - {2}", ((Brabefen.Replicator.Interfaces.ReplicationMaps.IReplicationMapFamily)this.Family).Name, sListPath, this.TypeAsString);
+                    sListPath = String.Format("{0} - {1} - {2}", this.Family.Name, sListPath, this.TypeAsString);
                 }
                 return sListPath;
             }

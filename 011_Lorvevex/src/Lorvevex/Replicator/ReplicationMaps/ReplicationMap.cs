@@ -221,7 +221,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
         ReplicatorEvent currentEvent = Replicator.ReplicatorEventsList.GetEventByID(evt.EventID, evt.EventGroupID);
         if (currentEvent != null)
         {
-          SelectedEvents.Add((IReplicatorEvent)currentEvent);
+          SelectedEvents.Add(currentEvent);
         }
       }
 
@@ -791,7 +791,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
           try
           {
             _localFamilyId = _family.LocalFamilyId;
-            _familyId = ((IMapFamily)_family).Id;
+            _familyId = _family.Id;
           }
           catch
           {
@@ -892,7 +892,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
 
           if (_classification == null)
           {
-            _classification = (Classification)((IMapFamily)Family).Classification;
+            _classification = (Classification)Family.Classification;
           }
         }
         return (_classification);
@@ -916,7 +916,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
       {
         try
         {
-          return (((IMapFamily)Family).Name);
+          return (Family.Name);
         }
         catch
         {
@@ -1333,7 +1333,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
       {
         try
         {
-          return (string.Format("{0} - {1} - {2}", ((IMapFamily)Family).Name, Url, TypeAsString));
+          return (string.Format("{0} - {1} - {2}", Family.Name, Url, TypeAsString));
         }
         catch
         {
@@ -2048,7 +2048,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
         {
           if (_selectedSystemEvents == null)
           {
-            _selectedSystemEvents = new ReplicationMapSystemEventCollection((Replicator)null, parentDatabaseCollection?.ReplicatorDatabase, this);
+            _selectedSystemEvents = new ReplicationMapSystemEventCollection(null, parentDatabaseCollection?.ReplicatorDatabase, this);
 
             _selectedSystemEvents.Refresh();
             if (IsNewRow)
@@ -2229,7 +2229,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
         {
           ReplicatorDataStoreEntry rep = null;
           rep = this.Replicator.GetReplicatorDataStoreEntry(ListRemapID);
-          _listMappings = (ListMappings)(Lorvevex.Replicator.Utilities.ListMappings)(rep.ReplicatorData);
+          _listMappings = (Lorvevex.Replicator.Utilities.ListMappings)(rep.ReplicatorData);
         }
       }
       catch
@@ -2649,8 +2649,8 @@ namespace Lorvevex.Replicator.ReplicationMaps
       }
       if (SiteContentDBToUse != null)
       {
-        this.PublishServer.AddEvent((ReplicatorDatabase)null, (Brabefen.Events.Interfaces.IReplicationMap)null, serversToUse, SiteContentDBToUse, SiteToUse,
-          QueueSetName, EventGroupIds.SystemEvents, eventId, false, QueueSetName, EventSettings, Classification.InternalId, (IEntity)null);
+        this.PublishServer.AddEvent(null, null, serversToUse, SiteContentDBToUse, SiteToUse,
+          QueueSetName, EventGroupIds.SystemEvents, eventId, false, QueueSetName, EventSettings, Classification.InternalId, null);
       }
     }
 
@@ -2947,7 +2947,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
 
     public void QueueAddEvent(List<Server> Servers, bool ForceAdd, string QueueSetName, EventSettings EventSettings, IClassification Classification)
     {
-      IMapFamily mapFamily = (IMapFamily)Family;
+      IMapFamily mapFamily = Family;
       // Content-only families and maps with map events turned off queue nothing. The null check
       // comes after the content-only return, so null Servers is accepted there.
       if (mapFamily.PackageFileFormat == PackageFormat.ContentOnly)
@@ -3036,7 +3036,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
           dal.AddEvent(LocalFamilyId, sequenceKey, serverList, this.PublishServer.ID, siteId, webId, -1, Guid.Empty, string.Empty, -1, -1, -1,
             familyId, string.Empty, familyId, this.PublishServer.ID.ToString(), Event.FAMILYUPDATED, mapFamily.Name, false, true,
             string.Empty, string.Empty, "-1", false, string.Empty, true, QueueSetName, string.Empty, EventSettings, Classification.InternalId,
-            string.Empty, Guid.Empty, repositoryId, repositoryId, (string)null);
+            string.Empty, Guid.Empty, repositoryId, repositoryId, null);
         }
         else if (!IsVirtualMap)
         {
@@ -3069,7 +3069,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
 
     internal virtual void addMapDeleteEvent(List<Server> Servers, bool ForceAdd, string QueueSetName, EventSettings EventSettings, Classification Classification)
     {
-      if (((IMapFamily)Family).PackageFileFormat == PackageFormat.ContentOnly)
+      if (Family.PackageFileFormat == PackageFormat.ContentOnly)
       {
         return;
       }
@@ -3308,7 +3308,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
 
             if (cMap != null)
             {
-              _replicationMaps.Add((Brabefen.Events.Interfaces.IReplicationMap)cMap);
+              _replicationMaps.Add(cMap);
             }
           }
         }
@@ -3329,9 +3329,9 @@ namespace Lorvevex.Replicator.ReplicationMaps
           // The URL part below the root map's URL always gets a leading "/". For example, the root
           // "/sites/a" and the map "/sites/a/web1" give "/web1", and the root map itself gives
           // "/".
-          if (this.Url.Length > ((IEntity)((IMapFamily)Family).RootReplicationMap).Url.Length)
+          if (this.Url.Length > ((IEntity)Family.RootReplicationMap).Url.Length)
           {
-            this._rootRelativeUrl = this.Url.Substring(((IEntity)((IMapFamily)this.Family).RootReplicationMap).Url.Length);
+            this._rootRelativeUrl = this.Url.Substring(((IEntity)this.Family.RootReplicationMap).Url.Length);
           }
           // I don't know how to always get a leading /
           if (this._rootRelativeUrl == null || !this._rootRelativeUrl.StartsWith("/"))
@@ -3560,7 +3560,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
             {
               // Events unknown to this farm are skipped instead of failing the import.
               repEvent = this.Replicator.ReplicatorEventsList.GetEventByID(eventID, eventGroupID);
-              this.SelectedEvents.Add((IReplicatorEvent)repEvent);
+              this.SelectedEvents.Add(repEvent);
             }
             catch (ReplicatorException)
             {

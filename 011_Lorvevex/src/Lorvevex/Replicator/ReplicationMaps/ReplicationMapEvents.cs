@@ -215,7 +215,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
 			// that is not in the map does nothing, apart from marking the collection dirty.
 			try
 			{
-				mapEvent = (IReplicationMapEvent) GetEventByID(EventGroupID, EventID);
+				mapEvent = GetEventByID(EventGroupID, EventID);
 			}
 			catch{}
 			if(mapEvent != null)
@@ -462,7 +462,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
 			{
 				try
 				{
-                    this.Add((IReplicatorEvent)repEvent);
+                    this.Add(repEvent);
                 }
                 catch
                 {

@@ -150,7 +150,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
 		#region IDataStore Members
         internal override DataRow createNewRow()
         {
-            return (DataRow)this._dsReplicationMapFamilies.ReplicationMapFamilies.NewReplicationMapFamiliesRow();
+            return this._dsReplicationMapFamilies.ReplicationMapFamilies.NewReplicationMapFamiliesRow();
         }
 
 		internal override DataTable Table
@@ -255,7 +255,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
 			foreach (ReplicationMapFamily tmpReplicationMapFamily in this)
 			{
 				if (tmpReplicationMapFamily.Id == ReplicationMapFamilyId)
-					mapFamily.Add((IReplicationMapFamily)tmpReplicationMapFamily);
+					mapFamily.Add(tmpReplicationMapFamily);
 			}
 			return mapFamily;
 		}

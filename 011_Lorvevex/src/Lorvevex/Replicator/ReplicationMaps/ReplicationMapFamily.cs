@@ -425,7 +425,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
             {
                 try
                 {
-                    ((ReplicationMap)RootReplicationMap).addMapDeleteEvent(false, string.Empty, (Lorvevex.Replicator.Utilities.Settings.EventSettings)null, PublishServer.Classifications.DefaultClassification);
+                    ((ReplicationMap)RootReplicationMap).addMapDeleteEvent(false, string.Empty, null, PublishServer.Classifications.DefaultClassification);
                 }
                 catch
                 {
@@ -527,7 +527,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
                             foreach (var item in PublishServer.ReplicatorSharePointDatabases)
                             {
                                 Lorvevex.Replicator.Utilities.Databases.ReplicatorDatabase repDB = item.Value;
-                                repDB.UpdateReplicationMapFamily((Brabefen.Replicator.Interfaces.IReplicationMapFamily)this, MapFamilyOwner);
+                                repDB.UpdateReplicationMapFamily(this, MapFamilyOwner);
                                 repDB.CopyClassifications(PublishServer.Classifications);
                             }
                             PublishServer.CreateReplicatorDBMode = createRepositoryDB;
@@ -572,12 +572,12 @@ namespace Lorvevex.Replicator.ReplicationMaps
                             // classifications are written to it. After that, the non-content
                             // databases receive the same data.
                             psp.installToContentDatabase(true, true, false, (Lorvevex.Replicator.Utilities.Databases.ReplicatorDatabaseContent)container_repDB);
-                            container_repDB.UpdateReplicationMapFamily((Brabefen.Replicator.Interfaces.IReplicationMapFamily)this, MapFamilyOwner);
+                            container_repDB.UpdateReplicationMapFamily(this, MapFamilyOwner);
                             container_repDB.CopyClassifications(PublishServer.Classifications);
                             foreach (var item in psp.ReplicatorNonContentDatabases)
                             {
                                 Lorvevex.Replicator.Utilities.Databases.ReplicatorDatabase repDB = item.Value;
-                                repDB.UpdateReplicationMapFamily((Brabefen.Replicator.Interfaces.IReplicationMapFamily)this, MapFamilyOwner);
+                                repDB.UpdateReplicationMapFamily(this, MapFamilyOwner);
                                 repDB.CopyClassifications(PublishServer.Classifications);
                             }
                         }
@@ -905,7 +905,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
             // are deleted while replication is enabled.
             foreach (ReplicationMap rm in customizedMaps)
             {
-                rm.addMapDeleteEvent(false, string.Empty, (Lorvevex.Replicator.Utilities.Settings.EventSettings)null, PublishServer.Classifications.DefaultClassification);
+                rm.addMapDeleteEvent(false, string.Empty, null, PublishServer.Classifications.DefaultClassification);
             }
 
             ReplicatorTelemetry.ResetCustomizedMaps();

@@ -1085,7 +1085,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
                                     DateTime ctmax = Report.ListCreatedTime;
 
                                     // Get a timespan representing our template grab threshold
-                                    TimeSpan ts = new TimeSpan(0, 0, 0, 0, (int)Replicator.Settings.GeneralSettings.SiteTemplateMatchingThreshold);
+                                    TimeSpan ts = new TimeSpan(0, 0, 0, 0, Replicator.Settings.GeneralSettings.SiteTemplateMatchingThreshold);
 
                                     ctmin = ctmin.Add(ts);
                                     ctmax = ctmax.Subtract(ts);

@@ -168,7 +168,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
             {
                 if (Enabled && OkToQueueEvent(EventsToQueue, EventsToExclude, (Int32)ReplicationEvents.BySiteRelativeSiteDelete, this))
                 {
-                    this.PublishServer.AddEvent((ReplicatorDatabase)null, InheritanceReplicationMap, Servers, EventGroupIds.WebApplicationEvents, (Int32)ReplicationEvents.BySiteRelativeSiteDelete, this.Site.Url, (ReplicatorSiteEntity)this.Site, true, QueueSetName, EventSettings, Classification.InternalId);
+                    this.PublishServer.AddEvent(null, InheritanceReplicationMap, Servers, EventGroupIds.WebApplicationEvents, (Int32)ReplicationEvents.BySiteRelativeSiteDelete, this.Site.Url, (ReplicatorSiteEntity)this.Site, true, QueueSetName, EventSettings, Classification.InternalId);
                 }
                 else
                 {
@@ -178,7 +178,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
                         // also queued when this map is its own inheritance map.
                         if (OkToQueueEvent(EventsToQueue, EventsToExclude, (Int32)ReplicationEvents.ByWebAppSiteRestore, InheritanceReplicationMap) || this == InheritanceReplicationMap)
                         {
-                            this.PublishServer.AddEvent((ReplicatorDatabase)null, InheritanceReplicationMap, Servers, this.Site.ID, null, null, null, 
+                            this.PublishServer.AddEvent(null, InheritanceReplicationMap, Servers, this.Site.ID, null, null, null, 
                                 -1, Guid.Empty, String.Empty, Guid.Empty, this.Site.RootWeb.SPWeb.Title, this.Site.ID.ToString(), 
                                 EventGroupIds.WebApplicationEvents, (Int32)ReplicationEvents.ByWebAppSiteRestore, this.Site.Url, true, true, QueueSetName, string.Empty, 
                                 EventSettings, Classification.InternalId);
@@ -192,7 +192,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
                             ReplicatorUserEntity user = new ReplicatorUserEntity();
                             user.SetSPUser((ReplicatorSiteEntity)this.Site.Entity, spUser);
 
-                            this.PublishServer.AddEvent((ReplicatorDatabase)null, this, Servers, (ReplicatorSiteEntity)this.Site, user,
+                            this.PublishServer.AddEvent(null, this, Servers, (ReplicatorSiteEntity)this.Site, user,
                                 (Int32)ReplicationEvents.UserCreate, true, QueueSetName, EventSettings, Classification.InternalId);
                         }
                     }
@@ -211,7 +211,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
                             ReplicatorGroupEntity group = new ReplicatorGroupEntity();
                             group.SetSPGroup((ReplicatorSiteEntity)this.Site, spGroup);
                             
-                            this.PublishServer.AddEvent((ReplicatorDatabase)null, this, Servers, (ReplicatorSiteEntity)this.Site, group,
+                            this.PublishServer.AddEvent(null, this, Servers, (ReplicatorSiteEntity)this.Site, group,
                                 (Int32)ReplicationEvents.GroupCreate, true, QueueSetName, EventSettings, Classification.InternalId);
                         }
                     }
@@ -229,7 +229,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
 
                     if (Enabled && OkToQueueEvent(EventsToQueue, EventsToExclude, (Int32)ReplicationEvents.SiteFeature))
                     {
-                        this.PublishServer.AddEvent((ReplicatorDatabase)null, this, Servers, this.Site.ID, (ReplicatorSiteEntity)this.Site, null, null,
+                        this.PublishServer.AddEvent(null, this, Servers, this.Site.ID, (ReplicatorSiteEntity)this.Site, null, null,
                             -1, Guid.Empty, String.Empty, this.Site.ID, Guid.Empty.ToString(), String.Empty,
                             EventGroupIds.SiteEvents, (Int32)ReplicationEvents.SiteFeature, string.Format("{0} - Features", this.Site.SPSite.RootWeb.Title), true, true, QueueSetName, string.Empty,
                             EventSettings, Classification.InternalId);
@@ -239,7 +239,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
                     // the site is a publishing site.
                     if (Enabled && PublishingSite.IsPublishingSite(Site.SPSite) && OkToQueueEvent(EventsToQueue, EventsToExclude, (Int32)ReplicationEvents.NavigationState))
                     {
-                        this.PublishServer.AddEvent((ReplicatorDatabase)null, this, Servers, this.Site.ID, (ReplicatorSiteEntity)this.Site, null, null,
+                        this.PublishServer.AddEvent(null, this, Servers, this.Site.ID, (ReplicatorSiteEntity)this.Site, null, null,
                             -1, Guid.Empty, String.Empty, this.Site.ID, Guid.Empty.ToString(), String.Empty,
                             EventGroupIds.SiteEvents, (Int32)ReplicationEvents.NavigationState, String.Empty, true, true, QueueSetName, string.Empty,
                             EventSettings, Classification.InternalId);

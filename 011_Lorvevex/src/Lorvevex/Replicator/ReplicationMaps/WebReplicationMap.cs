@@ -1346,7 +1346,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
                             ReplicationPackagesDAL repDAL = new ReplicationPackagesDAL(
                                                             this.Replicator,
                                                             PublishServer.getReplicatorDatabase(
-                                                                ((IWebEntity)List.ParentWeb).GetSPWeb().Site.ID));
+                                                                List.ParentWeb.GetSPWeb().Site.ID));
                             using (repDAL)
                             {
                                 string itemCreatedById = string.Empty;
@@ -1411,7 +1411,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
                             ReplicationPackagesDAL repDAL = new ReplicationPackagesDAL(
                                                             this.Replicator,
                                                             PublishServer.getReplicatorDatabase(
-                                                                ((IWebEntity)List.ParentWeb).GetSPWeb().Site.ID));
+                                                                List.ParentWeb.GetSPWeb().Site.ID));
                             using (repDAL)
                             {
                                 repDAL.AddItemLock(
@@ -1437,7 +1437,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
                         {
                             Brabefen.Replicator.Data.ReplicationPackagesDAL repDAL = null;
                             repDAL = new Brabefen.Replicator.Data.ReplicationPackagesDAL(
-                                this.PublishServer.getReplicatorDatabase(((IWebEntity)List.ParentWeb).GetSPWeb().Site.ID),
+                                this.PublishServer.getReplicatorDatabase(List.ParentWeb.GetSPWeb().Site.ID),
                                 Replicator.Impersonator);
                             using (repDAL)
                             {
