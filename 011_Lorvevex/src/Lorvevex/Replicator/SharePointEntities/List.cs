@@ -54,7 +54,7 @@ namespace Lorvevex.Replicator.SharePointEntities
             ListEntity.DocumentTemplateURL        =   _documentTemplateUrl;
             ListEntity.SendToLocationName         =   _sendToLocationName;
             ListEntity.SendToLocationUrl          =   _sendToLocationUrl;
-            ListEntity.DefaultItemOpen            =   _defaultItemOpen == -1 ? (int?)null : _defaultItemOpen;
+            ListEntity.DefaultItemOpen            =   _defaultItemOpen == -1 ? null : _defaultItemOpen;
             ListEntity.NoCrawl                    =   _noCrawl;
             ListEntity.ExcludeFromOfflineClient   =   _excludeFromOfflineClient;
             ListEntity.IsSiteAssetsLibrary        =   _isSiteAssetLibrary;

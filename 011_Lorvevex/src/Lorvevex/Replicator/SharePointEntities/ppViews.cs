@@ -124,7 +124,7 @@ namespace Lorvevex.Replicator.SharePointEntities
                         CurrentView = this.List.GetSPList().Views[i];
                         // The cast needs PublishServer to be a Lorvevex.Replicator.PublishServer;
                         // anything else throws and is swallowed by the outer catch.
-                        AddEvent(CurrentView, (Lorvevex.Replicator.PublishServer)PublishServer,
+                        AddEvent(CurrentView, PublishServer,
                             Map, Servers, EventGroupId, 9000, AddIfExists, ForceAdd, QueueSetName, EventSettings, ClassificationId);
                     }
                     finally
