@@ -244,7 +244,7 @@ namespace Lorvevex.Replicator.SharePointEvents
                 {
                     // The lookup depends on SourceWeb, so a null site or web yields a null list
                     // rather than an error.
-                    _sourceList = (ReplicatorListEntity)this.SourceWeb.Lists[this.ListID];
+                    _sourceList = this.SourceWeb.Lists[this.ListID];
                 }
                 return _sourceList;
             }
@@ -367,7 +367,7 @@ namespace Lorvevex.Replicator.SharePointEvents
 					// returned without building repository ids or fetching the container entity.
 					if (this.LocalFamilyId == this.PublishServer.SYSTEMMAPFAMILYID)
 					{
-						this._replicationMap = (Brabefen.Events.Interfaces.IReplicationMap)PublishServer.SystemMapFamily.RootReplicationMap;
+						this._replicationMap = PublishServer.SystemMapFamily.RootReplicationMap;
 					}
 					else
 					{
@@ -414,7 +414,7 @@ namespace Lorvevex.Replicator.SharePointEvents
 									case 101:
 									case 5:
 									case 6:
-                                        Brabefen.Events.Interfaces.IReplicationMap systemRootReplicationMap = (Brabefen.Events.Interfaces.IReplicationMap)ReplicationMapFamily.RootReplicationMap;
+                                        Brabefen.Events.Interfaces.IReplicationMap systemRootReplicationMap = ReplicationMapFamily.RootReplicationMap;
                                         // The root map applies when the container is its owner's
                                         // parent, or when the owner is a folder whose parent id
                                         // contains the container's id. For example, a container

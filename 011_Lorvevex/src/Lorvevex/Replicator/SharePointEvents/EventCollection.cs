@@ -92,7 +92,7 @@ namespace Lorvevex.Replicator.SharePointEvents
 		public override System.Collections.IEnumerator GetEnumerator()
 		{
 			// Enumeration follows the order rows were loaded, not the dictionary's order.
-			return (IEnumerator)_orderedList.GetEnumerator();
+			return _orderedList.GetEnumerator();
 		}
 
 		internal override DataRow createNewRow()
@@ -128,7 +128,7 @@ namespace Lorvevex.Replicator.SharePointEvents
 			EventsDAL dal = new EventsDAL(this.Replicator, this.ReplicatorDatabase);
 			using (dal)
 			{
-				SharePointEventsDS ds = dal.RetrieveSingleSharePointEvent((Guid)EventID);
+				SharePointEventsDS ds = dal.RetrieveSingleSharePointEvent(EventID);
 				// An empty result merges nothing, so the lookup below throws KeyNotFoundException
 				// to the caller of GetEventByID.
 				if (ds.SharePointEvents.Rows.Count > 0)

@@ -279,7 +279,7 @@ namespace Lorvevex.Replicator.SharePointEvents
                   this.EventTypeId == (int)ListEvent.Events.ListClear)
                 {
                     // adding a list, get the entity we need to add
-                    oOldEntity = (ReplicatorListEntity)this.SourceList;
+                    oOldEntity = this.SourceList;
                     if (this.SourceList != null)
                     {
                         EventController.EntityOperations.FillEntity(oOldEntity,
