@@ -1054,7 +1054,7 @@ namespace Lorvevex.Replicator.Utilities
                     // The division uses float, so a BytesTotal of zero produces NaN or infinity
                     // instead of throwing. The integer cast of that value is what ends up in
                     // PercentComplete.
-                    Stats.PercentComplete = (int)((float)Stats.BytesTransferred / (float)Stats.BytesTotal * 100);
+                    Stats.PercentComplete = (int)((float)Stats.BytesTransferred / Stats.BytesTotal * 100);
                 }
                 catch { Stats.PercentComplete = 0; }
                 try

@@ -28,7 +28,7 @@ namespace Lorvevex.Replicator.Utilities
         {
 
             // The cast through IEntity reads EntityName from the base entity interface.
-            this.EntityName = ((IEntity)UserEntity).EntityName;
+            this.EntityName = UserEntity.EntityName;
             this.DisplayName = UserEntity.DisplayName;
             this.EmailAddress = UserEntity.EmailAddress;
             this.Notes = UserEntity.Notes;
