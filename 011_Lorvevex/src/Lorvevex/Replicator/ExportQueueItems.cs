@@ -104,7 +104,7 @@ namespace Lorvevex.Replicator
 		/// </summary>
 		public bool? Adaptive
 		{
-			get { return Row.IsAdaptiveNull() ? (bool?)null : Row.Adaptive; }
+			get { return Row.IsAdaptiveNull() ? null : Row.Adaptive; }
 		}
 
 		public bool Processed

@@ -1675,7 +1675,7 @@ namespace Lorvevex.Replicator
 
                 // The seed uses as many signature streams as the source manifest has, so the two
                 // sets of signatures can be compared.
-                short SignatureSteamNumber = (short)((System.Collections.CollectionBase)SourceManifest.Signatures).Count;
+                short SignatureSteamNumber = (short)SourceManifest.Signatures.Count;
                 SignatureManifest Seed = null;
                 try
                 {

@@ -235,7 +235,7 @@ namespace Lorvevex.Replicator
             Site site = null;
             Guid LastDestinationSiteId = Guid.Empty;
             ExportQueueItemsCollection exportItems = new ExportQueueItemsCollection(manifestFile, _rep,
-                (Lorvevex.Replicator.Utilities.Databases.ReplicatorDatabase)_rep.ReplicatorConnection.ReplicatorConfigDatabase,
+                _rep.ReplicatorConnection.ReplicatorConfigDatabase,
                 null);
             exportItems.ExportPath = manifestFile;
             foreach (ExportQueueItems ei in exportItems)

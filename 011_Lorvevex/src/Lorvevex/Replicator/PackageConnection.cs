@@ -1099,7 +1099,7 @@ namespace Lorvevex.Replicator
                 try
                 {
                     var mapFamilies = this.PublishServer.GetMapFamilies(this.Package.FamilyId, this.Package.LocalFamilyId)
-                        .Where(family => ((Brabefen.Replicator.Interfaces.IReplicationMapFamily)family).LocalFamilyId == this.Package.LocalFamilyId);
+                        .Where(family => family.LocalFamilyId == this.Package.LocalFamilyId);
 
                     if (mapFamilies.Count() > 0)
                     {

@@ -144,7 +144,7 @@ namespace Lorvevex.Replicator
                         {
                             // grab the entries we found. They have the same priority so process them
                             // 1st = [0] is fastest and last = [Count -1] = slowest...
-                            for (int listViewCounter = 0; listViewCounter < Math.Ceiling((double)viewList.Count / 2.0); listViewCounter++)
+                            for (int listViewCounter = 0; listViewCounter < Math.Ceiling(viewList.Count / 2.0); listViewCounter++)
                             {
                                 int listViewCounterReverse = viewList.Count - 1 - listViewCounter;
 

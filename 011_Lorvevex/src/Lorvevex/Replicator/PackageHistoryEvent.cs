@@ -293,7 +293,7 @@ namespace Lorvevex.Replicator
                             {
                                 // Falls back to the enum member name when the value has no string
                                 // attribute or lookup throws.
-                                sDetails = StringEnum.GetStringValue((PackageState)PackageState);
+                                sDetails = StringEnum.GetStringValue(PackageState);
                             }
                             catch
                             {

@@ -119,7 +119,7 @@ namespace Lorvevex.Replicator
                 ReplicatorSiteEntity site = new ReplicatorSiteEntity();
                 site.SetSPSite(Entity, web.GetSPWeb().Site);
 
-                AddEvent(AddEventDatabase, Map, (List<Server>)null, EventGroup, EventTypeId, site, web, li, ForceAdd, SourceData, QueueSetName, null, ClassificationId);
+                AddEvent(AddEventDatabase, Map, null, EventGroup, EventTypeId, site, web, li, ForceAdd, SourceData, QueueSetName, null, ClassificationId);
 
                 return;
             }
@@ -132,15 +132,15 @@ namespace Lorvevex.Replicator
                 // Event 800 sends no site or web entity, only the site id and the root web title.
                 if (EventTypeId == 800)
                 {
-                    AddEvent(AddEventDatabase, Map, (List<Server>)null, es.EntityId, (ReplicatorSiteEntity)null, (ReplicatorWebEntity)null, (ReplicatorListEntity)null, -1, Guid.Empty, string.Empty, Guid.Empty, es.RootWeb.Title, es.EntityId.ToString(), EventGroup, EventTypeId, Description, true, ForceAdd, QueueSetName, string.Empty, null, ClassificationId, OldEntity);
+                    AddEvent(AddEventDatabase, Map, null, es.EntityId, null, null, null, -1, Guid.Empty, string.Empty, Guid.Empty, es.RootWeb.Title, es.EntityId.ToString(), EventGroup, EventTypeId, Description, true, ForceAdd, QueueSetName, string.Empty, null, ClassificationId, OldEntity);
                 }
                 else if (EventTypeId == 801)
                 {
-                    AddEvent(AddEventDatabase, Map, (List<Server>)null, es.EntityId, es, (ReplicatorWebEntity)null, (ReplicatorListEntity)null, -1, Guid.Empty, string.Empty, es.EntityId, string.Empty, es.EntityId.ToString(), EventGroupIds.SiteEvents, EventTypeId, es.Url, true, ForceAdd, QueueSetName, string.Empty, null, ClassificationId, OldEntity);
+                    AddEvent(AddEventDatabase, Map, null, es.EntityId, es, null, null, -1, Guid.Empty, string.Empty, es.EntityId, string.Empty, es.EntityId.ToString(), EventGroupIds.SiteEvents, EventTypeId, es.Url, true, ForceAdd, QueueSetName, string.Empty, null, ClassificationId, OldEntity);
                 }
                 else if (EventTypeId == 803)
                 {
-                    AddEvent(AddEventDatabase, Map, (List<Server>)null, es.EntityId, es, (ReplicatorWebEntity)null, (ReplicatorListEntity)null, -1, Guid.Empty, string.Empty, es.EntityId, string.Empty, es.EntityId.ToString(), EventGroupIds.SiteEvents, EventTypeId, es.Url, true, ForceAdd, QueueSetName, string.Empty, null, ClassificationId, OldEntity);
+                    AddEvent(AddEventDatabase, Map, null, es.EntityId, es, null, null, -1, Guid.Empty, string.Empty, es.EntityId, string.Empty, es.EntityId.ToString(), EventGroupIds.SiteEvents, EventTypeId, es.Url, true, ForceAdd, QueueSetName, string.Empty, null, ClassificationId, OldEntity);
 
                 }
                 else
@@ -165,7 +165,7 @@ namespace Lorvevex.Replicator
 
                 string siteColumnName = sc.EntityName;
                 string siteColumnInternalName = sc.InternalName;
-                AddEvent(AddEventDatabase, Map, (List<Server>)null, Site, Web, (ReplicatorListEntity)null, -1, sc.EntityId, sc.EntityName, Web.GetSPWeb().ID, siteColumnInternalName, string.Empty, EventGroupIds.WebEvents, EventTypeId, siteColumnName, false, ForceAdd, QueueSetName, null, ClassificationId, -1);
+                AddEvent(AddEventDatabase, Map, null, Site, Web, null, -1, sc.EntityId, sc.EntityName, Web.GetSPWeb().ID, siteColumnInternalName, string.Empty, EventGroupIds.WebEvents, EventTypeId, siteColumnName, false, ForceAdd, QueueSetName, null, ClassificationId, -1);
 
                 return;
             }
@@ -215,7 +215,7 @@ namespace Lorvevex.Replicator
                             w.SetSPWeb(rs, web.GetSPWeb().ParentWeb);
                         }
 
-                        AddEvent(AddEventDatabase, Map, (List<Server>)null, rs, w, (ReplicatorListEntity)null, _iID, web.GetSPWeb().ID, _sItem, web.GetSPWeb().ID, _sItem, _sName, EventGroup, EventTypeId, _sTitle, false, ForceAdd, QueueSetName, string.Empty, null, ClassificationId, OldEntity);
+                        AddEvent(AddEventDatabase, Map, null, rs, w, null, _iID, web.GetSPWeb().ID, _sItem, web.GetSPWeb().ID, _sItem, _sName, EventGroup, EventTypeId, _sTitle, false, ForceAdd, QueueSetName, string.Empty, null, ClassificationId, OldEntity);
                         return;
                     }
                     else if (EventTypeId == 701)
@@ -255,7 +255,7 @@ namespace Lorvevex.Replicator
                             name = web.ServerRelativeUrl;
                         }
 
-                        AddEvent(AddEventDatabase, Map, (List<Server>)null, site, parentWeb, (ReplicatorListEntity)null, -1, web.EntityId, string.Empty, web.EntityId, string.Empty, name, EventGroup, EventTypeId, Description, false, ForceAdd, QueueSetName, string.Empty, null, ClassificationId, OldEntity);
+                        AddEvent(AddEventDatabase, Map, null, site, parentWeb, null, -1, web.EntityId, string.Empty, web.EntityId, string.Empty, name, EventGroup, EventTypeId, Description, false, ForceAdd, QueueSetName, string.Empty, null, ClassificationId, OldEntity);
                         return;
                     }
                 }
@@ -329,16 +329,16 @@ namespace Lorvevex.Replicator
 
                 // The old association's list title decides between a list-level and a web-level
                 // event. The list is looked up by that old title.
-                if (!string.IsNullOrEmpty(((ListWorkflowAssociationEntity)oldWfA).ListTitle))
+                if (!string.IsNullOrEmpty(oldWfA.ListTitle))
                 {
                     ReplicatorListEntity list = new ReplicatorListEntity();
-                    list.SetSPList(web, web.GetSPWeb().Lists[((ListWorkflowAssociationEntity)oldWfA).ListTitle]);
+                    list.SetSPList(web, web.GetSPWeb().Lists[oldWfA.ListTitle]);
 
-                    AddEvent(AddEventDatabase, Map, (List<Server>)null, site, web, list, -1, wfA.EntityId, wfA.EntityName, list.EntityId, wfA.EntityName, oldWfA.BaseID.ToString(), EventGroup, EventTypeId, wfA.EntityName, false, ForceAdd, QueueSetName, null, ClassificationId, OldEntity);
+                    AddEvent(AddEventDatabase, Map, null, site, web, list, -1, wfA.EntityId, wfA.EntityName, list.EntityId, wfA.EntityName, oldWfA.BaseID.ToString(), EventGroup, EventTypeId, wfA.EntityName, false, ForceAdd, QueueSetName, null, ClassificationId, OldEntity);
                 }
                 else
                 {
-                    AddEvent(AddEventDatabase, Map, (List<Server>)null, site, web, (ReplicatorListEntity)null, -1, wfA.EntityId, wfA.EntityName, web.GetSPWeb().ID, wfA.EntityName, oldWfA.BaseID.ToString(), EventGroup, EventTypeId, wfA.EntityName, false, ForceAdd, QueueSetName, null, ClassificationId, OldEntity);
+                    AddEvent(AddEventDatabase, Map, null, site, web, null, -1, wfA.EntityId, wfA.EntityName, web.GetSPWeb().ID, wfA.EntityName, oldWfA.BaseID.ToString(), EventGroup, EventTypeId, wfA.EntityName, false, ForceAdd, QueueSetName, null, ClassificationId, OldEntity);
                 }
             }
             else if (Entity is ContentTypeWorkflowAssociationEntity)
@@ -351,9 +351,9 @@ namespace Lorvevex.Replicator
                 site.SetSPSite(Entity, web.GetSPWeb().Site);
 
                 // The id sent is the SharePoint association id, not the entity id.
-                SPWorkflowAssociation platformWFA = (SPWorkflowAssociation)((WorkflowAssociationEntity)wfA).PlatformEntity;
+                SPWorkflowAssociation platformWFA = (SPWorkflowAssociation)wfA.PlatformEntity;
 
-                AddEvent(AddEventDatabase, Map, (List<Server>)null, site, web, null, -1, platformWFA.Id, wfA.EntityName, web.GetSPWeb().ID, wfA.EntityName, SourceData, EventGroup, EventTypeId, wfA.EntityName, false, ForceAdd, QueueSetName, oldWfA.EntityName, null, ClassificationId, OldEntity);
+                AddEvent(AddEventDatabase, Map, null, site, web, null, -1, platformWFA.Id, wfA.EntityName, web.GetSPWeb().ID, wfA.EntityName, SourceData, EventGroup, EventTypeId, wfA.EntityName, false, ForceAdd, QueueSetName, oldWfA.EntityName, null, ClassificationId, OldEntity);
             }
             else if (Entity is ListWorkflowAssociationEntity)
             {
@@ -367,7 +367,7 @@ namespace Lorvevex.Replicator
                 ReplicatorListEntity list = new ReplicatorListEntity();
                 list.SetSPList(web, web.GetSPWeb().Lists[oldWfA.ListTitle]);
 
-                AddEvent(AddEventDatabase, Map, (List<Server>)null, site, web, list, -1, wfA.EntityId, wfA.EntityName, list.EntityId, wfA.EntityName, string.Empty, EventGroup, EventTypeId, wfA.EntityName, false, ForceAdd, QueueSetName, oldWfA.EntityName, null, ClassificationId, OldEntity);
+                AddEvent(AddEventDatabase, Map, null, site, web, list, -1, wfA.EntityId, wfA.EntityName, list.EntityId, wfA.EntityName, string.Empty, EventGroup, EventTypeId, wfA.EntityName, false, ForceAdd, QueueSetName, oldWfA.EntityName, null, ClassificationId, OldEntity);
             }
             else if (Entity is WorkflowAssociationEntity)
             {
@@ -381,13 +381,13 @@ namespace Lorvevex.Replicator
                 // association.
                 if (string.IsNullOrEmpty(wfA.EntityName))
                 {
-                    AddEvent(AddEventDatabase, Map, (List<Server>)null, site, web, null, -1, oldWfA.EntityId, oldWfA.EntityName, web.GetSPWeb().ID, oldWfA.EntityName, string.Empty, EventGroup, EventTypeId, oldWfA.EntityName, false, ForceAdd, QueueSetName, oldWfA.EntityName, null, ClassificationId, OldEntity);
+                    AddEvent(AddEventDatabase, Map, null, site, web, null, -1, oldWfA.EntityId, oldWfA.EntityName, web.GetSPWeb().ID, oldWfA.EntityName, string.Empty, EventGroup, EventTypeId, oldWfA.EntityName, false, ForceAdd, QueueSetName, oldWfA.EntityName, null, ClassificationId, OldEntity);
                 }
 
                 else
 
                 {
-                    AddEvent(AddEventDatabase, Map, (List<Server>)null, site, web, null, -1, oldWfA.EntityId, wfA.EntityName, web.GetSPWeb().ID, wfA.EntityName, string.Empty, EventGroup, EventTypeId, wfA.EntityName, false, ForceAdd, QueueSetName, oldWfA.EntityName, null, ClassificationId, OldEntity);
+                    AddEvent(AddEventDatabase, Map, null, site, web, null, -1, oldWfA.EntityId, wfA.EntityName, web.GetSPWeb().ID, wfA.EntityName, string.Empty, EventGroup, EventTypeId, wfA.EntityName, false, ForceAdd, QueueSetName, oldWfA.EntityName, null, ClassificationId, OldEntity);
                 }
             }
             else if (Entity is WorkflowInstanceEntity)
@@ -403,7 +403,7 @@ namespace Lorvevex.Replicator
                 // association name.
                 SPWorkflow platformWF = (SPWorkflow)wfI.PlatformEntity;
 
-                AddEvent(AddEventDatabase, Map, (List<Server>)null, Site, Web, null, -1, platformWF.InstanceId, string.Empty, Web.GetSPWeb().ID, Web.GetSPWeb().ID.ToString(), string.Empty, EventGroup, EventTypeId, oldWfI.WorkflowAssociationName, false, ForceAdd, QueueSetName, null, ClassificationId, OldEntity);
+                AddEvent(AddEventDatabase, Map, null, Site, Web, null, -1, platformWF.InstanceId, string.Empty, Web.GetSPWeb().ID, Web.GetSPWeb().ID.ToString(), string.Empty, EventGroup, EventTypeId, oldWfI.WorkflowAssociationName, false, ForceAdd, QueueSetName, null, ClassificationId, OldEntity);
             }
             else if (Entity is FeaturesEntity)
             {
@@ -427,7 +427,7 @@ namespace Lorvevex.Replicator
                 }
 
                 // The description is "<root web title> - Features".
-                AddEvent(AddEventDatabase, Map, (List<Server>)null, site, web, null, -1, Guid.Empty, string.Empty, site.GetSPSite().ID, web.GetSPWeb().ID.ToString(), string.Empty, EventGroup, EventTypeId, string.Format("{0} - Features", site.GetSPSite().RootWeb.Title), true, ForceAdd, QueueSetName, string.Empty, null, ClassificationId, OldEntity);
+                AddEvent(AddEventDatabase, Map, null, site, web, null, -1, Guid.Empty, string.Empty, site.GetSPSite().ID, web.GetSPWeb().ID.ToString(), string.Empty, EventGroup, EventTypeId, string.Format("{0} - Features", site.GetSPSite().RootWeb.Title), true, ForceAdd, QueueSetName, string.Empty, null, ClassificationId, OldEntity);
             }
             else if (Entity is ReplicatorGroupEntity)
             {
@@ -451,7 +451,7 @@ namespace Lorvevex.Replicator
                 // exception is not caught here.
                 id = int.Parse(group.Id);
 
-                AddEvent(AddEventDatabase, Map, (List<Server>)null, site, (ReplicatorWebEntity)null, (ReplicatorListEntity)null, id, Guid.Empty, string.Empty, site.GetSPSite().ID, name, group.EntityName, EventGroupIds.WebEvents, EventTypeId, group.EntityName, false, ForceAdd, QueueSetName, null, ClassificationId, OldEntity);
+                AddEvent(AddEventDatabase, Map, null, site, null, null, id, Guid.Empty, string.Empty, site.GetSPSite().ID, name, group.EntityName, EventGroupIds.WebEvents, EventTypeId, group.EntityName, false, ForceAdd, QueueSetName, null, ClassificationId, OldEntity);
             }
             else if (Entity is ReplicatorUserEntity)
             {
@@ -475,7 +475,7 @@ namespace Lorvevex.Replicator
                 // either.
                 id = int.Parse(user.Id);
 
-                AddEvent(AddEventDatabase, Map, (List<Server>)null, site, (ReplicatorWebEntity)null, (ReplicatorListEntity)null, id, Guid.Empty, string.Empty, site.GetSPSite().ID, name, user.EntityName, EventGroupIds.WebEvents, EventTypeId, user.EntityName, false, ForceAdd, QueueSetName, null, ClassificationId, OldEntity);
+                AddEvent(AddEventDatabase, Map, null, site, null, null, id, Guid.Empty, string.Empty, site.GetSPSite().ID, name, user.EntityName, EventGroupIds.WebEvents, EventTypeId, user.EntityName, false, ForceAdd, QueueSetName, null, ClassificationId, OldEntity);
             }
             else if (Entity is ViewEntity)
             {

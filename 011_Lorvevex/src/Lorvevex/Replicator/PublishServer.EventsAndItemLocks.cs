@@ -226,7 +226,7 @@ namespace Lorvevex.Replicator
         public void AddEvent(ReplicatorDatabase ReplicatorDatabase, IReplicationMap RepMap, List<Server> Servers, Guid EventGroupID, int EventID,
                 string Url, ReplicatorSiteEntity Site, bool ForceAdd, string QueueSetName, EventSettings EventSettings, Guid ClassificationId, IEntity OldEntity = null)
         {
-            AddEvent(ReplicatorDatabase, RepMap, Servers, Site.EntityId, Site, (ReplicatorWebEntity)null, (ReplicatorListEntity)null, -1, Guid.Empty, string.Empty,
+            AddEvent(ReplicatorDatabase, RepMap, Servers, Site.EntityId, Site, null, null, -1, Guid.Empty, string.Empty,
                      Guid.Empty, Site.RootWeb.Title, Site.EntityId.ToString(), EventGroupID, EventID, Url, true, ForceAdd, QueueSetName, string.Empty,
                      EventSettings, ClassificationId, OldEntity);
         }
@@ -244,9 +244,9 @@ namespace Lorvevex.Replicator
             else
                 memberId = ((ReplicatorGroupEntity)Entity).Id;
 
-            AddEvent(ReplicatorDatabase, RepMap, Servers, Site, (ReplicatorWebEntity)null, (ReplicatorListEntity)null, int.Parse(memberId), Guid.Empty, string.Empty,
+            AddEvent(ReplicatorDatabase, RepMap, Servers, Site, null, null, int.Parse(memberId), Guid.Empty, string.Empty,
                      Site.EntityId, Entity.EntityName, Entity.EntityName, EventGroupIds.WebEvents, EventID, Entity.EntityName, false, ForceAdd, QueueSetName,
-                     EventSettings, ClassificationId, (IEntity)null);
+                     EventSettings, ClassificationId, null);
         }
 
         /// <summary>
@@ -269,7 +269,7 @@ namespace Lorvevex.Replicator
             }
             SpecificServer = SpecificServer.Trim(',');
 
-            AddEvent(ReplicatorDatabase, RepMap, SpecificServer, SiteID, (ReplicatorSiteEntity)Site, (ReplicatorWebEntity)null, (ReplicatorListEntity)null, -1,
+            AddEvent(ReplicatorDatabase, RepMap, SpecificServer, SiteID, (ReplicatorSiteEntity)Site, null, null, -1,
                      Guid.Empty, string.Empty, Guid.Empty, string.Empty, SourceData, EventGroupID, EventID, string.Empty, false, false, ForceAdd, QueueSetName,
                      string.Empty, EventSettings, ClassificationId, OldEntity);
         }

@@ -66,7 +66,7 @@ namespace Lorvevex.Replicator
                 string SourceData, bool ForceAdd, string QueueSetName, string PreviousName, EventSettings EventSettings,
                 Guid ClassificationId, IEntity OldEntity)
         {
-            Guid ListID = ((EntityBase)ListItem).ParentEntity.EntityId;
+            Guid ListID = ListItem.ParentEntity.EntityId;
             string ItemID = string.Empty;
             // For add and update events the lock string holds the editing user's Id rather than
             // the item id. If the user cannot be resolved it falls back to "0", so a bad editor
@@ -107,7 +107,7 @@ namespace Lorvevex.Replicator
 
             if (string.IsNullOrEmpty(itemName))
             {
-                try { itemName = ((EntityBase)ListItem).EntityName; }
+                try { itemName = ListItem.EntityName; }
                 catch { }
             }
 

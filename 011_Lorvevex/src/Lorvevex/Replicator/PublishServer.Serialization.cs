@@ -424,7 +424,7 @@ namespace Lorvevex.Replicator
                         // unparsable setting keeps the group's current value and does not stop the
                         // import.
                         Lorvevex.Replicator.ReplicationGroup.ReplicationMode mode = ReplicationGroup.ReplicationMode.Adaptive;
-                        mode = (ReplicationGroup.ReplicationMode)this.retrieveSetting<ReplicationGroup.ReplicationMode>("value", RetrieveChildNodeFromNode(xmlNS, "Rep:Setting[@name='Mode']", groupNode, true), true);
+                        mode = this.retrieveSetting<ReplicationGroup.ReplicationMode>("value", RetrieveChildNodeFromNode(xmlNS, "Rep:Setting[@name='Mode']", groupNode, true), true);
                         group.Mode = mode;
                     }
                     catch { }

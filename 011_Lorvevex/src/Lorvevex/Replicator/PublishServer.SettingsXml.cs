@@ -476,7 +476,7 @@ namespace Lorvevex.Replicator
                 if (repMap.ID != repMapFamily.RootReplicationMap.ID && determineIfAddMap(repMap, ExportSettings))
                 {
                     ReplicatorWriteVerbose.WriteVerbose(string.Format("Processing Replication Map Family, {0}...........", repMapFamily.Name));
-                    customizedMaps.AppendChild(CreateReplicationMapElement(XmlDocument, (repMap as ReplicationMap), ExportSettings));
+                    customizedMaps.AppendChild(CreateReplicationMapElement(XmlDocument, repMap, ExportSettings));
                     ReplicatorWriteVerbose.WriteVerbose("Complete.");
                 }
             }

@@ -67,7 +67,7 @@ namespace Lorvevex.Replicator
 				{
 					// Rows read from the database are wrapped without defaults and are not marked
 					// new.
-					PublishServer ps = (PublishServer) PublishServer.Create(this, row, false, false);
+					PublishServer ps = PublishServer.Create(this, row, false, false);
 					this.addObject(ps);
 				}
 			}
@@ -200,7 +200,7 @@ namespace Lorvevex.Replicator
 			row.Configuration = Configuration;
 
 			// New rows are created with the caller's choice of defaults and are marked new.
-			tempPublishServer = (PublishServer) PublishServer.Create(this, row, AddDefaults, true);
+			tempPublishServer = PublishServer.Create(this, row, AddDefaults, true);
 			this.addObject(tempPublishServer);
 
 			return tempPublishServer;

@@ -1003,7 +1003,7 @@ namespace Lorvevex.Replicator
                 {
                     if (_localFamilyId != Guid.Empty)
                     {
-                        if (_localFamilyId == ((IMapFamily)PublishServer.SystemMapFamily).Id)
+                        if (_localFamilyId == PublishServer.SystemMapFamily.Id)
                         {
                             _replicationMapFamily = (ReplicationMapFamily) PublishServer.SystemMapFamily;
                         }
@@ -1081,21 +1081,21 @@ namespace Lorvevex.Replicator
                     GeneralSettings.TraceExecution("ReplicationPackage::get_ReplicationMap", "Start",
                                                    string.Format("{0} - {1} - {2} - {3} - {4}", ReplicationObjectID,
                                                                  LocalFamilyId, FamilyId, WebID, SiteID));
-                if (ReplicationObjectID == ((IMapFamily)PublishServer.SystemMapFamily).Id ||
-                    FamilyId == ((IMapFamily)PublishServer.SystemMapFamily).Id)
+                if (ReplicationObjectID == PublishServer.SystemMapFamily.Id ||
+                    FamilyId == PublishServer.SystemMapFamily.Id)
                 {
                     if (GeneralSettings.TraceInfo)
                         GeneralSettings.TraceExecution("ReplicationPackage::get_ReplicationMap",
                                                        "map is system map.");
-                    _replicationMap = (ReplicationMap)((IMapFamily)PublishServer.SystemMapFamily).RootReplicationMap;
+                    _replicationMap = (ReplicationMap)PublishServer.SystemMapFamily.RootReplicationMap;
                 }
-                else if (ReplicationObjectID == ((IMapFamily)PublishServer.AdaptiveSystemMapFamily).Id ||
-                         FamilyId == ((IMapFamily)PublishServer.AdaptiveSystemMapFamily).Id)
+                else if (ReplicationObjectID == PublishServer.AdaptiveSystemMapFamily.Id ||
+                         FamilyId == PublishServer.AdaptiveSystemMapFamily.Id)
                 {
                     if (GeneralSettings.TraceInfo)
                         GeneralSettings.TraceExecution("ReplicationPackage::get_ReplicationMap",
                                                        "map is system map.");
-                    _replicationMap = (ReplicationMap)((IMapFamily)PublishServer.AdaptiveSystemMapFamily).RootReplicationMap;
+                    _replicationMap = (ReplicationMap)PublishServer.AdaptiveSystemMapFamily.RootReplicationMap;
                 }
                 else
                 {
@@ -3197,10 +3197,10 @@ namespace Lorvevex.Replicator
 								mapFamily = mapFamilies.First();
 								//  We have a few packages that have gotten thru that have weird stuff going on,
                                 //  to prevent problem, lets just make sure the group exists.
-                                if (PublishServer.ReplicationGroups[((IMapFamily)mapFamily).ReplicationGroupName] != null)
+                                if (PublishServer.ReplicationGroups[mapFamily.ReplicationGroupName] != null)
                                 {
                                     _replicationGroupMode =
-                                        PublishServer.ReplicationGroups[((IMapFamily)mapFamily).ReplicationGroupName].Mode;
+                                        PublishServer.ReplicationGroups[mapFamily.ReplicationGroupName].Mode;
                                 }
 								
 							}
@@ -3402,12 +3402,12 @@ namespace Lorvevex.Replicator
 
         internal void logHistoryEvent(PackageHistoryEvent.EventType HistoryEvent, PackageStatus Status, string HistoryEventDetails)
         {
-            logHistoryEvent(HistoryEvent, Status, HistoryEventDetails, (Server)null);
+            logHistoryEvent(HistoryEvent, Status, HistoryEventDetails, null);
         }
 
         internal void logHistoryEvent(PackageHistoryEvent.EventType HistoryEvent, PackageStatus Status, string HistoryEventDetails, PackageDataState DataState)
         {
-            logHistoryEvent(HistoryEvent, Status, HistoryEventDetails, DataState, (Server)null);
+            logHistoryEvent(HistoryEvent, Status, HistoryEventDetails, DataState, null);
         }
 
         internal void logHistoryEvent(PackageHistoryEvent.EventType HistoryEvent, PackageStatus Status, string HistoryEventDetails, Server Server)
@@ -3991,7 +3991,7 @@ namespace Lorvevex.Replicator
                     {
                         try
                         {
-                            _format = ((IMapFamily)ReplicationMap.Family).PackageFileFormat;
+                            _format = ReplicationMap.Family.PackageFileFormat;
                         }
                         catch
                         {
@@ -5004,7 +5004,7 @@ namespace Lorvevex.Replicator
                 {
                     if (!string.IsNullOrEmpty(_connectionEventsLocation))
                     {
-                        if (_connectionEventsLocation == ((Database)Replicator.ReplicatorConnection.ReplicatorConfigDatabase).Name)
+                        if (_connectionEventsLocation == Replicator.ReplicatorConnection.ReplicatorConfigDatabase.Name)
                             _eventsDatabase = Replicator.ReplicatorConnection.ReplicatorConfigDatabase;
                         else
                             _eventsDatabase =
@@ -5380,13 +5380,13 @@ namespace Lorvevex.Replicator
             string EventsName = string.Empty;
             try
             {
-                EventsName = ((Database)EventsDatabase).Name;
+                EventsName = EventsDatabase.Name;
             }
             catch (KeyNotFoundException)
             {
             }
             if (!string.IsNullOrEmpty(_connectionEventsLocation) &&
-                EventsName != ((Database)ReplicatorDatabase).Name)
+                EventsName != ReplicatorDatabase.Name)
             {
                 try
                 {
@@ -5634,7 +5634,7 @@ namespace Lorvevex.Replicator
                                         }
 
                                         ZipFileDetails zf = new ZipFileDetails();
-                                        if (((IMapFamily)ReplicationMap.Family).PackageFileFormat == PackageFormat.Binary)
+                                        if (ReplicationMap.Family.PackageFileFormat == PackageFormat.Binary)
                                         {
                                             zf.TargetName = TargetFileName;
                                         }
@@ -5773,7 +5773,7 @@ namespace Lorvevex.Replicator
                                             }
 
                                             metaDataFileDetails = new ZipFileDetails();
-                                            if (((IMapFamily)ReplicationMap.Family).PackageFileFormat == PackageFormat.Binary)
+                                            if (ReplicationMap.Family.PackageFileFormat == PackageFormat.Binary)
                                             {
                                                 metaDataFileDetails.TargetName = TargetFileName;
                                             }
@@ -5923,7 +5923,7 @@ namespace Lorvevex.Replicator
                     foreach (string filename in BitBucket.PrefixedStorageFiles)
                     {
                         transmissionFiles = new ZipFileDetails();
-                        if (((IMapFamily)ReplicationMap.Family).PackageFileFormat == PackageFormat.Binary)
+                        if (ReplicationMap.Family.PackageFileFormat == PackageFormat.Binary)
                         {
                             transmissionFiles.TargetName = RemoteBitBucketFileName;
                         }

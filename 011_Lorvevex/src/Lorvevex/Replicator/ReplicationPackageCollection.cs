@@ -346,7 +346,7 @@ namespace Lorvevex.Replicator
             // ClassificationId, and always verifies sequence numbers and throws on a repeat.
             return Add(PublishServer, PackageID, Direction, -1, State,
                 Brabefen.Replicator.Interfaces.PackageStatus.Unknown, PublishServer.Classifications.DefaultClassification,
-                Adaptive, SpecficServers, SpecificServerSet, null, SiteId, WebId, RepositoryId, OriginalVirtualServerId, SequenceKey, SequenceNumber, PrevPackageId, long.MinValue, FamilyId, LocalFamilyId, ReplicationMapId, string.Empty, string.Empty, ReplicationMap.ReplicationMapType.WebApplication, (ReplicatorDatabase)this.Replicator.ReplicatorConnection.ReplicatorConfigDatabase, ClassificationId, true, true, EventCount);
+                Adaptive, SpecficServers, SpecificServerSet, null, SiteId, WebId, RepositoryId, OriginalVirtualServerId, SequenceKey, SequenceNumber, PrevPackageId, long.MinValue, FamilyId, LocalFamilyId, ReplicationMapId, string.Empty, string.Empty, ReplicationMap.ReplicationMapType.WebApplication, this.Replicator.ReplicatorConnection.ReplicatorConfigDatabase, ClassificationId, true, true, EventCount);
         }
 
         /// <summary>
@@ -385,7 +385,7 @@ namespace Lorvevex.Replicator
         {
             return Add(PublishServer, PackageID, Direction, -1, State, Brabefen.Replicator.Interfaces.PackageStatus.Unknown, Classification, Adaptive, SpecficServers, SpecificServersSet, null, SiteId, Guid.Empty,
                 OriginalVirtualServerId, SequenceKey, SequenceNumber, Guid.Empty, long.MinValue, Guid.Empty, Guid.Empty, Guid.Empty, string.Empty, string.Empty, ReplicationMap.ReplicationMapType.WebApplication,
-                (ReplicatorDatabase)this.Replicator.ReplicatorConnection.ReplicatorConfigDatabase, Classification.InternalId, VerifySequenceNumber, ThrowExceptionOnError, EventCount);
+                this.Replicator.ReplicatorConnection.ReplicatorConfigDatabase, Classification.InternalId, VerifySequenceNumber, ThrowExceptionOnError, EventCount);
         }
 
         /// <summary>
@@ -404,7 +404,7 @@ namespace Lorvevex.Replicator
         {
             return Add(PublishServer, PackageID, Direction, -1, State, Brabefen.Replicator.Interfaces.PackageStatus.Unknown, Classification, Adaptive, SpecficServers, SpecificServersSet, null, SiteId, Guid.Empty,
                 RepositoryId, OriginalVirtualServerId, SequenceKey, SequenceNumber, Guid.Empty, long.MinValue, Guid.Empty, Guid.Empty, Guid.Empty, string.Empty, string.Empty,
-                ReplicationMap.ReplicationMapType.WebApplication, (ReplicatorDatabase)this.Replicator.ReplicatorConnection.ReplicatorConfigDatabase, Classification.InternalId, VerifySequenceNumber, ThrowExceptionOnError, EventCount);
+                ReplicationMap.ReplicationMapType.WebApplication, this.Replicator.ReplicatorConnection.ReplicatorConfigDatabase, Classification.InternalId, VerifySequenceNumber, ThrowExceptionOnError, EventCount);
         }
 
         /// <summary>
@@ -456,7 +456,7 @@ namespace Lorvevex.Replicator
             // sequence-checked.
             return Add(PublishServer, PackageID, ReplicationDirection.Inbound, -1, Brabefen.Replicator.Interfaces.PackageState.Applied, Brabefen.Replicator.Interfaces.PackageStatus.Error, null, false,
                 null, false, null, Guid.Empty, Guid.Empty, Guid.Empty, OriginalVirtualServerId, SequenceKey, SequenceNumber, Guid.Empty, long.MinValue, Guid.Empty, Guid.Empty, Guid.Empty,
-                string.Empty, string.Empty, ReplicationMap.ReplicationMapType.WebApplication, (ReplicatorDatabase)this.Replicator.ReplicatorConnection.ReplicatorConfigDatabase, Guid.Empty, false, false, -1);
+                string.Empty, string.Empty, ReplicationMap.ReplicationMapType.WebApplication, this.Replicator.ReplicatorConnection.ReplicatorConfigDatabase, Guid.Empty, false, false, -1);
         }
 
         /// <summary>

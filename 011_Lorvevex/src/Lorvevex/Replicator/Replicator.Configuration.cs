@@ -969,7 +969,7 @@ namespace Lorvevex.Replicator
 								ReplicatorDatabaseContent db = null;
 								try
 								{
-									db = new ReplicatorDatabaseContent((Brabefen.Connections.IConnection)null, conDB, false);
+									db = new ReplicatorDatabaseContent(null, conDB, false);
 									if (db.DatabaseExists)
 									{
 										db.DeleteDatabase(false);
@@ -1059,7 +1059,7 @@ namespace Lorvevex.Replicator
 						ReplicatorDatabaseContent replDB = null;
 						try
 						{
-							replDB = new ReplicatorDatabaseContent((Brabefen.Connections.IConnection)null, db, false /* force no connection pooling*/);
+							replDB = new ReplicatorDatabaseContent(null, db, false /* force no connection pooling*/);
 							replDB.DeleteDatabase(false);
 						}
 						catch (Exception ex)

@@ -65,7 +65,7 @@ namespace Lorvevex.Replicator
             /// Replicator DB Connectivity
             childSet.Add(KPIFactory.CreateKPI("Lorvevex.Replicator", "Brabefen.Replicator.KPI.ReplicatorDatabasesConnectivityKPI", true, ResourceText.GetString("REPLICATOR_KPI_SET_STATUS_SYS_HEALTH_DB_CONNS_CONNECTIVITY_NAME"), false, childSet.OwnerId, childSet.ContainerId));
             /// Replicator DB Disk Space 
-            IKPI diskSpaceKPI = KPIFactory.CreateKPI("Lorvevex.Replicator", "Brabefen.Replicator.KPI.ReplicatorDatabasesDiskSpaceKPI", true, ResourceText.GetString("REPLICATOR_KPI_SET_STATUS_SYS_HEALTH_DB_DISK_SPACE_NAME"), false, childSet.OwnerId, childSet.ContainerId) as IKPI;
+            IKPI diskSpaceKPI = KPIFactory.CreateKPI("Lorvevex.Replicator", "Brabefen.Replicator.KPI.ReplicatorDatabasesDiskSpaceKPI", true, ResourceText.GetString("REPLICATOR_KPI_SET_STATUS_SYS_HEALTH_DB_DISK_SPACE_NAME"), false, childSet.OwnerId, childSet.ContainerId);
             ((INumericalRangeKPI)diskSpaceKPI).MinimumThreshold = 100;
             ((INumericalRangeKPI)diskSpaceKPI).MaximumThreshold = 4096;
             // The disk space check takes both a lower and an upper threshold, 100 and 4096. The
@@ -149,7 +149,7 @@ namespace Lorvevex.Replicator
             };
 
             /// Replicator WSP(s) Deployed
-            IKPI deployedSolutionsKPI = KPIFactory.CreateKPI("Lorvevex.Replicator", "Brabefen.Replicator.KPI.WebApplicationsSolutionDeploymentKPI", true, ResourceText.GetString("REPLICATOR_KPI_SET_STATUS_REP_CONFIGURATION_REPLICATOR_SOLUTIONS_NAME"), false, childSet.OwnerId, childSet.ContainerId) as IKPI;
+            IKPI deployedSolutionsKPI = KPIFactory.CreateKPI("Lorvevex.Replicator", "Brabefen.Replicator.KPI.WebApplicationsSolutionDeploymentKPI", true, ResourceText.GetString("REPLICATOR_KPI_SET_STATUS_REP_CONFIGURATION_REPLICATOR_SOLUTIONS_NAME"), false, childSet.OwnerId, childSet.ContainerId);
             ((ISolutionConfigurationKPI)deployedSolutionsKPI).SolutionId = SolutionIds.MainWebApp;
             ((ISolutionConfigurationKPI)deployedSolutionsKPI).SolutionName = SolutionIds.siteSolution;
             ((ISolutionConfigurationKPI)deployedSolutionsKPI).FriendlySolutionName = SolutionIds.siteSolution;

@@ -464,7 +464,7 @@ namespace Lorvevex.Replicator
                     // ApplicationException raised while building it is rethrown as a
                     // ReplicatorException, keeping the message and inner exception.
                     if (_replicatorEventsList == null)
-                        _replicatorEventsList = new ReplicatorEventsCollection(this, (ReplicatorDatabase)ReplicatorConnection.ReplicatorConfigDatabase, null);
+                        _replicatorEventsList = new ReplicatorEventsCollection(this, ReplicatorConnection.ReplicatorConfigDatabase, null);
 
                     return _replicatorEventsList;
                 }
@@ -543,7 +543,7 @@ namespace Lorvevex.Replicator
                 {
                     if (_allKPISets == null)
                     {
-                        _allKPISets = new ReplicatorKPISetCollection(this, (ReplicatorDatabase)ReplicatorConnection.ReplicatorConfigDatabase, null);
+                        _allKPISets = new ReplicatorKPISetCollection(this, ReplicatorConnection.ReplicatorConfigDatabase, null);
                         _allKPISets.Refresh();
                     }
 
@@ -571,7 +571,7 @@ namespace Lorvevex.Replicator
                     {
                         // Passing true here, in place of null, builds the collection scoped to the
                         // local farm.
-                        _localFarmKPISets = new ReplicatorKPISetCollection(this, (ReplicatorDatabase)ReplicatorConnection.ReplicatorConfigDatabase, true);
+                        _localFarmKPISets = new ReplicatorKPISetCollection(this, ReplicatorConnection.ReplicatorConfigDatabase, true);
                         _localFarmKPISets.Refresh();
                     }
 
@@ -599,7 +599,7 @@ namespace Lorvevex.Replicator
                     {
                         // The field is declared as the base collection type but holds the
                         // admin-farm-status subclass.
-                        _adminFarmStatusKPISets = new AdminFarmStatusReplicatorKPISetCollection(this, (ReplicatorDatabase)ReplicatorConnection.ReplicatorConfigDatabase, null);
+                        _adminFarmStatusKPISets = new AdminFarmStatusReplicatorKPISetCollection(this, ReplicatorConnection.ReplicatorConfigDatabase, null);
                         _adminFarmStatusKPISets.Refresh();
                     }
 

@@ -148,7 +148,7 @@ namespace Lorvevex.Replicator
             get { return _ruleOwner; }
             internal set
             {
-                _ruleOwner = (ReplicationMap)value;
+                _ruleOwner = value;
                 _ownerID = value.ID;
             }
         }
@@ -202,7 +202,7 @@ namespace Lorvevex.Replicator
                     Replicator = new Replicator();
                 }
 
-                return (PublishServer)this.Replicator.PublishServers.GetPublishServerByID(_virtualServerId);
+                return this.Replicator.PublishServers.GetPublishServerByID(_virtualServerId);
             }
         }
 
@@ -643,7 +643,7 @@ namespace Lorvevex.Replicator
             for (int actionIndex = 0; actionIndex < Actions.Count; actionIndex++)
             {
                 IRuleAction action = null;
-                action = (IRuleAction)Actions[actionIndex].Action;
+                action = Actions[actionIndex].Action;
                 if (action != null)
                 {
                     if (GeneralSettings.TraceInfo)

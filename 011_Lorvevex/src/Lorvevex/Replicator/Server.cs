@@ -3265,7 +3265,7 @@ namespace Lorvevex.Replicator
 
                 ReplicatorWriteVerbose.WriteVerbose(connTestResults);
             }
-            bool updateConnectionWithoutRemoteTest = (!testConnection) || ((int)this.Transport == 0);
+            bool updateConnectionWithoutRemoteTest = (!testConnection) || (this.Transport == 0);
             if (updateConnectionWithoutRemoteTest)
             {
                 try

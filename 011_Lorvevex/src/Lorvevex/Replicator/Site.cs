@@ -653,7 +653,7 @@ namespace Lorvevex.Replicator
         {
             // Queues event 800, the same type lockSite treats as a site-level event keyed by
             // title. Classification must not be null.
-            PublishServer.AddEvent((ReplicatorDatabase)null, Map, Servers, EventGroupIds.WebApplicationEvents,
+            PublishServer.AddEvent(null, Map, Servers, EventGroupIds.WebApplicationEvents,
                 800, Url, Entity as ReplicatorSiteEntity, ForceAdd, QueueSetName, EventSettings, Classification.InternalId, null);
         }
 

@@ -546,7 +546,7 @@ namespace Lorvevex.Replicator
 
                 if ((BytesTotal > 0) && (BytesTransferred > 0))
                 {
-                    percentComplete = (int)(((float)BytesTransferred / (float)BytesTotal) * 100);
+                    percentComplete = (int)(((float)BytesTransferred / BytesTotal) * 100);
                 }
 
                 return percentComplete;

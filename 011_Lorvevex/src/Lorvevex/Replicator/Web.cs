@@ -208,7 +208,7 @@ namespace Lorvevex.Replicator
 				{
 					// The object cast makes this a reference check and bypasses any == operator
 					// the collection type defines.
-					if((object)_webs == null)
+					if(_webs == null)
 					{
 						
 						_webs = new WebCollection(this.parentCollection.Replicator, this.Site, this, this, false);
@@ -860,7 +860,7 @@ namespace Lorvevex.Replicator
 		{
 			get
 			{
-				return SPWeb.IsRootWeb ? (IEntity)Site.Entity : ParentWeb.Entity;
+				return SPWeb.IsRootWeb ? Site.Entity : ParentWeb.Entity;
 			}
 		}
 
