@@ -7,8 +7,8 @@ namespace Lorvevex.Replicator.ReplicationMaps
     /// </summary>
     internal enum ItemLockType
     {
-        Item = SharePointEvents.ListItemEvent.Events.ListItemUpdate,
-        Version = SharePointEvents.ListItemEvent.Events.ListItemQueueVersionsEvent,
-        MemberEditor = SharePointEvents.WebUserEvent.Events.WebUserAdd
+        Item = (int)SharePointEvents.ListItemEvent.Events.ListItemUpdate,
+        Version = (int)SharePointEvents.ListItemEvent.Events.ListItemQueueVersionsEvent,
+        MemberEditor = (int)SharePointEvents.WebUserEvent.Events.WebUserAdd
     }
 }
