@@ -3265,7 +3265,7 @@ namespace Lorvevex.Replicator
 
                 ReplicatorWriteVerbose.WriteVerbose(connTestResults);
             }
-            bool updateConnectionWithoutRemoteTest = (!testConnection) || (this.Transport == 0);
+            bool updateConnectionWithoutRemoteTest = (!testConnection) || (this.Transport == TransportMode.Offline);
             if (updateConnectionWithoutRemoteTest)
             {
                 try

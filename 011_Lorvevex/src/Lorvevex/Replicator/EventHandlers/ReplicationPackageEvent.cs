@@ -1462,7 +1462,7 @@ namespace Lorvevex.Replicator.EventHandlers
             {
             }
 
-            pack.logHistoryEvent(PackageHistoryEvent.EventType.EventStatus, 0, _statusMessage, tserver, SequenceNumber);
+            pack.logHistoryEvent(PackageHistoryEvent.EventType.EventStatus, PackageStatus.Active, _statusMessage, tserver, SequenceNumber);
         }
 
         #endregion
