@@ -446,11 +446,11 @@ namespace Lorvevex.InstallationWizard
 
             if (e.Page == uninstallOptionsPage && !uninstall)
             {
-                e.Page = forward ? (BaseWizardPage)appPoolCredentialsPage : welcomePage;
+                e.Page = forward ? appPoolCredentialsPage : welcomePage;
             }
             else if (e.Page == appPoolCredentialsPage && uninstall)
             {
-                e.Page = forward ? (BaseWizardPage)installAndDeployPage : uninstallOptionsPage;
+                e.Page = forward ? installAndDeployPage : uninstallOptionsPage;
             }
             else if (forward && e.PrevPage == appPoolCredentialsPage && argDictionary.ContainsKey("resetpassword"))
             {
@@ -458,15 +458,15 @@ namespace Lorvevex.InstallationWizard
             }
             else if (e.Page == databaseUpgradePage && !configHelper.ReplicatorDatabaseUpgradeRequired())
             {
-                e.Page = forward ? (BaseWizardPage)tornenorCloudConfiguration : licenseKeyPage;
+                e.Page = forward ? tornenorCloudConfiguration : licenseKeyPage;
             }
             else if (e.Page == existingWorkingFoldersPage && shareOptions.SelectedIndex != 0)
             {
-                e.Page = forward ? (BaseWizardPage)createWorkingFoldersPage : createShareChoicePage;
+                e.Page = forward ? createWorkingFoldersPage : createShareChoicePage;
             }
             else if (e.Page == createWorkingFoldersPage && shareOptions.SelectedIndex == 0)
             {
-                e.Page = forward ? (BaseWizardPage)localAdminInfoPage : existingWorkingFoldersPage;
+                e.Page = forward ? localAdminInfoPage : existingWorkingFoldersPage;
             }
         }
 
