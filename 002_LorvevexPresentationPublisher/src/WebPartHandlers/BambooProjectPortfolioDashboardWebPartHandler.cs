@@ -226,7 +226,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                         //*******************************************************
                         // See if the column is available at this site.
                         //*******************************************************
-                        Microsoft.SharePoint.SPField newField = ((Brabefen.Replicator.Entities.ppField)new Lorvevex.Replicator.SharePointEntities.ppField()).FindField(projectList, 
+                        Microsoft.SharePoint.SPField newField = new Lorvevex.Replicator.SharePointEntities.ppField().FindField(projectList, 
                                                                                                           oldInternalName, 
                                                                                                           oldDisplayName);
                         // FindField is given both the internal name and the display name, so a

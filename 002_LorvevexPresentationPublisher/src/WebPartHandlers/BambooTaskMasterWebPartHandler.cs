@@ -103,7 +103,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 
                         // A Lorvevex ppField is cast to the Brabefen base type before the title
                         // lookups.
-                        Brabefen.Replicator.Entities.ppField field = (Brabefen.Replicator.Entities.ppField)new Lorvevex.Replicator.SharePointEntities.ppField();
+                        Brabefen.Replicator.Entities.ppField field = new Lorvevex.Replicator.SharePointEntities.ppField();
 
                         strOwningTaskColumnTitle = field.GetFieldTitle(local_List, webPart.OwningTaskColumnGUID);
                         strRelatedTaskColumnTitle = field.GetFieldTitle(local_List, webPart.RelatedTaskColumnGUID);
@@ -234,7 +234,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                         string strStartDateColumnTitle = CustomWebPartPropertyBag["StartDateColumnTitle"].ToString();
                         string strStartDateMileStoneColumnTitle = CustomWebPartPropertyBag["StartDateMileStoneColumnTitle"].ToString();
 
-                        Brabefen.Replicator.Entities.ppField field = (Brabefen.Replicator.Entities.ppField)new Lorvevex.Replicator.SharePointEntities.ppField();
+                        Brabefen.Replicator.Entities.ppField field = new Lorvevex.Replicator.SharePointEntities.ppField();
 
                         // The first argument is the source field reference still held by the web
                         // part, and the title captured on the source is the fallback used to find
