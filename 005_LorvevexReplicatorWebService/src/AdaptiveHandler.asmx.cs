@@ -247,7 +247,7 @@ namespace Lorvevex.Replicator.WebService
 		{
 			Lorvevex.Replicator.ReplicationPackage package = null;
 			bool success = false;
-			State = (short)-1;
+			State = -1;
 			Status = -4;
 			DataState = 0;
 			

@@ -569,7 +569,7 @@ namespace Lorvevex.Replicator.WebService
                             true,
                             -1,
                             false
-                            ) as ReplicationPackage;
+                            );
                     rp.Update();
                 }
                 else
