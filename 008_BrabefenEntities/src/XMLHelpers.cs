@@ -91,7 +91,7 @@ namespace Brabefen.Entities
             string elementName = getElementName(ElementName, XmlNamespacePrefix);
             // Returns null when no child has that name; the cast fails if the matched node is not
             // an element.
-            return (XmlElement)ParentElement[elementName];
+            return ParentElement[elementName];
         }
 
         public static string getElementName(string ElementName, string XmlNamespacePrefix)
