@@ -37,7 +37,7 @@ namespace Brabefen.Replicator.EntityOperations
 				ReplicationMapFamily.PackageFileFormat = SourceReplicationMapFamily.PackageFileFormat;
 				ReplicationMapFamily.MaxEventCount = SourceReplicationMapFamily.MaxEventCount;
 				ReplicationMap rootMap = new ReplicationMap();
-				rootMap.SetReplicationMap((Events.Interfaces.IReplicationMap)SourceReplicationMapFamily.RootReplicationMap);
+				rootMap.SetReplicationMap(SourceReplicationMapFamily.RootReplicationMap);
 				ReplicationMapFamily.RootReplicationMap = rootMap;
 			}
 		}
