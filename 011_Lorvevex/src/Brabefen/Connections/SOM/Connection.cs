@@ -1405,10 +1405,10 @@ namespace Brabefen.Connections.SOM
 					_publishServer.AddEvent(null, Map, String.Empty, parentSite.EntityId, parentSite, parentWeb, null, -1,
 						((SPAlert)alert.PlatformEntity).ID, item.PlatformRelativePath, parentWebId, alertConnect, String.Empty,
 						Guid.Equals(EventGroup, Guid.Empty) ? Guid.Empty : EventGroup,
-					    EventTypeId, oldItemRelPath, true, false, ForceAdd, QueueSetName, EntityName, (EventSettings)null, ClassificationId, String.Empty, (IEntity)null);
+					    EventTypeId, oldItemRelPath, true, false, ForceAdd, QueueSetName, EntityName, null, ClassificationId, String.Empty, null);
 				}
 				else
-					_publishServer.AddEvent(null, Map, String.Empty, parentSite.EntityId, parentSite, parentWeb, null, -1, ((SPAlert)alert.PlatformEntity).ID, alert.EntityName, parentWebId, alertConnect, String.Empty, Guid.Equals(EventGroup, Guid.Empty) ? Guid.Empty : EventGroup, EventTypeId, oldItemRelPath, true, false, ForceAdd, QueueSetName, EntityName, (EventSettings)null, ClassificationId, String.Empty, (IEntity)null);
+					_publishServer.AddEvent(null, Map, String.Empty, parentSite.EntityId, parentSite, parentWeb, null, -1, ((SPAlert)alert.PlatformEntity).ID, alert.EntityName, parentWebId, alertConnect, String.Empty, Guid.Equals(EventGroup, Guid.Empty) ? Guid.Empty : EventGroup, EventTypeId, oldItemRelPath, true, false, ForceAdd, QueueSetName, EntityName, null, ClassificationId, String.Empty, null);
 			}
 			else if (Entity is ReplicatorListItemEntity)
 			{
@@ -1421,7 +1421,7 @@ namespace Brabefen.Connections.SOM
 					parentSite = new ReplicatorSiteEntity();
 					parentSite.SetSPSite(PublishServer.Entity, parentWeb.GetSPWeb().Site);
 
-					_publishServer.AddEvent(null, Map, EventGroup, EventTypeId, parentSite, parentWeb, item, SourceData, ForceAdd, QueueSetName, String.Empty, (EventSettings)null, ClassificationId, (IEntity)null);
+					_publishServer.AddEvent(null, Map, EventGroup, EventTypeId, parentSite, parentWeb, item, SourceData, ForceAdd, QueueSetName, String.Empty, null, ClassificationId, null);
 				}
 				else
 				{
@@ -1467,7 +1467,7 @@ namespace Brabefen.Connections.SOM
 						oldParentID = item.EntityId;
 					}
 
-					_publishServer.AddEvent(null, Map, String.Empty, parentSite.EntityId, parentSite, parentWeb, null, -1, item.EntityId, item.PlatformRelativePath, oldParentID, entityName, String.Empty, Guid.Equals(EventGroup, Guid.Empty) ? Guid.Empty : EventGroup, EventTypeId, oldItemRelPath, true, false, ForceAdd, QueueSetName, folderpath, (EventSettings)null, ClassificationId, String.Empty, (IEntity)null);
+					_publishServer.AddEvent(null, Map, String.Empty, parentSite.EntityId, parentSite, parentWeb, null, -1, item.EntityId, item.PlatformRelativePath, oldParentID, entityName, String.Empty, Guid.Equals(EventGroup, Guid.Empty) ? Guid.Empty : EventGroup, EventTypeId, oldItemRelPath, true, false, ForceAdd, QueueSetName, folderpath, null, ClassificationId, String.Empty, null);
 				}
 			}
 			else if (Entity is ListItemWorkflowInstanceEntity)
@@ -1483,7 +1483,7 @@ namespace Brabefen.Connections.SOM
 				// A workflow instance with no platform workflow records nothing.
 				if (workflow != null)
 				{
-					_publishServer.AddEvent(null, Map, String.Empty, item.ParentList.ParentWeb.ParentSite.EntityId, parentSite, item.ParentList.ParentWeb, parentList, listItem.ID, workflow.InstanceId, workflow.ParentAssociation.Name, listItem.ParentList.ID, listItem.ID.ToString(), SourceData, EventGroup, EventTypeId, String.Empty, false, ForceAdd, QueueSetName, (EventSettings)null, ClassificationId, (IEntity)null);
+					_publishServer.AddEvent(null, Map, String.Empty, item.ParentList.ParentWeb.ParentSite.EntityId, parentSite, item.ParentList.ParentWeb, parentList, listItem.ID, workflow.InstanceId, workflow.ParentAssociation.Name, listItem.ParentList.ID, listItem.ID.ToString(), SourceData, EventGroup, EventTypeId, String.Empty, false, ForceAdd, QueueSetName, null, ClassificationId, null);
 				}
 			}
 			else if (Entity is FeaturesEntity)
@@ -1515,7 +1515,7 @@ namespace Brabefen.Connections.SOM
 				{
 					// Features always record event 4400 in the site-events group, whatever
 					// EventTypeId and EventGroup were passed.
-					_publishServer.AddEvent(null, Map, (List<Server>)null, parentSite.EntityId, parentSite, parentWeb, null, -1, Guid.Empty, String.Empty, parentSite.EntityId, parentWebId.ToString(), String.Empty, EventGroupIds.SiteEvents, 4400, String.Format("{0} - Features", parentSite.GetSPSite().RootWeb.Title), true, ForceAdd, QueueSetName, String.Empty, (EventSettings)null, ClassificationId, (IEntity)null);
+					_publishServer.AddEvent(null, Map, null, parentSite.EntityId, parentSite, parentWeb, null, -1, Guid.Empty, String.Empty, parentSite.EntityId, parentWebId.ToString(), String.Empty, EventGroupIds.SiteEvents, 4400, String.Format("{0} - Features", parentSite.GetSPSite().RootWeb.Title), true, ForceAdd, QueueSetName, String.Empty, null, ClassificationId, null);
 				}
 			}
 			else if (Entity is ReplicatorPermissionEntity)
@@ -1554,7 +1554,7 @@ namespace Brabefen.Connections.SOM
 
 				if (parentSite != null)
 				{
-					_publishServer.AddEvent(null, Map, (List<Server>)null, parentSite.EntityId, parentSite, parentWeb, null, memberId, Guid.Empty, String.Empty, parentWebId, memberId.ToString(), SourceData, EventGroup, EventTypeId, String.Empty, false, ForceAdd, QueueSetName, String.Empty, (EventSettings)null, ClassificationId, (IEntity)null);
+					_publishServer.AddEvent(null, Map, null, parentSite.EntityId, parentSite, parentWeb, null, memberId, Guid.Empty, String.Empty, parentWebId, memberId.ToString(), SourceData, EventGroup, EventTypeId, String.Empty, false, ForceAdd, QueueSetName, String.Empty, null, ClassificationId, null);
 				}
 			}
 			else if (Entity is ReplicatorPermissionLevelEntity)
@@ -1591,7 +1591,7 @@ namespace Brabefen.Connections.SOM
 
 				if (parentSite != null)
 				{
-					_publishServer.AddEvent(null, Map, (List<Server>)null, parentSite.EntityId, parentSite, parentWeb, null, permissionLevel.Id, Guid.Empty, String.Empty, parentWebId, connector, SourceData, EventGroup, EventTypeId, OldEntity.EntityName, false, ForceAdd, QueueSetName, OldEntity.EntityName, (EventSettings)null, ClassificationId, (IEntity)null);
+					_publishServer.AddEvent(null, Map, null, parentSite.EntityId, parentSite, parentWeb, null, permissionLevel.Id, Guid.Empty, String.Empty, parentWebId, connector, SourceData, EventGroup, EventTypeId, OldEntity.EntityName, false, ForceAdd, QueueSetName, OldEntity.EntityName, null, ClassificationId, null);
 				}
 			}
 			else
@@ -1629,7 +1629,7 @@ namespace Brabefen.Connections.SOM
 
 			if (EventDatabase != null)
 			{
-				var col = new EventCollection(PublishServer.Replicator, EventDatabase, PublishServer, Guid.Empty, Guid.Empty, (BaseObject)null);
+				var col = new EventCollection(PublishServer.Replicator, EventDatabase, PublishServer, Guid.Empty, Guid.Empty, null);
 
 				eventObj = col.GetEventByID(EventID);
 			}
@@ -2888,7 +2888,7 @@ namespace Brabefen.Connections.SOM
 									
 										// add event
 										if (repMap != null && repMap.ContainsEvent(EventGroupIds.ListItemEvents, eventTypeId))
-											_publishServer.AddEvent(repMap, parentSite.EntityId.ToString(), string.Empty, parentSite.EntityId, parentWeb.EntityId, -1, itemEntity.ParentEntity.EntityId, sourceData, (int)listEntity.GetSPList().BaseTemplate, -1, itemEntity.Id, itemEntity.EntityId, itemName, itemEntity.ParentEntity.EntityId, itemEntity.Id.ToString(), eventTypeId, oldItemRelPath, false, false, String.Empty, String.Empty, "-1", false, String.Empty, true, String.Empty, itemName, null, ((ReplicationMapFamily)((ReplicationMap)repMap).Family).Classification.InternalId, String.Empty, Guid.Empty, string.Empty, itemEntity.ParentRepositoryId, (string)null);
+											_publishServer.AddEvent(repMap, parentSite.EntityId.ToString(), string.Empty, parentSite.EntityId, parentWeb.EntityId, -1, itemEntity.ParentEntity.EntityId, sourceData, (int)listEntity.GetSPList().BaseTemplate, -1, itemEntity.Id, itemEntity.EntityId, itemName, itemEntity.ParentEntity.EntityId, itemEntity.Id.ToString(), eventTypeId, oldItemRelPath, false, false, String.Empty, String.Empty, "-1", false, String.Empty, true, String.Empty, itemName, null, ((ReplicationMapFamily)((ReplicationMap)repMap).Family).Classification.InternalId, String.Empty, Guid.Empty, string.Empty, itemEntity.ParentRepositoryId, null);
 									}
 								}
 							}
@@ -2994,7 +2994,7 @@ namespace Brabefen.Connections.SOM
 									
 									// add event
 									if (repMap != null && repMap.ContainsEvent(EventGroupIds.WebEvents, 102))
-										_publishServer.AddEvent(repMap, parentSite.EntityId.ToString(), string.Empty, parentSite.EntityId, webEntity.EntityId, -1, listEntity.EntityId, itemName, -1, -1, -1, Guid.Empty, itemName, listEntity.EntityId, string.Empty, 102, itemName, false, false, String.Empty, String.Empty, "-1", false, String.Empty, true, String.Empty, itemName, null, ((ReplicationMapFamily)((ReplicationMap)repMap).Family).Classification.InternalId, String.Empty, Guid.Empty, string.Empty, listEntity.ParentRepositoryId, (string)null);
+										_publishServer.AddEvent(repMap, parentSite.EntityId.ToString(), string.Empty, parentSite.EntityId, webEntity.EntityId, -1, listEntity.EntityId, itemName, -1, -1, -1, Guid.Empty, itemName, listEntity.EntityId, string.Empty, 102, itemName, false, false, String.Empty, String.Empty, "-1", false, String.Empty, true, String.Empty, itemName, null, ((ReplicationMapFamily)((ReplicationMap)repMap).Family).Classification.InternalId, String.Empty, Guid.Empty, string.Empty, listEntity.ParentRepositoryId, null);
 								}
 							}
 						}
@@ -3144,7 +3144,7 @@ namespace Brabefen.Connections.SOM
 		                                            // assemble source data
 		                                            String sourceData = String.Format("{0}:{1}", folderUrl, fileName);
 									
-									_publishServer.AddEvent(repMap, parentSite.EntityId.ToString(), String.Empty, parentSite.EntityId, webEntity.EntityId, -1, listEntity.EntityId, sourceData, (int)listEntity.GetSPList().BaseTemplate, -1, -1, viewEntity.EntityId, String.Empty, listEntity.EntityId, viewEntity.EntityId.ToString(), 9001, internalUrl, false, false, String.Empty, String.Empty, "-1", false, String.Empty, true, String.Empty, String.Empty, null, ((ReplicationMapFamily)((ReplicationMap)repMap).Family).Classification.InternalId, String.Empty, Guid.Empty, string.Empty, viewEntity.ParentRepositoryId, (string)null);
+									_publishServer.AddEvent(repMap, parentSite.EntityId.ToString(), String.Empty, parentSite.EntityId, webEntity.EntityId, -1, listEntity.EntityId, sourceData, (int)listEntity.GetSPList().BaseTemplate, -1, -1, viewEntity.EntityId, String.Empty, listEntity.EntityId, viewEntity.EntityId.ToString(), 9001, internalUrl, false, false, String.Empty, String.Empty, "-1", false, String.Empty, true, String.Empty, String.Empty, null, ((ReplicationMapFamily)((ReplicationMap)repMap).Family).Classification.InternalId, String.Empty, Guid.Empty, string.Empty, viewEntity.ParentRepositoryId, null);
 	                                            }
 	                                        } else {
 	                                            if (GeneralSettings.TraceVerbose)

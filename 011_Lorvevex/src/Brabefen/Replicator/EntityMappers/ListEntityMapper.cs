@@ -266,8 +266,8 @@ namespace Brabefen.Replicator.EntityMappers
                 newEntity.SendToLocationUrl = getField<string>(Fields, SEND_TO_LOCATION_URL);
                 // The "set" flags written by Serialize decide whether the value is used, so an
                 // originally missing value comes back as null.
-                newEntity.DefaultItemOpen = getField<bool>(Fields, DEFAULT_ITEM_OPEN_SET) ? getField<int>(Fields, DEFAULT_ITEM_OPEN) : (int?)null;
-                newEntity.DefaultItemOpenUseListSetting = getField<bool>(Fields, DEFAULT_ITEM_OPEN_USE_LIST_SETTING_SET) ? getField<bool>(Fields, DEFAULT_ITEM_OPEN_USE_LIST_SETTING) : (bool?)null;
+                newEntity.DefaultItemOpen = getField<bool>(Fields, DEFAULT_ITEM_OPEN_SET) ? getField<int>(Fields, DEFAULT_ITEM_OPEN) : null;
+                newEntity.DefaultItemOpenUseListSetting = getField<bool>(Fields, DEFAULT_ITEM_OPEN_USE_LIST_SETTING_SET) ? getField<bool>(Fields, DEFAULT_ITEM_OPEN_USE_LIST_SETTING) : null;
                 newEntity.NoCrawl = getField<bool>(Fields, NO_CRAWL);
                 newEntity.ExcludeFromOfflineClient = getField<bool>(Fields, EXCLUDE_FROM_OFFLINE_CLIENT);
                 newEntity.IsSiteAssetsLibrary = getField<bool>(Fields, IS_SITE_ASSETS_LIBRARY);

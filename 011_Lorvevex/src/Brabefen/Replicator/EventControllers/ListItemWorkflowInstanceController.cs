@@ -131,15 +131,15 @@ namespace Brabefen.Replicator.EventControllers
                 parentWebUrl = string.Empty;
                 
                 // attempt to get the source SPWeb, to determine the workflow instance's parent SPList
-                (parentWeb as IWebEntity).GetSPWeb().Lists.IncludeRootFolder = true;
-                parentWebUrl = (parentWeb as IWebEntity).GetSPWeb().ServerRelativeUrl;
+                parentWeb.GetSPWeb().Lists.IncludeRootFolder = true;
+                parentWebUrl = parentWeb.GetSPWeb().ServerRelativeUrl;
                 // An empty server-relative URL means the root web; "/" keeps the error message
                 // readable.
                 if (parentWebUrl.Length == 0)
                     parentWebUrl = "/";
                 // The list is looked up by the title stored on the workflow instance, so a renamed
                 // list on the source breaks this lookup.
-                list.SetSPList(parentWeb, (parentWeb as IWebEntity).GetSPWeb().Lists[workflowInstanceList]);
+                list.SetSPList(parentWeb, parentWeb.GetSPWeb().Lists[workflowInstanceList]);
                 this.ParentEntity = list;
             }
             catch (Exception ex)

@@ -59,10 +59,10 @@ namespace Brabefen.Replicator.EventControllers
                 {
                     // Only the first active, uncompleted workflow whose association name matches
                     // is used. Any others with the same name are ignored.
-                    SPWorkflowCollection spw_all = (this.ParentList.ParentWeb as IWebEntity).GetSPWeb().Site.WorkflowManager.GetItemActiveWorkflows(li);
+                    SPWorkflowCollection spw_all = this.ParentList.ParentWeb.GetSPWeb().Site.WorkflowManager.GetItemActiveWorkflows(li);
                     foreach (SPWorkflow item in spw_all)
                     {
-                        if (item.ParentAssociation.Name == (o_item as WorkflowInstanceEntity).WorkflowAssociationName && item.IsCompleted == false)
+                        if (item.ParentAssociation.Name == o_item.WorkflowAssociationName && item.IsCompleted == false)
                         {
                             spw = item;
                             break;

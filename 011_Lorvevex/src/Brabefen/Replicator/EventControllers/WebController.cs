@@ -114,7 +114,7 @@ namespace Brabefen.Replicator.EventControllers
                         loadedWeb = new ReplicatorWebEntity();
                         // A missing child web is swallowed, leaving loadedWeb null so the whole
                         // walk returns null.
-                        loadedWeb.SetSPWeb(ParentWeb.ParentSite, (ParentWeb as IWebEntity).GetSPWeb().Webs[webName]);
+                        loadedWeb.SetSPWeb(ParentWeb.ParentSite, ParentWeb.GetSPWeb().Webs[webName]);
                     }
                     catch
                     {

@@ -99,7 +99,7 @@ namespace Brabefen.Replicator.KPI
 			if (thresholdInMinutes > 59)
 			{
 				//convert time threshold
-				double adjustedThreshold = (double)thresholdInMinutes / (double)60;
+				double adjustedThreshold = (double)thresholdInMinutes / 60;
 
 				returnVal = ResourceText.GetString("REPLICATOR_KPI_SET_THRESHOLD_AS_HOURS", adjustedThreshold);
 			}

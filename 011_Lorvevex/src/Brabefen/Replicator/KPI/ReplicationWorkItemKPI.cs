@@ -131,12 +131,12 @@ namespace Brabefen.Replicator.KPI
       // 3599 and 59 are the last values still shown in the smaller unit.
       if (thresholdInSeconds > 3599)
       {
-        double hrs = ((double)thresholdInSeconds / (double) 3600);
+        double hrs = ((double)thresholdInSeconds / 3600);
         emailBodyText = ResourceText.GetString("REPLICATOR_KPI_SET_THRESHOLD_AS_HOURS", new Object[] { hrs });
       }
       else if (thresholdInSeconds > 59)
       {
-        double mins = ((double)thresholdInSeconds / (double) 60);
+        double mins = ((double)thresholdInSeconds / 60);
         emailBodyText = ResourceText.GetString("REPLICATOR_KPI_SET_THRESHOLD_AS_MINUTES", new Object[] { mins });
       }
 

@@ -58,7 +58,7 @@ namespace Brabefen.Replicator.KPI
                 /// <param name="Database">The database</param>
                 /// <param name="LocalFarmKPIsOnlyFarmID">A boolean indicating if the KPISetCollection should look only at the LocalFarm</param>
                 internal ReplicatorKPISetCollection(Lorvevex.Replicator.Replicator Replicator, ReplicatorDatabase Database, bool LocalFarmKPIsOnlyFarmID)
-                    : base(Replicator, Database, (BaseObject)null)
+                    : base(Replicator, Database, null)
                 {
                     this._localFarmKPIsOnly = LocalFarmKPIsOnlyFarmID;
                 }
