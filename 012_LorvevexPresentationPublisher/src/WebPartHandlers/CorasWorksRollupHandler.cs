@@ -39,7 +39,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
         {
             // The list entries are parsed here, while the source web is open, because each entry
             // turns its site address relative to the source root web.
-            CorasWorksListNames listNames = new CorasWorksListNames(((IWebEntity)Web).GetSPWeb(), WebPart);
+            CorasWorksListNames listNames = new CorasWorksListNames(Web.GetSPWeb(), WebPart);
             // Hashtable.Add throws if this key is already present, so this handler must store the
             // key only once per part.
             CustomWebPartPropertyBag.Add("CorasWorksListNames", listNames);
@@ -58,7 +58,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                                                , Hashtable CustomWebPartPropertyBag
                                                , ref System.Web.UI.WebControls.WebParts.WebPart WebPart)
         {
-            ((CorasWorksListNames)CustomWebPartPropertyBag["CorasWorksListNames"]).UpdatedWebPartListNamesField(((IWebEntity)Web).GetSPWeb(), WebPart);
+            ((CorasWorksListNames)CustomWebPartPropertyBag["CorasWorksListNames"]).UpdatedWebPartListNamesField(Web.GetSPWeb(), WebPart);
         }
 
         public bool PostSaveWebPart(Lorvevex.Replicator.EventHandlers.ReplicationPackageEvent RepEvent
