@@ -37,7 +37,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                         using (SPWeb spWeb = spSite.OpenWeb(url.RelativeUrl))
                         {
                             ReplicatorSiteEntity res = new ReplicatorSiteEntity();
-                            res.SetSPSite(((EntityBase)Web.ParentSite).ParentEntity, spSite);
+                            res.SetSPSite(Web.ParentSite.ParentEntity, spSite);
 
 
                             tempRepWeb = new ReplicatorWebEntity();
@@ -52,7 +52,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                 {
                     case "[SITE COLLECTION]":
                         ReplicatorSiteEntity siteEntity = new ReplicatorSiteEntity();
-                        siteEntity.SetSPSite(((EntityBase)Web.ParentSite).ParentEntity, tempRepWeb.GetSPWeb().Site);
+                        siteEntity.SetSPSite(Web.ParentSite.ParentEntity, tempRepWeb.GetSPWeb().Site);
                         // "[SITE COLLECTION]" maps to the root web of Web's site collection.
                         SPWeb rootWeb = tempRepWeb.GetSPWeb().Site.RootWeb;
 
@@ -84,7 +84,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
                 SPSite spSite = new SPSite(webUrl.AbsoluteUrl);
                 {
                     ReplicatorSiteEntity res = new ReplicatorSiteEntity();
-                    res.SetSPSite(((EntityBase)Web.ParentSite).ParentEntity, spSite);
+                    res.SetSPSite(Web.ParentSite.ParentEntity, spSite);
                     targetRepWeb = new ReplicatorWebEntity();
                     targetRepWeb.SetSPWeb(res, spSite.AllWebs[spSite.RootWeb.ID]);
                 }
@@ -92,7 +92,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
             else
             {
                 ReplicatorSiteEntity res = new ReplicatorSiteEntity();
-                res.SetSPSite(((EntityBase)Web.ParentSite).ParentEntity, Web.GetSPWeb().Site);
+                res.SetSPSite(Web.ParentSite.ParentEntity, Web.GetSPWeb().Site);
                 targetRepWeb = new ReplicatorWebEntity();
                 targetRepWeb.SetSPWeb(res, Web.GetSPWeb().Site.RootWeb);
             }
