@@ -139,11 +139,11 @@ namespace Lorvevex.Replicator.CentralAdmin
 
             // Servers are only listed when a publish server exists and is enabled; otherwise the
             // error panel is shown and the add and delete buttons are hidden.
-            if (this.PublishServer != null && ((PublishServer)this.PublishServer).Enabled)
+            if (this.PublishServer != null && this.PublishServer.Enabled)
             {
                 // PublishServer exists and is Enabled - safe to use
                 // so gather all connections - sorting not included.
-                gvConnections.DataSource = ((PublishServer)this.PublishServer).Servers;
+                gvConnections.DataSource = this.PublishServer.Servers;
                 gvConnections.DataBind();
             }
             else
@@ -257,7 +257,7 @@ namespace Lorvevex.Replicator.CentralAdmin
                 // non-numeric value throws here.
                 int i = Convert.ToInt32(((TextBox)row.Cells[0].FindControl(TXTID)).Text);
 
-                if (((PublishServer)this.PublishServer).Servers[i].IsPaused)
+                if (this.PublishServer.Servers[i].IsPaused)
                 {
                     IsAnyServerPaused = true;
                     break;
@@ -277,7 +277,7 @@ namespace Lorvevex.Replicator.CentralAdmin
                 // the already bound grid rows; the grid is rebound only after the loop, so each
                 // lookup uses the ids captured at bind time.
                 if (ctrl.Checked)
-                    ((BaseObject)((PublishServer)this.PublishServer).Servers[i]).Delete();
+                    this.PublishServer.Servers[i].Delete();
             }
 
             bindConnection();
@@ -296,7 +296,7 @@ namespace Lorvevex.Replicator.CentralAdmin
                 int i = Convert.ToInt32(((TextBox)row.Cells[0].FindControl(TXTID)).Text);
 
                 if (ctrl.Checked)
-                    ((PublishServer)this.PublishServer).Servers[i].UnpauseServer();
+                    this.PublishServer.Servers[i].UnpauseServer();
             }
 
             bindConnection();
@@ -318,7 +318,7 @@ namespace Lorvevex.Replicator.CentralAdmin
                 try
                 {
                     int i = Convert.ToInt32(((TextBox)e.Row.Cells[0].FindControl(TXTID)).Text);
-                    cur = ((PublishServer)this.PublishServer).Servers[i];
+                    cur = this.PublishServer.Servers[i];
                 }
                 catch { }
 
@@ -347,7 +347,7 @@ namespace Lorvevex.Replicator.CentralAdmin
             else if(Server is DataRowView)
             {
                 DataRowView drv = (DataRowView)Server;
-                currentServer = ((PublishServer)this.PublishServer).Servers[int.Parse(drv["ServerID"].ToString())];
+                currentServer = this.PublishServer.Servers[int.Parse(drv["ServerID"].ToString())];
             }
 
             // Connections to the cloud service are recognised by their runtime type name and sent
@@ -444,7 +444,7 @@ namespace Lorvevex.Replicator.CentralAdmin
 
             // The table is built from every server in the collection, not just the rows the
             // grid currently holds, so paging and sorting cover all servers.
-            foreach (Server cur in ((PublishServer)this.PublishServer).Servers)
+            foreach (Server cur in this.PublishServer.Servers)
             {
                 DataRow dr = dt.NewRow();
                 dr["ServerID"] = cur.ServerID;

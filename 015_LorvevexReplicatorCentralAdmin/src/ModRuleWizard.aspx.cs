@@ -622,9 +622,9 @@ namespace Lorvevex.Replicator.CentralAdmin
 
         public override void OnContextChange(object sender, EventArgs e)
         {
-            if (((Microsoft.SharePoint.WebControls.ContextSelector<Microsoft.SharePoint.Administration.SPWebApplication>)this.Selector).CurrentItem != null)
+            if (this.Selector.CurrentItem != null)
             {
-                base.SetPublishServer(((Microsoft.SharePoint.WebControls.ContextSelector<Microsoft.SharePoint.Administration.SPWebApplication>)this.Selector).CurrentItem);
+                base.SetPublishServer(this.Selector.CurrentItem);
                 initialRuleWizard(true);
             }
         }
@@ -693,7 +693,7 @@ namespace Lorvevex.Replicator.CentralAdmin
 
             // Rule data is loaded only once a web application is selected. Control data is not
             // loaded here, which leaves posted values in place. OnContextChange loads it.
-            if (((Microsoft.SharePoint.WebControls.ContextSelector<Microsoft.SharePoint.Administration.SPWebApplication>)this.Selector).CurrentItem != null)
+            if (this.Selector.CurrentItem != null)
             {
                 initialRuleWizard(false);
             }
