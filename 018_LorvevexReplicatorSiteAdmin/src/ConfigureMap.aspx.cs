@@ -277,7 +277,7 @@ namespace Lorvevex.Replicator.SiteAdmin
 					// Convert.ToInt32 throws FormatException if the row's id text is not a number.
 					Int32 intServerId = Convert.ToInt32(txtServerId.Text);
 
-                    Server server = ((PublishServer)PublishServer).Servers[intServerId];
+                    Server server = PublishServer.Servers[intServerId];
 					ReplicationMapServer rmServer = null;					
 					
 					//check to see if the mapping already exists.....
@@ -439,7 +439,7 @@ namespace Lorvevex.Replicator.SiteAdmin
 
                 Int32 intServerId = Convert.ToInt32(txtServerId.Text);
 
-                Server server = ((PublishServer)PublishServer).Servers[intServerId];
+                Server server = PublishServer.Servers[intServerId];
 
                 if (server.IsAccessible)
                 {

@@ -396,26 +396,26 @@ namespace Lorvevex.Replicator.SiteAdmin
         /// </summary>
         private ReplicationPackageCollection getFilteredPackages()
         {
-            ((PublishServer)this.PublishServer).ReplicationPackages.Direction = (int?)_selectedDirection;
+            this.PublishServer.ReplicationPackages.Direction = (int?)_selectedDirection;
             // Looking up an empty or unknown classification name throws; it is swallowed and the
             // Classification filter is left as it was.
             try
             {
-                ((PublishServer)this.PublishServer).ReplicationPackages.Classification = ((PublishServer)this.PublishServer).Classifications[_selectedClassification].InternalId;
+                this.PublishServer.ReplicationPackages.Classification = this.PublishServer.Classifications[_selectedClassification].InternalId;
             }
             catch
             {
             }
-            ((PublishServer)this.PublishServer).ReplicationPackages.ClassificationQueueID = _selectedQueueID;
-            ((PublishServer)this.PublishServer).ReplicationPackages.LocalStatus = (int?)_selectedLocalStatus;
-            ((PublishServer)this.PublishServer).ReplicationPackages.RemoteStatus = (int?)_selectedRemoteStatus;
-            ((PublishServer)this.PublishServer).ReplicationPackages.ReplicationGroup = _selectedGroup;
-            ((PublishServer)this.PublishServer).ReplicationPackages.Server = _selectedServer;
-            ((PublishServer)this.PublishServer).ReplicationPackages.ReplicationMapFamily = _selectedFamily;
-            ((PublishServer)this.PublishServer).ReplicationPackages.QueueSetName = _selectedQueueSetName;
-            ((PublishServer)this.PublishServer).ReplicationPackages.ReplicationMapName = _selectedReplicationMapName;
-            ((PublishServer)this.PublishServer).ReplicationPackages.WebID = base.SPWeb.ID;
-            return ((PublishServer)this.PublishServer).ReplicationPackages;
+            this.PublishServer.ReplicationPackages.ClassificationQueueID = _selectedQueueID;
+            this.PublishServer.ReplicationPackages.LocalStatus = (int?)_selectedLocalStatus;
+            this.PublishServer.ReplicationPackages.RemoteStatus = (int?)_selectedRemoteStatus;
+            this.PublishServer.ReplicationPackages.ReplicationGroup = _selectedGroup;
+            this.PublishServer.ReplicationPackages.Server = _selectedServer;
+            this.PublishServer.ReplicationPackages.ReplicationMapFamily = _selectedFamily;
+            this.PublishServer.ReplicationPackages.QueueSetName = _selectedQueueSetName;
+            this.PublishServer.ReplicationPackages.ReplicationMapName = _selectedReplicationMapName;
+            this.PublishServer.ReplicationPackages.WebID = base.SPWeb.ID;
+            return this.PublishServer.ReplicationPackages;
         }
 
         /// <summary>
@@ -434,21 +434,21 @@ namespace Lorvevex.Replicator.SiteAdmin
             lbServerDirection.SelectedValue = _selectedDirection.ToString();
 
             //Classifications
-            foreach (Classification classification in ((PublishServer)this.PublishServer).Classifications)
+            foreach (Classification classification in this.PublishServer.Classifications)
             {
                 System.Web.UI.WebControls.ListItem item = new System.Web.UI.WebControls.ListItem(classification.Name, classification.Name);
                 lbClassifications.Items.Add(item);
             }
             lbClassifications.SelectedValue = _selectedClassification;
 
-            foreach (Classification classification in ((PublishServer)this.PublishServer).Classifications)
+            foreach (Classification classification in this.PublishServer.Classifications)
             {
                 System.Web.UI.WebControls.ListItem item = new System.Web.UI.WebControls.ListItem(classification.QueueNumber.ToString(), classification.QueueNumber.ToString());
             }
           
 
             //Replication Groups
-            foreach (ReplicationGroup group in ((PublishServer)this.PublishServer).ReplicationGroups)
+            foreach (ReplicationGroup group in this.PublishServer.ReplicationGroups)
             {
                 System.Web.UI.WebControls.ListItem item = new System.Web.UI.WebControls.ListItem(group.Name, group.Id.ToString());
                 lbReplicationGroups.Items.Add(item);
@@ -456,7 +456,7 @@ namespace Lorvevex.Replicator.SiteAdmin
             lbReplicationGroups.SelectedValue = _selectedGroup.ToString();
 
             //Connections
-            foreach (Server server in ((PublishServer)this.PublishServer).Servers)
+            foreach (Server server in this.PublishServer.Servers)
             {
                 // Server 0 is left out of the connection list.
                 if (server.ServerID != 0)
@@ -468,7 +468,7 @@ namespace Lorvevex.Replicator.SiteAdmin
             lbConnections.SelectedValue = _selectedServer.ToString();
 
             //Map families
-            foreach (Lorvevex.Replicator.ReplicationMaps.ReplicationMapFamily mapFamily in ((PublishServer)this.PublishServer).AllReplicationMapFamilies)
+            foreach (Lorvevex.Replicator.ReplicationMaps.ReplicationMapFamily mapFamily in this.PublishServer.AllReplicationMapFamilies)
             {
                 System.Web.UI.WebControls.ListItem item = new System.Web.UI.WebControls.ListItem(mapFamily.Name, mapFamily.LocalFamilyId.ToString());
                 lbMapFamilies.Items.Add(item);
@@ -523,7 +523,7 @@ namespace Lorvevex.Replicator.SiteAdmin
             int fragUrlIndex = url.Contains("?") ? url.IndexOf('?') : url.Length;
             url = url.Substring(0, fragUrlIndex);
 
-            string tmp = string.Format("WebApplicationId={0}", ((PublishServer)this.PublishServer).ID);
+            string tmp = string.Format("WebApplicationId={0}", this.PublishServer.ID);
 
             //Add directionality to the URL
             if (_selectedDirection != ReplicationDirection.Both)
@@ -707,7 +707,7 @@ namespace Lorvevex.Replicator.SiteAdmin
                 // refreshes.
                 try
                 {
-                    ((ReplicationPackage)((ReplicationPackageCollection)((PublishServer)this.PublishServer).ReplicationPackages)[packageId]).Delete();
+                    ((ReplicationPackage)((ReplicationPackageCollection)this.PublishServer.ReplicationPackages)[packageId]).Delete();
                 }
                 catch { }
 
@@ -768,10 +768,10 @@ namespace Lorvevex.Replicator.SiteAdmin
                 Guid packageId = new Guid(item.Cells[0].Text);
                 // The name, classification and both dates are replaced with values read from the
                 // package itself, so sorting uses the raw data instead of the rendered cell text.
-                dr[3] = ((ReplicationPackageCollection)((PublishServer)this.PublishServer).ReplicationPackages)[packageId].Name;
-                dr[5] = ((ReplicationPackageCollection)((PublishServer)this.PublishServer).ReplicationPackages)[packageId].Classification.Name;
-                dr[7] = ((ReplicationPackageCollection)((PublishServer)this.PublishServer).ReplicationPackages)[packageId].LocalModifiedTime;
-                dr[10] = ((ReplicationPackageCollection)((PublishServer)this.PublishServer).ReplicationPackages)[packageId].LocalCreatedDate;
+                dr[3] = ((ReplicationPackageCollection)this.PublishServer.ReplicationPackages)[packageId].Name;
+                dr[5] = ((ReplicationPackageCollection)this.PublishServer.ReplicationPackages)[packageId].Classification.Name;
+                dr[7] = ((ReplicationPackageCollection)this.PublishServer.ReplicationPackages)[packageId].LocalModifiedTime;
+                dr[10] = ((ReplicationPackageCollection)this.PublishServer.ReplicationPackages)[packageId].LocalCreatedDate;
                                 
                 dt.Rows.Add(dr);
             }

@@ -61,7 +61,7 @@ namespace Lorvevex.Replicator.SiteAdmin
             }
 
             // The map is fetched by repository id with an empty Guid.
-            _replicationMap = (WebReplicationMap)((PublishServer)PublishServer).Connection.FetchMapByRepositoryId(strRepositoryId, Guid.Empty, false); //hack to set up editing
+            _replicationMap = (WebReplicationMap)PublishServer.Connection.FetchMapByRepositoryId(strRepositoryId, Guid.Empty, false); //hack to set up editing
             _replicationMapList = _replicationMap.MapLists[new Guid(strListId)];
 
             if (!_replicationMapList.IsValid) //this will perform a refresh if we dont have a good list - probably a new website

@@ -92,7 +92,7 @@ namespace Lorvevex.Replicator.SiteAdmin
         {            
             // Copies the interface list into a typed array; the cast throws if any returned map is
             // not a ReplicationMap.
-            IList<IReplicationMap> aRepMaps = ((PublishServer)this.PublishServer).Connection.FetchMapsByEntityContainer(this.RepWeb.Entity);
+            IList<IReplicationMap> aRepMaps = this.PublishServer.Connection.FetchMapsByEntityContainer(this.RepWeb.Entity);
             ReplicationMap[] aoMaps = new ReplicationMap[aRepMaps.Count];
 
             for (int iRepMap = 0; iRepMap < aRepMaps.Count; iRepMap++)
@@ -111,7 +111,7 @@ namespace Lorvevex.Replicator.SiteAdmin
         {
             List<ReplicationMap> oMaps = new List<ReplicationMap>();
 
-            foreach (ReplicationMap oRepMap in ((PublishServer)this.PublishServer).Connection.FetchMapsByEntityContainer(this.RepWeb.Entity))
+            foreach (ReplicationMap oRepMap in this.PublishServer.Connection.FetchMapsByEntityContainer(this.RepWeb.Entity))
             {
                 if (oRepMap.FamilyExists && !((ReplicationMapFamily)oRepMap.Family).Hidden)
                 {
@@ -246,7 +246,7 @@ namespace Lorvevex.Replicator.SiteAdmin
             {
                 Guid guidFamilyId = new Guid(Node.Value.Substring(0, Node.Value.IndexOf("+")));
                 string sAnchorRepositoryId = Node.Value.Substring(Node.Value.IndexOf("+") + 1);
-                oRepMap = (ReplicationMap)((PublishServer)this.PublishServer).Connection.FetchMapByRepositoryId(sAnchorRepositoryId, guidFamilyId, false);
+                oRepMap = (ReplicationMap)this.PublishServer.Connection.FetchMapByRepositoryId(sAnchorRepositoryId, guidFamilyId, false);
             }
 
             return oRepMap;
@@ -392,7 +392,7 @@ namespace Lorvevex.Replicator.SiteAdmin
                 string[] asIds = txtSelectedMapId.Text.Split('#');
                 string sRepositoryId = asIds[0];
                 Guid guidFamilyId = new Guid(asIds[1]);
-                ReplicationMap map = (ReplicationMap)((PublishServer)this.PublishServer).Connection.FetchMapByRepositoryId(sRepositoryId, guidFamilyId, false);
+                ReplicationMap map = (ReplicationMap)this.PublishServer.Connection.FetchMapByRepositoryId(sRepositoryId, guidFamilyId, false);
                 map.ResetMap(true, false);
             }
 
