@@ -251,12 +251,12 @@ namespace Lorvevex.SynfoStats
 				}
 				// A null farm, meaning it could not be read, skips features, solutions and servers
 				// but still tries the web service below.
-				if ((SPPersistedObject)spFarm != null)
+				if (spFarm != null)
 				{
 
 					XmlAttribute confDB = xmlDoc.CreateAttribute("ConfigDatabaseName");
 					XmlAttribute SPVersion = xmlDoc.CreateAttribute("SharePointVersion");
-					confDB.Value = ((SPPersistedObject)spFarm).DisplayName;
+					confDB.Value = spFarm.DisplayName;
 					SPVersion.Value = spFarm.BuildVersion.ToString(4);
 					xmlFarmNode.Attributes.Append(confDB);
 					xmlFarmNode.Attributes.Append(SPVersion);
@@ -278,7 +278,7 @@ namespace Lorvevex.SynfoStats
 					xmlFarmNode.InnerText += errMessage;
 					Console.WriteLine(Environment.NewLine + errMessage + Environment.NewLine);
 				}
-				if ((SPPersistedObject)spWebService != null)
+				if (spWebService != null)
 				{
 					processWebApplications(spWebService, ref xmlDoc, ref xmlFarmNode);
 				}
@@ -485,10 +485,10 @@ namespace Lorvevex.SynfoStats
 								XmlElement xmlService = xmlDoc.CreateElement("Service");
 								xmlServicesNode.AppendChild(xmlService);
 								XmlAttribute xmlService_a_name = xmlDoc.CreateAttribute("Name");
-								xmlService_a_name.Value = ((SPPersistedObject)myService).TypeName;
+								xmlService_a_name.Value = myService.TypeName;
 								xmlService.Attributes.Append(xmlService_a_name);
 								XmlAttribute xmlService_a_status = xmlDoc.CreateAttribute("Status");
-								xmlService_a_status.Value = ((SPPersistedObject)myService).Status.ToString();
+								xmlService_a_status.Value = myService.Status.ToString();
 								xmlService.Attributes.Append(xmlService_a_status);
 							}
 						}
