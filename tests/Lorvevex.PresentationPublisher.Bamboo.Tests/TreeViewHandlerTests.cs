@@ -132,6 +132,26 @@ namespace Lorvevex.PresentationPublisher.Bamboo.Tests
         }
 
         /// <summary>
+        /// A chart on a view that the target list lacks is not left on its source view unreported.
+        /// </summary>
+        [Fact]
+        public void ChartOnAViewTheTargetListLacksFails()
+        {
+            SPWeb sourceWeb = newRootWeb();
+            SPWeb targetWeb = newRootWeb();
+            SPList sourceList = sourceWeb.Lists["Tasks"];
+            SPView late = sourceList.Views.Add("Late", new System.Collections.Specialized.StringCollection(), "", 30, true, false);
+            string settings = "<SPConfig><ListName>Tasks</ListName><ListGuid>" + sourceList.ID + "</ListGuid><ViewGuid>" + late.ID
+                + "</ViewGuid><ViewName>Late</ViewName></SPConfig>";
+            IWebPartHandler chart = handler("Lorvevex.PresentationPublisher.WebPartHandlers.BambooChartPlusWebPartHandler");
+            Hashtable custom = new Hashtable();
+            chart.PersistPartProperties(null, webEntity(sourceWeb), null, null, new Hashtable(), ref custom, new global::Bamboo.WebParts.Chart { DataSourcesType = "SP", SharePointConfiguration = settings });
+
+            WebPart target = new global::Bamboo.WebParts.Chart { DataSourcesType = "SP", SharePointConfiguration = settings };
+            Assert.Throws<Brabefen.Replicator.ReplicatorException>(() => chart.ApplyWebPartProperties(null, webEntity(targetWeb), null, null, new Hashtable(), custom, ref target));
+        }
+
+        /// <summary>
         /// The dashboard's chart view is pointed at the target list's view of the same URL.
         /// </summary>
         [Fact]

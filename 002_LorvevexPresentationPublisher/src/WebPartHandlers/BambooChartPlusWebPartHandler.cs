@@ -123,7 +123,7 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 					XmlDocument xmlDoc = null;
 					if (CustomWebPartPropertyBag.ContainsKey("BambooSharePointConfiguration"))
 					{
-						string sharepointConfiguration = CustomWebPartPropertyBag["BambooSharePointConfiguration"].ToString();
+						string sharepointConfiguration = (string)CustomWebPartPropertyBag["BambooSharePointConfiguration"];
 						if ((wp.DataSourcesType == "SP")&&(!string.IsNullOrEmpty(sharepointConfiguration)))
 						{
 							xmlDoc = new XmlDocument();
@@ -193,7 +193,9 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 				} // End using
 			}
 			catch
-			{} // End try-catch
+			{
+				throw;
+			} // End try-catch
 		} // End method
 
 		public bool PostSaveWebPart(Lorvevex.Replicator.EventHandlers.ReplicationPackageEvent RepEvent, 
