@@ -76,6 +76,31 @@ namespace Lorvevex.PresentationPublisher.Bamboo.Tests
         }
 
         /// <summary>
+        /// A tree view on a view that the target list lacks is not left on its source view unreported.
+        /// </summary>
+        [Fact]
+        public void TreeViewOnAViewTheTargetListLacksFails()
+        {
+            SPWeb sourceWeb = newRootWeb();
+            SPWeb targetWeb = newRootWeb();
+            SPView late = sourceWeb.Lists["Tasks"].Views.Add("Late", new System.Collections.Specialized.StringCollection(), "", 30, true, false);
+            global::Bamboo.WebParts.TreeView source = new global::Bamboo.WebParts.TreeView
+            {
+                ListName = "Tasks", ListGuid = sourceWeb.Lists["Tasks"].ID.ToString(),
+                ViewName = late.Title, ViewGuid = late.ID.ToString(), SelectedViewsName = "", SelectedViewsGUID = ""
+            };
+            Hashtable properties = new Hashtable();
+            properties.Add("ListName", source.ListName);
+
+            IWebPartHandler treeHandler = handler("Lorvevex.PresentationPublisher.WebPartHandlers.BambooTreeViewWebPartHandler");
+            Hashtable custom = new Hashtable();
+            treeHandler.PersistPartProperties(null, webEntity(sourceWeb), null, null, properties, ref custom, source);
+
+            WebPart target = new global::Bamboo.WebParts.TreeView { ListName = source.ListName, ListGuid = source.ListGuid, ViewName = source.ViewName, ViewGuid = source.ViewGuid };
+            Assert.Throws<Brabefen.Replicator.ReplicatorException>(() => treeHandler.ApplyWebPartProperties(null, webEntity(targetWeb), null, null, properties, custom, ref target));
+        }
+
+        /// <summary>
         /// The Data Viewer's resource path is kept bound to its source web, relative to it, so it
         /// can be pointed at the target web (SPUrlEntity.SetContext with a URL).
         /// </summary>

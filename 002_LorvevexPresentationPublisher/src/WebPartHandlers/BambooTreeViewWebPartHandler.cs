@@ -92,12 +92,12 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 
 			try
 			{
-				// These indexers assume all keys exist. A bag from a failed persist makes ToString
-				// throw on null, and the catch skips the whole apply.
-				ppViewName = CustomWebPartPropertyBag["BambooViewName"].ToString();
-				ppViewURL = CustomWebPartPropertyBag["BambooViewURL"].ToString();
-				ppListName = CustomWebPartPropertyBag["BambooListName"].ToString();
-				ppSelectedViewNames = CustomWebPartPropertyBag["BambooSelectedViewNames"].ToString();
+				// A bag from a failed or skipped persist lacks these keys: the list name is then
+				// null and the whole apply is skipped.
+				ppViewName = (string)CustomWebPartPropertyBag["BambooViewName"];
+				ppViewURL = (string)CustomWebPartPropertyBag["BambooViewURL"];
+				ppListName = (string)CustomWebPartPropertyBag["BambooListName"];
+				ppSelectedViewNames = (string)CustomWebPartPropertyBag["BambooSelectedViewNames"];
 				if (CustomWebPartPropertyBag["BambooSelectedViewUrls"] != null)
 				{
 					ppSelectedViewUrls = (ArrayList)CustomWebPartPropertyBag["BambooSelectedViewUrls"];
@@ -159,7 +159,10 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 					}
 				}
 			}
-			catch{}
+			catch
+			{
+				throw;
+			}
 		}
 
 		public bool PostSaveWebPart(Lorvevex.Replicator.EventHandlers.ReplicationPackageEvent RepEvent, 
