@@ -61,6 +61,21 @@ namespace Lorvevex.Replicator.Tests
         }
 
         [Fact]
+        public void GroupDeleteArrivesWithTheDeletedGroup()
+        {
+            ReplicatorGroupEntity group = new ReplicatorGroupEntity();
+            group.EntityName = "Project Members";
+            GroupDeleteEntityMapper mapper = new GroupDeleteEntityMapper();
+            Hashtable fields = new Hashtable();
+            mapper.Serialize(new ControllerEvent { OldEntity = group }, fields);
+
+            ControllerEvent arrived = new ControllerEvent();
+            mapper.Deserialize(arrived, fields, typeof(ReplicatorGroupEntity));
+
+            Assert.Equal("Project Members", ((IGroupEntity)arrived.OldEntity).EntityName);
+        }
+
+        [Fact]
         public void DocumentItemKeepsItsColumnMatchingInTheLegacyForm()
         {
             ReplicatorListItemEntity item = new ReplicatorListItemEntity();

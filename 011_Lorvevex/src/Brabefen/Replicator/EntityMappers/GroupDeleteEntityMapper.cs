@@ -1,4 +1,6 @@
+using System;
 using System.Collections;
+using Brabefen.Entities;
 using Brabefen.Replicator.Entities;
 using Lorvevex.Replicator.EventHandlers;
 
@@ -18,6 +20,16 @@ namespace Brabefen.Replicator.EntityMappers
         {
             // Stores the old entity directly instead of a GroupPair.
             Fields[WEB_GROUP] = Event.OldEntity;
+        }
+
+        public override void Deserialize(ControllerEvent Event, Hashtable Fields, Type DeserializedEntityType)
+        {
+            // Reads the old entity back as it was stored; a missing field leaves the event unchanged.
+            IGroupEntity group = getField<IGroupEntity>(Fields, WEB_GROUP);
+            if (group != null)
+            {
+                Event.OldEntity = group;
+            }
         }
     }
 }
