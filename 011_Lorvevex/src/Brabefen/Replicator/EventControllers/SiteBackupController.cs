@@ -69,9 +69,10 @@ namespace Brabefen.Replicator.EventControllers
                     PackageName = this.ControllerEvent.OldEntity.EntityName;
                 }
 
-                // The error is recorded on the send direction, but extraction carries on and the
-                // cast below then sees a null old entity.
+                // The error is recorded on the send direction and extraction stops: there is no
+                // site to back up.
                 this.ControllerEvent.MarkError(ErrorMessage, true, Brabefen.Replicator.Interfaces.ReplicationDirection.Outbound);
+                return;
             }
 
             // If the Entity byte[] was filled during the Extract, then do not execute the fill again.
