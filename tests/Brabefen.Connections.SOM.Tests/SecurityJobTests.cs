@@ -56,5 +56,26 @@ namespace Brabefen.Connections.SOM.Tests
             SPRoleAssignment copyAssignment = target.RootWeb.RoleAssignments.GetAssignmentByPrincipal(copy);
             Assert.Equal("Contribute", copyAssignment.RoleDefinitionBindings[0].Name);
         }
+
+        [Fact]
+        public void PermissionIsFoundByItsNewEntityWhenThereIsNoOldOne()
+        {
+            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = 40000 + new Random().Next(10000) }.Create();
+            SPSite site = app.Sites.Add("/", "DOMAIN\\owner", "owner@example.org");
+            SPWeb web = site.RootWeb;
+            web.SiteGroups.Add("Readers", web.SiteUsers["DOMAIN\\owner"], null, "People who read");
+            SPGroup group = web.SiteGroups["Readers"];
+            SPRoleAssignment assignment = new SPRoleAssignment(group);
+            assignment.RoleDefinitionBindings.Add(web.RoleDefinitions["Read"]);
+            web.RoleAssignments.Add(assignment);
+            TestHost host = new TestHost();
+            ReplicatorWebEntity webEntity = rootWebEntity(site);
+            ReplicatorPermissionEntity permission = new ReplicatorPermissionEntity() { PlatformEntity = web.RoleAssignments.GetAssignmentByPrincipal(group) };
+            permission.ParentEntity = webEntity;
+            new PermissionOperations(host).FillEntity(permission, EntityFillLevel.Contents, ContentEntityFillLevel.Full, string.Empty);
+            permission.PlatformEntity = null;
+
+            Assert.NotNull(new PermissionOperations(host).FindEntity(webEntity, null, permission));
+        }
     }
 }

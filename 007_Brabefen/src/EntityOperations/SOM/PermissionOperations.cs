@@ -30,9 +30,8 @@ namespace Brabefen.EntityOperations.SOM
 			{
 				throw new ArgumentException();
 			}
-			// OldEntity must still be non-null here even though only both-null is rejected above,
-			// since its PlatformEntity is read.
-			IPermissionEntity oldEntity = (IPermissionEntity)OldEntity;
+			// Without an old entity the new one names the assignment to find.
+			IPermissionEntity oldEntity = (IPermissionEntity)(OldEntity ?? NewEntity);
 			IPermissionEntity replicatorPermissionEntity = null;
 			// When the old entity already wraps a platform assignment it is just re-read;
 			// otherwise the assignment is looked up by the member's principal.
