@@ -85,5 +85,15 @@ namespace Brabefen.Connections.SOM.Tests
             Assert.False(target.RootWeb.Lists["Tasks"].Fields.ContainsField("Obsolete"));
             Assert.True(target.RootWeb.Lists["Tasks"].Fields.ContainsField("Title"));
         }
+
+        [Fact]
+        public void ThemeKeepsItsBackgroundPictureOnTheWay()
+        {
+            Brabefen.Replicator.Entities.LookAndFeel.SiteThemeEntity theme = new Brabefen.Replicator.Entities.LookAndFeel.SiteThemeEntity();
+            theme.ImageFileName = "back.png";
+            theme.BackgroundImageFile = new byte[] { 137, 80, 78, 71 };
+
+            Assert.Equal(theme.BackgroundImageFile, travel(theme).BackgroundImageFile);
+        }
     }
 }

@@ -160,7 +160,7 @@ namespace Brabefen.Replicator.Entities.LookAndFeel
                 if (ThemedCssFolderUrl != null)
                     (xeSiteTheme.Attributes.Append(XmlDoc.CreateAttribute(THEMED_CSS_FOLDER_URL))).Value = this.ThemedCssFolderUrl;
                 if (BackgroundImageFile != null)
-                    (xeSiteTheme.Attributes.Append(XmlDoc.CreateAttribute(BACKGROUND_IMAGE_FILE))).Value = this.ImageFileName;
+                    (xeSiteTheme.Attributes.Append(XmlDoc.CreateAttribute(BACKGROUND_IMAGE_FILE))).Value = Convert.ToBase64String(this.BackgroundImageFile);
                 (xeSiteTheme.Attributes.Append(XmlDoc.CreateAttribute(THEME_SHARED))).Value = XmlConvert.ToString(this.ThemeShared);
             }
 
@@ -239,7 +239,7 @@ namespace Brabefen.Replicator.Entities.LookAndFeel
                 if (Element.Attributes[THEMED_CSS_FOLDER_URL] != null)
                     this.ThemedCssFolderUrl = Element.Attributes[THEMED_CSS_FOLDER_URL].Value;
                 if (Element.Attributes[BACKGROUND_IMAGE_FILE] != null)
-                    this.BackgroundImageFile = new byte[1];
+                    this.BackgroundImageFile = Convert.FromBase64String(Element.Attributes[BACKGROUND_IMAGE_FILE].Value);
                 // ThemeShared is read last, so a malformed value here throws only after all
                 // earlier fields have already been assigned.
                 if (Element.Attributes[THEME_SHARED] != null)
