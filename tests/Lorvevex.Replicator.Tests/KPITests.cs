@@ -50,6 +50,15 @@ namespace Lorvevex.Replicator.Tests
             Assert.Equal(KPIStatus.Warning, licenceStatus(LicenseStatus.OK, 100, 20, LicenseMode.LicenseMaintenance, 30));
         }
 
+        [Fact]
+        public void PackageEtaCheckShowsItsNameAndDescriptionAsText()
+        {
+            ReplicationConnectionPackageETAKPI kpi = new ReplicationConnectionPackageETAKPI();
+
+            Assert.Equal("Replication connection package eta KPI name", kpi.Name);
+            Assert.Equal("Replication connection package eta KPI description", kpi.Description);
+        }
+
         /// <summary>
         /// A replicator check's own settings (the connection it watches) travel with the KPI
         /// settings export and come back on import, as the stock KPI sets are built by import.

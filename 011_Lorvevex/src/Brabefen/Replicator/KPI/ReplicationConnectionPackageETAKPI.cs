@@ -23,8 +23,8 @@ namespace Brabefen.Replicator.KPI
 	{
 		public ReplicationConnectionPackageETAKPI()
 		{
-			this._name = "REP_CONNECTION_PACKAGE_ETA_KPI_NAME";
-			this._description = "REP_CONNECTION_PACKAGE_ETA_KPI_DESC";
+			this._name = ResourceText.GetString("REP_CONNECTION_PACKAGE_ETA_KPI_NAME");
+			this._description = ResourceText.GetString("REP_CONNECTION_PACKAGE_ETA_KPI_DESC");
 		}
 
 		public override IKPIResultant Evaluate(Predicate<IKPI> shouldEvaluate)
