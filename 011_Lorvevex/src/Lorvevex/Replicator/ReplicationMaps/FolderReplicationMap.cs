@@ -226,8 +226,6 @@ namespace Lorvevex.Replicator.ReplicationMaps
                             dlServer.AddEvent(parentMap, sServers, oFolder.ParentList.ParentWeb.GetSPWeb(), oFolder.ParentList, oFolder.GetSPFolder().Item, oFolder.GetSPFolder().Name, oFolder.GetSPFolder().ServerRelativeUrl, (int)SharePointEvents.ListItemEvent.Events.FolderUpdate, true, true, QueueSetName, EventSettings, Classification.InternalId);
                     }
 
-                } //end using dlServer
-
                 if (Enabled)
                 {
 
@@ -353,6 +351,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
 
                     }
                 }
+                } //end using dlServer
 
                 return;
 
