@@ -142,7 +142,7 @@ namespace Lorvevex.Replicator
         {
             if (BITSJobID != Guid.Empty)
             {
-                Utilities.BITSHelpers.ResumeBITSJob(BITSJobID);
+                Utilities.BITSHelpers.CancelBITSJob(BITSJobID);
             }
         }
 

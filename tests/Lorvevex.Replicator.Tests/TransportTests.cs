@@ -1,0 +1,29 @@
+using System;
+using System.IO;
+using Lorvevex.Replicator.Utilities;
+using Lorvevex.Replicator.Utilities.BITS;
+using Xunit;
+
+namespace Lorvevex.Replicator.Tests
+{
+    /// <summary>
+    /// Package transfers through the BITS helpers, on the BITS stand-in's jobs.
+    /// </summary>
+    public class TransportTests
+    {
+        [Fact]
+        public void CancelTransferCancelsTheJob()
+        {
+            Guid id;
+            IBackgroundCopyJob job;
+            new BackgroundCopyManager().CreateJob("Lorvevex Replication Package - " + Guid.NewGuid(), BG_JOB_TYPE.BG_JOB_TYPE_DOWNLOAD, out id, out job);
+            ((IBackgroundCopyJob2)job).AddFile("http://127.0.0.1:1/package.cab", Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".cab"));
+
+            new Transport().CancelTransfer(id);
+
+            BG_JOB_STATE state;
+            job.GetState(out state);
+            Assert.Equal(BG_JOB_STATE.BG_JOB_STATE_CANCELLED, state);
+        }
+    }
+}
