@@ -25,5 +25,23 @@ namespace Lorvevex.Replicator.Tests
             job.GetState(out state);
             Assert.Equal(BG_JOB_STATE.BG_JOB_STATE_CANCELLED, state);
         }
+
+        /// <summary>
+        /// A package's job that is gone is taken over by another job of the same package, whose
+        /// id the transfer then returns.
+        /// </summary>
+        [Fact]
+        public void TransferWithAMissingJobReturnsTheSimilarJobOfItsPackage()
+        {
+            Guid package = Guid.NewGuid();
+            Guid similar;
+            IBackgroundCopyJob job;
+            new BackgroundCopyManager().CreateJob("Lorvevex Replication Package - " + package + " - " + DateTime.Now, BG_JOB_TYPE.BG_JOB_TYPE_UPLOAD, out similar, out job);
+
+            Guid id = new BITSHelpers().UploadFile(Guid.NewGuid(), package, string.Empty, string.Empty, Path.Combine(Path.GetTempPath(), package + ".cab"),
+                "http://127.0.0.1:1/package.cab", BG_JOB_PRIORITY.BG_JOB_PRIORITY_NORMAL, BITSHelpers.BitsAuthentication.NTLM);
+
+            Assert.Equal(similar, id);
+        }
     }
 }

@@ -1446,13 +1446,8 @@ namespace Lorvevex.Replicator.Utilities
 
                     BITSJobID = TmpGuid;
                 }
-                else
-                {
-                    //ok the original job id is still there so send that back
-                    BITSJobID = JobID;
-                }
                 // This is BITSJobID, which for a found job may be a similar job's ID rather than
-                // the original JobID. The else branch overwrites it with JobID before this point.
+                // the original JobID.
                 Console.Write(BITSJobID.ToString());
 
 
