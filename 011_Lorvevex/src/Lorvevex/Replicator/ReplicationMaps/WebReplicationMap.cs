@@ -1532,6 +1532,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
             Console.Write("\t\t{0}", Path.GetFileNameWithoutExtension(Item.Name));
 
             System.Runtime.Serialization.IFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+            formatter.Binder = new ReplicationReportBinder();
             Stream report = null;
             try
             {
@@ -1566,6 +1567,22 @@ namespace Lorvevex.Replicator.ReplicationMaps
                     report.Close();
                     report = null;
                 }
+            }
+        }
+
+        /// <summary>
+        /// Reads only the types that saveReport writes into a report file.
+        /// </summary>
+        private class ReplicationReportBinder : System.Runtime.Serialization.SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                foreach (Type type in new Type[] { typeof(ReplicationReport), typeof(Lorvevex.Replicator.BusinessEntities.ListReportDS), typeof(Guid), typeof(Version), typeof(System.Data.SerializationFormat) })
+                {
+                    if (type.FullName == typeName)
+                        return type;
+                }
+                throw new System.Runtime.Serialization.SerializationException(string.Format("'{0}' is not part of a replication report.", typeName));
             }
         }
 
