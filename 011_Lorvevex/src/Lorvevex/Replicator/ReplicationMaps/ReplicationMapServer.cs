@@ -1348,11 +1348,10 @@ namespace Lorvevex.Replicator.ReplicationMaps
 
                             if (QueueMissingItems && queueRow)
                             {
-                                // This reuses the map's own EventSettings object, so
-                                // AddIgnoreConflicts and the custom settings added below change
-                                // that shared instance for every later item in this loop.
+                                // A copy of the map's own EventSettings, so AddIgnoreConflicts
+                                // and the custom settings added below stay with this item.
                                 EventSettings listEvents = ReplicationMap.EventSettings != null
-                                    ? ReplicationMap.EventSettings
+                                    ? EventSettings.LoadSettings(ReplicationMap.EventSettings.XML)
                                     : new EventSettings(); ;
                                 if (IgnoreConflicts)
                                     listEvents.AddIgnoreConflicts();
