@@ -82,7 +82,7 @@ namespace Brabefen.Replicator.EventControllers
                         EventSettings EvtSettings = new EventSettings();
                         if (this.Event.ReplicationMap != null && this.Event.ReplicationMap.EventSettings != null)
                         {
-                            EvtSettings = this.Event.ReplicationMap.EventSettings;
+                            EvtSettings = EventSettings.LoadSettings(this.Event.ReplicationMap.EventSettings.XML);
                         }
                         EvtSettings.AddIgnoreConflicts();
                         //Action 0 is add.
