@@ -150,6 +150,8 @@ namespace Lorvevex.Replicator.WebService
                     WSSVersion = SharePointMajorVersion.WSS3;
                 }
 
+				p.ValidatePassPhrase(PassPhrase);
+
 				if (RepMode == ReplicationMode.FirewalledSender)
 				{
 					Uri u = new Uri(WebAppURL);
@@ -185,7 +187,6 @@ namespace Lorvevex.Replicator.WebService
 					}
 				}
 				
-				p.ValidatePassPhrase(PassPhrase);
 				RDCVersion = p.Replicator.RDCVersion;
                 ReplicatorVersion = Replicator.ReplicatorVersion.ToString();
 				return p.RemoteID;

@@ -2,21 +2,67 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Security.Principal;
+using System.Threading;
 using System.Web;
 using System.Web.Services.Protocols;
 using Brabefen.Replicator;
 using Lorvevex.Replicator.Utilities;
+using Microsoft.SharePoint.Administration;
 using Xunit;
 
 namespace Lorvevex.Replicator.WebService.Tests
 {
     /// <summary>
+    /// The stand-in farm (WSS 3.0) with a configuration database named for this run, whose replicator
+    /// database lorvevex_web_&lt;pid&gt;_lorvevex the setup script makes (dropped after), reached through
+    /// the SQL Server stand-in at 127.0.0.1:1433, the farm's database server (started here when nothing
+    /// listens there yet, with the NTLM_USER_FILE that Mono's SqlClient needs when the run gives none).
+    /// </summary>
+    public class WebServiceDatabase : IDisposable
+    {
+        private static readonly string Name = "lorvevex_web_" + Process.GetCurrentProcess().Id;
+
+        public WebServiceDatabase()
+        {
+            Environment.SetEnvironmentVariable("SPSTUB_CONFIGDATABASENAME", Name);
+            Environment.SetEnvironmentVariable("SPSTUB_BUILDVERSION", "12.0.4518.1016");
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("NTLM_USER_FILE")))
+            {
+                string file = Path.Combine(Path.GetTempPath(), "lorvevex-ntlm-user");
+                File.WriteAllText(file, "WORKGROUP:lorvevex:lorvevex\n");
+                Environment.SetEnvironmentVariable("NTLM_USER_FILE", file);
+            }
+            try
+            {
+                using (new TcpClient("127.0.0.1", 1433)) { }
+            }
+            catch (SocketException)
+            {
+                new Thread(() => SqlServer.TdsListener.Main(new[] { "127.0.0.1:1433" })) { IsBackground = true }.Start();
+                Thread.Sleep(500);
+            }
+            string root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "011_Lorvevex", "DBScripts", "setup-postgresql.sh")))
+            {
+                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
+            }
+            Assert.Equal(0, WebServiceTests.Run("bash", Path.Combine(root, "011_Lorvevex", "DBScripts", "setup-postgresql.sh") + " " + Name));
+        }
+
+        public void Dispose()
+        {
+            WebServiceTests.Run("bash", "-c \"PGPASSWORD=lorvevex dropdb -h 127.0.0.1 -U lorvevex --if-exists --force " + Name + "_lorvevex\"");
+        }
+    }
+
+    /// <summary>
     /// The web methods called in-process for a request to the web application at 127.0.0.1 (xsp4
     /// does not start here). The stand-in farm's replicator database holds no publish server for it,
     /// so that web application is not replication enabled.
     /// </summary>
-    public class WebServiceTests
+    public class WebServiceTests : IClassFixture<WebServiceDatabase>
     {
         public WebServiceTests()
         {
@@ -31,10 +77,10 @@ namespace Lorvevex.Replicator.WebService.Tests
         /// Hands the service its request as the ASMX handler does. The context is current only while
         /// the service takes it: with no web host, Mono's web configuration can't be read.
         /// </summary>
-        private static T ForRequest<T>(T service, string file, IPrincipal user) where T : System.Web.Services.WebService
+        private static T ForRequest<T>(T service, string file, IPrincipal user, string site = "http://127.0.0.1") where T : System.Web.Services.WebService
         {
             HttpContext context = new HttpContext(
-                new HttpRequest(file, "http://127.0.0.1/_layouts/Lorvevex/Replicator/" + file, ""),
+                new HttpRequest(file, site + "/_layouts/Lorvevex/Replicator/" + file, ""),
                 new HttpResponse(new StringWriter()));
             context.User = user;
             HttpContext.Current = context;
@@ -62,6 +108,39 @@ namespace Lorvevex.Replicator.WebService.Tests
             IPrincipal anonymous = new GenericPrincipal(new GenericIdentity(""), new string[0]);
             SoapException fault = Assert.Throws<SoapException>(() => ForRequest(new ReplicationHandler(), "ReplicationHandler.asmx", anonymous).TestRemoteConnection());
             Assert.Contains("not authorized", fault.Message);
+        }
+
+        /// <summary>
+        /// A firewalled sender asking for the details of a replication enabled web application with
+        /// a pass phrase that isn't the web application's is refused before anything is saved: no
+        /// inbound server is made for it.
+        /// </summary>
+        [Fact]
+        public void FirewalledSenderWithAWrongPassPhraseGetsNoServer()
+        {
+            int port = 40000 + new Random().Next(10000);
+            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = port }.Create();
+            using (Replicator replicator = new Replicator())
+            {
+                PublishServer publishServer = replicator.PublishServers.Add(app);
+                publishServer.Enabled = true;
+                publishServer.PassPhrase = "Right-Phrase1";
+                publishServer.Update();
+            }
+            IPrincipal signedIn = new GenericPrincipal(new GenericIdentity(@"FARM\replicator", "NTLM"), new string[0]);
+            ReplicationHandler handler = ForRequest(new ReplicationHandler(), "ReplicationHandler.asmx", signedIn, "http://127.0.0.1:" + port);
+
+            SharePointMajorVersion wssVersion;
+            uint rdcVersion;
+            string replicatorVersion;
+            SoapException fault = Assert.Throws<SoapException>(() => handler.GetVirtualServerDetails(Guid.NewGuid(), "Farm B", "http://127.0.0.1:8202",
+                ReplicationMode.FirewalledSender, out wssVersion, out rdcVersion, out replicatorVersion, "Wrong-Phrase1"));
+
+            Assert.Equal(ReplicatorException.ErrorNumber.PassPhraseError, new SoapExceptionHelper(fault).ErrorNumber);
+            using (Replicator replicator = new Replicator())
+            {
+                Assert.Empty(replicator.PublishServers.GetPublishServerByID(app.Id).Servers);
+            }
         }
 
         /// <summary>
@@ -125,7 +204,7 @@ namespace Lorvevex.Replicator.WebService.Tests
             }
         }
 
-        private static int Run(string file, string arguments, string input = null)
+        internal static int Run(string file, string arguments, string input = null)
         {
             ProcessStartInfo start = new ProcessStartInfo(file, arguments ?? "") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
             using (Process p = Process.Start(start))
