@@ -71,9 +71,9 @@ namespace Lorvevex.Replicator.Features
             this._exportPath = ExportPath;
             this._importPath = ImportPath;
             this._userName = Username;
-            this._password = Password;
+            this._password = Lorvevex.Replicator.Utilities.Security.EncryptMessage(Password);
             this._localAdminUserName = LocalAdminUsername;
-            this._localAdminPassword = LocalAdminPassword;
+            this._localAdminPassword = Lorvevex.Replicator.Utilities.Security.EncryptMessage(LocalAdminPassword);
         }
 
         #endregion
@@ -106,8 +106,8 @@ namespace Lorvevex.Replicator.Features
 
         public string Password
         {
-            get { return _password; }
-            set { _password = value; }
+            get { return Lorvevex.Replicator.Utilities.Security.DecryptMessage(_password); }
+            set { _password = Lorvevex.Replicator.Utilities.Security.EncryptMessage(value); }
         }
 
         public string LocalAdminUserName
@@ -118,8 +118,8 @@ namespace Lorvevex.Replicator.Features
 
         public string LocalAdminPassword
         {
-            get { return _localAdminPassword; }
-            set { _localAdminPassword = value; }
+            get { return Lorvevex.Replicator.Utilities.Security.DecryptMessage(_localAdminPassword); }
+            set { _localAdminPassword = Lorvevex.Replicator.Utilities.Security.EncryptMessage(value); }
         }
 
         #endregion

@@ -57,7 +57,7 @@ namespace Lorvevex.Replicator.Features
         {
             this._sourceWebSiteName = SourceWebSiteName;
             this._localAdminUserName = LocalAdminUsername;
-            this._localAdminPassword = LocalAdminPassword;
+            this._localAdminPassword = Lorvevex.Replicator.Utilities.Security.EncryptMessage(LocalAdminPassword);
         }
 
         #endregion
@@ -77,8 +77,8 @@ namespace Lorvevex.Replicator.Features
 
         public string LocalAdminPassword
         {
-            get { return _localAdminPassword; }
-            set { _localAdminPassword = value; }
+            get { return Lorvevex.Replicator.Utilities.Security.DecryptMessage(_localAdminPassword); }
+            set { _localAdminPassword = Lorvevex.Replicator.Utilities.Security.EncryptMessage(value); }
         }
 
         #endregion
