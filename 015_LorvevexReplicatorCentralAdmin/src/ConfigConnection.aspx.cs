@@ -1214,9 +1214,9 @@ namespace Lorvevex.Replicator.CentralAdmin
 
 			this.RepServer.Kerberos = this.chkKerberos.Checked;
 
-			// Only a checked box is written. Unchecking it leaves the stored
-			// IgnoreRemoteServerValidation value as it was.
-			if(this.chkIgnoreRemoteCertValidationWarnings.Checked)
+			// A checked box is written, and an unchecked one turns a stored
+			// IgnoreRemoteServerValidation value off.
+			if(this.chkIgnoreRemoteCertValidationWarnings.Checked || this.RepServer.IgnoreRemoteServerValidation)
 			{
 				this.RepServer.IgnoreRemoteServerValidation = this.chkIgnoreRemoteCertValidationWarnings.Checked;
 			}
