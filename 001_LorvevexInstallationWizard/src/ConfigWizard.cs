@@ -378,7 +378,7 @@ namespace Lorvevex.InstallationWizard
                 wizard_CustomizeCommandButtons(sender, new CustomizeCommandButtonsEventArgs(new WizardViewInfo(wizard), installAndDeployPage));
             }
             
-            if (success)
+            if (success && e.Error == null)
             {
                 finishedLabel.Text = "Configuration complete!";
                 progressLabel.Visible = false;

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using Lorvevex.InstallationWizard;
 using Xunit;
 
@@ -52,15 +54,47 @@ namespace Lorvevex.InstallationWizard.Tests
                 {
                     Run("userdel", AccountName);
                 }
-                if (xvfb != null)
-                {
-                    xvfb.Kill();
-                }
+                StopDisplay(xvfb);
             }
 
             Assert.Contains("License key is invalid.", output);
             Assert.DoesNotContain("Begin installation of Replicator services.", output);
             Assert.Equal(1, exitCode);
+        }
+
+        /// <summary>
+        /// The wizard's own run, on its worker behind the progress page: a password the account
+        /// doesn't have stops it at the sign-in, and the run ends as failed, not complete.
+        /// </summary>
+        [Fact]
+        public void ConfigurationWithAWrongPasswordEndsAsFailed()
+        {
+            Process xvfb = StartDisplay();
+            bool madeAccount = MakeAccount();
+            try
+            {
+                ConfigWizard wizard = new ConfigWizard(new[] { "-silent", "-user", AccountName, "-password", "Wrong-Pass1" });
+                wizard.LoadUserProvidedSettings();
+                wizard.InstallAndDeploy(true);
+                FieldInfo installing = typeof(ConfigWizard).GetField("installing", BindingFlags.Instance | BindingFlags.NonPublic);
+                for (int waited = 0; (bool)installing.GetValue(wizard) && waited < 30000; waited += 50)
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(50);
+                }
+
+                Assert.False((bool)installing.GetValue(wizard), "the run did not end");
+                Control finished = (Control)typeof(ConfigWizard).GetField("finishedLabel", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(wizard);
+                Assert.NotEqual("Configuration complete!", finished.Text);
+            }
+            finally
+            {
+                if (madeAccount)
+                {
+                    Run("userdel", AccountName);
+                }
+                StopDisplay(xvfb);
+            }
         }
 
         /// <summary>
@@ -101,6 +135,16 @@ namespace Lorvevex.InstallationWizard.Tests
             }
             Environment.SetEnvironmentVariable("DISPLAY", display);
             return xvfb;
+        }
+
+        /// <summary>Stops the display StartDisplay started, if any, so that the next test starts its own.</summary>
+        private static void StopDisplay(Process xvfb)
+        {
+            if (xvfb != null)
+            {
+                xvfb.Kill();
+                Environment.SetEnvironmentVariable("DISPLAY", null);
+            }
         }
 
         /// <summary>
