@@ -184,6 +184,38 @@ namespace Lorvevex.Replicator.WebService.Tests
             }
         }
 
+        /// <summary>
+        /// The async form of 011's extended server details call sends the pass phrase, as the
+        /// blocking form does.
+        /// </summary>
+        [Fact]
+        public void AsyncServerDetailsCallSendsThePassPhrase()
+        {
+            System.Net.Sockets.TcpListener free = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            HttpListener listener = new HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            listener.Start();
+            try
+            {
+                Remote.ReplicationHandler client = new Remote.ReplicationHandler { Url = "http://127.0.0.1:" + port + "/ReplicationHandler.asmx" };
+                client.BeginGetVirtualServerDetails1(Guid.NewGuid(), "sp1", "http://sp1", ReplicationMode.OnDemand, "phrase", null, null);
+                IAsyncResult received = listener.BeginGetContext(null, null);
+                Assert.True(received.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(30)), "No request was sent");
+                HttpListenerContext request = listener.EndGetContext(received);
+                string body = new StreamReader(request.Request.InputStream).ReadToEnd();
+                request.Response.StatusCode = 500;
+                request.Response.Close();
+                Assert.Contains("<PassPhrase>phrase</PassPhrase>", body);
+            }
+            finally
+            {
+                listener.Close();
+            }
+        }
+
         /// <summary>The web host's script on a farm of one web application (127.0.0.1:8050, Central Administration 8051, FastCGI 8052-8053).</summary>
         private static int WebHost(string command, string farm)
         {

@@ -153,12 +153,13 @@ namespace Lorvevex.Replicator.Remote {
         /// Async form of the extended server details call. The result, including ReplicatorVersion,
         /// is read through EndGetVirtualServerDetails1.
         /// </summary>
-        public System.IAsyncResult BeginGetVirtualServerDetails1(System.Guid VirtualServerID, string VirtualServerName, string WebAppURL, ReplicationMode RepMode, System.AsyncCallback callback, object asyncState) {
+        public System.IAsyncResult BeginGetVirtualServerDetails1(System.Guid VirtualServerID, string VirtualServerName, string WebAppURL, ReplicationMode RepMode, string PassPhrase, System.AsyncCallback callback, object asyncState) {
             return this.BeginInvoke("GetVirtualServerDetails1", new object[] {
                         VirtualServerID,
                         VirtualServerName,
                         WebAppURL,
-                        RepMode}, callback, asyncState);
+                        RepMode,
+                        PassPhrase}, callback, asyncState);
         }
         
         /// <summary>
