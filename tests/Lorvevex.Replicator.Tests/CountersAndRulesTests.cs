@@ -137,6 +137,25 @@ namespace Lorvevex.Replicator.Tests
         }
 
         /// <summary>
+        /// The web service's lookup of a web by its id (RetrieveMapID, BuildReplicationReport)
+        /// finds the web and leaves its site on the SPSite it had.
+        /// </summary>
+        [Fact]
+        public void WebFoundByItsIdLeavesItsSiteOnItsSPSite()
+        {
+            withDocsFamily("lorvevex_web_", (app, family) =>
+            {
+                SPSite spSite = app.Sites[0];
+                string remaining;
+                Site site = ((SPPublishServer)new Replicator().PublishServers.GetPublishServerByID(app.Id)).DetermineSite(spSite.Url, Guid.Empty, out remaining);
+                SPSite before = site.SPSite;
+
+                Assert.Equal(spSite.RootWeb.ID, site.DetermineWeb(remaining, spSite.RootWeb.ID).SPWeb.ID);
+                Assert.Same(before, site.SPSite);
+            });
+        }
+
+        /// <summary>
         /// A web application whose content database (named from the prefix) has its replicator
         /// database, and the map family of its list "Docs" in the default replication group.
         /// </summary>

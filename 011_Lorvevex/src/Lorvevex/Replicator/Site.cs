@@ -487,22 +487,23 @@ namespace Lorvevex.Replicator
             }
 
             SPWeb spWeb = null;
+            SPSite elevatedSite = null;
             if (WebID != Guid.Empty)
             {
                 try
                 {
                     SPSecurity.RunWithElevatedPrivileges(delegate()
                     {
-                        // This replaces the shared _spSite with an elevated instance before
-                        // opening the web. The previous instance is not disposed, and the site
-                        // stays elevated afterwards.
-                        _spSite = new SPSite(SPSite.ID);
-                        spWeb = SPSite.OpenWeb(WebID);
+                        // The web is opened from an elevated instance of its own, so the shared
+                        // _spSite keeps its user. That instance is disposed before this method ends.
+                        elevatedSite = new SPSite(SPSite.ID);
+                        spWeb = elevatedSite.OpenWeb(WebID);
                     });
                     bFound = spWeb.Exists;
                 }
                 catch (System.IO.FileNotFoundException)
                 {
+                    if (elevatedSite != null) elevatedSite.Dispose();
                     throw new ReplicatorException(ResourceText.GetString("CANT_FIND_WEB_SITE", WebID));
                 }
             }
@@ -545,6 +546,7 @@ namespace Lorvevex.Replicator
             }
             if (spWeb == null || !bFound)
             {
+                if (elevatedSite != null) elevatedSite.Dispose();
                 throw new ReplicatorException(ResourceText.GetString("CANT_FIND_WEB_SITE", DestinationURL));
             }
             Web web;
@@ -563,6 +565,10 @@ namespace Lorvevex.Replicator
                 if (spWeb != null)
                 {
                     spWeb.Close();
+                }
+                if (elevatedSite != null)
+                {
+                    elevatedSite.Dispose();
                 }
             }
         
