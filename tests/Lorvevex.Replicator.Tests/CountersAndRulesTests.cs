@@ -156,6 +156,36 @@ namespace Lorvevex.Replicator.Tests
         }
 
         /// <summary>
+        /// An inbound package that has just come in without a connection yet waits for one: after
+        /// a pass of package processing it still needs attention, for the next pass.
+        /// </summary>
+        [Fact]
+        public void NewInboundPackageWithoutAConnectionStillNeedsAttentionAfterAPass()
+        {
+            withDocsFamily("lorvevex_inbound_", (app, family) =>
+            {
+                Replicator replicator = new Replicator();
+                Guid package = Guid.NewGuid();
+                // A package a remote farm cascades, as the web service creates it (Creating), just come in.
+                SqlHelper.ExecuteNonQuery(replicator.ReplicatorConnection.ReplicatorConfigDatabase.Connection, CommandType.Text,
+                    "INSERT INTO ReplicationPackages (PackageID, VirtualServerID, OriginalVirtualServerID, Direction, State, Status, StateDate, CreatedDate, NeedsAttention, NeedsAttentionDate," +
+                    " FamilyId, LocalFamilyId, ReplicationObjectID, ClassificationId, SiteID, WebID, TargetID, PrevPackageID, MapName, GroupName, RepositoryId, StatusMessage, SpecificServer," +
+                    " DestinationUrl, QueueSetName, EventsLocation, SequenceKey, ConflictCount, QueueItemCount, SourceServerID, SequenceNumber, PrevSequenceNumber, MapType, DataState," +
+                    " NeededDataState, EventCount, Adaptive, SpecificServerSet, BitBucketData, ForceAdded)" +
+                    " VALUES (@Package, @Id, @Id, 1, -4, 0, getutcdate(), getutcdate(), true, getutcdate(), @Empty, @Empty, @Empty, @Empty, @Empty, @Empty, @Empty, @Empty," +
+                    " '', '', '', '', '', '', '', '', '', 0, 0, -1, 1, 0, -3, 0, 0, 1, false, false, false, false)",
+                    new SqlParameter("@Package", package), new SqlParameter("@Id", app.Id), new SqlParameter("@Empty", Guid.Empty));
+
+                PublishServer publishServer = replicator.PublishServers.GetPublishServerByID(app.Id);
+                publishServer.Enabled = true;
+                publishServer.ProcessPackages();
+
+                Assert.True((bool)SqlHelper.ExecuteScalar(replicator.ReplicatorConnection.ReplicatorConfigDatabase.Connection, CommandType.Text,
+                    "SELECT NeedsAttention FROM ReplicationPackages WHERE PackageID = @Package", new SqlParameter("@Package", package)));
+            });
+        }
+
+        /// <summary>
         /// A web application whose content database (named from the prefix) has its replicator
         /// database, and the map family of its list "Docs" in the default replication group.
         /// </summary>

@@ -313,9 +313,6 @@ namespace Lorvevex.Replicator
                         {
                             replicationPackage.ConfirmPackageState();
                             processResult = replicationPackage.processPackage();
-                            // The return value of processPackage is overwritten, so any run that
-                            // throws no exception counts as a success.
-                            processResult = true;
                         }
                         catch (Exception ex)
                         {
