@@ -24,6 +24,17 @@ namespace Brabefen.Connections.SOM.Tests
             return webEntity;
         }
 
+        /// <summary>A site group of the owner's, given the role on the web.</summary>
+        private static SPGroup groupWithRole(SPWeb Web, string Name, string Description, string Role)
+        {
+            Web.SiteGroups.Add(Name, Web.SiteUsers["DOMAIN\\owner"], null, Description);
+            SPGroup group = Web.SiteGroups[Name];
+            SPRoleAssignment assignment = new SPRoleAssignment(group);
+            assignment.RoleDefinitionBindings.Add(Web.RoleDefinitions[Role]);
+            Web.RoleAssignments.Add(assignment);
+            return group;
+        }
+
         [Fact]
         public void GroupAndItsPermissionAreCreatedInAnotherSiteCollection()
         {
@@ -31,11 +42,7 @@ namespace Brabefen.Connections.SOM.Tests
             SPSite source = app.Sites.Add("/", "DOMAIN\\owner", "owner@example.org");
             SPSite target = app.Sites.Add("/sites/target", "DOMAIN\\owner", "owner@example.org");
             SPWeb sourceWeb = source.RootWeb;
-            sourceWeb.SiteGroups.Add("Project Members", sourceWeb.SiteUsers["DOMAIN\\owner"], null, "People on the project");
-            SPGroup group = sourceWeb.SiteGroups["Project Members"];
-            SPRoleAssignment assignment = new SPRoleAssignment(group);
-            assignment.RoleDefinitionBindings.Add(sourceWeb.RoleDefinitions["Contribute"]);
-            sourceWeb.RoleAssignments.Add(assignment);
+            SPGroup group = groupWithRole(sourceWeb, "Project Members", "People on the project", "Contribute");
             TestHost host = new TestHost();
             ReplicatorWebEntity sourceWebEntity = rootWebEntity(source);
             ReplicatorWebEntity targetWebEntity = rootWebEntity(target);
@@ -63,11 +70,7 @@ namespace Brabefen.Connections.SOM.Tests
             SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = 40000 + new Random().Next(10000) }.Create();
             SPSite site = app.Sites.Add("/", "DOMAIN\\owner", "owner@example.org");
             SPWeb web = site.RootWeb;
-            web.SiteGroups.Add("Readers", web.SiteUsers["DOMAIN\\owner"], null, "People who read");
-            SPGroup group = web.SiteGroups["Readers"];
-            SPRoleAssignment assignment = new SPRoleAssignment(group);
-            assignment.RoleDefinitionBindings.Add(web.RoleDefinitions["Read"]);
-            web.RoleAssignments.Add(assignment);
+            SPGroup group = groupWithRole(web, "Readers", "People who read", "Read");
             TestHost host = new TestHost();
             ReplicatorWebEntity webEntity = rootWebEntity(site);
             ReplicatorPermissionEntity permission = new ReplicatorPermissionEntity() { PlatformEntity = web.RoleAssignments.GetAssignmentByPrincipal(group) };

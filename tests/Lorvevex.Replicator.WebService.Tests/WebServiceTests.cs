@@ -2,9 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Principal;
-using System.Threading;
 using System.Web;
 using System.Web.Services.Protocols;
 using Brabefen.Replicator;
@@ -28,21 +26,7 @@ namespace Lorvevex.Replicator.WebService.Tests
         {
             Environment.SetEnvironmentVariable("SPSTUB_CONFIGDATABASENAME", Name);
             Environment.SetEnvironmentVariable("SPSTUB_BUILDVERSION", "12.0.4518.1016");
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("NTLM_USER_FILE")))
-            {
-                string file = Path.Combine(Path.GetTempPath(), "lorvevex-ntlm-user");
-                File.WriteAllText(file, "WORKGROUP:lorvevex:lorvevex\n");
-                Environment.SetEnvironmentVariable("NTLM_USER_FILE", file);
-            }
-            try
-            {
-                using (new TcpClient("127.0.0.1", 1433)) { }
-            }
-            catch (SocketException)
-            {
-                new Thread(() => SqlServer.TdsListener.Main(new[] { "127.0.0.1:1433" })) { IsBackground = true }.Start();
-                Thread.Sleep(500);
-            }
+            Lorvevex.Replicator.Tests.SqlServerStandIn.Start();
             string root = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "011_Lorvevex", "DBScripts", "setup-postgresql.sh")))
             {
