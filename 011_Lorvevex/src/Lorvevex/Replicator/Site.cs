@@ -503,7 +503,10 @@ namespace Lorvevex.Replicator
                 }
                 catch (System.IO.FileNotFoundException)
                 {
-                    if (elevatedSite != null) elevatedSite.Dispose();
+                    if (elevatedSite != null)
+                    {
+                        elevatedSite.Dispose();
+                    }
                     throw new ReplicatorException(ResourceText.GetString("CANT_FIND_WEB_SITE", WebID));
                 }
             }
@@ -546,7 +549,10 @@ namespace Lorvevex.Replicator
             }
             if (spWeb == null || !bFound)
             {
-                if (elevatedSite != null) elevatedSite.Dispose();
+                if (elevatedSite != null)
+                {
+                    elevatedSite.Dispose();
+                }
                 throw new ReplicatorException(ResourceText.GetString("CANT_FIND_WEB_SITE", DestinationURL));
             }
             Web web;
