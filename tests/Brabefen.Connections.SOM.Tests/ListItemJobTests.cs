@@ -101,6 +101,31 @@ namespace Brabefen.Connections.SOM.Tests
         }
 
         [Fact]
+        public void TaskOfAWorkflowWithoutHistoryListIsFilled()
+        {
+            SPSite site = newSite();
+            SPWeb web = site.RootWeb;
+            SPList docs = web.Lists[web.Lists.Add("Docs", "", SPListTemplateType.GenericList)];
+            SPList tasks = web.Lists[web.Lists.Add("Tasks", "", SPListTemplateType.Tasks)];
+            Microsoft.SharePoint.Workflow.SPWorkflowAssociation association = docs.WorkflowAssociations.Add(Microsoft.SharePoint.Workflow.SPWorkflowAssociation.CreateListAssociation(web.WorkflowTemplates.GetTemplateByName("Three-state", null), "Review", tasks, null));
+            SPListItem item = docs.Items.Add();
+            item.Update();
+            Microsoft.SharePoint.Workflow.SPWorkflow workflow = site.WorkflowManager.StartWorkflow(item, association, string.Empty);
+            SPListItem task = tasks.Items.Add();
+            task["WorkflowInstanceID"] = workflow.InstanceId.ToString();
+            task["WorkflowListId"] = docs.ID.ToString();
+            task["WorkflowItemId"] = item.ID;
+            task.Update();
+
+            ReplicatorListEntity taskList = listEntity(site, web, tasks);
+            ReplicatorListItemEntity entity = new ReplicatorListItemEntity();
+            entity.SetSPListItem(taskList, task);
+            new ListItemOperations(new TestHost()).ThreeStateWorkflow(taskList.ParentWeb, entity, true);
+
+            Assert.Equal(workflow.Created, entity.Created);
+        }
+
+        [Fact]
         public void DiscussionThreadWithHttpInItsSubjectIsFilled()
         {
             SPSite site = newSite();

@@ -391,10 +391,9 @@ namespace Brabefen.EntityOperations.SOM
                     else
                     {
                         WorkflowTask.WorkflowCreatedDate = Convert.ToDateTime(wftr.WorkflowHistoryCreateDate(Web.ParentSite.GetSPSite(), workflow.HistoryList.SchemaXml, workflow.HistoryListId.ToString(), workflow.ItemId.ToString(), workflow.InstanceId.ToString()));
+                        WorkflowTask.WorkflowInitiator = wftr.GetWorkflowApprover(Web.ParentSite, workflow.HistoryList.SchemaXml, workflow.HistoryListId.ToString(), workflow.ItemId.ToString(), workflow.InstanceId.ToString());
+                        wftr.UpdateWorkflowHistoryFlag(Web.ParentSite.GetSPSite(), workflow.HistoryList.SchemaXml, workflow.HistoryListId.ToString(), workflow.ItemId.ToString(), workflow.InstanceId.ToString());
                     }
-
-                    WorkflowTask.WorkflowInitiator = wftr.GetWorkflowApprover(Web.ParentSite, workflow.HistoryList.SchemaXml, workflow.HistoryListId.ToString(), workflow.ItemId.ToString(), workflow.InstanceId.ToString());
-                    wftr.UpdateWorkflowHistoryFlag(Web.ParentSite.GetSPSite(), workflow.HistoryList.SchemaXml, workflow.HistoryListId.ToString(), workflow.ItemId.ToString(), workflow.InstanceId.ToString());
                 }
                 else
                 {
