@@ -80,5 +80,27 @@ namespace Brabefen.Connections.SOM.Tests
 
             Assert.NotNull(new PermissionOperations(host).FindEntity(webEntity, null, permission));
         }
+
+        [Fact]
+        public void PermissionDeletedOnAListIsRemovedFromTheListOnly()
+        {
+            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = 40000 + new Random().Next(10000) }.Create();
+            SPSite site = app.Sites.Add("/", "DOMAIN\\owner", "owner@example.org");
+            SPWeb web = site.RootWeb;
+            SPGroup group = groupWithRole(web, "Readers", "People who read", "Read");
+            SPList list = web.Lists[web.Lists.Add("Tasks", "", SPListTemplateType.GenericList)];
+            list.BreakRoleInheritance(true);
+            ReplicatorListEntity listEntity = new ReplicatorListEntity();
+            listEntity.SetSPList(rootWebEntity(site), list);
+            TestHost host = new TestHost();
+            ReplicatorPermissionEntity permission = new ReplicatorPermissionEntity() { PlatformEntity = list.RoleAssignments.GetAssignmentByPrincipal(group) };
+            permission.ParentEntity = listEntity;
+            new PermissionOperations(host).FillEntity(permission, EntityFillLevel.Contents, ContentEntityFillLevel.Full, string.Empty);
+
+            new PermissionOperations(host).DeleteEntity(permission, permission);
+
+            Assert.Throws<ArgumentException>(() => list.RoleAssignments.GetAssignmentByPrincipal(group));
+            Assert.NotNull(web.RoleAssignments.GetAssignmentByPrincipal(group));
+        }
     }
 }

@@ -439,9 +439,11 @@ namespace Brabefen.EntityOperations.SOM
 			IPermissionEntity oldEntity = (IPermissionEntity)OldEntity;
 			IPermissionEntity targetEntity = (IPermissionEntity)TargetEntity;
 			ReplicatorWebEntity replicatorWebEntity = null;
+			ISecurableObject securableObject = null;
 			if (TargetEntity.ParentEntity is ReplicatorListItemEntity)
 			{
 				replicatorWebEntity = ((ReplicatorListItemEntity)TargetEntity.ParentEntity).ParentList.ParentWeb;
+				securableObject = ((ReplicatorListItemEntity)TargetEntity.ParentEntity).GetSPListItem();
 			}
 			else if (!(TargetEntity.ParentEntity is ReplicatorListEntity))
 			{
@@ -457,18 +459,20 @@ namespace Brabefen.EntityOperations.SOM
 				else
 				{
 					replicatorWebEntity = (ReplicatorWebEntity)TargetEntity.ParentEntity;
+					securableObject = replicatorWebEntity.GetSPWeb();
 				}
 			}
 			else
 			{
 				replicatorWebEntity = ((ReplicatorListEntity)TargetEntity.ParentEntity).ParentWeb;
+				securableObject = ((ReplicatorListEntity)TargetEntity.ParentEntity).GetSPList();
 			}
 			SPPrincipal platformEntity = (SPPrincipal)((IPlatformEntity)targetEntity.Member).PlatformEntity;
-			// Removal is done only on the web's assignments, and only when the web holds its own;
-			// an inheriting web is left unchanged.
-			if (replicatorWebEntity.GetSPWeb().HasUniqueRoleAssignments)
+			// Removal is done on the item, list or web that holds the assignment, and only when it
+			// holds its own; an inheriting object is left unchanged.
+			if (securableObject.HasUniqueRoleAssignments)
 			{
-				replicatorWebEntity.GetSPWeb().RoleAssignments.Remove(platformEntity);
+				securableObject.RoleAssignments.Remove(platformEntity);
 			}
 		}
 
