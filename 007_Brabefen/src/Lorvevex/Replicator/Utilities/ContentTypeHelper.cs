@@ -591,12 +591,13 @@ namespace Lorvevex.Replicator.Utilities
 					removeFieldLink(destinationContentType, new Guid("{5f47e085-2150-41dc-b661-442f3027f552}"));
 					
                     // One Update commits every change above; any exception in this block is
-                    // swallowed and the type is returned without it.
+                    // passed on to the caller, so no half-updated type is returned.
                     destinationContentType.Update();
 				}
 			}
 			catch
 			{
+				throw;
 			}
 			return destinationContentType; 
 		}
