@@ -95,5 +95,14 @@ namespace Brabefen.Connections.SOM.Tests
 
             Assert.Equal(theme.BackgroundImageFile, travel(theme).BackgroundImageFile);
         }
+
+        [Fact]
+        public void WorkflowFileWithACommaInItsNameKeepsNameAndContentsOnTheWay()
+        {
+            SPDWorkflowAssociationEntity workflow = new SPDWorkflowAssociationEntity();
+            workflow.Files.Add("Review, final.xoml.wfconfig.xml", "<WorkflowConfig Version=\"1.0, 2\" />");
+
+            Assert.Equal("<WorkflowConfig Version=\"1.0, 2\" />", travel(workflow).Files["Review, final.xoml.wfconfig.xml"]);
+        }
     }
 }
