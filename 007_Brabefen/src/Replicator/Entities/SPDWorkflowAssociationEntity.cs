@@ -321,9 +321,9 @@ namespace Brabefen.Replicator.Entities
                     files.AppendChild(file);
 
                     // The value is written through string concatenation, so a null value produces
-                    // "name," and loads back as an empty string rather than as null. The name is
-                    // escaped so that a comma in it is not taken for the separator.
-                    file.InnerText = Uri.EscapeDataString(de.Key.ToString()) + ',' + de.Value;
+                    // "name," and loads back as an empty string rather than as null. A comma in
+                    // the name is written as %2C (a file name holds no %), so it is not taken for the separator.
+                    file.InnerText = de.Key.ToString().Replace(",", "%2C") + ',' + de.Value;
                 }
             }
 
@@ -419,9 +419,9 @@ namespace Brabefen.Replicator.Entities
                 foreach (System.Xml.XmlElement file in files)
                 {
                     // Values stay as strings here, matching the "fileName#fileContents" form
-                    // described on the Files property. The key is the unescaped text before the
-                    // first comma.
-                    this.Files.Add(Uri.UnescapeDataString(file.InnerText.Substring(0, file.InnerText.IndexOf(','))), file.InnerText.Substring(file.InnerText.IndexOf(',') + 1));
+                    // described on the Files property. The key is the text before the first comma,
+                    // with its own commas written back.
+                    this.Files.Add(file.InnerText.Substring(0, file.InnerText.IndexOf(',')).Replace("%2C", ","), file.InnerText.Substring(file.InnerText.IndexOf(',') + 1));
                 }
             }
             if (Element[Brabefen.Replicator.Entities.SPDWorkflowAssociationEntity.CONTENT_TYPES_ELEMENT_NAME] != null)
