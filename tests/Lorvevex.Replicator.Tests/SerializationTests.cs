@@ -88,6 +88,17 @@ namespace Lorvevex.Replicator.Tests
         }
 
         [Fact]
+        public void ListItemKeepsItsCreationDateInTheLegacyForm()
+        {
+            ReplicatorListItemEntity item = new ReplicatorListItemEntity();
+            item.Created = new System.DateTime(2020, 3, 4, 5, 6, 7);
+            MemoryStream stream = new MemoryStream();
+            ReplicationBinaryFormatter.Create().Serialize(stream, item);
+            stream.Position = 0;
+            Assert.Equal(item.Created, ((ReplicatorListItemEntity)ReplicationBinaryFormatter.Create().Deserialize(stream)).Created);
+        }
+
+        [Fact]
         public void ConsolidatedBitBucketKeepsEachItemWhenOneIsReadBetweenAdds()
         {
             string folder = Path.Combine(Path.GetTempPath(), "bitbucket" + System.Guid.NewGuid().ToString("N"));

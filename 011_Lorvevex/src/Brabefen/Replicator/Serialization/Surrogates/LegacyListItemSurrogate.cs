@@ -117,12 +117,11 @@ namespace Brabefen.Replicator.Serialization.Surrogates
 
                 try
                 {
-                    // The stored creation date is loaded into Modified, not Created.
-                    item.Modified = info.GetDateTime(SUB_TYPE_PREFIX + CREATED_DATE);
+                    item.Created = info.GetDateTime(SUB_TYPE_PREFIX + CREATED_DATE);
                 }
                 catch (SerializationException)
                 {
-                    item.Modified = info.GetDateTime(CREATED_DATE);
+                    item.Created = info.GetDateTime(CREATED_DATE);
                 }
 
                 try
