@@ -99,6 +99,16 @@ namespace Lorvevex.Replicator.Tests
         }
 
         [Fact]
+        public void VideoRenditionIsWrittenAsTheStoredDocSetRendition()
+        {
+            MemoryStream stream = new MemoryStream();
+            ReplicationBinaryFormatter.Create().Serialize(stream, new VideoSetEntity.VideoRendition("h264", "HD"));
+            stream.Position = 0;
+            object read = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Deserialize(stream);
+            Assert.Equal("HD", ((Lorvevex.Replicator.SharePointEntities.DocSet.VideoRendition)read).Label);
+        }
+
+        [Fact]
         public void ConsolidatedBitBucketKeepsEachItemWhenOneIsReadBetweenAdds()
         {
             string folder = Path.Combine(Path.GetTempPath(), "bitbucket" + System.Guid.NewGuid().ToString("N"));

@@ -59,7 +59,7 @@ namespace Lorvevex.Replicator.Serialization
             new SurrogateEntry(typeof(DataConnectionLibraryItemEntity), "Lorvevex.Replicator.SharePointEntities.DataConnectionLibraryItem", () => new DataConnectionLibraryItemSurrogate()),
             new SurrogateEntry(typeof(DocSetEntity), "Lorvevex.Replicator.SharePointEntities.DocSet", () => new DocSetSurrogate()),
             new SurrogateEntry(typeof(VideoSetEntity), null, () => new DocSetSurrogate()),
-            new SurrogateEntry(typeof(VideoSetEntity.VideoRendition), "Lorvevex.Replicator.SharepointEntities.DocSet+VideoRendition", () => new VideoRenditionSurrogate()),
+            new SurrogateEntry(typeof(VideoSetEntity.VideoRendition), "Lorvevex.Replicator.SharePointEntities.DocSet+VideoRendition", () => new VideoRenditionSurrogate()),
             new SurrogateEntry(typeof(FeaturesEntity), "Lorvevex.Replicator.SharePointEntities.Features", () => new FeatureSurrogate()),
             new SurrogateEntry(typeof(FileEntity), "Lorvevex.PresentationPublisher.EventHandlers.FileHelper", () => new FileHelperSurrogate()),
             new SurrogateEntry(typeof(SocialDataEntity), "Lorvevex.Replicator.SharePointEntities.SocialDataEntity", () => new SocialDataSurrogate()),

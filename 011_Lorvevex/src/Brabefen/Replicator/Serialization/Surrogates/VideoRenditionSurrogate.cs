@@ -20,7 +20,7 @@ namespace Brabefen.Replicator.Serialization.Surrogates
 
 		public void GetObjectData(object obj, SerializationInfo info, StreamingContext context)
 		{
-			info.FullTypeName = "Lorvevex.Replicator.SharepointEntities.DocSet+VideoRendition";
+			info.FullTypeName = "Lorvevex.Replicator.SharePointEntities.DocSet+VideoRendition";
 			info.AssemblyName = "Lorvevex.Replicator";
 
 			// Any object that is not a DocSet rendition is cast to VideoSetEntity.VideoRendition,
