@@ -109,6 +109,15 @@ namespace Lorvevex.Replicator.Tests
         }
 
         [Fact]
+        public void SettingOnAnEmptyArchiveConfigurationIsKept()
+        {
+            Brabefen.Replicator.ArchiveEventLogging.Configurations.SFTPUploadEventLoggingConfiguration configuration =
+                new Brabefen.Replicator.ArchiveEventLogging.Configurations.SFTPUploadEventLoggingConfiguration();
+            configuration.Host = "sftp.example.org";
+            Assert.Contains("Host=\"sftp.example.org\"", configuration.ArchiveEventLoggingConfigurationString);
+        }
+
+        [Fact]
         public void ConsolidatedBitBucketKeepsEachItemWhenOneIsReadBetweenAdds()
         {
             string folder = Path.Combine(Path.GetTempPath(), "bitbucket" + System.Guid.NewGuid().ToString("N"));

@@ -125,8 +125,11 @@ namespace Brabefen.Replicator.ArchiveEventLogging.Configurations
 
         protected void updateSettingOnArchiveEventLoggingConfigurationXML<T>(string SettingName, T SettingValue)
         {
-            // There is no null check here, so updating while the XML is missing or malformed
-            // throws.
+            // A missing or malformed configuration starts again as an empty one.
+            if (ArchiveEventLoggingConfigurationAsXml == null)
+            {
+                ArchiveEventLoggingConfigurationString = "<Configuration />";
+            }
             XmlAttribute _settingAsAttrib = ArchiveEventLoggingConfigurationAsXml.Attributes[SettingName];
             if (_settingAsAttrib == null)
             {
