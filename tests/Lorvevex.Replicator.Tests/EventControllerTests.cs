@@ -1,7 +1,11 @@
 using System;
+using Brabefen.Entities;
 using Brabefen.EntityOperations.SOM;
+using Brabefen.Replicator.Entities;
 using Brabefen.Replicator.EventControllers;
 using Lorvevex.Replicator.EventHandlers;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
 using Xunit;
 
 namespace Lorvevex.Replicator.Tests
@@ -35,6 +39,28 @@ namespace Lorvevex.Replicator.Tests
             controller.ExtractEntities();
 
             Assert.Equal(EventStatus.ErrorOnOutbound, controllerEvent.Status);
+        }
+
+        private class PlacedWebController : WebController
+        {
+            public IEntity Container { set { this.ParentContainer = value; } }
+        }
+
+        [Fact]
+        public void WebIsPlacedUnderTheWebItsDestinationHintNames()
+        {
+            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = 40000 + new Random().Next(10000) }.Create();
+            SPSite site = app.Sites.Add("/", "DOMAIN\\owner", "owner@example.org");
+            SPWeb sub = site.RootWeb.Webs.Add("sub");
+            ReplicatorSiteEntity siteEntity = new ReplicatorSiteEntity();
+            siteEntity.SetSPSite(new Brabefen.Entities.SOM.ReplicatorWebApplicationEntity(), site);
+            ControllerEvent controllerEvent = new ControllerEvent { OldEntity = new ReplicatorWebEntity() };
+            controllerEvent.ControllerHints[WebController.DESTINATION_URL_HIST] = "/sub/new";
+            PlacedWebController controller = new PlacedWebController { Event = controllerEvent, Container = siteEntity };
+
+            controller.FindParent();
+
+            Assert.Equal(sub.ID, ((ReplicatorWebEntity)controller.ParentEntity).GetSPWeb().ID);
         }
     }
 }

@@ -76,6 +76,8 @@ namespace Brabefen.Replicator.EventControllers
                     {
                         ReplicatorException.ThrowException(Lorvevex.Replicator.Utilities.ResourceText.GetString("UNABLE_TO_FIND_WEB", new object[] { destinationURLHint }), false);
                     }
+
+                    this.ParentContainer = parentWeb;
                 }
             }
 
