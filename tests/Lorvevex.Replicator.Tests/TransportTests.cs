@@ -43,5 +43,16 @@ namespace Lorvevex.Replicator.Tests
 
             Assert.Equal(similar, id);
         }
+
+        [Fact]
+        public void JobStatsReadTheQueueItemIdBeforeAHyphenatedDate()
+        {
+            Guid package = Guid.NewGuid();
+            Guid id;
+            IBackgroundCopyJob job;
+            new BackgroundCopyManager().CreateJob("Lorvevex Replication Package - " + package + " - 2024-05-06 07:08:09", BG_JOB_TYPE.BG_JOB_TYPE_UPLOAD, out id, out job);
+
+            Assert.Equal(package, new BITSHelpers().GetJobStats("engine", id).QueueItemId);
+        }
     }
 }

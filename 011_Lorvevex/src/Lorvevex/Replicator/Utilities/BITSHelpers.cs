@@ -810,10 +810,10 @@ namespace Lorvevex.Replicator.Utilities
                         
                         // The display name has the form "Lorvevex Replication Package - {ID} -
                         // {DateTime.Now}", as created in FileTransfer. Removing the prefix and
-                        // then cutting at the last '-' leaves the ID. The ID's own hyphens come
-                        // before the separator, so they are not affected.
+                        // then cutting at the first " - " leaves the ID. Neither the ID's own
+                        // hyphens nor those of the date are spaced, so they are not affected.
                         QueueItemID = TransportJob.DisplayName.Replace("Lorvevex Replication Package - ", "");
-                        int Pos = QueueItemID.LastIndexOf("-");
+                        int Pos = QueueItemID.IndexOf(" - ");
                         // If no separator is found after the prefix, the name does not follow that
                         // layout, and QueueItemId stays empty.
                         if (Pos > 0)
