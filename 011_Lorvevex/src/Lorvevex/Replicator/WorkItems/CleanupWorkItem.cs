@@ -60,11 +60,11 @@ namespace Lorvevex.Replicator.WorkItems
                     if (objPublishServer.Enabled && objPublishServer.IsValid)
                     {
                         objPublishServer.ManualStatusPageRefresh = false;
-                        objPublishServer.UpdateDirectorySizes();
-                        objPublishServer.CleanupDynamicCache();
                         
                         try
                         {
+                            objPublishServer.UpdateDirectorySizes();
+                            objPublishServer.CleanupDynamicCache();
                             // Validity is checked again because the size and cache steps above run
                             // first and the cleanup runs only if the server is still valid.
                             if (objPublishServer.IsValid)
