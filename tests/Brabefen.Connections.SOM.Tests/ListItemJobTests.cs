@@ -1,7 +1,9 @@
 using System;
 using Brabefen.Entities;
 using Brabefen.EntityOperations.SOM;
+using Brabefen.EntityOperations.SOM.LookAndFeel;
 using Brabefen.Replicator.Entities;
+using Brabefen.Replicator.Entities.LookAndFeel;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Xunit;
@@ -191,6 +193,28 @@ namespace Brabefen.Connections.SOM.Tests
 
             Assert.Contains("Version=12.0.0.0", layout);
             Assert.Equal(layout, Lorvevex.Replicator.Utilities.FileHelpers.GetPageContentsAsString(file));
+        }
+
+        [Fact]
+        public void PageFilledWithoutItsFileEntityIsPublishedInAForceCheckoutLibrary()
+        {
+            SPSite site = newSite();
+            SPWeb web = site.RootWeb;
+            SPList pages = web.Lists[web.Lists.Add("Pages", "", SPListTemplateType.DocumentLibrary)];
+            pages.ForceCheckout = true;
+            pages.Update();
+            SPFile file = pages.RootFolder.Files.Add("Home.aspx", System.Text.Encoding.UTF8.GetBytes("<html></html>"), true);
+
+            ReplicatorWebEntity webEntity = listEntity(site, web, pages).ParentWeb;
+            WebPartPageEntity page = new WebPartPageEntity();
+            page.SetWebPartPageFile(webEntity, file, (int)System.Web.UI.WebControls.WebParts.PersonalizationScope.Shared);
+            WebPartPageOperations operations = WebPartPageOperations.Create(new TestHost());
+            operations.FillEntity(page, EntityFillLevel.Contents, WebPartPageOperations.WebPartPageEntityFillLevel.Metadata | WebPartPageOperations.WebPartPageEntityFillLevel.WebParts, string.Empty);
+            WebPartPageEntity target = new WebPartPageEntity();
+            target.SetWebPartPageFile(webEntity, file, page.WebPartScope);
+            operations.UpdateEntity(page, page, target, false);
+
+            Assert.Equal(SPFile.SPCheckOutStatus.None, file.CheckOutStatus);
         }
     }
 }

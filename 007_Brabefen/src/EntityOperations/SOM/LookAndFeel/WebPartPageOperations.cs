@@ -785,7 +785,8 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel {
                 }
 
                 // Publishing happens only when the list forces check-out and the file is still
-                // checked out. The FileLevel comes from the incoming FileEntity.
+                // checked out. The FileLevel comes from the incoming FileEntity, or from the page
+                // entity when it was filled without one.
                 if (newWebPartPageEntity.CheckOutPage) {
                     if (pageListItemEntity != null) {
                         SPListItem destPageListItem = pageListItemEntity.GetSPListItem();
@@ -794,7 +795,7 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel {
                                 GeneralSettings.TraceExecution("WebPartPageOperations-UpdateEntity", "Start - WebPartPageOperations.UpdateEntity - FileOperations.Publish");
                             }
 
-                            fileOperations.Publish(pageListItemEntity, newWebPartPageEntity.FileEntity.FileLevel);
+                            fileOperations.Publish(pageListItemEntity, newWebPartPageEntity.FileEntity != null ? newWebPartPageEntity.FileEntity.FileLevel : newWebPartPageEntity.FileLevel);
 
                             if (GeneralSettings.TraceInfo) {
                                 GeneralSettings.TraceExecution("WebPartPageOperations-UpdateEntity", "End - WebPartPageOperations.UpdateEntity - FileOperations.Publish");
