@@ -1263,6 +1263,8 @@ namespace Brabefen.EntityOperations.SOM.LookAndFeel
 				GeneralSettings.TraceExecution("WebPartOperations-UpdateEntity", "WebPartOperations.UpdateEntity,WebPartType=" + targetWebPart.GetType().ToString());
 			}
 			updateWebPartCache(targetWebPart, spLimitedWebPartManager);
+			spLimitedWebPartManager.Web.Dispose();
+			spLimitedWebPartManager.Dispose();
 			if (GeneralSettings.TraceInfo)
 			{
 				GeneralSettings.TraceExecution("WebPartOperations-UpdateEntity", "End - WebPartOperations.UpdateEntity");
