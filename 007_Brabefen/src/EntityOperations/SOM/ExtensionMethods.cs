@@ -473,16 +473,26 @@ namespace Brabefen.EntityOperations.SOM
 				else if (User != null)
 				{
 					// The handle already runs as the right user, or could not be checked. If
-					// reopening with the user token throws, the previous handle is kept.
+					// reopening with the user token throws, the previous handle is kept; else it
+					// is closed.
 					try
 					{
 						SPUser spUser = User.GetSPUser();
-						spSite = new SPSite(existingSiteId, spUser.UserToken);
+						SPSite userSite = new SPSite(existingSiteId, spUser.UserToken);
+						if (spSite != null)
+						{
+							spSite.Close();
+						}
+						spSite = userSite;
 					}
 					catch { }
 				}
 				else
 				{
+					if (spSite != null)
+					{
+						spSite.Close();
+					}
 					spSite = new SPSite(existingSiteId);
 				}
 			});
