@@ -345,7 +345,12 @@ namespace Lorvevex.Replicator
 							SPUser adminUser = User.GetSPUser();
 							SPSecurity.RunWithElevatedPrivileges(delegate()
 							{
-								_spSite = new SPSite(existingSiteId, adminUser.UserToken);
+								SPSite userSite = new SPSite(existingSiteId, adminUser.UserToken);
+								if (_spSite != null)
+								{
+									_spSite.Close();
+								}
+								_spSite = userSite;
 							});
 						}
 						catch { }
@@ -354,6 +359,10 @@ namespace Lorvevex.Replicator
 					{
 						SPSecurity.RunWithElevatedPrivileges(delegate()
 						{
+							if (_spSite != null)
+							{
+								_spSite.Close();
+							}
 							_spSite = new SPSite(existingSiteId);
 
 						});
