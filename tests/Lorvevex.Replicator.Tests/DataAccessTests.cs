@@ -283,6 +283,36 @@ namespace Lorvevex.Replicator.Tests
             }
         }
 
+        /// <summary>
+        /// A changed provider is saved to its own row; the other providers of its web application
+        /// keep theirs.
+        /// </summary>
+        [Fact]
+        public void ChangedRuleProviderIsSavedToItsOwnRowOnly()
+        {
+            Guid server = Guid.NewGuid();
+            using (RuleProvidersDAL dal = new RuleProvidersDAL(this._db.Replicator, this._db.Database))
+            {
+                RuleProvidersDS providers = new RuleProvidersDS();
+                foreach (string name in new[] { "First", "Second" })
+                {
+                    RuleProvidersDS.RuleProvidersRow row = providers.RuleProviders.NewRuleProvidersRow();
+                    row.VirtualServerId = server;
+                    row.ProviderId = Guid.NewGuid();
+                    row.Name = name;
+                    row.UIOrder = providers.RuleProviders.Count;
+                    providers.RuleProviders.AddRuleProvidersRow(row);
+                }
+                dal.UpdateRuleProviders(providers);
+
+                RuleProvidersDS read = dal.GetAllRuleProviders(server);
+                read.RuleProviders[0].Name = "Changed";
+                dal.UpdateRuleProviders(read);
+
+                Assert.Equal(new[] { "Changed", "Second" }, dal.GetAllRuleProviders(server).RuleProviders.Cast<RuleProvidersDS.RuleProvidersRow>().Select(r => r.Name));
+            }
+        }
+
         [Fact]
         public void LicenseIsStoredAndReadBack()
         {

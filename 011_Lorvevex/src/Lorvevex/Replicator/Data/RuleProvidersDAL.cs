@@ -74,10 +74,10 @@ namespace Lorvevex.Replicator.Data
                     dsRuleProviders.RuleProviders.ModeColumn.ColumnName,
                     dsRuleProviders.RuleProviders.UserControlNameColumn.ColumnName });
 
-                // Ten columns bound by position to updateRuleProvider. This list differs from the
-                // insert list, so each must follow its own procedure.
+                // Eleven columns bound by position to updateRuleProvider, which finds the row by
+                // ProviderId. The order must match its parameters.
                 var subupdatecmd = SqlHelper.CreateCommand(this.Connection, "updateRuleProvider", new string[] {
-                    dsRuleProviders.RuleProviders.VirtualServerIdColumn.ColumnName, dsRuleProviders.RuleProviders.ProviderTypeColumn.ColumnName,
+                    dsRuleProviders.RuleProviders.VirtualServerIdColumn.ColumnName, dsRuleProviders.RuleProviders.ProviderIdColumn.ColumnName, dsRuleProviders.RuleProviders.ProviderTypeColumn.ColumnName,
                     dsRuleProviders.RuleProviders.UIOrderColumn.ColumnName, dsRuleProviders.RuleProviders.NameColumn.ColumnName, dsRuleProviders.RuleProviders.AssemblyNameColumn.ColumnName,
                     dsRuleProviders.RuleProviders.ClassNameColumn.ColumnName, dsRuleProviders.RuleProviders.ProcessLocationColumn.ColumnName,
                     dsRuleProviders.RuleProviders.ScopeColumn.ColumnName, 

@@ -2760,10 +2760,10 @@ WHERE "ruleid" = p_ruleid
 RETURNING *;
 $$ LANGUAGE sql;
 GO
-CREATE OR REPLACE FUNCTION updateRuleProvider(p_virtualserverid uuid, p_providertype integer, p_uiorder integer, p_name text, p_assemblyname text, p_classname text, p_processlocation smallint, p_scope integer, p_mode integer, p_usercontrolname text)
+CREATE OR REPLACE FUNCTION updateRuleProvider(p_virtualserverid uuid, p_providerid uuid, p_providertype integer, p_uiorder integer, p_name text, p_assemblyname text, p_classname text, p_processlocation smallint, p_scope integer, p_mode integer, p_usercontrolname text)
 RETURNS SETOF RuleProviders AS $$
 UPDATE RuleProviders SET "providertype" = p_providertype, "uiorder" = p_uiorder, "name" = p_name, "assemblyname" = p_assemblyname, "classname" = p_classname, "processlocation" = p_processlocation, "scope" = p_scope, "mode" = p_mode, "usercontrolname" = p_usercontrolname
-WHERE "virtualserverid" = p_virtualserverid
+WHERE "virtualserverid" = p_virtualserverid AND "providerid" = p_providerid
 RETURNING *;
 $$ LANGUAGE sql;
 GO
