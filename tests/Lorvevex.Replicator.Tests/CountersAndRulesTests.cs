@@ -186,6 +186,33 @@ namespace Lorvevex.Replicator.Tests
         }
 
         /// <summary>
+        /// A connection that joins the family's group keeps the URL and the disabled state that the
+        /// map's own entry for it already had.
+        /// </summary>
+        [Fact]
+        public void ConnectionJoiningTheGroupKeepsTheMapsEntryForIt()
+        {
+            withDocsFamily("lorvevex_member_", (app, family) =>
+            {
+                Replicator replicator = new Replicator();
+                SqlHelper.ExecuteNonQuery(replicator.ReplicatorConnection.ReplicatorConfigDatabase.Connection, CommandType.Text,
+                    "INSERT INTO Servers (VirtualServerID, ServerID, RemoteVirtualServerID, Name, EnableOutbound, TypeName, AssemblyName) VALUES (@Id, 1, gen_random_uuid(), 'to-sp2', true, '', '')", new SqlParameter("@Id", app.Id));
+                PublishServer publishServer = replicator.PublishServers.GetPublishServerByID(app.Id);
+                Func<PublishServer, ReplicationMap> map = p => (ReplicationMap)((ReplicationMapFamily)p.AllReplicationMapFamilies.GetMapFamilyByLocalId(family.LocalFamilyId)).RootReplicationMap;
+                ReplicationMapServer entry = map(publishServer).Servers.Add(publishServer.Servers[1], false);
+                entry.URL = "/sites/other/Lists/Docs";
+                entry.Enabled = false;
+                map(publishServer).Update();
+
+                publishServer.ReplicationGroups.DefaultReplicationGroup.Members.Add(publishServer.Servers[1]).Update();
+
+                entry = map(new Replicator().PublishServers.GetPublishServerByID(app.Id)).Servers.GetReplicationMapServerByServerID(1);
+                Assert.Equal("/sites/other/Lists/Docs", entry.URL);
+                Assert.False(entry.Enabled);
+            });
+        }
+
+        /// <summary>
         /// A web application whose content database (named from the prefix) has its replicator
         /// database, and the map family of its list "Docs" in the default replication group.
         /// </summary>

@@ -125,9 +125,9 @@ namespace Lorvevex.Replicator
                             if (mapServer == null)
                             {
                                 mapServer = repMap.Servers.Add(this.Server, false);
+                                mapServer.URL = repMap.ServerRelativeUrl;
+                                mapServer.Enabled = true;
                             }
-                            mapServer.URL = repMap.ServerRelativeUrl;
-                            mapServer.Enabled = true;
                         }
                         repMap.Update();
                     }
