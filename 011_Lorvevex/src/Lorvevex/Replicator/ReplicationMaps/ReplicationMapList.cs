@@ -769,8 +769,8 @@ namespace Lorvevex.Replicator.ReplicationMaps
 			if (!this.IsValid)
                 return;
 
-			// The DAL is disposed by the using block below. All exceptions inside that block are
-			// swallowed, so failures show only as missing queue entries.
+			// The DAL is disposed by the using block below. An exception inside that block that
+			// no inner step catches is passed on to the caller.
 			Lorvevex.Replicator.Data.ReplicationObjectsDAL dlServer = new Lorvevex.Replicator.Data.ReplicationObjectsDAL(this.Replicator, Web.Site.ReplicatorDatabase);
 			string siteID = this.ReplicationMap.SiteID.ToString();
 			string strSpecificServerList = string.Empty;
@@ -921,7 +921,7 @@ namespace Lorvevex.Replicator.ReplicationMaps
                                 }
 
                                 // If GetItems threw, rgSPListItems is still null here. The foreach
-                                // then throws, and the outer catch ends queuing for this list.
+                                // then throws, and the error is passed on to the caller.
                                 foreach (SPListItem item in rgSPListItems)
 								{
                                     bool isExtList = false;
@@ -1017,7 +1017,9 @@ namespace Lorvevex.Replicator.ReplicationMaps
 					return;
 				}
 				catch
-				{ }
+				{
+					throw;
+				}
 			}
 
 		}
