@@ -559,7 +559,10 @@ namespace Lorvevex.Replicator.ReplicationMaps
 					tmpExists = (tmpMapFamilyName == MapFamilyName);
 				}
 			}
-			catch { }
+			catch
+			{
+				throw;
+			}
 			if (tmpExists)
 				throw new Brabefen.Replicator.ReplicatorException(ResourceText.GetString("MAP_NAME_EXISTS"), ReplicatorException.Level.Error);
 		}
