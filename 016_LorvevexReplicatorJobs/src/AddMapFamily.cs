@@ -32,6 +32,7 @@ namespace Lorvevex.Replicator.Jobs
         /// here.
         /// </summary>
         private int _maxEventCount = 25;
+        protected bool _maxEventCountSet = false;
         #endregion
 
         #region Properties
@@ -148,7 +149,7 @@ namespace Lorvevex.Replicator.Jobs
         public int MaxEventCount
         {
             get { return _maxEventCount; }
-            set { _maxEventCount = Convert.ToInt32(value); }
+            set { _maxEventCount = Convert.ToInt32(value); _maxEventCountSet = true; }
         }
 
         #endregion

@@ -96,10 +96,10 @@ namespace Lorvevex.Replicator.Jobs
                 }
                 if (pauseSet)
                     mapFamily.IsPaused = _pause;
-                // MaxEventCount is always written, even when not given, so it falls back to the
-                // inherited default. The cast throws nothing and silently truncates values outside
-                // the Int16 range.
-                mapFamily.MaxEventCount = (Int16)this.MaxEventCount;
+                // MaxEventCount is written only when given, as Enabled and Pause are. A value
+                // outside the Int16 range throws an OverflowException.
+                if (_maxEventCountSet)
+                    mapFamily.MaxEventCount = Convert.ToInt16(this.MaxEventCount);
                 mapFamily.Update(false);
 
                 // A family with no owner is reported to telemetry as Unknown rather than failing
