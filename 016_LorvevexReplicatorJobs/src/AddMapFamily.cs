@@ -254,8 +254,8 @@ namespace Lorvevex.Replicator.Jobs
                     fam.Enabled = _enabled;
                 }
 
-                // The short cast silently wraps values above 32767.
-                fam.MaxEventCount = (short)MaxEventCount;
+                // A value outside the short range throws an OverflowException.
+                fam.MaxEventCount = Convert.ToInt16(MaxEventCount);
                 // When no group name was given, the default group is used. If there is no default
                 // group, the command fails.
                 if (String.IsNullOrEmpty(this.ReplicationGroup))
