@@ -286,10 +286,18 @@ namespace Lorvevex.Replicator.Jobs
                     {
                         if (!string.IsNullOrEmpty(_username))
                         {
-                            // Unlike the Web Application branch, this path does not check that the
-                            // user exists first, so an unknown user name fails here rather than
-                            // being logged.
-                            spalert = Web.SPWeb.SiteUsers[_username.ToUpper().Replace("\\", @"\")].Alerts;
+                            // As in the Web Application branch, a user missing from the site is
+                            // logged and skipped instead of failing on the indexer.
+                            if (Web.SPWeb.SiteUsers.GetCollection(new string[] { _username }).Count != 0)
+                            {
+                                spalert = Web.SPWeb.SiteUsers[_username.ToUpper().Replace("\\", @"\")].Alerts;
+                            }
+                            else
+                            {
+                                Output.WriteVerbose(String.Format("The user {0} doesn't exist in the Site {1}.", _username, Web.Url));
+                                Output.WriteVerbose(Environment.NewLine);
+                                spalert = null;
+                            }
                         }
                         else
                         {
