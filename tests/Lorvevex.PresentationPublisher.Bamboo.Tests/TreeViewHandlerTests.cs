@@ -101,6 +101,37 @@ namespace Lorvevex.PresentationPublisher.Bamboo.Tests
         }
 
         /// <summary>
+        /// A group e-mail part that selects some of its listed groups selects the same groups on
+        /// the target, carried through the package's serialized property bag.
+        /// </summary>
+        [Fact]
+        public void GroupEmailSelectsOnTheTargetTheGroupsSelectedOnTheSource()
+        {
+            SPWeb sourceWeb = newRootWeb();
+            SPWeb targetWeb = newRootWeb();
+            targetWeb.SiteGroups.Add("Support", null, null, "");
+            targetWeb.SiteGroups.Add("Sales", null, null, "");
+            sourceWeb.SiteGroups.Add("Sales", null, null, "");
+            sourceWeb.SiteGroups.Add("Support", null, null, "");
+            sourceWeb.RoleAssignments.Add(sourceWeb.SiteGroups["Sales"]);
+            sourceWeb.RoleAssignments.Add(sourceWeb.SiteGroups["Support"]);
+            string listed = sourceWeb.SiteGroups["Sales"].ID + ";" + sourceWeb.SiteGroups["Support"].ID + ";";
+            string selected = sourceWeb.SiteGroups["Support"].ID + ";";
+
+            IWebPartHandler groupEmail = handler("Lorvevex.PresentationPublisher.WebPartHandlers.BambooGroupEmailWebPartHandler");
+            Hashtable custom = new Hashtable();
+            groupEmail.PersistPartProperties(null, webEntity(sourceWeb), null, null, new Hashtable(), ref custom, new global::Bamboo.WebParts.GroupEmail { ListSource = "Tasks", ListGroup = listed, CheckListSiteGroupGuidID = selected });
+            System.IO.MemoryStream package = new System.IO.MemoryStream();
+            new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(package, custom);
+            package.Position = 0;
+            custom = (Hashtable)new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Deserialize(package);
+
+            WebPart target = new global::Bamboo.WebParts.GroupEmail { ListSource = "Tasks", ListGroup = listed, CheckListSiteGroupGuidID = selected };
+            groupEmail.ApplyWebPartProperties(null, webEntity(targetWeb), null, null, new Hashtable(), custom, ref target);
+            Assert.Equal(targetWeb.SiteGroups["Support"].ID + ";", ((global::Bamboo.WebParts.GroupEmail)target).CheckListSiteGroupGuidID);
+        }
+
+        /// <summary>
         /// The Data Viewer's resource path is kept bound to its source web, relative to it, so it
         /// can be pointed at the target web (SPUrlEntity.SetContext with a URL).
         /// </summary>

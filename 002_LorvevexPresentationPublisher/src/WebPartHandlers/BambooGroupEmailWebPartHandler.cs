@@ -180,10 +180,18 @@ namespace Lorvevex.PresentationPublisher.WebPartHandlers
 					string selectedGroupIds = wpTarget.CheckListSiteGroupGuidID;
 					string oldName = string.Empty;
 
-					// Both group strings are rebuilt from the same saved group list, so they end
-					// up identical on the target.
+					// The selection is rebuilt from the saved groups whose source IDs it holds,
+					// so the target selects the same groups as the source.
+					ArrayList selectedFields = new ArrayList();
+					foreach (ReplicatorGroupEntity groupTitle in ppFields)
+					{
+						if (Array.IndexOf((selectedGroupIds ?? string.Empty).Split(';'), groupTitle.Id) >= 0)
+						{
+							selectedFields.Add(groupTitle);
+						}
+					}
 					resolveGroups(Web, ppFields, ref groupSelectionString);
-					resolveGroups(Web, ppFields, ref selectedGroupIds);
+					resolveGroups(Web, selectedFields, ref selectedGroupIds);
 
 					wpTarget.ListGroup = groupSelectionString;
 					wpTarget.CheckListSiteGroupGuidID = selectedGroupIds;
