@@ -454,7 +454,7 @@ namespace Lorvevex.Replicator.WebService
                 sequenceNumber = p.GetNextSequenceNumber(s.RemoteVirtualServerID, sequenceKey);
             }
             catch { }
-            NewReplicationPackage(ServerName, DestinationURL, ID, SiteID, WebID, PackageID, Name, PublishServerID, ReplicatorVersion, UploadPackage, PackageState, TotalPackageSize, FileCRC, QueueSetName, int.MinValue, sequenceKey, sequenceNumber);
+            NewReplicationPackage(ServerName, DestinationURL, ID, SiteID, WebID, PackageID, Name, PublishServerID, ReplicatorVersion, UploadPackage, PackageState, TotalPackageSize, FileCRC, QueueSetName, ClassificationId, sequenceKey, sequenceNumber);
         }
         [WebMethod(MessageName = "NewReplicationPackage6")]
         public void NewReplicationPackage(
