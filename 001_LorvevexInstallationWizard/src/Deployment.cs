@@ -110,9 +110,10 @@ namespace Lorvevex.InstallationWizard
             }
             catch(Exception ex)
             {
-                // Failures are only written to the console; the caller is not told that the save
+                // Failures are written to the console and passed on, so the caller's run ends as
                 // failed.
                 Console.WriteLine(ResourceText.GetString(ResourceText.Tags.CFG_WZRD_DEPLOY_SAVE_TO_DB_EX, ex.ToString()));
+                throw;
             }
             finally
             {
