@@ -234,9 +234,14 @@ namespace Lorvevex.Replicator.CentralAdmin
 					try
 					{
 						// The server is looked up by the typed name so the forced save updates
-						// that record. If no such server exists, the lookup leaves _server null
-						// and RepServer creates a new one.
+						// that record when it is the one this page edits. If no such server
+						// exists, or it is another connection, _server is left null and
+						// RepServer loads the edited server or creates a new one.
 						this._server = this.PublishServer.Servers.GetServerByName(this.txtName.Text);
+						if (this.ViewState["ServerId"] == null || this._server.ServerID != Convert.ToInt32(this.ViewState["ServerId"]))
+						{
+							this._server = null;
+						}
 					}
 					catch
 					{
@@ -1375,9 +1380,10 @@ namespace Lorvevex.Replicator.CentralAdmin
 					}
 					else
 					{
-						// A missing name is not offered the "add anyway" dialog. It is rethrown as
-						// a plain error, and RedirectConnectionPage shows it as an alert.
-						if (ex.Message.Contains(ResourceText.GetString("CFGCONN_CONNECTION_NAME_NOT_SPECIFIED")))
+						// A missing or taken name is not offered the "add anyway" dialog. It is
+						// rethrown as a plain error, and RedirectConnectionPage shows it as an alert.
+						if (ex.Message.Contains(ResourceText.GetString("CFGCONN_CONNECTION_NAME_NOT_SPECIFIED")) ||
+							ex.Message.Contains(ResourceText.GetString("CFGCONN_CONNECTION_NAME_ALREADY_EXISTS")))
 						{
 							ReplicatorException.LogException(ex, "Configure Remote Server - Local Exception", msg, ReplicatorException.Level.Error);
 							throw new ReplicatorException(msg);
