@@ -20,10 +20,8 @@ namespace Lorvevex.Replicator.Tests
         [Fact]
         public void ConnectionAddedToAPublishServerIsReadBack()
         {
-            Guid id = DataAccessFixture.SavePublishServer(this._db.Replicator, this._db.Database);
-            PublishServerCollection publishServers = new PublishServerCollection(this._db.Replicator, this._db.Database, null);
-            publishServers.Refresh();
-            ServerCollection connections = publishServers.GetPublishServerByID(id).Servers;
+            PublishServer publishServer = this._db.SavedPublishServer();
+            ServerCollection connections = publishServer.Servers;
             Server added = connections.Add();
             added.Name = "ToFarm2";
             added.Address = "127.0.0.1";
@@ -35,7 +33,7 @@ namespace Lorvevex.Replicator.Tests
 
             PublishServerCollection again = new PublishServerCollection(this._db.Replicator, this._db.Database, null);
             again.Refresh();
-            Assert.Equal("HTTP://127.0.0.1:8060", again.GetPublishServerByID(id).Servers.GetServerByName("ToFarm2").URL);
+            Assert.Equal("HTTP://127.0.0.1:8060", again.GetPublishServerByID(publishServer.ID).Servers.GetServerByName("ToFarm2").URL);
         }
     }
 }

@@ -102,6 +102,15 @@ namespace Lorvevex.Replicator.Tests
             return id;
         }
 
+        // A publish server saved as above, read back through the collection the replicator loads.
+        internal PublishServer SavedPublishServer()
+        {
+            Guid id = SavePublishServer(this.Replicator, this.Database);
+            PublishServerCollection publishServers = new PublishServerCollection(this.Replicator, this.Database, null);
+            publishServers.Refresh();
+            return publishServers.GetPublishServerByID(id);
+        }
+
         public void Dispose()
         {
             this.Database.Dispose();

@@ -24,11 +24,8 @@ namespace Lorvevex.Replicator.Tests
         [Fact]
         public void SiteBackupWhoseSiteIsGoneIsMarkedAsAnOutboundError()
         {
-            Guid id = DataAccessFixture.SavePublishServer(this._db.Replicator, this._db.Database);
-            PublishServerCollection publishServers = new PublishServerCollection(this._db.Replicator, this._db.Database, null);
-            publishServers.Refresh();
             ReplicationPackage package = new ReplicationPackage();
-            package.PublishServer = publishServers.GetPublishServerByID(id);
+            package.PublishServer = this._db.SavedPublishServer();
             package.PackageID = Guid.NewGuid();
             ControllerEvent controllerEvent = new ControllerEvent();
             controllerEvent.ReplicationPackage = package;

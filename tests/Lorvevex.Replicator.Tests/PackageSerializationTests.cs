@@ -24,12 +24,8 @@ namespace Lorvevex.Replicator.Tests
         [Fact]
         public void PackageSerializedByTheReplicationBinaryFormatterReadsBackEqual()
         {
-            Guid id = DataAccessFixture.SavePublishServer(this._db.Replicator, this._db.Database);
-            PublishServerCollection publishServers = new PublishServerCollection(this._db.Replicator, this._db.Database, null);
-            publishServers.Refresh();
-
             ReplicationPackage package = new ReplicationPackage();
-            package.PublishServer = publishServers.GetPublishServerByID(id);
+            package.PublishServer = this._db.SavedPublishServer();
             package.PackageID = Guid.NewGuid();
             package.SequenceKey = "k";
             package.SequenceNumber = 42;
@@ -41,7 +37,7 @@ namespace Lorvevex.Replicator.Tests
             SqlHelper.ExecuteNonQuery(this._db.Database.Connection, CommandType.Text,
                 "INSERT INTO ReplicationPackageEvents (EventID, PackageID, VirtualServerID, Event, SubEvent, Description, SequenceNumber, Status, StatusDate, StatusMessage, ErrorDetails, OriginEventID, OriginEventCaptureTime, OriginWebApplication, RetryCount, RetryStartDate) " +
                 "VALUES (@Event, @Package, @Id, 3, 0, 'Item updated', 1, 0, getutcdate(), '', '', @Event, getutcdate(), '', 0, getutcdate())",
-                new SqlParameter("@Event", eventId), new SqlParameter("@Package", package.PackageID), new SqlParameter("@Id", id));
+                new SqlParameter("@Event", eventId), new SqlParameter("@Package", package.PackageID), new SqlParameter("@Id", package.PublishServer.ID));
             package.OnlyBaseEventTypes = true;
             package.Events = new ReplicationPackageEventCollection(this._db.Replicator, this._db.Database, package, false);
 
