@@ -17,7 +17,7 @@ namespace Brabefen.Connections.SOM.Tests
         [Fact]
         public void ListBuiltInTheFarmIsFoundAgainThroughItsUrl()
         {
-            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = 50000 + new Random(Guid.NewGuid().GetHashCode()).Next(10000) }.Create();
+            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = TestPorts.Next() }.Create();
             SPSite site = app.Sites.Add("/sites/team", "DOMAIN\\owner", "owner@example.org");
             SPWeb web = site.RootWeb.Webs.Add("projects", "Projects", "", 1033, "STS#0", false, false);
             Guid listId = web.Lists.Add("Tasks", "", SPListTemplateType.GenericList);

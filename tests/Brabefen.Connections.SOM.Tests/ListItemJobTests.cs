@@ -21,7 +21,7 @@ namespace Brabefen.Connections.SOM.Tests
 
         private static SPSite newSite()
         {
-            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = 20000 + new Random(Guid.NewGuid().GetHashCode()).Next(10000) }.Create();
+            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = TestPorts.Next() }.Create();
             return app.Sites.Add("/", "DOMAIN\\owner", "owner@example.org");
         }
 

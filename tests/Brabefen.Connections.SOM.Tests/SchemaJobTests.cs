@@ -40,7 +40,7 @@ namespace Brabefen.Connections.SOM.Tests
         [Fact]
         public void SiteColumnAndContentTypeAreCreatedInAnotherSiteCollection()
         {
-            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = 30000 + new Random(Guid.NewGuid().GetHashCode()).Next(10000) }.Create();
+            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = TestPorts.Next() }.Create();
             SPSite source = app.Sites.Add("/", "DOMAIN\\owner", "owner@example.org");
             SPSite target = app.Sites.Add("/sites/target", "DOMAIN\\owner", "owner@example.org");
             SPWeb sourceWeb = source.RootWeb;
@@ -67,7 +67,7 @@ namespace Brabefen.Connections.SOM.Tests
         [Fact]
         public void ColumnDroppedFromTheSourceListIsDroppedFromTheTargetList()
         {
-            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = 30000 + new Random(Guid.NewGuid().GetHashCode()).Next(10000) }.Create();
+            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = TestPorts.Next() }.Create();
             SPSite source = app.Sites.Add("/", "DOMAIN\\owner", "owner@example.org");
             SPSite target = app.Sites.Add("/sites/target", "DOMAIN\\owner", "owner@example.org");
             SPList sourceList = source.RootWeb.Lists[source.RootWeb.Lists.Add("Tasks", "", SPListTemplateType.GenericList)];

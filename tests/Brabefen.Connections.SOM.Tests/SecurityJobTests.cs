@@ -38,7 +38,7 @@ namespace Brabefen.Connections.SOM.Tests
         [Fact]
         public void GroupAndItsPermissionAreCreatedInAnotherSiteCollection()
         {
-            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = 40000 + new Random(Guid.NewGuid().GetHashCode()).Next(10000) }.Create();
+            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = TestPorts.Next() }.Create();
             SPSite source = app.Sites.Add("/", "DOMAIN\\owner", "owner@example.org");
             SPSite target = app.Sites.Add("/sites/target", "DOMAIN\\owner", "owner@example.org");
             SPWeb sourceWeb = source.RootWeb;
@@ -67,7 +67,7 @@ namespace Brabefen.Connections.SOM.Tests
         [Fact]
         public void PermissionIsFoundByItsNewEntityWhenThereIsNoOldOne()
         {
-            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = 40000 + new Random(Guid.NewGuid().GetHashCode()).Next(10000) }.Create();
+            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = TestPorts.Next() }.Create();
             SPSite site = app.Sites.Add("/", "DOMAIN\\owner", "owner@example.org");
             SPWeb web = site.RootWeb;
             SPGroup group = groupWithRole(web, "Readers", "People who read", "Read");
@@ -84,7 +84,7 @@ namespace Brabefen.Connections.SOM.Tests
         [Fact]
         public void PermissionDeletedOnAListIsRemovedFromTheListOnly()
         {
-            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = 40000 + new Random().Next(10000) }.Create();
+            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = TestPorts.Next() }.Create();
             SPSite site = app.Sites.Add("/", "DOMAIN\\owner", "owner@example.org");
             SPWeb web = site.RootWeb;
             SPGroup group = groupWithRole(web, "Readers", "People who read", "Read");

@@ -24,7 +24,7 @@ namespace Lorvevex.PresentationPublisher.Bamboo.Tests
 
         private static SPList newProjectList(string ProgressName)
         {
-            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = 20000 + new Random(Guid.NewGuid().GetHashCode()).Next(10000) }.Create();
+            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = TestPorts.Next() }.Create();
             SPWeb web = app.Sites.Add("/", "DOMAIN\\owner", "owner@example.org").RootWeb;
             SPList list = web.Lists[web.Lists.Add("Projects", "", SPListTemplateType.GenericList)];
             SPField field = list.Fields[list.Fields.Add(ProgressName, SPFieldType.Number, false)];

@@ -19,7 +19,7 @@ namespace Lorvevex.PresentationPublisher.Bamboo.Tests
 
         private static SPWeb newRootWeb()
         {
-            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = 20000 + new Random(Guid.NewGuid().GetHashCode()).Next(10000) }.Create();
+            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = TestPorts.Next() }.Create();
             SPWeb web = app.Sites.Add("/", "DOMAIN\\owner", "owner@example.org").RootWeb;
             web.Lists.Add("Tasks", "", SPListTemplateType.Tasks);
             return web;
@@ -155,7 +155,7 @@ namespace Lorvevex.PresentationPublisher.Bamboo.Tests
         [Fact]
         public void DataViewerResourcePathIsPointedAtTheTargetWeb()
         {
-            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = 20000 + new Random(Guid.NewGuid().GetHashCode()).Next(10000) }.Create();
+            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = TestPorts.Next() }.Create();
             SPWeb sourceWeb = app.Sites.Add("/sites/source", "DOMAIN\\owner", "owner@example.org").RootWeb;
             SPWeb targetWeb = app.Sites.Add("/sites/target", "DOMAIN\\owner", "owner@example.org").RootWeb;
             IWebPartHandler dataViewer = handler("Lorvevex.PresentationPublisher.WebPartHandlers.BambooDataViewerWebPartHandler");

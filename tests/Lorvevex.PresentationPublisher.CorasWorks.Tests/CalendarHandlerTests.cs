@@ -21,7 +21,7 @@ namespace Lorvevex.PresentationPublisher.CorasWorks.Tests
 
         private static SPWeb newRootWeb(string Title)
         {
-            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = 20000 + new Random(Guid.NewGuid().GetHashCode()).Next(10000) }.Create();
+            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = TestPorts.Next() }.Create();
             SPWeb web = app.Sites.Add("/", "DOMAIN\\owner", "owner@example.org").RootWeb;
             web.Title = Title;
             web.Lists.Add("Events", "", SPListTemplateType.Events);

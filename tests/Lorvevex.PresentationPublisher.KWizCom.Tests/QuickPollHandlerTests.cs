@@ -39,7 +39,7 @@ namespace Lorvevex.PresentationPublisher.KWizCom.Tests
         [Fact]
         public void PollListIsCarriedToTheTargetPart()
         {
-            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = 20000 + new Random(Guid.NewGuid().GetHashCode()).Next(10000) }.Create();
+            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = TestPorts.Next() }.Create();
             SPSite site = app.Sites.Add("/", "DOMAIN\\owner", "owner@example.org");
             SPWeb web = site.RootWeb;
             web.Lists.Add("Votes", "", SPListTemplateType.GenericList);
@@ -63,7 +63,7 @@ namespace Lorvevex.PresentationPublisher.KWizCom.Tests
         [Fact]
         public void FullUrlFindsTheChildWeb()
         {
-            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = 20000 + new Random(Guid.NewGuid().GetHashCode()).Next(10000) }.Create();
+            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = TestPorts.Next() }.Create();
             SPSite site = app.Sites.Add("/sites/pp", "DOMAIN\\owner", "owner@example.org");
             SPWeb team = site.RootWeb.Webs.Add("team");
 
@@ -75,7 +75,7 @@ namespace Lorvevex.PresentationPublisher.KWizCom.Tests
         [Fact]
         public void PictureLibraryWithUnsetWebViewAndFolderIsApplied()
         {
-            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = 20000 + new Random(Guid.NewGuid().GetHashCode()).Next(10000) }.Create();
+            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = TestPorts.Next() }.Create();
             SPSite site = app.Sites.Add("/", "DOMAIN\\owner", "owner@example.org");
             site.RootWeb.Lists.Add("Pictures", "", SPListTemplateType.PictureLibrary);
             ImageGallery source = new ImageGallery();

@@ -20,7 +20,7 @@ namespace Lorvevex.Replicator.Features.Tests
         [Fact]
         public void ChangedItemIsStampedWithItsIds()
         {
-            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = 40000 + new Random(Guid.NewGuid().GetHashCode()).Next(10000) }.Create();
+            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = TestPorts.Next() }.Create();
             SPWeb web = app.Sites.Add("/", "DOMAIN\\owner", "owner@example.org").RootWeb;
             SPList list = web.Lists[web.Lists.Add("Tasks", "", SPListTemplateType.Tasks)];
             SPListItem item = list.Items.Add();

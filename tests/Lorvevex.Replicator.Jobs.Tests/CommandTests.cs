@@ -90,7 +90,7 @@ namespace Lorvevex.Replicator.Jobs.Tests
         [Fact]
         public void SiteCollectionTypeRefusesTheUrlOfASubsite()
         {
-            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = 30000 + new Random(Guid.NewGuid().GetHashCode()).Next(10000) }.Create();
+            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = TestPorts.Next() }.Create();
             SPSite site = app.Sites.Add("/", "DOMAIN\\owner", "owner@example.org");
             SPWeb web = site.RootWeb.Webs.Add("projects", "Projects", "", 1033, "STS#0", false, false);
 

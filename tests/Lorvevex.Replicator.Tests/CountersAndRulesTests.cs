@@ -219,7 +219,7 @@ namespace Lorvevex.Replicator.Tests
         private static void withDocsFamily(string contentPrefix, Action<SPWebApplication, ReplicationMapFamily> test)
         {
             Environment.SetEnvironmentVariable("SPSTUB_CONTENTDATABASENAME", contentPrefix + System.Diagnostics.Process.GetCurrentProcess().Id);
-            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = 40000 + new Random(Guid.NewGuid().GetHashCode()).Next(10000) }.Create();
+            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = TestPorts.Next() }.Create();
             Environment.SetEnvironmentVariable("SPSTUB_CONTENTDATABASENAME", null);
             string content = (app.ContentDatabases[0].Name + "_lorvevex").ToLowerInvariant();
             DataAccessDatabase.adminScalar("CREATE DATABASE " + content, null);

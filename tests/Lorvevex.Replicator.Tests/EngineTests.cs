@@ -193,7 +193,7 @@ namespace Lorvevex.Replicator.Tests
         {
             // A content database of its own, which holds no replicator database to extend.
             Environment.SetEnvironmentVariable("SPSTUB_CONTENTDATABASENAME", "lorvevex_kpicontent_" + System.Diagnostics.Process.GetCurrentProcess().Id);
-            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = 40000 + new Random(Guid.NewGuid().GetHashCode()).Next(10000) }.Create();
+            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = TestPorts.Next() }.Create();
             Environment.SetEnvironmentVariable("SPSTUB_CONTENTDATABASENAME", null);
             using (Replicator replicator = new Replicator())
             {

@@ -46,7 +46,7 @@ namespace Lorvevex.Replicator.Tests
         [Fact]
         public void WebIsPlacedUnderTheWebItsDestinationHintNames()
         {
-            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = 40000 + new Random().Next(10000) }.Create();
+            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = TestPorts.Next() }.Create();
             SPSite site = app.Sites.Add("/", "DOMAIN\\owner", "owner@example.org");
             SPWeb sub = site.RootWeb.Webs.Add("sub");
             ReplicatorSiteEntity siteEntity = new ReplicatorSiteEntity();

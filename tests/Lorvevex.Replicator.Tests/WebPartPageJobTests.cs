@@ -99,7 +99,7 @@ namespace Lorvevex.Replicator.Tests
             // vendor part has none (no host rows are rebuilt).
             string contentDatabase = "lorvevex_wpcontent_" + System.Diagnostics.Process.GetCurrentProcess().Id;
             Environment.SetEnvironmentVariable("SPSTUB_CONTENTDATABASENAME", contentDatabase);
-            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = 40000 + new Random(Guid.NewGuid().GetHashCode()).Next(10000) }.Create();
+            SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = TestPorts.Next() }.Create();
             Environment.SetEnvironmentVariable("SPSTUB_CONTENTDATABASENAME", null);
             contentDatabase = app.ContentDatabases[0].Name.ToLowerInvariant();
             DataAccessDatabase.adminScalar("DROP DATABASE IF EXISTS " + contentDatabase + " WITH (FORCE)", null);

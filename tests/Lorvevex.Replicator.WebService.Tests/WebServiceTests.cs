@@ -102,7 +102,7 @@ namespace Lorvevex.Replicator.WebService.Tests
         [Fact]
         public void FirewalledSenderWithAWrongPassPhraseGetsNoServer()
         {
-            int port = 40000 + new Random(Guid.NewGuid().GetHashCode()).Next(10000);
+            int port = TestPorts.Next();
             SPWebApplication app = new SPWebApplicationBuilder(SPFarm.Local) { Port = port }.Create();
             using (Replicator replicator = new Replicator())
             {
