@@ -156,6 +156,22 @@ namespace Lorvevex.Replicator.Tests
         }
 
         /// <summary>
+        /// A site collection deleted from the farm is no longer reported as existing.
+        /// </summary>
+        [Fact]
+        public void DeletedSiteCollectionNoLongerExists()
+        {
+            withDocsFamily("lorvevex_gone_", (app, family) =>
+            {
+                string remaining;
+                Site site = ((SPPublishServer)new Replicator().PublishServers.GetPublishServerByID(app.Id)).DetermineSite(app.Sites[0].Url, Guid.Empty, out remaining);
+                Assert.True(site.ShareSiteExists);
+                app.Sites[0].Delete();
+                Assert.False(site.ShareSiteExists);
+            });
+        }
+
+        /// <summary>
         /// An inbound package that has just come in without a connection yet waits for one: after
         /// a pass of package processing it still needs attention, for the next pass.
         /// </summary>

@@ -400,7 +400,8 @@ namespace Lorvevex.Replicator
 			{
 				try
 				{
-					SPSite test = this.SPSite;
+					SPSite test = new SPSite(this.SPSite.ID);
+					test.Dispose();
 				}
 				catch
 				{
