@@ -230,6 +230,8 @@ namespace Brabefen.EntityOperations.SOM
 				}
 			}
 
+			mngr.Web.Dispose();
+			mngr.Dispose();
 			return part;
 		}
 
@@ -311,6 +313,8 @@ namespace Brabefen.EntityOperations.SOM
 				
 			}
 				
+			mngr.Web.Dispose();
+			mngr.Dispose();
 			return part;
 		}
 
@@ -345,6 +349,8 @@ namespace Brabefen.EntityOperations.SOM
 				}
 			}		
 			
+			mngr.Web.Dispose();
+			mngr.Dispose();
 			return part;
 		}
 		/// <summary>
@@ -489,6 +495,9 @@ namespace Brabefen.EntityOperations.SOM
                 {
                     zonePart.Dispose();
                 }
+
+				mngr.Web.Dispose();
+				mngr.Dispose();
 
 			}
 			
